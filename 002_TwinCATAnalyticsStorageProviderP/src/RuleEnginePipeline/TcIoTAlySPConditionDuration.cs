@@ -1,0 +1,17 @@
+using Newtonsoft.Json;
+
+namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
+{
+    /// <summary>
+    /// Written as names in JSON; renaming members changes the wire format.
+    /// </summary>
+    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+    public enum TcIoTAlySPConditionDuration
+    {
+        SingleFlag = 0,
+
+        TimeInterval = 1,
+
+        AsConditionTrue = 2
+    }
+}

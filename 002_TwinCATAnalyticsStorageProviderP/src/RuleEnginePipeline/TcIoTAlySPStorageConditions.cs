@@ -1,0 +1,15 @@
+using Newtonsoft.Json;
+
+namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
+{
+    /// <summary>
+    /// Written as names in JSON; renaming members changes the wire format.
+    /// </summary>
+    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+    public enum TcIoTAlySPStorageConditions
+    {
+        Samples = 0,
+
+        StorageVolume = 1
+    }
+}

@@ -1,0 +1,18 @@
+namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums
+{
+    /// <summary>
+    /// Communication type as defined in the corresponding communication configuration
+    /// </summary>
+    public enum CommunicationType
+    {
+        /// <summary>
+        /// No information about the expected communication type
+        /// </summary>
+        None,
+
+        /// <summary>
+        /// Use the broker that is part of the same storage instance to communicate
+        /// </summary>
+        InternalMQTTBroker
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+namespace TwinCAT.TypeSystem
+{
+    public interface IAdsAttribute
+    {
+        /// <summary>
+        /// Used as the lookup key; names differing only in letter case clash.
+        /// </summary>
+        string Name { get; }
+        string Value { get; }
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using System.Buffers.Binary;
+
+namespace TwinCAT.Ads.Server
+{
+    /// <summary>
+    /// Wire layout of one stamp: an 8-byte little-endian file time, a 4-byte sample count, then the
+    /// samples back to back.
+    /// </summary>
+    internal static class NotificationSamplesMarshaller
+    {
+        internal static int Unmarshal(ReadOnlyMemory<byte> data, out NotificationSamplesStamp header)
+        {
+            int num = 0;
+            
+            var time = BinaryPrimitives.ReadInt64LittleEndian( data.Slice(num, 8).Span );
+            num += 8;
+            
+            var rawSampleCount = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(num, 4).Span);
+            num += 4;
+
+            // Every sample occupies at least 8 bytes (handle + size)
+            if (rawSampleCount > (uint)((data.Length - num) / 8))
+            {
+                throw new ArgumentOutOfRangeException(nameof(data), "Sample count exceeds the available notification data.");
+            }
+            // The cast cannot overflow after the check above. For example, 40 bytes left after the
+            // 12-byte header allow at most 5 samples.
+            var sampleCount = (int)rawSampleCount;
+
+            NotificationDataSample[] samples = new NotificationDataSample[sampleCount];
+            for (int i = 0; i < sampleCount; i++)
+            {
+                num += NotificationDataSample.Unmarshal(data.Slice(num), out samples[i]);
+            }
+            // FromFileTime yields a local-time offset. Marshal's ToFileTime turns it back into the
+            // same instant.
+            header = new NotificationSamplesStamp(DateTimeOffset.FromFileTime(time), samples);
+            return num;
+        }
+
+        internal static int GetMarshalSize(NotificationSamplesStamp stamp)
+        {
+            // 12 is the 8-byte timestamp plus the 4-byte sample count. Two samples with 4 and 2
+            // data bytes give 12 + 12 + 10 = 34.
+            int result = 12;
+            foreach (var item in stamp.NotificationSamples)
+            {
+                result += item.MarshalSize;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The buffer must hold at least GetMarshalSize(stamp) bytes. Returns the number of bytes
+        /// written.
+        /// </summary>
+        internal static int Marshal(NotificationSamplesStamp stamp, Span<byte> buffer)
+        {
+            int num = 0;
+            
+            // write sequence time
+            var sequenceTime = stamp.TimeStamp.ToFileTime();
+            BinaryPrimitives.WriteInt64LittleEndian(buffer.Slice(num), sequenceTime);
+            num += 8;
+
+            // write sequence samples length
+            BinaryPrimitives.WriteUInt32LittleEndian(buffer.Slice(num), (uint)stamp.NotificationSamples.Length);
+            num += 4;
+
+            // write samples
+            foreach (var item in stamp.NotificationSamples)
+            {
+                num += item.Marshal( buffer.Slice(num) );
+            }
+            return num;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using Newtonsoft.Json;
+using TwinCAT.Analytics.StorageProvider.Helper.Properties;
+
+namespace TwinCAT.Analytics.StorageProvider.Storage.Settings;
+
+/// <summary>
+/// MsSQLPlain store settings info
+/// </summary>
+public class MsSQLPlainStoreSettingsInfo : TcIoTAlySP_StorageSpecificInfo
+{
+    /// <summary>
+    /// Null fields are omitted from the JSON rather than written as null.
+    /// </summary>
+    [JsonProperty(PropertyName = "Server", NullValueHandling = NullValueHandling.Ignore)]
+    public string Server { get; set; }
+
+    [JsonProperty(PropertyName = "Database", NullValueHandling = NullValueHandling.Ignore)]
+    public string Database { get; set; }
+
+    [JsonProperty(PropertyName = "Username", NullValueHandling = NullValueHandling.Ignore)]
+    public string Username { get; set; }
+
+    [JsonProperty(PropertyName = "ColumnMode", NullValueHandling = NullValueHandling.Ignore)]
+    public string ColumnMode { get; set; }
+}

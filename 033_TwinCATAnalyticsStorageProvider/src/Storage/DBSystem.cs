@@ -1,0 +1,7 @@
+using LoggingManager;
+using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.PayLoad;
+
+namespace TwinCAT.Analytics.StorageProvider.Storage
+{
+}

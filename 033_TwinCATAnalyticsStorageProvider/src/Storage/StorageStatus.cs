@@ -1,0 +1,23 @@
+using LoggingManager;
+using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.Mqtt;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
+
+namespace TwinCAT.Analytics.StorageProvider.Storage
+{
+    /// <summary>
+    /// Change state of a store: not yet known, unchanged, changed or deleted.
+    /// </summary>
+    public enum StorageStatus
+    {
+        Unknown,
+
+        UnChanged,
+
+        Changed,
+
+        Deleted
+    }
+}

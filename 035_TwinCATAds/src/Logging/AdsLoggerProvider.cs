@@ -1,0 +1,33 @@
+namespace TwinCAT.Ads.Logging
+{
+    using System;
+
+    using Microsoft.Extensions.Logging;
+
+    /// <summary>
+    /// Hands out one new AdsConsoleLogger per CreateLogger call, all sharing the same configuration
+    /// delegate.
+    /// </summary>
+    public class AdsLoggerProvider : ILoggerProvider
+    {
+        private readonly Func<AdsLoggerConfiguration> _getCurrentConfig;
+
+        public AdsLoggerProvider(Func<AdsLoggerConfiguration> getCurrentConfig)
+        {
+            this._getCurrentConfig = getCurrentConfig;
+        }
+
+        public ILogger CreateLogger(string categoryName)
+        {
+            AdsConsoleLogger logger = new (categoryName, this._getCurrentConfig);
+            return logger;
+        }
+
+        /// <summary>
+        /// Nothing to release, since the loggers hold no resources.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using MQTTnet.Client;
+using System.Security.Cryptography.X509Certificates;
+
+namespace TwinCAT.IoT.MQTT
+{
+    /// <summary>
+    /// Supplies the broker's CA certificate and the client certificate with its private key to the
+    /// TLS handshake; both are loaded once in the constructor.
+    /// </summary>
+    internal class CertifacteProvider : IMqttClientCertificatesProvider
+    {
+        X509CertificateCollection Certifactes = new X509CertificateCollection();
+
+        public CertifacteProvider(string ca, string cert, string key, string key_pwd)
+        {
+            var c1 = CertificationHelper.LoadCertificateAuthority(ca);
+
+            var c2 = CertificationHelper.LoadClientCertificate(cert, key, key_pwd);
+
+            // The CA goes in first and the client certificate second; the same collection object
+            // is returned on every call.
+            Certifactes.Add(c1);
+            Certifactes.Add(c2);
+        }
+
+        public X509CertificateCollection GetCertificates()
+        {
+            return Certifactes;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TwinCAT.IoT.Communication.File
+{
+    /// <summary>
+    /// Kind of recorded data file; Tay and Csv map to the wrapped data objects.
+    /// </summary>
+    public enum TcIoTFile_DataFileType
+    {
+        Tay,
+        Csv,
+        Json
+    }
+}

@@ -1,0 +1,9 @@
+namespace TwinCAT.Tls
+{
+    /// <summary>
+    /// Class NamespaceDoc.
+    /// </summary>
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,23 @@
+namespace TwinCAT.TypeSystem
+{
+    /// <summary>
+    /// How to build up the symbol collection
+    /// </summary>
+    public enum InstanceCollectionMode
+    {
+        /// <summary>
+        /// Symbol instances are collected by their name
+        /// </summary>
+        Names,
+
+        /// <summary>
+        /// Symbol instances are collected by their relex path
+        /// </summary>
+        Path,
+
+        /// <summary>
+        /// Symbol instances are collected using the path hiearchy lookup
+        /// </summary>
+        PathHierarchy
+    }
+}

@@ -1,0 +1,17 @@
+namespace TwinCAT.Globalization
+{
+    /// <summary>
+    /// Language enum. Defines the two supported hard-coded languages.
+    /// </summary>
+    public enum Language
+    {
+        /// <summary>
+        /// English
+        /// </summary>
+        English = 0,
+        /// <summary>
+        /// German
+        /// </summary>
+        German = 1,
+    }
+}

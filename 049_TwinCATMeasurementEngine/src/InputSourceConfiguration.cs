@@ -1,0 +1,3 @@
+namespace TwinCAT.Measurement.Engine
+{
+}

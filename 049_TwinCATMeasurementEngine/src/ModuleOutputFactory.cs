@@ -1,0 +1,23 @@
+namespace TwinCAT.Measurement.Engine
+{
+    using Privalix.TwinCAT.TypeSystem;
+    using TwinCAT.Measurement.Engine.Extensions.ITcTypeExtension;
+
+    internal static class ModuleOutputFactory
+    {
+        public static ModuleOutput Create(InitParams init, ITcSymbol symbol)
+        {
+            ITcType tcType = symbol.Type;
+            // Structures become ModuleOutputStruct, which builds its fields through this factory
+            // again, so nesting is handled recursively.
+            if (tcType.IsStruct())
+            {
+                return new ModuleOutputStruct(init, symbol);
+            }
+            else
+            {
+                return new ModuleOutput(init, symbol);
+            }
+        }
+    }
+}

@@ -1,0 +1,65 @@
+namespace TwinCAT
+{
+    using System;
+    using System.Collections.Generic;
+
+    public static class DeviceInfoTable
+    {
+        static Dictionary<DeviceType, IODeviceInfo> typeDictionary;
+        static Dictionary<string, IODeviceInfo> nameDictionary;
+
+        static DeviceInfoTable()
+        {
+            typeDictionary = new Dictionary<DeviceType, IODeviceInfo>(128);
+            nameDictionary = new Dictionary<string, IODeviceInfo>(128);
+            Type deviceTypeType = typeof(DeviceType);
+            // GetFields returns only public fields, static here, so each enum member yields
+            // exactly one entry; enum members sharing a value would make Add throw on the
+            // duplicate type key.
+            System.Reflection.FieldInfo[] fieldInfos = deviceTypeType.GetFields();
+            foreach (System.Reflection.FieldInfo fieldInfo in fieldInfos)
+            {
+                Object[] attrs = fieldInfo.GetCustomAttributes(false);
+                DeviceGroup devGroup = DeviceGroup.Unknown;
+                FieldbusType busType = FieldbusType.Unknown;
+                // Fields without category, fieldbus or manufacturer attributes keep these
+                // defaults.
+                string manufacturer = "Unknown";
+                foreach (object o in attrs)
+                {
+                    if (o is DeviceCategory)
+                        devGroup = ((DeviceCategory)o).DeviceGroup;
+                    else if (o is FieldbusAttribute)
+                        busType = ((FieldbusAttribute)o).Fieldbus;
+                    else if (o is ManufacturerAttribute)
+                        manufacturer = ((ManufacturerAttribute)o).Manufacturer;
+                }
+                // The enum value is recovered from the field name, so Name and Type always
+                // describe the same member.
+                Add(new IODeviceInfo(fieldInfo.Name, (DeviceType)Enum.Parse(typeof(DeviceType), fieldInfo.Name), devGroup, manufacturer, busType));
+            }
+        }
+
+        static void Add(IODeviceInfo info)
+        {
+            typeDictionary.Add(info.Type, info);
+            nameDictionary.Add(info.Name, info);
+        }
+
+        /// <summary>
+        /// Throws KeyNotFoundException for a value not declared in DeviceType.
+        /// </summary>
+        public static IODeviceInfo GetDeviceInfo(DeviceType type)
+        {
+            return typeDictionary[type];
+        }
+        
+        /// <summary>
+        /// Name lookup is case-sensitive and throws KeyNotFoundException for an unknown name.
+        /// </summary>
+        public static IODeviceInfo GetDeviceInfo(string name)
+        {
+            return nameDictionary[name];
+        }
+    }
+}
