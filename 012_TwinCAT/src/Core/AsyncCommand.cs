@@ -369,7 +369,7 @@ public abstract class AsyncCommand : Command, IDisposable
                 SetError(aex, CommandResult.Timeout);
             if (processResult != CommandResult.Timeout)
                 CoreModule.TraceCommand.TraceWarning("{0}: Aborted Command '{1}' has CommandResult '{2}'", "Command.process", InternalName, processResult.ToString());
-            if (ProcessingStatus != CommandProcessingStatus.Idle)
+            if (ProcessingStatus != CommandAction.Stopped)
                 CoreModule.TraceCommand.TraceWarning("{0}: Aborted Command '{1}' has ExecutingStatus '{2}'", "Command.process", InternalName, ProcessingStatus.ToString());
             var msg = aex.Message;
             CoreModule.TraceCommand.TraceWarning("{0}: Command '{1}' failed because the worker thread was aborted ({2})", "Command.process", InternalName, msg);

@@ -12,6 +12,14 @@ namespace TwinCAT.Core
     /// </summary>
     NotSet		= 0,
     /// <summary>
+    /// Command has not been processed (same value as <see cref="NotSet"/>).
+    /// </summary>
+    NotProcessed	= NotSet,
+    /// <summary>
+    /// Same value as <see cref="NotSet"/>.
+    /// </summary>
+    None		= NotSet,
+    /// <summary>
     /// Command still in progress.
     /// </summary>
     Processing	= 1,
@@ -19,14 +27,24 @@ namespace TwinCAT.Core
     /// Command execution success.
     /// </summary>
     Ok			= 2,
+    /// <summary>Same value as <see cref="Ok"/>.</summary>
+    Success		= Ok,
+    /// <summary>Same value as <see cref="Ok"/>.</summary>
+    Succeeded	= Ok,
+    /// <summary>Same value as <see cref="Ok"/>.</summary>
+    Completed	= Ok,
     /// <summary>
     /// Command execution canceled by user.
     /// </summary>
     Canceled	= 3,
+    /// <summary>Same value as <see cref="Canceled"/>.</summary>
+    Cancelled	= Canceled,
     /// <summary>
     /// Command execution failed.
     /// </summary>
     Failed		= 4,
+    /// <summary>Same value as <see cref="Failed"/>.</summary>
+    Error		= Failed,
     /// <summary>
     /// Command execution timed out.
     /// </summary>

@@ -21,6 +21,14 @@ namespace TwinCAT.Core
         /// <summary>
         /// Only the status text of the next level is propagated.
         /// </summary>
-        SubRoot = 3
+        SubRoot = 3,
+        /// <summary>
+        /// Status texts are propagated as messages (a <see cref="Command"/> treats it like <see cref="All"/>).
+        /// </summary>
+        Message = 4,
+        /// <summary>
+        /// Status texts override the status of the parent (a <see cref="Command"/> treats it like <see cref="All"/>).
+        /// </summary>
+        Override = 5
     }
 }

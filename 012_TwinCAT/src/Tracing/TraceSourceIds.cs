@@ -1,0 +1,12 @@
+namespace TwinCAT.Tracing;
+
+/// <summary>
+/// Identifies a trace source; the value is the event id of its log entries.
+/// </summary>
+public enum TraceSourceIds
+{
+    Core = 1,
+    Command = 2,
+    PlugIns = 3,
+    NetApiSystemService = 4,
+}
