@@ -1,4 +1,4 @@
-using LoggingManager;
+using Logging;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;

@@ -1,4 +1,4 @@
-using LoggingManager;
+using Logging;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.PayLoad;
 

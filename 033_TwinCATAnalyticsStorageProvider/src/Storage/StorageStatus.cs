@@ -1,4 +1,4 @@
-using LoggingManager;
+using Logging;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.Mqtt;

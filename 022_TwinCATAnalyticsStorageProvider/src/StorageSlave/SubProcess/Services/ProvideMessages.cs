@@ -1,4 +1,4 @@
-using LoggingManager;
+using Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;

@@ -19,7 +19,7 @@ using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Sas;
 
-using LoggingManager.Logger;
+using Logging.Logger;
 
 using Newtonsoft.Json.Linq;
 
