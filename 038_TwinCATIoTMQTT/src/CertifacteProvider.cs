@@ -1,4 +1,4 @@
-using MQTTnet.Client;
+using MQTTnet;
 using System.Security.Cryptography.X509Certificates;
 
 namespace TwinCAT.IoT.MQTT

@@ -1,5 +1,5 @@
 using System;
-using MQTTnet.Diagnostics;
+using MQTTnet.Diagnostics.Logger;
 
 using TwinCAT.IoT.Definition;
 

@@ -1,23 +1,23 @@
 using MQTTnet;
-using MQTTnet.Diagnostics;
+using MQTTnet.Diagnostics.Logger;
 
 namespace TwinCAT.IoT.MQTT
 {
     interface IMqttFactory
     {
-        MQTTnet.Client.IMqttClient CreateMqttClient(IMqttNetLogger logger = null);
+        MQTTnet.IMqttClient CreateMqttClient(IMqttNetLogger logger = null);
     }
     class MqttFactoryImpl : IMqttFactory
     {
-        private readonly MqttFactory _MqttFactory;
+        private readonly MqttClientFactory _MqttFactory;
 
         public MqttFactoryImpl(IMqttNetLogger logger =null)
         {
             // Without a logger the factory uses the library default logger.
-            _MqttFactory = (logger == null) ? new MqttFactory() : new MqttFactory(logger);
+            _MqttFactory = (logger == null) ? new MqttClientFactory() : new MqttClientFactory(logger);
         }
 
-        public MQTTnet.Client.IMqttClient CreateMqttClient(IMqttNetLogger logger = null)
+        public MQTTnet.IMqttClient CreateMqttClient(IMqttNetLogger logger = null)
         {
             // A per-call logger overrides the factory logger for that client only.
             return (logger == null) ? _MqttFactory.CreateMqttClient() : _MqttFactory.CreateMqttClient(logger);

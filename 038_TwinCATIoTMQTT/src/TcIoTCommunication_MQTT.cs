@@ -1,11 +1,11 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Diagnostics;
+using MQTTnet.Diagnostics.Logger;
 using MQTTnet.Exceptions;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
@@ -814,7 +814,7 @@ namespace TwinCAT.IoT.MQTT
                     }
                     // This always reports 0, since a failure jumps to the catch before reaching
                     // it.
-                    OnTrace(TcIoTTraceEventArgs.Severity.Trace, $"SendDataAsync: Topic:{topic} | Result:{res}");
+                    OnTrace(TcIoTTraceEventArgs.Severity.Debug, $"SendDataAsync: Topic:{topic} | Result:{res}");
                 }
                 catch (Exception ex)
                 {
@@ -1045,7 +1045,7 @@ namespace TwinCAT.IoT.MQTT
                 try
                 {
                     // An empty segment is passed on as a null payload rather than an empty array.
-                    var payload = e.ApplicationMessage.PayloadSegment == (byte[])null ? null : e.ApplicationMessage.PayloadSegment.ToArray();
+                    var payload = e.ApplicationMessage.Payload.IsEmpty ? null : e.ApplicationMessage.Payload.ToArray();
                     OnNotificationReceived(new TcIoTNotificationEventArgs(e.ApplicationMessage.Topic, payload));
                 }
                 catch (Exception ex)
@@ -1104,14 +1104,14 @@ namespace TwinCAT.IoT.MQTT
         bool IMqttNetLogger.IsEnabled => true;
 
         /// <summary>
-        /// Levels with no direct match are reported as Trace.
+        /// Levels with no direct match are reported as Debug.
         /// </summary>
         private TcIoTTraceEventArgs.Severity FromMqttnetLogLevel(MqttNetLogLevel logLevel)
         {
             switch (logLevel)
             {
                 case MqttNetLogLevel.Verbose:
-                    return TcIoTTraceEventArgs.Severity.Trace;
+                    return TcIoTTraceEventArgs.Severity.Debug;
 
                 case MqttNetLogLevel.Info:
                     return TcIoTTraceEventArgs.Severity.Info;
@@ -1123,7 +1123,7 @@ namespace TwinCAT.IoT.MQTT
                     return TcIoTTraceEventArgs.Severity.Error;
 
                 default:
-                    return TcIoTTraceEventArgs.Severity.Trace;
+                    return TcIoTTraceEventArgs.Severity.Debug;
             }
         }
     }
