@@ -27,7 +27,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
         /// <summary>
         /// Defines the distributor host process.
         /// </summary>
-        private Process? DistributorHostProcess;
+        private System.Diagnostics.Process? DistributorHostProcess;
 
         /// <summary>
         /// Holds the settings to start the distributor host process.
@@ -134,7 +134,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
             // Clearing the stop flag lets Restart work again after an earlier Cancel or Close.
             Interlocked.Exchange(ref _stopping, 0);
 
-            DistributorHostProcess = new Process();
+            DistributorHostProcess = new System.Diagnostics.Process();
             DistributorHostProcess.StartInfo.CreateNoWindow = true;
             DistributorHostProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
         {
             // Process names carry no extension. Command lines are only inspected on Windows, so
             // elsewhere every process with this name is killed.
-            foreach (var process in Process.GetProcessesByName(DistributorHostExe.Replace(".exe", "")))
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(DistributorHostExe.Replace(".exe", "")))
             {
                 if (process != null
                     && (!OperatingSystem.IsWindows() || IsBoundToOwnPort(process)))
@@ -225,7 +225,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
         /// <param name="process">The process to check.</param>
         /// <returns>true, if the process uses the configured server port; otherwise false.</returns>
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-        private bool IsBoundToOwnPort(Process process)
+        private bool IsBoundToOwnPort(System.Diagnostics.Process process)
         {
             // Without settings there is no port to compare, so every process with the host name
             // counts as its own.
@@ -266,7 +266,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
         /// <param name="process">The process to inspect.</param>
         /// <returns>The command line of the process; null, if the command line cannot be read.</returns>
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-        private static string? GetCommandLine(Process process)
+        private static string? GetCommandLine(System.Diagnostics.Process process)
         {
             try
             {

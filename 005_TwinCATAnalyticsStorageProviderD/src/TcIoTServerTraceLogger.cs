@@ -1,5 +1,5 @@
 using Logging;
-using MQTTnet.Diagnostics;
+using MQTTnet.Diagnostics.Logger;
 using System;
 
 namespace TwinCAT.Analytics.StorageProvider.Distributor

@@ -66,14 +66,14 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
 
 
                 //Start
-                OnStatusChanged(DistributorStatus.initialized, "Initialized and starting");
+                OnStatusChanged(DistributorStatus.Initialize, "Initialized and starting");
 
                 Broker.TraceMessageReceived += Broker_TraceMessageReceived;
                 await Broker.Start(dls.TraceLog);
                 // Start can complete without the broker running; that case exits with code 1.
                 if (Broker.IsStarted)
                 {
-                    OnStatusChanged(DistributorStatus.online, "Online and ready");
+                    OnStatusChanged(DistributorStatus.Online, "Online and ready");
 
                     await CheckForCancelation(cts.Token);
 
@@ -84,7 +84,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                 }
                 else
                 {
-                    OnStatusChanged(DistributorStatus.faulted, "Not started");
+                    OnStatusChanged(DistributorStatus.Error, "Not started");
                     exitCode = 1;
                 }
             }
@@ -93,7 +93,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                 // Any exception during setup, start or stop is reported with code 0xFF, which also
                 // becomes the process exit code.
                 OnErrorOccured(0xFF, ex.Message);
-                OnStatusChanged(DistributorStatus.fatal, "Main Exception");
+                OnStatusChanged(DistributorStatus.Error, "Main Exception");
                 exitCode = 0xFF;
             }
 

@@ -18,8 +18,20 @@ namespace Logging.Helper
         /// <summary>One text line: time, severity, category, message and, if any, the stack.</summary>
         public static string Format(ILog log)
         {
-            string line = $"{log.Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{log.Severity}] {log.Category}: {log.Message}";
+            string line = $"{log.Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Name(log.Severity)}] {log.Category}: {log.Message}";
             return string.IsNullOrEmpty(log.Stack) ? line : line + " | " + log.Stack;
+        }
+
+        static readonly Severity[] Canonical = { Severity.Silent, Severity.Extended, Severity.Verbose, Severity.Information,
+            Severity.Notice, Severity.Success, Severity.Warning, Severity.Error, Severity.UnhandledError, Severity.All };
+        static readonly string[] CanonicalNames = { "Silent", "Extended", "Verbose", "Information",
+            "Notice", "Success", "Warning", "Error", "UnhandledError", "All" };
+
+        /// <summary>The first spelling of a severity (the enum holds several names for one value).</summary>
+        static string Name(Severity severity)
+        {
+            int i = Array.IndexOf(Canonical, severity);
+            return i >= 0 ? CanonicalNames[i] : severity.ToString();
         }
     }
 }

@@ -378,12 +378,12 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 await Task.Run(async () =>
                 {
-                    // Polls every 100 ms until the host reports Listening. ErrorOccured or Aborted
+                    // Polls every 100 ms until the host reports Online. Error or Cancel
                     // ends the wait by throwing, which is logged below and not rethrown.
-                    while (Status != DistributorStatus.Listening)
+                    while (Status != DistributorStatus.Online)
                 {
                     await Task.Delay(100, ct);
-                    if (Status == DistributorStatus.ErrorOccured || Status == DistributorStatus.Aborted)
+                    if (Status == DistributorStatus.Error || Status == DistributorStatus.Cancel)
                         throw new Exception("MQTT Distributor couldn't be started.");
                 }
                 }, ct);
