@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
+using TwinCAT.Analytics.StorageProvider.Info.Statistics;
 
 namespace TwinCAT.Analytics.StorageProvider.Statistic
 {
