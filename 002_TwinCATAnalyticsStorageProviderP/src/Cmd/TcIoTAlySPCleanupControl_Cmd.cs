@@ -21,12 +21,12 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
             Storage = Guid.Empty;
             RecordDataGuid = Guid.Empty;
             CleanupKey = Guid.Empty;
-            Mode = CleanupMode.Unknown;
-            // Defaults differ from Unknown here: user-defined scope, creation time as the
+            Mode = CleanupMode.None;
+            // Defaults differ from Unknown here: recording scope, system time as the
             // reference, and -1 as the target id.
-            Scope = CleanupScope.UserDefined;
+            Scope = CleanupScope.Recording;
             TargetID = -1;
-            ReferenceTime = CleanupReferenceTime.CreationTime;
+            ReferenceTime = CleanupReferenceTime.SystemTime;
             // An empty list is serialised; setting it to null omits "retainRecords".
             RetainRecords = new List<long>();
             Alias = String.Empty;

@@ -3,8 +3,10 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Text;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.IoT;
 
-namespace TwinCAT.IoT.Communication.PayLoad
+namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
 {
     /// <summary>
     /// Delete storage command
@@ -13,24 +15,16 @@ namespace TwinCAT.IoT.Communication.PayLoad
     {
 
         /// <summary>
-        /// Delete type enums
+        /// Ctor
         /// </summary>
-        public enum DeleteCmdType
+        public TcIoTAlySPDeleteStorage_Cmd() : this(false)
         {
-            /// <summary>
-            /// Delete complete record file.
-            /// </summary>
-            Storage,
-            /// <summary>
-            /// Delete records with specified recordIDs from record file only.
-            /// </summary>
-            Record
         }
 
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPDeleteStorage_Cmd()
+        public TcIoTAlySPDeleteStorage_Cmd(bool encrypted) : base(encrypted)
         {
             // DeleteType has no StringEnumConverter, so it is serialized as a number: Storage is
             // 0, Record is 1. Reordering the enum changes what the messages mean.
@@ -38,7 +32,8 @@ namespace TwinCAT.IoT.Communication.PayLoad
             Topic = string.Empty;
             Layout = Guid.Empty;
             SystemID = string.Empty;
-            RecordIDs = new List<int>();
+            Alias = string.Empty;
+            RecordIDs = new List<long>();
         }
 
         /// <summary>
@@ -49,12 +44,11 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPDeleteStorage_Cmd(byte[] data, bool encrypted) : base(data, encrypted)
+        public TcIoTAlySPDeleteStorage_Cmd(byte[] data, bool encrypted) : this(encrypted)
         {
-            // Only the base constructor runs before populating, so any key missing from the JSON
-            // keeps the CLR default: null strings, Guid.Empty, a null RecordIDs list and
-            // DeleteType Storage (0).
-            JsonConvert.PopulateObject(JsonString, this);
+            // The defaults are set first, so a key missing from the JSON keeps its default
+            // (DeleteType Record, empty strings and list).
+            Init(data);
         }
 
         /// <summary>
@@ -85,7 +79,25 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// JSON
         /// </summary>
         [JsonProperty(PropertyName = "recordIDs")]
-        public List<int> RecordIDs { get; set; }
+        public List<long> RecordIDs { get; set; }
+
+        /// <summary>
+        /// JSON, optional: alias of the recording to delete
+        /// </summary>
+        [JsonProperty(PropertyName = "alias", NullValueHandling = NullValueHandling.Ignore)]
+        public string Alias { get; set; }
+
+        /// <summary>
+        /// JSON, optional: storage of the recording to delete
+        /// </summary>
+        [JsonProperty(PropertyName = "storageGuid")]
+        public Guid StorageGuid { get; set; }
+
+        /// <summary>
+        /// JSON, optional: ID of the recording to delete
+        /// </summary>
+        [JsonProperty(PropertyName = "recordingID")]
+        public long RecordingID { get; set; }
 
         /// <summary>
         /// Payload of converted data

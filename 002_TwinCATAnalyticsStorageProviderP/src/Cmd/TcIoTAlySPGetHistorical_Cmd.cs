@@ -24,8 +24,8 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
             Topic = String.Empty;
             Layout = Guid.Empty;
             SystemID = String.Empty;
-            Mode = SymbolMode.Compressed;
-            OutputFormat = RawDataFormat.Binary;
+            Mode = SymbolMode.All;
+            OutputFormat = RawDataFormat.Bin;
             // Default cap on returned samples; it is restored after parsing as well.
             MaxSampleCount = 5000;
             RecordID = 0;

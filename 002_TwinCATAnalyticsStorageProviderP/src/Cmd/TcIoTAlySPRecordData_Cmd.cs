@@ -4,106 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.IoT;
 
-namespace TwinCAT.IoT.Communication.PayLoad
+namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
 {
-    /// <summary>
-    /// Information about a historical data symbol entry.
-    /// </summary>
-    public class HistoricalSymbol : IDisposable
-    {
-        /// <summary>
-        /// JSON
-        /// </summary>
-        [JsonProperty(PropertyName = "name")]
-        public string Name;
-
-        /// <summary>
-        /// JSON
-        /// </summary>
-        [JsonProperty(PropertyName = "baseType")]
-        public string BaseType;
-
-        /// <summary>
-        /// JSON
-        /// </summary>
-        [JsonProperty(PropertyName = "bitOffset")]
-        public uint BitOffset;
-
-        /// <summary>
-        /// JSON, ByteOffset == BitOffset / 8
-        /// </summary>
-        [JsonIgnore]
-        public uint ByteOffset;
-
-        /// <summary>
-        /// JSON
-        /// </summary>
-        [JsonProperty(PropertyName = "bitSize")]
-        public uint BitSize;
-
-        /// <summary>
-        /// Ctor
-        /// </summary>
-        public HistoricalSymbol()
-        {
-            // ByteOffset is not set here and keeps its default of 0.
-            Name = string.Empty;
-            BaseType = string.Empty;
-            BitOffset = 0;
-            BitSize = 0;
-        }
-
-        /// <summary>
-        /// Ctor
-        /// </summary>
-        public HistoricalSymbol(string name, string type, uint bitoffset, uint bitsize)
-        {
-            Name = name;
-            BaseType = type;
-            BitOffset = bitoffset;
-            // Integer division truncates, e.g. BitOffset 17 gives ByteOffset 2. ByteOffset has
-            // JsonIgnore and the parameterless constructor does not set it, so a deserialized
-            // symbol has ByteOffset 0.
-            ByteOffset = BitOffset / 8;
-            BitSize = bitsize;
-        }
-
-        /// <summary>
-        /// Create string from content for e.g. debug logging
-        /// </summary>
-        public override string ToString()
-        {
-            // BitOffset is shown as 8 hex digits, e.g. 17 prints as 0x00000011.
-            return String.Format("{0} | BaseType:{1} | BitOffset:0x{2} | BitSize:{3}", 
-                Name, BaseType, BitOffset.ToString("x8"), BitSize.ToString());
-        }
-
-        /// <summary>
-        /// Check equals member, where sym could be null to check
-        /// </summary>
-        public bool Equal(HistoricalSymbol sym)
-        {
-            // ByteOffset is not compared, so a deserialized symbol with ByteOffset 0 still equals
-            // a constructed one with the same BitOffset.
-            return sym != null && Name == sym.Name && BaseType == sym.BaseType && BitOffset == sym.BitOffset && BitSize == sym.BitSize;
-        }
-
-        /// <summary>
-        /// Dispose members
-        /// </summary>
-        public void Dispose()
-        {
-            // Fields are reset so a disposed symbol no longer equals a live one with the same
-            // content.
-            Name = null;
-            BaseType = null;
-            BitOffset = 0;
-            ByteOffset = 0;
-            BitSize = 0;
-        }
-    }
-
     /// <summary>
     /// Backward info command from a response historical/recordings data request
     /// </summary>
@@ -114,7 +20,14 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPRecordData_Cmd()
+        public TcIoTAlySPRecordData_Cmd() : this(false)
+        {
+        }
+
+        /// <summary>
+        /// Ctor
+        /// </summary>
+        public TcIoTAlySPRecordData_Cmd(bool encrypted) : base(encrypted)
         {
             Alias = string.Empty;
             RecordName = string.Empty;
@@ -124,6 +37,7 @@ namespace TwinCAT.IoT.Communication.PayLoad
             Topic = string.Empty;
             DataFormat = RawDataFormat.Bin;
             Duration = 0;
+            DurationMode = TimeMode.Minutes;
             Mode = SymbolMode.All;
             SymbolLayout = Guid.Empty;
             Symbols = new List<HistoricalSymbol>();
@@ -137,11 +51,10 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPRecordData_Cmd(byte[] data, bool encrypted) : base(data, encrypted)
+        public TcIoTAlySPRecordData_Cmd(byte[] data, bool encrypted) : this(encrypted)
         {
-            // The parameterless defaults are skipped here. Without a "symbols" key, Symbols stays
-            // null until _Symbols is read.
-            JsonConvert.PopulateObject(JsonString, this);
+            // The defaults are set first; the JSON keys present overwrite them.
+            Init(data);
         }
 
         /// <summary>
@@ -172,7 +85,7 @@ namespace TwinCAT.IoT.Communication.PayLoad
         [ReadOnly(true)]
         [JsonProperty(PropertyName = "ringBuffer")]
         [JsonConverter(typeof(StringEnumConverter))]
-        public RingBufferMode RingBuffer { get; set; }
+        public CleanupMode RingBuffer { get; set; }
 
         /// <summary>
         /// JSON, optional
@@ -216,6 +129,75 @@ namespace TwinCAT.IoT.Communication.PayLoad
         [ReadOnly(true)]
         [JsonProperty(PropertyName = "duration", NullValueHandling = NullValueHandling.Ignore)]
         public int Duration { get; set; }
+
+        /// <summary>
+        /// JSON, optional: unit of Duration
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "durationMode", NullValueHandling = NullValueHandling.Ignore)]
+        [JsonConverter(typeof(StringEnumConverter))]
+        public TimeMode DurationMode { get; set; }
+
+        /// <summary>
+        /// Duration in milliseconds (0: no limit)
+        /// </summary>
+        [JsonIgnore]
+        public long DurationInMs
+        {
+            get
+            {
+                return DurationMode switch
+                {
+                    TimeMode.Milliseconds => Duration,
+                    TimeMode.Seconds => Duration * 1000L,
+                    TimeMode.Minutes => Duration * 60000L,
+                    TimeMode.Hours => Duration * 3600000L,
+                    _ => Duration * 86400000L,
+                };
+            }
+        }
+
+        /// <summary>
+        /// JSON, optional: key of the record data (recording) the command belongs to
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "recordDataKey")]
+        public Guid RecordDataKey { get; set; }
+
+        /// <summary>
+        /// JSON, optional: storage to record to (empty: the default storage)
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "storage")]
+        public Guid Storage { get; set; }
+
+        /// <summary>
+        /// JSON, optional: rule engine pipeline of the recording
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "pipeline")]
+        public Guid Pipeline { get; set; }
+
+        /// <summary>
+        /// JSON, optional: broker the stream is received from (empty: the master broker)
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "subBroker")]
+        public Guid SubBroker { get; set; }
+
+        /// <summary>
+        /// JSON, optional: system ID that replaces the one of the recorded stream
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "sourceSystemID")]
+        public Guid SourceSystemID { get; set; }
+
+        /// <summary>
+        /// JSON, optional: alias of SourceSystemID
+        /// </summary>
+        [ReadOnly(true)]
+        [JsonProperty(PropertyName = "sourceSystemIDAlias", NullValueHandling = NullValueHandling.Ignore)]
+        public string SourceSystemIDAlias { get; set; }
 
         /// <summary>
         /// JSON, optional
@@ -274,12 +256,12 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// <summary>
         /// Check for equal data members and symbols
         /// </summary>
-        public bool Equal(TcIoTAlySPRecordData_Cmd cmd, bool includeRecordInfos = false)
+        public bool Equal(TcIoTAlySPRecordData_Cmd cmd, bool includeRecordInfos = false, bool includeRecordSettings = false)
         {
             if (cmd != null)
             { 
                 // Alias and RecordName are compared only when includeRecordInfos is set.
-                // RingBuffer, RingBufferParameter, RecorderAlias and Recording are never compared.
+                // RecorderAlias and Recording are never compared.
                 bool ret = Recorder == cmd.Recorder && Topic == cmd.Topic && DataFormat == cmd.DataFormat &&
                     Duration == cmd.Duration && Mode == cmd.Mode && SymbolLayout == cmd.SymbolLayout;
                 //check optional member for StreamInfo request part.
@@ -287,6 +269,13 @@ namespace TwinCAT.IoT.Communication.PayLoad
                 {
                     ret &= RecordName == cmd.RecordName;
                     ret &= Alias == cmd.Alias;
+                }
+                // The recording settings (ring buffer, storage, pipeline, broker, duration unit)
+                // are compared only when includeRecordSettings is set.
+                if (includeRecordSettings)
+                {
+                    ret &= RingBuffer == cmd.RingBuffer && RingBufferParameter == cmd.RingBufferParameter;
+                    ret &= Storage == cmd.Storage && Pipeline == cmd.Pipeline && SubBroker == cmd.SubBroker && DurationMode == cmd.DurationMode;
                 }
 
                 // If either list is null, symbols are not compared at all. Only this side's

@@ -9,7 +9,7 @@ public class TcIoTAlySPRecordingTemplate_Cmd : JsonPayload
     public TcIoTAlySPRecordingTemplate_Cmd() : this(false) { }
     public TcIoTAlySPRecordingTemplate_Cmd(bool encrypted = false) : base(encrypted)
     {
-        this.RecordingTemplateType = ASP_Enum.RecordingTemplateCmdType.NONE;
+        this.RecordingTemplateType = ASP_Enum.RecordingTemplateCmdType.Unknown;
         this.TemplateGuid = Guid.Empty;
         this.Comment = string.Empty;
         // A nested command is created up front so RecordDataCommand is never null on a freshly

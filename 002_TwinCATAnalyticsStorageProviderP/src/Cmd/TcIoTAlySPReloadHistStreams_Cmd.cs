@@ -3,8 +3,10 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Text;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.IoT;
 
-namespace TwinCAT.IoT.Communication.PayLoad
+namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
 {
     /// <summary>
     /// Reload historical streams defined in config json by name
@@ -12,26 +14,16 @@ namespace TwinCAT.IoT.Communication.PayLoad
     public class TcIoTAlySPReloadHistStreams_Cmd : JsonPayload
     {
         /// <summary>
-        /// Reload type enum
+        /// Ctor
         /// </summary>
-        public enum ReloadType
+        public TcIoTAlySPReloadHistStreams_Cmd() : this(false)
         {
-            /// <summary>
-            /// All currently existing historical streams of local machine will be released. 
-            /// Reload all historical streams defined in config json.
-            /// </summary>
-            All,
-            /// <summary>
-            /// Given streams in parameter list will be released or reloaded, if defined in config json again. Leave parameter 
-            /// values empty to ignore functions.
-            /// </summary>
-            Specific
         }
 
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPReloadHistStreams_Cmd()
+        public TcIoTAlySPReloadHistStreams_Cmd(bool encrypted) : base(encrypted)
         {
             Type = ReloadType.All;
             // A null Parameter is left out of the JSON entirely, while an empty dictionary is
@@ -47,11 +39,10 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// <summary>
         /// Ctor
         /// </summary>
-        public TcIoTAlySPReloadHistStreams_Cmd(byte[] data, bool encrypted) : base(data, encrypted)
+        public TcIoTAlySPReloadHistStreams_Cmd(byte[] data, bool encrypted) : this(encrypted)
         {
-            // The parameterless constructor does not run here, so a message without "parameter"
-            // leaves Parameter null and one without "type" gives All.
-            JsonConvert.PopulateObject(JsonString, this);
+            // The defaults are set first, so a message without "type" gives All.
+            Init(data);
         }
 
         /// <summary>
@@ -66,6 +57,12 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// </summary>
         [JsonProperty(PropertyName = "parameter", NullValueHandling = NullValueHandling.Ignore)]
         public Dictionary<string, string> Parameter { get; set; }
+
+        /// <summary>
+        /// JSON, optional: the historical stream to reload (Type HistStreamID)
+        /// </summary>
+        [JsonProperty(PropertyName = "histStreamID")]
+        public long HistStreamID { get; set; } = -1;
 
         /// <summary>
         /// Payload of converted data

@@ -20,7 +20,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
         public TcIoTAlySPSetGetHistoricalState_Cmd(bool encrypted = false)
             : base(encrypted)
         {
-            State = ASP_Enum.TcIoTAlySPSetGetHistoricalState.Start;
+            State = ASP_Enum.TcIoTAlySPSetGetHistoricalState.Continue;
             SendDuration_ms = 50;
             RestartTimestamp = 0;
             MaxSampleCount = 5000;

@@ -27,7 +27,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
             RecordingID = 0;
             Properties = new TcIoTAlySP_PropertyObject();
             SymbolProperties = new List<TcIoTAlySP_SymbolPropertyObject>();
-            CmdType = TcIoTAlySP_SetHistoricalPropertiesCmd.UpdateRecordingProperties;
+            CmdType = TcIoTAlySP_SetHistoricalPropertiesCmd.ADDORUPDATE;
         }
 
         /// <summary>

@@ -21,11 +21,11 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
         /// </summary>
         public TcIoTAlySPCleanup_Desc(bool encrypted = false) : base(encrypted)
         {
-            Mode = CleanupMode.AfterX_Hours;
-            Scope = CleanupScope.TimelineID;
+            Mode = CleanupMode.TimeBased;
+            Scope = CleanupScope.Record;
             TargetID = -1;
             TargetID_Master = -1;
-            ReferenceTime = CleanupReferenceTime.MeasurementEndTimestamp;
+            ReferenceTime = CleanupReferenceTime.DataTime;
             RetainRecords = new List<long>();
             RetainRecords_Master = new List<long>();
             Alias = string.Empty;

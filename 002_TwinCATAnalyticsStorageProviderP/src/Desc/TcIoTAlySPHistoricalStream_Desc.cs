@@ -32,7 +32,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
             Storage_HistStreamID = -1;
             SystemAlias = string.Empty;
             Address = string.Empty;
-            SymbolMode = SymbolMode.SyncOne;
+            SymbolMode = SymbolMode.All;
             Symbols = new List<HistoricalSymbol>();
             Metadata = new TcIoTAlySP_StreamDescMetadata();
         }

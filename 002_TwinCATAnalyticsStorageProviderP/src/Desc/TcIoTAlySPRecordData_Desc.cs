@@ -79,7 +79,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
             /// <summary>
             /// A recording just started: no end (0), state Init, and no record ID yet (-1).
             /// </summary>
-            public Record(long start, TcIoTAlySPRecordData_Cmd cmd, Guid recrodDataGuid) : this(start, 0, cmd, recrodDataGuid, RecordingState.Init, -1)
+            public Record(long start, TcIoTAlySPRecordData_Cmd cmd, Guid recrodDataGuid) : this(start, 0, cmd, recrodDataGuid, RecordingState.Initializing, -1)
             {
             }
 

@@ -19,7 +19,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Msg
             ID = 0;
             // Defaults to DateTime.MinValue, same as after OnDispose.
             Timestamp = new DateTime();
-            Severity = MessageSeverity.info;
+            Severity = MessageSeverity.Information;
             Message = String.Empty;
         }
 

@@ -27,7 +27,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
         public List<int> ParentNodes { get; set; } = new List<int> ();
         public string Position { get; set; } = "";
         /// <summary>
-        /// In 100 ns ticks when CustomIntervalUnit is Tick, otherwise a count of that unit.
+        /// In 100 ns ticks when CustomIntervalUnit is Undefined, otherwise a count of that unit.
         /// </summary>
         public ulong CycleTimeTcBase { get; set; }
         public TcIoTAlySPTimeIntervals CustomIntervalUnit { get; set; }
@@ -42,12 +42,12 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
         }
 
         /// <summary>
-        /// Returns the cycle time in ns. Tick: 5 ticks * 100 = 500 ns. Other units go through
+        /// Returns the cycle time in ns. Undefined (ticks): 5 ticks * 100 = 500 ns. Other units go through
         /// Converter, so the value is cast to int and must fit.
         /// </summary>
         public ulong GetLoggerCycleTimeNS ()
         {
-            if (CustomIntervalUnit == TcIoTAlySPTimeIntervals.Tick)
+            if (CustomIntervalUnit == TcIoTAlySPTimeIntervals.Undefined)
             {
                 return CycleTimeTcBase * _TCBaseToDcBaseFactor;
             }

@@ -17,7 +17,12 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         /// <summary>
         /// Request information to historical streams that are received from the cloud.
         /// </summary>
-        GetHistoricalStreamInfo
+        GetHistoricalStreamInfo,
+
+        /// <summary>
+        /// No information requested yet (the default of a new command).
+        /// </summary>
+        Unknown
     }
 
     /// <summary>
@@ -38,7 +43,12 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         /// <summary>
         /// allhistorical Data running recordings are canceled
         /// </summary>
-        AllHistoricalData
+        AllHistoricalData,
+
+        /// <summary>
+        /// No cancel type given yet (the default of a new command).
+        /// </summary>
+        Unknown
     }
 
     public enum CleanupControlAction
@@ -48,6 +58,7 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         Stop,
         Update,
         Delete,
+        Unknown,
     }
 
     public enum CleanupDeleteGranularity
@@ -111,6 +122,7 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         start = 0,
         stop = 1,
         deleteSettings = 2,
+        Unknown = -1,
     }
 
     public enum DeleteCmdType
@@ -151,7 +163,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
     {
         Delete,
         Save,
-        ReadHistorical
+        ReadHistorical,
+        NONE
     }
 
     public enum MessageSeverity
@@ -166,6 +179,7 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
     {
         Bin,
         Json,
+        Undefined,
     }
 
     public enum RecordingState
@@ -194,6 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         Create,
         Delete,
         Update,
+        Unknown,
     }
 
     public enum SymbolMode

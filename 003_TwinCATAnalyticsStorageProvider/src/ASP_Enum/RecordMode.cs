@@ -9,6 +9,7 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
     Stop = 1,
     AutoStart=2,
     AutoStartCancel=3,
-    Update=4
+    Update=4,
+    Undefined=5
   }
 }
