@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using TwinCAT.Analytics.StorageProvider.Info;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage
 {

@@ -1,9 +1,6 @@
 using Logging;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.IoT.Communication;
-using TwinCAT.IoT.Communication.Mqtt;
-using TwinCAT.IoT.Communication.PayLoad;
-using TwinCAT.IoT.Communication.Stream;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage
 {
