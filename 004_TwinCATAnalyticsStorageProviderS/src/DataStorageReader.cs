@@ -112,7 +112,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             if (header == null || _RecordingInfo == null)
                 return header;
 
-            if (_RecordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventBasedStream)
+            if (_RecordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventbasedStream)
                 header.AddFlag(AnalyticsHeaderFlags.RecordingMode_EventBased);
 
             return header;

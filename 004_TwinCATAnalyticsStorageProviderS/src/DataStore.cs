@@ -776,10 +776,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         {
             // Overwrite runs both steps: first reset, then set. Reset only clears the data, and
             // Set writes without clearing first.
-            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Reset || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Overwrite)
+            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.RESET || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.OVERRIDE)
                 _ResetHistoricalPropertiesOfRecording(histRecordingInfo.HistoricalID);
 
-            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Set || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Overwrite)
+            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.ADDORUPDATE || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.OVERRIDE)
                 _SetHistoricalPropertiesOfRecording(histRecordingInfo.HistoricalID, recordingProperties, symbolProperties);
 
             // A MetaDataUpdate change is reported for every command type, including ones that
@@ -790,10 +790,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
         public void SetHistoricalPropertiesOfRecord(RecordInfo recordInfo, TcIoTAlySP_PropertyObject recordingProperties, TcIoTAlySP_SetHistoricalPropertiesCmd cmdType)
         {
-            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Reset || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Overwrite)
+            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.RESET || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.OVERRIDE)
                 _ResetHistoricalPropertiesOfRecord(recordInfo.RecordID);
 
-            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Set || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.Overwrite)
+            if (cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.ADDORUPDATE || cmdType == TcIoTAlySP_SetHistoricalPropertiesCmd.OVERRIDE)
                 _SetHistoricalPropertiesOfRecord(recordInfo.RecordID, recordingProperties);
 
             OnStoreChanges(recordInfo, RecordStatus.MetaDataUpdate);
@@ -818,20 +818,20 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         {
             switch (mode)
             {
-                case CleanupMode.Count_Limit:
-                    return SupportedModes.HasFlag(CleanupModeSupport.Count_Limit);
-                case CleanupMode.Duration_Limit:
-                    return SupportedModes.HasFlag(CleanupModeSupport.Duration_Limit);
-                case CleanupMode.Free_Capacity:
-                    return SupportedModes.HasFlag(CleanupModeSupport.Free_Capacity);
+                case CleanupMode.SampleCntBased:
+                    return SupportedModes.HasFlag(CleanupModeSupport.SampleCnt);
+                case CleanupMode.TimeBased:
+                    return SupportedModes.HasFlag(CleanupModeSupport.TimeBased);
+                case CleanupMode.DataBased:
+                    return SupportedModes.HasFlag(CleanupModeSupport.DataBased);
                 default:
                     return false;
             }
         }
 
-        public virtual CleanupModeSupport SupportedModes => CleanupModeSupport.Duration_Limit;
+        public virtual CleanupModeSupport SupportedModes => CleanupModeSupport.TimeBased;
 
-        public virtual CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Historical;
+        public virtual CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Exact;
 
         public virtual int MaxBlobDurationSeconds => 0;
 

@@ -9,5 +9,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
     {
         Single,
         Group,
+        /// <summary>
+        /// No plain columns: a binary record (the default of the record lookups).
+        /// </summary>
+        None,
     }
 }

@@ -103,7 +103,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
         #endregion
 
         #region Status
-        public ASP_Enum.SlaveStatus Status { get; private set; } = SlaveStatus.NotConnectedNotStarted;
+        public ASP_Enum.SlaveStatus Status { get; private set; } = SlaveStatus.offline;
         public string Message { get; private set; }
         protected bool SetStatusAndMessage(SlaveStatus status, string message)
         {
@@ -121,7 +121,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 changed = true;
                 // Entering Error starts Stop without awaiting it, so this method returns before
                 // shutdown has finished.
-                if (Status == SlaveStatus.Error)
+                if (Status == SlaveStatus.error)
                 {
                     ASP_Logging.LogStorageError("Shut down " + SlaveTypeName + " because of Error: " + message);
                     Stop();
@@ -335,9 +335,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                     throw new Exception("Can not Start Storage, because Client to Storage Source is not initialised.");
             }
 
-            if (Status != SlaveStatus.Error || Status == SlaveStatus.CommunicationError)
+            if (Status != SlaveStatus.error || Status == SlaveStatus.starting_withError)
             {
-                SetStatusAndMessage(SlaveStatus.Starting, "Starting Storage Client");
+                SetStatusAndMessage(SlaveStatus.starting, "Starting Storage Client");
             }
 
             // Storage starts before the derived start logic, and derived event subscriptions are
@@ -438,8 +438,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
             // An Error status is kept rather than overwritten. SetStatusAndMessage with Error
             // calls Stop itself, and the guard above makes that repeat call harmless.
-            if (Status != SlaveStatus.Error && Status != SlaveStatus.Stopping)
-                SetStatusAndMessage(SlaveStatus.Stopping, "Stopping " + SlaveTypeName);
+            if (Status != SlaveStatus.error && Status != SlaveStatus.shuttingDown)
+                SetStatusAndMessage(SlaveStatus.shuttingDown, "Stopping " + SlaveTypeName);
             // The order matters. Derived handlers go first, then derived cleanup, then storage.
             // Disconnect comes after these so the slave description can still be deleted over the
             // live connection.
@@ -550,14 +550,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 // below.
                 if (await InternalComm.Connect(cancellationToken))
                 {
-                    SetStatusAndMessage(SlaveStatus.Starting, "Communication connected");
+                    SetStatusAndMessage(SlaveStatus.starting, "Communication connected");
                     return true;
                 }
 
                 // Connect failed permanently: drop the connection subscribers before giving up,
                 // so the internal communication no longer holds references to this slave.
                 UnsubscribeFromInternalCommEvents_base();
-                SetStatusAndMessage(SlaveStatus.CommunicationError, "Communication failed");
+                SetStatusAndMessage(SlaveStatus.starting_withError, "Communication failed");
                 return false;
             }
             catch (Exception e)
@@ -588,7 +588,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
             // Both a defined type and non-empty settings are required. ConnectInternalComm catches
             // the exception and returns false.
-            if (_CommunicationType != CommunicationType.undefined && !String.IsNullOrEmpty(_CommSettings))
+            if (_CommunicationType != CommunicationType.None && !String.IsNullOrEmpty(_CommSettings))
             {
                 ConfigureInternalComm_Specific(this._CommunicationType, this._CommSettings, reconfigure);
             }

@@ -50,7 +50,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             RestartOnReconnectWithoutProcess = restartOnReconnectWithoutProcess;
 
             // Starting in Offline lets the first Start call proceed.
-            _slaveState= SlaveStatus.Offline;
+            _slaveState= SlaveStatus.offline;
             _statusMessage = "offline";
             AdditionalInformation = new Dictionary<string, string>();
         }
@@ -80,16 +80,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
         /// Offline never count.
         /// </summary>
         public bool Online => ProcessActive 
-                           && (SlaveState == SlaveStatus.Running 
-                            || SlaveState == SlaveStatus.Stopping
-                            || SlaveState == SlaveStatus.Deactivating
-                            || SlaveState == SlaveStatus.Activating);
+                           && (SlaveState == SlaveStatus.online 
+                            || SlaveState == SlaveStatus.shuttingDown
+                            || SlaveState == SlaveStatus.shuttingDown
+                            || SlaveState == SlaveStatus.starting);
 
         public void SetSlaveState(SlaveStatus state, string slaveMessage = null)
         {
             bool descChanged = false;
             bool deactivate = false;
-            bool wasOnline = ( _slaveState == SlaveStatus.Running );
+            bool wasOnline = ( _slaveState == SlaveStatus.online );
 
             if (state != _slaveState)
             {
@@ -102,12 +102,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 // Computed only when the message changes too, and true when the Running boundary
                 // is crossed in either direction. wasOnline looks at Running alone, unlike the
                 // Online property.
-                deactivate= !( wasOnline == ( state == SlaveStatus.Running ) );
+                deactivate= !( wasOnline == ( state == SlaveStatus.online ) );
                 _statusMessage = slaveMessage;
                 descChanged = true;
             }
 
-            if (state == SlaveStatus.Running)
+            if (state == SlaveStatus.online)
                 _restartAttempts = 1;
 
             if (descChanged) OnSlaveStateChanged();
@@ -142,8 +142,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                         return;
 
                     StopProcess(null);
-                    if (SlaveState != SlaveStatus.Offline)
-                        SetSlaveState(SlaveStatus.Offline, "Storage description cleared. Storage is offline.");
+                    if (SlaveState != SlaveStatus.offline)
+                        SetSlaveState(SlaveStatus.offline, "Storage description cleared. Storage is offline.");
                 }
                 finally
                 {
@@ -192,7 +192,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
         protected void OnOnlineChanged(bool refreshDesc = true)
         {
-            SlaveOnlineChanged?.Invoke(this, new SlaveOnlineChangedEventArgs(IdentificatorGuid, (SlaveState == SlaveStatus.Running)));
+            SlaveOnlineChanged?.Invoke(this, new SlaveOnlineChangedEventArgs(IdentificatorGuid, (SlaveState == SlaveStatus.online)));
             if (refreshDesc) OnSlaveDescChanged(this);
         }
 
@@ -285,7 +285,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             startInfo.ArgumentList.Add(IdentificatorGuid.ToString());
             // Without InternalComm the worker still gets three arguments: MessageQueue and an
             // empty settings string.
-            startInfo.ArgumentList.Add((InternalComm?.communicationType ?? CommunicationType.MessageQueue).ToString());
+            startInfo.ArgumentList.Add((InternalComm?.communicationType ?? CommunicationType.InternalMQTTBroker).ToString());
             startInfo.ArgumentList.Add(InternalComm?.CommunicationSettings ?? string.Empty);
         }
 
@@ -437,8 +437,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                     // Only an exit while Running or Starting had no shutdown behind it. In
                     // Stopping, Activating or any other state the exit is taken as expected and
                     // ends in Offline below.
-                    if (SlaveState == SlaveStatus.Running || SlaveState == SlaveStatus.Starting)
-            SetSlaveState(SlaveStatus.Crashed, SlaveType + " process exited while active. No shutdown received.");
+                    if (SlaveState == SlaveStatus.online || SlaveState == SlaveStatus.starting)
+            SetSlaveState(SlaveStatus.error, SlaveType + " process exited while active. No shutdown received.");
 
                     // The handle is released and the reference cleared here, so a restart below
                     // can start a fresh process.
@@ -446,7 +446,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                     OnStopCleanup();
                     OnProcessIDChanged();
 
-                    if (SlaveState == SlaveStatus.Crashed)
+                    if (SlaveState == SlaveStatus.error)
                     {
                         // The process died unexpectedly. Automatic restart is opt-in: when
                         // disabled the slave stays Crashed and a restart has to be initiated manually.
@@ -457,7 +457,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                             StopChildProcesses();
                             // Set again with a new message so observers see why no restart
                             // follows.
-                            SetSlaveState(SlaveStatus.Crashed, SlaveType + " process exited; automatic restart disabled.");
+                            SetSlaveState(SlaveStatus.error, SlaveType + " process exited; automatic restart disabled.");
                         }
                         else if (_restartAttempts <= MaxRestartAttempts)
                         {
@@ -473,23 +473,23 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                             ASP_Logging.LogStorageError(
                                 $"{SlaveType} [{IdentificatorGuid}]: process exited unexpectedly and the restart limit was reached. Restart manually.");
                             StopChildProcesses();
-                            SetSlaveState(SlaveStatus.Crashed, SlaveType + " process exited; restart limit reached.");
+                            SetSlaveState(SlaveStatus.error, SlaveType + " process exited; restart limit reached.");
                         }
                     }
                     else if (StopChildProcesses())
                     {
-                        SetSlaveState(SlaveStatus.Offline, SlaveType + " process exited.");
+                        SetSlaveState(SlaveStatus.offline, SlaveType + " process exited.");
                     }
                     else
                     {
-                        SetSlaveState(SlaveStatus.Crashed, SlaveType + " process exited but its child processes could not be stopped.");
+                        SetSlaveState(SlaveStatus.error, SlaveType + " process exited but its child processes could not be stopped.");
                     }
                 }
                 catch (Exception ex)
                 {
                     ASP_Logging.LogStorageError(
                         $"{SlaveType} [{IdentificatorGuid}]: error handling process exit: {ex.Message}");
-                    SetSlaveState(SlaveStatus.Offline, SlaveType + " process exited with handling error.");
+                    SetSlaveState(SlaveStatus.offline, SlaveType + " process exited with handling error.");
                 }
             }
         }
@@ -555,8 +555,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             // A reconnect is tried only when the connection is lost while the worker runs and no
             // stop is underway. A closure during Stopping or Offline is expected.
             if (AutoReconnectInternalComm && ProcessActive
-                && SlaveState != SlaveStatus.Stopping
-                && SlaveState != SlaveStatus.Offline)
+                && SlaveState != SlaveStatus.shuttingDown
+                && SlaveState != SlaveStatus.offline)
             {
                 // Volatile because it is written on the communication thread and read on the
                 // reconnect task.
@@ -652,14 +652,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
         {
             // Stopping or Offline means a stop was requested in the meantime, so no restart
             // follows.
-            if (SlaveState == SlaveStatus.Stopping || SlaveState == SlaveStatus.Offline)
+            if (SlaveState == SlaveStatus.shuttingDown || SlaveState == SlaveStatus.offline)
                 return;
 
             if (!RestartOnReconnectWithoutProcess)
             {
                 ASP_Logging.LogStorageWarning(
                     $"{SlaveType} [{IdentificatorGuid}]: internal communication reconnected but the process is no longer active. Automatic restart is disabled; setting offline.");
-                SetSlaveState(SlaveStatus.Offline,
+                SetSlaveState(SlaveStatus.offline,
                     "Internal communication reconnected but the slave process was lost; automatic restart disabled.");
                 return;
             }
@@ -669,7 +669,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
             // Crashed is set before Start because Start does nothing unless the state is Offline
             // or Crashed. From Running or Activating it would return without launching the worker.
-            SetSlaveState(SlaveStatus.Crashed,
+            SetSlaveState(SlaveStatus.error,
                 "Internal communication reconnected but the slave process was lost.");
 
             Start();
@@ -726,10 +726,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 {
                     // No-op unless Offline or Crashed, so repeated calls while Starting or Running
                     // do nothing.
-                    if (SlaveState != SlaveStatus.Offline && SlaveState != SlaveStatus.Crashed)
+                    if (SlaveState != SlaveStatus.offline && SlaveState != SlaveStatus.error)
                         return;
 
-                    SetSlaveState(SlaveStatus.Starting, "Starting " + SlaveType);
+                    SetSlaveState(SlaveStatus.starting, "Starting " + SlaveType);
 
                     LogStartupParameters();
 
@@ -737,7 +737,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                     {
                         ASP_Logging.LogStorageError(
                             $"{SlaveType} [{IdentificatorGuid}]: cannot start, internal communication is not defined.");
-                        SetSlaveState(SlaveStatus.Crashed, "Internal communication is not defined.");
+                        SetSlaveState(SlaveStatus.error, "Internal communication is not defined.");
                         return;
                     }
 
@@ -757,7 +757,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                     {
                         ASP_Logging.LogStorageError(
                             $"{SlaveType} [{IdentificatorGuid}]: cannot start, internal communication could not be established.");
-                        SetSlaveState(SlaveStatus.Crashed, "Error connecting to internal communication.");
+                        SetSlaveState(SlaveStatus.error, "Error connecting to internal communication.");
                         return;
                     }
 
@@ -770,7 +770,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 {
                     ASP_Logging.LogStorageError(
                         $"{SlaveType} [{IdentificatorGuid}]: cannot start: {ex.Message}");
-                    SetSlaveState(SlaveStatus.Crashed, "Error starting " + SlaveType + ".");
+                    SetSlaveState(SlaveStatus.error, "Error starting " + SlaveType + ".");
                 }
             }
         }
@@ -791,17 +791,17 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
                 // Captured before the state changes to Stopping below, which would hide that a
                 // start was interrupted.
-                bool wasStarting = SlaveState == SlaveStatus.Starting;
+                bool wasStarting = SlaveState == SlaveStatus.starting;
 
                 // Children are stopped first, whichever way the worker is stopped. The result
                 // decides between Offline and Crashed at the end.
                 bool childrenStopped = StopChildProcesses();
 
                 // Only request a graceful shutdown when the slave process is expected to be running or starting.
-                if (SlaveState == SlaveStatus.Running || SlaveState == SlaveStatus.Starting
-                    || SlaveState == SlaveStatus.Deactivating || SlaveState == SlaveStatus.Activating)
+                if (SlaveState == SlaveStatus.online || SlaveState == SlaveStatus.starting
+                    || SlaveState == SlaveStatus.shuttingDown || SlaveState == SlaveStatus.starting)
                 {
-                    SetSlaveState(SlaveStatus.Stopping, "Stopping " + SlaveType + ".");
+                    SetSlaveState(SlaveStatus.shuttingDown, "Stopping " + SlaveType + ".");
 
                     // When a request was sent and no start was in progress, the state stays
                     // Stopping and the method returns. The process exit then runs
@@ -818,7 +818,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
                 if (ProcessActive)
                 {
-                    SetSlaveState(SlaveStatus.Stopping, "Stopping " + SlaveType + " process.");
+                    SetSlaveState(SlaveStatus.shuttingDown, "Stopping " + SlaveType + " process.");
                     // A stop during Starting waits at most StartingStopExitTimeout (10 seconds)
                     // instead of one minute.
                     StopProcess(wasStarting ? StartingStopExitTimeout : null);
@@ -830,11 +830,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
                 // If children ran, the overall stop is clean only if they stopped too.
                 if (childrenStopped)
                 {
-                    SetSlaveState(SlaveStatus.Offline, SlaveType + " stopped.");
+                    SetSlaveState(SlaveStatus.offline, SlaveType + " stopped.");
                 }
                 else
                 {
-                    SetSlaveState(SlaveStatus.Crashed, SlaveType + " stopped but its child processes could not be stopped.");
+                    SetSlaveState(SlaveStatus.error, SlaveType + " stopped but its child processes could not be stopped.");
                 }
             }
         }
@@ -899,11 +899,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
 
                 if (this.StopChildProcesses())
                 {
-                    SetSlaveState(SlaveStatus.Offline, SlaveType + " stopped.");
+                    SetSlaveState(SlaveStatus.offline, SlaveType + " stopped.");
                 }
                 else
                 {
-                    SetSlaveState(SlaveStatus.Crashed, SlaveType + " stopped but its child processes could not be stopped.");
+                    SetSlaveState(SlaveStatus.error, SlaveType + " stopped but its child processes could not be stopped.");
                 }
             }
 

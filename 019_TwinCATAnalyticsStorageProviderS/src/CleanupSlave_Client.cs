@@ -168,7 +168,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             _autoStartStore.ExternalFileDeleted += OnExternalCleanupFileDeleted;
             _autoStartStore.StartWatching();
 
-            SetStatusAndMessage(SlaveStatus.Started, "Cleanup running");
+            SetStatusAndMessage(SlaveStatus.starting, "Cleanup running");
             return Task.FromResult(true);
         }
 

@@ -17,7 +17,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
     /// </summary>
     /// 
     [Serializable]
-    [StorageType(eStoreType.AzureStorage)]
+    [StorageType(eStoreType.AzureBlob)]
     public class AzureStorageSettings : SlaveSettings_WithType
     {
         /// <summary>
@@ -45,7 +45,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         /// maxWriteLength is passed straight to the base together with the fixed 30000.
         /// </summary>
         public AzureStorageSettings(string name, long maxWriteLength = 284000)
-            : base(eStoreType.AzureStorage, name, "", "", new XmlSerializer(typeof(SlaveSettings), extraTypes: new Type[] { typeof(AzureStorageSettings) }), maxWriteLength, 30000)
+            : base(eStoreType.AzureBlob, name, "", "", new XmlSerializer(typeof(SlaveSettings), extraTypes: new Type[] { typeof(AzureStorageSettings) }), maxWriteLength, 30000)
         { }
 
         public AzureStorageSettings(Guid storageGuid) : base(storageGuid, new XmlSerializer(typeof(SlaveSettings), extraTypes: new Type[] { typeof(AzureStorageSettings) })) { }

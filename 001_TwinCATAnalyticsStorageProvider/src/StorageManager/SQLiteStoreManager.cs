@@ -255,17 +255,17 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 {
                     this.Delete(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordingID", supportedTypes.Long, recordingID),
-                        ("Key", supportedTypes.String, attribute.Key),
-                        ("SymbolName", supportedTypes.String, null)
+                        ("RecordingID", supportedTypes._long, recordingID),
+                        ("Key", supportedTypes._string, attribute.Key),
+                        ("SymbolName", supportedTypes._string, null)
                     });
 
                     this.Insert(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordingID", supportedTypes.Long, recordingID),
-                        ("Key", supportedTypes.String, attribute.Key),
-                        ("Value", supportedTypes.String, attribute.Value),
-                        ("SymbolName", supportedTypes.String, null)
+                        ("RecordingID", supportedTypes._long, recordingID),
+                        ("Key", supportedTypes._string, attribute.Key),
+                        ("Value", supportedTypes._string, attribute.Value),
+                        ("SymbolName", supportedTypes._string, null)
                     });
                 }
             }
@@ -276,16 +276,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 {
                     this.Delete(TableRecordingLabels, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordingID", supportedTypes.Long, recordingID),
-                        ("Label", supportedTypes.String, label),
-                        ("SymbolName", supportedTypes.String, null)
+                        ("RecordingID", supportedTypes._long, recordingID),
+                        ("Label", supportedTypes._string, label),
+                        ("SymbolName", supportedTypes._string, null)
                     });
 
                     this.Insert(TableRecordingLabels, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordingID", supportedTypes.Long, recordingID),
-                        ("Label", supportedTypes.String, label),
-                        ("SymbolName", supportedTypes.String, null)
+                        ("RecordingID", supportedTypes._long, recordingID),
+                        ("Label", supportedTypes._string, label),
+                        ("SymbolName", supportedTypes._string, null)
                     });
                 }
             }
@@ -298,9 +298,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                     // DisplayName clears it instead of leaving the old one.
                     this.Delete(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordingID", supportedTypes.Long, recordingID),
-                        ("Key", supportedTypes.String, "DisplayName"),
-                        ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                        ("RecordingID", supportedTypes._long, recordingID),
+                        ("Key", supportedTypes._string, "DisplayName"),
+                        ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                     });
 
                     if (!string.IsNullOrEmpty(symbolProperty.DisplayName))
@@ -309,10 +309,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                         // "DisplayName". Readers separate it out again by that key.
                         this.Insert(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                         {
-                            ("RecordingID", supportedTypes.Long, recordingID),
-                            ("Key", supportedTypes.String, "DisplayName"),
-                            ("Value", supportedTypes.String, symbolProperty.DisplayName),
-                            ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                            ("RecordingID", supportedTypes._long, recordingID),
+                            ("Key", supportedTypes._string, "DisplayName"),
+                            ("Value", supportedTypes._string, symbolProperty.DisplayName),
+                            ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                         });
                     }
 
@@ -324,17 +324,17 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                         {
                             this.Delete(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                             {
-                                ("RecordingID", supportedTypes.Long, recordingID),
-                                ("Key", supportedTypes.String, attribute.Key),
-                                ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                                ("RecordingID", supportedTypes._long, recordingID),
+                                ("Key", supportedTypes._string, attribute.Key),
+                                ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                             });
 
                             this.Insert(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                             {
-                                ("RecordingID", supportedTypes.Long, recordingID),
-                                ("Key", supportedTypes.String, attribute.Key),
-                                ("Value", supportedTypes.String, attribute.Value),
-                                ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                                ("RecordingID", supportedTypes._long, recordingID),
+                                ("Key", supportedTypes._string, attribute.Key),
+                                ("Value", supportedTypes._string, attribute.Value),
+                                ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                             });
                         }
                     }
@@ -345,16 +345,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                         {
                             this.Delete(TableRecordingLabels, new List<(string columnName, supportedTypes valueType, object value)>
                             {
-                                ("RecordingID", supportedTypes.Long, recordingID),
-                                ("Label", supportedTypes.String, label),
-                                ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                                ("RecordingID", supportedTypes._long, recordingID),
+                                ("Label", supportedTypes._string, label),
+                                ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                             });
 
                             this.Insert(TableRecordingLabels, new List<(string columnName, supportedTypes valueType, object value)>
                             {
-                                ("RecordingID", supportedTypes.Long, recordingID),
-                                ("Label", supportedTypes.String, label),
-                                ("SymbolName", supportedTypes.String, symbolProperty.SymbolName)
+                                ("RecordingID", supportedTypes._long, recordingID),
+                                ("Label", supportedTypes._string, label),
+                                ("SymbolName", supportedTypes._string, symbolProperty.SymbolName)
                             });
                         }
                     }
@@ -372,12 +372,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             // per-symbol, including display names.
             this.Delete(TableRecordingAttributes, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordingID", supportedTypes.Long, recordingID)
+                ("RecordingID", supportedTypes._long, recordingID)
             });
 
             this.Delete(TableRecordingLabels, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordingID", supportedTypes.Long, recordingID)
+                ("RecordingID", supportedTypes._long, recordingID)
             });
         }
 
@@ -396,15 +396,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                     // in the input, the last value is the one kept.
                     this.Delete(TableRecordAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordID", supportedTypes.Long, recordID),
-                        ("Key", supportedTypes.String, attribute.Key)
+                        ("RecordID", supportedTypes._long, recordID),
+                        ("Key", supportedTypes._string, attribute.Key)
                     });
 
                     this.Insert(TableRecordAttributes, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordID", supportedTypes.Long, recordID),
-                        ("Key", supportedTypes.String, attribute.Key),
-                        ("Value", supportedTypes.String, attribute.Value)
+                        ("RecordID", supportedTypes._long, recordID),
+                        ("Key", supportedTypes._string, attribute.Key),
+                        ("Value", supportedTypes._string, attribute.Value)
                     });
                 }
             }
@@ -415,14 +415,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 {
                     this.Delete(TableRecordLabels, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordID", supportedTypes.Long, recordID),
-                        ("Label", supportedTypes.String, label)
+                        ("RecordID", supportedTypes._long, recordID),
+                        ("Label", supportedTypes._string, label)
                     });
 
                     this.Insert(TableRecordLabels, new List<(string columnName, supportedTypes valueType, object value)>
                     {
-                        ("RecordID", supportedTypes.Long, recordID),
-                        ("Label", supportedTypes.String, label)
+                        ("RecordID", supportedTypes._long, recordID),
+                        ("Label", supportedTypes._string, label)
                     });
                 }
             }
@@ -438,12 +438,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             // cleared by their own reset methods.
             this.Delete(TableRecordAttributes, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordID", supportedTypes.Long, recordID)
+                ("RecordID", supportedTypes._long, recordID)
             });
 
             this.Delete(TableRecordLabels, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordID", supportedTypes.Long, recordID)
+                ("RecordID", supportedTypes._long, recordID)
             });
         }
 
@@ -467,7 +467,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 "Key",
                 "Value",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes.Long, recordingID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 // Only rows without a symbol name count as recording-level. A missing column, DB
                 // null or empty text all qualify, so an empty SymbolName cannot be told apart from
@@ -488,7 +488,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Label",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes.Long, recordingID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 if (!row.TryGetValue("SymbolName", out var symbolName) || symbolName == null || string.IsNullOrEmpty(symbolName.ToString()))
                 {
@@ -518,7 +518,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 "Key",
                 "Value",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes.Long, recordingID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 // Rows with a null or empty SymbolName are the recording's own and are left to
                 // GetHistoricalPropertiesOfRecording.
@@ -558,7 +558,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Label",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes.Long, recordingID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 var symbolName = row["SymbolName"]?.ToString();
                 if (!string.IsNullOrEmpty(symbolName))
@@ -605,7 +605,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes.Long, recordID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
             {
                 // Null keys or values are passed through as null. Unlike the dictionary getters,
                 // no row is skipped here.
@@ -619,7 +619,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             foreach (var row in this.SelectAllRows_Condition(TableRecordLabels, new string[]
             {
                 "Label"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes.Long, recordID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
             {
                 if (row.TryGetValue("Label", out var value) && value != null)
                 {
@@ -651,15 +651,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
 
                 this.Delete(TableRecordLoggerProperties, new List<(string columnName, supportedTypes valueType, object value)>
                 {
-                    ("RecordID", supportedTypes.Long, recordID),
-                    ("Key", supportedTypes.String, kvp.Key)
+                    ("RecordID", supportedTypes._long, recordID),
+                    ("Key", supportedTypes._string, kvp.Key)
                 });
 
                 this.Insert(TableRecordLoggerProperties, new List<(string columnName, supportedTypes valueType, object value)>
                 {
-                    ("RecordID", supportedTypes.Long, recordID),
-                    ("Key", supportedTypes.String, kvp.Key),
-                    ("Value", supportedTypes.String, kvp.Value)
+                    ("RecordID", supportedTypes._long, recordID),
+                    ("Key", supportedTypes._string, kvp.Key),
+                    ("Value", supportedTypes._string, kvp.Value)
                 });
             }
         }
@@ -679,7 +679,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes.Long, recordID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))
@@ -701,7 +701,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             // untouched.
             this.Delete(TableRecordLoggerProperties, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordID", supportedTypes.Long, recordID)
+                ("RecordID", supportedTypes._long, recordID)
             });
         }
 
@@ -723,15 +723,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
 
                 this.Delete(TableRecordStreamProperties, new List<(string columnName, supportedTypes valueType, object value)>
                 {
-                    ("RecordID", supportedTypes.Long, recordID),
-                    ("Key", supportedTypes.String, kvp.Key)
+                    ("RecordID", supportedTypes._long, recordID),
+                    ("Key", supportedTypes._string, kvp.Key)
                 });
 
                 this.Insert(TableRecordStreamProperties, new List<(string columnName, supportedTypes valueType, object value)>
                 {
-                    ("RecordID", supportedTypes.Long, recordID),
-                    ("Key", supportedTypes.String, kvp.Key),
-                    ("Value", supportedTypes.String, kvp.Value)
+                    ("RecordID", supportedTypes._long, recordID),
+                    ("Key", supportedTypes._string, kvp.Key),
+                    ("Value", supportedTypes._string, kvp.Value)
                 });
             }
         }
@@ -749,7 +749,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes.Long, recordID)))
+            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))
@@ -770,7 +770,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             // Removes every stream property of the record only.
             this.Delete(TableRecordStreamProperties, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("RecordID", supportedTypes.Long, recordID)
+                ("RecordID", supportedTypes._long, recordID)
             });
         }
 
@@ -796,9 +796,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
 
                 this.Insert(TableStorageDeviceProperties, new List<(string columnName, supportedTypes valueType, object value)>
                 {
-                    ("StorageID", supportedTypes.Long, storageID),
-                    ("Key", supportedTypes.String, kvp.Key),
-                    ("Value", supportedTypes.String, kvp.Value)
+                    ("StorageID", supportedTypes._long, storageID),
+                    ("Key", supportedTypes._string, kvp.Key),
+                    ("Value", supportedTypes._string, kvp.Value)
                 });
             }
         }
@@ -818,7 +818,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("StorageID", supportedTypes.Long, storageID)))
+            }, d => d, condition: null, conditionPrefix: true, ("StorageID", supportedTypes._long, storageID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))
@@ -838,7 +838,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
         {
             this.Delete(TableStorageDeviceProperties, new List<(string columnName, supportedTypes valueType, object value)>
             {
-                ("StorageID", supportedTypes.Long, storageID)
+                ("StorageID", supportedTypes._long, storageID)
             });
         }
 

@@ -89,16 +89,16 @@ public class AlyDBStoreManager : SQLiteStoreManager
                             TableStorage,
                             new List<(string column, SQLiteHandling.supportedTypes type, object value)>()
                                 {
-                                ("SystemID",        supportedTypes.TEXT, systemID),
-                                ("Layout",          supportedTypes.TEXT, layout),
-                                ("Alias",           supportedTypes.TEXT, alias),
-                                ("Topic",           supportedTypes.TEXT, topic),
-                                ("DataSize",        supportedTypes.INTEGER, datasize),
-                                ("SystemIDAlias",   supportedTypes.TEXT, systemIDAlias),
-                                ("SystemSource",    supportedTypes.TEXT, source ?? string.Empty),
-                                ("RecordAutoID",    supportedTypes.TEXT, "1"),
-                                ("StreamType",      supportedTypes.NUMERIC, streamType),
-                                ("LoggerStreamType", supportedTypes.TEXT, loggerStreamType ?? string.Empty)
+                                ("SystemID",        supportedTypes._string, systemID),
+                                ("Layout",          supportedTypes._string, layout),
+                                ("Alias",           supportedTypes._string, alias),
+                                ("Topic",           supportedTypes._string, topic),
+                                ("DataSize",        supportedTypes._long, datasize),
+                                ("SystemIDAlias",   supportedTypes._string, systemIDAlias),
+                                ("SystemSource",    supportedTypes._string, source ?? string.Empty),
+                                ("RecordAutoID",    supportedTypes._string, "1"),
+                                ("StreamType",      supportedTypes._long, streamType),
+                                ("LoggerStreamType", supportedTypes._string, loggerStreamType ?? string.Empty)
                                 }
                         );
     }
@@ -133,9 +133,9 @@ public class AlyDBStoreManager : SQLiteStoreManager
                            TableLocation,
                             new List<(string column, SQLiteHandling.supportedTypes type, object value)>()
                                 {
-                                ("Latitude", supportedTypes.FLOAT, latitude),
-                                ("Longitude", supportedTypes.FLOAT, longitude),
-                                ("Address", supportedTypes.TEXT, address)
+                                ("Latitude", supportedTypes._double, latitude),
+                                ("Longitude", supportedTypes._double, longitude),
+                                ("Address", supportedTypes._string, address)
                                 }
                         );
     }
@@ -180,12 +180,12 @@ public class AlyDBStoreManager : SQLiteStoreManager
                             TableStorageRec,
                             new List<(string column, SQLiteHandling.supportedTypes type, object value)>()
                                 {
-                                ("Alias",       supportedTypes.TEXT, alias),
-                                ("CycleTime",   supportedTypes.INTEGER, cycleTime),
-                                ("StorageID",   supportedTypes.INTEGER, storageID),
-                                ("UTC_Offset",  supportedTypes.FLOAT, utcOffset),
-                                ("LocationID",  supportedTypes.INTEGER, locationID),
-                                ("Path",        supportedTypes.TEXT, finalPath),
+                                ("Alias",       supportedTypes._string, alias),
+                                ("CycleTime",   supportedTypes._long, cycleTime),
+                                ("StorageID",   supportedTypes._long, storageID),
+                                ("UTC_Offset",  supportedTypes._double, utcOffset),
+                                ("LocationID",  supportedTypes._long, locationID),
+                                ("Path",        supportedTypes._string, finalPath),
                                 }
                         );
 
@@ -250,10 +250,10 @@ public class AlyDBStoreManager : SQLiteStoreManager
         {
             List <(string name, supportedTypes type, object value)> parameters =
             [
-                ("@systemID",   supportedTypes.TEXT, systemID),
-                ("@layout",     supportedTypes.TEXT, layout),
-                ("@topic",      supportedTypes.TEXT, topic),
-                ("@datasize",   supportedTypes.INTEGER, datasize),
+                ("@systemID",   supportedTypes._string, systemID),
+                ("@layout",     supportedTypes._string, layout),
+                ("@topic",      supportedTypes._string, topic),
+                ("@datasize",   supportedTypes._long, datasize),
             ];
 
             // Alias and SystemIDAlias narrow the match only when they are non-null. With null they
@@ -263,13 +263,13 @@ public class AlyDBStoreManager : SQLiteStoreManager
             if(!(systemIDAlias is null))
             {
                 whereClause += $" AND SystemIDAlias = @systemIDAlias";
-                parameters.Add(("@systemIDAlias", supportedTypes.TEXT, systemIDAlias));
+                parameters.Add(("@systemIDAlias", supportedTypes._string, systemIDAlias));
             }
 
             if(!(alias is null))
             {
                 whereClause += $" AND Alias = @alias";
-                parameters.Add(("@alias", supportedTypes.TEXT, alias));
+                parameters.Add(("@alias", supportedTypes._string, alias));
             }
 
             // The base clause is copied so the fallback query below can run without the source
@@ -279,7 +279,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
             if (!string.IsNullOrEmpty(source))
             {
                 sourceWhereClause += " AND SystemSource = @source";
-                sourceParameters.Add(("@source", supportedTypes.TEXT, source));
+                sourceParameters.Add(("@source", supportedTypes._string, source));
             }
 
             storeID = this.Select_Int64($"SELECT ID FROM tbl_Storage WHERE {sourceWhereClause}", 0, sourceParameters.ToArray());
@@ -324,8 +324,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         {
             this.Execute(
                 "UPDATE tbl_Storage SET SystemSource = @source WHERE ID = @id AND (SystemSource IS NULL OR SystemSource = '')",
-                ("@source", supportedTypes.TEXT, source),
-                ("@id", supportedTypes.INTEGER, storeID));
+                ("@source", supportedTypes._string, source),
+                ("@id", supportedTypes._long, storeID));
         }
         catch
         {
@@ -344,8 +344,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         {
             this.Execute(
                 "UPDATE tbl_Storage SET SystemIDAlias = @systemIDAlias WHERE ID = @id AND (SystemIDAlias IS NULL OR SystemIDAlias <> @systemIDAlias)",
-                ("@systemIDAlias", supportedTypes.TEXT, systemIDAlias),
-                ("@id", supportedTypes.INTEGER, storeID));
+                ("@systemIDAlias", supportedTypes._string, systemIDAlias),
+                ("@id", supportedTypes._long, storeID));
         }
         catch
         {
@@ -390,8 +390,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
             // location.
             this.Execute(
                 "UPDATE tbl_StorageRecord SET LocationID = @locationID WHERE ID = @recordID AND (LocationID IS NULL OR LocationID <> @locationID)",
-                ("@locationID", supportedTypes.INTEGER, locationID),
-                ("@recordID", supportedTypes.INTEGER, recordID));
+                ("@locationID", supportedTypes._long, locationID),
+                ("@recordID", supportedTypes._long, recordID));
         }
         catch
         {
@@ -414,9 +414,9 @@ public class AlyDBStoreManager : SQLiteStoreManager
             // row. Coordinates are compared exactly as REAL values.
             locationID = this.Select_Int64("SELECT ID FROM tbl_Location WHERE Address = @address AND Latitude = @latitude AND Longitude = @longitude",
                                            0,
-                                           ("@address", supportedTypes.TEXT, address ?? string.Empty),
-                                           ("@latitude", supportedTypes.FLOAT, latitude),
-                                           ("@longitude", supportedTypes.FLOAT, longitude)
+                                           ("@address", supportedTypes._string, address ?? string.Empty),
+                                           ("@latitude", supportedTypes._double, latitude),
+                                           ("@longitude", supportedTypes._double, longitude)
                                           );
         }
         catch
@@ -454,7 +454,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                     this.ParseStoreInfo,
                     rowsAffectedHandler: null,
                     descending: false,
-                    ("ID", supportedTypes.INTEGER, storageID));
+                    ("ID", supportedTypes._long, storageID));
     }
 
 
@@ -468,7 +468,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                     this.ParseLocationInfo,
                     rowsAffectedHandler: null,
                     descending: false,
-                    ("ID", supportedTypes.INTEGER, locationID));
+                    ("ID", supportedTypes._long, locationID));
     }
 
 
@@ -491,7 +491,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                         this.ParseRecordInfo,
                         rowsAffectedHandler: null,
                         descending: false,
-                        ("ID", supportedTypes.INTEGER, recordID));
+                        ("ID", supportedTypes._long, recordID));
 
 
         if (includeStorageInfo)
@@ -522,7 +522,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                         this.ParseRecordInfo,
                         rowsAffectedHandler: null,
                         descending: false,
-                        ("Path", supportedTypes.TEXT, storePath));
+                        ("Path", supportedTypes._string, storePath));
 
 
         // Lookup by path always loads both storage and location. Records with LocationID 0 still
@@ -554,8 +554,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         // call returns 1 and leaves 2.
         var queryResult = this.Select_Int64($"SELECT RecordAutoID FROM {TableStorage} WHERE ID = {storageID}");
         this.Update(TableStorage,
-                    [("RecordAutoID", supportedTypes.INTEGER, queryResult + 1)],
-                    ("ID", supportedTypes.INTEGER, storageID));
+                    [("RecordAutoID", supportedTypes._long, queryResult + 1)],
+                    ("ID", supportedTypes._long, storageID));
         // The value returned is the one from before the increment.
         return queryResult;
     }
@@ -603,7 +603,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                 this.ParseRecordInfo,
                 null,
                 false,
-                ("StorageID", supportedTypes.INTEGER, storageID)))
+                ("StorageID", supportedTypes._long, storageID)))
         {
             var currentRecord = record;
 
@@ -630,7 +630,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
                 ["ID"],
                 this.ParseDefaultId,
                 descending: true,
-                ("StorageID", supportedTypes.INTEGER, storageID)))
+                ("StorageID", supportedTypes._long, storageID)))
         {
             yield return record;
         }
@@ -720,8 +720,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         this.ResetDevicePropertiesOfRecording(storageID);
 
         // Records go before their storage, so no record is left pointing to a missing StorageID.
-        this.Delete(TableStorageRec, [("StorageID", supportedTypes.INTEGER, storageID)]);
-        this.Delete(TableStorage, [("ID", supportedTypes.INTEGER, storageID)]);
+        this.Delete(TableStorageRec, [("StorageID", supportedTypes._long, storageID)]);
+        this.Delete(TableStorage, [("ID", supportedTypes._long, storageID)]);
     }
 
 
@@ -734,7 +734,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
         this.ResetHistoricalPropertiesOfRecord(recordID);
         this.ResetLoggerPropertiesOfRecord(recordID);
         this.ResetStreamPropertiesOfRecord(recordID);
-        this.Delete(TableStorageRec, [("ID", supportedTypes.INTEGER, recordID)]);
+        this.Delete(TableStorageRec, [("ID", supportedTypes._long, recordID)]);
     }
 
 
@@ -760,8 +760,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         }
 
         this.Update(TableStorageRec,
-                    [("Path", supportedTypes.TEXT, finalPath)],
-                    ("ID", supportedTypes.INTEGER, recordID));
+                    [("Path", supportedTypes._string, finalPath)],
+                    ("ID", supportedTypes._long, recordID));
 
         return this.GetRecord(recordID, includeStorageInfo, includeLocationInfo);
     }

@@ -18,18 +18,18 @@ public static class CheckConfig
     public static Dictionary<eStoreType, CheckStages> AvailableStagesByStore = new()
     {
         // Connecting, Pathlength, Path existence...
-        [eStoreType.e_txt] = CheckStages.Connect  | CheckStages.PathLength            | CheckStages.PathExistance                  | CheckStages.HasWritePermission                                        | CheckStages.LookForExistingData,
-        [eStoreType.e_txt_extended] = CheckStages.Connect | CheckStages.PathLength     | CheckStages.PathExistance                  | CheckStages.HasWritePermission                                        | CheckStages.LookForExistingData,
+        [eStoreType.AnalyticsFile] = CheckStages.Connect  | CheckStages.PathLength            | CheckStages.PathExistance                  | CheckStages.HasWritePermission                                        | CheckStages.LookForExistingData,
+        [eStoreType.CSVFile] = CheckStages.Connect | CheckStages.PathLength     | CheckStages.PathExistance                  | CheckStages.HasWritePermission                                        | CheckStages.LookForExistingData,
 
         // Ping, Connecting, CRUD Operatoins
-        [eStoreType.e_SQLServer] = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
-        [eStoreType.e_CosmosDB]  = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
-        [eStoreType.e_Mongo]     = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
+        [eStoreType.MsSQL] = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
+        [eStoreType.AzureBlob]  = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
+        [eStoreType.InfluxDB_Plain]     = CheckStages.Ping | CheckStages.Connect        | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData,
 
         // Additionally .. check Table existance
-        [eStoreType.e_TcDatabase]       = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
-        [eStoreType.e_SQLServerExtended] = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
-        [eStoreType.e_MongoExtended]     = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
+        [eStoreType.PostgreSQL]       = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
+        [eStoreType.MsSQL_Plain] = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
+        [eStoreType.Apache_IoTDB]     = CheckStages.Ping | CheckStages.Connect | CheckStages.Disconnect | CheckStages.DatabaseWrite | CheckStages.DatabaseRead | CheckStages.DatabaseDelete           | CheckStages.LookForExistingData | CheckStages.LookForBaseTables,
     };
 
     // Which child is dependent on which parent,

@@ -342,7 +342,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
             Dictionary<SettingsParams, object> tmpSet = new Dictionary<SettingsParams, object>();
 
 
-            tmp.StoreType = eStoreType.InfluxDB;
+            tmp.StoreType = eStoreType.InfluxDB_Plain;
             tmp.StoreName = storeName;
             tmp.ID = id;
             
@@ -394,7 +394,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
             Dictionary<SettingsParams, object> tmpSet = new Dictionary<SettingsParams, object>();
 
 
-            tmp.StoreType = eStoreType.PostgreDB;
+            tmp.StoreType = eStoreType.PostgreSQL;
             tmp.StoreName = storeName;
             tmp.ID = id;
 
@@ -427,7 +427,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
             StorageCheckSettings tmp = new StorageCheckSettings();
             Dictionary<SettingsParams, object> tmpSet = new Dictionary<SettingsParams, object>();
 
-            tmp.StoreType = eStoreType.IoTDB;
+            tmp.StoreType = eStoreType.Apache_IoTDB;
             tmp.StoreName = storeName;
             tmp.ID = id;
 
@@ -593,14 +593,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         public string GetServerAddressFromConnString()
         {
             String addr = "";
-            if (StoreType == eStoreType.TimescaleDB)
+            if (StoreType == eStoreType.PostgreSQL)
             {
                 // This assumes the first segment before ";" begins with a five-character key
                 // prefix, for example "Host=" followed by the address. A shorter segment throws.
                 String tmpaddress_endString = ConnectionString.ConnString.Trim().Split(';')[0].Substring(5);
                 addr = tmpaddress_endString;
             }
-            else if (StoreType == eStoreType.MSSQL || StoreType == eStoreType.MSSQLFileTables)
+            else if (StoreType == eStoreType.MsSQL_Plain || StoreType == eStoreType.MsSQL)
             {
                 String[] tmpaddress_splitString = ConnectionString.ConnString.Trim().Split(';');
                 String tmpaddress_endString = "";
@@ -619,7 +619,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 String tmpaddress_address = tmpaddress_endString.Split(',')[0];
                 addr = tmpaddress_address;
             }
-            else if (StoreType == eStoreType.InfluxDB)
+            else if (StoreType == eStoreType.InfluxDB_Plain)
             {
                 String tmpaddress_endString = ConnectionString.ConnString.Trim().Split(':')[1].Substring(2);
                 addr = tmpaddress_endString;

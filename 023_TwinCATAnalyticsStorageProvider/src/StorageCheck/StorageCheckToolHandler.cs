@@ -58,13 +58,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         {
             // All local record and CSV folder targets share a single helper process, so one list
             // holding every file target is passed on together.
-            List<StorageCheckSettings> firstToBeAdded = StorageCheckSettingsList.Where(e => e.StoreType == eStoreType.Ams2AlyFile || e.StoreType == eStoreType.Ams2CsvFile).ToList();
+            List<StorageCheckSettings> firstToBeAdded = StorageCheckSettingsList.Where(e => e.StoreType == eStoreType.AnalyticsFile || e.StoreType == eStoreType.CSVFile).ToList();
             if (firstToBeAdded.Count > 0)
                 AddNewProcessToList(firstToBeAdded);
 
             // Every other target gets a process of its own, so a slow or failing database or blob
             // check does not hold up the rest.
-            foreach (var settings in StorageCheckSettingsList.Where(e => e.StoreType != eStoreType.Ams2AlyFile && e.StoreType != eStoreType.Ams2CsvFile))
+            foreach (var settings in StorageCheckSettingsList.Where(e => e.StoreType != eStoreType.AnalyticsFile && e.StoreType != eStoreType.CSVFile))
             {
                 List<StorageCheckSettings> newList = new List<StorageCheckSettings>() { settings };
                 AddNewProcessToList(newList);

@@ -103,7 +103,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                     DBStorageInfo.Alias,
                     DBStorageInfo.StreamType,
                     DBStorageInfo.ID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.unspecified,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     DBStorageInfo.SystemIDAlias,
                     DBStorageInfo.SystemSource,
                     DBStorageInfo.LoggerStreamType
@@ -164,7 +164,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                                 data.Columns.Add("_time", typeof(DateTime));
                                 _CreateDataTable_Single(data, symbolDataTypes, out firstTimestamp, out lastTimestamp);
                                 break;
-                            case PlainDBColumnMode.Grouped: //Create Columns according to the table schema
+                            case PlainDBColumnMode.Group: //Create Columns according to the table schema
                                 _CreateDataTable_Group(data, DBTableSchema, out firstTimestamp, out lastTimestamp);
                                 symbolDataTypes.AddRange(DBTableSchema);
                                 break;
@@ -422,7 +422,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                                 this.streamData_CurrTimestamp = endTimestamp;
                             }
                             break;
-                        case PlainDBColumnMode.Grouped:
+                        case PlainDBColumnMode.Group:
                             foreach (var row in storeManager.GetDataGrouped(DBTableInfo.TableName, symbolStreamList.Select(s => s.Name).ToArray(), DateTime.FromFileTimeUtc(startTimestamp), DateTime.FromFileTimeUtc(endTimestamp)))
                             {
                                 if (ct.IsCancellationRequested) break;

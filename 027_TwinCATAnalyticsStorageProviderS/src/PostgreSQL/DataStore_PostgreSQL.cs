@@ -52,7 +52,7 @@ public class DataStore_PostgreSQL : DataStore
                 ColumnMode = PlainDBColumnMode.Single;
                 break;
             case "Grouped":
-                ColumnMode = PlainDBColumnMode.Grouped;
+                ColumnMode = PlainDBColumnMode.Group;
                 break;
             default:
                 ColumnMode = PlainDBColumnMode.Single;
@@ -106,7 +106,7 @@ public class DataStore_PostgreSQL : DataStore
     protected override IDataStore _CreateNewInstance(params object[] args)
     {
         string columnMode = "Single";
-        if (ColumnMode == PlainDBColumnMode.Grouped)
+        if (ColumnMode == PlainDBColumnMode.Group)
         {
             columnMode = "Grouped";
         }
@@ -139,7 +139,7 @@ public class DataStore_PostgreSQL : DataStore
             // The layout is taken from the symbol header hash and also written back into desc.
             // This hash is part of the key used to find a matching storage.
             Guid layout = (desc.Layout = symInfo.Header.Hash);
-            HistoricalRecordingInfo.RecordingStreamType recordingStreamType = (desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventBased : HistoricalRecordingInfo.RecordingStreamType.TimeBased);
+            HistoricalRecordingInfo.RecordingStreamType recordingStreamType = (desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream);
             if (!storeManager.FindStorage(topic, desc.SystemID, layout, recordingStreamType, alias, out storageInfo))
             {
                 storeManager.AddStorage(topic, desc.SystemID, layout, recordingStreamType, desc.StreamType, alias, deviceDesc.SystemIDAlias, symInfo.GetRawBuffer(), symInfo.CalculateSampleSize(), out storageInfo, desc.Source);
@@ -306,17 +306,17 @@ public class DataStore_PostgreSQL : DataStore
         // uses 30.
         if (storeManager.Connect((base.StorageStatus == eStorageStatus.ConnectionLost) ? 10 : 30, cancellationToken))
         {
-            OnStatusMessageReceived(DataStoreCheckStatus.Info, "Connected to PostgreSQL, Checking if base tables exist!");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Connected to PostgreSQL, Checking if base tables exist!");
             if (!storeManager.CheckIfBaseTableExist(out var missingTables))
             {
                 OnStatusMessageReceived(DataStoreCheckStatus.Warning, "Base tables not found! -> Creating base tables");
                 // Only the base tables reported as missing are created, so existing tables are
                 // left in place.
                 storeManager.CreateBaseTables(missingTables);
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "Basetables created");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables created");
             }
-            OnStatusMessageReceived(DataStoreCheckStatus.Info, "Basetables found!");
-            OnStatusMessageReceived(DataStoreCheckStatus.Info, "Ensuring cleanup indexes on data tables...");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables found!");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Ensuring cleanup indexes on data tables...");
             // Runs on every successful connect, not just after base tables were created.
             storeManager.EnsureDataTableIndexes(cancellationToken);
             return true;
@@ -361,7 +361,7 @@ public class DataStore_PostgreSQL : DataStore
                     LogDebug($"Skip recording [{postgreSQLDBStorageInfo.Alias}, ID={postgreSQLDBStorageInfo.ID}] during browse because no records exist for column mode {ColumnMode}.");
                     continue;
                 }
-                yield return new HistoricalRecordingInfo(postgreSQLDBStorageInfo.Topic, postgreSQLDBStorageInfo.Layout.ToString(), postgreSQLDBStorageInfo.SystemID.ToString(), postgreSQLDBStorageInfo.Alias, postgreSQLDBStorageInfo.StreamType, postgreSQLDBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, "", "", postgreSQLDBStorageInfo.LoggerStreamType);
+                yield return new HistoricalRecordingInfo(postgreSQLDBStorageInfo.Topic, postgreSQLDBStorageInfo.Layout.ToString(), postgreSQLDBStorageInfo.SystemID.ToString(), postgreSQLDBStorageInfo.Alias, postgreSQLDBStorageInfo.StreamType, postgreSQLDBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, "", "", postgreSQLDBStorageInfo.LoggerStreamType);
             }
         }
     }
@@ -390,7 +390,7 @@ public class DataStore_PostgreSQL : DataStore
                     LogDebug($"Skip recording [{postgreSQLDBStorageInfo.Alias}, ID={postgreSQLDBStorageInfo.ID}] during reset because it only has records of another column mode (current: {ColumnMode}).");
                     continue;
                 }
-                yield return new HistoricalRecordingInfo(postgreSQLDBStorageInfo.Topic, postgreSQLDBStorageInfo.Layout.ToString(), postgreSQLDBStorageInfo.SystemID.ToString(), postgreSQLDBStorageInfo.Alias, postgreSQLDBStorageInfo.StreamType, postgreSQLDBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, "", "", postgreSQLDBStorageInfo.LoggerStreamType);
+                yield return new HistoricalRecordingInfo(postgreSQLDBStorageInfo.Topic, postgreSQLDBStorageInfo.Layout.ToString(), postgreSQLDBStorageInfo.SystemID.ToString(), postgreSQLDBStorageInfo.Alias, postgreSQLDBStorageInfo.StreamType, postgreSQLDBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, "", "", postgreSQLDBStorageInfo.LoggerStreamType);
             }
         }
     }
@@ -448,7 +448,7 @@ public class DataStore_PostgreSQL : DataStore
         }
         // If there is no store manager, the recording is built from a default storage info and its
         // fields are empty.
-        return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
+        return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
     }
 
     public override long GetRecordCountByStorage(long storageID)
@@ -462,7 +462,7 @@ public class DataStore_PostgreSQL : DataStore
         if (histRecordingInfo == null)
         {
             PostgreSQLDBStorageInfo storageInfo = storeManager.GetStorage(recordInfo.StorageID);
-            histRecordingInfo = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
+            histRecordingInfo = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
         }
         RecordInfo recordInfo2 = new RecordInfo(recordInfo.ID, recordInfo.Alias, isSelected: false, (uint)recordInfo.CycleTime, histRecordingInfo);
         // A start timestamp of zero or less is taken to mean nothing has been recorded, so the
@@ -483,7 +483,7 @@ public class DataStore_PostgreSQL : DataStore
         {
             return null;
         }
-        return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
+        return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
     }
 
     public override void GetHeader(HistoricalRecordingInfo recordingInfo, out Guid layout, out uint cycleTime, out uint dataSize)
@@ -581,7 +581,7 @@ public class DataStore_PostgreSQL : DataStore
                 PostgreSQLDBStorageInfo storageInfo = storeManager.GetStorage(record.StorageID);
                 if (!storageInfo.Equals(default(PostgreSQLDBStorageInfo)))
                 {
-                    HistoricalRecordingInfo recording = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Stopped, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
+                    HistoricalRecordingInfo recording = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
                     recordInfo = new RecordInfo(record.ID, record.Alias, isSelected: false, (uint)record.CycleTime, recording);
                     storeManager.DeleteRecord(recordId, deleteData: true);
                 }
@@ -607,17 +607,17 @@ public class DataStore_PostgreSQL : DataStore
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            OnStatusMessageReceived(DataStoreCheckStatus.Info, "Checking if TestDataTable exists...");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Checking if TestDataTable exists...");
             if (!storeManager.TableExist(TestTableName))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "TestTable not found! Creating TestDataTable");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "TestTable not found! Creating TestDataTable");
                 storeManager.CreateTESTTable(storeManager.Namespace, TestTableName, testTableColumns);
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "Created TestDataTable");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Created TestDataTable");
             }
             else
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "TestDataTable found!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "TestDataTable found!");
             }
             cancellationToken.ThrowIfCancellationRequested();
             using System.Data.DataTable writeData = new System.Data.DataTable();
@@ -643,7 +643,7 @@ public class DataStore_PostgreSQL : DataStore
         }
         catch (OperationCanceledException)
         {
-            OnStatusMessageReceived(DataStoreCheckStatus.Cancelled, "Operation canceled!");
+            OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
             return 3;
         }
         catch (Exception ex)
@@ -662,7 +662,7 @@ public class DataStore_PostgreSQL : DataStore
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Trying to read data between: {start} and {end} in table: {TestTableName}");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to read data between: {start} and {end} in table: {TestTableName}");
             // Errors inside the read are reported and swallowed, so a failed read returns 2 rather
             // than 1.
             await Task.Run(delegate
@@ -677,11 +677,11 @@ public class DataStore_PostgreSQL : DataStore
                         {
                             if (rows[i] is long d)
                             {
-                                OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received data: {d}");
+                                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received data: {d}");
                             }
                             else
                             {
-                                OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received data: {rows[i]}");
+                                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received data: {rows[i]}");
                             }
                         }
                     }
@@ -699,7 +699,7 @@ public class DataStore_PostgreSQL : DataStore
         }
         catch (OperationCanceledException)
         {
-            OnStatusMessageReceived(DataStoreCheckStatus.Cancelled, "Operation canceled!");
+            OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
             return 3;
         }
         catch (Exception ex2)
@@ -722,11 +722,11 @@ public class DataStore_PostgreSQL : DataStore
             await Task.Run(delegate
              {
                  cancellationToken.ThrowIfCancellationRequested();
-                 OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Trying to delete data prior to {TestTimeStamp}!");
+                 OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to delete data prior to {TestTimeStamp}!");
                  // Deletes the rows older than end (start + 1 s), which includes the row CanWrite
                  // wrote.
                  storeManager.DeleteDataRows_TimeBased(TestTableName, end);
-                 OnStatusMessageReceived(DataStoreCheckStatus.Info, "Looking if deleted data is gone");
+                 OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
                  foreach (object[] rows in storeManager.GetData(TestTableName, columns, start, end))
                  {
                      cancellationToken.ThrowIfCancellationRequested();
@@ -735,26 +735,26 @@ public class DataStore_PostgreSQL : DataStore
                      {
                          if (rows[i] is long d)
                          {
-                             OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received data: {d}");
+                             OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received data: {d}");
                          }
                          else
                          {
-                             OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received data: {rows[i]}");
+                             OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received data: {rows[i]}");
                          }
                      }
                  }
-                 OnStatusMessageReceived(DataStoreCheckStatus.Info, "Trying to drop the test data table");
+                 OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to drop the test data table");
                  // The test table is dropped after every check, so the next CanWrite creates it
                  // again.
                  storeManager.DeleteTable(storeManager.Namespace, TestTableName);
                  if (!storeManager.TableExist(TestTableName))
                  {
                      dataDeleted = true;
-                     OnStatusMessageReceived(DataStoreCheckStatus.Info, "Deleted test-data table");
+                     OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                  }
                  else
                  {
-                     OnStatusMessageReceived(DataStoreCheckStatus.Critical, "Deletion of test-data table failed!");
+                     OnStatusMessageReceived(DataStoreCheckStatus.Fatal, "Deletion of test-data table failed!");
                      dataDeleted = false;
                  }
              });
@@ -766,7 +766,7 @@ public class DataStore_PostgreSQL : DataStore
         }
         catch (OperationCanceledException)
         {
-            OnStatusMessageReceived(DataStoreCheckStatus.Cancelled, "Operation canceled!");
+            OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
             return 3;
         }
         catch (Exception ex)

@@ -151,7 +151,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
         public static PostgreSQLDBTableSchemaItem[] ConvertSymbolInfoToSchema(TcIoTSymbolStream symInfo, PlainDBColumnMode columnMode)
         {
             var tableSchema = _ConvertSymbolInfoToSchema(symInfo.Symbols);
-            if (columnMode == PlainDBColumnMode.GroupedBaseType)
+            if (columnMode == PlainDBColumnMode.Group)
             {
                 return _ConvertSchemaToGroupedSchema(tableSchema);
             }
@@ -817,7 +817,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
             };
             // Grouped rows fill only one value column each, so every value column must allow NULL
             // there. Per-symbol columns are NOT NULL.
-            bool nullAllowed = columnMode == PlainDBColumnMode.GroupedBaseType;
+            bool nullAllowed = columnMode == PlainDBColumnMode.Group;
             foreach (var schemaItem in tableSchema)
             {
                 if (schemaItem.PostgresType_String == "text")
@@ -1264,7 +1264,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
 
         public IEnumerable<PostgreSQLDBRecordInfo> GetRecords(long storageID)
         {
-            return GetRecords(storageID, PlainDBColumnMode.Default);
+            return GetRecords(storageID, PlainDBColumnMode.None);
         }
 
         /// <summary>
@@ -1274,8 +1274,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
         public IEnumerable<PostgreSQLDBRecordInfo> GetRecords(long storageID, PlainDBColumnMode columnMode)
         {
             // Take this switch in order to be compatible to older DBs
-            string columnModeConstrain = $"(\"ColumnMode\" = {(int)PlainDBColumnMode.Default} OR \"ColumnMode\" is NULL)";
-            if (columnMode != PlainDBColumnMode.Default)
+            string columnModeConstrain = $"(\"ColumnMode\" = {(int)PlainDBColumnMode.None} OR \"ColumnMode\" is NULL)";
+            if (columnMode != PlainDBColumnMode.None)
             {
                 columnModeConstrain = $"\"ColumnMode\" = {(long)columnMode}";
             }
@@ -2582,7 +2582,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                 }
                 else
                 {
-                    recordInfo.ColumnMode = PlainDBColumnMode.Default;
+                    recordInfo.ColumnMode = PlainDBColumnMode.None;
                 }
             }
             catch (Exception ex)
@@ -2606,7 +2606,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                 }
                 else
                 {
-                    tableInfo.ColumnMode = PlainDBColumnMode.Default;
+                    tableInfo.ColumnMode = PlainDBColumnMode.None;
                 }
             }
             catch (Exception ex)

@@ -828,7 +828,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             // type needs a case in all three places and in the serializer list.
             switch (setting.StorageInfos.DataStorageType)
             {
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.ANALYTICSFILE:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AnalyticsFile:
                     var alyFile = (Storage.Settings.AlyFileStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + alyFile.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
@@ -837,7 +837,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     Output.TextToConsole("      File Size Threshold (MB) => \"" + alyFile.FileSizeThresholdMB + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + alyFile.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AZUREBLOB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AzureBlob:
                     var azure = (Storage.Settings.AzureStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + azure.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
@@ -846,7 +846,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     Output.TextToConsole("      Max Duration => \"" + azure.MaxDuration + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + azure.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFILE:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFile:
                     var csvFile = (Storage.Settings.CsvStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + csvFile.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
@@ -856,35 +856,35 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     Output.TextToConsole("      File Size Threshold (MB) => \"" + csvFile.FileSizeThresholdMB + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + csvFile.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MSSQLPLAIN:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MsSQL_Plain:
                     var mssqlPlain = (Storage.Settings.MsSQLPlainStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + mssqlPlain.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
                     Output.TextToConsole("      ConnectionString => \"" + mssqlPlain.ConnectionString + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + mssqlPlain.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MSSQL:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MsSQL:
                     var mssql = (Storage.Settings.MsSQLStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + mssql.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
                     Output.TextToConsole("      ConnectionString => \"" + mssql.ConnectionString + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + mssql.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.INFLUXDB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.InfluxDB_Plain:
                     var influx = (Storage.Settings.InfluxDBStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + influx.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
                     Output.TextToConsole("      ConnectionString => \"" + influx.ConnectionString + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + influx.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.POSTGRESQL:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.PostgreSQL:
                     var postgre = (Storage.Settings.PostgreSQLStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + postgre.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
                     Output.TextToConsole("      ConnectionString => \"" + postgre.ConnectionString + "\"");
                     Output.TextToConsole("      Max Write-Length  => \"" + postgre.MaxWriteLen + "\"");
                     break;
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.APACHE_IOTDB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.Apache_IoTDB:
                     var apacheIotDb = (Storage.Settings.ApacheIoTDBStorageSettings)setting;
                     Output.TextToConsole("   AutoStart => \"" + apacheIotDb.AutoStart + "\"");
                     Output.TextToConsole("   Settings =>");
@@ -1015,28 +1015,28 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             // null, which callers such as StorageConfigOutput do not check.
             switch (storageType)
             {
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.ANALYTICSFILE:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AnalyticsFile:
                     return new Storage.Settings.AlyFileStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AZUREBLOB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.AzureBlob:
                     return new Storage.Settings.AzureStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFILE:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFile:
                     return new Storage.Settings.CsvStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MSSQLPLAIN:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MsSQL_Plain:
                     return new Storage.Settings.MsSQLPlainStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MSSQL:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.MsSQL:
                     return new Storage.Settings.MsSQLStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.INFLUXDB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.InfluxDB_Plain:
                     return new Storage.Settings.InfluxDBStorageSettings(storageGuid);
                 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.POSTGRESQL:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.PostgreSQL:
                     return new Storage.Settings.PostgreSQLStorageSettings(storageGuid);
 
-                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.APACHE_IOTDB:
+                case TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.Apache_IoTDB:
                     return new Storage.Settings.ApacheIoTDBStorageSettings(storageGuid);
 
                 default:

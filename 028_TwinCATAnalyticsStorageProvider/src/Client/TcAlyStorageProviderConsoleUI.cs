@@ -486,7 +486,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 					case eStoreType.MsSQL_Plain:
 						newConfig = Server_Functions.CreateStorageSettings_MsSQLPlain(infos.storageName, infos.storageComment, infos.server, infos.database, infos.user, infos.pwd, infos.maxWriteLen);
 						break;
-					case eStoreType.MsSQL_Binary:
+					case eStoreType.MsSQL:
 						newConfig = Server_Functions.CreateStorageSettings_MsSQLBinary(infos.storageName, infos.storageComment, infos.server, infos.database, infos.user, infos.pwd, infos.maxWriteLen);
 						break;
 					case eStoreType.InfluxDB_Plain:

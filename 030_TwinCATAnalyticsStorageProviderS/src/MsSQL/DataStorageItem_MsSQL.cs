@@ -73,7 +73,7 @@ public class DataStorageItem_MsSQL : DataStorageItem
                 DBStorageInfo.Alias,
                 DBStorageInfo.StreamType,
                 DBStorageInfo.ID,
-                Info.HistoricalRecordingInfo.HistoricalRecordingStatus.eRecordingStatus_Record,
+                Info.HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                 DBStorageInfo.SystemIDAlias,
                 DBStorageInfo.SystemSource,
                 DBStorageInfo.LoggerStreamType

@@ -71,7 +71,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             return new RecordInfo(DBRecordInfo.ID, DBRecordInfo.Alias, false, (uint)DBRecordInfo.CycleTime,
                 new HistoricalRecordingInfo(DBStorageInfo.Topic, DBStorageInfo.Layout.ToString(), DBStorageInfo.SystemID.ToString(), DBStorageInfo.Alias,
-                    DBStorageInfo.StreamType, DBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.UnKnown, DBStorageInfo.SystemIDAlias,
+                    DBStorageInfo.StreamType, DBStorageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, DBStorageInfo.SystemIDAlias,
                     DBStorageInfo.SystemSource, DBStorageInfo.LoggerStreamType),
                 DBLocationInfo);
         }
@@ -122,7 +122,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     {
                         switch (ColumnMode)
                         {
-                            case PlainDBColumnMode.Plain:
+                            case PlainDBColumnMode.Single:
 
                                 // create columns
                                 data.Columns.Add("_record", typeof(long));
@@ -398,7 +398,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     List<string> cols;
                     switch (DBTableInfo.ColumnMode)
                     {
-                        case PlainDBColumnMode.Plain:
+                        case PlainDBColumnMode.Single:
                             {
                                 cols = new List<string>();
                                 cols.Add("_time");

@@ -135,7 +135,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // is also used as the key when finding or adding the recording.
                 desc.Layout = symHash;
                 LocationInfo locationInfo;
-                var recType = desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventLogger : HistoricalRecordingInfo.RecordingStreamType.StandardLogger;
+                var recType = desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream;
 
                 // A recording is matched by topic, system ID, layout hash, alias and logger type;
                 // a change in any of these creates a new recording.
@@ -194,7 +194,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 storeManager.AddDataTable(alias, recordName, symHash, true, out dataTableInfo);
 
                 MsSQLDBRecordInfo dataInfo;
-                storeManager.AddRecord(recordingInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, desc.CycleTime, 0, 0, true, PlainDBColumnMode.Binary, out dataInfo);
+                storeManager.AddRecord(recordingInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, desc.CycleTime, 0, 0, true, PlainDBColumnMode.None, out dataInfo);
 
                 // The data table entry and the record must exist before the binary table is
                 // created under that table name.
@@ -225,27 +225,27 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            this.OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Trying to connect...");
+            this.OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to connect...");
             if (this.storeManager.Connect())
             {
-                this.OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Connected, checking if base tables exists");
+                this.OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Connected, checking if base tables exists");
 
                 if (!this.storeManager.CheckIfBaseTableExist(out string[] partialResults))
                 {
-                    this.OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Base tables not found! -> Creating base tables");
+                    this.OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Base tables not found! -> Creating base tables");
 
                     this.storeManager.CreateBaseTables(partialResults);
 
-                    this.OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Basetables created");
+                    this.OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables created");
                 }
                 else
                 {
-                    this.OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Basetables found!");
+                    this.OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables found!");
                 }
 
                 return true;
             }
-            this.OnStatusMessageReceived(DataStoreCheckStatus.failed, "Connection to MsSQL (" + this.Storagename + ") could not be established.");
+            this.OnStatusMessageReceived(DataStoreCheckStatus.Failed, "Connection to MsSQL (" + this.Storagename + ") could not be established.");
             throw new Exception("Connection to MsSQL (" + this.Storagename + ") could not be established.");
         }
         protected override void _Disconnect()
@@ -284,7 +284,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     // The status is always LoggerNotDetected; the stored data cannot tell whether
                     // a logger is live.
                     yield return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType,
-                        storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.LoggerNotDetected, storageInfo.SystemIDAlias,storageInfo.SystemSource, storageInfo.LoggerStreamType);
+                        storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias,storageInfo.SystemSource, storageInfo.LoggerStreamType);
                 }
             }
         }
@@ -347,7 +347,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
 
             return new HistoricalRecordingInfo(recordingInfo.Topic, recordingInfo.Layout.ToString(), recordingInfo.SystemID.ToString(), recordingInfo.Alias, recordingInfo.StreamType,
-                        recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.LoggerNotDetected, recordingInfo.SystemIDAlias,recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
+                        recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, recordingInfo.SystemIDAlias,recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
 
         }
 
@@ -364,7 +364,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             {
                 MsSQLDBStorageInfo recordingInfo = this.storeManager.GetStorage(recordInfo.StorageID);
                 histRecordingInfo = new HistoricalRecordingInfo(recordingInfo.Topic, recordingInfo.Layout.ToString(), recordingInfo.SystemID.ToString(), recordingInfo.Alias, recordingInfo.StreamType,
-                            recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.LoggerNotDetected, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
+                            recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
             }
 
             RecordInfo rInfo = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,histRecordingInfo);
@@ -387,7 +387,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             if (recordingInfo.ID > 0)
             {
                 return new HistoricalRecordingInfo(recordingInfo.Topic, recordingInfo.Layout.ToString(), recordingInfo.SystemID.ToString(), recordingInfo.Alias, recordingInfo.StreamType,
-                   recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.LoggerNotDetected, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
+                   recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
             }
 
             return null;
@@ -500,7 +500,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 {
                     MsSQLDBStorageInfo recordingInfo = this.storeManager.GetStorage(recordInfo.StorageID);
                     HistoricalRecordingInfo histRecordingInfo = new HistoricalRecordingInfo(recordingInfo.Topic, recordingInfo.Layout.ToString(), recordingInfo.SystemID.ToString(), recordingInfo.Alias, recordingInfo.StreamType,
-                             recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.LoggerNotDetected, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
+                             recordingInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, recordingInfo.SystemIDAlias, recordingInfo.SystemSource, recordingInfo.LoggerStreamType);
 
                     // The info is built before deletion, because the record can no longer be read
                     // afterwards.
@@ -512,7 +512,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             return recInfo;
         }
 
-        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.enableOldestFirstRecordCleanup;
+        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.DataBased;
 
         /// <summary>
         /// Return codes shared by the self-tests: 0 success, 1 error, 2 check failed, 3 canceled.
@@ -535,17 +535,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"Checking if {TestTableName} exists...");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Checking if {TestTableName} exists...");
                 if (!storeManager.TableExist(TestTableName))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"TestTable not found! Creating {TestTableName}");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"TestTable not found! Creating {TestTableName}");
                     storeManager.CreateTestTable(storeManager.Namespace, TestTableName, columnInfo);
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"Created {TestTableName}");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Created {TestTableName}");
                 }
                 else
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"{TestTableName} found!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"{TestTableName} found!");
                 }
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -556,7 +556,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 dTable.Columns.Add("Data", typeof(byte[]));
 
                 dTable.Rows.Add(this.TestStartTimeStamp, this.TestEndTimeStamp, testData);
-                OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"Trying to write: _start {TestStartTimeStamp}->({now}) _end {TestEndTimeStamp}->({now.AddSeconds(1)}) Data ({testData[0]})");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to write: _start {TestStartTimeStamp}->({now}) _end {TestEndTimeStamp}->({now.AddSeconds(1)}) Data ({testData[0]})");
                 cancellationToken.ThrowIfCancellationRequested();
                 // The numeric arguments are passed to AddData as they stand.
                 var t = this.storeManager.AddData(TestTableName, dTable, 1000, 500, 100);
@@ -565,12 +565,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception e)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.error, e.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, e.Message);
                 return 1;
             }
         }
@@ -584,7 +584,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             try
             {            
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"Trying to select data between: {from} and {to} in table: {TestTableName}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to select data between: {from} and {to} in table: {TestTableName}");
                 await Task.Run(() =>
                 {
                     var reader = storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp);
@@ -592,7 +592,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         dataReceived = true;
-                        OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Received data: " + data.ToString());
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + data.ToString());
                     }
                 });
                 // Returns 2 when the query returns no rows in the test span.
@@ -600,12 +600,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception e)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.error, e.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, e.Message);
                 return 1;
             }
         }
@@ -622,29 +622,29 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 await Task.Run(async () =>
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, $"Trying to delete data prior to {TestEndTimeStamp} -> ({DateTime.FromFileTime(TestEndTimeStamp)})!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to delete data prior to {TestEndTimeStamp} -> ({DateTime.FromFileTime(TestEndTimeStamp)})!");
                     // Deletes test rows before the end timestamp of the span written by CanWrite.
                     storeManager.DeleteTESTBinaryDataRows_TimeBased(TestTableName, TestEndTimeStamp, TestReordID);
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Looking if deleted data is gone");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
                     var reader = storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp);
                     foreach (byte[] data in reader)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         deleted = false;
-                        OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Received data: " + data.ToString());
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + data.ToString());
                     }
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Trying to drop the test data table");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to drop the test data table");
                     storeManager.DeleteTable(storeManager.Namespace, TestTableName);
 
                     if (!storeManager.TableExist(TestTableName))
                     {
                         deleted = true;
-                        OnStatusMessageReceived(DataStoreCheckStatus.inProgress, "Deleted test-data table");
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                     }
                     else
                     {
-                        OnStatusMessageReceived(DataStoreCheckStatus.failed, "Deletion of test-data table failed!");
+                        OnStatusMessageReceived(DataStoreCheckStatus.Failed, "Deletion of test-data table failed!");
                     }
                 });
 
@@ -653,12 +653,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception e)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.error, e.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, e.Message);
                 return 1;
             }
         }

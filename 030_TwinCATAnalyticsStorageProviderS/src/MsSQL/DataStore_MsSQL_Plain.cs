@@ -51,7 +51,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     this.ColumnMode = PlainDBColumnMode.Single;
                     break;
                 case "Grouped":
-                    this.ColumnMode = PlainDBColumnMode.Grouped;
+                    this.ColumnMode = PlainDBColumnMode.Group;
                     break;
                 default:
                     this.ColumnMode = PlainDBColumnMode.Single;
@@ -96,7 +96,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         public string ConnectionString { get; }
         public PlainDBColumnMode ColumnMode { get; }
 
-        public override eStoreType StoreType => eStoreType.RawData_MsSQL_Plain_v3;
+        public override eStoreType StoreType => eStoreType.MsSQL_Plain;
 
         public override string Storagename { get; }
         public override Guid StorageGuid { get; }
@@ -108,7 +108,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         protected override IDataStore _CreateNewInstance(params object[] args)
         {
             string columnMode = "Single";
-            if (this.ColumnMode == PlainDBColumnMode.Grouped)
+            if (this.ColumnMode == PlainDBColumnMode.Group)
                 columnMode = "Grouped";
             return new DataStore_MsSQL_Plain(ConnectionString, columnMode, Storagename, StorageGuid, this.StorageUpdate, this.MaxDataWriteLength, this.MinWritePeriodMs);
         }
@@ -151,8 +151,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 LocationInfo locationInfo;
 
                 HistoricalRecordingInfo.RecordingStreamType streamType = desc.IsEvtBsdStream
-                    ? HistoricalRecordingInfo.RecordingStreamType.TcIotEvtBaseStream
-                    : HistoricalRecordingInfo.RecordingStreamType.TcIotSymbolStream;
+                    ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream
+                    : HistoricalRecordingInfo.RecordingStreamType.CyclicStream;
                  
                 string currentStorageAlias = alias;
                 
@@ -268,30 +268,30 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             // not interrupted here.
             cancellationToken.ThrowIfCancellationRequested();
 
-            OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Trying to connect...");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to connect...");
             
             if (storeManager.Connect()) {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, 
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, 
                     "Connected, checking if base tables exist.");
                 string[] createCmds;
                 // When the base tables are missing, the same call supplies the commands that
                 // create them, which are passed straight to CreateBaseTables.
                 if (!storeManager.CheckIfBaseTableExist(out createCmds))
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckPartlyDone, 
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, 
                         "Base tables not found! -> Creating base tables");
                     storeManager.CreateBaseTables(createCmds);
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Basetables created");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables created");
                 }
                 else
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Basetables found!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Basetables found!");
                 }
                 return true;
             }
             else
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckFailed,
+                OnStatusMessageReceived(DataStoreCheckStatus.Failed,
                                         $"Connection to MsSQL ({this.Storagename}) could not be established.");
                 // The failure is reported both as a status message and as an exception, so callers
                 // must handle the throw.
@@ -335,7 +335,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
                     yield return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(),
                         storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType,
-                        storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Ready,
+                        storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                         storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
                 }
             }
@@ -399,7 +399,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             return new HistoricalRecordingInfo(
                 storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(),
                 storageInfo.Alias, storageInfo.StreamType, storageInfo.ID,
-                HistoricalRecordingInfo.HistoricalRecordingStatus.Ready,
+                HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                 storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
         }
 
@@ -418,7 +418,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 histRecordingInfo = new HistoricalRecordingInfo(
                     storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(),
                     storageInfo.Alias, storageInfo.StreamType, storageInfo.ID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Ready,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
             }
             RecordInfo info = new((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
@@ -440,7 +440,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
             return new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(),
                 storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID,
-                HistoricalRecordingInfo.HistoricalRecordingStatus.Ready,
+                HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                 storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
         }
 
@@ -549,7 +549,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     HistoricalRecordingInfo histRecordingInfo = new(
                                 storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(),
                                 storageInfo.Alias, storageInfo.StreamType, storageInfo.ID,
-                                HistoricalRecordingInfo.HistoricalRecordingStatus.Ready,
+                                HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                                 storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
                     // The record info is built before deleting, while its storage entry can still
                     // be read.
@@ -582,17 +582,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
             try
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"Checking if {TestTableName} exists...");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Checking if {TestTableName} exists...");
 
                 if (!storeManager.TableExist(TestTableName))
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"TestTable not found! Creating {TestTableName}");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"TestTable not found! Creating {TestTableName}");
                     storeManager.CreateTestTable(storeManager.Namespace, TestTableName, testTableSchema);
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"Created {TestTableName}");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Created {TestTableName}");
                 }
                 else
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"{TestTableName} found!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"{TestTableName} found!");
                 }
 
                 using (DataTable data = new DataTable())
@@ -601,7 +601,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     data.Columns.Add("Data", typeof(long));
                     data.Rows.Add(new Object[] { refDateNow, 32 });
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"Trying to write: _time ({refDateNow}) Data (32)");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to write: _time ({refDateNow}) Data (32)");
 
                     // Writes one row (refDateNow, 32) into the test table.
                     var addTask = storeManager.AddData(TestTableName, data, 1000, 500, 100);
@@ -612,12 +612,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckCanceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 errorCode = 3;
             }
             catch (Exception ex)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckError, ex.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
                 errorCode = 1;
             }
 
@@ -635,7 +635,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             int errorCode = 0;
             try
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"Trying to read data between: {start} and {end} in table: {TestTableName}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to read data between: {start} and {end} in table: {TestTableName}");
 
                 // Success means that at least one row came back in the window written by CanWrite.
                 await Task.Run(() =>
@@ -644,7 +644,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     foreach (var item in retTable)
                     {
                         dataReceived = true;
-                        OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Received data: " + item.ToString());
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());
                     }
                 });
 
@@ -652,12 +652,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckCanceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 errorCode = 3;
             }
             catch (Exception ex)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckError, ex.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
                 errorCode = 1;
             }
 
@@ -679,20 +679,20 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             {
                 await Task.Run(() =>
                 {
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, $"Trying to delete data prior to {TestEndTimeStamp} -> ({DateTime.FromFileTime(TestEndTimeStamp)})!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to delete data prior to {TestEndTimeStamp} -> ({DateTime.FromFileTime(TestEndTimeStamp)})!");
                     // Removes rows timed before the end of the test window, which includes the row
                     // CanWrite wrote.
                     storeManager.DeleteDataRows_TimeBased(TestTableName, TestEndTimeStamp);
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Looking if deleted data is gone");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
                     var retTable = storeManager.GetData(TestTableName, columns.ToArray(), start, end);
                     foreach (var item in retTable)
                     {
                         deleted = false;
-                        OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Received data: " + item.ToString());
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());
                     }
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Trying to drop the test data table");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to drop the test data table");
                     // Drops the test table, so a later CanWrite has to create it again.
                     storeManager.DeleteTable(storeManager.Namespace, TestTableName);
 
@@ -700,11 +700,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     if (!storeManager.TableExist(TestTableName))
                     {
                         deleted = true;
-                        OnStatusMessageReceived(DataStoreCheckStatus.CheckInProgress, "Deleted test-data table");
+                        OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                     }
                     else
                     {
-                        OnStatusMessageReceived(DataStoreCheckStatus.CheckFailed, $"Deletion of test-data table failed!");
+                        OnStatusMessageReceived(DataStoreCheckStatus.Failed, $"Deletion of test-data table failed!");
                     }
                 });
 
@@ -712,12 +712,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckCanceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 errorCode = 3;
             }
             catch (Exception ex)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.CheckError, ex.Message);
+                OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
                 errorCode = 1;
             }
 

@@ -234,7 +234,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         public static MsSQLDBTableSchemaItem[] ConvertSymbolInfoToSchema(TcIoTSymbolStream symInfo, PlainDBColumnMode columnMode)
         {
             var schema = _ConvertSymbolInfoToSchema(symInfo.Symbols);
-            if (columnMode == PlainDBColumnMode.GROUPED)
+            if (columnMode == PlainDBColumnMode.Group)
             {
                 return _ConvertSchemaToGroupedSchema(schema);
             }
@@ -1391,7 +1391,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 }
                 else
                 {
-                    storageinfo.StreamType = HistoricalRecordingInfo.RecordingStreamType.historical;
+                    storageinfo.StreamType = HistoricalRecordingInfo.RecordingStreamType.Unknown;
                 }
                 storageinfo.LoggerStreamType = ((reader["LoggerStreamType"] != null) && (reader["LoggerStreamType"] is not DBNull)) ? reader["LoggerStreamType"].ToString() : string.Empty;
             }
@@ -1425,7 +1425,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 }
                 else
                 {
-                    recordinfo.ColumnMode = PlainDBColumnMode.NONE;
+                    recordinfo.ColumnMode = PlainDBColumnMode.None;
                 }
             }
             catch (Exception ex)
@@ -1450,7 +1450,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 }
                 else
                 {
-                    tableinfo.ColumnMode = PlainDBColumnMode.NONE;
+                    tableinfo.ColumnMode = PlainDBColumnMode.None;
                 }
             }
             catch (Exception ex)
@@ -2588,7 +2588,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// </summary>
         /// <param name="storageID">PK of storage.</param>
         /// <returns>IEnumerable of records</returns>
-        public IEnumerable<MsSQLDBRecordInfo> GetRecords(long storageID, PlainDBColumnMode columnMode = PlainDBColumnMode.NONE)
+        public IEnumerable<MsSQLDBRecordInfo> GetRecords(long storageID, PlainDBColumnMode columnMode = PlainDBColumnMode.None)
         {
             return GetRecords(storageID, false, columnMode);
         }
@@ -2601,7 +2601,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// <returns>IEnumerable of records</returns>
         public IEnumerable<MsSQLDBRecordInfo> GetRecords(long storageID, bool binary = false)
         {
-            return GetRecords(storageID, binary, PlainDBColumnMode.NONE);
+            return GetRecords(storageID, binary, PlainDBColumnMode.None);
         }
 
         private IEnumerable<MsSQLDBRecordInfo> GetRecords(long storageID, bool binary, PlainDBColumnMode columnMode)
@@ -2609,8 +2609,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             int bbVal = (binary) ? 1 : 0;
             // NONE also matches NULL, so records written before the ColumnMode column existed
             // still show up as plain records.
-            string columnCondition = $"([ColumnMode] = {(long)PlainDBColumnMode.NONE} OR [ColumnMode] is NULL)";
-            if(columnMode != PlainDBColumnMode.NONE)
+            string columnCondition = $"([ColumnMode] = {(long)PlainDBColumnMode.None} OR [ColumnMode] is NULL)";
+            if(columnMode != PlainDBColumnMode.None)
             {
                 columnCondition = $"[ColumnMode] = {(long)columnMode}";
             }
@@ -2738,7 +2738,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// <param name="layout">ID of layout</param>
         /// <param name="binary">States, if data in table is binary.</param>
         /// <returns></returns>
-        public long AddDataTable(string tableName, Guid layout, bool binary = false, PlainDBColumnMode columnMode = PlainDBColumnMode.NONE)
+        public long AddDataTable(string tableName, Guid layout, bool binary = false, PlainDBColumnMode columnMode = PlainDBColumnMode.None)
         {
             var tabelInfo = Select<MsSQLDBDataTableInfo>(Namespace, DataTableTable, 
                 new[] { "ID", "TableName", "Layout", "Binary", "ColumnMode" }, "TableName = '" + EscapeSqlString(tableName) + "'", 
@@ -2799,7 +2799,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// <param name="tableInfo">Resulting new data table</param>
         public void AddDataTable(string tableName, Guid layout, out MsSQLDBDataTableInfo tableInfo)
         {
-            // Uses the binary overload, which always registers with PlainDBColumnMode.NONE.
+            // Uses the binary overload, which always registers with PlainDBColumnMode.None.
             AddDataTable(tableName, layout, false, out tableInfo);
         }
         /// <summary>
@@ -2836,7 +2836,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// <param name="layout">ID of layout</param>
         /// <param name="binary">States, if data in table is binary.</param>
         /// <returns></returns>
-        public long AddDataTable(string recordingAlias, string recordName, Guid layout, bool binary = false, PlainDBColumnMode columnMode = PlainDBColumnMode.NONE)
+        public long AddDataTable(string recordingAlias, string recordName, Guid layout, bool binary = false, PlainDBColumnMode columnMode = PlainDBColumnMode.None)
         {
             var tableName = BuildPlainTableName(recordingAlias, recordName);
             return this.AddDataTable(tableName, layout, binary, columnMode);

@@ -16,7 +16,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings;
 /// Microsoft SQL database plain storage settings
 /// </summary>
 [Serializable]
-[StorageType(eStoreType.eStoreType_MSSQLPlain)]
+[StorageType(eStoreType.MsSQL_Plain)]
 public class MsSQLPlainStorageSettings : SlaveSettings_WithType
 {
     #region Fields
@@ -47,7 +47,7 @@ public class MsSQLPlainStorageSettings : SlaveSettings_WithType
     /// minimum write period passed to the base is 30000.
     /// </summary>
     public MsSQLPlainStorageSettings(string name, long maxWriteLength = 1024L)
-        : base(eStoreType.eStoreType_MSSQLPlain, name, "", "", new(typeof(SlaveSettings), [typeof(MsSQLPlainStorageSettings)]), maxWriteLength, 1000L * 30) {}
+        : base(eStoreType.MsSQL_Plain, name, "", "", new(typeof(SlaveSettings), [typeof(MsSQLPlainStorageSettings)]), maxWriteLength, 1000L * 30) {}
 
     public MsSQLPlainStorageSettings(Guid storageGuid)
         : base(storageGuid, new(typeof(SlaveSettings), [typeof(MsSQLPlainStorageSettings)])) {}

@@ -16,7 +16,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings;
 /// Microsoft SQL database storage settings
 /// </summary>
 [Serializable]
-[StorageType(eStoreType.eStoreType_MSSQL)]
+[StorageType(eStoreType.MsSQL)]
 public class MsSQLStorageSettings : SlaveSettings_WithType
 {
     #region Fields
@@ -41,7 +41,7 @@ public class MsSQLStorageSettings : SlaveSettings_WithType
     /// the base is 1000 * 30 = 30000.
     /// </summary>
     public MsSQLStorageSettings(string name, long maxWriteLength = 1024L * 10000)
-        : base(eStoreType.eStoreType_MSSQL, name, "", "", new(typeof(SlaveSettings), [typeof(MsSQLStorageSettings)]), maxWriteLength, 1000L * 30) {}
+        : base(eStoreType.MsSQL, name, "", "", new(typeof(SlaveSettings), [typeof(MsSQLStorageSettings)]), maxWriteLength, 1000L * 30) {}
 
     public MsSQLStorageSettings(Guid storageGuid)
         : base(storageGuid, new(typeof(SlaveSettings), [typeof(MsSQLStorageSettings)])) {}

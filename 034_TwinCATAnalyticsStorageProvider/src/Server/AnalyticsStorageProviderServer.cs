@@ -201,7 +201,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
 
                     // The internal broker must be online and connected before the storage handle
                     // is created, because the handle is given this connection.
-                    InternalComm = InternalCommunication_Master.GetCommunication(CommunicationType.RabbitMQ, Settings.DebugLogmode);
+                    InternalComm = InternalCommunication_Master.GetCommunication(CommunicationType.InternalMQTTBroker, Settings.DebugLogmode);
                     // initialize InternalBroker
                     if (InternalComm is not null)
                     {

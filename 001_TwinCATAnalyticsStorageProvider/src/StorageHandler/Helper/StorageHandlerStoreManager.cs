@@ -232,41 +232,41 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         {
             // With no matching row, the result is whatever SelectFirst_Condition returns when
             // nothing is found. The null-forgiving operator hides a possible null from callers.
-            return SelectFirst_Condition(StoragesMappingTable, new[] { "StorageGuid" }, ParseString, null, false, ("ID", supportedTypes.Integer, id))!;
+            return SelectFirst_Condition(StoragesMappingTable, new[] { "StorageGuid" }, ParseString, null, false, ("ID", supportedTypes._long, id))!;
         }
         public long getRecordingID_Master(string storageGuid, long storageRecordingID)
         {
-            return SelectFirst_Condition(RecordingMappingTable, new[] { "ID" }, ParseLong, null, false, ("StorageGuid", supportedTypes.String, storageGuid), ("SpecificID", supportedTypes.Integer, storageRecordingID));
+            return SelectFirst_Condition(RecordingMappingTable, new[] { "ID" }, ParseLong, null, false, ("StorageGuid", supportedTypes._string, storageGuid), ("SpecificID", supportedTypes._long, storageRecordingID));
         }
 
         public bool tryGetRecordingID_Master(string storageGuid, long storageRecordingID, out long globalID)
         {
-            globalID = SelectFirst_Condition(RecordingMappingTable, ["ID"], ParseLong, null, false, ("StorageGuid", supportedTypes.String, storageGuid), ("SpecificID", supportedTypes.Integer, storageRecordingID));
+            globalID = SelectFirst_Condition(RecordingMappingTable, ["ID"], ParseLong, null, false, ("StorageGuid", supportedTypes._string, storageGuid), ("SpecificID", supportedTypes._long, storageRecordingID));
             // A result of 0 is read as "not found". This relies on SQLite rowids starting at 1, so
             // a real global ID is never 0.
             return globalID != 0;
         }
         public StorageGUID_ID getRecordingID_Storage(long globalRecordingID)
         {
-            return SelectFirst_Condition(RecordingMappingTable, new[] { "StorageGuid", "SpecificID" }, ParseStorageGuidID, null, false, ("ID", supportedTypes.Integer, globalRecordingID));
+            return SelectFirst_Condition(RecordingMappingTable, new[] { "StorageGuid", "SpecificID" }, ParseStorageGuidID, null, false, ("ID", supportedTypes._long, globalRecordingID));
         }
         public long getRecordID_Master(string storageGuid, long storageRecordID)
         {
             // A result of 0 means no mapping exists. addGetRecordMapping relies on that.
-            return SelectFirst_Condition(RecordMappingTable, [ "ID" ], ParseLong, null, false, ("StorageGuid", supportedTypes.String, storageGuid), ("SpecificID", supportedTypes.Integer, storageRecordID));
+            return SelectFirst_Condition(RecordMappingTable, [ "ID" ], ParseLong, null, false, ("StorageGuid", supportedTypes._string, storageGuid), ("SpecificID", supportedTypes._long, storageRecordID));
         }
 
         public StorageGUID_ID getRecordID_Storage(long globalRecordID)
         {
-            return SelectFirst_Condition(RecordMappingTable, [ "StorageGuid", "SpecificID" ], ParseStorageGuidID, null, false, ("ID", supportedTypes.Integer, globalRecordID));
+            return SelectFirst_Condition(RecordMappingTable, [ "StorageGuid", "SpecificID" ], ParseStorageGuidID, null, false, ("ID", supportedTypes._long, globalRecordID));
         }
         public RecordingInfo_DB? getRecording(long globalId)
         {
-            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout" , "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("ID", supportedTypes.Integer, globalId));
+            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout" , "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("ID", supportedTypes._long, globalId));
         }
         public List<RecordingInfo_DB> getRecordingsbyStorageGuid(string storageGuid)
         {
-            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes.String, storageGuid)).ToList();
+            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid)).ToList();
             // ToList never returns null, so this branch never runs. An empty result is already an
             // empty list.
             if (result == null)
@@ -286,7 +286,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         }
         public List<RecordingInfo_DB> getRecordingsByTopic(string topic)
         {
-            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Topic", supportedTypes.String, topic)).ToList();
+            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Topic", supportedTypes._string, topic)).ToList();
             if (result == null)
             {
                 return new List<RecordingInfo_DB>();
@@ -295,7 +295,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         }
         public List<RecordingInfo_DB> getRecordingsBySystemID(string systemID)
         {
-            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("SystemID", supportedTypes.String, systemID)).ToList();
+            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("SystemID", supportedTypes._string, systemID)).ToList();
             if (result == null)
             {
                 return new List<RecordingInfo_DB>();
@@ -304,7 +304,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         }
         public List<RecordingInfo_DB> getRecordingsByLayout(string layout)
         {
-            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Layout", supportedTypes.String, layout)).ToList();
+            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Layout", supportedTypes._string, layout)).ToList();
             if (result == null)
             {
                 return new List<RecordingInfo_DB>();
@@ -313,7 +313,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         }
         public List<RecordingInfo_DB> getRecordingsByAlias(string alias)
         {
-            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Alias", supportedTypes.String, alias)).ToList();
+            var result = SelectAllRows_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("Alias", supportedTypes._string, alias)).ToList();
             if (result == null)
             {
                 return new List<RecordingInfo_DB>();
@@ -330,9 +330,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                 // SystemID and Layout are lowercased for the lookup, but the insert and update
                 // paths store them as passed. Rows saved with uppercase letters will not be found
                 // here.
-                return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes.String, storageGuid.ToString()), ("Topic", supportedTypes.String, topic), ("SystemID", supportedTypes.String, systemID.ToLower()), ("Layout", supportedTypes.String, layout.ToLower()));
+                return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID.ToLower()), ("Layout", supportedTypes._string, layout.ToLower()));
             }
-            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes.String, storageGuid.ToString()), ("Topic", supportedTypes.String, topic), ("SystemID", supportedTypes.String, systemID.ToLower()), ("Layout", supportedTypes.String, layout.ToLower()), ("Alias", supportedTypes.String, alias));
+            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID.ToLower()), ("Layout", supportedTypes._string, layout.ToLower()), ("Alias", supportedTypes._string, alias));
         }
         public int getAllRecordingCount()
         {
@@ -342,7 +342,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public long addStorageMapping(string StorageGuid)
         {
-            return Insert(StoragesMappingTable, [("StorageGuid", supportedTypes.String, StorageGuid)]);
+            return Insert(StoragesMappingTable, [("StorageGuid", supportedTypes._string, StorageGuid)]);
         }
 
         public long AddOrUpdateRecordingMapping(Guid storageGUID, long recordingID_Storage, string alias, string topic, string systemID, string layout, RecordingStreamType streamType, string loggerStreamType = "")
@@ -363,7 +363,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                 return existingRecording.RecordingID;
             }
 
-            return Insert(RecordingMappingTable, [("StorageGuid", supportedTypes.String, storageGUID.ToString()), ("SpecificID", supportedTypes.Integer, recordingID_Storage), ("Topic", supportedTypes.String, topic), ("SystemID", supportedTypes.String, systemID), ("Layout", supportedTypes.String, layout), ("Alias", supportedTypes.String, alias), ("StreamType", supportedTypes.Enum, streamType), ("LoggerStreamType", supportedTypes.String, loggerStreamType ?? "")]);
+            return Insert(RecordingMappingTable, [("StorageGuid", supportedTypes._string, storageGUID.ToString()), ("SpecificID", supportedTypes._long, recordingID_Storage), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID), ("Layout", supportedTypes._string, layout), ("Alias", supportedTypes._string, alias), ("StreamType", supportedTypes._long, streamType), ("LoggerStreamType", supportedTypes._string, loggerStreamType ?? "")]);
         }
 
         public bool tryAddOrUpdateRecordingMapping(Guid storageGuid, long recordinID_Storage, string alias, string topic, string systemID, string layout, RecordingStreamType streamType, out long globalRecordingID, out bool wasCreated, string loggerStreamType = "")
@@ -396,11 +396,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             }
             else
             {
-                return Insert(RecordingMappingTable, [("StorageGuid", supportedTypes.String, storageGuid.ToString()), ("SpecificID", supportedTypes.Integer, recordingID_Storage), ("Topic", supportedTypes.String, topic), ("SystemID", supportedTypes.String, systemID), ("Layout", supportedTypes.String, layout), ("Alias", supportedTypes.String, alias), ("StreamType", supportedTypes.Enum, streamType), ("LoggerStreamType", supportedTypes.String, loggerStreamType ?? "")]);
+                return Insert(RecordingMappingTable, [("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("SpecificID", supportedTypes._long, recordingID_Storage), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID), ("Layout", supportedTypes._string, layout), ("Alias", supportedTypes._string, alias), ("StreamType", supportedTypes._long, streamType), ("LoggerStreamType", supportedTypes._string, loggerStreamType ?? "")]);
             }
         }
 
-        public bool tryUpdateRecordingMapping_byStorageRecordingID(Guid storageGuid, long recordingID_Storage, out long globalRecordingID, string alias = "", string topic = "", string systemID = "", string layout = "", RecordingStreamType streamType = RecordingStreamType.Raw, string loggerStreamType = "")
+        public bool tryUpdateRecordingMapping_byStorageRecordingID(Guid storageGuid, long recordingID_Storage, out long globalRecordingID, string alias = "", string topic = "", string systemID = "", string layout = "", RecordingStreamType streamType = RecordingStreamType.Unknown, string loggerStreamType = "")
         {
             if (!tryGetRecordingID_Master(storageGuid.ToString(), recordingID_Storage, out globalRecordingID))
             {
@@ -413,28 +413,28 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // to empty.
             if (alias != "")
             {
-                pairs.Add(("Alias", supportedTypes.String, alias));
+                pairs.Add(("Alias", supportedTypes._string, alias));
             }
             if (topic != "")
             {
-                pairs.Add(("Topic", supportedTypes.String, topic));
+                pairs.Add(("Topic", supportedTypes._string, topic));
             }
             if (systemID != "")
             {
-                pairs.Add(("SystemID", supportedTypes.String, systemID));
+                pairs.Add(("SystemID", supportedTypes._string, systemID));
             }
             if (layout != "")
             {
-                pairs.Add(("Layout", supportedTypes.String, layout));
+                pairs.Add(("Layout", supportedTypes._string, layout));
             }
             // StreamType is always written. Callers that leave out the argument reset it to Raw.
-            pairs.Add(("StreamType", supportedTypes.Enum, streamType));
+            pairs.Add(("StreamType", supportedTypes._long, streamType));
             if (!string.IsNullOrEmpty(loggerStreamType))
             {
-                pairs.Add(("LoggerStreamType", supportedTypes.String, loggerStreamType));
+                pairs.Add(("LoggerStreamType", supportedTypes._string, loggerStreamType));
             }
 
-            Update(RecordingMappingTable, pairs, ("ID", supportedTypes.Integer, globalRecordingID));
+            Update(RecordingMappingTable, pairs, ("ID", supportedTypes._long, globalRecordingID));
 
             return true;
         }
@@ -446,18 +446,18 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // empty.
             var pairsForUpdating = new List<(string, supportedTypes, object?)>()
             {
-                ("Alias", supportedTypes.String, alias),
-                ("Topic", supportedTypes.String, topic),
-                ("SystemID", supportedTypes.String, systemID),
-                ("Layout", supportedTypes.String, layout),
-                ("StreamType", supportedTypes.Enum, streamType)
+                ("Alias", supportedTypes._string, alias),
+                ("Topic", supportedTypes._string, topic),
+                ("SystemID", supportedTypes._string, systemID),
+                ("Layout", supportedTypes._string, layout),
+                ("StreamType", supportedTypes._long, streamType)
             };
             if (!string.IsNullOrEmpty(loggerStreamType))
             {
-                pairsForUpdating.Add(("LoggerStreamType", supportedTypes.String, loggerStreamType));
+                pairsForUpdating.Add(("LoggerStreamType", supportedTypes._string, loggerStreamType));
             }
 
-            Update(RecordingMappingTable, pairsForUpdating, ("ID", supportedTypes.Integer, recordingID));
+            Update(RecordingMappingTable, pairsForUpdating, ("ID", supportedTypes._long, recordingID));
         }
 
         public long addGetRecordMapping(string storageGUID, long recrodID_Storage)
@@ -466,7 +466,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             long recordMapping = getRecordID_Master(storageGUID, recrodID_Storage);
             if (recordMapping == 0)
             {
-                return Insert(RecordMappingTable, [("StorageGuid", supportedTypes.String, storageGUID), ("SpecificID", supportedTypes.Integer, recrodID_Storage)]);
+                return Insert(RecordMappingTable, [("StorageGuid", supportedTypes._string, storageGUID), ("SpecificID", supportedTypes._long, recrodID_Storage)]);
             }
             else
             {
@@ -491,7 +491,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             var result = SelectFirst_Condition(TargetInfoTable,
                 new[] { "ID", "SystemGuid", "SystemAlias", "Address", "Latitude", "Longitude", "Timestamp" },
                 ParseTargetInfo, "Timestamp DESC, ID", false,
-                ("SystemGuid", supportedTypes.String, systemGuid));
+                ("SystemGuid", supportedTypes._string, systemGuid));
 
             if (result != null)
             {
@@ -519,12 +519,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             }
 
             long targetInfoID = Insert(TargetInfoTable, [
-                ("SystemGuid", supportedTypes.String, systemGuid),
-                ("SystemAlias", supportedTypes.String, systemAlias ?? string.Empty),
-                ("Address", supportedTypes.String, address ?? string.Empty),
-                ("Latitude", supportedTypes.Double, latitude),
-                ("Longitude", supportedTypes.Double, longitude),
-                ("Timestamp", supportedTypes.Integer, timestamp)
+                ("SystemGuid", supportedTypes._string, systemGuid),
+                ("SystemAlias", supportedTypes._string, systemAlias ?? string.Empty),
+                ("Address", supportedTypes._string, address ?? string.Empty),
+                ("Latitude", supportedTypes._double, latitude),
+                ("Longitude", supportedTypes._double, longitude),
+                ("Timestamp", supportedTypes._long, timestamp)
             ]);
 
             // The device properties are written with separate statements after the main row, so a
@@ -547,7 +547,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             var result = SelectAllRows_Condition(TargetInfoTable,
                 new[] { "ID", "SystemGuid", "SystemAlias", "Address", "Latitude", "Longitude", "Timestamp" },
                 ParseTargetInfo, "Timestamp DESC, ID", false,
-                ("SystemGuid", supportedTypes.String, systemGuid)).ToList();
+                ("SystemGuid", supportedTypes._string, systemGuid)).ToList();
 
             // ToList never returns null, so the guard and the fallback below never apply. Each
             // entry costs one extra query to load its properties.
@@ -570,7 +570,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // TargetInfoHistorized is NOT NULL DEFAULT 0. The null-to-zero parse still covers the
             // case where no row matches, which reads as false.
             var result = SelectFirst_Condition(RecordingMappingTable, new[] { "TargetInfoHistorized" }, ParseNullableLongAsZero, null, false,
-                ("ID", supportedTypes.Integer, recordingID));
+                ("ID", supportedTypes._long, recordingID));
             return result != 0;
         }
 
@@ -580,8 +580,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         public void SetTargetInfoHistorized(long recordingID, bool historized)
         {
             Update(RecordingMappingTable,
-                [("TargetInfoHistorized", supportedTypes.Integer, historized ? 1L : 0L)],
-                ("ID", supportedTypes.Integer, recordingID));
+                [("TargetInfoHistorized", supportedTypes._long, historized ? 1L : 0L)],
+                ("ID", supportedTypes._long, recordingID));
         }
 
         /// <summary>
@@ -595,8 +595,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             {
                 // Properties go first so that no property rows are left without an entry. The
                 // count includes IDs that matched no row.
-                Delete(TargetInfoDevicePropsTable, [("TargetInfoID", supportedTypes.Integer, id)]);
-                Delete(TargetInfoTable, [("ID", supportedTypes.Integer, id)]);
+                Delete(TargetInfoDevicePropsTable, [("TargetInfoID", supportedTypes._long, id)]);
+                Delete(TargetInfoTable, [("ID", supportedTypes._long, id)]);
                 deletedCount++;
             }
             return deletedCount;
@@ -613,7 +613,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
             // Replace semantics: all old properties are removed first. Passing null therefore
             // clears them.
-            Delete(TargetInfoDevicePropsTable, [("TargetInfoID", supportedTypes.Integer, targetInfoID)]);
+            Delete(TargetInfoDevicePropsTable, [("TargetInfoID", supportedTypes._long, targetInfoID)]);
 
             if (deviceProperties == null)
             {
@@ -630,9 +630,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                 }
 
                 Insert(TargetInfoDevicePropsTable, [
-                    ("TargetInfoID", supportedTypes.Integer, targetInfoID),
-                    ("Key", supportedTypes.String, deviceProperty.Key),
-                    ("Value", supportedTypes.String, deviceProperty.Value ?? string.Empty)
+                    ("TargetInfoID", supportedTypes._long, targetInfoID),
+                    ("Key", supportedTypes._string, deviceProperty.Key),
+                    ("Value", supportedTypes._string, deviceProperty.Value ?? string.Empty)
                 ]);
             }
         }
@@ -650,7 +650,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                 ParseDeviceProp,
                 null,
                 false,
-                ("TargetInfoID", supportedTypes.Integer, targetInfoID));
+                ("TargetInfoID", supportedTypes._long, targetInfoID));
 
             foreach (var prop in result)
             {
@@ -664,7 +664,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public void DeleteRecordingMapping(long recordingID)
         {
-            Delete(RecordingMappingTable, [("ID", supportedTypes.Integer, recordingID)]);
+            Delete(RecordingMappingTable, [("ID", supportedTypes._long, recordingID)]);
         }
 
         private StorageGUID_ID ParseStorageGuidID(Dictionary<string, object> valuedic)
@@ -709,12 +709,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     }
                     else
                     {
-                        retRecording.RecordingStreamType = RecordingStreamType.Raw;
+                        retRecording.RecordingStreamType = RecordingStreamType.Unknown;
                     }
                 }
                 else
                 {
-                    retRecording.RecordingStreamType = RecordingStreamType.Raw;
+                    retRecording.RecordingStreamType = RecordingStreamType.Unknown;
                 }
                 // Rows that were added with a NULL LoggerStreamType, but not backfilled, read as
                 // an empty string.

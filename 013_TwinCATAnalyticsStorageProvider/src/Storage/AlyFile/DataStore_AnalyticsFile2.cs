@@ -87,7 +87,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
         #region Overrides
 
-        public override eStoreType StoreType => eStoreType.AlyFile;
+        public override eStoreType StoreType => eStoreType.AnalyticsFile;
         public override string Storagename { get; }
         public override Guid StorageGuid { get; }
 
@@ -137,7 +137,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
                 // find store
 
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventStream : HistoricalRecordingInfo.RecordingStreamType.BinaryStream, desc.StreamType, out newStore, alias, deviceDesc.SystemIDAlias, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc.SystemIDAlias, desc.Source);
                 // Must run right after FindStorage so that a later failure in this method can roll
                 // back a storage that this call created, and leave an existing one alone.
                 MarkStorageCreatedIfNew(newStore, storageID);
@@ -347,7 +347,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       strg.Alias,
                       strg.StreamType,
                       strg.ID,
-                      HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+                      HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                       strg.SystemIDAlias,
                       strg.SystemSource,
                       strg.LoggerStreamType);
@@ -401,7 +401,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
               rec.Storage.Alias,
               rec.Storage.StreamType,
               rec.Storage.ID,
-              HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+              HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
               rec.Storage.SystemIDAlias,
               rec.Storage.SystemSource,
               rec.Storage.LoggerStreamType);
@@ -429,7 +429,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       dbRec.Storage.Alias,
                       dbRec.Storage.StreamType,
                       dbRec.Storage.ID,
-                      HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+                      HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                       dbRec.Storage.SystemIDAlias,
                       dbRec.Storage.SystemSource,
                       dbRec.Storage.LoggerStreamType);
@@ -463,7 +463,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                           strg.Alias,
                           strg.StreamType,
                           strg.ID,
-                          HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+                          HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                           strg.SystemIDAlias,
                           strg.SystemSource,
                           strg.LoggerStreamType);
@@ -610,7 +610,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                     rec.Storage.Alias,
                     rec.Storage.StreamType,
                     rec.Storage.ID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     rec.Storage.SystemIDAlias,
                     rec.Storage.SystemSource,
                     rec.Storage.LoggerStreamType),
@@ -633,7 +633,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                     dbRec.Storage.Alias,
                     dbRec.Storage.StreamType,
                     dbRec.Storage.ID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.NotYetStarted,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     dbRec.Storage.SystemIDAlias,
                     dbRec.Storage.SystemSource,
                     dbRec.Storage.LoggerStreamType) ;
@@ -645,7 +645,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         /// Adds blob cleanup to the base modes; blobs are bounded by the configured maximum data
         /// duration in seconds.
         /// </summary>
-        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.Blob;
+        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.DataBased;
         public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Storage;
         public override int MaxBlobDurationSeconds => MaxDataDuration;
 
@@ -672,7 +672,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath)
         {
             // Check storages
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventStream : HistoricalRecordingInfo.RecordingStreamType.BinaryStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
 
             long locationID = 0;
             if ((deviceDesc is not null) && (deviceDesc.Location is not null))

@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
     }
 
     [Serializable]
-    [StorageTypeAttribute(eStoreType.AlyFile)]
+    [StorageTypeAttribute(eStoreType.AnalyticsFile)]
     public class AlyFileStorageSettings : SlaveSettings_WithType
     {
         public AlyFileStorageSettings() :
@@ -63,7 +63,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         private int _fileSizeThresholdMB = -1;
 
         public AlyFileStorageSettings(string name) :
-            base(eStoreType.AlyFile, name, "", "", new XmlSerializer(typeof(SlaveSettings), new Type[] { typeof(AlyFileStorageSettings) }), 1024 * 2, 2 * 1000)
+            base(eStoreType.AnalyticsFile, name, "", "", new XmlSerializer(typeof(SlaveSettings), new Type[] { typeof(AlyFileStorageSettings) }), 1024 * 2, 2 * 1000)
         {
         }
 

@@ -258,7 +258,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 				("SystemID",supportedTypes._string, systemId),
 				("SystemIDAlias",supportedTypes._string, systemIDAlias),
 				("SystemSource",supportedTypes._string, source ?? ""),
-				("SymbolInfo",supportedTypes._binary, symInfo),
+				("SymbolInfo",supportedTypes._byteArr, symInfo),
 				("Layout",supportedTypes._string, layout),
 				("DataSize",supportedTypes._uint, dataSize),
 				("Topic",supportedTypes._string, topic),
@@ -407,7 +407,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 
 				if (symInfo != null)
 				{
-					cond.Add(("SymbolInfo", supportedTypes._binary, symInfo));
+					cond.Add(("SymbolInfo", supportedTypes._byteArr, symInfo));
 				}
 
 				if (layout.ToString() != null)
@@ -735,12 +735,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 					}
 					else
 					{
-						store.StreamType = RecordingStreamType.PLC;
+						store.StreamType = RecordingStreamType.Unknown;
 					}
 				}
 				else
 				{
-					store.StreamType = RecordingStreamType.PLC;
+					store.StreamType = RecordingStreamType.Unknown;
 				}
 				// IoTDB: LoggerStreamType (plc|bag|rpc) aus DB lesen
 				store.LoggerStreamType = valuedic.ContainsKey("LoggerStreamType") && valuedic["LoggerStreamType"] != null && !(valuedic["LoggerStreamType"] is DBNull) ? valuedic["LoggerStreamType"].ToString() : string.Empty;

@@ -159,7 +159,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
         /// <summary>
         /// The type of the store
         /// </summary>
-        public override eStoreType StoreType => eStoreType.ApacheIoTDB;
+        public override eStoreType StoreType => eStoreType.Apache_IoTDB;
 
         public override string Storagename { get; }
 
@@ -258,7 +258,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                         topic,
                         deviceDesc.SystemIDAlias,
                         alias,
-                        desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Data,
+                        desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream,
                         desc.StreamType,
                         out storageEntry,
                         out storageCreated,
@@ -381,7 +381,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "Creating Storemanager");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating Storemanager");
                 // The store manager is created only once and kept across reconnects. It is keyed
                 // by the storage GUID, so each storage has its own catalogue.
                 if (dbStoreMan == null)
@@ -389,7 +389,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     dbStoreManBase = new ApacheIoTDBStoreManager(StorageGuid.ToString());
                 }
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, "Connecting to the Storemanager");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Connecting to the Storemanager");
 
                 this.dbStoreMan.Connect();
 
@@ -599,7 +599,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                         _storage.Alias,
                         _storage.StreamType,
                         _storage.StorageID,
-                        HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                        HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                         _storage.SystemIDAlias,
                         _storage.SystemSource,
                         _storage.LoggerStreamType
@@ -704,7 +704,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     _result.Alias,
                     _result.StreamType,
                     _result.StorageID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     _result.SystemIDAlias,
                     _result.SystemSource,
                     _result.LoggerStreamType);
@@ -729,7 +729,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     _storageRes.Alias,
                     _storageRes.StreamType,
                     _storageRes.StorageID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     _storageRes.SystemIDAlias,
                     _storageRes.SystemSource,
                     _storageRes.LoggerStreamType);
@@ -761,7 +761,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     _result.Alias,
                     _result.StreamType,
                     _result.StorageID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     _result.SystemIDAlias,
                     _result.SystemSource,
                     _result.LoggerStreamType);
@@ -877,7 +877,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                         storageResult.Alias,
                         storageResult.StreamType,
                         storageResult.StorageID,
-                        HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                        HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                         storageResult.SystemIDAlias,
                         storageResult.SystemSource,
                         storageResult.LoggerStreamType),
@@ -910,7 +910,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 // The timestamp uses ToFileTime, which is 100-ns ticks since 1601 in UTC, so it is
                 // in file-time units rather than Unix milliseconds.
                 List<long> timestamp = new List<long> { this.testTimeStamp.ToFileTime() };
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Writing: '{testMeasureNames[0]}'-{testdataTypes[0]}-{timestamp.Count}-{string.Join(", ", testValues.SelectMany(inner => inner))}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Writing: '{testMeasureNames[0]}'-{testdataTypes[0]}-{timestamp.Count}-{string.Join(", ", testValues.SelectMany(inner => inner))}");
 
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -926,7 +926,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -941,7 +941,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             bool receivedData = false;
             try
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Trying to read data from time range {this.testTimeStamp} to {this.testTimeStamp} on series {this.testTimeSeries}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to read data from time range {this.testTimeStamp} to {this.testTimeStamp} on series {this.testTimeSeries}");
 
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -962,14 +962,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     cancellationToken.ThrowIfCancellationRequested();
 
                     receivedData = true;
-                    _row.Data.ToList().ForEach(d => OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received: {d}"));
+                    _row.Data.ToList().ForEach(d => OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received: {d}"));
                 }
 
                 return receivedData ? 0 : 2;
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -990,7 +990,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 cancellationToken.ThrowIfCancellationRequested();
 
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Trying to delete data from {this.testTimeStamp} to {this.testTimeStamp} on series {this.testTimeSeries}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to delete data from {this.testTimeStamp} to {this.testTimeStamp} on series {this.testTimeSeries}");
 
 
                 // The delete clears every measurement under the test series, not only the value at
@@ -1010,7 +1010,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     cancellationToken.ThrowIfCancellationRequested();
 
                     dataDeleted = false;
-                    _row.Data.ToList().ForEach(d => OnStatusMessageReceived(DataStoreCheckStatus.Info, $"Received: {d}"));
+                    _row.Data.ToList().ForEach(d => OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Received: {d}"));
                 }
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -1018,7 +1018,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -1058,7 +1058,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     _storageInfo.Alias,
                     _storageInfo.StreamType,
                     _storageInfo.StorageID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Finished,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     _storageInfo.SystemIDAlias,
                     _storageInfo.SystemSource,
                     _storageInfo.LoggerStreamType);

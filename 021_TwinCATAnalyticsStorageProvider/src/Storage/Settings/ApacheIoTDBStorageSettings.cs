@@ -27,7 +27,7 @@ public class ApacheIoTDBStoreSettingsInfo : TcIoTAlySP_StorageSpecificInfo
 }
 
 [Serializable]
-[StorageType(ASP_Enum.eStoreType.ApacheIoTDB)]
+[StorageType(ASP_Enum.eStoreType.Apache_IoTDB)]
 public class ApacheIoTDBStorageSettings : SlaveSettings_WithType
 {
     private string? _password;
@@ -53,7 +53,7 @@ public class ApacheIoTDBStorageSettings : SlaveSettings_WithType
     /// Base limits: a maximum write length of 50 × 4096 = 204800 and 30 × 1000 = 30000, presumably
     /// milliseconds.
     /// </summary>
-    public ApacheIoTDBStorageSettings(string name) : base(ASP_Enum.eStoreType.ApacheIoTDB, name, "", "", new(typeof(SlaveSettings), new Type[] { typeof(ApacheIoTDBStorageSettings) }), 0 + 4096 * 50, 30 * 1000)
+    public ApacheIoTDBStorageSettings(string name) : base(ASP_Enum.eStoreType.Apache_IoTDB, name, "", "", new(typeof(SlaveSettings), new Type[] { typeof(ApacheIoTDBStorageSettings) }), 0 + 4096 * 50, 30 * 1000)
     {
     }
 

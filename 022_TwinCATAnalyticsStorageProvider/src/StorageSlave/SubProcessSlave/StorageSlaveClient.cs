@@ -149,7 +149,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
             switch (_initialProvidingState)
             {
                 case HistoricalStreamProvidingUpdateState.InProgress:
-                    SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                    SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                     break;
 
                 case HistoricalStreamProvidingUpdateState.Completed:
@@ -159,11 +159,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                         ? providingMessage
                         : "Providing initial historical streams...";
 
-                    SetStatusAndMessage( SlaveStatus.Starting, completedMessage);
+                    SetStatusAndMessage( SlaveStatus.starting, completedMessage);
                     break;
 
                 case HistoricalStreamProvidingUpdateState.Idle:
-                    SetStatusAndMessage( SlaveStatus.OK, "Running");
+                    SetStatusAndMessage( SlaveStatus.online, "Running");
                     break;
             }
         }
@@ -261,7 +261,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                 }
                 catch (Exception e)
                 {
-                    SetStatusAndMessage( SlaveStatus.Error, $"Error Starting: {e.Message}");
+                    SetStatusAndMessage( SlaveStatus.error, $"Error Starting: {e.Message}");
                     ASP_Logging.LogStorageDebug($"Error while starting StorageSlave: {e.Message}; Stack Trace: {e.StackTrace}");
                     return false;
                 }
@@ -274,16 +274,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
             {
                 case eStorageStatus.StorageOpen:
                     ASP_Logging.LogStorageError($"Error while connecting to Storage-Source. Trying to reconnect. Shutdown Storage to stop reconnecting.");
-                    SetStatusAndMessage( SlaveStatus.WaitingForStorage, $"Waiting for Startup of Storage {Storage.StorageGuid}");
+                    SetStatusAndMessage( SlaveStatus.starting_withError, $"Waiting for Startup of Storage {Storage.StorageGuid}");
                     break;
 
                 case eStorageStatus.ReconnectAfterError:
                     ASP_Logging.LogStorageError($"Error with connection to Storage-Source. Trying to reconnect. Shutdown Storage to stop reconnecting.");
-                    SetStatusAndMessage( SlaveStatus.WaitingForReconnect, $"Waiting for reconnection of Storage {Storage.StorageGuid}");
+                    SetStatusAndMessage( SlaveStatus.Slavereconnecting, $"Waiting for reconnection of Storage {Storage.StorageGuid}");
                     break;
 
                 case eStorageStatus.StorageOffline:
-                    SetStatusAndMessage( SlaveStatus.Error, $"Storage [{Storage.StorageGuid}] cannot start because it cannot connect to Source");
+                    SetStatusAndMessage( SlaveStatus.error, $"Storage [{Storage.StorageGuid}] cannot start because it cannot connect to Source");
                     break;
 
                 case eStorageStatus.StorageConnected:
@@ -318,13 +318,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                 StopCleanupProcess();
 
                 // Set state
-                if (Status != SlaveStatus.Error)
+                if (Status != SlaveStatus.error)
                 {
-                    SetStatusAndMessage( SlaveStatus.Offline, "All processes shut down");
+                    SetStatusAndMessage( SlaveStatus.offline, "All processes shut down");
                 }
                 else
                 {
-                    SetStatusAndMessage( SlaveStatus.Error, "All processes shut down");
+                    SetStatusAndMessage( SlaveStatus.error, "All processes shut down");
                 }
 
                 ASP_Logging.LogStorageInfo("All Storage Services stopped and shut down");
@@ -333,14 +333,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
         protected override void OnBeforeShutdown(ShutdownEventArgs e)
         {
-            SetStatusAndMessage( SlaveStatus.Shutdown, $"Shutdown received ({e?.Reason ?? "Shutdown"})");
+            SetStatusAndMessage( SlaveStatus.shuttingDown, $"Shutdown received ({e?.Reason ?? "Shutdown"})");
         }
 
         protected override void OnProviderError(object sender, SlaveProviderErrorEventArgs e)
         {
             if (e.FatalError)
             {
-                SetStatusAndMessage( SlaveStatus.Shutdown, $"Shutdown because fatal Error in {e.ProviderName}-Provider: {e.Message}");
+                SetStatusAndMessage( SlaveStatus.shuttingDown, $"Shutdown because fatal Error in {e.ProviderName}-Provider: {e.Message}");
                 ASP_Logging.LogStorageWarning($"Shutdown - {e.ProviderName}-Provider went into fatal error: {e.Message}");
 
                 // Only fatal provider errors stop the slave; non-fatal ones are ignored here.
@@ -393,21 +393,21 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                 case eStorageStatus.ReconnectAfterError:
                     // Logs and changes the status only once per reconnect phase, so repeated close
                     // events do not flood the log.
-                    if (Status != SlaveStatus.WaitingForReconnect)
+                    if (Status != SlaveStatus.Slavereconnecting)
                     {
                         // An empty message adds nothing, so the log line does not end with a bare
                         // colon.
                         var errorMsg = e.Message != "" ? ": " + e.Message : "";
                         ASP_Logging.LogStorageError($"Trying to reconnect to Storage Source because of connection Error{errorMsg}. Shutdown Storage to stop reconnecting.");
-                        SetStatusAndMessage( SlaveStatus.WaitingForReconnect, $"Connection to Storage interrupted, trying to reconnect");
+                        SetStatusAndMessage( SlaveStatus.Slavereconnecting, $"Connection to Storage interrupted, trying to reconnect");
                     }
                     break;
 
                 case eStorageStatus.StorageOffline:
-                    if (Status != SlaveStatus.Offline)
+                    if (Status != SlaveStatus.offline)
                     {
                         ASP_Logging.LogStorageInfo($"Storage disconnected because of error in connection to Storage Source({e.Message})");
-                        SetStatusAndMessage( SlaveStatus.Offline, $"Connection to Storage interrupted :{e.Message}");
+                        SetStatusAndMessage( SlaveStatus.offline, $"Connection to Storage interrupted :{e.Message}");
                     }
                     break;
 
@@ -434,35 +434,35 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
                 switch (Status)
                 {
-                    case SlaveStatus.Starting:
+                    case SlaveStatus.starting:
                         ASP_Logging.LogStorageInfo($"StorageSlave {Settings.StorageInfos.StorageName} connected to storage.");
-                        SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                        SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                         break;
 
-                    case SlaveStatus.WaitingForStorage:
+                    case SlaveStatus.starting_withError:
                         ASP_Logging.LogStorageInfo($"Connection of StorageSlave {Settings.StorageInfos.StorageName} could be established.");
-                        SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                        SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                         break;
 
-                    case SlaveStatus.WaitingForReconnect:
+                    case SlaveStatus.Slavereconnecting:
                         ASP_Logging.LogStorageInfo($"StorageSlave {Settings.StorageInfos.StorageName} reconnected.");
-                        SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                        SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                         break;
 
-                    case SlaveStatus.Error:
-                    case SlaveStatus.Offline:
+                    case SlaveStatus.error:
+                    case SlaveStatus.offline:
                         ASP_Logging.LogStorageDebug($"Storage Connection Established, even though slave was offline ({Storage.StorageGuid}).");
-                        SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                        SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                         break;
 
-                    case SlaveStatus.Initialized:
+                    case SlaveStatus.unknown:
                     default:
                         // Unreachable for the Initialized case; for unlisted statuses it keeps an
                         // already running slave at OK instead of dropping it back to Starting.
-                        if (Status != SlaveStatus.OK)
+                        if (Status != SlaveStatus.online)
                         {
                             ASP_Logging.LogStorageInfo($"StorageSlave {Settings.StorageInfos.StorageName} connected to storage.");
-                            SetStatusAndMessage( SlaveStatus.Starting, "Providing initial historical streams...");
+                            SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                         }
                         break;
                 }

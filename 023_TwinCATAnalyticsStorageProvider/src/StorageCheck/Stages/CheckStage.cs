@@ -66,13 +66,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages
                 case DataStoreCheckStatus.Pending:
                     SetStatusPending(e.Message);
                     break;
-                case DataStoreCheckStatus.Success:
+                case DataStoreCheckStatus.Successfull:
                     SetStatusSuccessfull(e.Message);
                     break;
                 case DataStoreCheckStatus.Failed:
                     SetStatusFailed(e.Message);
                     break;
-                case DataStoreCheckStatus.TimedOut:
+                case DataStoreCheckStatus.Timedout:
                     break;
                 case DataStoreCheckStatus.Error:
                     SetStatusError(e.Message);

@@ -123,7 +123,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 SlaveSettings_WithType settings = null;
                 FolderPath = CheckSettings.GetSettingAsString(StorageCheckSettings.SettingsParams.FolderPath);
 
-                if (CheckSettings.StoreType == eStoreType.Ams2AlyFile)
+                if (CheckSettings.StoreType == eStoreType.AnalyticsFile)
                 {
                     try
                     {
@@ -140,7 +140,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         settings = new AlyFileStorageSettings(StoreName, FolderPath);
                     }
                 }
-                else if (CheckSettings.StoreType == eStoreType.Ams2CsvFile)
+                else if (CheckSettings.StoreType == eStoreType.CSVFile)
                 {
                     try
                     {

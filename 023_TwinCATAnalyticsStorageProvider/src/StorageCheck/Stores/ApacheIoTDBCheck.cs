@@ -149,7 +149,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 {
                     return;
                 }
-                store = DataStore.CreateStorage(eStoreType.StoreIoT, settings.GetSettingsXML());
+                store = DataStore.CreateStorage(eStoreType.Apache_IoTDB, settings.GetSettingsXML());
             }
             catch (EmptySettingsParameterException e)
             {

@@ -99,7 +99,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                     // it.
                     settings = new MsSQLPlainStorageSettings(CheckSettings.ID);
                     SendStatusForConnectStage("Using existing storage settings",StorageCheckStatus.Pending);
-                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQLPlain, settings.GetSettingsXML());                     
+                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML());                     
                                         
                     if (store is not null) 
                     {
@@ -140,7 +140,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         }
 
                         LoggingManager.LogLine(new DebugLog("CheckMsSQLPlain", "ConnString in settings: " + (string.IsNullOrEmpty(settings.ConnectionString?.ToString()) ? "<empty>" : "<set>")));
-                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQLPlain, settings.GetSettingsXML()); 
+                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML()); 
                         
                         if (store is not null)
                         {

@@ -82,14 +82,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
         {
             return settings.StoreType switch
             {
-                eStoreType.ADSLOGLYZERFILE => new AlyAndCSVFileCheck(settings),
-                eStoreType.CSVFILE => new AlyAndCSVFileCheck(settings),
-                eStoreType.AZUREBLOB => new AzureBlobCheck(settings),
-                eStoreType.APACHEIOTDB => new ApacheIoTDBCheck(settings),
-                eStoreType.MSSQL => new MsSQLPlainCheck(settings),
-                eStoreType.MSSQLBIN => new MsSQLBinaryCheck(settings),
-                eStoreType.POSTGRESQL => new PostgreSQLCheck(settings),
-                eStoreType.INFLUXDB => new InfluxDBCheck(settings),
+                eStoreType.AnalyticsFile => new AlyAndCSVFileCheck(settings),
+                eStoreType.CSVFile => new AlyAndCSVFileCheck(settings),
+                eStoreType.AzureBlob => new AzureBlobCheck(settings),
+                eStoreType.Apache_IoTDB => new ApacheIoTDBCheck(settings),
+                eStoreType.MsSQL_Plain => new MsSQLPlainCheck(settings),
+                eStoreType.MsSQL => new MsSQLBinaryCheck(settings),
+                eStoreType.PostgreSQL => new PostgreSQLCheck(settings),
+                eStoreType.InfluxDB_Plain => new InfluxDBCheck(settings),
                 _ => null
             };
         }

@@ -132,7 +132,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                                                alias: InfluxStorageInfo.Alias,
                                                streamType: InfluxStorageInfo.StreamType,
                                                storageID: InfluxStorageInfo.StorageID,
-                                               status: HistoricalRecordingInfo.HistoricalRecordingStatus.Created,
+                                               status: HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                                                systemAlias: InfluxStorageInfo.SystemIDAlias,
                                                systemSource: InfluxStorageInfo.SystemSource,
                                                loggerstreamType: InfluxStorageInfo.LoggerStreamType),

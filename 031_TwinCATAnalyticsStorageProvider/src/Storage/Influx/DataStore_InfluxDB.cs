@@ -129,7 +129,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
 
         public double CommandTimeout { get; internal set; }
 
-        public override eStoreType StoreType => eStoreType.InfluxDB;
+        public override eStoreType StoreType => eStoreType.InfluxDB_Plain;
 
         public override string Storagename { get; }
 
@@ -184,7 +184,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 InfluxDBStorageInfo sinfo;
                 dbStoreMan.ReturnOrAddStorage(desc.SystemID, symInfo.GetRawBuffer(), desc.Layout, desc.DataSize,
                     topic, deviceDesc?.SystemIDAlias, alias,
-                    desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Cyclic,
+                    desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream,
                     desc.StreamType, out sinfo, out recordingCreated, desc.Source, false);
                 storageID = sinfo.StorageID;
                 MarkStorageCreatedIfNew(recordingCreated, storageID);
@@ -280,13 +280,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, "Creating Storemanager");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating Storemanager");
                 if (dbStoreMan == null)
                 {
                     dbStoreManBase = new InfluxDBStoreManager(StorageGuid.ToString());
                 }
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, "Trying to connect to the dbStoreMan for InfluxDB\"");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to connect to the dbStoreMan for InfluxDB\"");
                 dbStoreMan.Connect();
 
                 // Splits on both '?' and '&'. With empty parts removed, index 0 is the server URL,
@@ -304,7 +304,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 Org = split[1].Substring(4);
                 Bucket = split[2].Substring(7);
                 InfluxDBClientOptions.Builder opb = InfluxDBClientOptions.Builder.CreateNew();
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, $"Created new InfluxDBClientOptions for InfluxDB");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Created new InfluxDBClientOptions for InfluxDB");
                 if (split[3].StartsWith(@"token"))
                 {
                     // Drops the 6 characters of the "token" key and its separator.
@@ -318,7 +318,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 opb.TimeOut(TimeSpan.FromSeconds(CommandTimeout));
                 opb.Url(Server);
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, "Creating new Client");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating new Client");
                 Client = new InfluxDBClient(opb.Build());
 
                 // Uses a 10 s ping limit for the first check. The 30 s default only comes back
@@ -330,7 +330,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     //Looking for the right bucket
                     BucketsApi bucketsApi = Client.GetBucketsApi();
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.Running, @"Searching for bucket");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, @"Searching for bucket");
                     // The bucket lookup gives null when the bucket is missing. Create it only if
                     // CreateNewDB is set, otherwise fail.
                     if (bucketsApi.FindBucketByNameAsync(Bucket).Result == null)
@@ -338,16 +338,16 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                         OnStatusMessageReceived(DataStoreCheckStatus.Warning, @"Bucket not found!");
                         if (CreateNewDB)
                         {
-                            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Getting Organisation ID");
+                            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Getting Organisation ID");
                             // First() throws if no organisation matches. That error ends up in the
                             // outer catch.
                             var orgID = Client.GetOrganizationsApi().FindOrganizationsAsync(org: Org).GetAwaiter().GetResult().First().Id;
-                            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Trying to create new bucket");
+                            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to create new bucket");
                             // An expire rule of 0 seconds is how InfluxDB marks a bucket that
                             // keeps data forever.
                             bucketsApi.CreateBucketAsync(Bucket, new BucketRetentionRules(BucketRetentionRules.TypeEnum.Expire, 0), orgID).Wait();
 
-                            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Checking if created bucket exists");
+                            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Checking if created bucket exists");
                             // Looks the bucket up again so that a create that returned without
                             // error but left no bucket still counts as a failure.
                             if (bucketsApi.FindBucketByNameAsync(Bucket).Result == null)
@@ -362,12 +362,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                         }
                     }
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.Running, @"Bucket found, searching for organisation");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, @"Bucket found, searching for organisation");
                     if (!Client.GetOrganizationsApi().FindOrganizationsAsync(org: Org).GetAwaiter().GetResult().Any())
                     {
                         throw new Exception($"Organisation (ID=\"{Org}\") could not be found!");
                     }
-                    OnStatusMessageReceived(DataStoreCheckStatus.Running, "Organisation found!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Organisation found!");
 
                     // The background check starts only after a full successful connect.
                     // _Disconnect cancels it through this source.
@@ -376,7 +376,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     ConnectionCheckTask = Task.Run(ConnectionCheck, cancelToken);
                     LogDebug(@"Starting connectionCheck for InfluxDB.", "");
 
-                    OnStatusMessageReceived(DataStoreCheckStatus.Success, @"Connected to InfluxDB!");
+                    OnStatusMessageReceived(DataStoreCheckStatus.Successfull, @"Connected to InfluxDB!");
                     return true;
                 }
                 else
@@ -430,13 +430,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 cancelTokenSource.Cancel();
             }
 
-            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Disposing Client");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Disposing Client");
             if (Client != null)
             {
                 Client.Dispose();
                 Client = null;
             }
-            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Disposing Storemanager");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Disposing Storemanager");
             if (dbStoreMan != null)
             {
                 dbStoreMan.Disconnect();
@@ -547,7 +547,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             foreach (var item in list)
             {
                 yield return new HistoricalRecordingInfo(item.Topic, item.Layout, item.SystemID, item.Alias, item.StreamType, item.StorageID,
-                HistoricalRecordingInfo.HistoricalRecordingStatus.Normal, item.SystemIDAlias, item.SystemSource, item.LoggerStreamType);
+                HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, item.SystemIDAlias, item.SystemSource, item.LoggerStreamType);
             }
         }
 
@@ -611,7 +611,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             var storage = dbStoreMan.getStorage(recordingID);
             return new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.StorageID,
-                HistoricalRecordingInfo.HistoricalRecordingStatus.Normal, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
+                HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
         }
 
         public override long GetRecordCountByStorage(long storageID)
@@ -627,7 +627,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 var storage = dbStoreMan.getStorage(record.StorageID);
                 histRecordingInfo = new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID,
-                    storage.Alias, storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Normal,
+                    storage.Alias, storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
             }
 
@@ -650,7 +650,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             if (storage.StorageID > 0)
             {
                 return new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.StorageID,
-                    HistoricalRecordingInfo.HistoricalRecordingStatus.Normal, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
             }
             return null;
         }
@@ -747,7 +747,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     dbStoreMan.DeleteRecord(recordID);
                     rInfo = new RecordInfo(record.RecordID, record.RecordAlias, false, (uint)record.CycleTime,
                         new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias,
-                        storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Normal,
+                        storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                         storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType), null);
                 }
             }
@@ -775,22 +775,22 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 //Create Data Sample
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, "Initializing test data samples...");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Initializing test data samples...");
 
                 var writeData = new ConcurrentBag<PointData>();
 
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, "Creating Measurement: '" + this._testMeasurementName + @"'");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating Measurement: '" + this._testMeasurementName + @"'");
                 PointData point = PointData.Measurement(this._testMeasurementName);
 
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, @"Creating Tags: 'StoreCheckTest'-'StorecheckTestData'");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, @"Creating Tags: 'StoreCheckTest'-'StorecheckTestData'");
                 point = point.Tag(this._tagName, this._tagDataName);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 // This is the time range later used by CanRead and CanDelete.
                 startTime = DateTime.Now;
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, $"Setting Timestamp to: {startTime}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Setting Timestamp to: {startTime}");
                 cancellationToken.ThrowIfCancellationRequested();
                 point = point.Timestamp(startTime, InfluxDB.Client.Api.Domain.WritePrecision.Ns);
 
@@ -798,14 +798,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 // Random value from 0 to 2499, so that each run writes a different field value.
                 var name = new Random().Next(2500);
                 point = point.Field("TestInt", name);
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, $"Adding datafield: {name.GetType().ToString()}={name}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Adding datafield: {name.GetType().ToString()}={name}");
 
                 cancellationToken.ThrowIfCancellationRequested();
                 writeData.Add(point);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 CancellationTokenSource cts = new CancellationTokenSource();
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, @"Writing data...");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, @"Writing data...");
                 Task timeoutTask = Task.Delay(5000);
                 Task influxWriteTask = Client.GetWriteApiAsync().WritePointsAsync(writeData.ToList(), this.Bucket, this.Org, cts.Token);
 
@@ -826,7 +826,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -878,7 +878,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -896,10 +896,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 return;
 
             ReadDataReceived = true;
-            OnStatusMessageReceived(DataStoreCheckStatus.Running, "Parsing read values:");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Parsing read values:");
             foreach (var fluxColumn in fluxRecord.Values)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, $"{fluxColumn.Key}-{fluxColumn.Value}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"{fluxColumn.Key}-{fluxColumn.Value}");
             }
         }
 
@@ -909,7 +909,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         private void SendErrorUpdates(Exception ex)
         {
             ReadSuccessfull = false;
-            OnStatusMessageReceived(DataStoreCheckStatus.Running, "An error occurred while reading: " + ex.Message);
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "An error occurred while reading: " + ex.Message);
         }
 
         /// <summary>
@@ -945,7 +945,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Running, $"Trying to delete previous written data -> from measurement {this._testMeasurementName} from {startTime} to {endTime}");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to delete previous written data -> from measurement {this._testMeasurementName} from {startTime} to {endTime}");
                 var deleteTask = Client.GetDeleteApi().Delete(new DeletePredicateRequest(start: startTime, stop: endTime, predicate: deletePredicate), this.Bucket, this.Org);
                 await deleteTask;
                 cancellationToken.ThrowIfCancellationRequested();
@@ -960,7 +960,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Canceled, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -992,7 +992,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             }
 
             var storage = dbStoreMan.getStorage(e.Record.StorageID);
-            HistoricalRecordingInfo historicalInfo = new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Normal, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
+            HistoricalRecordingInfo historicalInfo = new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.StorageID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
             RecordInfo recordInfo = new RecordInfo(e.Record.RecordID, e.Record.RecordAlias, false, (uint)e.Record.CycleTime, historicalInfo, null);
             recordInfo.UpdateTimestamps(e.Record.StartTime, e.Record.EndTime, false);
 

@@ -259,20 +259,20 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             long recordwithalias = SelectFirst_Condition(RecordsTable, new string[] { "RecordID" }, ParseLong, "RecordID", false, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[]
             {
-            new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes.INTEGER, storageID)
+            new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes._long, storageID)
             });
             // A new record starts with StartTime and EndTime both at 0. updateTimeStamp sets the
             // real values later.
             long historicalstarttime = 0;
             return Insert(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes.INTEGER, storageID),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("LocationID", SQLiteHandling.supportedTypes.INTEGER, locationID),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes.INTEGER, historicalstarttime),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes.INTEGER, historicalstarttime),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("CycleTime", SQLiteHandling.supportedTypes.INTEGER, cycleTime),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAlias", SQLiteHandling.supportedTypes.TEXT, recordAlias),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordID", SQLiteHandling.supportedTypes.INTEGER, recordwithalias + 1),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes._long, storageID),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("LocationID", SQLiteHandling.supportedTypes._long, locationID),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes._long, historicalstarttime),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes._long, historicalstarttime),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("CycleTime", SQLiteHandling.supportedTypes._long, cycleTime),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAlias", SQLiteHandling.supportedTypes._string, recordAlias),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordID", SQLiteHandling.supportedTypes._long, recordwithalias + 1),
             });
 
         }
@@ -296,17 +296,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             return Insert(StoragesTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemID", SQLiteHandling.supportedTypes.TEXT, systemId),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemIDAlias", SQLiteHandling.supportedTypes.TEXT, systemIDAlias),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemSource", SQLiteHandling.supportedTypes.TEXT, source ?? ""),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SymbolInfo", SQLiteHandling.supportedTypes.BLOB, symInfo),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Layout", SQLiteHandling.supportedTypes.TEXT, layout),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("DataSize", SQLiteHandling.supportedTypes.UINT, dataSize),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Topic", SQLiteHandling.supportedTypes.TEXT, topic),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Alias", SQLiteHandling.supportedTypes.TEXT, alias),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAutoID", SQLiteHandling.supportedTypes.INTEGER, 0),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StreamType", SQLiteHandling.supportedTypes.NUMERIC, streamType),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("LoggerStreamType", SQLiteHandling.supportedTypes.TEXT, loggerStreamType ?? "")
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemID", SQLiteHandling.supportedTypes._string, systemId),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemIDAlias", SQLiteHandling.supportedTypes._string, systemIDAlias),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemSource", SQLiteHandling.supportedTypes._string, source ?? ""),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SymbolInfo", SQLiteHandling.supportedTypes._byteArr, symInfo),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Layout", SQLiteHandling.supportedTypes._string, layout),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("DataSize", SQLiteHandling.supportedTypes._uint, dataSize),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Topic", SQLiteHandling.supportedTypes._string, topic),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Alias", SQLiteHandling.supportedTypes._string, alias),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAutoID", SQLiteHandling.supportedTypes._long, 0),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StreamType", SQLiteHandling.supportedTypes._long, streamType),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("LoggerStreamType", SQLiteHandling.supportedTypes._string, loggerStreamType ?? "")
                 });
         }
 
@@ -317,9 +317,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             return Insert(TableLocation, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Latitude", SQLiteHandling.supportedTypes.REAL, latitude),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Longitude", SQLiteHandling.supportedTypes.REAL, longitude),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Address", SQLiteHandling.supportedTypes.TEXT, address)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Latitude", SQLiteHandling.supportedTypes._double, latitude),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Longitude", SQLiteHandling.supportedTypes._double, longitude),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Address", SQLiteHandling.supportedTypes._string, address)
                 });
         }
         public void AddLocation(string address, double latitude, double longitude, out LocationInfo location)
@@ -364,8 +364,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 // location. Errors are ignored so that a metadata refresh never stops the caller.
                 Execute(
                     "UPDATE " + RecordsTable + " SET LocationID = @locationID WHERE ID = @recordID AND (LocationID IS NULL OR LocationID <> @locationID)",
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@locationID", SQLiteHandling.supportedTypes.INTEGER, locationID),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@recordID", SQLiteHandling.supportedTypes.INTEGER, recordID)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@locationID", SQLiteHandling.supportedTypes._long, locationID),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@recordID", SQLiteHandling.supportedTypes._long, recordID)
                 );
             }
             catch
@@ -385,25 +385,25 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             if (startTime == -1)
                 Update(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes.INTEGER, endTime)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes._long, endTime)
                 },
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, recordID));
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, recordID));
             else if (endTime == -1)
             {
                 Update(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes.INTEGER, startTime)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes._long, startTime)
                 },
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, recordID));
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, recordID));
             }
             else
             {
                 Update(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes.INTEGER, startTime),
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes.INTEGER, endTime)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StartTime", SQLiteHandling.supportedTypes._long, startTime),
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("EndTime", SQLiteHandling.supportedTypes._long, endTime)
                 },
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, recordID));
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, recordID));
             }
         }
         #endregion
@@ -452,26 +452,26 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 List<ValueTuple<string, SQLiteHandling.supportedTypes, object>> conditions = new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>();
                 if (systemID.ToString() != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemID", SQLiteHandling.supportedTypes.TEXT, systemID.ToString()));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemID", SQLiteHandling.supportedTypes._string, systemID.ToString()));
                 // With useSystemIDAliasForLookup false, a storage is reused even after its alias
                 // has changed. The alias is then brought up to date further down.
                 if (useSystemIDAliasForLookup && systemIDAlias != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("systemIDAlias", SQLiteHandling.supportedTypes.TEXT, systemIDAlias));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("systemIDAlias", SQLiteHandling.supportedTypes._string, systemIDAlias));
                 if (symInfo != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SymbolInfo", SQLiteHandling.supportedTypes.BLOB, symInfo));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SymbolInfo", SQLiteHandling.supportedTypes._byteArr, symInfo));
                 if (layout.ToString() != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Layout", SQLiteHandling.supportedTypes.TEXT, layout.ToString()));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Layout", SQLiteHandling.supportedTypes._string, layout.ToString()));
                 if (dataSize > 0)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("DataSize", SQLiteHandling.supportedTypes.UINT, dataSize));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("DataSize", SQLiteHandling.supportedTypes._uint, dataSize));
                 if (topic != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Topic", SQLiteHandling.supportedTypes.TEXT, topic));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Topic", SQLiteHandling.supportedTypes._string, topic));
                 if (alias != null)
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Alias", SQLiteHandling.supportedTypes.TEXT, alias));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("Alias", SQLiteHandling.supportedTypes._string, alias));
                 // SystemSource has to stay the last condition, because the fallback below removes
                 // the last entry to drop it.
-                conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StreamType", SQLiteHandling.supportedTypes.UINT, streamType));
+                conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StreamType", SQLiteHandling.supportedTypes._uint, streamType));
                 if (!string.IsNullOrEmpty(source))
-                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemSource", SQLiteHandling.supportedTypes.TEXT, source));
+                    conditions.Add(new ValueTuple<string, SQLiteHandling.supportedTypes, object>("SystemSource", SQLiteHandling.supportedTypes._string, source));
 
                 // An ID of 0 or less means that no row matched.
                 storeID = SelectFirst_Condition(StoragesTable, new string[] { "ID" }, ParseLong, null, false, conditions.ToArray());
@@ -521,7 +521,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             try
             {
                 string sql = "UPDATE " + StoragesTable + " SET SystemIDAlias = @systemIDAlias WHERE ID = @id AND (SystemIDAlias IS NULL OR SystemIDAlias <> @systemIDAlias)";
-                Execute(sql, new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@systemIDAlias", SQLiteHandling.supportedTypes.TEXT, systemIDAlias), new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@id", SQLiteHandling.supportedTypes.INTEGER, storeID));
+                Execute(sql, new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@systemIDAlias", SQLiteHandling.supportedTypes._string, systemIDAlias), new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@id", SQLiteHandling.supportedTypes._long, storeID));
             }
             catch
             {
@@ -537,7 +537,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             try
             {
                 string sql = "UPDATE " + StoragesTable + " SET SystemSource = @source WHERE ID = @id AND (SystemSource IS NULL OR SystemSource = '')";
-                Execute(sql, new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@source", SQLiteHandling.supportedTypes.TEXT, source), new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@id", SQLiteHandling.supportedTypes.INTEGER, storeID));
+                Execute(sql, new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@source", SQLiteHandling.supportedTypes._string, source), new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@id", SQLiteHandling.supportedTypes._long, storeID));
             }
             catch
             {
@@ -557,14 +557,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 if (string.IsNullOrEmpty(address))
                 {
                     locationID = Select_Int64($"SELECT ID FROM {TableLocation} WHERE Latitude = @latitude AND Longitude = @longitude", 0, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@latitude", SQLiteHandling.supportedTypes.REAL, latitude),
-                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@longitude", SQLiteHandling.supportedTypes.REAL, longitude)
+                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@latitude", SQLiteHandling.supportedTypes._double, latitude),
+                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@longitude", SQLiteHandling.supportedTypes._double, longitude)
                     });
                 }
                 else
                 {
                     locationID = Select_Int64($"SELECT ID FROM {TableLocation} WHERE Address = @address", 0, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@address", SQLiteHandling.supportedTypes.TEXT, address)
+                        new ValueTuple<string, SQLiteHandling.supportedTypes, object>("@address", SQLiteHandling.supportedTypes._string, address)
                     });
                 }
             }
@@ -587,7 +587,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         public IEnumerable<InfluxDBRecordInfo> getRecordsByStorage(long storageID)
         {
             IEnumerable<InfluxDBRecordInfo> recordsInfo = SelectAllRows_Condition(RecordsTable, new String[] { "ID", "StorageID", "LocationID", "StartTime", "EndTime", "CycleTime", "RecordAlias", "RecordID" }, ParseRecordInfo, "ID", true, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes.INTEGER, storageID)
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes._long, storageID)
             });
 
             foreach (InfluxDBRecordInfo item in recordsInfo)
@@ -597,14 +597,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         public InfluxDBRecordInfo getRecord(long recID)
         {
             return SelectFirst_Condition(RecordsTable, new String[] { "ID", "StorageID", "LocationID", "StartTime", "EndTime", "CycleTime", "RecordAlias", "RecordID" }, ParseRecordInfo, null, false, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, recID)
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, recID)
             });
         }
 
         public InfluxDBStorageInfo getStorage(long storageID)
         {
             return SelectFirst_Condition(StoragesTable, new String[] { "ID", "SystemID", "SystemIDAlias", "SystemSource", "SymbolInfo", "Layout", "DataSize", "Topic", "Alias", "RecordAutoID", "StreamType", "LoggerStreamType" }, ParseStorageInfo, null, false, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, storageID)
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, storageID)
             });
         }
 
@@ -617,7 +617,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         public LocationInfo getLocation(long locationID)
         {
             return SelectFirst_Condition(TableLocation, new String[] { "ID", "Latitude", "Longitude", "Address" }, ParseLocationInfo, null, false, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[] {
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, locationID)
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, locationID)
             });
         }
 
@@ -637,7 +637,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             IEnumerable<InfluxDBSubRecInfo> subsInfo = SelectAllRows_Condition(RecordSeparationTable, new String[] { "ID", "RecordID", "EventText", "StartTime", "EndTime" }, ParseSubRecordInfo, "StartTime", true, new ValueTuple<string, SQLiteHandling.supportedTypes, object>[]
             {
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordID", SQLiteHandling.supportedTypes.INTEGER, recID)
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordID", SQLiteHandling.supportedTypes._long, recID)
             });
 
             foreach (InfluxDBSubRecInfo item in subsInfo)
@@ -656,9 +656,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             nextID++;
             Update(StoragesTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                     new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAutoID", SQLiteHandling.supportedTypes.NUMERIC, nextID)
+                     new ValueTuple<string, SQLiteHandling.supportedTypes, object>("RecordAutoID", SQLiteHandling.supportedTypes._long, nextID)
                 },
-                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, storageID));
+                new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, storageID));
             return nextID;
         }
 
@@ -685,11 +685,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             // pointing to a storage that no longer exists. Separation rows are not deleted here.
             Delete(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes.INTEGER, storageID)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("StorageID", SQLiteHandling.supportedTypes._long, storageID)
                 });
             Delete(StoragesTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, storageID)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, storageID)
                 });
         }
         /// <summary>
@@ -703,7 +703,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             ResetStreamPropertiesOfRecord(recordID);
             Delete(RecordsTable, new List<ValueTuple<string, SQLiteHandling.supportedTypes, object>>
                 {
-                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes.INTEGER, recordID)
+                    new ValueTuple<string, SQLiteHandling.supportedTypes, object>("ID", SQLiteHandling.supportedTypes._long, recordID)
                 });
         }
         #endregion

@@ -17,7 +17,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
     /// Defines the <see cref="InfluxDBStorageSettings" />.
     /// </summary>
     [Serializable()]
-    [StorageType(eStoreType.Influx)]
+    [StorageType(eStoreType.InfluxDB_Plain)]
     public class InfluxDBStorageSettings : SlaveSettings_WithType
     {
         /// <summary>
@@ -109,7 +109,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         /// <param name="name">Name of storage</param>
         /// <param name="maxWriteLength">Defaults to 200KiB max write size, stock influxDB has max http request size of 1MB</param>
         public InfluxDBStorageSettings(string name, long maxWriteLength = 204800)
-            : base(eStoreType.Influx, name, "", "", new XmlSerializer(typeof(SlaveSettings), new Type[] { typeof(InfluxDBStorageSettings)}), maxWriteLength, 30000)
+            : base(eStoreType.InfluxDB_Plain, name, "", "", new XmlSerializer(typeof(SlaveSettings), new Type[] { typeof(InfluxDBStorageSettings)}), maxWriteLength, 30000)
         {
         }
 

@@ -268,7 +268,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         /// </summary>
         public override CommunicationType communicationType
         {
-            get { return CommunicationType.MQTTBrokerInside; }
+            get { return CommunicationType.InternalMQTTBroker; }
         }
 
         /// <summary>

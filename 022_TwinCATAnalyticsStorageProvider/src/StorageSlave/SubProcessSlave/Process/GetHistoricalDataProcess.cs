@@ -235,7 +235,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                         streamDesc.SystemID = System.Guid.Parse(recordingInfo.SystemID);
                         streamDesc.Layout = storeLayoutGuid;
                         streamDesc.Source = "TwinCAT Analytics Storage Provider";
-                        bool evtBsd = recordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventDriven;
+                        bool evtBsd = recordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventbasedStream;
                         streamDesc.CycleTime = storeCycleTime;
                         streamDesc.DataSize = dataSize;
                         streamDesc.IsEvtBsdStream = evtBsd;

@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                 string address = "";
                 // LiteDB reads its address from the Host setting; every other store type parses it
                 // from the connection string.
-                if (StoreCheck.CheckSettings.StoreType == eStoreType.LiteDB)
+                if (StoreCheck.CheckSettings.StoreType == eStoreType.Apache_IoTDB)
                 {
                     address = StoreCheck.CheckSettings.GetSettingAsString(StorageCheckSettings.SettingsParams.Host);
                 }

@@ -32,7 +32,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             this.ConnSettings = connSettings;
         }
 
-        public override Enums.CommunicationType communicationType => Enums.CommunicationType.mqtt;
+        public override Enums.CommunicationType communicationType => Enums.CommunicationType.InternalMQTTBroker;
         public override string CommunicationSettings
         {
             get

@@ -103,16 +103,16 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // Null source and logger stream type are stored as empty strings so later lookups
             // comparing against '' match them.
             return Insert(TableStorage, new List<(string, supportedTypes, object)>{
-                ("SystemID", supportedTypes.STRING, systemID),
-                ("Layout", supportedTypes.STRING, layout),
-                ("Alias", supportedTypes.STRING, alias),
-                ("Topic", supportedTypes.STRING, topic),
-                ("DataSize", supportedTypes.INT, datasize),
-                ("SystemIDAlias", supportedTypes.STRING, systemIDAlias),
-                ("SystemSource", supportedTypes.STRING, source ?? ""),
-                ("RecordAutoID", supportedTypes.INT, (long)recAutoID),
-                ("StreamType", supportedTypes.INT, (long)streamType),
-                ("LoggerStreamType", supportedTypes.STRING, loggerStreamType ?? "")
+                ("SystemID", supportedTypes._string, systemID),
+                ("Layout", supportedTypes._string, layout),
+                ("Alias", supportedTypes._string, alias),
+                ("Topic", supportedTypes._string, topic),
+                ("DataSize", supportedTypes._long, datasize),
+                ("SystemIDAlias", supportedTypes._string, systemIDAlias),
+                ("SystemSource", supportedTypes._string, source ?? ""),
+                ("RecordAutoID", supportedTypes._long, (long)recAutoID),
+                ("StreamType", supportedTypes._long, (long)streamType),
+                ("LoggerStreamType", supportedTypes._string, loggerStreamType ?? "")
             });
         }
 
@@ -146,9 +146,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public long AddLocation(string address, double latitude = 0.0, double longitude = 0.0)
         {
             return Insert(TableLocation, new List<(string, supportedTypes, object)>{
-                ("Latitude", supportedTypes.DOUBLE, latitude),
-                ("Longitude", supportedTypes.DOUBLE, longitude),
-                ("Address", supportedTypes.STRING, address)
+                ("Latitude", supportedTypes._double, latitude),
+                ("Longitude", supportedTypes._double, longitude),
+                ("Address", supportedTypes._string, address)
             });
         }
 
@@ -183,13 +183,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // The flag is stored as 0 or 1 in an integer column.
             return Insert(TableStorageRec, new List<(string, supportedTypes, object)>
             {
-                ("Path", supportedTypes.STRING, dataPath),
-                ("Alias", supportedTypes.STRING, alias),
-                ("CycleTime", supportedTypes.INT, cycleTime),
-                ("UTC_Offset", supportedTypes.DOUBLE, utcOffset),
-                ("StorageID", supportedTypes.INT, storageID),
-                ("LocationID", supportedTypes.INT, locationID),
-                ("OldDataStructure", supportedTypes.INT, oldDataStructure ? 1 : 0)
+                ("Path", supportedTypes._string, dataPath),
+                ("Alias", supportedTypes._string, alias),
+                ("CycleTime", supportedTypes._long, cycleTime),
+                ("UTC_Offset", supportedTypes._double, utcOffset),
+                ("StorageID", supportedTypes._long, storageID),
+                ("LocationID", supportedTypes._long, locationID),
+                ("OldDataStructure", supportedTypes._long, oldDataStructure ? 1 : 0)
             });
         }
 
@@ -205,7 +205,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// <param name="recAutoID">The current numeric value of the auto increment id</param>
         /// <param name="source">The system source of the recording</param>
         /// <returns></returns>
-        public long FindStorage(string topic, Guid systemID, Guid layout, long datasize, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.UNKNOWN, string loggerStreamType = "", int recAutoID = 1, string source = "")
+        public long FindStorage(string topic, Guid systemID, Guid layout, long datasize, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.Unknown, string loggerStreamType = "", int recAutoID = 1, string source = "")
         {
             return FindStorage(topic, systemID.ToString(), layout.ToString(), datasize, alias, systemIDAlias, streamType, loggerStreamType, recAutoID, source);
         }
@@ -222,7 +222,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// <param name="recAutoID">The current numeric value of the auto increment id</param>
         /// <param name="source">The system source of the recording</param>
         /// <returns></returns>
-        public long FindStorage(string topic, string systemID, string layout, long datasize, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.UNKNOWN, string loggerStreamType = "", int recAutoID = 1, string source = "")
+        public long FindStorage(string topic, string systemID, string layout, long datasize, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.Unknown, string loggerStreamType = "", int recAutoID = 1, string source = "")
         {
             return FindStorage(topic, systemID, layout, datasize, out bool wasCreated, alias, systemIDAlias, streamType, loggerStreamType, recAutoID, source);
         }
@@ -239,18 +239,18 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// <param name="recAutoID">The current numeric value of the auto increment id</param>
         /// <param name="source">The system source of the recording</param>
         /// <returns></returns>
-        public long FindStorage(string topic, string systemID, string layout, long datasize, out bool wasCreated, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.UNKNOWN, string loggerStreamType = "", int recAutoID = 1, string source = "")
+        public long FindStorage(string topic, string systemID, string layout, long datasize, out bool wasCreated, string alias = null, string? systemIDAlias = null, HistoricalRecordingInfo.RecordingStreamType streamType = HistoricalRecordingInfo.RecordingStreamType.Unknown, string loggerStreamType = "", int recAutoID = 1, string source = "")
         {
             wasCreated = false;
             long storeID = 0;
             try
             {
                 var parameters = new List<(string name, supportedTypes type, object value)> {
-                    ("@systemID", supportedTypes.STRING, systemID),
-                    ("@layout", supportedTypes.STRING, layout),
-                    ("@topic", supportedTypes.STRING, topic),
-                    ("@datasize", supportedTypes.INT, datasize),
-                    ("@streamType", supportedTypes.INT, (long)streamType)
+                    ("@systemID", supportedTypes._string, systemID),
+                    ("@layout", supportedTypes._string, layout),
+                    ("@topic", supportedTypes._string, topic),
+                    ("@datasize", supportedTypes._long, datasize),
+                    ("@streamType", supportedTypes._long, (long)streamType)
                 };
                 var select = $"SystemID = @systemID AND Layout = @layout AND Topic = @topic AND DataSize = @datasize AND StreamType = @streamType";
                 // SystemIDAlias and Alias narrow the key only when non-empty; a null or empty
@@ -258,12 +258,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 if (!string.IsNullOrEmpty(systemIDAlias))
                 {
                     select += $" AND SystemIDAlias = @systemIDAlias";
-                    parameters.Add(("@systemIDAlias", supportedTypes.STRING, systemIDAlias));
+                    parameters.Add(("@systemIDAlias", supportedTypes._string, systemIDAlias));
                 }
                 if (!string.IsNullOrEmpty(alias))
                 {
                     select += $" AND Alias = @alias";
-                    parameters.Add(("@alias", supportedTypes.STRING, alias));
+                    parameters.Add(("@alias", supportedTypes._string, alias));
                 }
 
                 // Provision: also consider SystemSource when available (recorder-level uniqueness)
@@ -274,7 +274,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 if (!string.IsNullOrEmpty(source))
                 {
                     selectWithSource += $" AND SystemSource = @source";
-                    parametersWithSource.Add(("@source", supportedTypes.STRING, source));
+                    parametersWithSource.Add(("@source", supportedTypes._string, source));
                 }
 
                 // First lookup includes SystemSource when a source is given, so two recorders
@@ -320,8 +320,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // The empty check inside the WHERE clause keeps a source attached first from being
                 // replaced by a later caller.
                 Execute($"UPDATE tbl_Storage SET SystemSource = @source WHERE ID = @id AND (SystemSource IS NULL OR SystemSource = '')",
-                    ("@source", supportedTypes.STRING, source),
-                    ("@id", supportedTypes.INT, storeID));
+                    ("@source", supportedTypes._string, source),
+                    ("@id", supportedTypes._long, storeID));
             }
             catch
             {
@@ -335,8 +335,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // The inequality check skips the write when the alias already matches.
                 Execute($"UPDATE tbl_Storage SET SystemIDAlias = @systemIDAlias WHERE ID = @id AND (SystemIDAlias IS NULL OR SystemIDAlias <> @systemIDAlias)",
-                    ("@systemIDAlias", supportedTypes.STRING, systemIDAlias),
-                    ("@id", supportedTypes.INT, storeID));
+                    ("@systemIDAlias", supportedTypes._string, systemIDAlias),
+                    ("@id", supportedTypes._long, storeID));
             }
             catch
             {
@@ -391,8 +391,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // Only links the record to the location when the link is missing or different.
                 Execute($"UPDATE tbl_StorageRecord SET LocationID = @locationID WHERE ID = @recordID AND (LocationID IS NULL OR LocationID <> @locationID)",
-                    ("@locationID", supportedTypes.INT, locationID),
-                    ("@recordID", supportedTypes.INT, recordID));
+                    ("@locationID", supportedTypes._long, locationID),
+                    ("@recordID", supportedTypes._long, recordID));
             }
             catch
             {
@@ -414,9 +414,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // Latitude and longitude are compared with exact floating point equality, so
                 // coordinates differing in the last bit create a separate location row.
                 locationId = Select_Int64($"SELECT ID FROM tbl_Location WHERE Address = @address AND Latitude = @latitude AND Longitude = @longitude", 0,
-                    ("@address", supportedTypes.STRING, address ?? ""),
-                    ("@latitude", supportedTypes.DOUBLE, latitude),
-                    ("@longitude", supportedTypes.DOUBLE, longitude));
+                    ("@address", supportedTypes._string, address ?? ""),
+                    ("@latitude", supportedTypes._double, latitude),
+                    ("@longitude", supportedTypes._double, longitude));
             }
             catch
             {
@@ -441,7 +441,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public AzureBlobStorageInfo GetStorage(long storageID)
         {
             return SelectFirst_Condition(TableStorage, AzureBlobStorageInfo.Columns, ParseStoreInfo, null, false,
-                    ("ID", supportedTypes.INT, storageID));
+                    ("ID", supportedTypes._long, storageID));
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public new LocationInfo GetLocation(long locationID)
         {
             return SelectFirst_Condition(TableLocation, LocationInfo.Columns, ParseLocationInfo, null, false,
-                    ("ID", supportedTypes.INT, locationID));
+                    ("ID", supportedTypes._long, locationID));
         }
 
         /// <summary>
@@ -465,7 +465,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public AzureBlobRecordInfo GetRecord(long recordID, bool includeStorageInfo, bool includeLocationInfo)
         {
             var ret = SelectFirst_Condition(TableStorageRec, AzureBlobRecordInfo.Columns, ParseRecordInfo, null, false,
-                    ("ID", supportedTypes.INT, recordID));
+                    ("ID", supportedTypes._long, recordID));
             // A mismatch in ID means no row was found, so the related storage and location are not
             // loaded.
             if (ret.ID == recordID)
@@ -486,7 +486,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public AzureBlobRecordInfo GetRecord(string storePath)
         {
             var ret = SelectFirst_Condition(TableStorageRec, AzureBlobRecordInfo.Columns, ParseRecordInfo, null, false,
-                    ("Path", supportedTypes.STRING, storePath));
+                    ("Path", supportedTypes._string, storePath));
             // Storage and location are loaded unconditionally here, using the IDs from the parsed
             // record row.
             ret.Storage = GetStorage(ret.Storage.ID);
@@ -517,8 +517,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // yield e.g. 1, 2, 3. Read and write are separate statements.
             var ret = Select_Int64($"SELECT RecordAutoID FROM {TableStorage} WHERE ID = {storageID}");
             Update(TableStorage, new List<(string, supportedTypes, object)> {
-                ("RecordAutoID", supportedTypes.INT, ret + 1)
-            }, ("ID", supportedTypes.INT, storageID));
+                ("RecordAutoID", supportedTypes._long, ret + 1)
+            }, ("ID", supportedTypes._long, storageID));
             return ret;
         }
 
@@ -541,7 +541,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public IEnumerable<AzureBlobRecordInfo> GetRecords(long storageID, bool includeStorageInfo, bool includeLocationInfo)
         {
             foreach (var rec in SelectAllRows_Condition(TableStorageRec, AzureBlobRecordInfo.Columns, ParseRecordInfo,
-                    null, false, ("StorageID", supportedTypes.INT, storageID)))
+                    null, false, ("StorageID", supportedTypes._long, storageID)))
             {
                 var ret = rec;
                 if (includeStorageInfo)
@@ -561,7 +561,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public IEnumerable<long> GetRecordIDs(long storageID)
         {
             foreach (var rec in SelectAllRows_Condition(TableStorageRec, "ID", ParseInt64, "ID",
-                    true, ("StorageID", supportedTypes.INT, storageID)))
+                    true, ("StorageID", supportedTypes._long, storageID)))
             {
                 yield return rec;
             }
@@ -624,10 +624,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             ResetDevicePropertiesOfRecording(storageID);
             // Records are deleted before their owning storage row.
             Delete(TableStorageRec, new List<(string, supportedTypes, object)>{
-                ("StorageID", supportedTypes.INT, storageID)
+                ("StorageID", supportedTypes._long, storageID)
             });
             Delete(TableStorage, new List<(string, supportedTypes, object)>{
-                ("ID", supportedTypes.INT, storageID)
+                ("ID", supportedTypes._long, storageID)
             });
         }
 
@@ -643,7 +643,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             ResetLoggerPropertiesOfRecord(recordID);
             ResetStreamPropertiesOfRecord(recordID);
             Delete(TableStorageRec, new List<(string, supportedTypes, object)>{
-                ("ID", supportedTypes.INT, recordID)
+                ("ID", supportedTypes._long, recordID)
             });
         }
 
@@ -653,8 +653,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public AzureBlobRecordInfo UpdateRecordPath(long recordID, string newPath, bool includeStorageInfo, bool includeLocationInfo)
         {
             Update(TableStorageRec, new List<(string, supportedTypes, object)>{
-                ("Path", supportedTypes.STRING, newPath)
-            }, ("ID", supportedTypes.INT, recordID));
+                ("Path", supportedTypes._string, newPath)
+            }, ("ID", supportedTypes._long, recordID));
             // Reloading returns the stored values after the update.
             return GetRecord(recordID, includeStorageInfo, includeLocationInfo);
         }
@@ -767,7 +767,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 }
                 else
                 {
-                    ret.StreamType = HistoricalRecordingInfo.RecordingStreamType.UNKNOWN;
+                    ret.StreamType = HistoricalRecordingInfo.RecordingStreamType.Unknown;
                 }
                 ret.LoggerStreamType = valuedic.TryGetValue("LoggerStreamType", out var loggerStreamTypeValue) && loggerStreamTypeValue != null && loggerStreamTypeValue is not DBNull
                     ? loggerStreamTypeValue.ToString()

@@ -105,7 +105,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
             CleanupSlave_Controller controller = _cleanupControllerAccessor();
             // A missing or stopped controller counts as a possible target, so the recording is
             // kept.
-            if (controller == null || controller.SlaveState != SlaveStatus.Running)
+            if (controller == null || controller.SlaveState != SlaveStatus.online)
             {
                 reason = "cleanup controller is not online yet, so a Recording-scope cleanup cannot be ruled out.";
                 return true;

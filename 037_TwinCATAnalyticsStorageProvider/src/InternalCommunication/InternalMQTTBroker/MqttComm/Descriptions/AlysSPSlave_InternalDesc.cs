@@ -29,7 +29,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         public AlysSPSlave_InternalDesc(bool encrypted = false) : base(encrypted)
         {
             Timestamp = default(DateTime);
-            Status = SlaveStatus.Unknown;
+            Status = SlaveStatus.unknown;
             StatusMessage = string.Empty;
         }
 
@@ -39,7 +39,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             // received status rather than the Unknown default set by this(encrypted).
             Init(data);
 
-            if (Status == SlaveStatus.Running)
+            if (Status == SlaveStatus.online)
             {
                 Online = true;
             }
@@ -52,7 +52,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             Status = status;
             StatusMessage = statusMessage;
 
-            if(Status == SlaveStatus.Running) 
+            if(Status == SlaveStatus.online) 
             {
                 Online = true;
             }
@@ -66,7 +66,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         protected override void OnDispose()
         {
             Timestamp = DateTime.MinValue;
-            Status = SlaveStatus.Unknown;
+            Status = SlaveStatus.unknown;
             StatusMessage = null;
 
             Online = false;

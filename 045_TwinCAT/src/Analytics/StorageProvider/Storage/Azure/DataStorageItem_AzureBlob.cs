@@ -65,7 +65,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                                                                    AzureRecordInfo.Storage.Alias,
                                                                    AzureRecordInfo.Storage.StreamType,
                                                                    AzureRecordInfo.Storage.ID,
-                                                                   HistoricalRecordingInfo.HistoricalRecordingStatus.Unknown,
+                                                                   HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                                                                    AzureRecordInfo.Storage.SystemIDAlias,
                                                                    AzureRecordInfo.Storage.SystemSource,
                                                                    AzureRecordInfo.Storage.LoggerStreamType);

@@ -110,7 +110,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         public string ContainerName { get; }
         public int MaxDataDuration { get; }
 
-        public override eStoreType StoreType => eStoreType.e_AzureBlob;
+        public override eStoreType StoreType => eStoreType.AzureBlob;
 
         public override string Storagename { get; }
         public override Guid StorageGuid { get; }
@@ -165,7 +165,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 desc.Layout = symInfoHash;
                 // The layout stored in the index is the hash of the symbol stream header, so
                 // records whose symbol layout differs land in different storages.
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Stream, desc.StreamType, 1, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
                 MarkStorageCreatedIfNew(isNew, storageID);
 
                 long autoID = -1;
@@ -226,7 +226,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     { "utcTimeOffs", desc.UtcTimeOffs.ToString() },
                     { "systemIDAlias", ConvertToAscii(string.IsNullOrEmpty(deviceDesc?.SystemIDAlias) ? desc.SystemID.ToString() : deviceDesc.SystemIDAlias) },
                     { "recordAutoID", autoID.ToString() },
-                    { "streamType", desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event.ToString() : HistoricalRecordingInfo.RecordingStreamType.Stream.ToString() },
+                    { "streamType", desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream.ToString() : HistoricalRecordingInfo.RecordingStreamType.CyclicStream.ToString() },
                     { "loggerStreamType", desc.StreamType ?? string.Empty }
                 };
                 // locationID is only above zero when deviceDesc.Location was non-null, so the
@@ -318,11 +318,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         {
             cancellationToken.ThrowIfCancellationRequested();
             ServicePointManager.SecurityProtocol = TlsType;
-            OnStatusMessageReceived(DataStoreCheckStatus.Information, "Creating BlobContainer");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating BlobContainer");
             analyticsContainer = new BlobContainerClient(ConnectionString, ContainerName);
             analyticsContainer.CreateIfNotExists();
 
-            OnStatusMessageReceived(DataStoreCheckStatus.Information, "Trying to connect...");
+            OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to connect...");
             lock (objDBStoreManLock)
             {
                 if (dbStoreMan is null)
@@ -353,11 +353,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             analyticsContainer = null;
             if (dbStoreMan is not null)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, "Disconnecting");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Disconnecting");
                 dbStoreMan.Disconnect();
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, "Clearing Storemanager");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Clearing Storemanager");
                 dbStoreManBase = null;
-                OnStatusMessageReceived(DataStoreCheckStatus.OK, "Disconnected!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Successfull, "Disconnected!");
             }
         }
 
@@ -395,7 +395,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                                                             info.Alias,
                                                             info.StreamType,
                                                             info.ID,
-                                                            HistoricalRecordingInfo.HistoricalRecordingStatus.Available,
+                                                            HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                                                             info.SystemIDAlias,
                                                             info.SystemSource,
                                                             info.LoggerStreamType);
@@ -454,7 +454,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         public override HistoricalRecordingInfo GetRecording(long recordingID)
         {
             var rec = dbStoreMan.GetFirstRecordByStorageID(recordingID, populateStorage: true);
-            return new HistoricalRecordingInfo(rec.Storage.Topic, rec.Storage.Layout, rec.Storage.SystemID, rec.Storage.Alias, rec.Storage.StreamType, rec.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Available, rec.Storage.SystemIDAlias, rec.Storage.SystemSource, rec.Storage.LoggerStreamType);
+            return new HistoricalRecordingInfo(rec.Storage.Topic, rec.Storage.Layout, rec.Storage.SystemID, rec.Storage.Alias, rec.Storage.StreamType, rec.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, rec.Storage.SystemIDAlias, rec.Storage.SystemSource, rec.Storage.LoggerStreamType);
         }
 
         public override long GetRecordCountByStorage(long storageID)
@@ -470,7 +470,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 var recInfo = dbStoreMan.GetRecord(recordID, histRecordingInfo is null, false);
                 if (histRecordingInfo is null)
                 {
-                    histRecordingInfo = new HistoricalRecordingInfo(recInfo.Storage.Topic, recInfo.Storage.Layout, recInfo.Storage.SystemID, recInfo.Storage.Alias, recInfo.Storage.StreamType, recInfo.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Available, recInfo.Storage.SystemIDAlias, recInfo.Storage.SystemSource, recInfo.Storage.LoggerStreamType);
+                    histRecordingInfo = new HistoricalRecordingInfo(recInfo.Storage.Topic, recInfo.Storage.Layout, recInfo.Storage.SystemID, recInfo.Storage.Alias, recInfo.Storage.StreamType, recInfo.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, recInfo.Storage.SystemIDAlias, recInfo.Storage.SystemSource, recInfo.Storage.LoggerStreamType);
                 }
                 return CreateRecord(recInfo, histRecordingInfo);
             }
@@ -493,7 +493,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     {
                         return null;
                     }
-                    return new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Available, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
+                    return new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType);
                 }
                 else
                 {
@@ -631,7 +631,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             {
                 DeleteBlobs(record.DataPath);
                 dbStoreMan.DeleteRecord(recordID);
-                return new RecordInfo(record.ID, record.Alias, false, (uint)record.CycleTime, new HistoricalRecordingInfo(record.Storage.Topic, record.Storage.Layout, record.Storage.SystemID, record.Storage.Alias, record.Storage.StreamType, record.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Available, record.Storage.SystemIDAlias, record.Storage.SystemSource, record.Storage.LoggerStreamType), null);
+                return new RecordInfo(record.ID, record.Alias, false, (uint)record.CycleTime, new HistoricalRecordingInfo(record.Storage.Topic, record.Storage.Layout, record.Storage.SystemID, record.Storage.Alias, record.Storage.StreamType, record.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, record.Storage.SystemIDAlias, record.Storage.SystemSource, record.Storage.LoggerStreamType), null);
             }
             else
             {
@@ -639,7 +639,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             }
         }
 
-        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.Archive;
+        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.DataBased;
 
         public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Blob;
 
@@ -659,7 +659,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
                 var client = new BlobContainerClient(ConnectionString, this.TestContainerName);
 
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, "Creating Client if not exists");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Creating Client if not exists");
                 cancellationToken.ThrowIfCancellationRequested();
                 Task task = client.CreateIfNotExistsAsync(cancellationToken: cancellationToken);
                 await task;
@@ -668,7 +668,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 if (!task.IsCompletedSuccessfully) return 2;
 
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, "Getting the blobclient");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Getting the blobclient");
                 var blobClient = client.GetBlobClient(this.TestBlobName);
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -678,7 +678,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString())))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    OnStatusMessageReceived(DataStoreCheckStatus.Information, $"Trying to upload test data: " + sb.ToString());
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to upload test data: " + sb.ToString());
                     Task taskUpload = blobClient.UploadAsync(ms);
                     await taskUpload;
                     if (taskUpload.IsCompletedSuccessfully)
@@ -696,7 +696,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Cancel, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -727,13 +727,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     var result = await sr.ReadToEndAsync();
                     cancellationToken.ThrowIfCancellationRequested();
                     if (string.IsNullOrWhiteSpace(result)) return 2;
-                    OnStatusMessageReceived(DataStoreCheckStatus.Information, "Received data: " + result);
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + result);
                     return 0;
                 }
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Cancel, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -749,15 +749,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, $"Creating ContainerClient");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Creating ContainerClient");
                 var serviceClient = new BlobContainerClient(ConnectionString, this.TestContainerName);
 
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, $"Getting BlobClient");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Getting BlobClient");
                 var blobClient = serviceClient.GetBlobClient(this.TestBlobName);
 
                 cancellationToken.ThrowIfCancellationRequested();
-                OnStatusMessageReceived(DataStoreCheckStatus.Information, "Trying to delete blobclient");
+                OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Trying to delete blobclient");
                 var resp = await blobClient.DeleteIfExistsAsync(cancellationToken: cancellationToken);
                 // A missing test blob counts as failure, so this check passes only after a
                 // successful CanWrite.
@@ -765,7 +765,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             }
             catch (OperationCanceledException)
             {
-                OnStatusMessageReceived(DataStoreCheckStatus.Cancel, "Operation canceled!");
+                OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
                 return 3;
             }
             catch (Exception ex)
@@ -896,7 +896,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath, int autoID, bool oldStructure)
         {
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Stream, streamDesc.StreamType, autoID, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, autoID, streamDesc.Source);
 
             long locationID = 0;
             if (deviceDesc?.Location != null)

@@ -320,7 +320,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             // MinValue and Invalid mark a status that was never filled in.
             this.Timestamp = DateTime.MinValue;
-            this.Status = SlaveStatus.Invalid;
+            this.Status = SlaveStatus.unknown;
             this.StatusMessage = string.Empty;
 
         }
@@ -336,7 +336,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             // Online has a private setter and is worked out here from the status rather than
             // trusted from the JSON: only Running counts as online. For example, status Running
             // gives Online true, and any other status leaves it false.
-            if (this.Status == SlaveStatus.Running)
+            if (this.Status == SlaveStatus.online)
             {
                 this.Online = true;
             }
@@ -356,7 +356,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             this.Timestamp = timeStamp;
             this.Status = status;
             this.StatusMessage = statusMessage;
-            if (this.Status == SlaveStatus.Running)
+            if (this.Status == SlaveStatus.online)
             {
                 this.Online = true;
             }
@@ -370,7 +370,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             // Dispose resets everything to the values of an empty payload, with Online false.
             this.Timestamp = DateTime.MinValue;
-            this.Status = SlaveStatus.Invalid;
+            this.Status = SlaveStatus.unknown;
             this.StatusMessage = null;
             this.Online = false;
         }
