@@ -1,6 +1,7 @@
 namespace TwinCAT;
 
 using System;
+using TwinCAT.Ads;
 using System.ComponentModel;
 
 /// <summary>

@@ -1,6 +1,7 @@
 namespace TwinCAT;
 
 using System;
+using TwinCAT.Ads;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

@@ -87,12 +87,13 @@ public static class AdsClientExtensions
             readBufferSize = getNextBufferSize(readBufferSize);
         };
 
-        // throwOnError is false, so errors end up in result.ErrorCode and are mapped below.
+        // retryOnAllErrors is false, so only size errors are retried; other errors end up in
+        // result.ErrorCode and are mapped below.
         var result = await CommunicationRetry.RetryOnInvalidBlockSizeAsync(
-            configureOperation: readOperation,
-            maxRepeats: maxRepeats,
-            invalidBuffserSizeOperation: sizeErrorOperation,
-            throwOnError: false,
+            readFunction: readOperation,
+            maxTries: maxRepeats,
+            invalidSizeHandler: sizeErrorOperation,
+            retryOnAllErrors: false,
             cancel: cancel)
             .ConfigureAwait(false);
 
@@ -100,7 +101,7 @@ public static class AdsClientExtensions
         {
             // The array has the full size allocated for the last attempt.
             return ResultReadWriteBytes.CreateSuccess(
-                value: readBuffer,
+                data: readBuffer,
                 invokeId: result.InvokeId);
         }
         else
@@ -171,15 +172,15 @@ public static class AdsClientExtensions
         };
 
         var result = CommunicationRetry.RetryOnInvalidBlockSize(
-            configureOperation: readOperation,
-            maxRepeats: maxRepeats,
-            invalidBuffserSizeOperation: sizeErrorOperation,
-            throwOnError: false);
+            readFunction: readOperation,
+            maxTries: maxRepeats,
+            invalidSizeHandler: sizeErrorOperation,
+            retryOnAllErrors: false);
 
         if (result.Succeeded)
         {
             return ResultReadWriteBytes.CreateSuccess(
-                value: readBuffer,
+                data: readBuffer,
                 invokeId: result.InvokeId);
         }
         else

@@ -1,6 +1,7 @@
 namespace TwinCAT.ValueAccess;
 
 using System;
+using TwinCAT.Ads;
 using System.ComponentModel;
 using System.Diagnostics;
 

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using TwinCAT.Ads;
+using TwinCAT.Ads.Native;
 using TwinCAT.SystemService.Commands;
 
 namespace TwinCAT.SystemService

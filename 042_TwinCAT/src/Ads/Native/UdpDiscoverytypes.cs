@@ -1,10 +1,10 @@
-namespace TwinCAT.SystemService
+namespace TwinCAT.Ads.Native
 {
     /// <summary>
     /// These numbers identify discovery messages and must match what the remote side uses. Values
     /// between 0x01 and 0x06 are not defined here, so an incoming ID may fall outside this enum.
     /// </summary>
-    internal enum UdpDiscoveryServiceID
+    public enum UdpDiscoveryServiceID
     {
         ServerInfo = 0x01,
         AddRoute = 0x06,
@@ -17,7 +17,7 @@ namespace TwinCAT.SystemService
     /// an identifier that the other side must read the same way, so existing values must not
     /// change. New tags follow after 0x14.
     /// </summary>
-    internal enum UdpDiscoveryTagID : uint
+    public enum UdpDiscoveryTagID : uint
     {
         /// <summary>
         /// Count or result
@@ -100,5 +100,9 @@ namespace TwinCAT.SystemService
         /// target fqdn name as unicode
         /// </summary>
         FQDNName = 0x14,
+        /// <summary>
+        /// target identifier (hardware/virtualization id) as unicode
+        /// </summary>
+        TargetIdentifier = 0x15,
     }
 }

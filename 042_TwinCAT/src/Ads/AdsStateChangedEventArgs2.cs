@@ -1,0 +1,20 @@
+using System;
+
+namespace TwinCAT.Ads
+{
+    /// <summary>
+    /// The ADS state of a device has changed (with the old state and the exception that caused the change, if any).
+    /// </summary>
+    public class AdsStateChangedEventArgs2 : AdsStateChangedEventArgs
+    {
+        public AdsStateChangedEventArgs2(StateInfo newState, StateInfo oldState, Exception? exception) : base(newState)
+        {
+            OldState = oldState;
+            Exception = exception;
+        }
+
+        public StateInfo OldState { get; }
+
+        public Exception? Exception { get; }
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.Linq;
+
+namespace TwinCAT.Ads
+{
+    /// <summary>
+    /// The AMS NetId: six bytes that name an ADS device, written as "a.b.c.d.e.f".
+    /// </summary>
+    [TypeConverter(typeof(AmsNetIdConverter))]
+    public class AmsNetId : IEquatable<AmsNetId>
+    {
+        /// <summary>Count of bytes of a NetId.</summary>
+        public const int Length = 6;
+
+        private readonly byte[] _bytes = new byte[Length];
+
+        private static readonly object s_sync = new object();
+        private static AmsNetId? s_local;
+
+        public AmsNetId(byte[] bytes) : this(new ReadOnlySpan<byte>(bytes ?? throw new ArgumentNullException(nameof(bytes))))
+        {
+        }
+
+        public AmsNetId(ReadOnlySpan<byte> bytes)
+        {
+            if (bytes.Length < Length)
+            {
+                throw new ArgumentOutOfRangeException(nameof(bytes), "An AmsNetId needs 6 bytes!");
+            }
+            bytes.Slice(0, Length).CopyTo(_bytes);
+        }
+
+        public AmsNetId(string netId)
+        {
+            if (!TryParseBytes(netId, _bytes))
+            {
+                throw new FormatException($"'{netId}' is not a valid AmsNetId!");
+            }
+        }
+
+        public AmsNetId(AmsNetId netId) : this(netId?._bytes ?? throw new ArgumentNullException(nameof(netId)))
+        {
+        }
+
+        /// <summary>The NetId of the local system (set by the router connection), else <see cref="LocalHost"/>.</summary>
+        public static AmsNetId Local
+        {
+            get
+            {
+                lock (s_sync)
+                {
+                    return s_local ?? LocalHost;
+                }
+            }
+        }
+
+        /// <summary>The loopback NetId 127.0.0.1.1.1.</summary>
+        public static AmsNetId LocalHost => new AmsNetId(new byte[] { 127, 0, 0, 1, 1, 1 });
+
+        /// <summary>The empty NetId 0.0.0.0.0.0.</summary>
+        public static AmsNetId Empty => new AmsNetId(new byte[Length]);
+
+        /// <summary>Sets the NetId of the local system. An already set NetId is only replaced when <paramref name="force"/> is set.</summary>
+        public static void SetLocalNetId(AmsNetId? netId, bool force)
+        {
+            if (netId is null || netId.IsEmpty)
+            {
+                return;
+            }
+            lock (s_sync)
+            {
+                if (s_local is null || force)
+                {
+                    s_local = new AmsNetId(netId);
+                }
+            }
+        }
+
+        public static void SetLocalNetId(AmsNetId? netId) => SetLocalNetId(netId, true);
+
+        public bool IsEmpty => _bytes.All(b => b == 0);
+
+        /// <summary>127.0.0.1.1.1 addresses the local system.</summary>
+        public bool IsLoopback => _bytes[0] == 127 && _bytes[1] == 0 && _bytes[2] == 0 && _bytes[3] == 1 && _bytes[4] == 1 && _bytes[5] == 1;
+
+        /// <summary>The NetId addresses the local system (loopback or the local NetId).</summary>
+        public bool IsLocal => IsLoopback || Equals(Local);
+
+        /// <summary>Both NetIds address the same system (the loopback NetId and the local NetId are the same target).</summary>
+        public static bool IsSameTarget(AmsNetId? a, AmsNetId? b)
+        {
+            if (a is null || b is null)
+            {
+                return ReferenceEquals(a, b);
+            }
+            return a.Equals(b) || (a.IsLocal && b.IsLocal);
+        }
+
+        public byte[] ToBytes() => (byte[])_bytes.Clone();
+
+        public ReadOnlySpan<byte> AsSpan() => _bytes;
+
+        /// <summary>The NetId as hex string of its 6 bytes (e.g. "7F0000010101").</summary>
+        public string ToBinHex() => Convert.ToHexString(_bytes);
+
+        public static AmsNetId FromBinHexString(string binHex) => new AmsNetId(Convert.FromHexString(binHex.Trim()));
+
+        public static AmsNetId Parse(string netId) => new AmsNetId(netId);
+
+        public static bool TryParse(string? netId, [NotNullWhen(true)] out AmsNetId? result)
+        {
+            var bytes = new byte[Length];
+            if (TryParseBytes(netId, bytes))
+            {
+                result = new AmsNetId(bytes);
+                return true;
+            }
+            result = null;
+            return false;
+        }
+
+        private static bool TryParseBytes(string? netId, byte[] target)
+        {
+            if (string.IsNullOrWhiteSpace(netId))
+            {
+                return false;
+            }
+            var parts = netId.Trim().Split('.');
+            if (parts.Length != Length)
+            {
+                return false;
+            }
+            for (int i = 0; i < Length; i++)
+            {
+                if (!byte.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out target[i]))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public bool Equals(AmsNetId? other) => other is not null && _bytes.AsSpan().SequenceEqual(other._bytes);
+
+        public override bool Equals(object? obj) => obj is AmsNetId other && Equals(other);
+
+        public override int GetHashCode() => BitConverter.ToInt32(_bytes, 0) ^ (_bytes[4] << 8 | _bytes[5]);
+
+        public static bool operator ==(AmsNetId? a, AmsNetId? b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(AmsNetId? a, AmsNetId? b) => !(a == b);
+
+        public override string ToString() => string.Join(".", _bytes);
+    }
+
+    /// <summary>
+    /// Converts an <see cref="AmsNetId"/> from and to its string form (used by the configuration binder).
+    /// </summary>
+    public class AmsNetIdConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext? context, Type sourceType)
+            => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+        public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value)
+            => value is string s ? AmsNetId.Parse(s) : base.ConvertFrom(context, culture, value);
+
+        public override object? ConvertTo(ITypeDescriptorContext? context, CultureInfo? culture, object? value, Type destinationType)
+            => destinationType == typeof(string) && value is AmsNetId id ? id.ToString() : base.ConvertTo(context, culture, value, destinationType);
+    }
+}

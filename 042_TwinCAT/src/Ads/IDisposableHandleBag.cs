@@ -1,0 +1,18 @@
+using System;
+
+namespace TwinCAT.Ads
+{
+    /// <summary>
+    /// A set of handles that are released together when disposed.
+    /// </summary>
+    public interface IDisposableHandleBag : IDisposable
+    {
+    }
+
+    /// <summary>
+    /// A set of handles, one per source item, released together when disposed.
+    /// </summary>
+    public interface IDisposableHandleBag<T> : IDisposableHandleBag
+    {
+    }
+}

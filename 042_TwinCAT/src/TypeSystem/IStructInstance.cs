@@ -1,0 +1,9 @@
+namespace TwinCAT.TypeSystem
+{
+    /// <summary>
+    /// An instance of a struct type.
+    /// </summary>
+    public interface IStructInstance : IInterfaceInstance
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TwinCAT.TypeSystem
+{
+    /// <summary>
+    /// A value of a symbol.
+    /// </summary>
+    public interface IValue
+    {
+    }
+}
