@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Andi = TwinCAT.Ams;
+using Andi = TwinCAT.Ads;
 using System.Xml.Serialization;
 using System.Linq;
 using System.Xml.Schema;

@@ -125,9 +125,9 @@ namespace TwinCAT.Ads.Configuration
                     Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId", trustedRemoteRoute.NetId.ToString());
                     if (trustedRemoteRoute.Tls != null)
                     {
-                        // The Tls and Psk keys sit under the NetId key, and an empty value marks
+                        // The Tls and Psk keys sit beside the NetId key (as in RouteConfig), and an empty value marks
                         // which security kind is present.
-                        Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls", "");
+                        Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls", "");
                         if (trustedRemoteRoute.Tls.CA != null)
                         {
                             // CA and Crl entries get their own index counters, starting at zero
@@ -135,7 +135,7 @@ namespace TwinCAT.Ads.Configuration
                             int caCnt = 0;
                             foreach (var tca in trustedRemoteRoute.Tls.CA)
                             {
-                                Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls.CA:{caCnt}", tca);
+                                Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls:CA:{caCnt}", tca);
                                 caCnt++;
                             }
                         }
@@ -144,37 +144,37 @@ namespace TwinCAT.Ads.Configuration
                             int caCnt = 0;
                             foreach (var tca in trustedRemoteRoute.Tls.Crl)
                             {
-                                Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls.Crl:{caCnt}", tca);
+                                Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls:Crl:{caCnt}", tca);
                                 caCnt++;
                             }
                         }
                         if (trustedRemoteRoute.Tls.Cert != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls.Cert", trustedRemoteRoute.Tls.Cert);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls:Cert", trustedRemoteRoute.Tls.Cert);
                         }
                         if (trustedRemoteRoute.Tls.Key != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls.Key", trustedRemoteRoute.Tls.Key);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls:Key", trustedRemoteRoute.Tls.Key);
                         }
                         if (trustedRemoteRoute.Tls.KeyPwd != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Tls.KeyPwd", trustedRemoteRoute.Tls.KeyPwd);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Tls:KeyPwd", trustedRemoteRoute.Tls.KeyPwd);
                         }
                     }
                     else if (trustedRemoteRoute.Psk != null)
                     {
-                        Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Psk", "");
+                        Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Psk", "");
                         if (trustedRemoteRoute.Psk.Identity != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Psk:Identity", trustedRemoteRoute.Psk.Identity);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Psk:Identity", trustedRemoteRoute.Psk.Identity);
                         }
                         if (trustedRemoteRoute.Psk.Key != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Psk:Key", trustedRemoteRoute.Psk.Key);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Psk:Key", trustedRemoteRoute.Psk.Key);
                         }
                         if (trustedRemoteRoute.Psk.Password != null)
                         {
-                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:NetId:Psk:Pwd", trustedRemoteRoute.Psk.Password);
+                            Data.Add($"AmsRouter:RemoteConnections:{remoteCnt}:Psk:Password", trustedRemoteRoute.Psk.Password);
                         }
                     }
 
