@@ -107,9 +107,9 @@ namespace TwinCAT.Ads.TcpRouter
 
         public AmsTcpIpRouter(AmsNetId local, ILoggerFactory loggerFactory)
         {
-            if (AmsConfiguration.ChannelPortType == ChannelPortType.Tcp)  
+            if (AmsConfiguration.ChannelPortType == ChannelPortType.Loopback)  
             {
-                this.Init(ChannelPortType.Tcp,
+                this.Init(ChannelPortType.Loopback,
                            Environment.MachineName,
                            local,
                            AmsConfiguration.RouterPort,
@@ -121,10 +121,10 @@ namespace TwinCAT.Ads.TcpRouter
                            AmsConfiguration.UdpDiscoveryPort,
                            loggerFactory);
             }
-            else if (AmsConfiguration.ChannelPortType == ChannelPortType.Default ||
-                      AmsConfiguration.ChannelPortType == ChannelPortType.Uds)
+            else if (AmsConfiguration.ChannelPortType == ChannelPortType.None ||
+                      AmsConfiguration.ChannelPortType == ChannelPortType.UnixSocket)
             {
-                this.Init(ChannelPortType.Uds,
+                this.Init(ChannelPortType.UnixSocket,
                            Environment.MachineName,
                            local,
                            AmsConfiguration.RouterPort,
@@ -140,9 +140,9 @@ namespace TwinCAT.Ads.TcpRouter
 
         public AmsTcpIpRouter(AmsNetId local, ChannelPortType portType, ILoggerFactory loggerFactory)
         {
-            if (portType == ChannelPortType.Tcp)
+            if (portType == ChannelPortType.Loopback)
             {
-                this.Init(ChannelPortType.Tcp,
+                this.Init(ChannelPortType.Loopback,
                            Environment.MachineName,
                            local,
                            AmsConfiguration.RouterPort,
@@ -154,9 +154,9 @@ namespace TwinCAT.Ads.TcpRouter
                            AmsConfiguration.UdpDiscoveryPort,
                            loggerFactory);
             }
-            else if (portType == ChannelPortType.Uds)
+            else if (portType == ChannelPortType.UnixSocket)
             {
-                this.Init(ChannelPortType.Uds,
+                this.Init(ChannelPortType.UnixSocket,
                            Environment.MachineName,
                            local,
                            AmsConfiguration.RouterPort,
@@ -182,7 +182,7 @@ namespace TwinCAT.Ads.TcpRouter
 
         public AmsTcpIpRouter(AmsNetId local, int externalPort, IPAddress loopbackIP, int loopbackPort, IPAddress[] loopbackCommunicationIPs, int udpDiscoveryPort, ILoggerFactory loggerFactory)
         {
-            Init(ChannelPortType.Tcp, string.Empty, local, externalPort, loopbackIP, loopbackPort, loopbackCommunicationIPs, null, null, udpDiscoveryPort, loggerFactory);
+            Init(ChannelPortType.Loopback, string.Empty, local, externalPort, loopbackIP, loopbackPort, loopbackCommunicationIPs, null, null, udpDiscoveryPort, loggerFactory);
         }
 
 
@@ -204,7 +204,7 @@ namespace TwinCAT.Ads.TcpRouter
                               int loopbackPort,
                               IPNetwork? loopbackCommunicationNetwork, int udpDiscoveryPort, ILoggerFactory loggerFactory)
         {
-            Init(ChannelPortType.Tcp, Environment.MachineName, local, externalPort, loopbackIP, loopbackPort, null, loopbackCommunicationNetwork, null, udpDiscoveryPort, loggerFactory);
+            Init(ChannelPortType.Loopback, Environment.MachineName, local, externalPort, loopbackIP, loopbackPort, null, loopbackCommunicationNetwork, null, udpDiscoveryPort, loggerFactory);
         }
 
 
@@ -298,7 +298,7 @@ namespace TwinCAT.Ads.TcpRouter
             
 
             // init variables
-            if (settings.ChannelPortType == ChannelPortType.Tcp)
+            if (settings.ChannelPortType == ChannelPortType.Loopback)
             {
                 IPAddress loopbackIP = null;
                 // TryParse handles a plain IP; a host name leaves loopbackIP null until the DNS
@@ -321,7 +321,7 @@ namespace TwinCAT.Ads.TcpRouter
                 }
 
                 var resLoopbackExternalSubnetParsed = IPNetwork.TryParse(settings.LoopbackExternalSubnet, out var loopbackExternalSubnetParsed);
-                Init(ChannelPortType.Tcp, settings.Name, settings.NetId, settings.TcpPort,
+                Init(ChannelPortType.Loopback, settings.Name, settings.NetId, settings.TcpPort,
                     loopbackIP,
                     settings.LoopbackPort,
                 settings.LoopbackExternalIPs.Select(i => IPAddress.Parse(i.IP)).ToArray(),
@@ -330,11 +330,11 @@ namespace TwinCAT.Ads.TcpRouter
                 settings.UdpDiscoveryPort,
                 loggerFactory);
             }
-            else if (settings.ChannelPortType == ChannelPortType.Uds)
+            else if (settings.ChannelPortType == ChannelPortType.UnixSocket)
             {
                 // With Unix domain sockets the loopback IP, port and accepted sources are not
                 // used, so they are passed empty.
-                Init(ChannelPortType.Uds, settings.Name, settings.NetId, settings.TcpPort, null, 0, null, null, remoteRoutes, settings.UdpDiscoveryPort, loggerFactory);
+                Init(ChannelPortType.UnixSocket, settings.Name, settings.NetId, settings.TcpPort, null, 0, null, null, remoteRoutes, settings.UdpDiscoveryPort, loggerFactory);
             }
         }
 
@@ -353,8 +353,8 @@ namespace TwinCAT.Ads.TcpRouter
             int udpDiscoveryPort,
             ILoggerFactory loggerFactory)
         {
-            if (portType != ChannelPortType.Tcp &&
-               portType != ChannelPortType.Uds)
+            if (portType != ChannelPortType.Loopback &&
+               portType != ChannelPortType.UnixSocket)
             {
                 throw new ArgumentOutOfRangeException(nameof(portType));
             }
@@ -382,7 +382,7 @@ namespace TwinCAT.Ads.TcpRouter
 
             // Get addresses for external routing
 
-            if (portType == ChannelPortType.Tcp)
+            if (portType == ChannelPortType.Loopback)
             {
                 // Get the loopback port (default is used if not provided)
 
@@ -459,7 +459,7 @@ namespace TwinCAT.Ads.TcpRouter
                 this.Logger?.Log(level, "IPAddresses:       " + string.Join(",", localIPs));
                 this.Logger?.Log(level, $"External Port:     {this._tcpIpPort:x}");
                 this.Logger?.Log(level, $"UDP Discovery Port:{this.UdpDiscoveryPort:x}");
-                if (this._channelPortType == ChannelPortType.Tcp)
+                if (this._channelPortType == ChannelPortType.Loopback)
                 {
                     // This logging path also fills in the default loopback IP when none was set.
                     if (this._loopbackIP == null) { this._loopbackIP = IPAddress.Loopback; }  // in case of using default        
@@ -476,7 +476,7 @@ namespace TwinCAT.Ads.TcpRouter
                     }
                     this.Logger?.Log(level, "LoopbackExternals: " + listAcceptedLoopbackIPs);
                 }
-                else if (this._channelPortType == ChannelPortType.Uds)
+                else if (this._channelPortType == ChannelPortType.UnixSocket)
                 {
 
                     this.Logger?.Log(level, "UnixSocketPath:    " + this.UnixDomainSocketPath);
@@ -604,7 +604,7 @@ namespace TwinCAT.Ads.TcpRouter
         {
             try
             {
-                if (this.ChannelPortType != ChannelPortType.Uds && this.ChannelPortType != ChannelPortType.Tcp)
+                if (this.ChannelPortType != ChannelPortType.UnixSocket && this.ChannelPortType != ChannelPortType.Loopback)
                 {
                     throw new NotSupportedException($"The ChannelPortType '{this.ChannelPortType}' is not supported!");
                 }
@@ -892,7 +892,7 @@ namespace TwinCAT.Ads.TcpRouter
                         this.Logger?.LogDebug("Creating Loopback Socket ...");
                     }
 
-                    if (this._loopbackServerSocket == null && this.ChannelPortType == ChannelPortType.Uds)
+                    if (this._loopbackServerSocket == null && this.ChannelPortType == ChannelPortType.UnixSocket)
                     {
                         // Try to connect by using Unix Domain Sockets           
                         if (UnixDomainSocketPath != null)
@@ -915,12 +915,12 @@ namespace TwinCAT.Ads.TcpRouter
                         else
                         {
                             // change the setting so that UDS will not be used anymore
-                            AmsConfiguration.ChannelPortType = ChannelPortType.Tcp;
-                            this._channelPortType = ChannelPortType.Tcp;
+                            AmsConfiguration.ChannelPortType = ChannelPortType.Loopback;
+                            this._channelPortType = ChannelPortType.Loopback;
                         }
                     }
 
-                    if (this._loopbackServerSocket == null && this.ChannelPortType == ChannelPortType.Tcp)
+                    if (this._loopbackServerSocket == null && this.ChannelPortType == ChannelPortType.Loopback)
                     {
                         // Try to connect by using Loopback Socket over TCP        
                         this._loopbackServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1361,7 +1361,7 @@ namespace TwinCAT.Ads.TcpRouter
         {
             bool result = false;
 
-            if (this.ChannelPortType == ChannelPortType.Tcp)
+            if (this.ChannelPortType == ChannelPortType.Loopback)
             {
                 IPEndPoint local = socket.LocalEndPoint as IPEndPoint;
                 IPEndPoint remote = socket.RemoteEndPoint as IPEndPoint;
@@ -1373,7 +1373,7 @@ namespace TwinCAT.Ads.TcpRouter
                 result = local.Address.Equals(this._loopbackIP) && local.Port == this._loopbackPort;        
                 return result;
             }
-            else if (this.ChannelPortType == ChannelPortType.Uds)
+            else if (this.ChannelPortType == ChannelPortType.UnixSocket)
             {
                 UnixDomainSocketEndPoint local = socket.LocalEndPoint as UnixDomainSocketEndPoint;
 

@@ -178,13 +178,13 @@ namespace TwinCAT.Ads
             if (this._serverFactories != null)
             {
                 var classifier = StringComparer.OrdinalIgnoreCase;
-                // The first factory whose "AmsProtocol" metadata equals the requested protocol
+                // The first factory whose "AmsChannelProtocol" metadata equals the requested protocol
                 // wins; later matches are ignored, so plugin order decides between duplicates.
                 foreach (var serverFactony in this._serverFactories)
                 {
                     var metdata = serverFactony.Metadata;
                     if (metdata.TryGetValue(
-                            "AmsProtocol",
+                            "AmsChannelProtocol",
                             out var serverProtocol))
                     {
                         // The cast throws InvalidCastException if a plugin exports a metadata

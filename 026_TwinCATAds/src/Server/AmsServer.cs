@@ -139,17 +139,17 @@ namespace TwinCAT.Ads.Server
                 _logger?.LogInformation("Requested Protocol: '{Protocol}', Requested PortType: {PortType}", requestedProtocol, requestedPortType);
 
             // Other already handled by MEF interface factory calling IAmsServerFactory::Create
-            if (requestedProtocol == ChannelProtocol.NetSockets)
+            if (requestedProtocol == ChannelProtocol.Ads)
             {
                 server = createRouterSocketImplementation(requestedPortType);
             }
-            else if (requestedProtocol == ChannelProtocol.Any)
+            else if (requestedProtocol == ChannelProtocol.All)
             {
                 server = createRouterSocketImplementation(requestedPortType);
                 if (server == null)
                 {
                     // try neutral
-                    server = createDIChannel(ChannelProtocol.NativeRouter, ChannelPortType.None);
+                    server = createDIChannel(ChannelProtocol.Ads, ChannelPortType.None);
                 }
             }
             else
@@ -209,11 +209,11 @@ namespace TwinCAT.Ads.Server
         private IAmsServer createRouterSocketImplementation(ChannelPortType requestedPortType)
         {
             IAmsServer server = null;
-            if (requestedPortType == ChannelPortType.UnixDomainSocket || requestedPortType == ChannelPortType.TCP)
+            if (requestedPortType == ChannelPortType.UnixSocket || requestedPortType == ChannelPortType.Loopback)
             {
                 server = new AmsServerNet(_configuration, requestedPortType, _loggerFactory);
             }
-            else if (requestedPortType == ChannelPortType.PiInvoke)
+            else if (requestedPortType == ChannelPortType.PInvoke)
             {
                 server = new Native.AmsServerNative(_configuration, _loggerFactory);
             }
@@ -222,14 +222,14 @@ namespace TwinCAT.Ads.Server
                 var availUnix = ChannelProtocolEvaluator.CheckUnixSocketsAvailable(_logger);
                 if (availUnix)
                 {
-                    server = new AmsServerNet(_configuration, ChannelPortType.UnixDomainSocket, _loggerFactory);
+                    server = new AmsServerNet(_configuration, ChannelPortType.UnixSocket, _loggerFactory);
                 }
                 else
                 {
                     var availTCP = ChannelProtocolEvaluator.CheckLoopbackAvailable(_logger);
                     if (availTCP)
                     {
-                        server = new AmsServerNet(_configuration, ChannelPortType.TCP, _loggerFactory);
+                        server = new AmsServerNet(_configuration, ChannelPortType.Loopback, _loggerFactory);
                     }
                     else
                     {
@@ -260,7 +260,7 @@ namespace TwinCAT.Ads.Server
                 }
                 else
                 {
-                    return ChannelProtocol.Uninitialised;
+                    return ChannelProtocol.None;
                 }
             }
         }
@@ -276,7 +276,7 @@ namespace TwinCAT.Ads.Server
                 }
                 else
                 {
-                    return ChannelPortType.Uninitialised;
+                    return ChannelPortType.None;
                 }
             }
         }
@@ -339,7 +339,7 @@ namespace TwinCAT.Ads.Server
             if (_impl != null)
             {
                 _impl.Timeout = Timeout;
-                if (requestedProtocol == ChannelProtocol.Any)
+                if (requestedProtocol == ChannelProtocol.All)
                 {
                     // Once a transport has been resolved from Any, its protocol becomes the
                     // process-wide default for every AmsServer, so later instances skip the
@@ -376,7 +376,7 @@ namespace TwinCAT.Ads.Server
             _impl = createServerImplementation(requestedProtocol, requestedPortType, _timeout);
             if (_impl != null)
             {
-                if (requestedProtocol == ChannelProtocol.Any)
+                if (requestedProtocol == ChannelProtocol.All)
                 {
                     // Caches the resolved protocol as the static default, as ConnectServer does.
                     s_DefaultChannelProtocol = _impl.ChannelProtocol;

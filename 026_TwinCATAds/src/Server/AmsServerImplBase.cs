@@ -91,7 +91,7 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
     /// <summary>
     /// Sendlock
     /// </summary>
-    protected AsyncLock syncRouterNotification = new AsyncLock();
+    protected TwinCAT.Ads.AsyncLock syncRouterNotification = new TwinCAT.Ads.AsyncLock();
     /// <summary>
     /// User handle
     /// </summary>

@@ -15,7 +15,6 @@ using TwinCAT;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Internal;
 using TwinCAT.Ams;
-using TwinCAT.Ams.Internal;
 using TwinCAT.Ams.TcpSockets;
 
 namespace TwinCAT.Ads.Server
@@ -30,7 +29,7 @@ namespace TwinCAT.Ads.Server
         /// <summary>
         /// AmsServerNet
         /// </summary>
-        internal AmsServerNet(IConfiguration configuration, ChannelPortType portType, ILoggerFactory loggerFactory) : base(ChannelProtocol.Tcp, portType, configuration, loggerFactory)
+        internal AmsServerNet(IConfiguration configuration, ChannelPortType portType, ILoggerFactory loggerFactory) : base(ChannelProtocol.Ads, portType, configuration, loggerFactory)
         {
         }
 
@@ -166,7 +165,7 @@ namespace TwinCAT.Ads.Server
         private void rethrowLoopbackNotRegistered(ushort port, string portName, SocketException se)
         {
             string msg;
-            if (ChannelPortType == ChannelPortType.TcpSocket)
+            if (ChannelPortType == ChannelPortType.Loopback)
             {
                 msg = $"Cannot connect {portName} ({port}) to AMS router. Is the TwinCAT Router running (IPAddress: {AmsConfiguration.RouterLoopbackAddress}:{AmsConfiguration.RouterLoopbackPort})?";
             }
@@ -359,7 +358,7 @@ namespace TwinCAT.Ads.Server
                         channelPortType = ChannelPortType.UnixSocket;
                         break;
                     case AddressFamily.InterNetwork:
-                        channelPortType = ChannelPortType.TcpSocket;
+                        channelPortType = ChannelPortType.Loopback;
                         break;
                 }
                 _loopbackClient = new TcpClient();
@@ -380,7 +379,7 @@ namespace TwinCAT.Ads.Server
             {
                 result = "UnixSocketPath: " + AmsConfiguration.UnixDomainSocketPath;
             }
-            else if (channelPortType == ChannelPortType.TcpSocket)
+            else if (channelPortType == ChannelPortType.Loopback)
             {
                 result = $"LoopbackAddress: {AmsConfiguration.RouterLoopbackAddress} LoopbackPort: {AmsConfiguration.RouterLoopbackPort}";
             }
@@ -397,7 +396,7 @@ namespace TwinCAT.Ads.Server
                 {
                     Logger?.LogInformation("Internal connection for AmsServer shutdown for Address '{Address}' (PortType: {PortType})", getAddressInfo(this.channelPortType), this.channelPortType);
                 }
-                this.channelPortType = ChannelPortType.Unknown;
+                this.channelPortType = ChannelPortType.None;
                 
                 return true;
             }
@@ -651,7 +650,7 @@ namespace TwinCAT.Ads.Server
             return readBytesHeader;
         }
 
-        protected override (bool doesBreak, int readBytes) OnReceiveAmsCommands(IObserver<AmsCommand> ob, string debugHint)
+        protected override (bool, int) OnReceiveAmsCommands(IObserver<AmsCommand> ob, string debugHint)
         {
             bool doBreak = false;
             int readBytesTcpHeader = 0;

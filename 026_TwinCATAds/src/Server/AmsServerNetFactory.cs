@@ -14,16 +14,16 @@ namespace TwinCAT.Ads.Server
     [EditorBrowsable(EditorBrowsableState.Never)]
     [Export(typeof(IAmsServerFactory))]
     [ExportMetadata("AmsServer", "Ams")]
-    [ExportMetadata("AmsChannelProtocol", ChannelProtocol.Tcp)]
-    [ExportMetadata("AmsChannelPort", new ChannelPortType[] { ChannelPortType.SharedUserMode, ChannelPortType.AdsServer })]
+    [ExportMetadata("AmsChannelProtocol", ChannelProtocol.Ads)]
+    [ExportMetadata("AmsChannelPort", new ChannelPortType[] { ChannelPortType.UnixSocket, ChannelPortType.Loopback })]
     public class AmsServerNetFactory : IAmsServerFactory
     {
         public IAmsServer Create(Microsoft.Extensions.Configuration.IConfiguration configuration, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
         {
-            // Passes ChannelPortType.Unknown rather than either exported port kind, so every
+            // Passes ChannelPortType.None rather than either exported port kind, so every
             // server built here gets the same port type regardless of which exported kind the host
             // matched.
-            return new AmsServerNet(configuration, ChannelPortType.Unknown, loggerFactory);
+            return new AmsServerNet(configuration, ChannelPortType.None, loggerFactory);
         }
     }
 }

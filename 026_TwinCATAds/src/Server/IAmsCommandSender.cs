@@ -5,7 +5,7 @@ namespace TwinCAT.Ads.Server
     /// <summary>
     /// Consumes AmsCommand frames and reports the outcome as an AdsErrorCode.
     /// </summary>
-    public interface IAmsCommandReceiver
+    public interface IAmsCommandReceiver : TwinCAT.Router.IRouterNotificationReceiver
     {
         Task<AdsErrorCode> OnReceivedAsync(TwinCAT.Ams.AmsCommand frame, System.Threading.CancellationToken cancel);
     }

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel.Composition;
-using TwinCAT.Ads.ConfigurationProviders;
 
 namespace TwinCAT.Ads.Server
 {

@@ -41,6 +41,11 @@ namespace TwinCAT.Ads
         /// <summary>
         /// The router is removed.
         /// </summary>
-        Removed = 3
+        Removed = 3,
+
+        /// <summary>
+        /// The router has no memory left for the port (its mailbox is full).
+        /// </summary>
+        NoRouterMemory = 4
     }
 }

@@ -91,7 +91,7 @@ public class AsyncLock
     /// </summary>
     /// <param name="timeout">Time to wait for the lock</param>
     /// <returns>A disposable object which releases the monitored resource</returns>
-    public (IDisposable, bool) Lock(int timeout)
+    public (IDisposable sync, bool ack) Lock(int timeout)
     {
         var result = this.Lock(timeout, CancellationToken.None);
         return result;

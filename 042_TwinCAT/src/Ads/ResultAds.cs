@@ -71,6 +71,11 @@ namespace TwinCAT.Ads
         {
         }
 
+        /// <summary>A succeeded result with the value.</summary>
+        public ResultValue(T value) : this(AdsErrorCode.NoError, value, 0)
+        {
+        }
+
         public T Value => _value;
 
         public static new ResultValue<T> Empty => new ResultValue<T>(AdsErrorCode.NoError, default(T)!, 0);

@@ -34,7 +34,7 @@ namespace TwinCAT.Ads.Server.Native
         readonly SemaphoreSlim _receivedEvent = new SemaphoreSlim(0);
         readonly string _debugHint = string.Empty;
 
-        internal AmsServerNative(IConfiguration configuration, ILoggerFactory loggerFactory) : base(ChannelProtocol.Tcp, ChannelPortType.TwinCAT, configuration, loggerFactory)
+        internal AmsServerNative(IConfiguration configuration, ILoggerFactory loggerFactory) : base(ChannelProtocol.Ads, ChannelPortType.PInvoke, configuration, loggerFactory)
         {
             // Paired with AmsServerAPICleanup in Dispose.
             TcAmsServerPInvoke.AmsServerAPIStartup();

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Threading;
-using TwinCAT.Ads.ConfigurationProviders;
 
 namespace TwinCAT.Ads.Server.Native
 {
@@ -11,8 +10,8 @@ namespace TwinCAT.Ads.Server.Native
     [EditorBrowsable(EditorBrowsableState.Never)]
     [Export(typeof(IAmsServerFactory))]
     [ExportMetadata("AmsServer", "Ams")]
-    [ExportMetadata("AmsChannelProtocol", ChannelProtocol.Tcp)]
-    [ExportMetadata("AmsChannelPort", ChannelPortType.TwinCAT)]
+    [ExportMetadata("AmsChannelProtocol", ChannelProtocol.Ads)]
+    [ExportMetadata("AmsChannelPort", ChannelPortType.PInvoke)]
     public class AmsServerNativeFactory : IAmsServerFactory
     {
         private static int s_counter = 0;
