@@ -29,5 +29,15 @@ namespace TwinCAT.IoT.Communication
                 return value;
             }
         }
+
+        protected override unsafe byte[] ToByteArray(T value)
+        {
+            var bytes = new byte[this.Size];
+            fixed (byte* ptr = bytes)
+            {
+                *(T*)ptr = value;
+            }
+            return bytes;
+        }
     }
 }

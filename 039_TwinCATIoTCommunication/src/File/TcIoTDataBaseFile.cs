@@ -163,7 +163,7 @@ namespace TwinCAT.IoT.Communication.File
         /// </summary>
         public override IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(TcIoTFile_Data data, uint DownSamplingFactor = 1, QueryFlags flags = QueryFlags.None)
         {
-            var key = Path.GetFileNameWithoutExtension(data.FileName);
+            var key = System.IO.Path.GetFileNameWithoutExtension(data.FileName);
             var table = DataBase.ReadFile(key);
             var indicees = DownSamplingFactor <= 1 ? new IndexTable() : DataBase.ReadEntries(table.FileIndex);
             return _GetBinaryStreamSamples(data, table, indicees, table.StartTime, table.EndTime, DownSamplingFactor, flags);
@@ -207,7 +207,7 @@ namespace TwinCAT.IoT.Communication.File
         }
         public IEnumerable<TcIoTCsvStreamSample> GetCsvStreamSamples(TcIoTFile_Csv_Data data, uint DownSamplingFactor = 1)
         {
-            var key = Path.GetFileNameWithoutExtension(data.FileName);
+            var key = System.IO.Path.GetFileNameWithoutExtension(data.FileName);
             var table = DataBase.ReadFile(key);
             var indicees = DownSamplingFactor <= 1 ? new IndexTable() : DataBase.ReadEntries(table.FileIndex);
             return _GetCsvStreamSamples(data, table, indicees, table.StartTime, table.EndTime, DownSamplingFactor);
@@ -277,7 +277,7 @@ namespace TwinCAT.IoT.Communication.File
                     state.Break();
                 }
 
-                var name = Path.GetFileNameWithoutExtension(data.Path);
+                var name = System.IO.Path.GetFileNameWithoutExtension(data.Path);
 
                 data.ReadTimes(out var timeMin, out var timeMax, out var cycleTime);
 

@@ -874,8 +874,8 @@ namespace TwinCAT.IoT.Communication.File
 			lock (objGetGlobalRecGenMargin)
 			{
 				long margin = 0;
-				string filePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-					+ @"\ExampleVendor\TwinCAT IoT API\TcIoTAPI_Settings.xml";
+				string filePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+					"ExampleVendor", "TwinCAT IoT API", "TcIoTAPI_Settings.xml");
 				if (System.IO.File.Exists(filePath))
 				{
 					try

@@ -7,6 +7,12 @@ namespace TwinCAT.IoT.Communication.File
     {
         Tay,
         Csv,
-        Json
+        Json,
+        /// <summary>
+        /// Names the callers use for the same kinds: recorded analytics (.tay) files and CSV files.
+        /// </summary>
+        File = Tay,
+        History = Tay,
+        CSV = Csv
     }
 }

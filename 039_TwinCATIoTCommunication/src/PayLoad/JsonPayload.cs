@@ -382,13 +382,13 @@ namespace TwinCAT.IoT.Communication.PayLoad
                     // All symbols share group 0 and offset 0 because JSON values are found by
                     // name, not by address.
                     symFactory.AddNewSymbol(
-                        name: new_value.Name,
-                        dataType: new_value.DataType,
+                        instancePath: new_value.Name,
+                        datatype: new_value.DataType,
                         size: new_value.Size,
-                        groupId: 0,
-                        offset: 0,
-                        additionalType: "TwinCAT Json",
-                        comment: metaData?.MetaData);
+                        iGroup: 0,
+                        iOffset: 0,
+                        comment: "TwinCAT Json",
+                        attributes: metaData?.MetaData);
                 }
 
                 var symInfo = symFactory.GetRawBytes(out _);

@@ -17,7 +17,7 @@ namespace TwinCAT.IoT.Communication.Stream
 		public static ITcIotBinaryStreamWriter CreateBinaryStreamWriter(this TcIoTBinaryStreamHeader.AnalyticsCompressionMethod compressionMethod, Int32 compressionWidth, Int32 uncompressedShift)
 		{
 			// With no compression, width and shift are ignored.
-			if (compressionMethod == TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.None)
+			if (compressionMethod == TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None)
 			{
 				return new TcIoTBinaryStreamWriter();
 			}

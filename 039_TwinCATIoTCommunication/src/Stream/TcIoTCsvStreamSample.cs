@@ -66,7 +66,7 @@ namespace TwinCAT.IoT.Communication.Stream
         {
             switch (timeFormatType)
             {
-                case CsvTimestampFormat.FileTimeUTC:
+                case CsvTimestampFormat.FileTimeUtc:
                     {
                         if (long.TryParse(strTimestamp, out long tsVal))
                         {

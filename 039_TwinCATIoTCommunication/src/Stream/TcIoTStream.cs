@@ -240,6 +240,11 @@ namespace TwinCAT.IoT.Communication.Stream
             return buffer;
         }
 
+        /// <summary>
+        /// A copy of the stream with its own data.
+        /// </summary>
+        public abstract TcIoTStream Copy();
+
         public virtual void ClearSamples()
         {
             _StreamSamples.Clear();

@@ -138,7 +138,7 @@ namespace TwinCAT.IoT.Communication.Stream
                     return this.OrderBy(s => s.Size);
                 case SortMode.SortedByDataType:
                     return this.OrderBy(s => s.DataType);
-                case SortMode.NoSort:
+                case SortMode.Unsorted:
                 default:
                     return this;
             }

@@ -273,7 +273,7 @@ namespace TwinCAT.IoT.Communication.Stream
 
 						if(!String.IsNullOrEmpty(baseTypesPath))
 						{
-							if(File.Exists(baseTypesPath))
+							if(System.IO.File.Exists(baseTypesPath))
 							{
 								// Types are loaded only if the file exists. A missing path is
 								// skipped without an error.
@@ -294,7 +294,7 @@ namespace TwinCAT.IoT.Communication.Stream
 						}
 						if (!String.IsNullOrEmpty(baseTypesPath))
 						{
-							if (File.Exists(baseTypesPath))
+							if (System.IO.File.Exists(baseTypesPath))
 							{
 								typeSystem.LoadTypesFromXmlFile(baseTypesPath);
 							}

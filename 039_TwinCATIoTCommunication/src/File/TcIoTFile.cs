@@ -12,7 +12,7 @@ namespace TwinCAT.IoT.Communication.File
     /// Storage for files of the Tay data-file type, with paths built from the file name and the
     /// .tay extension.
     /// </summary>
-    public class TcIoTFileEx : TcIoTFileBase
+    public class TcIoTFile : TcIoTFileBase
     {
         /// <summary>
         /// Flags: one check can report several naming schemes at once.
@@ -28,11 +28,11 @@ namespace TwinCAT.IoT.Communication.File
 
         #region constructors
 
-        public TcIoTFileEx(string path, bool readData = true, bool createRecordInfo = true, bool onlyOnDisk = false,
-                bool withRecordFileList = false, long recordGenerationMargin_ns = -1L) : base(path, readData, createRecordInfo, onlyOnDisk, withRecordFileList, recordGenerationMargin_ns, TcIoTFile_DataFileType.Tay)
+        public TcIoTFile(string path, bool readData = true, bool createRecordInfo = true, bool onlyOnDisk = false,
+                bool withRecordFileList = false, long recordGenerationMargin_ns = -1L, TcIoTFile_DataFileType dataFileType = TcIoTFile_DataFileType.Tay) : base(path, readData, createRecordInfo, onlyOnDisk, withRecordFileList, recordGenerationMargin_ns, dataFileType)
         {
         }
-        public TcIoTFileEx(string path, TcIoTFileSettingsEx settings) : base(path, settings)
+        public TcIoTFile(string path, TcIoTFileSettings settings) : base(path, settings)
         {
         }
         #endregion constructors

@@ -1,0 +1,144 @@
+using System.Runtime.InteropServices;
+using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.File;
+using TwinCAT.IoT.Communication.Stream;
+using Xunit;
+using CompressionMethod = TwinCAT.IoT.Communication.Stream.TcIoTBinaryStreamHeader.AnalyticsCompressionMethod;
+using HeaderFlags = TwinCAT.IoT.Communication.Stream.TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags;
+
+namespace TF3520.Tests.Streams
+{
+    public class StreamTests
+    {
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        struct Machine
+        {
+            public bool Running;
+            public short Count;
+            public int Total;
+            public double Speed;
+        }
+
+        const uint CycleTime = 100_000; // 10 ms in 100 ns ticks
+        static readonly long Start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
+
+        /// <summary>The symbol stream of one "MAIN.stMachine" (15 bytes) and its layout.</summary>
+        static byte[] MachineSymbols(out Guid layout)
+        {
+            using var factory = new TcIoTSymbolFactory(null, separateTypeSystemInstance: true);
+            factory.AddNewStructSymbol<Machine>("MAIN.stMachine");
+            return factory.GetRawBytes(out layout);
+        }
+
+        /// <summary>Three samples written member by member, 10 ms apart, the count rising.</summary>
+        static List<TcIoTBinaryStreamSample> WriteSamples(TcIoTSymbol machine)
+        {
+            var samples = new List<TcIoTBinaryStreamSample>();
+            using var writer = new TcIoTBinaryStreamSampleWriter((uint)machine.Size);
+            for (int i = 0; i < 3; i++)
+            {
+                writer.Timestamp = Start + i * CycleTime;
+                writer.Write(machine.SubSymbols[0], (byte)(i % 2));
+                writer.Write(machine.SubSymbols[1], (short)(i - 1));
+                writer.Write(machine.SubSymbols[2], 70000);
+                writer.Write(machine.SubSymbols[3], 0.5 * i);
+                writer.Flush();
+                samples.Add((TcIoTBinaryStreamSample)writer.Sample.Copy());
+            }
+            return samples;
+        }
+
+        static object[] Expected(int i) => new object[] { i % 2 == 1, (short)(i - 1), 70000, 0.5 * i };
+
+        static IValueExtractor[] Extractors(TcIoTSymbol machine) =>
+            machine.SubSymbols.Select(s => ValueExtractorFactory.CreateExtractor(s.GetTypeCode(), (int)s.Offset, (int)(s.BitOffset % 8))).ToArray();
+
+        static void AssertSamples(IEnumerable<TcIoTBinaryStreamSample> samples, TcIoTSymbol machine)
+        {
+            var read = samples.ToList();
+            Assert.Equal(3, read.Count);
+            for (int i = 0; i < read.Count; i++)
+            {
+                Assert.Equal(Start + i * CycleTime, read[i].Timestamp);
+                Assert.Equal(Expected(i), read[i].ExtractValues(Extractors(machine)));
+            }
+        }
+
+        [Fact]
+        public void SymbolStreamOfAStructIsParsedBack()
+        {
+            byte[] raw = MachineSymbols(out Guid layout);
+
+            using var stream = new TcIoTSymbolStream(raw, separateTypeSystemInstance: true);
+            Assert.Equal(layout, stream.Header.Hash);
+            TcIoTSymbol machine = Assert.Single(stream.Symbols);
+            Assert.Equal(("MAIN.stMachine", 0u, 15), (machine.Name, machine.Offset, machine.Size));
+            Assert.Equal(new[]
+            {
+                ("MAIN.stMachine.Running", "BOOL", 0u, 1, TypeCode.Boolean),
+                ("MAIN.stMachine.Count", "INT", 1u, 2, TypeCode.Int16),
+                ("MAIN.stMachine.Total", "DINT", 3u, 4, TypeCode.Int32),
+                ("MAIN.stMachine.Speed", "LREAL", 7u, 8, TypeCode.Double),
+            }, machine.SubSymbols.Select(s => (s.Name, s.DataType, s.Offset, s.Size, s.GetTypeCode())));
+            Assert.Same(machine.SubSymbols[2], stream.Symbols.FindSymbol("MAIN.stMachine.Total"));
+        }
+
+        [Fact]
+        public void BinaryStreamIsReadBackValueByValue()
+        {
+            using var symbols = new TcIoTSymbolStream(MachineSymbols(out Guid layout), separateTypeSystemInstance: true);
+            TcIoTSymbol machine = symbols.Symbols[0];
+            var header = new TcIoTBinaryStreamHeader(1, 1, (uint)machine.Size, CompressionMethod.Analytics_Compression_None,
+                HeaderFlags.SampleTimeStamp, CycleTime, layout);
+
+            var data = new MemoryStream();
+            header.WriteToStream(data);
+            using (var writer = new TcIoTBinaryStreamWriter())
+            {
+                WriteSamples(machine).ForEach(writer.Write);
+                writer.Flush(data, header);
+            }
+
+            using var stream = new TcIoTBinaryStream(data.ToArray());
+            Assert.Equal((15u, CycleTime, layout, 8u), (stream.Header.DataSize, stream.Header.CycleTime, stream.Header.GUID, stream.Header.SampleHeadSize));
+            AssertSamples(stream.StreamSamples.Cast<TcIoTBinaryStreamSample>(), machine);
+        }
+
+        [Fact]
+        public void FilePairIsWrittenAndReadBack()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var symbols = new TcIoTSymbolStream(MachineSymbols(out Guid layout), separateTypeSystemInstance: true);
+                TcIoTSymbol machine = symbols.Symbols[0];
+                string folder;
+                using (var fileWriter = new TcIoTFileWriter(root, symbols))
+                {
+                    folder = fileWriter.Folder;
+                    var header = new TcIoTBinaryStreamHeader(1, 1, (uint)machine.Size, CompressionMethod.Analytics_Compression_None,
+                        HeaderFlags.HeadTimeStamp | HeaderFlags.SampleTimeStamp, CycleTime, layout, Start);
+                    using var dataWriter = fileWriter.CreateDataFileCompressWriter(header, "Run1");
+                    WriteSamples(machine).ForEach(dataWriter.Write);
+                    dataWriter.Flush();
+                }
+                Assert.Equal(layout.ToString().ToUpper(), Path.GetFileName(folder));
+                Assert.Equal(new[] { "Analytics-2024-03-01T12-00-00-000#Run1.tay", "Analytics.tas" },
+                    Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+
+                using var file = new TcIoTFile(folder, readData: true, createRecordInfo: true, recordGenerationMargin_ns: 0);
+                TcIoTSymbol readMachine = Assert.Single(file.SymbolInfo.Symbols);
+                Assert.Equal(machine.SubSymbols.Select(s => (s.Name, s.Offset, s.Size)), readMachine.SubSymbols.Select(s => (s.Name, s.Offset, s.Size)));
+                Assert.True(file.GetFirstHeader().IsCompressed());
+                AssertSamples(file.GetBinaryStreamSamples(), readMachine);
+                var record = Assert.Single(file.Records);
+                Assert.Equal(("Run1", Start, Start + 2 * CycleTime), (record.RecordName, record.StartTimestamp, record.EndTimestamp));
+            }
+            finally
+            {
+                if (Directory.Exists(root))
+                    Directory.Delete(root, true);
+            }
+        }
+    }
+}
