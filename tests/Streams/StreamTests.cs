@@ -11,7 +11,7 @@ namespace TF3520.Tests.Streams
     public class StreamTests
     {
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        struct Machine
+        internal struct Machine
         {
             public bool Running;
             public short Count;
@@ -19,11 +19,11 @@ namespace TF3520.Tests.Streams
             public double Speed;
         }
 
-        const uint CycleTime = 100_000; // 10 ms in 100 ns ticks
-        static readonly long Start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
+        internal const uint CycleTime = 100_000; // 10 ms in 100 ns ticks
+        internal static readonly long Start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
 
         /// <summary>The symbol stream of one "MAIN.stMachine" (15 bytes) and its layout.</summary>
-        static byte[] MachineSymbols(out Guid layout)
+        internal static byte[] MachineSymbols(out Guid layout)
         {
             using var factory = new TcIoTSymbolFactory(null, separateTypeSystemInstance: true);
             factory.AddNewStructSymbol<Machine>("MAIN.stMachine");
@@ -53,7 +53,20 @@ namespace TF3520.Tests.Streams
         static IValueExtractor[] Extractors(TcIoTSymbol machine) =>
             machine.SubSymbols.Select(s => ValueExtractorFactory.CreateExtractor(s.GetTypeCode(), (int)s.Offset, (int)(s.BitOffset % 8))).ToArray();
 
-        static void AssertSamples(IEnumerable<TcIoTBinaryStreamSample> samples, TcIoTSymbol machine)
+        /// <summary>An uncompressed binary stream of the three samples, each with its timestamp.</summary>
+        internal static byte[] StreamBytes(TcIoTSymbol machine, Guid layout, out TcIoTBinaryStreamHeader header)
+        {
+            header = new TcIoTBinaryStreamHeader(1, 1, (uint)machine.Size, CompressionMethod.Analytics_Compression_None,
+                HeaderFlags.SampleTimeStamp, CycleTime, layout);
+            var data = new MemoryStream();
+            header.WriteToStream(data);
+            using var writer = new TcIoTBinaryStreamWriter();
+            WriteSamples(machine).ForEach(writer.Write);
+            writer.Flush(data, header);
+            return data.ToArray();
+        }
+
+        internal static void AssertSamples(IEnumerable<TcIoTBinaryStreamSample> samples, TcIoTSymbol machine)
         {
             var read = samples.ToList();
             Assert.Equal(3, read.Count);
@@ -88,18 +101,8 @@ namespace TF3520.Tests.Streams
         {
             using var symbols = new TcIoTSymbolStream(MachineSymbols(out Guid layout), separateTypeSystemInstance: true);
             TcIoTSymbol machine = symbols.Symbols[0];
-            var header = new TcIoTBinaryStreamHeader(1, 1, (uint)machine.Size, CompressionMethod.Analytics_Compression_None,
-                HeaderFlags.SampleTimeStamp, CycleTime, layout);
 
-            var data = new MemoryStream();
-            header.WriteToStream(data);
-            using (var writer = new TcIoTBinaryStreamWriter())
-            {
-                WriteSamples(machine).ForEach(writer.Write);
-                writer.Flush(data, header);
-            }
-
-            using var stream = new TcIoTBinaryStream(data.ToArray());
+            using var stream = new TcIoTBinaryStream(StreamBytes(machine, layout, out _));
             Assert.Equal((15u, CycleTime, layout, 8u), (stream.Header.DataSize, stream.Header.CycleTime, stream.Header.GUID, stream.Header.SampleHeadSize));
             AssertSamples(stream.StreamSamples.Cast<TcIoTBinaryStreamSample>(), machine);
         }

@@ -105,12 +105,12 @@ namespace TwinCAT.IoT.Communication.Client
             }
         }
 
-        public ITcIoTStream_Symbols SymbolInfo => GetSymbolInfo(Timeout);
+        public TcIoTStream_Symbols SymbolInfo => GetSymbolInfo(Timeout);
 
         /// <summary>
         /// The symbol information; waits up to <paramref name="timeout"/> for it, null when none arrived.
         /// </summary>
-        public ITcIoTStream_Symbols GetSymbolInfo(TimeSpan timeout, CancellationToken token = default)
+        public TcIoTStream_Symbols GetSymbolInfo(TimeSpan timeout, CancellationToken token = default)
         {
             WaitFor(symbolInfoReceived, timeout, token);
             return _SymbolInfo;
@@ -133,6 +133,10 @@ namespace TwinCAT.IoT.Communication.Client
             get => (int)Type;
             set { }
         }
+
+        ITcIoTStream_Symbols ITcIoTStreamThinClient.SymbolInfo => SymbolInfo;
+
+        ITcIoTStream_Symbols ITcIoTStreamThinClient.GetSymbolInfo(TimeSpan timeout, CancellationToken token) => GetSymbolInfo(timeout, token);
 
         string ITcIoTStreamThinClient.SymbolTopic => CreateTopic(Topic, Type.ToString(), "Tx/Symbols");
 
