@@ -34,6 +34,11 @@ namespace TwinCAT.IoT.Communication.Client
         }
 
         public event IoTNotificationHandler Data_Receive;
+
+        /// <summary>
+        /// Raised by <see cref="OnBytesReceived"/> for data on any notification of the client
+        /// </summary>
+        public event EventHandler<TcIoTBytesEventArgs> Bytes_Receive;
         public event IoTTraceHandler Communication_Trace_Receive;
 
         /// <summary>
@@ -281,6 +286,7 @@ namespace TwinCAT.IoT.Communication.Client
         /// </summary>
         protected virtual void OnBytesReceived(string notification, byte[] data)
         {
+            Bytes_Receive?.Invoke(this, new TcIoTBytesEventArgs(notification, data));
         }
         #endregion
 

@@ -15,6 +15,8 @@ namespace TwinCAT.IoT.Communication.Client
     /// </summary>
     public abstract class TcIoTStreamClient : TcIoTClient, ITcIoTStreamThinClient, ITcIoTStreamThinAsyncClient
     {
+        public const string TOPIC_SEPERATOR = "/";
+
         private string _StreamTopic = string.Empty;
         private TcIoTStream_Desc _Description;
         private TcIoTDevice_Desc _DeviceDescription;

@@ -63,16 +63,16 @@ namespace TwinCAT.IoT.Communication.Stream
         public uint IOffset => Offset;
 
         /// <summary>
-        /// Bit position of the value in the sample: Offset * 8 plus the bit within that byte.
+        /// Position of the first bit of the value, counted from the first bit of the byte at <see cref="Offset"/>.
         /// </summary>
-        public long BitOffset => RawSymbol.BitOffset;
+        public long BitOffset => RawSymbol.BitOffset - Offset * 8L;
 
         public int BitSize => (int)RawSymbol.BitSize;
 
         /// <summary>
         /// Bytes between <see cref="Offset"/> and the byte that holds the first bit.
         /// </summary>
-        public uint ByteOffset => (uint)(BitOffset / 8 - Offset);
+        public uint ByteOffset => (uint)(BitOffset / 8);
 
         /// <summary>
         /// A value that does not fill whole bytes, such as a BIT.
