@@ -112,7 +112,7 @@ namespace TwinCAT.Ads.Server
             // The name marshaler takes InstancePathEncoding as it stands at this moment, so that
             // property has to be set before the server connects; a later change does not reach
             // this marshaler.
-            this.symbolNameMarshaler = new StringMarshaler(this.InstancePathEncoding, StringConvertMode.String);
+            this.symbolNameMarshaler = new StringMarshaler(this.InstancePathEncoding, StringConvertMode.ZeroTerminated);
 
             this._typeMarshaler = new TypeEntryMarshaler(this.symbolNameMarshaler);
             this._symbolMarshaler = new SymbolEntryMarshaler(this.symbolNameMarshaler);

@@ -33,14 +33,14 @@ namespace TwinCAT.Ads.Server.Internal
                     // Copied into a list inside the lock, so callers can enumerate it without
                     // holding _sync. Ordered highest priority first by
                     // NotificationSettingsPriorityComparer.
-                    var weightedSettings = this._notificationDict.Keys.OrderByDescending(n => n, new NotificationSettingsPriorityComparer());
+                    var weightedSettings = this._notificationDict.Keys.OrderByDescending(n => n, new AdsNotificationSettingsPriorityComparer());
                     var s = weightedSettings.ToList();
 
                     return s.AsReadOnly();
                 }
             }
         }
-        internal IList<(AmsAddress address, uint notificationHandle, NotificationSettings settings)> GetNotificationInfo(ISymbol symbol, bool immediateAccess)
+        internal IList<(AmsAddress address, uint handle, NotificationSettings settings)> GetNotificationInfo(ISymbol symbol, bool immediateAccess)
         {
             lock (this._sync)
             {
@@ -81,7 +81,7 @@ namespace TwinCAT.Ads.Server.Internal
             }
             return handles.AsReadOnly();
         }
-        internal IList<(uint notificationHandle, DateTimeOffset timeStamp)> GetNotificationHandles(NotificationSettings settings, AmsAddress receiver)
+        internal IList<(uint handle, DateTimeOffset lastNotification)> GetNotificationHandles(NotificationSettings settings, AmsAddress receiver)
         {
             var handleTimes = new List<(uint notificationHandle, DateTimeOffset timeStamp)>();
             List<uint>? notificationHandles = null;

@@ -18,6 +18,11 @@ namespace TwinCAT.TypeSystem
         /// <summary>
         /// Symbol instances are collected using the path hiearchy lookup
         /// </summary>
-        PathHierarchy
+        PathHierarchy,
+
+        /// <summary>
+        /// Symbol instances are kept in the order they are added (a flat list, looked up by path)
+        /// </summary>
+        Ordered
     }
 }

@@ -7,7 +7,7 @@ namespace TwinCAT.Ads.TypeSystem
     /// <summary>
     /// Compare two NotificationSettings to prioritize the notifications.
     /// </summary>
-    public class AdsNotificationSettingsPriorityComparer : IComparer<AdsNotificationSettings>
+    public class AdsNotificationSettingsPriorityComparer : IComparer<NotificationSettings>
     {
         public AdsNotificationSettingsPriorityComparer()
         {
@@ -19,7 +19,7 @@ namespace TwinCAT.Ads.TypeSystem
         /// 2. the cycle time is lower and therefore the notification more often
         /// 3. the maximum delay is shorter
         /// </summary>
-        public int Compare(AdsNotificationSettings x, AdsNotificationSettings y)
+        public int Compare(NotificationSettings x, NotificationSettings y)
         {
             // Notification mode outranks cycle time and delay, which are compared only when both
             // modes match.

@@ -110,6 +110,11 @@ namespace TwinCAT.Ads.TypeSystem
         }
 
         /// <summary>
+        /// Name of the base type
+        /// </summary>
+        public string BaseTypeName => baseTypeName;
+
+        /// <summary>
         /// Lower bound
         /// </summary>
         public int LowerBound

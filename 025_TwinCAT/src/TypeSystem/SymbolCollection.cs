@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+
+namespace TwinCAT.TypeSystem
+{
+    /// <summary>
+    /// A collection of symbols.
+    /// </summary>
+    public class SymbolCollection : InstanceCollection<ISymbol>, ISymbolCollection
+    {
+        public SymbolCollection(InstanceCollectionMode mode) : base(mode)
+        {
+        }
+
+        public SymbolCollection(IEnumerable<ISymbol> symbols, InstanceCollectionMode mode) : base(symbols, mode)
+        {
+        }
+
+        public new ReadOnlySymbolCollection AsReadOnly() => new ReadOnlySymbolCollection(this);
+    }
+
+    /// <summary>
+    /// A read only view of a <see cref="SymbolCollection"/>.
+    /// </summary>
+    public class ReadOnlySymbolCollection : ReadOnlyInstanceCollection<ISymbol>, ISymbolCollection<ISymbol>
+    {
+        public ReadOnlySymbolCollection(SymbolCollection symbols) : base(symbols)
+        {
+        }
+    }
+}
