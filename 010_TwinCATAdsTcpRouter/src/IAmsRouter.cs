@@ -17,6 +17,8 @@ namespace TwinCAT.Ads.TcpRouter
         Started,
         Stopping,
         Stopped,
+        /// <summary>Started and linked to the remote systems.</summary>
+        Linked,
     }
 
     public interface IAmsRouter

@@ -10,45 +10,45 @@ namespace TwinCAT.Ads.TcpRouter
     {
         internal static void LogInformation(this AmsTcpIpRouter router, string message, params object[] args)
         {
-            // Reads router.logger here and again below, so the logger must not be cleared
+            // Reads router.Logger here and again below, so the logger must not be cleared
             // concurrently.
-            if (router.logger != null)
+            if (router.Logger != null)
             {
                 // The message is a Microsoft.Extensions.Logging template, so args fill its
                 // placeholders in order rather than by string formatting.
-                router.logger.LogInformation(message, args);
+                router.Logger.LogInformation(message, args);
             }
         }
         
         internal static void LogError(this AmsTcpIpRouter router, string message, params object[] args)
         {
-            if (router.logger != null)
+            if (router.Logger != null)
             {
-                router.logger.LogError(message, args);
+                router.Logger.LogError(message, args);
             }
         }
         
         internal static void LogDebug(this AmsTcpIpRouter router, string message, params object[] args)
         {
-            if (router.logger != null)
+            if (router.Logger != null)
             {
-                router.logger.LogDebug(message, args);
+                router.Logger.LogDebug(message, args);
             }
         }
         
         internal static void LogTrace(this AmsTcpIpRouter router, string message, params object[] args)
         {
-            if (router.logger != null)
+            if (router.Logger != null)
             {
-                router.logger.LogTrace(message, args);
+                router.Logger.LogTrace(message, args);
             }
         }
         
         internal static void LogWarning(this AmsTcpIpRouter router, string message, params object[] args)
         {
-            if (router.logger != null)
+            if (router.Logger != null)
             {
-                router.logger.LogWarning(message, args);
+                router.Logger.LogWarning(message, args);
             }
         }
     }

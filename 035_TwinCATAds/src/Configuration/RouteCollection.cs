@@ -19,6 +19,11 @@ namespace TwinCAT.Ads.Configuration
         public RouteCollection() { }
 
         /// <summary>
+        /// A new empty collection.
+        /// </summary>
+        public static RouteCollection Empty => new RouteCollection();
+
+        /// <summary>
         /// Creates a new index based route collection
         /// </summary>
         public RouteCollection(IEnumerable<Route> routes)

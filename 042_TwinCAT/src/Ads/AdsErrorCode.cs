@@ -4,7 +4,7 @@ namespace TwinCAT.Ads
     /// ADS return codes as they travel in the AMS header and in the ADS response payloads.
     /// Several codes are known under two names (e.g. <see cref="NoError"/>, <see cref="None"/> and <see cref="Success"/>).
     /// </summary>
-    public enum AdsErrorCode : uint
+    public enum AdsErrorCode
     {
         /// <summary>No error.</summary>
         NoError = 0x0,

@@ -99,6 +99,21 @@ namespace TwinCAT.Ads
             return a.Equals(b) || (a.IsLocal && b.IsLocal);
         }
 
+        /// <summary>Both NetIds address the same system (see <see cref="IsSameTarget(AmsNetId?, AmsNetId?)"/>).</summary>
+        public bool IsSameTarget(AmsNetId? other) => IsSameTarget(this, other);
+
+        /// <summary>The NetId addresses a sub system: its last two bytes are not 1.1.</summary>
+        public bool IsSubAddress => !(_bytes[4] == 1 && _bytes[5] == 1);
+
+        /// <summary>A copy of this NetId with the last two bytes (the sub address) replaced.</summary>
+        public AmsNetId ChangeSubAddress(byte subAddress1, byte subAddress2)
+        {
+            var bytes = ToBytes();
+            bytes[4] = subAddress1;
+            bytes[5] = subAddress2;
+            return new AmsNetId(bytes);
+        }
+
         public byte[] ToBytes() => (byte[])_bytes.Clone();
 
         public ReadOnlySpan<byte> AsSpan() => _bytes;

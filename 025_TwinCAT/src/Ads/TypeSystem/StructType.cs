@@ -16,6 +16,12 @@ namespace TwinCAT.Ads.TypeSystem
         {
         }
 
+        /// <summary>A struct type that extends the struct type named <paramref name="baseTypeName"/>.</summary>
+        public StructType(string name, string? baseTypeName) : this(name)
+        {
+            BaseTypeName = baseTypeName ?? string.Empty;
+        }
+
         /// <summary>
         /// Adds the member at the next offset aligned to its natural alignment (at most 8 bytes);
         /// the struct size is padded to the largest member alignment.
@@ -60,9 +66,9 @@ namespace TwinCAT.Ads.TypeSystem
 
         public IMemberCollection Members => _members;
 
-        public string BaseTypeName => string.Empty;
+        public string BaseTypeName { get; } = string.Empty;
 
-        public IDataType BaseType => null;
+        public IDataType BaseType => resolver is not null && resolver.TryResolveType(BaseTypeName, out var baseType) ? baseType : null;
 
         public IMemberCollection AllMembers => _members;
 

@@ -246,7 +246,7 @@ public class SystemServiceServer : AdsSymbolicServer
 
             AdsSysAddRemoteRequest req = new AdsSysAddRemoteRequest();
             req.netId = route.NetId;
-            req.nTransType = RouteProtocolType.Tcp;
+            req.nTransType = RouteProtocolType.TcpIp;
             req.dwFlags = AdsSysAddRemoteFlag.Static;
             req.nTimeout = 5000;
             req.nMaxFragment = 0;
@@ -347,7 +347,7 @@ public class SystemServiceServer : AdsSymbolicServer
     internal AdsErrorCode AddRoute(AdsSysAddRemoteRequest request)
     {
         AdsErrorCode errorCode = AdsErrorCode.Success;
-        var route = new TcpRouter.Route(request.name, request.netId, request.address);
+        var route = new Configuration.Route(request.name, request.netId, request.address);
         var added = _router.TryAddRoute(route);
         if (!added)
         {

@@ -10,12 +10,9 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using TwinCAT.Ads.Abstractions;
-using TwinCAT.Ads.Abstractions.Common;
 using TwinCAT.Ads.Native;
 using TwinCAT.Ads.Server;
 using TwinCAT.Ads.TcpRouter;
-using TwinCAT.Common;
 using TwinCAT.Router.Native;
 using TwinCAT.TypeSystem;
 
@@ -173,8 +170,8 @@ internal class UdpDiscoveryServer
         userName = null;
         password = null;
 
-        if (disco.ServiceId == UdpDiscoveryServiceID.GetAllInformation ||
-            disco.ServiceId == UdpDiscoveryServiceID.GetSpecRoute)
+        if (disco.ServiceId == UdpDiscoveryServiceID.ServerInfo ||
+            disco.ServiceId == UdpDiscoveryServiceID.ReadRoutes)
         {
             return true;
         }
@@ -255,7 +252,7 @@ internal class UdpDiscoveryServer
         UdpDiscoveryInfo r;
         switch (discoRequest.ServiceId)
         {
-            case UdpDiscoveryServiceID.GetAllInformation:
+            case UdpDiscoveryServiceID.ServerInfo:
                 if (isPasswordCorrect)
                 {
                     var computerNameTag = UdpDiscoveryTagFactory.CreateComputerName(computerName);
@@ -294,7 +291,7 @@ internal class UdpDiscoveryServer
                     {
                         var addRouteRequestValue = new AdsSysAddRemoteRequest();
                         addRouteRequestValue.netId = netId;
-                        addRouteRequestValue.nTransType = RouteProtocolType.TCP;
+                        addRouteRequestValue.nTransType = RouteProtocolType.TcpIp;
                         addRouteRequestValue.dwFlags = AdsSysAddRemoteFlag.Overwrite;
                         if (tempValue.HasValue && tempValue.Value)
                         {
@@ -324,7 +321,7 @@ internal class UdpDiscoveryServer
                 }
                 break;
 
-            case UdpDiscoveryServiceID.DelRoute:
+            case UdpDiscoveryServiceID.DeleteRoute:
                 if (isPasswordCorrect)
                 {
                     var netId = discoRequest?.GetTagNetIdValue();
@@ -348,7 +345,7 @@ internal class UdpDiscoveryServer
                 }
                 break;
 
-            case UdpDiscoveryServiceID.GetSpecRoute:
+            case UdpDiscoveryServiceID.ReadRoutes:
                 if (isPasswordCorrect)
                 {
                     var routeIndex = discoRequest.GetTagRouteIndexValue();
