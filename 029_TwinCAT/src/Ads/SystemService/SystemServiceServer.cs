@@ -48,6 +48,9 @@ public class SystemServiceServer : AdsSymbolicServer
 
     public string Fingerprint => "1111111111111111111111111111111111111111111111111111111111111111";
 
+    /// <summary>The UDP port of the ADS discovery, as the router is configured.</summary>
+    internal int UdpDiscoveryPort => _router.UdpDiscoveryPort;
+
     private static long _firstDiscoHandle = 256;
 
     #region Discovery

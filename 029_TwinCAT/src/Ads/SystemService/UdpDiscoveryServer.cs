@@ -86,7 +86,7 @@ internal class UdpDiscoveryServer
     {
         _ownIPAddresses = GetIPAddresses();
 
-        _udpClient = new UdpClient(UdpPortNumber);
+        _udpClient = new UdpClient(_systemService.UdpDiscoveryPort);
         _udpClient.EnableBroadcast = true;
     }
 
