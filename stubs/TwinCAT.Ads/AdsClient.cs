@@ -26,6 +26,7 @@ namespace TwinCAT.Ads
         private readonly ILogger? _logger;
         private readonly ConcurrentDictionary<uint, TaskCompletionSource<AmsCommand>> _pending = new();
         private readonly ConcurrentDictionary<uint, object?> _notificationUserData = new();
+        private readonly ConcurrentDictionary<uint, uint> _notificationVariableHandles = new();
         private readonly SemaphoreSlim _sendLock = new(1, 1);
         private Socket? _socket;
         private NetworkStream? _stream;
@@ -429,12 +430,53 @@ namespace TwinCAT.Ads
             return new ResultHandle(error, 0, invokeId);
         }
 
+        /// <summary>Adds a device notification on the value of a symbol (through a variable handle that is released with the notification).</summary>
+        public async Task<ResultHandle> AddDeviceNotificationAsync(string symbolPath, int dataSize, NotificationSettings settings, object? userData, CancellationToken cancel)
+        {
+            var variableHandle = await CreateVariableHandleAsync(symbolPath, cancel).ConfigureAwait(false);
+            if (variableHandle.Failed)
+            {
+                return variableHandle;
+            }
+            var result = await AddDeviceNotificationAsync(IndexGroupValueByHandle, variableHandle.Handle, dataSize, settings, userData, cancel).ConfigureAwait(false);
+            if (result.Succeeded)
+            {
+                _notificationVariableHandles[result.Handle] = variableHandle.Handle;
+            }
+            else
+            {
+                await DeleteVariableHandleAsync(variableHandle.Handle, cancel).ConfigureAwait(false);
+            }
+            return result;
+        }
+
+        public AdsErrorCode TryAddDeviceNotification(uint indexGroup, uint indexOffset, int dataSize, NotificationSettings settings, object? userData, out uint handle)
+        {
+            var result = Wait(AddDeviceNotificationAsync(indexGroup, indexOffset, dataSize, settings, userData, CancellationToken.None));
+            handle = result.Handle;
+            return result.ErrorCode;
+        }
+
+        public AdsErrorCode TryAddDeviceNotification(string symbolPath, int dataSize, NotificationSettings settings, object? userData, out uint handle)
+        {
+            var result = Wait(AddDeviceNotificationAsync(symbolPath, dataSize, settings, userData, CancellationToken.None));
+            handle = result.Handle;
+            return result.ErrorCode;
+        }
+
         public async Task<ResultAds> DeleteDeviceNotificationAsync(uint notificationHandle, CancellationToken cancel)
         {
             var (error, data, invokeId) = await RequestAsync(_address, AmsCommandId.AdsDeleteDeviceNotification, new AdsDeleteDeviceNotificationRequestHeader(notificationHandle), ReadOnlyMemory<byte>.Empty, cancel).ConfigureAwait(false);
             _notificationUserData.TryRemove(notificationHandle, out _);
+            if (_notificationVariableHandles.TryRemove(notificationHandle, out var variableHandle))
+            {
+                await DeleteVariableHandleAsync(variableHandle, cancel).ConfigureAwait(false);
+            }
             return new ResultAds(error == AdsErrorCode.NoError ? Result(data) : error, invokeId);
         }
+
+        public AdsErrorCode TryDeleteDeviceNotification(uint notificationHandle)
+            => Wait(DeleteDeviceNotificationAsync(notificationHandle, CancellationToken.None)).ErrorCode;
 
         #endregion
     }
