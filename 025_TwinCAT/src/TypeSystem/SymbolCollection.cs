@@ -17,14 +17,4 @@ namespace TwinCAT.TypeSystem
 
         public new ReadOnlySymbolCollection AsReadOnly() => new ReadOnlySymbolCollection(this);
     }
-
-    /// <summary>
-    /// A read only view of a <see cref="SymbolCollection"/>.
-    /// </summary>
-    public class ReadOnlySymbolCollection : ReadOnlyInstanceCollection<ISymbol>, ISymbolCollection<ISymbol>
-    {
-        public ReadOnlySymbolCollection(SymbolCollection symbols) : base(symbols)
-        {
-        }
-    }
 }

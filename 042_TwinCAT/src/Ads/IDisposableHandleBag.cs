@@ -8,11 +8,4 @@ namespace TwinCAT.Ads
     public interface IDisposableHandleBag : IDisposable
     {
     }
-
-    /// <summary>
-    /// A set of handles, one per source item, released together when disposed.
-    /// </summary>
-    public interface IDisposableHandleBag<T> : IDisposableHandleBag
-    {
-    }
 }

@@ -4,40 +4,6 @@ using System.Diagnostics;
 namespace TwinCAT.Ads
 {
     /// <summary>
-    /// How a device notification is sent.
-    /// </summary>
-    public enum AdsTransMode
-    {
-        None = 0,
-        ClientCycle = 1,
-        ClientOnChange = 2,
-        /// <summary>The server sends the value cyclically.</summary>
-        Cyclic = 3,
-        /// <summary>The server sends the value cyclically (alias of <see cref="Cyclic"/>).</summary>
-        ServerCycle = Cyclic,
-        /// <summary>The server sends the value when it changes.</summary>
-        OnChange = 4,
-        /// <summary>The server sends the value when it changes (alias of <see cref="OnChange"/>).</summary>
-        ServerOnChange = OnChange,
-        CyclicInContext = 5,
-        OnChangeInContext = 6,
-    }
-
-    /// <summary>
-    /// The settings of a device notification.
-    /// </summary>
-    public interface INotificationSettings
-    {
-        AdsTransMode NotificationMode { get; }
-
-        /// <summary>Cycle time in ms.</summary>
-        int CycleTime { get; }
-
-        /// <summary>Maximal delay in ms.</summary>
-        int MaxDelay { get; }
-    }
-
-    /// <summary>
     /// The settings of a device notification: the transmission mode, the cycle time and the maximal delay (in ms).
     /// </summary>
     [DebuggerDisplay("Mode = {NotificationMode}, Cycle = {CycleTime}, MaxDelay = {MaxDelay}")]

@@ -13,12 +13,4 @@ namespace TwinCAT.Ams
         /// <summary>Count of bytes that <see cref="Marshal"/> writes.</summary>
         int MarshalSize { get; }
     }
-
-    /// <summary>
-    /// Dumps an ADS header as text (for tracing).
-    /// </summary>
-    public interface IAdsHeaderDump
-    {
-        string Dump();
-    }
 }

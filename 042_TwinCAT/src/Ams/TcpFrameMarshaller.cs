@@ -5,67 +5,6 @@ using System.ComponentModel;
 namespace TwinCAT.Ams
 {
     /// <summary>
-    /// Marshals the 6 byte AMS/TCP header (flags, payload length).
-    /// </summary>
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    public static class TcpHeaderMarshaller
-    {
-        public static int Marshal(TcpHeader header, Span<byte> data)
-        {
-            BinaryPrimitives.WriteUInt16LittleEndian(data.Slice(0, 2), (ushort)header.bClose);
-            BinaryPrimitives.WriteUInt32LittleEndian(data.Slice(2, 4), header.cbSize);
-            return TcpHeader.MarshalSize;
-        }
-
-        public static int Unmarshal(ReadOnlySpan<byte> data, out TcpHeader header)
-        {
-            header = new TcpHeader(data);
-            return TcpHeader.MarshalSize;
-        }
-
-        public static int Unmarshal(byte[] data, int offset, out TcpHeader header)
-            => Unmarshal(data.AsSpan(offset), out header);
-    }
-
-    /// <summary>
-    /// Marshals an AMS command (AMS header and payload), the payload of an AMS/TCP command frame.
-    /// </summary>
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    public static class AmsCommandFrameMarshaller
-    {
-        public static int MarshalSize(AmsCommand command) => AmsHeader.MarshalSize + command.Data.Length;
-
-        public static byte[] Marshal(AmsCommand command)
-        {
-            var data = new byte[MarshalSize(command)];
-            Marshal(command, data);
-            return data;
-        }
-
-        public static int Marshal(AmsCommand command, Span<byte> data)
-        {
-            int offset = AmsHeaderMarshaller.Marshal(data, command.Header);
-            command.Data.Span.CopyTo(data.Slice(offset));
-            return offset + command.Data.Length;
-        }
-
-        public static int Unmarshal(ReadOnlySpan<byte> data, out AmsCommand command)
-        {
-            int offset = AmsHeaderMarshaller.Unmarshal(data, out AmsHeader header);
-            var payload = data.Slice(offset, (int)header.CbData).ToArray();
-            command = new AmsCommand(header, payload);
-            return offset + payload.Length;
-        }
-
-        public static unsafe int Unmarshal(nint ptr, out AmsCommand command)
-        {
-            AmsHeaderMarshaller.Unmarshal(ptr, out AmsHeader header);
-            var span = new ReadOnlySpan<byte>((void*)ptr, AmsHeader.MarshalSize + (int)header.CbData);
-            return Unmarshal(span, out command);
-        }
-    }
-
-    /// <summary>
     /// Marshals AMS/TCP frames: the 6 byte header and the payload.
     /// </summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
