@@ -8,14 +8,19 @@ using Microsoft.Extensions.Configuration;
 using TwinCAT.Ads;
 using TwinCAT.Ads.SystemService;
 using TwinCAT.Ads.TcpRouter;
+using Xunit;
 
 namespace TF3520.Tests.Ads
 {
     /// <summary>
     /// Runs the router (010) with the system service (029) on loopback, on free ports, as the router host does.
+    /// It points the process wide AMS settings (AmsConfiguration) at this router, so every test that talks ADS
+    /// belongs to its collection.
     /// </summary>
     public sealed class AdsRouterFixture : IDisposable
     {
+        public const string Collection = "AMS router";
+
         public AdsRouterFixture()
         {
             var configuration = new ConfigurationBuilder()
@@ -65,5 +70,10 @@ namespace TF3520.Tests.Ads
             Router.Stop();
             RouterTask.Wait(TimeSpan.FromSeconds(10));
         }
+    }
+
+    [CollectionDefinition(AdsRouterFixture.Collection)]
+    public class AdsRouterCollection : ICollectionFixture<AdsRouterFixture>
+    {
     }
 }

@@ -12,7 +12,8 @@ using Xunit;
 
 namespace TF3520.Tests.Ads
 {
-    public class AdsRouterTests : IClassFixture<AdsRouterFixture>
+    [Collection(AdsRouterFixture.Collection)]
+    public class AdsRouterTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private readonly AdsRouterFixture _fixture;
