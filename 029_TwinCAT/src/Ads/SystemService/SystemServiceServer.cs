@@ -48,6 +48,9 @@ public class SystemServiceServer : AdsSymbolicServer
 
     public string Fingerprint => "1111111111111111111111111111111111111111111111111111111111111111";
 
+    /// <summary>The UDP port of the ADS discovery, as the router is configured.</summary>
+    internal int UdpDiscoveryPort => _router.UdpDiscoveryPort;
+
     private static long _firstDiscoHandle = 256;
 
     #region Discovery
@@ -246,7 +249,7 @@ public class SystemServiceServer : AdsSymbolicServer
 
             AdsSysAddRemoteRequest req = new AdsSysAddRemoteRequest();
             req.netId = route.NetId;
-            req.nTransType = RouteProtocolType.Tcp;
+            req.nTransType = RouteProtocolType.TcpIp;
             req.dwFlags = AdsSysAddRemoteFlag.Static;
             req.nTimeout = 5000;
             req.nMaxFragment = 0;
@@ -347,7 +350,7 @@ public class SystemServiceServer : AdsSymbolicServer
     internal AdsErrorCode AddRoute(AdsSysAddRemoteRequest request)
     {
         AdsErrorCode errorCode = AdsErrorCode.Success;
-        var route = new TcpRouter.Route(request.name, request.netId, request.address);
+        var route = new Configuration.Route(request.name, request.netId, request.address);
         var added = _router.TryAddRoute(route);
         if (!added)
         {
