@@ -16,7 +16,7 @@ namespace TwinCAT
       /// The base constructor runs before the null checks, so it receives the arguments unchecked.
       /// </summary>
       public GatewayRoute(IRouteAddressed subRoute, IRouteAddressed gateway, AmsNetId context)
-            :base(subRoute, AdsSecureSettings.NoAdsSecure, string.Empty, RouteProtocolType.Gateway, context)
+            :base(subRoute, AdsSecureSettings.None, string.Empty, RouteProtocolType.Gateway, context)
       {
          if(subRoute == null)
          {

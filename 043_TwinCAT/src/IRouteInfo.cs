@@ -1,6 +1,7 @@
 namespace TwinCAT
 {
     using System.Net;
+    using TwinCAT.Ads;
 
     /// <summary>
     /// Route info interface

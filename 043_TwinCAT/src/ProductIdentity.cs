@@ -130,6 +130,8 @@ namespace TwinCAT
 			}
 		}
 
+		public static bool operator !=(ProductIdentity? o1, ProductIdentity? o2) => !(o1 == o2);
+
 		public override int GetHashCode()
 		{
 			int h = 0x0A;

@@ -157,6 +157,8 @@ namespace TwinCAT
 			}
 		}
 
+		public static bool operator !=(ProductInfo? o1, ProductInfo? o2) => !(o1 == o2);
+
 		public override int GetHashCode()
 		{
 			// Polynomial hash over the same fields Equals compares; arithmetic wraps silently on

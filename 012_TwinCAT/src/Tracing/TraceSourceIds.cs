@@ -9,4 +9,6 @@ public enum TraceSourceIds
     Command = 2,
     PlugIns = 3,
     NetApiSystemService = 4,
+    NetApiUtilities = 5,
+    NetApiCommunication = 6,
 }

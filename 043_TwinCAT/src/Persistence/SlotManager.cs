@@ -4,7 +4,6 @@ using System.Xml;
 using System.Globalization;
 using System.Collections;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 using TwinCAT.Services;
 using TwinCAT.Core;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using TwinCAT.Core;
 using TwinCAT.Utilities;
-using TwinCAT.DevCore;
 
 namespace TwinCAT.PlugInFramework
 {

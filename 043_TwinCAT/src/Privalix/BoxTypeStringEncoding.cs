@@ -1,4 +1,4 @@
-namespace Privalix
+namespace TwinCAT.Privalix
 {
     /// <summary>  Defines the Privalix boxtype string encoding according to a standard format </summary>
     enum BoxTypeStringEncoding : ushort

@@ -1,4 +1,4 @@
-namespace Privalix
+namespace TwinCAT.Privalix
 {
 	using System;
 	using System.Diagnostics.CodeAnalysis;

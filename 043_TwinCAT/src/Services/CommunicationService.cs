@@ -49,8 +49,8 @@ namespace TwinCAT.Services
             selfRegistering = true;
 
             // Check for and read settings from environment variables
-            string loopbackAddress = Environment.GetEnvironmentVariable("AmsConfiguration:LoopbackAddress");
-            string loopbackPort = Environment.GetEnvironmentVariable("AmsConfiguration:LoopbackPort");
+            string loopbackAddress = Environment.GetEnvironmentVariable("AmsConfiguration__LoopbackAddress");
+            string loopbackPort = Environment.GetEnvironmentVariable("AmsConfiguration__LoopbackPort");
 
             // The router loopback endpoint is only overridden when at least one variable is set;
             // otherwise the library default stays untouched.

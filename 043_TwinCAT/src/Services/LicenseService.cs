@@ -42,7 +42,7 @@ namespace TwinCAT.Services
             get
             {
                 // Determine which sub-service needs to be called for the given applicatoin environment
-                if ((this.ApplicationInfo.TwinCATSubSystem & (TwinCATSubSystemKind.Sollavel | TwinCATSubSystemKind.Tc3Runtime | TwinCATSubSystemKind.Tc3eXtended)) > 0) {
+                if ((this.ApplicationInfo.TwinCATSubSystem & TwinCATSubSystemType.MaskSollavel) > 0) {
                     return LicenseServiceSollavel.GetInstanceOrThrow();
                 }
                 else {

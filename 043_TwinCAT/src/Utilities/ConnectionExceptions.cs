@@ -4,6 +4,7 @@ namespace TwinCAT.Utilities
     using System.Globalization;
     using System.Security.Permissions;
     using TwinCAT.Ads;
+    using TwinCAT.Ads.TypeSystem;
     using TwinCAT.Utilities.DataTypes;
     using TwinCAT.Utilities.Properties;
     using TwinCAT.Core;

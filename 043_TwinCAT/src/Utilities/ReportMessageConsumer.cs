@@ -50,6 +50,15 @@ namespace TwinCAT.Utilities
             AddMessage(ex.Message, MessageType.Error);
         }
 
+        public void AddError(Exception ex, bool nonBlocking)
+        {
+            if (ex == null)
+            {
+                throw new ArgumentNullException("ex");
+            }
+            AddMessage(ex.Message, MessageType.Error, nonBlocking);
+        }
+
         public void AddError(string message)
         {
             if (string.IsNullOrEmpty(message))

@@ -1,0 +1,86 @@
+namespace TwinCAT
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.Net;
+    using System.Xml;
+    using TwinCAT.Ads;
+    using TwinCAT.Network;
+
+    /// <summary>
+    /// A route as the system service of the <see cref="RouteTarget.Context"/> system holds it
+    /// (or a broadcast search found it), with the target's runtime information and the targets
+    /// reachable through it.
+    /// </summary>
+    public class RegisteredRoute : ConfiguredRoute, IBroadcastRoute
+    {
+        protected string description = string.Empty;
+        protected RTOperatingSystem rtSystem = RTOperatingSystem.Empty;
+        protected List<SubRoute> subRoutes = new List<SubRoute>();
+
+        public RegisteredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, RouteAddressingType addressing,
+            IList<NICInfo> nics, string hostName, RouteProtocolType routeProtocol, string description, RTOperatingSystem rtSystem, AmsNetId context)
+            : base(name, netId, security, fingerPrint, addressing, nics, hostName, routeProtocol, context)
+        {
+            this.description = description ?? string.Empty;
+            this.rtSystem = rtSystem ?? RTOperatingSystem.Empty;
+        }
+
+        /// <summary>Route as entered with an address text (IP address or host name).</summary>
+        public RegisteredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, string address,
+            RouteProtocolType routeProtocol, string description, AmsNetId context)
+            : base(name, netId, security, fingerPrint, RouteAddressingType.Unknown, null, string.Empty, routeProtocol, context)
+        {
+            setAddress(address);
+            this.description = description ?? string.Empty;
+        }
+
+        public RegisteredRoute(RegisteredRoute copy)
+            : base(copy)
+        {
+            this.description = copy.description;
+            this.rtSystem = copy.rtSystem;
+            this.subRoutes = new List<SubRoute>(copy.subRoutes);
+        }
+
+        internal RegisteredRoute(string rootTag, AmsNetId context, XmlReader reader)
+            : base(context)
+        {
+            readXml(rootTag, reader);
+        }
+
+        public string Description => description;
+
+        public RTOperatingSystem RTSystem => rtSystem;
+
+        public Version TcVersion => rtSystem.TcVersion;
+
+        public ReadOnlyCollection<SubRoute> SubRoutes => subRoutes.AsReadOnly();
+
+        public virtual bool IsUserModeRuntime => false;
+
+        public void SetRTSystem(RTOperatingSystem system) => rtSystem = system ?? RTOperatingSystem.Empty;
+
+        public void AddSubRoute(SubRoute subRoute) => subRoutes.Add(subRoute ?? throw new ArgumentNullException(nameof(subRoute)));
+
+        protected override bool readXmlElement(XmlReader reader)
+        {
+            if (reader.Name == "Description")
+            {
+                description = reader.ReadElementContentAsString();
+                return true;
+            }
+            return base.readXmlElement(reader);
+        }
+
+        protected override void writeXmlElements(XmlWriter writer, bool simple, bool remote)
+        {
+            base.writeXmlElements(writer, simple, remote);
+            if (!simple && !string.IsNullOrEmpty(description))
+                writer.WriteElementString("Description", description);
+        }
+
+        public override ConfiguredRoute Clone() => new RegisteredRoute(this);
+    }
+}
