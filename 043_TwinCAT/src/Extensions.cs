@@ -31,7 +31,20 @@ namespace TwinCAT
         /// Enum members are constants compiled into callers. Pointing Default at another value only
         /// reaches callers once they are recompiled.
         /// </summary>
-        Default = 4
+        Default = 4,
+        // The names the ping callers (PingStrategyExtension, the system service's PingCommand) use
+        // for the same strategies: network pings by IP, host name or address text, ADS pings by
+        // port state or device info (test connection).
+        ICMP = IP,
+        DNS = HostName,
+        ICMP_DNS_Neighborhood = IPOrHostName,
+        AdsPortState = AdsGetState,
+        AdsDeviceInfo = AdsTestConnection,
+        PING_IP = IP,
+        PING_HOST = HostName,
+        PING_NETID = IPOrHostName,
+        ADS = AdsGetState,
+        ADS_CMD = AdsTestConnection
     }
 
     public enum PlcRuntime

@@ -14,7 +14,7 @@ namespace TwinCAT
 		/// <summary>
 		/// Converts the Runtime-Enumeration to the corresponding Ads-Port
 		/// </summary>
-		public static AmsPort ToPort( PlcRuntime rts )
+		public static AmsPort ToPort(this PlcRuntime rts )
 		{
 			// Only the four single runtimes map to a port; All and Unknown throw.
 			switch( rts )
@@ -44,7 +44,7 @@ namespace TwinCAT
 		/// <summary>
 		/// Converts the Ads Port to the corresponding Runtime-Enumeration
 		/// </summary>
-		public static PlcRuntime ToRuntime( AmsPort port)
+		public static PlcRuntime ToRuntime(this AmsPort port)
 		{
 			// The reverse of ToPort; any other port throws.
 			switch( port )
@@ -65,7 +65,7 @@ namespace TwinCAT
 		/// <summary>
 		/// Never throws; values without a label become "Unknown".
 		/// </summary>
-		public static string ToShortString(PlcRuntime rts)
+		public static string ToShortString(this PlcRuntime rts)
 		{
 			switch (rts)
 			{
@@ -88,7 +88,7 @@ namespace TwinCAT
 		/// Case-sensitive and accepts only the four PLC labels, so "All" and "Unknown" from
 		/// ToShortString cannot be read back.
 		/// </summary>
-		internal static PlcRuntime FromShortString(string runtime)
+		internal static PlcRuntime FromShortString(this string runtime)
 		{
 			if (runtime == PLC1)
 				return PlcRuntime.Runtime1;

@@ -50,6 +50,10 @@ namespace TwinCAT
             readXml(rootTag, reader);
         }
 
+        /// <summary>The route of the local system to itself (loopback).</summary>
+        public static RegisteredRoute Local => new RegisteredRoute(Dns.GetHostName(), AmsNetId.Local, AdsSecureSettings.None, string.Empty,
+            RouteAddressingType.IPAddress, new[] { new NICInfo(IPAddress.Loopback, IPAddress.Any) }, Dns.GetHostName(), RouteProtocolType.TcpIp, string.Empty, RTOperatingSystem.Empty, AmsNetId.Local);
+
         public string Description => description;
 
         public RTOperatingSystem RTSystem => rtSystem;

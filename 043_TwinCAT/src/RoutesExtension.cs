@@ -53,6 +53,15 @@ namespace TwinCAT
          return ret;
       }
 
+      /// <summary>One line describing the route (name, NetId and, for addressed routes, the address).</summary>
+      public static string Dump(this IRoute route)
+      {
+         if (route == null) return string.Empty;
+         return route is IRouteAddressed addressed
+            ? $"{route.Name} ({route.NetId}, {addressed.Address})"
+            : $"{route.Name} ({route.NetId})";
+      }
+
       public static IList<string> ToNames(this IEnumerable<IRoute> coll)
       {
          List<string> ret = new List<string>();

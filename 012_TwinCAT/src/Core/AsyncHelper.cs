@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace TwinCAT.Core;
 
-internal static class AsyncHelper
+public static class AsyncHelper
 {
     /// <summary>
     /// Uses the default pool scheduler, so the started work ignores the caller's synchronization

@@ -6,6 +6,10 @@ namespace TwinCAT.Globalization
     public enum Language
     {
         /// <summary>
+        /// Not known; converted like English
+        /// </summary>
+        Unknown = -1,
+        /// <summary>
         /// English
         /// </summary>
         English = 0,

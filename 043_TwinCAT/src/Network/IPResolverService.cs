@@ -527,7 +527,7 @@ namespace TwinCAT.Network
             {
                 // The AmsNetId fallback is used only for routes that prefer net-id addressing, and
                 // it may query the target over ADS.
-                if (route.Addressing == RouteAddressingType.AmsNetIdPreferred)
+                if (route.Addressing == RouteAddressingType.NetId)
                 {
                     found = this.ResolveHostName(route.NetId, out hostName);
                 }
@@ -802,7 +802,7 @@ namespace TwinCAT.Network
                 // no IP matched.
                 result = this.TryGetBestInterface(source, route.IPAddresses, out sourceNic, out targetIp);
             }
-            else if (route.Addressing == RouteAddressingType.AmsNetIdPreferred)
+            else if (route.Addressing == RouteAddressingType.NetId)
             {
                 NICInfo? targetNic = null;
 

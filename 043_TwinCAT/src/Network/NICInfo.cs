@@ -58,6 +58,9 @@ namespace TwinCAT.Network
             return true;
         }
 
+        /// <summary>Both interfaces lie in the same subnet (of this interface's mask).</summary>
+        public bool SameSubNet(NICInfo other) => SameSubNet((other ?? throw new ArgumentNullException(nameof(other))).IP);
+
         public bool Equals(NICInfo? other) => other is not null && _ip.Equals(other._ip) && _mask.Equals(other._mask);
 
         public override bool Equals(object? obj) => Equals(obj as NICInfo);

@@ -10,7 +10,7 @@ namespace TwinCAT.Network
     public class NetworkAdapter
     {
         private readonly NICInfoCollection _nics;
-        private readonly List<IPAddress> _gateways;
+        private readonly NICInfoCollection _gateways;
 
         public NetworkAdapter(string name, string description, PhysicalAddress macAddress, NetworkInterfaceType type, IEnumerable<NICInfo> nics, IEnumerable<IPAddress> gateways)
         {
@@ -19,7 +19,11 @@ namespace TwinCAT.Network
             MacAddress = macAddress ?? PhysicalAddress.None;
             Type = type;
             _nics = new NICInfoCollection(nics);
-            _gateways = new List<IPAddress>(gateways);
+            // A gateway is held with the mask of the adapter's first address (the subnet it serves).
+            IPAddress mask = _nics.Count > 0 ? _nics[0].Mask : IPAddress.None;
+            _gateways = new NICInfoCollection();
+            foreach (IPAddress gateway in gateways)
+                _gateways.Add(new NICInfo(gateway, mask));
         }
 
         public string Name { get; }
@@ -32,10 +36,10 @@ namespace TwinCAT.Network
 
         public ReadOnlyNICInfoCollection NICs => _nics.AsReadOnly();
 
-        public IList<IPAddress> Gateways => _gateways.AsReadOnly();
+        public ReadOnlyNICInfoCollection GatewayList => _gateways.AsReadOnly();
 
         /// <summary>The adapter has a (default) gateway other than 0.0.0.0.</summary>
-        public bool IsGatewayPort => _gateways.Exists(g => !g.Equals(IPAddress.Any));
+        public bool IsGatewayPort => _gateways.Exists(g => !g.IP.Equals(IPAddress.Any));
 
         public override string ToString() => $"{Name} ({string.Join(", ", _nics)})";
     }

@@ -72,7 +72,7 @@ namespace TwinCAT.PlugInFramework
                 service.Registered = true;
                 // Progress is split as 33.3 for connection, 33.3 for OnStartupComplete and the
                 // rest for OnStartupCompleted.
-                service.OnConnection(this, ConnectReason.Connecting, progress.GetSubProgress(33.3));
+                service.OnConnection(this, ConnectReason.OnDemand, progress.GetSubProgress(33.3));
                 // A plugIn added after startup, or during the startup passes, gets the same calls
                 // it would have had at container startup.
                 if (this._startupCompleted || _completing)
@@ -356,7 +356,7 @@ namespace TwinCAT.PlugInFramework
 
                 // Half the progress goes to the query and the rest to disconnecting; any plugIn
                 // refusing leaves everything connected and returns false.
-                if (QueryShutdown(ShutdownReason.UserShutdown, ShutDownQueryHint.None, progress.GetSubProgress(100 / 2)))
+                if (QueryShutdown(ShutdownReason.AppShutdown, ShutDownQueryHint.AskUser, progress.GetSubProgress(100 / 2)))
                 {
                     Disconnect(progress.GetAvailableSubProgress());
                     Clear();

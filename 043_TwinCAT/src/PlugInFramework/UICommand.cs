@@ -11,7 +11,7 @@ namespace TwinCAT.PlugInFramework
     public abstract class UICommand : Command
     {
         private readonly string _description;
-        private Image? _image;
+        protected Image? img;
 
         protected UICommand(string name, string description, CommandContext context)
             : base(name, context)
@@ -22,15 +22,15 @@ namespace TwinCAT.PlugInFramework
         protected UICommand(string name, string description, Image image, CommandContext context)
             : this(name, description, context)
         {
-            _image = image;
+            img = image;
         }
 
         public string Description => _description;
 
         public Image? Image
         {
-            get => _image;
-            set => _image = value;
+            get => img;
+            set => img = value;
         }
 
         /// <summary>Raised by <see cref="Update"/>: the host reads the command's state again.</summary>

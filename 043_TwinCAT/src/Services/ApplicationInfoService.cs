@@ -405,7 +405,7 @@ public class ApplicationInfoService :
 	{
 		get
 		{
-			return (TwinCATSubSystem & TwinCATSubSystemType.Tc2_Group) > 0;
+			return (TwinCATSubSystem & TwinCATSubSystemType.MaskTc2) > 0;
 		}
 	}
 
@@ -414,7 +414,7 @@ public class ApplicationInfoService :
 	{
 		get
 		{
-			return (TwinCATSubSystem & TwinCATSubSystemType.Sollavel_Group) > 0;
+			return (TwinCATSubSystem & TwinCATSubSystemType.MaskSollavel) > 0;
 		}
 	}
 
