@@ -1,0 +1,11 @@
+using System;
+
+namespace TwinCAT.Ads
+{
+    /// <summary>
+    /// A set of handles that are released together when disposed.
+    /// </summary>
+    public interface IDisposableHandleBag : IDisposable
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TwinCAT.PlcOpen
+{
+    /// <summary>
+    /// A PLCopen time or date type.
+    /// </summary>
+    public interface IPlcOpenTimeBase
+    {
+    }
+}
