@@ -378,7 +378,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // item. A single-sample-stream header forces every stream to one sample.
                 if (_CLRD_maxStreamCount < 0)
                 {
-                    if (reader.Header.HasFlag(AnalyticsHeaderFlags.SingleSampleStream))
+                    if (reader.Header.HasFlag(AnalyticsHeaderFlags.Eventbased))
                     {
                         _CLRD_maxStreamCount = 1;
                         reader.MaxStreamSampleCountStep = 1;
@@ -392,7 +392,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 }
                 if (_CLRD_streamWriter == null)
                 {
-                    _CLRD_streamWriter = new TcIoTBinaryCompressedStreamWriter(TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Deflate, 8);
+                    _CLRD_streamWriter = new TcIoTBinaryCompressedStreamWriter(TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL, 8);
                     // The writer and packed sample size are built once from the first symList.
                     // Later calls with a different symbol list reuse them.
                     _CLRD_dataSize = (uint)symList.Sum(s => s.Size);

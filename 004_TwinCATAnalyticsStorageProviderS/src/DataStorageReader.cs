@@ -113,7 +113,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 return header;
 
             if (_RecordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventbasedStream)
-                header.AddFlag(AnalyticsHeaderFlags.RecordingMode_EventBased);
+                header.AddFlag(AnalyticsHeaderFlags.Eventbased);
 
             return header;
         }
@@ -174,7 +174,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
         public void Start(long userSampleTime)
         {
-            if (_Storage.StorageStatus == OnlineReplay.StorageStatus.ReadyToUse)
+            if (_Storage.StorageStatus == eStorageStatus.Connected)
                 _Start(_StartTimestamp, userSampleTime);
         }
 

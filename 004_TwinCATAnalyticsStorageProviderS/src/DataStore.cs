@@ -275,7 +275,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // streams the result is "Axis_2". When UseSystemIDAliasForAliasUniqueness is true,
                 // a recording counts as a clash only if its SystemIDAlias also matches the device
                 // alias or the stream's system id.
-                while (browsed.Where(s => s.Alias == newAlias && s.Layout == desc.Layout && s.SystemID == desc.SystemID.ToString() && (int)s.StreamType == (desc.IsEvtBsdStream ? (int)StreamType.Evt : (int)StreamType.Bsd) && (!UseSystemIDAliasForAliasUniqueness || string.Equals(s.SystemIDAlias ?? string.Empty, deviceDesc?.SystemIDAlias ?? string.Empty, StringComparison.Ordinal) || string.Equals(s.SystemIDAlias ?? string.Empty, desc?.SystemID.ToString() ?? string.Empty, StringComparison.Ordinal))).Any())
+                while (browsed.Where(s => s.Alias == newAlias && s.Layout == desc.Layout && s.SystemID == desc.SystemID.ToString() && (int)s.StreamType == (desc.IsEvtBsdStream ? (int)HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : (int)HistoricalRecordingInfo.RecordingStreamType.CyclicStream) && (!UseSystemIDAliasForAliasUniqueness || string.Equals(s.SystemIDAlias ?? string.Empty, deviceDesc?.SystemIDAlias ?? string.Empty, StringComparison.Ordinal) || string.Equals(s.SystemIDAlias ?? string.Empty, desc?.SystemID.ToString() ?? string.Empty, StringComparison.Ordinal))).Any())
                 {
                     newAlias = $"{alias}_{idx}";
                     idx++;

@@ -9,7 +9,7 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
     /// settings of the matching store.
     /// </summary>
     [Serializable]
-    public class StorageSetting_V2
+    public class StorageSetting_V2 : StorageSetting
     {
         public StorageSetting_V2()
         {
@@ -18,16 +18,20 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
             StoreType = eStoreType.AnalyticsFile;
         }
 
-        public string StorageConnString { get; set; }
-
-        public string StorageType { get; set; }
+        /// <summary>
+        /// The older settings' values; the store type is read from their StorageType name
+        /// (e.g. "AnalyticsFile"), empty if it names no store.
+        /// </summary>
+        public StorageSetting_V2(StorageSetting storageSetting)
+        {
+            StorageConnString = storageSetting.StorageConnString;
+            StorageType = storageSetting.StorageType;
+            MaxWriteLen = storageSetting.MaxWriteLen;
+            MaxDuration = storageSetting.MaxDuration;
+            SecurityProtocolType = storageSetting.SecurityProtocolType;
+            StoreType = Enum.TryParse(storageSetting.StorageType, true, out eStoreType storeType) ? storeType : eStoreType.empty;
+        }
 
         public eStoreType StoreType { get; set; }
-
-        public long MaxWriteLen { get; set; }
-
-        public int MaxDuration { get; set; }
-
-        public System.Net.SecurityProtocolType SecurityProtocolType { get; set; }
     }
 }
