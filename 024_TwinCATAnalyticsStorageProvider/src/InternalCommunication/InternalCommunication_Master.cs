@@ -9,7 +9,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication
     using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
     using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.Info;
     using TwinCAT.Analytics.StorageProvider.Settings;
-    using TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
+    using static TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
 
     /// <summary>
     /// Abstract Communication-Base Class
