@@ -2290,7 +2290,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                     {
                         ObjectInfo engineObjectInfo = engineObject.GetObjectInfo();
 
-                        if (State == RuleState.Failed)
+                        if (State == RuleState.RULE_STATE_ERROR)
                         {
                             // if rule has failed set this method to inactive
                             return;
@@ -2298,7 +2298,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
 
                         if (engineObjectInfo != null)
                         {
-                            if (State == RuleState.Running)
+                            if (State == RuleState.RULE_STATE_RUNNING)
                             {
                                 if (engineObject is IPipeline && engineObjectInfo.ObjectState == ObjectState.Ready && ShouldStartByTrigger)
                                 {
@@ -2339,7 +2339,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
             return;
         }
 
-        if (State == RuleState.Running && !_inputSourceWatcher.IsRunning && MqttInputSources.Count > 0)
+        if (State == RuleState.RULE_STATE_RUNNING && !_inputSourceWatcher.IsRunning && MqttInputSources.Count > 0)
         {
             List<IExternalSource> watchedSources = InputSources.OfType<IExternalSource>().ToList();
             if (watchedSources.Count > 0)
@@ -2350,7 +2350,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                 _inputSourceWatcher.Start(watchedSources, maxCycleTimeNs);
             }
         }
-        else if (State != RuleState.Running && State != RuleState.DataMissing && _inputSourceWatcher.IsRunning)
+        else if (State != RuleState.RULE_STATE_RUNNING && State != RuleState.DataMissing && _inputSourceWatcher.IsRunning)
         {
             RaiseMessage(new RuleEngineMessageArgs("Stopping input source watcher", RuleEngineMessageType.Information));
             _inputSourceWatcher.Stop();
@@ -2364,7 +2364,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
     private void _InputSourceWatcher_StatusChanged(object sender, InputSourceStatusChangedEventArgs e)
     {
         // A failed rule no longer tracks data.
-        if (State == RuleState.Failed)
+        if (State == RuleState.RULE_STATE_ERROR)
         {
             _inputSourceWatcher.Stop();
             return;
@@ -2376,7 +2376,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         if (wasActive && !isActive)
         {
             // Only Running and DataMissing move to DataMissing; other states are left alone.
-            if (State is RuleState.Running or RuleState.DataMissing)
+            if (State is RuleState.RULE_STATE_RUNNING or RuleState.DataMissing)
             {
                 RaiseMessage(new RuleEngineMessageArgs($"Input source '{e.SourceName}' is no longer providing data (state: {e.CurrentState}). Rule is waiting for data.", RuleEngineMessageType.Warning));
                 State = RuleState.DataMissing;
@@ -2389,7 +2389,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
             if(_AllInputSourcesStarted())
             {
                 RaiseMessage(new RuleEngineMessageArgs("Input source '" + e.SourceName + "' is providing data again. Rule resumes.", RuleEngineMessageType.Information));
-                State = RuleState.Running;
+                State = RuleState.RULE_STATE_RUNNING;
             } 
             else
             {

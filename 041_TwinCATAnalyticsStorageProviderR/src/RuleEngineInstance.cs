@@ -1012,10 +1012,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                                 // Only subsequent rules that are in error are restarted, and they
                                 // are restarted as non-manual. A restart counts as successful only
                                 // if it returns OK and the rule has left the error state.
-                                if (subRule.State == RuleState.SP_RES_RuleError)
+                                if (subRule.State == RuleState.RULE_STATE_ERROR)
                                 {
                                     RULE_ENGINE_ERROR err = _RestartRule(subRule.Pipeline, subRule.InternalRuleID, false);
-                                    if (err == RULE_ENGINE_ERROR.ERROR_OK && subRule.State != RuleState.SP_RES_RuleError)
+                                    if (err == RULE_ENGINE_ERROR.ERROR_OK && subRule.State != RuleState.RULE_STATE_ERROR)
                                     {
                                         RaiseMessage(new RuleEngineMessageArgs($"Successfully restart subsequent rule '{subRule.RuleAlias}'", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
                                     }
@@ -1323,7 +1323,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 // record to it or read from it as an input source. The queries are materialised
                 // with ToList because SetToError changes the state that the Where clause filters
                 // on.
-                var ruleToError_InsourcesOffline = RulesSnapshot().Where(a => (a.State == RuleState.SP_RES_RuleStarting || a.State == RuleState.SP_RES_RuleRunning)
+                var ruleToError_InsourcesOffline = RulesSnapshot().Where(a => (a.State == RuleState.RULE_STATE_IS_STARTING || a.State == RuleState.RULE_STATE_RUNNING)
                             && a.RuleConfiguration.Recordings.Any(b => b.Storage == e.SlaveGuid));
                 if (ruleToError_InsourcesOffline != null)
                 {
@@ -1333,7 +1333,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                     }
                 }
 
-                var ruleToError_LOutsourcesOff = RulesSnapshot().Where(a => (a.State == RuleState.SP_RES_RuleStarting || a.State == RuleState.SP_RES_RuleRunning)
+                var ruleToError_LOutsourcesOff = RulesSnapshot().Where(a => (a.State == RuleState.RULE_STATE_IS_STARTING || a.State == RuleState.RULE_STATE_RUNNING)
                             && a.StorageProviderInputSources.Any(b => b.StorageGuid == e.SlaveGuid));
                 if (ruleToError_InsourcesOffline != null)
                 {
@@ -1346,10 +1346,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             else
             {
                 // Find rules that were affected (had recordings/inputs with this storage)
-                var ruleToError_InsourcesOffline = RulesSnapshot().Where(a => a.State == RuleState.SP_RES_RuleError
+                var ruleToError_InsourcesOffline = RulesSnapshot().Where(a => a.State == RuleState.RULE_STATE_ERROR
                             && a.RuleConfiguration.Recordings.Any(b => b.Storage == e.SlaveGuid));
 
-                var ruleToError_LOutsourcesOff = RulesSnapshot().Where(a => a.State == RuleState.SP_RES_RuleError
+                var ruleToError_LOutsourcesOff = RulesSnapshot().Where(a => a.State == RuleState.RULE_STATE_ERROR
                             && a.StorageProviderInputSources.Any(b => b.StorageGuid == e.SlaveGuid));
 
                 // A rule that both records to and reads from the storage appears in both queries.
@@ -1370,7 +1370,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                         try
                         {
                             RULE_ENGINE_ERROR err = rule.RestartDueToStorageOnline();
-                            if (err == RULE_ENGINE_ERROR.ERROR_OK && rule.State != RuleState.SP_RES_RuleError)
+                            if (err == RULE_ENGINE_ERROR.ERROR_OK && rule.State != RuleState.RULE_STATE_ERROR)
                             {
                                 RaiseMessage(new RuleEngineMessageArgs($"Successfully restarted rule '{rule.RuleAlias}' after storage {e.SlaveGuid} came back online", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
                             }
@@ -1867,9 +1867,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
 
                 //Rule amount
                 info.TotalRules = Rules.Count;
-                info.RunningRules = Rules.Count(a => a.State == RuleState.SP_RES_RuleRunning);
-                info.PendingRules = Rules.Count(a => a.State == RuleState.SP_RES_RulePending);
-                info.ErrorRules = Rules.Count(a => a.State == RuleState.SP_RES_RuleError);
+                info.RunningRules = Rules.Count(a => a.State == RuleState.RULE_STATE_RUNNING);
+                info.PendingRules = Rules.Count(a => a.State == RuleState.RULE_STATE_READY);
+                info.ErrorRules = Rules.Count(a => a.State == RuleState.RULE_STATE_ERROR);
 
                 //Settings
                 info.ConfiguredMemoryRT = _RuleEngineSettings?.MemoryMB ?? -1;

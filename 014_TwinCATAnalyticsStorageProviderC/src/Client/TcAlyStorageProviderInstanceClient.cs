@@ -473,9 +473,9 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             using (TcIoTAlySPReloadHistStreams_Cmd cmd = new TcIoTAlySPReloadHistStreams_Cmd())
             {
-                // With ReloadType.ByParameter and no non-empty filter values, the parameter
+                // With ReloadType.Specific and no non-empty filter values, the parameter
                 // dictionary is sent empty.
-                cmd.Type = all ? ReloadType.All : ReloadType.ByParameter;
+                cmd.Type = all ? ReloadType.All : ReloadType.Specific;
 
                 cmd.Parameter = new Dictionary<string, string>();
 
@@ -1195,7 +1195,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             using (TcIoTAlySPReloadHistStreams_Cmd cmd = new TcIoTAlySPReloadHistStreams_Cmd())
             {
-                cmd.Type = all ? ReloadType.All : ReloadType.ByParameter;
+                cmd.Type = all ? ReloadType.All : ReloadType.Specific;
 
                 cmd.Parameter = new Dictionary<string, string>();
 
@@ -1239,7 +1239,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             using (TcIoTAlySPReloadHistStreams_Cmd cmd = new TcIoTAlySPReloadHistStreams_Cmd())
             {
-                cmd.Type = ReloadType.ByID;
+                cmd.Type = ReloadType.HistStreamID;
                 cmd.HistStreamID = histStreamID;
 
                 return SendReloadHistoricalStreamsCmd(cmd);

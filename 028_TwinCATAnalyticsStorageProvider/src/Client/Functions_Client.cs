@@ -1139,7 +1139,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			Output.InfoToConsole($"Deleting record '{id}'");
 			// try delete
 			int n = alySPInstanceClient.SendDeleteStorageCmd(
-					DeleteCmdType.DeleteRecord,
+					DeleteCmdType.Record,
 					layout,
 					new List<long>() { id },
 					streamTopic,

@@ -33,11 +33,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 {
                     using (var cmdMsg = new TcIoTAlySPDeleteStorage_Cmd(data))
                     {
-                        // Delete types other than Recording and Records fall through without any
+                        // Delete types other than Storage and Record fall through without any
                         // action or log entry.
                         switch (cmdMsg.DeleteType)
                         {
-                            case DeleteCmdType.Recording:
+                            case DeleteCmdType.Storage:
                                 {
                                     StorageHandler.DeleteHistoricalRecording(
                                         cmdMsg.Topic,
@@ -48,7 +48,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                         cmdMsg.RecordingID);
                                     break;
                                 }
-                            case DeleteCmdType.Records:
+                            case DeleteCmdType.Record:
                                 {
                                     StorageHandler.DeleteRecords(cmdMsg.RecordIDs);
                                     break;

@@ -45,13 +45,13 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                     switch (_cmd.Type)
                     {
-                        case ReloadType.AllHistStreamDesc:
+                        case ReloadType.All:
                             // Reload all HistStreamDesc
                             ASP_Logging.LogServerInfo("Reloading all historical stream descriptions.");
                             StorageHandler.HistStreamDesc_ReloadAll();
                             break;
 
-                        case ReloadType.SpecificHistStreamDesc:
+                        case ReloadType.HistStreamID:
                             // Reload the HistStreamDesc for a specific HistStreamID
                             if (_cmd.HistStreamID >= 0)
                             {
@@ -66,7 +66,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                         // Partial reload builds a filter from the parameter map. Fields that are
                         // not given stay null, or Guid.Empty for the storage.
-                        case ReloadType.Partial:
+                        case ReloadType.Specific:
                             // Reload specific HistStreamDesc
                             string? alias = null;
                             string? topic = null;

@@ -194,10 +194,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             // - if one circuit triggered -> ERROR
             // - all circuits working -> RUNNING
             // - else keep the item status
-            if (stat.Exists(a => a.RuleState == RuleState.SignalReceived))
+            if (stat.Exists(a => a.RuleState == RuleState.RULE_STATE_ERROR))
             {
-                // SignalReceived in any rule wins over all other states. For example, with rule
-                // states SignalMatchedAndClosed, SignalReceived and SignalMatchedAndClosed, the
+                // RULE_STATE_ERROR in any rule wins over all other states. For example, with rule
+                // states RULE_STATE_RUNNING, RULE_STATE_ERROR and RULE_STATE_RUNNING, the
                 // pipeline is sent as Error.
                 pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.TcIoTAlySPRuleEnginePipelineStatus_Error;
             }
@@ -205,8 +205,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 // The Count check matters because All() is true for an empty list. Without it, a
                 // pipeline with no resolvable rules would show Running. Mixed states without
-                // SignalReceived keep the item's own status.
-                if (stat.All(a => a.RuleState == RuleState.SignalMatchedAndClosed))
+                // RULE_STATE_ERROR keep the item's own status.
+                if (stat.All(a => a.RuleState == RuleState.RULE_STATE_RUNNING))
                 {
                     pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.TcIoTAlySPRuleEnginePipelineStatus_Running;
                 }

@@ -321,7 +321,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // Active.
                 foreach (IRuleBase rule in existingRules.ToList())
                 {
-                    if (rule.State == RuleState.Fault)
+                    if (rule.State == RuleState.RULE_STATE_ERROR)
                     {
                         restartFaultDetected = true;
                     }
