@@ -4,12 +4,9 @@ using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.InternalComm;
-using TwinCAT.Analytics.StorageProvider.InternalComm.CommClients.Helper.Enums;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
-using TwinCAT.Analytics.StorageProvider.InternalCommunication.Enum;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
 using TwinCAT.Analytics.StorageProvider.Logger;
-using TwinCAT.Analytics.StorageProvider.Payload.Messages;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.Services.Helper;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcess.Services;
@@ -385,7 +382,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             }
 
             // React on connected storage
-            if (Storage.StorageStatus != eStorageStatus.Stored)
+            if (Storage.StorageStatus != eStorageStatus.Connected)
                 OnStorageNotConnected();
         }
 

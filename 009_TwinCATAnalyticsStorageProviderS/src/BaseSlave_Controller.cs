@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Communication_Base;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs;

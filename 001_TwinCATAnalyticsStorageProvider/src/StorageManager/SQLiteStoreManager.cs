@@ -467,7 +467,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 "Key",
                 "Value",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
+            }, d => d, null, false, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 // Only rows without a symbol name count as recording-level. A missing column, DB
                 // null or empty text all qualify, so an empty SymbolName cannot be told apart from
@@ -488,7 +488,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Label",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
+            }, d => d, null, false, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 if (!row.TryGetValue("SymbolName", out var symbolName) || symbolName == null || string.IsNullOrEmpty(symbolName.ToString()))
                 {
@@ -518,7 +518,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
                 "Key",
                 "Value",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
+            }, d => d, null, false, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 // Rows with a null or empty SymbolName are the recording's own and are left to
                 // GetHistoricalPropertiesOfRecording.
@@ -558,7 +558,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Label",
                 "SymbolName"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordingID", supportedTypes._long, recordingID)))
+            }, d => d, null, false, ("RecordingID", supportedTypes._long, recordingID)))
             {
                 var symbolName = row["SymbolName"]?.ToString();
                 if (!string.IsNullOrEmpty(symbolName))
@@ -605,7 +605,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
+            }, d => d, null, false, ("RecordID", supportedTypes._long, recordID)))
             {
                 // Null keys or values are passed through as null. Unlike the dictionary getters,
                 // no row is skipped here.
@@ -619,7 +619,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             foreach (var row in this.SelectAllRows_Condition(TableRecordLabels, new string[]
             {
                 "Label"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
+            }, d => d, null, false, ("RecordID", supportedTypes._long, recordID)))
             {
                 if (row.TryGetValue("Label", out var value) && value != null)
                 {
@@ -679,7 +679,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
+            }, d => d, null, false, ("RecordID", supportedTypes._long, recordID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))
@@ -749,7 +749,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("RecordID", supportedTypes._long, recordID)))
+            }, d => d, null, false, ("RecordID", supportedTypes._long, recordID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))
@@ -818,7 +818,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageManager
             {
                 "Key",
                 "Value"
-            }, d => d, condition: null, conditionPrefix: true, ("StorageID", supportedTypes._long, storageID)))
+            }, d => d, null, false, ("StorageID", supportedTypes._long, storageID)))
             {
                 var key = row["Key"]?.ToString();
                 if (!string.IsNullOrEmpty(key))

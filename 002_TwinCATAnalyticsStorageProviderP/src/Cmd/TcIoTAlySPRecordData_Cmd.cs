@@ -291,6 +291,16 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
         }
 
         /// <summary>
+        /// Whether cmd names the same recording: recorder, topic, symbol layout, alias, record name
+        /// and storage (the values a stop request finds a recording by).
+        /// </summary>
+        public bool MatchesRecordingIdentity(TcIoTAlySPRecordData_Cmd cmd)
+        {
+            return cmd != null && Recorder == cmd.Recorder && Topic == cmd.Topic && SymbolLayout == cmd.SymbolLayout
+                && Alias == cmd.Alias && RecordName == cmd.RecordName && Storage == cmd.Storage;
+        }
+
+        /// <summary>
         /// Clear values and dispose list content
         /// </summary>
         protected override void OnDispose()

@@ -164,7 +164,9 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         Delete,
         Save,
         ReadHistorical,
-        NONE
+        NONE,
+        Subscribe,
+        Unsubscribe
     }
 
     public enum MessageSeverity

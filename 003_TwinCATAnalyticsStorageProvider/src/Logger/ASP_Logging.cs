@@ -154,7 +154,7 @@ namespace TwinCAT.Analytics.StorageProvider.Logger
 
         public static void LogStorageSpecificOK(string msg, Guid storageGuid, string storageName) { LoggingManager.LogLine(new ASPStorageSpecific_Log(Severity.Success, storageGuid, storageName, msg)); }
         public static void LogStorageSpecificError(string msg, Guid storageGuid, string storageName, string stack = "") { LoggingManager.LogLine(new ASPStorageSpecific_ErrorLog(msg, storageGuid, storageName, stack)); }
-        public static void LogStorageSpecificWarning(string msg, Guid storageGuid, string storageName) { LoggingManager.LogLine(new ASPStorageSpecific_WarningLog(msg, storageGuid, storageName)); }
+        public static void LogStorageSpecificWarning(string msg, Guid storageGuid, string storageName = "") { LoggingManager.LogLine(new ASPStorageSpecific_WarningLog(msg, storageGuid, storageName)); }
         public static void LogStorageSpecificInfo(string msg, Guid storageGuid, string storageName) { LoggingManager.LogLine(new ASPStorageSpecific_InfoLog(msg, storageGuid, storageName)); }
         public static void LogStorageSpecificDebug(string msg, Guid storageGuid, string storageName, string stack = "") { LoggingManager.LogLine(new ASPStorageSpecific_DebugLog(msg, storageGuid, storageName, stack)); }
 

@@ -145,6 +145,14 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
                 return writer.ToString();
             }
         }
+
+        /// <summary>
+        /// The shared values a slave logs when it starts.
+        /// </summary>
+        public virtual string GetStartupParameterSummary()
+        {
+            return $"MaxWriteLen={MaxWriteLen}, MinWritePeriodMs={MinWritePeriodMs}, CmdTimeOut={CmdTimeOut}, AutoStart={AutoStart}";
+        }
         #endregion Methods
 
         #region Static

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs

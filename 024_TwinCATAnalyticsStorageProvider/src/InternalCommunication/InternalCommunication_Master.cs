@@ -7,7 +7,6 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication
     using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
     using TwinCAT.Analytics.StorageProvider.InternalComm.CleanupCommunication;
     using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
-    using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.Info;
     using TwinCAT.Analytics.StorageProvider.Settings;
     using static TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
 

@@ -17,7 +17,6 @@ using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.InternalComm_Enums;
 using static TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
-using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.Info;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Communication_Base;
 using TwinCAT.Analytics.StorageProvider.InternalComm;

@@ -9,7 +9,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper
     /// Master-level view over all storages; IDs ending in _Master are global and must be mapped to
     /// per-storage IDs.
     /// </summary>
-    public interface IStorageHandle
+    public partial interface IStorageHandle
     {
         bool ValidLicense { get; set; }
         Guid DefaultStorageGuid { get; }

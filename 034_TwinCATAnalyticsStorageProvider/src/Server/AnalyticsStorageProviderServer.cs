@@ -20,7 +20,7 @@ using TwinCAT.Analytics.StorageProvider.Helper;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;

@@ -291,9 +291,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public void PauseHistoricalStream(Guid historicalStreamGuid)
         {
-            // The local status is changed before the storage call, so it already shows PAUSED even
+            // The local status is changed before the storage call, so it already shows Paused even
             // if that call throws.
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.PAUSED;
+            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Paused;
 
             var histStream = this[historicalStreamGuid];
 
@@ -322,7 +322,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         /// </summary>
         public async void ContinueHistoricalStream(Guid historicalStreamGuid, int maxSampleCount = 0, int maxPackageSize_kb = 0, int sendDuration_ms = 0)
         {
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.RUNNING;
+            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Running;
 
             var histStream = this[historicalStreamGuid];
 
@@ -357,8 +357,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public void RestartHistoricalStream(Guid historicalStreamGuid, long restartTimestamp, long userSampleTime)
         {
-            // A restart sets the status back to STARTED, not RUNNING.
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.STARTED;
+            // A restart sets the status to Restarting, not Running.
+            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Restarting;
 
             var histStream = this[historicalStreamGuid];
 
@@ -382,7 +382,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public void StopHistoricalStream(Guid historicalStreamGuid)
         {
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.STOPPED;
+            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Stopping;
 
             var histStream = this[historicalStreamGuid];
 
@@ -645,9 +645,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         {
             if (this.Exists(historicalStreamGuid))
             {
-                // The status is set to FINISHED locally. The entry stays in the dictionary until
+                // The status is set to Finished locally. The entry stays in the dictionary until
                 // the next push from the storage handle leaves it out.
-                this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.FINISHED;
+                this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Finished;
 
                 var histStream = this[historicalStreamGuid];
 

@@ -16,7 +16,7 @@ using System.Text;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using System.Linq;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using System.Timers;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
@@ -385,9 +385,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             {
                 if (StorageHdl.IsActive(storageGuid))
                 {
-                    // Only Cyclic and Command starts are rejected as duplicates. For other modes,
+                    // Only AutoStart and Start (command) starts are rejected as duplicates. For other modes,
                     // addNewRecordData gives the record a fresh Guid when the key is in use.
-                    if(recordMode == RecordMode.Cyclic || recordMode == RecordMode.Command)
+                    if(recordMode == RecordMode.AutoStart || recordMode == RecordMode.Start)
                     {
                         if (cmd.RecordDataKey != Guid.Empty && this.Exists(cmd.RecordDataKey))
                         {
@@ -419,7 +419,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     }
 
                     //sent request to storage
-                    StorageHdl.StartRecordData(recordGuid, connSettings, storageGuid, topic, recorder, recorderAlias, recordName, alias, symMode, symbols, symLayout, ringBfrMode, ringBfrParam, duration, durationMode, PipelineGuid, brokerGuid, (recordMode == RecordMode.Cyclic), cmd.SourceSystemID, cmd.SourceSystemIDAlias, sourceMetadata);
+                    StorageHdl.StartRecordData(recordGuid, connSettings, storageGuid, topic, recorder, recorderAlias, recordName, alias, symMode, symbols, symLayout, ringBfrMode, ringBfrParam, duration, durationMode, PipelineGuid, brokerGuid, (recordMode == RecordMode.AutoStart), cmd.SourceSystemID, cmd.SourceSystemIDAlias, sourceMetadata);
                     return recordGuid;
                 }
                 else
@@ -458,7 +458,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             {
                 // A key of Guid.Empty marks "not found". It is also the result of FirstOrDefault
                 // on an empty match and when the read lock times out.
-                KeyValuePair<Guid, TcIoTAlySPRecordData_Desc.Record> recordData = new KeyValuePair<Guid, TcIoTAlySPRecordData_Desc.Record>(Guid.Empty, new TcIoTAlySPRecordData_Desc.Record());
+                System.Collections.Generic.KeyValuePair<Guid, TcIoTAlySPRecordData_Desc.Record> recordData = new System.Collections.Generic.KeyValuePair<Guid, TcIoTAlySPRecordData_Desc.Record>(Guid.Empty, new TcIoTAlySPRecordData_Desc.Record());
 
                 // Find the Record with params of the command
                 if (rwLock.TryEnterReadLock(lockTimeOut))
@@ -554,7 +554,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     // Otherwise an empty string is sent.
                     string nameOverride = cmd.RecordName != recordData.RecordName ? recordData.RecordName : string.Empty;
 
-                    StorageHdl.StopRecordData(recordDataGuid, cmd.Storage, cmd.Topic, cmd.Recorder, recordData.SymbolLayout, cmd.Alias, cmd.Recording == RecordMode.Event, nameOverride);
+                    StorageHdl.StopRecordData(recordDataGuid, cmd.Storage, cmd.Topic, cmd.Recorder, recordData.SymbolLayout, cmd.Alias, cmd.Recording == RecordMode.AutoStart, nameOverride);
                 }
                 finally
                 {
@@ -668,9 +668,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             switch (updateType)
             {
                 // Full state
-                case RecordDataUpdateType.Start:
-                case RecordDataUpdateType.Stop:
-                    // Start and Stop are always sent at once. Any pending delta is dropped because
+                case RecordDataUpdateType.Changed_addedOrRemoved:
+                case RecordDataUpdateType.unspecified:
+                    // List changes and unspecified (full) updates are always sent at once. Any pending delta is dropped because
                     // the desc sent now already holds the full current list of recordings.
                     lock (_pendingDescLock)
                     {
@@ -685,8 +685,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     break;
 
                 // Delta/Change notifies
-                case RecordDataUpdateType.Upd:
-                case RecordDataUpdateType.SetRingbuffer:
+                case RecordDataUpdateType.statusUpdate:
+                case RecordDataUpdateType.timestampUpdate:
                     {
                         bool sendNow;
                         lock (_pendingDescLock)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TwinCAT.Analytics.StorageProvider.Info;
-using TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 

@@ -16,7 +16,7 @@ public static class InternalSeverityMapper
         => sever switch
         {
             Severity.Notice => InternalCommunicationTraceSeverity.Notice,
-            Severity.NORMAL => InternalCommunicationTraceSeverity.NORMAL,
+            Severity.NORMAL => InternalCommunicationTraceSeverity.Info,
             Severity.Success => InternalCommunicationTraceSeverity.USER,
             Severity.Error => InternalCommunicationTraceSeverity.Error,
             Severity.Debug => InternalCommunicationTraceSeverity.Debug,
@@ -32,7 +32,7 @@ public static class InternalSeverityMapper
             InternalCommunicationTraceSeverity.Notice => Severity.Notice,
             InternalCommunicationTraceSeverity.Error => Severity.Error,
             InternalCommunicationTraceSeverity.Debug => Severity.Debug,
-            InternalCommunicationTraceSeverity.NORMAL => Severity.NORMAL,
+            InternalCommunicationTraceSeverity.Info => Severity.NORMAL,
             InternalCommunicationTraceSeverity.USER => Severity.Success,
             _ => Severity.Debug
         };

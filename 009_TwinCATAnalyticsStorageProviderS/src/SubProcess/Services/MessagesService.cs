@@ -29,7 +29,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcess.Services
                 {
                     switch (cmd.Service)
                     {
-                        case MessageService.TcIoTAlySPMessageService_Clear:               //Clear Messages
+                        case MessageService.Delete:               //Clear Messages
                             {
                                 // The list is only changed when the client call returns 0, so
                                 // local and remote messages stay in step.
@@ -42,9 +42,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcess.Services
                             }
                             break;
                         // Subscribe and Unsubscribe are accepted and do nothing here.
-                        case MessageService.TcIoTAlySPMessageService_Subscribe:            //Subscribe Messages
+                        case MessageService.Subscribe:            //Subscribe Messages
                             break;
-                        case MessageService.TcIoTAlySPMessageService_Unsubscribe:          //Unsubscribe Messages
+                        case MessageService.Unsubscribe:          //Unsubscribe Messages
                             break;
                     }
                 }

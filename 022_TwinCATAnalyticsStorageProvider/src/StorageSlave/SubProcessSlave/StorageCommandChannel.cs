@@ -8,7 +8,7 @@ using TwinCAT.Analytics.StorageProvider.Info.Statistics;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Info;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
@@ -636,7 +636,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
         private void OnRecordListUpdated(object sender, RecordDataProcessList.RecordDataItemUpdateEventArgs e)
         {
-            if (e.Type == RecordDataUpdateType.ListUpdate)
+            if (e.Type == RecordDataUpdateType.Changed_addedOrRemoved)
             {
                 // Non-blocking: must not stall the record list lock.
                 _cleanupController?.SendActiveRecords(RecordProcessList.ActiveRecordIDs);

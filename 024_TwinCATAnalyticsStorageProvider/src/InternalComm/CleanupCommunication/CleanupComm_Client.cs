@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Communication_Base;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;

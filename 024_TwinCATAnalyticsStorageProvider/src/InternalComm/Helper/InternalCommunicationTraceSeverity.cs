@@ -1,8 +1,8 @@
 namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper
 {
     /// <summary>
-    /// The values rise with severity, so comparisons against a threshold can filter traces; None is
-    /// 0.
+    /// The values rise with severity from None (0) to Error, so comparisons against a threshold can
+    /// filter traces; Notice and USER carry the logger's notice and success entries of the slaves.
     /// </summary>
     public enum InternalCommunicationTraceSeverity
     {
@@ -10,6 +10,10 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper
         Debug = 1,
         Info = 2,
         Warning = 3,
-        Error = 4
+        Error = 4,
+        /// <summary>The logger's notice entries (Logging.Severity.Notice).</summary>
+        Notice = 5,
+        /// <summary>The logger's success entries (Logging.Severity.Success).</summary>
+        USER = 6
     }
 }

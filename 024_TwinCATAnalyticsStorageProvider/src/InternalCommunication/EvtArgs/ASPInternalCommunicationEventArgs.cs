@@ -20,9 +20,9 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs
     /// </summary>
     public class ASPInternalComm_EventArgs : System.EventArgs
     {
-        public ASPInternalComm_EventArgs(bool isEmpty = false)
+        public ASPInternalComm_EventArgs(bool isRequest = false)
         {
-            this.IsEmpty = isEmpty;
+            this.IsEmpty = isRequest;
         }
 
         public bool IsEmpty { get; set; }

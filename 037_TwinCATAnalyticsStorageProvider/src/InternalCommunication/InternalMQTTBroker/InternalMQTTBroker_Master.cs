@@ -10,7 +10,7 @@ using TwinCAT.Analytics.StorageProvider.Distributor;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.InternalComm.CleanupCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Clients;
@@ -224,6 +224,21 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         /// of normal Task.Delay scheduling jitter.
         /// </summary>
         private const int HeartbeatStallToleranceMs = 5000;
+
+        /// <summary>
+        /// Registers the master in the CommunicationRegistry, as the client transports do.
+        /// </summary>
+        static InternalMQTTBroker_Master()
+        {
+            try
+            {
+                InternalComm.CommunicationRegistry.Register<InternalCommunication_Master, InternalMQTTBroker_Master>(CommunicationType.InternalMQTTBroker);
+            }
+            catch (Exception ex)
+            {
+                ASP_Logging.LogServerDebug("Failed to register InternalMQTTBroker_Master: " + ex.Message);
+            }
+        }
 
         /// <summary>
         /// Default constructor

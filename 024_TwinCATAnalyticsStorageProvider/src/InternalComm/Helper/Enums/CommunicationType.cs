@@ -1,5 +1,7 @@
-namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums
+namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper
 {
+    public static partial class Enums
+    {
     /// <summary>
     /// Communication type as defined in the corresponding communication configuration
     /// </summary>
@@ -15,4 +17,5 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums
         /// </summary>
         InternalMQTTBroker
     }
+}
 }

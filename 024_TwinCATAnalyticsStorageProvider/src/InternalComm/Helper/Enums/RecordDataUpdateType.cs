@@ -1,5 +1,7 @@
-namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums
+namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper
 {
+    public static partial class Enums
+    {
     /// <summary>
     /// Type of record data update
     /// </summary>
@@ -25,4 +27,5 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums
         /// </summary>
         unspecified,
     }
+}
 }

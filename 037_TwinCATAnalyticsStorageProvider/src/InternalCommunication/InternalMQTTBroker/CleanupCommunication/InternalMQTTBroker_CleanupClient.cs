@@ -8,7 +8,7 @@ using TwinCAT.IoT.MQTT;
 
 using TwinCAT.Analytics.StorageProvider.InternalComm;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.InternalComm.CleanupCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Clients;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Helper;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 
 using TwinCAT.Analytics.StorageProvider.Settings;
-using TwinCAT.Analytics.StorageProvider.Communication;
 using TwinCAT.Analytics.StorageProvider.InternalComm;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
@@ -347,8 +346,8 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             if (communicationIsOk)
             {
                 // Stop, delete and acknowledge commands carry only the key and are built with
-                // isRoot false, matching the other non-root payloads here.
-                TcIoTAlySPInternal_StopCleanup_Cmd stop_cleanup_cmd = new(isRoot: false)
+                // encrypted false, matching the other internal payloads here.
+                TcIoTAlySPInternal_StopCleanup_Cmd stop_cleanup_cmd = new(encrypted: false)
                 {
                     CleanupKey = cleanupKey
                 };
@@ -361,7 +360,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             bool communicationIsOk = CheckInternalComm();
             if (communicationIsOk)
             {
-                TcIoTAlySPInternal_DeleteCleanup_Cmd delete_cleanup_cmd = new(isRoot: false)
+                TcIoTAlySPInternal_DeleteCleanup_Cmd delete_cleanup_cmd = new(encrypted: false)
                 {
                     CleanupKey = cleanupKey
                 };
@@ -384,7 +383,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             bool communicationIsOk = CheckInternalComm();
             if (communicationIsOk)
             {
-                TcIoTAlySPInternal_PublishAckCleanup_Cmd ack_cmd = new(isRoot: false)
+                TcIoTAlySPInternal_PublishAckCleanup_Cmd ack_cmd = new(encrypted: false)
                 {
                     CleanupKey = cleanupKey,
                     ResultTopic = resultTopic,
@@ -399,7 +398,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             bool communicationIsOk = CheckInternalComm();
             if (communicationIsOk)
             {
-                var internalActiveRecords = new AlySPActiveRecords_InternalDesc(isRoot: false)
+                var internalActiveRecords = new AlySPActiveRecords_InternalDesc(encrypted: false)
                 {
                     ActiveRecords = activeRecords?.ToList() ?? new List<long>()
                 };
@@ -412,7 +411,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             bool communicationIsOk = CheckInternalComm();
             if (communicationIsOk)
             {
-                var internalAvailableRecords = new AlySPAvailableRecordings_InternalDesc(isRoot: false)
+                var internalAvailableRecords = new AlySPAvailableRecordings_InternalDesc(encrypted: false)
                 {
                     AvailableRecordings = availableRecordings?.ToList() ?? new List<long>()
                 };

@@ -9,7 +9,7 @@ using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.InternalComm;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
+using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.InternalComm.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalComm.InternalCommunication.StorageSideComm;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
@@ -519,7 +519,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                             // forwarded. The first parameter is used as the result topic.
                             if (cmd.Type == CancelType.HistoricalStream && cmd.Parameter != null && cmd.Parameter.Count > 0)
                             {
-                                OnCancelHistStreamCmdReceived(sender, InternalComm_Enums.CancelTypes.HistoricalStream, cmd.Parameter[0]);
+                                OnCancelHistStreamCmdReceived(sender, InternalComm_Enums.CancelTypes.Single, cmd.Parameter[0]);
                             }
                         }
                         break;
@@ -534,7 +534,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                                 // may rely on this order.
                                 case TcIoTAlySPSetGetHistoricalState.normal:
                                     {
-                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.NormalMode, cmd.ResultTopic);
+                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Continue, cmd.ResultTopic);
                                         // MaxSampleCount is cast to int, matching the parameter
                                         // type of OnChangeHistStreamCmdReceived.
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
@@ -543,7 +543,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                                 case TcIoTAlySPSetGetHistoricalState.pause:
                                     {
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
-                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.PauseMode, cmd.ResultTopic);
+                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Pause, cmd.ResultTopic);
                                     }
                                     break;
                                 case TcIoTAlySPSetGetHistoricalState.restart:
@@ -555,7 +555,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                                     break;
                                 case TcIoTAlySPSetGetHistoricalState.skip:
                                     {
-                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.SkipMode, cmd.ResultTopic);
+                                        OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Skip, cmd.ResultTopic);
                                     }
                                     break;
                                 case TcIoTAlySPSetGetHistoricalState.change:

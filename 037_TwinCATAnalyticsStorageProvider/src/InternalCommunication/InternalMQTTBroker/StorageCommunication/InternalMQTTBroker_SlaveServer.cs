@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             base.OnCommClientConnectionEstablished(sender, e);
         }
 
-        private void Communication_Traced(object? sender, TcIoTTraceEventArgs e)
+        private void Communication_Traced(object? sender, IoT.TcIoTTraceEventArgs e)
         {
             base.HandleCommunicationTrace(e.ToInternalTraceEventArgs());
         }
@@ -372,7 +372,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                     {
                         // Empty data is reported as an empty list with update type all, meaning
                         // the full set of active recordings is now empty.
-                        base.OnReceivedactiveRecordings(sender, new ActiveRecordingsEventArgs(new List<Payload.Desc.TcIoTAlySPRecordData_Desc.Record>(), Enums.RecordDataUpdateType.all));
+                        base.OnReceivedactiveRecordings(sender, new ActiveRecordingsEventArgs(new List<Payload.Desc.TcIoTAlySPRecordData_Desc.Record>(), Enums.RecordDataUpdateType.Changed_addedOrRemoved));
                     }
                     else
                     {
@@ -462,7 +462,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             }
         }
 
-        public override void SendStartHistoricalData(CommandInputs.GetHistoricalStreamInput getHistoricalInput, Guid globalActiveHistStreamGuid)
+        public override void SendStartHistoricalData(InternalCommunication.Helper.CommandInputs.GetHistoricalStreamInput getHistoricalInput, Guid globalActiveHistStreamGuid)
         {
             if (CheckInternalComm())
             {
@@ -481,7 +481,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 // Prepare Cmd Payload
                 TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd cmd = new TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd(false);
-                cmd.State = InternalComm_Enums.HistoricalStreamStates.stop;
+                cmd.State = InternalComm_Enums.HistoricalStreamStates.Stop;
                 cmd.ResultTopic = resultTopic;
 
                 this.InternalComm_MasterSpecific.ChangeHistStreamStateCmd(cmd);
@@ -494,7 +494,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 // Prepare Cmd Payload
                 TcIoTAlySPInternal_CancelHistoricalStream_Cmd cmd = new TcIoTAlySPInternal_CancelHistoricalStream_Cmd(false);
-                cmd.Type = InternalComm_Enums.CancelTypes.specific;
+                cmd.Type = InternalComm_Enums.CancelTypes.Single;
                 cmd.ResultTopic = resultTopic;
 
                 this.InternalComm_MasterSpecific.CancelHistStreamStateCmd(cmd);
@@ -508,7 +508,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                 // Prepare Cmd Payload
                 TcIoTAlySPInternal_CancelHistoricalStream_Cmd cmd = new TcIoTAlySPInternal_CancelHistoricalStream_Cmd(false);
                 // Cancel-all carries no result topic; only the specific cancel sets one.
-                cmd.Type = InternalComm_Enums.CancelTypes.all;
+                cmd.Type = InternalComm_Enums.CancelTypes.All;
 
                 this.InternalComm_MasterSpecific.CancelHistStreamStateCmd(cmd);
             }
@@ -520,7 +520,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 // Prepare Cmd Payload
                 TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd cmd = new TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd(false);
-                cmd.State = InternalComm_Enums.HistoricalStreamStates.pause;
+                cmd.State = InternalComm_Enums.HistoricalStreamStates.Pause;
                 cmd.ResultTopic = resultTopic;
 
                 this.InternalComm_MasterSpecific.ChangeHistStreamStateCmd(cmd);
@@ -535,7 +535,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                 TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd cmd = new TcIoTAlySPInternal_ChangeStateHistoricalStream_Cmd(false);
                 // Continue is sent as the restart state, unlike SendRestartHistoricalStream which
                 // uses its own command with a timestamp.
-                cmd.State = InternalComm_Enums.HistoricalStreamStates.restart;
+                cmd.State = InternalComm_Enums.HistoricalStreamStates.Continue;
                 cmd.ResultTopic = resultTopic;
 
                 this.InternalComm_MasterSpecific.ChangeHistStreamStateCmd(cmd);
@@ -620,7 +620,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 // Prepare Cmd Payload
                 TcIoTAlySPInternal_ControlRecordData_Cmd cmd = new TcIoTAlySPInternal_ControlRecordData_Cmd(false);
-                cmd.Type = InternalComm_Enums.RecordControlTypes.cancel;
+                cmd.Type = InternalComm_Enums.RecordControlTypes.CancelAllRecordings;
 
                 this.InternalComm_MasterSpecific.SendControlRecordsDataCmd(cmd);
             }

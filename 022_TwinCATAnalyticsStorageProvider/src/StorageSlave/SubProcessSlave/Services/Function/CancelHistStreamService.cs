@@ -31,10 +31,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     // Any other cancel type is ignored.
                     switch (type)
                     {
-                        case CancelTypes.Service:
+                        case CancelTypes.Single:
                             HistoricalDataDict.Cancel(resultTopic);
                             break;
-                        case CancelTypes.ServiceAll:
+                        case CancelTypes.All:
                             HistoricalDataDict.CancelAll();
                             break;
                     }

@@ -27,7 +27,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                 {
                     // CancelAll returns its own task, which is not awaited here, so this task ends
                     // before the recordings are closed.
-                    if (type == InternalComm_Enums.RecordControlTypes.RecordingCancelAll) RecorderList.CancelAll();
+                    if (type == InternalComm_Enums.RecordControlTypes.CancelAllRecordings) RecorderList.CancelAll();
                 }
                 catch (Exception ex)
                 {

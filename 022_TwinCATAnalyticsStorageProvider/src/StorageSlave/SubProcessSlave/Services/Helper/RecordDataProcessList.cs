@@ -97,7 +97,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     // after the timeout.
                     RecorderList.Clear();
                     // RecordDataAdded is also the general "list changed" signal on removal.
-                    OnListUpdateReceived(RecordDataUpdateType.RecordDataAdded);
+                    OnListUpdateReceived(RecordDataUpdateType.Changed_addedOrRemoved);
                 }
             });
         }
@@ -182,7 +182,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
             {
                 // The external callback runs first, then listeners are told the list changed.
                 onRecordIdAssigned?.Invoke(recordId, isRepeat);
-                OnListUpdateReceived(RecordDataUpdateType.RecordDataAdded);
+                OnListUpdateReceived(RecordDataUpdateType.Changed_addedOrRemoved);
             };
 
             RecordDataProcess process = new RecordDataProcess(communication, store, cmd, recordDataGuid, debugLogMode, combinedCallback, sourceMetadata, onRecordingReplaced);
@@ -203,7 +203,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                 return null;
             }
 
-            OnListUpdateReceived(RecordDataUpdateType.RecordDataAdded);
+            OnListUpdateReceived(RecordDataUpdateType.Changed_addedOrRemoved);
 
             return process;
         }
@@ -229,7 +229,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
             if (recorder == null || !recorder.UpdateRingBuffer(ringBufferMode, ringBufferParameter))
                 return false;
 
-            OnListUpdateReceived(RecordDataUpdateType.RecordDataAdded);
+            OnListUpdateReceived(RecordDataUpdateType.Changed_addedOrRemoved);
             return true;
         }
 
@@ -269,7 +269,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     // CancelAll can end.
                     if (RecorderList.TryRemove(recorder.RecordDataGuid, out var removed))
                     {
-                        OnListUpdateReceived(RecordDataUpdateType.RecordDataAdded);
+                        OnListUpdateReceived(RecordDataUpdateType.Changed_addedOrRemoved);
                     }
                     else
                     {
@@ -283,12 +283,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
 
         private void ItemStatusupdated(object sender, RecordDataProcess.StatusUpdateEventArgs e)
         {
-            OnListUpdateReceived(RecordDataUpdateType.RecordDataStatusUpdated);
+            OnListUpdateReceived(RecordDataUpdateType.statusUpdate);
         }
 
         private void ItemTimestampUpdated(object sender, RecordDataProcess.TimeStampUpdateEventArgs e)
         {
-            OnListUpdateReceived(RecordDataUpdateType.RecordDataTimestampUpdated);
+            OnListUpdateReceived(RecordDataUpdateType.timestampUpdate);
         }
 
         public event EventHandler<RecordDataItemUpdateEventArgs> ListUpdateReceived;

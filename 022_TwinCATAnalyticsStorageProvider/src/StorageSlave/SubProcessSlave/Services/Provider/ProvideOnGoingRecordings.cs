@@ -34,7 +34,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         private volatile bool _hasPendingTimestampUpdate;
         private volatile bool _hasPendingStatusUpdate;
         private volatile bool _hasPendingListUpdate;
-        private volatile Enums.RecordDataUpdateType _pendingListUpdateType = Enums.RecordDataUpdateType.INVALID;
+        private volatile Enums.RecordDataUpdateType _pendingListUpdateType = Enums.RecordDataUpdateType.unspecified;
 
         private Task _updateTask;
         private SemaphoreSlim _urgentSignal;
@@ -112,7 +112,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     bool sendList          = false;
                     bool sendStatusUpdate  = false;
                     bool sendTimestampOnly = false;
-                    Enums.RecordDataUpdateType listUpdateType = Enums.RecordDataUpdateType.INVALID;
+                    Enums.RecordDataUpdateType listUpdateType = Enums.RecordDataUpdateType.unspecified;
 
                     // A full list wins over status and timestamp, and clears them, because it
                     // carries every field. A status update also clears a pending timestamp update,
@@ -126,7 +126,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                             _hasPendingListUpdate = false;
                             _hasPendingStatusUpdate = false;
                             _hasPendingTimestampUpdate = false;
-                            _pendingListUpdateType = Enums.RecordDataUpdateType.INVALID;
+                            _pendingListUpdateType = Enums.RecordDataUpdateType.unspecified;
                         }
                         else if (_hasPendingStatusUpdate)
                         {
@@ -149,11 +149,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     {
                         // This resends the snapshot from the last successful list send, not the
                         // live RecordingList.
-                        SendRecordList(LastRecordDataProcessList.Values.ToList(), Enums.RecordDataUpdateType.UPDATE_STATUS);
+                        SendRecordList(LastRecordDataProcessList.Values.ToList(), Enums.RecordDataUpdateType.statusUpdate);
                     }
                     else if (sendTimestampOnly)
                     {
-                        SendRecordList(LastRecordDataProcessList.Values.ToList(), Enums.RecordDataUpdateType.UPDATE_TIMESTAMP);
+                        SendRecordList(LastRecordDataProcessList.Values.ToList(), Enums.RecordDataUpdateType.timestampUpdate);
                     }
                 }
                 catch (TaskCanceledException) { break; }
@@ -195,13 +195,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         {
             lock (_flagLock)
             {
-                _pendingListUpdateType = Enums.RecordDataUpdateType.INVALID;
+                _pendingListUpdateType = Enums.RecordDataUpdateType.unspecified;
                 _hasPendingListUpdate  = true;
             }
             TrySignalUrgent();
         }
 
-        private async Task<bool> SendNewRecordDataListAsync(Enums.RecordDataUpdateType updateType = Enums.RecordDataUpdateType.INVALID)
+        private async Task<bool> SendNewRecordDataListAsync(Enums.RecordDataUpdateType updateType = Enums.RecordDataUpdateType.unspecified)
         {
             // The lock keeps the snapshot from being replaced by two sends at the same time.
             await _LastRecordDataProcessList_Lock.WaitAsync(cancelToken);
@@ -242,18 +242,18 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                 // INVALID.
                 switch (e.Type)
                 {
-                    case Enums.RecordDataUpdateType.UPDATE_STATUS:
+                    case Enums.RecordDataUpdateType.statusUpdate:
                         _hasPendingStatusUpdate = true;
                         break;
-                    case Enums.RecordDataUpdateType.UPDATE_TIMESTAMP:
+                    case Enums.RecordDataUpdateType.timestampUpdate:
                         _hasPendingTimestampUpdate = true;
                         break;
-                    case Enums.RecordDataUpdateType.UPDATE_LIST:
+                    case Enums.RecordDataUpdateType.Changed_addedOrRemoved:
                         _pendingListUpdateType = e.Type;
                         _hasPendingListUpdate  = true;
                         break;
                     default:
-                        _pendingListUpdateType = Enums.RecordDataUpdateType.INVALID;
+                        _pendingListUpdateType = Enums.RecordDataUpdateType.unspecified;
                         _hasPendingListUpdate = true;
                         break;
                 }
@@ -261,13 +261,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
 
             // Only list changes wake the loop early. The signal is sent outside the lock so the
             // lock is not held while signalling.
-            if (e.Type == Enums.RecordDataUpdateType.UPDATE_LIST)
+            if (e.Type == Enums.RecordDataUpdateType.Changed_addedOrRemoved)
             {
                 TrySignalUrgent();
             }
         }
 
-        private bool SendRecordList(List<RecordDataProcess> recodDataProcessList, Enums.RecordDataUpdateType updateType = Enums.RecordDataUpdateType.INVALID)
+        private bool SendRecordList(List<RecordDataProcess> recodDataProcessList, Enums.RecordDataUpdateType updateType = Enums.RecordDataUpdateType.unspecified)
         {
             var recordList = new List<TcIoTAlySPRecordData_Desc.Record>();
             try

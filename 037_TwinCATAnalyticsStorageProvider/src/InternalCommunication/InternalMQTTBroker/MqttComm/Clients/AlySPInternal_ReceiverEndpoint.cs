@@ -4,11 +4,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
     using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Payload;
     using TwinCAT.IoT.Communication;
     using TwinCAT.IoT.Communication.Client;
-    using TwinCAT.IoT.Communication.Generic.MQTT;
     using TwinCAT.IoT.Communication.Helper;
-    using TwinCAT.IoT.Communication.Helper.Attributes;
-    using TwinCAT.IoT.Communication.Item.Containers.SubscribedItems;
-    using TwinCAT.IoT.Communication.Serializer._JSON.Serializer;
 
     /// <summary>
     /// Endpoint that raises ServiceReceived for incoming service commands; this level handles only

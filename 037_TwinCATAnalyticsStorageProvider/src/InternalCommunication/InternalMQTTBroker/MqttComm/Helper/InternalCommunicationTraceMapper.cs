@@ -11,34 +11,34 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
     /// </summary>
     internal static class InternalCommunicationTraceMapper
     {
-        internal static PublicInternalTraceEventArgs ToInternalTraceEventArgs(TcIoTTraceEventArgs e)
+        internal static PublicInternalTraceEventArgs ToInternalTraceEventArgs(this TcIoTTraceEventArgs e)
         {
             PublicInternalTraceSeverity mappedSeverity;
             switch (e.TraceSeverity)
             {
-                case TcIoTTraceEventArgs.Severity.DEBUG:
-                    mappedSeverity = PublicInternalTraceSeverity.DEBUG;
+                case TcIoTTraceEventArgs.Severity.Debug:
+                    mappedSeverity = PublicInternalTraceSeverity.Debug;
                     break;
 
-                case TcIoTTraceEventArgs.Severity.TRACE:
-                    mappedSeverity = PublicInternalTraceSeverity.TRACE;
+                case TcIoTTraceEventArgs.Severity.None:
+                    mappedSeverity = PublicInternalTraceSeverity.None;
                     break;
 
-                case TcIoTTraceEventArgs.Severity.INFO:
-                    mappedSeverity = PublicInternalTraceSeverity.INFO;
+                case TcIoTTraceEventArgs.Severity.Info:
+                    mappedSeverity = PublicInternalTraceSeverity.Info;
                     break;
 
-                case TcIoTTraceEventArgs.Severity.WARNING:
-                    mappedSeverity = PublicInternalTraceSeverity.WARNING;
+                case TcIoTTraceEventArgs.Severity.Warning:
+                    mappedSeverity = PublicInternalTraceSeverity.Warning;
                     break;
 
-                case TcIoTTraceEventArgs.Severity.ERROR:
-                    mappedSeverity = PublicInternalTraceSeverity.ERROR;
+                case TcIoTTraceEventArgs.Severity.Error:
+                    mappedSeverity = PublicInternalTraceSeverity.Error;
                     break;
 
                 // Any severity not listed here is reported as INFO, so no trace is dropped.
                 default:
-                    mappedSeverity = PublicInternalTraceSeverity.INFO;
+                    mappedSeverity = PublicInternalTraceSeverity.Info;
                     break;
             }
 

@@ -523,7 +523,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         /// </summary>
         [System.ComponentModel.ReadOnly(true)]
         [JsonProperty(PropertyName = "getHistoricalInput")]
-        public Helper.CommandInputs.GetHistoricalStreamInput GetHistoricalInput;
+        public InternalCommunication.Helper.CommandInputs.GetHistoricalStreamInput GetHistoricalInput;
         /// <summary>
         /// store the global guid for all active historical streams
         /// </summary>
@@ -539,7 +539,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             // Guid.Empty means no global active historical stream is associated with this request.
             this.GlobalActiveHistStreamGuid = Guid.Empty;
-            this.GetHistoricalInput = new Helper.CommandInputs.GetHistoricalStreamInput();
+            this.GetHistoricalInput = new InternalCommunication.Helper.CommandInputs.GetHistoricalStreamInput();
         }
 
         /// <summary>

@@ -163,7 +163,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             this.Latitude = 0.0;
             this.Longitude = 0.0;
             // Unknown is the neutral symbol mode until Init or a caller sets the real one.
-            this.SymbolMode = SymbolMode.Unknown;
+            this.SymbolMode = SymbolMode.All;
             this.Symbols = new List<Info.HistoricalSymbol>();
             // Metadata starts as a fresh object so that a payload serialized before it is filled
             // still writes an object, not null.
@@ -250,7 +250,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             // empty array.
             this.Recordings = new List<TwinCAT.Analytics.StorageProvider.Payload.Desc.TcIoTAlySPRecordData_Desc.Record>();
             // Unknown means no update schema was given; the receiver decides what that means.
-            this.UpdateType = TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums.RecordDataUpdateType.Unknown;
+            this.UpdateType = TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums.RecordDataUpdateType.unspecified;
         }
 
         /// <summary>
