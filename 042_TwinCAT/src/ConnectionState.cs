@@ -12,5 +12,9 @@ namespace TwinCAT
         Disconnected,
         Connected,
         Lost,
+        /// <summary>Name of <see cref="Connected"/> that some callers use.</summary>
+        Good = Connected,
+        /// <summary>Name of <see cref="Disconnected"/> that some callers use.</summary>
+        Bad = Disconnected,
     }
 }

@@ -34,5 +34,11 @@ namespace TwinCAT
         /// The connection has been resurrected, after an period of lost connection state
         /// </summary>
         Resurrected,
+
+        /// <summary>Names of <see cref="Established"/>, <see cref="Closed"/> and <see cref="Lost"/> that some callers use.</summary>
+        Connected = Established,
+        ConnectionEstablished = Established,
+        Disconnected = Closed,
+        ConnectionLost = Lost,
     }
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using TwinCAT.Ams;
 using TwinCAT.Ams.TcpSockets;
@@ -16,8 +17,11 @@ namespace TwinCAT.Ads
     /// <summary>
     /// ADS client: registers a dynamic port at the local AMS router and sends ADS requests to the target address
     /// given by Connect. The loopback NetId (127.0.0.1.1.1) stands for the router's own system.
+    /// Every request is counted in <see cref="Statistics"/>; a communication error (no answer, router or route error)
+    /// sets the connection state to Lost, the next answer back to Connected. With <see cref="FailFast"/>, requests
+    /// are refused at once for one <see cref="Timeout"/> after a request timed out.
     /// </summary>
-    public class AdsClient : IAdsReadWrite, IAdsNotifications, IDisposable
+    public partial class AdsClient : IAdsDisposableConnection
     {
         private const uint IndexGroupHandleByName = 0xF003;
         private const uint IndexGroupValueByHandle = 0xF005;
@@ -35,6 +39,13 @@ namespace TwinCAT.Ads
         private AmsAddress? _address;
         private int _invokeId;
         private bool _disposed;
+        private readonly ISession? _session;
+        private readonly IConfiguration? _configuration;
+        private readonly ILoggerFactory? _loggerFactory;
+        private ConnectionState _connectionState = ConnectionState.Disconnected;
+        private DateTimeOffset _failFastUntil;
+        private int _failFastDisabled;
+        private int _rejectPrevented;
 
         public AdsClient()
         {
@@ -43,6 +54,88 @@ namespace TwinCAT.Ads
         public AdsClient(ILogger? logger)
         {
             _logger = logger;
+        }
+
+        /// <summary>The client of a session (<see cref="AdsConnection"/>).</summary>
+        protected AdsClient(ISession session, SessionSettings settings, AdsCommunicationStatistics statistics, IConfiguration? configuration, ILoggerFactory? loggerFactory)
+        {
+            _session = session;
+            _configuration = configuration;
+            _loggerFactory = loggerFactory;
+            _logger = loggerFactory?.CreateLogger(GetType());
+            Timeout = settings.Timeout;
+            FailFast = settings.FailFast;
+            Statistics = statistics;
+        }
+
+        /// <summary>The counts of the requests of this client.</summary>
+        public AdsCommunicationStatistics Statistics { get; } = new();
+
+        /// <summary>After a request timed out, requests are refused at once (<see cref="AdsErrorCode.ClientSyncTimeout"/>) for one <see cref="Timeout"/>.</summary>
+        public bool FailFast { get; set; }
+
+        public ISession Session => _session!;
+
+        public IConfiguration Configuration => _configuration!;
+
+        public ILoggerFactory LoggerFactory => _loggerFactory!;
+
+        public ILogger Logger => _logger!;
+
+        public ConnectionState ConnectionState => _connectionState;
+
+        /// <summary>The last request ended in a communication error (and no answer came since).</summary>
+        public bool IsLost => _connectionState == ConnectionState.Lost;
+
+        public event EventHandler<ConnectionStateChangedEventArgs>? ConnectionStateChanged;
+
+        private void SetConnectionState(ConnectionState state, ConnectionStateChangedReason reason, Exception? exception = null)
+        {
+            var old = _connectionState;
+            if (old == state)
+            {
+                return;
+            }
+            _connectionState = state;
+            Statistics.ConnectionActiveSince = state == ConnectionState.Connected ? DateTimeOffset.Now : Statistics.ConnectionActiveSince;
+            ConnectionStateChanged?.Invoke(this, new SessionConnectionStateChangedEventArgs(reason, state, old, _session!, this, exception!));
+        }
+
+        /// <summary>Clears the fail-fast state: the next request is sent.</summary>
+        public void ResetFailFast() => _failFastUntil = default;
+
+        /// <summary>While disabled (counted), every request is sent.</summary>
+        internal void DisableFailFast(bool disable) => Interlocked.Add(ref _failFastDisabled, disable ? 1 : -1);
+
+        /// <summary>While prevented (counted), failed requests neither mark the connection lost nor arm fail fast.</summary>
+        internal void PreventRejection(bool prevent) => Interlocked.Add(ref _rejectPrevented, prevent ? 1 : -1);
+
+        /// <summary>An error of the transport, the router or a route rather than an answer of the target device.</summary>
+        private static bool IsCommunicationError(AdsErrorCode error) => error != AdsErrorCode.NoError && ((int)error < (int)AdsErrorCode.DeviceError || (int)error >= (int)AdsErrorCode.ClientError);
+
+        private AdsErrorCode Record(AdsErrorCode error)
+        {
+            var communicationError = IsCommunicationError(error);
+            Statistics.Record(error == AdsErrorCode.NoError, communicationError);
+            if (!communicationError)
+            {
+                if (_connectionState == ConnectionState.Lost)
+                {
+                    SetConnectionState(ConnectionState.Connected, ConnectionStateChangedReason.Resurrected);
+                }
+            }
+            else if (_rejectPrevented == 0)
+            {
+                if (error == AdsErrorCode.ClientSyncTimeout && FailFast && _failFastDisabled == 0)
+                {
+                    _failFastUntil = DateTimeOffset.UtcNow.AddMilliseconds(Timeout);
+                }
+                if (_connectionState == ConnectionState.Connected)
+                {
+                    SetConnectionState(ConnectionState.Lost, ConnectionStateChangedReason.Lost, AdsErrorException.Create(error));
+                }
+            }
+            return error;
         }
 
         /// <summary>Timeout of a request in ms.</summary>
@@ -102,6 +195,7 @@ namespace TwinCAT.Ads
                 var cancel = _receiveCancel.Token;
                 _ = Task.Run(() => ReceiveLoopAsync(_stream, cancel));
                 _logger?.LogDebug("AdsClient port {Address} registered", _clientAddress);
+                SetConnectionState(ConnectionState.Connected, ConnectionStateChangedReason.Established);
             }
             catch (Exception ex) when (ex is SocketException || ex is IOException || ex is ArgumentException)
             {
@@ -127,6 +221,7 @@ namespace TwinCAT.Ads
                 _logger?.LogDebug("AdsClient port close failed: {Message}", ex.Message);
             }
             CloseSocket();
+            SetConnectionState(ConnectionState.Disconnected, ConnectionStateChangedReason.Closed);
             return true;
         }
 
@@ -156,6 +251,7 @@ namespace TwinCAT.Ads
         {
             if (!_disposed)
             {
+                _stateObserver?.Dispose();
                 Disconnect();
                 _disposed = true;
             }
@@ -181,6 +277,10 @@ namespace TwinCAT.Ads
                     {
                         AmsCommandFrameMarshaller.Unmarshal(payload, out var command);
                         OnCommand(command);
+                    }
+                    else if (header.bClose == AmsTcpHeaderFlags.RouterNotification && payload.Length >= 4)
+                    {
+                        RouterStateChanged?.Invoke(this, new AmsRouterNotificationEventArgs((AmsRouterState)BinaryPrimitives.ReadUInt32LittleEndian(payload)));
                     }
                     else if (header.bClose == AmsTcpHeaderFlags.PortClose)
                     {
@@ -240,7 +340,11 @@ namespace TwinCAT.Ads
             var client = _clientAddress;
             if (!IsConnected || target is null || stream is null || client is null)
             {
-                return (AdsErrorCode.ClientPortNotOpen, ReadOnlyMemory<byte>.Empty, 0);
+                return (Record(AdsErrorCode.ClientPortNotOpen), ReadOnlyMemory<byte>.Empty, 0);
+            }
+            if (FailFast && _failFastDisabled == 0 && DateTimeOffset.UtcNow < _failFastUntil)
+            {
+                return (Record(AdsErrorCode.ClientSyncTimeout), ReadOnlyMemory<byte>.Empty, 0);
             }
             var invokeId = unchecked((uint)Interlocked.Increment(ref _invokeId));
             var payload = new byte[(requestHeader?.MarshalSize ?? 0) + data.Length];
@@ -268,17 +372,17 @@ namespace TwinCAT.Ads
                 var response = await tcs.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
                 if (response is null)
                 {
-                    return (AdsErrorCode.ClientPortNotOpen, ReadOnlyMemory<byte>.Empty, invokeId);
+                    return (Record(AdsErrorCode.ClientPortNotOpen), ReadOnlyMemory<byte>.Empty, invokeId);
                 }
-                return ((AdsErrorCode)response.Header.ErrCode, response.Data, invokeId);
+                return (Record((AdsErrorCode)response.Header.ErrCode), response.Data, invokeId);
             }
             catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
             {
-                return (AdsErrorCode.ClientSyncTimeout, ReadOnlyMemory<byte>.Empty, invokeId);
+                return (Record(AdsErrorCode.ClientSyncTimeout), ReadOnlyMemory<byte>.Empty, invokeId);
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
-                return (AdsErrorCode.ClientPortNotOpen, ReadOnlyMemory<byte>.Empty, invokeId);
+                return (Record(AdsErrorCode.ClientPortNotOpen), ReadOnlyMemory<byte>.Empty, invokeId);
             }
             finally
             {

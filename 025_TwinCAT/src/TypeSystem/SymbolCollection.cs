@@ -7,6 +7,10 @@ namespace TwinCAT.TypeSystem
     /// </summary>
     public class SymbolCollection : InstanceCollection<ISymbol>, ISymbolCollection
     {
+        public SymbolCollection() : this(InstanceCollectionMode.Names)
+        {
+        }
+
         public SymbolCollection(InstanceCollectionMode mode) : base(mode)
         {
         }

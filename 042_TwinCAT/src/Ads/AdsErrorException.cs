@@ -19,5 +19,12 @@ namespace TwinCAT.Ads
         }
 
         public AdsErrorCode ErrorCode { get; }
+
+        /// <summary>
+        /// Creates the exception of an error code, the code in its message.
+        /// </summary>
+        public static AdsErrorException Create(AdsErrorCode errorCode) => Create("ADS request failed!", errorCode);
+
+        public static AdsErrorException Create(string message, AdsErrorCode errorCode) => new($"{message} (AdsErrorCode: {errorCode}, 0x{(int)errorCode:X})", errorCode);
     }
 }

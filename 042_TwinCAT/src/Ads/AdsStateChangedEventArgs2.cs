@@ -13,6 +13,18 @@ namespace TwinCAT.Ads
             Exception = exception;
         }
 
+        public AdsStateChangedEventArgs2(IAdsSession? session, StateInfo newState, StateInfo oldState, Exception? exception) : this(newState, oldState, exception)
+        {
+            Session = session;
+        }
+
+        /// <summary>
+        /// The session of the device, if the change was observed by one.
+        /// </summary>
+        public IAdsSession? Session { get; }
+
+        public StateInfo NewState => State;
+
         public StateInfo OldState { get; }
 
         public Exception? Exception { get; }

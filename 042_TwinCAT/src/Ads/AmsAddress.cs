@@ -9,8 +9,15 @@ namespace TwinCAT.Ads
     /// </summary>
     public class AmsAddress : IEquatable<AmsAddress>
     {
-        private readonly AmsNetId _netId;
-        private readonly int _port;
+        private AmsNetId _netId;
+        private int _port;
+
+        /// <summary>
+        /// An empty address, for derived types that set NetId and port afterwards (<see cref="SetNetId"/>, <see cref="SetPort"/>).
+        /// </summary>
+        protected AmsAddress() : this(AmsNetId.Empty, 0)
+        {
+        }
 
         public AmsAddress(AmsNetId netId, int port)
         {
@@ -34,6 +41,14 @@ namespace TwinCAT.Ads
         {
         }
 
+        public AmsAddress(string netId, AmsPort port) : this(netId, (int)port)
+        {
+        }
+
+        public AmsAddress(byte[] netId, AmsPort port) : this(new AmsNetId(netId), (int)port)
+        {
+        }
+
         /// <summary>Address of the local system with the given port.</summary>
         public AmsAddress(int port) : this(AmsNetId.Local, port)
         {
@@ -41,6 +56,17 @@ namespace TwinCAT.Ads
 
         public AmsAddress(AmsAddress address) : this(address?.NetId ?? throw new ArgumentNullException(nameof(address)), address.Port)
         {
+        }
+
+        protected void SetNetId(AmsNetId netId) => _netId = netId ?? throw new ArgumentNullException(nameof(netId));
+
+        protected void SetPort(int port)
+        {
+            if (port < 0 || port > ushort.MaxValue)
+            {
+                throw new ArgumentOutOfRangeException(nameof(port));
+            }
+            _port = port;
         }
 
         public AmsNetId NetId => _netId;

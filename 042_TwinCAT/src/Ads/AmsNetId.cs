@@ -10,7 +10,7 @@ namespace TwinCAT.Ads
     /// The AMS NetId: six bytes that name an ADS device, written as "a.b.c.d.e.f".
     /// </summary>
     [TypeConverter(typeof(AmsNetIdConverter))]
-    public class AmsNetId : IEquatable<AmsNetId>
+    public class AmsNetId : IEquatable<AmsNetId>, IComparable<AmsNetId>
     {
         /// <summary>Count of bytes of a NetId.</summary>
         public const int Length = 6;
@@ -159,6 +159,9 @@ namespace TwinCAT.Ads
         }
 
         public bool Equals(AmsNetId? other) => other is not null && _bytes.AsSpan().SequenceEqual(other._bytes);
+
+        /// <summary>Orders by the bytes, first byte first (null first).</summary>
+        public int CompareTo(AmsNetId? other) => other is null ? 1 : _bytes.AsSpan().SequenceCompareTo(other._bytes);
 
         public override bool Equals(object? obj) => obj is AmsNetId other && Equals(other);
 

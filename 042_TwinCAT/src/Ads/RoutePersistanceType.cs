@@ -23,7 +23,12 @@ namespace TwinCAT.Ads
         /// <summary>
         /// The route will be written to AMS configuration file (persistent route)
         /// </summary>
-        Static = 2
+        Static = 2,
+
+        /// <summary>
+        /// Name of <see cref="Static"/> that some callers use.
+        /// </summary>
+        Persistent = Static
 
     }
 }

@@ -7,5 +7,9 @@ namespace TwinCAT.Ads.TypeSystem
     /// </summary>
     public interface IAdsSymbolLoader : ISymbolLoader
     {
+        /// <summary>
+        /// Address of the device whose symbols are loaded.
+        /// </summary>
+        AmsAddress ImageBaseAddress { get; }
     }
 }
