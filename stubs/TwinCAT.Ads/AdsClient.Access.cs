@@ -26,7 +26,7 @@ namespace TwinCAT.Ads
         public ChannelPortType ChannelPortType => AmsConfiguration.ChannelPortType;
 
         /// <summary>The target is the local system (the router's NetId or the loopback NetId).</summary>
-        public bool IsLocal => _address is not null && (_address.NetId.IsLoopback || _address.NetId == _clientAddress?.NetId);
+        public bool IsLocal => _address is not null && _address.NetId.IsLocal;
 
         public Encoding DefaultValueEncoding { get; set; } = StringMarshaler.DefaultEncoding;
 
