@@ -24,6 +24,31 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         /// </summary>
         LastWill = 2u,
         /// <summary>
+        /// The client uses the communication handed to Init itself instead of opening its own
+        /// connection, and leaves it open on Dispose (the same bit as the inner client's flag).
+        /// </summary>
+        AttachCommunication = 4u,
+        /// <summary>
+        /// Set by the provider service on its instance server.
+        /// </summary>
+        ValidatedStatusByMessage = 0x00000008u,
+        /// <summary>
+        /// Set by the provider service on its instance server.
+        /// </summary>
+        ServerAvailableByExtMessage = 0x00000010u,
+        /// <summary>
+        /// Set by the provider service on its instance server.
+        /// </summary>
+        TopicRootless = 0x00000020u,
+        /// <summary>
+        /// Set by the provider service on the instance server that publishes the recordings.
+        /// </summary>
+        NextCycle = 0x00000040u,
+        /// <summary>
+        /// Set by the console client on its instance client.
+        /// </summary>
+        ReserveWriteAccessTokens = 0x00000080u,
+        /// <summary>
         /// Data notifications are enabled and used in case of data reception. If disabled eg. Sample, etc. are causing a data reception exception!
         /// </summary>
         AddDataNotification = 0x00000100u,
@@ -35,6 +60,22 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         /// Description notification functionality is enabled and used for description reception.
         /// </summary>
         AddDescNotification = 0x00000400u,
+        /// <summary>
+        /// Default flags of the historical stream clients: delivery at least once.
+        /// </summary>
+        E_MqttQoS_LeastOnce = 0x00000800u,
+        /// <summary>
+        /// Default flags of the historical stream clients: the client subscribes.
+        /// </summary>
+        E_WithSubscription = 0x00001000u,
+        /// <summary>
+        /// Default flags of the historical stream clients: the client publishes.
+        /// </summary>
+        E_WithPublish = 0x00002000u,
+        /// <summary>
+        /// Set by the storage slave on its instance server for external commands.
+        /// </summary>
+        Single = 0x00004000u,
         /// <summary>
         /// All parameters passed by byte streams are replaced by json streams. This changes the used topics during the reception to "X/ParamName" instead of "X/ParamId{...}".
         /// </summary>

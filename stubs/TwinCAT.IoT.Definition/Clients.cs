@@ -26,6 +26,7 @@ namespace TwinCAT.IoT.Definition
         event IoTNotificationHandler Data_Receive;
         event IoTTraceHandler Communication_Trace_Receive;
         void Init(ITcIoTCommunication2 communication, string identifier = "");
+        int SendData(string topic, byte[] data, bool retain);
     }
 
     public interface ITcIoTAsyncClient : ITcIoTClient
@@ -45,6 +46,7 @@ namespace TwinCAT.IoT.Definition
         Task<int> SendDataAsync(IJsonPayload payload, bool retain, CancellationToken ct);
         Task<int> SendDataAsync(string topic, byte[] data, CancellationToken ct);
         Task<int> SendDataAsync(string topic, byte[] data, bool retain, CancellationToken ct);
+        Task<int> SendDataAsync(string topic, byte[] data, bool retain);
         Task<int> SendDataAsync(string topic, IJsonPayload payload, CancellationToken ct);
         Task<int> SendDataAsync(string topic, IJsonPayload payload, bool retain, CancellationToken ct);
     }

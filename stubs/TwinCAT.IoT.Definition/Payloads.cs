@@ -92,7 +92,7 @@ namespace TwinCAT.IoT.Definition
     }
 
     /// <summary>Symbol information of a stream (039 TcIoTStream_Symbols).</summary>
-    public interface ITcIoTStream_Symbols
+    public interface ITcIoTStream_Symbols : IDisposable
     {
         ITcIoTSymbolStream SymbolStream { get; }
         ITcIoTSymbolCollection Symbols { get; }
@@ -137,5 +137,9 @@ namespace TwinCAT.IoT.Definition
     {
         int Size { get; }
         uint Offset { get; }
+        string Name { get; }
+        string DataType { get; }
+        uint IOffset { get; }
+        int BitSize { get; }
     }
 }

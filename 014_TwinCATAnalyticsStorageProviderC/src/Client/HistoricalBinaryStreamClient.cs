@@ -121,7 +121,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             // that and returns its task.
             using (TcIoTAlySPCancel_Cmd cmd = new TcIoTAlySPCancel_Cmd())
             {
-                cmd.Type = CancelType.CancelRecording;
+                cmd.Type = CancelType.HistoricalData;
                 cmd.Parameter = new List<string>();
                 cmd.Parameter.Add(resultTopic);
 
@@ -147,7 +147,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             // so concurrent or repeated requests do not share replies. This reads _Description
             // directly, so a description must already be present.
             var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
-            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, SymbolMode.AllSymbols, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public Task<int> GetHistoricalDataAsync(
@@ -160,7 +160,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                     int userSampleTime = -1
                                     )
         {
-            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, SymbolMode.AllSymbols, null, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public Task<int> GetHistoricalDataAsync(int recordID,
@@ -212,7 +212,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
 
             // An empty name list results in AllSymbols with an empty symbol list, not in a request
             // for zero signals.
-            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, symbols.Count > 0 ? SymbolMode.SelectedSymbols : SymbolMode.AllSymbols, symbols, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, symbols.Count > 0 ? SymbolMode.Subset : SymbolMode.All, symbols, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public Task<int> GetHistoricalDataAsync(long recordID,
@@ -234,9 +234,9 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 cmd.Topic = _Description.StreamTopic;
                 cmd.Layout = _Description.Layout;
                 cmd.RecordID = recordID;
-                // Bin streams ask for one binary array; every other stream type asks for binary
-                // samples.
-                cmd.OutputFormat = Type == StreamType.Bin ? RawDataFormat.BinaryArray : RawDataFormat.BinarySamples;
+                // Historical streams are binary streams: the data is asked for in the binary format
+                // (its name on the wire is "Bin").
+                cmd.OutputFormat = RawDataFormat.Bin;
                 cmd.StartTimestamp = startTimestamp;
                 cmd.EndTimestamp = endTimestamp;
                 cmd.MaxSampleCount = maxSampleCount;
@@ -443,7 +443,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             using (TcIoTAlySPCancel_Cmd cmd = new TcIoTAlySPCancel_Cmd())
             {
-                cmd.Type = CancelType.CancelRecording;
+                cmd.Type = CancelType.HistoricalData;
                 cmd.Parameter = new List<string>();
                 cmd.Parameter.Add(resultTopic);
 
@@ -468,7 +468,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             // Same per-request GUID topic scheme as the async path, and it also requires a
             // description.
             var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
-            return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.AllSymbols, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public int GetHistoricalData(
@@ -481,7 +481,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                     int userSampleTime = -1
                                     )
         {
-            return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.AllSymbols, null, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public int GetHistoricalData(int recordID, 
@@ -525,7 +525,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 }
             }
 
-            return GetHistoricalData(recordID, startTimestamp, endTimestamp, symbols.Count > 0 ? SymbolMode.SelectedSymbols : SymbolMode.AllSymbols, symbols, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
+            return GetHistoricalData(recordID, startTimestamp, endTimestamp, symbols.Count > 0 ? SymbolMode.Subset : SymbolMode.All, symbols, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
         public int GetHistoricalData(long recordID, 
@@ -544,7 +544,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 cmd.Topic = _Description.StreamTopic;
                 cmd.Layout = _Description.Layout;
                 cmd.RecordID = recordID;
-                cmd.OutputFormat = Type == StreamType.Bin ? RawDataFormat.BinaryArray : RawDataFormat.BinarySamples;
+                cmd.OutputFormat = RawDataFormat.Bin;
                 cmd.StartTimestamp = startTimestamp;
                 cmd.EndTimestamp = endTimestamp;
                 cmd.MaxSampleCount = maxSampleCount;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using TwinCAT.Analytics.StorageProvider.Communication.Shared;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.IoT.Definition;
@@ -101,15 +100,15 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         /// <summary>
         /// Event for new cleanup description
         /// </summary>
-        event EventHandler<ValueEventArgs<(Guid, TcIoTAlySPCleanup_Desc)>> CleanupDescReceived;
+        event EventHandler<ValueEventArgs<(Guid storageGuid, TcIoTAlySPCleanup_Desc desc)>> CleanupDescReceived;
         /// <summary>
         /// Event for removed cleanup service
         /// </summary>
-        event EventHandler<ValueEventArgs<(Guid, Guid)>> CleanupRemoved;
+        event EventHandler<ValueEventArgs<(Guid storageGuid, Guid cleanupKey)>> CleanupRemoved;
         /// <summary>
         /// Event for new/changed storage description
         /// </summary>
-        event EventHandler<ValueEventArgs<(Guid, AlySPStorageSlave_Desc)>> StorageDescReceived;
+        event EventHandler<ValueEventArgs<(Guid storageGuid, AlySPStorageSlave_Desc desc)>> StorageDescReceived;
         /// <summary>
         /// Event for storage slave desc removed
         /// </summary>

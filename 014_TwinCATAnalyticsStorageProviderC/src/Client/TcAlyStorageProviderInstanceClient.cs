@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
-using TwinCAT.Analytics.StorageProvider.Communication.Definition;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Payload;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
@@ -2365,7 +2364,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 {
                     if (Guid.TryParse(notification.Replace(CreateTopic(MainTopic, StorageProviderName,
                                                                        ProviderGuid.ToString(),
-                                                                       "Brokers"), ""), out var guid))
+                                                                       "Brokers"), "").Trim('/'), out var guid))
                     {
                         OnBrokerDeleted(guid);
                         return;

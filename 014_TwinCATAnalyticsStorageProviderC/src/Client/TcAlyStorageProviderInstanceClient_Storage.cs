@@ -122,7 +122,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 // passes a specific ID instead.
                 cmd.MessageID = 0;
                 cmd.ResultTopic = CreateTopic(Client.MainTopic, "TcAnalyticsStorageProvider", Client.ProviderGuid.ToString(), "Slaves", StorageGuid);
-                cmd.Service = MessageService.DeleteMessage;
+                cmd.Service = MessageService.Delete;
                 // The command is disposed when the using block ends, so the send has to take what
                 // it needs from it before returning.
                 return Client.SendMessagesCmdAsync(cmd);
@@ -136,7 +136,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             {
                 cmd.MessageID = msgID;
                 cmd.ResultTopic = CreateTopic(Client.MainTopic, "TcAnalyticsStorageProvider", Client.ProviderGuid.ToString(), "Slaves", StorageGuid);
-                cmd.Service = MessageService.DeleteMessage;
+                cmd.Service = MessageService.Delete;
                 return Client.SendMessagesCmdAsync(cmd);
             }
         }
@@ -242,7 +242,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             {
                 cmd.MessageID = 0;
                 cmd.ResultTopic = CreateTopic(Client.MainTopic, "TcAnalyticsStorageProvider", Client.ProviderGuid.ToString(), "Slaves", StorageGuid);
-                cmd.Service = MessageService.DeleteMessage;
+                cmd.Service = MessageService.Delete;
                 return Client.SendMessagesCmd(cmd);
             }
         }
@@ -254,7 +254,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             {
                 cmd.MessageID = msgID;
                 cmd.ResultTopic = CreateTopic(Client.MainTopic, "TcAnalyticsStorageProvider", Client.ProviderGuid.ToString(), "Slaves", StorageGuid);
-                cmd.Service = MessageService.DeleteMessage;
+                cmd.Service = MessageService.Delete;
                 return Client.SendMessagesCmd(cmd);
             }
         }

@@ -695,75 +695,75 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 switch (e.Type)
                 {
                     // These types, and any unknown type, are ignored here.
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ReloadStreamHist:
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ReadStreamData:
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.DetermineMessages:
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.RuleEnginePipeline:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Reset:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_ReadHistoricalStreams:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Logger:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Configuration:
                     default:
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.Info:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Info:
                         InfoFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ServerMessage:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Messages:
                         MessageFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.Delete:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Delete:
                         DeleteFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.CancelTask:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Cancel:
                         CancelFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ReloadHistStream:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_ReloadHistStreams:
                         ReloadHistStreamFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ReadStreamRecords:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_ReadStreamRecords:
                         ReadStreamRecordsFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.SetGetHistDataActive:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_SetGetHistoricalDataState:
                         SetGetHistDataStateFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.GetHistData:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetHistoricalData:
                         GetHistoricalDataFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.RecordStream:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_RecordData:
                         RecordStreamFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.AddStorage:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_StorageControlCmd:
                         // Adding a storage is handled by the storage handle itself rather than by
                         // a separate service.
                         StorageHdl.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.AddBroker:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_BrokerInfoCmd:
                         BrokerInfoFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.RecordingTemplate:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_RecordingTemplateCmd:
                         RecordingTemplateFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.AutoStartRecording:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_AutoStartRecordingCmd:
                         AutoStartFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.GetTargetInfo:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetTargetInfo:
                         GetTargetInfoFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.SetHistoricalProperties:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_SetHistoricalProperties:
                         SetHistoricalPropertiesFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.ReconnectInternalComm:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_ReconnectInternalComm:
                         ReconnectInternalCommFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.SystemGuidHistory:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetSystemGuidHistory:
                         SystemGuidHistoryFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.DeleteSystemGuidHistory:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_DeleteSystemGuidHistory:
                         DeleteSystemGuidHistoryFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.CleanupControl:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_CleanupControlCmd:
                         CleanupControlFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.GetProcessedData:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetPreprocessedData:
                         GetProcessedDataFunction.Execute(e.Data);
                         break;
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.RuleEngine:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_RuleEnginePipelineCmd:
                         RuleEnginePipelineFunction?.Execute(e.Data);
                         break;
                 }

@@ -21,6 +21,7 @@ namespace TwinCAT.IoT.Communication.Client
         */
         Connect = 1 << 0,                               // Connect to broker on initializing
         LastWill = 1 << 1,                              // Session keeps the set last will, executed only on unwanted disconnect
+        AttachCommunication = 1 << 2,                   // Use the handed communication itself (no own connection); Dispose leaves it open
 
         AddDataNotification = 1u << 8,                  // Automatically add a data notification when a new communication wrapper is created
         AddStatusNotification = 1u << 9,                  // Automatically add a status notification when a new communication wrapper is created

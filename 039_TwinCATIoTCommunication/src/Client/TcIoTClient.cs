@@ -8,7 +8,8 @@ namespace TwinCAT.IoT.Communication.Client
 {
     /// <summary>
     /// A client on a main topic. <see cref="Init"/> gives it its own connection, made by the
-    /// communication it is handed (with the last will, if one is set), connects it when
+    /// communication it is handed (with the last will, if one is set; with
+    /// <see cref="IotClientFlags.AttachCommunication"/> the handed one itself), connects it when
     /// <see cref="IotClientFlags.Connect"/> is set and adds the client's notifications; received
     /// data goes to <see cref="OnBytesReceived"/> and <see cref="Data_Receive"/>. Methods return 0
     /// on success; 1 before <see cref="Init"/>.
@@ -17,6 +18,7 @@ namespace TwinCAT.IoT.Communication.Client
     {
         private string _MainTopic = string.Empty;
         private bool disposedValue;
+        private bool attached;
 
         public TcIoTClient()
         {
@@ -121,7 +123,9 @@ namespace TwinCAT.IoT.Communication.Client
                 throw new ArgumentNullException(nameof(communication));
             }
             ReleaseCommunication();
-            Communication = string.IsNullOrEmpty(LastWillTopic)
+            attached = Flags.HasFlag(IotClientFlags.AttachCommunication);
+            Communication = attached ? communication
+                : string.IsNullOrEmpty(LastWillTopic)
                 ? communication.CreateInstance(identifier ?? string.Empty)
                 : communication.CreateInstance(LastWillTopic, LastWillMessage ?? string.Empty, identifier ?? string.Empty);
             Communication.Data_Receive += Communication_Data_Receive;
@@ -134,7 +138,8 @@ namespace TwinCAT.IoT.Communication.Client
             {
                 Communication.Data_Receive -= Communication_Data_Receive;
                 Communication.Communication_Trace_Receive -= Communication_Trace;
-                Communication.Dispose();
+                if (!attached)
+                    Communication.Dispose();
                 Communication = null;
             }
         }

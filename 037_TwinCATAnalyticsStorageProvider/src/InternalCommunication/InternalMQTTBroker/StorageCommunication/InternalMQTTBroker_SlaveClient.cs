@@ -511,7 +511,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             {
                 switch (e.Type)
                 {
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.HistRecording_CancelHistStream:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_Cancel:
                         {
                            var cmd = new TcIoTAlySPCancel_Cmd(e.Data, false);
 
@@ -524,7 +524,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                         }
                         break;
 
-                    case StorageProviderInstanceServiceEventArgs.ServiceType.HistRecording_SetGetState:
+                    case StorageProviderInstanceServiceEventArgs.ServiceType.Service_SetGetHistoricalDataState:
                         {
                             var cmd = new TcIoTAlySPSetGetHistoricalState_Cmd(e.Data, false);
                             switch (cmd.State)

@@ -1,0 +1,111 @@
+using TF3520.Tests.Mqtt;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Communication;
+using TwinCAT.Analytics.StorageProvider.Communication.Client;
+using TwinCAT.Analytics.StorageProvider.Communication.Provider;
+using TwinCAT.Analytics.StorageProvider.Communication.Server;
+using TwinCAT.Analytics.StorageProvider.Distributor;
+using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
+using TwinCAT.Analytics.StorageProvider.Payload.Desc;
+using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.MQTT;
+using Xunit;
+using ServiceType = TwinCAT.Analytics.StorageProvider.Communication.StorageProviderInstanceServiceEventArgs.ServiceType;
+
+namespace TF3520.Tests.Client
+{
+    /// <summary>014: an instance server (as the service creates it) and the clients of the provider client library on one distributor.</summary>
+    public class ProviderClientTests : IAsyncLifetime
+    {
+        static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+        readonly int port = MqttBroker.FreePort();
+        readonly Guid providerGuid = Guid.NewGuid();
+        readonly TcIoTClientInstanceFactory factory = new();
+        TcIoTServer broker;
+        TcAlyStorageProviderInstanceServer server;
+        readonly List<StorageProviderInstanceServiceEventArgs> services = new();
+
+        public async Task InitializeAsync()
+        {
+            broker = new TcIoTServer("127.0.0.1", port);
+            await broker.Start(false);
+            server = new TcAlyStorageProviderInstanceServer(factory)
+            {
+                MainTopic = "Plant/",
+                ProviderGuid = providerGuid,
+                Flags = IotClientFlags.ValidatedStatusByMessage | IotClientFlags.ServerAvailableByExtMessage | IotClientFlags.TopicRootless
+            };
+            server.Init(Mqtt(), "InstanceServerClient");
+            Assert.True(server.Connected);
+            var info = new TcIoTAlySP_Desc.AnalyticsStorageProviderInfo { ProviderGuid = providerGuid, Comment = "Line 1" };
+            Assert.Equal(0, server.SendDeviceInstanceDescription(new TcIoTAlySPInstance_Desc { Online = true, Version = "1.0.12.2", Info = info }));
+            Assert.Equal(0, server.AddStorageProviderServiceNotification());
+            server.ServiceReceived += (s, e) => { lock (services) services.Add(e); };
+        }
+
+        public async Task DisposeAsync()
+        {
+            server.Dispose();
+            await broker.Stop();
+        }
+
+        TcIoTCommunication_MQTT Mqtt() => new(new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = port });
+
+        [Fact]
+        public async Task ProviderFindsTheInstanceWhichAnswersAnInfoCommand()
+        {
+            // The server answers an Info command on its result topic, as the service's InfoService does.
+            server.ServiceReceived += (s, e) =>
+            {
+                if (e.Type != ServiceType.Service_Info) return;
+                using var cmd = new TcIoTAlySPInfo_Cmd(e.Data, false);
+                using var stream = new TcIoTAlySPHistoricalStream_Desc { StreamTopic = "Plant/Logger", RecordName = cmd.InfoType.ToString() };
+                server.SendData(cmd.ResultTopic, stream.RawData);
+            };
+
+            using var provider = new TcAlyStorageProviderInstanceProvider(factory);
+            var found = new TaskCompletionSource<ITcAlyStorageProviderInstanceClient>(TaskCreationOptions.RunContinuationsAsynchronously);
+            provider.AnalyticsStorageProviderClient_Receive += (s, e) => found.TrySetResult(e.Client);
+            provider.Init(Mqtt(), "");
+            var client = await found.Task.WaitAsync(Wait);
+            Assert.Same(client, provider.FindAlySPInstanceByProviderGuid(providerGuid));
+            Assert.Equal(("Line 1", new Version(1, 0, 12, 2)), (client.Info.Comment, client.Version));
+
+            string resultTopic = "Plant/Results/" + Guid.NewGuid();
+            var answer = new TaskCompletionSource<DataEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.Bytes_Receive += (s, e) => { if (e.Sender == resultTopic) answer.TrySetResult(e); };
+            Assert.Equal(0, client.AddNotification(resultTopic));
+            Assert.Equal(0, client.SendInfoCmd(AlySPInfoType.GetHistoricalStreamList, resultTopic));
+
+            using var desc = new TcIoTAlySPHistoricalStream_Desc((await answer.Task.WaitAsync(Wait)).Data, false);
+            Assert.Equal(("Plant/Logger", "GetHistoricalStreamList"), (desc.StreamTopic, desc.RecordName));
+            var request = Assert.Single(services);
+            Assert.Equal($"Plant/TcAnalyticsStorageProvider/{providerGuid}/Services/Info/Cmd", request.Sender);
+
+            // An empty description is the instance going away.
+            var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            provider.AnalyticsStorageProviderClientListChanged += (s, e) => changed.TrySetResult();
+            Assert.Equal(0, server.SendDeviceInstanceDescription(Array.Empty<byte>()));
+            await changed.Task.WaitAsync(Wait);
+            Assert.Empty(provider.StorageProviderClients);
+        }
+
+        [Fact]
+        public async Task CommandsReachOnlyTheAddressedInstance()
+        {
+            // A pipeline command goes to a topic with the pipeline in it (a '+' level of the service topics).
+            var pipeline = new TaskCompletionSource<ServiceType>(TaskCreationOptions.RunContinuationsAsynchronously);
+            server.ServiceReceived += (s, e) => pipeline.TrySetResult(e.Type);
+            using var client = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", providerGuid, IotClientFlags.ReserveWriteAccessTokens);
+            Assert.Equal(0, client.SendRuleEnginePipelineCmd(new TcIoTAlySPRuleEnginePipeline_Cmd { RuleEnginePipeline = Guid.NewGuid() }));
+            Assert.Equal(ServiceType.Service_RuleEnginePipelineCmd, await pipeline.Task.WaitAsync(Wait));
+
+            // A provider GUID nobody serves: the command is published, nothing answers and no description comes.
+            using var unknown = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", Guid.NewGuid(), IotClientFlags.ReserveWriteAccessTokens);
+            Assert.True(unknown.Connected);
+            Assert.Equal(0, unknown.SendInfoCmd(AlySPInfoType.GetHistoricalStreamList, "Plant/Results/unknown"));
+            Assert.Null(unknown.InstanceDescription); // after waiting its Timeout
+            Assert.Single(services);
+        }
+    }
+}
