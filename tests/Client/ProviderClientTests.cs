@@ -91,6 +91,25 @@ namespace TF3520.Tests.Client
         }
 
         [Fact]
+        public async Task AttachedServerPublishesOnTheSharedConnectionAndLeavesItOpen()
+        {
+            // As the service's message provider: a second server on the instance server's connection.
+            var messages = new TcAlyStorageProviderInstanceServer(factory) { MainTopic = "Plant/", ProviderGuid = providerGuid, Flags = IotClientFlags.AttachCommunication };
+            messages.Init(server.Communication, "ProvideMessagesService");
+            Assert.Same(server.Communication, messages.Communication);
+            Assert.Equal(0, messages.SendEventMessage(1, MessageSeverity.Warning, "Storage full"));
+            messages.Dispose();
+            Assert.True(server.Connected);
+
+            using var client = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", providerGuid, IotClientFlags.None);
+            var received = new TaskCompletionSource<StorageProviderEventMessageEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.EventMsg_Receive += (s, e) => received.TrySetResult(e);
+            Assert.Equal(0, client.AddMessageNotification());
+            var msg = (await received.Task.WaitAsync(Wait)).Message;
+            Assert.Equal((1u, MessageSeverity.Warning, "Storage full"), (msg.ID, msg.Severity, msg.Message));
+        }
+
+        [Fact]
         public async Task CommandsReachOnlyTheAddressedInstance()
         {
             // A pipeline command goes to a topic with the pipeline in it (a '+' level of the service topics).
