@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TF3520.Tests.Mqtt;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
+using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
+using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
+using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using Xunit;
 
@@ -49,6 +54,53 @@ namespace TF3520.Tests.Core
             }
             finally
             {
+                await Stop(master);
+            }
+        }
+
+        [Fact]
+        public async Task SlaveServerAndSlaveClientExchangeACommandAndItsAnswer()
+        {
+            var master = await StartMaster();
+            Guid storageGuid = Guid.NewGuid();
+            // the service's side of one storage, and the slave's side as the slave process builds it from its arguments
+            SlaveComm_Server server = master.CreateSlaveCommunication(storageGuid);
+            SlaveComm_Client client = SlaveComm_Client.GetCommunication(storageGuid, ProviderSetting.DebugLogmodes.None, Enums.CommunicationType.InternalMQTTBroker);
+            try
+            {
+                Assert.NotNull(client);
+                client.InitializeCommunication(master.CommunicationSettings);
+                Assert.True(await server.Connect());
+                Assert.True(await client.Connect());
+
+                var command = new TaskCompletionSource<RecordingCmdEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+                client.RecordStreamCmdReceived += (s, e) => command.TrySetResult(e);
+                var answer = new TaskCompletionSource<ActiveRecordingsEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+                server.ReceivedactiveRecordings += (s, e) => { if (e.RecordList.Count > 0) answer.TrySetResult(e); };
+
+                Guid recordDataGuid = Guid.NewGuid();
+                server.SendStartRecordData(new TcIoTAlySPRecordData_Cmd { Topic = "Machine/Stream1", Alias = "Stream1" }, "broker settings", recordDataGuid);
+                RecordingCmdEventArgs received = await command.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.Equal(recordDataGuid, received.RecordDataGuid);
+                Assert.Equal("Machine/Stream1", received.Cmd.Topic);
+                Assert.Equal("broker settings", received.CommSettings);
+
+                var record = new TcIoTAlySPRecordData_Desc.Record { RecordDataGuid = recordDataGuid, RecordName = "Record1", Cmd = received.Cmd };
+                Assert.Equal(0, client.SendRecordDataDescription(new List<TcIoTAlySPRecordData_Desc.Record> { record }, Enums.RecordDataUpdateType.Changed_addedOrRemoved));
+                ActiveRecordingsEventArgs recordings = await answer.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.Equal(Enums.RecordDataUpdateType.Changed_addedOrRemoved, recordings.UpdateType);
+                Assert.Equal(recordDataGuid, recordings.RecordList.Single().RecordDataGuid);
+                Assert.Equal("Record1", recordings.RecordList.Single().RecordName);
+            }
+            finally
+            {
+                if (client != null)
+                {
+                    await client.Disconnect();
+                    client.Dispose();
+                }
+                await server.Disconnect();
+                server.Dispose();
                 await Stop(master);
             }
         }

@@ -229,7 +229,11 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         Continue,
         Restart,
         Stop,
-        Update
+        Update,
+        /// <summary>
+        /// Skip mode of a historical stream (the storage slaves pass it on as HistoricalStreamStates.Skip).
+        /// </summary>
+        Skip
     }
 
     /// <summary>

@@ -10,8 +10,6 @@ using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.InternalComm;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
-using TwinCAT.Analytics.StorageProvider.InternalComm.InternalCommunication;
-using TwinCAT.Analytics.StorageProvider.InternalComm.InternalCommunication.StorageSideComm;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.CleanupCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm;
@@ -28,16 +26,10 @@ using TwinCAT.IoT.Definition;
 using TwinCAT.IoT.Definition.Helper;
 using TwinCAT.IoT.MQTT;
 using TwinCAT.Analytics.StorageProvider.Helper.Properties;
-using TwinCAT.Analytics.StorageProvider.ASP_Enum.Extensions;
-using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Helper.Descriptions;
 using TwinCAT.Analytics.StorageProvider.Communication;
-using TwinCAT.Analytics.StorageProvider.Communication.Info;
 using TwinCAT.Analytics.StorageProvider.Communication.Server;
 using System.Resources;
 using System.Collections.Concurrent;
-using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.Bootstrapping;
-using TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.MqttComm.Info;
-using TwinCAT.Analytics.StorageProvider.InternalComm.Helper.InternalComm_Structs;
 using TwinCAT.Analytics.StorageProvider.Helper;
 
 namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBroker.StorageCommunication
@@ -179,7 +171,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                     // The external command server shares the internal slave's main topic and the
                     // same Communication instance.
                     ExternalCmdsCommSlave.MainTopic = InternalCommSlave.MainTopic;
-                    ExternalCmdsCommSlave.Flags = IotClientFlags.Single;
+                    ExternalCmdsCommSlave.Flags = TwinCAT.Analytics.StorageProvider.Communication.IotClientFlags.Single;
                     ExternalCmdsCommSlave.Init(Communication, $"InternalSlave_ExternalCmds_{StorageGuid}");
 
                 }
@@ -517,7 +509,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 
                             // Only a historical-stream cancel carrying at least one parameter is
                             // forwarded. The first parameter is used as the result topic.
-                            if (cmd.Type == CancelType.HistoricalStream && cmd.Parameter != null && cmd.Parameter.Count > 0)
+                            if (cmd.Type == CancelType.HistoricalData && cmd.Parameter != null && cmd.Parameter.Count > 0)
                             {
                                 OnCancelHistStreamCmdReceived(sender, InternalComm_Enums.CancelTypes.Single, cmd.Parameter[0]);
                             }
@@ -532,7 +524,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                                 // In normal mode the state change is raised before the stream
                                 // settings. In pause and restart the settings come first. Handlers
                                 // may rely on this order.
-                                case TcIoTAlySPSetGetHistoricalState.normal:
+                                case TcIoTAlySPSetGetHistoricalState.Continue:
                                     {
                                         OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Continue, cmd.ResultTopic);
                                         // MaxSampleCount is cast to int, matching the parameter
@@ -540,25 +532,25 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
                                     }
                                     break;
-                                case TcIoTAlySPSetGetHistoricalState.pause:
+                                case TcIoTAlySPSetGetHistoricalState.Pause:
                                     {
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
                                         OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Pause, cmd.ResultTopic);
                                     }
                                     break;
-                                case TcIoTAlySPSetGetHistoricalState.restart:
+                                case TcIoTAlySPSetGetHistoricalState.Restart:
                                     {
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
 
                                         OnRestartHistStreamCmdReceived(sender, cmd.ResultTopic, cmd.RestartTimestamp, cmd.UserSampleTime);
                                     }
                                     break;
-                                case TcIoTAlySPSetGetHistoricalState.skip:
+                                case TcIoTAlySPSetGetHistoricalState.Skip:
                                     {
                                         OnChangeHistStreamStateCmdReceived(sender, InternalComm_Enums.HistoricalStreamStates.Skip, cmd.ResultTopic);
                                     }
                                     break;
-                                case TcIoTAlySPSetGetHistoricalState.change:
+                                case TcIoTAlySPSetGetHistoricalState.Update:
                                     {
                                         OnChangeHistStreamCmdReceived(sender, cmd.ResultTopic, (int)cmd.MaxSampleCount, cmd.MaxPackageSize_kb, cmd.SendDuration_ms);
                                     }
@@ -737,7 +729,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             if (result != 0)
                 return result;
 
-            result = ((TcIoTDeviceClient)client).SendDeviceDescription(new byte[0]);
+            result = ((TcIoTStreamClient)client).SendDeviceDescription(new byte[0]);
             if (result != 0)
                 return result;
 
@@ -771,7 +763,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 
         public override int DeleteDeviceDescription(long index)
         {
-            return ((TcIoTDeviceClient)TryGetHistStreamClient(index))?.SendDeviceDescription(new byte[0]) ?? 0;
+            return ((TcIoTStreamClient)TryGetHistStreamClient(index))?.SendDeviceDescription(new byte[0]) ?? 0;
         }
 
         private AlySPInternalHistoricalStreamClient CreateHistoricalStreamClient(long index)

@@ -370,8 +370,8 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 
                     if (e.EmptyData)
                     {
-                        // Empty data is reported as an empty list with update type all, meaning
-                        // the full set of active recordings is now empty.
+                        // Empty data is reported as an empty list with update type
+                        // Changed_addedOrRemoved, meaning the full set of active recordings is now empty.
                         base.OnReceivedactiveRecordings(sender, new ActiveRecordingsEventArgs(new List<Payload.Desc.TcIoTAlySPRecordData_Desc.Record>(), Enums.RecordDataUpdateType.Changed_addedOrRemoved));
                     }
                     else
