@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TF3520.Tests.Mqtt;
+using TwinCAT.Analytics.StorageProvider.InternalComm;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.EvtArgs;
@@ -27,6 +28,9 @@ namespace TF3520.Tests.Core
             var master = InternalCommunication_Master.GetCommunication(Enums.CommunicationType.InternalMQTTBroker);
             Assert.NotNull(master);
             Assert.Equal(Enums.CommunicationType.InternalMQTTBroker, master.communicationType);
+            // loading the plug-in registered its transports
+            Assert.True(CommunicationRegistry.IsRegistered<InternalCommunication_Master>(Enums.CommunicationType.InternalMQTTBroker));
+            Assert.True(CommunicationRegistry.IsRegistered<SlaveComm_Client>(Enums.CommunicationType.InternalMQTTBroker));
             master.InitInternalCommunication();
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 await master.WaitTillOnline(cts.Token);
@@ -36,14 +40,17 @@ namespace TF3520.Tests.Core
         static async Task Stop(InternalCommunication_Master master)
         {
             await master.Disconnect();
-            // Disconnect stops the distributor program
-            Assert.False(master.CommunicationInitialized);
+            bool distributorRunning = master.CommunicationInitialized;
             master.Dispose();
+            // Disconnect stops the distributor program
+            Assert.False(distributorRunning);
         }
 
         [Fact]
         public async Task MasterStartsTheDistributorComesOnlineAndConnects()
         {
+            // no transport for an unknown type
+            Assert.Null(InternalCommunication_Master.GetCommunication(Enums.CommunicationType.None));
             var master = await StartMaster();
             try
             {
