@@ -8,7 +8,7 @@ using TwinCAT.Analytics.StorageProvider;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.StorageManager;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
-using TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 
 /// <summary>
 /// A concrete implementation of the SQLiteStoreManager that forms a layer
@@ -452,8 +452,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
                     "LoggerStreamType"
                     ],
                     this.ParseStoreInfo,
-                    rowsAffectedHandler: null,
-                    descending: false,
+                    orderByColumn: null,
+                    orderAsc: false,
                     ("ID", supportedTypes._long, storageID));
     }
 
@@ -466,8 +466,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         return this.SelectFirst_Condition<LocationInfo>(TableLocation,
                     ["ID", "Latitude", "Longitude", "Address"],
                     this.ParseLocationInfo,
-                    rowsAffectedHandler: null,
-                    descending: false,
+                    orderByColumn: null,
+                    orderAsc: false,
                     ("ID", supportedTypes._long, locationID));
     }
 
@@ -483,14 +483,14 @@ public class AlyDBStoreManager : SQLiteStoreManager
     /// By default, the function only returns the LocationID field value.
     /// </param>
     /// <returns>AlyDBRecordInfo that holds record metadata</returns>
-    public AlyDBRecordInfo GetRecord(long recordID, bool includeStorageInfo, bool includeLocationInfo)
+    public AlyDBRecordInfo GetRecord(long recordID, bool includeStorageInfo = false, bool includeLocationInfo = false)
     {
         var record = this.SelectFirst_Condition<AlyDBRecordInfo>(
                         TableStorageRec,
                         ["ID", "Path", "Alias", "CycleTime", "UTC_Offset", "StorageID", "LocationID"],
                         this.ParseRecordInfo,
-                        rowsAffectedHandler: null,
-                        descending: false,
+                        orderByColumn: null,
+                        orderAsc: false,
                         ("ID", supportedTypes._long, recordID));
 
 
@@ -520,8 +520,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
                         TableStorageRec,
                         ["ID", "Path", "Alias", "CycleTime", "UTC_Offset", "StorageID", "LocationID"],
                         this.ParseRecordInfo,
-                        rowsAffectedHandler: null,
-                        descending: false,
+                        orderByColumn: null,
+                        orderAsc: false,
                         ("Path", supportedTypes._string, storePath));
 
 
@@ -628,8 +628,8 @@ public class AlyDBStoreManager : SQLiteStoreManager
         // IDs come out newest first. The query runs lazily, as the sequence is enumerated.
         foreach (var record in this.SelectAllRows_Condition<long>(TableStorageRec,
                 ["ID"],
-                this.ParseDefaultId,
-                descending: true,
+                this.ParseLong,
+                orderByColumn: "ID", orderAsc: false,
                 ("StorageID", supportedTypes._long, storageID)))
         {
             yield return record;
@@ -647,7 +647,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
     /// By default, the function only returns the LocationID field value.
     /// </param>
     /// <returns>AlyDBRecordInfo</returns>
-    public AlyDBRecordInfo GetFirstRecordByStorageID(long storageID, bool includeStorageInfo, bool includeLocationInfo)
+    public AlyDBRecordInfo GetFirstRecordByStorageID(long storageID, bool includeStorageInfo = false, bool includeLocationInfo = false)
     {
         // storageID is a long, so putting it straight into the SQL text only adds digits.
         var record = this.SelectFirst_SQLCmd<AlyDBRecordInfo>($"SELECT * FROM {TableStorageRec} WHERE StorageID = {storageID} ORDER BY ID LIMIT 1",

@@ -4,13 +4,9 @@ using System.IO;
 using System.Linq;
 using TwinCAT.Analytics.StorageProvider.Info;
 using System.Text.Json.Nodes;
-using TwinCAT.Analytics.StorageProvider.Reading;
-using TwinCAT.Analytics.StorageProvider.StorageHandling;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 using TwinCAT.Analytics.StorageProvider.StorageManager;
-using static TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling.SQLiteWriter;
-using TwinCAT.Analytics.StorageProvider.Reading.RecordingInfo;
-using TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage
 {
@@ -60,16 +56,16 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // Once any storage is added, the store no longer counts as newly created.
             NewCreated = false;
             return Insert(TableStorage, new List<(string column, supportedTypes type, object value)>
-            { new ("SystemID", supportedTypes.Text, systemID),
-                new ("Layout", supportedTypes.Text, layout),
-                new ("Alias", supportedTypes.Text, alias),
-                new ("Topic", supportedTypes.Text, topic),
-                new ("DataSize", supportedTypes.Int, datasize),
-                new ("SystemIDAlias", supportedTypes.Text, systemIDAlias),
-                new ("SystemSource", supportedTypes.Text, source ?? string.Empty),
-                new ("RecordAutoID", supportedTypes.Text, "1"),
-                new ("StreamType", supportedTypes.Enum, streamType),
-                new ("LoggerStreamType", supportedTypes.Text, loggerStreamType ?? string.Empty)
+            { new ("SystemID", supportedTypes._string, systemID),
+                new ("Layout", supportedTypes._string, layout),
+                new ("Alias", supportedTypes._string, alias),
+                new ("Topic", supportedTypes._string, topic),
+                new ("DataSize", supportedTypes._long, datasize),
+                new ("SystemIDAlias", supportedTypes._string, systemIDAlias),
+                new ("SystemSource", supportedTypes._string, source ?? string.Empty),
+                new ("RecordAutoID", supportedTypes._string, "1"),
+                new ("StreamType", supportedTypes._long, streamType),
+                new ("LoggerStreamType", supportedTypes._string, loggerStreamType ?? string.Empty)
             });
         }
 
@@ -82,9 +78,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public long AddLocation(string address, double latitude = 0, double longitude = 0)
         {
             return Insert(TableLocation, new List<(string column, supportedTypes type, object value)>
-            { new ( "Latitude", supportedTypes.Real, latitude ),
-                new ( "Longitude", supportedTypes.Real, longitude ),
-                new ( "Address", supportedTypes.Text, address ) });
+            { new ( "Latitude", supportedTypes._double, latitude ),
+                new ( "Longitude", supportedTypes._double, longitude ),
+                new ( "Address", supportedTypes._string, address ) });
         }
 
         public void AddLocation(string address, double latitude, double longitude, out LocationInfo location)
@@ -108,12 +104,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             }
 
             return Insert(TableStorageRec, new List<(string column, supportedTypes type, object value)>
-            { new ( "Path", supportedTypes.Text, path ),
-                new ("Alias", supportedTypes.Text, alias ),
-                new ( "CycleTime", supportedTypes.Int, cycleTime ),
-                new ( "UTC_Offset",  supportedTypes.Real, utcOffset ),
-                new ( "StorageID", supportedTypes.Int, storageID ),
-                new ( "LocationID", supportedTypes.Int, locationID) });
+            { new ( "Path", supportedTypes._string, path ),
+                new ("Alias", supportedTypes._string, alias ),
+                new ( "CycleTime", supportedTypes._long, cycleTime ),
+                new ( "UTC_Offset",  supportedTypes._double, utcOffset ),
+                new ( "StorageID", supportedTypes._long, storageID ),
+                new ( "LocationID", supportedTypes._long, locationID) });
         }
 
         public void AddRecord(string dataPath, string alias, long cycleTime, long dataSize, long storageID, double utcOffset, long locationID, out CsvDBRecordInfo record)
@@ -139,10 +135,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             try
             {
                 var wildcards = new List<(string column, supportedTypes type, object value)>
-                   { new("@systemID", supportedTypes.Text, systemID),
-                   new("@layout", supportedTypes.Text, layout),
-                   new("@topic", supportedTypes.Text, topic),
-                   new("@datasize", supportedTypes.Int, datasize)
+                   { new("@systemID", supportedTypes._string, systemID),
+                   new("@layout", supportedTypes._string, layout),
+                   new("@topic", supportedTypes._string, topic),
+                   new("@datasize", supportedTypes._long, datasize)
                    };
                 var conditions = "SystemID = @systemID AND Layout = @layout AND Topic = @topic AND DataSize = @datasize";
                 // A null alias or systemIDAlias means "don't filter on it", so a storage may match
@@ -150,12 +146,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 if (systemIDAlias != null)
                 {
                     conditions = conditions + " AND SystemIDAlias = @systemIDAlias";
-                    wildcards.Add(new("@systemIDAlias", supportedTypes.Text, systemIDAlias));
+                    wildcards.Add(new("@systemIDAlias", supportedTypes._string, systemIDAlias));
                 }
                 if (alias != null)
                 {
                     conditions = conditions + " AND Alias = @alias";
-                    wildcards.Add(new("@alias", supportedTypes.Text, alias));
+                    wildcards.Add(new("@alias", supportedTypes._string, alias));
                 }
 
                 var sourceConditions = conditions;
@@ -163,7 +159,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 if (!string.IsNullOrEmpty(source))
                 {
                     sourceConditions = sourceConditions + " AND SystemSource = @source";
-                    sourceWildcards.Add(new("@source", supportedTypes.Text, source));
+                    sourceWildcards.Add(new("@source", supportedTypes._string, source));
                 }
 
                 // Lookup is narrowed by source first; when source is null or empty,
@@ -203,7 +199,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // Only an empty or NULL source is overwritten; an existing source is never
                 // replaced.
                 Execute("UPDATE tbl_Storage SET SystemSource = @source WHERE ID = @id AND (SystemSource IS NULL OR SystemSource = '')",
-                    new("@source", supportedTypes.Text, source), new("@id", supportedTypes.Int, storeID));
+                    new("@source", supportedTypes._string, source), new("@id", supportedTypes._long, storeID));
             }
             catch
             {
@@ -216,7 +212,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // Writes only when the stored alias is NULL or different.
                 Execute("UPDATE tbl_Storage SET SystemIDAlias = @systemIDAlias WHERE ID = @id AND (SystemIDAlias IS NULL OR SystemIDAlias <> @systemIDAlias)",
-                    new("@systemIDAlias", supportedTypes.Text, systemIDAlias), new("@id", supportedTypes.Int, storeID));
+                    new("@systemIDAlias", supportedTypes._string, systemIDAlias), new("@id", supportedTypes._long, storeID));
             }
             catch
             {
@@ -248,7 +244,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // The condition skips the write when LocationID already holds this value.
                 Execute("UPDATE tbl_StorageRecord SET LocationID = @locationID WHERE ID = @recordID AND (LocationID IS NULL OR LocationID <> @locationID)",
-                    new("@locationID", supportedTypes.Int, locationID), new("@recordID", supportedTypes.Int, recordID));
+                    new("@locationID", supportedTypes._long, locationID), new("@recordID", supportedTypes._long, recordID));
             }
             catch
             {
@@ -263,7 +259,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 // Matching uses exact equality on REAL columns, so coordinates must be
                 // bit-identical to reuse a row; a null address is compared as "".
                 locationID = Select_Int64("SELECT ID FROM tbl_Location WHERE Address = @address AND Latitude = @latitude AND Longitude = @longitude", 0,
-                   new("@address", supportedTypes.Text, address ?? ""), new("@latitude", supportedTypes.Real, latitude), new("@longitude", supportedTypes.Real, longitude));
+                   new("@address", supportedTypes._string, address ?? ""), new("@latitude", supportedTypes._double, latitude), new("@longitude", supportedTypes._double, longitude));
             }
             catch
             {
@@ -282,14 +278,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
               { nameof(CsvDBStorageInfo.ID), nameof(CsvDBStorageInfo.DataSize), nameof(CsvDBStorageInfo.SystemID)
             ,nameof(CsvDBStorageInfo.Layout),nameof(CsvDBStorageInfo.Alias),nameof(CsvDBStorageInfo.Topic),nameof(CsvDBStorageInfo.SystemIDAlias)
                 ,nameof(CsvDBStorageInfo.SystemSource),nameof(CsvDBStorageInfo.RecordAutoID),nameof(CsvDBStorageInfo.StreamType), nameof(CsvDBStorageInfo.LoggerStreamType)
-            }, ParseStoreInfo, conditions: new ("ID", supportedTypes.Int, storageID));
+            }, ParseStoreInfo, whereValues: ("ID", supportedTypes._long, storageID));
         }
 
         public LocationInfo GetLocation(long locationID)
         {
             return SelectFirst_Condition(TableLocation, new[]
               { nameof(LocationInfo.ID), nameof(LocationInfo.Latitude), nameof(LocationInfo.Longitude), nameof(LocationInfo.Address) },
-                ParseLocationInfo, conditions: new ("ID", supportedTypes.Int, locationID));
+                ParseLocationInfo, whereValues: ("ID", supportedTypes._long, locationID));
         }
 
         public CsvDBRecordInfo GetRecord(long recordID)
@@ -297,7 +293,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             var record = SelectFirst_Condition(TableStorageRec, new[]
               { nameof(CsvDBRecordInfo.ID), "Path", nameof(CsvDBRecordInfo.Alias),
                   nameof(CsvDBRecordInfo.CycleTime), "UTC_Offset", "StorageID", "LocationID" },
-                ParseRecordInfo, conditions: new ("ID", supportedTypes.Int, recordID));
+                ParseRecordInfo, whereValues: ("ID", supportedTypes._long, recordID));
             {
                 // Parsing fills only the storage ID, so the full storage row is loaded in a second
                 // query.
@@ -314,7 +310,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             var record = SelectFirst_Condition(TableStorageRec, new[]
               { nameof(CsvDBRecordInfo.ID), "Path", nameof(CsvDBRecordInfo.Alias),
                   nameof(CsvDBRecordInfo.CycleTime), "UTC_Offset", "StorageID", "LocationID" },
-                ParseRecordInfo, conditions: new ("Path", supportedTypes.Text, storePath));
+                ParseRecordInfo, whereValues: ("Path", supportedTypes._string, storePath));
             {
                 if (record.Storage.ID > 0)
                     record.Storage = GetStorage(record.Storage.ID);
@@ -327,7 +323,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public IEnumerable<long> GetRecordIDs(long storageID)
         {
             // The condition column name comes from nameof(storageID).
-            return SelectAllRows_Condition(TableStorageRec, new[] { "ID" }, r => (long)r[nameof(CsvDBRecordInfo.ID)], conditions: new (nameof(storageID), supportedTypes.Int, storageID));
+            return SelectAllRows_Condition(TableStorageRec, new[] { "ID" }, r => (long)r[nameof(CsvDBRecordInfo.ID)], whereValues: (nameof(storageID), supportedTypes._long, storageID));
         }
 
         public long GetRecordCount(long storageID)
@@ -342,8 +338,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // statements, so two callers racing on one storage can both receive the same number. A
             // new storage starts at 1, so the first call returns 1 and leaves 2.
             var autoid = Select_Int64($"SELECT RecordAutoID FROM {TableStorage} WHERE ID = {storageID}");
-            Update(TableStorage, new List<(string column, supportedTypes type, object value)> { new(nameof(CsvDBStorageInfo.RecordAutoID), supportedTypes.Int, autoid + 1) },
-                new (nameof(CsvDBStorageInfo.ID), supportedTypes.Int, storageID));
+            Update(TableStorage, new List<(string column, supportedTypes type, object value)> { new(nameof(CsvDBStorageInfo.RecordAutoID), supportedTypes._long, autoid + 1) },
+                (nameof(CsvDBStorageInfo.ID), supportedTypes._long, storageID));
             return autoid;
         }
 
@@ -362,7 +358,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             var recordsInt = SelectAllRows_Condition(TableStorageRec, new[]
                { nameof(CsvDBRecordInfo.ID), "Path", nameof(CsvDBRecordInfo.Alias),
                    nameof(CsvDBRecordInfo.CycleTime), "UTC_Offset", "StorageID", "LocationID" },
-                 ParseRecordInfo, conditions: new ("StorageID", supportedTypes.Int, storageID));
+                 ParseRecordInfo, whereValues: ("StorageID", supportedTypes._long, storageID));
             foreach (var r in recordsInt)
             {
                 // The record type is not shown; if it is a struct, copying it into a local lets
@@ -409,8 +405,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             ResetDevicePropertiesOfRecording(storageID);
             // Records are deleted before their storage row so no record is left pointing at a
             // missing storage.
-            Delete(TableStorageRec, new() { new("StorageID", supportedTypes.Int, storageID) });
-            Delete(TableStorage, new() { new("ID", supportedTypes.Int, storageID) });
+            Delete(TableStorageRec, new() { new("StorageID", supportedTypes._long, storageID) });
+            Delete(TableStorage, new() { new("ID", supportedTypes._long, storageID) });
         }
 
         /// <summary>
@@ -422,7 +418,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             ResetHistoricalPropertiesOfRecord(recordID);
             ResetLoggerPropertiesOfRecord(recordID);
             ResetStreamPropertiesOfRecord(recordID);
-            Delete(TableStorageRec, new() { new("ID", supportedTypes.Int, recordID) });
+            Delete(TableStorageRec, new() { new("ID", supportedTypes._long, recordID) });
         }
 
         public CsvDBRecordInfo UpdateRecordPath(long recordID, string newPath)
@@ -432,7 +428,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 path = CreateRelativePath(StorePath, newPath);
             }
-            Update(TableStorageRec, new() { new("Path", supportedTypes.Text, path) }, new("ID", supportedTypes.Int, recordID));
+            Update(TableStorageRec, [("Path", supportedTypes._string, path)], ("ID", supportedTypes._long, recordID));
             return GetRecord(recordID);
         }
 

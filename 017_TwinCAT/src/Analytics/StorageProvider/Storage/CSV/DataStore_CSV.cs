@@ -18,6 +18,7 @@ using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.File;
 using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
 using TwinCAT.IoT.DataBase;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
@@ -124,7 +125,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 var layout = symInfo.Header.Hash;
                 desc.Layout = layout;
 
-                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Normal, desc.StreamType, out wasNewStorage, alias, deviceDesc.SystemIDAlias, desc.Source);
+                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc.SystemIDAlias, desc.Source);
                 MarkStorageCreatedIfNew(wasNewStorage, analyticsDevID);
 
                 long recID = -1;
@@ -489,11 +490,57 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             return CreateRecord(dbRec);
         }
 
-        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.Recording;
+        public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.DataBased;
 
-        public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Data;
+        public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Batch;
 
         public override int MaxBlobDurationSeconds => Settings.MaxDuration;
+
+        /// <summary>
+        /// The checks work on one test file in the store folder: CanWrite writes it, CanRead reads
+        /// it back, CanDelete removes it. Results: 0 success, 1 error, 2 check failed, 3 canceled.
+        /// </summary>
+        private string TestFilePath => Path.Combine(FolderPath, "StorageCheck.tmp");
+        private static readonly byte[] TestFileContent = BitConverter.GetBytes(32L);
+
+        public override Task<int> CanWrite(CancellationToken cancellationToken)
+            => RunStorageCheck(() =>
+            {
+                Directory.CreateDirectory(FolderPath);
+                File.WriteAllBytes(TestFilePath, TestFileContent);
+                return File.Exists(TestFilePath);
+            }, $"Trying to write {TestFilePath}", cancellationToken);
+
+        public override Task<int> CanRead(CancellationToken cancellationToken)
+            => RunStorageCheck(() => File.Exists(TestFilePath) && File.ReadAllBytes(TestFilePath).SequenceEqual(TestFileContent), $"Trying to read {TestFilePath}", cancellationToken);
+
+        public override Task<int> CanDelete(CancellationToken cancellationToken)
+            => RunStorageCheck(() =>
+            {
+                File.Delete(TestFilePath);
+                return !File.Exists(TestFilePath);
+            }, $"Trying to delete {TestFilePath}", cancellationToken);
+
+        private Task<int> RunStorageCheck(Func<bool> check, string message, CancellationToken cancellationToken)
+            => Task.Run(() =>
+            {
+                try
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, message);
+                    return check() ? 0 : 2;
+                }
+                catch (OperationCanceledException)
+                {
+                    OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
+                    return 3;
+                }
+                catch (Exception ex)
+                {
+                    OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
+                    return 1;
+                }
+            });
 
         protected override Dictionary<string, string> CreateInfo()
         {
@@ -510,7 +557,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             TcIoTStream_Desc streamDesc, string recordPath)
         {
             var analyticsDevID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize,
-                streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.Event : HistoricalRecordingInfo.RecordingStreamType.Normal, 
+                streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, 
                 streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
 
             long locID = 0;

@@ -1,7 +1,7 @@
 namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
 {
 	[System.Serializable]
-	[global::TwinCAT.Analytics.StorageProvider.Settings.StorageType(TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSV)]
+	[global::TwinCAT.Analytics.StorageProvider.Settings.StorageType(TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFile)]
 	public class CsvStorageSettings : global::TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings_WithType
 	{
 		public const string Encoding_ANSI = "ANSI";
@@ -50,7 +50,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
 		/// back through the base SlaveSettings type can hold this subclass.
 		/// </summary>
 		public CsvStorageSettings(string name)
-			: base(TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSV, name, "", "", new System.Xml.Serialization.XmlSerializer(typeof(global::TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings), new global::System.Type[1] { typeof(CsvStorageSettings) }), 2048L, 2000L)
+			: base(TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType.CSVFile, name, "", "", new System.Xml.Serialization.XmlSerializer(typeof(global::TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings), new global::System.Type[1] { typeof(CsvStorageSettings) }), 2048L, 2000L)
 		{
 		}
 

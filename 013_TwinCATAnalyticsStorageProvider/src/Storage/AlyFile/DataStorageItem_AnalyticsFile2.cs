@@ -1,0 +1,267 @@
+namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+    using TwinCAT.Analytics.StorageProvider.Info;
+    using TwinCAT.IoT.Communication.DataBase;
+    using TwinCAT.IoT.Communication.File;
+    using TwinCAT.IoT.Communication.Stream;
+    using TwinCAT.IoT.DataBase;
+
+    /// <summary>
+    /// One record of the analytics-file store. Its folder holds the symbols (Analytics.tas), the
+    /// description (Analytics.tad), the data files (.tay, compressed, one sample timestamp each),
+    /// and their catalogue Analytics.db (TcIoTSqLiteDB), which reading and cleanup go through. A
+    /// data file is closed after MaxDuration seconds or FileSizeThresholdMB, and on
+    /// CloseWritingBlob.
+    /// </summary>
+    public class DataStorageItem_AnalyticsFile2 : DataStorageItem
+    {
+        private readonly AlyDBRecordInfo recordInfo;
+        private readonly int maxDuration;
+        private readonly int fileSizeThresholdMB;
+        private readonly object writeLock = new object();
+        private TcIoTFileWriter fileWriter;
+        private TcIoTFileDataWriter dataWriter;
+        private long streamData_CurrTimestamp;
+
+        /// <summary>A new record, written through the file writer that created its folder.</summary>
+        public DataStorageItem_AnalyticsFile2(TcIoTFileWriter fileWriter, AlyDBRecordInfo recordInfo, long maxWriteLength, long minWritePeriodMs, int maxDuration, StorageUpdates storageUpdate, int fileSizeThresholdMB)
+            : this(recordInfo, maxWriteLength, minWritePeriodMs, maxDuration, storageUpdate, fileSizeThresholdMB)
+        {
+            this.fileWriter = fileWriter;
+        }
+
+        /// <summary>An existing record (reading, cleanup).</summary>
+        public DataStorageItem_AnalyticsFile2(AlyDBRecordInfo recordInfo, long maxWriteLength, long minWritePeriodMs, int maxDuration, StorageUpdates storageUpdate, int fileSizeThresholdMB)
+            : base(storageUpdate, maxWriteLength, minWritePeriodMs)
+        {
+            this.recordInfo = recordInfo;
+            this.maxDuration = maxDuration;
+            this.fileSizeThresholdMB = fileSizeThresholdMB;
+        }
+
+        public override long CurrentBufferLength
+            => binStreamSampleQueue.TryPeek(out var first) ? binStreamSampleQueue.Count * (long)first.SampleDataSize : 0;
+
+        public override long StreamData_CurrTimestamp => streamData_CurrTimestamp;
+
+        public override bool CheckConnection() => Directory.Exists(recordInfo.DataPath);
+
+        /// <summary>
+        /// An existing record starts with the time span of the data files it already holds.
+        /// </summary>
+        protected override RecordInfo CreateRecordInfo_Status()
+        {
+            AlyDBStorageInfo storage = recordInfo.Storage;
+            var info = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,
+                new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.ID,
+                    HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType),
+                recordInfo.Location);
+            List<FileTableEntry> files = ReadDataFiles();
+            if (files.Count > 0)
+                info.UpdateTimestamps(files.Min(f => f.StartTime), files.Max(f => f.EndTime));
+            return info;
+        }
+
+        #region Writing
+
+        public override Task _WriteToStore(CancellationToken token)
+        {
+            return Task.Run(() =>
+            {
+                lock (writeLock)
+                {
+                    bool written = false;
+                    while (!token.IsCancellationRequested && binStreamSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample))
+                    {
+                        if (dataWriter != null && IsDataFileFull(sample.Timestamp))
+                            CloseDataFile();
+                        dataWriter ??= CreateDataFile(sample);
+                        dataWriter.Write(sample);
+                        written = true;
+                    }
+                    if (written)
+                    {
+                        // The open file is in the catalogue with its current span, so it is read
+                        // back before it is closed; its index entries follow when it is closed.
+                        dataWriter.Flush();
+                        using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+                            catalogue.AppendFile(Path.GetFileNameWithoutExtension(dataWriter.FilePath), dataWriter.FirstSampleTime, dataWriter.LastSampleTime, recordInfo.CycleTime);
+                        UpDateReordInfo_Timestamps(dataWriter.FirstSampleTime, dataWriter.LastSampleTime);
+                    }
+                }
+            });
+        }
+
+        public override void _CloseWritingBlob(string blobMsg)
+        {
+            lock (writeLock)
+                CloseDataFile();
+        }
+
+        public override void _Close()
+        {
+            _CloseWritingBlob("Recording closed.");
+            fileWriter?.Dispose();
+        }
+
+        private bool IsDataFileFull(long timestamp)
+            => (maxDuration > 0 && timestamp - dataWriter.FirstSampleTime >= maxDuration * TimeSpan.TicksPerSecond)
+            || (fileSizeThresholdMB > 0 && dataWriter.FileSize >= fileSizeThresholdMB * 1024L * 1024L);
+
+        private TcIoTFileDataWriter CreateDataFile(TcIoTBinaryStreamSample first)
+        {
+            // An existing record gets a writer on its own folder when it is written again.
+            fileWriter ??= new TcIoTFileWriter(recordInfo.DataPath, new TcIoTSymbolStream(File.ReadAllBytes(Path.Combine(recordInfo.DataPath, "Analytics.tas"))), false);
+            var header = new TcIoTBinaryStreamHeader(1, 1, (uint)first.SampleDataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
+                TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.HeadTimeStamp | TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
+                (uint)recordInfo.CycleTime, Guid.Parse(recordInfo.Storage.Layout), first.Timestamp);
+            return fileWriter.CreateDataFileCompressWriter(header);
+        }
+
+        private void CloseDataFile()
+        {
+            if (dataWriter == null)
+                return;
+            FileTableIndexEntry entry = dataWriter.FileTableEntries();
+            dataWriter.Dispose();
+            dataWriter = null;
+            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+                catalogue.AppendFile(entry);
+        }
+
+        #endregion
+
+        #region Reading
+
+        protected override Task _GetStreamDataAsync(long startTimestamp, long endTimestamp, long recordId, List<TcIoTSymbol> symList, SymbolMode symbolMode, Guid layout, long userSampleTime, IDataStorageReader reader, CancellationToken ct)
+        {
+            return Task.Run(() =>
+            {
+                TcIoTBinaryStreamWriter streamWriter = null;
+                try
+                {
+                    readDataDone = false;
+                    uint dataSize = (uint)symList.Sum(s => s.Size);
+                    if (dataSize == 0)
+                        dataSize = (uint)recordInfo.Storage.DataSize;
+                    // The user sample time is in ms, the cycle time in 100 ns ticks.
+                    uint cycleTime = userSampleTime > 0 ? (uint)(userSampleTime * TimeConstants.ticksInMS) : (uint)recordInfo.CycleTime;
+                    reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
+                        TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, layout);
+                    streamWriter = new TcIoTBinaryCompressedStreamWriter(reader.Header.CompressionMethod, 8);
+                    long lastTimestamp = 0;
+                    int maxStreamCount = reader.MaxStreamSampleCountFrom;
+                    using (var file = new TcIoTSqLiteFile(recordInfo.DataPath))
+                    {
+                        // Files the catalogue lacks are added before it is queried.
+                        _ = file.Records;
+                        foreach (TcIoTBinaryStreamSample sample in file.GetBinaryStreamSamples(startTimestamp, endTimestamp))
+                        {
+                            if (ct.IsCancellationRequested || reader.Canceled)
+                                return;
+                            streamData_CurrTimestamp = sample.Timestamp;
+                            _ParseDataIoTBinary(reader, streamWriter, symList, sample, cycleTime, dataSize, ref lastTimestamp, ref maxStreamCount);
+                        }
+                    }
+                    if (streamWriter.SampleCount > 0)
+                        reader.AddStreams(FlushStreamWriter(streamWriter, reader.Header));
+                }
+                catch (Exception ex)
+                {
+                    OnTraceMsgSend(ex.Message + " | " + ex.StackTrace);
+                    LogWarning("Error getting data: " + ex.Message);
+                    readDataError = true;
+                }
+                finally
+                {
+                    streamWriter?.Dispose();
+                    readDataDone = true;
+                    streamData_CurrTimestamp = 0;
+                }
+            });
+        }
+
+        #endregion
+
+        #region Cleanup
+
+        /// <summary>
+        /// Deletes the data files that end before olderThan (FILETIME ticks).
+        /// </summary>
+        public override bool DeleteDataTimeBased(long olderThan, out DateTime newStartDateTime)
+            => DeleteDataFiles(files => files.Where(f => f.EndTime < olderThan).ToList(), out newStartDateTime);
+
+        /// <summary>
+        /// Deletes the oldest data files until the record holds no more than size MB; the newest
+        /// file, which may still be written, always stays.
+        /// </summary>
+        public override bool DeleteDataDataBased(long size, out DateTime newStartDateTime)
+            => DeleteDataFiles(files =>
+            {
+                long total = files.Sum(DataFileLength);
+                var oldest = new List<FileTableEntry>();
+                foreach (FileTableEntry file in files.Take(files.Count - 1))
+                {
+                    if (total <= size * 1024L * 1024L)
+                        break;
+                    oldest.Add(file);
+                    total -= DataFileLength(file);
+                }
+                return oldest;
+            }, out newStartDateTime);
+
+        /// <summary>
+        /// newStartDateTime is the start of the oldest file left, or MinValue when none is left.
+        /// </summary>
+        private bool DeleteDataFiles(Func<List<FileTableEntry>, List<FileTableEntry>> select, out DateTime newStartDateTime)
+        {
+            List<FileTableEntry> files = ReadDataFiles();
+            List<FileTableEntry> deleted = select(files);
+            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+            {
+                foreach (FileTableEntry file in deleted)
+                {
+                    File.Delete(DataFilePath(file));
+                    catalogue.DeleteFile(file.FileName);
+                }
+            }
+            List<FileTableEntry> rest = files.Except(deleted).ToList();
+            newStartDateTime = DateTime.MinValue;
+            if (rest.Count > 0)
+            {
+                long start = rest.Min(f => f.StartTime);
+                UpDateReordInfo_Timestamps(start, rest.Max(f => f.EndTime), updateStart_force: true);
+                newStartDateTime = DateTime.FromFileTime(start);
+            }
+            return deleted.Count > 0;
+        }
+
+        /// <summary>
+        /// The data files in start order; opening the folder first adds the files the catalogue
+        /// lacks and drops the ones that are gone.
+        /// </summary>
+        private List<FileTableEntry> ReadDataFiles()
+        {
+            if (!Directory.Exists(recordInfo.DataPath))
+                return new List<FileTableEntry>();
+            using (var file = new TcIoTSqLiteFile(recordInfo.DataPath))
+                _ = file.Records;
+            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+                return catalogue.ReadFiles().ToList();
+        }
+
+        private string DataFilePath(FileTableEntry file) => Path.Combine(recordInfo.DataPath, file.FileName + ".tay");
+
+        private long DataFileLength(FileTableEntry file)
+            => File.Exists(DataFilePath(file)) ? new FileInfo(DataFilePath(file)).Length : 0;
+
+        #endregion
+    }
+}

@@ -1,0 +1,131 @@
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Settings;
+using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
+using Xunit;
+
+namespace TF3520.Tests.Stores
+{
+    /// <summary>
+    /// The jobs the service and the storage slave run on a file store (analytics file, CSV): the
+    /// store is made from its settings plug-in and DataStore.CreateStorage, a record is written as
+    /// the recorder writes it and read back through DataStorageReader as the historical streams
+    /// read it. The stream has two symbols, MAIN.fValue (LREAL) and MAIN.nCount (DINT).
+    /// </summary>
+    static class FileStoreJobs
+    {
+        internal const long CycleTime = 5_000_000; // 0.5 s in 100 ns ticks
+        internal static readonly long Start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
+
+        internal static string NewFolder() => Path.Combine(Core.AspTestEnvironment.DataDir, "store-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>As the service migrates a storage setting and the slave creates the store from the settings XML.</summary>
+        internal static DataStore CreateStore(eStoreType type, string folder, int maxDuration = 120)
+        {
+            var settings = SlaveSettings.CreateTypespecificSlaveSettings_ByNonSpecificSettings(
+                new StorageSetting_V2 { StoreType = type, StorageConnString = folder, MaxDuration = maxDuration });
+            Assert.NotNull(settings);
+            DataStore store = DataStore.CreateStorage(type, settings.GetSettingsXML(), new StorageUpdates());
+            Assert.Equal(type, store.StoreType);
+            return store;
+        }
+
+        internal static TcIoTSymbolStream Symbols()
+        {
+            using var factory = new TcIoTSymbolFactory(null, separateTypeSystemInstance: true);
+            factory.AddNewSymbol("MAIN.fValue", TypeCode.Double);
+            factory.AddNewSymbol("MAIN.nCount", TypeCode.Int32);
+            return new TcIoTSymbolStream(factory.GetRawBytes(out _), separateTypeSystemInstance: true);
+        }
+
+        internal static (long, double, int) Expected(int i) => (Start + i * CycleTime, 0.25 * i, 100 + i);
+
+        internal static TcIoTBinaryStreamSample Sample(TcIoTSymbolStream symbols, int i)
+        {
+            using var writer = new TcIoTBinaryStreamSampleWriter(12);
+            writer.Timestamp = Expected(i).Item1;
+            writer.Write(symbols.Symbols[0], Expected(i).Item2);
+            writer.Write(symbols.Symbols[1], Expected(i).Item3);
+            writer.Flush();
+            return (TcIoTBinaryStreamSample)writer.Sample.Copy();
+        }
+
+        /// <summary>A new record item, as the recorder opens it for an incoming stream.</summary>
+        internal static IDataStorageItem NewRecord(DataStore store, TcIoTSymbolStream symbols)
+        {
+            var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), CycleTime = CycleTime, DataSize = 12, Source = "", StreamType = "plc" };
+            IDataStorageItem item = store.InitializeNewStorageItem("Test/Machine", "Machine", "Run", new TcIoTDevice_Desc { SystemIDAlias = "" }, desc, symbols);
+            Assert.NotNull(item);
+            return item;
+        }
+
+        /// <summary>Records the samples 0..count-1 as the recorder does: buffered, written, closed.</summary>
+        internal static void Record(DataStore store, TcIoTSymbolStream symbols, int count)
+        {
+            IDataStorageItem item = NewRecord(store, symbols);
+            for (int i = 0; i < count; i++)
+            {
+                item.BufferStreamData(Sample(symbols, i));
+                if (i % 2 == 1)
+                    Assert.True(item.WriteToStore().Wait(10_000));
+            }
+            Assert.True(item.WriteToStore().Wait(10_000));
+            item.Close();
+        }
+
+        /// <summary>The recording's samples as (timestamp, fValue, nCount), read as a historical stream reads them.</summary>
+        internal static List<(long, double, int)> ReadBack(DataStore store, HistoricalRecordingInfo recording, TcIoTSymbolStream symbols)
+        {
+            store.GetHeader(recording, out Guid layout, out uint cycleTime, out uint dataSize);
+            Assert.Equal((symbols.Header.Hash, (uint)CycleTime, 12u), (layout, cycleTime, dataSize));
+            List<RecordInfo> records = store.BrowseRecords(recording);
+            var read = new List<(long, double, int)>();
+            using var reader = new DataStorageReader(store, records.Min(r => r.StartTimestampTicks), records.Max(r => r.EndTimestampTicks),
+                recording, records, symbols.Symbols.Cast<TcIoTSymbol>().ToList(), SymbolMode.All, layout, false);
+            reader.Start(0);
+            DateTime until = DateTime.UtcNow.AddSeconds(20);
+            while (!reader.EndOfData && DateTime.UtcNow < until)
+            {
+                if (reader.GetStream().Result is TcIoTBinaryStream stream)
+                    read.AddRange(stream.GetBinaryStreamSamples().Select(s => (s.Timestamp, s.GetValue<double>(0, 8), s.GetValue<int>(8, 4))));
+            }
+            return read;
+        }
+
+        /// <summary>The CanWrite/CanRead/CanDelete checks of the storage check tool, in their order.</summary>
+        internal static void ChecksPass(DataStore store)
+        {
+            Assert.Equal(0, store.CanWrite(CancellationToken.None).Result);
+            Assert.Equal(0, store.CanRead(CancellationToken.None).Result);
+            Assert.Equal(0, store.CanDelete(CancellationToken.None).Result);
+            Assert.Equal(2, store.CanRead(CancellationToken.None).Result);
+        }
+
+        /// <summary>
+        /// A store folder below a file cannot be created: Connect ends in the error status the
+        /// store reports, and the store waits for the connection; the write check reports an error.
+        /// </summary>
+        internal static void UncreatableFolderIsReported(eStoreType type)
+        {
+            string blocker = NewFolder();
+            File.WriteAllText(blocker, "a file, not a folder");
+            DataStore store = CreateStore(type, Path.Combine(blocker, "store"));
+            var statuses = new List<DataStoreCheckStatus>();
+            store.StoreCheckStatusMessage += (s, e) => statuses.Add(e.Status);
+            try
+            {
+                store.Connect();
+                Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
+                Assert.Contains(DataStoreCheckStatus.Error, statuses);
+                Assert.Equal(1, store.CanWrite(CancellationToken.None).Result);
+            }
+            finally
+            {
+                store.Disconnect();
+            }
+        }
+    }
+}
