@@ -4,11 +4,11 @@ using Privalix.TwinCAT.TypeSystem;
 using System.Linq;
 using System.Text;
 using TwinCAT.Measurement.Engine.Value;
-using Server = TwinCAT.Measurement.Server.Client;
 
 
 namespace TwinCAT.Measurement.Engine
 {
+    using Server = TwinCAT.Measurement.Server.Client;
     /// <summary>
     /// A fixed constant source: its value is text converted to the selected type, it is always
     /// Normalsampling and cannot be oversampled.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using TwinCAT.Measurement.Server.Client;
 using TwinCAT.Measurement.Server.Client.Serializer;
 

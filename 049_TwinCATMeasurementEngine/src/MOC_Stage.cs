@@ -5,6 +5,7 @@ namespace TwinCAT.Measurement.Engine
 {
     using TwinCAT.Ads;
     using TwinCAT.Measurement.Server.Client;
+    using Server = TwinCAT.Measurement.Server;
 
     /// <summary>
     /// Client-side description of a stage on the measurement server; the cycle time and context

@@ -1,7 +1,7 @@
 namespace TwinCAT.Measurement.Engine
 {
     using Privalix.TwinCAT.TypeSystem;
-    using TwinCAT.Measurement.Engine.Extensions.ITcTypeExtension;
+    using static TwinCAT.Measurement.Engine.Extensions.ITcTypeExtension;
 
     internal static class ModuleOutputFactory
     {

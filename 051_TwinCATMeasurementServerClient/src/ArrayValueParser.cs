@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TwinCAT.Ads.ValueAccess;
 
 namespace TwinCAT.Measurement.Server.Client
 {

@@ -21,9 +21,9 @@ namespace TwinCAT.Measurement.Server.Client
         {
 
         }
-        public CreateResultHandlerIndication(ResultHandler result)
+        public CreateResultHandlerIndication(ResultHandler payload)
         {
-            this.ResultHandler = result;
+            this.ResultHandler = payload;
         }
 
     }
