@@ -26,7 +26,7 @@ namespace TwinCAT.Measurement.Engine
                     handler.OnMessage(new MessageEventArgs($"{name}: {e.Message}", EngineLogHandler.SeverityTypeToMessageType(e.Severity)));
                 }
             };
-            client.StateChanged += (object? sender, StateChangedEventArgs e) =>
+            client.StateChanged += (object? sender, Server.Client.StateChangedEventArgs e) =>
             {
                 // Only the transition from Starting to Timeout is reported; every other state
                 // change is ignored.

@@ -1,5 +1,4 @@
 using TwinCAT.Measurement.Engine;
-using TwinCAT.Measurement.Logger;
 using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Measurement.Engine

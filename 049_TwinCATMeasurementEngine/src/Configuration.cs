@@ -37,7 +37,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // A multi-task pipeline with TaskId 0 has no pool assigned, so it is bound to the
             // environment's default job pool, which is created on demand.
-            if (config.Type == (PipelineConfig.PipelineType)Server.Common.PipelineType.MultiTask && config.TaskId == 0)
+            if (config.Type == (uint)Server.Common.PipelineType.MultiTask && config.TaskId == 0)
             {
                 config.TaskId = Env.GetOrCreateDefaultJobPool().Id;
             }

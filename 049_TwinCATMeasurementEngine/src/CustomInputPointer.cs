@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.IO;
-using TwinCAT.Measurement.Engine.Serialization;
-using TwinCAT.Measurement.Engine.Config.Algorithm;
-using TwinCAT.Measurement.Engine.Serialization.Reflection.Attribute;
-using TwinCAT.Measurement.Engine.Serialization.Reflection;
 using TwinCAT.Measurement.Engine.Definition;
 using TwinCAT.Measurement.Engine.Config;
 using TwinCAT.Measurement.Engine.Config.Helper;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Engine.Aot;
 
 namespace TwinCAT.Measurement.Engine
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TwinCAT.Measurement.Engine.Serialization;
 using TwinCAT.Measurement.Server.Client;
 using TwinCAT.Measurement.Engine.Config.Helper;
 using TwinCAT.Measurement.Engine.Definition;

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TwinCAT.Measurement.Engine.Serialization.Reflection;
-using TwinCAT.Measurement.Engine.Serialization.Reflection.Attribute;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Core;
-using TwinCAT.Measurement.Engine.Aot;
 using TwinCAT.Measurement.Engine.Config.Helper;
 using TwinCAT.Measurement.Engine.Value;
 using Privalix.TwinCAT.TypeSystem;

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TwinCAT.Measurement.Engine.Aot;
-using TwinCAT.Measurement.Engine.Config.Algorithm;
-using TwinCAT.Measurement.Engine.Serialization;
-using TwinCAT.Measurement.Engine.Serialization.Reflection;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.Object.Symbol;
-using TwinCAT.Measurement.Core;
 using TwinCAT.Measurement.Engine.Config.Helper;
 using Privalix.TwinCAT.TypeSystem;
 

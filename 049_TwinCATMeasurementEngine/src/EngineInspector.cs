@@ -1,4 +1,3 @@
-using privalix;
 using System.Collections.Concurrent;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.Data;
 
 namespace TwinCAT.Measurement.Engine {
     /// <summary>

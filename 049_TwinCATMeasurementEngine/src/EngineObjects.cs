@@ -1,10 +1,8 @@
-using privalix;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;
-using static privalix.TF3520_ADS_AR.Interop;
 
 namespace TwinCAT.Measurement.Engine
 {
@@ -51,7 +49,7 @@ namespace TwinCAT.Measurement.Engine
             Config = virtualMachineConfig;
             // The content is created during construction, so the VM Id is available as soon as the
             // constructor returns.
-            InitMOC(initialState: true);
+            InitMOC(initNow: true);
         }
 
         private protected override MOC_VirtualMachine CreateMOC()

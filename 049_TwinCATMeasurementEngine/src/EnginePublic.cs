@@ -49,6 +49,7 @@ namespace TwinCAT.Measurement.Engine
         None,
         UnknownError,
         LicenseError,
+        InitializationError,
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace TwinCAT.Measurement.Engine
         /// <summary>
         /// Gets the serialization type for communication.
         /// </summary>
-        internal SerializerType SerializerType { get; private set; } = SerializerType.Binary;
+        internal SerializerType SerializerType { get; private set; } = SerializerType.Bin;
 
         /// <summary>
         /// Gets the loaded drivers.
@@ -427,7 +427,7 @@ namespace TwinCAT.Measurement.Engine
                 // A short read is treated as a failure, even though the runtime answered.
                 if (data.Length < byteSize)
                 {
-                    throw new EngineException($"'{nameof(ReadValue)}' faild on {name}, {data.Length} of {byteSize} Bytes received");
+                    throw new EngineException($"'{"ReadValue"}' faild on {name}, {data.Length} of {byteSize} Bytes received");
                 }
                 return data;
             }
@@ -439,7 +439,7 @@ namespace TwinCAT.Measurement.Engine
                 {
                     RestoreRuntimeClient();
                 }
-                throw new EngineException($"'{nameof(ReadValue)}' failed on {name} ({exc.ErrorCode}): {exc.Message}");
+                throw new EngineException($"'{"ReadValue"}' failed on {name} ({exc.ErrorCode}): {exc.Message}");
             }
         }
         #endregion
@@ -482,7 +482,7 @@ namespace TwinCAT.Measurement.Engine
             // instance created here.
             if (DefaultJobPool == null && !_Disposed)
             {
-                DefaultJobPool = new JobPool(this, new JobPoolConfig("MainJobPool", 5));
+                DefaultJobPool = new JobPool(this, new JobPoolConfig("MainJobPool", 5), 5);
                 DefaultJobPool.SetOp();
             }
             return DefaultJobPool;

@@ -24,7 +24,7 @@ internal interface IModuleInputPointer_Internal : IModuleInputPointer, ILinkable
 
     SingleCallback? OnLinkCallback { get; set; }
 
-    void LinkCallbackRefresh(IDataPointerSource_Internal source, bool isLoading);
+    void LinkCallbackRefresh(IDataPointerSource_Internal source, bool isLoading = false);
 
     /// <summary>
     /// Returns whether any auto-size parameter was adjusted to match the source.

@@ -7,6 +7,8 @@ namespace TwinCAT.Measurement.Engine
     /// </summary>
     internal interface IModule_Internal : IModule, ISamplingPromoter, ILinkableSourceContainer, IControlEngineObject, IDisposable
     {
+        new SamplingContext SamplingContext { get; set; }
+
         uint TaskId { get; }
 
         /// <summary>

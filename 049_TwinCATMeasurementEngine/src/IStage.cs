@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TwinCAT.Measurement.Engine.Logger;
 
 namespace TwinCAT.Measurement.Engine
 {

@@ -1,4 +1,3 @@
-using TwinCAT.Measurement.Engine.Logger;
 
 namespace TwinCAT.Measurement.Engine
 {

@@ -234,7 +234,7 @@ internal class InputMapping : EngineMember<MOC_InputMapping>, IInputMapping, ILi
 
         // A context left with only timeline inputs is torn down.
         if (!inputsCollection.SubMember.Any(inp => !inp.IsTimeline)) {
-            OnRemoveContext(input.DataContext);
+            OnRemoveContext(input.DataContext as ContextContainer);
         }
     }
 

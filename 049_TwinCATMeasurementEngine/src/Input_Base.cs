@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Privalix.TwinCAT.TypeSystem;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.Rt;
 
 namespace TwinCAT.Measurement.Engine
 {

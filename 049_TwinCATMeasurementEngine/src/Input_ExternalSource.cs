@@ -117,7 +117,7 @@ namespace TwinCAT.Measurement.Engine
                     Env.TypeSystemHelper.LoadTypesFromXmlString(inputConfig.DataTypeDescription);
                 }
                 var arrayInfo = Env.TypeSystemHelper.LookupArrayType(inputConfig.TypeName, true);
-                if (arrayInfo.BaseType != TcTypeCategory.Unknown)
+                if (arrayInfo.BaseType != EAlyDataType.NotInitialized)
                 {
                     _SymbolType = Env.TypeSystemHelper.LookupTypeByName(inputConfig.TypeName);
                 }

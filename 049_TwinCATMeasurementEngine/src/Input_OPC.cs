@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using TwinCAT.Measurement.Common;
-using TwinCAT.Measurement.Interfaces;
 
 namespace TwinCAT.Measurement.Engine
 {

@@ -13,7 +13,7 @@ namespace TwinCAT.Measurement.Engine
     /// A fixed constant source: its value is text converted to the selected type, it is always
     /// Normalsampling and cannot be oversampled.
     /// </summary>
-    internal class Input_Static : IStaticInput
+    internal class Input_Static : IStaticInput, IInput_Context
     {
         private string _TypeName;
         private readonly TypeSystemHelper _TypeSystem;

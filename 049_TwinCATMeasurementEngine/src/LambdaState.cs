@@ -7,6 +7,7 @@ namespace TwinCAT.Measurement.Engine
     {
         None,
         Testing,
-        Release
+        Release,
+        Master
     }
 }

@@ -1,3 +1,4 @@
+using TwinCAT.Ads;
 namespace TwinCAT.Measurement.Engine;
 
 /// <summary>

@@ -9,7 +9,7 @@ namespace TwinCAT.Measurement.Engine
     /// Runtime object holding all input symbols of one pipeline along with their time contexts and
     /// data context masks.
     /// </summary>
-    internal class MOC_InputMapping : MeasurementObjectContent<InputMapping>
+    internal class MOC_InputMapping : MeasurementObjectContent<Server.Client.InputMapping>
     {
         internal IEnumerable<Symbol> Symbols { get; private set; } = Enumerable.Empty<Symbol>();
         internal IEnumerable<uint> TimeContexts { get; private set; } = Enumerable.Empty<uint>();
@@ -27,7 +27,7 @@ namespace TwinCAT.Measurement.Engine
         internal string PipelineName { get; private set; }
         internal InputMappingConfig Config { get; private set; }
 
-        private protected override InputMapping BuildCreationPayload(Environment env)
+        private protected override Server.Client.InputMapping BuildCreationPayload(Environment env)
         {
             // A null symbol or context list yields no payload.
             if (TimeContexts == null)
@@ -41,7 +41,7 @@ namespace TwinCAT.Measurement.Engine
             symbols.AddRange(Symbols);
 
 
-            var mapping = new InputMapping
+            var mapping = new Server.Client.InputMapping
             {
                 Symbols = symbols,
                 Flags = (uint)Config.Flags,
@@ -56,7 +56,7 @@ namespace TwinCAT.Measurement.Engine
             // add data contexts
             foreach (var contextMask in ContextMasks)
             {
-                mapping.ContextMappings.Add(new Payload.Kernel.ContextMapping() { DataContext = contextMask.Id, ContextMask = contextMask.Mask });
+                mapping.ContextMappings.Add(new Server.Client.Payload.Kernel.ContextMapping() { DataContext = contextMask.Id, ContextMask = contextMask.Mask });
             }
 
             return mapping;

@@ -1,5 +1,4 @@
 using System;
-using TwinCAT.Measurement.Logger;
 using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Measurement.Engine

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TwinCAT.Measurement.Logger;
 using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Measurement.Engine

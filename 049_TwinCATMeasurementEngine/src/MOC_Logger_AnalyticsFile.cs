@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TwinCAT.Measurement.Logger;
 using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Measurement.Engine

@@ -4,7 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Ads;
-using TwinCAT.Measurement.Data;
 using TwinCAT.Measurement.Engine.Helper;
 using TwinCAT.Measurement.Server.Client;
 using TwinCAT.TypeSystem;

@@ -12,7 +12,7 @@ namespace TwinCAT.Measurement.Engine
     /// Specify the interaction between objects and MOC
     /// I/O-Process <see cref="IDataContext"/> related events are handled here
     /// </summary>
-    class Module : EngineContainer<MOC_Module>, IModule_Internal
+    class Module : EngineContainer<MOC_Module>, IModule_Internal, IValueUpdater
     {
         static readonly Guid INTERFACEGUID_RESET = new("27E24526-A8E1-4E87-9653-ED291C33D6EE");
         static readonly Guid INTERFACEGUID_CALLBACK = new("A0D6710D-714C-43D8-B79B-E5E4A8AA92B5");
@@ -303,7 +303,7 @@ namespace TwinCAT.Measurement.Engine
         void AddDataArea(ITcDataArea dataArea)
         {
             var initParams = MemberInit();
-            if ((dataArea.Flags & TcSymbolFlags.DynamicDataArea) != TcSymbolFlags.DynamicDataArea)
+            if ((dataArea.Flags & TcStaticDataAreaFlags.DynamicDataArea) != TcStaticDataAreaFlags.DynamicDataArea)
             {
                 var a = new ModuleIODataArea(initParams, dataArea);
                 Add(a);
@@ -510,7 +510,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // Writing without a refresh keeps a server read from raising refresh events.
             byte[] buffer = Env.ReadObjectParameter(Id, member.Pid, (int)member.ByteSize, member.Name);
-            member.WriteLocalSymbolValue(buffer, raiseRefresh: false);
+            member.WriteLocalSymbolValue(buffer, raiseEvent: false);
         }
 
         private void SetRelatedMember(ModuleMember member, ModuleMember otherMember)

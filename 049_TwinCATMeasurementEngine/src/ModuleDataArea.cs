@@ -7,7 +7,7 @@ namespace TwinCAT.Measurement.Engine
     /// <summary>
     /// A container for module outputs and other members; it has no link of its own.
     /// </summary>
-    internal abstract class ModuleDataArea : ModuleMember
+    internal abstract class ModuleDataArea : ModuleMember, IMemberArea
     {
         private protected abstract void FillDataArea();
 

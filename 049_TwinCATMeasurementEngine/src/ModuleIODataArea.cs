@@ -5,8 +5,6 @@ namespace TwinCAT.Measurement.Engine
 
     using Privalix.TwinCAT.TypeSystem;
     using TwinCAT.Measurement.Server.Client;
-    using TwinCAT.NamedObjects.Config;
-    using TwinCAT.NamedObjects.Interop.TwincatData;
 
     /// <summary>
     /// Data area with fixed content: the sub-symbols are read once in the constructor and become
@@ -21,7 +19,7 @@ namespace TwinCAT.Measurement.Engine
         internal ModuleIODataArea(InitParams init, ITcDataArea tcDataArea)
             : base(init, tcDataArea)
         {
-            AreaType = tcDataArea.AreaType;
+            AreaType = (TcDataAreaType)tcDataArea.AreaType;
             FillDataArea();
         }
 

@@ -5,7 +5,6 @@ namespace TwinCAT.Measurement.Engine
     using System.Text;
     using System.IO;
     using Privalix.TwinCAT.TypeSystem;
-    using TwinCAT.Measurement.Engine.Definition.Constants;
     using TwinCAT.Measurement.Engine.Config.Helper;
     using System.Security.Cryptography;
 

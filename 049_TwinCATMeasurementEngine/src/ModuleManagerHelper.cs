@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.NodeGroup;
 using TwinCAT.Measurement.Engine.Definition;
 using System.IO;
 
@@ -68,6 +67,8 @@ namespace TwinCAT.Measurement.Engine
         {
             // The check and the create share one lock, so two threads asking for the same target
             // cannot build two helpers.
+            if (target == TcTarget.Local)
+                target = System.Environment.Is64BitProcess ? TcTarget.x64 : TcTarget.x86;
             lock (SYNC_ROOT)
             {
                 if (target == TcTarget.x86)

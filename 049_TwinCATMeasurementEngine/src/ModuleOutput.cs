@@ -8,9 +8,6 @@ namespace TwinCAT.Measurement.Engine
     using Privalix.TwinCAT.TypeSystem;
     using TwinCAT.Measurement.Engine.Config.Helper;
     using TwinCAT.Measurement.Server.Client;
-    using TwinCAT.Mct.Common.Xml.Serialization.Attributes;
-    using TwinCAT.NamedObjects.Config;
-    using TwinCAT.NamedObjects.Interop.TwincatData;
 
     /// <summary>
     /// Output member: a link source for inputs, an acquirable symbol for the server, and it tracks

@@ -5,7 +5,7 @@ namespace TwinCAT.Measurement.Engine
 
     internal static class ModuleOutputFactory
     {
-        public static ModuleOutput Create(InitParams init, ITcSymbol symbol)
+        public static ModuleOutput Create(ModuleMember.InitParams init, ITcSymbol symbol)
         {
             ITcType tcType = symbol.Type;
             // Structures become ModuleOutputStruct, which builds its fields through this factory

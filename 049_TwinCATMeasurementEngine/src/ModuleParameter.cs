@@ -19,7 +19,7 @@ namespace TwinCAT.Measurement.Engine
     /// sinks.
     /// </summary>
     internal class ModuleParameter : ModuleMember, IModuleParameter
-        , ILinkableSource
+        , ILinkableSource, IParameterPointerSource, IDataPointerSource_Internal
     {
         /// <summary>
         /// Set when the cached value can no longer be trusted; the next ReadValue goes to the

@@ -60,7 +60,7 @@ namespace TwinCAT.Measurement.Engine
         {
             foreach (DynamicDataAreaSymbolInfo item in removed)
             {
-                IEngineMember? subMember = this.SubMember.OfType<ModuleMember>().FirstOrDefault(sub => sub.Symbol.Name == item.Symbol.Name);
+                ModuleMember? subMember = this.SubMember.OfType<ModuleMember>().FirstOrDefault(sub => sub.Symbol.Name == item.Symbol.Name);
                 this.Remove(subMember!);
             }
         }

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace TwinCAT.Measurement.Engine;
 /// <summary>
 /// Copies values between module parameters and payload properties found by reflection.

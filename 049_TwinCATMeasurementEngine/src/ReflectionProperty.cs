@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using TwinCAT.Measurement.Server.Client.Attributes;
-using TwinCAT.Measurement.Server.Client.NodeGroup;
 using TwinCAT.Measurement.Engine.Config.Helper;
 
 namespace TwinCAT.Measurement.Engine

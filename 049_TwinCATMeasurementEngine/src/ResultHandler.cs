@@ -26,7 +26,7 @@ namespace TwinCAT.Measurement.Engine
             // Without a config no server object is initialised.
             if (Config != null)
             {
-                InitMOC(start: true);
+                InitMOC(initNow: true);
             }
 
             TimelineInput = FindOrCreateInput(timeline);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Engine.Definition;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.NodeGroup;
 using TwinCAT.Measurement.Server.Client.Serializer;
 
 namespace TwinCAT.Measurement.Engine

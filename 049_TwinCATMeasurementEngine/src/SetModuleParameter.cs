@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using TwinCAT.Measurement.Engine.Assets;
 using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Measurement.Engine

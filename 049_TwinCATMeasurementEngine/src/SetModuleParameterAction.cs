@@ -7,7 +7,7 @@ namespace TwinCAT.Measurement.Engine
     using TwinCAT.Measurement.Engine.Helper;
 
     #region Client Object
-    internal class MOC_SetModuleParameter : MOC_LinkableTriggerAction<SetModuleParameter>
+    internal class MOC_SetModuleParameter : MOC_LinkableTriggerAction<TwinCAT.Measurement.Server.Client.SetModuleParameter>
     {
         public MOC_SetModuleParameter(SetModuleParameterConfig config)
             : base(config)
@@ -18,8 +18,8 @@ namespace TwinCAT.Measurement.Engine
         public new SetModuleParameterConfig Config
             => (SetModuleParameterConfig)this.Base_Config;
 
-        private protected override SetModuleParameter BuildCreationPayload(Environment env)
-            => new SetModuleParameter()
+        private protected override TwinCAT.Measurement.Server.Client.SetModuleParameter BuildCreationPayload(Environment env)
+            => new TwinCAT.Measurement.Server.Client.SetModuleParameter()
             {
                 Flags = this.Config.Flags,
                 Values = this.Config.Values

@@ -19,7 +19,7 @@ namespace TwinCAT.Measurement.Engine
             SourceLinks = new EngineReferenceCollection<ISinkMember>();
             if (Config != null)
             {
-                InitMOC(start: false);
+                InitMOC(initNow: false);
             }
         }
         /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Privalix.TwinCAT.TypeSystem;
 using TwinCAT.Measurement.Server.Client;
-using TwinCAT.Measurement.Server.Client.Rt;
 
 namespace TwinCAT.Measurement.Engine
 {

@@ -54,7 +54,7 @@ namespace TwinCAT.Measurement.Engine
     /// </summary>
     internal class Pipeline : EngineObjectContainer<MOC_Pipeline>, IPipeline
     {
-        internal Pipeline(Environment env, PipelineConfig config) : base(env, "Pipeline_" + config.Name)
+        internal Pipeline(Environment env, PipelineConfig config) : base(env, "Pipeline_" + config.Name, null)
         {
             Config = config;
             _DefaultCycletime = config.CycleTime;
@@ -188,7 +188,7 @@ namespace TwinCAT.Measurement.Engine
         }
         private void MOC_StatusChanged(object sender, Server.Client.PipelineStatusChangedEventArgs e)
         {
-            this.PipelineStatus = e.Status;
+            this.PipelineStatus = (PipelineStatus)e.Status;
         }
 
         #endregion
@@ -604,7 +604,7 @@ namespace TwinCAT.Measurement.Engine
                 SetSafeOp<Trigger>();
                 SetSafeOp<IModule_Internal>();
                 SetSafeOp<ResultHandler>();
-                SetSafeOp<ILogger_Base>();
+                SetSafeOp<ILoggerBase>();
                 SetSafeOp<ITriggerAction_BaseInternal>();
 
 
@@ -618,7 +618,7 @@ namespace TwinCAT.Measurement.Engine
                 SetOp<ITriggerAction_BaseInternal>();
                 SetOp<IModule_Internal>();
                 SetOp<ResultHandler>();
-                SetOp<ILogger_Base>();
+                SetOp<ILoggerBase>();
                 return true;
             }
             catch (Exception ex)
@@ -718,7 +718,7 @@ namespace TwinCAT.Measurement.Engine
             ResetSafeOp();
 
             ResetSafeOp<ITriggerAction_BaseInternal>();
-            ResetSafeOp<ILogger_Base>();
+            ResetSafeOp<ILoggerBase>();
             ResetSafeOp<Trigger>();
             ResetSafeOp<VirtualMachine>();
             ResetSafeOp<DataPool>();
@@ -732,7 +732,7 @@ namespace TwinCAT.Measurement.Engine
             RemoveTimeLinks();
 
             ResetPreOp<ITriggerAction_BaseInternal>();
-            ResetPreOp<ILogger_Base>();
+            ResetPreOp<ILoggerBase>();
             ResetPreOp<Trigger>();
             ResetPreOp<VirtualMachine>();
             ResetPreOp<DataPool>();
@@ -748,7 +748,7 @@ namespace TwinCAT.Measurement.Engine
             ResetSafeOp();
 
             ResetSafeOp<ITriggerAction_BaseInternal>();
-            ResetSafeOp<ILogger_Base>();
+            ResetSafeOp<ILoggerBase>();
             ResetSafeOp<Trigger>();
             ResetSafeOp<VirtualMachine>();
             ResetSafeOp<DataPool>();
@@ -760,7 +760,7 @@ namespace TwinCAT.Measurement.Engine
             RemoveTimeLinks();
 
             ResetPreOp<ITriggerAction_BaseInternal>();
-            ResetPreOp<ILogger_Base>();
+            ResetPreOp<ILoggerBase>();
             ResetPreOp<Trigger>();
             ResetPreOp<VirtualMachine>();
             ResetPreOp<DataPool>();

@@ -1,4 +1,3 @@
-using privalix;
 using System;
 using System.Collections.Generic;
 using System.Linq;

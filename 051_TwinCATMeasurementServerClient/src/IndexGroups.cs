@@ -99,6 +99,7 @@ public enum IndexOffsets : uint
     RuntimeRestart = 0x43,
     RuntimeLoadKernel = 0x44,
     RuntimeLoadDriver = 0x45,
+    RuntimeInstallDriver = 0x46,
     // ObjectCreate
     CreateObject = 0x51,
     CreatePipeline = 0x52,
@@ -112,6 +113,7 @@ public enum IndexOffsets : uint
     CreateResultHandler = 0x5A,
     CreateSetModuleState = 0x5B,
     CreateSetModuleParameter = 0x5C,
+    CreateConstValueGenerator = 0x5D,
     CreateAdsHandler = 0x61,
     CreateAlyFileHandler = 0x62,
     CreateCameraHandler = 0x63,

@@ -19,9 +19,16 @@ public abstract class PayloadContent : IPayloadContent
 }
 
 /// <summary>
+/// Marks the payload lists.
+/// </summary>
+public interface IPayloadCollection
+{
+}
+
+/// <summary>
 /// List of payload elements; serialized as a count followed by the elements.
 /// </summary>
-public class PayloadCollection<T> : List<T>
+public class PayloadCollection<T> : List<T>, IPayloadCollection
 {
     public PayloadCollection()
     {

@@ -37,6 +37,9 @@ public class RuntimeClient : NodeClient
         Write(IndexOffsets.RuntimeLoadDriver, IndexGroups.Runtime, indication);
     }
 
+    /// <summary>Installs a versioned driver (library id and repository) in the runtime.</summary>
+    public void InstallDriver(DriverInstallIndication indication) => Write(IndexOffsets.RuntimeInstallDriver, IndexGroups.Runtime, indication);
+
     #endregion
 
     #region Create objects
@@ -55,6 +58,7 @@ public class RuntimeClient : NodeClient
     public ObjectCreateResponse CreateInputMapping(CreateInputMappingIndication indication) => Create(IndexOffsets.CreateInputMapping, indication);
     public ObjectCreateResponse CreateResultHandler(CreateResultHandlerIndication indication) => Create(IndexOffsets.CreateResultHandler, indication);
     public ObjectCreateResponse CreateSetModuleState(CreateSetModuleStateIndication indication) => Create(IndexOffsets.CreateSetModuleState, indication);
+    public ObjectCreateResponse CreateConstValueGenerator(CreateConstValueGeneratorIndication indication) => Create(IndexOffsets.CreateConstValueGenerator, indication);
     public ObjectCreateResponse CreateSetModuleParameter(CreateSetModuleParameterIndication indication) => Create(IndexOffsets.CreateSetModuleParameter, indication);
     public ObjectCreateResponse CreateAdsHandler(CreateAdsHandlerIndication indication) => Create(IndexOffsets.CreateAdsHandler, indication);
     public ObjectCreateResponse CreateAlyFileHandler(CreateAlyFileHandlerIndication indication) => Create(IndexOffsets.CreateAlyFileHandler, indication);

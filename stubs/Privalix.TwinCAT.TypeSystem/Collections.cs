@@ -6,6 +6,7 @@ namespace Privalix.TwinCAT.TypeSystem
     public class TcLangTxt : ITcLangTxt
     {
         public TcLangTxt(string text) { Text = text ?? string.Empty; }
+        public void Dispose() { }
         public string Text { get; }
         public override string ToString() => Text;
     }
@@ -17,9 +18,15 @@ namespace Privalix.TwinCAT.TypeSystem
         public string Value { get; }
     }
 
-    public class TcPropertyCollection : ITcPropertyCollection
+    public class TcPropertyCollection : ITcModulePropertyCollection
     {
         private readonly List<ITcProperty> items = new List<ITcProperty>();
+        public int Size => items.Count;
+        public ITcProperty this[int index] => items[index];
+        public ITcProperty CreateItem(string name, string value, string description) => CreateItem(name, value);
+        public ITcProperty LookupItemByName(string name, bool ignoreCase) =>
+            items.FirstOrDefault(p => string.Equals(p.Name, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
+        public void Dispose() { }
         public ITcProperty CreateItem(string name, string value)
         {
             var item = new TcProperty(name, value);
@@ -55,6 +62,7 @@ namespace Privalix.TwinCAT.TypeSystem
             if (items.Remove(item)) Version++;
         }
         /// <summary>The value of the first pair of that name as uint, 0 when there is none.</summary>
+        public object LookupValueByName(string name) => items.FirstOrDefault(n => n.Name == name)?.Value;
         internal uint GetUInt(string name)
         {
             ITcNvp item = items.FirstOrDefault(n => n.Name == name);
@@ -66,9 +74,10 @@ namespace Privalix.TwinCAT.TypeSystem
 
     internal sealed class TcArrayInfo : ITcArrayInfo
     {
-        internal TcArrayInfo(int lowerBound, uint elements) { LowerBound = lowerBound; Elements = elements; }
+        internal TcArrayInfo(int lowerBound, uint elements, uint level = 0) { LowerBound = lowerBound; Elements = elements; Level = level; }
         public int LowerBound { get; }
         public uint Elements { get; }
+        public uint Level { get; }
     }
 
     public class TcArrayInfoCollection : ITcArrayInfoCollection
@@ -77,14 +86,25 @@ namespace Privalix.TwinCAT.TypeSystem
         public int Size => items.Count;
         public ITcArrayInfo this[int index] => items[index];
         /// <summary>Adds a dimension of <paramref name="elements"/> elements starting at <paramref name="lowerBound"/>.</summary>
-        public ITcArrayInfo CreateItem(int lowerBound, uint elements)
+        public ITcArrayInfo CreateItem(int lowerBound, uint elements) => CreateItem(lowerBound, elements, 0);
+        public ITcArrayInfo CreateItem(int lowerBound, uint elements, uint level)
         {
-            var item = new TcArrayInfo(lowerBound, elements);
+            var item = new TcArrayInfo(lowerBound, elements, level);
             items.Add(item);
             return item;
         }
+        /// <summary>An item with the given bounds and level; added to the collection only if attach is set.</summary>
+        public ITcArrayInfo CreateItem(int lowerBound, uint elements, uint level, uint flags, bool attach) =>
+            attach ? CreateItem(lowerBound, elements, level) : new TcArrayInfo(lowerBound, elements, level);
+        public void AddItem(ITcArrayInfo item) => items.Add(item);
+        public void SetItem(int index, ITcArrayInfo item)
+        {
+            if (index == items.Count) items.Add(item); else items[index] = item;
+        }
+        public long[] ToLengthArray() => items.Select(i => (long)i.Elements).ToArray();
+        public void Dispose() { }
         /// <summary>Product of all dimensions; 0 without dimensions.</summary>
-        internal long TotalElementCount => items.Count == 0 ? 0 : items.Aggregate(1L, (n, i) => n * i.Elements);
+        public long TotalElementCount => items.Count == 0 ? 0 : items.Aggregate(1L, (n, i) => n * i.Elements);
         /// <summary>The bounds as written in a type name, e.g. "0..9,1..3".</summary>
         internal string BoundsText => string.Join(",", items.Select(i => $"{i.LowerBound}..{i.LowerBound + (long)i.Elements - 1}"));
     }
@@ -108,6 +128,10 @@ namespace Privalix.TwinCAT.TypeSystem
     {
         private readonly List<Guid> items;
         internal TcGuidCollection(IEnumerable<Guid> guids) { items = new List<Guid>(guids); }
+        public void AddItem(Guid guid)
+        {
+            if (!items.Contains(guid)) items.Add(guid);
+        }
         public int Size => items.Count;
         public Guid this[int index] => items[index];
     }

@@ -10,6 +10,13 @@ namespace Privalix.TwinCAT.TypeSystem
         Native32 = X86,
         X64 = 2,
         Native64 = X64,
+        x86 = X86,
+        x64 = X64,
+        T64Bit = X64,
+        StageAll32 = 3,
+        StageAll64 = 4,
+        NotSpecific = 5,
+        Device = 6,
     }
 
     public enum TcTypeCategory
@@ -24,6 +31,13 @@ namespace Privalix.TwinCAT.TypeSystem
         Reference,
         alString,
         wString,
+        SubRange,
+        Union,
+        FunctionBlock,
+        MappingInfo,
+        BaseType = Primitive,
+        String = alString,
+        WString = wString,
     }
 
     [Flags]
@@ -40,6 +54,7 @@ namespace Privalix.TwinCAT.TypeSystem
     public enum TcSymbolHdrVer
     {
         V3 = 3,
+        Ver3 = V3,
     }
 
     /// <summary>What a generated symbol info block holds besides the symbols.</summary>
@@ -53,5 +68,45 @@ namespace Privalix.TwinCAT.TypeSystem
     public enum TcConstFlags
     {
         None = 0,
+    }
+
+    /// <summary>Flags of a static data area of a module.</summary>
+    [Flags]
+    public enum TcStaticDataAreaFlags : uint
+    {
+        None = 0,
+        DisableCodeGeneration = 0x01,
+        DynamicDataArea = 0x02,
+    }
+
+    /// <summary>Flags of a symbol in a data area.</summary>
+    [Flags]
+    public enum TcDataAreaSymbolFlags : uint
+    {
+        None = 0,
+        DynamicDataArea = 0x01,
+    }
+
+    /// <summary>Flags of a module parameter.</summary>
+    [Flags]
+    public enum ParameterFlags : uint
+    {
+        None = 0,
+        ReadOnly = 0x01,
+        DisabledCodeGen = 0x02,
+    }
+
+    /// <summary>Kind of a data area of a module (the AreaType of its AreaNo in the TMC file).</summary>
+    public enum TcDataAreaType : uint
+    {
+        Standard = 0,
+        InputSrc = 1,
+        InputDst = 2,
+        OutputSrc = 3,
+        OutputDst = 4,
+        Internal = 5,
+        MArea = 6,
+        RetainSrc = 7,
+        RetainDst = 8,
     }
 }

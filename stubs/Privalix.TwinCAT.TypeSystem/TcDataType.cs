@@ -2,7 +2,7 @@
 namespace Privalix.TwinCAT.TypeSystem
 {
     /// <summary>A reference to a type: by guid first, by name when the guid is unknown (or empty).</summary>
-    internal sealed class TcTypeRef : ITcTypeRef
+    internal sealed partial class TcTypeRef : ITcTypeRef
     {
         internal TcTypeRef(string name, Guid guid) { Name = name; Guid = guid; }
         internal TcTypeRef(ITcType type) : this(type.Name, type.Guid) { }
@@ -13,7 +13,7 @@ namespace Privalix.TwinCAT.TypeSystem
     }
 
     /// <summary>A member of a structure; BitSize -1 means the size of its type.</summary>
-    internal sealed class TcSubItem
+    internal sealed partial class TcSubItem
     {
         internal TcSubItem(string name, TcTypeRef typeRef, long bitOffset, long bitSize = -1)
         {
@@ -25,7 +25,7 @@ namespace Privalix.TwinCAT.TypeSystem
         internal long BitSize { get; }
     }
 
-    internal sealed class TcDataType : ITcType
+    internal sealed partial class TcDataType : ITcType
     {
         private long bitSize;
 
@@ -65,7 +65,7 @@ namespace Privalix.TwinCAT.TypeSystem
 
         public long GetByteSize(TcTarget target) => IsAddress ? (TcTypeSystem.Is64Bit(target) ? 8 : 4) : (BitSize + 7) / 8;
 
-        internal long GetBitSize(TcTarget target) => IsAddress ? GetByteSize(target) * 8 : BitSize;
+        public long GetBitSize(TcTarget target) => IsAddress ? GetByteSize(target) * 8 : BitSize;
 
         private long ComputeBitSize()
         {

@@ -8,9 +8,9 @@ namespace Privalix.TwinCAT.TypeSystem
     /// "Name.Member", array elements as "Name[i]" or "Name[i,j]") are made when first asked for and
     /// carry their own absolute IndexOffset; they are made anew after the address changed.
     /// </summary>
-    internal sealed class TcSymbol : ITcSymbol
+    internal partial class TcSymbol : ITcSymbol
     {
-        private readonly TcDataType type;
+        private TcDataType type;
         private readonly TcNvpCollection addressInfos = new TcNvpCollection();
         private readonly int bitInByte;
         private readonly long bitSize;
@@ -84,7 +84,7 @@ namespace Privalix.TwinCAT.TypeSystem
                 relativeBits = index * subType.GetByteSize(Target) * 8;
             }
             long bits = BitOffset + relativeBits;
-            var sub = new TcSymbol(name, subType, Target, null, null, (int)(bits & 7), subBits);
+            var sub = new TcSymbol(name, subType, Target, null, null, (int)(bits & 7), subBits) { Parent = this };
             sub.addressInfos.CreateItem("IndexGroup", IndexGroup);
             sub.addressInfos.CreateItem("IndexOffset", (uint)(bits >> 3));
             return sub;

@@ -43,14 +43,20 @@ namespace Privalix.TwinCAT.TypeSystem
 
         internal sealed record Entry(string Name, TcDataType Type, uint IndexGroup, uint IndexOffset, string Comment, ITcPropertyCollection Properties);
 
-        internal static byte[] Write(TcTypeSystem typeSystem, IEnumerable<Entry> symbols, TcSymbolHdrVer version)
+        internal static byte[] Write(TcTypeSystem typeSystem, IEnumerable<Entry> symbols, TcSymbolHdrVer version) =>
+            Write(typeSystem, symbols.ToList(), Enumerable.Empty<TcDataType>(), version);
+
+        /// <summary>A symbol info block with the given types (and what they refer to) and no symbols.</summary>
+        internal static byte[] WriteTypes(TcTypeSystem typeSystem, IEnumerable<TcDataType> types, TcSymbolHdrVer version) =>
+            Write(typeSystem, new List<Entry>(), types, version);
+
+        private static byte[] Write(TcTypeSystem typeSystem, List<Entry> entries, IEnumerable<TcDataType> extraTypes, TcSymbolHdrVer version)
         {
-            List<Entry> entries = symbols.ToList();
             var guids = new List<Guid>();
-            foreach (Entry entry in entries)
+            foreach (TcDataType type in entries.Select(e => e.Type).Concat(extraTypes))
             {
-                entry.Type.CollectReferences(true, guids);
-                if (!guids.Contains(entry.Type.Guid)) guids.Add(entry.Type.Guid);
+                type.CollectReferences(true, guids);
+                if (!guids.Contains(type.Guid)) guids.Add(type.Guid);
             }
             List<TcDataType> types = guids.Where(g => !TcTypeSystem.IsElementary(g)).Select(typeSystem.Find).Where(t => t != null).ToList();
 

@@ -22,6 +22,11 @@ namespace Privalix.TwinCAT.TypeSystem
         {
             var document = new XmlDocument();
             document.Load(path);
+            return LoadTypesFromXml(document);
+        }
+
+        private int LoadTypesFromXml(XmlDocument document)
+        {
             int added = 0;
             foreach (XmlElement element in document.SelectNodes("//DataType"))
             {
@@ -31,7 +36,7 @@ namespace Privalix.TwinCAT.TypeSystem
             return added;
         }
 
-        private TcDataType ReadXmlType(XmlElement element)
+        internal TcDataType ReadXmlType(XmlElement element)
         {
             XmlElement nameElement = element["Name"] ?? throw new FormatException("A DataType has no Name.");
             string name = nameElement.InnerText.Trim();
@@ -67,6 +72,10 @@ namespace Privalix.TwinCAT.TypeSystem
             {
                 type.Dimensions.CreateItem((int)XmlLong(info["LBound"], 0), (uint)XmlLong(info["Elements"], 0));
             }
+            foreach (XmlElement method in element.SelectNodes("Method"))
+            {
+                type.MethodList.Add(TcMethod.Read(this, method));
+            }
             foreach (XmlElement item in subItems)
             {
                 type.SubItems.Add(new TcSubItem(item["Name"]?.InnerText.Trim(),
@@ -77,17 +86,17 @@ namespace Privalix.TwinCAT.TypeSystem
         }
 
         /// <summary>A reference by the GUID attribute, else by the guid of the type of that name known now, else by name alone.</summary>
-        private TcTypeRef XmlTypeRef(XmlElement element)
+        internal TcTypeRef XmlTypeRef(XmlElement element)
         {
             if (element == null) return null;
             string name = element.InnerText.Trim();
             return new TcTypeRef(name, XmlGuid(element) ?? LookupTypesByName(name).FirstOrDefault()?.Guid ?? Guid.Empty);
         }
 
-        private static Guid? XmlGuid(XmlElement element) =>
+        internal static Guid? XmlGuid(XmlElement element) =>
             Guid.TryParse(element.GetAttribute("GUID"), out Guid guid) ? guid : null;
 
-        private static long XmlLong(XmlElement element, long defaultValue) =>
+        internal static long XmlLong(XmlElement element, long defaultValue) =>
             element != null && long.TryParse(element.InnerText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long value) ? value : defaultValue;
     }
 }

@@ -43,7 +43,12 @@ namespace Privalix.TwinCAT.TypeSystem
 
         public ITcTypeFactory TypeFactory => this;
 
-        internal static bool Is64Bit(TcTarget target) => target == TcTarget.Local ? Environment.Is64BitProcess : target == TcTarget.X64;
+        internal static bool Is64Bit(TcTarget target) => target switch
+        {
+            TcTarget.X64 or TcTarget.StageAll64 => true,
+            TcTarget.X86 or TcTarget.StageAll32 => false,
+            _ => Environment.Is64BitProcess,
+        };
 
         private static Guid ElementaryGuid(int id) => new Guid($"18071995-0000-0000-0000-{id:X12}");
 

@@ -112,7 +112,7 @@ public class OpcUa : PayloadContent
     public uint Flags { get; set; }
 
     [PropertyOrder(2)]
-    public string EndpointUrl { get; set; } = string.Empty;
+    public string EndPoint { get; set; } = string.Empty;
 
     [PropertyOrder(3)]
     public string UserName { get; set; } = string.Empty;

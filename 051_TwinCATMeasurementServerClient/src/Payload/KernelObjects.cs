@@ -339,7 +339,48 @@ public struct DataContextStatus : IPayloadContent
     public int Error { get; set; }
 }
 
+/// <summary>
+/// A generator that gives a constant value of a type (an input of a virtual source).
+/// </summary>
+public class ConstValueGenerator : PayloadContent
+{
+    [PropertyOrder(1)]
+    public uint Flags { get; set; }
+
+    [PropertyOrder(2)]
+    public uint SortPriority { get; set; }
+
+    [PropertyOrder(3)]
+    public string TypeName { get; set; } = string.Empty;
+
+    [XmlIgnore]
+    [JsonIgnore]
+    [PropertyOrder(4)]
+    public byte[] Value { get; set; } = Array.Empty<byte>();
+
+    [BinIgnore]
+    [XmlElement("Value")]
+    [JsonProperty("Value")]
+    public string ValueString
+    {
+        get => Convert.ToBase64String(Value ?? Array.Empty<byte>());
+        set => Value = value is null ? Array.Empty<byte>() : Convert.FromBase64String(value);
+    }
+}
+
 #region Create indications
+
+[XmlType("CreateConstValueGeneratorInd")]
+[JsonObject("CreateConstValueGeneratorInd")]
+public class CreateConstValueGeneratorIndication : KernelObjectIndicationPayload
+{
+    [PropertyOrder(11)]
+    public ConstValueGenerator ConstValueGenerator { get; set; }
+
+    public CreateConstValueGeneratorIndication() : this(new ConstValueGenerator()) { }
+
+    public CreateConstValueGeneratorIndication(ConstValueGenerator generator) => ConstValueGenerator = generator;
+}
 
 [XmlType("CreateDataContextInd")]
 [JsonObject("CreateDataContextInd")]
