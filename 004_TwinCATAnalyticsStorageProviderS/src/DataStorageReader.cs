@@ -112,8 +112,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             if (header == null || _RecordingInfo == null)
                 return header;
 
-            if (_RecordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventBasedStream)
-                header.AddFlag(AnalyticsHeaderFlags.RecordingMode_EventBased);
+            if (_RecordingInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventbasedStream)
+                header.AddFlag(AnalyticsHeaderFlags.Eventbased);
 
             return header;
         }
@@ -174,7 +174,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
         public void Start(long userSampleTime)
         {
-            if (_Storage.StorageStatus == OnlineReplay.StorageStatus.ReadyToUse)
+            if (_Storage.StorageStatus == eStorageStatus.Connected)
                 _Start(_StartTimestamp, userSampleTime);
         }
 

@@ -10,7 +10,7 @@ namespace TwinCAT.Ads
     /// The AMS NetId: six bytes that name an ADS device, written as "a.b.c.d.e.f".
     /// </summary>
     [TypeConverter(typeof(AmsNetIdConverter))]
-    public class AmsNetId : IEquatable<AmsNetId>
+    public class AmsNetId : IEquatable<AmsNetId>, IComparable<AmsNetId>
     {
         /// <summary>Count of bytes of a NetId.</summary>
         public const int Length = 6;
@@ -99,6 +99,21 @@ namespace TwinCAT.Ads
             return a.Equals(b) || (a.IsLocal && b.IsLocal);
         }
 
+        /// <summary>Both NetIds address the same system (see <see cref="IsSameTarget(AmsNetId?, AmsNetId?)"/>).</summary>
+        public bool IsSameTarget(AmsNetId? other) => IsSameTarget(this, other);
+
+        /// <summary>The NetId addresses a sub system: its last two bytes are not 1.1.</summary>
+        public bool IsSubAddress => !(_bytes[4] == 1 && _bytes[5] == 1);
+
+        /// <summary>A copy of this NetId with the last two bytes (the sub address) replaced.</summary>
+        public AmsNetId ChangeSubAddress(byte subAddress1, byte subAddress2)
+        {
+            var bytes = ToBytes();
+            bytes[4] = subAddress1;
+            bytes[5] = subAddress2;
+            return new AmsNetId(bytes);
+        }
+
         public byte[] ToBytes() => (byte[])_bytes.Clone();
 
         public ReadOnlySpan<byte> AsSpan() => _bytes;
@@ -145,6 +160,9 @@ namespace TwinCAT.Ads
 
         public bool Equals(AmsNetId? other) => other is not null && _bytes.AsSpan().SequenceEqual(other._bytes);
 
+        /// <summary>Orders by the bytes, first byte first (null first).</summary>
+        public int CompareTo(AmsNetId? other) => other is null ? 1 : _bytes.AsSpan().SequenceCompareTo(other._bytes);
+
         public override bool Equals(object? obj) => obj is AmsNetId other && Equals(other);
 
         public override int GetHashCode() => BitConverter.ToInt32(_bytes, 0) ^ (_bytes[4] << 8 | _bytes[5]);
@@ -154,20 +172,5 @@ namespace TwinCAT.Ads
         public static bool operator !=(AmsNetId? a, AmsNetId? b) => !(a == b);
 
         public override string ToString() => string.Join(".", _bytes);
-    }
-
-    /// <summary>
-    /// Converts an <see cref="AmsNetId"/> from and to its string form (used by the configuration binder).
-    /// </summary>
-    public class AmsNetIdConverter : TypeConverter
-    {
-        public override bool CanConvertFrom(ITypeDescriptorContext? context, Type sourceType)
-            => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
-
-        public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value)
-            => value is string s ? AmsNetId.Parse(s) : base.ConvertFrom(context, culture, value);
-
-        public override object? ConvertTo(ITypeDescriptorContext? context, CultureInfo? culture, object? value, Type destinationType)
-            => destinationType == typeof(string) && value is AmsNetId id ? id.ToString() : base.ConvertTo(context, culture, value, destinationType);
     }
 }
