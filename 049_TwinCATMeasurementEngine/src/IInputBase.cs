@@ -69,6 +69,9 @@ namespace TwinCAT.Measurement.Engine
     public interface IInputMapping : IEngineObject, IInputBaseContainer
     {
         IStaticInput CreateStaticInput(string typeName);
+
+        /// <summary>Maps an external input into the pipeline and links the mapped input to the sink (module input, logger, trigger).</summary>
+        IMappingInput? CreateLink(IExternalInput externalInput, IEngineMember rawSink, string? customSymbolName = null);
     }
 
     /// <summary>A data context of a source: its inputs sampled in one cycle.</summary>
