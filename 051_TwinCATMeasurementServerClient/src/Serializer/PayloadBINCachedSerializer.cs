@@ -137,8 +137,10 @@ public class PayloadBINCachedSerializer : PayloadSerializer, IPayloadSerializer,
             {
                 WriteObject(innerWriter, value, version);
             }
-            writer.Write((uint)inner.Length);
-            writer.Write(inner.ToArray());
+            // the writer closed the stream: its bytes are still there, its Length is not
+            byte[] bytes = inner.ToArray();
+            writer.Write((uint)bytes.Length);
+            writer.Write(bytes);
         }
     }
 
