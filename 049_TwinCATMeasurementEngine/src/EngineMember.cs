@@ -4,7 +4,7 @@ namespace TwinCAT.Measurement.Engine
     /// An engine member backed by an object of the runtime (its <see cref="MeasurementObjectContent"/>): its id and state,
     /// and the state transitions PreOp - SafeOp - Op with their hooks.
     /// </summary>
-    internal abstract class EngineMember<T> : EngineMemberBase, IEngineObject, IDisposable where T : MeasurementObjectContent
+    internal abstract class EngineMember<T> : EngineMemberBase, IEngineObject, IControlEngineObject, IDisposable where T : MeasurementObjectContent
     {
         protected bool _Disposed;
 
