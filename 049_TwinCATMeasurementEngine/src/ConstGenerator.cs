@@ -67,7 +67,6 @@ namespace TwinCAT.Measurement.Engine
 
         internal ModuleManagerHelper ModuleManagerHelper => Env.ModuleManagerHelper;
 
-        internal ObjectInfo GetObjectInfo() => MOC?.GetObjectInfo(Env);
 
         /// <summary>The object info as JSON (empty without an object).</summary>
         internal string ReadObjectInfo()

@@ -20,6 +20,9 @@ namespace TwinCAT.Measurement.Engine
 
         public uint Id => MOC?.Id ?? 0;
 
+        /// <summary>Reads the object's info from the runtime (and takes over the state reported there).</summary>
+        public ObjectInfo GetObjectInfo() => MOC?.GetObjectInfo(Env);
+
         public ObjectState State => MOC?.State ?? ObjectState.Invalid;
 
         /// <summary>Set by a set-module-state action while it switches this object.</summary>
@@ -44,7 +47,26 @@ namespace TwinCAT.Measurement.Engine
         private void EnsureCreated()
         {
             if (MOC != null && MOC.Id == 0)
+            {
                 MOC.Init(Env, ObjectState.PreOp);
+                if (_SortPriority is uint priority && MOC.Id != 0) Env.RuntimeClient.WriteObjectSortOrder(MOC.Id, priority);
+            }
+        }
+
+        private uint? _SortPriority;
+
+        /// <summary>
+        /// Place of the object in the execution order of its container; written to the runtime (at once, or when
+        /// the object is created there).
+        /// </summary>
+        public uint SortPriority
+        {
+            get => _SortPriority ?? 0;
+            set
+            {
+                _SortPriority = value;
+                if (Id != 0) Env.RuntimeClient.WriteObjectSortOrder(Id, value);
+            }
         }
 
         protected virtual bool CanSetSafeOp() => true;

@@ -74,6 +74,8 @@ namespace TwinCAT.Measurement.Engine
         Started = 2,
         Finished = 3,
         Paused = 4,
+        /// <summary>The pipeline is done (finished); receivers end the rule with it.</summary>
+        Offline = Finished,
     }
 
     public enum RefreshType

@@ -29,6 +29,9 @@ namespace TwinCAT.Measurement.Engine
         uint Id { get; }
 
         ObjectState State { get; }
+
+        /// <summary>The runtime's info on the object (its state there); null while it is not created.</summary>
+        ObjectInfo GetObjectInfo();
     }
 
     /// <summary>A member that holds other members.</summary>

@@ -68,6 +68,8 @@ namespace TwinCAT.Measurement.Engine
     /// <summary>The input mapping of a pipeline.</summary>
     public interface IInputMapping : IEngineObject, IInputBaseContainer
     {
+        IEnumerable<IMappingInput> Inputs { get; }
+
         IStaticInput CreateStaticInput(string typeName);
 
         /// <summary>Maps an external input into the pipeline and links the mapped input to the sink (module input, logger, trigger).</summary>
@@ -87,6 +89,22 @@ namespace TwinCAT.Measurement.Engine
     /// <summary>A source of data outside the pipelines.</summary>
     public interface IExternalSource : ISource_Base, IEngineObject
     {
+        IEnumerable<IExternalInput> Inputs { get; }
+
+        /// <summary>The input of the configuration (an existing one with the same configuration is reused).</summary>
+        IExternalInput CreateInput(InputConfiguration_Base inputConfig);
+
+        IExternalInput CreateInput(InputConfiguration_Base inputConfig, DataSampling sampling);
+
+        /// <summary>Removes the inputs and contexts nothing refers to any more.</summary>
+        void CleanReferences();
+
+        bool Start();
+
+        void Stop();
+
+        /// <summary>State and error of the source's data stream in the runtime.</summary>
+        StreamStatus GetStreamStatus();
     }
 
     /// <summary>A source with its configuration.</summary>

@@ -69,7 +69,7 @@ namespace TwinCAT.Measurement.Engine
     }
 
     /// <summary>An input or output area of a module.</summary>
-    public interface IModuleIOArea : IModuleMember
+    public interface IModuleIOArea : IModuleMember, IEngineContainer
     {
     }
 
@@ -96,11 +96,11 @@ namespace TwinCAT.Measurement.Engine
         void Update();
     }
 
-    public interface IDynamicModuleInputPointer : IModuleInputPointer, IDynamicModuleMember
+    public interface IDynamicModuleInputPointer : IModuleInputPointer, IDynamicModuleMember, IEngineContainer
     {
     }
 
-    public interface IDynamicModuleOutputArea : IModuleMember, IDynamicModuleMember
+    public interface IDynamicModuleOutputArea : IModuleMember, IDynamicModuleMember, IEngineContainer
     {
     }
 

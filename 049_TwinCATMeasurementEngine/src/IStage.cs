@@ -7,6 +7,9 @@ namespace TwinCAT.Measurement.Engine
     /// </summary>
     public interface IStage : IEngineObjectContainer
     {
+        /// <summary>Place of the stage in the execution order of its pipeline (written to the runtime).</summary>
+        uint SortPriority { get; set; }
+
         IEnumerable<IDataPool> DataPools { get; }
         /// <summary>
         /// samplesPerFrame defaults to 1, which means one sample per frame.

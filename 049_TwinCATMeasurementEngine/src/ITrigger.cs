@@ -6,6 +6,9 @@ namespace TwinCAT.Measurement.Engine
     /// </summary>
     public interface ITrigger : ISink
     {
+        /// <summary>Place of the trigger in the execution order of its stage (written to the runtime).</summary>
+        uint SortPriority { get; set; }
+
         ILogger_MQTT CreateMqttLogger(LoggerConfig_MQTT mqttLoggerConfig);
         ILogger_AnalyticsFile CreateLogger(LoggerConfig_AnalyticsFile config);
         ISetModuleParameter CreateSetModuleParameter(SetModuleParameterConfig config);

@@ -129,6 +129,12 @@ public readonly struct DataSize
 
     public static DataSize FromMB(long mb) => new(mb << 20);
 
+    /// <summary>Whole kilobytes (1024 bytes).</summary>
+    public long KB() => Bytes >> 10;
+
+    /// <summary>Whole megabytes (1024 * 1024 bytes).</summary>
+    public long MB() => Bytes >> 20;
+
     public static explicit operator DataSize(long bytes) => new(bytes);
 
     public override string ToString() => $"{Bytes} B";

@@ -40,6 +40,17 @@ public class Ams : PayloadContent
 /// <summary>
 /// TLS files of an MQTT connection.
 /// </summary>
+/// <summary>
+/// Options of a TLS connection.
+/// </summary>
+[Flags]
+public enum TlsFlags : uint
+{
+    None = 0,
+    /// <summary>The peer's certificate is verified against the CA file.</summary>
+    PeerVerificationActive = 0x01,
+}
+
 public class TlsConfig : PayloadContent
 {
     [PropertyOrder(1)]
@@ -53,6 +64,9 @@ public class TlsConfig : PayloadContent
 
     [PropertyOrder(4)]
     public string KeyPwd { get; set; } = string.Empty;
+
+    [PropertyOrder(5)]
+    public TlsFlags TlsFlags { get; set; }
 }
 
 /// <summary>

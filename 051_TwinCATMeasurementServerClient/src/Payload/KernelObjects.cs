@@ -14,7 +14,10 @@ public enum ObjectState : ushort
     PreOp = 2,
     PreOperational = PreOp,
     SafeOp = 4,
+    /// <summary>Ready to run: a pipeline that waits for its first sample stays here.</summary>
+    Ready = SafeOp,
     Op = 8,
+    Operational = Op,
     /// <summary>Creation failed; the object cannot leave this state.</summary>
     Error = 0x10,
 }
@@ -182,6 +185,8 @@ public enum TriggerType : uint
     Intern = 0,
     Extern = 1,
     Script = 2,
+    /// <summary>Fires on the rising edge of its input.</summary>
+    Edge = 3,
 }
 
 /// <summary>
@@ -192,7 +197,8 @@ public enum TriggerFlags : uint
 {
     None = 0,
     Once = 0x01,
-    Edge = 0x02,
+    /// <summary>Always active (fires in every cycle).</summary>
+    Constant = 0x02,
 }
 
 /// <summary>
