@@ -103,7 +103,7 @@ namespace TwinCAT.Obreren
             var transfers = new Dictionary<(ObrerenModuleType, byte), ObrerenTransferObjectDescriptor>();
 
             // TcpIpServer / NIC (OBREREN.TCPIPSERVER)
-            tables[(ObrerenModuleType.TcpIpServer, 0x01)] = new ObrerenTableDescriptor(0x01, "NICProperties", "NIC properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.NIC, 0x01)] = new ObrerenTableDescriptor(0x01, "NICProperties", "NIC properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("MACAddress", "MAC Address", typeof(string), ObrerenAccessMode.Constant),
                 [0x02] = new ObrerenSubIndexDescriptor("IPv4Address", "IPv4 Address", typeof(string)),
@@ -117,7 +117,7 @@ namespace TwinCAT.Obreren
             });
 
             // SNTP / Time (OBREREN.SNTP)
-            tables[(ObrerenModuleType.Sntp, 0x01)] = new ObrerenTableDescriptor(0x01, "Time", "Time", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Time, 0x01)] = new ObrerenTableDescriptor(0x01, "Time", "Time", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("SNTPServer", "SNTP Server", typeof(string)),
                 [0x02] = new ObrerenSubIndexDescriptor("SNTPRefreshs", "SNTP Refresh (s)", typeof(uint)),
@@ -126,17 +126,17 @@ namespace TwinCAT.Obreren
                 [0x05] = new ObrerenSubIndexDescriptor("TimezoneIndex", "Timezone Index", typeof(ushort)),
                 [0x06] = new ObrerenSubIndexDescriptor("TimeOffsets", "Time Offset (s)", typeof(int), conv: ObrerenValueConverters.SecondsToTimeSpan)
             });
-            tables[(ObrerenModuleType.Sntp, 0x02)] = new ObrerenTableDescriptor(0x02, "Timezones", "Timezones", new ObrerenSubIndexDescriptor("Timezone", "Timezone", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Sntp, 0x03)] = new ObrerenTableDescriptor(0x03, "Timezones2", "Timezones2", new ObrerenSubIndexDescriptor("Timezone", "Timezone", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Time, 0x02)] = new ObrerenTableDescriptor(0x02, "Timezones", "Timezones", new ObrerenSubIndexDescriptor("Timezone", "Timezone", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Time, 0x03)] = new ObrerenTableDescriptor(0x03, "Timezones2", "Timezones2", new ObrerenSubIndexDescriptor("Timezone", "Timezone", typeof(string), ObrerenAccessMode.ReadOnly));
 
             // Local User Manager (OBREREN.USERMAN)
-            tables[(ObrerenModuleType.UserManager, 0x01)] = new ObrerenTableDescriptor(0x01, "UserName", "User Name", new ObrerenSubIndexDescriptor("UserName", "User Name", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.UserManager, 0x02)] = new ObrerenTableDescriptor(0x02, "Domain", "Domain", new ObrerenSubIndexDescriptor("Domain", "Domain", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.UserManager, 0x03)] = new ObrerenTableDescriptor(0x03, "GroupMembership", "Group Membership", new ObrerenSubIndexDescriptor("GroupMembership", "Group Membership", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.UserManager, 0x04)] = new ObrerenTableDescriptor(0x04, "LocalGroups", "Local Groups", new ObrerenSubIndexDescriptor("LocalGroups", "Local Groups", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UserManagement, 0x01)] = new ObrerenTableDescriptor(0x01, "UserName", "User Name", new ObrerenSubIndexDescriptor("UserName", "User Name", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UserManagement, 0x02)] = new ObrerenTableDescriptor(0x02, "Domain", "Domain", new ObrerenSubIndexDescriptor("Domain", "Domain", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UserManagement, 0x03)] = new ObrerenTableDescriptor(0x03, "GroupMembership", "Group Membership", new ObrerenSubIndexDescriptor("GroupMembership", "Group Membership", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UserManagement, 0x04)] = new ObrerenTableDescriptor(0x04, "LocalGroups", "Local Groups", new ObrerenSubIndexDescriptor("LocalGroups", "Local Groups", typeof(string), ObrerenAccessMode.ReadOnly));
 
             // Remote Access Service (OBREREN.RAS)
-            tables[(ObrerenModuleType.Ras, 0x01)] = new ObrerenTableDescriptor(0x01, "Misc", "Misc", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.RAS, 0x01)] = new ObrerenTableDescriptor(0x01, "Misc", "Misc", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Enable", "Enable", typeof(bool)),
                 [0x02] = new ObrerenSubIndexDescriptor("SlowConnection", "Slow Connection", typeof(bool)),
@@ -145,18 +145,18 @@ namespace TwinCAT.Obreren
                 [0x05] = new ObrerenSubIndexDescriptor("StaticIpCount", "Static Ip Count", typeof(uint)),
                 [0x06] = new ObrerenSubIndexDescriptor("StaticIpStart", "Static Ip Start", typeof(string))
             });
-            tables[(ObrerenModuleType.Ras, 0x02)] = new ObrerenTableDescriptor(0x02, "LineNames", "Line Names", new ObrerenSubIndexDescriptor("Line", "Line", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Ras, 0x03)] = new ObrerenTableDescriptor(0x03, "LineEnabled", "Line Enabled", new ObrerenSubIndexDescriptor("Enabled", "Enabled", typeof(bool), ObrerenAccessMode.ReadWrite));
-            tables[(ObrerenModuleType.Ras, 0x04)] = new ObrerenTableDescriptor(0x04, "Userlist", "Userlist", new ObrerenSubIndexDescriptor("Username", "Username", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.RAS, 0x02)] = new ObrerenTableDescriptor(0x02, "LineNames", "Line Names", new ObrerenSubIndexDescriptor("Line", "Line", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.RAS, 0x03)] = new ObrerenTableDescriptor(0x03, "LineEnabled", "Line Enabled", new ObrerenSubIndexDescriptor("Enabled", "Enabled", typeof(bool), ObrerenAccessMode.ReadWrite));
+            tables[(ObrerenModuleType.RAS, 0x04)] = new ObrerenTableDescriptor(0x04, "Userlist", "Userlist", new ObrerenSubIndexDescriptor("Username", "Username", typeof(string), ObrerenAccessMode.ReadOnly));
 
             // SMB Server (OBREREN.SMBSRV)
-            tables[(ObrerenModuleType.SmbServer, 0x01)] = new ObrerenTableDescriptor(0x01, "SMBShareNames", "SMB Share Names", new ObrerenSubIndexDescriptor("ShareName", "Share Name", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SmbServer, 0x02)] = new ObrerenTableDescriptor(0x02, "SMBPathNames", "SMB Path Names", new ObrerenSubIndexDescriptor("Path", "Path", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SmbServer, 0x03)] = new ObrerenTableDescriptor(0x03, "Userlist", "Userlist", new ObrerenSubIndexDescriptor("Username", "Username", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SmbServer, 0x04)] = new ObrerenTableDescriptor(0x04, "AccessRights", "Access rights", new ObrerenSubIndexDescriptor("Accessright", "Access right", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.SMB, 0x01)] = new ObrerenTableDescriptor(0x01, "SMBShareNames", "SMB Share Names", new ObrerenSubIndexDescriptor("ShareName", "Share Name", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.SMB, 0x02)] = new ObrerenTableDescriptor(0x02, "SMBPathNames", "SMB Path Names", new ObrerenSubIndexDescriptor("Path", "Path", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.SMB, 0x03)] = new ObrerenTableDescriptor(0x03, "Userlist", "Userlist", new ObrerenSubIndexDescriptor("Username", "Username", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.SMB, 0x04)] = new ObrerenTableDescriptor(0x04, "AccessRights", "Access rights", new ObrerenSubIndexDescriptor("Accessright", "Access right", typeof(uint), ObrerenAccessMode.ReadOnly));
 
             // TwinCAT Information (OBREREN.TCIO)
-            tables[(ObrerenModuleType.TcIo, 0x01)] = new ObrerenTableDescriptor(0x01, "TcMisc", "Tc Misc", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.TwinCAT, 0x01)] = new ObrerenTableDescriptor(0x01, "TcMisc", "Tc Misc", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("MajorVersion", "Major Version", typeof(ushort), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("MinorVersion", "Minor Version", typeof(ushort), ObrerenAccessMode.ReadOnly),
@@ -172,19 +172,19 @@ namespace TwinCAT.Obreren
                 [0x0C] = new ObrerenSubIndexDescriptor("TwinCATRevision", "TwinCAT Revision", typeof(ushort), ObrerenAccessMode.ReadOnly),
                 [0x0D] = new ObrerenSubIndexDescriptor("SecondssincelastTwinCATstatuschange", "Seconds since last TwinCAT status change", typeof(ulong), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.SecondsToTimeSpan)
             });
-            tables[(ObrerenModuleType.TcIo, 0x02)] = new ObrerenTableDescriptor(0x02, "TwinCATRouteName", "TwinCAT Route Name", new ObrerenSubIndexDescriptor("RouteName", "Route Name", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.TcIo, 0x03)] = new ObrerenTableDescriptor(0x03, "TwinCATRouteAddress", "TwinCAT Route Address", new ObrerenSubIndexDescriptor("RouteAddress", "Route Address", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.TcIo, 0x04)] = new ObrerenTableDescriptor(0x04, "TwinCATRouteAMSAddress", "TwinCAT Route AMS Address", new ObrerenSubIndexDescriptor("RouteAMS", "Route AMS", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.TcIo, 0x05)] = new ObrerenTableDescriptor(0x05, "TwinCATRouteFlags", "TwinCAT Route Flags", new ObrerenSubIndexDescriptor("Flags", "Flags", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.TcIo, 0x06)] = new ObrerenTableDescriptor(0x06, "TwinCATRouteTimeout", "TwinCAT Route Timeout", new ObrerenSubIndexDescriptor("Timeout", "Timeout", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.TcIo, 0x07)] = new ObrerenTableDescriptor(0x07, "TwinCATRouteTransport", "TwinCAT Route Transport", new ObrerenSubIndexDescriptor("Transport", "Transport", typeof(ushort), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x02)] = new ObrerenTableDescriptor(0x02, "TwinCATRouteName", "TwinCAT Route Name", new ObrerenSubIndexDescriptor("RouteName", "Route Name", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x03)] = new ObrerenTableDescriptor(0x03, "TwinCATRouteAddress", "TwinCAT Route Address", new ObrerenSubIndexDescriptor("RouteAddress", "Route Address", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x04)] = new ObrerenTableDescriptor(0x04, "TwinCATRouteAMSAddress", "TwinCAT Route AMS Address", new ObrerenSubIndexDescriptor("RouteAMS", "Route AMS", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x05)] = new ObrerenTableDescriptor(0x05, "TwinCATRouteFlags", "TwinCAT Route Flags", new ObrerenSubIndexDescriptor("Flags", "Flags", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x06)] = new ObrerenTableDescriptor(0x06, "TwinCATRouteTimeout", "TwinCAT Route Timeout", new ObrerenSubIndexDescriptor("Timeout", "Timeout", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.TwinCAT, 0x07)] = new ObrerenTableDescriptor(0x07, "TwinCATRouteTransport", "TwinCAT Route Transport", new ObrerenSubIndexDescriptor("Transport", "Transport", typeof(ushort), ObrerenAccessMode.ReadOnly));
             // Unlike the other tables of this module, the single entry here sits at sub-index
             // 0x00, so a lookup of 0x01 in this table finds nothing.
-            tables[(ObrerenModuleType.TcIo, 0x08)] = new ObrerenTableDescriptor(0x08, "TwinCATLogfile", "TwinCAT Logfile", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.TwinCAT, 0x08)] = new ObrerenTableDescriptor(0x08, "TwinCATLogfile", "TwinCAT Logfile", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x00] = new ObrerenSubIndexDescriptor("Logfile", "Logfile", typeof(string), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.TcIo, 0x09)] = new ObrerenTableDescriptor(0x09, "TwinCATRouterInformation", "TwinCAT Router Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.TwinCAT, 0x09)] = new ObrerenTableDescriptor(0x09, "TwinCATRouterInformation", "TwinCAT Router Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("RouterMemoryMaximum", "Router Memory Maximum", typeof(ulong), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("RouterMemoryAvailable", "Router Memory Available", typeof(ulong), ObrerenAccessMode.ReadOnly),
@@ -195,7 +195,7 @@ namespace TwinCAT.Obreren
                 [0x07] = new ObrerenSubIndexDescriptor("MailboxSize", "Mailbox Size", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x08] = new ObrerenSubIndexDescriptor("MailboxUsedEntries", "Mailbox Used Entries", typeof(uint), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.TcIo, 0x0A)] = new ObrerenTableDescriptor(0x0A, "TwinCATOsExtendedInformation", "TwinCAT and OS extended Information TcOs", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.TwinCAT, 0x0A)] = new ObrerenTableDescriptor(0x0A, "TwinCATOsExtendedInformation", "TwinCAT and OS extended Information TcOs", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("TwinCATHeapMemoryMaximum", "TwinCAT Heap Memory Maximum", typeof(ulong), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("TwinCATHeapMemoryAvailable", "TwinCAT Heap Memory Available", typeof(ulong), ObrerenAccessMode.ReadOnly)
@@ -207,31 +207,31 @@ namespace TwinCAT.Obreren
             tables[(ObrerenModuleType.Software, 0x04)] = new ObrerenTableDescriptor(0x04, "Version", "Version", new ObrerenSubIndexDescriptor("Version", "Version", typeof(string), ObrerenAccessMode.ReadOnly));
 
             // Firewall (OBREREN.FW)
-            tables[(ObrerenModuleType.FirewallTable, 0x01)] = new ObrerenTableDescriptor(0x01, "FirewallSettings", "Firewall Settings", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Firewall, 0x01)] = new ObrerenTableDescriptor(0x01, "FirewallSettings", "Firewall Settings", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("ActivateIPv4", "Activate IPv4", typeof(bool)),
                 [0x02] = new ObrerenSubIndexDescriptor("ActivateIPv6", "Activate IPv6", typeof(bool)),
                 [0x03] = new ObrerenSubIndexDescriptor("Persist", "Persist", typeof(bool))
             });
-            tables[(ObrerenModuleType.FirewallTable, 0x02)] = new ObrerenTableDescriptor(0x02, "Flags", "Flags", new ObrerenSubIndexDescriptor("Flags", "Flags", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallFlags>()));
-            tables[(ObrerenModuleType.FirewallTable, 0x03)] = new ObrerenTableDescriptor(0x03, "Mask", "Mask", new ObrerenSubIndexDescriptor("Mask", "Mask", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x04)] = new ObrerenTableDescriptor(0x04, "PrivateHost", "Private Host", new ObrerenSubIndexDescriptor("IPString", "IP String", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x05)] = new ObrerenTableDescriptor(0x05, "PublicHost", "Public Host", new ObrerenSubIndexDescriptor("IPString", "IP String", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x06)] = new ObrerenTableDescriptor(0x06, "PublicHostMask", "Public Host Mask", new ObrerenSubIndexDescriptor("Mask", "Mask", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x07)] = new ObrerenTableDescriptor(0x07, "Protocol", "protocol", new ObrerenSubIndexDescriptor("Protocol", "Protocol", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallProtocol>()));
-            tables[(ObrerenModuleType.FirewallTable, 0x08)] = new ObrerenTableDescriptor(0x08, "Action", "Action", new ObrerenSubIndexDescriptor("Action", "Action", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallAction>()));
-            tables[(ObrerenModuleType.FirewallTable, 0x09)] = new ObrerenTableDescriptor(0x09, "PortArea", "port area", new ObrerenSubIndexDescriptor("PortRange", "Port Range", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.PortRangeToString));
-            tables[(ObrerenModuleType.FirewallTable, 0x0A)] = new ObrerenTableDescriptor(0x0A, "TypeCode", "Type & Code", new ObrerenSubIndexDescriptor("TypeCode", "Type & Code", typeof(ushort), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x0B)] = new ObrerenTableDescriptor(0x0B, "Description", "description", new ObrerenSubIndexDescriptor("Description", "Description", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.FirewallTable, 0x0C)] = new ObrerenTableDescriptor(0x0C, "UID", "UID", new ObrerenSubIndexDescriptor("UID", "UID", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x02)] = new ObrerenTableDescriptor(0x02, "Flags", "Flags", new ObrerenSubIndexDescriptor("Flags", "Flags", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallFlags>()));
+            tables[(ObrerenModuleType.Firewall, 0x03)] = new ObrerenTableDescriptor(0x03, "Mask", "Mask", new ObrerenSubIndexDescriptor("Mask", "Mask", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x04)] = new ObrerenTableDescriptor(0x04, "PrivateHost", "Private Host", new ObrerenSubIndexDescriptor("IPString", "IP String", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x05)] = new ObrerenTableDescriptor(0x05, "PublicHost", "Public Host", new ObrerenSubIndexDescriptor("IPString", "IP String", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x06)] = new ObrerenTableDescriptor(0x06, "PublicHostMask", "Public Host Mask", new ObrerenSubIndexDescriptor("Mask", "Mask", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x07)] = new ObrerenTableDescriptor(0x07, "Protocol", "protocol", new ObrerenSubIndexDescriptor("Protocol", "Protocol", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallProtocol>()));
+            tables[(ObrerenModuleType.Firewall, 0x08)] = new ObrerenTableDescriptor(0x08, "Action", "Action", new ObrerenSubIndexDescriptor("Action", "Action", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.ToEnum<ObrerenFirewallAction>()));
+            tables[(ObrerenModuleType.Firewall, 0x09)] = new ObrerenTableDescriptor(0x09, "PortArea", "port area", new ObrerenSubIndexDescriptor("PortRange", "Port Range", typeof(uint), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.PortRangeToString));
+            tables[(ObrerenModuleType.Firewall, 0x0A)] = new ObrerenTableDescriptor(0x0A, "TypeCode", "Type & Code", new ObrerenSubIndexDescriptor("TypeCode", "Type & Code", typeof(ushort), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x0B)] = new ObrerenTableDescriptor(0x0B, "Description", "description", new ObrerenSubIndexDescriptor("Description", "Description", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Firewall, 0x0C)] = new ObrerenTableDescriptor(0x0C, "UID", "UID", new ObrerenSubIndexDescriptor("UID", "UID", typeof(uint), ObrerenAccessMode.ReadOnly));
 
             // Display Control (OBREREN.DISPLAY)
-            tables[(ObrerenModuleType.Display, 0x01)] = new ObrerenTableDescriptor(0x01, "DeviceSettings", "Device settings", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.DisplayDevice, 0x01)] = new ObrerenTableDescriptor(0x01, "DeviceSettings", "Device settings", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("IDofactivedisplaymode", "ID of active display mode", typeof(byte))
             });
-            tables[(ObrerenModuleType.Display, 0x02)] = new ObrerenTableDescriptor(0x02, "DisplayModes", "Display modes", new ObrerenSubIndexDescriptor("Mode", "Mode", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Display, 0x03)] = new ObrerenTableDescriptor(0x03, "DimFunction", "Dim function", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.DisplayDevice, 0x02)] = new ObrerenTableDescriptor(0x02, "DisplayModes", "Display modes", new ObrerenSubIndexDescriptor("Mode", "Mode", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DisplayDevice, 0x03)] = new ObrerenTableDescriptor(0x03, "DimFunction", "Dim function", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("IsPrimaryDisplay", "IsPrimaryDisplay", typeof(bool), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("ComPort", "Com Port", typeof(string)),
@@ -241,46 +241,46 @@ namespace TwinCAT.Obreren
             });
 
             // Enhanced Write Filter (OBREREN.EWF)
-            tables[(ObrerenModuleType.Ewf, 0x01)] = new ObrerenTableDescriptor(0x01, "VolumeName", "Volume Name", new ObrerenSubIndexDescriptor("VolumeName", "Volume Name", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Ewf, 0x02)] = new ObrerenTableDescriptor(0x02, "VolumeID", "Volume ID", new ObrerenSubIndexDescriptor("VolumeID", "Volume ID", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Ewf, 0x03)] = new ObrerenTableDescriptor(0x03, "State", "State", new ObrerenSubIndexDescriptor("State", "State", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Ewf, 0x04)] = new ObrerenTableDescriptor(0x04, "Type", "type", new ObrerenSubIndexDescriptor("type", "type", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Ewf, 0x05)] = new ObrerenTableDescriptor(0x05, "BootCommand", "Boot command", new ObrerenSubIndexDescriptor("Bootcommand", "Boot command", typeof(uint), ObrerenAccessMode.ReadWrite));
+            tables[(ObrerenModuleType.EWF, 0x01)] = new ObrerenTableDescriptor(0x01, "VolumeName", "Volume Name", new ObrerenSubIndexDescriptor("VolumeName", "Volume Name", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.EWF, 0x02)] = new ObrerenTableDescriptor(0x02, "VolumeID", "Volume ID", new ObrerenSubIndexDescriptor("VolumeID", "Volume ID", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.EWF, 0x03)] = new ObrerenTableDescriptor(0x03, "State", "State", new ObrerenSubIndexDescriptor("State", "State", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.EWF, 0x04)] = new ObrerenTableDescriptor(0x04, "Type", "type", new ObrerenSubIndexDescriptor("type", "type", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.EWF, 0x05)] = new ObrerenTableDescriptor(0x05, "BootCommand", "Boot command", new ObrerenSubIndexDescriptor("Bootcommand", "Boot command", typeof(uint), ObrerenAccessMode.ReadWrite));
 
             // File Based Write Filter (OBREREN.FBWF)
-            tables[(ObrerenModuleType.Fbwf, 0x01)] = new ObrerenTableDescriptor(0x01, "CurrentState", "CurrentState", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.FBWF, 0x01)] = new ObrerenTableDescriptor(0x01, "CurrentState", "CurrentState", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("State", "State", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("Compression", "Compression", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x03] = new ObrerenSubIndexDescriptor("PreAllocation", "PreAllocation", typeof(uint), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.Fbwf, 0x02)] = new ObrerenTableDescriptor(0x02, "NextState", "NextState", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.FBWF, 0x02)] = new ObrerenTableDescriptor(0x02, "NextState", "NextState", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("State", "State", typeof(uint)),
                 [0x02] = new ObrerenSubIndexDescriptor("Compression", "Compression", typeof(uint)),
                 [0x03] = new ObrerenSubIndexDescriptor("PreAllocation", "PreAllocation", typeof(uint))
             });
-            tables[(ObrerenModuleType.Fbwf, 0x03)] = new ObrerenTableDescriptor(0x03, "Volumes", "Volumes", new ObrerenSubIndexDescriptor("Volume", "Volume", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Fbwf, 0x04)] = new ObrerenTableDescriptor(0x04, "Exclusions", "Exclusions", new ObrerenSubIndexDescriptor("Exclusions", "Exclusions", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.FBWF, 0x03)] = new ObrerenTableDescriptor(0x03, "Volumes", "Volumes", new ObrerenSubIndexDescriptor("Volume", "Volume", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.FBWF, 0x04)] = new ObrerenTableDescriptor(0x04, "Exclusions", "Exclusions", new ObrerenSubIndexDescriptor("Exclusions", "Exclusions", typeof(string), ObrerenAccessMode.ReadOnly));
 
             // Unified Write Filter (OBREREN.UWF)
-            tables[(ObrerenModuleType.Uwf, 0x01)] = new ObrerenTableDescriptor(0x01, "CurrentState", "CurrentState", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.UWF, 0x01)] = new ObrerenTableDescriptor(0x01, "CurrentState", "CurrentState", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("State", "State", typeof(bool), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("OverlayMode", "Overlay Mode", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x03] = new ObrerenSubIndexDescriptor("OverlaySizeMB", "Overlay Size [MB]", typeof(uint), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.Uwf, 0x02)] = new ObrerenTableDescriptor(0x02, "NextState", "NextState", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.UWF, 0x02)] = new ObrerenTableDescriptor(0x02, "NextState", "NextState", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("State", "State", typeof(bool)),
                 [0x02] = new ObrerenSubIndexDescriptor("OverlayMode", "Overlay Mode", typeof(uint)),
                 [0x03] = new ObrerenSubIndexDescriptor("OverlaySizeMB", "Overlay Size [MB]", typeof(uint))
             });
-            tables[(ObrerenModuleType.Uwf, 0x03)] = new ObrerenTableDescriptor(0x03, "Volumes", "Volumes", new ObrerenSubIndexDescriptor("Volume", "Volume", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Uwf, 0x04)] = new ObrerenTableDescriptor(0x04, "VolumeProtectionCurrentStates", "Volume Protection Current States", new ObrerenSubIndexDescriptor("Volumeprotectionstate", "Volume protection state", typeof(bool), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Uwf, 0x05)] = new ObrerenTableDescriptor(0x05, "VolumeProtectionNextStates", "Volume Protection Next States", new ObrerenSubIndexDescriptor("Volumeprotectionstate", "Volume protection state", typeof(bool), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.Uwf, 0x06)] = new ObrerenTableDescriptor(0x06, "Exclusions", "Exclusions", new ObrerenSubIndexDescriptor("Exclusions", "Exclusions", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.DeviceProperties, 0x01)] = new ObrerenTableDescriptor(0x01, "CPUProperties", "CPU Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.UWF, 0x03)] = new ObrerenTableDescriptor(0x03, "Volumes", "Volumes", new ObrerenSubIndexDescriptor("Volume", "Volume", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UWF, 0x04)] = new ObrerenTableDescriptor(0x04, "VolumeProtectionCurrentStates", "Volume Protection Current States", new ObrerenSubIndexDescriptor("Volumeprotectionstate", "Volume protection state", typeof(bool), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UWF, 0x05)] = new ObrerenTableDescriptor(0x05, "VolumeProtectionNextStates", "Volume Protection Next States", new ObrerenSubIndexDescriptor("Volumeprotectionstate", "Volume protection state", typeof(bool), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.UWF, 0x06)] = new ObrerenTableDescriptor(0x06, "Exclusions", "Exclusions", new ObrerenSubIndexDescriptor("Exclusions", "Exclusions", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.CPU, 0x01)] = new ObrerenTableDescriptor(0x01, "CPUProperties", "CPU Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("CPUfrequency", "CPU frequency", typeof(uint), ObrerenAccessMode.Constant),
                 [0x02] = new ObrerenSubIndexDescriptor("CurrentCPUUsage", "Current CPU Usage (%)", typeof(ushort), ObrerenAccessMode.ReadOnly),
@@ -296,18 +296,18 @@ namespace TwinCAT.Obreren
                 [0x06] = new ObrerenSubIndexDescriptor("ProgramMemoryAllocated64bit", "Program Memory Allocated (64-bit)", typeof(ulong), ObrerenAccessMode.ReadOnly),
                 [0x07] = new ObrerenSubIndexDescriptor("ProgramMemoryAvailable64bit", "Program Memory Available (64-bit)", typeof(ulong), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.OperatingSystem, 0x01)] = new ObrerenTableDescriptor(0x01, "OS", "OS", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.OS, 0x01)] = new ObrerenTableDescriptor(0x01, "OS", "OS", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("OSMajorVersion", "OS Major Version", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("OSMinorVersion", "OS Minor Version", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x03] = new ObrerenSubIndexDescriptor("OSBuild", "OS Build", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x04] = new ObrerenSubIndexDescriptor("CSDVersion", "CSD Version", typeof(string), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.OperatingSystem, 0x02)] = new ObrerenTableDescriptor(0x02, "OSExtended", "OS Extended", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.OS, 0x02)] = new ObrerenTableDescriptor(0x02, "OSExtended", "OS Extended", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Uptimeinseconds", "Uptime in seconds", typeof(ulong), ObrerenAccessMode.ReadOnly, ObrerenValueConverters.SecondsToTimeSpan)
             });
-            tables[(ObrerenModuleType.FanInfo, 0x01)] = new ObrerenTableDescriptor(0x01, "FanProperties", "Fan Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Fan, 0x01)] = new ObrerenTableDescriptor(0x01, "FanProperties", "Fan Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Fanspeedrpm", "Fan speed (rpm)", typeof(short), ObrerenAccessMode.ReadOnly)
             });
@@ -345,29 +345,29 @@ namespace TwinCAT.Obreren
             tables[(ObrerenModuleType.Mainboard, 0x06)] = new ObrerenTableDescriptor(0x06, "VoltageNominals", "Voltage Information", new ObrerenSubIndexDescriptor("NominalVoltagemV", "Nominal Voltage (mV)", typeof(short), ObrerenAccessMode.ReadOnly));
             tables[(ObrerenModuleType.Mainboard, 0x07)] = new ObrerenTableDescriptor(0x07, "GPIO1State", "GPIO1 State", new ObrerenSubIndexDescriptor("PinState", "Pin State", typeof(byte)));
             tables[(ObrerenModuleType.Mainboard, 0x08)] = new ObrerenTableDescriptor(0x08, "GPIO1InOut", "GPIO1 In/Out", new ObrerenSubIndexDescriptor("PinDirection", "Pin Direction", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.RaidStorage, 0x01)] = new ObrerenTableDescriptor(0x01, "DriveLetter", "DriveLetter", new ObrerenSubIndexDescriptor("Driveletter", "Drive letter", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.RaidStorage, 0x02)] = new ObrerenTableDescriptor(0x02, "VolumeLabel", "Volume Label", new ObrerenSubIndexDescriptor("VolumeLabel", "Volume Label", typeof(string)));
-            tables[(ObrerenModuleType.RaidStorage, 0x03)] = new ObrerenTableDescriptor(0x03, "FileSystem", "FileSystem", new ObrerenSubIndexDescriptor("Filesystemname", "Filesystem name", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.RaidStorage, 0x04)] = new ObrerenTableDescriptor(0x04, "DriveType", "Drive Type", new ObrerenSubIndexDescriptor("Drivetype", "Drive type", typeof(uint), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.RaidStorage, 0x05)] = new ObrerenTableDescriptor(0x05, "TotalSize", "Total size (Bytes)", new ObrerenSubIndexDescriptor("Volumesize", "Volume size", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.RaidStorage, 0x06)] = new ObrerenTableDescriptor(0x06, "FreeSpace", "Free space (Bytes)", new ObrerenSubIndexDescriptor("Freespace", "Free space", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DiskManagement, 0x01)] = new ObrerenTableDescriptor(0x01, "DriveLetter", "DriveLetter", new ObrerenSubIndexDescriptor("Driveletter", "Drive letter", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DiskManagement, 0x02)] = new ObrerenTableDescriptor(0x02, "VolumeLabel", "Volume Label", new ObrerenSubIndexDescriptor("VolumeLabel", "Volume Label", typeof(string)));
+            tables[(ObrerenModuleType.DiskManagement, 0x03)] = new ObrerenTableDescriptor(0x03, "FileSystem", "FileSystem", new ObrerenSubIndexDescriptor("Filesystemname", "Filesystem name", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DiskManagement, 0x04)] = new ObrerenTableDescriptor(0x04, "DriveType", "Drive Type", new ObrerenSubIndexDescriptor("Drivetype", "Drive type", typeof(uint), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DiskManagement, 0x05)] = new ObrerenTableDescriptor(0x05, "TotalSize", "Total size (Bytes)", new ObrerenSubIndexDescriptor("Volumesize", "Volume size", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.DiskManagement, 0x06)] = new ObrerenTableDescriptor(0x06, "FreeSpace", "Free space (Bytes)", new ObrerenSubIndexDescriptor("Freespace", "Free space", typeof(ulong), ObrerenAccessMode.ReadOnly));
 
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x01)] = new ObrerenTableDescriptor(0x01, "ControllerInfo", "Controller Info", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Raid, 0x01)] = new ObrerenTableDescriptor(0x01, "ControllerInfo", "Controller Info", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("State", "State", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("OfflineReason", "Offline Reason", typeof(uint), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x02)] = new ObrerenTableDescriptor(0x02, "RAIDSetType", "RAID Set: Type", new ObrerenSubIndexDescriptor("Type", "Type", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x03)] = new ObrerenTableDescriptor(0x03, "RAIDSetStateInfo", "RAID Set: State & Info", new ObrerenSubIndexDescriptor("StateInfo", "State & Info", typeof(ushort), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x04)] = new ObrerenTableDescriptor(0x04, "RAIDSetHardDisks", "RAID Set: Hard disks", new ObrerenSubIndexDescriptor("Harddisks", "Hard disks", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Raid, 0x02)] = new ObrerenTableDescriptor(0x02, "RAIDSetType", "RAID Set: Type", new ObrerenSubIndexDescriptor("Type", "Type", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Raid, 0x03)] = new ObrerenTableDescriptor(0x03, "RAIDSetStateInfo", "RAID Set: State & Info", new ObrerenSubIndexDescriptor("StateInfo", "State & Info", typeof(ushort), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Raid, 0x04)] = new ObrerenTableDescriptor(0x04, "RAIDSetHardDisks", "RAID Set: Hard disks", new ObrerenSubIndexDescriptor("Harddisks", "Hard disks", typeof(byte), ObrerenAccessMode.ReadOnly));
 
             // No tables are registered for IDs 0x05 to 0x08 of this module, so lookups for those
             // IDs return false.
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x09)] = new ObrerenTableDescriptor(0x09, "HardDiskSerialNumber", "Hard disk: Serial number", new ObrerenSubIndexDescriptor("SerialNumber", "Serial Number", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.ControllerPrivalix, 0x0A)] = new ObrerenTableDescriptor(0x0A, "HardDiskState", "Hard disk: State", new ObrerenSubIndexDescriptor("State", "State", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Raid, 0x09)] = new ObrerenTableDescriptor(0x09, "HardDiskSerialNumber", "Hard disk: Serial number", new ObrerenSubIndexDescriptor("SerialNumber", "Serial Number", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.Raid, 0x0A)] = new ObrerenTableDescriptor(0x0A, "HardDiskState", "Hard disk: State", new ObrerenSubIndexDescriptor("State", "State", typeof(byte), ObrerenAccessMode.ReadOnly));
 
             // UPS Information (OBREREN.UPS)
-            tables[(ObrerenModuleType.Ups, 0x01)] = new ObrerenTableDescriptor(0x01, "UPSInformation", "UPS Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.UPS, 0x01)] = new ObrerenTableDescriptor(0x01, "UPSInformation", "UPS Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("UPSModel", "UPS Model", typeof(string), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("VendorName", "Vendor Name", typeof(string), ObrerenAccessMode.ReadOnly),
@@ -388,13 +388,13 @@ namespace TwinCAT.Obreren
                 [0x11] = new ObrerenSubIndexDescriptor("BatteryReplaceDate", "Battery Replace Date", typeof(string), ObrerenAccessMode.ReadOnly),
                 [0x12] = new ObrerenSubIndexDescriptor("IntervalServiceStatus", "Interval Service Status", typeof(bool), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.Ups, 0x02)] = new ObrerenTableDescriptor(0x02, "UPSGPIOPinInformation", "UPS GPIO Pin Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.UPS, 0x02)] = new ObrerenTableDescriptor(0x02, "UPSGPIOPinInformation", "UPS GPIO Pin Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Address", "Address", typeof(ushort), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("Offset", "Offset", typeof(byte), ObrerenAccessMode.ReadOnly),
                 [0x03] = new ObrerenSubIndexDescriptor("Params", "Params", typeof(byte), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.HardDisk, 0x01)] = new ObrerenTableDescriptor(0x01, "DriveProperties", "Drive Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.PhysicalDrive, 0x01)] = new ObrerenTableDescriptor(0x01, "DriveProperties", "Drive Properties", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Index", "Index", typeof(uint), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("Caption", "Caption", typeof(string), ObrerenAccessMode.ReadOnly),
@@ -405,31 +405,31 @@ namespace TwinCAT.Obreren
                 [0x07] = new ObrerenSubIndexDescriptor("TotalSectors", "Total Sectors", typeof(ulong), ObrerenAccessMode.ReadOnly),
                 [0x08] = new ObrerenSubIndexDescriptor("TotalTracks", "Total Tracks", typeof(ulong), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.HardDisk, 0x02)] = new ObrerenTableDescriptor(0x02, "SMARTAttributeIDs", "S.M.A.R.T. Attribute IDs", new ObrerenSubIndexDescriptor("AttributeID", "Attribute ID", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.HardDisk, 0x03)] = new ObrerenTableDescriptor(0x03, "SMARTStatusFlags", "S.M.A.R.T. Status Flags", new ObrerenSubIndexDescriptor("StatusFlag", "Status Flag", typeof(ushort), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.HardDisk, 0x04)] = new ObrerenTableDescriptor(0x04, "SMARTCurrentValues", "S.M.A.R.T. Current Values", new ObrerenSubIndexDescriptor("CurrentValue", "Current Value", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.HardDisk, 0x05)] = new ObrerenTableDescriptor(0x05, "SMARTWorstValues", "S.M.A.R.T. Worst Values", new ObrerenSubIndexDescriptor("WorstValue", "Worst Value", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.HardDisk, 0x06)] = new ObrerenTableDescriptor(0x06, "SMARTRawData", "S.M.A.R.T. Raw Data", new ObrerenSubIndexDescriptor("RawData", "Raw Data", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.HardDisk, 0x07)] = new ObrerenTableDescriptor(0x07, "SMARTThresholds", "S.M.A.R.T. Thresholds", new ObrerenSubIndexDescriptor("Threshold", "Threshold", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x02)] = new ObrerenTableDescriptor(0x02, "SMARTAttributeIDs", "S.M.A.R.T. Attribute IDs", new ObrerenSubIndexDescriptor("AttributeID", "Attribute ID", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x03)] = new ObrerenTableDescriptor(0x03, "SMARTStatusFlags", "S.M.A.R.T. Status Flags", new ObrerenSubIndexDescriptor("StatusFlag", "Status Flag", typeof(ushort), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x04)] = new ObrerenTableDescriptor(0x04, "SMARTCurrentValues", "S.M.A.R.T. Current Values", new ObrerenSubIndexDescriptor("CurrentValue", "Current Value", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x05)] = new ObrerenTableDescriptor(0x05, "SMARTWorstValues", "S.M.A.R.T. Worst Values", new ObrerenSubIndexDescriptor("WorstValue", "Worst Value", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x06)] = new ObrerenTableDescriptor(0x06, "SMARTRawData", "S.M.A.R.T. Raw Data", new ObrerenSubIndexDescriptor("RawData", "Raw Data", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.PhysicalDrive, 0x07)] = new ObrerenTableDescriptor(0x07, "SMARTThresholds", "S.M.A.R.T. Thresholds", new ObrerenSubIndexDescriptor("Threshold", "Threshold", typeof(byte), ObrerenAccessMode.ReadOnly));
 
-            tables[(ObrerenModuleType.SsdSata, 0x01)] = new ObrerenTableDescriptor(0x01, "SerialNumber", "Serial number", new ObrerenSubIndexDescriptor("Serialnumber", "Serial number", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x02)] = new ObrerenTableDescriptor(0x02, "SATAPort", "SATA-Port", new ObrerenSubIndexDescriptor("SATAPort", "SATA-Port", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x03)] = new ObrerenTableDescriptor(0x03, "PartitionLetters", "Partition-letter(s)", new ObrerenSubIndexDescriptor("Partitionletters", "Partition-letter(s)", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x04)] = new ObrerenTableDescriptor(0x04, "DriveName", "DriveName", new ObrerenSubIndexDescriptor("DriveName", "DriveName", typeof(string), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x05)] = new ObrerenTableDescriptor(0x05, "DriveType", "DriveType", new ObrerenSubIndexDescriptor("DriveType", "DriveType", typeof(byte), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x06)] = new ObrerenTableDescriptor(0x06, "EraseCountAverage", "EraseCountAverage", new ObrerenSubIndexDescriptor("EraseCountAverage", "EraseCountAverage", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x07)] = new ObrerenTableDescriptor(0x07, "EraseCountSpecified", "EraseCountSpecified", new ObrerenSubIndexDescriptor("EraseCountSpecified", "EraseCountSpecified", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x08)] = new ObrerenTableDescriptor(0x08, "EraseCyclesLeftPercent", "EraseCyclesLeftPercent", new ObrerenSubIndexDescriptor("EraseCyclesLeftPercent", "EraseCyclesLeftPercent", typeof(short), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x09)] = new ObrerenTableDescriptor(0x09, "SpareBlocksRemaining", "SpareBlocksRemaining", new ObrerenSubIndexDescriptor("SpareBlocksRemaining", "SpareBlocksRemaining", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0A)] = new ObrerenTableDescriptor(0x0A, "SpareBlocksInitial", "SpareBlocksInitial", new ObrerenSubIndexDescriptor("SpareBlocksInitial", "SpareBlocksInitial", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0B)] = new ObrerenTableDescriptor(0x0B, "SpareBlocksLeftPercent", "SpareBlocksLeftPercent", new ObrerenSubIndexDescriptor("SpareBlocksLeftPercent", "SpareBlocksLeftPercent", typeof(short), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0C)] = new ObrerenTableDescriptor(0x0C, "ReallocatedSectors", "ReallocatedSectors", new ObrerenSubIndexDescriptor("ReallocatedSectors", "ReallocatedSectors", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0D)] = new ObrerenTableDescriptor(0x0D, "SpinRetries", "SpinRetries", new ObrerenSubIndexDescriptor("SpinRetries", "SpinRetries", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0E)] = new ObrerenTableDescriptor(0x0E, "PendingSectors", "PendingSectors", new ObrerenSubIndexDescriptor("PendingSectors", "PendingSectors", typeof(ulong), ObrerenAccessMode.ReadOnly));
-            tables[(ObrerenModuleType.SsdSata, 0x0F)] = new ObrerenTableDescriptor(0x0F, "UltraDmaCrcErrors", "UltraDmaCrcErrors", new ObrerenSubIndexDescriptor("UltraDmaCrcErrors", "UltraDmaCrcErrors", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x01)] = new ObrerenTableDescriptor(0x01, "SerialNumber", "Serial number", new ObrerenSubIndexDescriptor("Serialnumber", "Serial number", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x02)] = new ObrerenTableDescriptor(0x02, "SATAPort", "SATA-Port", new ObrerenSubIndexDescriptor("SATAPort", "SATA-Port", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x03)] = new ObrerenTableDescriptor(0x03, "PartitionLetters", "Partition-letter(s)", new ObrerenSubIndexDescriptor("Partitionletters", "Partition-letter(s)", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x04)] = new ObrerenTableDescriptor(0x04, "DriveName", "DriveName", new ObrerenSubIndexDescriptor("DriveName", "DriveName", typeof(string), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x05)] = new ObrerenTableDescriptor(0x05, "DriveType", "DriveType", new ObrerenSubIndexDescriptor("DriveType", "DriveType", typeof(byte), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x06)] = new ObrerenTableDescriptor(0x06, "EraseCountAverage", "EraseCountAverage", new ObrerenSubIndexDescriptor("EraseCountAverage", "EraseCountAverage", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x07)] = new ObrerenTableDescriptor(0x07, "EraseCountSpecified", "EraseCountSpecified", new ObrerenSubIndexDescriptor("EraseCountSpecified", "EraseCountSpecified", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x08)] = new ObrerenTableDescriptor(0x08, "EraseCyclesLeftPercent", "EraseCyclesLeftPercent", new ObrerenSubIndexDescriptor("EraseCyclesLeftPercent", "EraseCyclesLeftPercent", typeof(short), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x09)] = new ObrerenTableDescriptor(0x09, "SpareBlocksRemaining", "SpareBlocksRemaining", new ObrerenSubIndexDescriptor("SpareBlocksRemaining", "SpareBlocksRemaining", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0A)] = new ObrerenTableDescriptor(0x0A, "SpareBlocksInitial", "SpareBlocksInitial", new ObrerenSubIndexDescriptor("SpareBlocksInitial", "SpareBlocksInitial", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0B)] = new ObrerenTableDescriptor(0x0B, "SpareBlocksLeftPercent", "SpareBlocksLeftPercent", new ObrerenSubIndexDescriptor("SpareBlocksLeftPercent", "SpareBlocksLeftPercent", typeof(short), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0C)] = new ObrerenTableDescriptor(0x0C, "ReallocatedSectors", "ReallocatedSectors", new ObrerenSubIndexDescriptor("ReallocatedSectors", "ReallocatedSectors", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0D)] = new ObrerenTableDescriptor(0x0D, "SpinRetries", "SpinRetries", new ObrerenSubIndexDescriptor("SpinRetries", "SpinRetries", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0E)] = new ObrerenTableDescriptor(0x0E, "PendingSectors", "PendingSectors", new ObrerenSubIndexDescriptor("PendingSectors", "PendingSectors", typeof(ulong), ObrerenAccessMode.ReadOnly));
+            tables[(ObrerenModuleType.MassStorage, 0x0F)] = new ObrerenTableDescriptor(0x0F, "UltraDmaCrcErrors", "UltraDmaCrcErrors", new ObrerenSubIndexDescriptor("UltraDmaCrcErrors", "UltraDmaCrcErrors", typeof(ulong), ObrerenAccessMode.ReadOnly));
 
             // OnboardFail (OBREREN.ONBOARD_FAIL)
-            tables[(ObrerenModuleType.OnboardFail, 0x01)] = new ObrerenTableDescriptor(0x01, "OnboardEtherCATP", "Onboard EtherCAT P", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.IO, 0x01)] = new ObrerenTableDescriptor(0x01, "OnboardEtherCATP", "Onboard EtherCAT P", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Usstate", "Us state", typeof(bool)),
                 [0x02] = new ObrerenSubIndexDescriptor("Usdefault", "Us default", typeof(bool)),
@@ -438,7 +438,7 @@ namespace TwinCAT.Obreren
             });
 
             // Virtual (OBREREN.VIRTUAL)
-            tables[(ObrerenModuleType.Virtual, 0x01)] = new ObrerenTableDescriptor(0x01, "Miscellaneous", "Miscellaneous", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Misc, 0x01)] = new ObrerenTableDescriptor(0x01, "Miscellaneous", "Miscellaneous", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("StartupNumlockState", "Startup Numlock State", typeof(bool)),
                 [0x02] = new ObrerenSubIndexDescriptor("CERemoteDisplayState", "CE Remote Display State", typeof(bool), ObrerenAccessMode.ReadOnly),
@@ -451,72 +451,72 @@ namespace TwinCAT.Obreren
             // Configuration transfer objects
 
             // TcpIpServer (NIC) write commands
-            transfers[(ObrerenModuleType.TcpIpServer, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "ReleaseRenewAddress", "IP Release/Renew Address", "Triggers a DHCP release/renew on the NIC adapter.", typeof(NicReleaseRenewInput));
-            transfers[(ObrerenModuleType.TcpIpServer, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "SetIp", "Set IP, Subnet and Default Gateway", "Configures static IP, subnet mask and default gateway on the NIC adapter.", typeof(NicSetIpInput));
+            transfers[(ObrerenModuleType.NIC, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "ReleaseRenewAddress", "IP Release/Renew Address", "Triggers a DHCP release/renew on the NIC adapter.", typeof(NicReleaseRenewInput));
+            transfers[(ObrerenModuleType.NIC, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "SetIp", "Set IP, Subnet and Default Gateway", "Configures static IP, subnet mask and default gateway on the NIC adapter.", typeof(NicSetIpInput));
 
             // Local User Manager (UserMan)
-            transfers[(ObrerenModuleType.UserManager, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddUser", "Add User", "Adds a new local user account to the system.", typeof(AddUserInput));
-            transfers[(ObrerenModuleType.UserManager, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DeleteUser", "Delete User", "Deletes an existing local user account.", typeof(DeleteUserInput));
-            transfers[(ObrerenModuleType.UserManager, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "SetGroupMembership", "Set Group Membership", "Sets user group membership (add or remove).", typeof(SetGroupMembershipInput));
-            transfers[(ObrerenModuleType.UserManager, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "CreateGroup", "Create Group", "Creates a new local group.", typeof(CreateGroupInput));
-            transfers[(ObrerenModuleType.UserManager, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "DeleteGroup", "Delete Group", "Deletes an existing local group.", typeof(DeleteGroupInput));
-            transfers[(ObrerenModuleType.UserManager, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "SetPasswordSecure", "SetPassword Secure", "Changes the password for a user account (secure variant with old+new password).", typeof(SetPasswordSecureInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddUser", "Add User", "Adds a new local user account to the system.", typeof(AddUserInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DeleteUser", "Delete User", "Deletes an existing local user account.", typeof(DeleteUserInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "SetGroupMembership", "Set Group Membership", "Sets user group membership (add or remove).", typeof(SetGroupMembershipInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "CreateGroup", "Create Group", "Creates a new local group.", typeof(CreateGroupInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "DeleteGroup", "Delete Group", "Deletes an existing local group.", typeof(DeleteGroupInput));
+            transfers[(ObrerenModuleType.UserManagement, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "SetPasswordSecure", "SetPassword Secure", "Changes the password for a user account (secure variant with old+new password).", typeof(SetPasswordSecureInput));
 
             // Remote Access Service (RAS)
-            transfers[(ObrerenModuleType.Ras, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "SetPassword", "Set Password", "Sets the RAS connection password.", typeof(string));
-            transfers[(ObrerenModuleType.Ras, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "Apply", "Apply", "Applies pending RAS configuration changes.", typeof(uint));
+            transfers[(ObrerenModuleType.RAS, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "SetPassword", "Set Password", "Sets the RAS connection password.", typeof(string));
+            transfers[(ObrerenModuleType.RAS, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "Apply", "Apply", "Applies pending RAS configuration changes.", typeof(uint));
 
             // SMB Server (SmbSrv)
-            transfers[(ObrerenModuleType.SmbServer, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddShare", "Add Share", "Creates a new SMB file share.", typeof(SmbAddShareInput));
-            transfers[(ObrerenModuleType.SmbServer, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DelShare", "Del Share", "Removes an existing SMB file share.", typeof(SmbDelShareInput));
-            transfers[(ObrerenModuleType.SmbServer, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "SetAccessRights", "Set user Access rights", "Sets user access rights on an SMB file share.", typeof(SmbSetAccessRightsInput));
+            transfers[(ObrerenModuleType.SMB, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddShare", "Add Share", "Creates a new SMB file share.", typeof(SmbAddShareInput));
+            transfers[(ObrerenModuleType.SMB, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DelShare", "Del Share", "Removes an existing SMB file share.", typeof(SmbDelShareInput));
+            transfers[(ObrerenModuleType.SMB, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "SetAccessRights", "Set user Access rights", "Sets user access rights on an SMB file share.", typeof(SmbSetAccessRightsInput));
 
             // TwinCAT Information (TcIO)
-            transfers[(ObrerenModuleType.TcIo, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddRoute", "Add Route", "Adds an ADS route to the local route table.", typeof(TwinCatAddRouteInput));
-            transfers[(ObrerenModuleType.TcIo, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DelRoute", "Del Route", "Removes an ADS route from the local route table.", typeof(TwinCatDelRouteInput));
+            transfers[(ObrerenModuleType.TwinCAT, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddRoute", "Add Route", "Adds an ADS route to the local route table.", typeof(TwinCatAddRouteInput));
+            transfers[(ObrerenModuleType.TwinCAT, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DelRoute", "Del Route", "Removes an ADS route from the local route table.", typeof(TwinCatDelRouteInput));
 
             // Firewall (FW)
-            transfers[(ObrerenModuleType.FirewallTable, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddRule", "Add Rule", "Adds a new firewall rule.", typeof(FirewallAddRuleInput));
-            transfers[(ObrerenModuleType.FirewallTable, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DeleteRule", "Delete Rule", "Removes an existing firewall rule.", typeof(FirewallDeleteRuleInput));
+            transfers[(ObrerenModuleType.Firewall, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "AddRule", "Add Rule", "Adds a new firewall rule.", typeof(FirewallAddRuleInput));
+            transfers[(ObrerenModuleType.Firewall, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "DeleteRule", "Delete Rule", "Removes an existing firewall rule.", typeof(FirewallDeleteRuleInput));
 
             // File System Object (FSO)
-            transfers[(ObrerenModuleType.FileSystem, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Dir", "Dir", "Returns all files and subdirectories of a given directory path (directory browsing).", typeof(FsoDirInput), typeof(FsoDirOutput));
-            transfers[(ObrerenModuleType.FileSystem, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "GetFile", "Get File", "Reads data from a file (supports continuation handle for large files).", typeof(FsoGetFileInput), typeof(FsoGetFileOutput));
-            transfers[(ObrerenModuleType.FileSystem, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "WriteFile", "Write File", "Writes data to a file (supports continuation handle for large files).", typeof(FsoWriteFileInput), typeof(FsoWriteFileOutput));
-            transfers[(ObrerenModuleType.FileSystem, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "CopyFile", "Copy File", "Copies or moves a file to a target path.", typeof(FsoCopyFileInput));
-            transfers[(ObrerenModuleType.FileSystem, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "DeleteFile", "Delete File", "Deletes a file or directory.", typeof(FsoDeleteFileInput));
-            transfers[(ObrerenModuleType.FileSystem, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "mkdir", "Create Directory", "Creates a new directory.", typeof(FsoMkdirInput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Dir", "Dir", "Returns all files and subdirectories of a given directory path (directory browsing).", typeof(FsoDirInput), typeof(FsoDirOutput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "GetFile", "Get File", "Reads data from a file (supports continuation handle for large files).", typeof(FsoGetFileInput), typeof(FsoGetFileOutput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "WriteFile", "Write File", "Writes data to a file (supports continuation handle for large files).", typeof(FsoWriteFileInput), typeof(FsoWriteFileOutput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "CopyFile", "Copy File", "Copies or moves a file to a target path.", typeof(FsoCopyFileInput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "DeleteFile", "Delete File", "Deletes a file or directory.", typeof(FsoDeleteFileInput));
+            transfers[(ObrerenModuleType.FileSystemObject, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "mkdir", "Create Directory", "Creates a new directory.", typeof(FsoMkdirInput));
 
             // Display Control (Display)
-            transfers[(ObrerenModuleType.Display, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending display configuration changes.", typeof(uint));
-            transfers[(ObrerenModuleType.Display, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "ScreenShot", "Screen Shot", "Captures a screenshot from the display device.", typeof(string), typeof(string));
+            transfers[(ObrerenModuleType.DisplayDevice, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending display configuration changes.", typeof(uint));
+            transfers[(ObrerenModuleType.DisplayDevice, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "ScreenShot", "Screen Shot", "Captures a screenshot from the display device.", typeof(string), typeof(string));
 
             // Enhanced Write Filter (Ewf)
-            transfers[(ObrerenModuleType.Ewf, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending EWF configuration changes.", typeof(uint));
+            transfers[(ObrerenModuleType.EWF, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending EWF configuration changes.", typeof(uint));
 
             // File Based Write Filter (FBWF)
-            transfers[(ObrerenModuleType.Fbwf, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending FBWF configuration changes.", typeof(uint));
-            transfers[(ObrerenModuleType.Fbwf, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "AddExclusion", "Add Exclusion", "Adds a path to the FBWF exclusion list.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "RemoveExclusion", "Remove Exclusion", "Removes a path from the FBWF exclusion list.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "AddProtectedVolume", "Add Protected Volume", "Adds a volume to the FBWF protected volume list.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "RemoveProtectedVolume", "Remove Protected Volume", "Removes a volume from the FBWF protected volume list.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "Restore", "Restore", "Restores a file from the FBWF overlay.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "Commit", "Commit", "Commits the FBWF overlay to the protected volume.", typeof(string));
-            transfers[(ObrerenModuleType.Fbwf, 0x07)] = new ObrerenTransferObjectDescriptor(0x07, "ReadExclusions", "Read Exclusions", "Reads the current FBWF exclusion list.", typeof(string), typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending FBWF configuration changes.", typeof(uint));
+            transfers[(ObrerenModuleType.FBWF, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "AddExclusion", "Add Exclusion", "Adds a path to the FBWF exclusion list.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "RemoveExclusion", "Remove Exclusion", "Removes a path from the FBWF exclusion list.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "AddProtectedVolume", "Add Protected Volume", "Adds a volume to the FBWF protected volume list.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "RemoveProtectedVolume", "Remove Protected Volume", "Removes a volume from the FBWF protected volume list.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "Restore", "Restore", "Restores a file from the FBWF overlay.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "Commit", "Commit", "Commits the FBWF overlay to the protected volume.", typeof(string));
+            transfers[(ObrerenModuleType.FBWF, 0x07)] = new ObrerenTransferObjectDescriptor(0x07, "ReadExclusions", "Read Exclusions", "Reads the current FBWF exclusion list.", typeof(string), typeof(string));
 
             // Unified Write Filter (UWF)
-            transfers[(ObrerenModuleType.Uwf, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending UWF configuration changes.", typeof(uint));
-            transfers[(ObrerenModuleType.Uwf, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "AddExclusion", "Add Exclusion", "Adds a path to the UWF exclusion list.", typeof(string));
-            transfers[(ObrerenModuleType.Uwf, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "RemoveExclusion", "Remove Exclusion", "Removes a path from the UWF exclusion list.", typeof(string));
-            transfers[(ObrerenModuleType.Uwf, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "AddProtectedVolume", "Add Protected Volume", "Adds a volume to the UWF protected volume list.", typeof(string));
-            transfers[(ObrerenModuleType.Uwf, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "RemoveProtectedVolume", "Remove Protected Volume", "Removes a volume from the UWF protected volume list.", typeof(string));
-            transfers[(ObrerenModuleType.Uwf, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "Commit", "Commit", "Commits the UWF overlay to the protected volume.", typeof(string));
-            transfers[(ObrerenModuleType.Uwf, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "ReadExclusions", "Read Exclusions", "Reads the current UWF exclusion list.", typeof(string), typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "Apply", "Apply", "Applies pending UWF configuration changes.", typeof(uint));
+            transfers[(ObrerenModuleType.UWF, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "AddExclusion", "Add Exclusion", "Adds a path to the UWF exclusion list.", typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "RemoveExclusion", "Remove Exclusion", "Removes a path from the UWF exclusion list.", typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x03)] = new ObrerenTransferObjectDescriptor(0x03, "AddProtectedVolume", "Add Protected Volume", "Adds a volume to the UWF protected volume list.", typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x04)] = new ObrerenTransferObjectDescriptor(0x04, "RemoveProtectedVolume", "Remove Protected Volume", "Removes a volume from the UWF protected volume list.", typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x05)] = new ObrerenTransferObjectDescriptor(0x05, "Commit", "Commit", "Commits the UWF overlay to the protected volume.", typeof(string));
+            transfers[(ObrerenModuleType.UWF, 0x06)] = new ObrerenTransferObjectDescriptor(0x06, "ReadExclusions", "Read Exclusions", "Reads the current UWF exclusion list.", typeof(string), typeof(string));
 
             // Virtual (Misc) - Windows CE System Tasks
-            transfers[(ObrerenModuleType.Virtual, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "RestoreFactorySettings", "Restore Factory Settings", "Restores the device to factory settings (Windows CE only).", typeof(MiscRestoreFactorySettingsInput));
-            transfers[(ObrerenModuleType.Virtual, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "Reboot", "Reboot", "Triggers a system reboot.", typeof(MiscRebootInput));
-            transfers[(ObrerenModuleType.Virtual, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "SetAutoLogon", "SetAutoLogon", "Sets automatic logon credentials (BigWindows only).", typeof(MiscSetAutoLogonInput));
+            transfers[(ObrerenModuleType.Misc, 0x00)] = new ObrerenTransferObjectDescriptor(0x00, "RestoreFactorySettings", "Restore Factory Settings", "Restores the device to factory settings (Windows CE only).", typeof(MiscRestoreFactorySettingsInput));
+            transfers[(ObrerenModuleType.Misc, 0x01)] = new ObrerenTransferObjectDescriptor(0x01, "Reboot", "Reboot", "Triggers a system reboot.", typeof(MiscRebootInput));
+            transfers[(ObrerenModuleType.Misc, 0x02)] = new ObrerenTransferObjectDescriptor(0x02, "SetAutoLogon", "SetAutoLogon", "Sets automatic logon credentials (BigWindows only).", typeof(MiscSetAutoLogonInput));
 
             return (tables, transfers);
         }
@@ -842,7 +842,7 @@ namespace TwinCAT.Obreren
         /// <summary>
         /// Attempts to get a transfer object descriptor from the configuration-level catalog by module type and method name.
         /// </summary>
-        /// <param name="moduleType">Module type (e.g., TcpIpServer, UserManager).</param>
+        /// <param name="moduleType">Module type (e.g., NIC, UserManagement).</param>
         /// <param name="methodName">Method name (e.g., "ReleaseRenewAddress", "AddUser").</param>
         /// <param name="descriptor">Resulting descriptor, if found.</param>
         /// <returns>True if a descriptor was found; otherwise, false.</returns>
@@ -874,7 +874,7 @@ namespace TwinCAT.Obreren
         /// <summary>
         /// Attempts to get all transfer object descriptors from the configuration-level catalog for a given module type.
         /// </summary>
-        /// <param name="moduleType">Module type (e.g., TcpIpServer, UserManager).</param>
+        /// <param name="moduleType">Module type (e.g., NIC, UserManagement).</param>
         /// <param name="transferObjects">Resulting enumerable of descriptors, if found.</param>
         /// <returns>True if any descriptors were found; otherwise, false.</returns>
         public static bool TryGetTransferObjects(ObrerenModuleType moduleType, out IEnumerable<ObrerenTransferObjectDescriptor>? transferObjects)
