@@ -13,10 +13,10 @@ namespace TwinCAT
             typeDictionary = new Dictionary<DeviceType, IODeviceInfo>(128);
             nameDictionary = new Dictionary<string, IODeviceInfo>(128);
             Type deviceTypeType = typeof(DeviceType);
-            // GetFields returns only public fields, static here, so each enum member yields
-            // exactly one entry; enum members sharing a value would make Add throw on the
-            // duplicate type key.
-            System.Reflection.FieldInfo[] fieldInfos = deviceTypeType.GetFields();
+            // Only the public static fields are the enum members (the instance field value__ is
+            // not), so each member yields exactly one entry; enum members sharing a value would
+            // make Add throw on the duplicate type key.
+            System.Reflection.FieldInfo[] fieldInfos = deviceTypeType.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
             foreach (System.Reflection.FieldInfo fieldInfo in fieldInfos)
             {
                 Object[] attrs = fieldInfo.GetCustomAttributes(false);
@@ -27,12 +27,12 @@ namespace TwinCAT
                 string manufacturer = "Unknown";
                 foreach (object o in attrs)
                 {
-                    if (o is DeviceCategory)
-                        devGroup = ((DeviceCategory)o).DeviceGroup;
-                    else if (o is FieldbusAttribute)
-                        busType = ((FieldbusAttribute)o).Fieldbus;
-                    else if (o is ManufacturerAttribute)
-                        manufacturer = ((ManufacturerAttribute)o).Manufacturer;
+                    if (o is SystemService.DevGroupAttribute)
+                        devGroup = (DeviceGroup)((SystemService.DevGroupAttribute)o).DeviceGroup;
+                    else if (o is SystemService.FieldbusAttribute)
+                        busType = (FieldbusType)((SystemService.FieldbusAttribute)o).Fieldbus;
+                    else if (o is SystemService.DeviceManufacturerAttribute)
+                        manufacturer = ((SystemService.DeviceManufacturerAttribute)o).Manufacturer;
                 }
                 // The enum value is recovered from the field name, so Name and Type always
                 // describe the same member.
