@@ -29,7 +29,7 @@ namespace TwinCAT.Ads
             {
                 throw new System.ArgumentNullException("y");
             }
-            return x.AsSpan().SequenceCompareTo(y.AsSpan());
+            return x.CompareTo(y);
         }
 
         #endregion
