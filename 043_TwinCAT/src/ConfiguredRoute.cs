@@ -77,7 +77,27 @@ namespace TwinCAT
 
         public string HostName => hostName;
 
-        public string HostNameInternal => hostName;
+        public string HostNameInternal
+        {
+            get => hostName;
+            set => hostName = value ?? string.Empty;
+        }
+
+        /// <summary>The route the local system has to itself.</summary>
+        public static new ConfiguredRoute Local => RegisteredRoute.Local;
+
+        /// <summary>Takes over how <paramref name="other"/> reaches the target: addresses, host name, security and transport.</summary>
+        public void Align(ConfiguredRoute other)
+        {
+            if (other == null) throw new ArgumentNullException(nameof(other));
+            this.address = other.address;
+            this.addressing = other.addressing;
+            this.hostName = other.hostName;
+            this.nics = new NICInfoCollection(other.nics);
+            this.security = other.security;
+            this.fingerPrint = other.fingerPrint;
+            this.routeProtocol = other.routeProtocol;
+        }
 
         public string FQDNName
         {

@@ -773,7 +773,13 @@ namespace TwinCAT.Services
         None = 0,
         Offline = 1,
         OnlyLocal = 2,
-        All = 3
+        All = 3,
+        // The names the system service's commands use for the same modes.
+        ForceOffline = Offline,
+        SmartMode = OnlyLocal,
+        LocalOnly = OnlyLocal,
+        ForceOnline = All,
+        ADS_ONLINE = All
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ namespace TwinCAT
         }
 
         /// <summary>The route of the local system to itself (loopback).</summary>
-        public static RegisteredRoute Local => new RegisteredRoute(Dns.GetHostName(), AmsNetId.Local, AdsSecureSettings.None, string.Empty,
+        public static new RegisteredRoute Local => new RegisteredRoute(Dns.GetHostName(), AmsNetId.Local, AdsSecureSettings.None, string.Empty,
             RouteAddressingType.IPAddress, new[] { new NICInfo(IPAddress.Loopback, IPAddress.Any) }, Dns.GetHostName(), RouteProtocolType.TcpIp, string.Empty, RTOperatingSystem.Empty, AmsNetId.Local);
 
         public string Description => description;

@@ -35,6 +35,9 @@ namespace TwinCAT
             this.context = context ?? AmsNetId.Local;
         }
 
+        /// <summary>The route the local system has to itself.</summary>
+        public static RouteTarget Local => RegisteredRoute.Local;
+
         public string Name => name;
 
         public AmsNetId NetId => netId;

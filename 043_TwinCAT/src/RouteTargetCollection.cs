@@ -21,5 +21,8 @@ namespace TwinCAT
             : base(coll, RouteTargetEqualityComparer<RouteTarget>.Default)
         {
         }
+
+        /// <summary>A new empty collection.</summary>
+        public static RouteTargetCollection Empty => new RouteTargetCollection();
     }
 }

@@ -154,6 +154,12 @@ namespace TwinCAT
             return route != null;
         }
 
+        /// <summary>All routes with the NetId (the multi-dictionary's answer for an unknown NetId).</summary>
+        public ICollection<T> this[AmsNetId netId] => netIdDictionary[netId];
+
+        /// <summary>The first route with the name (ignoring case), or null.</summary>
+        public T? LookupFirst(string name) => TryGetFirst(name, out T? route) ? route : null;
+
         /// <summary>The context system, if all routes share the same one.</summary>
         public bool TryGetContext([NotNullWhen(true)] out AmsNetId? context)
         {

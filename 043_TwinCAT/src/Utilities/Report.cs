@@ -12,5 +12,11 @@ namespace TwinCAT.Utilities
         {
             Console.Error.WriteLine($"{messageType}: {message}");
         }
+
+        /// <summary>Shows an error: the message of <paramref name="error"/>.</summary>
+        public static void ReportError(Exception error)
+        {
+            ShowMessage(error?.Message ?? string.Empty, MessageType.Error);
+        }
     }
 }

@@ -195,7 +195,7 @@ namespace EtherCAT
                 // every later access.
                 if (_typeIdentifier == null)
                 {
-                    _typeIdentifier = Privalix.ProductInfoConverter.Convert((Int32) _identity.ProductCode, (Int32)_identity.RevisionCode, (Int32)_identity.VendorId);
+                    _typeIdentifier = TwinCAT.Privalix.ProductInfoConverter.Convert((Int32) _identity.ProductCode, (Int32)_identity.RevisionCode, (Int32)_identity.VendorId);
                 }
                 if (_typeIdentifier != null) return _typeIdentifier;
 

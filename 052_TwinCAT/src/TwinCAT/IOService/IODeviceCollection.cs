@@ -230,7 +230,7 @@ namespace TwinCAT.IOService
         public static int CompareDevicesByNetId(IODevice x, IODevice y)
         {
             // Throws NullReferenceException if x has no net id.
-            return x.DeviceNetId.CompareTo((object)y.DeviceNetId);
+            return x.DeviceNetId.CompareTo(y.DeviceNetId);
         }
     }
 

@@ -105,13 +105,13 @@ namespace TwinCAT.SystemService
             try
             {
                 var changeStateCmd = new AdsWriteControlCommand(address, 
-                    adsState: (AdsStateCommand)(ushort)(CommandAdsState.tcAdsStStop), 
-                    skipWaitForState: false,
-                    forceSystemControlState: false,
-                    tryCount: -1, 
-                    sleepTime: -1,
-                    clearCache: false, 
-                    retryCount: -1,
+                    command: (AdsStateCommand)(ushort)(CommandAdsState.tcAdsStStop), 
+                    noReinit: false,
+                    noWait: false,
+                    pollingRate: -1, 
+                    waitTimeout: -1,
+                    force: false, 
+                    communicationTimeout: -1,
                     context: _context);
                 changeStateCmd.ProcessingFinished += this.command_ExecuteFinished;
                 // The stop command runs in the background; its failure is only reported by the
@@ -140,13 +140,13 @@ namespace TwinCAT.SystemService
                     // service address. The remote targets use the collection command.
                     using (var changeStateCmd = new AdsWriteControlCommand(
                                address: new AmsAddress(AmsNetId.Local, AmsPort.SystemService),
-                               adsState: (AdsStateCommand)(ushort)(CommandAdsState.tcAdsStConfig),
-                               skipWaitForState: !reinitializeState,
-                               forceSystemControlState: false,
-                               tryCount: -1,
-                               sleepTime: -1,
-                               clearCache: true,
-                               retryCount: -1,
+                               command: (AdsStateCommand)(ushort)(CommandAdsState.tcAdsStConfig),
+                               noReinit: !reinitializeState,
+                               noWait: false,
+                               pollingRate: -1,
+                               waitTimeout: -1,
+                               force: true,
+                               communicationTimeout: -1,
                                context: _context))
                     {
                         changeStateCmd.Execute(progress.GetSubProgress(50));

@@ -145,7 +145,7 @@ namespace TwinCAT.SystemService
             {
                 if (target.NetworkInterfaces != null)
                 {
-                    NICInfo[] nic = target.NetworkInterfaces;
+                    var nic = target.NetworkInterfaces;
                     foreach (NICInfo nicIndex in nic)
                     {
                         ConfiguredRouteCollection ipRefs = null;

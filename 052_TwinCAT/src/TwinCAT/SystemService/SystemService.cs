@@ -71,7 +71,7 @@ namespace TwinCAT.SystemService
 		/// </summary>
 		public IPAddress IPAddress
 		{
-			get { return new IPAddress(this.broadcast.outAddr.sin_addr); }
+			get { return this.broadcast.outAddr.IPAddress; }
 		}
 
 		private EthernetUploadBroadcastTab GetTab(int n)
@@ -121,9 +121,9 @@ namespace TwinCAT.SystemService
 		}
 
 		/// <summary>
-		/// Gets the <see cref="BoxCategory"/> of the I/O device.
+		/// Gets the <see cref="CouplerCategory"/> of the I/O device.
 		/// </summary>
-		public BoxCategory Category
+		public CouplerCategory Category
 		{
 			get
 			{
@@ -131,10 +131,10 @@ namespace TwinCAT.SystemService
 			}
 		}
 
-		private BoxCategory getBoxCategory()
+		private CouplerCategory getBoxCategory()
 		{
 			UInt16[] arr0 = this.getArrT0();
-			return (BoxCategory)arr0[247]; 
+			return (CouplerCategory)arr0[247]; 
 		}
 	}
 

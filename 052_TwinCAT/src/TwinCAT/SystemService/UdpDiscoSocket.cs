@@ -275,16 +275,16 @@ namespace TwinCAT.SystemService
 
             if (tag != null)
             {
-                TwinCAT.Ads.Internal.AdsVersion adsVersion;
+                TwinCAT.Ads.AdsVersion adsVersion;
 
                 fixed (byte* tagPtr = tag.tag)
                 {
-                    adsVersion = (TwinCAT.Ads.Internal.AdsVersion)Marshal.PtrToStructure(new IntPtr(tagPtr), typeof(TwinCAT.Ads.Internal.AdsVersion));
+                    adsVersion = new TwinCAT.Ads.AdsVersion(tag.tag);
                 }
 
-                int major = adsVersion.version;
-                int minor = adsVersion.revision;
-                int build = adsVersion.build;
+                int major = adsVersion.Version;
+                int minor = adsVersion.Revision;
+                int build = adsVersion.Build;
 
                 major = (major >= 0) ? major : 0;
                 minor = (minor >= 0) ? minor : 0;

@@ -4,6 +4,7 @@ using EtherCAT;
 using System.Xml;
 using System.IO;
 using System.Globalization;
+using TwinCAT.SystemService;
 
 namespace TwinCAT.SystemManager.Compare
 {

@@ -17,7 +17,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Configuration;
-using TwinCAT.Ads.Extensions;
 using TwinCAT.Core;
 using TwinCAT.Network;
 using TwinCAT.PlugInFramework;
@@ -158,7 +157,7 @@ namespace TwinCAT.SystemService.Commands
 
             // security
             var tlsConfiguration = new TlsConfig(ca, cert, key, null, null, null, null);
-            // Passing a TLS config selects SecurityType.Tls. On execution, the CA, cert and key
+            // Passing a TLS config selects SecurityType.TLS. On execution, the CA, cert and key
             // files are then checked on the target before the route file is touched.
             _mqttConfig = new MqttConfig(address, port, topic, null, tlsConfiguration);
         }
@@ -405,7 +404,7 @@ namespace TwinCAT.SystemService.Commands
         /// <returns>   An asynchronous task. </returns>
         private async Task addMqttRouteAsync(IRoute destination, MqttConfig mqttConfig, CancellationToken cancel)
         {
-            if (mqttConfig.Security == SecurityType.Tls)
+            if (mqttConfig.Security == SecurityType.TLS)
             {
                 var tlsConfig = mqttConfig.Tls;
                 // The file check runs before the route file is downloaded. A missing certificate
@@ -434,13 +433,13 @@ namespace TwinCAT.SystemService.Commands
             // this method is called with the field.
             switch (mqttConfig.Security)
             {
-                case SecurityType.Tls:
+                case SecurityType.TLS:
                     // tls
                     var tls = mqttConfig.Tls;
                     addCertificate(mqtt, tls.CA, tls.Cert, tls.Key);
                     break;
 
-                case SecurityType.Psk:
+                case SecurityType.PSK:
                     // Add PSK with clear text user key
                     if (!string.IsNullOrEmpty(_mqttConfig.Psk.Identity) && !string.IsNullOrEmpty(_mqttConfig.Psk.Key))
                     {

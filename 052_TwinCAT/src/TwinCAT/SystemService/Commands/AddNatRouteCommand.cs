@@ -276,7 +276,7 @@ public class AddNatRouteCommand : SystemServiceCommand
                                               string hostName,
                                               CancellationToken cancel = default)
     {
-        var reqBytes = AdsEncoding.GetBytes(hostName, includeNullTerminator: true);
+        var reqBytes = AdsEncoding.GetBytes(hostName, trailingZero: true);
         IPAddress address;
         try
         {

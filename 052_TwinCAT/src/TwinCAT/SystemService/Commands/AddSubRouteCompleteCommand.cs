@@ -81,7 +81,7 @@ namespace TwinCAT.SystemService.Commands
             IRouteAddressed target, Credentials targetCredentials, 
             SystemServiceContext context)
             : this(gateway, gatewayCredentials, ConfiguredRoute.Local, Credentials.Empty, target, targetCredentials,
-                  RoutePersistanceType.OneTime, context)
+                  RoutePersistanceType.Temporary, context)
         {
         }
         #endregion ctor/dtor

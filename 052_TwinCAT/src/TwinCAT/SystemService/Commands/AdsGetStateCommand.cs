@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using TwinCAT.Ads;
 using TwinCAT.Core;
 using TwinCAT.PlugInFramework;
+using TwinCAT.Services;
 using TwinCAT.Utilities;
 
 namespace TwinCAT.SystemService.Commands
@@ -153,7 +154,7 @@ namespace TwinCAT.SystemService.Commands
                     try
                     {
                         AdsSession session = Session;
-                        SessionSettings sessionSettings = this.GetSessions();
+                        AdsSessions sessionSettings = this.GetSessions();
                         // Offline mode blocks all reads; local-only mode blocks reads from remote
                         // sessions.
                         if (sessionSettings.OnlineMode == OnlineModeType.Offline ||
@@ -199,7 +200,7 @@ namespace TwinCAT.SystemService.Commands
                                 _resultWaitTime = finished - start;
                                 if (deviceState.Succeeded)
                                 {
-                                    SetSucceeded(isSucceeded: true);
+                                    SetSucceeded(true);
                                 }
                                 else
                                 {

@@ -462,12 +462,12 @@ namespace TwinCAT.SystemService.Commands
 
                             // Create Udp Discovery Request object
                             var udp = new UdpDiscoveryInfo(
-                                    ServiceVersion: 0,
-                                    ServiceId: UdpDiscoveryServiceID.Search,
-                                    Restart: false,
-                                    Address: _targetAddress,
-                                    Tags: Array.Empty<UdpDiscoveryTag>(),
-                                    TimeStampUdpMsg: 0x7114_6603);
+                                    invokeId: 0,
+                                    serviceId: UdpDiscoveryServiceID.ServerInfo,
+                                    response: false,
+                                    address: _targetAddress,
+                                    tags: Array.Empty<UdpDiscoveryTag>(),
+                                    magicCookie: 0x7114_6603);
 
                             // Broadcast, net ID and unresolved name searches all go to every
                             // subnet. Matching against the requested target happens in

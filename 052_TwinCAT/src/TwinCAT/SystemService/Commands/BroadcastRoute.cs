@@ -8,7 +8,7 @@ namespace TwinCAT.SystemService.Commands
     internal class BroadcastRoute : RegisteredRoute, IBroadcastRoute
     {
         internal BroadcastRoute(string name, AmsNetId netId, string fqdnname, string fingerprint, IList<NICInfo> ipAddresses, RTOperatingSystem osVersion, string description, AmsNetId context)
-            : base(name, netId, AdsSecureSettings.AllowAdsec | AdsSecureSettings.AllowAdr, fingerprint, RouteAddressingType.UseNetID, ipAddresses, string.Empty, RouteProtocolType.TcpIp, description, context)
+            : base(name, netId, AdsSecureSettings.AllowAdsec | AdsSecureSettings.AllowAdr, fingerprint, RouteAddressingType.NetId, ipAddresses, string.Empty, RouteProtocolType.TcpIp, description, context)
         {
             // The base constructor takes no OS version or host name, so both are stored here after
             // it runs.

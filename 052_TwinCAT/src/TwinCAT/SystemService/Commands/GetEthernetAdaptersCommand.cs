@@ -78,7 +78,7 @@ namespace TwinCAT.SystemService.Commands
         NetworkAdapterCollection adsGetEthernetAdapters()
         {
             // first read the size of the data
-            var connection = ( (AdsSessionBase)GetSessions()[this._address]).EnsureConnection();
+            var connection = GetSessions()[this._address].EnsureConnection();
             // Index group 0x2BD, offset 1: a 4-byte read returns the total size of the adapter
             // data.
             var resultSize = connection.ReadAsResult(0x2BD, 1, sizeof(int));

@@ -12,6 +12,8 @@ using TwinCAT.SystemService.Properties;
 
 namespace TwinCAT.SystemService.Commands;
 
+using PingStrategy = TwinCAT.PingStrategy;
+
 /// <summary>
 /// Checks whether a target answers, either by ADS ping or by an ICMP ping to its IP, host name or
 /// address string, and records the round-trip time in a PingResult.

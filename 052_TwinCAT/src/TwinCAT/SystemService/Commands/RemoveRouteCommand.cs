@@ -26,7 +26,7 @@ public class RemoveRouteCommand : AddRouteBaseCommand
     /// </summary>
     public RemoveRouteCommand(IRoute route, AmsNetId destinationSystem, RouteChangeMode mode,
         SystemServiceContext context) : base((IRouteAddressed)route, null, destinationSystem, AmsNetId.Local, mode,
-        RoutePersistanceType.Undefined, string.Format(CultureInfo.CurrentCulture,
+        RoutePersistanceType.None, string.Format(CultureInfo.CurrentCulture,
             Resources.RemoveRouteCommand_Name, route, destinationSystem), context)
     {
     }
@@ -41,7 +41,7 @@ public class RemoveRouteCommand : AddRouteBaseCommand
         AmsNetId executingSystem,
         RouteChangeMode mode,
         SystemServiceContext context)
-        : base(route, null, destinationSystem, executingSystem, mode, RoutePersistanceType.Undefined,
+        : base(route, null, destinationSystem, executingSystem, mode, RoutePersistanceType.None,
             string.Format(CultureInfo.CurrentCulture, Resources.RemoveRouteCommand_Name,
                 route, destinationSystem), context)
     {

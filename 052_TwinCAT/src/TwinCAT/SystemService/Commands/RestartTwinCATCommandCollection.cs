@@ -24,7 +24,7 @@ namespace TwinCAT.SystemService.Commands
         /// <param name="communicationTimeout">The communication timeout.</param>
         /// <param name="context">The context.</param>
         public RestartTwinCATCommandCollection(IList<AmsNetId> netIds, AdsStateCommand request, bool noReinit, bool noWait, int pollingRate, int waitTimeout, bool force, int communicationTimeout, SystemServiceContext context)
-            : base("RestartTwinCATCommandCollection", false, ParallelizationType.FireCommands, false, System.TimeSpan.FromMilliseconds(waitTimeout + 2000), context)
+            : base("RestartTwinCATCommandCollection", false, ParallelizationType.Parallel, false, System.TimeSpan.FromMilliseconds(waitTimeout + 2000), context)
         {
             // One restart command is made per net id, with the commands fired in parallel; an
             // empty list gives an empty collection.

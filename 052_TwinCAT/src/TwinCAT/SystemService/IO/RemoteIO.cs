@@ -64,7 +64,7 @@ namespace TwinCAT.SystemService.IO
                     // The marshaler is swapped together with the flag so every path sent
                     // afterwards uses the same encoding that calcIndexOffset announces through the
                     // UTF8 bit.
-                    _pathMarshaler = _utf8 ? StringMarshaler.UTF8 : StringMarshaler.Default;
+                    _pathMarshaler = _utf8 ? new StringMarshaler(System.Text.Encoding.UTF8, StringConvertMode.ZeroTerminated) : StringMarshaler.Default;
                 }
             }
         }

@@ -7,7 +7,6 @@ using TwinCAT.Utilities;
 using TwinCAT.PlugInFramework;
 using System.ComponentModel;
 using TwinCAT.Services;
-using TwinCAT.TwinCATSysSrv;
 using TwinCAT.SystemService;
 using TwinCAT.Management;
 using TwinCAT.Ads;
@@ -49,7 +48,7 @@ namespace TwinCAT.SystemService.Services
         TimeSpan _adsBroadcastRate = DefaultBroadcastRate;
         CommunicationService _communicationService;
         AdsSessions _sessions;
-        Timer _adsBroadcastTimer;
+        System.Timers.Timer _adsBroadcastTimer;
         SystemServiceClass _systemService;
         private bool _automaticBroadcast = true;
         SystemServiceContext _commandContext;
@@ -884,7 +883,7 @@ namespace TwinCAT.SystemService.Services
                     throw new PlugInNotFoundException("TwinCAT.SystemService");
                 }
                 #region Create broadcast search timer
-                _adsBroadcastTimer = new Timer();
+                _adsBroadcastTimer = new System.Timers.Timer();
                 // The interval is validated and set before the timer is enabled below. A rate that
                 // is too short fails startup through the catch, which wraps it in PlugInException.
                 setBroadCastTimerInterval();
@@ -968,7 +967,7 @@ namespace TwinCAT.SystemService.Services
         /// <returns>true if the target route is active otherwise false </returns>
         /// <exception cref="TwinCAT.Utilities.PlugInNotReadyException"></br>A plugin on which this service depends is
         /// not ready and the creation of this service has been interrupted.</exception>
-        public bool IsActive(RouteTarget target)
+        public bool IsActive(IRoute target)
         {
             if (target == null)
             {
@@ -984,13 +983,13 @@ namespace TwinCAT.SystemService.Services
             }
 
             // Check if an active session exists to this targetSystem.
-            if (_sessions.IsOnline(target.NetId, (AmsPort)TwinCATAdsPort.SystemService))
+            if (_sessions.IsOnline(target.NetId, AmsPort.SystemService))
             {
                 return true;
             }
             else
             {
-                return _routeTargetHeartbeat == null ? false : _routeTargetHeartbeat.IsActive(target);
+                return _routeTargetHeartbeat == null ? false : _routeTargetHeartbeat.IsActive(target.NetId);
             }
         }
         /// <summary>
@@ -1008,7 +1007,7 @@ namespace TwinCAT.SystemService.Services
                 throw new PlugInNotReadyException(this);
 
             // Check if an active session exists to this amsNetID.
-            if (_sessions.IsOnline(netID, (AmsPort)TwinCATAdsPort.SystemService))
+            if (_sessions.IsOnline(netID, AmsPort.SystemService))
             {
                 return true;
             }
@@ -1040,7 +1039,7 @@ namespace TwinCAT.SystemService.Services
                 foreach (NICInfo nic in rt.NetworkInterfaces)
                 {
                     // is ip the IP under test and it the route active
-                    if (ip.Equals(nic.IP) && this._sessions.IsOnline(rt.NetId, (AmsPort)TwinCATAdsPort.SystemService))
+                    if (ip.Equals(nic.IP) && this._sessions.IsOnline(rt.NetId, AmsPort.SystemService))
                     {
                         return true;
                     }
@@ -1174,13 +1173,15 @@ namespace TwinCAT.SystemService.Services
         /// <param name="addressOrName">An AmsNetId, an IP address, a host name, or the empty string to search the local machine.</param>
         /// <param name="matches">RouteTargets for any exact matches</param>
         /// <returns>true if any exact matches are found</returns>
-        public bool TryMatch(string addressOrName, out ICollection<RouteTarget> matches)
+        public bool TryMatch(string addressOrName, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IEnumerable<RouteTarget>? matches)
         {
             if (_disposed)
                 throw new ObjectDisposedException("HeartbeatService");
             if (!IsPlugInReady)
                 throw new PlugInNotReadyException(this);
-            return _routeTargetHeartbeat.TryMatch(addressOrName, out matches);
+            bool found = _routeTargetHeartbeat.TryMatch(addressOrName, out var routes);
+            matches = routes;
+            return found;
         }
 
         /// <summary>
