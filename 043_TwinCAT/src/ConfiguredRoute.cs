@@ -22,6 +22,7 @@ namespace TwinCAT
         protected AdsSecureSettings security = AdsSecureSettings.None;
         protected string fingerPrint = string.Empty;
         protected RouteProtocolType routeProtocol = RouteProtocolType.TcpIp;
+        protected string fqdnName = string.Empty;
 
         public ConfiguredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, RouteAddressingType addressing,
             IList<NICInfo> nics, string hostName, RouteProtocolType routeProtocol, AmsNetId context)
@@ -61,6 +62,7 @@ namespace TwinCAT
             this.security = copy.security;
             this.fingerPrint = copy.fingerPrint;
             this.routeProtocol = copy.routeProtocol;
+            this.fqdnName = copy.fqdnName;
         }
 
         protected ConfiguredRoute(AmsNetId context)
@@ -103,6 +105,7 @@ namespace TwinCAT
         {
             get
             {
+                if (!string.IsNullOrEmpty(fqdnName)) return fqdnName;
                 if (string.IsNullOrEmpty(hostName)) return string.Empty;
                 try
                 {

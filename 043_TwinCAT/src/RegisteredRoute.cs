@@ -16,7 +16,7 @@ namespace TwinCAT
     public class RegisteredRoute : ConfiguredRoute, IBroadcastRoute
     {
         protected string description = string.Empty;
-        protected RTOperatingSystem rtSystem = RTOperatingSystem.Empty;
+        protected RTOperatingSystem osVersion = RTOperatingSystem.Empty;
         protected List<SubRoute> subRoutes = new List<SubRoute>();
 
         public RegisteredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, RouteAddressingType addressing,
@@ -24,7 +24,14 @@ namespace TwinCAT
             : base(name, netId, security, fingerPrint, addressing, nics, hostName, routeProtocol, context)
         {
             this.description = description ?? string.Empty;
-            this.rtSystem = rtSystem ?? RTOperatingSystem.Empty;
+            this.osVersion = rtSystem ?? RTOperatingSystem.Empty;
+        }
+
+        /// <summary>Route whose operating system is not known (yet).</summary>
+        public RegisteredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, RouteAddressingType addressing,
+            IList<NICInfo> nics, string hostName, RouteProtocolType routeProtocol, string description, AmsNetId context)
+            : this(name, netId, security, fingerPrint, addressing, nics, hostName, routeProtocol, description, RTOperatingSystem.Empty, context)
+        {
         }
 
         /// <summary>Route as entered with an address text (IP address or host name).</summary>
@@ -40,7 +47,7 @@ namespace TwinCAT
             : base(copy)
         {
             this.description = copy.description;
-            this.rtSystem = copy.rtSystem;
+            this.osVersion = copy.osVersion;
             this.subRoutes = new List<SubRoute>(copy.subRoutes);
         }
 
@@ -56,15 +63,15 @@ namespace TwinCAT
 
         public string Description => description;
 
-        public RTOperatingSystem RTSystem => rtSystem;
+        public RTOperatingSystem RTSystem => osVersion;
 
-        public Version TcVersion => rtSystem.TcVersion;
+        public Version TcVersion => osVersion.TcVersion;
 
         public ReadOnlyCollection<SubRoute> SubRoutes => subRoutes.AsReadOnly();
 
         public virtual bool IsUserModeRuntime => false;
 
-        public void SetRTSystem(RTOperatingSystem system) => rtSystem = system ?? RTOperatingSystem.Empty;
+        public void SetRTSystem(RTOperatingSystem system) => osVersion = system ?? RTOperatingSystem.Empty;
 
         public void AddSubRoute(SubRoute subRoute) => subRoutes.Add(subRoute ?? throw new ArgumentNullException(nameof(subRoute)));
 
