@@ -28,7 +28,7 @@ namespace TF3520.Tests.Tooling
         }
 
         [Fact]
-        public void Added_route_is_read_back_in_the_route_list_and_removed_again()
+        public void Added_route_is_read_back_in_the_route_list_and_removed_only_once()
         {
             var netId = AmsNetId.Parse("5.6.7.8.1.1");
             var route = new RegisteredRoute("ToolingTestRoute", netId, AdsSecureSettings.None, string.Empty, "192.0.2.10",
@@ -51,6 +51,11 @@ namespace TF3520.Tests.Tooling
                 remove.ThrowOnError();
             }
             Assert.DoesNotContain(_context.SystemService.ActualRoutes, r => r.NetId == netId);
+
+            using var removeAgain = new RemoveRouteCommand(route, RouteChangeMode.Single, _context);
+            removeAgain.Execute(new NullProgress());
+            Assert.Equal(CommandResult.Failed, removeAgain.ProcessingResult);
+            Assert.Equal(AdsErrorCode.DeviceNotFound, Assert.IsAssignableFrom<AdsErrorException>(removeAgain.Exception).ErrorCode);
         }
 
         [Fact]
