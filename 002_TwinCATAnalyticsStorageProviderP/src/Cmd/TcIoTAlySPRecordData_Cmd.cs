@@ -290,6 +290,9 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
                 return false;
         }
 
+        /// <summary>A copy of the command (its JSON read back into a new command).</summary>
+        public TcIoTAlySPRecordData_Cmd Copy() => new TcIoTAlySPRecordData_Cmd(RawData);
+
         /// <summary>
         /// Whether cmd names the same recording: recorder, topic, symbol layout, alias, record name
         /// and storage (the values a stop request finds a recording by).

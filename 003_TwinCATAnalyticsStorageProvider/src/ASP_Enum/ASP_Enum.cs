@@ -203,6 +203,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         WaitingForData,
 
         Error,
+        Deleting,
+        Deleted,
     }
 
     public enum RecordingTemplateCmdType

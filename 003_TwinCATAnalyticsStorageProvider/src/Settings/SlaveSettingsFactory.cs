@@ -13,7 +13,7 @@ using TwinCAT.Analytics.StorageProvider.Settings;
 
 namespace TwinCAT.Analytics.StorageProvider.Settings
 {
-    internal static class SlaveSettingsFactory
+    public static class SlaveSettingsFactory
     {
         static XmlSerializer _cachedSerializer;
 

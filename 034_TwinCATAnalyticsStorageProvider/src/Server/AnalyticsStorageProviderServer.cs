@@ -24,7 +24,9 @@ using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
+#endif
 using TwinCAT.Analytics.StorageProvider.Services;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageHandler;
@@ -60,7 +62,9 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         private ProvideCleanupDescService CleanupDescProvider = null;
         private ProvideRecordingsService RecordingsProvider = null;
         private ProvideActiveHistoricalStreams ActiveHistoricaStreamsProvider = null;
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private RuleEnginePipelineDescService RuleEnginePipelineDescProvider = null;
+#endif
         private ProvideStatisticsService StatisticsProvider = null;
         private ProvideRecordingTemplatesService RecordingPipelineProvider = null;
         private ProvideInstanceDescService InstanceDescProvider = null;
@@ -85,9 +89,13 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         private CleanupControlService CleanupControlFunction = null;
         //RuleEngine
         private IRuleEngineInstance InstanceRuleEngine = null;
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private RuleEnginePipelineService RuleEnginePipelineFunction = null;
+#endif
         private RuleEnginePipelineList RuleEnginePipelines = null;
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private GetProcessedDateService GetProcessedDataFunction = null;
+#endif
         private CheckLicenseService CheckLicenseFunction = null;
 
         private InternalListLogger internalLogger = null;
@@ -263,7 +271,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     InstanceSrv.ServiceReceived += StorageProviderServerClient_ServiceReceived;
 
                     //Provider
-                    MessagesProvider = new ProvideMessagesService(InstanceSrv, StorageHdl, internalLogger.Logs);
+                    MessagesProvider = new ProvideMessagesService(InstanceSrv, StorageHdl, internalLogger.Logs, 255);
                     MessagesProvider.ProviderError += OnProvidingError;
                     MessagesProvider.Start();
 
@@ -332,6 +340,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     CleanupControlFunction = new CleanupControlService(StorageHdl, RecordDataCtrl, AutoStartHandler, RecordDataCtrl);
                     RecordingTemplateFunction = new RecordingTemplateService(RecordDataCtrl, AutoStartHandler);
 
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     InstanceRuleEngine = new RuleEngineInstance(Settings.MainTopic, Settings.ProviderGuid,
                                                                               MqttClient.Settings, RecordDataCtrl,
                                                                               HistoricalStreamCtrl, _InstanceRuleEngine_RuleEngineMessage,
@@ -356,6 +365,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     RuleEnginePipelineFunction.InitTemplates();
                     GetProcessedDataFunction = new GetProcessedDateService(InstanceSrv, InstanceRuleEngine, RuleEnginePipelines);
                     RuleEnginePipelineDescProvider.Start();
+#endif
 
                     StatisticsProvider?.SetRuleEngineInstance(InstanceRuleEngine);
 
@@ -458,7 +468,9 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 }
                 try
                 {
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     RuleEnginePipelineFunction?.Stop();
+#endif
 
                     if (InstanceRuleEngine != null)
                     {
@@ -466,8 +478,10 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                         InstanceRuleEngine.ShutDown();
                     }
 
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     RuleEnginePipelineDescProvider?.Stop();
                     RuleEnginePipelineDescProvider?.Dispose();
+#endif
 
                     ASP_Logging.LogServerInfo("Rule Engine Instance Stopped.");
                 }
@@ -609,7 +623,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 case TcIoTTraceEventArgs.Severity.Warning:
                     ASP_Logging.LogServiceDebug($"MQTT Communication: [Warning] {e.Message}", "");
                     break;
-                case TcIoTTraceEventArgs.Severity.Information:
+                case TcIoTTraceEventArgs.Severity.Info:
                 default:
 
                     // The match is done on lower-cased text, so these fragments must stay lower
@@ -760,12 +774,14 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_CleanupControlCmd:
                         CleanupControlFunction.Execute(e.Data);
                         break;
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetPreprocessedData:
                         GetProcessedDataFunction.Execute(e.Data);
                         break;
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_RuleEnginePipelineCmd:
                         RuleEnginePipelineFunction?.Execute(e.Data);
                         break;
+#endif
                 }
             }
             else
@@ -774,6 +790,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
             }
         }
 
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private void _InstanceRuleEngine_RuleEngineMessage(object sender, RuleEngineMessageArgs e)
         {
             switch (e.EventType)
@@ -789,6 +806,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     break;
             }
         }
+#endif
 
         /// <summary>
         /// Called on each cyclic license check with the state read back from the check service.
@@ -805,17 +823,14 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         /// </summary>
         private void UpdateLicenseState(LicenseLevel state)
         {
-            ValidLicense = ((state == LicenseLevel.Trial) || ((int)state == 596)); // 596 = NetPartner
+            ValidLicense = ((state == LicenseLevel.Demo) || ((int)state == 596)); // 596 = NetPartner
             switch (state)
             {
-                case LicenseLevel.Trial:
-                    LicenseState = TcIoTAlySPLicense.Trial;
+                case LicenseLevel.Demo:
+                    LicenseState = TcIoTAlySPLicense.Demo;
                     break;
-                case (LicenseLevel)596:
-                    LicenseState = TcIoTAlySPLicense.Partner;
-                    break;
-                case LicenseLevel.Full:
-                    LicenseState = TcIoTAlySPLicense.Valid;
+                case LicenseLevel.Valid:
+                    LicenseState = TcIoTAlySPLicense.Full;
                     break;
                 default:
                     LicenseState = TcIoTAlySPLicense.Invalid;
@@ -840,10 +855,12 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 {
                     RecordDataCtrl.CancelAllRecordData();
                 }
+#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                 if (RuleEnginePipelineFunction != null)
                 {
                     RuleEnginePipelineFunction.Stop();
                 }
+#endif
             }
         }
         private void OnDefaultStorageChanged(object sender, Guid storageGuid)

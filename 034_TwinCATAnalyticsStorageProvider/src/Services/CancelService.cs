@@ -39,7 +39,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                     switch (cancelCmd.Type)
                     {
-                        case ASP_Enum.CancelType.eECancelHistoricalStream:
+                        case ASP_Enum.CancelType.HistoricalData:
                             // Only the first parameter is used as the topic; with no parameters
                             // nothing is cancelled and nothing is logged.
                             if (cancelCmd.Parameter is { Count: > 0 })
@@ -52,11 +52,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                             }
 
                             break;
-                        case ASP_Enum.CancelType.eECancelRecordData:
+                        case ASP_Enum.CancelType.AllRecordData:
                             ASP_Logging.LogServerInfo("Cancelling all record Data");
                             ActiveRecordDataList.CancelAllRecordData();
                             break;
-                        case ASP_Enum.CancelType.eECancelAllHistoricalStreams:
+                        case ASP_Enum.CancelType.AllHistoricalData:
                             ASP_Logging.LogServerInfo("Cancelling all historical Data");
                             ActiveHistoricalStreamList.CancelAllHistoricalStreams();
                             break;

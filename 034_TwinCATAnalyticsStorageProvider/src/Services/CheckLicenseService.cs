@@ -16,7 +16,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
         private Task checkTask;
         private CancellationTokenSource cts;
-        private LicenseLevel _LicenseState = LicenseLevel.Unknown;
+        private LicenseLevel _LicenseState = LicenseLevel.NotFound;
 
         internal CheckLicenseService()
         {
@@ -51,7 +51,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         /// </summary>
         public async Task<LicenseLevel> ValidateLicenseAsync(CancellationToken ct)
         {
-            LicenseLevel licenseState = LicenseLevel.Evaluation;
+            LicenseLevel licenseState = LicenseLevel.Pending;
 
             ASP_Logging.LogServerDebug("Start LicenseCheck...");
             var state = new StateInfo(AdsState.Idle, 0);
@@ -84,7 +84,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 // Unknown here means the check was stopped before it could run, not that the
                 // licence was checked.
-                return LicenseLevel.Unknown;
+                return LicenseLevel.NotFound;
             }
 
             try
@@ -95,7 +95,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 // LicenceCheckAsync catches its own errors, so this only covers failures that
                 // escape it.
-                licenseState = LicenseLevel.Unlicensed;
+                licenseState = LicenseLevel.LicenseInvalid;
             }
 
             ASP_Logging.LogServerDebug("LicenseState: " + licenseState.ToString());
@@ -152,7 +152,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
         private async Task<LicenseLevel> LicenceCheckAsync(CancellationToken ct)
         {
-            LicenseLevel license = TwinCAT.Licenses.LicenseLevel.Unknown;
+            LicenseLevel license = TwinCAT.Licenses.LicenseLevel.NotFound;
 
             try
             {
@@ -175,7 +175,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 {
                     // Retries up to 40 times at 250 ms, roughly 10 seconds, while the entry is
                     // missing or still at Evaluation level.
-                    for (int retryCounter = 0; (licenseService_Sollavel.LicenseInfos[0] == null || licenseService_Sollavel.LicenseInfos[0].Level == LicenseLevel.Evaluation) && retryCounter < 40; retryCounter++)
+                    for (int retryCounter = 0; (licenseService_Sollavel.LicenseInfos[0] == null || licenseService_Sollavel.LicenseInfos[0].Level == LicenseLevel.Pending) && retryCounter < 40; retryCounter++)
                     {
                         if (ct.IsCancellationRequested)
                         {
@@ -194,17 +194,17 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // as Unlicensed.
                 if ((licenseService_Sollavel.LicenseInfos[0] != null) && (licenseService_Sollavel.LicenseInfos[0].IsValid == true))
                 {
-                    if (licenseService_Sollavel.LicenseInfos[0].Level == TwinCAT.Licenses.LicenseLevel.Enterprise)
+                    if (licenseService_Sollavel.LicenseInfos[0].Level == TwinCAT.Licenses.LicenseLevel.Valid)
                     {
-                        license = TwinCAT.Licenses.LicenseLevel.Enterprise;
+                        license = TwinCAT.Licenses.LicenseLevel.Valid;
                     }
-                    else if (licenseService_Sollavel.LicenseInfos[0].Level == TwinCAT.Licenses.LicenseLevel.Enterprise_S)
+                    else if (licenseService_Sollavel.LicenseInfos[0].Level == TwinCAT.Licenses.LicenseLevel.ValidOem)
                     {
-                        license = TwinCAT.Licenses.LicenseLevel.Enterprise_S;
+                        license = TwinCAT.Licenses.LicenseLevel.ValidOem;
                     }
                     else
                     {
-                        license = TwinCAT.Licenses.LicenseLevel.Unlicensed;
+                        license = TwinCAT.Licenses.LicenseLevel.LicenseInvalid;
                     }
                 }
             }

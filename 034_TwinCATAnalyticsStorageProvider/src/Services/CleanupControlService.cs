@@ -98,7 +98,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // to the storage. The channel delete runs only when that sync does not apply.
                 if (existingScope == CleanupScope.Record
                     && StorageHandler.TryResolveRecordID_Master(storageGuid, existingTargetId, out var masterRecordId)
-                    && SyncRingBufferToRecordSources(storageGuid, masterRecordId, CleanupMode.DeleteNone, 0))
+                    && SyncRingBufferToRecordSources(storageGuid, masterRecordId, CleanupMode.None, 0))
                     return;
             }
 

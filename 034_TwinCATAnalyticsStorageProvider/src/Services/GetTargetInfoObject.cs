@@ -31,7 +31,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             _client = new TcIoTBinaryStreamClient
             {
                 MainTopic = cmd.TargetName,
-                Flags = IotClientFlags.JustGetConnTopics
+                Flags = IotClientFlags.Connect
             };
 
 

@@ -54,7 +54,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                     switch (cmd.InfoType)
                     {
-                        case AlySPInfoType.HistoricalStreamInfo:
+                        case AlySPInfoType.GetHistoricalStreamList:
                             {
                                 bool found = false;
 
@@ -85,7 +85,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 break;
                             }
 
-                        case AlySPInfoType.HistoricalStreamDescriptionInfo:
+                        case AlySPInfoType.GetHistoricalStreamInfo:
                             {
                                 // A null Parameter map ends this case silently. Missing
                                 // "StreamTopic" or "StreamLayout" keys throw from the indexer and

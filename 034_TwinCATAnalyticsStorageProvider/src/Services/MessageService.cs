@@ -55,7 +55,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                     switch (_cmd.Service)
                     {
-                        case ASP_Enum.MessageService.DeleteMessage:
+                        case ASP_Enum.MessageService.Delete:
                             // An empty ResultTopic targets the server's own messages. Both the
                             // server event log and the rule engine event log are cleared, and the
                             // local list is trimmed only if both calls return 0.
@@ -166,7 +166,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                             }
                             break;
 
-                        case ASP_Enum.MessageService.Request:
+                        case ASP_Enum.MessageService.ReadHistorical:
                             break;
 
                         case ASP_Enum.MessageService.Subscribe:

@@ -247,7 +247,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
             return result;
         }
         private TcIoTAlySP_Desc.AnalyticsStorageProviderInfo CreateProviderInfo() {
-            var ruleInfo = _RuleEngineInstance?.RuleEngineInfo;
+            var ruleInfo = _RuleEngineInstance?.RuleEngineInfo ?? TcIoTAlySPRuleEngineInfo.NotSupported;
             // Without a storage handle the description still goes out, with an empty storage list
             // and Guid.Empty as the default storage.
             if(_StorageHandle != null) {

@@ -4,7 +4,6 @@ using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.IoT.Communication.Client;
-using TwinCAT.IoT.MQTT.MQTTn;
 
 namespace TwinCAT.Analytics.StorageProvider.Services
 {

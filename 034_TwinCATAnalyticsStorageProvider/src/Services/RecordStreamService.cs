@@ -49,7 +49,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     {
                         // The whole command is passed along with its fields. The crypted argument
                         // is fixed to false here, whatever value the service was constructed with.
-                        case RecordMode.StartRecordData:
+                        case RecordMode.Start:
 
                             RecordDataMng.StartRecordData(_cmd,
                                                             _cmd.Recording,
@@ -80,8 +80,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                         // StopRecordData and DeleteAutoStart share the stop call. DeleteAutoStart
                         // therefore also stops any recording that is running.
-                        case RecordMode.StopRecordData:
-                        case RecordMode.DeleteAutoStart:
+                        case RecordMode.Stop:
+                        case RecordMode.AutoStartCancel:
 
                             RecordDataMng.StopRecordData(_cmd,
                                                             _cmd.Storage,
@@ -93,7 +93,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
                             // The auto-start entry is removed only after the stop call returns. If
                             // the stop call throws, the entry stays.
-                            if (_cmd.Recording == RecordMode.DeleteAutoStart)
+                            if (_cmd.Recording == RecordMode.AutoStartCancel)
                             {
                                 AutoStartHdl.DeleteAutoStartRecording(_cmd);
                             }

@@ -58,7 +58,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                             case TcIoTAlySPSetGetHistoricalState.Restart:
                                 ActiveHistoricalStreamList.RestartHistoricalStream(guid, setGetHistoricalStateCommand.RestartTimestamp, setGetHistoricalStateCommand.UserSampleTime);
                                 break;
-                            case TcIoTAlySPSetGetHistoricalState.Remove:
+                            case TcIoTAlySPSetGetHistoricalState.Stop:
                                 ActiveHistoricalStreamList.StopHistoricalStream(guid);
                                 break;
                             // Any state not listed here falls through the switch and does nothing.

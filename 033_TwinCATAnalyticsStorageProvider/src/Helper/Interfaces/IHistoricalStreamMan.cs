@@ -33,5 +33,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Interfaces
         void CancelAllHistoricalStreams();
         void CancelAllHistoricalStreams_Storage(Guid storageGuid);
         void HistoricalStream_Update(Guid streamGuid, int maxSampleCount, int maxPackageSize_kb, int sendDuration_ms);
+        System.Collections.Generic.IEnumerable<TwinCAT.Analytics.StorageProvider.Info.HistoricalStream> Items { get; }
+        Guid StartHistoricalRecordStream(long recordID, long startTimestamp, long endTimestamp, string resultTopic, string topic, Guid layout, string streamSystemID, ASP_Enum.SymbolMode mode, System.Collections.Generic.List<TwinCAT.Analytics.StorageProvider.Info.HistoricalSymbol> symbols, ASP_Enum.RawDataFormat outputFormat, uint maxSampleCount, long userSampleTime, long recordingId = -1, Guid brokerGuid = default, bool streamInternally = false, bool pauseMode = false);
     }
 }

@@ -1,3 +1,5 @@
+using TwinCAT.Analytics.StorageProvider.Payload.Desc;
+using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using System;
 using TwinCAT.Analytics.StorageProvider.Storage.EvtArgs;
 
@@ -17,5 +19,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Interfaces
         void InitRecordingTemplates();
         void ReloadTemplates();
         void DeleteRecordingTemplate(Guid templateGuid);
+        System.Collections.Generic.Dictionary<Guid, TcIoTAlySPRecordingTemplate_Desc> RecordingTemplates { get; }
+        void UpdateOrAddRecordingTemplate(Guid templateGuid, TcIoTAlySPRecordData_Cmd cmd, string comment);
     }
 }

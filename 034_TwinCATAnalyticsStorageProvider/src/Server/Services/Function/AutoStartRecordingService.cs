@@ -35,19 +35,19 @@ namespace TwinCAT.Analytics.StorageProvider.Server.Services.Function
                     {
                         // Create passes the whole payload; delete and update key on AutoStartGuid
                         // instead.
-                        case ASP_Enum.RecordingTemplateCmdType.CREATE:
+                        case ASP_Enum.RecordingTemplateCmdType.Create:
                             {
                                 ASP_Logging.LogServerInfo($"Adding AutoStart Recording [{autoStartPayload.Cmd.Alias}]");
                                 AutoStartHandler.AddAutoStartRecording(autoStartPayload);
                                 break;
                             }
-                        case ASP_Enum.RecordingTemplateCmdType.DELETE:
+                        case ASP_Enum.RecordingTemplateCmdType.Delete:
                             {
                                 ASP_Logging.LogServerInfo($"Deleting AutoStart Recording with Guid: {autoStartPayload.AutoStartGuid}");
                                 AutoStartHandler.DeleteAutoStartRecording(autoStartPayload.AutoStartGuid);
                                 break;
                             }
-                        case ASP_Enum.RecordingTemplateCmdType.UPDATE:
+                        case ASP_Enum.RecordingTemplateCmdType.Update:
                             {
                                 ASP_Logging.LogServerInfo($"Updating AutoStart Recording with Guid: {autoStartPayload.AutoStartGuid}");
                                 AutoStartHandler.UpdateAutoStartRecording(autoStartPayload.AutoStartGuid, autoStartPayload.Cmd);

@@ -1,5 +1,4 @@
 using TwinCAT.Analytics.StorageProvider.Communication.Server;
-using TwinCAT.Analytics.StorageProvider.Exception;
 using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;

@@ -1,10 +1,8 @@
 using TwinCAT.Analytics.StorageProvider.Communication;
 using TwinCAT.Analytics.StorageProvider.Communication.Server;
-using TwinCAT.Analytics.StorageProvider.Exception;
 using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
-using TwinCAT.Analytics.StorageProvider.Product;
 using TwinCAT.Analytics.StorageProvider.Server.Services.Helper;
 using TwinCAT.Analytics.StorageProvider.Services;
 using TwinCAT.Analytics.StorageProvider.Storage.EvtArgs;
