@@ -39,7 +39,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
                 else
                 {
                     // No valid parameter list 
-                    ASP_Logging.LogCleanupSpecificInfo("Cleanup no valid parameter list");
+                    ASP_Logging.LogCleanupSpecificInfo("Cleanup no valid parameter list", Guid.Empty, Guid.Empty);
                     return;
                 }
 
@@ -68,7 +68,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
                     Guid hostGuid;
 
                     // The instance id is attached as a Guid when it parses, otherwise Guid.Empty.
-                    ASP_Logging.LogCleanupSpecificError("Invalid CommunicationType: " + sCommuncationType.ToString(), Guid.TryParse(sInstance, out hostGuid) ? hostGuid : Guid.Empty);
+                    ASP_Logging.LogCleanupSpecificError("Invalid CommunicationType: " + sCommuncationType.ToString(), Guid.TryParse(sInstance, out hostGuid) ? hostGuid : Guid.Empty, Guid.Empty);
                     return;
                 }
 
@@ -95,7 +95,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
             }
             catch (Exception e)
             {
-                ASP_Logging.LogCleanupSpecificError("Error in Cleanup Main: " + e.Message, Guid.Empty);
+                ASP_Logging.LogCleanupSpecificError("Error in Cleanup Main: " + e.Message, Guid.Empty, Guid.Empty);
             }
         }
     }

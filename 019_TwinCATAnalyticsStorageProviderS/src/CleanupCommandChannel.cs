@@ -85,7 +85,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         {
             // With publish mode None any given settings pass through unchanged, including null or
             // empty.
-            if (publish != CleanupPublishMode.None && string.IsNullOrEmpty(connSettings))
+            if (publish != CleanupPublishMode.Off && string.IsNullOrEmpty(connSettings))
             {
                 // The cast throws if Comm is not an InternalCommunication_Base.
                 return ((InternalCommunication_Base)Comm)?.CommunicationSettings;
@@ -154,7 +154,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 return new Info.Statistics.CleanupStatisticInfo
                 {
                     ActiveInstanceCount = _descByKey.Values.Count(v => v.desc.Status == Payload.Enum.CleanupInstanceStatus.Running),
-                    PublishingInstanceCount = _descByKey.Values.Count(v => v.desc.Status == Payload.Enum.CleanupInstanceStatus.Running && v.info != null && v.info.Publish != CleanupPublishMode.None),
+                    PublishingInstanceCount = _descByKey.Values.Count(v => v.desc.Status == Payload.Enum.CleanupInstanceStatus.Running && v.info != null && v.info.Publish != CleanupPublishMode.Off),
                 };
             }
         }

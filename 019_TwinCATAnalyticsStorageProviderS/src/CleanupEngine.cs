@@ -287,8 +287,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             ASP_Logging.LogCleanupSpecificInfo(
                 $"{inst.InstanceWord} instance {message} (Scope={c.Scope}, TargetID={c.TargetID}, Mode={c.Mode}).",
                 store != null ? store.StorageGuid : System.Guid.Empty,
-                key, groupMaster: "",
-                targetFilePath: inst.ResolveTargetDisplay(store));
+                key, storageName: "",
+                targetDisplay: inst.ResolveTargetDisplay(store));
         }
 
         private void LogInstanceWarning(Guid key, CleanupInstance inst, string message)
@@ -298,8 +298,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             ASP_Logging.LogCleanupSpecificWarning(
                 $"{inst.InstanceWord} instance {message} (Scope={c.Scope}, TargetID={c.TargetID}, Mode={c.Mode}).",
                 store != null ? store.StorageGuid : System.Guid.Empty,
-                key, groupMaster: "",
-                targetFilePath: inst.ResolveTargetDisplay(store));
+                key, storageName: "",
+                targetDisplay: inst.ResolveTargetDisplay(store));
         }
 
 
@@ -343,9 +343,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 reason,
                 _storageAccessor()?.StorageGuid ?? System.Guid.Empty,
                 settings.CleanupKey,
-                groupMaster: "",
-                targetFilePath: "",
-                targetFilePathForIndex: existing.ResolveTargetDisplay(_storageAccessor()));
+                storageName: "",
+                stack: "",
+                targetDisplay: existing.ResolveTargetDisplay(_storageAccessor()));
             return false;
         }
 

@@ -39,7 +39,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         internal CleanupSettings Configuration { get; private set; }
 
         internal string InstanceWord =>
-            Configuration.Scope != CleanupScope.RecordID ? "cleanup" : "Ringbuffer";
+            Configuration.Scope != CleanupScope.Record ? "cleanup" : "Ringbuffer";
 
         /// <summary>
         /// Returns a user-facing description of this instance's target for log
@@ -49,7 +49,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         /// </summary>
         internal string ResolveTargetDisplay(DataStore storage)
         {
-            if (Configuration.Scope != CleanupScope.RecordID)
+            if (Configuration.Scope != CleanupScope.Record)
             {
                 return null;
             }
@@ -156,7 +156,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         {
             lock (_stateLock)
             {
-                if (Configuration.Scope != CleanupScope.RecordID)
+                if (Configuration.Scope != CleanupScope.Record)
                 {
                     return false;
                 }
@@ -342,7 +342,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             _lastPruneChangedRecordIDs.Clear();
             // The per-pass result fields are cleared first, so callers never see results left over
             // from an earlier pass when this one exits early.
-            if (storage == null || storage.StorageStatus != eStorageStatus.OPEN)
+            if (storage == null || storage.StorageStatus != eStorageStatus.Connected)
             {
                 // All early exits return the last known start timestamp unchanged.
                 return StartTimestamp;
@@ -374,7 +374,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             HashSet<long> firstObservationIDs = MarkRecordsObserved(records);
             WarnIfBatchGranularityMayExceedLimit(storage, records);
 
-            if (Configuration.Mode == CleanupMode.SampleCnt)
+            if (Configuration.Mode == CleanupMode.SampleCntBased)
             {
                 return RunSampleCntPass(storage, records, activeRecords, firstObservationIDs);
             }
@@ -394,7 +394,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             // ConfirmBatch deletes up to it once the publish is acknowledged. An already-pending
             // cutoff is kept, so repeated passes do not move the batch boundary while an
             // acknowledgement is awaited.
-            if (Configuration.Publish == CleanupPublishMode.PublishAndReconfirm)
+            if (Configuration.Publish == CleanupPublishMode.Batch)
             {
                 lock (_stateLock)
                 {
@@ -406,7 +406,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 return StartTimestamp;
             }
 
-            bool publish = Configuration.Publish == CleanupPublishMode.Publish;
+            bool publish = Configuration.Publish == CleanupPublishMode.Continuous;
             return RunTimePrunePass(storage, publisher, cutoff, records, activeRecords, publish, out _, firstObservationIDs);
         }
 
@@ -459,7 +459,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
             // A RecordID target can only be rediscovered through the active list here, and only
             // while it is currently missing.
-            if (_hasTarget || Configuration.Scope != CleanupScope.RecordID || IsStopped)
+            if (_hasTarget || Configuration.Scope != CleanupScope.Record || IsStopped)
             {
                 return;
             }
@@ -491,7 +491,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         private List<RecordInfo> GetScopedRecords(DataStore storage)
         {
             List<RecordInfo> records = new List<RecordInfo>();
-            if (Configuration.Scope == CleanupScope.RecordID)
+            if (Configuration.Scope == CleanupScope.Record)
             {
                 RecordInfo record = storage.GetRecordInfo(Configuration.TargetID);
                 if (record != null)
@@ -572,7 +572,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             // ModeParameter is read as minutes in FILETIME ticks (100 ns). Example: 30 gives 30 *
             // 600,000,000 = 18,000,000,000 ticks.
             long windowTicks = (long)Configuration.ModeParameter * TicksPerMinute;
-            if (Configuration.ReferenceTime == CleanupReferenceTime.NewestSampleFIFO)
+            if (Configuration.ReferenceTime == CleanupReferenceTime.DataTime)
             {
                 long newestEnd = 0;
                 foreach (RecordInfo record in records)
@@ -611,7 +611,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             {
                 case CleanupMode.TimeBased:
                     return rbStore.SupportedModes.HasFlag(CleanupModeSupport.TimeBased);
-                case CleanupMode.SampleCnt:
+                case CleanupMode.SampleCntBased:
                     return rbStore.SupportedModes.HasFlag(CleanupModeSupport.SampleCnt);
                 case CleanupMode.DataBased:
                     return rbStore.SupportedModes.HasFlag(CleanupModeSupport.DataBased);
@@ -630,7 +630,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             }
 
             ICleanupStore rbStore = storage;
-            if (rbStore == null || rbStore.DeleteGranularity != CleanupDeleteGranularity.BlobBased)
+            if (rbStore == null || rbStore.DeleteGranularity != CleanupDeleteGranularity.Batch)
             {
                 return;
             }
@@ -657,7 +657,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                     $"store's configured max blob duration ({rbStore.MaxBlobDurationSeconds}s) exceeds this {InstanceWord}'s window ({thresholdSeconds}s); deletion snaps to blob boundaries, so more data than configured may remain until a blob closes.",
                     storage.StorageGuid, Key, "", ResolveTargetDisplay(storage));
             }
-            else if (Configuration.Mode == CleanupMode.SampleCnt)
+            else if (Configuration.Mode == CleanupMode.SampleCntBased)
             {
                 long fastestCycleTimeMs = 0;
                 foreach (RecordInfo record in records)
@@ -788,7 +788,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 return StartTimestamp;
             }
 
-            if (storage == null || storage.StorageStatus != eStorageStatus.OPEN)
+            if (storage == null || storage.StorageStatus != eStorageStatus.Connected)
             {
                 return StartTimestamp;
             }

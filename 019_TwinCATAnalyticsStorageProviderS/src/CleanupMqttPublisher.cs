@@ -160,7 +160,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             DataStore readStore = _storageAccessor();
             // An unavailable or uninitialised store returns false so the caller can treat the
             // window as not published.
-            if (readStore == null || readStore.StorageStatus != eStorageStatus.Initialized)
+            if (readStore == null || readStore.StorageStatus != eStorageStatus.Connected)
             {
                 return false;
             }
@@ -209,7 +209,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                         recordingInfo,
                         records,
                         new List<IoT.Communication.Stream.TcIoTSymbol>(),
-                        ASP_Enum.SymbolMode.PLC_Symbols,
+                        ASP_Enum.SymbolMode.All,
                         layout,
                         false)
                     {

@@ -10,7 +10,7 @@ using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.InternalComm;
-using TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
+using static TwinCAT.Analytics.StorageProvider.Settings.ProviderSetting;
 
 
 namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
@@ -38,13 +38,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         public CleanupSlave_Client(string storageGuid, CommunicationType communicationType, string commSettings, DebugLogmodes logMode)
             : base(communicationType, commSettings, logMode,
-                   guid: System.Guid.Parse(storageGuid), withStorage: true, dataChangeEvt: true, processEvt: true)
+                   storageGuid: System.Guid.Parse(storageGuid))
         {
         }
 
         //for testing purpose
         internal CleanupSlave_Client(CleanupComm_Client mockComm, DebugLogmodes logMode = (DebugLogmodes)(uint.MaxValue))
-            : base(logMode, false, dataChangeEvt: true, processEvt: true)
+            : base(logMode, false)
         {
             // The test constructor injects the communication up front, so
             // ConfigureInternalComm_Specific returns early unless reconfigure is requested.
@@ -127,7 +127,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         {
             TwinCAT.Analytics.StorageProvider.Logger.ASP_Logging.LogCleanupSpecificDebug(
                 $"Starting cleanup for {BuildStartupInfo()}",
-                storageGuid: this.StorageGuid);
+                storageGuid: this.StorageGuid, cleanupGuid: Guid.Empty);
         }
 
         public override Task<bool> ProcessStartSpecific()
@@ -396,7 +396,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         /// </summary>
         private void WarnIfBrokerUnresolved(CleanupPublishMode publish, string connSettings, System.Guid cleanupKey)
         {
-            if (publish != CleanupPublishMode.None && string.IsNullOrEmpty(connSettings))
+            if (publish != CleanupPublishMode.Off && string.IsNullOrEmpty(connSettings))
             {
                 ASP_Logging.LogCleanupSpecificError(
                     $"Cleanup {cleanupKey}: Publish={publish} but ConnSettings is empty - the sender failed to resolve the broker before sending.",

@@ -35,7 +35,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         /// after base construction, since the handler below subscribes to it.
         /// </summary>
         public CleanupSlave_Controller(Guid storageGuid, string exePath, CleanupComm_Server internalComm = null)
-            : base(storageGuid, exePath, internalComm, dataChangeEvt: true, processEvt: true, isolatedCommInSlave: true)
+            : base(storageGuid, exePath, internalComm, autoRestartOnExit: true, autoReconnectInternalComm: true, restartOnReconnectWithoutProcess: true)
         {
             // The controller is passed as sender, so subscribers see the controller and not the
             // channel.
@@ -135,8 +135,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             Online,
             SlaveType,
             new CleanupSlaveInfo(IdentificatorGuid.ToString(), SlaveState, StatusMessage),
-            AdditionalInformation,
-            includeInDesc: false);
+            AdditionalInformation);
 
         protected override void OnProcessStarted()
         {

@@ -2,7 +2,6 @@ using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Settings;
-using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Base;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.IoT.Communication.Stream;
 using System.Runtime.InteropServices;

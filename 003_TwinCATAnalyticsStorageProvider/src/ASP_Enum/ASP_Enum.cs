@@ -156,7 +156,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
 
         Continuing,
         Restarting,
-        Stopping
+        Stopping,
+        Stalled
     }
 
     public enum MessageService

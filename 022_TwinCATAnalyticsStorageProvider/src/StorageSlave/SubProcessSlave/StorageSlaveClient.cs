@@ -46,12 +46,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
         private RecordDataProcessList RecordProcessList = new RecordDataProcessList();
         private GetHistDataProcessDictionary GetHistDataProcessDict = new GetHistDataProcessDictionary();
         private readonly object _initialProvidingStateLock = new object();
-        private HistoricalStreamProvidingUpdateState _initialProvidingState = HistoricalStreamProvidingUpdateState.InProgress;
+        private HistoricalStreamProvidingUpdateState _initialProvidingState = HistoricalStreamProvidingUpdateState.Update;
 
         private readonly ConcurrentDictionary<Guid, long> _cleanupHistoricalIDCache = new ConcurrentDictionary<Guid, long>();
 
         public StorageSlaveClient(string storageGuid, CommunicationType communicationType, string communicationSettings, ProviderSetting.DebugLogmodes logMode)
-            : base(communicationType, communicationSettings, logMode, Guid.Parse(storageGuid), withStorage: true, withServices: true, withProviders: true)
+            : base(communicationType, communicationSettings, logMode, Guid.Parse(storageGuid))
         {
         }
 
@@ -61,7 +61,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
         internal StorageSlaveClient(
             SlaveComm_Client mockComm,
             ProviderSetting.DebugLogmodes logMode = ProviderSetting.DebugLogmodes.All)
-            : base(logMode, withServices: false, withProviders: true, withStorage: true)
+            : base(logMode, withMessageProvide: true)
         {
             // This constructor skips ConfigureInternalComm_Specific, so the passed connection is
             // used as is.
@@ -144,15 +144,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
             // Providing progress is only turned into a status while storage is connected;
             // otherwise the connection handlers own the status. Callers must hold
             // _initialProvidingStateLock.
-            if (Storage?.StorageStatus != eStorageStatus.StorageConnected) return;
+            if (Storage?.StorageStatus != eStorageStatus.Connected) return;
 
             switch (_initialProvidingState)
             {
-                case HistoricalStreamProvidingUpdateState.InProgress:
+                case HistoricalStreamProvidingUpdateState.Update:
                     SetStatusAndMessage( SlaveStatus.starting, "Providing initial historical streams...");
                     break;
 
-                case HistoricalStreamProvidingUpdateState.Completed:
+                case HistoricalStreamProvidingUpdateState.InitialReady:
                     // An empty or whitespace message from the provider falls back to the default
                     // text, so the main process never sees a blank status message.
                     var completedMessage = !string.IsNullOrWhiteSpace(providingMessage)
@@ -162,7 +162,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                     SetStatusAndMessage( SlaveStatus.starting, completedMessage);
                     break;
 
-                case HistoricalStreamProvidingUpdateState.Idle:
+                case HistoricalStreamProvidingUpdateState.Cleaned:
                     SetStatusAndMessage( SlaveStatus.online, "Running");
                     break;
             }
@@ -189,8 +189,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
                     DeleteRecordsServiceFuntcion = new DeleteRecordsService(
                         Storage,
-                        GetHistSlaveService: () => HistStreamService,
-                        GetCleanupController: () => _cleanupController);
+                        histStreamServiceAccessor: () => HistStreamService,
+                        cleanupControllerAccessor: () => _cleanupController);
 
                     ControleRecordsFunction = new ControlRecordsService(RecordProcessList);
 
@@ -212,10 +212,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
                     SetHistoricalPropertiesServiceFunction = new SetHistoricalPropertiesService(Storage);
 
-                    // Starting Providers
+                    // Starting Providers; their publish intervals are the service settings (defaults when unreadable)
+                    var serviceSettings = new ASPConfigSettings_V2();
+                    serviceSettings.Read();
                     if (HistStreamService == null)
                     {
-                        HistStreamService = new ProvideHistoricalStreamService(_internalComm, Storage, Settings.HistStreamDescPublishIntervalMs);
+                        HistStreamService = new ProvideHistoricalStreamService(_internalComm, Storage, serviceSettings.HistStreamDescUpdateIntervalMs);
                         HistStreamService.ProviderError += OnProviderError;
                         HistStreamService.InitialProvidingUpdate += OnInitialProvidingUpdate;
                         HistStreamService.RecordingSetChanged += OnRecordingSetChanged;
@@ -227,7 +229,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
                     if (OnGoingRecordingsProvider == null)
                     {
-                        OnGoingRecordingsProvider = new ProvideOnGoingRecordings(_internalComm, RecordProcessList, Settings.OnGoingRecordingsUpdateIntervalMs);
+                        OnGoingRecordingsProvider = new ProvideOnGoingRecordings(_internalComm, RecordProcessList, serviceSettings.RecordDataDescUpdateIntervalMs);
                         OnGoingRecordingsProvider.ProviderError += OnProviderError;
                         OnGoingRecordingsProvider.Start();
                     }
@@ -251,8 +253,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                             HistStreamService,
                             Storage,
                             Settings.StorageInfos.StorageGUID,
-                            Settings.SlaveStatPublishIntervalMs,
-                            getCleanupStatistics: () => _cleanupController?.Statistics);
+                            serviceSettings.SlaveStatDescUpdateIntervalMs,
+                            cleanupStatisticsAccessor: () => _cleanupController?.Statistics);
                         StatisticsProvider.ProviderError += OnProviderError;
                         StatisticsProvider.Start();
                     }
@@ -272,21 +274,21 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
         {
             switch (Storage.StorageStatus)
             {
-                case eStorageStatus.StorageOpen:
+                case eStorageStatus.WaitingForConnection:
                     ASP_Logging.LogStorageError($"Error while connecting to Storage-Source. Trying to reconnect. Shutdown Storage to stop reconnecting.");
                     SetStatusAndMessage( SlaveStatus.starting_withError, $"Waiting for Startup of Storage {Storage.StorageGuid}");
                     break;
 
-                case eStorageStatus.ReconnectAfterError:
+                case eStorageStatus.WaitingForReconnection:
                     ASP_Logging.LogStorageError($"Error with connection to Storage-Source. Trying to reconnect. Shutdown Storage to stop reconnecting.");
                     SetStatusAndMessage( SlaveStatus.Slavereconnecting, $"Waiting for reconnection of Storage {Storage.StorageGuid}");
                     break;
 
-                case eStorageStatus.StorageOffline:
+                case eStorageStatus.Disconnected:
                     SetStatusAndMessage( SlaveStatus.error, $"Storage [{Storage.StorageGuid}] cannot start because it cannot connect to Source");
                     break;
 
-                case eStorageStatus.StorageConnected:
+                case eStorageStatus.Connected:
                 default:
                     break;
             }
@@ -387,10 +389,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
             switch (Storage.StorageStatus)
             {
-                case eStorageStatus.StorageOpen:
+                case eStorageStatus.WaitingForConnection:
                     break;
 
-                case eStorageStatus.ReconnectAfterError:
+                case eStorageStatus.WaitingForReconnection:
                     // Logs and changes the status only once per reconnect phase, so repeated close
                     // events do not flood the log.
                     if (Status != SlaveStatus.Slavereconnecting)
@@ -403,7 +405,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                     }
                     break;
 
-                case eStorageStatus.StorageOffline:
+                case eStorageStatus.Disconnected:
                     if (Status != SlaveStatus.offline)
                     {
                         ASP_Logging.LogStorageInfo($"Storage disconnected because of error in connection to Storage Source({e.Message})");
@@ -411,7 +413,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                     }
                     break;
 
-                case eStorageStatus.StorageConnected:
+                case eStorageStatus.Connected:
                 default:
                     break;
             }
@@ -500,7 +502,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
         {
             // Deletions are refused while storage is disconnected and only logged; they are not
             // queued for later.
-            if (Storage.StorageStatus == eStorageStatus.StorageConnected)
+            if (Storage.StorageStatus == eStorageStatus.Connected)
             {
                 DeleteRecordsServiceFuntcion.Execute(e.RecordIDs);
             }
@@ -542,7 +544,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
         private void OnDeleteHistoricalRecordingCmdReceived(object sender, DeleteHistoricalRecordingEventArgs e)
         {
-            if (Storage.StorageStatus == eStorageStatus.StorageConnected)
+            if (Storage.StorageStatus == eStorageStatus.Connected)
             {
                 DeleteHistoricalRecordingsFuntcion.Execute(e.HistoricalRecordingID_Storage);
             }
@@ -554,7 +556,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
         private void OnReloadHistStreamsCmdReceived(object sender, ReloadHistoricalStreamsEventArgs e)
         {
-            if (Storage.StorageStatus == eStorageStatus.StorageConnected)
+            if (Storage.StorageStatus == eStorageStatus.Connected)
             {
                 if (e.All)
                 {
@@ -679,7 +681,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
 
         private long ResolveHistoricalID(TcIoTAlySPCleanup_Desc desc)
         {
-            if (desc.Scope == CleanupScope.HistoricalRecording)
+            if (desc.Scope == CleanupScope.Recording)
             {
                 // Scope HistoricalRecording means TargetID already is the historical ID, so no
                 // storage lookup is needed.
@@ -800,7 +802,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
                 return true;
             }
 
-            Storage.StorageUpdate?.AddStorageUpdate(recordInfo, RecordStatus.History);
+            Storage.StorageUpdate?.AddStorageUpdate(recordInfo, RecordStatus.Changed);
             return true;
         }
 

@@ -113,10 +113,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
 
         public async Task Run()
         {
-            Status = HistStreamState.waiting_for_data;
+            Status = HistStreamState.Initializing;
 
             // check storage connection
-            if (_Input != null && _Store.StorageStatus == eStorageStatus.OK)
+            if (_Input != null && _Store.StorageStatus == eStorageStatus.Connected)
             {
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
@@ -132,7 +132,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                     }
                     else if (RecordID > 0)
                     {
-                        var record = _Store.GetRecordInfo(RecordID);
+                        var record = _Store.GetRecordInfo(RecordID, null);
                         if (record != null)
                         {
                             recordingInfo = record.HistoricalRecordingInfo;
@@ -174,11 +174,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                         Byte[] binSendInfo = null;
                         switch (_Input.Mode)
                         {
-                            case SymbolMode.all:
+                            case SymbolMode.All:
                                 binSendInfo = binInfo;
                                 break;
 
-                            case SymbolMode.selected:
+                            case SymbolMode.Subset:
                                 {
                                     if (_Input.Symbols.Count > 0)
                                     {
@@ -294,7 +294,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
 
                         PublishStreamStatus(
                             binStreamClient,
-                            _Input.StartMode_Paused ? HistStreamState.paused : HistStreamState.running,
+                            _Input.StartMode_Paused ? HistStreamState.Paused : HistStreamState.Running,
                             _Input.StartTimestamp);
 
                         RecordDataProcess recordProcess = null;
@@ -357,10 +357,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
 
                             if (_Input.StartMode_Paused)
                             {
-                                Status = HistStreamState.paused;
+                                Status = HistStreamState.Paused;
                                 PublishStreamStatus(
                                     binStreamClient,
-                                    HistStreamState.paused,
+                                    HistStreamState.Paused,
                                     Reader.LastTimestamp);
                             }
 
@@ -375,10 +375,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                 // running states are suppressed by TryMarkStatusSent.
                                 if (data is { Length: > 0 })
                                 {
-                                    Status = HistStreamState.running;
+                                    Status = HistStreamState.Running;
                                     PublishStreamStatus(
                                         binStreamClient,
-                                        HistStreamState.running,
+                                        HistStreamState.Running,
                                         Reader.LastTimestamp);
 
                                     // send bin data
@@ -398,13 +398,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                     await Task.Delay(Reader.SendDuration_ms);
                                     index++;
                                 }
-                                else if (!Reader.Canceled && !Reader.EndOfData && Status != HistStreamState.paused && Status != HistStreamState.stalled)
+                                else if (!Reader.Canceled && !Reader.EndOfData && Status != HistStreamState.Paused && Status != HistStreamState.Stalled)
                                 {
                                     // no data available but no eof or explicite cancel
-                                    Status = HistStreamState.stalled;
+                                    Status = HistStreamState.Stalled;
                                     PublishStreamStatus(
                                         binStreamClient,
-                                        HistStreamState.stalled,
+                                        HistStreamState.Stalled,
                                         Reader.LastTimestamp);
                                 }
                                 else
@@ -419,20 +419,20 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                             // after reaching its end still reports cancelled.
                             if (Reader.Canceled)
                             {
-                                Status = HistStreamState.cancelled;
+                                Status = HistStreamState.Canceled;
                                 ASP_Logging.LogServerWarning("GetHistorical Data Canceled");
                                 PublishStreamStatus(
                                     binStreamClient,
-                                    HistStreamState.cancelled,
+                                    HistStreamState.Canceled,
                                     Reader.LastTimestamp);
                             }
                             else if (Reader.EndOfData)
                             {
-                                Status = HistStreamState.completed;
+                                Status = HistStreamState.Finished;
                                 ASP_Logging.LogStorageOK($"Finish GetHistorical Data [{sw.Elapsed}]", "");
                                 PublishStreamStatus(
                                     binStreamClient,
-                                    HistStreamState.completed,
+                                    HistStreamState.Finished,
                                     Reader.LastTimestamp);
                             }
 
@@ -494,7 +494,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                     ASP_Logging.LogServerError($"GetHistoricalStream error{msgHistStr}: \"{ex.Message}\")");
                 }
             }
-            else if (_Store.StorageStatus == eStorageStatus.OK)
+            else if (_Store.StorageStatus == eStorageStatus.Connected)
             {
                 ASP_Logging.LogStorageError($"Start of HistoricalStream with Guid '{GlobalHistoricalStreamGuid}' not possible, because Input parameter are missing.", "", "");
             }
@@ -555,7 +555,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             // renaming an enum member changes what clients receive.
             return state switch
             {
-                HistStreamState.paused => "Paused",
+                HistStreamState.Paused => "Paused",
                 _ => state.ToString()
             };
         }

@@ -276,7 +276,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             {
                 // A second Start is a no-op but still reports success, so callers cannot tell it
                 // apart from the first start.
-                if (Status != RecordingState.Initialized)
+                if (Status != RecordingState.Not_Initialized)
                 {
                     return true;
                 }
@@ -294,7 +294,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 }
                 else
                 {
-                    Status = RecordingState.RecordKilled;
+                    Status = RecordingState.Stopping_ReceivingDataStopped;
                     OnRecordingDone();
                 }
             }
@@ -316,7 +316,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             writeCancelTokenSource.Cancel();
             liveStreamClientCancelTokenSource.Cancel();
 
-            Status = RecordingState.RecordKilled;
+            Status = RecordingState.Stopping_ReceivingDataStopped;
 
 
             // Init did not finish or no write is running -> nothing will write, finish immediately.
@@ -431,7 +431,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                     }
 
                     // Release waiting write thread after live events are removed to avoid timeout path on recording stop.
-                    Status = RecordingState.StorageCancelled;
+                    Status = RecordingState.RecordingCanceled;
                 }
 
                 // Release the timer only once, even if called from several threads.
@@ -673,7 +673,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             catch (TaskCanceledException)
             {
                 string reasonStr = $"Recording [{Command.Alias} ({RecordDataGuid})] was cancelled during initialization. Record not Started.";
-                if ((Status == RecordingState.StorageCancelled) || (Status == RecordingState.RecordKilled))
+                if ((Status == RecordingState.RecordingCanceled) || (Status == RecordingState.Stopping_ReceivingDataStopped))
                 {
                     ASP_Logging.LogStorageOK(reasonStr);
                 }
@@ -708,7 +708,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 // Compact layout to avoid unused Memory (eg if 8 HistoricalSymbols -> 8*Samples)
                 uint runningOffset = 0;
 
-                if (Command.Mode == SymbolMode.Auto)
+                if (Command.Mode == SymbolMode.All)
                 {
                     // Use all symbols from the stream layout (incl. existing Timeline offset)
                     foreach (var symInfo in symbolInfo.Symbols)
@@ -980,7 +980,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
         private void LogCanceledWrite()
         {
             string resultMsg = $"Recording [{Command.Alias} ({RecordDataGuid})] was canceled while writing to store.";
-            if ((Status == RecordingState.StorageCancelled) || (Status == RecordingState.RecordKilled))
+            if ((Status == RecordingState.RecordingCanceled) || (Status == RecordingState.Stopping_ReceivingDataStopped))
             {
                 ASP_Logging.LogStorageOK(resultMsg);
             }
@@ -1045,7 +1045,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                     foreach (TcIoTBinaryStream binStream in ReadStreamsFromQueue(cancelTokenSource.Token))
                     {
                         // Info of cancellation
-                        if (Status == RecordingState.StorageCancelled)
+                        if (Status == RecordingState.RecordingCanceled)
                         {
                             if (lastClosingInfo_timestamp.AddSeconds(10).ToFileTime() < DateTime.Now.ToFileTime())
                             {
@@ -1269,7 +1269,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 {
                     string resultMsg = Command.RecorderAlias == "" ? "" : Command.RecorderAlias + " | ";
                     ASP_Logging.LogStorageOK($"Recording finished [{resultMsg}({RecordDataGuid})]");
-                    Status = RecordingState.ProcessingFinished;
+                    Status = RecordingState.RecordingDone;
                 }
 
                 OnRecordingDone();
@@ -1299,16 +1299,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
         /// (name,value) pairs for persistence. Returns null when the symbol
         /// carries no attributes.
         /// </summary>
-        private List<KeyValuePair<string, string>> GetSymbolAttributes(IReadOnlyCollection<TcIoTSymbolAttribute> attributes)
+        private List<System.Collections.Generic.KeyValuePair<string, string>> GetSymbolAttributes(IReadOnlyCollection<TcIoTSymbolAttribute> attributes)
         {
             if (attributes == null || attributes.Count == 0)
             {
                 return null;
             }
-            var result = new List<KeyValuePair<string, string>>();
+            var result = new List<System.Collections.Generic.KeyValuePair<string, string>>();
             foreach (var attribute in attributes)
             {
-                result.Add(new KeyValuePair<string, string>(attribute.Name, attribute.Value));
+                result.Add(new System.Collections.Generic.KeyValuePair<string, string>(attribute.Name, attribute.Value));
             }
             return result;
         }
@@ -1404,7 +1404,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                         {
                             return;
                         }
-                        if ((Command.Mode == SymbolMode.Auto) || (remapResult == SymbolRemapResult.SymbolResized))
+                        if ((Command.Mode == SymbolMode.All) || (remapResult == SymbolRemapResult.SymbolResized))
                         {
                             // After Stop no new layout is built, because its storage item would
                             // never be adopted.
@@ -1481,7 +1481,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
 
             // Auto mode, resized symbols or a SymbolInfo not yet matching the data hash -> rebuild the layout.
             // Missing symbols stop the recording.
-            if ((Command.Mode == SymbolMode.Auto) || (remapResult == SymbolRemapResult.SymbolResized) || (remapResult == SymbolRemapResult.Unchanged))
+            if ((Command.Mode == SymbolMode.All) || (remapResult == SymbolRemapResult.SymbolResized) || (remapResult == SymbolRemapResult.Unchanged))
             {
                 RequestLayoutRebuild(dataHash);
                 return await WaitForPendingLayoutAsync(dataHash, cancellationToken).ConfigureAwait(false);
@@ -1551,7 +1551,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 newOffsets[name] = hitSymbol.Offset;
             }
             // Auto mode records all symbols - a new SymbolInfo with additional symbols needs a full rebuild.
-            if (Command.Mode == SymbolMode.Auto)
+            if (Command.Mode == SymbolMode.All)
             {
                 if (symbolInfo.Symbols is IEnumerable<TcIoTSymbol> syms)
                 {
@@ -1822,9 +1822,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                             // running. Error and RecordKilled are never overwritten here.
                             if (writeToStore_Task != null)
                             {
-                                if ((Status != RecordingState.Error) && (Status != RecordingState.RecordKilled))
+                                if ((Status != RecordingState.Error) && (Status != RecordingState.Stopping_ReceivingDataStopped))
                                 {
-                                    Status = RecordingState.Recording;
+                                    Status = RecordingState.Running;
                                 }
                             }
                             // The event data is copied before queueing because the write thread
@@ -1853,7 +1853,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                             // While in overload every packet is dropped, including the one that
                             // would first fall below the low mark. It is the next packet after the
                             // switch that gets queued again.
-                            Status = RecordingState.StorageOverload;
+                            Status = RecordingState.Running_QueueHyst;
 
                             // No data buffering, fast to slow hysteresis switch
                             if (rawStreamQueue_local.Count < rawStreamQueue_local.SortCount * 3)
@@ -1865,7 +1865,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                         {
                             // Fast to slow - Hysteresis switch - Switch to error level
                             ASP_Logging.LogStorageWarning($"Binary Stream [{Command.Topic}] to fast. Can't write fast enough. Data lost at Record {Command.RecordDataKey}.");
-                            Status = RecordingState.StorageOverload;
+                            Status = RecordingState.Running_QueueHyst;
 
                             //  Hysteresis switch on
                             queueHyst = true;
@@ -2001,7 +2001,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             }
             // Only an active state is downgraded, so states like Error, RecordKilled and
             // Initializing are never overwritten by the timer.
-            if ((Status == RecordingState.Recording) || (Status == RecordingState.StorageOverload))
+            if ((Status == RecordingState.Running) || (Status == RecordingState.Running_QueueHyst))
             {
                 Status = RecordingState.WaitingForData;
                 if (!IsEventBased)
@@ -2030,21 +2030,21 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             bool fe = false;
             switch (Status)
             {
-                case RecordingState.Initialized:
+                case RecordingState.Not_Initialized:
                 case RecordingState.Initializing:
                     ASP_Logging.LogStorageInfo($"Start Recording ({RecordDataGuid}) of [{Command.Topic}] | ({Command.RecorderAlias}) | {{{Command.RecordName}}}");
                     fe = true;
                     break;
-                case RecordingState.StorageOverload:
+                case RecordingState.Running_QueueHyst:
                 case RecordingState.WaitingForData:
                 case RecordingState.Error:
                     ASP_Logging.LogStorageInfo($"Continue Recording ({RecordDataGuid}) of [{Command.Topic}] | ({Command.RecorderAlias}) | {{{Command.RecordName}}}");
                     fe = true;
                     break;
-                case RecordingState.RecordKilled:
-                case RecordingState.Recording:
-                case RecordingState.StorageCancelled:
-                case RecordingState.ProcessingFinished:
+                case RecordingState.Stopping_ReceivingDataStopped:
+                case RecordingState.Running:
+                case RecordingState.RecordingCanceled:
+                case RecordingState.RecordingDone:
                     fe = false;
                     break;
             }
@@ -2080,7 +2080,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
         {
             // A connection error is treated as final. Other closes wait for ConnectionEstablished,
             // which resumes through startRecording.
-            if (DataStore.StorageStatus == eStorageStatus.eDSS_ConnectionError)
+            if (DataStore.StorageStatus == eStorageStatus.Disconnected)
             {
                 // Connection error is unrecoverable, shutdown this recording.
                 Close();

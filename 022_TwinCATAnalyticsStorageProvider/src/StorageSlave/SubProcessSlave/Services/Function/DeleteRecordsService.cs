@@ -45,7 +45,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                 {
                     // When a delete fails, the record is not in storage. It may still be
                     // published, and the rest of the list is still processed.
-                    if (!Storage.DeleteRecord(recId, ref deletedRecord))
+                    if (!Storage.DeleteRecord(recId, out deletedRecord))
                     {
                         TryRemoveStaleHistStreamEntry(recId);
                         continue;

@@ -4,7 +4,6 @@ using TwinCAT.Analytics.StorageProvider.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication.Helper.CommandInputs;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Settings;
-using TwinCAT.Analytics.StorageProvider.StorageSlave.Storage;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Services.Helper;
 using TwinCAT.IoT.MQTT;
 

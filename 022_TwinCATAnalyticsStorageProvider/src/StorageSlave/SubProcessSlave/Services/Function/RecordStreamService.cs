@@ -62,7 +62,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
             {
                 try
                 {
-                    if (cmd.Recording == RecordMode.Start || cmd.Recording == RecordMode.Resume)
+                    if (cmd.Recording == RecordMode.Start)
                     {
                         // A Guid.Empty request bypasses the duplicate check, so it always creates
                         // a new recorder.
@@ -157,7 +157,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                             throw;
                         }
                     }
-                    else if (cmd.Recording == RecordMode.Stop || cmd.Recording == RecordMode.Pause)
+                    else if (cmd.Recording == RecordMode.Stop)
                     {
                         // Without a guid, the recording is looked up from the command itself.
                         RecordDataProcess stopCandidate = recordDataGuid != Guid.Empty ?
@@ -234,7 +234,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                 {
                     // Only recordings still in the New state are started. Those already running
                     // are left alone.
-                    foreach (RecordDataProcess recording in RecorderList.Items.Where(s => s.Status == RecordingState.New))
+                    foreach (RecordDataProcess recording in RecorderList.Items.Where(s => s.Status == RecordingState.Not_Initialized))
                     {
                         if (!await StartRecordingThrottled(recording.RecordDataGuid))
                         {

@@ -4,7 +4,6 @@ using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Info;
-using TwinCAT.Analytics.StorageProvider.StorageSlave.Storage;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Services.Function
 {

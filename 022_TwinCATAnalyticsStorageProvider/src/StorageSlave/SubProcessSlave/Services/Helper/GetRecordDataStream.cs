@@ -156,13 +156,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     var header = new TcIoTBinaryStreamHeader(
                         (byte)1,
                         (byte)1, Description.DataSize,
-                        TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.LZ4,
-                        TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.ItemSampleTimes, (uint)Description.CycleTime,
+                        TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
+                        TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, (uint)Description.CycleTime,
                         Description.Layout, 0);
 
                     // Samples are buffered with LZ4 compression and then sent as a single package
                     // with one header.
-                    using (ITcIotBinaryStreamWriter binWriter = BinaryStreamWriterFactory.CreateBinaryStreamWriter(TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.LZ4, 8, 100)) {
+                    using (ITcIotBinaryStreamWriter binWriter = BinaryStreamWriterFactory.CreateBinaryStreamWriter(TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL, 8, 100)) {
                         var sw = new System.Diagnostics.Stopwatch();
                         sw.Start();
                         foreach (TcIoTBinaryStreamSample rawSample in ReadSampleFromQueue(ct)) {

@@ -118,7 +118,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     // leave the count at its default.
                     switch (Storage.StorageStatus)
                     {
-                        case eStorageStatus.Running:
+                        case eStorageStatus.Connected:
                             try
                             {
                                 rawInfo.StoredStreamsCnt = HistoricalStreams.StreamCount;
@@ -128,13 +128,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                                 rawInfo.StoredStreamsCnt = CurrentStatistic.StoredStreamsCnt;
                             }
                             break;
-                        case eStorageStatus.Starting:
-                        case eStorageStatus.Loading:
+                        case eStorageStatus.WaitingForConnection:
+                        case eStorageStatus.WaitingForReconnection:
                             rawInfo.StoredStreamsCnt = CurrentStatistic.StoredStreamsCnt;
                             break;
-                        case eStorageStatus.NoConnection:
-                        case eStorageStatus.Error:
-                        case eStorageStatus.shuttingDown:
+                        case eStorageStatus.Disconnected:
                             break;
                     }
 
