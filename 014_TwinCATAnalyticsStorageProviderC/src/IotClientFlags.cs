@@ -81,6 +81,12 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         /// </summary>
         AutoConnectStreamClients = 0x00010000u,
         /// <summary>
+        /// Asked for by the rule engine on the instance client of a historical input source (heartbeat, metadata and data segments of the provider).
+        /// </summary>
+        HeartbeatSubscription = 0x00020000u,
+        MetaData = 0x00040000u,
+        RequestDataSegment = 0x00080000u,
+        /// <summary>
         /// Provide ADS indexgroup 0xF200 with attribute BinaryStreamTopic of type string (to transfer bin data via MQTT/Azure/AWS/...).
         /// </summary>
         ProvideBinStreams = 0x00100000u,

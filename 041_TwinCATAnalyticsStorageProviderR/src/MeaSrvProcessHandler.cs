@@ -370,7 +370,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             server.Flags = 788;
             server.BaseTime = _ServerBaseTime;
             server.Protocol = ProtocolTypes.TMP_AMS;
-            server.Ams = new Ams() { Flags = 0, QueueSize = 80, BufferSize = 4096, Address = "127.0.0.1.1.1:35200", PortName = "" };
+            server.Ams = new Measurement.Server.Client.Ams() { Flags = 0, QueueSize = 80, BufferSize = 4096, Address = "127.0.0.1.1.1:35200", PortName = "" };
             server.Mqtt = null;
             server.Http = null;
             PayloadJsonSerializer payloadJsonSerializer = new PayloadJsonSerializer();

@@ -11,13 +11,13 @@ using TwinCAT.Measurement.Server.Client;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Communication;
-using TwinCAT.Analytics.StorageProvider.Communication.Factory;
-using TwinCAT.IoT.Communication.MetaData;
 using Privalix.TwinCAT.TypeSystem;
 using Newtonsoft.Json;
 using TwinCAT.IoT.Definition;
 using TwinCAT.IoT.MQTT;
 using TwinCAT.Measurement.Engine;
+using ObjectState = TwinCAT.Measurement.Server.Client.ObjectState;
+using IotClientFlags = TwinCAT.Analytics.StorageProvider.Communication.IotClientFlags;
 using TwinCAT.Measurement.Server;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
 using System.Net.NetworkInformation;
@@ -35,8 +35,6 @@ using TwinCAT.Analytics.StorageProvider.Communication.Provider;
 using System.Formats.Asn1;
 using TwinCAT.IoT.Definition.Interop;
 using static TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember.NodeActionMinMaxAvg;
-using TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember.StorageProvider;
-using TwinCAT.Measurement.Engine.Core.InputSources;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine;
 
@@ -288,7 +286,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                 }
 
                 // check if event-based
-                TcIoTStream_Desc streamDescription = mqttItem?.MqttClient?.HasDescription == true ? mqttItem.MqttClient.Description : null;
+                ITcIoTStream_Desc streamDescription = mqttItem?.MqttClient?.HasDescription == true ? mqttItem.MqttClient.Description : null;
                 _CheckEventBasedSource(streamDescription?.IsEvtBsdStream, (long?)streamDescription?.CycleTime, mqttSource.StreamTopic);
 
                 // Types are checked before they are registered, so a mismatching symbol stops the
@@ -320,7 +318,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
 
                     if (mqttItem.MqttClient.DeviceDescription != null && mqttItem.MqttClient.HasDeviceDescription)
                     {
-                        GeoData geoData = mqttItem.MqttClient.DeviceDescription.Location;
+                        IGeoData geoData = mqttItem.MqttClient.DeviceDescription.Location;
                         if(geoData != null)
                         {
                             metaData.Address = geoData.Address;
@@ -333,7 +331,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                         metaData.DeviceProperties = deviceProps != null ? new Dictionary<string, string>(deviceProps) : null;
                     }
 
-                    TcIoTStream_Desc mqttDesc = mqttItem.MqttClient.Description;
+                    ITcIoTStream_Desc2 mqttDesc = mqttItem.MqttClient.Description as ITcIoTStream_Desc2;
 
                     if (mqttDesc != null)
                     {
@@ -378,7 +376,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                 // A JSON round trip turns the untyped properties of the first AspInput node into
                 // the typed historical settings. A rule with a chained source therefore needs an
                 // AspInput node.
-                TcIoTAlySPHistoricalInputProperties dataConfig = JsonConvert.DeserializeObject<TcIoTAlySPHistoricalInputProperties>(JsonConvert.SerializeObject(RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.AspInput).NodeProperties));
+                TcIoTAlySPHistoricalInputProperties dataConfig = JsonConvert.DeserializeObject<TcIoTAlySPHistoricalInputProperties>(JsonConvert.SerializeObject(RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.InputNode).NodeProperties));
 
                 IHistoricalBinaryStreamClient client = null;
 
@@ -590,7 +588,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
             return false;
         }
 
-        TcIoTStream_Desc description = source.MqttClient.Description;
+        ITcIoTStream_Desc description = source.MqttClient.Description;
         return _IsEventBased(description.IsEvtBsdStream, (long)description.CycleTime);
     }
 
@@ -785,7 +783,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                                                                                                                                       mqttForProvider,
                                                                                                                                       args.MainProviderTopic,
                                                                                                                                       args.ProviderGuid,
-                                                                                                                                      IotClientFlags.GetDescription 
+                                                                                                                                      IotClientFlags.AddDescNotification 
                                                                                                                                       | IotClientFlags.HeartbeatSubscription
                                                                                                                                       | IotClientFlags.MetaData
                                                                                                                                       | IotClientFlags.RequestDataSegment);
@@ -798,7 +796,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                     return RULE_ENGINE_ERROR.ERROR_NO_CLIENT_FOUND;
                 }
 
-                client = instanceClient.CreateHistoricalBinaryStreamClient(instanceClient.MainTopic + TcAlyStorageProviderClient.COMPONENT_NAME + "/" + instanceClient.ProviderGuid.ToString() + TcIoTStreamClient.TOPIC_SEPERATOR + TcAlyStorageProviderInstanceClient.HISTORICAL_TOPIC + TcIoTAlySPHistoricalStreamClient.STRING_STREAM + args.RecordingID + TcIoTStreamClient.TOPIC_SEPERATOR, IotClientFlags.SymbolInfo);
+                client = instanceClient.CreateHistoricalBinaryStreamClient(instanceClient.MainTopic + TcAlyStorageProviderInstanceClient.StorageProviderName + "/" + instanceClient.ProviderGuid.ToString() + TcIoTStreamClient.TOPIC_SEPERATOR + StorageProviderInstanceTopics.Historical + "/Stream_" + args.RecordingID + TcIoTStreamClient.TOPIC_SEPERATOR, IotClientFlags.AddSymbolInfoNotification);
 
                 if (!client.Connected)
                 {
@@ -1517,7 +1515,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         // Writes into the passed configuration, so the new cycle time stays with this logger
         // config.
         loggerConfig.CycleTimeTcBase = (ulong)(effectiveCycleTimeNs / 100L);
-        loggerConfig.CustomIntervalUnit = TcIoTAlySPTimeIntervals.SECOND; // custom interval settings have to be disabled, otherwise they override the logger cycle time
+        loggerConfig.CustomIntervalUnit = TcIoTAlySPTimeIntervals.Seconds; // custom interval settings have to be disabled, otherwise they override the logger cycle time
 
         double configuredCycleTimeMs = configuredCycleTimeNs / 1e6;
         double effectiveCycleTimeMs = effectiveCycleTimeNs / 1e6;
@@ -1910,7 +1908,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
             RuleNodeBase ruleNode = null;
             switch (config.NodeType)
             {
-                case TcIoTAlySPNodeTypeDefinition.ConditionTimeBased:
+                case TcIoTAlySPNodeTypeDefinition.ConditionTimebased:
                     {
                         // Always returns ERROR_OK; only hasConditions is used, which is true when
                         // any ancestor is a condition node.
@@ -1930,7 +1928,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                         ruleNode = new NodeActionMinMaxAvg(this.Env, _MainStage, config);
                         break;
                     }
-                case TcIoTAlySPNodeTypeDefinition.ActionStandardDeviation:
+                case TcIoTAlySPNodeTypeDefinition.ActionStdDeviation:
                     {
                         ruleNode = new NodeActionStandardDeviation(this.Env, _MainStage, config);
                         break;
@@ -1950,12 +1948,12 @@ internal class MeasurementRule : RuleBase, IRuleBase
                         ruleNode = new NodeActionMathOperation(this.Env, _MainStage, config);
                         break;
                     }
-                case TcIoTAlySPNodeTypeDefinition.Output:
+                case TcIoTAlySPNodeTypeDefinition.OutputNode:
                     {
                         ruleNode = new OutputNode(this.Env, _MainStage, config, PipelineConfig);
                         break;
                     }
-                case TcIoTAlySPNodeTypeDefinition.AspInput:
+                case TcIoTAlySPNodeTypeDefinition.InputNode:
                     {
                         continue;
                     }
@@ -2008,7 +2006,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         IEnumerable<TcIoTAlySPRuleNodeConfiguration> parentNodes = GetParentNodesRecursive(nodeConfigs, nodeConfig);
         hasConditions = parentNodes != null
                         && parentNodes.Any(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.ConditionEventbased
-                                             || a.NodeType == TcIoTAlySPNodeTypeDefinition.ConditionTimeBased);
+                                             || a.NodeType == TcIoTAlySPNodeTypeDefinition.ConditionTimebased);
         return RULE_ENGINE_ERROR.ERROR_OK;
     }
 
@@ -2179,11 +2177,11 @@ internal class MeasurementRule : RuleBase, IRuleBase
             // them twice.
             if(!inputSource.IsRunning)
             {
-                RULE_ENGINE_ERROR error = StartEngineSource(inputSource);
-                if (error != RULE_ENGINE_ERROR.ERROR_OK)
+                RULE_ENGINE_ERROR startError = StartEngineSource(inputSource);
+                if (startError != RULE_ENGINE_ERROR.ERROR_OK)
                 {
-                    RaiseMessage(new RuleEngineMessageArgs("Could not start inputsource " + inputSource.Name, RuleEngineMessageType.Error, error));
-                    return error;
+                    RaiseMessage(new RuleEngineMessageArgs("Could not start inputsource " + inputSource.Name, RuleEngineMessageType.Error, startError));
+                    return startError;
                 }
             }
         }
@@ -2420,7 +2418,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         return true;
     }
 
-    private void _Pipeline_PipelineStatusChanged(object sender, ValueEventArgs<PipelineStatus> e)
+    private void _Pipeline_PipelineStatusChanged(object sender, Measurement.Engine.ValueEventArgs<PipelineStatus> e)
     {
         // An Offline pipeline means the rule has finished.
         if (e.Value == PipelineStatus.Offline)

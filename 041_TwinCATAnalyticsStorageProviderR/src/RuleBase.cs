@@ -211,7 +211,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             get
             {
                 // Read from the configuration, not from the RuleType property.
-                return RuleConfiguration.RuleType == TcIoTAlySPRuleTypes.RULE_TYPE_EVENTBASED;
+                return RuleConfiguration.RuleType == TcIoTAlySPRuleTypes.BatchDataRule;
             }
         }
 
@@ -457,7 +457,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             // Inputs are looked up only when the configuration has a trigger node; otherwise the
             // result is always null.
-            if (this.RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.NODE_TYPE_TRIGGER) != null)
+            if (this.RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.InputNode) != null)
             {
                 if (this.Inputs.Any(a => a.ID == internalInputID))
                 {
@@ -488,8 +488,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             Mqtt _MqttConfig = new Mqtt();
 
             string _Topic = config.StreamTopic;
-            string _SymbolSystemID = config.SystemID;
-            uint _CylceTime = config.CycleTime;
+            Guid _SymbolSystemID = config.SystemID;
+            ulong _CylceTime = config.CycleTime;
 
             client = null;
             brokerSettings = null;
@@ -921,7 +921,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 {
                     // A root node: its input is mapped back through the rule's trigger node when
                     // one exists.
-                    TcIoTAlySPRuleNodeConfiguration _So = this.RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.NODE_TYPE_TRIGGER);
+                    TcIoTAlySPRuleNodeConfiguration _So = this.RuleConfiguration.Nodes.FirstOrDefault(a => a.NodeType == TcIoTAlySPNodeTypeDefinition.InputNode);
 
                     _outputs = _So?.InputOutputMappings.Values.FirstOrDefault(a => a.Any(b => b.SymbolID == _inputSymbol));
 
@@ -1174,7 +1174,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                     // This order need to be the same in TSH
                     _recording.Symbols = _recording.Symbols.OrderBy(a => a.Name).ToList();
 
-                    _recording.Mode = SymbolMode.SYMBOL_MODE_HISTORICAL;
+                    _recording.Mode = SymbolMode.Subset;
                     _recording.SubBroker = Guid.Empty;
                     _recording.Pipeline = this.Pipeline;
                     Guid _GuidRecordData = Guid.Empty;

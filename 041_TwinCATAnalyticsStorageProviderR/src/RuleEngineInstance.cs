@@ -20,7 +20,6 @@ using TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
-using TwinCAT.Analytics.StorageProvider.Payload.RuleEngine.Error;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 
 using TwinCAT.Analytics.StorageProvider.Helper;
@@ -29,7 +28,6 @@ using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 
-using TwinCAT.Analytics.StorageProvider.RuleEngine.EngineObjects;
 
 using TwinCAT.SystemService;
 
@@ -292,7 +290,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             {
                 // If the process fails to start, the engine is marked failed directly. If only the
                 // engine init fails, SetRuleEngineToError(false) reaches the same state.
-                RuleEngineInfo = TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineInitFailed;
+                RuleEngineInfo = TcIoTAlySPRuleEngineInfo.Error;
                 return false;
             }
 
@@ -306,7 +304,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             _StorageHandle.SlaveOnlineChanged += _StorageHandle_SlaveOnlineChanged;
 
             RaiseMessage(new RuleEngineMessageArgs($"Initialized RuleEngine '{_InstanceID}' successfully", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
-            RuleEngineInfo = TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineIdle;
+            RuleEngineInfo = TcIoTAlySPRuleEngineInfo.Available;
 
             return true;
         }
@@ -575,7 +573,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             runtimeConfig.Protocol = ProtocolTypes.Ams;
             runtimeConfig.Repository = _MeaSrvProcessHandler.MeaSrvRepositoryFolder;
 
-            runtimeConfig.Ams = new Ams()
+            runtimeConfig.Ams = new Measurement.Server.Client.Ams()
             {
                 Flags = 0,
                 QueueSize = 80,
@@ -1088,7 +1086,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                     // the whole engine. The entries in _Engine_Dead_Errors are matched against the
                     // lower-cased text, so any entry added to that list must itself be lower case
                     // or it will never match.
-                    if (RuleEngineInfo == TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineIdle && _Engine_Dead_Errors.Any(error => errorText.Contains(error)))
+                    if (RuleEngineInfo == TcIoTAlySPRuleEngineInfo.Available && _Engine_Dead_Errors.Any(error => errorText.Contains(error)))
                     {
                         SetRuleEngineToError(true);
                     }
@@ -1111,7 +1109,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             // state, or cannot be read at all, the engine state is left unchanged.
             if (!checkTwinCATSystemService || _CheckTwinCATSystemServiceState() == RULE_ENGINE_ERROR.ERROR_OK)
             {
-                RuleEngineInfo = TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineInitFailed;
+                RuleEngineInfo = TcIoTAlySPRuleEngineInfo.Error;
             }
         }
 
@@ -1199,7 +1197,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 }
             }
 
-            if (e.InfoType == MessageEventArgs.MessageType.Critical && RuleEngineInfo == TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineIdle)
+            if (e.InfoType == MessageEventArgs.MessageType.Critical && RuleEngineInfo == TcIoTAlySPRuleEngineInfo.Available)
             {
                 // Critical server log lines put only the matched rules into error, and only while
                 // the engine is idle.
@@ -1395,12 +1393,12 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             // true. With a sub-broker, that broker's Guid is passed with the flag set to false.
             if (cmd.SubBroker == Guid.Empty)
             {
-                args.RecordDataKey = _RecordDataMan.StartRecordData(cmd, RecordMode.TmRecRec, cmd.Storage, cmd.Topic, cmd.Recorder, cmd.RecorderAlias, cmd.RecordName, cmd.Alias, cmd.Mode, cmd.Symbols, cmd.SymbolLayout, cmd.RingBuffer,
+                args.RecordDataKey = _RecordDataMan.StartRecordData(cmd, RecordMode.Start, cmd.Storage, cmd.Topic, cmd.Recorder, cmd.RecorderAlias, cmd.RecordName, cmd.Alias, cmd.Mode, cmd.Symbols, cmd.SymbolLayout, cmd.RingBuffer,
                                                         cmd.RingBufferParameter, cmd.Duration, cmd.DurationMode, cmd.Pipeline, Guid.Empty, true, args.SourceMetadata);
             }
             else
             {
-                args.RecordDataKey = _RecordDataMan.StartRecordData(cmd, RecordMode.TmRecRec, cmd.Storage, cmd.Topic, cmd.Recorder, cmd.RecorderAlias, cmd.RecordName, cmd.Alias, cmd.Mode, cmd.Symbols, cmd.SymbolLayout, cmd.RingBuffer,
+                args.RecordDataKey = _RecordDataMan.StartRecordData(cmd, RecordMode.Start, cmd.Storage, cmd.Topic, cmd.Recorder, cmd.RecorderAlias, cmd.RecordName, cmd.Alias, cmd.Mode, cmd.Symbols, cmd.SymbolLayout, cmd.RingBuffer,
                                                         cmd.RingBufferParameter, cmd.Duration, cmd.DurationMode, cmd.Pipeline, cmd.SubBroker, false, args.SourceMetadata);
             }
         }
@@ -1418,7 +1416,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             // WaitTimeInSec has passed. A null record counts as not yet started. The call blocks
             // the raising thread; for example, WaitTimeInSec = 10 can block for about 10 s, plus
             // the 3 s extra wait below.
-            while ((DateTime.Now - start).TotalSeconds < args.WaitTimeInSec && recordings.Values.Any(a => a == null || a.Status != RecordingState.TmRecRecording))
+            while ((DateTime.Now - start).TotalSeconds < args.WaitTimeInSec && recordings.Values.Any(a => a == null || a.Status != RecordingState.Running))
             {
                 System.Threading.Thread.Sleep(1000);
                 foreach (var rec in args.Recordings)
@@ -1428,7 +1426,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             }
 
             // After InitTime some recordings still have state TmInit or no recording could not be found.
-            if (recordings.Values.Any(a => a != null && a.Status == RecordingState.TmInit))
+            if (recordings.Values.Any(a => a != null && a.Status == RecordingState.Initializing))
             {// TmRecordInitTimeout=5000ms 
                 // One extra wait and one re-read are made only for records still in TmInit.
                 // Records that are null or in any other state are not retried.
@@ -1440,7 +1438,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             }
             // Any recording that is missing or not recording is reported in FailedItems, and the
             // whole result becomes ERROR_RECORD_NOT_FOUND.
-            args.FailedItems = recordings.Where(a => a.Value == null || a.Value.Status != RecordingState.TmRecRecording).Select(a => a.Key).ToList();
+            args.FailedItems = recordings.Where(a => a.Value == null || a.Value.Status != RecordingState.Running).Select(a => a.Key).ToList();
             if (args.FailedItems.Count > 0)
             {
                 args.Result = RULE_ENGINE_ERROR.ERROR_RECORD_NOT_FOUND;
@@ -1596,7 +1594,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 }
 
                 uint maxSampleCount = 1000; //for trigger rules with +1 length in the node settings
-                string cmdStr = _HistoricalStreamMan.CreatePayload_StartHistoricalStream(cfg.Topic, cfg.Layout, cfg.SystemID, SymbolMode.TmsLayout, RawDataFormat.TmFormatRaw, maxSampleCount, -1, -1, clientConfig.streamID, cfg.StartTimestamp,
+                string cmdStr = _HistoricalStreamMan.CreatePayload_StartHistoricalStream(cfg.Topic, cfg.Layout, cfg.SystemID, SymbolMode.All, RawDataFormat.Bin, maxSampleCount, -1, -1, clientConfig.streamID, cfg.StartTimestamp,
                                                                         cfg.EndTimestamp, callbackTopic);
 
                 if (string.IsNullOrWhiteSpace(cmdStr))
@@ -1755,7 +1753,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
             // The state is set to NotInitialized first. Both engine message handlers escalate only
             // while the state is Idle, so critical messages raised during teardown no longer put
             // rules or the engine into error.
-            RuleEngineInfo = TcIoTAlySPRuleEngineInfo.SP_RES_RuleEngineNotInitialized;
+            RuleEngineInfo = TcIoTAlySPRuleEngineInfo.Unknown;
             if (_Env != null && InternalRules != null)
             {
                 // Rules are disposed on a snapshot before the engine shuts down, and the list is

@@ -21,9 +21,8 @@ namespace TwinCAT.Measurement.Engine
     }
 
     /// <summary>An input the engine gets from outside (a source input, a static value).</summary>
-    public interface IExternalInput : IEngineVariable
+    public interface IExternalInput : IInput
     {
-        bool IsTimeline { get; }
     }
 
     /// <summary>An input of an external source.</summary>
@@ -63,6 +62,7 @@ namespace TwinCAT.Measurement.Engine
     /// <summary>An input (source input, context input, mapped input).</summary>
     public interface IInput : IInputBase
     {
+        bool IsTimeline { get; }
     }
 
     /// <summary>The input mapping of a pipeline.</summary>
@@ -145,7 +145,7 @@ namespace TwinCAT.Measurement.Engine
     }
 
     /// <summary>An input of a result handler.</summary>
-    public interface IResultHandlerInput : IInputBase
+    public interface IResultHandlerInput : IInput
     {
     }
 

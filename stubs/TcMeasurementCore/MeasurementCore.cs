@@ -92,6 +92,11 @@ namespace TcMeasurementCore
             Log("Core", SeverityType.Normal, $"Measurement core stand-in {Version} running on {_server.ServerAddress}");
         }
 
+        /// <summary>Raised when the server ends by itself (its last auto-remove client left); the program then exits.</summary>
+        public event EventHandler? Ended;
+
+        internal void End() => Ended?.Invoke(this, EventArgs.Empty);
+
         internal uint NextId() => (uint)Interlocked.Increment(ref _nextId);
 
         internal uint NextObjectId() => (uint)Interlocked.Increment(ref _nextObjectId);

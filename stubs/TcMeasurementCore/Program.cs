@@ -1,7 +1,7 @@
 // Stand-in for the maker's native measurement core (TcMeasurementCore, not served): the program 041's
 // MeaSrvProcessHandler starts as `TcMeasurementCore --config="<RuleEngineServerConfig.json>" --syslog="<log>"`.
 // It registers at the AMS router on loopback (port 48898, or AmsRouter__LoopbackPort / --AmsRouter:LoopbackPort=…
-// as the router host) and runs until it is stopped (Ctrl+C, SIGTERM, kill).
+// as the router host) and runs until it is stopped (Ctrl+C, SIGTERM, kill) or its last auto-remove client has left.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -40,6 +40,7 @@ catch (Exception ex)
 var stop = new ManualResetEventSlim();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+core.Ended += (_, _) => stop.Set();
 Console.WriteLine($"TcMeasurementCore stand-in running on {core.Address}");
 stop.Wait();
 core.Dispose();

@@ -116,6 +116,9 @@ namespace TcMeasurementCore
             List<uint> ids;
             lock (_sessions) ids = _sessions.Where(s => s.Value.Creator == client).Select(s => s.Key).ToList();
             foreach (var id in ids) DeleteSession(id);
+            // the server ends once the last client that asked for auto remove has left (041 MeaSrvProcessHandler
+            // disconnects its watch client and then waits for the process to end)
+            if (NumClients == 0) Core.End();
         }
 
         protected override void Dispose(bool disposing)

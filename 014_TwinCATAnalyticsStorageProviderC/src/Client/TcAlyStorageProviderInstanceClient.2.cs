@@ -750,6 +750,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         /// <param name="histStreamTopic"></param>
         /// <returns></returns>
         IHistoricalBinaryStreamClient CreateHistoricalBinaryStreamClient(string histStreamTopic);
+        IHistoricalBinaryStreamClient CreateHistoricalBinaryStreamClient(string histStreamTopic, IotClientFlags flags);
         /// <summary>
         /// Add a notification for the rule engine pipeline
         /// </summary>

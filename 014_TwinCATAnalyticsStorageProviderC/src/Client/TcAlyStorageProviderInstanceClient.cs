@@ -1638,7 +1638,10 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         /// Creates a new HistoricalBinaryStreamClient object.
         /// </summary>
         /// <param name="histStreamTopic">Topic of the historical stream.</param>
-        public IHistoricalBinaryStreamClient CreateHistoricalBinaryStreamClient(string histStreamTopic)
+        public IHistoricalBinaryStreamClient CreateHistoricalBinaryStreamClient(string histStreamTopic) => CreateHistoricalBinaryStreamClient(histStreamTopic, IotClientFlags.None);
+
+        /// <summary>The client with these flags added to the default ones (e.g. AddSymbolInfoNotification).</summary>
+        public IHistoricalBinaryStreamClient CreateHistoricalBinaryStreamClient(string histStreamTopic, IotClientFlags flags)
         {
             // The provider prefix and the "/Bin/Tx/Desc" suffix are stripped to get the same
             // handle form that OnBytesReceived uses for its stream keys.
@@ -1651,7 +1654,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             {
                 MainTopic = this.MainTopic,
                 StreamTopic = CreateTopic(StorageProviderName, ProviderGuid.ToString(), "Historical", streamTopic),
-                Flags = AutoConnectStreamClients ? IotClientFlags.AddDescNotification : (IotClientFlags)0x400,
+                Flags = (AutoConnectStreamClients ? IotClientFlags.AddDescNotification : (IotClientFlags)0x400) | flags,
             };
 
             client.Init(Communication, "");

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.ObjectModel;
 using TwinCAT.Analytics.StorageProvider.Info.Statistics;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
+using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine
 {
@@ -21,5 +23,27 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         void ShutDown();
 
         RuleEngineStatisticInfo GetRuleEngineInfo();
+
+        /// <summary>A copy of the current rules; null before the engine was created.</summary>
+        ReadOnlyCollection<IRuleBase> Rules { get; }
+
+        event EventHandler<RuleEngineStateEvent> RuleStateChangedEvent;
+
+        RULE_ENGINE_ERROR CreateRule(TcIoTAlySPRuleConfiguration ruleConfig, Guid pipelineId, string pipelineAlias, TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfig, bool onlyCreate);
+
+        RULE_ENGINE_ERROR ActivateRule(Guid pipelineId, int ruleID);
+
+        RULE_ENGINE_ERROR ModifyRule(TcIoTAlySPRuleConfiguration ruleConfig, Guid pipelineId, string pipelineAlias, TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfig);
+
+        RULE_ENGINE_ERROR DeactivateRule(Guid pipelineId, int ruleID);
+
+        RULE_ENGINE_ERROR DeleteRule(Guid pipelineId, int ruleID);
+
+        RULE_ENGINE_ERROR TriggerRule(Guid pipelineId, int ruleID);
+
+        RULE_ENGINE_ERROR RestartRule(Guid pipelineId, int ruleID);
+
+        /// <summary>Shuts the engine down and starts it again.</summary>
+        RULE_ENGINE_ERROR RestartInstance();
     }
 }

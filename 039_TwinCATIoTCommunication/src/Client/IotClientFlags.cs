@@ -27,6 +27,7 @@ namespace TwinCAT.IoT.Communication.Client
         AddStatusNotification = 1u << 9,                  // Automatically add a status notification when a new communication wrapper is created
 
         AutoConnectStreamClients = 1u << 16,
+        SingleMessageMode = 1u << 17,                   // A client of one stream only (the rule engine's live input sources)
 
         ProvideBinStreams = 1u << 20,               // If enabled AND TcIoTClient instance is not single perspective provider, then the provide binary streams 
         ProvideJsonStreams = 1u << 21,               // If enabled AND TcIoTClient instance is not single perspective provider, then the provide JSON streams

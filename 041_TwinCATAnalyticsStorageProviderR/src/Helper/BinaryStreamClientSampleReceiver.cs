@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.Client;
-using TwinCAT.Measurement.Engine.Logger.ModuleForecastDetection;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
 {

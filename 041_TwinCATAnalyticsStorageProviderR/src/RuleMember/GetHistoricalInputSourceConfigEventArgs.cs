@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
-using TwinCAT.Analytics.StorageProvider.Payload.Input;
 using TwinCAT.IoT.Definition;
 using TwinCAT.Measurement.Engine;
 

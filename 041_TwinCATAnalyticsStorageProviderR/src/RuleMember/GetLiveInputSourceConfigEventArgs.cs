@@ -5,21 +5,10 @@ using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.Client;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
-using TwinCAT.Analytics.Payload.StorageProvider.StorageLocalSlave.Cmd;
-using TwinCAT.Analytics.StorageProvider.Payload.Misc;
-using TwinCAT.Analytics.StorageProvider.Payload.StorageLocalProvider.ProviderMgr;
-using TwinCAT.Analytics.StorageProvider.Payload.StorageLocalProvider.Repository;
-using TwinCAT.Analytics.Interop.StorageSlave;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Analytics.StorageProvider.Payload;
-using UtilsLib;
-using TwinCAT.Analytics.StorageProvider.Measurement;
 using TwinCAT.IoT.Communication.Stream;
-using TwinCAT.IoT.System.DataContext;
-using TwinCAT.Analytics.Payload.StorageProvider;
-using TwinCAT.IoT.Communication.AlySP.PayLoad.StorageLocalProvider.ProviderMgr;
-using TwinCAT.Analytics.Payload.StorageProvider.StorageLocalSlave.Current;
 using TwinCAT.Measurement.Engine;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TwinCAT.Analytics.StorageProvider.Payload;
-using TwinCAT.Analytics.StorageProvider.Payload.RuleEngine;
+using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
-using static TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 {
@@ -54,7 +53,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             RULE_ENGINE_ERROR ret = RULE_ENGINE_ERROR.ERROR_OK;
             //first align parameters and create compare module with its related modules
             IModuleOutput edge = null;
-            if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.Constant)
+            if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.ConstantValue)
             {
                 ret = _CreateModules(false, out edge);
             }
@@ -73,7 +72,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
 
             //Create a timer if the duration mode is time and set link between timer input and comparemodule output
-            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Time)
+            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
             {
                 IModuleInfo timeModuleInfo = GetModuleInfo("CTcAlyTimer_1Ch");
                 if (timeModuleInfo is null)
@@ -500,7 +499,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
 
             //regular compare modules
-            else if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.Constant)
+            else if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.ConstantValue)
             {
                 if (_IsNumericCompareMode())
                 {
@@ -532,7 +531,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         protected override RULE_ENGINE_ERROR SetModuleParameters()
         {
             RULE_ENGINE_ERROR ret = RULE_ENGINE_ERROR.ERROR_OK;
-            bool uesConstrantValue = NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.Constant;
+            bool uesConstrantValue = NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.ConstantValue;
 
             // The parameters belong on the module that does the actual comparison, hence the
             // lookup without special cases.
@@ -555,7 +554,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
 
             //Timer
-            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Time)
+            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
             {
                 IModule timerModule = FindModuleByModuleTypeName("CTcAlyTimer_1Ch");
                 if (timerModule is null)
@@ -719,7 +718,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 return ret;
             }
 
-            if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.Constant)
+            if (NodeProps.CompareType == TcIoTAlySPConditionEventbasedCompareType.ConstantValue)
             {
                 IModule edgeModule = FindModuleByModuleTypeName("CTcAlyEdgeCounter_1Ch");
                 if (edgeModule is null)
@@ -810,7 +809,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
             // CountEvent reports the edge or logic output, Scans reports the raw compare result
             // pin, and Time reports the timer output.
-            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.CountEvent)
+            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.SingleFlag)
             {
                 if (compareEdge is null)
                 {
@@ -819,7 +818,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 AddConditionResultOutput(compareEdge);
             }
-            else if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Scans)
+            else if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.AsConditionTrue)
             {
                 if (newCompareCH2 is null)
                 {
@@ -827,7 +826,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 }
                 AddConditionResultOutput(newCompareCH2);
             }
-            else if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Time)
+            else if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
             {
                 IModule timeModule = FindModuleByModuleTypeName("CTcAlyTimer_1Ch");
                 if (timeModule is null)
@@ -875,7 +874,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         private bool _IsNumericCompareMode()
         {
             // Bit mode is handled by the numeric compare modules like Numeric mode.
-            return NodeProps.CompareMode == TcIoTAlySPConditionEventbasedInputMode.Numeric || NodeProps.CompareMode == TcIoTAlySPConditionEventbasedInputMode.Bit;
+            return NodeProps.CompareMode == TcIoTAlySPConditionEventbasedInputMode.Numeric || NodeProps.CompareMode == TcIoTAlySPConditionEventbasedInputMode.Boolean;
         }
 
     }

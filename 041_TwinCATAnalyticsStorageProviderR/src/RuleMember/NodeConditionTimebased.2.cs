@@ -6,7 +6,6 @@ using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
 using static TwinCAT.Analytics.StorageProvider.RuleEngine.Helper.RuleEngineConstants;
-using static TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.CalendarEnums;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 {
@@ -66,14 +65,14 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             // DayBased and ControllerClockTimeBased share the calendar module; they differ only in
             // the parameters written in SetModuleParameters.
             if (NodeProps.ConditionType ==
-                TcIoTAlySPConditionTimebasedTypes.ControllerClockTimeBased
-                || NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.DayBased)
+                TcIoTAlySPConditionTimebasedTypes.Monthly
+                || NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Weekly)
             {
                 IModule moduleCalendar = AddModule(moduleInfoCalendar, $"{NodeConfig.NodeID}_Calendar");
                 if (moduleCalendar == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_CREATED; }
 
 
-                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Fixed)
+                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
                 {
                     // The timer's input is fed by the calendar's Event output, so only the timer's
                     // output becomes the condition result when the duration is fixed.
@@ -93,7 +92,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     return errorCode;
                 }
             }
-            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Continous)
+            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Interval)
             {
                 // Continous mode uses only the interval output "New Result" as a periodic tick;
                 // the min, max and average values go unused here.
@@ -105,7 +104,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
 
 
-                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Fixed)
+                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
                 {
                     IModule moduleTimer = AddModule(moduleInfoTimer, $"{NodeConfig.NodeID}_Timer2");
                     if (moduleTimer == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_CREATED; }
@@ -139,7 +138,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             RULE_ENGINE_ERROR error = RULE_ENGINE_ERROR.ERROR_OK;
 
-            if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.DayBased)
+            if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Weekly)
             {
                 IModule calendarModule = FindModuleByModuleTypeName("CTcAlyCalendar", false);
                 if (calendarModule == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }
@@ -160,7 +159,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 if (error != RULE_ENGINE_ERROR.ERROR_OK) { return error; }
             }
-            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.ControllerClockTimeBased)
+            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Monthly)
             {
                 IModule calendarModule = FindModuleByModuleTypeName("CTcAlyCalendar", false);
                 if (calendarModule == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }
@@ -175,13 +174,13 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 // When MonthSelection is neither Last nor Numeric, neither the recurrence
                 // specification nor the day is written, and the calendar keeps its defaults.
-                if (NodeProps.MonthSelection == TcIoTAlySPConditionDurationMonthDay.Last)
+                if (NodeProps.MonthSelection == TcIoTAlySPConditionDurationMonthDay.LastDay)
                 {
                     error = FindWriteModuleParameter(calendarModule, "Recurrence Specification", E_ALY_RecurrenceSpecification.Last.ToString(), false);
 
                     if (error != RULE_ENGINE_ERROR.ERROR_OK) { return error; }
                 }
-                else if (NodeProps.MonthSelection == TcIoTAlySPConditionDurationMonthDay.Numeric)
+                else if (NodeProps.MonthSelection == TcIoTAlySPConditionDurationMonthDay.Date)
                 {
                     error = FindWriteModuleParameter(calendarModule, "Day", NodeProps.Day.ToString(), false);
 
@@ -193,7 +192,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 if (error != RULE_ENGINE_ERROR.ERROR_OK) { return error; }
             }
-            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Continous)
+            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Interval)
             {
                 IModule moduleAvgInterval = FindModuleByModuleTypeName("CTcAlyMinMaxAvgInterval_1Ch", false);
                 if (moduleAvgInterval == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }
@@ -207,7 +206,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
 
 
-            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Fixed)
+            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
             {
                 // The timer is looked up by its info name, and the last match is taken. If no
                 // module matches, LastOrDefault returns null and reading ModuleInstance throws
@@ -236,10 +235,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             // When the duration is fixed, the result output is set by the timer block below rather
             // than by these branches.
-            if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.DayBased
-                || NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.ControllerClockTimeBased)
+            if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Weekly
+                || NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Monthly)
             {
-                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Unfixed)
+                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.SingleFlag)
                 {
                     IModule calendarModule = FindModuleByModuleTypeName("CTcAlyCalendar", false);
                     if (calendarModule == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }
@@ -250,7 +249,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     AddConditionResultOutput(calendarModuleOutput);
                 }
             }
-            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Continous)
+            else if (NodeProps.ConditionType == TcIoTAlySPConditionTimebasedTypes.Interval)
             {
                 IModule intervalAvgModule = FindModuleByModuleTypeName("CTcAlyMinMaxAvgInterval_1Ch", false);
                 if (intervalAvgModule == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }
@@ -263,7 +262,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 Inputs.Add(new NodeInput(ModuleInputNames.Timeline, intervalModuleInput));
 
 
-                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Unfixed)
+                if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.SingleFlag)
                 {
                     IModuleOutput intervalAvgModuleOutput = FindModuleOutputByName(intervalAvgModule, "New Result");
                     if (intervalAvgModuleOutput == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_OUTPUT_NOT_FOUND; }
@@ -273,7 +272,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
 
 
-            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.Fixed)
+            if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
             {
                 IModule durationTimerModl = FindModuleByModuleTypeName("CTcAlyTimer_1Ch", true);
                 if (durationTimerModl == null) { return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND; }

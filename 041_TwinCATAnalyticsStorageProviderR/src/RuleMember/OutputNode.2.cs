@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
-using TwinCAT.Analytics.StorageProvider.Storage.PersistentQueue.Stream;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
 

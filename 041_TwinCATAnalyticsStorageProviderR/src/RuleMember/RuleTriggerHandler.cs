@@ -2,10 +2,7 @@ using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
 using TwinCAT.Analytics.StorageProvider.Storage;
-using TwinCAT.Analytics.StorageProvider.StorageSlv;
-using TwinCAT.Analytics.StorageProvider.StorageSlv.TcIoT;
 using TwinCAT.Ads;
-using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.Property;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
 using TwinCAT.Measurement.Server.Client;
@@ -378,7 +375,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             GetEventbasedTriggerInputConfiguration triggerInputArgsTV = new();
             // A Value comparison needs a second broker input carrying the trigger variable. Other
             // compare types use only the selected variable.
-            if (triggerConfiguration.CompareType == TcIoTAlySPConditionEventbasedCompareType.Value)
+            if (triggerConfiguration.CompareType == TcIoTAlySPConditionEventbasedCompareType.Variable)
             {
                 triggerInputArgsTV.TriggerSymbolID = triggerConfiguration.TriggerVariable.SymbolID;
                 GetEventbasedTriggerSourceConfiguration?.Invoke(this, triggerInputArgsTV);
@@ -430,7 +427,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             if (ret != RULE_ENGINE_ERROR.ERROR_OK)
                 return ret;
 
-            if (triggerConfiguration.CompareType == TcIoTAlySPConditionEventbasedCompareType.Value)
+            if (triggerConfiguration.CompareType == TcIoTAlySPConditionEventbasedCompareType.Variable)
             {
                 //link in TriggerVariable
                 NodeInput triggerValueInputBase = trigger.Inputs.LastOrDefault();

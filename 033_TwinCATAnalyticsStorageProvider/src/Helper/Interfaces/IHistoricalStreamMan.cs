@@ -35,5 +35,14 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Interfaces
         void HistoricalStream_Update(Guid streamGuid, int maxSampleCount, int maxPackageSize_kb, int sendDuration_ms);
         System.Collections.Generic.IEnumerable<TwinCAT.Analytics.StorageProvider.Info.HistoricalStream> Items { get; }
         Guid StartHistoricalRecordStream(long recordID, long startTimestamp, long endTimestamp, string resultTopic, string topic, Guid layout, string streamSystemID, ASP_Enum.SymbolMode mode, System.Collections.Generic.List<TwinCAT.Analytics.StorageProvider.Info.HistoricalSymbol> symbols, ASP_Enum.RawDataFormat outputFormat, uint maxSampleCount, long userSampleTime, long recordingId = -1, Guid brokerGuid = default, bool streamInternally = false, bool pauseMode = false);
+
+        /// <summary>
+        /// The stream guid and file count a historical stream of the recording (recordingId) would have, without
+        /// starting it; (Guid.Empty, -1) for a record id or when nothing can be streamed.
+        /// </summary>
+        (Guid GlobalHistoricalStream, long FileCount) GetHistoricalStreamTopic(long recordID, long startTimestamp, long endTimestamp, string resultTopic, string topic, Guid layout, string streamSystemID, ASP_Enum.SymbolMode mode, System.Collections.Generic.List<TwinCAT.Analytics.StorageProvider.Info.HistoricalSymbol> symbols, ASP_Enum.RawDataFormat outputFormat, uint maxSampleCount, long userSampleTime, long recordingId = -1, Guid brokerGuid = default, bool streamInternally = false, bool pauseMode = false);
+
+        /// <summary>The payload that starts a historical stream in its storage slave (all symbols when symbols is null).</summary>
+        string CreatePayload_StartHistoricalStream(string topic, Guid layout, string streamSystemID, ASP_Enum.SymbolMode mode, ASP_Enum.RawDataFormat outputFormat, uint maxSampleCount, long userSampleTime, long recordID, long recordingID, long startTimestamp, long endTimestamp, string resultTopic, System.Collections.Generic.List<TwinCAT.Analytics.StorageProvider.Info.HistoricalSymbol> symbols = null, Guid brokerGuid = default, bool streamInternally = false, bool pauseMode = false);
     }
 }

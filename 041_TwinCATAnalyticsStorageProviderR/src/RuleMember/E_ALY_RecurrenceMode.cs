@@ -1,0 +1,10 @@
+namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
+
+/// <summary>
+/// Values of the recurrence mode parameter of the calendar module (written by name).
+/// </summary>
+public enum E_ALY_RecurrenceMode
+{
+    Weekly,
+    Yearly,
+}
