@@ -1536,11 +1536,12 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 {
                     e.BrokerSettings = foundBroker.MqttBrokerSettings;
                     // Each live input gets its own client on the broker's connection settings,
-                    // using the requested topic and single-message mode.
+                    // using the requested topic and single-message mode; it connects on Init,
+                    // since the rule waits for its connection and symbol info.
                     TcIoTBinaryStreamClient client = new()
                     {
                         MainTopic= e.BrokerConfig.Topic,
-                        Flags = IotClientFlags.SingleMessageMode
+                        Flags = IotClientFlags.Connect | IotClientFlags.SingleMessageMode
                     };
                     client.Init(new TcIoTCommunication_MQTT(foundBroker.ConnSettings));                    
                     e.Client = client;

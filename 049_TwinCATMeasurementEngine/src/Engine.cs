@@ -106,7 +106,7 @@ namespace TwinCAT.Measurement.Engine
 
         /// <summary>
         /// Removes (and disposes) a member, wherever in the configuration it is; a link is removed
-        /// from its module input. False when no container holds the member.
+        /// from its module input, an input from its source or input mapping. False when no container holds the member.
         /// </summary>
         public bool Remove(IEngineMember member)
         {
@@ -119,7 +119,14 @@ namespace TwinCAT.Measurement.Engine
                 }
                 return false;
             }
-            return _Configuration.Remove(member);
+            if (_Configuration.Remove(member)) return true;
+            // an input of a source or of an input mapping is held by that container, not as its member
+            if (member is IInputBase held && _Configuration.SubMemberRecursive.OfType<IInputBaseContainer>().FirstOrDefault(c => c.Contains(held)) is IInputBaseContainer holder)
+            {
+                holder.Remove(held);
+                return true;
+            }
+            return false;
         }
 
         /// <summary>Loads the data types of an ADS symbol upload (header version 3) into the type system; returns their number.</summary>

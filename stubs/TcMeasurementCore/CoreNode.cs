@@ -146,7 +146,9 @@ namespace TcMeasurementCore
         public void Log(SeverityType severity, string message)
         {
             Core.Log(Name, severity, message);
-            Notify((uint)IndexOffsets.NodeLog, new LogNotification { Severity = (uint)severity, Message = message });
+            // the log notifications carry the severities the engine's log handler reads (error, info, subtle)
+            var sent = severity switch { SeverityType.Error => SeverityType.Error, SeverityType.Verbose => SeverityType.Subtle, _ => SeverityType.Info };
+            Notify((uint)IndexOffsets.NodeLog, new LogNotification { Severity = (uint)sent, Message = message });
         }
 
         /// <summary>Sends a watch notification to all clients watching the offset.</summary>

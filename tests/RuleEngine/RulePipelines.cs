@@ -1,0 +1,37 @@
+using System;
+using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
+using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
+using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
+
+namespace TF3520.Tests.RuleEngine
+{
+    /// <summary>Pipeline configurations (002) as the configurator sends them: one rule on a live MQTT stream.</summary>
+    static class RulePipelines
+    {
+        public const int SourceId = 100;
+
+        /// <summary>A rule of the type and with the node given, reading 'MAIN.stMachine.Speed' (LREAL) of the stream and recording it.</summary>
+        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node)
+        {
+            var value = new TcIoTAlySPSymbolConfiguration { SymbolID = 1, RuleId = 1, VarName = "MAIN.stMachine.Speed", VarShortName = "MAIN.stMachine.Speed", VarType = "LREAL" };
+            var config = new TcIoTAlySPRuleEnginePipelineConfigPayload();
+            config.DataManagement.ExternalSources.MqttData.Add(new TcIoTAlySPRuleMqttInputSource
+            {
+                ID = SourceId, BrokerGuid = broker, StreamTopic = topic, CycleTime = 100000, Symbols = { value },
+            });
+            config.DataManagement.Rules.Add(new TcIoTAlySPRuleConfiguration
+            {
+                RuleAlias = "Rule 1", RuleID = 1, RuleType = type,
+                InputSources = { new TcIoTAlySPRuleInputSource { ID = SourceId } },
+                Nodes =
+                {
+                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 1, NodeType = TcIoTAlySPNodeTypeDefinition.InputNode, ChildNodeIDs = { 2 }, InputOutputMappings = { [1] = new() { value } } },
+                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 2, NodeType = node, InputOutputMappings = { [1] = new() { value } } },
+                },
+                Logger = { new TcIoTAlySPRuleLoggerConfiguration { Topic = "Rule1/200", CycleTimeTcBase = 100000, ParentNodes = { 2 }, InputOutputMappings = new() { [1] = new() { value } } } },
+                Recordings = { new TcIoTAlySPRecordData_Cmd { Alias = "Rule 1", Topic = "Rule1/200", Storage = Guid.NewGuid() } },
+            });
+            return config;
+        }
+    }
+}
