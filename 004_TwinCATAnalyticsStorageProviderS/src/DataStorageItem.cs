@@ -418,15 +418,26 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
         #region Cleanup
 
-        public virtual long GetSampleCount() => 0;
+        /// <summary>
+        /// The samples of a cyclic record: its span at its cycle time (0 without a cycle time or data).
+        /// </summary>
+        public virtual long GetSampleCount()
+        {
+            RecordInfo info = RecInfo_Status;
+            return info.CycleTime > 0 && info.StartTimestampTicks > 0 && info.EndTimestampTicks >= info.StartTimestampTicks
+                ? (info.EndTimestampTicks - info.StartTimestampTicks) / info.CycleTime + 1 : 0;
+        }
 
         /// <summary>
-        /// This always reports failure and leaves samples untouched.
+        /// Deletes the oldest <paramref name="count"/> samples of a cyclic record through the
+        /// store's time-based delete: the data before the sample count cycles after the start.
         /// </summary>
-        public bool DeleteOldestSamples(long count, out DateTime newStartDateTime)
+        public virtual bool DeleteOldestSamples(long count, out DateTime newStartDateTime)
         {
             newStartDateTime = DateTime.MinValue;
-            return false;
+            RecordInfo info = RecInfo_Status;
+            return count > 0 && info.CycleTime > 0
+                && DeleteDataTimeBased(info.StartTimestampTicks + count * info.CycleTime, out newStartDateTime);
         }
 
         #endregion

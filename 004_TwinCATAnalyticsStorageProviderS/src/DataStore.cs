@@ -829,7 +829,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             }
         }
 
-        public virtual CleanupModeSupport SupportedModes => CleanupModeSupport.TimeBased;
+        public virtual CleanupModeSupport SupportedModes => CleanupModeSupport.TimeBased | CleanupModeSupport.SampleCnt;
 
         public virtual CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Exact;
 

@@ -20,6 +20,7 @@ namespace TF3520.Tests.Core
     /// out/Service/InternalCommunications: the master starts the distributor program (040) on the port of
     /// ConnectionParameters.xml in the test data folder. One class: the tests share that file.
     /// </summary>
+    [Collection("InternalCommunication")]
     public class InternalCommunicationTests
     {
         static async Task<InternalCommunication_Master> StartMaster()

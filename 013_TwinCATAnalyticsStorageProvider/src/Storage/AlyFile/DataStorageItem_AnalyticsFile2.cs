@@ -78,7 +78,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                 lock (writeLock)
                 {
                     bool written = false;
-                    while (!token.IsCancellationRequested && binStreamSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample))
+                    while (binStreamSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample))
                     {
                         if (dataWriter != null && IsDataFileFull(sample.Timestamp))
                             CloseDataFile();

@@ -91,7 +91,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 lock (writeLock)
                 {
                     bool written = false;
-                    while (!token.IsCancellationRequested && binStreamSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample))
+                    while (binStreamSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample))
                     {
                         if (dataWriter != null && IsDataFileFull(sample.Timestamp))
                             CloseDataFile();
