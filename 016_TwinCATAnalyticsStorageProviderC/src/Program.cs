@@ -14,7 +14,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
     internal class Program
     {
         /// <summary>
-        /// Entry point; takes instance id, communication type and pipe id in that order, and any
+        /// Entry point; takes instance id, communication type and the internal broker's connection settings (sPipeIdentifier) in that order, and any
         /// extra arguments are ignored. Every failure ends the process quietly after logging.
         /// </summary>
         private static async Task Main(string[] args)
