@@ -70,8 +70,8 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
         /// <summary>Minimum time between two writes of a store.</summary>
         public long MinWritePeriodMs { get; set; }
 
-        /// <summary>Timeout of a command to the storage slave.</summary>
-        public int CmdTimeOut { get; set; } = 30000;
+        /// <summary>Timeout in seconds of a command a store sends to its server (InfluxDB, IoTDB).</summary>
+        public int CmdTimeOut { get; set; } = 60;
 
         /// <summary>Whether the service starts the storage slave.</summary>
         public bool AutoStart { get; set; } = true;

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using TwinCAT.Analytics.McIotStorageProvider.StorageSlave.Data;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Logger;
@@ -51,7 +50,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         /// <summary>
         /// Byte is the only data-type flag passed when converting sample values for writing.
         /// </summary>
-        private AllowedDataTypesFlags DefaultDataTypeFlags { get => AllowedDataTypesFlags.Byte; }
+        private AllowedDataTypesFlags DefaultDataTypeFlags { get => AllowedDataTypesFlags.ByteArray; }
 
         private InfluxDBRecordInfo InfluxRecordInfo;
         private InfluxDBStorageInfo InfluxStorageInfo;
@@ -113,7 +112,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         /// <param name="forceStartUpdate">defines if startpoint should be updates regadless of sensed ending</param>
         private void OnUpdateTimestamps(InfluxDBRecordInfo rec, long oldestTimestamp = 0, long newestTimestamp = 0, bool forceStartUpdate = false)
         {
-            base.UpDateReordInfo_Timestamps(oldestTimestamp, newestTimestamp, forceStartUpdate: forceStartUpdate);
+            base.UpDateReordInfo_Timestamps(oldestTimestamp, newestTimestamp, updateStart_force: forceStartUpdate);
             this.UpdateTimestampEvent?.Invoke(this, new InfluxUpdateTimestampEventArgs(rec, oldestTimestamp, newestTimestamp));
         }
 
@@ -123,20 +122,20 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         /// <returns>storage record info</returns>
         protected override RecordInfo CreateRecordInfo_Status()
         {
-            return new RecordInfo(recordID: InfluxRecordInfo.RecordID,
-                            recordAlias: InfluxRecordInfo.RecordAlias, hasSubRecords: InfluxRecordInfo.HasSubRecords, cycleTime: (uint)InfluxRecordInfo.CycleTime,
-                            historicalData: new HistoricalRecordingInfo(
+            return new RecordInfo(id: InfluxRecordInfo.RecordID,
+                            name: InfluxRecordInfo.RecordAlias, hasSubRecords: InfluxRecordInfo.HasSubRecords, cycleTime: (uint)InfluxRecordInfo.CycleTime,
+                            historicalRecordingInfo: new HistoricalRecordingInfo(
                                                topic: InfluxStorageInfo.Topic,
                                                layout: InfluxStorageInfo.Layout,
-                                               systemName: InfluxStorageInfo.SystemID,
+                                               systemID: InfluxStorageInfo.SystemID,
                                                alias: InfluxStorageInfo.Alias,
                                                streamType: InfluxStorageInfo.StreamType,
-                                               storageID: InfluxStorageInfo.StorageID,
+                                               historicalID: InfluxStorageInfo.StorageID,
                                                status: HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
-                                               systemAlias: InfluxStorageInfo.SystemIDAlias,
+                                               systemIDAlias: InfluxStorageInfo.SystemIDAlias,
                                                systemSource: InfluxStorageInfo.SystemSource,
-                                               loggerstreamType: InfluxStorageInfo.LoggerStreamType),
-                            locationInfo: InfluxLocationInfo);
+                                               loggerStreamType: InfluxStorageInfo.LoggerStreamType),
+                            locInfo: InfluxLocationInfo);
         }
 
         /// <summary>
@@ -400,7 +399,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     }
 
                     // set streamer header info
-                    reader.Header = new TcIoTBinaryStreamHeader(0x01, 0x01, newDataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.None, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.ContainsTimestamp, cycleTime, layout, 0);
+                    reader.Header = new TcIoTBinaryStreamHeader(0x01, 0x01, newDataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, layout, 0);
 
                     //Create Influx Command
                     if (newHeader != null)
@@ -416,7 +415,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                         fluxCommand = $"from(bucket: {InfluxQueryHelper.QuoteStringLiteral(Bucket)})\r\n\t\t\t\t\t\t|> range(start: {startDate.ToString("o")}, stop:{endDate.ToString("o")})\r\n\t\t\t\t\t\t|> filter(fn: (r) => r._measurement == {InfluxQueryHelper.QuoteStringLiteral(InfluxStorageInfo.Alias)} and r.{RecordIDTagName} == {InfluxQueryHelper.QuoteStringLiteral(recordId.ToString())}";
 
                         // filter for symbols
-                        if (symbolMode == SymbolMode.PvDict && symbolStreamList.Count > 0)
+                        if (symbolMode == SymbolMode.Subset && symbolStreamList.Count > 0)
                         {
                             fluxCommand += " and r[\"_field\"] =~ /";
                             foreach (var symbol in symbolStreamList)
@@ -690,7 +689,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 var curLayout = new Guid(this.InfluxStorageInfo.Layout);
                 var cycleTime = this.RecInfo_Status.CycleTime;
                 var dataSize = (uint)this.InfluxStorageInfo.DataSize;
-                retval = new TcIoTBinaryStreamHeader(0x01, 0x00, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Undefined, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.ContainsTimestamp, cycleTime, curLayout, 0);
+                retval = new TcIoTBinaryStreamHeader(0x01, 0x00, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, curLayout, 0);
             }
             catch (Exception e)
             {

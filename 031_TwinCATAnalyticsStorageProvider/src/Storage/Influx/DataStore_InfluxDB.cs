@@ -108,7 +108,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         /// </summary>
         protected InfluxDBStoreManager dbStoreMan => dbStoreManBase as InfluxDBStoreManager;
 
-        protected override Storage.SQLiteHandling.IBaseStoreManager dbStoreManBase
+        protected override IBaseStoreManager dbStoreManBase
         {
             get => base.dbStoreManBase;
             set
@@ -193,7 +193,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 // A location only counts if it has an address, or both coordinates are non-zero. A
                 // point with one zero coordinate, such as one on the equator, is stored as no
                 // location.
-                if (deviceDesc?.Location is TcIoTDevice_Desc.Location_Desc aLocation &&
+                if (deviceDesc?.Location is GeoData aLocation &&
                     (!string.IsNullOrEmpty(aLocation.Address) || (aLocation.DD_Latitude != 0 && aLocation.DD_Longitude != 0)))
                 {
                     locationID = dbStoreMan.ReturnOrAddLocation(aLocation.Address, aLocation.DD_Latitude, aLocation.DD_Longitude);
@@ -215,7 +215,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 recordName = Wildcards.CheckAndReplace(recordName, rec, topic, desc, true);
 
                 InfluxDBRecordInfo record;
-                dbStoreMan.addRecord(sinfo.StorageID, locationID, desc.CycleTime, recordName, out record);
+                dbStoreMan.addRecord(sinfo.StorageID, locationID, (long)desc.CycleTime, recordName, out record);
 
                 DataStorageItem_InfluxDB storageItem = new DataStorageItem_InfluxDB(this.ConnectionString, record, sinfo, location, this.CommandTimeout,
                     MaxDataWriteLength, MinWritePeriodMs, StorageUpdate);
@@ -480,8 +480,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     await Task.Delay(TimeSpan.FromSeconds(30), cancelToken);
 
                     // The lost-connection report and the client disposal happen only when the ping
-                    // fails and the status is already InValid.
-                    if (!await CheckConnection() && this.StorageStatus == eStorageStatus.InValid)
+                    // fails while the status is Connected.
+                    if (!await CheckConnection() && this.StorageStatus == eStorageStatus.Connected)
                     {
                         OnStatusMessageReceived(DataStoreCheckStatus.Failed,
                             $"Connection to InfluxDB lost: Server={Server}, Organisation={Org}, Bucket={Bucket}");
@@ -505,7 +505,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 // The same lost-connection handling as inside the loop, followed by reporting the
                 // error. After any error other than cancellation the loop stops for good.
-                if (!await CheckConnection() && this.StorageStatus == eStorageStatus.InValid)
+                if (!await CheckConnection() && this.StorageStatus == eStorageStatus.Connected)
                 {
                     OnStatusMessageReceived(DataStoreCheckStatus.Failed,
                         $"Connection to InfluxDB lost: Server={Server}, Organisation={Org}, Bucket={Bucket}");
@@ -1021,7 +1021,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                 this.LogError($"UpdateTimestamps Record {recordInfo.RecordID} failed - {ex.Message}", string.Empty);
             }
 
-            OnStoreChanges(recordInfo, RecordStatus.RecordUpdated);
+            OnStoreChanges(recordInfo, RecordStatus.Changed);
         }
     }
 }

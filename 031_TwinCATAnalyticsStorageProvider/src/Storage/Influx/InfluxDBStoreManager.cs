@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TwinCAT.Analytics.StorageProvider.Info;
-using TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
@@ -435,7 +435,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         /// </summary>
         public long ReturnOrAddStorage(Guid systemID, byte[] symInfo, Guid layout, uint dataSize, string topic, string systemIDAlias, string alias, RecordingStreamType streamType, string loggerStreamType, string source = "", bool useSystemIDAliasForLookup = true)
         {
-            return ReturnOrAddStorage(systemID, symInfo, layout, dataSize, topic, systemIDAlias, alias, streamType, loggerStreamType, out _, source, useSystemIDAliasForLookup);
+            return ReturnOrAddStorage(systemID, symInfo, layout, dataSize, topic, systemIDAlias, alias, streamType, loggerStreamType, out bool _, source, useSystemIDAliasForLookup);
         }
 
         /// <summary>
