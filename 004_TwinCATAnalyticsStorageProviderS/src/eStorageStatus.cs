@@ -9,5 +9,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         WaitingForConnection,
         WaitingForReconnection,
         Disconnected,
+        Migrate,
     }
 }

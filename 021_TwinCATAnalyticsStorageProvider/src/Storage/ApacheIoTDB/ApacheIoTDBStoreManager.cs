@@ -4,7 +4,7 @@ using System.Linq;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 using TwinCAT.Analytics.StorageProvider.StorageManager;
-using TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Logger;
 
@@ -356,7 +356,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 			RecordingStreamType streamType, string loggerStreamType, out ApacheIoTDBStorageInfo storage, string source = "")
 		{
 			long storageID = ReturnOrAddStorage(systemID, symInfo, layout, dataSize, topic, systemIDAlias, alias, streamType, 
-				loggerStreamType, out _, source);
+				loggerStreamType, out bool _, source);
 			storage = this.GetStorage(storageID);
 		}
 
@@ -372,7 +372,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 			RecordingStreamType streamType, string loggerStreamType, string source = "")
 		{
 			return ReturnOrAddStorage(systemID, symInfo, layout, dataSize, topic, systemIDAlias, alias, streamType, 
-				loggerStreamType, out _, source);
+				loggerStreamType, out bool _, source);
 		}
 
 		/// <summary>
@@ -442,14 +442,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 				}
 
 
-				storageID = SelectFirst_Condition<long>(StoragesTable, new[] { "ID" }, ParseLong, condition: null, valueOfCondIsAscending: false, cond.ToArray());
+				storageID = SelectFirst_Condition<long>(StoragesTable, new[] { "ID" }, ParseLong, orderByColumn: null, orderAsc: false, cond.ToArray());
 
 				// If not found with source, try without source as fallback for backwards compatibility
 				// This handles legacy storages that were created before source-aware storage was implemented
 				if (storageID <= 0 && !string.IsNullOrEmpty(source))
 				{
 					cond.RemoveAt(cond.Count - 1); // Remove source condition
-					storageID = SelectFirst_Condition<long>(StoragesTable, new[] { "ID" }, ParseLong, condition: null, valueOfCondIsAscending: false, cond.ToArray());
+					storageID = SelectFirst_Condition<long>(StoragesTable, new[] { "ID" }, ParseLong, orderByColumn: null, orderAsc: false, cond.ToArray());
 					
 					// Update the storage with the source if found
 					if (storageID > 0)
@@ -554,13 +554,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		{
 			return SelectFirst_Condition(RecordsTable,
 				new[] { "ID", "StorageID", "LocationID", "StartTime", "EndTime", "CycleTime", "RecordAlias", "RecordID" }, ParseRecordInfo,
-				condition: null, valueOfCondIsAscending: false, ("ID", supportedTypes._long, recID));
+				orderByColumn: null, orderAsc: false, ("ID", supportedTypes._long, recID));
 		}
 
 		public IEnumerable<long> GetRecordIDs(long storageID)
 		{
-			foreach (var item in SelectAllRows_Condition<long>(RecordsTable, new[] { "ID" }, ParseLong, condition: null,
-				valueOfCondIsAscending: false, ("StorageID", supportedTypes._long, storageID)))
+			foreach (var item in SelectAllRows_Condition<long>(RecordsTable, new[] { "ID" }, ParseLong, orderByColumn: null,
+				orderAsc: false, ("StorageID", supportedTypes._long, storageID)))
 			{
 				yield return item;
 			}
@@ -570,7 +570,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		{
 			return SelectFirst_Condition(StoragesTable,
 				new[] { "ID", "SystemID", "SystemIDAlias", "SystemSource", "SymbolInfo", "Layout", "DataSize", "Topic", "Alias", "RecordAutoID", "StreamType", "LoggerStreamType" }, ParseStorageInfo,
-				condition: null, valueOfCondIsAscending: false, ("ID", supportedTypes._long, storageID));
+				orderByColumn: null, orderAsc: false, ("ID", supportedTypes._long, storageID));
 		}
 
 		public IEnumerable<ApacheIoTDBStorageInfo> GetStorages()
@@ -584,7 +584,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		{
 			return SelectFirst_Condition(TableLocation,
 				new[] { "ID", "Latitude", "Longitude", "Address" }, ParseLocationInfo,
-				condition: null, valueOfCondIsAscending: false, ("ID", supportedTypes._long, locationID));
+				orderByColumn: null, orderAsc: false, ("ID", supportedTypes._long, locationID));
 		}
 
 		/// <summary>

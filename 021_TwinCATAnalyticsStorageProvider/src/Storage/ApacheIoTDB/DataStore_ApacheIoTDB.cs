@@ -303,7 +303,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 recordName = Wildcards.CheckAndReplace(recordName, nextAutoID, topic, desc);
 
                 ApacheIoTDBRecordInfo recordEntry;
-                dbStoreMan.AddRecord(storageID: storageEntry.StorageID, locationID: LocationID, cycleTimeMs: desc.CycleTime, recordAlias: recordName, newRecord: out recordEntry);
+                dbStoreMan.AddRecord(StorageID: storageEntry.StorageID, locationID: LocationID, cycleTime: (long)desc.CycleTime, recordAlias: recordName, record: out recordEntry);
 
                 // now create a new store item with all neccesary information
                 var _item = new DataStorageItem_ApacheIoTDB(Settings: this.Settings, info: recordEntry, storageEntry: storageEntry, location: locationInfo, cmdTimeout: CommandTimeout, maxDataWriteLength: MaxDataWriteLength, minWritePeriodMs: MinWritePeriodMs, StorageUpdate: StorageUpdate);
@@ -347,7 +347,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 else if(info.LocationInfo != null && (!string.IsNullOrEmpty(info.LocationInfo.Address) || info.LocationInfo.Latitude != 0 || info.LocationInfo.Longitude != 0))
                     locationInfo = info.LocationInfo;
                 else                    
-                    locationInfo = dbStoreMan.GetLocation(dbStoreMan.GetRecord(RecordID: info.RecordID).LocationID);
+                    locationInfo = dbStoreMan.GetLocation(dbStoreMan.GetRecord(recID: info.RecordID).LocationID);
 
 
                 var _item = new DataStorageItem_ApacheIoTDB(
@@ -367,7 +367,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             }
             catch (Exception ex)
             {
-                LogError(errorMsg: $"TwinCAT Analytics Storage Provider Stores: IoTDB InitializeExistingStorage: {info.HistoricalRecordingInfo.Alias}_{info.HistoricalRecordingInfo.HistoricalID} {ex.Message}", errorStackTrace: ex.StackTrace);
+                LogError(msg: $"TwinCAT Analytics Storage Provider Stores: IoTDB InitializeExistingStorage: {info.HistoricalRecordingInfo.Alias}_{info.HistoricalRecordingInfo.HistoricalID} {ex.Message}", stack: ex.StackTrace);
             }
             return null;
         }
@@ -398,7 +398,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     Client = new IoTDBHelperClient(Settings, Settings.IdentificationString);
                 }
 
-                var _migrationMode = this.StorageStatus == DataStorage.DataStore.eStorageStatus.Migrate;
+                var _migrationMode = this.StorageStatus == eStorageStatus.Migrate;
                 var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, cancellationToken);
 
                 try
@@ -650,11 +650,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
         {
             var _record = new RecordInfo(
                 id: recordInfo.RecordID,
-                alias: recordInfo.RecordAlias,
+                name: recordInfo.RecordAlias,
                 hasSubRecords: recordInfo.HasSubRecords,
                 cycleTime: (uint)recordInfo.CycleTime,
-                recordingInfo: info,
-                locationInfo: null
+                historicalRecordingInfo: info,
+                locInfo: null
             );
             // The timestamps stored in the catalogue are applied without raising a change, since
             // browsing does not modify the record.
@@ -735,15 +735,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     _storageRes.LoggerStreamType);
             }
 
-            var _info = new RecordInfo(id: _result.RecordID, alias: _result.RecordAlias,
+            var _info = new RecordInfo(id: _result.RecordID, name: _result.RecordAlias,
                 hasSubRecords: _result.HasSubRecords,
-                cycleTime: (uint)_result.CycleTime, recordingInfo: histRecordingInfo,
-                locationInfo: null);
+                cycleTime: (uint)_result.CycleTime, historicalRecordingInfo: histRecordingInfo,
+                locInfo: null);
 
             // A start time of 0 or less means the record has never written data, so the record
             // info keeps its default range.
             if(_result.StartTime > 0)
-                _info.UpdateTimestamps(startTimestampTicks: _result.StartTime, endTimestampTicks: _result.EndTime);
+                _info.UpdateTimestamps(start: _result.StartTime, end: _result.EndTime);
 
             return _info;
         }
@@ -1065,15 +1065,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 
             RecordInfo info = new RecordInfo(
                 id: e.Record.RecordID,
-                alias: e.Record.RecordAlias,
+                name: e.Record.RecordAlias,
                 hasSubRecords: false,
                 cycleTime: (uint)e.Record.CycleTime,
-                recordingInfo: recording,
-                locationInfo: null
+                historicalRecordingInfo: recording,
+                locInfo: null
                 );
             // The record info starts with the range stored on the item's record and is then
             // overwritten with the new values if the update succeeds.
-            info.UpdateTimestamps(startTimestampTicks: e.Record.StartTime, endTimestampTicks: e.Record.EndTime);
+            info.UpdateTimestamps(start: e.Record.StartTime, end: e.Record.EndTime);
 
             try
             {
@@ -1083,18 +1083,18 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 {
                     if (e.NewestTimestamp != 0)
                     {
-                        this.dbStoreMan.UpdateTimeStamp(ID: e.Record.RecordID, endTimestampTicks: e.NewestTimestamp, startTimestampTicks: e.OldestTimestamp);
+                        this.dbStoreMan.UpdateTimeStamp(recordID: e.Record.RecordID, endTime: e.NewestTimestamp, startTime: e.OldestTimestamp);
                     }
                     else
                     {
-                        this.dbStoreMan.UpdateTimeStamp(ID: e.Record.RecordID, endTimestampTicks: -1, startTimestampTicks: e.OldestTimestamp);
+                        this.dbStoreMan.UpdateTimeStamp(recordID: e.Record.RecordID, endTime: -1, startTime: e.OldestTimestamp);
                     }
                 }
                 else if (e.NewestTimestamp != 0)
                 {
-                    this.dbStoreMan.UpdateTimeStamp(ID: e.Record.RecordID, endTimestampTicks: e.NewestTimestamp, startTimestampTicks: -1);
+                    this.dbStoreMan.UpdateTimeStamp(recordID: e.Record.RecordID, endTime: e.NewestTimestamp, startTime: -1);
                 }
-                info.UpdateTimestamps(startTimestampTicks: e.OldestTimestamp, endTimestampTicks: e.NewestTimestamp);
+                info.UpdateTimestamps(start: e.OldestTimestamp, end: e.NewestTimestamp);
             }
             catch (Exception ex)
             {
@@ -1103,7 +1103,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 LogError((string)$"UpdateTimestamps Record {info.RecordID} failed - {ex.Message}");
             }
 
-            OnStoreChanges(DataChanged: info, changed: RecordStatus.Written);
+            OnStoreChanges(info: info, status: RecordStatus.Changed);
         }
 
         /// <summary>
@@ -1131,7 +1131,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
         {
             // Connection losses are passed on only while this instance runs as a slave storage. In
             // every other status they are dropped here.
-            if (base.StorageStatus == DataStorage.DataStore.eStorageStatus.Slave)
+            if (base.StorageStatus == eStorageStatus.Connected)
             {
                 base.OnStorageConnectionError(sender, (string)$"Connection to IoTDB (Host={this.Settings.Host}, Port={this.Settings.Port}, User={this.Settings.User}) lost: {e.Message}");
             }

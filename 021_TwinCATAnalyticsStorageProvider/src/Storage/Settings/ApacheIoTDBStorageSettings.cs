@@ -157,7 +157,7 @@ public class ApacheIoTDBStorageSettings : SlaveSettings_WithType
                 return;
             }
 
-            this.Save(Path.GetDirectoryName(path));
+            this.Save();
             ASP_Logging.LogStorageInfo($"Migrated IoTDB storage settings '{this.StorageInfos.StorageGUID}' with session-pool bucket defaults.");
         }
         catch (Exception ex)

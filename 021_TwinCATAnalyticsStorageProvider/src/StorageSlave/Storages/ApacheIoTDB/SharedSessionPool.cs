@@ -3,7 +3,6 @@ using Apache.IoTDB;
 using Apache.IoTDB.DataStructure;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB;
-using TwinCAT.Analytics.StorageProvider.StorageHandling.StorageHandler;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Storages.ApacheIoTDB;
 
@@ -277,9 +276,10 @@ internal class SharedSessionPool : IAsyncDisposable {
             IoTDBDataRow? row = null;
             try {
               var record = dataSet.Next();
-              // Precision is resolved per row; the configured value wins, then the detected one,
-              // and Precision throws if neither is known.
-              IoTDBTimePrecision effectivePrecision = IoTDBHelperClient.TryGetTimePrecision(Settings, out IoTDBTimePrecision configured) ? configured : (DetectedPrecision ?? Precision);
+              // Precision is resolved per row; the configured value wins, then the detected one.
+              // While neither is known (the SHOW VARIABLES query that detects it) the rows carry the
+              // default, and their time is not read.
+              IoTDBTimePrecision effectivePrecision = IoTDBHelperClient.TryGetTimePrecision(Settings, out IoTDBTimePrecision configured) ? configured : (DetectedPrecision ?? default);
               row = new IoTDBDataRow(record.Timestamps, effectivePrecision, record.Values);
             } catch (Exception ex) {
               string msg = FormatDbError("Select", ex);
@@ -287,7 +287,7 @@ internal class SharedSessionPool : IAsyncDisposable {
               throw new Exception(msg, ex);
             }
             if (row != null) {
-              yield return row;
+              yield return row.Value;
             }
           }
         }
@@ -340,7 +340,7 @@ internal class SharedSessionPool : IAsyncDisposable {
               throw new Exception(msg, ex);
             }
             if (row != null) {
-              yield return row;
+              yield return row.Value;
             }
           }
         }
