@@ -6,10 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
-using TwinCAT.Analytics.StorageProvider.Exceptions;
 using TwinCAT.Analytics.StorageProvider.Logger;
-using TwinCAT.Analytics.StorageProvider.Storage.InfoData;
-using TwinCAT.Analytics.StorageProvider.Storage.StorageInfo;
 using TwinCAT.IoT.Communication.Stream;
 using TwinCAT.IoT.Definition;
 
@@ -119,8 +116,8 @@ public class DataStorageItem_MsSQL : DataStorageItem
                     1,
                     1,
                     DBStorageInfo.DataSize,
-                    TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.eCompressionMethod_None,
-                    TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.eUsePlcStartTimestamp,
+                    TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None,
+                    TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
                     (uint)DBRecordInfo.CycleTime,
                     DBStorageInfo.Layout
                 );
@@ -211,8 +208,8 @@ public class DataStorageItem_MsSQL : DataStorageItem
                     1,
                     1,
                     dataSize,
-                    TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.eCompressionMethod_None,
-                    TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.eUsePlcStartTimestamp,
+                    TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
+                    TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
                     cycleTime,
                     layout
                 );
@@ -243,7 +240,7 @@ public class DataStorageItem_MsSQL : DataStorageItem
                 // Complete deletion of the record
                 try {
                     storeManager.DeleteRecord_ManagementEntry(DBRecordInfo.ID, DBRecordInfo.TableID, true);
-                    OnStoreChanges(RecordStatus.eRecordState_Deleted);
+                    OnStoreChanges(RecordStatus.Deleted);
                 } catch (Exception ex1) {
                     LogWarning($"Error delete missing RecordTable: {ex1.Message}");
                 }

@@ -61,7 +61,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// </summary>
         private AllowedDataTypesFlags DefaultDataTypeFlags
         {
-            get => AllowedDataTypesFlags.Bool | AllowedDataTypesFlags.Numeric | AllowedDataTypesFlags.String;
+            get => AllowedDataTypesFlags.Wstring; // bool, numeric and STRING values need no flag
         }
 
         /// <summary>
@@ -386,7 +386,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     if (dataSize == 0) dataSize = this.DBStorageInfo.DataSize;
 
                     // set header by available informations
-                    reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Native, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.DataStorageItem, cycleTime, layout);
+                    reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, layout);
 
                     // collect the data from db asynchronously
                     tskRead = Task.Run(async () =>
@@ -443,7 +443,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     {
                         // This removes the record, table and data entries but keeps the management
                         // entry. Listeners are then told that the record is gone.
-                        this.storeManager.DeleteRecord_ManagementEntry(DBRecordInfo.ID, DBRecordInfo.TableID, recursive: true, deleteManagementEntry: false);
+                        this.storeManager.DeleteRecord_ManagementEntry(DBRecordInfo.ID, DBRecordInfo.TableID, deleteDataTable_ManagementEntry: true, deleteDataTable: false);
                         OnStoreChanges(RecordStatus.Deleted);
                     }
                     catch (Exception dbr)
@@ -584,7 +584,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 {
                     storeManager.UpdateRecordTimeStamps(DBRecordInfo.ID, start, end);
                 }
-                base.UpDateReordInfo_Timestamps(start, end, forceStartUpdate: forceStartUpdate);
+                base.UpDateReordInfo_Timestamps(start, end, updateStart_force: forceStartUpdate);
             }
         }
         private void OnStoreManager_ConnectionError(object sender, string e)

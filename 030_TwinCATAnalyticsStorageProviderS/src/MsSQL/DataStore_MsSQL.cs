@@ -10,7 +10,7 @@ using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
-using static TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 {
@@ -194,13 +194,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 storeManager.AddDataTable(alias, recordName, symHash, true, out dataTableInfo);
 
                 MsSQLDBRecordInfo dataInfo;
-                storeManager.AddRecord(recordingInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, desc.CycleTime, 0, 0, true, PlainDBColumnMode.None, out dataInfo);
+                storeManager.AddRecord(recordingInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, (long)desc.CycleTime, 0, 0, true, PlainDBColumnMode.None, out dataInfo);
 
                 // The data table entry and the record must exist before the binary table is
                 // created under that table name.
                 storeManager.CreateBinaryDataTable(dataTableInfo.TableName);
                                 
-                return new DataStorageItem_MsSQL(this.ConnectionString, dataInfo, dataTableInfo, recordingInfo, locationInfo, maxDataWriteLength: this.MaxDataWriteLength, minWritePeriodMs: this.MinWritePeriodMs, this.StorageUpdate);
+                return new DataStorageItem_MsSQL(this.ConnectionString, dataInfo, dataTableInfo, recordingInfo, locationInfo, maxWriteLength: this.MaxDataWriteLength, minWritePeriodMs: this.MinWritePeriodMs, this.StorageUpdate);
             }
             catch (Exception ex)
             {
@@ -294,7 +294,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
             if (this.storeManager != null)
             {
-                foreach (var r in this.storeManager.GetRecords(info.HistoricalID))
+                foreach (var r in this.storeManager.GetRecords(info.HistoricalID, true))
                 {
                     recordInfos.Add(this.CreateRecord(r, info));
                 }
@@ -416,7 +416,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
                         // The cycle time and data size come from the first record only; all
                         // records of a recording are taken to share them.
-                        recordInfo = this.storeManager.GetRecords(recordingInfo.HistoricalID).FirstOrDefault<MsSQLDBRecordInfo>();
+                        recordInfo = this.storeManager.GetRecords(recordingInfo.HistoricalID, true).FirstOrDefault<MsSQLDBRecordInfo>();
                         cycleTime = (uint)recordInfo.CycleTime;
                         dataSize = this.storeManager.GetDataTableSize(recordInfo.TableID);
 
@@ -452,7 +452,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // The newest record (highest ID) supplies the location; varyingRecordLocations is
                 // always reported false.
                 MsSQLDBRecordInfo recordInfo = 
-                    this.storeManager.GetRecords(recordingInfo.HistoricalID).
+                    this.storeManager.GetRecords(recordingInfo.HistoricalID, true).
                     OrderByDescending(r => r.ID).
                     FirstOrDefault<MsSQLDBRecordInfo>();
 
@@ -474,7 +474,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
             if (this.storeManager != null)
             {
-                MsSQLDBRecordInfo recordInfo = this.storeManager.GetRecords(recordingInfo.HistoricalID).FirstOrDefault<MsSQLDBRecordInfo>();
+                MsSQLDBRecordInfo recordInfo = this.storeManager.GetRecords(recordingInfo.HistoricalID, true).FirstOrDefault<MsSQLDBRecordInfo>();
                 MsSQLDBStorageInfo storageInfo = this.storeManager.GetStorage(recordInfo.StorageID);
                 buffer = storageInfo.SymbolInfo;
             }

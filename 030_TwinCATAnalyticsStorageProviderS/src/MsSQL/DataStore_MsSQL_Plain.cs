@@ -531,7 +531,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             if (storeManager != null)
             {
-                storeManager.DeleteStorage(info.HistoricalID);
+                storeManager.DeleteStorage(info.HistoricalID, true);
             }
         }
 
@@ -554,7 +554,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     // The record info is built before deleting, while its storage entry can still
                     // be read.
                     retVal = new RecordInfo((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
-                    storeManager.DeleteRecord(recordId);
+                    storeManager.DeleteRecord(recordId, true);
                 }
             }
             return retVal;

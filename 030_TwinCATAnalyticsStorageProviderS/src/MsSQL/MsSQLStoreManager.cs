@@ -3,8 +3,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using TwinCAT.Analytics.StorageProvider.Info;
-using TwinCAT.Analytics.StorageProvider.Query;
-using TwinCAT.Analytics.StorageProvider.Utils;
 using TwinCAT.IoT.Communication.Stream;
 using TwinCAT.IoT.Definition;
 using Microsoft.Data.SqlClient;
@@ -15,7 +13,6 @@ using TwinCAT.Analytics.StorageProvider.Helper;
 using TwinCAT.Analytics.StorageProvider.Helper.Properties;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using TwinCAT.Analytics.StorageProvider.Helper.DataSemantics;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 {
@@ -162,7 +159,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             using (SqlConnection m_Connection = new SqlConnection(EncryptedConnectionString))
             {
                 m_Connection.Open();
-                if (m_Connection.State == ConnectionState.Open)
+                if (m_Connection.State == System.Data.ConnectionState.Open)
                 {
                     return true;
                 }
@@ -218,7 +215,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         private void OnStateChange(object sender, StateChangeEventArgs e)
         {
-            if(e.CurrentState == ConnectionState.Broken || e.CurrentState == ConnectionState.Closed)
+            if(e.CurrentState == System.Data.ConnectionState.Broken || e.CurrentState == System.Data.ConnectionState.Closed)
             {
                 ConnectionError?.Invoke(this, $"state Change, Database state: {e.CurrentState}");
             }

@@ -5,8 +5,6 @@ using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Crypto;
 using TwinCAT.Analytics.StorageProvider.Helper.Properties;
 using TwinCAT.Analytics.StorageProvider.Logger;
-using TwinCAT.Analytics.StorageProvider.Serializer;
-using TwinCAT.Analytics.StorageProvider.Serializer.ListSerializer;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.IoT.Definition;
 
