@@ -1,11 +1,11 @@
 namespace TwinCAT.Measurement.Engine
 {
     using Privalix.TwinCAT.TypeSystem;
-    using TwinCAT.Measurement.Engine.Extensions.ITcTypeExtension;
+    using static TwinCAT.Measurement.Engine.Extensions.ITcTypeExtension;
 
     internal static class ModuleOutputFactory
     {
-        public static ModuleOutput Create(InitParams init, ITcSymbol symbol)
+        public static ModuleOutput Create(ModuleMember.InitParams init, ITcSymbol symbol)
         {
             ITcType tcType = symbol.Type;
             // Structures become ModuleOutputStruct, which builds its fields through this factory
