@@ -48,7 +48,7 @@ namespace TF3520.Tests.Core
         [Fact]
         public void StorageOfAnUnknownTypeIsNotCreated()
         {
-            Assert.Null(SlaveSettings.CreateTypespecificSlaveSettings_ByNonSpecificSettings(new StorageSetting_V2 { StoreType = eStoreType.PostgreSQL }));
+            Assert.Null(SlaveSettings.CreateTypespecificSlaveSettings_ByNonSpecificSettings(new StorageSetting_V2 { StoreType = eStoreType.empty }));
             Assert.Null(SlaveSettings.CreateTypespecificSlaveSettings_ReadFromFile(Guid.NewGuid()));
         }
 

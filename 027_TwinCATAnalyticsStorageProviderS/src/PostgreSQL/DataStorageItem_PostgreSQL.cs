@@ -1,4 +1,3 @@
-using Mqtt.TwinCAT.Analytics.StorageProvider;
 using Npgsql;
 using System;
 using System.Collections.Concurrent;
@@ -53,9 +52,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
         private PostgreSQLStoreManager ringBufferStoreManager;
 
         /// <summary>
-        /// Types the symbol values are read as when converted from a binary sample.
+        /// Types the symbol values are read as when converted from a binary sample (numbers and BOOL
+        /// always keep their own types; the date and time types fill the timestamp, interval and
+        /// time columns, byte arrays the bytea columns).
         /// </summary>
-        private AllowedDataTypesFlags DefaultDataTypeFlags => AllowedDataTypesFlags.Double | AllowedDataTypesFlags.Int | AllowedDataTypesFlags.Bool | AllowedDataTypesFlags.MiscTypes;
+        private AllowedDataTypesFlags DefaultDataTypeFlags => AllowedDataTypesFlags.DateTime | AllowedDataTypesFlags.Time | AllowedDataTypesFlags.TimeOfDay | AllowedDataTypesFlags.ByteArray;
 
 
         /// <summary>
@@ -392,7 +393,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                     // whole record is used.
                     if (dataSize == 0) dataSize = DBStorageInfo.DataSize;
 
-                    reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.None, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.TimeStamps, cycleTime, layout, 0);
+                    // ParseData packs the rows with the run-length compressed stream writer.
+                    reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL, TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, layout, 0);
 
                     List<object[]> data;
                     TcIoTBinaryStreamSample samples;
@@ -438,8 +440,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                     LogWarning($"Table (from record [{recordId}]) not found: {nse.Message}");
                     try
                     {
-                        storeManager.DeleteRecord_ManagementEntry(this.DBRecordInfo.ID, DBRecordInfo.TableID);
-                        OnStoreChanges(RecordStatus.Removed);
+                        storeManager.DeleteRecord_ManagementEntry(this.DBRecordInfo.ID, DBRecordInfo.TableID, deleteDataTable_ManagementEntry: true);
+                        OnStoreChanges(RecordStatus.Deleted);
                     }
                     catch (Exception ex)
                     {

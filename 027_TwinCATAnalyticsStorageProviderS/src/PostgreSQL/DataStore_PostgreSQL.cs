@@ -192,7 +192,7 @@ public class DataStore_PostgreSQL : DataStore
             // fails, the catch block removes the record, and the storage too if it was created
             // here.
             storeManager.AddDataTable(alias, recordName, layout, ColumnMode, out var dataTableInfo);
-            storeManager.AddRecord(storageInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, desc.CycleTime, 0L, 0L, ColumnMode, out recordInfo);
+            storeManager.AddRecord(storageInfo.ID, dataTableInfo.ID, locationInfo.ID, recordName, (long)desc.CycleTime, 0L, 0L, ColumnMode, out recordInfo);
             PostgreSQLDBTableSchemaItem[] schema = PostgreSQLStoreManager.ConvertSymbolInfoToSchema(symInfo, ColumnMode);
             storeManager.CreateDataTable(dataTableInfo.TableName, schema, ColumnMode);
             return new DataStorageItem_PostgreSQL(ConnectionString, ColumnMode, recordInfo, dataTableInfo, storageInfo, locationInfo, base.MaxDataWriteLength, base.MinWritePeriodMs, StorageUpdate);
@@ -218,7 +218,7 @@ public class DataStore_PostgreSQL : DataStore
         }
         try
         {
-            storeManager.DeleteRecord(recordInfo.ID);
+            storeManager.DeleteRecord(recordInfo.ID, deleteDataTable: true);
         }
         catch (Exception ex)
         {
@@ -291,7 +291,7 @@ public class DataStore_PostgreSQL : DataStore
         LogDebug($"Data table of record [{recordInfo.ID}] already gone - removing its dangling management entry.");
         try
         {
-            storeManager.DeleteRecord_ManagementEntry(recordInfo.ID, recordInfo.TableID);
+            storeManager.DeleteRecord_ManagementEntry(recordInfo.ID, recordInfo.TableID, deleteDataTable_ManagementEntry: true);
         }
         catch (Exception ex)
         {
@@ -302,9 +302,9 @@ public class DataStore_PostgreSQL : DataStore
     protected override bool _Connect(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // A reconnect after ConnectionLost uses 10 as the first Connect argument, a first connect
+        // A reconnect after a lost connection (WaitingForReconnection) uses 10 as the first Connect argument, a first connect
         // uses 30.
-        if (storeManager.Connect((base.StorageStatus == eStorageStatus.ConnectionLost) ? 10 : 30, cancellationToken))
+        if (storeManager.Connect((base.StorageStatus == eStorageStatus.WaitingForReconnection) ? 10 : 30, cancellationToken))
         {
             OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Connected to PostgreSQL, Checking if base tables exist!");
             if (!storeManager.CheckIfBaseTableExist(out var missingTables))
@@ -428,7 +428,7 @@ public class DataStore_PostgreSQL : DataStore
 
     private RecordInfo CreateRecord(PostgreSQLDBRecordInfo recordInfo, HistoricalRecordingInfo info)
     {
-        RecordInfo record = new RecordInfo(recordInfo.ID, recordInfo.Alias, isSelected: false, (uint)recordInfo.CycleTime, info);
+        RecordInfo record = new RecordInfo(recordInfo.ID, recordInfo.Alias, hasSubRecords: false, (uint)recordInfo.CycleTime, info);
         record.UpdateTimestamps(recordInfo.StartTimestamp, recordInfo.EndTimestamp);
         return record;
     }
@@ -464,7 +464,7 @@ public class DataStore_PostgreSQL : DataStore
             PostgreSQLDBStorageInfo storageInfo = storeManager.GetStorage(recordInfo.StorageID);
             histRecordingInfo = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
         }
-        RecordInfo recordInfo2 = new RecordInfo(recordInfo.ID, recordInfo.Alias, isSelected: false, (uint)recordInfo.CycleTime, histRecordingInfo);
+        RecordInfo recordInfo2 = new RecordInfo(recordInfo.ID, recordInfo.Alias, hasSubRecords: false, (uint)recordInfo.CycleTime, histRecordingInfo);
         // A start timestamp of zero or less is taken to mean nothing has been recorded, so the
         // record keeps its default timestamps.
         if (recordInfo.StartTimestamp > 0)
@@ -513,7 +513,7 @@ public class DataStore_PostgreSQL : DataStore
                 LogWarning($"Table (from recording [{recordingInfo.HistoricalID}]) not found: {ex.Message}");
                 try
                 {
-                    storeManager.DeleteRecord_ManagementEntry(recordInfo.ID, recordInfo.TableID);
+                    storeManager.DeleteRecord_ManagementEntry(recordInfo.ID, recordInfo.TableID, deleteDataTable_ManagementEntry: true);
                     // Tries again only after a successful delete; if the delete fails, control
                     // falls through to the break so the loop cannot run without end.
                     continue;
@@ -564,7 +564,7 @@ public class DataStore_PostgreSQL : DataStore
     {
         if (storeManager != null)
         {
-            storeManager.DeleteStorage(info.HistoricalID, deleteData: true);
+            storeManager.DeleteStorage(info.HistoricalID, deleteDataTables: true);
         }
     }
 
@@ -582,8 +582,8 @@ public class DataStore_PostgreSQL : DataStore
                 if (!storageInfo.Equals(default(PostgreSQLDBStorageInfo)))
                 {
                     HistoricalRecordingInfo recording = new HistoricalRecordingInfo(storageInfo.Topic, storageInfo.Layout.ToString(), storageInfo.SystemID.ToString(), storageInfo.Alias, storageInfo.StreamType, storageInfo.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
-                    recordInfo = new RecordInfo(record.ID, record.Alias, isSelected: false, (uint)record.CycleTime, recording);
-                    storeManager.DeleteRecord(recordId, deleteData: true);
+                    recordInfo = new RecordInfo(record.ID, record.Alias, hasSubRecords: false, (uint)record.CycleTime, recording);
+                    storeManager.DeleteRecord(recordId, deleteDataTable: true);
                 }
                 else
                 {
