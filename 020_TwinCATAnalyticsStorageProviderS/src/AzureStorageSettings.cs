@@ -4,7 +4,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
     using System.Net;
 
     using TwinCAT.Analytics.StorageProvider.ASP_Enum;
-    using TwinCAT.Analytics.StorageProvider.Helper.Appending;
     using TwinCAT.Analytics.StorageProvider.Logger;
     using System.Xml.Serialization;
     using TwinCAT.Analytics.StorageProvider.Helper.Properties;

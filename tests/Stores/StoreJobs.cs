@@ -28,7 +28,7 @@ namespace TF3520.Tests.Stores
         /// <summary>As the service turns a storage setting into the XML it hands the slave.</summary>
         public static DataStore Create(eStoreType type, string connString, List<DataStoreStatusMessageEventArgs> messages)
         {
-            var settings = SlaveSettings.CreateTypespecificSlaveSettings_ByNonSpecificSettings(new StorageSetting_V2 { StoreType = type, StorageConnString = connString });
+            var settings = SlaveSettings.CreateTypespecificSlaveSettings_ByNonSpecificSettings(new StorageSetting_V2 { StoreType = type, StorageConnString = connString, MaxDuration = 600 });
             Assert.NotNull(settings);
             DataStore store = DataStore.CreateStorage(type, settings.GetSettingsXML(), new StorageUpdates());
             Assert.Equal(type, store.StoreType);

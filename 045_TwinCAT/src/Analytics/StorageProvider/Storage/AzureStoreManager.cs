@@ -6,9 +6,8 @@ using System.IO;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.StorageManager;
-using static TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
+using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 using System.Security.Cryptography;
-using TwinCAT.Analytics.StorageProvider.FileBasedStorage;
 
 namespace TwinCAT.Analytics.StorageProvider.Storage
 {
@@ -560,7 +559,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// <returns>IEnumerable of record IDs</returns>
         public IEnumerable<long> GetRecordIDs(long storageID)
         {
-            foreach (var rec in SelectAllRows_Condition(TableStorageRec, "ID", ParseInt64, "ID",
+            foreach (var rec in SelectAllRows_Condition(TableStorageRec, new[] { "ID" }, ParseLong, "ID",
                     true, ("StorageID", supportedTypes._long, storageID)))
             {
                 yield return rec;

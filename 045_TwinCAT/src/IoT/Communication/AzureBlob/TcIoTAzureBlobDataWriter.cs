@@ -218,7 +218,7 @@ namespace TwinCAT.IoT.Communication.AzureBlob
                     // header flag asks for it. It goes straight after the header bytes, ahead of
                     // any sample data. FlushedSamples is still zero here because it is only raised
                     // after this check.
-                    if (FlushedSamples == 0 && this.Header.HasFlag(AnalyticsHeaderFlags.ContainsStartOfLayout) && streamWriter.SampleCount > 0)
+                    if (FlushedSamples == 0 && this.Header.HasFlag(AnalyticsHeaderFlags.HeadTimeStamp) && streamWriter.SampleCount > 0)
                     {
                         // write timestamp of first sample
                         dataBlobStream.Write(BitConverter.GetBytes(streamWriter.FirstTimestamp), 0, 8);

@@ -8,10 +8,8 @@ using System.Runtime.InteropServices;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.Helper;
-using TwinCAT.Analytics.StorageProvider.Helper.Return;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Storage;
-using TwinCAT.Analytics.StorageProvider.StorageHandling;
 using TwinCAT.IoT.Communication.AzureBlob;
 using TwinCAT.IoT.Communication.Stream;
 
@@ -167,7 +165,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                         man.DeleteRecord(AzureRecordInfo.ID);
 
                         LogInfo($"Successfully deleted missing Record {AzureRecordInfo.Alias}[{AzureRecordInfo.ID}].");
-                        OnStoreChanges(RecordStatus.HasToBeDeleted);
+                        OnStoreChanges(RecordStatus.Deleted);
                     }
                     catch (Exception ex)
                     {
@@ -275,7 +273,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                     {
                         dataSize += (uint)sym.Size;
                     }
-                    byte[] headerBytes = new byte[32];
+                    byte[] headerBytes = new byte[64];
                     for (int i = 0; i < blobList.Count; i++)
                     {
                         if (ct.IsCancellationRequested)
@@ -287,7 +285,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                         try
                         {
                             // Header parsing, reader setup and the parse task start only once,
-                            // from the first blob's 32-byte header. Every later blob skips this,
+                            // from the first blob's 64-byte header. Every later blob skips this,
                             // and its leading bytes are read as plain data.
                             if (_awaitParseTask == null)
                             {
@@ -328,7 +326,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                                     version: 1,
                                     dataSize: dataSize,
                                     compression: (TcIoTBinaryStreamHeader.AnalyticsCompressionMethod)1,
-                                    dtTag: TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.WallClockTime,
+                                    dtTag: TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
                                     cycleTime: cycletime,
                                     ams: layout,
                                     streamStartTime: 0);
@@ -627,8 +625,8 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                 fileMarker: 1,
                 version: 0,
                 dataSize: (uint)AzureRecordInfo.Storage.DataSize,
-                compression: TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.None,
-                dtTag: TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.WallClockTime,
+                compression: TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None,
+                dtTag: TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
                 cycleTime: (uint)AzureRecordInfo.CycleTime,
                 ams: Guid.Parse(AzureRecordInfo.Storage.Layout),
                 streamStartTime: 0);

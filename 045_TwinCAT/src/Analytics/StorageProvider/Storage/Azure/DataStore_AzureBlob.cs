@@ -32,7 +32,6 @@ using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageHandler;
-using TwinCAT.Analytics.StorageProvider.StorageHandling.DataStoreCheck;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
 
@@ -252,7 +251,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
                 // The returned row must carry the same ID; a mismatch means the row is gone from
                 // the local index and the record is not opened.
-                AzureBlobRecordInfo blobRec = dbStoreMan.UpdateRecordPath(recordId, basePath);
+                AzureBlobRecordInfo blobRec = dbStoreMan.UpdateRecordPath(recordId, basePath, includeStorageInfo: true, includeLocationInfo: true);
                 if (blobRec.ID != recordId)
                 {
                     throw new Exception("No Record entry in AzureBlob SQLite helper DB. -> RecordID " + recordId);
@@ -417,7 +416,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
             List<AzureBlobRecordInfo> recInfos = new List<AzureBlobRecordInfo>();
 
-            recInfos.AddRange(dbStoreMan.GetRecords(info.HistoricalID).ToList());
+            recInfos.AddRange(dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: true).ToList());
 
             _ = Parallel.ForEach(recInfos, rec =>
               {
@@ -453,7 +452,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
         public override HistoricalRecordingInfo GetRecording(long recordingID)
         {
-            var rec = dbStoreMan.GetFirstRecordByStorageID(recordingID, populateStorage: true);
+            var rec = dbStoreMan.GetFirstRecordByStorageID(recordingID, includeStorageInfo: true, includeLocationInfo: false);
             return new HistoricalRecordingInfo(rec.Storage.Topic, rec.Storage.Layout, rec.Storage.SystemID, rec.Storage.Alias, rec.Storage.StreamType, rec.Storage.ID, HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, rec.Storage.SystemIDAlias, rec.Storage.SystemSource, rec.Storage.LoggerStreamType);
         }
 
@@ -516,7 +515,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         {
             var storage = dbStoreMan.GetStorage(recordingInfo.HistoricalID);
             layout = Guid.Parse(storage.Layout);
-            cycleTime = (uint)dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID).CycleTime;
+            cycleTime = (uint)dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID, false, false).CycleTime;
             dataSize = (uint)storage.DataSize;
         }
         /// <summary>
@@ -551,7 +550,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
       if (recordingInfo == null || string.IsNullOrEmpty(this.ContainerName))
         return null;
       string recordingPath = null;
-      AzureBlobRecordInfo recordByStorageId = this.dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID);
+      AzureBlobRecordInfo recordByStorageId = this.dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID, false, false);
       if (recordByStorageId.ID > 0L && !string.IsNullOrEmpty(recordByStorageId.DataPath))
       {
         int lastSlashIndex = recordByStorageId.DataPath.LastIndexOf('/');
@@ -577,7 +576,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
     public override void GetSymInfo(HistoricalRecordingInfo recordingInfo, out byte[] buffer)
         {
             string path = "";
-            var rec = dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID);
+            var rec = dbStoreMan.GetFirstRecordByStorageID(recordingInfo.HistoricalID, false, false);
             if (rec.ID > 0)
             {
                 path = rec.DataPath;
@@ -612,7 +611,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         /// </summary>
         protected override void _DeleteHistoricalRecording(HistoricalRecordingInfo info)
         {
-            var recordings = dbStoreMan.GetRecords(info.HistoricalID, includeStorage: false).ToList();
+            var recordings = dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: false).ToList();
             foreach (var rec in recordings)
             {
                 DeleteBlobs(rec.DataPath);
@@ -626,7 +625,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         /// </summary>
         protected override TwinCAT.Analytics.StorageProvider.Info.RecordInfo _DeleteRecord(long recordID)
         {
-            AzureBlobRecordInfo record = dbStoreMan.GetRecord(recordID);
+            AzureBlobRecordInfo record = dbStoreMan.GetRecord(recordID, includeStorageInfo: true, includeLocationInfo: false);
             if (record.ID == recordID)
             {
                 DeleteBlobs(record.DataPath);
@@ -641,7 +640,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
         public override CleanupModeSupport SupportedModes => base.SupportedModes | CleanupModeSupport.DataBased;
 
-        public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Blob;
+        public override CleanupDeleteGranularity DeleteGranularity => CleanupDeleteGranularity.Batch;
 
         public override int MaxBlobDurationSeconds => this.MaxDataDuration;
 
