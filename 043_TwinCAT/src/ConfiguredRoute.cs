@@ -22,6 +22,7 @@ namespace TwinCAT
         protected AdsSecureSettings security = AdsSecureSettings.None;
         protected string fingerPrint = string.Empty;
         protected RouteProtocolType routeProtocol = RouteProtocolType.TcpIp;
+        protected string fqdnName = string.Empty;
 
         public ConfiguredRoute(string name, AmsNetId netId, AdsSecureSettings security, string fingerPrint, RouteAddressingType addressing,
             IList<NICInfo> nics, string hostName, RouteProtocolType routeProtocol, AmsNetId context)
@@ -61,6 +62,7 @@ namespace TwinCAT
             this.security = copy.security;
             this.fingerPrint = copy.fingerPrint;
             this.routeProtocol = copy.routeProtocol;
+            this.fqdnName = copy.fqdnName;
         }
 
         protected ConfiguredRoute(AmsNetId context)
@@ -77,12 +79,33 @@ namespace TwinCAT
 
         public string HostName => hostName;
 
-        public string HostNameInternal => hostName;
+        public string HostNameInternal
+        {
+            get => hostName;
+            set => hostName = value ?? string.Empty;
+        }
+
+        /// <summary>The route the local system has to itself.</summary>
+        public static new ConfiguredRoute Local => RegisteredRoute.Local;
+
+        /// <summary>Takes over how <paramref name="other"/> reaches the target: addresses, host name, security and transport.</summary>
+        public void Align(ConfiguredRoute other)
+        {
+            if (other == null) throw new ArgumentNullException(nameof(other));
+            this.address = other.address;
+            this.addressing = other.addressing;
+            this.hostName = other.hostName;
+            this.nics = new NICInfoCollection(other.nics);
+            this.security = other.security;
+            this.fingerPrint = other.fingerPrint;
+            this.routeProtocol = other.routeProtocol;
+        }
 
         public string FQDNName
         {
             get
             {
+                if (!string.IsNullOrEmpty(fqdnName)) return fqdnName;
                 if (string.IsNullOrEmpty(hostName)) return string.Empty;
                 try
                 {

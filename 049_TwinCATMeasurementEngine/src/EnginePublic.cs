@@ -49,6 +49,7 @@ namespace TwinCAT.Measurement.Engine
         None,
         UnknownError,
         LicenseError,
+        InitializationError,
     }
 
     /// <summary>
@@ -73,6 +74,8 @@ namespace TwinCAT.Measurement.Engine
         Started = 2,
         Finished = 3,
         Paused = 4,
+        /// <summary>The pipeline is done (finished); receivers end the rule with it.</summary>
+        Offline = Finished,
     }
 
     public enum RefreshType

@@ -4,16 +4,16 @@ using Privalix.TwinCAT.TypeSystem;
 using System.Linq;
 using System.Text;
 using TwinCAT.Measurement.Engine.Value;
-using Server = TwinCAT.Measurement.Server.Client;
 
 
 namespace TwinCAT.Measurement.Engine
 {
+    using Server = TwinCAT.Measurement.Server.Client;
     /// <summary>
     /// A fixed constant source: its value is text converted to the selected type, it is always
     /// Normalsampling and cannot be oversampled.
     /// </summary>
-    internal class Input_Static : IStaticInput
+    internal class Input_Static : IStaticInput, IInput_Context
     {
         private string _TypeName;
         private readonly TypeSystemHelper _TypeSystem;
