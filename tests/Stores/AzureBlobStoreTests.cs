@@ -1,16 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
-using TwinCAT.Analytics.StorageProvider.Storage;
 using Xunit;
+using static TF3520.Tests.Stores.FileStoreJobs;
 
 namespace TF3520.Tests.Stores
 {
     /// <summary>
-    /// The Azure blob store (045) against the azurite that .ci/run starts: $TF3520_AZURE_CONNECTION,
-    /// by default azurite's development account on 127.0.0.1:10000. Its SQLite catalogue lies in
-    /// the test data folder.
+    /// The Azure blob store (045), loaded from out/Service/Storages/AzureBlob, against the azurite
+    /// .ci/run starts: $TF3520_AZURE_CONNECTION, by default azurite's development account on
+    /// 127.0.0.1:10000. Its SQLite catalogue lies in the test data folder.
     /// </summary>
     public class AzureBlobStoreTests
     {
@@ -19,21 +18,14 @@ namespace TF3520.Tests.Stores
         static readonly string ConnString = Environment.GetEnvironmentVariable("TF3520_AZURE_CONNECTION")
             ?? $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey={DevAccountKey};BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;";
 
-        static DataStore Create(string connString, List<DataStoreStatusMessageEventArgs> messages = null) =>
-            StoreJobs.Create(eStoreType.AzureBlob, connString, messages ?? new List<DataStoreStatusMessageEventArgs>());
+        [Fact]
+        public Task RecordIsWrittenBrowsedReadBackAndDeleted() => StoreJobs.WriteBrowseReadDelete(CreateStore(eStoreType.AzureBlob, ConnString));
 
         [Fact]
-        public Task RecordIsWrittenBrowsedReadBackAndDeleted() => StoreJobs.WriteBrowseReadDelete(Create(ConnString));
+        public Task StorageChecksPass() => StoreJobs.Checks(CreateStore(eStoreType.AzureBlob, ConnString));
 
         [Fact]
-        public Task StorageChecksPass() => StoreJobs.Checks(Create(ConnString));
-
-        [Fact]
-        public void WrongAccountKeyEndsInTheErrorStatus()
-        {
-            var messages = new List<DataStoreStatusMessageEventArgs>();
-            string wrongKey = Convert.ToBase64String(new byte[64]);
-            StoreJobs.ConnectFails(Create(ConnString.Replace(DevAccountKey, wrongKey), messages), messages);
-        }
+        public void WrongAccountKeyEndsInTheErrorStatus() =>
+            StoreJobs.ConnectFails(CreateStore(eStoreType.AzureBlob, ConnString.Replace(DevAccountKey, Convert.ToBase64String(new byte[64]))));
     }
 }
