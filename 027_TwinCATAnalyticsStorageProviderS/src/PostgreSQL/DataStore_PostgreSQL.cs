@@ -302,8 +302,8 @@ public class DataStore_PostgreSQL : DataStore
     protected override bool _Connect(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // A reconnect after a lost connection (WaitingForReconnection) uses 10 as the first Connect argument, a first connect
-        // uses 30.
+        // A reconnect after a lost connection (WaitingForReconnection) uses 10 as the first Connect
+        // argument, a first connect uses 30.
         if (storeManager.Connect((base.StorageStatus == eStorageStatus.WaitingForReconnection) ? 10 : 30, cancellationToken))
         {
             OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Connected to PostgreSQL, Checking if base tables exist!");
