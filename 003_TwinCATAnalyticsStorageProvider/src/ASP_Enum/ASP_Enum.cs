@@ -156,7 +156,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
 
         Continuing,
         Restarting,
-        Stopping
+        Stopping,
+        Stalled
     }
 
     public enum MessageService
@@ -203,6 +204,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         WaitingForData,
 
         Error,
+        Deleting,
+        Deleted,
     }
 
     public enum RecordingTemplateCmdType
