@@ -204,6 +204,8 @@ namespace TwinCAT.Analytics.StorageProvider.ASP_Enum
         WaitingForData,
 
         Error,
+        Deleting,
+        Deleted,
     }
 
     public enum RecordingTemplateCmdType

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
+using Xunit;
+using static TF3520.Tests.Stores.FileStoreJobs;
+
+namespace TF3520.Tests.Stores
+{
+    /// <summary>
+    /// The jobs of a store on a server (PostgreSQL, Azure blob), on FileStoreJobs' stream: the
+    /// database and the container outlive a test run, so each record gets an alias of its own.
+    /// </summary>
+    static class StoreJobs
+    {
+        public static async Task WriteBrowseReadDelete(DataStore store)
+        {
+            store.Connect(true, "test store");
+            try
+            {
+                Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
+                using TcIoTSymbolStream symbols = Symbols();
+                string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), CycleTime = (ulong)CycleTime, DataSize = 12 };
+                DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", new TcIoTDevice_Desc(), desc, symbols);
+                Assert.NotNull(item);
+                for (int i = 0; i < 3; i++)
+                    item.BufferStreamData(Sample(symbols, i));
+                await item.WriteToStore();
+                item.Close();
+
+                HistoricalRecordingInfo recording = Assert.Single(store.Browse(), r => r.Alias == alias);
+                RecordInfo record = Assert.Single(store.BrowseRecords(recording));
+                Assert.Equal((Start, Expected(2).Item1), (record.StartTimestampTicks, record.EndTimestampTicks));
+                store.GetSymInfo(recording, out byte[] symInfo);
+                Assert.Equal(symbols.GetRawBuffer(), symInfo);
+                Assert.Equal(Enumerable.Range(0, 3).Select(Expected), ReadBack(store, recording, symbols));
+
+                Assert.True(store.DeleteRecord(record.RecordID));
+                store.DeleteHistoricalRecording(recording);
+                Assert.DoesNotContain(store.Browse(), r => r.Alias == alias);
+            }
+            finally { store.Disconnect(); }
+        }
+
+        /// <summary>The storage check's CanWrite, CanRead, CanDelete, in their order.</summary>
+        public static async Task Checks(DataStore store)
+        {
+            store.Connect(true, "test store");
+            try
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                Assert.Equal((0, 0, 0), (await store.CanWrite(cts.Token), await store.CanRead(cts.Token), await store.CanDelete(cts.Token)));
+            }
+            finally { store.Disconnect(); }
+        }
+
+        /// <summary>Connecting with wrong settings ends in the store's failure status; it retries until disconnected.</summary>
+        public static void ConnectFails(DataStore store)
+        {
+            var messages = new List<DataStoreCheckStatus>();
+            store.StoreCheckStatusMessage += (s, e) => { lock (messages) messages.Add(e.Status); };
+            store.Connect(false, "wrong store");
+            try
+            {
+                Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
+                lock (messages)
+                    Assert.Contains(messages, s => s is DataStoreCheckStatus.Failed or DataStoreCheckStatus.Error);
+            }
+            finally { store.Disconnect(); }
+        }
+    }
+}
