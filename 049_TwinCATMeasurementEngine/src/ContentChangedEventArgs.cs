@@ -1,7 +1,7 @@
 namespace TwinCAT.Measurement.Engine
 {
     /// <summary>
-    /// Members added to or removed from a container; the side without members is null.
+    /// Members added to or removed from a container; the side without members is empty.
     /// </summary>
     public class ContentChangedEventArgs : EventArgs
     {
@@ -19,12 +19,12 @@ namespace TwinCAT.Measurement.Engine
         public static ContentChangedEventArgs Create(IEngineMember added, IEngineMember removed)
             => new(added == null ? Array.Empty<IEngineMember>() : new[] { added }, removed == null ? Array.Empty<IEngineMember>() : new[] { removed });
 
-        public static ContentChangedEventArgs CreateAdded(IEngineMember added) => new(new[] { added }, null);
+        public static ContentChangedEventArgs CreateAdded(IEngineMember added) => new(new[] { added }, Array.Empty<IEngineMember>());
 
-        public static ContentChangedEventArgs CreateAdded<T>(IEnumerable<T> added) where T : IEngineMember => new(added.Cast<IEngineMember>().ToList(), null);
+        public static ContentChangedEventArgs CreateAdded<T>(IEnumerable<T> added) where T : IEngineMember => new(added.Cast<IEngineMember>().ToList(), Array.Empty<IEngineMember>());
 
-        public static ContentChangedEventArgs CreateRemoved(IEngineMember removed) => new(null, new[] { removed });
+        public static ContentChangedEventArgs CreateRemoved(IEngineMember removed) => new(Array.Empty<IEngineMember>(), new[] { removed });
 
-        public static ContentChangedEventArgs CreateRemoved<T>(IEnumerable<T> removed) where T : IEngineMember => new(null, removed.Cast<IEngineMember>().ToList());
+        public static ContentChangedEventArgs CreateRemoved<T>(IEnumerable<T> removed) where T : IEngineMember => new(Array.Empty<IEngineMember>(), removed.Cast<IEngineMember>().ToList());
     }
 }

@@ -36,19 +36,28 @@ namespace TwinCAT.Measurement.Engine
         private protected abstract T CreateMOC();
 
         /// <summary>
-        /// Creates the content; with initNow the object is created in the runtime (in PreOp) at once.
+        /// Creates the content; with initNow the object is created in the runtime (in its initial state) at once.
         /// </summary>
         internal void InitMOC(bool initNow)
         {
             MOC = CreateMOC();
+            // the variables of the object (module parameters, inputs, outputs) follow its state
+            MOC.StateChanged += (_, e) =>
+            {
+                if (this is IEngineContainer container)
+                    foreach (var variable in container.SubMember.OfType<VariableBase>()) variable.ChangeObjectState(e.OldState, e.NewState);
+            };
             if (initNow) EnsureCreated();
         }
+
+        /// <summary>The state the object is created in at the runtime.</summary>
+        private protected virtual ObjectState InitialState => ObjectState.PreOp;
 
         private void EnsureCreated()
         {
             if (MOC != null && MOC.Id == 0)
             {
-                MOC.Init(Env, ObjectState.PreOp);
+                MOC.Init(Env, InitialState);
                 if (_SortPriority is uint priority && MOC.Id != 0) Env.RuntimeClient.WriteObjectSortOrder(MOC.Id, priority);
             }
         }

@@ -846,6 +846,11 @@ namespace TwinCAT.Measurement.Engine
         }
         #endregion Additional ADS Symbols
         #region Set transition
+        /// <summary>
+        /// A module is created ready for its parameters (SafeOp): the rule nodes write them right after creating it.
+        /// </summary>
+        private protected override ObjectState InitialState => ObjectState.SafeOp;
+
         /// <inheritdoc />
         protected override void OnAfterStateChange(StateTransition stateTrans)
         {

@@ -12,6 +12,7 @@ namespace Privalix.TwinCAT.TypeSystem
     //     <BaseType GUID="{...}">INT</BaseType>               array element, alias target, POINTER TO / REFERENCE TO target
     //     <ArrayInfo><LBound>0</LBound><Elements>10</Elements></ArrayInfo>                     one per dimension
     //     <SubItem><Name>a</Name><Type>INT</Type><BitSize>16</BitSize><BitOffs>0</BitOffs></SubItem>  structure members
+    //     <EnumInfo><Text>Weekly</Text><Enum>1</Enum></EnumInfo>                                enumeration values (with a BaseType)
     //   </DataType>
     // STRING(n) and WSTRING(n) without a base type are strings; a type with only a name and a size is a primitive.
     public partial class TcTypeSystem
@@ -44,12 +45,14 @@ namespace Privalix.TwinCAT.TypeSystem
             TcTypeRef baseRef = XmlTypeRef(element["BaseType"]);
             XmlNodeList arrayInfos = element.SelectNodes("ArrayInfo");
             XmlNodeList subItems = element.SelectNodes("SubItem");
+            XmlNodeList enumInfos = element.SelectNodes("EnumInfo");
             Match stringName = StringName.Match(name);
 
             TcTypeCategory category = TcTypeCategory.Primitive;
             Guid guid = XmlGuid(nameElement) ?? KeyGuid($"XML {name}");
             if (subItems.Count > 0) category = TcTypeCategory.Struct;
             else if (arrayInfos.Count > 0) category = TcTypeCategory.Array;
+            else if (enumInfos.Count > 0 && baseRef != null) category = TcTypeCategory.Enum;
             else if (baseRef != null)
             {
                 category = name.StartsWith("POINTER TO ", StringComparison.OrdinalIgnoreCase) ? TcTypeCategory.Pointer
@@ -71,6 +74,10 @@ namespace Privalix.TwinCAT.TypeSystem
             foreach (XmlElement info in arrayInfos)
             {
                 type.Dimensions.CreateItem((int)XmlLong(info["LBound"], 0), (uint)XmlLong(info["Elements"], 0));
+            }
+            foreach (XmlElement info in enumInfos)
+            {
+                type.EnumValues.Add(new KeyValuePair<string, long>(info["Text"]?.InnerText.Trim(), XmlLong(info["Enum"], 0)));
             }
             foreach (XmlElement method in element.SelectNodes("Method"))
             {
