@@ -2561,7 +2561,7 @@ namespace TwinCAT.Ads.TcpRouter
                 await ns.WriteAsync(buffer, 0, offset, cancel).ConfigureAwait(false);
                 ret = AdsErrorCode.NoError;
             }
-            catch (ObjectDisposedException ex)
+            catch (Exception ex) when (ex is ObjectDisposedException or OperationCanceledException)
             {
                 this.Logger?.LogError(ex.Message);
                 return AdsErrorCode.PortNotConnected;

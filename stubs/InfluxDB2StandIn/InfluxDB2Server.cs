@@ -189,7 +189,6 @@ namespace InfluxDB2StandIn
 
         public void Dispose()
         {
-            listener.Stop();
             listener.Close();
         }
     }

@@ -28,6 +28,8 @@ namespace TF3520.Tests.Stores
                 store.GetSymInfo(recording, out byte[] symInfo);
                 Assert.Equal(symbols.GetRawBuffer(), symInfo);
                 Assert.Equal(Enumerable.Range(0, 4).Select(Expected), ReadBack(store, recording, symbols));
+                // from the last sample of a flushed block (the first block holds samples 0-1) of the closed file
+                Assert.Equal(Enumerable.Range(1, 3).Select(Expected), ReadBack(store, recording, symbols, Expected(1).Item1));
 
                 string storagePath = (string)store.GetStorageSpecificInfo(recording).ToDictionary()["Storage Path"];
                 Assert.True(Directory.Exists(storagePath));

@@ -76,14 +76,14 @@ namespace TF3520.Tests.Stores
             item.Close();
         }
 
-        /// <summary>The recording's samples as (timestamp, fValue, nCount), read as a historical stream reads them.</summary>
-        internal static List<(long, double, int)> ReadBack(DataStore store, HistoricalRecordingInfo recording, TcIoTSymbolStream symbols)
+        /// <summary>The recording's samples as (timestamp, fValue, nCount), read as a historical stream reads them, from the start or from a given time.</summary>
+        internal static List<(long, double, int)> ReadBack(DataStore store, HistoricalRecordingInfo recording, TcIoTSymbolStream symbols, long? from = null)
         {
             store.GetHeader(recording, out Guid layout, out uint cycleTime, out uint dataSize);
             Assert.Equal((symbols.Header.Hash, (uint)CycleTime, 12u), (layout, cycleTime, dataSize));
             List<RecordInfo> records = store.BrowseRecords(recording);
             var read = new List<(long, double, int)>();
-            using var reader = new DataStorageReader(store, records.Min(r => r.StartTimestampTicks), records.Max(r => r.EndTimestampTicks),
+            using var reader = new DataStorageReader(store, from ?? records.Min(r => r.StartTimestampTicks), records.Max(r => r.EndTimestampTicks),
                 recording, records, symbols.Symbols.Cast<TcIoTSymbol>().ToList(), SymbolMode.All, layout, false);
             reader.Start(0);
             DateTime until = DateTime.UtcNow.AddSeconds(20);

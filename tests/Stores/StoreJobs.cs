@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -48,9 +49,14 @@ namespace TF3520.Tests.Stores
             finally { store.Disconnect(); }
         }
 
-        /// <summary>The storage check's CanWrite, CanRead, CanDelete, in their order.</summary>
+        /// <summary>
+        /// The storage check's CanWrite, CanRead, CanDelete, in their order. Their test table or
+        /// container has a fixed name on a server that other test runs on this machine share, so
+        /// one run at a time checks a store type (a lock file in the temp folder).
+        /// </summary>
         public static async Task Checks(DataStore store)
         {
+            using FileStream runLock = await LockAcrossRuns(Path.Combine(Path.GetTempPath(), $"tf3520-checks-{store.StoreType}.lock"));
             store.Connect(true, "test store");
             try
             {
@@ -58,6 +64,13 @@ namespace TF3520.Tests.Stores
                 Assert.Equal((0, 0, 0), (await store.CanWrite(cts.Token), await store.CanRead(cts.Token), await store.CanDelete(cts.Token)));
             }
             finally { store.Disconnect(); }
+        }
+
+        static async Task<FileStream> LockAcrossRuns(string path)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(50))
+                try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                catch (IOException) when (DateTime.UtcNow < until) { }
         }
 
         /// <summary>Connecting with wrong settings ends in the store's failure status; it retries until disconnected.</summary>

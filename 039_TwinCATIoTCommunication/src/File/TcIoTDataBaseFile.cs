@@ -222,7 +222,8 @@ namespace TwinCAT.IoT.Communication.File
             {
                 if (DownSamplingFactor == 1)
                 {
-                    if (indicees.FindLastSmallerOrEqual(StartTime, out var entry))
+                    // A CSV entry points just past its sample, so only an entry before StartTime may be taken.
+                    if (indicees.FindLastSmallerOrEqual(StartTime - 1, out var entry))
                         return data.Data.GetCsvStreamSamples(StartTime, EndTime, entry);
                     return data.Data.GetCsvStreamSamples(StartTime, EndTime);
                 }

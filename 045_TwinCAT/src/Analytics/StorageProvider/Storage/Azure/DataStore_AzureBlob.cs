@@ -53,6 +53,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         private long TestTimeStamp;
 
         private object objDBStoreManLock = new object();
+        private Task rescan = Task.CompletedTask;
 
         private string TestContainerName = "testdatacontainer";
 
@@ -157,6 +158,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         {
             long storageID = 0;
             bool isNew = false;
+            // A new record's blobs must not be found by the background rescan as an unknown one.
+            Task.WaitAny(rescan);
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
@@ -330,7 +333,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     if (dbStoreMan.StoreRescan)
                     {
                         dbStoreMan.StoreRescan = false;
-                        Task.Run(new Action(RescanStore));
+                        rescan = Task.Run(new Action(RescanStore));
                     }
                 }
                 else
