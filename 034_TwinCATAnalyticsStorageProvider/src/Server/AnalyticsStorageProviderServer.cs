@@ -795,13 +795,13 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         {
             switch (e.EventType)
             {
-                case RuleEngineMessageType.Exception:
+                case RuleEngineMessageType.Error:
                     ASP_Logging.LogRuleEngineError(e.ToString(), "" );
                     break;
                 case RuleEngineMessageType.Warning:
                     ASP_Logging.LogRuleEngineWarning(e.ToString());
                     break;
-                case RuleEngineMessageType.Info:
+                case RuleEngineMessageType.Information:
                     ASP_Logging.LogRuleEngineInfo(e.ToString());
                     break;
             }

@@ -199,7 +199,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // RULE_STATE_ERROR in any rule wins over all other states. For example, with rule
                 // states RULE_STATE_RUNNING, RULE_STATE_ERROR and RULE_STATE_RUNNING, the
                 // pipeline is sent as Error.
-                pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.TcIoTAlySPRuleEnginePipelineStatus_Error;
+                pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.Error;
             }
             else if (stat.Count > 0)
             {
@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // RULE_STATE_ERROR keep the item's own status.
                 if (stat.All(a => a.RuleState == RuleState.RULE_STATE_RUNNING))
                 {
-                    pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.TcIoTAlySPRuleEnginePipelineStatus_Running;
+                    pipelineDesc.Status = TcIoTAlySPRuleEnginePipelineStatus.Running;
                 }
             }
 

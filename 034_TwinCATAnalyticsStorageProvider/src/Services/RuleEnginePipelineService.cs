@@ -55,12 +55,12 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                         if (ruleEnginePipelineItem is null)
                     {
                         //Create pipeline
-                        ruleEnginePipelineItem = new RuleEnginePipelineItem(cmd.RuleEnginePipeline, null, cmd.RuleEnginePipelineAlias, cmd.Recorder, cmd.RecorderAlias, cmd?.CommandType == TcIoTAlySPRuleEnginePipelineCommandType.ResetCreateOrAddState,cmd.IsAutostart);
+                        ruleEnginePipelineItem = new RuleEnginePipelineItem(cmd.RuleEnginePipeline, null, cmd.RuleEnginePipelineAlias, cmd.Recorder, cmd.RecorderAlias, cmd?.CommandType == TcIoTAlySPRuleEnginePipelineCommandType.Publish,cmd.IsAutostart);
 
                         // The new item is added to the list only after this check. A command that
-                        // arrives while the engine is not Started leaves no item behind, and a
+                        // arrives while the engine is not Available leaves no item behind, and a
                         // later create for the same id is not blocked by a leftover entry.
-                        if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Started)
+                        if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Available)
                         {
                             ASP_Logging.LogRuleEngineError("Failed to Process RuleEngine Pipeline. RuleEngine in wrong state.");
                             return;
@@ -78,7 +78,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     {
                         switch (cmd.CommandType)
                         {
-                            case TcIoTAlySPRuleEnginePipelineCommandType.CreateOrAddRuleEnginePipeline:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.CreateStart:
                                 // True here means the pipeline id was already in the list before
                                 // this command, so a second create for the same id is refused. The
                                 // existing item and its rules are left untouched.
@@ -89,11 +89,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 }
 
                                 TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)cmd.Payload).ToString());
-                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.PendingStart;
+                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                                 ruleEnginePipelineItem.Config = rulesExportConfig;
                                 _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfig!);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.ResetCreateOrAddState:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.Publish:
                                 if (isNewlyCreatedPipeline is true)
                                 {
                                     ASP_Logging.LogRuleEngineError($"Failed to create RuleEngine Pipeline '{ruleEnginePipelineItem.Alias}' because a pipeline with them same id '{ruleEnginePipelineItem.RuleEnginePipeline}' already exists. ");
@@ -101,14 +101,14 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 }
 
                                 TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfigAutostart = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)cmd.Payload).ToString());
-                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.PendingStart;
+                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                                 ruleEnginePipelineItem.Config = rulesExportConfigAutostart;
                                 _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfigAutostart!, true);
                                 // The command is saved as sent, including the raw Payload.
                                 // InitTemplates reads the same command shape back at startup.
                                 UpdateOrAddRuleEnginePipelineTemplate(cmd!);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.StartPipeline:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.Start:
                                 _StartPipeline(ruleEnginePipelineItem);
                                 break;
                             case TcIoTAlySPRuleEnginePipelineCommandType.TriggerRule:
@@ -117,24 +117,24 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 int ruleID = int.Parse(((object)cmd.Payload).ToString()!);
                                 _ManuelTriggerRule(ruleEnginePipelineItem, ruleID);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.RestartRule:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.Restart:
                                 int ruleIDForRestart = int.Parse(((object)cmd.Payload).ToString()!);
                                 _RestartRule(ruleEnginePipelineItem, ruleIDForRestart);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.DeleteRuleEnginePipeline:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.Delete:
                                 _StopPipeline(ruleEnginePipelineItem);
                                 _DeletePipeline(ruleEnginePipelineItem);
                                 _RuleEnginePipelines.RemoveItem(ruleEnginePipelineItem);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.StopPipeline:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.Stop:
                                 _StopPipeline(ruleEnginePipelineItem);
-                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Inactive;
+                                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Stopped;
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.StopAndDeleteAutostart:
-                                // Only an Active pipeline is deactivated first. Its rules are then
+                            case TcIoTAlySPRuleEnginePipelineCommandType.StopDelete:
+                                // Only an Running pipeline is deactivated first. Its rules are then
                                 // deleted, the item is removed and the saved template file is
                                 // deleted, so the pipeline is not reloaded at the next startup.
-                                if(ruleEnginePipelineItem.Status == TcIoTAlySPRuleEnginePipelineStatus.Active)
+                                if(ruleEnginePipelineItem.Status == TcIoTAlySPRuleEnginePipelineStatus.Running)
                                 {
                                     _StopPipeline(ruleEnginePipelineItem);
                                 }
@@ -142,7 +142,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 _RuleEnginePipelines.RemoveItem(ruleEnginePipelineItem);
                                 DeleteRuleEnginePipelineTemplate(ruleEnginePipelineItem.RuleEnginePipeline);
                                 break;
-                            case TcIoTAlySPRuleEnginePipelineCommandType.GetRuleEngineConfig:
+                            case TcIoTAlySPRuleEnginePipelineCommandType.GetConfig:
                                 TcIoTAlySPRuleEnginePipelineGetConfigPayload? getConfigCmd = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineGetConfigPayload>(((object)cmd.Payload).ToString()!);
                                 _HandleGetConfigCmd(ruleEnginePipelineItem, getConfigCmd!);
                                 break;
@@ -159,23 +159,23 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         /// <summary>
         /// Creates any rules of the config that are missing from the engine for this pipeline.
         /// Unless onlyCreate is set, it then activates the new rules and modifies the existing
-        /// ones. Nothing is done if the engine is not Started, and the status is left as the caller
+        /// ones. Nothing is done if the engine is not Available, and the status is left as the caller
         /// set it.
         /// </summary>
         private void _CreateStartPipeline(RuleEnginePipelineItem ruleEnginePipelineItem, TcIoTAlySPRuleEnginePipelineConfigPayload configCmd, bool onlyCreate = false)
         {
-            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Started)
+            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Available)
             {
                 return;
             }
-            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Creating;
+            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Initalizing;
 
             // Rules is filtered to this pipeline's Guid. If Rules is null, existingRules is null
             // and every rule in the config is treated as new.
             List<IRuleBase>? existingRules = _Instance.Rules?.OfType<IRuleBase>().ToList().Where(a => a.Pipeline == ruleEnginePipelineItem.RuleEnginePipeline).ToList();
 
             //Create all rules and make a summary
-            RULE_ENGINE_ERROR resultRuleEngineError = RULE_ENGINE_ERROR.NO_ERROR;
+            RULE_ENGINE_ERROR resultRuleEngineError = RULE_ENGINE_ERROR.ERROR_OK;
             Dictionary<int, RULE_ENGINE_ERROR> summaryRuleCreationErrors = new Dictionary<int, RULE_ENGINE_ERROR>();
             foreach (TcIoTAlySPRuleConfiguration ruleExportConfig in configCmd.DataManagement.Rules)
             {
@@ -199,9 +199,9 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             //onlyCreating is used to detect startups
             if (onlyCreate)
             {
-                if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Failed && onlyCreate)
+                if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Error && onlyCreate)
                 {
-                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Inactive;
+                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Stopped;
                 }
                 return;
             }
@@ -211,11 +211,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 if (!(ruleExportConfig.RuleID == 0 || ruleExportConfig.RuleAlias == ""))
                 {
                     // A RuleID is only in the summary if it was created in the first pass. A
-                    // created rule is activated only if its creation returned NO_ERROR. Any rule
+                    // created rule is activated only if its creation returned ERROR_OK. Any rule
                     // that was not created is treated as existing and is modified.
                     if (summaryRuleCreationErrors.ContainsKey(ruleExportConfig.RuleID))
                     {
-                        if (summaryRuleCreationErrors[ruleExportConfig.RuleID] == RULE_ENGINE_ERROR.NO_ERROR)
+                        if (summaryRuleCreationErrors[ruleExportConfig.RuleID] == RULE_ENGINE_ERROR.ERROR_OK)
                         {
                             resultRuleEngineError = _Instance.ActivateRule(ruleEnginePipelineItem.RuleEnginePipeline, ruleExportConfig.RuleID);
                         }
@@ -226,19 +226,19 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     }
                     // resultRuleEngineError still holds the value from the last call. If a created
                     // rule failed and so was not activated, the creation error is checked again
-                    // here and the pipeline is marked Failed.
-                    if (resultRuleEngineError != RULE_ENGINE_ERROR.NO_ERROR)
+                    // here and the pipeline is marked Error.
+                    if (resultRuleEngineError != RULE_ENGINE_ERROR.ERROR_OK)
                     {
-                        ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Failed;
+                        ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Error;
                     }
                 }
             }
 
-            // Failed is final for this run. Active is only set when no rule call in the second
+            // Error is final for this run. Running is only set when no rule call in the second
             // pass returned an error.
-            if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Failed)
+            if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Error)
             {
-                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Active;
+                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Running;
             }
         }
 
@@ -251,11 +251,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 _Instance.ActivateRule(ruleEnginePipelineItem.RuleEnginePipeline, rule.InternalRuleID);
             }
 
-            // A pipeline already marked Failed stays Failed even after its rules are activated
+            // A pipeline already marked Error stays Error even after its rules are activated
             // again. The results of ActivateRule are not checked here.
-            if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Failed)
+            if (ruleEnginePipelineItem.Status != TcIoTAlySPRuleEnginePipelineStatus.Error)
             {
-                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Active;
+                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Running;
             }
         }
 
@@ -263,10 +263,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         {
             List<IRuleBase>? existingRules = _Instance.Rules?.OfType<IRuleBase>().ToList().Where(a => a.Pipeline == ruleEnginePipelineItem.RuleEnginePipeline).ToList();
 
-            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Inactivating;
+            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStopping;
 
             // Deactivation runs from the last rule in engine order back to the first. Status
-            // passes through Inactivating and ends at InactiveDeleting, which
+            // passes through IsStopping and ends at Stopped, which
             // ShouldRuleEnginePipelineRestart counts as not active.
             existingRules!.Reverse(); // we deactivate the rules in reverse order, so that we go from the last added rule to the first created.
 
@@ -274,17 +274,17 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 _Instance.DeactivateRule(ruleEnginePipelineItem.RuleEnginePipeline, rule.InternalRuleID);
             }
-            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.InactiveDeleting;
+            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Stopped;
         }
 
         private void _DeletePipeline(RuleEnginePipelineItem ruleEnginePipelineItem)
         {
             List<IRuleBase>? existingRules = _Instance.Rules?.OfType<IRuleBase>().ToList().Where(a => a.Pipeline == ruleEnginePipelineItem.RuleEnginePipeline).ToList();
 
-            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Inactive;
+            ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Stopped;
 
             // Deletion runs in reverse engine order, so the rules added last are deleted first.
-            // Status is set to Inactive before any rule is deleted.
+            // Status is set to Stopped before any rule is deleted.
             existingRules!.Reverse(); // we delete the rules in reverse order, so that we delete the "outputs" first.
             foreach (IRuleBase rule in existingRules.ToList())
             {
@@ -294,7 +294,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
         private void _ManuelTriggerRule(RuleEnginePipelineItem ruleEnginePipelineItem, int ruleID)
         {
-            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Started)
+            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Available)
             {
                 ASP_Logging.LogRuleEngineError("Failed to trigger RuleEngine Pipeline. RuleEngine in wrong state.");
                 return;
@@ -304,7 +304,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
         private void _RestartRule(RuleEnginePipelineItem ruleEnginePipelineItem, int ruleID)
         {
-            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Started)
+            if (_Instance.RuleEngineInfo != TcIoTAlySPRuleEngineInfo.Available)
             {
                 ASP_Logging.LogRuleEngineError("Failed to restart RuleEngine Pipeline. RuleEngine in wrong state.");
                 return;
@@ -317,8 +317,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 bool restartFaultDetected = false;
                 // After the restart, every rule of the pipeline is checked, not only the restarted
-                // one. One rule in Fault marks the whole pipeline Failed; otherwise it becomes
-                // Active.
+                // one. One rule in Fault marks the whole pipeline Error; otherwise it becomes
+                // Running.
                 foreach (IRuleBase rule in existingRules.ToList())
                 {
                     if (rule.State == RuleState.RULE_STATE_ERROR)
@@ -328,10 +328,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 }
                 if (restartFaultDetected)
                 {
-                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Failed;
+                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Error;
                     return;
                 }
-                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Active;
+                ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Running;
             }
         }
 
@@ -346,7 +346,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             // instance that does not implement that interface throws here, outside the try below,
             // and the outer handler in Execute logs it.
             configPayload.StorageProvider = ((ITcAlyStorageProviderInstanceClient)_InstanceServer).ProviderGuid;
-            configPayload.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.GetRuleEngineConfig;
+            configPayload.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.GetConfig;
             // The stored config object is sent back as the payload, so the reply holds the config
             // from the last create command.
             configPayload.Payload = ruleEnginePipelineItem.Config;
@@ -377,7 +377,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         }
         private void _Instance_RuleEngineInfoChanged(object? sender, EventArgs e)
         {
-            if (_Instance.RuleEngineInfo == TcIoTAlySPRuleEngineInfo.Stopped)
+            if (_Instance.RuleEngineInfo == TcIoTAlySPRuleEngineInfo.Error)
             {
                 // The handler unsubscribes while it restarts the engine. RestartInstance and the
                 // rule calls can change RuleEngineInfo again, and this keeps the handler from
@@ -395,16 +395,16 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     _RuleEnginePipelines.RemoveItem(ruleEnginePipe);
                 }
 
-                if (_Instance.RestartInstance() == RULE_ENGINE_ERROR.NO_ERROR)
+                if (_Instance.RestartInstance() == RULE_ENGINE_ERROR.ERROR_OK)
                 {
                     foreach (RuleEnginePipelineItem ruleEnginePipe in RuleEnginePipelinesOldList.Items)
                     {
                         // The previous Status has to be read before the next line overwrites it
-                        // with Inactive. A pipeline that was Inactive, Inactivating or
-                        // InactiveDeleting is only recreated (onlyCreate true). Any other status,
-                        // including Failed and PendingStart, is created and started again.
+                        // with Stopped. A pipeline that was Stopped or IsStopping
+                        // is only recreated (onlyCreate true). Any other status,
+                        // including Error and IsStarting, is created and started again.
                         bool isPreviousStatusActive = ShouldRuleEnginePipelineRestart(ruleEnginePipe);
-                        ruleEnginePipe.Status = TcIoTAlySPRuleEnginePipelineStatus.Inactive;
+                        ruleEnginePipe.Status = TcIoTAlySPRuleEnginePipelineStatus.Stopped;
                         _RuleEnginePipelines.AddItem(ruleEnginePipe);
                         // If RestartInstance fails, nothing is added back, and the live list stays
                         // empty after the handler returns.
@@ -422,9 +422,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 switch (status)
                 {
-                    case TcIoTAlySPRuleEnginePipelineStatus.Inactive:
-                    case TcIoTAlySPRuleEnginePipelineStatus.InactiveDeleting:
-                    case TcIoTAlySPRuleEnginePipelineStatus.Inactivating:
+                    case TcIoTAlySPRuleEnginePipelineStatus.Stopped:
+                    case TcIoTAlySPRuleEnginePipelineStatus.IsStopping:
                         return false;
                 }
             }
@@ -444,7 +443,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     RuleEnginePipelineItem ruleEnginePipelineItem = new RuleEnginePipelineItem(autoStartPipeline.RuleEnginePipeline, null, autoStartPipeline.RuleEnginePipelineAlias,autoStartPipeline.Recorder, autoStartPipeline.RecorderAlias, true, autoStartPipeline!.IsAutostart);
                     _RuleEnginePipelines.AddItem(ruleEnginePipelineItem);
                     TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)autoStartPipeline.Payload).ToString()!);
-                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.PendingStart;
+                    ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                     ruleEnginePipelineItem.Config = rulesExportConfig;
                     _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfig!, true);
                     UpdateOrAddRuleEnginePipelineTemplate(autoStartPipeline);

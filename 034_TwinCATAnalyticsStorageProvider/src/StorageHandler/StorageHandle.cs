@@ -78,6 +78,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
 
         public List<AlySPStorageSlave_Desc> AvailableSlaveDescs => Storages.Values.Select(s => s.Desc).ToList();
 
+        /// <summary>The descriptions of the storages that are online.</summary>
+        public List<AlySPStorageSlave_Desc> ActiveSlaveDescriptions => AvailableSlaveDescs.Where(d => d.Online).ToList();
+
         public List<StorageSlaveInfo> AvailableSlaveInfos => AvailableSlaveDescs.Select(d => d.Info).ToList();
 
         public int AllRecordingsCount => StoreMan?.getAllRecordingCount() ?? 0;
@@ -440,6 +443,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
                 return null;
             Enum.TryParse(desc.StreamType, out RecordingStreamType streamType);
             return new HistoricalRecordingInfo(desc.StreamTopic, desc.Layout.ToString(), desc.StreamSystemID, desc.StreamAlias, streamType, desc.HistStreamID);
+        }
+
+        /// <summary>The stored streams of a topic, of all systems and layouts (the rule engine's historical inputs).</summary>
+        public List<HistoricalRecordingInfo> GetHistoricalRecordingsByTopic(string topic)
+        {
+            return GetHistoricalStreamList().Where(d => d.StreamTopic == topic).Select(desc =>
+            {
+                Enum.TryParse(desc.StreamType, out RecordingStreamType streamType);
+                return new HistoricalRecordingInfo(desc.StreamTopic, desc.Layout.ToString(), desc.StreamSystemID, desc.StreamAlias, streamType, desc.HistStreamID);
+            }).ToList();
         }
 
         /// <summary>The records of a stream (master historical stream id), with master record ids.</summary>
