@@ -271,6 +271,9 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
                     case "-systemidalias":
                         SystemIDAlias = arg.Value;
                         break;
+                    case "-source":
+                        Source = arg.Value;
+                        break;
                     case "-topic":
                         Topic = arg.Value;
                         break;

@@ -50,13 +50,13 @@ internal class Program
             }
 
             // If the import has not finished within 10 seconds, this throws TimeoutException. The
-            // catch below reports it as a Failed status.
+            // catch below reports it as an Error status.
             await ImportTask.WaitAsync(TimeSpan.FromSeconds(10));
         }
         catch (Exception ex)
         {
             Console.WriteLine("MainError: " + ex.Message);
-            Console.WriteLine($"Status: {DataImportStatus.Failed}|Main Exception");
+            Console.WriteLine($"Status: {DataImportStatus.Error}|Main Exception");
         }
         finally
         {

@@ -1,7 +1,6 @@
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Storage;
-using TwinCAT.IoT.Communication.File;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
 using static TF3520.Tests.Stores.FileStoreJobs;
@@ -96,18 +95,7 @@ namespace TF3520.Tests.Stores
         public void AnalyticsFilePairIsImported()
         {
             using TcIoTSymbolStream symbols = Symbols();
-            string source;
-            using (var fileWriter = new TcIoTFileWriter(NewFolder(), symbols))
-            {
-                source = fileWriter.Folder;
-                var header = new TcIoTBinaryStreamHeader(1, 1, 12, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None,
-                    TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.HeadTimeStamp | TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
-                    (uint)CycleTime, symbols.Header.Hash, Start);
-                using var dataWriter = fileWriter.CreateDataFileCompressWriter(header);
-                for (int i = 0; i < 3; i++)
-                    dataWriter.Write(Sample(symbols, i));
-                dataWriter.Flush();
-            }
+            string source = WriteFilePair(symbols, 3);
 
             DataStore store = CreateStore(eStoreType.AnalyticsFile, NewFolder());
             store.Connect();

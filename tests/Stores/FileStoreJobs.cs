@@ -3,6 +3,7 @@ using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.File;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
@@ -93,6 +94,20 @@ namespace TF3520.Tests.Stores
                     read.AddRange(stream.GetBinaryStreamSamples().Select(s => (s.Timestamp, s.GetValue<double>(0, 8), s.GetValue<int>(8, 4))));
             }
             return read;
+        }
+
+        /// <summary>A .tay/.tas pair of the samples 0..count-1, as 039's file writer writes it; its folder.</summary>
+        internal static string WriteFilePair(TcIoTSymbolStream symbols, int count)
+        {
+            using var fileWriter = new TcIoTFileWriter(NewFolder(), symbols);
+            var header = new TcIoTBinaryStreamHeader(1, 1, 12, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None,
+                TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.HeadTimeStamp | TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
+                (uint)CycleTime, symbols.Header.Hash, Start);
+            using var dataWriter = fileWriter.CreateDataFileCompressWriter(header);
+            for (int i = 0; i < count; i++)
+                dataWriter.Write(Sample(symbols, i));
+            dataWriter.Flush();
+            return fileWriter.Folder;
         }
 
         /// <summary>The CanWrite/CanRead/CanDelete checks of the storage check tool, in their order.</summary>

@@ -85,10 +85,13 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
 
         #region Methods
         /// <summary>
-        /// Deserializes the settings file path with Serializer.
+        /// Deserializes the settings file path with Serializer. A storage without a settings file
+        /// throws the message the storage check tool (023) takes for "not stored yet".
         /// </summary>
         public T Read_return<T>(string path) where T : SlaveSettings
         {
+            if (!File.Exists(path))
+                throw new FileNotFoundException($"Cannot read StorageSettings with Guid {Path.GetFileName(path)}", path);
             using (FileStream stream = File.OpenRead(path))
             {
                 return (T)Serializer.Deserialize(stream);

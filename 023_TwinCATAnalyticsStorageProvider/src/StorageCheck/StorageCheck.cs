@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.StorageCheck.Stores;
-using TwinCAT.Analytics.StorageProvider.StorageSlave.EventArguments;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageCheck
 {
@@ -33,6 +32,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
 
         private Dictionary<String, StorageCheckStatus> StorageCheckStatusDict { get; set; }
         #endregion
+
+        public StorageCheck(List<StorageCheckSettings> settings)
+        {
+            StorageCheckSettingsList = settings;
+        }
 
         #region Events
         public event EventHandler<StorageCheckStatusMessageEventArgs> StatusMessageReceived;

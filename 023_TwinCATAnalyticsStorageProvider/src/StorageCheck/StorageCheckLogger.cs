@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using TwinCAT.Analytics.StorageProvider.ASP_Event;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using Logging;
 using Logging.Helper;
@@ -125,11 +124,11 @@ public class StorageCheckLog : ILog
     /// </summary>
     /// <param name="category">Describes the type of the message</param>
     /// <param name="message">Textual message</param>
-    /// <param name="severity">Severity of the message, used for filtering and display</param>
+    /// <param name="severity">Severity of the message, used for filtering and display (tracing when not given)</param>
     /// <param name="time">The timestamp of the message</param>
     /// <param name="stack">For exception messages this is the exception as string</param>
     /// <param name="data">Any data an object may need to communicate with another</param>
-    public StorageCheckLog(string category, string message, Severity severity, DateTime? time = null, string stack = null, object? data = null)
+    public StorageCheckLog(string category, string message, Severity severity = Severity.Verbose, DateTime? time = null, string stack = null, object? data = null)
     {
         Category = category;
         Message = message;

@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Settings;
-using TwinCAT.Analytics.StorageProvider.StorageSlave.EventArguments;
 using TwinCAT.Analytics.StorageProvider.StorageCheck.Helper;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageCheck
@@ -165,13 +164,20 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 }
             }
 
-            // A missing store type is only logged. Parsing still goes on, and StoreType itself is
-            // never set from the arguments here.
+            // A missing store type is only logged and parsing goes on; a given one sets StoreType
+            // (an unknown name throws) and the default stages. No argument names the store: it
+            // gets a new ID.
             if (!arg_astemp.ContainsKey("-storetype"))
             {
                 // Log Here
                 Logging.LoggingManager.LogLine(new StorageCheckLog(category: "ConnectionCheckSettings", message: "No StoreType found in CLI Arguments", severity: Logging.Severity.Error));
             }
+            else
+            {
+                StoreType = (eStoreType)Enum.Parse(typeof(eStoreType), arg_astemp["-storetype"], true);
+                Stages = DefaultStages;
+            }
+            ID = Guid.NewGuid();
 
             // If -connstring is present, all other parameters are skipped, including -storetype
             // when it is put into Settings.

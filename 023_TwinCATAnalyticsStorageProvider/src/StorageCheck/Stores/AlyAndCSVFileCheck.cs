@@ -161,7 +161,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 {
                     return;
                 }
-                store = DataStore.CreateStorage(CheckSettings.StoreType, settings.GetSettingsXML());
+                store = DataStore.CreateStorage(CheckSettings.StoreType, settings.GetSettingsXML(), new StorageUpdates());
             }
             catch (EmptySettingsParameterException e)
             {

@@ -149,7 +149,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 {
                     return;
                 }
-                store = DataStore.CreateStorage(eStoreType.Apache_IoTDB, settings.GetSettingsXML());
+                store = DataStore.CreateStorage(eStoreType.Apache_IoTDB, settings.GetSettingsXML(), new StorageUpdates());
             }
             catch (EmptySettingsParameterException e)
             {

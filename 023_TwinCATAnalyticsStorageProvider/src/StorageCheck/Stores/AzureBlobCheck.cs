@@ -134,7 +134,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 {
                     return;
                 }
-                store = DataStore.CreateStorage(eStoreType.AzureBlob, settings.GetSettingsXML()); 
+                store = DataStore.CreateStorage(eStoreType.AzureBlob, settings.GetSettingsXML(), new StorageUpdates()); 
             }
             catch (EmptySettingsParameterException e)
             {

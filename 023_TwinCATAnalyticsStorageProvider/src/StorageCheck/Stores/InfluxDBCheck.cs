@@ -102,7 +102,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                     // message text below.
                     settings = new InfluxDBStorageSettings(CheckSettings.ID);
                     SendStatusForConnectStage("Using existing storage settings", checkStatus: StorageCheckStatus.Pending);
-                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML());
+                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML(), new StorageUpdates());
 
                     if (store != null)
                         LoggingManager.LogLine(new StorageCheckLog("CheckInfluxDB", $"Created Store using existing settings for -> {StoreIdentifyer}", Severity.DEBUG, DateTime.Now));
@@ -135,7 +135,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         // in the outer fatal handler.
                         if (settings == null) return;
 
-                        store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML());
+                        store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML(), new StorageUpdates());
 
                         if (store != null)
                             LoggingManager.LogLine(new StorageCheckLog("CheckInfluxDB", $"Created Store using ConnectionString for -> {StoreIdentifyer}", Severity.DEBUG, DateTime.Now));
@@ -219,7 +219,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
 
                     if (settings == null) return;
 
-                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML());
+                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML(), new StorageUpdates());
                 }
                 else
                 {
@@ -233,7 +233,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
 
                     if (settings == null) return;
 
-                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML());
+                    store = DataStore.CreateStorage(eStoreType.InfluxDB_Plain, settings.GetSettingsXML(), new StorageUpdates());
                 }
             }
             catch (EmptySettingsParameterException ex)

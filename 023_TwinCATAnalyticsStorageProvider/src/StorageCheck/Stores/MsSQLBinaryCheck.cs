@@ -97,7 +97,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 {
                     settings = new MsSQLStorageSettings(CheckSettings.ID);
                     SendStatusForConnectStage("Using existing storage settings", checkStatus: StorageCheckStatus.Pending);
-                    store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML());
+                    store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML(), new StorageUpdates());
 
                     if (store != null)
                         LoggingManager.LogLine(new StorageCheckLog("CheckMsSQL", $"Created Store using existing settings for -> {StoreIdentifyer}", Severity.DEBUG, DateTime.Now));
@@ -132,7 +132,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         // Logs only whether the connection string is present, not its content.
                         LoggingManager.LogLine(new DebugLog("CheckMsSQL", $"ConnString in settings: {(settings.ConnectionString != null ? "set" : "not set")}"));
 
-                        store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML());
+                        store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML(), new StorageUpdates());
 
                         if (store != null)
                             LoggingManager.LogLine(new StorageCheckLog("CheckMsSQL", $"Created Store using ConnectionString for -> {StoreIdentifyer}", Severity.DEBUG, DateTime.Now));
@@ -197,7 +197,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 // it to CreateStorage.
                 settings.ConnectionString = MsSQLStorageSettings.CreateConnectionString(server, database, username, password);
 
-                store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML());
+                store = DataStore.CreateStorage(eStoreType.MsSQL, settings.GetSettingsXML(), new StorageUpdates());
             }
             catch (EmptySettingsParameterException ex)
             {

@@ -1,5 +1,4 @@
 using Logging;
-using TwinCAT.Analytics.StorageProvider.ASP_Interface;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageCheck.Helper;
@@ -99,7 +98,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                     // it.
                     settings = new MsSQLPlainStorageSettings(CheckSettings.ID);
                     SendStatusForConnectStage("Using existing storage settings",StorageCheckStatus.Pending);
-                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML());                     
+                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML(), new StorageUpdates());                     
                                         
                     if (store is not null) 
                     {
@@ -140,7 +139,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         }
 
                         LoggingManager.LogLine(new DebugLog("CheckMsSQLPlain", "ConnString in settings: " + (string.IsNullOrEmpty(settings.ConnectionString?.ToString()) ? "<empty>" : "<set>")));
-                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML()); 
+                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, settings.GetSettingsXML(), new StorageUpdates()); 
                         
                         if (store is not null)
                         {
@@ -207,7 +206,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 // store connects with exactly these parameters.
                 msSQLSettings.ConnectionString = MsSQLPlainStorageSettings.CreateConnectionString(server, db, user, pass);
                 
-                store = DataStore.CreateStorage(msSQLSettings);
+                store = DataStore.CreateStorage(ASP_Enum.eStoreType.MsSQL_Plain, msSQLSettings.GetSettingsXML(), new StorageUpdates());
             }
             catch(EmptySettingsParameterException ex)
             {

@@ -1,5 +1,4 @@
 using Logging;
-using TwinCAT.Analytics.StorageProvider.ASP_Interface;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageCheck.Helper;
@@ -97,7 +96,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                     // the catch below.
                     settings = new PostgreSQLStorageSettings(CheckSettings.ID);
                     SendStatusForConnectStage("Using existing storage settings", StorageCheckStatus.Pending);
-                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.PostgreSQL, settings.GetSettingsXML());
+                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.PostgreSQL, settings.GetSettingsXML(), new StorageUpdates());
 
                     if (store is not null)
                     {
@@ -136,7 +135,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                             return;
                         }
 
-                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.PostgreSQL, settings.GetSettingsXML());
+                        store = DataStore.CreateStorage(ASP_Enum.eStoreType.PostgreSQL, settings.GetSettingsXML(), new StorageUpdates());
 
                         if (store is not null)
                         {
@@ -209,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                     // Derived from the same five values passed to the constructor, so settings and
                     // connection string stay consistent.
                     postgreSQLSettings.ConnectionString = PostgreSQLStorageSettings.CreateConnectionString(host, db, port, user, pass);
-                    store = DataStore.CreateStorage(postgreSQLSettings);
+                    store = DataStore.CreateStorage(ASP_Enum.eStoreType.PostgreSQL, postgreSQLSettings.GetSettingsXML(), new StorageUpdates());
                 }
             }
             catch (EmptySettingsParameterException ex)

@@ -302,9 +302,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
         /// <summary>
         /// Sends an event tagged with the Connect stage without changing this object's own Status.
         /// </summary>
-        protected void SendStatusForConnectStage(string msg, StorageCheckStatus status)
+        protected void SendStatusForConnectStage(string msg, StorageCheckStatus checkStatus)
         {
-            OnStatusMessageReceived(ID, CheckStages.Connect, status, msg);
+            OnStatusMessageReceived(ID, CheckStages.Connect, checkStatus, msg);
         }
         private void SendStatusUpdates()
         {

@@ -67,7 +67,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
 
                 eStorageStatus? currentStoreStatus = await pollingTask.ConfigureAwait(false);
 
-                if (currentStoreStatus == eStorageStatus._Connected)
+                if (currentStoreStatus == eStorageStatus.Connected)
                 {
                     Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection established for -> " + StoreCheck.StoreIdentifyer, Logging.Severity.eSeverity_Emergency));
                     SetStatusSuccessfull("Connection was established!");
@@ -104,11 +104,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                 timeoutCts.Cancel();
                 pollCts.Cancel();
 
-                // Connect returned, so the store status is read directly. Only _Connected counts
+                // Connect returned, so the store status is read directly. Only Connected counts
                 // as success.
                 switch (Store.StorageStatus)
                 {
-                    case eStorageStatus._Connected:
+                    case eStorageStatus.Connected:
 
                         Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection established for -> " + StoreCheck.StoreIdentifyer, Logging.Severity.eSeverity_Emergency));
                         SetStatusSuccessfull("Connection was established!");
@@ -147,7 +147,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
         }
 
         /// <summary>
-        /// Returns _Connected or WaitingForConnection as soon as the store reaches either one,
+        /// Returns Connected or WaitingForConnection as soon as the store reaches either one,
         /// checking every 100 ms. Returns null if cancelled first.
         /// </summary>
         private async Task<eStorageStatus?> PollForStatusAsync(CancellationToken token, DataStore store)
@@ -156,7 +156,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
 
             switch (store.StorageStatus)
             {
-                case eStorageStatus._Connected:
+                case eStorageStatus.Connected:
                 case eStorageStatus.WaitingForConnection:
                     return store.StorageStatus; // Store was faster than polling
 
@@ -164,7 +164,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                     while (!token.IsCancellationRequested)
                     {
                         eStorageStatus currentStoreStatus = store.StorageStatus;
-                        if (currentStoreStatus == eStorageStatus._Connected ||
+                        if (currentStoreStatus == eStorageStatus.Connected ||
                             currentStoreStatus == eStorageStatus.WaitingForConnection)
                         {
                             return currentStoreStatus;
