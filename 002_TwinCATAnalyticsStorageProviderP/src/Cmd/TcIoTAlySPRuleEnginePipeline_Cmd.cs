@@ -20,7 +20,11 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
         Publish,
         Start,
         Stop,
-        Delete
+        Delete,
+        /// <summary>Create (and start) a pipeline from the configuration in Payload (the console client's local pipeline configurations).</summary>
+        Create,
+        /// <summary>Restart one rule of the pipeline; Payload is the rule ID.</summary>
+        RestartRule
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ using TwinCAT.IoT;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Definition;
 using TwinCAT.IoT.MQTT;
-using static TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using static TwinCAT.Analytics.StorageProvider.Payload.Cmd.TcIoTAlySPRuleEnginePipeline_Cmd;
 using static TwinCAT.IoT.TcIoTTraceEventArgs;
 
@@ -936,7 +936,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelHistoricalStreamCommand, resultTopic);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.HistoricalData, resultTopic);
 			}
 			catch
 			{
@@ -1008,7 +1008,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelRecorderAll);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.AllRecordData);
 			}
 			catch
 			{
@@ -1029,7 +1029,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelHistoricalStreamCommandAll);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.AllHistoricalData);
 			}
 			catch
 			{
@@ -1177,7 +1177,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 		/// <param name="pipeline"> pipeline guid</param>
 		/// <param name="alias"> alias of pipeline </param>
 		/// <returns> command object configured with parameters</returns>
-		internal TcIoTAlySPRuleEnginePipeline_Cmd CreatePipelineCommand(Guid pipeline, string alias)
+		internal TcIoTAlySPRuleEnginePipeline_Cmd CreatePipelineCommand(Guid pipeline, string alias = "")
 		{
 			return new TcIoTAlySPRuleEnginePipeline_Cmd()
 			{
@@ -1225,7 +1225,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				cmd.RingBufferParameter = ringBuffPara;
 			}
 
-			RawDataFormat dataMode = RawDataFormat.Binary;
+			RawDataFormat dataMode = RawDataFormat.Bin;
 			// On a failed parse the output variable is set to default(RawDataFormat), not the
 			// Binary assigned above; the "Bin" shown in the prompts parses only if the enum has a
 			// member of that exact name.
@@ -1298,7 +1298,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			cmd.EndTimestamp = endTime;
 			cmd.MaxSampleCount = maxSampleCnt;
 			cmd.UserSampleTime = usrSampleTime;
-			RawDataFormat outputMode = RawDataFormat.Binary;
+			RawDataFormat outputMode = RawDataFormat.Bin;
 			Enum.TryParse(outputFormat, out outputMode);
 			cmd.OutputFormat = outputMode;
 			cmd.ResultTopic = resultTopic;
@@ -1342,7 +1342,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				MaxPackageSize_kb = maxPackSize,
 				SendDuration_ms = sendduration,
 				ResultTopic = resultTopic,
-				State = TcIoTAlySPSetGetHistoricalState.Select
+				State = TcIoTAlySPSetGetHistoricalState.Update
 			};
 		}
 		#endregion Create Cmd Objects

@@ -1055,7 +1055,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             Output.TitleToConsole("Data Import");
 
             // Default copy mode
-            newImportSettings.SourceDataType = DataImportType.ANALYICS_FILE;
+            newImportSettings.SourceDataType = DataImportType.AnalyticsFile;
 
             //Get Target Storage
             Guid storageGuid;
@@ -1202,7 +1202,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             var newImportSettings = new DataImportSettings();
             // Default copy mode
             newImportSettings.SourceDataPath = sourceDataPath;
-            newImportSettings.SourceDataType = DataImportType.ANALYICS_FILE;
+            newImportSettings.SourceDataType = DataImportType.AnalyticsFile;
 
             TwinCAT.Analytics.StorageProvider.ASP_Enum.eStoreType eTargetStoreType;
             Guid targetStoreGuid;
@@ -1305,12 +1305,12 @@ namespace TwinCAT.Analytics.StorageProvider.Client
         {
             switch (e.Status)
             {
-                case DataImportStatus.Imported:
+                case DataImportStatus.Done:
                     isImportDone = true;
                     currentStatus = e.Status.ToString();
                     UpdateProgressBar();
                     break;
-                case DataImportStatus.Canceled:
+                case DataImportStatus.Cancel:
                     isImportCanceled = true;
                     break;
                 case DataImportStatus.Error:

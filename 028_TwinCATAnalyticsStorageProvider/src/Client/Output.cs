@@ -126,7 +126,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             UndoConsoleColor();
         }
 
-        public static void ExceptionToConsole(Exception ex, string processdescription)
+        public static void ExceptionToConsole(Exception ex, string processdescription = null)
         {
             SetConsoleColor(warnColorLight);
             Console.WriteLine();

@@ -107,15 +107,15 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 					Console.WriteLine($"Creating message broker config with name '{broker}'");
 					// The broker name doubles as the config name.
 					int resultCode = consoleUI.CreateMessageBrokerConfig(
-						confName: broker,
+						alias: broker,
 						broker: broker,
 						port: port,
 						user: arguments.GetValue(Arguments.cUser),
-						password: arguments.GetValue(Arguments.cPassword),
-						caCertFile: arguments.GetValue(Arguments.cCA_Cert),
-						certFile: arguments.GetValue(Arguments.cCert),
-						keyFile: arguments.GetValue(Arguments.cKey_Cert),
-						keyFilePw: arguments.GetValue(Arguments.cKey_Pwd),
+						pwd: arguments.GetValue(Arguments.cPassword),
+						ca: arguments.GetValue(Arguments.cCA_Cert),
+						cert: arguments.GetValue(Arguments.cCert),
+						key: arguments.GetValue(Arguments.cKey_Cert),
+						key_pwd: arguments.GetValue(Arguments.cKey_Pwd),
 						out Guid mqttConfigGuid
                         );
 					// Success requires both a zero result and a non-empty Guid.
@@ -342,18 +342,18 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				if (arguments.HasFlag(Arguments.cGetHistorical))
 				{
 					iResult = consoleUI.GetHistoricalData(
-							sSystemID: arguments.GetValue(Arguments.cSystemID),
-							sTopic: arguments.GetValue(Arguments.cTopic),
-							sCmdLayout: arguments.GetValue(Arguments.cLayout),
-							nRecordID: arguments.GetValueInt(Arguments.cRecordID),
-							nDtStart: arguments.GetValueInt64(Arguments.cStartTime),
-							nDtEnd: arguments.GetValueInt64(Arguments.cEndTime),
-							nMaxSampleCnt: arguments.GetValueUInt(Arguments.cMaxSampleCnt),
-							nUserSampleTime: arguments.GetValueInt64(Arguments.cUserSampleTime),
-							sDataFormat: arguments.GetValue(Arguments.cDataFormat),
-							sRespTopicID: arguments.GetValue(Arguments.cResultTopic),
-							sSymbolModeString: arguments.GetValue(Arguments.cSymbolMode),
-							sSymbols: arguments.GetValue(Arguments.cSymbols));
+							systemID: arguments.GetValue(Arguments.cSystemID),
+							topic: arguments.GetValue(Arguments.cTopic),
+							layout: arguments.GetValue(Arguments.cLayout),
+							recID: arguments.GetValueInt(Arguments.cRecordID),
+							startTime: arguments.GetValueInt64(Arguments.cStartTime),
+							endTime: arguments.GetValueInt64(Arguments.cEndTime),
+							maxSampleCnt: arguments.GetValueUInt(Arguments.cMaxSampleCnt),
+							usrSampleTime: arguments.GetValueInt64(Arguments.cUserSampleTime),
+							outputFormat: arguments.GetValue(Arguments.cDataFormat),
+							resultTopic: arguments.GetValue(Arguments.cResultTopic),
+							symMode: arguments.GetValue(Arguments.cSymbolMode),
+							symbols: arguments.GetValue(Arguments.cSymbols));
 				}
 
 				//wir stoppen einen historischen Stream
