@@ -1226,9 +1226,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			}
 
 			RawDataFormat dataMode = RawDataFormat.Bin;
-			// On a failed parse the output variable is set to default(RawDataFormat), not the
-			// Binary assigned above; the "Bin" shown in the prompts parses only if the enum has a
-			// member of that exact name.
+			// On a failed parse the output variable is set to default(RawDataFormat), which is
+			// the Bin assigned above.
 			Enum.TryParse(dataFormat, out dataMode);
 			cmd.DataFormat = dataMode;
 
