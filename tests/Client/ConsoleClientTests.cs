@@ -65,7 +65,8 @@ namespace TF3520.Tests.Client
                 // as the service's recordings list: the started recording is running
                 if (e.Type == ServiceType.Service_RecordData)
                     server.SendRecordDataServiceDescription(new TcIoTAlySPRecordData_Desc { Recordings = { new TcIoTAlySPRecordData_Desc.Record(1, new TcIoTAlySPRecordData_Cmd(e.Data, false), Guid.NewGuid()) } });
-                received.TrySetResult(e);
+                if (e.Type is ServiceType.Service_RecordData or ServiceType.Service_GetHistoricalData)
+                    received.TrySetResult(e);
             };
         }
 
@@ -98,10 +99,11 @@ namespace TF3520.Tests.Client
             Assert.Equal((folder, 60, 3), ((string)settings.FolderPath, (int)settings.MaxDuration, (int)settings.DecimalPlaces));
             File.Delete(Path.Combine(SlaveSettings.StorageFolderPath, CreatedGuid(output).ToString()));
 
-            // an unknown storage type ends the program with its error code and writes nothing
-            int before = Directory.GetFiles(SlaveSettings.StorageFolderPath).Length;
-            Assert.Equal(255, (await RunClient("-CreateStorageConfig", "-StorageType", "Tape")).Code);
-            Assert.Equal(before, Directory.GetFiles(SlaveSettings.StorageFolderPath).Length);
+            // an unknown storage type ends the program with its error code before any settings are written
+            (code, output) = await RunClient("-CreateStorageConfig", "-StorageType", "Tape");
+            Assert.Equal(255, code);
+            Assert.Contains("Unknown storage type 'Tape'", output);
+            Assert.DoesNotContain("New Storage Configuration saved", output);
         }
 
         [Fact]
