@@ -20,11 +20,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
         Publish,
         Start,
         Stop,
-        Delete,
-        /// <summary>Create (and start) a pipeline from the configuration in Payload (the console client's local pipeline configurations).</summary>
-        Create,
-        /// <summary>Restart one rule of the pipeline; Payload is the rule ID.</summary>
-        RestartRule
+        Delete
     }
 
     /// <summary>

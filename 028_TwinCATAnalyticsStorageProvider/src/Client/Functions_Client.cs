@@ -197,7 +197,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				// Restart Rule
 				case 23:
 					{
-						TcIoTAlySPRuleEnginePipeline_Cmd cmd = SelectPipelineDataCommand(header, TcIoTAlySPRuleEnginePipelineCommandType.RestartRule);
+						TcIoTAlySPRuleEnginePipeline_Cmd cmd = SelectPipelineDataCommand(header, TcIoTAlySPRuleEnginePipelineCommandType.Restart);
 						if (cmd != null)
 						{
 							RestartRule(cmd);
@@ -702,7 +702,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
 				// A Create command, such as one picked from a local config file, is sent
 				// unchanged; any other type is resolved to Start or Create below.
-				if (cmd.CommandType != TcIoTAlySPRuleEnginePipelineCommandType.Create)
+				if (cmd.CommandType != TcIoTAlySPRuleEnginePipelineCommandType.CreateStart)
 				{
 					// check RuleEnginePipeline
 					if (!pipelineList.Any(p => p.Pipeline == cmd.RuleEnginePipeline))
@@ -716,7 +716,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 							{
 								cmd.RuleEnginePipelineAlias = recData.RuleEnginePipelineAlias;
 							}
-							cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Create;
+							cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.CreateStart;
 						}
 						else
 						{
@@ -786,7 +786,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// insert command type
-				cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.RestartRule;
+				cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Restart;
 
 				// send command
 				nRes = alySPInstanceClient.SendRuleEnginePipelineCmd(cmd);
@@ -1497,7 +1497,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				cmd.RuleEnginePipelineAlias = pipelineList[id - 1].Alias;
 				cmd.CommandType = cmdType;
 
-				if (cmdType == TcIoTAlySPRuleEnginePipelineCommandType.RestartRule)
+				if (cmdType == TcIoTAlySPRuleEnginePipelineCommandType.Restart)
 				{
 					TcIoTAlySPRuleEnginePipeline_Desc pipeline = pipelineList[id - 1];
 
@@ -1572,7 +1572,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
 			// The selected command is the list entry itself, so these two settings are written
 			// onto it; local configs are always sent as Create and tied to the current provider.
-			selected.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Create;
+			selected.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.CreateStart;
 			selected.StorageProvider = providerGuid;
 
 			return selected;
