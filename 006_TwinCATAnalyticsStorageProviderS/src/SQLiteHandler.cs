@@ -427,7 +427,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling
 
                     if (returnCols != null)
                     {
-                        foreach (string col in returnCols)
+                        // No column named: every column of the result (the PRAGMA_TABLE_INFO
+                        // lookups of the store managers read "name" so).
+                        foreach (string col in returnCols.Length > 0 ? returnCols : Enumerable.Range(0, reader.FieldCount).Select(reader.GetName))
                         {
                             // reader[col] throws if a name in returnCols is not in the result set.
                             row.Add(col, reader[col]);
