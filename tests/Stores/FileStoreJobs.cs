@@ -3,6 +3,7 @@ using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.File;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
@@ -76,14 +77,14 @@ namespace TF3520.Tests.Stores
             item.Close();
         }
 
-        /// <summary>The recording's samples as (timestamp, fValue, nCount), read as a historical stream reads them.</summary>
-        internal static List<(long, double, int)> ReadBack(DataStore store, HistoricalRecordingInfo recording, TcIoTSymbolStream symbols)
+        /// <summary>The recording's samples as (timestamp, fValue, nCount), read as a historical stream reads them, from the start or from a given time.</summary>
+        internal static List<(long, double, int)> ReadBack(DataStore store, HistoricalRecordingInfo recording, TcIoTSymbolStream symbols, long? from = null)
         {
             store.GetHeader(recording, out Guid layout, out uint cycleTime, out uint dataSize);
             Assert.Equal((symbols.Header.Hash, (uint)CycleTime, 12u), (layout, cycleTime, dataSize));
             List<RecordInfo> records = store.BrowseRecords(recording);
             var read = new List<(long, double, int)>();
-            using var reader = new DataStorageReader(store, records.Min(r => r.StartTimestampTicks), records.Max(r => r.EndTimestampTicks),
+            using var reader = new DataStorageReader(store, from ?? records.Min(r => r.StartTimestampTicks), records.Max(r => r.EndTimestampTicks),
                 recording, records, symbols.Symbols.Cast<TcIoTSymbol>().ToList(), SymbolMode.All, layout, false);
             reader.Start(0);
             DateTime until = DateTime.UtcNow.AddSeconds(20);
@@ -93,6 +94,20 @@ namespace TF3520.Tests.Stores
                     read.AddRange(stream.GetBinaryStreamSamples().Select(s => (s.Timestamp, s.GetValue<double>(0, 8), s.GetValue<int>(8, 4))));
             }
             return read;
+        }
+
+        /// <summary>A .tay/.tas pair of the samples 0..count-1, as 039's file writer writes it; its folder.</summary>
+        internal static string WriteFilePair(TcIoTSymbolStream symbols, int count)
+        {
+            using var fileWriter = new TcIoTFileWriter(NewFolder(), symbols);
+            var header = new TcIoTBinaryStreamHeader(1, 1, 12, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_None,
+                TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.HeadTimeStamp | TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp,
+                (uint)CycleTime, symbols.Header.Hash, Start);
+            using var dataWriter = fileWriter.CreateDataFileCompressWriter(header);
+            for (int i = 0; i < count; i++)
+                dataWriter.Write(Sample(symbols, i));
+            dataWriter.Flush();
+            return fileWriter.Folder;
         }
 
         /// <summary>The CanWrite/CanRead/CanDelete checks of the storage check tool, in their order.</summary>

@@ -20,7 +20,7 @@ using TwinCAT.IoT;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Definition;
 using TwinCAT.IoT.MQTT;
-using static TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using static TwinCAT.Analytics.StorageProvider.Payload.Cmd.TcIoTAlySPRuleEnginePipeline_Cmd;
 using static TwinCAT.IoT.TcIoTTraceEventArgs;
 
@@ -197,7 +197,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				// Restart Rule
 				case 23:
 					{
-						TcIoTAlySPRuleEnginePipeline_Cmd cmd = SelectPipelineDataCommand(header, TcIoTAlySPRuleEnginePipelineCommandType.RestartRule);
+						TcIoTAlySPRuleEnginePipeline_Cmd cmd = SelectPipelineDataCommand(header, TcIoTAlySPRuleEnginePipelineCommandType.Restart);
 						if (cmd != null)
 						{
 							RestartRule(cmd);
@@ -702,7 +702,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
 				// A Create command, such as one picked from a local config file, is sent
 				// unchanged; any other type is resolved to Start or Create below.
-				if (cmd.CommandType != TcIoTAlySPRuleEnginePipelineCommandType.Create)
+				if (cmd.CommandType != TcIoTAlySPRuleEnginePipelineCommandType.CreateStart)
 				{
 					// check RuleEnginePipeline
 					if (!pipelineList.Any(p => p.Pipeline == cmd.RuleEnginePipeline))
@@ -716,7 +716,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 							{
 								cmd.RuleEnginePipelineAlias = recData.RuleEnginePipelineAlias;
 							}
-							cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Create;
+							cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.CreateStart;
 						}
 						else
 						{
@@ -786,7 +786,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// insert command type
-				cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.RestartRule;
+				cmd.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Restart;
 
 				// send command
 				nRes = alySPInstanceClient.SendRuleEnginePipelineCmd(cmd);
@@ -936,7 +936,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelHistoricalStreamCommand, resultTopic);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.HistoricalData, resultTopic);
 			}
 			catch
 			{
@@ -1008,7 +1008,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelRecorderAll);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.AllRecordData);
 			}
 			catch
 			{
@@ -1029,7 +1029,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				CheckInstanceClient();
 
 				// send cancelcmd
-				nRes = alySPInstanceClient.SendCancelCmd(CancelType.CancelHistoricalStreamCommandAll);
+				nRes = alySPInstanceClient.SendCancelCmd(CancelType.AllHistoricalData);
 			}
 			catch
 			{
@@ -1177,7 +1177,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 		/// <param name="pipeline"> pipeline guid</param>
 		/// <param name="alias"> alias of pipeline </param>
 		/// <returns> command object configured with parameters</returns>
-		internal TcIoTAlySPRuleEnginePipeline_Cmd CreatePipelineCommand(Guid pipeline, string alias)
+		internal TcIoTAlySPRuleEnginePipeline_Cmd CreatePipelineCommand(Guid pipeline, string alias = "")
 		{
 			return new TcIoTAlySPRuleEnginePipeline_Cmd()
 			{
@@ -1225,10 +1225,9 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				cmd.RingBufferParameter = ringBuffPara;
 			}
 
-			RawDataFormat dataMode = RawDataFormat.Binary;
-			// On a failed parse the output variable is set to default(RawDataFormat), not the
-			// Binary assigned above; the "Bin" shown in the prompts parses only if the enum has a
-			// member of that exact name.
+			RawDataFormat dataMode = RawDataFormat.Bin;
+			// On a failed parse the output variable is set to default(RawDataFormat), which is
+			// the Bin assigned above.
 			Enum.TryParse(dataFormat, out dataMode);
 			cmd.DataFormat = dataMode;
 
@@ -1298,7 +1297,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			cmd.EndTimestamp = endTime;
 			cmd.MaxSampleCount = maxSampleCnt;
 			cmd.UserSampleTime = usrSampleTime;
-			RawDataFormat outputMode = RawDataFormat.Binary;
+			RawDataFormat outputMode = RawDataFormat.Bin;
 			Enum.TryParse(outputFormat, out outputMode);
 			cmd.OutputFormat = outputMode;
 			cmd.ResultTopic = resultTopic;
@@ -1342,7 +1341,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				MaxPackageSize_kb = maxPackSize,
 				SendDuration_ms = sendduration,
 				ResultTopic = resultTopic,
-				State = TcIoTAlySPSetGetHistoricalState.Select
+				State = TcIoTAlySPSetGetHistoricalState.Update
 			};
 		}
 		#endregion Create Cmd Objects
@@ -1498,7 +1497,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				cmd.RuleEnginePipelineAlias = pipelineList[id - 1].Alias;
 				cmd.CommandType = cmdType;
 
-				if (cmdType == TcIoTAlySPRuleEnginePipelineCommandType.RestartRule)
+				if (cmdType == TcIoTAlySPRuleEnginePipelineCommandType.Restart)
 				{
 					TcIoTAlySPRuleEnginePipeline_Desc pipeline = pipelineList[id - 1];
 
@@ -1573,7 +1572,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
 			// The selected command is the list entry itself, so these two settings are written
 			// onto it; local configs are always sent as Create and tied to the current provider.
-			selected.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.Create;
+			selected.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.CreateStart;
 			selected.StorageProvider = providerGuid;
 
 			return selected;
