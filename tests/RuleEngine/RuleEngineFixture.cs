@@ -1,19 +1,17 @@
 using System;
 using System.Collections.Concurrent;
-using System.Reflection;
 using TwinCAT.Ams;
-using TwinCAT.Analytics.StorageProvider.Helper;
-using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
+using TwinCAT.Analytics.StorageProvider.StorageHandler;
 using TwinCAT.Analytics.StorageProvider.StorageHandler.Helper;
 
 namespace TF3520.Tests.RuleEngine
 {
     /// <summary>
-    /// One rule engine (041) for the tests of a class: Init starts the measurement core stand-in from out/Service/RuleEngine/Core
-    /// (as the service does), pointed at the test router; Dispose shuts engine and core down. The storage handle and the
-    /// record and stream managers are empty placeholders: the rules these tests run reach none of them.
+    /// One rule engine (041) for the tests of a class, created with the service's managers as 034's server creates it (the
+    /// storage handle not started: no storage). Init starts the measurement core stand-in from out/Service/RuleEngine/Core,
+    /// pointed at the test router; Dispose shuts engine and core down.
     /// </summary>
     public sealed class RuleEngineFixture : IDisposable
     {
@@ -21,9 +19,10 @@ namespace TF3520.Tests.RuleEngine
         {
             // the core process registers at the test router
             Environment.SetEnvironmentVariable("AmsRouter__LoopbackPort", AmsConfiguration.RouterLoopbackEndPoint.Port.ToString());
+            var storages = new StorageHandle(null);
             Brokers = new ExternalBrokerManager();
-            Engine = new RuleEngineInstance("", Guid.NewGuid(), null, Empty<IRecordDataMan>.Create(), Empty<IHistoricalStreamMan>.Create(),
-                (_, e) => Messages.Enqueue(e), Empty<IStorageHandle>.Create(), Empty<IStorageController>.Create(), Brokers);
+            Engine = new RuleEngineInstance("", Guid.NewGuid(), null, new RecordDataManager(storages, Brokers), new ActiveHistoricalStreamsController(storages, Brokers),
+                (_, e) => Messages.Enqueue(e), storages, storages, Brokers);
             Initialized = Engine.Init();
         }
 
@@ -36,14 +35,5 @@ namespace TF3520.Tests.RuleEngine
         public ConcurrentQueue<RuleEngineMessageArgs> Messages { get; } = new();
 
         public void Dispose() => Engine.Dispose();
-
-        /// <summary>An implementation that does nothing and answers defaults.</summary>
-        public class Empty<T> : DispatchProxy
-        {
-            public static T Create() => DispatchProxy.Create<T, Empty<T>>();
-
-            protected override object Invoke(MethodInfo method, object[] args)
-                => method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-        }
     }
 }

@@ -9,9 +9,11 @@ using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.IoT.Communication.Client;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.MQTT;
+using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;
+using TwinCAT.Analytics.StorageProvider.Services;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using Xunit;
 
@@ -38,29 +40,36 @@ namespace TF3520.Tests.RuleEngine
             Assert.Equal((512, 0), ((int)info.AvailableMemoryRT, info.TotalRules));
         }
     
-        [Fact]
-        public void Rule_waiting_for_its_trigger_goes_through_create_activate_deactivate_and_delete()
+        /// <summary>Runs a pipeline command through the service as the server does after a valid licence.</summary>
+        private static async Task Execute(RuleEnginePipelineService service, Guid pipeline, TcIoTAlySPRuleEnginePipelineCommandType type, object payload = null)
         {
+            var cmd = new TcIoTAlySPRuleEnginePipeline_Cmd { RuleEnginePipeline = pipeline, RuleEnginePipelineAlias = "Pipeline", CommandType = type, Payload = payload ?? new object() };
+            await service.Execute(cmd.RawData).WaitAsync(TimeSpan.FromSeconds(60));
+        }
+
+        [Fact]
+        public async Task Pipeline_of_a_rule_waiting_for_its_trigger_is_created_activated_deactivated_and_deleted()
+        {
+            var pipelines = new RuleEnginePipelineList();
+            var service = new RuleEnginePipelineService(null, _engine.Engine, pipelines);
             Guid pipeline = Guid.NewGuid();
-            var config = RulePipelines.Pipeline(Guid.NewGuid(), "Plant/Logger", TcIoTAlySPRuleTypes.BatchDataRule, TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg);
-            var rule = config.DataManagement.Rules[0];
             RuleState State() => _engine.Engine.Rules.Single(r => r.Pipeline == pipeline).State;
 
-            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.CreateRule(rule, pipeline, "Pipeline", config, false));
-            Assert.Equal(RuleState.RULE_STATE_ZERO, State());
             // a batch rule builds its pipeline at the core and waits for its trigger
-            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.ActivateRule(pipeline, rule.RuleID));
-            Assert.Equal(RuleState.RULE_STATE_READY, State());
-            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.DeactivateRule(pipeline, rule.RuleID));
-            Assert.Equal(RuleState.RULE_STATE_ACTIVE, State());
-            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.DeleteRule(pipeline, rule.RuleID));
+            await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.CreateStart,
+                RulePipelines.Pipeline(Guid.NewGuid(), "Plant/Logger", TcIoTAlySPRuleTypes.BatchDataRule, TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg));
+            Assert.Equal((TcIoTAlySPRuleEnginePipelineStatus.Running, RuleState.RULE_STATE_READY), (pipelines.Items.Single().Status, State()));
 
+            await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.Stop);
+            Assert.Equal((TcIoTAlySPRuleEnginePipelineStatus.Stopped, RuleState.RULE_STATE_ACTIVE), (pipelines.Items.Single().Status, State()));
+
+            await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.Delete);
+            Assert.Empty(pipelines.Items);
             Assert.DoesNotContain(_engine.Engine.Rules, r => r.Pipeline == pipeline);
-            Assert.Equal(RULE_ENGINE_ERROR.ERROR_RULE_NOT_FOUND, _engine.Engine.ActivateRule(pipeline, rule.RuleID));
         }
-    
+
         [Fact]
-        public async Task Rule_with_a_node_type_the_engine_does_not_build_fails_to_start_with_node_not_created()
+        public async Task Pipeline_with_a_node_type_the_engine_does_not_build_fails_with_node_not_created()
         {
             // a live stream of the machine symbols on the distributor's broker, known to the service as a broker
             int port = MqttBroker.FreePort();
@@ -77,19 +86,18 @@ namespace TF3520.Tests.RuleEngine
                 var broker = new ASPMqttConnectionSettings("test", new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = port });
                 broker.Save();
                 _engine.Brokers.Start(broker.BrokerGuid);
-
+                var pipelines = new RuleEnginePipelineList();
+                var service = new RuleEnginePipelineService(null, _engine.Engine, pipelines);
                 Guid pipeline = Guid.NewGuid();
-                var config = RulePipelines.Pipeline(broker.BrokerGuid, "Plant/Machine", TcIoTAlySPRuleTypes.StreamingDataRule, TcIoTAlySPNodeTypeDefinition.ActionDrop);
-                var rule = config.DataManagement.Rules[0];
-                Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.CreateRule(rule, pipeline, "Pipeline", config, false));
+
+                await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.CreateStart,
+                    RulePipelines.Pipeline(broker.BrokerGuid, "Plant/Machine", TcIoTAlySPRuleTypes.StreamingDataRule, TcIoTAlySPNodeTypeDefinition.ActionDrop));
 
                 // the stream's input is created at the core, then the node of the unknown type is not
-                Assert.Equal(RULE_ENGINE_ERROR.ERROR_RULE_ACTIVATE_FAILED, _engine.Engine.ActivateRule(pipeline, rule.RuleID));
-
-                Assert.Equal(RuleState.RULE_STATE_ERROR, _engine.Engine.Rules.Single(r => r.Pipeline == pipeline).State);
+                Assert.Equal((TcIoTAlySPRuleEnginePipelineStatus.Error, RuleState.RULE_STATE_ERROR), (pipelines.Items.Single().Status, _engine.Engine.Rules.Single(r => r.Pipeline == pipeline).State));
                 Assert.Contains(_engine.Messages, m => m.Pipeline == pipeline && m.ErrorCode == RULE_ENGINE_ERROR.ERROR_NODE_NOT_CREATED);
                 Assert.DoesNotContain(_engine.Messages, m => m.Pipeline == pipeline && m.ErrorCode is RULE_ENGINE_ERROR.ERROR_NO_CLIENT_FOUND or RULE_ENGINE_ERROR.ERROR_INPUT_NOT_CREATED);
-                Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, _engine.Engine.DeleteRule(pipeline, rule.RuleID));
+                await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.Delete);
             }
             finally
             {

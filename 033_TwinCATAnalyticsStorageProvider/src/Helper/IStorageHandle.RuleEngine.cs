@@ -12,14 +12,8 @@ namespace TwinCAT.Analytics.StorageProvider.Helper
         /// <summary>A storage came online or went offline (its slave's guid).</summary>
         event EventHandler<SlaveOnlineChangedEventArgs> SlaveOnlineChanged;
 
-        /// <summary>The description of every configured storage.</summary>
-        List<AlySPStorageSlave_Desc> AvailableSlaveDescs { get; }
-
         /// <summary>The descriptions of the storages that are online.</summary>
         List<AlySPStorageSlave_Desc> ActiveSlaveDescriptions { get; }
-
-        /// <summary>The records of a stream (master id), with master record ids.</summary>
-        IEnumerable<RecordTimestamps> GetRecords(long histStreamID_Master);
 
         /// <summary>The stored streams (master ids) of a topic, of all systems and layouts; empty when none.</summary>
         List<HistoricalRecordingInfo> GetHistoricalRecordingsByTopic(string topic);

@@ -24,9 +24,7 @@ using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
-#endif
 using TwinCAT.Analytics.StorageProvider.Services;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageHandler;
@@ -62,9 +60,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         private ProvideCleanupDescService CleanupDescProvider = null;
         private ProvideRecordingsService RecordingsProvider = null;
         private ProvideActiveHistoricalStreams ActiveHistoricaStreamsProvider = null;
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private RuleEnginePipelineDescService RuleEnginePipelineDescProvider = null;
-#endif
         private ProvideStatisticsService StatisticsProvider = null;
         private ProvideRecordingTemplatesService RecordingPipelineProvider = null;
         private ProvideInstanceDescService InstanceDescProvider = null;
@@ -89,13 +85,9 @@ namespace TwinCAT.Analytics.StorageProvider.Server
         private CleanupControlService CleanupControlFunction = null;
         //RuleEngine
         private IRuleEngineInstance InstanceRuleEngine = null;
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private RuleEnginePipelineService RuleEnginePipelineFunction = null;
-#endif
         private RuleEnginePipelineList RuleEnginePipelines = null;
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private GetProcessedDateService GetProcessedDataFunction = null;
-#endif
         private CheckLicenseService CheckLicenseFunction = null;
 
         private InternalListLogger internalLogger = null;
@@ -340,7 +332,6 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     CleanupControlFunction = new CleanupControlService(StorageHdl, RecordDataCtrl, AutoStartHandler, RecordDataCtrl);
                     RecordingTemplateFunction = new RecordingTemplateService(RecordDataCtrl, AutoStartHandler);
 
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     InstanceRuleEngine = new RuleEngineInstance(Settings.MainTopic, Settings.ProviderGuid,
                                                                               MqttClient.Settings, RecordDataCtrl,
                                                                               HistoricalStreamCtrl, _InstanceRuleEngine_RuleEngineMessage,
@@ -365,7 +356,6 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     RuleEnginePipelineFunction.InitTemplates();
                     GetProcessedDataFunction = new GetProcessedDateService(InstanceSrv, InstanceRuleEngine, RuleEnginePipelines);
                     RuleEnginePipelineDescProvider.Start();
-#endif
 
                     StatisticsProvider?.SetRuleEngineInstance(InstanceRuleEngine);
 
@@ -468,9 +458,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 }
                 try
                 {
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     RuleEnginePipelineFunction?.Stop();
-#endif
 
                     if (InstanceRuleEngine != null)
                     {
@@ -478,10 +466,8 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                         InstanceRuleEngine.ShutDown();
                     }
 
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     RuleEnginePipelineDescProvider?.Stop();
                     RuleEnginePipelineDescProvider?.Dispose();
-#endif
 
                     ASP_Logging.LogServerInfo("Rule Engine Instance Stopped.");
                 }
@@ -774,14 +760,12 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_CleanupControlCmd:
                         CleanupControlFunction.Execute(e.Data);
                         break;
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_GetPreprocessedData:
                         GetProcessedDataFunction.Execute(e.Data);
                         break;
                     case StorageProviderInstanceServiceEventArgs.ServiceType.Service_RuleEnginePipelineCmd:
                         RuleEnginePipelineFunction?.Execute(e.Data);
                         break;
-#endif
                 }
             }
             else
@@ -790,7 +774,6 @@ namespace TwinCAT.Analytics.StorageProvider.Server
             }
         }
 
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
         private void _InstanceRuleEngine_RuleEngineMessage(object sender, RuleEngineMessageArgs e)
         {
             switch (e.EventType)
@@ -806,7 +789,6 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     break;
             }
         }
-#endif
 
         /// <summary>
         /// Called on each cyclic license check with the state read back from the check service.
@@ -855,12 +837,10 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                 {
                     RecordDataCtrl.CancelAllRecordData();
                 }
-#if RULE_ENGINE // 041 (the rule engine) is not yet in the build
                 if (RuleEnginePipelineFunction != null)
                 {
                     RuleEnginePipelineFunction.Stop();
                 }
-#endif
             }
         }
         private void OnDefaultStorageChanged(object sender, Guid storageGuid)
