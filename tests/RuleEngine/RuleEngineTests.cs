@@ -39,7 +39,7 @@ namespace TF3520.Tests.RuleEngine
             // the default settings: 512 MB of real-time memory for the runtime at the core
             Assert.Equal((512, 0), ((int)info.AvailableMemoryRT, info.TotalRules));
         }
-    
+
         /// <summary>Runs a pipeline command through the service as the server does after a valid licence.</summary>
         private static async Task Execute(RuleEnginePipelineService service, Guid pipeline, TcIoTAlySPRuleEnginePipelineCommandType type, object payload = null)
         {

@@ -120,7 +120,7 @@ namespace TF3520.Tests.RuleEngine
         [Theory]
         [InlineData(">=", RULE_ENGINE_ERROR.ERROR_OK, "GreaterThanOrEqualTo")]
         [InlineData("=>", RULE_ENGINE_ERROR.ERROR_NODE_INVALID_CONFIG, null)]
-        public void Event_condition_on_a_constant_writes_operator_and_reference(string selectedOperator, RULE_ENGINE_ERROR result, string op)
+        public void Event_condition_on_a_constant_writes_operator_and_reference(string selectedOperator, RULE_ENGINE_ERROR result, string? op)
         {
             var properties = new TcIoTAlySPConditionEventbasedProperties
             {
