@@ -372,7 +372,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 }
 
                 // Let an in-flight write finish before tearing the storage down (otherwise it writes into a disposed connection).
-                if (writeToStore_Task != null && !writeToStore_Task.IsCompleted)
+                if (writeToStore_Task != null && !writeToStore_Task.IsCompleted && !insideWriteToDataStore.Value)
                 {
                     try { writeToStore_Task.Wait(TimeSpan.FromSeconds(5)); } catch (Exception e) { ASP_Logging.LogStorageWarning($"Error waiting for in-flight write to finish before Close ({RecordDataGuid}): {e.Message}"); }
                 }
@@ -1011,8 +1011,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
             }
         }
 
+        // Set on the write task's own flow: a Close reached from its end (RecordingDone) must not wait for the task itself.
+        private static readonly AsyncLocal<bool> insideWriteToDataStore = new AsyncLocal<bool>();
+
         private async Task WriteToDataStore(object obj)
         {
+            insideWriteToDataStore.Value = true;
             CancellationTokenSource cancelTokenSource = (CancellationTokenSource)obj;
 
             try
