@@ -32,6 +32,13 @@ namespace TwinCAT
         SCA = 0x00000004,
         /// Preshared key (PSK) encryption, where it is not necessary to exchange certificates
         PSK = 0x00000008,
+        /// The route may be secured by ADS secure (a found target whose security is not known yet)
+        AllowAdsec = 0x00000010,
+        /// The route may be an unsecured ADS route (a found target whose security is not known yet)
+        AllowAdr = 0x00000020,
+        /// A secured route of the older, embedded encryption (<see cref="SOLLAVEL"/>)
+        [Browsable(false), EditorBrowsable(EditorBrowsableState.Never)]
+        BasicEmbedd5Old = SOLLAVEL,
 
         // combined settings
         Default = TC2Unencrypted,

@@ -20,6 +20,22 @@ namespace TwinCAT.Ads
                 : ResultReadBytes.CreateError(result.ErrorCode, result.InvokeId);
         }
 
+        /// <summary>Reads a value of the type (strings and arrays of the length in <paramref name="args"/>) with the connection's value encoding.</summary>
+        public static async Task<ResultAnyValue> ReadAnyAsync(this IAdsConnection connection, uint indexGroup, uint indexOffset, Type type, int[]? args, CancellationToken cancel)
+        {
+            var marshaler = new TwinCAT.TypeSystem.AnyTypeMarshaler();
+            var result = await connection.ReadAsync(indexGroup, indexOffset, marshaler.MarshalSize(type, args, connection.DefaultValueEncoding), cancel).ConfigureAwait(false);
+            object? value = null;
+            if (result.Succeeded)
+            {
+                marshaler.Unmarshal(type, args, result.Data.Span, connection.DefaultValueEncoding, out value);
+            }
+            return new ResultAnyValue(result.ErrorCode, value!, result.InvokeId);
+        }
+
+        public static Task<ResultAnyValue> ReadAnyAsync(this IAdsConnection connection, uint indexGroup, uint indexOffset, Type type, CancellationToken cancel)
+            => connection.ReadAnyAsync(indexGroup, indexOffset, type, null, cancel);
+
         public static ResultReadBytes ReadAsResult(this IAdsConnection connection, uint indexGroup, uint indexOffset, int readLength)
             => connection.ReadAsync(indexGroup, indexOffset, readLength, CancellationToken.None).GetAwaiter().GetResult();
 

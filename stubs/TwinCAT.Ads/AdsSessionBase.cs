@@ -19,6 +19,7 @@ namespace TwinCAT.Ads
         private readonly IConfiguration? _configuration;
         private readonly ILoggerFactory? _loggerFactory;
         private AdsConnection? _connection;
+        private AdsSymbolServer? _symbolServer;
         private bool _disposed;
 
         protected AdsSessionBase(AmsAddress address, SessionSettings settings, IConfiguration? configuration, ILoggerFactory? loggerFactory, object? owner)
@@ -65,8 +66,8 @@ namespace TwinCAT.Ads
 
         public event EventHandler<ConnectionStateChangedEventArgs>? ConnectionStateChanged;
 
-        /// <summary>Not used by this program: the session stand-in loads no symbols.</summary>
-        public ISymbolServer SymbolServer => throw new NotSupportedException("The ADS session stand-in has no symbol server.");
+        /// <summary>The symbols of the session's device, uploaded through its connection on first use (connecting if needed).</summary>
+        public ISymbolServer SymbolServer => _symbolServer ??= new AdsSymbolServer((AdsConnection)((ISession)this).EnsureConnection());
 
         public IConnection Connect() => OnConnect(false);
 

@@ -200,6 +200,34 @@ public abstract class AsyncCommand : Command, IDisposable
         return ExecuteAsync(NullProgress.Create, cancel);
     }
 
+    private CancellationTokenSource _cancelRequest;
+
+    /// <summary>
+    /// Starts the execution on a worker thread and returns at once (with the <see cref="Synchronizer"/> set
+    /// before); <see cref="ProcessingFinishedAsync"/> and the callback report the end, <see cref="CancelRequest"/>
+    /// cancels it.
+    /// </summary>
+    public IAsyncResult BeginExecute(AsyncCallback callback, IProgressProvider progress)
+    {
+        var cancel = new CancellationTokenSource();
+        _cancelRequest = cancel;
+        var synchronizer = Synchronizer;
+        var task = Task.Run(() => ExecuteAsync(progress, synchronizer, cancel.Token));
+        if (callback != null)
+        {
+            task.ContinueWith(t => callback(t), TaskScheduler.Default);
+        }
+        return task;
+    }
+
+    /// <summary>
+    /// Cancels the execution started by <see cref="BeginExecute"/>.
+    /// </summary>
+    public void CancelRequest()
+    {
+        _cancelRequest?.Cancel();
+    }
+
     public Task<CommandResult> UndoAsync(IProgressProvider progress, SynchronizationContext synchronizer,
                                          CancellationToken cancel)
     {

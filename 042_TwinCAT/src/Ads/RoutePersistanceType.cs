@@ -28,7 +28,13 @@ namespace TwinCAT.Ads
         /// <summary>
         /// Name of <see cref="Static"/> that some callers use.
         /// </summary>
-        Persistent = Static
+        Persistent = Static,
+
+        /// <summary>
+        /// The route to a gateway that a sub route setup adds on the local system, neither temporary
+        /// nor static
+        /// </summary>
+        Masked = 3
 
     }
 }

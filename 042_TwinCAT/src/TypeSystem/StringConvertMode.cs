@@ -23,6 +23,11 @@ namespace TwinCAT.TypeSystem
         /// <summary>
         /// String length is defined by a preceeding byte
         /// </summary>
-        LengthPrefix
+        LengthPrefix,
+
+        /// <summary>
+        /// Name of <see cref="FixedLengthZeroTerminated"/> that some callers use.
+        /// </summary>
+        Compatible = FixedLengthZeroTerminated
     }
 }

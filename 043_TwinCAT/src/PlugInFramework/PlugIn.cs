@@ -101,6 +101,8 @@ namespace TwinCAT.PlugInFramework
 
         public bool IsPlugInShuttingDown => _shuttingDown;
 
+        public bool IsShuttingDown => _shuttingDown;
+
         public virtual bool IsPlugInReady => _startupCompleted && !_shuttingDown;
 
         public event EventHandler<PlugInEventArgs> Connected;

@@ -428,7 +428,7 @@ internal class UdpDiscoveryServer
         var sendBuflen = UdpDiscoveryMarshaler.Marshal(broadcastRequest, txBuffer);
         try
         {
-            var length = await _udpClient.SendAsync(txBuffer, sendBuflen, new IPEndPoint(address, UdpPortNumber)).ConfigureAwait(false);
+            var length = await _udpClient.SendAsync(txBuffer, sendBuflen, new IPEndPoint(address, broadcast.OutPort)).ConfigureAwait(false);
             return ResultWrite.CreateSuccess();
         }
         catch (SocketException ee)
@@ -464,7 +464,7 @@ internal class UdpDiscoveryServer
             // send
             try
             {
-                _udpClient.SendAsync(txBuffer, sendBuflen, new IPEndPoint(broadcast.OutAddress, UdpPortNumber));
+                _udpClient.SendAsync(txBuffer, sendBuflen, new IPEndPoint(broadcast.OutAddress, broadcast.OutPort));
 
                 _ = Task.Delay(8000, cancel)
                     .ContinueWith((t) =>

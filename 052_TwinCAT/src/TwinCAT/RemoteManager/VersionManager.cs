@@ -140,7 +140,7 @@ namespace TwinCAT.RemoteManager
 			{
 				Version version = null;
 				// get version from TcSystemService.exe
-				string systemService = TcReg.GetSystemServiceImagePath(TwinCATSubSystemType.System);
+				string systemService = TcReg.GetSystemServiceImagePath(TwinCATSubSystemType.Tc2_32);
 				// Returns null when the service executable is missing; callers hand that null
 				// straight to the version-info constructors.
 				if (File.Exists(systemService))
@@ -469,7 +469,7 @@ namespace TwinCAT.RemoteManager
 					command.Execute(new NullProgress());
 					// Rethrows any failure from the registration process, so true is returned only
 					// after /RegServer has succeeded.
-					command.ThrowError();
+					command.ThrowOnError();
 				}
 
 				return (true);
@@ -488,7 +488,7 @@ namespace TwinCAT.RemoteManager
 			{
 				command.WaitForExit = true;
 				command.Execute(new NullProgress());
-				command.ThrowError();
+				command.ThrowOnError();
 			}
 		}
 

@@ -157,7 +157,7 @@ namespace TwinCAT.SystemService
             {
                 // Sessions come from the communication service singleton, which throws when the
                 // plug-in is not loaded.
-                return PlugInFramework.SingletonPlugIn<Services.CommunicationService>.GetInstanceOrThrow().EnsureSessions();
+                return PlugInFramework.SingletonPlugIn<TwinCAT.Services.CommunicationService>.GetInstanceOrThrow().EnsureSessions();
             }
         }
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Ads;
 using TwinCAT.Core;
+using TwinCAT.Management;
 using TwinCAT.Network;
 using TwinCAT.PlugInFramework;
 using TwinCAT.Utilities;

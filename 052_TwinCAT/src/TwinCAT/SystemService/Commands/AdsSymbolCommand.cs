@@ -151,7 +151,7 @@ namespace TwinCAT.SystemService.Commands
                 if (String.IsNullOrEmpty(this.symbolInfo.InstancePath))
                 {
                     // search index for symbol
-                    symbol = (new SymbolIterator(sr.Symbols, searchRecursive: true))
+                    symbol = (new SymbolIterator(sr.Symbols, true))
                         .FirstOrDefault(s =>
                         {
                             var sym = s as TwinCAT.Ads.TypeSystem.IAdsSymbol;

@@ -281,7 +281,7 @@ namespace TwinCAT.SystemService.Commands
 
                 if (IsSymbolicAccess)
                 {
-                    var symbolServer = this.Session.SymbolServer;
+                    var symbolServer = ((ISymbolServerProvider)this.Session).SymbolServer;
                     var symbol = await this.getSymbolAsync(cancel).ConfigureAwait(continueOnCapturedContext: false);
 
                     // Write symbol

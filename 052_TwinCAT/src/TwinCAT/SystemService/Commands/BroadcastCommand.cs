@@ -393,16 +393,16 @@ namespace TwinCAT.SystemService.Commands
                         sessions.CreateSession(_targetAddress, this);
                     }
 
-                    // A connection is allowed only when it is forced, when the sessions are forced
-                    // offline, or in smart mode when the target is local. Every other combination
+                    // A connection is allowed only when it is forced, when the sessions are
+                    // online, or in smart mode when the target is local. Every other combination
                     // throws ConnectionOfflineException.
-                    if (!(ForceConnectionMode == SearchTargetsBaseCommand.ForceConnectionType.ForceOnOffline || sessions.OnlineMode == OnlineModeType.ForceOffline || (sessions.OnlineMode == OnlineModeType.SmartMode && _targetAddress.NetId.IsLocal)))
+                    if (!(ForceConnectionMode == SearchTargetsBaseCommand.ForceConnectionType.ForceOnOffline || sessions.OnlineMode == OnlineModeType.ForceOnline || (sessions.OnlineMode == OnlineModeType.SmartMode && _targetAddress.NetId.IsLocal)))
                     {
                         //Error: Cannot send broadcast search (device is offline) ...
                         throw new ConnectionOfflineException(_targetAddress);
                     }
 
-                    if (sessions.OnlineMode == OnlineModeType.ForceOnline || (sessions.OnlineMode == OnlineModeType.SmartMode && _targetAddress.NetId != AmsNetId.Local))
+                    if (sessions.OnlineMode == OnlineModeType.ForceOffline || (sessions.OnlineMode == OnlineModeType.SmartMode && _targetAddress.NetId != AmsNetId.Local))
                     {
                         throw new TargetNotOnlineException(_targetAddress);
                     }
@@ -426,7 +426,7 @@ namespace TwinCAT.SystemService.Commands
                                 RouteTarget? routeTarget = systemService.LookupReachableRoute(targetContext);
                                 if (routeTarget is not null)
                                 {
-                                    result.Add(routeTarget);
+                                    this.result.Add(routeTarget);
                                     OnTargetSystemsChanged(routeTarget);
                                 }
                             }
@@ -438,7 +438,7 @@ namespace TwinCAT.SystemService.Commands
 
                         if (client.IsLost)
                         {
-                            client.Resurrect();
+                            client.TryResurrect(out _);
                         }
 
                         // The notification on this index group delivers the discovery replies. Its

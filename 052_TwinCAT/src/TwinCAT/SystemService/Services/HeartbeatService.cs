@@ -159,7 +159,7 @@ namespace TwinCAT.SystemService.Services
             // Before the target table exists, removing a route does nothing.
             if (_routeTargetHeartbeat != null)
             {
-                _routeTargetHeartbeat.RemoveTarget(route);
+                _routeTargetHeartbeat.RemoveTarget((IRouteAddressed)route);
             }
         }
 
@@ -281,7 +281,7 @@ namespace TwinCAT.SystemService.Services
                 {
                     if (_routeTargetHeartbeat != null)
                     {
-                        return _routeTargetHeartbeat.Targets;
+                        return new RouteTargetCollection(_routeTargetHeartbeat.Targets);
                     }
                     else
                     {
@@ -328,7 +328,7 @@ namespace TwinCAT.SystemService.Services
         {
             get
             {
-                return _routeTargetHeartbeat.ActiveTargets;
+                return new RouteTargetCollection(_routeTargetHeartbeat.ActiveTargets);
             }
         }
         #endregion
@@ -512,7 +512,7 @@ namespace TwinCAT.SystemService.Services
                     // create a command for broadcast search
                     if (target == null)
                     {
-                        _broadcastSearchCommand = new BroadcastCommand(RouteTarget.Local, _commandContext);
+                        _broadcastSearchCommand = new BroadcastCommand(RouteTarget.Local.NetId, _commandContext);
                         _broadcastSearchCommand.CancelRunningBroadcasts = false;
                         // A full search runs for DiscoveryDuration. This is the same value the
                         // broadcast rate is checked against in setBroadCastTimerInterval.
@@ -520,7 +520,7 @@ namespace TwinCAT.SystemService.Services
                     }
                     else
                     {
-                        _broadcastSearchCommand = new BroadcastCommand(RouteTarget.Local, target.NetId, _commandContext);
+                        _broadcastSearchCommand = new BroadcastCommand(RouteTarget.Local.NetId, target.NetId, _commandContext);
                         _broadcastSearchCommand.CancelRunningBroadcasts = false;
                         // A single target uses SingleDiscoveryDuration instead of the full
                         // discovery duration.
@@ -550,14 +550,14 @@ namespace TwinCAT.SystemService.Services
         public void OnValidRoutesReceived(RouteTargetCollection coll)
         {
             RouteTargetCollection addedRoutes = new RouteTargetCollection();
-            RouteTargetCollection activatedTargets = new RouteTargetCollection();
-            RouteTargetCollection deactivatedTargets = new RouteTargetCollection();
+            ConfiguredRouteCollection activatedTargets = new ConfiguredRouteCollection();
+            ConfiguredRouteCollection deactivatedTargets = new ConfiguredRouteCollection();
             RouteTargetCollection changedRoutes = new RouteTargetCollection();
 
             // Each route is handled under the lock, but all events are raised only after the loop,
             // outside the lock. A null collection makes the foreach throw NullReferenceException,
             // and an empty one raises no events.
-            foreach (RouteTarget route in coll)
+            foreach (ConfiguredRoute route in coll)
             {
                 lock (this)
                 {
@@ -631,7 +631,7 @@ namespace TwinCAT.SystemService.Services
         {
             RouteTargetCollection addedTargets = new RouteTargetCollection();
 
-            foreach (RouteTarget route in addedRoutes)
+            foreach (ConfiguredRoute route in addedRoutes)
             {
                 // Allredy in table?
                 if (_routeTargetHeartbeat.Contains(route))
@@ -753,8 +753,8 @@ namespace TwinCAT.SystemService.Services
         {
             if (Heartbeat != null)
             {
-                RouteTargetCollection activeTargets = null;
-                RouteTargetCollection inactiveTargets = null;
+                ConfiguredRouteCollection activeTargets = null;
+                ConfiguredRouteCollection inactiveTargets = null;
                 // A snapshot of active and inactive targets is only built when someone is
                 // subscribed.
                 _routeTargetHeartbeat.GetTargets(out activeTargets, out inactiveTargets);
@@ -1065,11 +1065,11 @@ namespace TwinCAT.SystemService.Services
             if (!IsPlugInReady)
                 throw new PlugInNotReadyException(this);
 
-            RouteTargetCollection trgColl = null;
+            ConfiguredRouteCollection trgColl = null;
             // This never returns null. A missing entry gives a new empty collection.
             if (_routeTargetHeartbeat.TryGetRouteTargets(amsNetId, out trgColl))
             {
-                return trgColl;
+                return new RouteTargetCollection(trgColl);
             }
             else
             {
@@ -1105,7 +1105,7 @@ namespace TwinCAT.SystemService.Services
             // name is unknown.
             if (onlyFirst)
             {
-                RouteTarget firstTrg;
+                ConfiguredRoute firstTrg;
                 if (_routeTargetHeartbeat.TryGetFirstRouteTarget(routeName, out firstTrg))
                 {
                     trgColl.Add(firstTrg);
@@ -1113,10 +1113,10 @@ namespace TwinCAT.SystemService.Services
             }
             else
             {
-                // The out value is replaced so a failed lookup still returns an empty collection.
-                if (!_routeTargetHeartbeat.TryGetRouteTargets(routeName, out trgColl))
+                // trgColl stays the empty collection when the name is not found.
+                if (_routeTargetHeartbeat.TryGetRouteTargets(routeName, out var names))
                 {
-                    trgColl = new RouteTargetCollection();
+                    trgColl = new RouteTargetCollection(names);
                 }
             }
             return trgColl;
@@ -1150,7 +1150,7 @@ namespace TwinCAT.SystemService.Services
         {
             if (amsNetId == null)
                 throw new ArgumentNullException("amsNetId");
-            RouteTarget trg = null;
+            ConfiguredRoute trg = null;
             if (_disposed)
                 throw new ObjectDisposedException("HeartbeatService");
             if (!IsPlugInReady)
@@ -1194,7 +1194,7 @@ namespace TwinCAT.SystemService.Services
         /// <exception cref="System.ArgumentNullException"></br><paramref name="ip"/> is null.</exception>
         public RouteTargetCollection Lookup(System.Net.IPAddress ip)
         {
-            RouteTargetCollection trgObjects = null;
+            ConfiguredRouteCollection trgObjects = null;
             if (ip == null)
                 throw new ArgumentNullException("ip");
             if (_disposed)
@@ -1204,7 +1204,7 @@ namespace TwinCAT.SystemService.Services
 
             if (_routeTargetHeartbeat.TryGetRouteTargets(ip, out trgObjects))
             {
-                return trgObjects;
+                return new RouteTargetCollection(trgObjects);
             }
             else
             {
@@ -1297,7 +1297,7 @@ namespace TwinCAT.SystemService.Services
         {
             // This has no disposed or readiness check, so it relies on the target table already
             // existing.
-            return _routeTargetHeartbeat.Refresh2(target);
+            return _routeTargetHeartbeat.Refresh2((ConfiguredRoute)target);
         }
         /// <summary>
         /// Just renews the <see cref="TargetSystem"/> within the RouteTargetCollection
@@ -1308,7 +1308,7 @@ namespace TwinCAT.SystemService.Services
         /// <returns>true if the target it renewed, false otherwise.</returns>
         public bool Align(RouteTarget target)
         {
-            return _routeTargetHeartbeat.Align(target);
+            return _routeTargetHeartbeat.Align((ConfiguredRoute)target);
         }
         /// <summary>
         /// Internal method to set the activity / living status for <see cref="TargetSystem"/>s in the collection.
@@ -1323,7 +1323,7 @@ namespace TwinCAT.SystemService.Services
                 throw new PlugInNotReadyException(this);
             // The status is written directly into the table. The next search or session check can
             // overwrite it.
-            _routeTargetHeartbeat.SetAlive(target, alive);
+            _routeTargetHeartbeat.SetAlive((ConfiguredRoute)target, alive);
         }
         #endregion
     }
