@@ -4,6 +4,7 @@ using System.Text;
 using TF3520.Tests.Ads;
 using TwinCAT;
 using TwinCAT.Ads;
+using TwinCAT.Ads.TypeSystem;
 using TwinCAT.Ams;
 using TwinCAT.Core;
 using TwinCAT.PlugInFramework;
@@ -54,6 +55,13 @@ namespace TF3520.Tests.Tooling
                     read.Execute(new NullProgress());
                     read.ThrowOnError();
                     Assert.Equal((short)10000, read.Result);
+                }
+                var port = (IAdsSymbol)session.SymbolServer.Symbols["AdsServer.Port"];
+                using (var byIndex = new AdsSymbolReadCommand(session, port.IndexGroup, port.IndexOffset, typeof(short), 2, Encoding.Default, _context))
+                {
+                    byIndex.Execute(new NullProgress());
+                    byIndex.ThrowOnError();
+                    Assert.Equal((short)10000, byIndex.Result);
                 }
                 using (var write = new AdsSymbolWriteCommand(session, "Fingerprint", "written", Encoding.Default, _context))
                 {
