@@ -58,8 +58,10 @@ public static class RTPlatformConverter
                 return RTPlatform.Win32;
             case PlatformID.WinCE:
                 return RTPlatform.WinCE;
+#if !NETFRAMEWORK
             case PlatformID.Other:
                 return RTPlatform.Unknown;
+#endif
             default:
                 return RTPlatform.Unknown;
         }

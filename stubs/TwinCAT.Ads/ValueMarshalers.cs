@@ -1,5 +1,6 @@
 // Stand-in for the value marshalers of the maker's ADS library (not served): called members only, written from the callers.
 using System;
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 
@@ -127,14 +128,14 @@ namespace TwinCAT.TypeSystem
                 TypeCode.Boolean => bytes[0] != 0,
                 TypeCode.Byte => bytes[0],
                 TypeCode.SByte => unchecked((sbyte)bytes[0]),
-                TypeCode.Int16 => BitConverter.ToInt16(bytes),
-                TypeCode.UInt16 => BitConverter.ToUInt16(bytes),
-                TypeCode.Int32 => BitConverter.ToInt32(bytes),
-                TypeCode.UInt32 => BitConverter.ToUInt32(bytes),
-                TypeCode.Int64 => BitConverter.ToInt64(bytes),
-                TypeCode.UInt64 => BitConverter.ToUInt64(bytes),
-                TypeCode.Single => BitConverter.ToSingle(bytes),
-                _ => BitConverter.ToDouble(bytes),
+                TypeCode.Int16 => BinaryPrimitives.ReadInt16LittleEndian(bytes),
+                TypeCode.UInt16 => BinaryPrimitives.ReadUInt16LittleEndian(bytes),
+                TypeCode.Int32 => BinaryPrimitives.ReadInt32LittleEndian(bytes),
+                TypeCode.UInt32 => BinaryPrimitives.ReadUInt32LittleEndian(bytes),
+                TypeCode.Int64 => BinaryPrimitives.ReadInt64LittleEndian(bytes),
+                TypeCode.UInt64 => BinaryPrimitives.ReadUInt64LittleEndian(bytes),
+                TypeCode.Single => BitConverter.ToSingle(bytes.ToArray(), 0),
+                _ => BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64LittleEndian(bytes)),
             };
             value = type.IsEnum ? Enum.ToObject(type, v) : v;
             return size;

@@ -17,7 +17,7 @@ namespace TwinCAT.Licenses
             int index = 0;
             // Fixed layout of 48 bytes, all little-endian: 16 guid, 8 time, four 4-byte counters,
             // two 2-byte fields, 4 reserved.
-            lic.licenseId = new Guid(span.Slice(index, 16));
+            lic.licenseId = new Guid(span.Slice(index, 16).ToArray());
             index += 16;
             // Span.Slice and the reads throw if the span is shorter than 48 bytes; nothing is
             // checked up front.

@@ -24,7 +24,7 @@ namespace TwinCAT.Services
             license = new ST_TcCheckLicence();
             // The Guid span constructor uses the Guid's own byte order, so the first three fields
             // are read little-endian.
-            license.licenseId = new Guid(data.Slice(0, Marshal.SizeOf<Guid>()));
+            license.licenseId = new Guid(data.Slice(0, Marshal.SizeOf<Guid>()).ToArray());
             streamOffset += Marshal.SizeOf<Guid>();
             license.tExpireTime = BinaryPrimitives.ReadInt64LittleEndian(data.Slice(streamOffset));
             streamOffset += sizeof(Int64);

@@ -28,10 +28,10 @@ namespace TwinCAT.Services
             license = new ST_TcExtCheckLicence();
 
             // GUIDs: 16 bytes each, no endian swap
-            license.oemId = new Guid(data.Slice(0, Marshal.SizeOf<Guid>()));
+            license.oemId = new Guid(data.Slice(0, Marshal.SizeOf<Guid>()).ToArray());
             // oemId is always read from offset 0, so offset is 16 here and 32 after licenseId.
             offset += Marshal.SizeOf<Guid>();
-            license.licenseId = new Guid(data.Slice(offset, Marshal.SizeOf<Guid>()));
+            license.licenseId = new Guid(data.Slice(offset, Marshal.SizeOf<Guid>()).ToArray());
             offset += Marshal.SizeOf<Guid>();
 
             // Timestamps: int64, little-endian

@@ -47,14 +47,14 @@ namespace TwinCAT.Ads.Native
 
         public static int Unmarshal(ReadOnlySpan<byte> data, out sockaddr_in addr)
         {
-            addr = new sockaddr_in(new IPAddress(data.Slice(4, 4)), BinaryPrimitives.ReadUInt16BigEndian(data.Slice(2, 2)));
+            addr = new sockaddr_in(new IPAddress(data.Slice(4, 4).ToArray()), BinaryPrimitives.ReadUInt16BigEndian(data.Slice(2, 2)));
             return sockaddr_in.MarshalSize;
         }
 
         public static int Unmarshal(ReadOnlySpan<byte> data, out sockaddr_in6 addr)
         {
             var scope = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(24, 4));
-            addr = new sockaddr_in6(new IPAddress(data.Slice(8, 16), scope), BinaryPrimitives.ReadUInt16BigEndian(data.Slice(2, 2)));
+            addr = new sockaddr_in6(new IPAddress(data.Slice(8, 16).ToArray(), scope), BinaryPrimitives.ReadUInt16BigEndian(data.Slice(2, 2)));
             return sockaddr_in6.MarshalSize;
         }
     }
