@@ -34,7 +34,12 @@ public static class RTPlatformConverter
                 return PlatformID.Unix;
             // Unknown and any unlisted RTPlatform values map to Other.
             default:
+#if NETFRAMEWORK
+                // .NET Framework's OperatingSystem rejects Other: the unused Win32S stands for it (it maps back to Unknown).
+                return PlatformID.Win32S;
+#else
                 return PlatformID.Other;
+#endif
         }
     }
 

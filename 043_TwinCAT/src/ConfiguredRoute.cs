@@ -15,10 +15,6 @@ namespace TwinCAT
     /// </summary>
     public class ConfiguredRoute : RouteTarget, IRouteNICAddress, IRouteSecureable, IRouteInfo
     {
-        protected string address = string.Empty;
-        protected RouteAddressingType addressing = RouteAddressingType.Unknown;
-        protected string hostName = string.Empty;
-        protected NICInfoCollection nics = new NICInfoCollection();
         protected AdsSecureSettings security = AdsSecureSettings.None;
         protected string fingerPrint = string.Empty;
         protected RouteProtocolType routeProtocol = RouteProtocolType.TcpIp;
@@ -55,10 +51,6 @@ namespace TwinCAT
         public ConfiguredRoute(ConfiguredRoute copy)
             : base(copy)
         {
-            this.address = copy.address;
-            this.addressing = copy.addressing;
-            this.hostName = copy.hostName;
-            this.nics = new NICInfoCollection(copy.nics);
             this.security = copy.security;
             this.fingerPrint = copy.fingerPrint;
             this.routeProtocol = copy.routeProtocol;
@@ -70,35 +62,19 @@ namespace TwinCAT
         {
         }
 
-        /// <summary>The address as the route is entered: IP address, host name or NetId text.</summary>
-        public string Address => address;
-
-        public RouteAddressingType Addressing => addressing;
-
-        public IPAddress[] IPAddresses => nics.IPAddresses;
-
-        public string HostName => hostName;
-
-        public string HostNameInternal
-        {
-            get => hostName;
-            set => hostName = value ?? string.Empty;
-        }
-
         /// <summary>The route the local system has to itself.</summary>
         public static new ConfiguredRoute Local => RegisteredRoute.Local;
 
         /// <summary>Takes over how <paramref name="other"/> reaches the target: addresses, host name, security and transport.</summary>
-        public void Align(ConfiguredRoute other)
+        public override void Align(RouteTarget other)
         {
-            if (other == null) throw new ArgumentNullException(nameof(other));
-            this.address = other.address;
-            this.addressing = other.addressing;
-            this.hostName = other.hostName;
-            this.nics = new NICInfoCollection(other.nics);
-            this.security = other.security;
-            this.fingerPrint = other.fingerPrint;
-            this.routeProtocol = other.routeProtocol;
+            base.Align(other);
+            if (other is ConfiguredRoute configured)
+            {
+                this.security = configured.security;
+                this.fingerPrint = configured.fingerPrint;
+                this.routeProtocol = configured.routeProtocol;
+            }
         }
 
         public string FQDNName
@@ -118,17 +94,6 @@ namespace TwinCAT
             }
         }
 
-        public string IPOrHostName => nics.Count > 0 ? nics[0].IP.ToString() : hostName;
-
-        public bool IsIPSpecified => nics.Count > 0;
-
-        public bool IsHostNameSpecified => !string.IsNullOrEmpty(hostName);
-
-        /// <summary>NetId and a way to reach the target (IP or host name) are known.</summary>
-        public bool IsComplete => netId != null && !netId.IsEmpty && (IsIPSpecified || IsHostNameSpecified || !string.IsNullOrEmpty(address));
-
-        public ReadOnlyNICInfoCollection NetworkInterfaces => nics.AsReadOnly();
-
         public RouteProtocolType RouteProtocol => routeProtocol;
 
         public string FingerPrint => fingerPrint;
@@ -138,39 +103,6 @@ namespace TwinCAT
         public bool IsSecure => (security & AdsSecureSettings.Mask_TLS) != 0;
 
         public virtual ConfiguredRoute Clone() => new ConfiguredRoute(this);
-
-        private string createAddress()
-        {
-            switch (addressing)
-            {
-                case RouteAddressingType.HostName:
-                    return hostName;
-                case RouteAddressingType.NetId:
-                    return netId?.ToString() ?? string.Empty;
-                default:
-                    return nics.Count > 0 ? nics[0].IP.ToString() : hostName;
-            }
-        }
-
-        /// <summary>
-        /// Sets the address; an IP address text adds a NIC and selects IP addressing, anything else
-        /// is taken as host name.
-        /// </summary>
-        protected void setAddress(string value)
-        {
-            address = value ?? string.Empty;
-            if (IPAddress.TryParse(address, out var ip))
-            {
-                if (nics.TrueForAll(n => !n.IP.Equals(ip)))
-                    nics.Add(new NICInfo(ip, IPAddress.None));
-                if (addressing == RouteAddressingType.Unknown) addressing = RouteAddressingType.IPAddress;
-            }
-            else if (address.Length > 0)
-            {
-                hostName = address;
-                if (addressing == RouteAddressingType.Unknown) addressing = RouteAddressingType.HostName;
-            }
-        }
 
         #region Xml
         /// <summary>Reads the route element <paramref name="rootTag"/> with its child elements.</summary>

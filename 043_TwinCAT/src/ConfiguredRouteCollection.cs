@@ -298,38 +298,5 @@ namespace TwinCAT
             return builder.ToString();
         }
 
-        private List<NICInfo> GetAdapters()
-        {
-            List<NICInfo> ar = new List<NICInfo>();
-            foreach (ConfiguredRoute route in this.list)
-            {
-                ar.AddRange(route.NetworkInterfaces);
-            }
-            return ar;
-        }
-
-        /// <summary>
-        /// Gives distinct network addresses in order of first appearance. The duplicate check is a
-        /// linear scan, so cost grows with the square of the adapter count.
-        /// </summary>
-        public IList<IPAddress> GetNetworks()
-        {
-            List<IPAddress> ar = new List<IPAddress>();
-            foreach (NICInfo ai in GetAdapters())
-            {
-                bool exists = false;
-                foreach (IPAddress ip in ar)
-                {
-                    exists = ip.Equals(ai.NetworkIP);
-                    if (exists) break;
-                }
-                if (!exists)
-                {
-                    ar.Add(ai.NetworkIP);
-                }
-            }
-            return ar;
-        }
-
     }
 }

@@ -162,7 +162,9 @@ namespace TwinCAT.Ads
         NoRoute = 2,
         TimedOut = 3,
         DestinationUnreachable = 4,
-        Success = 5
+        Success = 5,
+        /// <summary>The target answered but refused the sender (ADS error DeviceAccessDenied).</summary>
+        AmsAuthFailed = 6
     }
 
     public interface IAddressIndex
@@ -453,6 +455,8 @@ namespace TwinCAT.Network
     public interface IIPResolverService
     {
         TwinCAT.Ads.ResultValue<ReadOnlyNetworkAdapterCollection> ResolveAdapters(TwinCAT.Ads.AmsNetId gateway);
+        bool ResolveAdapters(TwinCAT.Ads.AmsNetId gateway, [NotNullWhen(true)] out ReadOnlyNetworkAdapterCollection? adapters);
+        bool ResolveAdapters(string hostName, ReadOnlyNICInfoCollection? context, [NotNullWhen(true)] out ReadOnlyNetworkAdapterCollection? adapters);
         Task<TwinCAT.Ads.ResultValue<ReadOnlyNetworkAdapterCollection>> ResolveAdaptersAsync(TwinCAT.Ads.AmsNetId gateway, CancellationToken cancel);
         bool ResolveBestInterface(TwinCAT.Ads.AmsNetId source, IPAddress target, [NotNullWhen(true)] out NICInfo sourceNic);
         bool ResolveBestInterface(TwinCAT.Ads.AmsNetId source, IPAddress[] targetIps, [NotNullWhen(true)] out NICInfo sourceNic, [NotNullWhen(true)] out IPAddress targetIp);

@@ -43,6 +43,12 @@ namespace TwinCAT
             this.description = description ?? string.Empty;
         }
 
+        /// <summary>TCP route as entered with an address text (IP address or host name; none where empty).</summary>
+        public RegisteredRoute(string name, AmsNetId netId, string address, string description, AmsNetId context)
+            : this(name, netId, AdsSecureSettings.None, string.Empty, address, RouteProtocolType.TcpIp, description, context)
+        {
+        }
+
         public RegisteredRoute(RegisteredRoute copy)
             : base(copy)
         {
@@ -73,7 +79,11 @@ namespace TwinCAT
 
         public void SetRTSystem(RTOperatingSystem system) => osVersion = system ?? RTOperatingSystem.Empty;
 
-        public void AddSubRoute(SubRoute subRoute) => subRoutes.Add(subRoute ?? throw new ArgumentNullException(nameof(subRoute)));
+        public void AddSubRoute(SubRoute subRoute)
+        {
+            subRoutes.Add(subRoute ?? throw new ArgumentNullException(nameof(subRoute)));
+            subRoute.Gateway = this;
+        }
 
         protected override bool readXmlElement(XmlReader reader)
         {

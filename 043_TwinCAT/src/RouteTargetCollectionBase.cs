@@ -5,7 +5,9 @@ namespace TwinCAT
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Diagnostics.CodeAnalysis;
+    using System.Net;
     using TwinCAT.Ads;
+    using TwinCAT.Network;
 
     /// <summary>
     /// Ordered list of route targets with lookups by NetId and by route name; equality (for
@@ -78,6 +80,13 @@ namespace TwinCAT
                 Add(item);
         }
 
+        public void RemoveRange(IEnumerable<T> coll)
+        {
+            if (coll == null) throw new ArgumentNullException(nameof(coll));
+            foreach (T item in coll)
+                Remove(item);
+        }
+
         public void Insert(int index, T item)
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
@@ -142,6 +151,10 @@ namespace TwinCAT
         public bool TryGet(string name, [NotNullWhen(true)] out C? routes)
             => tryCreate(routeNameDictionary.Lookup(name), out routes);
 
+        /// <summary>All routes reached at the IP address.</summary>
+        public bool TryGet(IPAddress ip, [NotNullWhen(true)] out C? routes)
+            => tryCreate(list.FindAll(route => Array.IndexOf(route.IPAddresses, ip) >= 0), out routes);
+
         public bool TryGetFirst(AmsNetId netId, [NotNullWhen(true)] out T? route)
         {
             route = netIdDictionary.FirstOrDefault(netId);
@@ -196,6 +209,39 @@ namespace TwinCAT
             }
             routes = null;
             return false;
+        }
+
+        private List<NICInfo> GetAdapters()
+        {
+            List<NICInfo> ar = new List<NICInfo>();
+            foreach (T route in this.list)
+            {
+                ar.AddRange(route.NetworkInterfaces);
+            }
+            return ar;
+        }
+
+        /// <summary>
+        /// Gives distinct network addresses in order of first appearance. The duplicate check is a
+        /// linear scan, so cost grows with the square of the adapter count.
+        /// </summary>
+        public IList<IPAddress> GetNetworks()
+        {
+            List<IPAddress> ar = new List<IPAddress>();
+            foreach (NICInfo ai in GetAdapters())
+            {
+                bool exists = false;
+                foreach (IPAddress ip in ar)
+                {
+                    exists = ip.Equals(ai.NetworkIP);
+                    if (exists) break;
+                }
+                if (!exists)
+                {
+                    ar.Add(ai.NetworkIP);
+                }
+            }
+            return ar;
         }
 
         #region IList

@@ -82,7 +82,7 @@ namespace TwinCAT
    /// Compares routes by one property chosen at construction; descending order is done by swapping
    /// the operands, not by negating the result.
    /// </summary>
-   public class RouteTargetComparerBase<E> : IComparer<E>, IComparer where E : ConfiguredRoute
+   public class RouteTargetComparerBase<E> : IComparer<E>, IComparer where E : RouteTarget
    {
       #region privates
 

@@ -13,5 +13,8 @@ namespace TwinCAT
         }
 
         public override bool IsSubRoute => true;
+
+        /// <summary>The registered route this target is reached through (set when it is added to that route's sub routes).</summary>
+        public RouteTarget Gateway { get; internal set; }
     }
 }

@@ -329,6 +329,7 @@ namespace TwinCAT.Ads
                     offset += 8 + size;
                     _notificationUserData.TryGetValue(handle, out var userData);
                     AdsNotification?.Invoke(this, new AdsNotificationEventArgs(new Notification(handle, timeStamp, userData!, sample)));
+                    OnDeviceNotificationEx(handle, timeStamp, userData, sample.Span);
                 }
             }
         }

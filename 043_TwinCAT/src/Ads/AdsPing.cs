@@ -13,7 +13,7 @@ namespace TwinCAT.Ads
     /// Measures reachability and round trip of an ADS target and raises PingCompleted for every
     /// attempt, success or failure.
     /// </summary>
-    public sealed class AdsPing
+    public sealed class AdsPing : IDisposable
     {
         public event EventHandler<AdsPingCompletedEventArgs> PingCompleted;
         private AmsNetId _pingSource = AmsNetId.Local;
@@ -21,6 +21,17 @@ namespace TwinCAT.Ads
         {
             _pingSource = context;
         }
+
+        /// <summary>Pings from the local system.</summary>
+        public AdsPing() : this(AmsNetId.Local)
+        {
+        }
+
+        /// <summary>ADS ping of the system service of <paramref name="netId"/>.</summary>
+        public AdsPingReply Send(AmsNetId netId) => Send(netId, PingStrategy.Ads);
+
+        /// <summary>Releases the sessions the pings of this instance opened.</summary>
+        public void Dispose() => Sessions.RemoveOwned(this);
 
         /// <summary>
         /// Targets the system service port of the given NetId; only Ads and AdsTestConnection are
@@ -138,7 +149,7 @@ namespace TwinCAT.Ads
                     }
                     else
                     {
-                        rtt = new AdsPingReply(amsAddress, AdsPingStatus.DestinationUnreachable, default, TimeSpan.MinValue);
+                        rtt = new AdsPingReply(amsAddress, errorCode == AdsErrorCode.DeviceAccessDenied ? AdsPingStatus.AmsAuthFailed : AdsPingStatus.DestinationUnreachable, default, TimeSpan.MinValue);
                         var ex = AdsErrorException.Create(errorCode);
                         OnPingCompleted(new AdsPingCompletedEventArgs(rtt, ex, false, null));
                     }

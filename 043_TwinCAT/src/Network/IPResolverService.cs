@@ -219,6 +219,14 @@ namespace TwinCAT.Network
             return result;
         }
 
+        /// <summary>Resolves the network adapters of the specified target; false where they cannot be read.</summary>
+        public bool ResolveAdapters(AmsNetId gateway, [NotNullWhen(true)] out ReadOnlyNetworkAdapterCollection? adapters)
+        {
+            var result = ResolveAdapters(gateway);
+            adapters = result.Succeeded ? result.Value : null;
+            return adapters != null;
+        }
+
         /// <summary>
         /// Resolves the network adapters of the specified target asynchronously.
         /// </summary>

@@ -31,4 +31,10 @@ namespace TwinCAT.UIFramework
         Activated
     }
 
+    /// <summary>How the set of control bars changed.</summary>
+    public enum ControlBarsChangedReason
+    {
+        Added,
+        Removed
+    }
 }

@@ -9,8 +9,8 @@ namespace TwinCAT.SystemService
 {
     /// <summary>
     /// Watches the ADS states of the system services (port 10000) of a set of systems. In
-    /// <see cref="DeviceStateUpdateMode.Automatic"/> mode the states are read every update period, in
-    /// <see cref="DeviceStateUpdateMode.OnAccess"/> mode when the indexer asks; each change is reported by
+    /// <see cref="DeviceStateUpdateMode.Automatic"/> mode the states are read every update period between <see cref="Start"/> and
+    /// <see cref="Stop"/>, in <see cref="DeviceStateUpdateMode.OnAccess"/> mode when the indexer asks; each change is reported by
     /// <see cref="DeviceStateChanged"/> and by the notifiers of <see cref="TargetStateChangedNotifier"/>.
     /// </summary>
     public class DeviceStateObserver : IDeviceStateObserver, IDisposable
@@ -39,7 +39,7 @@ namespace TwinCAT.SystemService
             _addresses.AddRange(addresses ?? throw new ArgumentNullException(nameof(addresses)));
             if (mode == DeviceStateUpdateMode.Automatic)
             {
-                _timer = new Timer(_ => Update(Addresses), null, 0, _updateRate);
+                _timer = new Timer(_ => Update(Addresses), null, Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -121,6 +121,22 @@ namespace TwinCAT.SystemService
                 Remove(netId);
             }
         }
+
+        /// <summary>Removes all systems and their states.</summary>
+        public void Clear()
+        {
+            lock (_sync)
+            {
+                _addresses.Clear();
+                _states.Clear();
+            }
+        }
+
+        /// <summary>Starts reading the states every update period (<see cref="DeviceStateUpdateMode.Automatic"/> mode).</summary>
+        public void Start() => _timer?.Change(0, _updateRate);
+
+        /// <summary>Stops the periodic reading.</summary>
+        public void Stop() => _timer?.Change(Timeout.Infinite, Timeout.Infinite);
 
         /// <summary>
         /// Creates a notifier that reports the state changes of the system service of <paramref name="netId"/>.

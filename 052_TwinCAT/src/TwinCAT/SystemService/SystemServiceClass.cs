@@ -9,6 +9,7 @@ using TwinCAT.Management;
 using TwinCAT.PlugInFramework;
 using TwinCAT.Router.Native;
 using TwinCAT.Services;
+using TwinCAT.SystemService.Commands;
 
 namespace TwinCAT.SystemService
 {
@@ -21,7 +22,7 @@ namespace TwinCAT.SystemService
     /// <see cref="ServiceStatusChanged"/> and <see cref="CommunicationSuspended"/>/<see cref="CommunicationResumed"/> tell it.
     /// </summary>
     [PlugInExport("TwinCAT.SystemService", "1.0", "{5C1B4D8E-7A42-4F0B-9E61-3D2A8C9F1B70}")]
-    public class SystemServiceClass : SingletonPlugIn<SystemServiceClass>, IDisposable
+    public partial class SystemServiceClass : SingletonPlugIn<SystemServiceClass>, IDisposable
     {
         private const uint EnumRemoteIndexGroup = 803;
         private const int RouteReadLength = 0x800;
@@ -46,6 +47,18 @@ namespace TwinCAT.SystemService
 
         public event EventHandler? CommunicationResumed;
 
+        /// <summary>Raised when the <see cref="DeviceStateController"/> reads a new state of the local system service.</summary>
+        public event EventHandler<DeviceStateChangedEventArgs>? LocalSystemStateChanged;
+
+        /// <summary>Raised when the <see cref="DeviceStateController"/> reads a new state of another system's service.</summary>
+        public event EventHandler<DeviceStateChangedEventArgs>? RemoteSystemStateChanged;
+
+        /// <summary>Gets whether systems are accessed online (the mode of the communication service).</summary>
+        public OnlineModeType OnlineMode => SingletonPlugIn<CommunicationService>.GetInstanceOrThrow().OnlineMode;
+
+        /// <summary>Gets the ADS state of the local system service.</summary>
+        public AdsState LocalAdsState => GetCurrentTargetState(AmsNetId.Local);
+
         /// <summary>Gets the NetId of the local system.</summary>
         public AmsNetId NetId => AmsNetId.Local;
 
@@ -61,7 +74,12 @@ namespace TwinCAT.SystemService
             {
                 lock (_sync)
                 {
-                    return _deviceStateController ??= new DeviceStateController(DeviceStateUpdateMode.OnAccess);
+                    if (_deviceStateController == null)
+                    {
+                        _deviceStateController = new DeviceStateController(DeviceStateUpdateMode.OnAccess);
+                        _deviceStateController.DeviceStateChanged += onDeviceStateChanged;
+                    }
+                    return _deviceStateController;
                 }
             }
         }
@@ -157,6 +175,9 @@ namespace TwinCAT.SystemService
             return routes;
         }
 
+        /// <summary>Reads the <paramref name="type"/> route table of the system service of <paramref name="remoteSystem"/>.</summary>
+        public RouteTargetCollection GetRemoteRoutes(AmsNetId remoteSystem, RouteType type, IProgressProvider? progress) => GetRemoteRoutes(remoteSystem, progress);
+
         /// <summary>Gets whether the local system service answers.</summary>
         public bool IsOnline()
         {
@@ -193,7 +214,7 @@ namespace TwinCAT.SystemService
         public bool IsReachable(IRoute target) => target != null && IsReachable(target.NetId);
 
         /// <summary>Gets whether the system service of <paramref name="destinationSystem"/> has routes to all <paramref name="netIds"/>.</summary>
-        public bool AreConnectedFrom(AmsNetId destinationSystem, ICollection<AmsNetId> netIds, IProgressProvider? progress)
+        public bool AreConnectedFrom(AmsNetId destinationSystem, ICollection<AmsNetId> netIds, IProgressProvider? progress = null)
         {
             if (destinationSystem.IsLocal)
             {
@@ -201,6 +222,51 @@ namespace TwinCAT.SystemService
             }
             var routes = GetRemoteRoutes(destinationSystem, progress);
             return netIds.All(netId => netId.Equals(destinationSystem) || routes.Contains(netId));
+        }
+
+        /// <summary>Gets whether the system service of <paramref name="destinationSystem"/> has a route to <paramref name="netId"/>.</summary>
+        public bool IsConnectedFrom(AmsNetId destinationSystem, AmsNetId netId, IProgressProvider? progress = null) => AreConnectedFrom(destinationSystem, new[] { netId }, progress);
+
+        /// <summary>Gets whether <paramref name="source"/> reaches <paramref name="target"/> (has a route to it, or is it).</summary>
+        public bool IsReachableFrom(AmsNetId source, AmsNetId target, IProgressProvider? progress = null) => AreConnectedFrom(source, new[] { target }, progress);
+
+        public bool AreReachableFrom(AmsNetId source, IEnumerable<AmsNetId> targets, IProgressProvider? progress = null) => AreConnectedFrom(source, targets.ToList(), progress);
+
+        /// <summary>Gets whether the local system has a route to <paramref name="target"/> (or is it).</summary>
+        public bool IsConnected(AmsNetId target) => IsReachable(target);
+
+        public bool IsConnected(IRoute target) => IsReachable(target);
+
+        public bool AreConnected(IEnumerable<IRoute> targets) => targets.All(IsConnected);
+
+        public bool AreReachable(IEnumerable<IRoute> targets) => targets.All(IsReachable);
+
+        /// <summary>Pings <paramref name="target"/> from the local system; false where it does not answer within <paramref name="timeout"/>.</summary>
+        public bool TryPing(IRoute target, TwinCAT.PingStrategy method, TimeSpan timeout, out PingResult? result, IProgressProvider progress)
+        {
+            using var ping = new PingCommand(AmsNetId.Local, target, method, new SystemServiceContext(this)) { Timeout = timeout };
+            ping.Execute(progress);
+            result = ping.Result;
+            return ping.IsSucceeded;
+        }
+
+        /// <summary>Searches <paramref name="address"/> from <paramref name="executingSystem"/> (broadcast search); null where it is not found.</summary>
+        public RouteTarget? SearchTarget(IRoute executingSystem, AmsNetId address, TimeSpan timeout, IProgressProvider progress)
+        {
+            using var search = new SearchTargetsCommand(executingSystem.NetId, address, true, false,
+                timeout > TimeSpan.Zero ? timeout : CommunicationService.DefaultDiscoveryDuration, new SystemServiceContext(this));
+            search.Execute(progress);
+            search.ThrowOnError();
+            return search.ResultTargets.TryGetFirst(address, out RouteTarget? found) ? found : null;
+        }
+
+        /// <summary>Removes the route <paramref name="route"/> of the local system (and, by <paramref name="mode"/>, its route back).</summary>
+        public void RemoveRoute(IRoute route, RouteChangeMode mode = RouteChangeMode.Both, IProgressProvider? progress = null)
+        {
+            var command = new RemoveRouteCommand(route, mode, new SystemServiceContext(this));
+            command.Execute(progress ?? new NullProgress());
+            command.ThrowOnError();
+            RefreshRoutes();
         }
 
         /// <summary>Gets the route to <paramref name="target"/>, the local system's own route for itself; null where there is none.</summary>
@@ -297,6 +363,20 @@ namespace TwinCAT.SystemService
                     request.nTransType, string.Empty, system));
             }
             return routes;
+        }
+
+        private void onDeviceStateChanged(object? sender, DeviceStateChangedEventArgs e)
+        {
+            var local = e.DeviceInfos.Where(info => info.Address.NetId.IsLocal).ToList();
+            var remote = e.DeviceInfos.Where(info => !info.Address.NetId.IsLocal).ToList();
+            if (local.Count > 0)
+            {
+                LocalSystemStateChanged?.Invoke(this, new DeviceStateChangedEventArgs(local));
+            }
+            if (remote.Count > 0)
+            {
+                RemoteSystemStateChanged?.Invoke(this, new DeviceStateChangedEventArgs(remote));
+            }
         }
 
         private void setOnline(bool online)

@@ -56,6 +56,11 @@ public class PingCommand : SystemServiceCommand, IDisposable
     {
     }
 
+    /// <summary>Pings <paramref name="target"/> from the local system.</summary>
+    public PingCommand(IRoute target, PingStrategy method, SystemServiceContext context) : this(AmsNetId.Local, target, method, context)
+    {
+    }
+
     /// <summary>
     /// Resolves the target NetId through the system service and throws TargetNotFoundException when
     /// no route target is registered for it.

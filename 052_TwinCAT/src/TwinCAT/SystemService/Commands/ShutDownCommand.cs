@@ -27,6 +27,12 @@ namespace TwinCAT.SystemService.Commands
             _age = age;
         }
 
+        /// <summary>Shuts the systems down (or reboots them) after <paramref name="delay"/> seconds.</summary>
+        public ShutDownCommand(ICollection<AmsNetId> netIds, int delay, bool reboot, SystemServiceContext context)
+            : this(netIds, TimeSpan.FromSeconds(delay), reboot, false, TimeSpan.Zero, context)
+        {
+        }
+
         public bool Reboot => _reboot;
 
         public TimeSpan Delay => _delay;

@@ -6,6 +6,7 @@ using TwinCAT.Utilities.UI;
 
 namespace TwinCAT.SystemService.UI
 {
+    using PingStrategy = TwinCAT.PingStrategy;
     /// <summary>
     /// Route list view bound to the local target context.
     /// </summary>
@@ -61,7 +62,7 @@ namespace TwinCAT.SystemService.UI
             if (!DesignModeEvaluator.DesignMode)
             {
                 systemService.ActualRoutesChanged += new EventHandler<TwinCAT.Management.RoutesChangedArgs>(_systemService_ActualRoutesChanged);
-                if (systemService.OnlineMode != Services.OnlineModeType.Offline)
+                if (systemService.OnlineMode != TwinCAT.Services.OnlineModeType.Offline)
                 {
                     systemService.DeviceStateController.DeviceStateChanged += new EventHandler<DeviceStateChangedEventArgs>(DeviceStateController_DeviceStateChanged);
                 }
@@ -76,7 +77,7 @@ namespace TwinCAT.SystemService.UI
             // Unsubscribes with a new delegate instance; removal still works because delegates
             // compare equal by target and method.
             systemService.ActualRoutesChanged -= new EventHandler<TwinCAT.Management.RoutesChangedArgs>(_systemService_ActualRoutesChanged);
-            if (systemService.OnlineMode != Services.OnlineModeType.Offline)
+            if (systemService.OnlineMode != TwinCAT.Services.OnlineModeType.Offline)
             {
                 systemService.DeviceStateController.DeviceStateChanged -= new EventHandler<DeviceStateChangedEventArgs>(DeviceStateController_DeviceStateChanged);
             }
@@ -121,7 +122,7 @@ namespace TwinCAT.SystemService.UI
                 {
                     RouteTarget target = null;
                     // When a NetId has several routes, only the first matching route is taken.
-                    if (systemService.ActualRoutesInternal.TryGetFirstValue(device.Address.NetId, out target))
+                    if (systemService.ActualRoutesInternal.TryGetFirst(device.Address.NetId, out target))
                     {
                         coll.Add(target);
                     }
@@ -198,7 +199,7 @@ namespace TwinCAT.SystemService.UI
         {
             Action<RouteTarget> setConnection = null;
             var pingCommand = (Commands.PingCommand)e.Command;
-            RouteTarget target = pingCommand.Target;
+            RouteTarget target = (RouteTarget)pingCommand.Target;
 
             if (e.Result == TwinCAT.Core.CommandResult.Succeeded)
             {

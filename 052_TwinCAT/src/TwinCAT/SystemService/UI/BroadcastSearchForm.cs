@@ -310,7 +310,7 @@ namespace TwinCAT.SystemService.UI
                     BroadcastCommand.CancelAnyRunningSearch();
                 }
 
-                _commandSearch = new BroadcastCommand(_targetContext, this._commandContext);
+                _commandSearch = new BroadcastCommand(_targetContext.NetId, this._commandContext);
                 _commandSearch.ProcessingStarted += new EventHandler<ProcessingStartedEventArgs>(c_ProcessingStarted);
                 _commandSearch.ProcessingFinished += new EventHandler<ProcessingFinishedEventArgs>(c_ProcessingFinished);
                 _commandSearch.TargetSystemsChanged += new EventHandler<RoutesChangedArgs>(c_TargetSystemsChanged);
@@ -332,7 +332,7 @@ namespace TwinCAT.SystemService.UI
                     BroadcastCommand.CancelAnyRunningSearch();
                 }
 
-                _commandSearch = new SearchTargetsCommand(_targetContext, search, this._commandContext);
+                _commandSearch = new SearchTargetsCommand(_targetContext.NetId, search, this._commandContext);
                 _commandSearch.ProcessingStarted += new EventHandler<ProcessingStartedEventArgs>(c_ProcessingStarted);
                 _commandSearch.ProcessingFinished += new EventHandler<ProcessingFinishedEventArgs>(c_ProcessingFinished);
                 _commandSearch.TargetSystemsChanged += new EventHandler<RoutesChangedArgs>(c_TargetSystemsChanged);
@@ -598,7 +598,7 @@ namespace TwinCAT.SystemService.UI
                 // Reset shows the progress display, and the finally block closes it again by
                 // setting 100 percent, also when AddRouteUI throws.
                 _progress.Reset(); // brings up the progress info
-                RouteAddressingType addressing = RouteAddressingType.IP;
+                RouteAddressingType addressing = RouteAddressingType.IPAddress;
                 if (this.UseHostName)
                 {
                     addressing = RouteAddressingType.HostName;
@@ -863,7 +863,7 @@ namespace TwinCAT.SystemService.UI
                         this.tbAddress.Text = target.Name;
                     }
                     this.tbNetId.NetId = target.NetId;
-                    this.tbProtocolTypeValue.Text = ((RegisteredRoute)target).ProtocolType.ToString();
+                    this.tbProtocolTypeValue.Text = ((RegisteredRoute)target).RouteProtocol.ToString();
                 }
                 else
                 {
@@ -953,7 +953,7 @@ namespace TwinCAT.SystemService.UI
                         RouteTargetCollection routes = null;
                         // Looks up a listed route by NetId and selects the first match. A NetId
                         // with no match leaves the fields as typed.
-                        if (this.routesListView.Routes.TryGetValue(netId, out routes))
+                        if (this.routesListView.Routes.TryGet(netId, out routes))
                         {
                             if ((routes != null) && (routes.Count > 0))
                             {
@@ -985,7 +985,7 @@ namespace TwinCAT.SystemService.UI
                     if (ip != null)
                     {
                         // Looks up a listed route by IP address and selects the first match.
-                        if (this.routesListView.Routes.TryGetValue(ip, out routes))
+                        if (this.routesListView.Routes.TryGet(ip, out routes))
                         {
                             selectedTarget = routes[0];
                             this.SelectRoute(selectedTarget);
@@ -1012,7 +1012,7 @@ namespace TwinCAT.SystemService.UI
                 // looked up as a host name.
                 if (IPAddress.TryParse(this.tbAddress.Text, out ip))
                 {
-                    if (this.routesListView.Routes.TryGetValue(ip, out routes))
+                    if (this.routesListView.Routes.TryGet(ip, out routes))
                     {
                         selectedTarget = routes[0];
                         this.SelectRoute(selectedTarget);
@@ -1021,7 +1021,7 @@ namespace TwinCAT.SystemService.UI
                 }
                 else
                 {
-                    if (this.routesListView.Routes.TryGetValue(this.tbAddress.Text, out routes))
+                    if (this.routesListView.Routes.TryGet(this.tbAddress.Text, out routes))
                     {
                         selectedTarget = routes[0];
                         this.SelectRoute(selectedTarget);

@@ -8,10 +8,7 @@ using TwinCAT.Ads;
 using TwinCAT.Network;
 using TwinCAT.Utilities;
 using TwinCAT.SystemService;
-using TwinCAT.XmlDescription;
 
-using TwinCAT.TcAdsWin32;
-using TwinCAT.Utilities.Win32;
 
 
 namespace TwinCAT.SystemService.UI

@@ -482,7 +482,7 @@ namespace TwinCAT.SystemService.UI
                     {
                         // A new broadcast command is created for each registration, bound to the
                         // current context.
-                        this._command = new BroadcastCommand(this.targetContext, this.commandContext);
+                        this._command = new BroadcastCommand(this.targetContext.NetId, this.commandContext);
                         this._command.TargetSystemsChanged += new EventHandler<RoutesChangedArgs>(command_RouteTargetFound);
                         this._command.ProcessingFinished += new EventHandler<ProcessingFinishedEventArgs>(command_ExecuteFinished);
                         this._registered = true;
@@ -588,7 +588,7 @@ namespace TwinCAT.SystemService.UI
         protected virtual void OnHeartbeat(HeartbeatEventArgs e)
         {
             // On each heartbeat, only the lost targets are redrawn.
-            RefreshItems(e.LostTargets);
+            RefreshItems(new RouteTargetCollection(e.LostTargets));
         }
 
         private void heartbeat_LivingStatusChanged(object sender, HeartbeatEventArgs e)
@@ -623,8 +623,8 @@ namespace TwinCAT.SystemService.UI
             // Layout is suspended while lost and resurrected targets are refreshed, so the view is
             // laid out only once.
             this.SuspendLayout();
-            RefreshItems(e.LostTargets);
-            RefreshItems(e.ResurrectedTargets);
+            RefreshItems(new RouteTargetCollection(e.LostTargets));
+            RefreshItems(new RouteTargetCollection(e.ResurrectedTargets));
             this.ResumeLayout();
         }
 

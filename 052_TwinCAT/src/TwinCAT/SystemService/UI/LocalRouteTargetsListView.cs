@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Reflection;
 using TwinCAT.Utilities;
 using TwinCAT.Utilities.UI;
-using TwinCAT.Utilities.UI.WinControls.Details;
 using TwinCAT.SystemService;
 
 namespace TwinCAT.SystemService.UI

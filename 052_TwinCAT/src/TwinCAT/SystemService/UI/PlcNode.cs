@@ -104,7 +104,7 @@ namespace TwinCAT.SystemService.UI
 
         public override PlcTargetInfo PlcTargetInfo
         {
-            get { return new PlcTargetInfo(Route, RuntimeSystem); }
+            get { return new PlcTargetInfo((ConfiguredRoute)Route, RuntimeSystem); }
         }
         #endregion
     }

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using TwinCAT.Network;
-using TwinCAT.XmlDescription;
 
 namespace TwinCAT.SystemService.UI
 {

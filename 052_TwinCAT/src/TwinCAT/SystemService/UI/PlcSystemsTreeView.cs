@@ -1,5 +1,6 @@
 namespace TwinCAT.SystemService.UI
 {
+    using PingStrategy = TwinCAT.PingStrategy;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -1269,7 +1270,7 @@ namespace TwinCAT.SystemService.UI
             if (e.Result == CommandResult.Succeeded)
             {
                 string message = command.ResultMessage;
-                this.messageService.AddMessage(message, MessageType.Information);
+                this.messageService.AddMessage(message, MessageType.Info);
             }
             else
             {
@@ -1305,7 +1306,7 @@ namespace TwinCAT.SystemService.UI
             {
                 using (new HourGlass())
                 {
-                    TwinCAT.Utilities.StartWebAccessCommand command = new TwinCAT.Utilities.StartWebAccessCommand(this.SelectedNode.Route, true, new SystemServiceContext(systemService));
+                    TwinCAT.Utilities.StartWebAccessCommand command = new TwinCAT.Utilities.StartWebAccessCommand((ConfiguredRoute)this.SelectedNode.Route, true, new SystemServiceContext(systemService));
                     command.Execute(new NullProgress());
                 }
             }

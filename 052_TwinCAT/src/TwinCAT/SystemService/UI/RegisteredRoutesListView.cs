@@ -351,9 +351,9 @@ namespace TwinCAT.SystemService.UI
                                 //Add route without any security
                                 AddRouteCommand c = new AddRouteCommand(
                                     newRoute,
-                                    SecureSettings.None,
+                                    AdsSecureSettings.None,
                                     remoteCred,
-                                    TargetContext,
+                                    TargetContext.NetId,
                                     localCred,
                                     AmsNetId.Local,
                                     mode,
@@ -412,7 +412,7 @@ namespace TwinCAT.SystemService.UI
                         {
                             RemoveRoutesCommand command = new RemoveRoutesCommand(
                                 routes,
-                                TargetContext,
+                                TargetContext.NetId,
                                 mode,
                                 new SystemServiceContext(this.systemService)
                             );

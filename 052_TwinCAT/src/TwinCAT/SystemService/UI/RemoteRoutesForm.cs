@@ -69,7 +69,7 @@ namespace TwinCAT.SystemService.UI
         /// </summary>
         private void Init()
         {
-            this.Icon = SingletonPlugIn<ApplicationInfoService>.Instance.ProductIcon;
+            this.Icon = SingletonPlugIn<SystemServiceIconManager>.Instance.ProductIcon;
 
             // An unreachable target aborts Init before the selection handlers are hooked and
             // before the button state is set.
@@ -290,9 +290,9 @@ namespace TwinCAT.SystemService.UI
             this._registeredRoutesView.AllowRemoteDesktop = false;
             this._registeredRoutesView.AllowWebConfig = false;
             resources.ApplyResources(this._registeredRoutesView, "_registeredRoutesView");
-            this._registeredRoutesView.ColumnsActivated = TwinCAT.Services.RouteTargetColumnFlags.MaskSimple;
+            this._registeredRoutesView.ColumnsActivated = RouteTargetColumnFlags.MaskSimple;
             this._registeredRoutesView.Name = "_registeredRoutesView";
-            this._registeredRoutesView.SelectedItemsChanged += new System.EventHandler<TwinCAT.Services.RouteTargetItemCollectionEventArgs>(this._remoteRoutesView_SelectedRoutesChanged);
+            this._registeredRoutesView.SelectedItemsChanged += new System.EventHandler<RouteTargetItemCollectionEventArgs>(this._remoteRoutesView_SelectedRoutesChanged);
             // 
             // _groupBoxLocal
             // 
@@ -313,15 +313,15 @@ namespace TwinCAT.SystemService.UI
             this._potentialRoutesView.AllowRouteAssignment = false;
             this._potentialRoutesView.AllowWebConfig = false;
             resources.ApplyResources(this._potentialRoutesView, "_potentialRoutesView");
-            this._potentialRoutesView.ColumnsActivated = ((TwinCAT.Services.RouteTargetColumnFlags)((((TwinCAT.Services.RouteTargetColumnFlags.NetId | TwinCAT.Services.RouteTargetColumnFlags.IPAddresses)
-                        | TwinCAT.Services.RouteTargetColumnFlags.Address)
-                        | TwinCAT.Services.RouteTargetColumnFlags.TwinCATVersion)
-                        | TwinCAT.Services.RouteTargetColumnFlags.OSVersion));
+            this._potentialRoutesView.ColumnsActivated = ((RouteTargetColumnFlags)((((RouteTargetColumnFlags.NetId | RouteTargetColumnFlags.IPAddresses)
+                        | RouteTargetColumnFlags.Address)
+                        | RouteTargetColumnFlags.TwinCATVersion)
+                        | RouteTargetColumnFlags.OSVersion));
             this._potentialRoutesView.Name = "_potentialRoutesView";
             this._potentialRoutesView.ShowLocalSystem = false;
             this._potentialRoutesView.ShowActualRoutes = true;
             this._potentialRoutesView.UseHostName = false;
-            this._potentialRoutesView.SelectedItemsChanged += new System.EventHandler<TwinCAT.Services.RouteTargetItemCollectionEventArgs>(this._localRoutesView_SelectedRoutesChanged);
+            this._potentialRoutesView.SelectedItemsChanged += new System.EventHandler<RouteTargetItemCollectionEventArgs>(this._localRoutesView_SelectedRoutesChanged);
             // 
             // RemoteRoutesForm
             // 

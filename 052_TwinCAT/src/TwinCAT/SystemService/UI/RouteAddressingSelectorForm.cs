@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using TwinCAT.Ads;
 using TwinCAT.Persistence;
 
 namespace TwinCAT.SystemService.UI
@@ -46,7 +47,7 @@ namespace TwinCAT.SystemService.UI
 
             // Runs after loadParameters and sets host-name addressing unconditionally, so a stored
             // addressing mode is overwritten; only the stored persistence choice takes effect.
-            this.Addressing = RouteAddressingType.DynDns;
+            this.Addressing = RouteAddressingType.HostName;
 
             lblMessage.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 Properties.Resources.SystemServiceClass_AddRemoteUI_Message, this._targetContext.Name);
@@ -62,7 +63,7 @@ namespace TwinCAT.SystemService.UI
             string addressingString;
             if (propertyService.TryGetValue(PropertyType.UserLevel, ADDRESSING_PROP, out addressingString))
             {
-                RouteAddressingType addressing = RouteAddressingType.IP;
+                RouteAddressingType addressing = RouteAddressingType.IPAddress;
                 // If the stored text does not parse, TryParse leaves the default value of the enum
                 // in the variable, not the IP value set above.
                 Enum.TryParse<RouteAddressingType>(addressingString, out addressing);
@@ -115,17 +116,17 @@ namespace TwinCAT.SystemService.UI
                 // state, including neither button checked, IP is returned.
                 if (this.rBHostName.Checked)
                 {
-                    return RouteAddressingType.DynDns;
+                    return RouteAddressingType.HostName;
                 }
                 else
                 {
-                    return RouteAddressingType.IP;
+                    return RouteAddressingType.IPAddress;
                 }
             }
             set
             {
                 // Any value other than IP selects the host-name button.
-                if (value == RouteAddressingType.IP)
+                if (value == RouteAddressingType.IPAddress)
                 {
                     this.rBIP.Checked = true;
                 }

@@ -101,7 +101,7 @@ namespace TwinCAT.SystemService.UI
 				// In Combo style the address only counts when the IP box holds a real address;
 				// None and Any stand for an empty box. In text style any non-empty text counts,
 				// including host names.
-				if (this._style == RouteControlStyle.Combo)
+				if (this._style == RouteControlStyle.IPAddress)
 					address = this.IPAddress != null && !this.IPAddress.Equals(IPAddress.None) && !this.IPAddress.Equals(IPAddress.Any);
 				else
 					address = this.Address != string.Empty;
@@ -129,12 +129,12 @@ namespace TwinCAT.SystemService.UI
                     {
                         return new RouteTarget(this.RouteName, this.NetId, this.Address, targetContext.NetId);
                     }
-                    else if (this._style == RouteControlStyle.Combo)
+                    else if (this._style == RouteControlStyle.IPAddress)
                     {
                         ReadOnlyNetworkAdapterCollection adapters = null;
                         // In Combo style the interfaces are resolved for the context system, not
                         // for the route itself; if resolving fails the route gets a null NICInfo.
-                        bool status = PlugInFramework.SingletonPlugIn<TwinCAT.Network.IPResolverService>.Instance.ResolveAdapters(targetContext.NetId, ref adapters);
+                        bool status = PlugInFramework.SingletonPlugIn<TwinCAT.Network.IPResolverService>.Instance.ResolveAdapters(targetContext.NetId, out adapters);
                         if (status)
                             return new RouteTarget(this.RouteName, this.NetId, adapters.AdaptersWithIPAddress.NICs, targetContext.NetId);
                         else
@@ -246,7 +246,7 @@ namespace TwinCAT.SystemService.UI
 		{
 			get
 			{
-				if (this._style == RouteControlStyle.Combo)
+				if (this._style == RouteControlStyle.IPAddress)
 					return this.tbAddressIP.IP;
 				else if (this._style == RouteControlStyle.AddressString)
 				{
@@ -261,7 +261,7 @@ namespace TwinCAT.SystemService.UI
 			}
 			set
 			{
-				if (this._style == RouteControlStyle.Combo)
+				if (this._style == RouteControlStyle.IPAddress)
 				{
 					this.tbAddressIP.IP = value;
 				}
@@ -341,7 +341,7 @@ namespace TwinCAT.SystemService.UI
 		{
 			switch (this._style)
 			{
-				case RouteControlStyle.Combo:
+				case RouteControlStyle.IPAddress:
 					this.tbName.Visible = true;
 					this.tbNetId.Visible = true;
 					this.tbAddressIP.Visible = true;
@@ -642,7 +642,7 @@ namespace TwinCAT.SystemService.UI
 
 			this.cbAddress.Items.Clear();
 
-			if (this._style == RouteControlStyle.Combo)
+			if (this._style == RouteControlStyle.IPAddress)
 			{
 				this.OnCreateIPItems(routeTargets);
 			}

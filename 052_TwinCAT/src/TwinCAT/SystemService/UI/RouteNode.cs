@@ -37,13 +37,13 @@ namespace TwinCAT.SystemService.UI
         public override PlcInfo PlcInfo
         {
             // Runtime0 marks the route level; PlcNode rejects this value.
-            get { return new PlcInfo(Route.NetId, PlcRuntime.Runtime0); }
+            get { return new PlcInfo(Route.NetId, PlcRuntime.Unknown); }
         }
 
 
         public override PlcTargetInfo PlcTargetInfo
         {
-            get { return new PlcTargetInfo(Route, PlcRuntime.Runtime0); }
+            get { return new PlcTargetInfo((ConfiguredRoute)Route, PlcRuntime.Unknown); }
         }
         #endregion
     }

@@ -21,6 +21,7 @@ using TwinCAT.SystemService.PlugIns;
 
 namespace TwinCAT.SystemService.UI
 {
+    using PingStrategy = TwinCAT.PingStrategy;
     /// <summary>
     /// Handles the context menu for the route target.
     /// </summary>
@@ -855,13 +856,13 @@ namespace TwinCAT.SystemService.UI
                     {
                         string message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_SetConfigMode_Starting, selected.ToString());
                         this.progress.Status = message1;
-                        this.messageService.AddMessage(message1);                        
+                        this.messageService.AddInformation(message1);                        
 
                         this.SystemService.DeviceStateController.SetConfigMode(selected.ToNetIds(), reinitializeState, this.progress);
 
                         message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_SetConfigMode_Succeeded, selected.ToString());                        
                         this.progress.Status = message1;
-                        this.messageService.AddMessage(message1);                        
+                        this.messageService.AddInformation(message1);                        
                     }
                 }
 
@@ -914,13 +915,13 @@ namespace TwinCAT.SystemService.UI
                     {
                         string message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_SetRunMode_Starting, selected.ToString());
                         this.progress.Status = message1;
-                        this.messageService.AddMessage(message1);
+                        this.messageService.AddInformation(message1);
 
                         this.SystemService.DeviceStateController.RestartTwinCAT(selected.ToNetIds(), this.progress);
 
                         message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_SetRunMode_Succeeded, selected.ToString());
                         this.progress.Status = message1;
-                        this.messageService.AddMessage(message1);
+                        this.messageService.AddInformation(message1);
                     }
 
                 }
@@ -1027,7 +1028,7 @@ namespace TwinCAT.SystemService.UI
         protected virtual void OnOpenWebConfigurationView
             (RouteTarget targetSystem)
         {
-            StartWebAccessCommand cmd = new StartWebAccessCommand(this.SelectedRoutes[0], true, this.commandContext);
+            StartWebAccessCommand cmd = new StartWebAccessCommand((ConfiguredRoute)this.SelectedRoutes[0], true, this.commandContext);
             cmd.Execute(this.progress);
         }
 
@@ -1052,7 +1053,7 @@ namespace TwinCAT.SystemService.UI
                     PingCommand pingCmd = new PingCommand(selectedNode, PingStrategy.Ads, this.commandContext);
                     // Synchronizer and the finished handler are set before BeginExecute so they
                     // are in place before the command can complete.
-                    pingCmd.Synchronizer = this.control;
+                    pingCmd.Synchronizer = SynchronizationContext.Current;
                     pingCmd.ProcessingFinished += new EventHandler<ProcessingFinishedEventArgs>(this.pingCommand_ExecuteFinished);
                     pingCmd.BeginExecute(null, this.progress);
                 }
@@ -1089,7 +1090,7 @@ namespace TwinCAT.SystemService.UI
                     {
                         pingCmd = new PingCommand(selectedNode, PingStrategy.IP, this.commandContext);
                     }
-                    pingCmd.Synchronizer = this.control;
+                    pingCmd.Synchronizer = SynchronizationContext.Current;
                     pingCmd.ProcessingFinished += new EventHandler<ProcessingFinishedEventArgs>(this.pingCommand_ExecuteFinished);
                     pingCmd.BeginExecute(null, this.progress);
                 }
@@ -1202,8 +1203,8 @@ namespace TwinCAT.SystemService.UI
 
             using (OpenRemoteDesktopCommand cmd = new OpenRemoteDesktopCommand(routeTarget, this.commandContext))
             {
-                cmd.Execute();
-                cmd.ThrowError();
+                cmd.Execute(this.progress);
+                cmd.ThrowOnError();
             }
         }
 
@@ -1288,11 +1289,11 @@ namespace TwinCAT.SystemService.UI
                         message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_Shutdown_Starting, selected.ToString());
                     }
                     this.progress.Status = message1;
-                    this.messageService.AddMessage(message1);
+                    this.messageService.AddInformation(message1);
 
                     ShutDownCommand cmd = new ShutDownCommand(selected.ToNetIds(), 0, reboot, this.commandContext);
                     cmd.Execute(this.progress);
-                    cmd.ThrowError();
+                    cmd.ThrowOnError();
 
                     if (reboot)
                     {
@@ -1303,7 +1304,7 @@ namespace TwinCAT.SystemService.UI
                         message1 = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_ShutDown_Succeeded, selected.ToString());
                     }
                     this.progress.Status = message1;
-                    this.messageService.AddMessage(message1);
+                    this.messageService.AddInformation(message1);
                 }
 
             }
@@ -1353,15 +1354,15 @@ namespace TwinCAT.SystemService.UI
                         StartProcessCommandInfo info = new StartProcessCommandInfo("Generic", startForm.Program, startForm.Command, startForm.Directory);
                         string message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_StartProcess_Starting, info.Name, selected.ToString());
                         this.progress.Status = message;
-                        this.messageService.AddMessage(message);                        
+                        this.messageService.AddInformation(message);                        
 
                         StartRemoteProcessCommand cmd = new StartRemoteProcessCommand(selected.ToNetIds(), info, this.commandContext);
                         cmd.Execute(this.progress);
-                        cmd.ThrowError();
+                        cmd.ThrowOnError();
 
                         message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_StartProcess_Succeeded, info.Name, selected.ToString());
                         this.progress.Status = message;
-                        this.messageService.AddMessage(message);
+                        this.messageService.AddInformation(message);
                         
                     }
                 }
@@ -1408,15 +1409,15 @@ namespace TwinCAT.SystemService.UI
                 {
                     string message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_StartProcess_Starting, info.Name, selected.ToString());
                     this.progress.Status = message;
-                    this.messageService.AddMessage(message);
+                    this.messageService.AddInformation(message);
                     
                     StartRemoteProcessCommand cmd = new StartRemoteProcessCommand(selected.ToNetIds(), info, this.commandContext);
                     cmd.Execute(this.progress);
-                    cmd.ThrowError();
+                    cmd.ThrowOnError();
 
                     message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.RouteTargetContextMenuHandler_StartProcess_Succeeded, info.Name, selected.ToString());
                     this.progress.Status = message;
-                    this.messageService.AddMessage(message);
+                    this.messageService.AddInformation(message);
                     
                 }
 
@@ -1462,7 +1463,7 @@ namespace TwinCAT.SystemService.UI
             }
             catch(Exception)
             {
-                ErrorInfoException err = new TargetNotOnlineException(targetSystem);
+                TcErrorException err = new TargetNotOnlineException(targetSystem);
                 Report.ReportError(err);
             }
         }
@@ -1484,7 +1485,7 @@ namespace TwinCAT.SystemService.UI
             using (PingCommand cmd = new PingCommand(target, PingStrategy.Ads, this.commandContext))
             {
                 cmd.Execute(new NullProgress());
-                cmd.ThrowError();                                
+                cmd.ThrowOnError();                                
             }
         }
 
@@ -1519,7 +1520,7 @@ namespace TwinCAT.SystemService.UI
         /// </summary>
         protected virtual void OnAddRoute()
         {
-            RouteAddressingType addressType = RouteAddressingType.MachineName;
+            RouteAddressingType addressType = RouteAddressingType.HostName;
             this.OnAddRoute(this.SelectedRoutes, this.targetCtx.NetId, RouteChangeMode.Both, addressType);
         }
 
@@ -1660,9 +1661,9 @@ namespace TwinCAT.SystemService.UI
                 {
                     using(new HourGlass())
                     {
-                        RemoveRoutesCommand cmd = new RemoveRoutesCommand(selected, contextTarget, mode, this.commandContext);
+                        RemoveRoutesCommand cmd = new RemoveRoutesCommand(selected, contextTarget.NetId, mode, this.commandContext);
                         cmd.Execute(this.progress);
-                        cmd.ThrowError();                        
+                        cmd.ThrowOnError();                        
                     }
                 }
                 catch (Exception err)
@@ -1709,7 +1710,7 @@ namespace TwinCAT.SystemService.UI
             }
             else
             {
-                netId = selected.GetContext();
+                selected.TryGetContext(out netId);
                 root = selected[0];
             }
 
@@ -1729,7 +1730,7 @@ namespace TwinCAT.SystemService.UI
 
         protected void ReportInfo(string message)
         {
-            this.ReportMessage(message, MessageType.Information);
+            this.ReportMessage(message, MessageType.Info);
         }
         protected void ReportWarning(string message)
         {

@@ -214,7 +214,7 @@ namespace TwinCAT.SystemService.UI
 
             // Each test checks a single bit of the view's activated columns. "> 0" is true
             // whenever that bit is set.
-            if ((this.ColumnFlags & RouteTargetColumnFlags.Online) > 0)
+            if ((this.ColumnFlags & RouteTargetColumnFlags.Connected) > 0)
             {
                 range.Add(reachableSubItem);
             }
@@ -222,11 +222,11 @@ namespace TwinCAT.SystemService.UI
             {
                 range.Add(connectedSubItem);
             }
-            if ((this.ColumnFlags & RouteTargetColumnFlags.AmsNetId) > 0)
+            if ((this.ColumnFlags & RouteTargetColumnFlags.NetId) > 0)
             {
                 range.Add(amsNetIdSubItem);
             }
-            if ((this.ColumnFlags & RouteTargetColumnFlags.Network) > 0)
+            if ((this.ColumnFlags & RouteTargetColumnFlags.IPAddresses) > 0)
             {
                 range.Add(hostNetworkSI);
             }
@@ -243,7 +243,7 @@ namespace TwinCAT.SystemService.UI
             {
                 range.Add(twinCATVersionSI);
             }
-            if ((this.ColumnFlags & RouteTargetColumnFlags.RTSystem) > 0)
+            if ((this.ColumnFlags & RouteTargetColumnFlags.OSVersion) > 0)
             {
                 range.Add(rtsystemSI);
             }

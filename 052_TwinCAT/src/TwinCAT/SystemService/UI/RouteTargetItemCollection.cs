@@ -1,5 +1,4 @@
 using TwinCAT.Ads;
-using TwinCAT.Utilities.Collections;
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -24,7 +23,7 @@ namespace TwinCAT.SystemService.UI
         /// <summary>
         /// One target can map to several items, so removal by target must remove all of them.
         /// </summary>
-        private MultiDictionary<RouteTarget, RouteTargetItem> _hash = new MultiDictionary<RouteTarget, RouteTargetItem>(false);
+        private MultiDictionary<RouteTarget, RouteTargetItem> _hash = new MultiDictionary<RouteTarget, RouteTargetItem>();
         private RouteTargetCollection _routes = new RouteTargetCollection();
 
         #region IList<RouteTargetItem> Members
@@ -58,7 +57,7 @@ namespace TwinCAT.SystemService.UI
         public void RemoveAt(int index)
         {
             RouteTargetItem item = _items[index];
-            _hash.Remove(item.Target, item);
+            _hash.RemoveValue(item.Target, item);
             // Routes are removed by position, which relies on routes and items sharing the same
             // order.
             _routes.RemoveAt(index);
@@ -213,7 +212,7 @@ namespace TwinCAT.SystemService.UI
             ICollection<RouteTargetItem> items = _hash[target];
             if (items.Count > 0)
             {
-                _hash.RemoveMany(target, items);
+                _hash.RemoveKey(target);
                 _routes.Remove(target);
                 foreach (RouteTargetItem item in items)
                 {
@@ -265,7 +264,7 @@ namespace TwinCAT.SystemService.UI
         {
             // When several routes share the NetId, the first one held in the routes collection is
             // returned.
-            return _routes.TryGetFirstValue(amsNetId, out target);
+            return _routes.TryGetFirst(amsNetId, out target);
         }
 
         

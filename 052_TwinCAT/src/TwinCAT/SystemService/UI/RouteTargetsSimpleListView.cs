@@ -12,13 +12,13 @@ using TwinCAT.SystemService.Services;
 using TwinCAT.SystemService.Commands;
 using TwinCAT.Security;
 using TwinCAT.PlugInFramework;
-using TwinCAT.SystemService.Imagery;
 using TwinCAT.Utilities;
 using TwinCAT.Utilities.UI;
 using TwinCAT.Core;
 
 namespace TwinCAT.SystemService.UI
 {
+    using SortOrder = System.Windows.Forms.SortOrder;
     /// <summary>
     /// List view that displays route target systems.
     /// </summary>
@@ -1001,7 +1001,7 @@ namespace TwinCAT.SystemService.UI
             // Add the columns.
             columns.Add(this.nameHeader);
 
-            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.Reachable))
+            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.Connected))
             {
                 columns.Add(this.connectedHeader);
             }
@@ -1016,7 +1016,7 @@ namespace TwinCAT.SystemService.UI
                 columns.Add(this.netIDHeader);
             }
 
-            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.IPAddress))
+            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.IPAddresses))
             {
                 columns.Add(this.ipAddressHeader);
             }
@@ -1031,12 +1031,12 @@ namespace TwinCAT.SystemService.UI
                 columns.Add(this.hostNameHeader);
             }
 
-            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.TwincatInstalled))
+            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.TwinCATVersion))
             {
                 columns.Add(this.versionHeader);
             }
 
-            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.OsVersion))
+            if (this.ColumnsActivated.HasFlag(RouteTargetColumnFlags.OSVersion))
             {
                 columns.Add(this.osVersionHeader);
             }

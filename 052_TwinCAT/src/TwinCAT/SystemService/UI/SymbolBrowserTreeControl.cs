@@ -15,9 +15,6 @@ using TwinCAT.Utilities.UI;
 using TwinCAT.SystemService.Commands;
 using TwinCAT.PlugInFramework;
 using TwinCAT.Services;
-using TwinCAT.Ads.SumCommands;
-using MSTSCLib;
-using AxMSTSCLib;
 
 namespace TwinCAT.SystemService.UI
     {

@@ -52,15 +52,15 @@ namespace TwinCAT.SystemService.UI
             if (!TwinCAT.Utilities.UI.DesignModeEvaluator.DesignMode)
             {
                 this.SmallImageList = this.iconManager.SmallSystemModeImageList;
+                // Registration creates the state controller the items read; it runs only at run
+                // time, so the designer opens no connections. Each route added below is watched.
+                this.register(true);
                 // The local route is added to the route list before the items are created, so the
                 // local system is always listed along with the remote targets.
                 RouteTargetCollection currentRoutes = systemService.ActualRoutesInternal;
 
                 currentRoutes.Add(RegisteredRoute.Local);
                 base.AddRange(currentRoutes);
-                // Registration starts state polling for every route added above. It runs only at
-                // run time, so the designer opens no connections.
-                this.register(true);
             }
         }
 
@@ -177,9 +177,9 @@ namespace TwinCAT.SystemService.UI
             if (_registered)
             {
                 AmsAddress address = new AmsAddress(target.NetId, AmsPort.SystemService);
-                if (!_deviceController.Contains(address))
+                if (!_deviceController.Contains(address.NetId))
                 {
-                    _deviceController.Add(address);
+                    _deviceController.Add(address.NetId);
                 }
             }
             base.OnAddTarget(target);
@@ -188,7 +188,7 @@ namespace TwinCAT.SystemService.UI
         {
             if (_registered)
             {
-                bool rem = _deviceController.Remove(new AmsAddress(target.NetId, AmsPort.SystemService));
+                bool rem = _deviceController.Remove(new AmsAddress(target.NetId, AmsPort.SystemService).NetId);
             }
             return base.OnRemoveTarget(target);
         }
@@ -212,7 +212,8 @@ namespace TwinCAT.SystemService.UI
         {
             if (register && !_registered)
             {
-                _deviceController = new DeviceStateController(RouteTargetsConverter.ToAddresses(base.Routes, AmsPort.SystemService), DeviceStateUpdateMode.Automatic, DeviceStateObserver.DefaultUpdateRate);
+                _deviceController = new DeviceStateController(base.Routes.ToNetIds(), DeviceStateUpdateMode.Automatic
+, DeviceStateObserver.DefaultUpdateRate);
                 _deviceController.DeviceStateChanged += new EventHandler<DeviceStateChangedEventArgs>(_deviceController_DeviceStateChanged);
 
                 _heartbeatService = (HeartbeatService)this.LookupService("TwinCAT.SystemService.HeartbeatService");

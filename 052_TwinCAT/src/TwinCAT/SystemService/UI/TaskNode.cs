@@ -82,7 +82,7 @@ namespace TwinCAT.SystemService.UI
             {
                 // Route walks up two levels, so this needs the full RouteNode, PlcNode, TaskNode
                 // chain.
-                return new PlcTargetInfo(Route, _plcRuntime);
+                return new PlcTargetInfo((ConfiguredRoute)Route, _plcRuntime);
             }
         }
         #endregion
