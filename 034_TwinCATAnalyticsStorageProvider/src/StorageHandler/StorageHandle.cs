@@ -260,7 +260,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
             channel.HistStreamDescRemoved += (s, e) => OnHistStreamDescRemoved(guid, e);
             channel.StreamDescReceived += (s, e) => OnStreamDescReceived(guid, e);
             channel.StreamSymbolInfoReceived += (s, e) => OnStreamSymbolInfoReceived(guid, e);
-            channel.RecordDataChanged += (s, e) => NewRecordDataReceived?.Invoke(this, new NewRecordDataEventArgs(MapRecordings(guid, e.RecordList), e.UpdateType));
+            channel.RecordDataChanged += (s, e) => NewRecordDataReceived?.Invoke(this, new NewRecordDataEventArgs(e.RecordList, e.UpdateType));
             channel.ActiveHistoricalStreamsChanged += (s, e) => NewActiveHistoricalStreamReceived?.Invoke(this, new NewHistStreamsEventArgs(e.ActivehistStreamsList));
             channel.StorageMessageReceived += (s, e) => NewMessage?.Invoke(this, new StorageMessageEventArgs(e.Severity, e.Message, guid, settings.StorageInfos.StorageName, e.MsgID));
             channel.StatisticsUpdated += (s, e) => NewSlaveStatisticDesc?.Invoke(this, new StorageStatisticDescriptionEventArgs(storage.Statistics));
@@ -357,37 +357,21 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
             else
                 StreamSymInfoReleased?.Invoke(this, new StreamSymInfoReleasedEventArgs(masterId, storageGuid));
         }
-
-        /// <summary>The recordings of a storage with their historical ids as master ids.</summary>
-        private List<TcIoTAlySPRecordData_Desc.Record> MapRecordings(Guid storageGuid, List<TcIoTAlySPRecordData_Desc.Record> records)
-        {
-            return records;
-        }
         #endregion
 
         #region Id mapping
-        public bool TryResolveRecordingID(long recordingID_Master, out Guid storageGuid, out long recordingID_Storage)
-        {
-            storageGuid = Guid.Empty;
-            recordingID_Storage = -1;
-            var mapping = StoreMan?.getRecordingID_Storage(recordingID_Master);
-            if (mapping == null || mapping.ID <= 0)
-                return false;
-            storageGuid = mapping.StorageGuid;
-            recordingID_Storage = mapping.ID;
-            return true;
-        }
+        public bool TryResolveRecordingID(long recordingID_Master, out Guid storageGuid, out long recordingID_Storage) =>
+            TryResolve(StoreMan?.getRecordingID_Storage(recordingID_Master), out storageGuid, out recordingID_Storage);
 
-        public bool TryResolveRecordID(long recordID_Master, out Guid storageGuid, out long recordID_Storage)
+        public bool TryResolveRecordID(long recordID_Master, out Guid storageGuid, out long recordID_Storage) =>
+            TryResolve(StoreMan?.getRecordID_Storage(recordID_Master), out storageGuid, out recordID_Storage);
+
+        private static bool TryResolve(StorageGUID_ID mapping, out Guid storageGuid, out long id_Storage)
         {
-            storageGuid = Guid.Empty;
-            recordID_Storage = -1;
-            var mapping = StoreMan?.getRecordID_Storage(recordID_Master);
-            if (mapping == null || mapping.ID <= 0)
-                return false;
-            storageGuid = mapping.StorageGuid;
-            recordID_Storage = mapping.ID;
-            return true;
+            bool found = mapping != null && mapping.ID > 0;
+            storageGuid = found ? mapping.StorageGuid : Guid.Empty;
+            id_Storage = found ? mapping.ID : -1;
+            return found;
         }
 
         public bool TryResolveRecordingID_Master(Guid storageGuid, long recordingID_Storage, out long recordingID_Master)
@@ -439,20 +423,17 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
         {
             var desc = GetHistoricalStreamList().FirstOrDefault(d => d.StreamTopic == topic && d.Layout == layout
                 && (string.IsNullOrEmpty(systemID) || d.StreamSystemID == systemID) && (string.IsNullOrEmpty(alias) || d.StreamAlias == alias));
-            if (desc == null)
-                return null;
-            Enum.TryParse(desc.StreamType, out RecordingStreamType streamType);
-            return new HistoricalRecordingInfo(desc.StreamTopic, desc.Layout.ToString(), desc.StreamSystemID, desc.StreamAlias, streamType, desc.HistStreamID);
+            return desc == null ? null : ToRecordingInfo(desc);
         }
 
         /// <summary>The stored streams of a topic, of all systems and layouts (the rule engine's historical inputs).</summary>
-        public List<HistoricalRecordingInfo> GetHistoricalRecordingsByTopic(string topic)
+        public List<HistoricalRecordingInfo> GetHistoricalRecordingsByTopic(string topic) =>
+            GetHistoricalStreamList().Where(d => d.StreamTopic == topic).Select(ToRecordingInfo).ToList();
+
+        private static HistoricalRecordingInfo ToRecordingInfo(TcIoTAlySPHistoricalStream_Desc desc)
         {
-            return GetHistoricalStreamList().Where(d => d.StreamTopic == topic).Select(desc =>
-            {
-                Enum.TryParse(desc.StreamType, out RecordingStreamType streamType);
-                return new HistoricalRecordingInfo(desc.StreamTopic, desc.Layout.ToString(), desc.StreamSystemID, desc.StreamAlias, streamType, desc.HistStreamID);
-            }).ToList();
+            Enum.TryParse(desc.StreamType, out RecordingStreamType streamType);
+            return new HistoricalRecordingInfo(desc.StreamTopic, desc.Layout.ToString(), desc.StreamSystemID, desc.StreamAlias, streamType, desc.HistStreamID);
         }
 
         /// <summary>The records of a stream (master historical stream id), with master record ids.</summary>
