@@ -6,6 +6,7 @@ using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.InternalComm.Helper;
 using TwinCAT.Analytics.StorageProvider.InternalCommunication;
 using TwinCAT.Analytics.StorageProvider.Settings;
+using TwinCAT.Analytics.StorageProvider.StorageHandler;
 using Xunit;
 
 namespace TF3520.Tests.Slave
@@ -17,8 +18,6 @@ namespace TF3520.Tests.Slave
     /// </summary>
     static class SlaveProcesses
     {
-        internal const string SlaveExeName = "TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service";
-
         [ModuleInitializer]
         internal static void Init()
         {
@@ -52,7 +51,7 @@ namespace TF3520.Tests.Slave
         internal static Process StartSlave(SlaveComm_Server server)
         {
             var startInfo = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            startInfo.ArgumentList.Add(Path.Combine(ASPDefinitions.sServiceFolder, SlaveExeName + ".dll"));
+            startInfo.ArgumentList.Add(Path.Combine(ASPDefinitions.sServiceFolder, StorageSlave_Controller.StorageSlaveExe_name + ".dll"));
             startInfo.ArgumentList.Add(server.StorageGuid.ToString());
             startInfo.ArgumentList.Add(server.communicationType.ToString());
             startInfo.ArgumentList.Add(server.CommunicationSettings);
