@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using TF3520.Tests.Mqtt;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
@@ -32,16 +31,8 @@ namespace TF3520.Tests.Client
 
         static async Task<(int Code, string Output)> RunClient(params string[] args)
         {
-            var startInfo = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-            startInfo.ArgumentList.Add(Path.Combine(ASPDefinitions.sClientFolder, "TwinCAT.Analytics.StorageProvider.Client.dll"));
-            foreach (string arg in args) startInfo.ArgumentList.Add(arg);
-            using var process = Process.Start(startInfo)!;
-            process.StandardInput.Close();
-            var output = process.StandardOutput.ReadToEndAsync();
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            try { await process.WaitForExitAsync(cts.Token); }
-            finally { if (!process.HasExited) process.Kill(true); }
-            return (process.ExitCode, await output);
+            var (code, lines) = await Tools.ToolProcesses.Run(ASPDefinitions.sClientFolder, "TwinCAT.Analytics.StorageProvider.Client", args);
+            return (code, string.Join('\n', lines));
         }
 
         static Guid CreatedGuid(string output) => Guid.Parse(Regex.Match(output, "successfully created with guid '([^']+)'").Groups[1].Value);

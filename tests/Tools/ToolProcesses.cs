@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace TF3520.Tests.Tools
 {
     /// <summary>
-    /// A tool program started as the user starts it: `dotnet <folder>/<name>.dll args`, its input
-    /// closed; its output lines and exit code (the startup hook makes out/ its installed layout).
+    /// A tool or client program started as the user starts it: `dotnet <folder>/<name>.dll args`, its
+    /// input closed; its output lines and exit code (the startup hook makes out/ its installed layout).
     /// </summary>
     static class ToolProcesses
     {
