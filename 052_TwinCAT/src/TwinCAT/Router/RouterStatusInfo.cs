@@ -4,9 +4,9 @@ using System.Buffers.Binary;
 namespace TwinCAT.Router
 {
     /// <summary>
-    /// Router status (index group 1, offset 1) of a 32-bit router: maximum and available memory,
-    /// registered ports, drivers and transports, debug window flag, mailbox size and used mailbox
-    /// entries, each 4 bytes little-endian.
+    /// Router status (index group 1, offset 1) of a 32-bit router, read as <see cref="RouterStatusInfo64"/>:
+    /// maximum and available memory, registered ports, drivers and transports, debug window flag, mailbox size
+    /// and used mailbox entries, each 4 bytes little-endian.
     /// </summary>
     internal class RouterStatusInfo
     {
@@ -14,24 +14,10 @@ namespace TwinCAT.Router
 
         internal RouterStatusInfo(ReadOnlySpan<byte> data)
         {
-            RouterMemory = BinaryPrimitives.ReadUInt32LittleEndian(data);
-            AvailableMemory = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(4));
-            RegisteredPorts = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(8));
-            RegisteredDrivers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(12));
-            RegisteredTransports = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(16));
-            DebugWindow = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(20)) != 0;
-            MailboxSize = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(24));
-            MailboxUsedEntries = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(28));
+            Data = data.Slice(0, MarshalSize).ToArray();
         }
 
-        public uint RouterMemory { get; }
-        public uint AvailableMemory { get; }
-        public int RegisteredPorts { get; }
-        public int RegisteredDrivers { get; }
-        public int RegisteredTransports { get; }
-        public bool DebugWindow { get; }
-        public int MailboxSize { get; }
-        public int MailboxUsedEntries { get; }
+        internal byte[] Data { get; }
     }
 
     /// <summary>
@@ -42,28 +28,25 @@ namespace TwinCAT.Router
     {
         internal const int MarshalSize = 40;
 
-        internal RouterStatusInfo64(ReadOnlySpan<byte> data)
+        internal RouterStatusInfo64(ReadOnlySpan<byte> data) : this(data, 8)
         {
-            RouterMemory = BinaryPrimitives.ReadUInt64LittleEndian(data);
-            AvailableMemory = BinaryPrimitives.ReadUInt64LittleEndian(data.Slice(8));
-            RegisteredPorts = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(16));
-            RegisteredDrivers = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(20));
-            RegisteredTransports = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(24));
-            DebugWindow = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(28)) != 0;
-            MailboxSize = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(32));
-            MailboxUsedEntries = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(36));
         }
 
-        internal RouterStatusInfo64(RouterStatusInfo info)
+        internal RouterStatusInfo64(RouterStatusInfo info) : this(info.Data, 4)
         {
-            RouterMemory = info.RouterMemory;
-            AvailableMemory = info.AvailableMemory;
-            RegisteredPorts = info.RegisteredPorts;
-            RegisteredDrivers = info.RegisteredDrivers;
-            RegisteredTransports = info.RegisteredTransports;
-            DebugWindow = info.DebugWindow;
-            MailboxSize = info.MailboxSize;
-            MailboxUsedEntries = info.MailboxUsedEntries;
+        }
+
+        private RouterStatusInfo64(ReadOnlySpan<byte> data, int memorySize)
+        {
+            RouterMemory = memorySize == 8 ? BinaryPrimitives.ReadUInt64LittleEndian(data) : BinaryPrimitives.ReadUInt32LittleEndian(data);
+            AvailableMemory = memorySize == 8 ? BinaryPrimitives.ReadUInt64LittleEndian(data.Slice(8)) : BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(4));
+            var counts = data.Slice(2 * memorySize);
+            RegisteredPorts = BinaryPrimitives.ReadInt32LittleEndian(counts);
+            RegisteredDrivers = BinaryPrimitives.ReadInt32LittleEndian(counts.Slice(4));
+            RegisteredTransports = BinaryPrimitives.ReadInt32LittleEndian(counts.Slice(8));
+            DebugWindow = BinaryPrimitives.ReadInt32LittleEndian(counts.Slice(12)) != 0;
+            MailboxSize = BinaryPrimitives.ReadInt32LittleEndian(counts.Slice(16));
+            MailboxUsedEntries = BinaryPrimitives.ReadInt32LittleEndian(counts.Slice(20));
         }
 
         public ulong RouterMemory { get; }
