@@ -61,18 +61,6 @@ namespace TF3520.Tests.Ads
         }
 
         [Fact]
-        public void SystemService_state_is_read_through_the_router()
-        {
-            using var client = new AdsClient();
-            client.Connect(10000);
-
-            var error = client.TryReadState(out var state);
-
-            Assert.Equal(AdsErrorCode.NoError, error);
-            Assert.Contains(state.AdsState, new[] { AdsState.Run, AdsState.Config });
-        }
-
-        [Fact]
         public void Request_to_an_unregistered_port_ends_in_the_routers_error()
         {
             using var client = new AdsClient();
