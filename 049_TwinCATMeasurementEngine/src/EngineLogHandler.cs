@@ -83,8 +83,8 @@ namespace TwinCAT.Measurement.Engine
         }
 
         /// <summary>
-        /// Info and Subtle (the core's normal and verbose lines, the severities LogHandler queues) both
-        /// become plain messages; any unlisted severity is reported as Error.
+        /// Normal and Verbose both become plain messages; any unlisted severity is reported as
+        /// Error.
         /// </summary>
         public static MessageEventArgs.MessageType SeverityTypeToMessageType(SeverityType severity)
         {
@@ -94,8 +94,8 @@ namespace TwinCAT.Measurement.Engine
                     return MessageEventArgs.MessageType.Error;
                 case SeverityType.Warning:
                     return MessageEventArgs.MessageType.Warning;
-                case SeverityType.Info:
-                case SeverityType.Subtle:
+                case SeverityType.Normal:
+                case SeverityType.Verbose:
                     return MessageEventArgs.MessageType.Message;
                 default:
                     break;

@@ -13,8 +13,9 @@ public enum SeverityType : uint
     Warning = 2,
     Info = 3,
     Subtle = 4,
-    Normal = 5,
-    Verbose = 6,
+    /// <summary>The normal lines are the info lines, the verbose ones the subtle lines (the severities the engine's LogHandler queues).</summary>
+    Normal = Info,
+    Verbose = Subtle,
 }
 
 /// <summary>
