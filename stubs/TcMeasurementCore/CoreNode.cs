@@ -311,4 +311,70 @@ namespace TcMeasurementCore
 
         #endregion
     }
+
+    /// <summary>
+    /// A node whose clients create child nodes (the server its sessions, a session its runtimes): it keeps each child with the
+    /// client that created it, tells the watching clients of each child added and deleted, deletes the children of a
+    /// client that asked for auto remove when it leaves, and all children when it ends.
+    /// </summary>
+    internal abstract class ParentNode<TChild> : CoreNode where TChild : CoreNode
+    {
+        private readonly Dictionary<uint, (TChild Node, CoreClient? Creator)> _children = new();
+        private readonly string _kind;
+        private readonly IndexOffsets _added;
+        private readonly IndexOffsets _deleted;
+
+        protected ParentNode(MeasurementCore core, ushort port, string name, uint id, string kind, IndexOffsets added, IndexOffsets deleted)
+            : base(core, port, name, id)
+        {
+            _kind = kind;
+            _added = added;
+            _deleted = deleted;
+        }
+
+        internal IReadOnlyList<TChild> Children
+        {
+            get { lock (_children) return _children.Values.Select(c => c.Node).ToList(); }
+        }
+
+        /// <summary>The watch notification of a child added or deleted.</summary>
+        protected abstract IPayloadContent AddDeleteNotification(uint id, string name);
+
+        protected TChild AddChild(TChild node, CoreClient? creator)
+        {
+            node.ConnectServer();
+            lock (_children) _children[node.Id] = (node, creator);
+            Log(SeverityType.Normal, $"{_kind} {node.Id} '{node.Name}' created on port {node.ServerPort}");
+            Notify((uint)_added, AddDeleteNotification(node.Id, node.Name));
+            return node;
+        }
+
+        protected bool DeleteChild(uint id)
+        {
+            TChild? node;
+            lock (_children)
+            {
+                if (!_children.Remove(id, out var entry)) return false;
+                node = entry.Node;
+            }
+            node.Dispose();
+            Log(SeverityType.Normal, $"{_kind} {id} '{node.Name}' deleted");
+            Notify((uint)_deleted, AddDeleteNotification(id, node.Name));
+            return true;
+        }
+
+        protected override void OnClientRemoved(CoreClient client)
+        {
+            List<uint> ids;
+            lock (_children) ids = _children.Where(c => c.Value.Creator == client).Select(c => c.Key).ToList();
+            foreach (var id in ids) DeleteChild(id);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                foreach (var child in Children) DeleteChild(child.Id);
+            base.Dispose(disposing);
+        }
+    }
 }

@@ -5,26 +5,21 @@ using System.Collections.Generic;
 using System.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;
-using AdsVersion = TwinCAT.Measurement.Server.Client.AdsVersion;
 
 namespace TcMeasurementCore
 {
-    internal sealed class ServerNode : CoreNode
+    internal sealed class ServerNode : ParentNode<SessionNode>
     {
         /// <summary>Group of the server reset (no index offset).</summary>
         private const uint ResetGroup = 0x8001;
 
-        private readonly Dictionary<uint, (SessionNode Node, CoreClient? Creator)> _sessions = new();
-
         public ServerNode(MeasurementCore core, ushort port)
-            : base(core, port, string.IsNullOrEmpty(core.Configuration.Name) ? "Server" : core.Configuration.Name, 1)
+            : base(core, port, string.IsNullOrEmpty(core.Configuration.Name) ? "Server" : core.Configuration.Name, 1,
+                   "Session", IndexOffsets.ServerSessionAdd, IndexOffsets.ServerSessionDelete)
         {
         }
 
-        internal IReadOnlyList<SessionNode> Sessions
-        {
-            get { lock (_sessions) return _sessions.Values.Select(s => s.Node).ToList(); }
-        }
+        internal IReadOnlyList<SessionNode> Sessions => Children;
 
         public ServerInfo Info => new ServerInfo
         {
@@ -48,11 +43,11 @@ namespace TcMeasurementCore
         {
             if (request.Group == ResetGroup)
             {
-                foreach (var session in Sessions) DeleteSession(session.Id);
+                foreach (var session in Sessions) DeleteChild(session.Id);
                 return CoreAnswer.Ok;
             }
             if (request.IndexGroup == IndexGroups.SessionDelete)
-                return DeleteSession(request.Offset) ? CoreAnswer.Ok : CoreAnswer.Failed(AdsErrorCode.DeviceInvalidOffset);
+                return DeleteChild(request.Offset) ? CoreAnswer.Ok : CoreAnswer.Failed(AdsErrorCode.DeviceInvalidOffset);
             if (request.IndexGroup != IndexGroups.Server)
                 return CoreAnswer.NotSupported;
 
@@ -81,51 +76,21 @@ namespace TcMeasurementCore
                     foreach (var session in Sessions) all.SessionInfos.Add(session.Info);
                     return CoreAnswer.Of(all);
                 case IndexOffsets.SessionCreate:
-                    return CoreAnswer.Of(CreateSession(request.Payload<SessionCreateIndication>().Session ?? new Session(), request.Client));
+                    var node = AddChild(new SessionNode(Core, Core.NextId(), request.Payload<SessionCreateIndication>().Session ?? new Session()), request.Client);
+                    return CoreAnswer.Of(new SessionCreateResponse { Id = node.Id, Addr = node.Addr });
                 default:
                     return CoreAnswer.NotSupported;
             }
         }
 
-        private SessionCreateResponse CreateSession(Session configuration, CoreClient? creator)
-        {
-            var node = new SessionNode(Core, Core.NextId(), configuration);
-            node.ConnectServer();
-            lock (_sessions) _sessions[node.Id] = (node, creator);
-            Log(SeverityType.Normal, $"Session {node.Id} '{node.Name}' created on port {node.ServerPort}");
-            Notify((uint)IndexOffsets.ServerSessionAdd, new SessionAddDeleteNotification { Id = node.Id, Name = node.Name });
-            return new SessionCreateResponse { Id = node.Id, Addr = node.Addr };
-        }
-
-        private bool DeleteSession(uint id)
-        {
-            SessionNode? node;
-            lock (_sessions)
-            {
-                if (!_sessions.Remove(id, out var entry)) return false;
-                node = entry.Node;
-            }
-            node.Dispose();
-            Log(SeverityType.Normal, $"Session {id} '{node.Name}' deleted");
-            Notify((uint)IndexOffsets.ServerSessionDelete, new SessionAddDeleteNotification { Id = id, Name = node.Name });
-            return true;
-        }
+        protected override IPayloadContent AddDeleteNotification(uint id, string name) => new SessionAddDeleteNotification { Id = id, Name = name };
 
         protected override void OnClientRemoved(CoreClient client)
         {
-            List<uint> ids;
-            lock (_sessions) ids = _sessions.Where(s => s.Value.Creator == client).Select(s => s.Key).ToList();
-            foreach (var id in ids) DeleteSession(id);
+            base.OnClientRemoved(client);
             // the server ends once the last client that asked for auto remove has left (041 MeaSrvProcessHandler
             // disconnects its watch client and then waits for the process to end)
             if (NumClients == 0) Core.End();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                foreach (var session in Sessions) DeleteSession(session.Id);
-            base.Dispose(disposing);
         }
     }
 }
