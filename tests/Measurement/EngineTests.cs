@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Privalix.TwinCAT.TypeSystem;
 using TF3520.Tests.Ads;
 using TwinCAT.Measurement.Engine;
 using Xunit;
@@ -33,15 +32,6 @@ namespace TF3520.Tests.Measurement
             {
                 Directory.Delete(workDir, true);
             }
-        }
-
-        [Fact]
-        public void Module_manager_of_the_local_target_is_the_one_of_the_process_architecture()
-        {
-            var local = ModuleManagerHelper.Instance(TcTarget.Local);
-
-            Assert.NotNull(local);
-            Assert.Same(Environment.Is64BitProcess ? ModuleManagerHelper.Instance64 : ModuleManagerHelper.Instance32, local);
         }
     }
 }

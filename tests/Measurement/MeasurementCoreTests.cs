@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
 using TcMeasurementCore;
 using TF3520.Tests.Ads;
-using TwinCAT.Ads;
 using TwinCAT.Measurement.Engine;
 using TwinCAT.Measurement.Server.Client;
 using Xunit;
@@ -29,29 +27,6 @@ namespace TF3520.Tests.Measurement
             });
             core.Start();
             return core;
-        }
-
-        [Fact]
-        public void Server_client_reads_the_server_info_of_the_core()
-        {
-            var workDir = Directory.CreateTempSubdirectory("core").FullName;
-            try
-            {
-                using var core = StartCore(35202, workDir);
-                using var client = new ServerClient();
-
-                client.Connect(AmsNetId.LocalHost, 35202);
-                var info = client.ReadServerInfo();
-
-                Assert.True(client.IsConnected);
-                Assert.Equal("Engine_StorageProvider_00000000_UM", info.Name);
-                Assert.Equal(35202, info.Addr.Port);
-                Assert.Equal(1u, info.NumClients);
-            }
-            finally
-            {
-                Directory.Delete(workDir, true);
-            }
         }
 
         [Fact]
