@@ -1,8 +1,5 @@
 namespace TwinCAT.Measurement.Engine
 {
-    /// <summary>
-    /// The members a container owns: removing one validates and disposes it; every change is reported by <see cref="ContentChanged"/>.
-    /// </summary>
     /// <summary>A member collection seen without its member type.</summary>
     internal interface IEngineMemberCollection
     {
@@ -11,6 +8,9 @@ namespace TwinCAT.Measurement.Engine
         int Count { get; }
     }
 
+    /// <summary>
+    /// The members a container owns: removing one validates and disposes it; every change is reported by <see cref="ContentChanged"/>.
+    /// </summary>
     internal class EngineMemberCollection<T> : IEngineMemberCollection where T : IEngineMember
     {
         private protected readonly List<T> _SubMember = new List<T>();

@@ -38,9 +38,6 @@ public class Ams : PayloadContent
 }
 
 /// <summary>
-/// TLS files of an MQTT connection.
-/// </summary>
-/// <summary>
 /// Options of a TLS connection.
 /// </summary>
 [Flags]
@@ -51,6 +48,9 @@ public enum TlsFlags : uint
     PeerVerificationActive = 0x01,
 }
 
+/// <summary>
+/// TLS files of an MQTT connection.
+/// </summary>
 public class TlsConfig : PayloadContent
 {
     [PropertyOrder(1)]
