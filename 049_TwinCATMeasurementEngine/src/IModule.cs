@@ -13,14 +13,6 @@ namespace TwinCAT.Measurement.Engine
 
         bool IsLinked { get; }
 
-        IReadOnlyCollection<IModuleMemberGroup> InputGroups { get; }
-
-        IReadOnlyCollection<IModuleMemberGroup> ParameterGroups { get; }
-
-        IReadOnlyCollection<IModuleMemberGroup> OutputGroups { get; }
-
-        IReadOnlyCollection<IModuleMemberGroup> MethodGroups { get; }
-
         void Reset();
     }
 
@@ -45,10 +37,6 @@ namespace TwinCAT.Measurement.Engine
 
         string ClassFactoryId { get; }
 
-        string GroupName { get; }
-
-        string HelpString { get; }
-
         string Path { get; }
 
         string TcSmClass { get; }
@@ -62,8 +50,6 @@ namespace TwinCAT.Measurement.Engine
         bool IsVisualizationOnly { get; }
 
         bool IsHelperModule { get; }
-
-        bool HasAnalyticsWorkbenchSupport { get; }
 
         ITcPropertyCollection Properties { get; }
     }
