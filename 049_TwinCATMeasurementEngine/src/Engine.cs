@@ -48,18 +48,6 @@ namespace TwinCAT.Measurement.Engine
         /// <summary>All members of the configuration, nested ones included.</summary>
         public IEnumerable<IEngineMember> SubmemberRecursive => _Configuration.SubMemberRecursive;
 
-        /// <summary>The top members: job pools, input sources, pipelines.</summary>
-        public IEnumerable<IEngineMember> Submember => _Configuration.SubMember;
-
-        public IEnumerable<IPipeline> Pipelines => _Configuration.Pipelines;
-
-        public IEnumerable<IExternalSource> InputSources => _Configuration.InputSources.OfType<IExternalSource>();
-
-        public IEnumerable<IJobPool> JobPools => _Configuration.JobPools;
-
-        /// <summary>Module classes known to the engine (its type system and repositories).</summary>
-        public ModuleManagerHelper ModuleManager => _Env.ModuleManagerHelper;
-
         #region Create
 
         public IJobPool CreateJobPool(JobPoolConfig config) => _Configuration.CreateJobPool(config);
@@ -138,13 +126,6 @@ namespace TwinCAT.Measurement.Engine
 
         /// <summary>Memory left in the runtime (RT) and the system (OS).</summary>
         public RuntimeMemory AvailableMemory() => _Env.AvailableMemory();
-
-        /// <summary>Starts all input sources and pipelines; on a failure all are reset and false is returned.</summary>
-        public bool StartAll() => _Configuration.StartAll();
-
-        public bool RunAll() => _Configuration.RunAll();
-
-        public void StopAll() => _Configuration.StopAll();
 
         /// <summary>
         /// Stops the pipelines and sources, removes all members and deletes runtime and session at
