@@ -65,10 +65,10 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         public static ModuleManagerHelper Instance(TcTarget target)
         {
-            // The check and the create share one lock, so two threads asking for the same target
-            // cannot build two helpers.
             if (target == TcTarget.Local)
                 target = System.Environment.Is64BitProcess ? TcTarget.x64 : TcTarget.x86;
+            // The check and the create share one lock, so two threads asking for the same target
+            // cannot build two helpers.
             lock (SYNC_ROOT)
             {
                 if (target == TcTarget.x86)
