@@ -850,7 +850,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
         {
             // Upgrade path for older layouts. Missing columns are added in place, so existing rows
             // get NULL for them.
-            var storageColumns = this.SelectAllRows_SQLCmd<string>("SELECT name FROM PRAGMA_TABLE_INFO('tbl_Storage')", ["name"], this.ParseString);
+            var storageColumns = this.SelectAllRows_SQLCmd<string>("SELECT name FROM PRAGMA_TABLE_INFO('tbl_Storage')", [], this.ParseString);
             if (!storageColumns.Contains("StreamType"))
             {
                 this.Execute("ALTER TABLE tbl_Storage ADD StreamType INTEGER");
