@@ -528,6 +528,55 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public abstract Task<int> CanWrite(CancellationToken cancellationToken);
         public abstract Task<int> CanRead(CancellationToken cancellationToken);
         public abstract Task<int> CanDelete(CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The checks of a store in a folder (analytics file, CSV) on one test file there: the
+        /// write check writes it, the read check reads it back, the delete check removes it.
+        /// Results: 0 success, 1 error, 2 check failed, 3 canceled.
+        /// </summary>
+        protected Task<int> CanWriteFolder(string folder, CancellationToken cancellationToken)
+            => RunFolderCheck(folder, "write", file =>
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllBytes(file, FolderCheckContent);
+                return File.Exists(file);
+            }, cancellationToken);
+
+        protected Task<int> CanReadFolder(string folder, CancellationToken cancellationToken)
+            => RunFolderCheck(folder, "read", file => File.Exists(file) && File.ReadAllBytes(file).SequenceEqual(FolderCheckContent), cancellationToken);
+
+        protected Task<int> CanDeleteFolder(string folder, CancellationToken cancellationToken)
+            => RunFolderCheck(folder, "delete", file =>
+            {
+                File.Delete(file);
+                return !File.Exists(file);
+            }, cancellationToken);
+
+        private static readonly byte[] FolderCheckContent = BitConverter.GetBytes(32L);
+
+        private Task<int> RunFolderCheck(string folder, string action, Func<string, bool> check, CancellationToken cancellationToken)
+        {
+            string file = Path.Combine(folder, "StorageCheck.tmp");
+            return Task.Run(() =>
+            {
+                try
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to {action} {file}");
+                    return check(file) ? 0 : 2;
+                }
+                catch (OperationCanceledException)
+                {
+                    OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
+                    return 3;
+                }
+                catch (Exception ex)
+                {
+                    OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
+                    return 1;
+                }
+            });
+        }
         #endregion
 
         #region Force Reload of StoreChanges

@@ -664,55 +664,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
             return info;
         }
 
-        #region Storage Specific
-
-        /// <summary>
-        /// The checks work on one test file in the store folder: CanWrite writes it, CanRead reads
-        /// it back, CanDelete removes it. Results: 0 success, 1 error, 2 check failed, 3 canceled.
-        /// </summary>
-        private string TestFilePath => Path.Combine(FolderPath, "StorageCheck.tmp");
-        private static readonly byte[] TestFileContent = BitConverter.GetBytes(32L);
-
-        public override Task<int> CanWrite(CancellationToken cancellationToken)
-            => RunStorageCheck(() =>
-            {
-                Directory.CreateDirectory(FolderPath);
-                File.WriteAllBytes(TestFilePath, TestFileContent);
-                return File.Exists(TestFilePath);
-            }, $"Trying to write {TestFilePath}", cancellationToken);
-
-        public override Task<int> CanRead(CancellationToken cancellationToken)
-            => RunStorageCheck(() => File.Exists(TestFilePath) && File.ReadAllBytes(TestFilePath).SequenceEqual(TestFileContent), $"Trying to read {TestFilePath}", cancellationToken);
-
-        public override Task<int> CanDelete(CancellationToken cancellationToken)
-            => RunStorageCheck(() =>
-            {
-                File.Delete(TestFilePath);
-                return !File.Exists(TestFilePath);
-            }, $"Trying to delete {TestFilePath}", cancellationToken);
-
-        private Task<int> RunStorageCheck(Func<bool> check, string message, CancellationToken cancellationToken)
-            => Task.Run(() =>
-            {
-                try
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    OnStatusMessageReceived(DataStoreCheckStatus.Pending, message);
-                    return check() ? 0 : 2;
-                }
-                catch (OperationCanceledException)
-                {
-                    OnStatusMessageReceived(DataStoreCheckStatus.Timedout, "Operation canceled!");
-                    return 3;
-                }
-                catch (Exception ex)
-                {
-                    OnStatusMessageReceived(DataStoreCheckStatus.Error, ex.Message);
-                    return 1;
-                }
-            });
-
-        #endregion Storage Specific
+        public override Task<int> CanWrite(CancellationToken cancellationToken) => CanWriteFolder(FolderPath, cancellationToken);
+        public override Task<int> CanRead(CancellationToken cancellationToken) => CanReadFolder(FolderPath, cancellationToken);
+        public override Task<int> CanDelete(CancellationToken cancellationToken) => CanDeleteFolder(FolderPath, cancellationToken);
 
         #endregion Overrides
 
