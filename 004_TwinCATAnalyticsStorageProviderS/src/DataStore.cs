@@ -261,6 +261,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             return item;
         }
 
+        /// <summary>
+        /// The store's background rescan of what already lies in it (StartRescan); a new record
+        /// waits for it, so that the rescan does not take the new record for an unknown one.
+        /// </summary>
+        private Task rescan = Task.CompletedTask;
+
+        protected void StartRescan(Action rescanStore) => rescan = Task.Run(rescanStore);
+
         public DataStorageItem InitializeNewStorageItem(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc desc, TcIoTSymbolStream symInfo, string logIdentifier = null)
         {
             string newAlias = alias;
@@ -282,6 +290,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 }
             }
 
+            Task.WaitAny(rescan);
             var item = _InitializeNewStorageItem(topic, newAlias, recordName, deviceDesc, desc, symInfo);
             if (item == null) return null;
 

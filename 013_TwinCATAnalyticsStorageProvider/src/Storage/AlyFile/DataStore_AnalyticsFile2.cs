@@ -24,7 +24,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
     {
         private AlyFileStoreWatcher storeWatcher;
         private Guid UnknownAlyFileSystemID = Guid.Parse("53FAE9BF-03FA-48AC-81E7-74F042EEC6C2");
-        private Task rescan = Task.CompletedTask;
 
         #region CTR
 
@@ -130,8 +129,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         {
             long storageID = 0;
             bool newStore = false;
-            // A new record's folder must not be found by the background rescan as an unknown one.
-            Task.WaitAny(rescan);
 
             try
             {
@@ -285,7 +282,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                         // A freshly created index database knows nothing of folders already on
                         // disk, so the store is rescanned in the background to rebuild it; connect
                         // returns without waiting.
-                        rescan = Task.Run(() => RescanStore());
+                        StartRescan(RescanStore);
                     }
                     if (WithStoreWatcher && storeWatcher is not null)
                     {

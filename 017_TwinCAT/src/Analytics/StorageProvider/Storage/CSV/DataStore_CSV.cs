@@ -26,7 +26,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
     public class DataStore_CSV : DataStore, IDataStore_AlyFile
     {
         Guid UnknownCSVSystemID = Guid.Parse("53FAE9BF-03FA-48AC-81E7-74F042EEC6C2");
-        private Task rescan = Task.CompletedTask;
 
         public DataStore_CSV(StorageUpdates storageUpdate) : base(storageUpdate, GetExecutingPath())
         {
@@ -121,8 +120,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
         {
             long analyticsDevID = 0;
             bool wasNewStorage = false;
-            // A new record's folder must not be found by the background rescan as an unknown one.
-            Task.WaitAny(rescan);
             try
             {
                 var layout = symInfo.Header.Hash;
@@ -241,7 +238,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                     dbStoreManBase = new CSVStoreManager(FolderPath, true);
                     if (dbStoreMan.NewCreated)
                     {
-                        rescan = Task.Run(RescanStore);
+                        StartRescan(RescanStore);
                     }
                 }
                 else

@@ -53,7 +53,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         private long TestTimeStamp;
 
         private object objDBStoreManLock = new object();
-        private Task rescan = Task.CompletedTask;
 
         private string TestContainerName = "testdatacontainer";
 
@@ -158,8 +157,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         {
             long storageID = 0;
             bool isNew = false;
-            // A new record's blobs must not be found by the background rescan as an unknown one.
-            Task.WaitAny(rescan);
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
@@ -333,7 +330,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     if (dbStoreMan.StoreRescan)
                     {
                         dbStoreMan.StoreRescan = false;
-                        rescan = Task.Run(new Action(RescanStore));
+                        StartRescan(RescanStore);
                     }
                 }
                 else
