@@ -20,7 +20,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
     /// data file is closed after MaxDuration seconds or FileSizeThresholdMB, and on
     /// CloseWritingBlob.
     /// </summary>
-    public class DataStorageItem_AnalyticsFile2 : DataStorageItem
+    public class DataStorageItem_AnalyticsFile2 : DataStorageItem_Files
     {
         private readonly AlyDBRecordInfo recordInfo;
         private readonly int maxDuration;
@@ -28,7 +28,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         private readonly object writeLock = new object();
         private TcIoTFileWriter fileWriter;
         private TcIoTFileDataWriter dataWriter;
-        private long streamData_CurrTimestamp;
 
         /// <summary>A new record, written through the file writer that created its folder.</summary>
         public DataStorageItem_AnalyticsFile2(TcIoTFileWriter fileWriter, AlyDBRecordInfo recordInfo, long maxWriteLength, long minWritePeriodMs, int maxDuration, StorageUpdates storageUpdate, int fileSizeThresholdMB)
@@ -46,12 +45,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
             this.fileSizeThresholdMB = fileSizeThresholdMB;
         }
 
-        public override long CurrentBufferLength
-            => binStreamSampleQueue.TryPeek(out var first) ? binStreamSampleQueue.Count * (long)first.SampleDataSize : 0;
+        protected override string DataPath => recordInfo.DataPath;
 
-        public override long StreamData_CurrTimestamp => streamData_CurrTimestamp;
+        protected override string DataFileExtension => ".tay";
 
-        public override bool CheckConnection() => Directory.Exists(recordInfo.DataPath);
+        protected override TcIoTDataBaseFile OpenFolder() => new TcIoTSqLiteFile(recordInfo.DataPath);
+
+        protected override ITcIoTDataBase OpenCatalogue() => new TcIoTSqLiteDB(recordInfo.DataPath);
 
         /// <summary>
         /// An existing record starts with the time span of the data files it already holds.
@@ -91,7 +91,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                         // The open file is in the catalogue with its current span, so it is read
                         // back before it is closed; its index entries follow when it is closed.
                         dataWriter.Flush();
-                        using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+                        using (ITcIoTDataBase catalogue = OpenCatalogue())
                             catalogue.AppendFile(Path.GetFileNameWithoutExtension(dataWriter.FilePath), dataWriter.FirstSampleTime, dataWriter.LastSampleTime, recordInfo.CycleTime);
                         UpDateReordInfo_Timestamps(dataWriter.FirstSampleTime, dataWriter.LastSampleTime);
                     }
@@ -132,7 +132,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
             FileTableIndexEntry entry = dataWriter.FileTableEntries();
             dataWriter.Dispose();
             dataWriter = null;
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+            using (ITcIoTDataBase catalogue = OpenCatalogue())
                 catalogue.AppendFile(entry);
         }
 
@@ -158,7 +158,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                     streamWriter = new TcIoTBinaryCompressedStreamWriter(reader.Header.CompressionMethod, 8);
                     long lastTimestamp = 0;
                     int maxStreamCount = reader.MaxStreamSampleCountFrom;
-                    using (var file = new TcIoTSqLiteFile(recordInfo.DataPath))
+                    using (TcIoTDataBaseFile file = OpenFolder())
                     {
                         // Files the catalogue lacks are added before it is queried.
                         _ = file.Records;
@@ -187,80 +187,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                 }
             });
         }
-
-        #endregion
-
-        #region Cleanup
-
-        /// <summary>
-        /// Deletes the data files that end before olderThan (FILETIME ticks).
-        /// </summary>
-        public override bool DeleteDataTimeBased(long olderThan, out DateTime newStartDateTime)
-            => DeleteDataFiles(files => files.Where(f => f.EndTime < olderThan).ToList(), out newStartDateTime);
-
-        /// <summary>
-        /// Deletes the oldest data files until the record holds no more than size MB; the newest
-        /// file, which may still be written, always stays.
-        /// </summary>
-        public override bool DeleteDataDataBased(long size, out DateTime newStartDateTime)
-            => DeleteDataFiles(files =>
-            {
-                long total = files.Sum(DataFileLength);
-                var oldest = new List<FileTableEntry>();
-                foreach (FileTableEntry file in files.Take(files.Count - 1))
-                {
-                    if (total <= size * 1024L * 1024L)
-                        break;
-                    oldest.Add(file);
-                    total -= DataFileLength(file);
-                }
-                return oldest;
-            }, out newStartDateTime);
-
-        /// <summary>
-        /// newStartDateTime is the start of the oldest file left, or MinValue when none is left.
-        /// </summary>
-        private bool DeleteDataFiles(Func<List<FileTableEntry>, List<FileTableEntry>> select, out DateTime newStartDateTime)
-        {
-            List<FileTableEntry> files = ReadDataFiles();
-            List<FileTableEntry> deleted = select(files);
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
-            {
-                foreach (FileTableEntry file in deleted)
-                {
-                    File.Delete(DataFilePath(file));
-                    catalogue.DeleteFile(file.FileName);
-                }
-            }
-            List<FileTableEntry> rest = files.Except(deleted).ToList();
-            newStartDateTime = DateTime.MinValue;
-            if (rest.Count > 0)
-            {
-                long start = rest.Min(f => f.StartTime);
-                UpDateReordInfo_Timestamps(start, rest.Max(f => f.EndTime), updateStart_force: true);
-                newStartDateTime = DateTime.FromFileTime(start);
-            }
-            return deleted.Count > 0;
-        }
-
-        /// <summary>
-        /// The data files in start order; opening the folder first adds the files the catalogue
-        /// lacks and drops the ones that are gone.
-        /// </summary>
-        private List<FileTableEntry> ReadDataFiles()
-        {
-            if (!Directory.Exists(recordInfo.DataPath))
-                return new List<FileTableEntry>();
-            using (var file = new TcIoTSqLiteFile(recordInfo.DataPath))
-                _ = file.Records;
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
-                return catalogue.ReadFiles().ToList();
-        }
-
-        private string DataFilePath(FileTableEntry file) => Path.Combine(recordInfo.DataPath, file.FileName + ".tay");
-
-        private long DataFileLength(FileTableEntry file)
-            => File.Exists(DataFilePath(file)) ? new FileInfo(DataFilePath(file)).Length : 0;
 
         #endregion
     }

@@ -21,7 +21,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
     /// array item with ArrayMode Single); a data file is closed after MaxTimeRangePerFileInSek or
     /// FileSizeThresholdMB, and on CloseWritingBlob.
     /// </summary>
-    public class DataStorageItem_CSV : DataStorageItem
+    public class DataStorageItem_CSV : DataStorageItem_Files
     {
         /// <summary>
         /// Values read back from a file: strings for strings, wide strings, arrays and byte arrays,
@@ -36,7 +36,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
         private TcIoTSymbolStream symbols;
         private List<SymbolParameter> columns;
         private TcIoTFileCsvDataWriter dataWriter;
-        private long streamData_CurrTimestamp;
 
         /// <summary>A new record, written through the file writer that created its folder.</summary>
         public DataStorageItem_CSV(TcIoTFileWriter iotFile, TcIoTSymbolStream symInfo, CsvDBRecordInfo recordInfo, CsvStorageSettings settings, long maxWriteLength, long minWritePeriodMs, StorageUpdates storageUpdate)
@@ -59,12 +58,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
 
         private bool SingleArrayItems => settings.ArrayMode != CsvStorageSettings.ArrayMode_Group;
 
-        public override long CurrentBufferLength
-            => binStreamSampleQueue.TryPeek(out var first) ? binStreamSampleQueue.Count * (long)first.SampleDataSize : 0;
+        protected override string DataPath => recordInfo.DataPath;
 
-        public override long StreamData_CurrTimestamp => streamData_CurrTimestamp;
+        protected override string DataFileExtension => ".csv";
 
-        public override bool CheckConnection() => Directory.Exists(recordInfo.DataPath);
+        protected override TcIoTDataBaseFile OpenFolder() => new TcIoTSqLiteFile(recordInfo.DataPath, true, false, -1, TcIoTFile_DataFileType.CSV);
+
+        protected override ITcIoTDataBase OpenCatalogue() => new TcIoTSqLiteDB(recordInfo.DataPath);
 
         /// <summary>
         /// An existing record starts with the time span of the data files it already holds.
@@ -104,7 +104,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                         // The open file is in the catalogue with its current span, so it is read
                         // back before it is closed; its index entries follow when it is closed.
                         dataWriter.Flush();
-                        using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+                        using (ITcIoTDataBase catalogue = OpenCatalogue())
                             catalogue.AppendFile(dataWriter.FileName, dataWriter.FirstSampleTime, dataWriter.LastSampleTime, recordInfo.CycleTime);
                         UpDateReordInfo_Timestamps(dataWriter.FirstSampleTime, dataWriter.LastSampleTime);
                     }
@@ -147,7 +147,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             FileTableIndexEntry entry = dataWriter.FileTableEntries((uint)recordInfo.CycleTime);
             dataWriter.Dispose();
             dataWriter = null;
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
+            using (ITcIoTDataBase catalogue = OpenCatalogue())
                 catalogue.AppendFile(entry);
         }
 
@@ -172,7 +172,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                     reader.Header = new TcIoTBinaryStreamHeader(1, 1, dataSize, TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
                         TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, cycleTime, layout);
                     parseTask = ParseData(reader, startTimestamp, endTimestamp, requested, (uint)recordInfo.CycleTime, cycleTime, dataSize);
-                    using (var file = new TcIoTSqLiteFile(recordInfo.DataPath, true, false, -1, TcIoTFile_DataFileType.CSV))
+                    using (TcIoTDataBaseFile file = OpenFolder())
                     {
                         // Files the catalogue lacks are added before it is queried.
                         _ = file.Records;
@@ -211,80 +211,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 return GetBytesByString(sym, "[" + string.Join(",", sym.SubSymbols.Select(s => values[s.Name])) + "]");
             return null;
         }
-
-        #endregion
-
-        #region Cleanup
-
-        /// <summary>
-        /// Deletes the data files that end before olderThan (FILETIME ticks).
-        /// </summary>
-        public override bool DeleteDataTimeBased(long olderThan, out DateTime newStartDateTime)
-            => DeleteDataFiles(files => files.Where(f => f.EndTime < olderThan).ToList(), out newStartDateTime);
-
-        /// <summary>
-        /// Deletes the oldest data files until the record holds no more than size MB; the newest
-        /// file, which may still be written, always stays.
-        /// </summary>
-        public override bool DeleteDataDataBased(long size, out DateTime newStartDateTime)
-            => DeleteDataFiles(files =>
-            {
-                long total = files.Sum(DataFileLength);
-                var oldest = new List<FileTableEntry>();
-                foreach (FileTableEntry file in files.Take(files.Count - 1))
-                {
-                    if (total <= size * 1024L * 1024L)
-                        break;
-                    oldest.Add(file);
-                    total -= DataFileLength(file);
-                }
-                return oldest;
-            }, out newStartDateTime);
-
-        /// <summary>
-        /// newStartDateTime is the start of the oldest file left, or MinValue when none is left.
-        /// </summary>
-        private bool DeleteDataFiles(Func<List<FileTableEntry>, List<FileTableEntry>> select, out DateTime newStartDateTime)
-        {
-            List<FileTableEntry> files = ReadDataFiles();
-            List<FileTableEntry> deleted = select(files);
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
-            {
-                foreach (FileTableEntry file in deleted)
-                {
-                    File.Delete(DataFilePath(file));
-                    catalogue.DeleteFile(file.FileName);
-                }
-            }
-            List<FileTableEntry> rest = files.Except(deleted).ToList();
-            newStartDateTime = DateTime.MinValue;
-            if (rest.Count > 0)
-            {
-                long start = rest.Min(f => f.StartTime);
-                UpDateReordInfo_Timestamps(start, rest.Max(f => f.EndTime), updateStart_force: true);
-                newStartDateTime = DateTime.FromFileTime(start);
-            }
-            return deleted.Count > 0;
-        }
-
-        /// <summary>
-        /// The data files in start order; opening the folder first adds the files the catalogue
-        /// lacks and drops the ones that are gone.
-        /// </summary>
-        private List<FileTableEntry> ReadDataFiles()
-        {
-            if (!Directory.Exists(recordInfo.DataPath))
-                return new List<FileTableEntry>();
-            using (var file = new TcIoTSqLiteFile(recordInfo.DataPath, true, false, -1, TcIoTFile_DataFileType.CSV))
-                _ = file.Records;
-            using (var catalogue = new TcIoTSqLiteDB(recordInfo.DataPath))
-                return catalogue.ReadFiles().ToList();
-        }
-
-        private string DataFilePath(FileTableEntry file) => Path.Combine(recordInfo.DataPath, file.FileName + ".csv");
-
-        private long DataFileLength(FileTableEntry file)
-            => File.Exists(DataFilePath(file)) ? new FileInfo(DataFilePath(file)).Length : 0;
 
         #endregion
     }
