@@ -432,7 +432,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// Deletes the oldest <paramref name="count"/> samples of a cyclic record through the
         /// store's time-based delete: the data before the sample count cycles after the start.
         /// </summary>
-        public virtual bool DeleteOldestSamples(long count, out DateTime newStartDateTime)
+        public bool DeleteOldestSamples(long count, out DateTime newStartDateTime)
         {
             newStartDateTime = DateTime.MinValue;
             RecordInfo info = RecInfo_Status;

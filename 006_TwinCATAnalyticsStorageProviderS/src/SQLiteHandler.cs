@@ -199,10 +199,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling
             }
         }
 
-        /// <summary>
-        /// Returns long even though the name says Int32, because it forwards to the int overload
-        /// and widens the result.
-        /// </summary>
         protected int Select_Int32(string sql)
         {
             return Select_Int32(sql, 0, null);
