@@ -11,83 +11,15 @@ namespace TF3520.Tests.Stores
     public class AnalyticsFileStoreTests
     {
         [Fact]
-        public void RecordIsWrittenBrowsedReadBackAndDeleted()
-        {
-            DataStore store = CreateStore(eStoreType.AnalyticsFile, NewFolder());
-            store.Connect();
-            try
-            {
-                Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
-                using TcIoTSymbolStream symbols = Symbols();
-                Record(store, symbols, 4);
-
-                HistoricalRecordingInfo recording = Assert.Single(store.Browse());
-                Assert.Equal(("Machine", "Test/Machine"), (recording.Alias, recording.Topic));
-                RecordInfo record = Assert.Single(store.BrowseRecords(recording));
-                Assert.Equal(("Run", Start, Expected(3).Item1), (record.RecordName, record.StartTimestampTicks, record.EndTimestampTicks));
-                store.GetSymInfo(recording, out byte[] symInfo);
-                Assert.Equal(symbols.GetRawBuffer(), symInfo);
-                Assert.Equal(Enumerable.Range(0, 4).Select(Expected), ReadBack(store, recording, symbols));
-
-                string storagePath = (string)store.GetStorageSpecificInfo(recording).ToDictionary()["Storage Path"];
-                Assert.True(Directory.Exists(storagePath));
-                store.DeleteHistoricalRecording(recording);
-                Assert.Empty(store.Browse());
-                Assert.False(Directory.Exists(storagePath));
-            }
-            finally
-            {
-                store.Disconnect();
-            }
-        }
+        public void RecordIsWrittenBrowsedReadBackAndDeleted() => WriteBrowseReadDelete(eStoreType.AnalyticsFile);
 
         [Fact]
-        public void CleanupDeletesTheOldestDataFiles()
-        {
-            // one data file a second: samples 0-1, 2-3, 4-5
-            DataStore store = CreateStore(eStoreType.AnalyticsFile, NewFolder(), maxDuration: 1);
-            store.Connect();
-            try
-            {
-                Assert.True(store.CheckCleanupSupport(CleanupMode.TimeBased) && store.CheckCleanupSupport(CleanupMode.DataBased));
-                using TcIoTSymbolStream symbols = Symbols();
-                Record(store, symbols, 6);
-                HistoricalRecordingInfo recording = Assert.Single(store.Browse());
-
-                DataStorageItem item = store.InitializeExistingStorageItem(Assert.Single(store.BrowseRecords(recording)));
-                Assert.Equal((Start, Expected(5).Item1), (item.RecInfo_Status.StartTimestampTicks, item.RecInfo_Status.EndTimestampTicks));
-                Assert.True(item.DeleteDataTimeBased(Expected(2).Item1, out DateTime remainingFrom));
-                Assert.Equal(DateTime.FromFileTime(Expected(2).Item1), remainingFrom);
-                Assert.Equal(Expected(2).Item1, item.RecInfo_Status.StartTimestampTicks);
-
-                // size 0: all but the newest file go
-                Assert.True(item.DeleteDataDataBased(0, out remainingFrom));
-                Assert.Equal(DateTime.FromFileTime(Expected(4).Item1), remainingFrom);
-                Assert.Equal(new[] { Expected(4), Expected(5) }, ReadBack(store, recording, symbols));
-
-                Assert.False(item.DeleteDataTimeBased(Start, out _));
-                Assert.True(item.DeleteDataTimeBased(Expected(6).Item1, out remainingFrom));
-                Assert.Equal(DateTime.MinValue, remainingFrom);
-            }
-            finally
-            {
-                store.Disconnect();
-            }
-        }
+        public void CleanupDeletesTheOldestDataFiles() => DeleteOldestDataFiles(eStoreType.AnalyticsFile);
 
         [Fact]
         public void ChecksWorkOnTheStoreFolderAndAnUncreatableFolderIsReported()
         {
-            DataStore store = CreateStore(eStoreType.AnalyticsFile, NewFolder());
-            store.Connect();
-            try
-            {
-                ChecksPass(store);
-            }
-            finally
-            {
-                store.Disconnect();
-            }
+            ChecksPass(eStoreType.AnalyticsFile);
             UncreatableFolderIsReported(eStoreType.AnalyticsFile);
         }
 

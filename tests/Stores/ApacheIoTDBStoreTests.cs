@@ -9,11 +9,11 @@ namespace TF3520.Tests.Stores
     /// <summary>The IoTDB store (021) on the IoTDB client stand-in, created through DataStore.CreateStorage.</summary>
     public class ApacheIoTDBStoreTests
     {
-        static DataStore Connect(int port, string user, List<DataStoreStatusMessageEventArgs> messages)
+        static DataStore Create(int port, string user)
         {
-            var settings = ServerStoreJobs.Settings("ApacheIoTDB", "ApacheIoTDBStorageSettings", "127.0.0.1", port, user, "pw", 4);
+            var settings = StoreJobs.Settings("ApacheIoTDB", "ApacheIoTDBStorageSettings", "127.0.0.1", port, user, "pw", 4);
             settings.StorageInfos.StorageGUID = Guid.NewGuid();
-            return ServerStoreJobs.Connect(eStoreType.Apache_IoTDB, settings, messages);
+            return StoreJobs.Create(eStoreType.Apache_IoTDB, settings);
         }
 
         [Fact]
@@ -21,14 +21,8 @@ namespace TF3520.Tests.Stores
         {
             int port = MqttBroker.FreePort();
             using var server = new IoTDBStandInServer("127.0.0.1", port, "admin", "pw");
-            DataStore store = Connect(port, "admin", new List<DataStoreStatusMessageEventArgs>());
-            try
-            {
-                Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
-                await ServerStoreJobs.RecordBrowseReadDelete(store);
-                await ServerStoreJobs.Checks(store);
-            }
-            finally { store.Disconnect(); }
+            await StoreJobs.WriteBrowseReadDelete(Create(port, "admin"));
+            await StoreJobs.Checks(Create(port, "admin"));
         }
 
         [Fact]
@@ -37,17 +31,7 @@ namespace TF3520.Tests.Stores
             int port = MqttBroker.FreePort();
             using var server = new IoTDBStandInServer("127.0.0.1", port, "admin", "pw");
             foreach (var (p, user) in new[] { (MqttBroker.FreePort(), "admin"), (port, "guest") })
-            {
-                var messages = new List<DataStoreStatusMessageEventArgs>();
-                DataStore store = Connect(p, user, messages);
-                try
-                {
-                    Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
-                    lock (messages)
-                        Assert.Contains(messages, m => m.Status == DataStoreCheckStatus.Failed);
-                }
-                finally { store.Disconnect(); }
-            }
+                Assert.Contains(StoreJobs.ConnectFails(Create(p, user)), m => m.Status == DataStoreCheckStatus.Failed);
         }
     }
 }

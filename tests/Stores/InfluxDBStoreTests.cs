@@ -9,13 +9,13 @@ namespace TF3520.Tests.Stores
     /// <summary>The InfluxDB store (031) on the InfluxDB 2 stand-in, created through DataStore.CreateStorage.</summary>
     public class InfluxDBStoreTests
     {
-        static DataStore Connect(int port, string connectionString, string token, List<DataStoreStatusMessageEventArgs> messages)
+        static DataStore Create(int port, string bucket, string token)
         {
-            var settings = ServerStoreJobs.Settings("InfluxDB", "InfluxDBStorageSettings", "Influx " + Guid.NewGuid().ToString("N"), 204800L);
-            settings.GetType().GetProperty("ConnectionString")!.SetValue(settings, connectionString);
+            var settings = StoreJobs.Settings("InfluxDB", "InfluxDBStorageSettings", "Influx " + Guid.NewGuid().ToString("N"), 204800L);
+            settings.GetType().GetProperty("ConnectionString")!.SetValue(settings, $"http://127.0.0.1:{port}?org=plant&bucket={bucket}&token=***&");
             settings.GetType().GetMethod("SetPassword")!.Invoke(settings, new object[] { token });
             settings.StorageInfos.StorageGUID = Guid.NewGuid();
-            return ServerStoreJobs.Connect(eStoreType.InfluxDB_Plain, settings, messages);
+            return StoreJobs.Create(eStoreType.InfluxDB_Plain, settings);
         }
 
         [Fact]
@@ -23,15 +23,8 @@ namespace TF3520.Tests.Stores
         {
             int port = MqttBroker.FreePort();
             using var server = new InfluxDB2Server(port, "plant", "secret", new[] { "data" });
-            var messages = new List<DataStoreStatusMessageEventArgs>();
-            DataStore store = Connect(port, $"http://127.0.0.1:{port}?org=plant&bucket=data&token=***&", "secret", messages);
-            try
-            {
-                Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
-                await ServerStoreJobs.RecordBrowseReadDelete(store);
-                await ServerStoreJobs.Checks(store);
-            }
-            finally { store.Disconnect(); }
+            await StoreJobs.WriteBrowseReadDelete(Create(port, "data", "secret"));
+            await StoreJobs.Checks(Create(port, "data", "secret"));
         }
 
         [Fact]
@@ -39,20 +32,8 @@ namespace TF3520.Tests.Stores
         {
             int port = MqttBroker.FreePort();
             using var server = new InfluxDB2Server(port, "plant", "secret", new[] { "data" });
-            foreach (var (conn, token, expected) in new[] {
-                ($"http://127.0.0.1:{port}?org=plant&bucket=data&token=***&", "wrong", "unauthorized"),
-                ($"http://127.0.0.1:{port}?org=plant&bucket=none&token=***&", "secret", "Bucket \"none\" does not exist!") })
-            {
-                var messages = new List<DataStoreStatusMessageEventArgs>();
-                DataStore store = Connect(port, conn, token, messages);
-                try
-                {
-                    Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
-                    lock (messages)
-                        Assert.Contains(messages, m => m.Status == DataStoreCheckStatus.Error && m.Message.Contains(expected));
-                }
-                finally { store.Disconnect(); }
-            }
+            foreach (var (bucket, token, expected) in new[] { ("data", "wrong", "unauthorized"), ("none", "secret", "Bucket \"none\" does not exist!") })
+                Assert.Contains(StoreJobs.ConnectFails(Create(port, bucket, token)), m => m.Status == DataStoreCheckStatus.Error && m.Message.Contains(expected));
         }
     }
 }

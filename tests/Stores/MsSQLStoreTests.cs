@@ -18,7 +18,7 @@ namespace TF3520.Tests.Stores
         [InlineData(eStoreType.MsSQL_Plain, "MsSQLPlainStorageSettings")]
         public void PasswordGoesIntoTheConnectionString_AndAnUnreachableServerEndsInTheErrorStatus(eStoreType type, string settingsClass)
         {
-            var settings = ServerStoreJobs.Settings("MsSQL", settingsClass, "MsSQL " + Guid.NewGuid().ToString("N"), 1024L);
+            var settings = StoreJobs.Settings("MsSQL", settingsClass, "MsSQL " + Guid.NewGuid().ToString("N"), 1024L);
             int port = MqttBroker.FreePort();
             settings.GetType().GetProperty("ConnectionString")!.SetValue(settings, $"Data Source=127.0.0.1,{port}; Initial Catalog=Analytics; User Id='sa'; Password='***'; Connect Timeout=2;");
             settings.GetType().GetMethod("SetPassword")!.Invoke(settings, new object[] { "s3cret" });
@@ -26,17 +26,10 @@ namespace TF3520.Tests.Stores
             dynamic info = settings.GetStorageSpecificInfo();
             Assert.Equal(($"127.0.0.1,{port}", "Analytics", "sa"), ((string)info.Server, (string)info.Database, (string)info.Username));
 
-            var messages = new List<DataStoreStatusMessageEventArgs>();
-            DataStore store = ServerStoreJobs.Connect(type, settings, messages);
-            try
-            {
-                Assert.Equal(type, store.StoreType);
-                Assert.Contains("Password='s3cret';", (string)((dynamic)store).ConnectionString);
-                Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
-                lock (messages)
-                    Assert.Contains(messages, m => m.Status == DataStoreCheckStatus.Error && m.Message.Contains("SQL Server"));
-            }
-            finally { store.Disconnect(); }
+            DataStore store = StoreJobs.Create(type, settings);
+            Assert.Equal(type, store.StoreType);
+            Assert.Contains("Password='s3cret';", (string)((dynamic)store).ConnectionString);
+            Assert.Contains(StoreJobs.ConnectFails(store), m => m.Status == DataStoreCheckStatus.Error && m.Message.Contains("SQL Server"));
         }
 
         [Fact]
@@ -50,7 +43,7 @@ namespace TF3520.Tests.Stores
             factory.AddNewSymbol("MAIN.arr[1]", "STRING(80)", 81);
             using var symbols = new TcIoTSymbolStream(factory.GetRawBytes(out _), separateTypeSystemInstance: true);
 
-            Type manager = ServerStoreJobs.Settings("MsSQL", "MsSQLStorageSettings").GetType().Assembly.GetTypes().Single(t => t.Name == "MsSQLStoreManager");
+            Type manager = StoreJobs.Settings("MsSQL", "MsSQLStorageSettings").GetType().Assembly.GetTypes().Single(t => t.Name == "MsSQLStoreManager");
             Type mode = typeof(DataStore).Assembly.GetTypes().Single(t => t.Name == "PlainDBColumnMode");
             Func<string, Array> schema = m => (Array)manager.GetMethod("ConvertSymbolInfoToSchema")!.Invoke(null, new object[] { symbols, Enum.Parse(mode, m) })!;
             var single = schema("Single").Cast<dynamic>().Select(c => ((string)c.ColumnName, (string)c.DBDataType, (string)c.PLCDataType, (int)c.Size)).ToList();

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
@@ -14,11 +18,28 @@ using static TF3520.Tests.Stores.FileStoreJobs;
 namespace TF3520.Tests.Stores
 {
     /// <summary>
-    /// The jobs of a store on a server (PostgreSQL, Azure blob), on FileStoreJobs' stream: the
-    /// database and the container outlive a test run, so each record gets an alias of its own.
+    /// The jobs of a store on a server (PostgreSQL, Azure blob, MS SQL, the InfluxDB and IoTDB
+    /// stand-ins), on FileStoreJobs' stream: a database or container may outlive a test run, so
+    /// each record gets an alias of its own.
     /// </summary>
     static class StoreJobs
     {
+        /// <summary>The settings class of a store plug-in, loaded from its folder as the scan loads it.</summary>
+        public static SlaveSettings_WithType Settings(string folder, string typeName, params object[] ctorArgs)
+        {
+            string dll = Directory.GetFiles(Path.Combine(ASPDefinitions.sServiceFolder, "Storages", folder), "TwinCAT.Analytics.StorageProvider.StorageSlave.Storages*.dll").Single();
+            Type type = Assembly.LoadFrom(dll).GetTypes().Single(t => t.Name == typeName);
+            return (SlaveSettings_WithType)Activator.CreateInstance(type, ctorArgs)!;
+        }
+
+        /// <summary>The store of the settings, as the slave creates it from the settings XML.</summary>
+        public static DataStore Create(eStoreType type, SlaveSettings_WithType settings)
+        {
+            DataStore store = DataStore.CreateStorage(type, settings.GetSettingsXML(), new StorageUpdates());
+            Assert.NotNull(store);
+            return store;
+        }
+
         public static async Task WriteBrowseReadDelete(DataStore store)
         {
             store.Connect(true, "test store");
@@ -27,7 +48,7 @@ namespace TF3520.Tests.Stores
                 Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
                 using TcIoTSymbolStream symbols = Symbols();
                 string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
-                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), CycleTime = (ulong)CycleTime, DataSize = 12 };
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = (ulong)CycleTime, DataSize = 12 };
                 DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", new TcIoTDevice_Desc(), desc, symbols);
                 Assert.NotNull(item);
                 for (int i = 0; i < 3; i++)
@@ -37,7 +58,7 @@ namespace TF3520.Tests.Stores
 
                 HistoricalRecordingInfo recording = Assert.Single(store.Browse(), r => r.Alias == alias);
                 RecordInfo record = Assert.Single(store.BrowseRecords(recording));
-                Assert.Equal((Start, Expected(2).Item1), (record.StartTimestampTicks, record.EndTimestampTicks));
+                Assert.Equal(("Run", Start, Expected(2).Item1), (record.RecordName, record.StartTimestampTicks, record.EndTimestampTicks));
                 store.GetSymInfo(recording, out byte[] symInfo);
                 Assert.Equal(symbols.GetRawBuffer(), symInfo);
                 Assert.Equal(Enumerable.Range(0, 3).Select(Expected), ReadBack(store, recording, symbols));
@@ -73,19 +94,24 @@ namespace TF3520.Tests.Stores
                 catch (IOException) when (DateTime.UtcNow < until) { }
         }
 
-        /// <summary>Connecting with wrong settings ends in the store's failure status; it retries until disconnected.</summary>
-        public static void ConnectFails(DataStore store)
+        /// <summary>
+        /// Connecting with wrong settings ends in the store's failure status (it retries until
+        /// disconnected); the status messages of the connect.
+        /// </summary>
+        public static List<DataStoreStatusMessageEventArgs> ConnectFails(DataStore store)
         {
-            var messages = new List<DataStoreCheckStatus>();
-            store.StoreCheckStatusMessage += (s, e) => { lock (messages) messages.Add(e.Status); };
+            var messages = new List<DataStoreStatusMessageEventArgs>();
+            store.StoreCheckStatusMessage += (s, e) => { lock (messages) messages.Add(e); };
             store.Connect(false, "wrong store");
             try
             {
                 Assert.Equal(eStorageStatus.WaitingForConnection, store.StorageStatus);
                 lock (messages)
-                    Assert.Contains(messages, s => s is DataStoreCheckStatus.Failed or DataStoreCheckStatus.Error);
+                    Assert.Contains(messages, m => m.Status is DataStoreCheckStatus.Failed or DataStoreCheckStatus.Error);
             }
             finally { store.Disconnect(); }
+            lock (messages)
+                return messages.ToList();
         }
     }
 }
