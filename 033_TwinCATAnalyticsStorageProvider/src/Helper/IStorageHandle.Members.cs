@@ -2,16 +2,19 @@ using System;
 using System.Collections.Generic;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Info.Statistics;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Settings;
+using TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs;
 
 namespace TwinCAT.Analytics.StorageProvider.Helper
 {
-    // The members the master managers (001 RecordDataManager, ActiveHistoricalStreamsController) call on the storage handle.
+    // The members the master managers, the service and the rule engine call on the storage handle.
     public partial interface IStorageHandle
     {
+        // the master managers (001 RecordDataManager, ActiveHistoricalStreamsController)
         event EventHandler<NewRecordDataEventArgs> NewRecordDataReceived;
         event EventHandler<NewHistStreamsEventArgs> NewActiveHistoricalStreamReceived;
         event EventHandler<StorageRemovedEventArgs> StorageRemoved;
@@ -48,5 +51,47 @@ namespace TwinCAT.Analytics.StorageProvider.Helper
         /// The payload that starts a historical stream in its storage slave.
         /// </summary>
         string GetPayload_HistoricalRun(Guid globalHistStreamGuid, string topic, Guid layout, string streamSystemID, SymbolMode mode, RawDataFormat outputFormat, uint maxSampleCount, long userSampleTime, long recordID, long recordingID, long startTimestamp, long endTimestamp, string resultTopic, List<HistoricalSymbol> symbols, ASPMqttConnectionSettings connSettings, bool pauseMode);
+
+        // the service's function and provider services (034)
+        event EventHandler<UpdatedStorageEventArgs> StorageUpdated;
+        event EventHandler<SlaveStateChangedEventArgs> SlaveStateChanged;
+        event EventHandler<FatalErrorEventArgs> FatalErrorOccured;
+        event EventHandler<NewHistStreamDescriptionEventArgs> NewHistStreamDesc;
+        event EventHandler<NewStreamDescriptionEventArgs> NewStreamDesc;
+        event EventHandler<NewStreamSymbolInfoEventArgs> NewStreamSymInfo;
+        event EventHandler<StorageMessageEventArgs> NewMessage;
+        event EventHandler<StorageStatisticDescriptionEventArgs> NewSlaveStatisticDesc;
+        /// <summary>A cleanup description of a storage's cleanup process; Desc is null when the cleanup is gone.</summary>
+        event EventHandler<CleanupDescReceivedEventArgs> CleanupDescReceived;
+
+        /// <summary>The description of every configured storage.</summary>
+        List<AlySPStorageSlave_Desc> AvailableSlaveDescs { get; }
+        List<StorageSlaveInfo> AvailableSlaveInfos { get; }
+        StorageStatisticInfo DefaultStorageStatistics { get; }
+
+        List<AlySPStorageSlaveStatisticInfo> GetSlaveStats();
+        IEnumerable<RecordingStatisticInfo> GetRecordDataStats();
+        IEnumerable<HistoricalStreamStatisticInfo> GetActiveHistStreamStats();
+
+        /// <summary>The channel to the cleanup process of a running storage; null when the storage is unknown or offline.</summary>
+        CleanupCommandChannel GetCleanupChannel(Guid storageGuid);
+
+        /// <summary>The descriptions of all stored streams (master ids).</summary>
+        IEnumerable<TcIoTAlySPHistoricalStream_Desc> GetHistoricalStreamList();
+        TcIoTAlySPHistoricalStream_Desc GetHistoricalStreamDesc(string topic, Guid layout);
+        HistoricalRecordingInfo GetHistoricalRecording(string topic, Guid layout, string systemID, string alias);
+        /// <summary>The records of a stream (master id), with master record ids.</summary>
+        IEnumerable<RecordTimestamps> GetRecords(long histStreamID_Master);
+        void SetHistoricalProperties(TcIoTAlySPSetHistoricalProperties_Cmd cmd);
+
+        // the rule engine (041 RuleEngineInstance)
+        /// <summary>A storage came online or went offline (its slave's guid).</summary>
+        event EventHandler<SlaveOnlineChangedEventArgs> SlaveOnlineChanged;
+
+        /// <summary>The descriptions of the storages that are online.</summary>
+        List<AlySPStorageSlave_Desc> ActiveSlaveDescriptions { get; }
+
+        /// <summary>The stored streams (master ids) of a topic, of all systems and layouts; empty when none.</summary>
+        List<HistoricalRecordingInfo> GetHistoricalRecordingsByTopic(string topic);
     }
 }
