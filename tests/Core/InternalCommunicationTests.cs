@@ -29,9 +29,8 @@ namespace TF3520.Tests.Core
             var master = InternalCommunication_Master.GetCommunication(Enums.CommunicationType.InternalMQTTBroker);
             Assert.NotNull(master);
             Assert.Equal(Enums.CommunicationType.InternalMQTTBroker, master.communicationType);
-            // loading the plug-in registered its transports
+            // the master the scan built registered itself: the next one comes from the registry
             Assert.True(CommunicationRegistry.IsRegistered<InternalCommunication_Master>(Enums.CommunicationType.InternalMQTTBroker));
-            Assert.True(CommunicationRegistry.IsRegistered<SlaveComm_Client>(Enums.CommunicationType.InternalMQTTBroker));
             master.InitInternalCommunication();
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 await master.WaitTillOnline(cts.Token);

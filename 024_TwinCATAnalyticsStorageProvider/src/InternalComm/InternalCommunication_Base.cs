@@ -220,17 +220,6 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm
                     }
                 }
 
-                // The transports register themselves in their static constructors: these run now, so
-                // the registry knows the transports of the loaded plug-ins before any is built.
-                foreach (Type type in allAssemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && t.IsSubclassOf(typeof(InternalCommunication_Base))))
-                {
-                    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-                }
-                if (CommunicationRegistry.IsRegistered<T>(communicationType))
-                {
-                    return CommunicationRegistry.Create<T>(communicationType);
-                }
-
                 foreach (Assembly assembly in allAssemblies)
                 {
                     foreach (Type type in assembly.GetTypes()
