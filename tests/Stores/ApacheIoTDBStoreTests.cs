@@ -1,4 +1,4 @@
-using Apache.IoTDB;
+using IoTDBStandIn;
 using TF3520.Tests.Mqtt;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Storage;
@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TF3520.Tests.Stores
 {
-    /// <summary>The IoTDB store (021) on the IoTDB client stand-in, created through DataStore.CreateStorage.</summary>
+    /// <summary>The IoTDB store (021) on the IoTDB server stand-in, created through DataStore.CreateStorage.</summary>
     public class ApacheIoTDBStoreTests
     {
         static DataStore Create(int port, string user)

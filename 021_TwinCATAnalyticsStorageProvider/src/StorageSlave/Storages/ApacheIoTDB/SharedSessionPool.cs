@@ -95,6 +95,8 @@ internal class SharedSessionPool : IAsyncDisposable {
             this.OnStorageConnectionError(this, $"Error opening SessionPool ({Settings.Host}:{Settings.Port}): {reason}");
             return false;
           }
+          // A failed open (refused connection, wrong user or password) throws here.
+          await connectTask;
         }
         // Reached both after a fresh open and when the pool was already open, so an open pool
         // always clears the error flag.

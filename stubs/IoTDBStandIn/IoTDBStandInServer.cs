@@ -1,42 +1,105 @@
-// Stand-in for an Apache IoTDB server (none runs here): keeps the time series in process and answers the statements
+// Stand-in for an Apache IoTDB server (none runs here): keeps the time series in memory and answers the statements
 // the IoTDB store (021) sends - SHOW VARIABLES / VERSION / CLUSTER, SELECT * FROM <device> [ORDER BY Time] [LIMIT n],
-// raw data queries, DELETE FROM <path> [WHERE time ...], deletes of series, data ranges and databases. A session pool
-// reaches it only while it is registered for the pool's host and port, with its user and password.
-using System.Collections.Concurrent;
+// raw data queries, DELETE FROM <path> [WHERE time ...], deletes of series, data ranges and databases. The client
+// stand-in's session pool (stubs/Apache.IoTDB) reaches it over TCP on the host and port it is given, signing in with
+// its user and password, in a wire form of their own (StandInWire), not IoTDB's RPC protocol.
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using Apache.IoTDB;
 using Apache.IoTDB.DataStructure;
 
-namespace Apache.IoTDB
+namespace IoTDBStandIn
 {
     public sealed class IoTDBStandInServer : IDisposable
     {
-        static readonly ConcurrentDictionary<string, IoTDBStandInServer> servers = new();
-
         /// <summary>Path (root.device.measurement) to its values by time.</summary>
         readonly Dictionary<string, SortedDictionary<long, object>> series = new(StringComparer.Ordinal);
         readonly object sync = new();
-        readonly string key, user, password, precision;
+        readonly string user, password, precision;
+        readonly TcpListener listener;
+        readonly List<TcpClient> clients = new();
 
         /// <summary>A server at host:port; precision is the TimestampPrecision it reports (ms, us, ns).</summary>
         public IoTDBStandInServer(string host, int port, string user = "root", string password = "root", string precision = "ms")
         {
-            key = Key(host, port); this.user = user; this.password = password; this.precision = precision;
-            if (!servers.TryAdd(key, this)) throw new InvalidOperationException($"An IoTDB stand-in already serves {key}.");
+            this.user = user; this.password = password; this.precision = precision;
+            listener = new TcpListener(IPAddress.TryParse(host, out var address) ? address : Dns.GetHostAddresses(host)[0], port);
+            listener.Start();
+            _ = Task.Run(Accept);
         }
 
-        static string Key(string host, int port) => (host == "localhost" ? "127.0.0.1" : host) + ":" + port;
-
-        internal static IoTDBStandInServer Connect(string host, int port, string user, string password)
+        async Task Accept()
         {
-            if (!servers.TryGetValue(Key(host, port), out var server))
-                throw new InvalidOperationException($"Connection refused: no IoTDB at {host}:{port}.");
-            if (user != server.user || password != server.password)
-                throw new InvalidOperationException("801: Authentication failed.");
-            return server;
+            while (true)
+            {
+                TcpClient client;
+                try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
+                lock (clients) clients.Add(client);
+                _ = Task.Run(() => Serve(client));
+            }
         }
 
-        internal bool Running => servers.TryGetValue(key, out var s) && s == this;
+        /// <summary>Answers one session pool's requests; the first must sign in with the user and password.</summary>
+        void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                var reader = new BinaryReader(client.GetStream());
+                var writer = new BinaryWriter(client.GetStream());
+                bool signedIn = false;
+                try
+                {
+                    while (true)
+                    {
+                        string command = reader.ReadString();
+                        Action<BinaryWriter> answer;
+                        try
+                        {
+                            answer = Handle(command, reader, ref signedIn);
+                        }
+                        catch (Exception ex) when (ex is not IOException)
+                        {
+                            writer.Write(false);
+                            writer.Write(ex.Message);
+                            writer.Flush();
+                            if (!signedIn) return;
+                            continue;
+                        }
+                        writer.Write(true);
+                        answer(writer);
+                        writer.Flush();
+                    }
+                }
+                catch (Exception) { }
+                finally { lock (clients) clients.Remove(client); }
+            }
+        }
+
+        /// <summary>Reads the command's arguments and runs it; the answer writes its result.</summary>
+        Action<BinaryWriter> Handle(string command, BinaryReader reader, ref bool signedIn)
+        {
+            if (command == "open")
+            {
+                string givenUser = reader.ReadString(), givenPassword = reader.ReadString();
+                if (givenUser != user || givenPassword != password) throw new InvalidOperationException("801: Authentication failed.");
+                signedIn = true;
+                return w => { };
+            }
+            if (!signedIn) throw new InvalidOperationException("SessionPool is not open.");
+            switch (command)
+            {
+                case "insert": { int status = Insert(StandInWire.ReadTablet(reader)); return w => w.Write(status); }
+                case "query": { var result = Query(reader.ReadString()); return w => StandInWire.WriteDataSet(w, result); }
+                case "statement": { var result = Statement(reader.ReadString()); return w => StandInWire.WriteDataSet(w, result); }
+                case "raw": { var result = RawData(StandInWire.ReadStrings(reader), reader.ReadInt64(), reader.ReadInt64()); return w => StandInWire.WriteDataSet(w, result); }
+                case "deleteseries": { int status = DeleteSeries(StandInWire.ReadStrings(reader)); return w => w.Write(status); }
+                case "deletedata": { int status = DeleteData(StandInWire.ReadStrings(reader), reader.ReadInt64(), reader.ReadInt64()); return w => w.Write(status); }
+                case "deletedatabase": { int status = DeleteDatabase(StandInWire.ReadStrings(reader).Single()); return w => w.Write(status); }
+                default: throw new IOException($"Unknown command {command}.");
+            }
+        }
 
         internal int Insert(Tablet tablet)
         {
@@ -140,6 +203,10 @@ namespace Apache.IoTDB
         static bool Matches(string pattern, string path)
             => Regex.IsMatch(path, "^" + Regex.Escape(pattern).Replace(@"\*\*", ".+").Replace(@"\*", "[^.]+") + "$");
 
-        public void Dispose() => servers.TryRemove(new KeyValuePair<string, IoTDBStandInServer>(key, this));
+        public void Dispose()
+        {
+            listener.Stop();
+            lock (clients) clients.ForEach(c => c.Dispose());
+        }
     }
 }
