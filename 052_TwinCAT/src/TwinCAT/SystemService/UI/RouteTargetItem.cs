@@ -218,7 +218,7 @@ namespace TwinCAT.SystemService.UI
             {
                 range.Add(reachableSubItem);
             }
-            if ((this.ColumnFlags & RouteTargetColumnFlags.Connected) > 0)
+            if ((this.ColumnFlags & RouteTargetColumnFlags.Registered) > 0)
             {
                 range.Add(connectedSubItem);
             }
