@@ -388,6 +388,7 @@ namespace TwinCAT.Ads.Server
 
                     map[nSettings.address]
                         .Add((nSettings.handle, symbol, values.AsMemory(), nSettings.settings));
+                    this.notificationTable.SetNotificationTimeStamp(nSettings.handle, DateTimeOffset.Now);
                 }
             }
             return map;
@@ -475,6 +476,7 @@ namespace TwinCAT.Ads.Server
                             {
                                 symList.Add((notificationHandle.handle, symbolicValue!,
                                     values.AsMemory(), settings));
+                                this.notificationTable.SetNotificationTimeStamp(notificationHandle.handle, now);
                             }
                             this.notificationTable.ResetNotificationValueChanged(notificationHandle.handle);
                         }

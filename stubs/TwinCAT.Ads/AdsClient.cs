@@ -32,6 +32,7 @@ namespace TwinCAT.Ads
         private readonly ConcurrentDictionary<uint, object?> _notificationUserData = new();
         private readonly ConcurrentDictionary<uint, uint> _notificationVariableHandles = new();
         private readonly SemaphoreSlim _sendLock = new(1, 1);
+        private Task _notificationDispatch = Task.CompletedTask;
         private Socket? _socket;
         private NetworkStream? _stream;
         private CancellationTokenSource? _receiveCancel;
@@ -306,7 +307,9 @@ namespace TwinCAT.Ads
             }
             else if (command.Header.CommandId == (ushort)AmsCommandId.AdsDeviceNotification)
             {
-                OnDeviceNotification(command.Data);
+                // Raised in order, but off the receive loop, so a callback may send requests on this connection
+                // (e.g. delete its notification) and the loop still reads their answers.
+                _notificationDispatch = _notificationDispatch.ContinueWith(_ => OnDeviceNotification(command.Data), TaskScheduler.Default);
             }
         }
 

@@ -1,9 +1,11 @@
 // Stand-in for the symbol loader of the maker's ADS library (not served): called members only, written from the callers.
 using System;
 using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using TwinCAT.Ads.Internal;
 using TwinCAT.Ads.TypeSystem;
 using TwinCAT.TypeSystem;
 using TwinCAT.ValueAccess;
@@ -13,8 +15,9 @@ namespace TwinCAT.Ads
     /// <summary>
     /// The symbols of an ADS device, uploaded once through its connection (upload info 0xF00F, symbol upload 0xF00B;
     /// the entries as 025's AdsSymbolEntry lays them out). Each symbol gets a data type from its ADS data type id:
-    /// the primitive types and strings; any other type is a block of bytes of the symbol's size. The data type upload
-    /// is not read.
+    /// the primitive types and strings; any other type is a block of bytes of the symbol's size. From the data type
+    /// upload (0xF00E, entries as 025's AdsDataTypeEntry lays them out) each type gets its attributes. The symbols are
+    /// loaded on first use.
     /// </summary>
     public class AdsSymbolServer : ISymbolServer
     {
@@ -27,9 +30,9 @@ namespace TwinCAT.Ads
             _connection = connection;
         }
 
-        public IDataTypeCollection<IDataType> DataTypes => _dataTypes!;
+        public IDataTypeCollection<IDataType> DataTypes => _dataTypes ?? (TryGetDataTypes(out var dataTypes) == AdsErrorCode.NoError ? dataTypes : null!);
 
-        public ISymbolCollection<ISymbol> Symbols => _symbols!;
+        public ISymbolCollection<ISymbol> Symbols => _symbols ?? (TryGetSymbols(out var symbols) == AdsErrorCode.NoError ? symbols : null!);
 
         public Encoding DefaultValueEncoding => _connection.DefaultValueEncoding;
 
@@ -83,14 +86,21 @@ namespace TwinCAT.Ads
             var symbolsSize = BinaryPrimitives.ReadInt32LittleEndian(span.Slice(4));
             var codePage = span.Length >= 32 ? BinaryPrimitives.ReadInt32LittleEndian(span.Slice(28)) : 0;
             var encoding = codePage > 0 ? Encoding.GetEncoding(codePage) : StringMarshaler.DefaultEncoding;
+            var dataTypesSize = span.Length >= 24 ? BinaryPrimitives.ReadInt32LittleEndian(span.Slice(12)) : 0;
             var upload = await _connection.ReadAsync(0xF00B, 0, symbolsSize, cancel).ConfigureAwait(false);
             if (upload.Failed)
             {
                 return upload.ErrorCode;
             }
+            var typeUpload = await _connection.ReadAsync(0xF00E, 0, dataTypesSize, cancel).ConfigureAwait(false);
+            if (typeUpload.Failed)
+            {
+                return typeUpload.ErrorCode;
+            }
             var symbols = new SymbolCollection(InstanceCollectionMode.Names);
             var dataTypes = new DataTypeCollection();
             var strings = new StringMarshaler(encoding, StringConvertMode.ZeroTerminated);
+            var typeAttributes = ReadTypeAttributes(typeUpload.Data.Span, strings);
             var data = upload.Data.Span;
             for (int offset = 0; offset + 30 <= data.Length;)
             {
@@ -104,6 +114,10 @@ namespace TwinCAT.Ads
                 if (!dataTypes.TryGetType(typeName, out var type))
                 {
                     type = CreateType(typeName, dataTypeId, size);
+                    if (typeAttributes.TryGetValue(typeName, out var attributes))
+                    {
+                        attributes.ForEach(type.Attributes.Add);
+                    }
                     dataTypes.Add(type);
                 }
                 symbols.Add(new AdsValueSymbol(name, BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(4)),
@@ -113,6 +127,41 @@ namespace TwinCAT.Ads
             _symbols = symbols;
             _dataTypes = dataTypes;
             return AdsErrorCode.NoError;
+        }
+
+        /// <summary>The attributes of the uploaded data types by type name (sub items are skipped).</summary>
+        private static Dictionary<string, List<ITypeAttribute>> ReadTypeAttributes(ReadOnlySpan<byte> data, StringMarshaler strings)
+        {
+            var typeAttributes = new Dictionary<string, List<ITypeAttribute>>(StringComparer.OrdinalIgnoreCase);
+            for (int offset = 0; offset + AdsDataTypeEntry.MinMarshalSize <= data.Length;)
+            {
+                var entry = data.Slice(offset);
+                var length = (int)BinaryPrimitives.ReadUInt32LittleEndian(entry);
+                var flags = (AdsDataTypeFlags)BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(28));
+                var read = AdsDataTypeEntry.MinMarshalSize + strings.Unmarshal(entry.Slice(AdsDataTypeEntry.MinMarshalSize), out string name);
+                read += strings.Unmarshal(entry.Slice(read), out string _);
+                read += strings.Unmarshal(entry.Slice(read), out string _);
+                read += 8 * BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(38));
+                for (int subItems = BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(40)); subItems > 0; subItems--)
+                {
+                    read += (int)BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(read));
+                }
+                if ((flags & AdsDataTypeFlags.Attributes) != 0)
+                {
+                    var attributes = new List<ITypeAttribute>();
+                    var count = BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(read));
+                    read += 2;
+                    for (int i = 0; i < count; i++)
+                    {
+                        read += 2 + strings.Unmarshal(entry.Slice(read + 2), out string attributeName);
+                        read += strings.Unmarshal(entry.Slice(read), out string value);
+                        attributes.Add(new TypeAttribute(attributeName, value));
+                    }
+                    typeAttributes[name] = attributes;
+                }
+                offset += length;
+            }
+            return typeAttributes;
         }
 
         private static IDataType CreateType(string name, AdsDataTypeId id, int size)

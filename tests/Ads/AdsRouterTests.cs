@@ -1,9 +1,11 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Ads;
+using TwinCAT.Ads.Sampling;
 using TwinCAT.Ads.Server;
 using TwinCAT.Ads.Server.TypeSystem;
 using TwinCAT.Ads.TypeSystem;
@@ -23,7 +25,7 @@ namespace TF3520.Tests.Ads
             _fixture = fixture;
         }
 
-        /// <summary>A symbolic server with one DINT symbol "Value".</summary>
+        /// <summary>A symbolic server with one DINT symbol "Value", checking its notifications every 20 ms.</summary>
         private sealed class ValueServer : AdsSymbolicServer
         {
             private readonly Dictionary<ISymbol, object?> _values = new();
@@ -39,6 +41,7 @@ namespace TF3520.Tests.Ads
                 var area = new DataArea("Data", 0x4020, 0, 1024);
                 symbolFactory.AddType(dint).AddDataArea(area).AddSymbol("Value", dint, area);
                 _values[Symbols["Value"]] = 0;
+                notificationTrigger.Add(new BaseTickTrigger(TimeSpan.FromMilliseconds(20)));
             }
 
             protected override AdsErrorCode OnReadRawValue(ISymbol symbol, Span<byte> span)
@@ -110,6 +113,43 @@ namespace TF3520.Tests.Ads
             {
                 Assert.Equal(new[] { 1234, 42 }, samples);
             }
+        }
+
+        [Fact]
+        public async Task Cyclic_notification_keeps_its_cycle_time()
+        {
+            using var server = new ValueServer();
+            server.ConnectServer();
+            using var client = new AdsClient();
+            client.Connect(server.ServerPort);
+            var count = 0;
+            client.AdsNotification += (_, _) => Interlocked.Increment(ref count);
+
+            var handle = await client.CreateVariableHandleAsync("Value", CancellationToken.None).WaitAsync(Wait);
+            var notification = await client.AddDeviceNotificationAsync(0xF005, handle.Handle, 4, new NotificationSettings(AdsTransMode.Cyclic, 200, 0), null, CancellationToken.None).WaitAsync(Wait);
+            Assert.Equal(AdsErrorCode.NoError, notification.ErrorCode);
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            await client.DeleteDeviceNotificationAsync(notification.Handle, CancellationToken.None).WaitAsync(Wait);
+
+            Assert.InRange(count, 7, 12);
+        }
+
+        [Fact]
+        public void Sampling_stopped_by_its_condition_leaves_the_connection_free()
+        {
+            using var server = new ValueServer();
+            server.ConnectServer();
+            using var session = new AdsSession(new AmsAddress(AmsNetId.Local, server.ServerPort), SessionSettings.Default);
+            var connection = (AdsConnection)session.Connect();
+            using var manager = new ValueSamplingManager();
+            manager.StartSampling(connection, "Value", 10, new NotificationSettings(AdsTransMode.OnChange, 0, 0), stopCondition: s => (int)s.Value == 1);
+
+            Assert.Equal(AdsErrorCode.NoError, server.SetValue("Value", 1));
+            Assert.True(SpinWait.SpinUntil(() => manager.StoppedByCondition, Wait));
+            var watch = Stopwatch.StartNew();
+
+            Assert.Equal(AdsErrorCode.NoError, connection.CreateVariableHandleAsync("Value", CancellationToken.None).Result.ErrorCode);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
         }
 
         [Fact]

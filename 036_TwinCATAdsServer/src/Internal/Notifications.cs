@@ -93,7 +93,8 @@ namespace TwinCAT.Ads.Server.Internal
                     if (settingsEntry.TryGetValue(receiver, out notificationHandles))
                     {
                         // Handles without an info entry are skipped. Add stores
-                        // DateTimeOffset.MinValue as the first time stamp.
+                        // DateTimeOffset.MinValue as the first time stamp, SetNotificationTimeStamp
+                        // the time of each sending.
                         handleTimes = notificationHandles
                             .Where(h => this._notificationInfos.ContainsKey(h))
                             .Select(h => (h, this._notificationInfos[h].timeStamp)).ToList();
@@ -257,6 +258,21 @@ namespace TwinCAT.Ads.Server.Internal
                 if (this._symbolHandles.TryGetValue(notificationHandle, out info))
                 {
                     info.ValueChanged = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Keeps the time the notification was last sent; the cycle and MaxDelay are measured from it.
+        /// </summary>
+        internal void SetNotificationTimeStamp(uint notificationHandle, DateTimeOffset timeStamp)
+        {
+            lock (this._sync)
+            {
+                if (this._notificationInfos.TryGetValue(notificationHandle, out var info))
+                {
+                    info.timeStamp = timeStamp;
+                    this._notificationInfos[notificationHandle] = info;
                 }
             }
         }

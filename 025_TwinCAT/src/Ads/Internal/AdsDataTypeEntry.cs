@@ -11,8 +11,9 @@ namespace TwinCAT.Ads.Internal
     /// A data type as it is uploaded by ADS (symbol upload, index group 0xF00E / 0xF011):
     /// entry length, version, hash values, size, offset, ADS data type id, flags, the lengths of
     /// name, type and comment, array dimension count, sub item count, then name, type name and comment
-    /// (zero terminated), the array dimensions (lower bound, element count) and the sub items
-    /// (struct members, each an entry of its own).
+    /// (zero terminated), the array dimensions (lower bound, element count), the sub items
+    /// (struct members, each an entry of its own) and, with the Attributes flag, the attribute count
+    /// followed by each attribute (name and value lengths as bytes, then name and value, zero terminated).
     /// </summary>
     public class AdsDataTypeEntry
     {
@@ -60,7 +61,8 @@ namespace TwinCAT.Ads.Internal
 
         public int MarshalSize(StringMarshaler marshaler)
             => MinMarshalSize + marshaler.MarshalSize(EntryName) + marshaler.MarshalSize(TypeName) + marshaler.MarshalSize(Comment)
-               + 8 * _dimensions.Length + _subItems.Sum(s => s.MarshalSize(marshaler));
+               + 8 * _dimensions.Length + _subItems.Sum(s => s.MarshalSize(marshaler))
+               + ((Flags & AdsDataTypeFlags.Attributes) != 0 ? 2 + Attributes.Sum(a => 2 + marshaler.MarshalSize(a.Name) + marshaler.MarshalSize(a.Value)) : 0);
 
         public int Marshal(StringMarshaler marshaler, Span<byte> destination)
         {
@@ -92,6 +94,19 @@ namespace TwinCAT.Ads.Internal
             foreach (var subItem in _subItems)
             {
                 offset += subItem.Marshal(marshaler, d.Slice(offset));
+            }
+            if ((Flags & AdsDataTypeFlags.Attributes) != 0)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(d.Slice(offset), (ushort)Attributes.Count());
+                offset += 2;
+                foreach (var attribute in Attributes)
+                {
+                    d[offset] = (byte)(marshaler.MarshalSize(attribute.Name) - terminator);
+                    d[offset + 1] = (byte)(marshaler.MarshalSize(attribute.Value) - terminator);
+                    offset += 2;
+                    offset += marshaler.Marshal(attribute.Name, d.Slice(offset));
+                    offset += marshaler.Marshal(attribute.Value, d.Slice(offset));
+                }
             }
             return offset;
         }
