@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using AdsRouterHost;
 using TF3520.Tests.Ads;
 using TwinCAT;
 using TwinCAT.Ads;
 using TwinCAT.Core;
+using TwinCAT.IOService;
 using TwinCAT.Management;
 using TwinCAT.PlugInFramework;
 using TwinCAT.SystemService;
@@ -93,6 +96,38 @@ namespace TF3520.Tests.Tooling
 
             Assert.Contains(getState.ResultState, new[] { AdsState.Run, AdsState.Config });
             Assert.Equal(getState.ResultState, _context.SystemService.GetCurrentTargetState(AmsNetId.Local));
+        }
+
+        [Fact]
+        public void Io_devices_are_read_with_their_boxes_all_or_one_by_id_on_the_io_port_only()
+        {
+            var devices = new List<IOServerDevice>
+            {
+                new() { Name = "Device 1 (EtherCAT)", Type = 94, NetId = "5.6.7.8.2.1", Boxes = { new() { Name = "Term 1", Type = 9099, Address = 1001 } } },
+                new() { Name = "Device 2", Type = 34, NetId = "5.6.7.8.3.1" },
+            };
+            using var ioServer = new IOServer(devices, null);
+            ioServer.ConnectServer();
+            using var session = new AdsSession(new AmsAddress(AmsNetId.Local, AmsPort.R0_IO), SessionSettings.Default);
+            session.Connect();
+
+            using (var all = new GetIoDeviceInfoCommand(session, _context))
+            {
+                all.Execute(new NullProgress());
+                all.ThrowOnError();
+                Assert.Equal(new[] { "1 Device 1 (EtherCAT) 94 5.6.7.8.2.1", "2 Device 2 34 5.6.7.8.3.1" },
+                    all.ResultDevices.Select(d => $"{d.ID} {d.DeviceName} {(ushort)d.DeviceType} {d.DeviceNetId}"));
+                var box = Assert.Single(all.ResultDevices[0].Boxes);
+                Assert.Equal((1, "Term 1", 1001, new AmsAddress(AmsNetId.Parse("5.6.7.8.2.1"), 1001)), (box.BoxNumber, box.Name, box.FieldBusAddress, box.Address));
+            }
+            using (var one = new GetIoDeviceInfoCommand(session, 2, 5000, _context))
+            {
+                one.Execute(new NullProgress());
+                one.ThrowOnError();
+                Assert.Equal("Device 2", Assert.Single(one.ResultDevices).DeviceName);
+            }
+            using var otherPort = new AdsSession(new AmsAddress(AmsNetId.Local, AmsPort.SystemService), SessionSettings.Default);
+            Assert.Throws<SessionException>(() => new GetIoDeviceInfoCommand(otherPort, _context));
         }
     }
 }

@@ -17,6 +17,7 @@ using Microsoft.Win32;
 using TwinCAT.Utilities.Ads;
 using TwinCAT.TypeSystem;
 using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace TwinCAT.IOService
 {
@@ -838,6 +839,80 @@ namespace TwinCAT.IOService
 				}
 			}
 			return _type;
+		}
+
+		/// <summary>
+		/// Room for the extended device info: the DevInfoEntry header and its box list.
+		/// </summary>
+		internal const int DevInfoReadLength = 0x10000;
+
+		private DevInfoEntry GetDeviceInfo(int deviceId, int timeout)
+		{
+			if (_disposed || _disconnecting)
+			{
+				return null;
+			}
+			DevInfoEntry _entry = null;
+			bool forceStop = false;
+			if (!_connected)
+			{
+				Start();
+				forceStop = true;
+			}
+			if (ShouldCommunicate())
+			{
+				try
+				{
+					if (deviceId > 0)
+					{
+						var result = _connection.ReadAsResult((uint)(IOADS_IGR_IODEVICESTATE_BASE + deviceId), IOADS_IOF_DEVINFO, DevInfoReadLength, timeout);
+						result.ThrowOnError();
+						_entry = UnmarshalDeviceInfo(result.Data.Span);
+					}
+				}
+				catch (Exception ex)
+				{
+					// No box list: getDeviceInfo lists the device without boxes.
+					SystemServiceModule.Trace.TraceWarning("IOServiceClass.GetDeviceInfo()", ex);
+				}
+				finally
+				{
+					if (forceStop)
+					{
+						Stop();
+					}
+				}
+			}
+			return _entry;
+		}
+
+		/// <summary>
+		/// The extended device info as the I/O server answers it: the DevInfoEntry (header, name, comment), then BoxCount
+		/// box entries, each laid out as EcBoxInfoMarshaller reads it.
+		/// </summary>
+		internal static DevInfoEntry UnmarshalDeviceInfo(ReadOnlySpan<byte> data)
+		{
+			var marshaller = new DevInfoEntryMarshaller();
+			IntPtr native = Marshal.AllocHGlobal(data.Length);
+			try
+			{
+				Marshal.Copy(data.ToArray(), 0, native, data.Length);
+				var entry = (DevInfoEntry)marshaller.MarshalNativeToManaged(native);
+				var boxMarshaller = new EcBoxInfoMarshaller();
+				entry.Boxes = new List<IOBoxInfo>();
+				int offset = DevInfoEntryMarshaller.GetNativeDataSize(entry);
+				for (int i = 0; i < entry.BoxCount; i++)
+				{
+					var box = (IOBoxInfo)boxMarshaller.MarshalNativeToManaged(new IntPtr(native.ToInt64() + offset));
+					entry.Boxes.Add(box);
+					offset += EcBoxInfoMarshaller.GetNativeDataSize(box);
+				}
+				return entry;
+			}
+			finally
+			{
+				marshaller.CleanUpNativeData(native);
+			}
 		}
 
 

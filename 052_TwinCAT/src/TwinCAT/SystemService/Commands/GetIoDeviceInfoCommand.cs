@@ -123,7 +123,7 @@ namespace TwinCAT.SystemService.Commands
                     result[i] = BinaryPrimitives.ReadUInt16LittleEndian(devIds.Data.Span.Slice(pos));
                     pos += 2;
                 }
-                return ResultAds.CreateSuccess(result);
+                return ResultValue<int[]>.CreateSuccess(result);
             }
             return ResultValue<int[]>.CreateError(devIds.ErrorCode);
         }
@@ -253,9 +253,28 @@ namespace TwinCAT.SystemService.Commands
             {
                 return ResultValue<IODevice>.CreateError(name.ErrorCode);
             }
-            return ResultAds.CreateSuccess(new IODevice(name.Value, deviceId, type.Value, netId.Value, Connection.Address.NetId, null));
+            return ResultValue<IODevice>.CreateSuccess(new IODevice(name.Value, deviceId, type.Value, netId.Value, Connection.Address.NetId, null));
         }
 
+
+        private async Task<ResultValue<DevInfoEntry>> GetDeviceInfoExtendedAsync(int deviceId, CancellationToken cancel)
+        {
+            if (deviceId <= 0)
+            {
+                throw new ArgumentOutOfRangeException("deviceId");
+            }
+
+            var response = await this.Connection.ReadAsync(
+                indexGroup: (uint)(IOServiceClass.IOADS_IGR_IODEVICESTATE_BASE + deviceId),
+                indexOffset: IOServiceClass.IOADS_IOF_DEVINFO,
+                readLength: IOServiceClass.DevInfoReadLength, // DevInfoEntry and its boxes
+                cancel: cancel.LinkTimeout(_scanningTimeout).Token).ConfigureAwait(false);
+            if (response.Succeeded)
+            {
+                return ResultValue<DevInfoEntry>.CreateSuccess(IOServiceClass.UnmarshalDeviceInfo(response.Data.Span));
+            }
+            return ResultValue<DevInfoEntry>.CreateError(response.ErrorCode);
+        }
 
         private async Task<ResultValue<AmsNetId>> GetDeviceNetIdAsync(int deviceId, CancellationToken cancel)
         {
