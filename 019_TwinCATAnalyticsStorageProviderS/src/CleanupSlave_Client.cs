@@ -168,7 +168,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             _autoStartStore.ExternalFileDeleted += OnExternalCleanupFileDeleted;
             _autoStartStore.StartWatching();
 
-            SetStatusAndMessage(SlaveStatus.starting, "Cleanup running");
+            SetStatusAndMessage(SlaveStatus.online, "Cleanup running");
             return Task.FromResult(true);
         }
 

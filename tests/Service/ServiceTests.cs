@@ -113,6 +113,9 @@ namespace TF3520.Tests.Service
             var after = await Until(() => Storages.GetRecords(recording).FirstOrDefault(r => r.StartTimestamp > before.StartTimestamp));
             Assert.Equal(before.EndTimestamp, after.EndTimestamp);
             Assert.InRange((after.EndTimestamp - after.StartTimestamp) / StreamPublisher.CycleTime + 1, 100, 299);
+            // the storage's description carries the state its cleanup process describes
+            var cleanup = Storages.AvailableSlaveDescs.Single().Info.Cleanup;
+            Assert.Equal((SlaveStatus.online, "Cleanup running"), (cleanup.Status, cleanup.StatusMessage));
         }
 
         [Fact]

@@ -270,6 +270,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
             {
                 var cleanupChannel = new CleanupCommandChannel(cleanupComm);
                 cleanupChannel.DescReceived += (s, e) => CleanupDescReceived?.Invoke(this, new CleanupDescReceivedEventArgs(guid, e.CleanupKey, e.Desc));
+                cleanupChannel.SlaveDescReceived += (s, e) => StorageUpdated?.Invoke(this, new UpdatedStorageEventArgs(storage.Desc));
+                storage.Cleanup = cleanupChannel;
                 CleanupChannels[guid] = cleanupChannel;
                 cleanupComm.Connect().Wait();
             }

@@ -6,6 +6,7 @@ using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.Analytics.StorageProvider.StorageSlave;
+using TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageHandler
@@ -36,9 +37,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
 
         protected override AlySPSlave_DescBase BuildSlaveDesc() => Desc;
 
+        /// <summary>The channel to the storage's cleanup process; the last description it sent is the cleanup state.</summary>
+        public CleanupCommandChannel Cleanup { get; set; }
+
         /// <summary>The storage description the service publishes for this storage.</summary>
         public AlySPStorageSlave_Desc Desc => new AlySPStorageSlave_Desc(DateTime.Now, Online, Settings.StorageInfos.StorageName,
-            new StorageSlaveInfo(Settings.StorageInfos, Settings.IdentificationString, SlaveState, StatusMessage), AdditionalInformation);
+            new StorageSlaveInfo(Settings.StorageInfos, Settings.IdentificationString, SlaveState, StatusMessage)
+            {
+                Cleanup = Cleanup?.LastSlaveDesc is { IsEmpty: false } cleanup ? new CleanupSlaveInfo(IdentificatorGuid.ToString(), cleanup.Status, cleanup.StatusMessage) : new CleanupSlaveInfo()
+            }, AdditionalInformation);
 
         /// <summary>The slave's statistics with the process figures of its program.</summary>
         public AlySPStorageSlaveStatisticInfo Statistics
