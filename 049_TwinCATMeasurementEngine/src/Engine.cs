@@ -94,10 +94,12 @@ namespace TwinCAT.Measurement.Engine
 
         /// <summary>
         /// Removes (and disposes) a member, wherever in the configuration it is; a link is removed
-        /// from its module input, an input from its source or input mapping. False when no container holds the member.
+        /// from its module input, an input from its source or input mapping. True for no member (null: nothing is left to
+        /// remove), false when no container holds the member.
         /// </summary>
         public bool Remove(IEngineMember member)
         {
+            if (member == null) return true;
             if (member is ILink link)
             {
                 if (link.Sink is IModuleInputPointer input && input.IsLinkedTo(link.Source as IDataPointerSource))

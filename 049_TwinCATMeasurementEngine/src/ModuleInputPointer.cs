@@ -11,7 +11,7 @@ namespace TwinCAT.Measurement.Engine
     /// This class represents an input, which takes data from a source.
     /// </summary>
     internal class ModuleInputPointer
-        : ModuleMember, IModuleInputPointer_Internal
+        : ModuleMember, IModuleInputPointer_Internal, IDataPointerSink
     {
         private uint _Pid;
 

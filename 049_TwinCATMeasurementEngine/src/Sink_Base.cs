@@ -8,7 +8,7 @@ namespace TwinCAT.Measurement.Engine
     /// <summary>
     /// Represents a file sink (data logger) on the runtime server.
     /// </summary>
-    internal abstract class Sink_Base<T> : EngineContainer<T>, ISink where T : MeasurementObjectContent
+    internal abstract class Sink_Base<T> : EngineContainer<T>, ISink, IDataPointerSink where T : MeasurementObjectContent
     {
         /// <summary>
         /// The server object is set up but not started here.

@@ -201,6 +201,11 @@ namespace TwinCAT.Measurement.Engine
         }
 
         /// <summary>
+        /// A pipeline is created in SafeOp (its client at once, see MOC_Pipeline.Init): the rules register the types at it before they start it.
+        /// </summary>
+        private protected override ObjectState InitialState => ObjectState.SafeOp;
+
+        /// <summary>
         /// ContextHandler has changed it's maximum of masks.
         /// </summary
         private void ContextHandler_MaxMasksChanged(object sender, ValueEventArgs<int> e)

@@ -428,10 +428,8 @@ namespace Privalix.TwinCAT.TypeSystem
 
         public int LoadTypesFromAdsSymbolInfo(byte[] symbolInfo, TcSymbolHdrVer headerVersion)
         {
-            int before;
-            lock (sync) before = byGuid.Count;
-            TcSymbolInfo.Read(this, symbolInfo);
-            lock (sync) return byGuid.Count - before;
+            TcSymbolInfo.Read(this, symbolInfo, out int typeCount);
+            return typeCount;
         }
 
         public byte[] GenerateAdsSymbolInfo(ITcGuidCollection types, TcSymbolHdrVer headerVersion)

@@ -159,8 +159,10 @@ namespace Privalix.TwinCAT.TypeSystem
             }
         }
 
-        /// <summary>Adds the data types of the block to the type system (those it lacks) and returns the symbols.</summary>
-        internal static TcSymbolCollection Read(TcTypeSystem typeSystem, byte[] data)
+        internal static TcSymbolCollection Read(TcTypeSystem typeSystem, byte[] data) => Read(typeSystem, data, out _);
+
+        /// <summary>Adds the data types of the block to the type system (those it lacks) and returns the symbols; <paramref name="typeCount"/>: the number of data types the block holds.</summary>
+        internal static TcSymbolCollection Read(TcTypeSystem typeSystem, byte[] data, out int typeCount)
         {
             if (data == null || data.Length < HeaderSize) throw new ArgumentException("The symbol info is shorter than its header.", nameof(data));
             using var reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8);
@@ -168,9 +170,9 @@ namespace Privalix.TwinCAT.TypeSystem
             int headSize = reader.ReadUInt16();
             uint symbolCount = reader.ReadUInt32();
             uint symbolSize = reader.ReadUInt32();
-            uint typeCount = reader.ReadUInt32();
+            typeCount = (int)reader.ReadUInt32();
             reader.BaseStream.Position = headSize + symbolSize;
-            for (uint i = 0; i < typeCount; i++)
+            for (int i = 0; i < typeCount; i++)
             {
                 typeSystem.Own(ReadType(typeSystem, ReadEntry(reader)));
             }
