@@ -42,6 +42,12 @@ namespace AnalyticsStreamPublisher
         readonly TcIoTSymbol machine;
 
         public StreamPublisher(string host, int port, string mainTopic)
+            : this(new ConnectionSettings { Broker = host, BrokerPort = port }, mainTopic)
+        {
+        }
+
+        /// <summary>Publishes to a broker that wants a user (the settings name it).</summary>
+        public StreamPublisher(ConnectionSettings brokerSettings, string mainTopic)
         {
             using (var factory = new TcIoTSymbolFactory(null, separateTypeSystemInstance: true))
             {
@@ -51,7 +57,7 @@ namespace AnalyticsStreamPublisher
             }
             symbols = new TcIoTSymbolStream(SymbolInfo, separateTypeSystemInstance: true);
             machine = symbols.Symbols[0];
-            broker = new TcIoTCommunication_MQTT(new ConnectionSettings { Broker = host, BrokerPort = port });
+            broker = new TcIoTCommunication_MQTT(brokerSettings);
             client = new TcIoTBinaryStreamClient { MainTopic = mainTopic };
             client.Init(broker);
             Start = DateTime.UtcNow.ToFileTimeUtc();

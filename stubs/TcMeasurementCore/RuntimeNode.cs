@@ -1,7 +1,8 @@
 // Stand-in for the maker's native measurement core (TcMeasurementCore, not served): a runtime node (own AMS port):
 // runtime info, start/restart, drivers and kernel (only noted), and the kernel objects the engine creates: their
 // ids, states, configuration and parameter bytes. Pipelines and data pools get an own AMS port (ObjectNode). Nothing
-// is computed: parameters read back what was written (zeros before).
+// is computed: parameters read back what was written (zeros before); an MQTT handler in Op follows its stream
+// (StreamWatch) for its stream status.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +26,9 @@ namespace TcMeasurementCore
         public uint SortOrder { get; set; }
         public Dictionary<uint, byte[]> Parameters { get; } = new();
         public ObjectNode? Node { get; set; }
+        /// <summary>The broker and topic of an MQTT handler, and its stream while it is in Op.</summary>
+        public Mqtt? Stream { get; init; }
+        public StreamWatch? Watch { get; set; }
     }
 
     /// <summary>The fields every kernel object indication starts with (flags, task, state, name).</summary>
@@ -117,7 +121,7 @@ namespace TcMeasurementCore
                     lock (_sync) obj.SortOrder = request.UInt32;
                     return CoreAnswer.Ok;
                 case IndexGroups.ObjectHandlerStatus:
-                    return CoreAnswer.Of(new StreamStatus { State = (uint)obj.State });
+                    return CoreAnswer.Of(new StreamStatus { State = obj.Stream is null ? (uint)obj.State : obj.Watch?.State ?? StreamWatch.StateNone });
                 case IndexGroups.ObjectDataContextStatus:
                     return CoreAnswer.Of(new DataContextStatus());
                 case IndexGroups.ObjectTriggerExecution:
@@ -178,10 +182,16 @@ namespace TcMeasurementCore
             uint taskId;
             ObjectState state;
             Guid clsid = Guid.Empty;
+            Mqtt? stream = null;
             if (request.IndexOffset == IndexOffsets.CreateObject)
             {
                 var tcom = request.Payload<ObjectCreateIndication>().Object ?? new TComObject();
                 (name, taskId, state, clsid) = (tcom.Name, tcom.TaskId, (ObjectState)tcom.State, tcom.Clsid);
+            }
+            else if (request.IndexOffset == IndexOffsets.CreateMqttHandler)
+            {
+                var handler = request.Payload<CreateMqttHandlerIndication>();
+                (name, taskId, state, stream) = (handler.Name, handler.TaskId, (ObjectState)handler.State, handler.MqttHandler?.MqttConfig ?? new Mqtt());
             }
             else
             {
@@ -199,7 +209,9 @@ namespace TcMeasurementCore
                 Clsid = clsid,
                 State = state,
                 Creator = request.Client,
+                Stream = stream,
             };
+            obj.Watch = state == ObjectState.Op && stream != null ? new StreamWatch(stream) : null;
             if (obj.Kind == IndexOffsets.CreatePipeline || obj.Kind == IndexOffsets.CreateDataPool)
             {
                 obj.Node = new ObjectNode(Core, this, obj);
@@ -228,6 +240,12 @@ namespace TcMeasurementCore
             }
             lock (_sync) obj.State = state;
             obj.Node?.FollowState(state);
+            // an MQTT handler reads its stream in Op only
+            if (obj.Stream != null && (state == ObjectState.Op) != (obj.Watch != null))
+            {
+                obj.Watch?.Dispose();
+                obj.Watch = state == ObjectState.Op ? new StreamWatch(obj.Stream) : null;
+            }
             return true;
         }
 
@@ -235,6 +253,7 @@ namespace TcMeasurementCore
         {
             lock (_sync) _objects.Remove(obj.Id);
             obj.Node?.Dispose();
+            obj.Watch?.Dispose();
             Log(SeverityType.Verbose, $"{obj.Kind} 0x{obj.Id:X} '{obj.Name}' removed");
         }
 

@@ -10,8 +10,11 @@ namespace TF3520.Tests.RuleEngine
     {
         public const int SourceId = 100;
 
-        /// <summary>A rule of the type and with the node given, reading 'MAIN.stMachine.Speed' (LREAL) of the stream and recording it.</summary>
-        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node)
+        /// <summary>
+        /// A rule of the type and with the node given (downsampling by 5), reading 'MAIN.stMachine.Speed' (LREAL) of the stream and recording
+        /// the node's result through an output node into the storage given.
+        /// </summary>
+        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node, Guid storage = default)
         {
             var value = new TcIoTAlySPSymbolConfiguration { SymbolID = 1, RuleId = 1, VarName = "MAIN.stMachine.Speed", VarShortName = "MAIN.stMachine.Speed", VarType = "LREAL" };
             var config = new TcIoTAlySPRuleEnginePipelineConfigPayload();
@@ -26,10 +29,11 @@ namespace TF3520.Tests.RuleEngine
                 Nodes =
                 {
                     new TcIoTAlySPRuleNodeConfiguration { NodeID = 1, NodeType = TcIoTAlySPNodeTypeDefinition.InputNode, ChildNodeIDs = { 2 }, InputOutputMappings = { [1] = new() { value } } },
-                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 2, NodeType = node, InputOutputMappings = { [1] = new() { value } } },
+                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 2, NodeType = node, NodeProperties = "{\"DownsamplingFactor\":5}", ChildNodeIDs = { 3 }, InputOutputMappings = { [1] = new() { value } } },
+                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 3, NodeType = TcIoTAlySPNodeTypeDefinition.OutputNode, InputOutputMappings = { [1] = new() { value } } },
                 },
-                Logger = { new TcIoTAlySPRuleLoggerConfiguration { Topic = "Rule1/200", CycleTimeTcBase = 100000, ParentNodes = { 2 }, InputOutputMappings = new() { [1] = new() { value } } } },
-                Recordings = { new TcIoTAlySPRecordData_Cmd { Alias = "Rule 1", Topic = "Rule1/200", Storage = Guid.NewGuid() } },
+                Logger = { new TcIoTAlySPRuleLoggerConfiguration { Topic = "Rule1/200", CycleTimeTcBase = 100000, ParentNodes = { 3 }, InputOutputMappings = new() { [1] = new() { value } } } },
+                Recordings = { new TcIoTAlySPRecordData_Cmd { Alias = "Rule 1", Topic = "Rule1/200", Storage = storage == default ? Guid.NewGuid() : storage } },
             });
             return config;
         }
