@@ -141,6 +141,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         {
         }
 
+        /// <summary>
+        /// A process that exited while active (e.g. killed) left its last retained description
+        /// ("online") behind; it is replaced with the controller's error state for the service.
+        /// </summary>
+        protected override void OnStopCleanup()
+        {
+            if (SlaveState == ASP_Enum.SlaveStatus.error)
+                InternalComm?.SendSlaveInstanceDescription(DateTime.Now, SlaveState, StatusMessage);
+        }
+
         #endregion
 
         #region Dispose

@@ -35,6 +35,11 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm.CleanupCommunication
         public abstract void SendActiveRecords(IReadOnlyCollection<long> activeRecords);
         public abstract void SendAvailableRecordings(IReadOnlyCollection<long> availableRecordings);
 
+        /// <summary>
+        /// Replaces the retained description of a cleanup process that exited without clearing it.
+        /// </summary>
+        public abstract int SendSlaveInstanceDescription(DateTime timestamp, SlaveStatus status, string statusMessage);
+
         public event EventHandler<CleanupDescEventArgs> ReceivedCleanupDesc;
 
         /// <summary>

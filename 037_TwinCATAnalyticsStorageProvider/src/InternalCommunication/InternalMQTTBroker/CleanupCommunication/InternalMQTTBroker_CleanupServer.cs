@@ -419,6 +419,11 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             }
         }
 
+        public override int SendSlaveInstanceDescription(DateTime timestamp, ASP_Enum.SlaveStatus status, string statusMessage)
+        {
+            return CheckInternalComm() ? InternalComm_CleanupCtrl.SendSlaveInstanceDescription(new AlysSPSlave_InternalDesc(timestamp, status, statusMessage).RawData) : -1;
+        }
+
         public override void SendPing(bool ping)
         {
             bool communicationIsOk = CheckInternalComm();

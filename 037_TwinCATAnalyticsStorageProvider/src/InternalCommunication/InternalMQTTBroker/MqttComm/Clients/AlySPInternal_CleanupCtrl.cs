@@ -92,6 +92,14 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             return SendData(this.CreateClientTopic("/Services/AvailableRecordings/Desc"), desc, true);
         }
 
+        /// <summary>
+        /// Retained on the client's own "/Desc", in place of the description a dead client left behind.
+        /// </summary>
+        public int SendSlaveInstanceDescription(byte[] desc)
+        {
+            return SendData(this.CreateClientTopic("/Desc"), desc, true);
+        }
+
         #endregion
 
     }
