@@ -300,7 +300,7 @@ namespace Privalix.TwinCAT.TypeSystem
     internal class TcParameter : TcSymbol, ITcParameter, ITcAdsSymbol
     {
         internal TcParameter(TcModuleInst owner, string name, TcDataType type, uint ptcid, ParameterFlags flags, ITcLangTxt comment, TcPropertyCollection properties)
-            : base($"{owner.InstanceName}.{name}", type, owner.TypeSystem.Target, comment, properties)
+            : base(name, type, owner.TypeSystem.Target, comment, properties)
         {
             Owner = owner;
             Ptcid = ptcid;

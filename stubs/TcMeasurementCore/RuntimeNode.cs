@@ -183,10 +183,11 @@ namespace TcMeasurementCore
             ObjectState state;
             Guid clsid = Guid.Empty;
             Mqtt? stream = null;
+            byte[] initData = Array.Empty<byte>();
             if (request.IndexOffset == IndexOffsets.CreateObject)
             {
                 var tcom = request.Payload<ObjectCreateIndication>().Object ?? new TComObject();
-                (name, taskId, state, clsid) = (tcom.Name, tcom.TaskId, (ObjectState)tcom.State, tcom.Clsid);
+                (name, taskId, state, clsid, initData) = (tcom.Name, tcom.TaskId, (ObjectState)tcom.State, tcom.Clsid, tcom.InitData ?? initData);
             }
             else if (request.IndexOffset == IndexOffsets.CreateMqttHandler)
             {
@@ -211,6 +212,7 @@ namespace TcMeasurementCore
                 Creator = request.Client,
                 Stream = stream,
             };
+            ReadInitData(initData, obj.Parameters);
             obj.Watch = state == ObjectState.Op && stream != null ? new StreamWatch(stream) : null;
             if (obj.Kind == IndexOffsets.CreatePipeline || obj.Kind == IndexOffsets.CreateDataPool)
             {
@@ -221,6 +223,27 @@ namespace TcMeasurementCore
             lock (_sync) _objects[obj.Id] = obj;
             Log(SeverityType.Verbose, $"{obj.Kind} 0x{obj.Id:X} '{obj.Name}' created ({obj.State})");
             return new ObjectCreateResponse { Id = obj.Id, State = (ushort)obj.State, Port = obj.Node?.ServerPort ?? 0 };
+        }
+
+        /// <summary>
+        /// The parameter values of a module's init data (as 049 sends it: size, entry count, reserved; per entry index
+        /// group, PTCID, size and the bytes padded to 4), which the module starts with.
+        /// </summary>
+        private static void ReadInitData(byte[] data, Dictionary<uint, byte[]> parameters)
+        {
+            if (data.Length < 12) return;
+            using var reader = new System.IO.BinaryReader(new System.IO.MemoryStream(data));
+            reader.ReadUInt32();
+            int count = reader.ReadUInt16();
+            reader.ReadBytes(6);
+            for (int i = 0; i < count && reader.BaseStream.Length - reader.BaseStream.Position >= 12; i++)
+            {
+                reader.ReadUInt32();
+                uint pid = reader.ReadUInt32();
+                int size = (int)reader.ReadUInt32();
+                parameters[pid] = reader.ReadBytes(size);
+                reader.ReadBytes((4 - size % 4) % 4);
+            }
         }
 
         internal KernelObject? Find(uint id)

@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
@@ -12,9 +13,9 @@ namespace TF3520.Tests.RuleEngine
 
         /// <summary>
         /// A rule of the type and with the node given (downsampling by 5), reading 'MAIN.stMachine.Speed' (LREAL) of the stream and recording
-        /// the node's result through an output node into the storage given.
+        /// the node's result through an output node into the storage given; with a condition ("Speed > 10") the node runs under it.
         /// </summary>
-        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node, Guid storage = default)
+        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node, Guid storage = default, bool condition = false)
         {
             var value = new TcIoTAlySPSymbolConfiguration { SymbolID = 1, RuleId = 1, VarName = "MAIN.stMachine.Speed", VarShortName = "MAIN.stMachine.Speed", VarType = "LREAL" };
             var config = new TcIoTAlySPRuleEnginePipelineConfigPayload();
@@ -28,13 +29,19 @@ namespace TF3520.Tests.RuleEngine
                 InputSources = { new TcIoTAlySPRuleInputSource { ID = SourceId } },
                 Nodes =
                 {
-                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 1, NodeType = TcIoTAlySPNodeTypeDefinition.InputNode, ChildNodeIDs = { 2 }, InputOutputMappings = { [1] = new() { value } } },
+                    new TcIoTAlySPRuleNodeConfiguration { NodeID = 1, NodeType = TcIoTAlySPNodeTypeDefinition.InputNode, ChildNodeIDs = { condition ? 4 : 2 }, InputOutputMappings = { [1] = new() { value } } },
                     new TcIoTAlySPRuleNodeConfiguration { NodeID = 2, NodeType = node, NodeProperties = "{\"DownsamplingFactor\":5}", ChildNodeIDs = { 3 }, InputOutputMappings = { [1] = new() { value } } },
                     new TcIoTAlySPRuleNodeConfiguration { NodeID = 3, NodeType = TcIoTAlySPNodeTypeDefinition.OutputNode, InputOutputMappings = { [1] = new() { value } } },
                 },
                 Logger = { new TcIoTAlySPRuleLoggerConfiguration { Topic = "Rule1/200", CycleTimeTcBase = 100000, ParentNodes = { 3 }, InputOutputMappings = new() { [1] = new() { value } } } },
                 Recordings = { new TcIoTAlySPRecordData_Cmd { Alias = "Rule 1", Topic = "Rule1/200", Storage = storage == default ? Guid.NewGuid() : storage } },
             });
+            if (condition)
+                config.DataManagement.Rules[0].Nodes.Add(new TcIoTAlySPRuleNodeConfiguration
+                {
+                    NodeID = 4, NodeType = TcIoTAlySPNodeTypeDefinition.ConditionEventbased, ChildNodeIDs = { 2 }, InputOutputMappings = { [1] = new() { value } },
+                    NodeProperties = JsonConvert.SerializeObject(new TcIoTAlySPConditionEventbasedProperties { CompareType = TcIoTAlySPConditionEventbasedCompareType.ConstantValue, SelectedOperator = ">", TriggerValue = "10", SelectedVariable = value }),
+                });
             return config;
         }
     }

@@ -70,7 +70,7 @@ namespace TF3520.Tests.RuleEngine
             Guid broker = _fx.Service.Get<ExternalBrokerManager>("BrokerManager").MasterBroker.BrokerGuid, pipeline = Guid.NewGuid();
 
             await Execute(pipeline, TcIoTAlySPRuleEnginePipelineCommandType.CreateStart,
-                RulePipelines.Pipeline(broker, "StandIn/Rules", TcIoTAlySPRuleTypes.StreamingDataRule, TcIoTAlySPNodeTypeDefinition.ActionDownsampling, _fx.Service.Storage));
+                RulePipelines.Pipeline(broker, "StandIn/Rules", TcIoTAlySPRuleTypes.StreamingDataRule, TcIoTAlySPNodeTypeDefinition.ActionDownsampling, _fx.Service.Storage, condition: true));
 
             var rule = (MeasurementRule)_fx.Engine.Rules.Single(r => r.Pipeline == pipeline);
             Assert.Equal((TcIoTAlySPRuleEnginePipelineStatus.Running, RuleState.RULE_STATE_RUNNING), (pipelines.Items.Single(p => p.RuleEnginePipeline == pipeline).Status, rule.State));
