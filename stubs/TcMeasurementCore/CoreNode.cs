@@ -89,7 +89,7 @@ namespace TcMeasurementCore
     {
         private readonly object _sync = new();
         private readonly Dictionary<string, CoreClient> _clients = new();
-        private readonly Dictionary<uint, (CoreClient? Client, AmsAddress Receiver, uint Offset)> _watches = new();
+        private readonly Dictionary<uint, (CoreClient? Client, AmsAddress Receiver, uint Group, uint Offset)> _watches = new();
         private uint _nextClientId;
         private uint _nextHandle;
 
@@ -137,6 +137,9 @@ namespace TcMeasurementCore
         /// <summary>The value a new watch of this offset gets at once (null: none).</summary>
         protected virtual IPayloadContent? WatchValue(uint offset) => null;
 
+        /// <summary>Whether a value of the node (group, offset other than the watches) can be subscribed.</summary>
+        protected virtual bool HasValue(uint group, uint offset) => false;
+
         /// <summary>A client that asked for auto remove went away: remove what it created.</summary>
         protected virtual void OnClientRemoved(CoreClient client)
         {
@@ -157,18 +160,29 @@ namespace TcMeasurementCore
             List<(uint Handle, CoreClient? Client, AmsAddress Receiver)> targets;
             lock (_sync)
             {
-                targets = _watches.Where(w => w.Value.Offset == offset).Select(w => (w.Key, w.Value.Client, w.Value.Receiver)).ToList();
+                targets = _watches.Where(w => w.Value.Group == (uint)IndexGroups.Watch && w.Value.Offset == offset).Select(w => (w.Key, w.Value.Client, w.Value.Receiver)).ToList();
             }
             foreach (var (handle, client, receiver) in targets)
                 Send(handle, client, receiver, payload);
         }
 
+        /// <summary>Sends a value that was written to the clients that subscribed it (group and offset).</summary>
+        public void NotifyValue(uint group, uint offset, byte[] data)
+        {
+            List<(uint Handle, AmsAddress Receiver)> targets;
+            lock (_sync) targets = _watches.Where(w => w.Value.Group == group && w.Value.Offset == offset).Select(w => (w.Key, w.Value.Receiver)).ToList();
+            foreach (var (handle, receiver) in targets)
+                Send(handle, receiver, data);
+        }
+
         private void Send(uint handle, CoreClient? client, AmsAddress receiver, IPayloadContent payload)
+            => Send(handle, receiver, SerializerFactory.Create(client?.Format ?? SerializerType.Bin)!.SerializeBinary(payload, client?.Version));
+
+        private void Send(uint handle, AmsAddress receiver, byte[] data)
         {
             if (!IsConnected) return;
             try
             {
-                var data = SerializerFactory.Create(client?.Format ?? SerializerType.Bin)!.SerializeBinary(payload, client?.Version);
                 var stamp = new NotificationSamplesStamp(DateTimeOffset.UtcNow, new[] { new NotificationDataSample(handle, data) });
                 _ = DeviceNotificationRequestAsync(receiver, 0, 1, new[] { stamp }, CancellationToken.None);
             }
@@ -203,7 +217,7 @@ namespace TcMeasurementCore
 
         protected override Task<ResultHandle> OnAddDeviceNotificationAsync(AmsAddress sender, uint invokeId, uint indexGroup, uint indexOffset, int dataLength, AmsAddress receiver, NotificationSettings settings, CancellationToken cancel)
         {
-            if (indexGroup != (uint)IndexGroups.Watch)
+            if (indexGroup != (uint)IndexGroups.Watch && !HasValue(indexGroup, indexOffset))
                 return Task.FromResult(ResultHandle.CreateError(AdsErrorCode.DeviceServiceNotSupported, invokeId));
             uint handle;
             CoreClient? client;
@@ -211,7 +225,7 @@ namespace TcMeasurementCore
             {
                 _clients.TryGetValue(Key(sender), out client);
                 handle = ++_nextHandle;
-                _watches[handle] = (client, receiver ?? sender, indexOffset);
+                _watches[handle] = (client, receiver ?? sender, indexGroup, indexOffset);
             }
             if (WatchValue(indexOffset) is IPayloadContent value)
             {

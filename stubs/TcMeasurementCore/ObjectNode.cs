@@ -50,6 +50,17 @@ namespace TcMeasurementCore
             Notify((uint)IndexOffsets.PipelineStatus, new PipelineStatusNotification { Status = status });
         }
 
+        /// <summary>Values of the runtime's objects (object id, parameter or output id) are subscribed at the pipeline.</summary>
+        protected override bool HasValue(uint group, uint offset) => _runtime.Find(group) != null;
+
+        /// <summary>Writes a value of an object and sends it to its subscribers, as the kernel does when an output changes.</summary>
+        private CoreAnswer WriteValue(uint oid, uint pid, byte[]? data)
+        {
+            if (!_runtime.WriteParameter(oid, pid, data)) return CoreAnswer.Failed(AdsErrorCode.DeviceInvalidOffset);
+            NotifyValue(oid, pid, data ?? Array.Empty<byte>());
+            return CoreAnswer.Ok;
+        }
+
         protected override IPayloadContent? WatchValue(uint offset)
             => offset == (uint)IndexOffsets.PipelineStatus ? new PipelineStatusNotification { Status = _status } : null;
 
@@ -80,7 +91,7 @@ namespace TcMeasurementCore
                         : CoreAnswer.Of(new InvokeCallbackResponse());
                 case IndexGroups.ObjectParameterWrite when request.IndexOffset == IndexOffsets.ParameterSingle:
                     var write = request.Payload<ObjectSetParamIndication>();
-                    return _runtime.WriteParameter(write.Oid, write.Pid, write.ParamData) ? CoreAnswer.Ok : CoreAnswer.Failed(AdsErrorCode.DeviceInvalidOffset);
+                    return WriteValue(write.Oid, write.Pid, write.ParamData);
                 case IndexGroups.SendGroupOpen:
                     lock (_sendGroups)
                     {
@@ -93,7 +104,7 @@ namespace TcMeasurementCore
                 case IndexGroups.SendGroupClose:
                     lock (_sendGroups) return _sendGroups.Remove(request.Offset) ? CoreAnswer.Ok : CoreAnswer.Failed(AdsErrorCode.DeviceInvalidOffset);
                 default:
-                    return CoreAnswer.NotSupported;
+                    return !request.IsRead && HasValue(request.Group, request.Offset) ? WriteValue(request.Group, request.Offset, request.Data.ToArray()) : CoreAnswer.NotSupported;
             }
         }
     }
