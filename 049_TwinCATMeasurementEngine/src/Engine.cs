@@ -93,7 +93,7 @@ namespace TwinCAT.Measurement.Engine
         #endregion
 
         /// <summary>
-        /// Removes (and disposes) a member, wherever in the configuration it is; a link is removed
+        /// Removes (and disposes) a member, wherever in the configuration it is; a module with the links of its inputs, a link
         /// from its module input, an input from its source or input mapping. True for no member (null: nothing is left to
         /// remove), false when no container holds the member.
         /// </summary>
@@ -109,6 +109,9 @@ namespace TwinCAT.Measurement.Engine
                 }
                 return false;
             }
+            // a module's links live at its inputs and go with it, so the inputs they were linked to can be removed after it
+            if (member is IModule module)
+                foreach (var input in module.SubMemberRecursive.OfType<IModuleInputPointer>()) input.RemoveLink();
             if (_Configuration.Remove(member)) return true;
             // an input of a source or of an input mapping is held by that container, not as its member
             if (member is IInputBase held && _Configuration.SubMemberRecursive.OfType<IInputBaseContainer>().FirstOrDefault(c => c.Contains(held)) is IInputBaseContainer holder)

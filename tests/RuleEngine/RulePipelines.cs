@@ -13,9 +13,10 @@ namespace TF3520.Tests.RuleEngine
 
         /// <summary>
         /// A rule of the type and with the node given (downsampling by 5), reading 'MAIN.stMachine.Speed' (LREAL) of the stream and recording
-        /// the node's result through an output node into the storage given; with a condition ("Speed > 10") the node runs under it.
+        /// the node's result through an output node into the storage given; with a condition ("Speed > 10") the node runs under it,
+        /// with a trigger the (batch) rule starts on "Running == true" of the stream.
         /// </summary>
-        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node, Guid storage = default, bool condition = false)
+        public static TcIoTAlySPRuleEnginePipelineConfigPayload Pipeline(Guid broker, string topic, TcIoTAlySPRuleTypes type, TcIoTAlySPNodeTypeDefinition node, Guid storage = default, bool condition = false, bool trigger = false)
         {
             var value = new TcIoTAlySPSymbolConfiguration { SymbolID = 1, RuleId = 1, VarName = "MAIN.stMachine.Speed", VarShortName = "MAIN.stMachine.Speed", VarType = "LREAL" };
             var config = new TcIoTAlySPRuleEnginePipelineConfigPayload();
@@ -42,6 +43,15 @@ namespace TF3520.Tests.RuleEngine
                     NodeID = 4, NodeType = TcIoTAlySPNodeTypeDefinition.ConditionEventbased, ChildNodeIDs = { 2 }, InputOutputMappings = { [1] = new() { value } },
                     NodeProperties = JsonConvert.SerializeObject(new TcIoTAlySPConditionEventbasedProperties { CompareType = TcIoTAlySPConditionEventbasedCompareType.ConstantValue, SelectedOperator = ">", TriggerValue = "10", SelectedVariable = value }),
                 });
+            if (trigger)
+            {
+                var running = new TcIoTAlySPSymbolConfiguration { SymbolID = 2, RuleId = 1, VarName = "MAIN.stMachine.Running", VarShortName = "MAIN.stMachine.Running", VarType = "BOOL" };
+                config.DataManagement.ExternalSources.MqttData[0].Symbols.Add(running);
+                // the trigger reads its variable from the stream of a logger that records it (041 RuleBase): input node, output node, logger
+                config.DataManagement.Rules[0].Nodes[0].InputOutputMappings[2] = config.DataManagement.Rules[0].Nodes[2].InputOutputMappings[2] = new() { running };
+                config.DataManagement.Rules[0].Logger[0].InputOutputMappings[2] = new() { running };
+                config.DataManagement.Rules[0].Trigger.Eventbased.Add(new TriggerEventbasedConfiguration { TriggerID = 10, TriggerName = "Running", CompareMode = TcIoTAlySPConditionEventbasedInputMode.Boolean, CompareType = TcIoTAlySPConditionEventbasedCompareType.ConstantValue, SelectedOperator = "==", TriggerValue = "true", SelectedVariable = running });
+            }
             return config;
         }
     }
