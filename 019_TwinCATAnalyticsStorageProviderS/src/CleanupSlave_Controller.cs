@@ -143,12 +143,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         /// <summary>
         /// A process that exited while active (e.g. killed) left its last retained description
-        /// ("online") behind; it is replaced with the controller's error state for the service.
+        /// ("online") behind; it is cleared as the process clears it on a graceful stop, so the
+        /// service describes the cleanup as offline. The controller's own channel gets the empty
+        /// description while the exit handling still holds the lifecycle lock, so it is dropped
+        /// there and does not stop the restarted process.
         /// </summary>
         protected override void OnStopCleanup()
         {
-            if (SlaveState == ASP_Enum.SlaveStatus.error)
-                InternalComm?.SendSlaveInstanceDescription(DateTime.Now, SlaveState, StatusMessage);
+            if (SlaveState == ASP_Enum.SlaveStatus.error && InternalComm?.DeleteSlaveInstanceDescription() == 0)
+                System.Threading.SpinWait.SpinUntil(() => Channel.LastSlaveDesc?.IsEmpty == true, 2000);
         }
 
         #endregion

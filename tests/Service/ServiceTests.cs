@@ -116,12 +116,12 @@ namespace TF3520.Tests.Service
             // the storage's description carries the state its cleanup process describes
             var cleanup = Storages.AvailableSlaveDescs.Single().Info.Cleanup;
             Assert.Equal((SlaveStatus.online, "Cleanup running"), (cleanup.Status, cleanup.StatusMessage));
-            // killed, it is described in error until the storage slave has restarted it
+            // killed, it is described offline until the storage slave has restarted it
             var states = new List<SlaveStatus>();
             Storages.StorageUpdated += (s, e) => { lock (states) states.Add(((AlySPStorageSlave_Desc)e.StorageDesc).Info.Cleanup.Status); };
             using (var pgrep = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pgrep", ["-f", $"Cleanup.Service.dll {fx.Storage}"]) { RedirectStandardOutput = true })!)
                 System.Diagnostics.Process.GetProcessById(int.Parse(pgrep.StandardOutput.ReadToEnd())).Kill();
-            await Until(() => { lock (states) return states.SkipWhile(s => s != SlaveStatus.error).Contains(SlaveStatus.online); });
+            await Until(() => { lock (states) return states.SkipWhile(s => s != SlaveStatus.offline).Contains(SlaveStatus.online); });
         }
 
         [Fact]

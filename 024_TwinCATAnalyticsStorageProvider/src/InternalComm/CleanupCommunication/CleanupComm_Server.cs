@@ -36,9 +36,9 @@ namespace TwinCAT.Analytics.StorageProvider.InternalComm.CleanupCommunication
         public abstract void SendAvailableRecordings(IReadOnlyCollection<long> availableRecordings);
 
         /// <summary>
-        /// Replaces the retained description of a cleanup process that exited without clearing it.
+        /// Clears the retained description of a cleanup process that exited without clearing it.
         /// </summary>
-        public abstract int SendSlaveInstanceDescription(DateTime timestamp, SlaveStatus status, string statusMessage);
+        public abstract int DeleteSlaveInstanceDescription();
 
         public event EventHandler<CleanupDescEventArgs> ReceivedCleanupDesc;
 

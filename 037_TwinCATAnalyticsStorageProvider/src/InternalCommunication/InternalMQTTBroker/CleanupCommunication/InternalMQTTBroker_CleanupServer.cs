@@ -419,9 +419,9 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             }
         }
 
-        public override int SendSlaveInstanceDescription(DateTime timestamp, ASP_Enum.SlaveStatus status, string statusMessage)
+        public override int DeleteSlaveInstanceDescription()
         {
-            return CheckInternalComm() ? InternalComm_CleanupCtrl.SendSlaveInstanceDescription(new AlysSPSlave_InternalDesc(timestamp, status, statusMessage).RawData) : -1;
+            return CheckInternalComm() ? InternalComm_CleanupCtrl.SendSlaveInstanceDescription(new byte[] { }) : -1;
         }
 
         public override void SendPing(bool ping)
