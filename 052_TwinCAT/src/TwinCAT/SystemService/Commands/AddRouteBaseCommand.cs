@@ -99,7 +99,7 @@ namespace TwinCAT.SystemService.Commands
             var sessions = GetSessions();
             try
             {
-                var destination = connect(destinationSystem);
+                var destination = GetSystemServiceConnection(destinationSystem);
                 ResultAds result = commandType == RouteCommandType.Add
                     ? await destination.WriteAsync(AddRemoteIndexGroup, 0, marshalRoute(route), cancel).ConfigureAwait(false)
                     : await destination.WriteAsync(DeleteRemoteIndexGroup, 0, marshalString(route.Name), cancel).ConfigureAwait(false);
@@ -117,17 +117,6 @@ namespace TwinCAT.SystemService.Commands
             systemService.RefreshRoutes();
             SetSucceeded(true);
             return IsSucceeded;
-        }
-
-        private AdsConnection connect(AmsNetId netId)
-        {
-            var address = new AmsAddress(netId, AmsPort.SystemService);
-            var sessions = GetSessions();
-            if (!sessions.TryGetSession(address, out AdsSession session))
-            {
-                session = sessions.CreateSession(address, this);
-            }
-            return session.EnsureConnection();
         }
 
         private byte[] marshalRoute(IRoute target)
@@ -184,7 +173,7 @@ namespace TwinCAT.SystemService.Commands
             byte[] data = new byte[UdpDiscoveryRequestMarshaler.MarshalSize(request)];
             UdpDiscoveryRequestMarshaler.Marshal(request, data);
 
-            var result = await connect(executingSystem).ReadWriteAsync(DeviceDiscoveryIndexGroup, 0, DiscoveryReplySize, data, cancel).ConfigureAwait(false);
+            var result = await GetSystemServiceConnection(executingSystem).ReadWriteAsync(DeviceDiscoveryIndexGroup, 0, DiscoveryReplySize, data, cancel).ConfigureAwait(false);
             result.ThrowOnError();
             UdpDiscoveryRequestMarshaler.Unmarshal(result.Data.Span, out var reply);
             uint? error = reply.Udp.GetTagResultValue();

@@ -39,16 +39,7 @@ namespace TwinCAT.SystemService.Commands
         /// <summary>
         /// Gets the connection to the target's system service, creating a session owned by this command if there is none.
         /// </summary>
-        protected AdsConnection GetSystemServiceConnection()
-        {
-            var address = new AmsAddress(_netId, AmsPort.SystemService);
-            var sessions = GetSessions();
-            if (!sessions.TryGetSession(address, out AdsSession session))
-            {
-                session = sessions.CreateSession(address, this);
-            }
-            return session.EnsureConnection();
-        }
+        protected AdsConnection GetSystemServiceConnection() => GetSystemServiceConnection(_netId);
 
         /// <summary>
         /// Gets a token that cancels with <paramref name="cancel"/> or after the <see cref="Timeout"/>.

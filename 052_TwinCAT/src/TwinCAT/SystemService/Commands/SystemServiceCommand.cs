@@ -1,4 +1,5 @@
 using System;
+using TwinCAT.Ads;
 using TwinCAT.Core;
 using TwinCAT.Utilities.Commands;
 
@@ -25,5 +26,20 @@ namespace TwinCAT.SystemService.Commands
         /// Gets the command's context.
         /// </summary>
         public new SystemServiceContext Context => (SystemServiceContext)base.Context;
+
+        /// <summary>
+        /// Gets the connection to the system service (port 10000) of <paramref name="netId"/>, creating a session owned by
+        /// this command if there is none.
+        /// </summary>
+        protected AdsConnection GetSystemServiceConnection(AmsNetId netId)
+        {
+            var address = new AmsAddress(netId, AmsPort.SystemService);
+            var sessions = GetSessions();
+            if (!sessions.TryGetSession(address, out AdsSession session))
+            {
+                session = sessions.CreateSession(address, this);
+            }
+            return session.EnsureConnection();
+        }
     }
 }

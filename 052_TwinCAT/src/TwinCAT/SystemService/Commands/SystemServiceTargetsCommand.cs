@@ -29,12 +29,7 @@ namespace TwinCAT.SystemService.Commands
             {
                 foreach (var netId in _netIds)
                 {
-                    var address = new AmsAddress(netId, AmsPort.SystemService);
-                    if (!sessions.TryGetSession(address, out AdsSession session))
-                    {
-                        session = sessions.CreateSession(address, this);
-                    }
-                    var result = await OnRequestAsync(session.EnsureConnection(), cancel).ConfigureAwait(false);
+                    var result = await OnRequestAsync(GetSystemServiceConnection(netId), cancel).ConfigureAwait(false);
                     result.ThrowOnError();
                 }
             }
