@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Configuration;
 using TwinCAT.Core;
+using TwinCAT.SystemService.Commands;
 using TwinCAT.SystemService.IO;
 
 namespace TwinCAT.Router.Commands
@@ -51,14 +51,8 @@ namespace TwinCAT.Router.Commands
 
         protected override async Task<bool> OnExecuteAsync(IProgressProvider progress, CancellationToken cancel)
         {
-            var data = new MemoryStream();
-            using (var file = new RemoteFile(_netId, (int)GetCommunicationService().CommunicationTimeout.TotalMilliseconds, progress))
-            {
-                var opened = await file.RemoteOpenAsync("StaticRoutes.xml", RemoteFileMode.Read | RemoteFileMode.Binary, StandardDirectory.TargetDir, cancel).ConfigureAwait(false);
-                opened.ThrowOnError();
-                var read = await file.RemoteReadAsync(data, cancel).ConfigureAwait(false);
-                read.ThrowOnError();
-            }
+            var data = await DownloadTargetFileCommand.ReadTargetFileAsync(_netId, "StaticRoutes.xml", StandardDirectory.TargetDir,
+                (int)GetCommunicationService().CommunicationTimeout.TotalMilliseconds, progress, cancel).ConfigureAwait(false);
             data.Position = 0;
             _result = new RemoteConnections(new RouterConfig(XDocument.Load(data)), new List<RouterConfig>());
             SetSucceeded(true);

@@ -113,14 +113,7 @@ namespace TwinCAT.SystemService.Commands
         protected override async Task<bool> OnExecuteAsync(IProgressProvider progress, CancellationToken cancel)
         {
             WriteProgress(string.Format(CultureInfo.CurrentCulture, Properties.Resources.DownloadTargetFileCommand_Status_Text, targetFileName, netId), progress);
-            var data = new MemoryStream();
-            using (var file = new RemoteFile(netId, (int)GetCommunicationService().CommunicationTimeout.TotalMilliseconds, progress))
-            {
-                var opened = await file.RemoteOpenAsync(targetFileName, RemoteFileMode.Read | RemoteFileMode.Binary, directory, cancel).ConfigureAwait(false);
-                opened.ThrowOnError();
-                var read = await file.RemoteReadAsync(data, cancel).ConfigureAwait(false);
-                read.ThrowOnError();
-            }
+            var data = await ReadTargetFileAsync(netId, targetFileName, directory, (int)GetCommunicationService().CommunicationTimeout.TotalMilliseconds, progress, cancel).ConfigureAwait(false);
             _data = data;
             OnDownloaded(data.ToArray());
             SetSucceeded(true);
@@ -130,6 +123,24 @@ namespace TwinCAT.SystemService.Commands
         /// <summary>Called with the data read.</summary>
         protected virtual void OnDownloaded(byte[] data)
         {
+        }
+
+        /// <summary>
+        /// Reads <paramref name="fileName"/> in <paramref name="directory"/> of <paramref name="netId"/> into memory, through its
+        /// system service (<see cref="RemoteFile"/>); throws where the file cannot be opened or read.
+        /// </summary>
+        internal static async Task<MemoryStream> ReadTargetFileAsync(AmsNetId netId, string fileName, StandardDirectory directory, int timeout,
+            IProgressProvider progress, CancellationToken cancel)
+        {
+            var data = new MemoryStream();
+            using (var file = new RemoteFile(netId, timeout, progress))
+            {
+                var opened = await file.RemoteOpenAsync(fileName, RemoteFileMode.Read | RemoteFileMode.Binary, directory, cancel).ConfigureAwait(false);
+                opened.ThrowOnError();
+                var read = await file.RemoteReadAsync(data, cancel).ConfigureAwait(false);
+                read.ThrowOnError();
+            }
+            return data;
         }
     }
 }
