@@ -43,18 +43,7 @@ namespace TwinCAT.SystemService.UI
     public class SorterRouteNetId : ComparerWithSortOrder
     {
         protected override int Compare(RouteTarget x, RouteTarget y, RouteTargetItem itemX, RouteTargetItem itemY)
-        {
-            byte[] a = x.NetId.ToBytes();
-            byte[] b = y.NetId.ToBytes();
-            for (int i = 0; i < Math.Min(a.Length, b.Length); i++)
-            {
-                if (a[i] != b[i])
-                {
-                    return a[i].CompareTo(b[i]);
-                }
-            }
-            return a.Length.CompareTo(b.Length);
-        }
+            => x.NetId.CompareTo(y.NetId);
     }
 
     /// <summary>By the first IP address (targets without one first).</summary>
