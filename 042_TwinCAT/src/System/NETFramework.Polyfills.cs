@@ -50,11 +50,6 @@ namespace System
             }
         }
 
-        extension(PlatformID)
-        {
-            public static PlatformID Other => (PlatformID)7;
-        }
-
         extension(Math)
         {
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
