@@ -28,7 +28,7 @@ namespace TwinCAT.Ads
         }
 
         /// <summary>ADS ping of the system service of <paramref name="netId"/>.</summary>
-        public AdsPingReply Send(AmsNetId netId) => Send(netId, PingStrategy.Ads);
+        public AdsPingReply Send(AmsNetId netId) => Send(netId, PingStrategy.AdsGetState);
 
         /// <summary>Releases the sessions the pings of this instance opened.</summary>
         public void Dispose() => Sessions.RemoveOwned(this);
