@@ -31,7 +31,4 @@ public sealed class ObrerenSubIndexDescriptor
 
     /// <summary>Gets the converter from the raw value to a readable value, if any.</summary>
     public Func<object, object>? Converter { get; }
-
-    /// <summary>Converts a raw value with the <see cref="Converter"/>, or returns it as it is.</summary>
-    public object Convert(object value) => Converter != null && value != null ? Converter(value) : value!;
 }
