@@ -62,9 +62,6 @@ namespace TwinCAT
         {
         }
 
-        /// <summary>The route the local system has to itself.</summary>
-        public static new ConfiguredRoute Local => RegisteredRoute.Local;
-
         /// <summary>Takes over how <paramref name="other"/> reaches the target: addresses, host name, security and transport.</summary>
         public override void Align(RouteTarget other)
         {
