@@ -8,6 +8,7 @@ namespace TwinCAT.Network
     using System.Threading;
     using System.Threading.Tasks;
     using TwinCAT.Ads;
+    using TwinCAT.Core;
 
     /// <summary>
     /// Network adapters and names of targets: the adapter table that a target's system service
@@ -20,7 +21,7 @@ namespace TwinCAT.Network
 
         /// <summary>Reads the network adapters of the target <paramref name="gateway"/>.</summary>
         public static ResultValue<ReadOnlyNetworkAdapterCollection> ReadNetworkAdapters(AmsNetId gateway)
-            => ReadNetworkAdaptersAsync(gateway, CancellationToken.None).GetAwaiter().GetResult();
+            => AsyncHelper.RunSync(() => ReadNetworkAdaptersAsync(gateway, CancellationToken.None));
 
         /// <summary>Reads the network adapters of the target <paramref name="gateway"/> asynchronously.</summary>
         public static async Task<ResultValue<ReadOnlyNetworkAdapterCollection>> ReadNetworkAdaptersAsync(AmsNetId gateway, CancellationToken cancel)
