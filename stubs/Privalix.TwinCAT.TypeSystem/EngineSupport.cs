@@ -319,8 +319,7 @@ namespace Privalix.TwinCAT.TypeSystem
         internal TcSymbol Parent { get; set; }
         public string TypeName => type.Name;
         public string ShortName => Parent == null ? Name : Name.Substring(Parent.Name.Length).TrimStart('.');
-        // a module parameter or data pointer shows its own name (its symbol name carries the instance)
-        public ITcLangTxt DisplayName => new TcLangTxt(Properties.LookupItemByName("DisplayName", true)?.Value ?? (this is TcParameter parameter ? parameter.ShortName : ShortName));
+        public ITcLangTxt DisplayName => new TcLangTxt(Properties.LookupItemByName("DisplayName", true)?.Value ?? ShortName);
         public TcTypeCategory Category => type.TypeCategory;
         public bool IsX64 => TcTypeSystem.Is64Bit(Target);
         public bool IsRoot => Parent == null;
