@@ -1,11 +1,10 @@
 // Stand-in for the older symbol-name members of the maker's ADS client (not served): typed ("Ex") device notifications and
 // ReadSymbol; called members only, written from the callers. A notification on a symbol delivers its value as the given
-// type: a primitive type, or a class or struct laid out with StructLayout (unmarshalled by the runtime's interop marshaller).
+// type: a class or struct laid out with StructLayout (unmarshalled by the runtime's interop marshaller).
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
-using TwinCAT.TypeSystem;
 
 namespace TwinCAT.Ads
 {
@@ -40,8 +39,7 @@ namespace TwinCAT.Ads
         /// <summary>Adds a notification on the value of <paramref name="variableName"/>, delivered as <paramref name="type"/>.</summary>
         public int AddDeviceNotificationEx(string variableName, AdsTransMode transMode, int cycleTime, int maxDelay, object? userData, Type type)
         {
-            int size = isPrimitive(type) ? new AnyTypeMarshaler().MarshalSize(type, null, null) : Marshal.SizeOf(type);
-            ThrowOnError(TryAddDeviceNotification(variableName, size, new NotificationSettings(transMode, cycleTime, maxDelay), userData, out uint handle));
+            ThrowOnError(TryAddDeviceNotification(variableName, Marshal.SizeOf(type), new NotificationSettings(transMode, cycleTime, maxDelay), userData, out uint handle));
             _notificationTypes[handle] = type;
             return (int)handle;
         }
@@ -59,22 +57,15 @@ namespace TwinCAT.Ads
                 return;
             }
             object value;
-            if (isPrimitive(type))
+            var bytes = sample.ToArray();
+            var pinned = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            try
             {
-                new AnyTypeMarshaler().Unmarshal(type, null, sample, null, out value);
+                value = Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), type)!;
             }
-            else
+            finally
             {
-                var bytes = sample.ToArray();
-                var pinned = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                try
-                {
-                    value = Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), type)!;
-                }
-                finally
-                {
-                    pinned.Free();
-                }
+                pinned.Free();
             }
             AdsNotificationEx(this, new AdsNotificationExEventArgs(timeStamp, userData, handle, value));
         }
@@ -94,7 +85,5 @@ namespace TwinCAT.Ads
                 DeleteVariableHandle(handle);
             }
         }
-
-        private static bool isPrimitive(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string);
     }
 }

@@ -102,13 +102,13 @@ namespace TwinCAT.Ads
             var strings = new StringMarshaler(encoding, StringConvertMode.ZeroTerminated);
             var typeAttributes = ReadTypeAttributes(typeUpload.Data.Span, strings);
             var data = upload.Data.Span;
-            for (int offset = 0; offset + 30 <= data.Length;)
+            for (int offset = 0; offset + AdsSymbolEntry.MinMarshalSize <= data.Length;)
             {
                 var entry = data.Slice(offset);
                 var length = (int)BinaryPrimitives.ReadUInt32LittleEndian(entry);
                 var size = (int)BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(12));
                 var dataTypeId = (AdsDataTypeId)BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(16));
-                var read = 30 + strings.Unmarshal(entry.Slice(30), out string name);
+                var read = AdsSymbolEntry.MinMarshalSize + strings.Unmarshal(entry.Slice(AdsSymbolEntry.MinMarshalSize), out string name);
                 read += strings.Unmarshal(entry.Slice(read), out string typeName);
                 strings.Unmarshal(entry.Slice(read), out string comment);
                 if (!dataTypes.TryGetType(typeName, out var type))
