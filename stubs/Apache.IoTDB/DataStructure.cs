@@ -22,14 +22,13 @@ namespace Apache.IoTDB.DataStructure
     /// <summary>One row of a result: its time (in the server's precision) and the values of the columns after Time.</summary>
     public class RowRecord
     {
-        public RowRecord(long timestamps, List<object> values, List<string> measurements)
+        public RowRecord(long timestamps, List<object> values)
         {
-            Timestamps = timestamps; Values = values; Measurements = measurements;
+            Timestamps = timestamps; Values = values;
         }
 
         public long Timestamps { get; }
         public List<object> Values { get; }
-        public List<string> Measurements { get; }
     }
 
     /// <summary>The rows of a query, read one after another with HasNext/Next.</summary>

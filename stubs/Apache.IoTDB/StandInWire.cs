@@ -17,7 +17,7 @@ namespace Apache.IoTDB
         public static List<string> ReadStrings(BinaryReader reader)
             => Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadString()).ToList();
 
-        public static void WriteValue(BinaryWriter writer, object? value)
+        static void WriteValue(BinaryWriter writer, object? value)
         {
             switch (value)
             {
@@ -32,7 +32,7 @@ namespace Apache.IoTDB
             }
         }
 
-        public static object? ReadValue(BinaryReader reader) => reader.ReadByte() switch
+        static object? ReadValue(BinaryReader reader) => reader.ReadByte() switch
         {
             0 => null,
             1 => reader.ReadBoolean(),
@@ -92,7 +92,6 @@ namespace Apache.IoTDB
             {
                 writer.Write(row.Timestamps);
                 WriteValues(writer, row.Values);
-                WriteStrings(writer, row.Measurements);
             }
         }
 
@@ -100,7 +99,7 @@ namespace Apache.IoTDB
         {
             var columnNames = ReadStrings(reader);
             var rows = Enumerable.Range(0, reader.ReadInt32())
-                .Select(_ => new RowRecord(reader.ReadInt64(), ReadValues(reader), ReadStrings(reader))).ToList();
+                .Select(_ => new RowRecord(reader.ReadInt64(), ReadValues(reader))).ToList();
             return new SessionDataSet(columnNames, rows);
         }
     }

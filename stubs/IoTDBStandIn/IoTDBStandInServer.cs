@@ -124,14 +124,13 @@ namespace IoTDBStandIn
                 return Show(new[] { "Version", "BuildInfo" }, new object[] { "1.3", "stand-in" });
             if (text.Equals("SHOW CLUSTER", StringComparison.OrdinalIgnoreCase))
                 return Show(new[] { "NodeID", "NodeType", "Status" }, new object[] { 0, "ConfigNode", "Running" }, new object[] { 1, "DataNode", "Running" });
-            var select = Regex.Match(text, @"^SELECT \* FROM ([\w.]+)(\s+ORDER BY TIME(?:\s+(ASC|DESC))?)?(?:\s+LIMIT (\d+))?$", RegexOptions.IgnoreCase);
+            var select = Regex.Match(text, @"^SELECT \* FROM ([\w.]+)(?:\s+ORDER BY TIME)?(?:\s+LIMIT (\d+))?$", RegexOptions.IgnoreCase);
             if (select.Success)
             {
                 List<string> paths;
                 lock (sync) paths = series.Keys.Where(p => Parent(p) == select.Groups[1].Value).ToList();
                 var result = Rows(paths, long.MinValue, long.MaxValue);
-                if (select.Groups[3].Value.Equals("DESC", StringComparison.OrdinalIgnoreCase)) result.Reverse();
-                int limit = select.Groups[4].Success ? int.Parse(select.Groups[4].Value) : int.MaxValue;
+                int limit = select.Groups[2].Success ? int.Parse(select.Groups[2].Value) : int.MaxValue;
                 return new SessionDataSet(new[] { "Time" }.Concat(paths).ToList(), result.Take(limit).ToList());
             }
             throw new InvalidOperationException($"700: statement not supported by the IoTDB stand-in: {sql}");
@@ -189,13 +188,13 @@ namespace IoTDBStandIn
             {
                 var found = paths.Select(p => series.GetValueOrDefault(p)).ToList();
                 return found.Where(v => v != null).SelectMany(v => v!.Keys).Where(t => t >= start && t < end).Distinct().Order()
-                    .Select(t => new RowRecord(t, found.Select(v => v != null && v.TryGetValue(t, out var x) ? x : null).ToList()!, paths))
+                    .Select(t => new RowRecord(t, found.Select(v => v != null && v.TryGetValue(t, out var x) ? x : null).ToList()!))
                     .ToList();
             }
         }
 
         static SessionDataSet Show(string[] columns, params object[][] rows)
-            => new(columns.ToList(), rows.Select(r => new RowRecord(0, r.ToList(), columns.ToList())).ToList());
+            => new(columns.ToList(), rows.Select(r => new RowRecord(0, r.ToList())).ToList());
 
         static string Parent(string path) => path[..Math.Max(0, path.LastIndexOf('.'))];
 
