@@ -58,10 +58,10 @@ namespace InfluxDB2StandIn
                 string path = req.Url!.AbsolutePath.TrimEnd('/');
                 string body = new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd();
                 var q = req.QueryString;
-                if (path == "/ping" || path == "/health")
+                if (path == "/ping")
                 {
                     res.AddHeader("X-Influxdb-Version", "v2 stand-in");
-                    Reply(res, path == "/ping" ? 204 : 200, path == "/ping" ? null : "{\"name\":\"influxdb\",\"status\":\"pass\"}");
+                    Reply(res, 204, null);
                     return;
                 }
                 if (path == "/api/v2/signin" && req.HttpMethod == "POST")
