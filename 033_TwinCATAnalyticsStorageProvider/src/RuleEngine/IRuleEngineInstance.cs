@@ -10,7 +10,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
     /// The rule engine of the service as the service sees it (041 RuleEngineInstance implements it):
     /// the members the service and its description and statistics providers call.
     /// </summary>
-    public partial interface IRuleEngineInstance
+    public interface IRuleEngineInstance
     {
         /// <summary>Started, Stopped, ...; changes are raised through RuleEngineInfoChanged.</summary>
         TcIoTAlySPRuleEngineInfo RuleEngineInfo { get; }

@@ -9,16 +9,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
     {
         public RuleEngineStateEvent(IRuleBase rule)
         {
-            Rule = rule;
             FullRuleID = rule.FullRuleID;
-            State = rule.State;
         }
 
-        public IRuleBase Rule { get; }
-
         public string FullRuleID { get; }
-
-        /// <summary>The state of the rule when the event was raised.</summary>
-        public Payload.Desc.RuleState State { get; }
     }
 }
