@@ -26,8 +26,6 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
 
         public Exception Exception { get; }
 
-        public DateTime TimeStamp { get; } = DateTime.UtcNow;
-
         /// <summary>The rule the message comes from; null for messages of the engine itself.</summary>
         public IRuleBase Rule { get; private set; }
 
