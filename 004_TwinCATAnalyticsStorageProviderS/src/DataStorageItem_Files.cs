@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.IoT.Communication.DataBase;
 using TwinCAT.IoT.Communication.File;
 
@@ -15,6 +16,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
     public abstract class DataStorageItem_Files : DataStorageItem
     {
         protected long streamData_CurrTimestamp;
+        protected readonly object writeLock = new object();
+        /// <summary>The writer on the record's folder the data files are created through.</summary>
+        protected TcIoTFileWriter fileWriter;
 
         protected DataStorageItem_Files(StorageUpdates storageUpdate, long maxWriteLength, long minWritePeriodMs)
             : base(storageUpdate, maxWriteLength, minWritePeriodMs)
@@ -39,6 +43,36 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public override long StreamData_CurrTimestamp => streamData_CurrTimestamp;
 
         public override bool CheckConnection() => Directory.Exists(DataPath);
+
+        /// <summary>
+        /// An existing record starts with the time span of the data files it already holds.
+        /// </summary>
+        protected RecordInfo WithDataFilesSpan(RecordInfo info)
+        {
+            List<FileTableEntry> files = ReadDataFiles();
+            if (files.Count > 0)
+                info.UpdateTimestamps(files.Min(f => f.StartTime), files.Max(f => f.EndTime));
+            return info;
+        }
+
+        #region Writing
+
+        /// <summary>Closes the data file being written, if any, and enters it into the catalogue.</summary>
+        protected abstract void CloseDataFile();
+
+        public override void _CloseWritingBlob(string blobMsg)
+        {
+            lock (writeLock)
+                CloseDataFile();
+        }
+
+        public override void _Close()
+        {
+            _CloseWritingBlob("Recording closed.");
+            fileWriter?.Dispose();
+        }
+
+        #endregion
 
         #region Cleanup
 
@@ -96,7 +130,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// <summary>
         /// The data files in start order, after the catalogue was brought up to the folder.
         /// </summary>
-        protected List<FileTableEntry> ReadDataFiles()
+        private List<FileTableEntry> ReadDataFiles()
         {
             if (!Directory.Exists(DataPath))
                 return new List<FileTableEntry>();

@@ -25,8 +25,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         private readonly AlyDBRecordInfo recordInfo;
         private readonly int maxDuration;
         private readonly int fileSizeThresholdMB;
-        private readonly object writeLock = new object();
-        private TcIoTFileWriter fileWriter;
         private TcIoTFileDataWriter dataWriter;
 
         /// <summary>A new record, written through the file writer that created its folder.</summary>
@@ -53,20 +51,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
         protected override ITcIoTDataBase OpenCatalogue() => new TcIoTSqLiteDB(recordInfo.DataPath);
 
-        /// <summary>
-        /// An existing record starts with the time span of the data files it already holds.
-        /// </summary>
         protected override RecordInfo CreateRecordInfo_Status()
         {
             AlyDBStorageInfo storage = recordInfo.Storage;
-            var info = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,
+            return WithDataFilesSpan(new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,
                 new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.ID,
                     HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType),
-                recordInfo.Location);
-            List<FileTableEntry> files = ReadDataFiles();
-            if (files.Count > 0)
-                info.UpdateTimestamps(files.Min(f => f.StartTime), files.Max(f => f.EndTime));
-            return info;
+                recordInfo.Location));
         }
 
         #region Writing
@@ -99,18 +90,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
             });
         }
 
-        public override void _CloseWritingBlob(string blobMsg)
-        {
-            lock (writeLock)
-                CloseDataFile();
-        }
-
-        public override void _Close()
-        {
-            _CloseWritingBlob("Recording closed.");
-            fileWriter?.Dispose();
-        }
-
         private bool IsDataFileFull(long timestamp)
             => (maxDuration > 0 && timestamp - dataWriter.FirstSampleTime >= maxDuration * TimeSpan.TicksPerSecond)
             || (fileSizeThresholdMB > 0 && dataWriter.FileSize >= fileSizeThresholdMB * 1024L * 1024L);
@@ -125,7 +104,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
             return fileWriter.CreateDataFileCompressWriter(header);
         }
 
-        private void CloseDataFile()
+        protected override void CloseDataFile()
         {
             if (dataWriter == null)
                 return;

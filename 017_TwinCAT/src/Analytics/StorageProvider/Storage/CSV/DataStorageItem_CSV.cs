@@ -31,8 +31,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
 
         private readonly CsvDBRecordInfo recordInfo;
         private readonly CsvStorageSettings settings;
-        private readonly object writeLock = new object();
-        private TcIoTFileWriter fileWriter;
         private TcIoTSymbolStream symbols;
         private List<SymbolParameter> columns;
         private TcIoTFileCsvDataWriter dataWriter;
@@ -66,20 +64,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
 
         protected override ITcIoTDataBase OpenCatalogue() => new TcIoTSqLiteDB(recordInfo.DataPath);
 
-        /// <summary>
-        /// An existing record starts with the time span of the data files it already holds.
-        /// </summary>
         protected override RecordInfo CreateRecordInfo_Status()
         {
             CsvDBStorageInfo storage = recordInfo.Storage;
-            var info = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,
+            return WithDataFilesSpan(new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime,
                 new HistoricalRecordingInfo(storage.Topic, storage.Layout, storage.SystemID, storage.Alias, storage.StreamType, storage.ID,
                     HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined, storage.SystemIDAlias, storage.SystemSource, storage.LoggerStreamType),
-                recordInfo.Location);
-            List<FileTableEntry> files = ReadDataFiles();
-            if (files.Count > 0)
-                info.UpdateTimestamps(files.Min(f => f.StartTime), files.Max(f => f.EndTime));
-            return info;
+                recordInfo.Location));
         }
 
         #region Writing
@@ -112,18 +103,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             });
         }
 
-        public override void _CloseWritingBlob(string blobMsg)
-        {
-            lock (writeLock)
-                CloseDataFile();
-        }
-
-        public override void _Close()
-        {
-            _CloseWritingBlob("Recording closed.");
-            fileWriter?.Dispose();
-        }
-
         private bool IsDataFileFull(long timestamp)
             => (MaxTimeRangePerFileInSek > 0 && timestamp - dataWriter.FirstSampleTime >= MaxTimeRangePerFileInSek * TimeSpan.TicksPerSecond)
             || (settings.FileSizeThresholdMB > 0 && dataWriter.FileSize >= settings.FileSizeThresholdMB * 1024L * 1024L);
@@ -139,7 +118,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             return fileWriter.CreateCsvDataFileWriter(header, null, timestamp);
         }
 
-        private void CloseDataFile()
+        protected override void CloseDataFile()
         {
             if (dataWriter == null)
                 return;
