@@ -48,7 +48,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         public InfluxDBClientOptions InfluxOptions { get; }
 
         /// <summary>
-        /// Byte is the only data-type flag passed when converting sample values for writing.
+        /// ByteArray is the only data-type flag passed when converting sample values for writing.
         /// </summary>
         private AllowedDataTypesFlags DefaultDataTypeFlags { get => AllowedDataTypesFlags.ByteArray; }
 
