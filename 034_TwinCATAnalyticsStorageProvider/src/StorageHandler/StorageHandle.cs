@@ -24,7 +24,6 @@ using TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs;
 using TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave;
 using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
-using static TwinCAT.Analytics.StorageProvider.InternalComm.Helper.Enums;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageHandler
 {
