@@ -38,7 +38,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
     {
         private readonly InternalCommunication_Master InternalComm;
         private readonly ConcurrentDictionary<Guid, StorageSlave_Controller> Storages = new();
-        private readonly ConcurrentDictionary<Guid, CleanupCommandChannel> CleanupChannels = new();
         private StorageHandlerStoreManager StoreMan;
         private Guid _DefaultStorageGuid;
 
@@ -230,7 +229,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
         public bool Contains(Guid storageGuid) => Storages.ContainsKey(storageGuid);
 
         public CleanupCommandChannel GetCleanupChannel(Guid storageGuid) =>
-            IsActive(storageGuid) && CleanupChannels.TryGetValue(storageGuid, out var channel) ? channel : null;
+            IsActive(storageGuid) && Storages.TryGetValue(storageGuid, out var storage) ? storage.Cleanup : null;
 
         #region Storages
         private StorageSlave_Controller AddStorage(SlaveSettings_WithType settings)
@@ -271,7 +270,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
                 cleanupChannel.DescReceived += (s, e) => CleanupDescReceived?.Invoke(this, new CleanupDescReceivedEventArgs(guid, e.CleanupKey, e.Desc));
                 cleanupChannel.SlaveDescReceived += (s, e) => StorageUpdated?.Invoke(this, new UpdatedStorageEventArgs(storage.Desc));
                 storage.Cleanup = cleanupChannel;
-                CleanupChannels[guid] = cleanupChannel;
                 cleanupComm.Connect().Wait();
             }
 
@@ -285,8 +283,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
                 return;
             var released = storage.Commands.HistStreamDescs.Values
                 .Select(d => (d.HistStreamID, storageGuid)).ToList();
-            if (CleanupChannels.TryRemove(storageGuid, out var cleanup))
-                cleanup.Dispose();
+            storage.Cleanup?.Dispose();
             storage.Dispose();
             if (released.Count > 0)
                 MultipleHistStreamDescReleased?.Invoke(this, new MultipleStreamDescReleasedEventArgs(released));
@@ -390,11 +387,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
         /// <summary>The storage whose cleanup process knows the cleanup key.</summary>
         public bool TryResolveCleanupStorage(Guid cleanupKey, out Guid storageGuid)
         {
-            foreach (var channel in CleanupChannels)
+            foreach (var storage in Storages)
             {
-                if (channel.Value.TryGetDesc(cleanupKey, out _))
+                if (storage.Value.Cleanup?.TryGetDesc(cleanupKey, out _) == true)
                 {
-                    storageGuid = channel.Key;
+                    storageGuid = storage.Key;
                     return true;
                 }
             }
