@@ -330,7 +330,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // The default of 0 for each means the stream simply resumes with its current settings.
             if (maxSampleCount > 0 && maxPackageSize_kb > 0)
             {
-                StorageHdl.HistoricalStream_Update(histStream.StorageGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+                StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
 
                 // The 10 ms pause separates the update request from the continue request that
                 // follows, so the new limits are sent before the stream resumes.
@@ -408,7 +408,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         {
             var histStream = this[historicalStreamGuid];
 
-            StorageHdl.HistoricalStream_Update(histStream.StorageGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+            StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
         }
         #endregion Update Methoden
 
