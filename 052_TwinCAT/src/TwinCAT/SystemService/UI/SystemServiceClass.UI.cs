@@ -82,7 +82,7 @@ namespace TwinCAT.SystemService
             {
                 return false;
             }
-            AddGatewayRouteCommand command = new AddGatewayRouteCommand(new GatewayRoute(subRoute, gateway, destination.NetId), destination.NetId,
+            AddGatewayRouteCommand command = new AddGatewayRouteCommand(new GatewayRouteInfo(subRoute, gateway, gateway.IPAddresses[0]), destination.NetId,
                 destinationCredentials, executingSystem, new SystemServiceContext(this));
             command.Execute(progress);
             command.ThrowOnError();
