@@ -11,6 +11,7 @@ using TwinCAT.Analytics.StorageProvider.Logger;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Storage.EvtArgs;
+using TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs;
 
 namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 {
@@ -39,9 +40,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public IReadOnlyDictionary<Guid, TcIoTAlySPAutoStartRecording_Desc> AutoStartRecordings => _AutoStartRecordings;
 
-        /// <summary>Reads the saved auto-start recordings and starts them.</summary>
+        /// <summary>
+        /// Reads the saved auto-start recordings and starts them; a storage that is not online yet
+        /// (its slave process still starting) gets its auto-start recordings when it comes online.
+        /// </summary>
         public void Start()
         {
+            StorageHdl.SlaveOnlineChanged += OnSlaveOnlineChanged;
             if (!Directory.Exists(ASPDefinitions.AutoStartRecording_FolderPath))
                 return;
             foreach (string file in Directory.GetFiles(ASPDefinitions.AutoStartRecording_FolderPath))
@@ -63,7 +68,16 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public void Close()
         {
+            StorageHdl.SlaveOnlineChanged -= OnSlaveOnlineChanged;
             _AutoStartRecordings.Clear();
+        }
+
+        private void OnSlaveOnlineChanged(object sender, SlaveOnlineChangedEventArgs e)
+        {
+            if (!e.Online)
+                return;
+            foreach (var desc in _AutoStartRecordings.Values.Where(a => a.Cmd.Storage == e.SlaveGuid))
+                StartRecording(desc);
         }
 
         public void AddAutoStartRecording(TcIoTAlySPAutoStartRecording_Cmd cmd)
