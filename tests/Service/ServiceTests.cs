@@ -101,6 +101,31 @@ namespace TF3520.Tests.Service
         }
 
         [Fact]
+        public async Task RunningReplayTakesTheLimitsOfAnUpdate()
+        {
+            // 400 samples, replayed one a message until the SetGetHistDataState service's update reaches the storage slave
+            using var publisher = new StreamPublisher("127.0.0.1", fx.Port, "StandIn/Machine3");
+            var (recording, record) = await Record(publisher, "StandIn/Machine3", 40);
+            using var mqtt = fx.Mqtt();
+            using var replay = new TcIoTBinaryStreamClient { StreamTopic = MainTopic + "Replay/2" };
+            var sizes = new List<int>();
+            var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            replay.Data_Bin_Receive += (s, e) => { lock (sizes) sizes.Add(e.Stream.Data.GetBinaryStreamSamples().Count()); };
+            replay.Status_Receive += (s, e) => { if (e.Status.Status == nameof(HistStreamState.Finished)) finished.TrySetResult(); };
+            replay.Init(mqtt);
+            replay.AddDataNotification();
+            replay.AddStatusNotification();
+            await fx.Execute("GetHistoricalDataFunction", new TcIoTAlySPGetHistorical_Cmd { RecordingID = recording, ResultTopic = MainTopic + "Replay/2",
+                MaxSampleCount = 1, Mode = SymbolMode.All, StartTimestamp = record.StartTimestamp, EndTimestamp = record.EndTimestamp }.RawData);
+            await Until(() => { lock (sizes) return sizes.Count > 0; });
+            await fx.Execute("SetGetHistDataStateFunction", new TcIoTAlySPSetGetHistoricalState_Cmd { State = TcIoTAlySPSetGetHistoricalState.Update,
+                ResultTopic = MainTopic + "Replay/2", MaxSampleCount = 50, MaxPackageSize_kb = 1000 }.RawData);
+            await finished.Task.WaitAsync(Wait);
+            lock (sizes)
+                Assert.Contains(sizes, n => n > 1);
+        }
+
+        [Fact]
         public async Task CleanupBySampleCountRemovesTheOldestSamples()
         {
             // 300 samples, 10 ms apart: three data files and a bit
