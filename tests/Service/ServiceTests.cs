@@ -141,12 +141,18 @@ namespace TF3520.Tests.Service
             // the storage's description carries the state its cleanup process describes
             var cleanup = Storages.AvailableSlaveDescs.Single().Info.Cleanup;
             Assert.Equal((SlaveStatus.online, "Cleanup running"), (cleanup.Status, cleanup.StatusMessage));
-            // killed, it is described offline until the storage slave has restarted it
+            // killed, it is described offline until the storage slave has restarted it, in the instance description too
             var states = new List<SlaveStatus>();
             Storages.StorageUpdated += (s, e) => { lock (states) states.Add(((AlySPStorageSlave_Desc)e.StorageDesc).Info.Cleanup.Status); };
+            using var mqtt = fx.Mqtt();
+            using var instance = new TcIoTClient();
+            instance.Init(mqtt);
+            var described = new List<SlaveStatus>();
+            instance.Bytes_Receive += (s, e) => { lock (described) described.Add(new TcIoTAlySPInstance_Desc(e.Data, false).Info.Slaves.Single().Cleanup.Status); };
+            Assert.Equal(0, instance.AddNotification($"{MainTopic}TcAnalyticsStorageProvider/{fx.ProviderGuid}/Desc"));
             using (var pgrep = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pgrep", ["-f", $"Cleanup.Service.dll {fx.Storage}"]) { RedirectStandardOutput = true })!)
                 System.Diagnostics.Process.GetProcessById(int.Parse(pgrep.StandardOutput.ReadToEnd())).Kill();
-            await Until(() => { lock (states) return states.SkipWhile(s => s != SlaveStatus.offline).Contains(SlaveStatus.online); });
+            await Until(() => { lock (states) lock (described) return new[] { states, described }.All(l => l.SkipWhile(s => s != SlaveStatus.offline).Contains(SlaveStatus.online)); });
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
         }
 
         public void Reload() {
-            // Only sets a flag; the actual send happens on the next Run cycle, within about 2 s.
+            // Only sets a flag; the Run loop sends within about 0.2 s.
             _SendDescriptionRequired = true;
         }
 
@@ -127,14 +127,16 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
         }
 
         /// <summary>
-        /// Polls every 2 s. With refreshDescCycles = 30 the refresh notification fires roughly
-        /// every 60 s (30 × 2 s).
+        /// Polls every 2 s, or sooner when a description is requested. With refreshDescCycles = 30
+        /// the refresh notification fires on the first cycle, then roughly every 60 s (30 × 2 s).
         /// </summary>
         private async Task Run() {
             ASP_Logging.LogServerInfo("Provide InstanceDesc: Start Providing Descriptions");
-            int refreshDescCounter = 0;
             int checkInterval = 2000;
             int refreshDescCycles = 30;
+            // The first cycle subscribes the service's own description, so reading it below does
+            // not wait for it.
+            int refreshDescCounter = refreshDescCycles;
             int notAllConnectionConnectedCounter = 0;
             while(!_CancelToken.IsCancellationRequested) {
                 try {
@@ -188,8 +190,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
                     refreshDescCounter++;
 
                     // Cancelling during the delay throws TaskCanceledException, which ends the
-                    // loop.
-                    await Task.Delay(checkInterval, _CancelToken);
+                    // loop. A description requested meanwhile (a storage or its cleanup changed
+                    // state) ends the wait, so the state it shows goes out; a failed send is
+                    // retried after the whole interval.
+                    for(int waited = 0; waited < checkInterval && (checkReconnect || !_SendDescriptionRequired); waited += 100)
+                        await Task.Delay(100, _CancelToken);
                 } catch(TaskCanceledException) {
                     break;
                 } catch(Exception ex) {
