@@ -16,9 +16,6 @@ namespace TF3520.Tests.Service
 
         public AutoStartTests(ServiceFixture fx) => this.fx = fx;
 
-        static T Get<T>(AnalyticsStorageProviderServer server, string field) =>
-            (T)typeof(AnalyticsStorageProviderServer).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(server)!;
-
         [Fact]
         public async Task AutoStartRecordingRunsAgainWhenTheServiceStarts()
         {

@@ -63,7 +63,9 @@ namespace TF3520.Tests.Service
         }
 
         /// <summary>What the server created in Connect (a private field).</summary>
-        public T Get<T>(string field) => (T)typeof(AnalyticsStorageProviderServer).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Server)!;
+        public T Get<T>(string field) => Get<T>(Server, field);
+
+        public static T Get<T>(AnalyticsStorageProviderServer server, string field) => (T)typeof(AnalyticsStorageProviderServer).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server)!;
 
         /// <summary>A function service of the server handles a command, as with a valid licence.</summary>
         public Task Execute(string service, byte[] data)
