@@ -188,7 +188,7 @@ namespace TwinCAT.SystemService.UI
         {
             if (_registered)
             {
-                bool rem = _deviceController.Remove(new AmsAddress(target.NetId, AmsPort.SystemService).NetId);
+                bool rem = _deviceController.Remove(target.NetId);
             }
             return base.OnRemoveTarget(target);
         }
@@ -212,8 +212,7 @@ namespace TwinCAT.SystemService.UI
         {
             if (register && !_registered)
             {
-                _deviceController = new DeviceStateController(base.Routes.ToNetIds(), DeviceStateUpdateMode.Automatic
-, DeviceStateObserver.DefaultUpdateRate);
+                _deviceController = new DeviceStateController(base.Routes.ToNetIds(), DeviceStateUpdateMode.Automatic, DeviceStateObserver.DefaultUpdateRate);
                 _deviceController.DeviceStateChanged += new EventHandler<DeviceStateChangedEventArgs>(_deviceController_DeviceStateChanged);
 
                 _heartbeatService = (HeartbeatService)this.LookupService("TwinCAT.SystemService.HeartbeatService");
