@@ -12,19 +12,13 @@ namespace TwinCAT.Ads
 
     public class AdsNotificationExEventArgs : EventArgs
     {
-        public AdsNotificationExEventArgs(DateTimeOffset timeStamp, object? userData, uint handle, object value)
+        public AdsNotificationExEventArgs(object? userData, object value)
         {
-            TimeStamp = timeStamp;
             UserData = userData;
-            Handle = handle;
             Value = value;
         }
 
-        public DateTimeOffset TimeStamp { get; }
-
         public object? UserData { get; }
-
-        public uint Handle { get; }
 
         public object Value { get; }
     }
@@ -50,7 +44,7 @@ namespace TwinCAT.Ads
             DeleteDeviceNotification((uint)notificationHandle);
         }
 
-        private void OnDeviceNotificationEx(uint handle, DateTimeOffset timeStamp, object? userData, ReadOnlySpan<byte> sample)
+        private void OnDeviceNotificationEx(uint handle, object? userData, ReadOnlySpan<byte> sample)
         {
             if (AdsNotificationEx == null || !_notificationTypes.TryGetValue(handle, out var type))
             {
@@ -67,7 +61,7 @@ namespace TwinCAT.Ads
             {
                 pinned.Free();
             }
-            AdsNotificationEx(this, new AdsNotificationExEventArgs(timeStamp, userData, handle, value));
+            AdsNotificationEx(this, new AdsNotificationExEventArgs(userData, value));
         }
 
         /// <summary>Reads the value of the symbol <paramref name="name"/> as <paramref name="type"/> (a string of up to 80 characters, the IEC default length).</summary>

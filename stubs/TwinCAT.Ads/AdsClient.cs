@@ -332,7 +332,7 @@ namespace TwinCAT.Ads
                     offset += 8 + size;
                     _notificationUserData.TryGetValue(handle, out var userData);
                     AdsNotification?.Invoke(this, new AdsNotificationEventArgs(new Notification(handle, timeStamp, userData!, sample)));
-                    OnDeviceNotificationEx(handle, timeStamp, userData, sample.Span);
+                    OnDeviceNotificationEx(handle, userData, sample.Span);
                 }
             }
         }
