@@ -226,24 +226,14 @@ namespace TcMeasurementCore
         }
 
         /// <summary>
-        /// The parameter values of a module's init data (as 049 sends it: size, entry count, reserved; per entry index
-        /// group, PTCID, size and the bytes padded to 4), which the module starts with.
+        /// The parameter values of a module's init data (PTCID and bytes per entry), which the module starts with, read
+        /// as 049 reads the block it sends (ParseInitDataHelper); none without a header.
         /// </summary>
         private static void ReadInitData(byte[] data, Dictionary<uint, byte[]> parameters)
         {
             if (data.Length < 12) return;
-            using var reader = new System.IO.BinaryReader(new System.IO.MemoryStream(data));
-            reader.ReadUInt32();
-            int count = reader.ReadUInt16();
-            reader.ReadBytes(6);
-            for (int i = 0; i < count && reader.BaseStream.Length - reader.BaseStream.Position >= 12; i++)
-            {
-                reader.ReadUInt32();
-                uint pid = reader.ReadUInt32();
-                int size = (int)reader.ReadUInt32();
-                parameters[pid] = reader.ReadBytes(size);
-                reader.ReadBytes((4 - size % 4) % 4);
-            }
+            foreach (var entry in TwinCAT.Measurement.Engine.ParseInitDataHelper.ParseInitDataEntries(data))
+                parameters[entry.IndexOffset] = entry.Data;
         }
 
         internal KernelObject? Find(uint id)
