@@ -2,7 +2,6 @@
 // configuration, 35200 by default): server info and configuration, error texts, and the sessions.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;
 

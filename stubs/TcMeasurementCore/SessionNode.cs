@@ -2,7 +2,6 @@
 // session info and configuration and the runtimes of the session. Stores (IndexGroups.Data*) are not kept.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using TwinCAT.Ads;
 using TwinCAT.Measurement.Server.Client;
 
