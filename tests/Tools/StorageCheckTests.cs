@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
@@ -11,7 +13,7 @@ using static TF3520.Tests.Stores.FileStoreJobs;
 
 namespace TF3520.Tests.Tools
 {
-    /// <summary>The storage check tool (007 on 023) in out/Tools/StorageCheck on analytics-file stores.</summary>
+    /// <summary>The storage check tool (007 on 023) in out/Tools/StorageCheck on analytics-file stores and a PostgreSQL server that never answers.</summary>
     public class StorageCheckTests
     {
         static async Task<List<StorageCheckStatusMessageEventArgs>> Check(params string[] args)
@@ -54,6 +56,31 @@ namespace TF3520.Tests.Tools
             Assert.Equal(StorageCheckStatus.Skipped, Last(messages, CheckStages.Connect));
             Assert.Equal(StorageCheckStatus.Skipped, Last(messages, CheckStages.HasWritePermission));
             Assert.Equal(StorageCheckStatus.Failed, Last(messages, CheckStages.None));
+        }
+
+        [Fact]
+        public async Task ServerThatNeverAnswersTimesOutAndFails()
+        {
+            // a server that accepts the connection and never answers
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var clients = new List<TcpClient>();
+            _ = Task.Run(async () => { try { while (true) clients.Add(await listener.AcceptTcpClientAsync()); } catch (ObjectDisposedException) { } catch (SocketException) { } });
+            try
+            {
+                var check = StorageCheckSettings.CreatePostgreDBSettings("Silent", Guid.NewGuid(), "127.0.0.1", "db", ((IPEndPoint)listener.LocalEndpoint).Port, "u", "p");
+                check.Stages = CheckStages.Connect;
+                string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new List<StorageCheckSettings> { check })));
+                var messages = await Check("-getuiinfo", "-jsonsettingsencoded", encoded);
+
+                Assert.Equal(StorageCheckStatus.Timedout, Last(messages, CheckStages.Connect));
+                Assert.Equal(StorageCheckStatus.Failed, Last(messages, CheckStages.None));
+            }
+            finally
+            {
+                listener.Stop();
+                clients.ForEach(c => c.Dispose());
+            }
         }
     }
 }

@@ -139,8 +139,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 case StorageCheckStatus.Error:
                     SetStatusError("");
                     return;
-                // Timedout has the same severity as Failed and ranks first if it is met first, but
-                // it has no case of its own. It falls to default and is reported as Successfull.
+                case StorageCheckStatus.Timedout:
                 case StorageCheckStatus.Failed:
                     SetStatusFailed("");
                     return;

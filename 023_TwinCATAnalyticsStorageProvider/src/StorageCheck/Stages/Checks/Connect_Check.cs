@@ -59,6 +59,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
 
             // Wait for the earliest of either task
             Task completedTask = await Task.WhenAny(pollingTask, timeoutTask, connectTask).ConfigureAwait(false);
+            // The result is decided: a retry of the store must not overwrite the stage's status.
+            Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
 
             // Polling wins
             if (completedTask == pollingTask)
