@@ -73,7 +73,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                 {
                     Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection established for -> " + StoreCheck.StoreIdentifyer, Logging.Severity.eSeverity_Emergency));
                     SetStatusSuccessfull("Connection was established!");
-                    Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                 }
                 else
                 {
@@ -82,7 +81,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                     // receive both texts one after the other.
                     SetStatusFailed(Store.LatestStorageStatusMessage);
                 }
-                Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                 return;
             }
 
@@ -96,7 +94,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                 SetStatuTimedOut(Store.LatestStorageStatusMessage);
                 Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection failed for -> " + StoreCheck.StoreIdentifyer + " | Status: Check timed out before status change.", Logging.Severity.eSeverity_Error));            
                 SetStatuTimedOut("Connection timed out before status change.");
-                Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                 return;
             }
 
@@ -114,21 +111,18 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
 
                         Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection established for -> " + StoreCheck.StoreIdentifyer, Logging.Severity.eSeverity_Emergency));
                         SetStatusSuccessfull("Connection was established!");
-                        Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                         break;
 
                     case eStorageStatus.WaitingForConnection:
                         Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection failed for -> " + StoreCheck.StoreIdentifyer + " | Status: WaitingForConnection", Logging.Severity.eSeverity_Error));
                         SetStatusFailed(Store.LatestStorageStatusMessage);
                         SetStatusFailed("Connection failed!");
-                        Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                         break;
 
                     default:
                         Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connection failed for -> " + StoreCheck.StoreIdentifyer + " | Status: None", Logging.Severity.eSeverity_Error));
                         SetStatusFailed(Store.LatestStorageStatusMessage);
                         SetStatusFailed("Connect finished without target status.");
-                        Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                         break;
                 }
 
@@ -143,7 +137,6 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stages.Checks
                     Logging.LoggingManager.LogLine(new StorageCheckLog(debugFuncname, "Connect from " + StoreCheck.StoreIdentifyer + " threw: " + ex.Message, Logging.Severity.eSeverity_Error));
                     SetStatusError(Store.LatestStorageStatusMessage);
                     SetStatusError("Connection Error: " + ex.Message);
-                    Store.StoreCheckStatusMessage -= Store_StoreCheckStatusMessage;
                 }
             }
         }
