@@ -184,9 +184,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         /// <param name="recordData">RecordData-Dictionary entry</param>
         private Guid addRecordData(TcIoTAlySPRecordData_Desc.Record recordData)
         {
-            // The result of TryEnterWriteLock is ignored. If the timeout passes, the Add runs
-            // without the lock and ExitWriteLock throws SynchronizationLockException.
-            rwLock.TryEnterWriteLock(lockTimeOut);
+            // The write lock is awaited with no timeout, so the Add always runs under the lock.
+            rwLock.EnterWriteLock();
             try
             {
                 this.RecordDataDic.Add(recordData.RecordDataGuid, recordData);
@@ -256,7 +255,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         private void clearList()
         {
-            // Unlike the other helpers, this call waits for the write lock with no timeout.
+            // This call waits for the write lock with no timeout.
             rwLock.EnterWriteLock();
             try
             {
@@ -292,7 +291,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // lock.
             if (found)
             {
-                rwLock.TryEnterWriteLock(lockTimeOut);
+                rwLock.EnterWriteLock();
                 try
                 {
                     RecordDataDic[recordData.RecordDataGuid] = recordData;
@@ -313,7 +312,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         {
             get
             {
-                rwLock.TryEnterReadLock(lockTimeOut);
+                rwLock.EnterReadLock();
                 try
                 {
                     // Returns a clone, so callers cannot change the stored record. A missing key
@@ -327,7 +326,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             }
             set
             {
-                rwLock.TryEnterWriteLock(lockTimeOut);
+                rwLock.EnterWriteLock();
                 try
                 {
                     // A null value is ignored. The key must exist already, or the read throws
@@ -347,7 +346,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         private List<TcIoTAlySPRecordData_Desc.Record> GetValues()
         {
-            rwLock.TryEnterReadLock(lockTimeOut);
+            rwLock.EnterReadLock();
             try
             {
                 // Copies the values into a new list, so callers can iterate it without holding the
@@ -867,6 +866,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     // Update the existing template
                     if (cmd != null && cmd.Topic != string.Empty && !cmd.Equal(_RecordingTemplates[templateGuid].RecordingCmd, true, true))
                     {
+                        Guid oldStorage = _RecordingTemplates[templateGuid].RecordingCmd.Storage;
+                        if (cmd.Storage == Guid.Empty)
+                        {
+                            cmd.Storage = StorageHdl.DefaultStorageGuid;
+                        }
+                        if (oldStorage != cmd.Storage && File.Exists(Path.Combine(sRecordingTemplates_FolderPath, oldStorage.ToString(), templateGuid.ToString())))
+                        {
+                            File.Delete(Path.Combine(sRecordingTemplates_FolderPath, oldStorage.ToString(), templateGuid.ToString()));
+                        }
                         _RecordingTemplates[templateGuid].RecordingCmd = cmd;
                         updateCurrentTemplate = true;
                     }
