@@ -22,7 +22,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Cmd
             this.Cmd = new TcIoTAlySPRecordData_Cmd();
         }
 
-        public TcIoTAlySPAutoStartRecording_Cmd(byte[] data, bool encrypted = false): this()
+        public TcIoTAlySPAutoStartRecording_Cmd(byte[] data, bool encrypted = false): this(encrypted)
         {
             this.Init(data);
         }
