@@ -42,7 +42,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
         /// <summary>
         /// Updates this instance in place. The lists are emptied first because PopulateObject
         /// appends to existing lists rather than replacing them, which would duplicate entries.
-        /// Storages is not cleared, so it grows on each refresh. Any exception is swallowed, which
+        /// Storages is cleared as well. Any exception is swallowed, which
         /// can leave the lists empty.
         /// </summary>
         public void Refresh(byte[] data)
@@ -51,6 +51,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
             {
                 Recordings.Clear();
                 HistoricalStreams.Clear();
+                Storages?.Clear();
 
                 if (CreateJsonString(data))
                 {
