@@ -38,7 +38,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
         /// <returns></returns>
         public static UInt64 GetIntervalTimeNs(int intervalValue, TcIoTAlySPTimeIntervals timeInterval)
         {
-            // Units without a case, such as Weeks, Tick and Undefined, stay 0 and the result is 0.
+            // Units without a case, such as Tick and Undefined, stay 0 and the result is 0.
             UInt64 timeMultiplicator = 0;
             switch (timeInterval)
             {
@@ -60,6 +60,11 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
                     timeMultiplicator = 1000000000;
                     timeMultiplicator = timeMultiplicator * 60 * 60;
                     timeMultiplicator *= 24;
+                    break;
+                case TcIoTAlySPTimeIntervals.Weeks:
+                    timeMultiplicator = 1000000000;
+                    timeMultiplicator = timeMultiplicator * 60 * 60;
+                    timeMultiplicator *= 24 * 7;
                     break;
             }
            
