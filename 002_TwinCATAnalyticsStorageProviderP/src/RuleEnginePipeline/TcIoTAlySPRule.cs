@@ -122,10 +122,9 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
             }
 
             TcIoTAlySPDataManagementConfiguration dataManagement = (TcIoTAlySPDataManagementConfiguration)obj;
-            // Rules and Recordings are compared by reference, not content; because Recordings is a
-            // fresh collection on each read, this comparison is false for any two instances,
-            // including an object compared with itself.
-            if (!this.ExternalSources.Equals(((TcIoTAlySPDataManagementConfiguration)obj).ExternalSources) || !object.ReferenceEquals(this.Rules, (object)dataManagement.Rules) || !object.ReferenceEquals(this.Recordings, (object)dataManagement.Recordings))
+            // Rules is compared by reference; Recordings is a fresh collection on each read, so it
+            // is compared element by element.
+            if (!this.ExternalSources.Equals(((TcIoTAlySPDataManagementConfiguration)obj).ExternalSources) || !object.ReferenceEquals(this.Rules, (object)dataManagement.Rules) || !this.Recordings.SequenceEqual(dataManagement.Recordings))
             {
                 return false;
             }
@@ -135,9 +134,8 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
 
         public override int GetHashCode()
         {
-            // Hashes a freshly built collection, so the value can differ between calls on the same
-            // object.
-            return this.Recordings.GetHashCode();
+            // Hashes the Rules list reference, which Equals requires to be identical.
+            return this.Rules.GetHashCode();
         }
 
         /// <summary>
