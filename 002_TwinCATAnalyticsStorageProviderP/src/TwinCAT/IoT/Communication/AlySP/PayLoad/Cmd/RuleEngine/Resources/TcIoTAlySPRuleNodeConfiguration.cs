@@ -101,7 +101,7 @@ namespace TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources
         }
 
         /// <summary>
-        /// Not an override of object.Equals; ChildNodeIDs is compared by reference, and position,
+        /// Not an override of object.Equals; ChildNodeIDs is compared element by element, and position,
         /// properties and mappings are ignored. Throws on a null argument.
         /// </summary>
         public bool Equals(TcIoTAlySPRuleNodeConfiguration config)
@@ -109,7 +109,8 @@ namespace TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources
             if (NodeID == config.NodeID
                     && NodeAlias == config.NodeAlias
                     && NodeType == config.NodeType
-                    && ChildNodeIDs.Equals(config.ChildNodeIDs))
+                    && (ChildNodeIDs == config.ChildNodeIDs
+                        || (config.ChildNodeIDs != null && ChildNodeIDs.SequenceEqual(config.ChildNodeIDs))))
             {
                 return true;
             }
