@@ -117,9 +117,6 @@ namespace TwinCAT.Analytics.StorageProvider
                 // configured start-up mode.
                 this.RecordProcessList.RecordStartUpMode = Settings.RecordStartUpMode;
                 this.InstanceSrv.AddStorageProviderServiceNotification2();
-                // Subscribing before the service fields below are assigned means an early command
-                // can reach a null field.
-                this.InstanceSrv.ServiceReceived += this.StorageProviderServerClient_ServiceReceived;
 
                 this.MessagesProvider = new ProvideMessagesService(InstanceSrv, this.internalLogger.Logs);
                 this.MessagesProvider.Start();
@@ -141,6 +138,10 @@ namespace TwinCAT.Analytics.StorageProvider
                 this.SetGetHistDataStateFunction = new SetGetHistDataStateService(GetHistDataProcessDict);
                 this.GetHistoricalDataFunction = new GetHistDataService(InstanceSrv, Settings.Storage, GetHistDataProcessDict);
                 this.RecordStreamFunction = new RecordStreamService(InstanceSrv, Settings.Storage, RecordProcessList, RecordingsProvider, AutoStartRecordingFunction, Settings.RecordStartUpMode);
+
+                // Subscribed after the service fields above are assigned, so no command can reach
+                // a null field.
+                this.InstanceSrv.ServiceReceived += this.StorageProviderServerClient_ServiceReceived;
 
                 // Hooked last so a dropped connection during setup does not start a reconnect
                 // against half-built services.
@@ -237,9 +238,8 @@ namespace TwinCAT.Analytics.StorageProvider
 
         private void CommClient_ConnectionClosed(object sender, EventArgs e)
         {
-            // A new reconnect task starts only if none exists or the last one did not run to
-            // completion.
-            if (ReConnectTask == null || ReConnectTask.Status != TaskStatus.RanToCompletion)
+            // A new reconnect task starts only if none exists or the last one has completed.
+            if (ReConnectTask == null || ReConnectTask.IsCompleted)
             {
                 ASP_Logging.LogServerInfo("MAIN COM connection closed");
                 ASP_Logging.LogServerInfo("MAIN COM try reconnect");
