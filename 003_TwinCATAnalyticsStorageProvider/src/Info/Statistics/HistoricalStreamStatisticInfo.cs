@@ -27,6 +27,7 @@ namespace TwinCAT.Analytics.StorageProvider.Info.Statistics
 
         private Stopwatch? sw;
         private double sendMB = 0;
+        private double totalMB = 0;
 
         private object objSendLock = new();
         /// <summary>
@@ -43,8 +44,8 @@ namespace TwinCAT.Analytics.StorageProvider.Info.Statistics
                     // Bytes to MB with 1048576 = 1024 * 1024, e.g. 3145728 bytes add 3.0 MB.
                     var mb = dataSize / 1048576.0;
                     sendMB += mb;
-                    DataSend_MB += mb;
-                    DataSend_MB = Math.Round(DataSend_MB, 3);
+                    totalMB += mb;
+                    DataSend_MB = Math.Round(totalMB, 3);
 
                     // The rate window opens with the first message that has a positive size.
                     if (sw is null)
