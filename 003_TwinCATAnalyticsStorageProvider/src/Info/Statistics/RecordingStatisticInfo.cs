@@ -29,6 +29,7 @@ namespace TwinCAT.Analytics.StorageProvider.Info.Statistics
 
         private Stopwatch? sw;
         private double receivedMB = 0;
+        private double totalReceivedMB = 0;
 
         private object objReceiveLock = new();
         /// <summary>
@@ -45,8 +46,8 @@ namespace TwinCAT.Analytics.StorageProvider.Info.Statistics
                     // 1048576 = 1024 * 1024, e.g. 524288 bytes add 0.5 MB.
                     var mb = dataSize / 1048576.0;
                     receivedMB += mb;
-                    DataReceived_MB += mb;
-                    DataReceived_MB = Math.Round(DataReceived_MB, 3);
+                    totalReceivedMB += mb;
+                    DataReceived_MB = Math.Round(totalReceivedMB, 3);
 
                     if (sw is null)
                     {
