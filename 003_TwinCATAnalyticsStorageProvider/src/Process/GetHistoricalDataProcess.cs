@@ -95,6 +95,7 @@ namespace TwinCAT.Analytics.StorageProvider.Process
                                         var payload = new TcIoTStream_Symbols(rawSymInfo);
                                         var symbolStream = new TcIoTSymbolStream();
                                         uint o = 0;
+                                        dataSize = 0;
                                         foreach (var symbol in cmd.Symbols)
                                         {
                                             var sym = payload.Symbols.FindSymbol(symbol.Name);
@@ -102,8 +103,8 @@ namespace TwinCAT.Analytics.StorageProvider.Process
                                             {
                                                 symbolStream.AddNewSymbol(sym, o);
                                                 o += (uint)sym.Size;
-                                                // dataSize keeps the stored header value and has the
-                                                // selected sizes added to it.
+                                                // dataSize starts from zero and has the selected
+                                                // sizes added to it.
                                                 dataSize += (uint)sym.Size;
                                                 symbols.Add(sym);
                                             }
