@@ -148,7 +148,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                         {
                             reader.GetHeader(out Guid layout, out uint cycleTime, out uint dataSize);
                             reader.GetSymInfo(out byte[] symInfoArr);
-                            if (s.StorageID > 0)
+                            if ((s.StorageID > 0) && !streamClientDic.KeyExist(s.Key(true)))
                             {
                                 // A stored ID wins over the running counter, so a store keeps its
                                 // topic number across reloads. The counter then continues from
