@@ -58,6 +58,7 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
         /// </summary>
         public ASPConfigSettings_V2(ASPConfigSettings oldSettings, Guid mqttBrokerGuid)
         {
+            SavePath = ASPDefinitions.sConfigFolderPath;
             ProviderSettings = oldSettings.ProviderSettings;
             AdditionalSettings = oldSettings.AdditionalSettings;
 
