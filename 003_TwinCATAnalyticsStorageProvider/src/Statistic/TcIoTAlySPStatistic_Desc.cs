@@ -91,6 +91,7 @@ namespace TwinCAT.Analytics.StorageProvider.Statistic
         object objReceiveLock = new object();
         Stopwatch sw;
         double receivedMB;
+        double totalReceivedMB;
         [JsonProperty(PropertyName = "topic")]
         public string Topic { get; set; }
         [JsonProperty(PropertyName = "start")]
@@ -115,10 +116,10 @@ namespace TwinCAT.Analytics.StorageProvider.Statistic
                     // receivedMB is not rounded and holds only the megabytes since the last rate
                     // update, which feeds the throughput calculation.
                     receivedMB += dataMB;
-                    DataReceived_MB += dataMB;
-                    // Rounding the running total to 3 places every time lets rounding error build
-                    // up, because each new increment is added to the already rounded value.
-                    DataReceived_MB = Math.Round(DataReceived_MB, 3);
+                    totalReceivedMB += dataMB;
+                    // The running total is kept unrounded and only the published value is rounded
+                    // to 3 places.
+                    DataReceived_MB = Math.Round(totalReceivedMB, 3);
 
                     if (sw == null)
                     {
