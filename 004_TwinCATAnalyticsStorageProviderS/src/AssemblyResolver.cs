@@ -194,11 +194,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         {
             lock (SYNC_ROOT)
             {
-                // A repeated call only moves the directory of the existing instance, even when
-                // assemblyLocation is null.
+                // A repeated call only moves the directory of the existing instance; without a
+                // location, the folder that contains this assembly is used.
                 if (IsInitialized && Instance != null)
                 {
-                    Instance.UpdateAssemblyLocation(assemblyLocation);
+                    Instance.UpdateAssemblyLocation(string.IsNullOrEmpty(assemblyLocation)
+                        ? Path.GetDirectoryName(typeof(AssemblyResolver).Assembly.Location)
+                        : assemblyLocation);
                     return;
                 }
 
