@@ -814,7 +814,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 case "LTIME_OF_DAY":
                     {
                         if (data is TimeSpan timeSpan)
-                            return BitConverter.GetBytes((ulong)timeSpan.Ticks);
+                            return BitConverter.GetBytes((ulong)(timeSpan.Ticks * 100));
                         if (data is DateTime dateTime)
                             return BitConverter.GetBytes((ulong)((dateTime.Ticks - Ticks1970) * 100));
                         return BitConverter.GetBytes(Convert.ToUInt64(data));
@@ -855,6 +855,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                             bytes = new byte[] { (byte)shortValue };
                         else if (data is int intValue)
                             bytes = new byte[] { (byte)intValue };
+                        else if (data is sbyte sbyteValue)
+                            bytes = new byte[] { (byte)sbyteValue };
                         else
                             bytes = new byte[] { (byte)data };
                         // Array.Resize to 1 is a no-op for single-byte arrays, but it trims the
