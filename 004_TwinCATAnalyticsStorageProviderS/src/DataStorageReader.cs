@@ -180,8 +180,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
         public void Cancel()
         {
-            // Throws if called before any start, because cts is only created in _Start.
-            cts.Cancel();
+            // Does nothing if called before any start, because cts is only created in _Start.
+            cts?.Cancel();
         }
 
         public void Restart(long restartTimestamp, long userSampleTime)
@@ -293,10 +293,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
                 if (streamTask.Result is TcIoTStream stream)
                 {
-                    // Guard against dividing by zero when the stream has no start timestamp.
-                    if (stream.StartTimestamp > 0)
+                    // Guard against dividing by zero when the requested range has no known length.
+                    if (_EndTimestamp > _StartTimestamp)
                         //percentage of processed data
-                        StreamPercentage = (int)(((double)stream.EndTimestamp / stream.StartTimestamp) * 100.0D);
+                        StreamPercentage = (int)(((double)(stream.EndTimestamp - _StartTimestamp) / (_EndTimestamp - _StartTimestamp)) * 100.0D);
 
                     if (stream.EndTimestamp > 0)
                         LastTimestamp = stream.EndTimestamp;
@@ -501,6 +501,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 if (disposing)
                 {
                     // dispose managed state (managed objects)
+                    cts?.Cancel();
+                    cts?.Dispose();
                     _GetStreamDataTasks.Clear();
 
                     if (_RawStreamQueue != null)
