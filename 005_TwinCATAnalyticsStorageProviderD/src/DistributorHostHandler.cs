@@ -302,7 +302,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
             {
                 // Unsubscribed before stopping so the intended exit is not reported as unexpected.
                 DistributorHostProcess.Exited -= DistributorHostProcess_Exited;
-                if (!DistributorHostProcess.HasExited)
+                if (IsActive)
                 {
                     // "X" on stdin asks the host to stop. The host gets 5000 ms to exit and is
                     // then killed. The Process object is kept; only Close releases it.
