@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                             var seg = spl[i];
                             if (seg.Contains("#"))
                             {
-                                var segs = seg.Split('#');
+                                var segs = seg.Split(new[] { '#' }, 2);
                                 if (segs.Length > 1)
                                 {
                                     // Only the parts before and after the first '#' are used.
@@ -231,7 +231,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
         public void Write(string filePath)
         {
             //Check of the directory exists otherwise create it
-            if (!Directory.Exists(Path.GetDirectoryName(filePath)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(filePath)) && !Directory.Exists(Path.GetDirectoryName(filePath)))
             {
                 // Creates the target folder first so that File.Open does not fail on a new path.
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
