@@ -117,7 +117,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 {
                     if (isB64Encoded)
                     {
-                        Logging.LoggingManager.LogLine(new DebugLog(nameof(ParseSettingsFromJsonString), $"Parsing B64String: {settingsString}"));
+                        Logging.LoggingManager.LogLine(new DebugLog(nameof(ParseSettingsFromJsonString), $"Parsing B64String of length {settingsString.Length}"));
                         // Invalid Base64 throws FormatException, which is logged by the general
                         // handler and rethrown to Main.
                         jsonToParse = Encoding.UTF8.GetString(Convert.FromBase64String(settingsString));
@@ -126,7 +126,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                         jsonToParse = settingsString;
                 }
                 
-                Logging.LoggingManager.LogLine(new DebugLog(nameof(ParseSettingsFromJsonString), $"Parsing JsonString: {jsonToParse}"));
+                Logging.LoggingManager.LogLine(new DebugLog(nameof(ParseSettingsFromJsonString), $"Parsing JsonString of length {jsonToParse.Length}"));
                 // The JSON must be an array of settings objects; a single object at the top level
                 // throws a JsonSerializationException.
                 allSettings = JsonConvert.DeserializeObject<List<StorageCheckSettings>>(jsonToParse) ?? [];
