@@ -252,7 +252,7 @@ public static class VisionExtension
                 var resultSize = await ReadImageSizeAsync(connection, resultHandles.GetSizeHandle, format, bitmapSize, cancel).ConfigureAwait(false);
                 if (resultSize.Succeeded)
                 {
-                    return await ReadImageAsync(connection, resultHandles.GetBitmapHandle, format, bitmapSize, resultSize.Bytes, cancel).ConfigureAwait(false);
+                    return await ReadImageAsync(connection, resultHandles.GetBitmapHandle, format, resultSize.BitmapSize, resultSize.Bytes, cancel).ConfigureAwait(false);
                 }
                 else
                 {
@@ -1120,7 +1120,7 @@ public static class VisionExtension
         };
 
         var obs = Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
-            .Where(ev => resultHandle.Handle == ev.EventArgs.Handle)
+            .Where(ev => resultHandle?.Handle == ev.EventArgs.Handle)
             .Select(ev =>
             {
                 var memory = ev.EventArgs.Data;
