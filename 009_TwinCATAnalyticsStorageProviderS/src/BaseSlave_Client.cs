@@ -261,7 +261,17 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             // release the communication and logger.
             if (await Connect())
             {
-                var (processTask, started) = await Start(cancellationToken);
+                (Task processTask, bool Started) startResult;
+                try
+                {
+                    startResult = await Start(cancellationToken);
+                }
+                catch
+                {
+                    await Stop();
+                    throw;
+                }
+                var (processTask, started) = startResult;
                 if (started)
                 {
                     ASP_Logging.LogStorageInfo($"{SlaveTypeName} Process ({StorageGuid}) started ");
@@ -747,7 +757,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave
             // once the loop has finished.
             var task = Interlocked.Exchange(ref _reconnectTask, null);
             if (task != null && !task.IsCompleted)
-                await task;
+            {
+                try
+                {
+                    await task;
+                }
+                catch (System.OperationCanceledException)
+                {
+                }
+            }
         }
 
         private void OnMsgReceived(object sender, MsgEventArgs e)
