@@ -208,7 +208,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler
             }
             set
             {
-                if (value != null)
+                if (_SlvSettings == null)
+                {
+                    _SlvSettings = value;
+                }
+                else if (value != null)
                 {
                     _SlvSettings.AutoStart = value.AutoStart;
                     _SlvSettings.CmdTimeOut = value.CmdTimeOut;
