@@ -25,8 +25,7 @@ namespace TwinCAT.Ads.TcpRouter
         private static List<ushort> _usedPorts = new List<ushort>(); 
 
         /// <summary>
-        /// Counts upward from 0x8000 without a lock or a wrap check, so it can run past 0xBFFF and,
-        /// after 0xFFFF, wrap to 0.
+        /// Counts upward from 0x8000 under the lock and wraps back to 0x8000 after 0xBFFF.
         /// </summary>
         private static ushort _nextFree = AMSPORT_FREEBEGIN;
 
@@ -34,9 +33,17 @@ namespace TwinCAT.Ads.TcpRouter
 
         public static ushort GeneratePort()
         {
-            var next = _nextFree;
-            _nextFree++;
-            return next;
+            lock (sync)
+            {
+                for (int i = 0; i <= AMSPORT_FREEEND - AMSPORT_FREEBEGIN; i++)
+                {
+                    var next = _nextFree;
+                    _nextFree = next >= AMSPORT_FREEEND ? AMSPORT_FREEBEGIN : (ushort)(next + 1);
+                    if (!_usedPorts.Contains(next))
+                        return next;
+                }
+                return _nextFree;
+            }
         }
 
         /// <summary>
@@ -50,8 +57,7 @@ namespace TwinCAT.Ads.TcpRouter
                 freePort = port;
                 if (port == 0)
                 {
-                    // A generated port already in use is not retried, so the call fails instead of
-                    // trying the next one.
+                    // Generation skips used ports; the call fails only when the whole free range is taken.
                     freePort = GeneratePort();
                 }
                 if( !_usedPorts.Contains(freePort))
