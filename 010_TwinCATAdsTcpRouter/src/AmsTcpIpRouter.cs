@@ -309,9 +309,9 @@ namespace TwinCAT.Ads.TcpRouter
                 {
                     try
                     {
-                        // The first address returned by DNS is used, which may be IPv6 for some
-                        // names.
-                        loopbackIP = Dns.GetHostAddresses(settings.LoopbackIP).First();
+                        // The first IPv4 address returned by DNS is used, since the loopback
+                        // socket is IPv4.
+                        loopbackIP = Dns.GetHostAddresses(settings.LoopbackIP).First(a => a.AddressFamily == AddressFamily.InterNetwork);
                     }
                     catch (Exception ex)
                     {
@@ -1452,10 +1452,9 @@ namespace TwinCAT.Ads.TcpRouter
                 var re = stream.RemoteEndPoint;
                 this.Logger?.LogDebug("ReceiveAsync 'Hint: {Hint}' RemoteEndPoint: {EndPoint} started", debugHint, endPointSpec);
             }
-            // The handler is an async lambda passed as an Action, so ForEachAsync does not wait
-            // for it; frames can be handled while earlier ones are still being processed, and
-            // exceptions thrown inside it are not seen by the try block below.
-            Action<TcpFrame> act = async (packet) =>
+            // The async handler is wrapped in an Action that waits for it, so frames are handled
+            // one after another and exceptions thrown inside it reach the try block below.
+            Func<TcpFrame, Task> handleFrame = async (packet) =>
             {
                 AdsErrorCode result = (AdsErrorCode)(-1);
                 info.SetActive();
@@ -1497,6 +1496,7 @@ namespace TwinCAT.Ads.TcpRouter
                     result = ec;
                 }
             };
+            Action<TcpFrame> act = (packet) => handleFrame(packet).GetAwaiter().GetResult();
 
             IObservable<TcpFrame> frames = AmsFrameObservable.Create(info, debugHint, this._logger);
             try
@@ -1922,9 +1922,8 @@ namespace TwinCAT.Ads.TcpRouter
                     else
                     {
                         var isSubAddress = senderAddress.NetId.IsSubAddress;
-                        // A remote sender with a sub address is refused only when error logging is
-                        // on; with logging off it is added like any other.
-                        if (isSubAddress && this.CanLog(LogLevel.Error))
+                        // A remote sender with a sub address is refused.
+                        if (isSubAddress)
                         {
                             this.Logger?.LogError("Address '{Sender}' shouldn't register on RemoteConnections (TcpConnection: {Connection})!", senderAddress, sender.Dump());
                             return;
@@ -1974,13 +1973,16 @@ namespace TwinCAT.Ads.TcpRouter
                             this.Logger?.LogError("Removing SubNet Remote connection '{remoteEndPoint}', SenderAddress: {senderAddress}", socket.RemoteEndPoint, senderAddress);
                         }
                         // Remove key without subnet
-                        var resetedKey = senderAddress.NetId.ChangeSubAddress(1, 1);
-                        var removed = this._remoteConnections.TryRemove(resetedKey, out info);
+                        if (added)
+                        {
+                            var resetedKey = senderAddress.NetId.ChangeSubAddress(1, 1);
+                            var removed = this._remoteConnections.TryRemove(resetedKey, out info);
+                        }
                     }
                     if (info != null)
                     {
-                        // The entry that was removed is closed; for a remote duplicate this may be
-                        // the other connection stored under the same key.
+                        // The entry that was removed is closed; only an entry this call added is
+                        // removed.
                         info.Close();
                     }
 
@@ -2009,7 +2011,7 @@ namespace TwinCAT.Ads.TcpRouter
             // The loopback listener is started with CLIENTPORT_LOOPBACK as sender port; remote
             // listeners get a counter starting at 1.
             var isCurrentLoopback = senderPort == CLIENTPORT_LOOPBACK;
-            Socket socket = null;
+            Socket lastSocket = null;
             try
             {
                 // For remote listeners the loop keeps accepting new sockets; for the loopback
@@ -2018,7 +2020,8 @@ namespace TwinCAT.Ads.TcpRouter
                 do
                 {
                     var acceptTask = listener.AcceptAsync(cancel).AsTask();
-                    socket = await acceptTask.ConfigureAwait(false);
+                    Socket socket = await acceptTask.ConfigureAwait(false);
+                    lastSocket = socket;
                     // Each accepted socket gets its own linked source, so cancelling the router
                     // ends all sockets, while cancelling one socket leaves the others open.
                     var socketCancel = CancellationTokenSource.CreateLinkedTokenSource(cancel);  // if host gets canceled, cancel all such socket keep alive sockets
@@ -2052,7 +2055,7 @@ namespace TwinCAT.Ads.TcpRouter
             {
                 if (this.CanLog(LogLevel.Information))
                 {
-                    this.Logger?.LogInformation("Receiving from Listener '{Hint}' (Socket: {Socket}) is cancelled! Stopping receiving ...", debugHint, this.Dump(socket));
+                    this.Logger?.LogInformation("Receiving from Listener '{Hint}' (Socket: {Socket}) is cancelled! Stopping receiving ...", debugHint, this.Dump(lastSocket));
                 }
             }
 
@@ -2060,7 +2063,7 @@ namespace TwinCAT.Ads.TcpRouter
             // never exits otherwise.
             if (isLoopback && this.CanLog(LogLevel.Information))
             {
-                this.Logger?.LogInformation("Loopback Receiver '{Hint}' is closed (Socket: {Socket}). Stopping receiving ...", debugHint, this.Dump(socket));
+                this.Logger?.LogInformation("Loopback Receiver '{Hint}' is closed (Socket: {Socket}). Stopping receiving ...", debugHint, this.Dump(lastSocket));
             }
         }
 
@@ -2156,10 +2159,14 @@ namespace TwinCAT.Ads.TcpRouter
                 }
             }
 
-            // The address is added after the waiting step, so a caller that saw the other connect
-            // finish still goes on to open its own socket here.
+            // After the waiting step the connections are checked again, so a caller that saw the
+            // other connect finish uses that connection instead of opening its own socket.
             lock (this._syncConnections)
             {
+                if (this._remoteConnections.TryGetValue(address.NetId, out clientInfo) || this._remoteConnections.TryGetValue(address.NetId.ChangeSubAddress(1, 1), out clientInfo))
+                {
+                    return (AdsErrorCode.NoError, clientInfo);
+                }
                 this._connectingClients.Add(address);
             }
 
