@@ -214,12 +214,14 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         {
             Dictionary<string, string> argDict = new Dictionary<string, string>();
             string lastArg = null;
+            bool lastHasValue = true;
             foreach (string arg in args)
             {
-                // Any token starting with '-' becomes a lowercased switch; the tokens after it
-                // form its value.
-                if (arg.StartsWith("-"))
+                // A token starting with '-' becomes a lowercased switch unless the previous switch
+                // has no value yet; the tokens after it form its value.
+                if (arg.StartsWith("-") && lastHasValue)
                 {
+                    lastHasValue = false;
                     lastArg = arg.ToLower();
                     // A repeated switch throws ArgumentException from Add; a value before any
                     // switch throws, since the key is then null.
@@ -234,6 +236,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
                         argDict[lastArg] += " ";
                     }
                     argDict[lastArg] += arg;
+                    lastHasValue = true;
                 }
             }
 
@@ -312,7 +315,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// <param name="filePath"></param>
         public void Write(string filePath)
         {
-            if (!Directory.Exists(Path.GetDirectoryName(filePath)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(filePath)) && !Directory.Exists(Path.GetDirectoryName(filePath)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             }
