@@ -38,6 +38,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// Null until Init and again after Close; IsActive and PID both treat null as not running.
         /// </summary>
         private Process ImportProcess = null;
+        private bool ReadingStarted = false;
 
         /// <summary>
         /// Returns true when the import process is still running
@@ -110,6 +111,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
                 // threads, so events of this class arrive off the caller's thread.
                 ImportProcess.BeginOutputReadLine();
                 ImportProcess.BeginErrorReadLine();
+                ReadingStarted = true;
             }
         }
 
@@ -140,8 +142,12 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
             {
                 // Reads are cancelled and handlers detached before the process object is released;
                 // afterwards Start does nothing until Init is called again.
-                ImportProcess.CancelErrorRead();
-                ImportProcess.CancelOutputRead();
+                if (ReadingStarted)
+                {
+                    ImportProcess.CancelErrorRead();
+                    ImportProcess.CancelOutputRead();
+                    ReadingStarted = false;
+                }
                 ImportProcess.OutputDataReceived -= ImportProcess_OutputDataReceived;
                 ImportProcess.ErrorDataReceived -= ImportProcess_ErrorDataReceived;
                 ImportProcess.Close();
