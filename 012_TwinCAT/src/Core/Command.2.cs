@@ -1568,11 +1568,16 @@ namespace TwinCAT.Core
                 tmpCmd = "\"" + this.Arguments + "\"";
             }
             ProcessStartInfo startInfo = new ProcessStartInfo(tmpCmd, tmpArgs);
-            // Only the user name is set. Domain and password are stored but not applied to the
-            // start information.
+            // User name, domain and password are applied to the start information when a user
+            // name is given; domain and password only on Windows, where they are supported.
             if (!string.IsNullOrEmpty(this.userName))
             {
                 startInfo.UserName = this.userName;
+                if (TcEnvironment.IsWindows)
+                {
+                    startInfo.Domain = this.domain;
+                    startInfo.Password = this.passwd;
+                }
             }
 
 
@@ -1589,8 +1594,9 @@ namespace TwinCAT.Core
                 // Waits without blocking and can be canceled. On cancel, the started process keeps
                 // running.
                 await this.process.WaitForExitAsync(cancel).ConfigureAwait(false);
-                // resultCode is set by the Exited handler. Because it stays -1 until that handler
-                // runs, a non-zero value here can also mean the handler has not run yet.
+                // resultCode is read from the exited process here, so it does not depend on
+                // whether the Exited handler has run yet.
+                this.resultCode = this.process.ExitCode;
                 if (this.resultCode != 0)
                 {
                     throw new ErrorException(string.Format(CultureInfo.CurrentCulture, "Process terminated with ErrorCode '{0}'", resultCode));
