@@ -171,12 +171,12 @@ namespace TwinCAT.Core
         }
 
         /// <summary>
-        /// The event carries the scaled value, not a percentage.
+        /// The event carries the value as a percentage, not the scaled value.
         /// </summary>
         protected virtual void OnScaledProgressChanged(double newValue)
         {
             if (ProgressChanged != null)
-                ProgressChanged(this, new ProgressChangedEventArgs(newValue));
+                ProgressChanged(this, new ProgressChangedEventArgs(this.getPercentage(newValue)));
         }
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
