@@ -215,7 +215,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, symbols.Count > 0 ? SymbolMode.Subset : SymbolMode.All, symbols, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
-        public Task<int> GetHistoricalDataAsync(long recordID,
+        public async Task<int> GetHistoricalDataAsync(long recordID,
                                      long startTimestamp,
                                      long endTimestamp,
                                      SymbolMode mode,
@@ -226,7 +226,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                      int userSampleTime = -1
                                     )
         {
-            // The command is disposed after the provider call returns its int task.
+            // The command is disposed after the request task has completed.
             using (TcIoTAlySPGetHistorical_Cmd cmd = new TcIoTAlySPGetHistorical_Cmd())
             {
                 // Topic, layout and recording ID come from the current description, so a
@@ -246,7 +246,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 cmd.UserSampleTime = userSampleTime;
                 cmd.RecordingID = _Description.HistStreamID;
 
-                return GetHistoricalDataAsync(cmd, addDataNotificaton);
+                return await GetHistoricalDataAsync(cmd, addDataNotificaton);
             }
         }
 
