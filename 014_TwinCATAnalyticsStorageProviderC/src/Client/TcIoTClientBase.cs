@@ -894,7 +894,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             if (!disposedValue)
             {
-                if (disposing)
+                if (disposing && Client != null)
                 {
                     // Handlers are detached before the inner client is disposed. No further
                     // Bytes_Receive or Trace_Receive events reach this instance afterwards.
