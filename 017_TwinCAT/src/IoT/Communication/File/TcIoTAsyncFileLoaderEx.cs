@@ -26,6 +26,7 @@ namespace TwinCAT.IoT.Communication.File
         private bool Stop;
         private FileTable files;
         private int EnqueCount = 0;
+        private Thread loadThread;
         protected bool disposed;
 
         public TcIoTAsyncFileLoaderEx(FileTable files, TcIoTFileEx file, int bufferLength)
@@ -51,7 +52,7 @@ namespace TwinCAT.IoT.Communication.File
             {
                 ReadEvent = new AutoResetEvent(false);
                 WriteEvent = new AutoResetEvent(false);
-                Thread loadThread = new Thread(WorkerThread);
+                loadThread = new Thread(WorkerThread);
                 loadThread.Start();
             }
         }
@@ -69,7 +70,17 @@ namespace TwinCAT.IoT.Communication.File
                     // Example: bufferLength 4 with 1 file queued, 10 files and CurrentIndex 8
                     // gives min(3, 2) = 2 files opened in this batch.
                     int count = Math.Min(bufferLength - OpenedFiles.Count, files.Count - CurrentIndex);
-                    EnqueTuple(count);
+                    try
+                    {
+                        EnqueTuple(count);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A file of this batch could not be opened, so loading ends here.
+                        Trace.WriteLine($"Loading data files stopped: {ex}");
+                        Stop = true;
+                        break;
+                    }
                     WriteEvent.Set();
                 }
                 if (Stop || CurrentIndex == files.Count)
@@ -87,7 +98,23 @@ namespace TwinCAT.IoT.Communication.File
             EnqueCount++;
             // Blocks until the whole batch is open. The files open concurrently, but WhenAll keeps
             // input order, so they are queued in table order.
-            Tuple<FileTableEntry, ITcIoTFile_Data>[] tuples = Task.WhenAll(CreateTuples(Count)).Result;
+            Task<Tuple<FileTableEntry, ITcIoTFile_Data>>[] tasks = CreateTuples(Count).ToArray();
+            Tuple<FileTableEntry, ITcIoTFile_Data>[] tuples;
+            try
+            {
+                tuples = Task.WhenAll(tasks).Result;
+            }
+            catch
+            {
+                foreach (var t in tasks)
+                {
+                    if (t.Status == TaskStatus.RanToCompletion)
+                    {
+                        t.Result?.Item2?.Dispose();
+                    }
+                }
+                throw;
+            }
             foreach (var item in tuples)
             {
                 OpenedFiles.Enqueue(item);
@@ -99,7 +126,7 @@ namespace TwinCAT.IoT.Communication.File
         {
             for (int i = 0; i < Count; i++)
             {
-                // CurrentIndex is read while WhenAll enumerates this sequence, before EnqueTuple
+                // CurrentIndex is read while EnqueTuple enumerates this sequence, before it
                 // advances it, so the batch covers the next Count entries.
                 yield return CreateTuple(i + CurrentIndex);
             }
@@ -143,6 +170,7 @@ namespace TwinCAT.IoT.Communication.File
                     Trace.WriteLine($"AvgEnqueSize = {1.0 * CurrentIndex / EnqueCount}");
                     Stop = true;
                     ReadEvent?.Set();
+                    loadThread?.Join();
                     ReadEvent?.Dispose();
                     WriteEvent?.Dispose();
                     // Files still queued were never handed out, so they are disposed here.
