@@ -276,14 +276,21 @@ namespace TwinCAT.IoT.Communication.File
                 {
                     state.Break();
                 }
-                string name = Path.GetFileNameWithoutExtension(tay.Path);
-                tay.ReadTimes(out long startTime, out long endTime, out uint cycleTime);
-                if (startTime > 0)
+                try
                 {
-                    lock (SyncRoot)
+                    string name = Path.GetFileNameWithoutExtension(tay.Path);
+                    tay.ReadTimes(out long startTime, out long endTime, out uint cycleTime);
+                    if (startTime > 0)
                     {
-                        fileTable.Add(name, startTime, endTime, cycleTime);
+                        lock (SyncRoot)
+                        {
+                            fileTable.Add(name, startTime, endTime, cycleTime);
+                        }
                     }
+                }
+                finally
+                {
+                    (tay as IDisposable)?.Dispose();
                 }
             }
         }
