@@ -499,19 +499,19 @@ namespace TwinCAT.IoT.Communication.File
                     try
                     {
                         // Offset 10 skips the "Analytics-" prefix. 23 characters is the length of
-                        // "yyyy-MM-ddTHH-mm-ss-fff".
-                        var timepart = data.FileName.Substring(10, 23);
+                        // "yyyy-MM-ddTHH-mm-ss-fff", 19 the length of "yyyy-MM-ddTHH-mm-ss".
+                        var timepart = data.FileName.Substring(10);
                         DateTime filenameTime = new DateTime();
                         if (Regex.Match(data.FileName, "^Analytics-\\d\\d\\d\\d-\\d\\d-\\d\\dT\\d\\d-\\d\\d-\\d\\d-\\d\\d\\d", RegexOptions.IgnoreCase).Success)
                         {
-                            filenameTime = DateTime.ParseExact(timepart, "yyyy-MM-ddTHH-mm-ss-fff", CultureInfo.CurrentCulture.DateTimeFormat);
+                            filenameTime = DateTime.ParseExact(timepart.Substring(0, 23), "yyyy-MM-ddTHH-mm-ss-fff", CultureInfo.CurrentCulture.DateTimeFormat);
                             // The margin is counted in 100 ns ticks. It is at least 10000, which
                             // is 1 ms, the resolution of a millisecond file name.
                             if (funcMargin < 10000L) funcMargin = 10000L; //100ns -> 1ms
                         }
                         else if (Regex.Match(data.FileName, "^Analytics-\\d\\d\\d\\d-\\d\\d-\\d\\dT\\d\\d-\\d\\d-\\d\\d", RegexOptions.IgnoreCase).Success)
                         {
-                            filenameTime = DateTime.ParseExact(timepart, "yyyy-MM-ddTHH-mm-ss", CultureInfo.CurrentCulture.DateTimeFormat);
+                            filenameTime = DateTime.ParseExact(timepart.Substring(0, 19), "yyyy-MM-ddTHH-mm-ss", CultureInfo.CurrentCulture.DateTimeFormat);
                             // 10000000 ticks is 1 s, the resolution of a seconds-only file name.
                             if (funcMargin < 10000000L) funcMargin = 10000000L; //100ns -> 1s
                         }
@@ -565,6 +565,7 @@ namespace TwinCAT.IoT.Communication.File
                     {
                         // Records are built lazily on first access when no creation is running.
                         // The caller then polls every 100 ms until the worker finishes.
+                        this.recordCreating = true;
                         this.CreateRecordInfo(this.recordWithFileList);
                     }
                     while (!this.recordInfoCreated && this.recordCreating)
@@ -616,6 +617,7 @@ namespace TwinCAT.IoT.Communication.File
             {
                 foreach (var item in this._DataDict.Values)
                 {
+                    item.Disposed -= DataFile_Disposed;
                     item.Dispose();
                 }
                 this._DataDict.Clear();
@@ -734,6 +736,20 @@ namespace TwinCAT.IoT.Communication.File
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                // Without a readable folder no data files are listed and no record creation
+                // starts, so waiting readers are released.
+                if (!this.sortedSetCreated)
+                {
+                    if (this._SortedAlyDataFiles == null)
+                    {
+                        this._SortedAlyDataFiles = new SortedSet<string>();
+                    }
+                    this.recordCreating = false;
+                    this.sortedSetCreated = true;
+                }
             }
 
 
