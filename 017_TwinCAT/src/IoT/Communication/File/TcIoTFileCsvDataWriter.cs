@@ -179,8 +179,9 @@ namespace TwinCAT.IoT.Communication.File
             {
                 if (disposing)
                 {
-                    // ownWriter is never set to true, so the writer is not disposed and unflushed
-                    // samples are not flushed here; dataFileStream is closed directly.
+                    // ownWriter is never set to true, so the writer is not disposed; pending
+                    // samples are flushed first and dataFileStream is closed directly.
+                    FlushSamples();
                     if (ownWriter && streamWriter != null)
                     {
                         streamWriter.Dispose();
