@@ -238,7 +238,7 @@ namespace TwinCAT.IoT.Communication.Stream
         private IEnumerable<TcIoTCsvStreamSample> _GetIndexedSamples(long startTime, long endTime, IndexTable indicees, long DownSampledSampleTime)
         {
             InitSampleStreaming();
-            using (var reader = new StreamReader(StreamData, Header.FileEncoding, true))
+            using (var reader = new StreamReader(StreamData, Header.FileEncoding, true, -1, true))
             {
                 long StreamLength = StreamData.Length;
                 foreach (var sample in _GetIndexedSamples(reader, StreamLength, startTime, endTime, indicees, DownSampledSampleTime))
@@ -280,7 +280,7 @@ namespace TwinCAT.IoT.Communication.Stream
                 long nextPosition = reader.BaseStream.Position;
 
                 //Read all samples until stream end is reached
-                while ((reader.BaseStream.Position < StreamLength) && (nextTimeStamp <= endTime))
+                while ((reader.BaseStream.Position < StreamLength || !reader.EndOfStream) && (nextTimeStamp <= endTime))
                 {
                     if (nextPosition != reader.BaseStream.Position)
                     {
@@ -301,18 +301,21 @@ namespace TwinCAT.IoT.Communication.Stream
 
                         IndexTableEntry indexEntry = indicees[nextEntry];
                         StreamData.Seek(indexEntry.Position, SeekOrigin.Begin);
+                        reader.DiscardBufferedData();
 
                         // After the jump the following entry becomes the next candidate; once the
                         // table is exhausted, no further jumps are made.
-                        if (TryReadSample(reader, out currentSample) && ++nextEntry < indicees.Count)
+                        if (TryReadSample(reader, out TcIoTCsvStreamSample entrySample))
+                            currentSample = entrySample;
+                        if (++nextEntry < indicees.Count)
                             nextEntryTime = indicees[nextEntry].Timestamp;
                     }
 
-                    // A failed read leaves currentSample null, and the next comparison then throws
-                    // NullReferenceException.
-                    while (nextTimeStamp > currentSample.Timestamp && reader.BaseStream.Position < StreamLength)
+                    // A failed read keeps the previous sample, so unreadable lines are skipped.
+                    while (nextTimeStamp > currentSample.Timestamp && (reader.BaseStream.Position < StreamLength || !reader.EndOfStream))
                     {
-                        TryReadSample(reader, out currentSample);
+                        if (TryReadSample(reader, out TcIoTCsvStreamSample nextSample))
+                            currentSample = nextSample;
                     }
 
                     if (nextTimeStamp <= currentSample.Timestamp)
