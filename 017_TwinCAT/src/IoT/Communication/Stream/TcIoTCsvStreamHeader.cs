@@ -59,7 +59,7 @@ namespace TwinCAT.IoT.Communication.Stream
             }
         }
 
-        public TcIoTCsvStreamHeader(Stream stream)
+        public TcIoTCsvStreamHeader(System.IO.Stream stream)
         {
             // The byte order mark decides the reader encoding; the ENCODING field in the header
             // then sets FileEncoding for the samples.
@@ -287,7 +287,7 @@ namespace TwinCAT.IoT.Communication.Stream
             }
         }
 
-        private Encoding CheckFileEncoding(Stream stream)
+        private Encoding CheckFileEncoding(System.IO.Stream stream)
         {
             Encoding enc = null;
             stream.Seek(0, SeekOrigin.Begin);
