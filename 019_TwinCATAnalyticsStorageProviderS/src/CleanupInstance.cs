@@ -204,6 +204,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 }
 
                 StartTimestamp = 0;
+                _recordSeenActive = false;
                 _hasTarget = true;
                 LastTargetStatusChanged = false;
                 _blobCapWarningLogged = false;
