@@ -104,7 +104,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             AlyFileStorageSettings newSettings = base.Read_return<AlyFileStorageSettings>(path);
             // The freshly read object copies itself into this instance; if the read returns null
-            // this call throws instead of returning false.
+            // false is returned.
+            if (newSettings == null)
+                return false;
             return newSettings.Copy(this);
         }
 
