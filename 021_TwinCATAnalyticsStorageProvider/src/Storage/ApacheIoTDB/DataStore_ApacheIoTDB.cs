@@ -256,7 +256,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                         desc.Layout,
                         desc.DataSize,
                         topic,
-                        deviceDesc.SystemIDAlias,
+                        deviceDesc?.SystemIDAlias,
                         alias,
                         desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream,
                         desc.StreamType,
@@ -788,7 +788,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             try
             {
                 List<ApacheIoTDBRecordInfo> locationList = dbStoreMan.GetRecordsByStorage(historicalRecordingInfo.HistoricalID).ToList();
-                varyingRecordLocations = locationList.All(delegate (ApacheIoTDBRecordInfo item)
+                varyingRecordLocations = !locationList.All(delegate (ApacheIoTDBRecordInfo item)
                 {
                     return item.LocationID == locationList[0].LocationID;
                 });
