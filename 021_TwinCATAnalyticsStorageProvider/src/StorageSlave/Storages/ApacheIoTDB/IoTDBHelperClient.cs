@@ -28,6 +28,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Storages.ApacheIoTDB
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _poolKeyLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
 
         private string connectionKey;
+        // Set to 1 once this client's pool reference has been given back, so it is given back only once.
+        private int referenceReleased;
         #endregion
 
         public event EventHandler<ConnectionCheckError_EventArg> ConnectionError;
@@ -452,7 +454,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Storages.ApacheIoTDB
             // The wait is bounded by QueryFetchSize used as milliseconds (2000 ms), so the error
             // handler cannot hang on the key lock. The release happens before subscribers are
             // notified.
-            ReleasePool(this.connectionKey, false).Wait(QueryFetchSize);
+            if (Interlocked.Exchange(ref referenceReleased, 1) == 0)
+                ReleasePool(this.connectionKey, false).Wait(QueryFetchSize);
             ConnectionError?.Invoke(sender, e);
         }
 
@@ -542,10 +545,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Storages.ApacheIoTDB
 
                         // the slowerShutDown should be avoided in the connection checks
                         // E100 - E1000 replication tests
-                        if (slowShutDown)
-                            _ = ReleasePool(connectionKey, slowShutDown);
-                        else
-                            ReleasePool(connectionKey, slowShutDown).Wait(QueryFetchSize);
+                        if (Interlocked.Exchange(ref referenceReleased, 1) == 0)
+                        {
+                            if (slowShutDown)
+                                _ = ReleasePool(connectionKey, slowShutDown);
+                            else
+                                ReleasePool(connectionKey, slowShutDown).Wait(QueryFetchSize);
+                        }
                     }
                     catch (Exception ex)
                     {
