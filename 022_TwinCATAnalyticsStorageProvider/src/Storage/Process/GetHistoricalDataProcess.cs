@@ -183,6 +183,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                         // order: sizes 4 then 8 give offsets 0 and 4. Each size is
                                         // also added to streamLength.
                                         uint bitOffset = 0;
+                                        streamLength = 0;
                                         foreach (HistoricalSymbol histSymbol in _Input.Symbols)
                                         {
                                             TcIoTSymbol symbol = cmd.Symbols.FindSymbol(histSymbol.Name);
@@ -279,6 +280,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
 
                             Reader.TraceMsgSend += Reader_TraceMsgSend;
 
+                            try
+                            {
+
                             // The send limits are fixed here: 1024 KB per block, with the sample
                             // count ramping from at most 100 in steps of at most 500 up to
                             // MaxSampleCount, e.g. MaxSampleCount 50 gives 50, 50, 50.
@@ -360,6 +364,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                 ASP_Logging.LogStorageOK($"Finish GetHistorical Data [{sw.Elapsed}]");
                             }
 
+                            }
+                            finally
+                            {
                             // Unsubscribes so the running recorder stops feeding a disposed
                             // reader.
                             if (recordProcess != null)
@@ -368,6 +375,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                             }
 
                             Reader.Dispose();
+                            }
                             Reader = null;
                             // The true argument closes the statistics for this stream.
                             _StatisticInfo.DataSent(0, true);
