@@ -660,10 +660,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                             {
                                                 using (TcIoTBinaryStreamSampleWriter writer = new TcIoTBinaryStreamSampleWriter(sample_DataSize))
                                                 {
-                                                    // Each sample is stamped with the previous sample's
-                                                    // time, not its own, so the written timeline is
-                                                    // shifted by one sample against the incoming one.
-                                                    writer.Timestamp = previousSample_Timestamp;
+                                                    // Each sample is stamped with its own time, so the
+                                                    // written timeline matches the incoming one.
+                                                    writer.Timestamp = timestamp;
                                                     foreach (TcIoTSymbol symbol in Outgoing_SymbolStream.Symbols)
                                                     {
                                                         if (Incoming_SymbolOffsets.TryGetValue(symbol.Name, out uint inOffset))
