@@ -141,7 +141,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Services.Helper
 						sw.Start();
 						foreach (var sample in ReadSampleFromQueue(ct))
 						{
-							binWriter.Write(sample);
+							if (sample != null)
+							{
+								binWriter.Write(sample);
+							}
 
 							// A packet is sent once 1000 samples are buffered, or 500 ms have
 							// passed with at least one sample; e.g. 200 samples after 600 ms are
@@ -177,6 +180,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Services.Helper
 			catch (TaskCanceledException) { }
 			catch (Exception)
 			{
+				Online = false;
 			}
 		}
 
@@ -184,15 +188,23 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Services.Helper
 		{
 			while (!cancellationToken.IsCancellationRequested)
 			{
+				bool signaled;
 				try
 				{
-					dataReceived.Wait(cancellationToken);
+					signaled = dataReceived.Wait(500, cancellationToken);
 				}
 				catch
 				{
 					// Cancelling the wait (or a disposed semaphore) ends the sequence, which ends
 					// the send loop.
 					break;
+				}
+
+				if (!signaled)
+				{
+					// No sample arrived in time; a null lets the send loop check its timeout.
+					yield return null;
+					continue;
 				}
 
 				if (rawSampleQueue.TryDequeue(out var sample))
