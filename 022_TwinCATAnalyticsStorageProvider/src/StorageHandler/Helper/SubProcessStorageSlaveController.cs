@@ -174,11 +174,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                             {
                                 if (!(SlaveProcess?.HasExited ?? false))
                                 {
-                                    // PrivateMemorySize64 is a byte count, so the Memory_MB value
-                                    // is also in bytes; the rounding to three decimals has no
-                                    // effect on an integer byte count. Stays 0 when the process
-                                    // has exited or cannot be read.
-                                    strgStat.ProcessInfos.Memory_MB = Math.Round(((double?)SlaveProcess?.PrivateMemorySize64) ?? 0, 3);
+                                    // PrivateMemorySize64 is a byte count; it is converted to
+                                    // megabytes and rounded to three decimals. Stays 0 when the
+                                    // process has exited or cannot be read.
+                                    strgStat.ProcessInfos.Memory_MB = Math.Round((((double?)SlaveProcess?.PrivateMemorySize64) ?? 0) / (1024.0 * 1024.0), 3);
                                     strgStat.ProcessInfos.Threads = (SlaveProcess?.Threads?.Count) ?? 0;
                                 }
                             }
