@@ -70,7 +70,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcess.Services
 
         }
 
-        async private void Run()
+        async private Task Run()
         {
             try
             {
