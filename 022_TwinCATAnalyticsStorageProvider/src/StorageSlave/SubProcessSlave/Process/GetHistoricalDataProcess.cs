@@ -186,6 +186,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                         TcIoTSymbolStream symStream = new TcIoTSymbolStream();
 
                                         uint offset = 0;
+                                        dataSize = 0;
                                         foreach (var sym in _Input.Symbols)
                                         {
                                             var tcIoTSymbol = storeSymbols.Symbols.FindSymbol((string)sym.Name, false);
@@ -193,10 +194,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                             {
                                                 symStream.AddNewSymbol(tcIoTSymbol, offset);
                                                 offset += (uint)tcIoTSymbol.Size;
-                                                // dataSize keeps the full stored sample size and the
-                                                // selected symbol sizes are added on top of it, so
-                                                // the described size is the stored size plus the
-                                                // selection.
+                                                // dataSize is reset before the loop and only the
+                                                // selected symbol sizes are summed, so the described
+                                                // size is the size of the selection.
                                                 dataSize += (uint)tcIoTSymbol.Size;
                                                 symbols.Add(tcIoTSymbol);
                                                 continue;
@@ -436,9 +436,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                     Reader.LastTimestamp);
                             }
 
-                            // Handlers are removed here on normal exit; after an exception they
-                            // stay attached and Reader is not disposed, so live samples keep
-                            // targeting a Reader that is no longer cleared to null.
+                            // Handlers are removed here on normal exit; after an exception the
+                            // finally block below detaches them and disposes Reader.
                             if (recordProcess != null)
                             {
                                 recordProcess.RecordingBufferSample -= RecordProcess_RecordingBufferSample;
@@ -453,6 +452,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                         }
                         finally
                         {
+                            if (recordProcess != null)
+                            {
+                                recordProcess.RecordingBufferSample -= RecordProcess_RecordingBufferSample;
+                                recordProcess.LayoutSwapped -= RecordProcess_LayoutSwapped;
+                            }
+                            Reader?.Dispose();
+
                             // delete ads notification from client after finishing all work
                             binStreamClient.DeleteStatusNotification();
                         }
