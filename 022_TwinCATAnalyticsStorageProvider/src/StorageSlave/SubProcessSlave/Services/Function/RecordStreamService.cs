@@ -85,20 +85,21 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                             var store = Storage;
                             newStore = store.CreateNewInstance($"RecordService: {recordDataGuid}");
 
-                            Action<long, bool> onRecordingStarted = null;
-                            if (cmd.RingBuffer != CleanupMode.None)
+                            // The ring buffer is read when the record starts, so one attached by
+                            // a later Update is followed too. On a repeat, the previous coupled
+                            // cleanup is deleted first; the new one reuses the key recordDataGuid.
+                            Action<long, bool> onRecordingStarted = (recordId, isRepeat) =>
                             {
-                                // On a repeat, the previous coupled cleanup is deleted first. The
-                                // new one reuses the same key, recordDataGuid.
-                                onRecordingStarted = (recordId, isRepeat) =>
+                                if (cmd.RingBuffer == CleanupMode.None)
                                 {
-                                    if (isRepeat)
-                                    {
-                                        CleanupController?.SendDeleteCleanup(recordDataGuid);
-                                    }
-                                    StartCoupledCleanup(cmd, recordDataGuid, recordId);
-                                };
-                            }
+                                    return;
+                                }
+                                if (isRepeat)
+                                {
+                                    CleanupController?.SendDeleteCleanup(recordDataGuid);
+                                }
+                                StartCoupledCleanup(cmd, recordDataGuid, recordId);
+                            };
 
                             // Recording-scope cleanups for the replaced historical id are copied
                             // to the new id, so the new repetition is cleaned the same way.
@@ -123,12 +124,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                                 return;
                             }
 
-                            if (cmd.RingBuffer != CleanupMode.None)
+                            // Removes the coupled cleanup, keyed by recordDataGuid, when the
+                            // recording finishes.
+                            recorder.RecordingDone += (sender, args) =>
                             {
-                                // Removes the coupled cleanup, keyed by recordDataGuid, when the
-                                // recording finishes.
-                                recorder.RecordingDone += (sender, args) => CleanupController?.SendDeleteCleanup(recordDataGuid);
-                            }
+                                if (cmd.RingBuffer != CleanupMode.None)
+                                {
+                                    CleanupController?.SendDeleteCleanup(recordDataGuid);
+                                }
+                            };
 
                             // If storage is offline, the recorder stays in the New state and
                             // OnStorageConnectionEstablished starts it later.
