@@ -105,9 +105,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         /// </summary>
         /// 
         public IEnumerable<GetHistoricalDataProcess> Items {
-            // The live value collection is returned without the lock, so enumerating it while
-            // another thread adds or removes a process can throw.
-            get { return HistoricalDataDict.Values; }
+            // A copy of the value collection is taken under the lock, so enumerating it while
+            // another thread adds or removes a process is safe.
+            get {
+                lock (objGetHistoricalDataReaderDictLock) {
+                    return HistoricalDataDict.Values.ToList();
+                }
+            }
         }
         /// <summary>
         /// Determines whether a historical data process with the specified unique identifier 
