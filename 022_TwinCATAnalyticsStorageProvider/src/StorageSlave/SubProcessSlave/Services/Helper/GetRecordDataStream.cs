@@ -75,10 +75,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         /// Starts sending data to the connected clients.
         /// </summary>
         public void Start() {
-            // A new send task is created only when none is running. A task that is merely
-            // scheduled but not yet running also fails this check, so two quick calls can start
-            // two send loops.
-            if (SendTask == null || SendTask.Status != TaskStatus.Running) {
+            // A new send task is created only when none exists or the previous one has
+            // completed.
+            if (SendTask == null || SendTask.IsCompleted) {
                 // The semaphore counts samples queued but not yet read, so each Release in AddData
                 // allows exactly one dequeue.
                 dataReceived = new SemaphoreSlim(0);
@@ -200,7 +199,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                         }
                     }
                 }
-            } catch (TaskCanceledException) { /* ignore */ } catch (Exception) { /* ignore */ }
+            } catch (TaskCanceledException) { /* ignore */ } catch (Exception) { Online = false; }
         }
 
 
