@@ -104,7 +104,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
             }
         }
 
-        private async void Run()
+        private async Task Run()
         {
             while (!cancelToken.IsCancellationRequested)
             {
@@ -209,11 +209,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         {
             try
             {
-                // Only one loop is started, because RunTask must be null. The connection is
-                // checked again before starting.
+                // Only one loop is started, because RunTask must be null or ended (a loop still
+                // ending at the close keeps RunTask). The connection is checked again before starting.
                 if (Storage.CheckConnection().Result == true)
                 {
-                    if (RunTask == null)
+                    if (RunTask == null || RunTask.IsCompleted)
                     {
                         // A fresh token source is needed because an earlier one may already be
                         // cancelled.
