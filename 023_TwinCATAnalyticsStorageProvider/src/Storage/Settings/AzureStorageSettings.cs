@@ -76,8 +76,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
 
 
         /// <summary>
-        /// ContainerName is not copied, so after Read it keeps the value this object had before
-        /// rather than the one in the file.
+        /// ContainerName is copied too, so after Read it holds the value from the file.
         /// </summary>
         public bool Copy(AzureStorageSettings settings)
         {
@@ -87,6 +86,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
                 {
                     settings.WithStoreWatcher   = WithStoreWatcher;
                     settings.ConnString         = ConnString;
+                    settings.ContainerName      = ContainerName;
                     settings.MaxDuration        = MaxDuration;
                     settings.TlsType            = TlsType;
                     return true;
