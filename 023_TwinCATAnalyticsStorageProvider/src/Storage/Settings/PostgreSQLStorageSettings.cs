@@ -42,8 +42,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
             ConnectionString = storageSettings.StorageConnString;
         }
         /// <summary>
-        /// Host, Database, Port and Username are ignored by XML and are not copied, so they are
-        /// lost after saving and reading.
+        /// Host, Database, Port and Username are ignored by XML; they are kept in ConnectionString,
+        /// with the password as the *** placeholder the store fills in.
         /// </summary>
         public PostgreSQLStorageSettings(string host, string database, int port, string username, string password)
             : this("PostgreSQL Single Settings Store")
@@ -52,6 +52,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
             Database = database;
             Port = port;
             Username = username;
+            ConnectionString = $"Host={host}; Database={database}; Port={port}; Username='{username}'; Password='***';";
             SetPassword(password);
         }
          public PostgreSQLStorageSettings(IConnectionString connectionString)
