@@ -116,9 +116,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 // value that itself holds a quote breaks the argument string.
                 foreach (var item in Settings)
                 {
+                    if (item.Value == null) continue;
                     if (params_astemp.Length > 0) params_astemp.Append(' ');
-                    // A null value throws here through ToString, and secret values are written out
-                    // in clear text.
+                    // Null values are skipped above, and secret values are written out in clear
+                    // text.
                     params_astemp.Append($"-{item.Key.ToString()} \"{item.Value.ToString()}\"");
                 }
             }
