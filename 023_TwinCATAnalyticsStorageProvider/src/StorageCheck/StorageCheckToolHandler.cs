@@ -157,8 +157,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 {
                     // Reads are cancelled and the handler detached before Close so that no late
                     // output events arrive on a disposed process.
-                    checkProcess.CancelErrorRead();
-                    checkProcess.CancelOutputRead();
+                    try { checkProcess.CancelErrorRead(); } catch (InvalidOperationException) { }
+                    try { checkProcess.CancelOutputRead(); } catch (InvalidOperationException) { }
                     checkProcess.OutputDataReceived -= CheckProcess_OutputDataReceived;
                     checkProcess.Close();
                     checkProcess.Dispose();
