@@ -112,8 +112,9 @@ namespace TwinCAT.Ads.TypeSystem
 
 			if (ret)
 			{
-				// The check uses the array symbol's own IsPrimitiveType, not the element type's.
-				if (symbol.IsPrimitiveType)
+				// The check uses the element's child symbol, so it reflects the element type.
+				int index = ArrayType.GetElementPosition(indices, at);
+				if (((Symbol)symbol.SubSymbols[index]).IsPrimitiveType)
 				{
 					result = RawValueConverter.BytesToObject(dt, 0, data);
 				}
