@@ -940,14 +940,15 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
         if (this.CanLog(LogLevel.Debug)) this.Logger?.LogDebug("[AmsServerImplBase::receiveAmsCommandsAsync] Starting AmsCommands receiving scheduler (ServerAddress:{Address} Hint:{Hint})", this.ServerAddress, debugHint);
         // A new scheduler is created on every receive start, including restarts after a router
         // drop. The field is overwritten without disposing any earlier scheduler.
-        this._receiveScheduler = this.createReceiverScheduler();
+        EventLoopScheduler scheduler = this.createReceiverScheduler();
+        this._receiveScheduler = scheduler;
 
         try
         {
             IObservable<AmsCommand> observableReceive = this.createReceiverObservable(debugHint);
             // ObserveOn moves each command's dispatch onto the dedicated receive thread, so
             // commands reach the receiver one at a time and in the order they were received.
-            IObservable<AmsCommand> observableFrame = observableReceive.ObserveOn(this._receiveScheduler);
+            IObservable<AmsCommand> observableFrame = observableReceive.ObserveOn(scheduler);
 
             if (!this._connectionCancel.IsCancellationRequested)
             {
@@ -1023,15 +1024,15 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
         }
         finally
         {
-            // The scheduler is torn down whichever way receiving ends. Afterwards
-            // CommandReceiverThreadId goes back to -1, showing that no receive thread is active.
-            if(null != this._receiveScheduler)
+            // The scheduler is torn down whichever way receiving ends. Unless a newer receive
+            // loop has taken over, CommandReceiverThreadId goes back to -1, showing that no
+            // receive thread is active.
+            scheduler.Dispose();
+            if (Interlocked.CompareExchange(ref this._receiveScheduler, null, scheduler) == scheduler)
             {
-                this._receiveScheduler.Dispose();
+                this._receiverThreadId = -1;
+                this._receiverThread = null;
             }
-            this._receiveScheduler = null;
-            this._receiverThreadId = -1;
-            this._receiverThread = null;
         }
 
         return bytes;
