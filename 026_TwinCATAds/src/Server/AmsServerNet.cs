@@ -1289,6 +1289,10 @@ namespace TwinCAT.Ads.Server
                 int nBytesRead = nStream.Read(readBuffer.AsSpan(nTotalBytes));
 
                 nTotalBytes += nBytesRead;
+                if (nBytesRead == 0)
+                {
+                    break;
+                }
             } while (nTotalBytes > 0 && nTotalBytes < readBufferSize);
 
             return nTotalBytes;
@@ -1313,6 +1317,10 @@ namespace TwinCAT.Ads.Server
                 var bytesRead = await nStream.ReadAsync(readBuffer.AsMemory(nTotalBytes), cancel).ConfigureAwait(false);
 
                 nTotalBytes = temp + bytesRead;
+                if (bytesRead == 0)
+                {
+                    break;
+                }
             } while (nTotalBytes > 0 && nTotalBytes < readBufferSize);
 
             return nTotalBytes;
