@@ -25,11 +25,11 @@ namespace TwinCAT.Ads.Server.Native
         AmsServerReceiveDelegate _receiveDelegate;
         RouterNotificationDelegate _routerStateChangedDelegate;
         /// <summary>
-        /// The native callback pushes commands here and the receive loop pops them, with the
-        /// semaphore counting pending items. Being a stack, it hands out the newest pending command
+        /// The native callback enqueues commands here and the receive loop dequeues them, with the
+        /// semaphore counting pending items. Being a queue, it hands out the oldest pending command
         /// first.
         /// </summary>
-        readonly Stack<TwinCAT.Ams.AmsCommand> _receivedStack = new Stack<AmsCommand>();
+        readonly Queue<TwinCAT.Ams.AmsCommand> _receivedStack = new Queue<AmsCommand>();
         readonly object _syncReceiver = new object();
         readonly SemaphoreSlim _receivedEvent = new SemaphoreSlim(0);
         readonly string _debugHint = string.Empty;
@@ -281,9 +281,9 @@ namespace TwinCAT.Ads.Server.Native
                 if (pAmsCmd != IntPtr.Zero)
                 {
                     bytesRead = AmsCommandFrameMarshaller.Unmarshal(pAmsCmd, out var amsCommandFrame);
-                    _receivedStack.Push(amsCommandFrame);
-                    // Released after Push under the same lock, so every semaphore count matches an
-                    // item on the stack.
+                    _receivedStack.Enqueue(amsCommandFrame);
+                    // Released after Enqueue under the same lock, so every semaphore count matches an
+                    // item in the queue.
                     _receivedEvent.Release();
                 }
             }
@@ -409,8 +409,8 @@ namespace TwinCAT.Ads.Server.Native
                 {
                     lock (_syncReceiver)
                     {
-                        // Pops only under _syncReceiver, the same lock the callback pushes under.
-                        result = _receivedStack.Pop();
+                        // Dequeues only under _syncReceiver, the same lock the callback enqueues under.
+                        result = _receivedStack.Dequeue();
                     }
                 }
             }
