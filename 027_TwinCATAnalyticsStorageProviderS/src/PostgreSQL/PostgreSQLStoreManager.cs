@@ -2018,11 +2018,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                 conn.Open();
                 using (NpgsqlCommand cmd = conn.CreateCommand())
                 {
-                    // The delete runs in a CTE, so the EXISTS check still sees the rows as they
-                    // were before the delete. It returns true only if the table was already empty
-                    // apart from the deleted rows.
-                    cmd.CommandText = $"WITH \"_deleted\" AS ({CreateDELETECommand_Rows(nameSpace, tableName, condition).TrimEnd(';')}) " +
-                                      $"SELECT EXISTS (SELECT 1 FROM \"{nameSpace}\".\"{tableName}\");";
+                    // The delete runs in a CTE, so the table count still sees the rows as they
+                    // were before the delete. Rows remain only if the table held more rows than
+                    // were deleted.
+                    cmd.CommandText = $"WITH \"_deleted\" AS ({CreateDELETECommand_Rows(nameSpace, tableName, condition).TrimEnd(';')} RETURNING 1) " +
+                                      $"SELECT (SELECT COUNT(*) FROM \"{nameSpace}\".\"{tableName}\") > (SELECT COUNT(*) FROM \"_deleted\");";
                     object result = cmd.ExecuteScalar();
                     return result is bool hasRows && !hasRows;
                 }
