@@ -105,9 +105,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         /// <param name="password"></param>
         public PostgreSQLStorageSettings(string host, string database, int port, string username, string password) : this("PostgreSQL Single Settings Store", 1024)
         {
-            // These four values are kept for the caller only and are marked XmlIgnore, so they are
-            // not written when the settings are saved; ConnectionString is not built from them
-            // here.
+            // These four values are marked XmlIgnore, so they are not written when the settings are
+            // saved; ConnectionString is built from them so that they are kept. The password is a
+            // *** placeholder there, filled in by the store from the separately kept password.
+            this.ConnectionString = $"Host={host}; Database={database}; Port={port}; Username='{username}'; Password='***';";
             this.Host = host;
             this.Database = database;
             this.Port = port;
