@@ -612,6 +612,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				alySPInstanceClient = null;
 			}
 			subBrokerList.Clear();
+			pipelineList.Clear();
 
 
 			if (alySPProvider != null)
@@ -838,7 +839,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				Task.Delay(1000).Wait();
 				// Matches by alias only, ignoring the recorder guid, so a recording with the same
 				// alias started by another client counts as running.
-				bIsStarted = CheckRecording(cmd.Alias);
+				bIsStarted = alySPInstanceClient.RecordingList?.Recordings != null && CheckRecording(cmd.Alias);
 			} while (!bIsStarted && nRun <= 10);
 
 			if (bIsStarted)
