@@ -64,7 +64,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     break;
                 case 20: //Add storage settings
                     InsertStorageSettings(out TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings setting);
-                    CreateStorageConfig(setting);
+                    if (setting != null)
+                        CreateStorageConfig(setting);
                     break;
                 case 21: //Read storage config
                     ReadStorageConfigs();
@@ -423,6 +424,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                 }
 
                 int x = Output.InputChoiceInt("Please choose id from mqtt broker");
+                while (x < 1 || x > mqttBrokers.Count)
+                    x = Output.InputChoiceInt("Please choose id from mqtt broker");
                 // The shown numbers start at 1, hence x - 1.
                 brokerGuid = mqttBrokers[x - 1].BrokerGuid;
             }
@@ -638,8 +641,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     nMaxWriteLen = Output.InputInt64("Please enter Max Write Length in bytes", "APACHE_IOTDB", "204800");
                     setting = CreateStorageSettings_ApacheIoTDB(strName, strComment, strSQLServer, nPort, strSQLUserID, strSQLPwd, nPoolSize, nMaxWriteLen);
                     break;
-                // An unknown type choice leaves setting null; CreateStorageConfig then
-                // dereferences it.
+                // An unknown type choice leaves setting null, so no storage config is
+                // created.
                 default:
                     break;
             }
@@ -785,6 +788,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                 }
 
                 int x = Output.InputChoiceInt("Please choose id from mqtt broker");
+                while (x < 1 || x > dataStorages.Count)
+                    x = Output.InputChoiceInt("Please choose id from mqtt broker");
                 storageGuid = dataStorages[x - 1].StorageInfos.StorageGUID;
             }
         }
@@ -808,6 +813,8 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                 }
 
                 int x = Output.InputChoiceInt("Please choose storage number from list");
+                while (x < 1 || x > dataStorages.Count)
+                    x = Output.InputChoiceInt("Please choose storage number from list");
                 storageGuid = dataStorages[x - 1].StorageInfos.StorageGUID;
                 storeType = dataStorages[x - 1].StorageInfos.DataStorageType;
             }
