@@ -28,7 +28,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                 if (checkedPath.StartsWith("\"") || checkedPath.EndsWith("\"") ||
                     checkedPath.StartsWith('"') || checkedPath.EndsWith('"'))
                 {
-                    checkedPath = RemoveQuotesFromPath(path);
+                    checkedPath = RemoveQuotesFromPath(checkedPath);
                 }
                 else
                 {
@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     if (checkedPath.IndexOfAny(invalidPathChars) >= 0)
                     {
                         Output.WarningToConsole("Path Contains invalid characters!"); ;
-                        checkedPath = RemoveInvalidCharsFromPath(checkedPath);
+                        checkedPath = new string(checkedPath.Where(c => !invalidPathChars.Contains(c)).ToArray());
                     }
                     else
                     {
