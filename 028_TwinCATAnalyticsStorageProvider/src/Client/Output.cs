@@ -432,8 +432,9 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
         private static void _SetCursorPosition(int startCursorLeft, int cursorPosition)
         {
-            Console.CursorLeft = startCursorLeft + cursorPosition;
-            Console.SetCursorPosition(startCursorLeft + cursorPosition, Console.CursorTop);
+            int left = Math.Min(startCursorLeft + cursorPosition, Console.BufferWidth - 1);
+            Console.CursorLeft = left;
+            Console.SetCursorPosition(left, Console.CursorTop);
         }
 
         private static void LineToConsole()
