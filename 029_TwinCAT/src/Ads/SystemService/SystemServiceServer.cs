@@ -128,7 +128,7 @@ public class SystemServiceServer : AdsSymbolicServer
         base.OnConnected();
 
         SetValue("LocalNetID", ServerAddress.NetId);
-        SetValue("Connected", AdsState.Stop);
+        SetValue("Connected", true);
 
         OnCreateDiscoveryServer();
         // Set ADS state
@@ -318,7 +318,7 @@ public class SystemServiceServer : AdsSymbolicServer
             }
         }
 
-        return new ResultReadWriteBytes(errorCode, data, response.InvokeId);
+        return new ResultReadWriteBytes(errorCode, data, invokeId);
     }
 
     protected override Task<ResultWrite> OnWriteIgIoAsync(AmsAddress sender, uint invokeId, uint indexGroup, uint indexOffset, ReadOnlyMemory<byte> writeData, CancellationToken cancel)
