@@ -451,7 +451,7 @@ internal class UdpDiscoveryServer
                 .ContinueWith(t =>
                 {
                     _readWriteBroadcastTcs = null;
-                }, cancel);
+                });
 
             _invokeIdAdsWRDisco = broadcast.Udp.InvokeId;
             _updateOwnIpAddress = true;
@@ -474,7 +474,7 @@ internal class UdpDiscoveryServer
                             _readWriteBroadcastTcs.TrySetResult(ResultValue<UdpDiscoveryRequest>.CreateError
                                 (AdsErrorCode.DeviceAborted));
                         }
-                    }, cancel);
+                    });
                 t = _readWriteBroadcastTcs.Task;
             }
             catch (SocketException ee)
