@@ -97,7 +97,7 @@ public class AdsRouterServer : AdsSymbolicServer
         // The net id is only known once connected, so it is refreshed here rather than taken at
         // symbol creation alone.
         SetValue("LocalNetID", ServerAddress.NetId);
-        SetValue("Connected", AdsState.Stop);
+        SetValue("Connected", true);
         // Moves to Config after connecting; both the device state answer and the AmsState symbol
         // follow _adsState through OnSetAdsState.
         OnSetAdsState(AdsState.Config);
