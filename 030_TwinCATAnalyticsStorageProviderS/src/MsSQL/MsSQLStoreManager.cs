@@ -676,7 +676,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     {
                         CommandString = CreateINSERTCommand(nameSpace, tableName, true, values);
                         SQLCommand.CommandText = CommandString;                        
-                        return this.Execute(SQLCommand, values, ParseBaseType<long>).FirstOrDefault();
+                        var ids = this.Execute(SQLCommand, values, ParseBaseType<long>).ToList();
+                        if (ids.Count == 0)
+                        {
+                            throw new Exception("no ID returned");
+                        }
+                        return ids[0];
                     }
                 }
             }
@@ -3197,16 +3202,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             // The number of rows that fit into the size limit. For example, 10 MB with 100-byte
             // rows gives 10*1024*1024/100 = 104857 rows.
             long neededRows = (sizeMB * 1024 * 1024) / (long)dataSize;
-            if (Select<int>(Namespace, tableName, "COUNT([_time])", $"[_record] = {recordID}").FirstOrDefault() > neededRows)
+            int rowCount = Select<int>(Namespace, tableName, "COUNT([_time])", $"[_record] = {recordID}").FirstOrDefault();
+            if (rowCount > neededRows)
             {
                 int counter = 0;
                 DateTime newStart = DateTime.MinValue;
-                // Walks the timestamps in ascending order up to the neededRows-th one. Everything
-                // older than that timestamp is then deleted.
+                // Walks the timestamps in ascending order up to the first one of the newest
+                // neededRows rows. Everything older than that timestamp is then deleted.
                 foreach (var date in Select<DateTime>(Namespace, tableName, "_time", $"[_record] = {recordID}", "_time"))
                 {
                     counter++;
-                    if (counter == neededRows)
+                    if (counter == rowCount - neededRows + 1)
                     {
                         newStart = date;
                         break;
@@ -3322,7 +3328,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 {
                     // Each attempt opens its own bulk copy, so a retry starts over with the whole
                     // DataTable.
-                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(EncryptedConnectionString))
+                    using (SqlConnection m_Connection = new SqlConnection(EncryptedConnectionString))
+                    {
+                    await m_Connection.OpenAsync();
+                    using (SqlTransaction transaction = m_Connection.BeginTransaction())
+                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_Connection, SqlBulkCopyOptions.Default, transaction))
                     {
                         bulkCopy.BulkCopyTimeout = timeout;
                         bulkCopy.BatchSize = batchSize;
@@ -3335,7 +3345,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             bulkCopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
                         }
                         await bulkCopy.WriteToServerAsync(data);
+                        transaction.Commit();
                         break;
+                    }
                     }
                 }
                 catch(SqlException e) when (isSQLConnectionError(e.Number))
@@ -3473,6 +3485,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                         break;
                     }
                 }
+            }
+            if (lastTime != DateTime.MinValue)
+            {
+                yield return valDict.Values.ToArray();
             }
         }
         #endregion
