@@ -233,10 +233,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             {
                 if (this.binStreamSampleQueue.Any())
                 {
-                    var samples = this.binStreamSampleQueue.ToList();
-                    // The queue is snapshotted and then cleared. Samples enqueued between ToList
-                    // and Clear are lost.
-                    this.binStreamSampleQueue.Clear();
+                    var samples = new List<TcIoTBinaryStreamSample>();
+                    // Samples are taken from the queue one at a time, so samples enqueued
+                    // meanwhile stay in the queue for the next write.
+                    int count = this.binStreamSampleQueue.Count();
+                    while (samples.Count < count && this.binStreamSampleQueue.TryDequeue(out var queued))
+                    {
+                        samples.Add(queued);
+                    }
                     var firstTimestamp = samples.First().Timestamp;
                     var lastTimestamp = samples.Last().Timestamp;
                     var dataPoints = new ConcurrentBag<PointData>();
@@ -279,8 +283,20 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
                     catch (HttpException e)
                     {
                         // HTTP failures are rethrown before any timestamp update. The snapshot is
-                        // not re-queued on this path.
+                        // re-queued on this path.
+                        foreach (TcIoTBinaryStreamSample sample in samples)
+                        {
+                            this.binStreamSampleQueue.Enqueue(sample);
+                        }
                         this.OnConnectionError(this, "Error in connection to InfluxDB while writing to store: " + e.Message);
+                        throw;
+                    }
+                    catch (Exception)
+                    {
+                        foreach (TcIoTBinaryStreamSample sample in samples)
+                        {
+                            this.binStreamSampleQueue.Enqueue(sample);
+                        }
                         throw;
                     }
 
