@@ -674,7 +674,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             try
             {
                 var locationList = dbStoreMan.getRecordsByStorage(historicalRecordingInfo.HistoricalID).ToList();
-                varyingRecordLocations = locationList.All(item => item.LocationID == locationList[0].LocationID);
+                varyingRecordLocations = !locationList.All(item => item.LocationID == locationList[0].LocationID);
                 // The location is taken from the record with the highest RecordID. An empty list
                 // makes this throw, and the catch below turns that into false.
                 var locationId = locationList.OrderByDescending(r => r.RecordID).FirstOrDefault().LocationID;
