@@ -311,6 +311,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
             if (parts.Length >= 4)
             {
                 result.Server = parts[0];
+                result.UseTokenAuth = this.UseTokenAuth || parts[3].StartsWith("token=", StringComparison.OrdinalIgnoreCase);
                 // Unlike IdentificationString, each prefix is checked here, so a missing or
                 // reordered key leaves that property null and is left out of the JSON.
                 if (parts[1].StartsWith("org=", StringComparison.OrdinalIgnoreCase))
@@ -322,7 +323,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
                     result.Bucket = parts[2][7..];
                 }
                 // When token authentication is used, the username is never exposed.
-                if (!this.UseTokenAuth && parts[3].StartsWith("username=", StringComparison.OrdinalIgnoreCase))
+                if (!result.UseTokenAuth && parts[3].StartsWith("username=", StringComparison.OrdinalIgnoreCase))
                 {
                     result.Username = parts[3][9..];
                 }
