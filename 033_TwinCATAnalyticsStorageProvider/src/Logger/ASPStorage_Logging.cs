@@ -211,9 +211,9 @@ namespace TwinCAT.Analytics.StorageProvider.Logger
         /// <returns></returns>
         public override string ToString()
         {
-            // The "G.fff" format writes the general date/time pattern followed by a literal dot
+            // The timestamp is written in the general date/time pattern followed by a literal dot
             // and milliseconds, so entries carry millisecond resolution.
-            return $"[{Severity}] ({Timestamp.ToString("G.fff")}) {Category} => {Message} | {Stack}";
+            return $"[{Severity}] ({Timestamp.ToString("G")}.{Timestamp.ToString("fff")}) {Category} => {Message} | {Stack}";
         }
     }
 }
