@@ -5,6 +5,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Data.SQLite;
+using System.Globalization;
 
 
 namespace TwinCAT.Analytics.StorageProvider.Storage
@@ -163,9 +164,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         public long AddLocation(string address, double latitude = 0.0, double longitude = 0.0)
         {
             string sql = "INSERT INTO tbl_Location (Latitude, Longitude, Address) VALUES (@p1, @p2, @p3)";
-            // Coordinates are formatted with the current culture, so on a comma-decimal culture
-            // the text differs from the invariant form.
-            Execute(sql, new KeyValuePair<string, string>("@p1", latitude.ToString()), new KeyValuePair<string, string>("@p2", longitude.ToString()), new KeyValuePair<string, string>("@p3", address));
+            // Coordinates are formatted with the invariant culture, so the text is numeric on
+            // every culture.
+            Execute(sql, new KeyValuePair<string, string>("@p1", latitude.ToString(CultureInfo.InvariantCulture)), new KeyValuePair<string, string>("@p2", longitude.ToString(CultureInfo.InvariantCulture)), new KeyValuePair<string, string>("@p3", address));
             return Select_Int64("select last_insert_rowid()", 0);
         }
 
@@ -470,11 +471,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 // URIs use forward slashes, so they are turned back into Windows separators here.
-                return u2.OriginalString.Replace("/", "\\");
+                return Uri.UnescapeDataString(u2.OriginalString).Replace("/", "\\");
             }
             else
             {
-                return u2.OriginalString;
+                return Uri.UnescapeDataString(u2.OriginalString);
             }
         }
 
