@@ -45,8 +45,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
 		public override string ToString()
 		{
-			// Both timestamps are read as Windows file times and shown in local time.
-			return $"{RecordName} ({DateTime.FromFileTime(StartTimestampTicks).ToString("dd.MM.yyyy HH:mm:ss.fff")} - {DateTime.FromFileTime(EndTimestampTicks).ToString("dd.MM.yyyy HH:mm:ss.fff")})";
+			// Both timestamps are read as Windows file times and shown in local time; a negative end is shown as empty.
+			string end = EndTimestampTicks < 0 ? string.Empty : DateTime.FromFileTime(EndTimestampTicks).ToString("dd.MM.yyyy HH:mm:ss.fff");
+			return $"{RecordName} ({DateTime.FromFileTime(StartTimestampTicks).ToString("dd.MM.yyyy HH:mm:ss.fff")} - {end})";
 		}
 	}
 }
