@@ -86,14 +86,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 		public override bool Equals(object obj)
 		{
 			StorageInfo info = obj as StorageInfo;
-			// Equality uses the full key only, while the hash also includes the path.
+			// Equality and the hash both use the full key only.
 			return info != null &&
 				   string.Compare(this.Key(true, true), info.Key(true, true)) == 0;
 		}
 
 		public override int GetHashCode()
 		{
-			return (this.Key(true, true) + this.DataStorePath).GetHashCode();
+			return this.Key(true, true).GetHashCode();
 		}
 
 		public StorageInfo Clone()
