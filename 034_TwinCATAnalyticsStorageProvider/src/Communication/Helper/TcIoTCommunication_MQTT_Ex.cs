@@ -158,8 +158,11 @@ public class TcIoTCommunication_MQTT_Ex : TwinCAT.IoT.MQTT.TcIoTCommunication_MQ
         com.Disposed += Com_Disposed;
         com.Trace += Com_Trace;
 
-        // Unlike the removal in Com_Disposed, this add does not take objComListLock.
-        ComList.Add(com);
+        // Like the removal in Com_Disposed, this add takes objComListLock.
+        lock (objComListLock)
+        {
+            ComList.Add(com);
+        }
 
         return com;
     }
