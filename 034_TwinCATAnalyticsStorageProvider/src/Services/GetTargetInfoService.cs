@@ -18,7 +18,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
     {
         /// <summary>
         /// Holds the in-flight readers so they stay referenced until their completion event removes
-        /// them. The list is unsynchronized, yet it is changed both from worker threads and from
+        /// them. Access to the list is locked, since it is changed both from worker threads and from
         /// timer or client callbacks.
         /// </summary>
         private List<GetTargetInfoObject> _getTargetInfoObjects = new List<GetTargetInfoObject>();
@@ -51,7 +51,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
 
                     GetTargetInfoObject getTargetInfoObject = new GetTargetInfoObject();
-                    _getTargetInfoObjects.Add(getTargetInfoObject);
+                    lock (_getTargetInfoObjects)
+                    {
+                        _getTargetInfoObjects.Add(getTargetInfoObject);
+                    }
                     getTargetInfoObject.OnReadStreamData += GetTargetInfoObject_OnReadStreamData;
                     // Returns immediately; the result arrives later through OnReadStreamData,
                     // either on completion or after the timeout.
@@ -104,7 +107,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // Unsubscribes and drops the reference so that the finished reader can be
                 // collected.
                 timeoutObj.OnReadStreamData -= GetTargetInfoObject_OnReadStreamData;
-                _getTargetInfoObjects.Remove(timeoutObj);
+                lock (_getTargetInfoObjects)
+                {
+                    _getTargetInfoObjects.Remove(timeoutObj);
+                }
 
                 timeoutObj = null;
             }
