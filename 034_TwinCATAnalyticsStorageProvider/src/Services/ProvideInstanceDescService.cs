@@ -75,8 +75,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
 
             _InstanceSrv.InstanceDesc_Receive += InstanceServer_InstanceDescReceived;
 
-            // The token is taken from the single source created with the object; once Stop cancels
-            // it, later starts see a cancelled token, so the service cannot be restarted.
+            // A source already cancelled by an earlier Stop is replaced, so the service can be
+            // started again.
+            if (_CancelTokenSource.IsCancellationRequested) {
+                _CancelTokenSource = new CancellationTokenSource();
+            }
             _CancelToken = _CancelTokenSource.Token;
             ASP_Logging.LogServerDebug("Provide InstanceDesc: Start sending initial instance description...");
             // SendServerDescription retries up to 10 times, so a dead link makes StartAsync take
