@@ -153,9 +153,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
                                             break;
 
                                         default:
-                                            // An unknown category leaves lastResultCode from the
-                                            // previous entry, so it may be counted as a failure
-                                            // again.
+                                            // An unknown category is skipped and counts as sent.
+                                            lastResultCode = 0;
                                             break;
                                     }
                                 }
