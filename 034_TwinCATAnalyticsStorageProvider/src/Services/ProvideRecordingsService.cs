@@ -112,12 +112,9 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 TcIoTAlySPRecordData_Desc newDesc = new TcIoTAlySPRecordData_Desc(false);
                 var snapshot = RecordDataMan.GetAllRecordData();
                 newDesc.Recordings = snapshot;
-                // The description is disposed after sending, even when a concurrent send loop
-                // picked it up instead of this call.
-                using (TcIoTAlySPRecordData_Desc recDataDesc = newDesc)
-                {
-                    SendRecordDataDesc(recDataDesc);
-                }
+                // The description is not disposed here, because a concurrent send loop may
+                // pick it up and send it after this call returns.
+                SendRecordDataDesc(newDesc);
             }
             catch (Exception ex)
             {
