@@ -105,6 +105,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 InstanceServer.Communication.ConnectionEstablished += Communication_ConnectionEstablished;
                 InstanceServer.Communication.ConnectionClosed += Communication_ConnectionClosed;
 
+                if (cancelTokenSource.IsCancellationRequested)
+                {
+                    cancelTokenSource.Dispose();
+                    cancelTokenSource = new CancellationTokenSource();
+                }
                 cancelToken = cancelTokenSource.Token;
                 // The loop runs on the thread pool until the token is cancelled.
                 RunTask = Task.Run(Run, cancelToken);
@@ -253,6 +258,13 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 catch (Exception e)
                 {
                     ASP_Logging.LogServerError("ProvideStatistic Error: " + e.Message, e.StackTrace);
+                    try
+                    {
+                        await Task.Delay(_serviceStatUpdateIntervalMs, cancelToken);
+                    }
+                    catch (TaskCanceledException)
+                    {
+                    }
                 }
             }
         }
