@@ -72,20 +72,21 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                         client.Init(InstanceServer.Communication);
                         using TcIoTAlySPReadStreamRecords_Info info = new(false);
                         info.RecordCountAll = recs.Count();
-                        // RecordCount is capped at MaxRecordCount. For example, 500 stored records
+                        // RecordCount is the number of records from RecordStartIndex on, capped at
+                        // MaxRecordCount. For example, 500 stored records
                         // with a maximum of 100 give RecordCountAll 500 and RecordCount 100.
-                        if (info.RecordCountAll > _cmd.MaxRecordCount)
+                        var remaining = Math.Max(0, info.RecordCountAll - _cmd.RecordStartIndex);
+                        if (remaining > _cmd.MaxRecordCount)
                         {
                             info.RecordCount = _cmd.MaxRecordCount;
                         }
                         else
                         {
-                            info.RecordCount = info.RecordCountAll;
+                            info.RecordCount = remaining;
                         }
-                        // The loop runs from RecordStartIndex up to RecordCount, so the start
-                        // index reduces the number of records sent. For example, start 30 with a
-                        // count of 100 sends indices 30 to 99.
-                        for (int i = _cmd.RecordStartIndex; i < info.RecordCount; i++)
+                        // The loop sends RecordCount records starting at RecordStartIndex. For
+                        // example, start 30 with a count of 100 sends indices 30 to 129.
+                        for (int i = _cmd.RecordStartIndex; i < _cmd.RecordStartIndex + info.RecordCount; i++)
                         {
                             info.Records.Add(recs[i]);
                         }
