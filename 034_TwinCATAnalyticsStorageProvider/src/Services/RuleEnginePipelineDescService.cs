@@ -180,7 +180,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             // entries than FullRuleIDs, or none.
             foreach (var fullRuleId in recordingItem.FullRuleIDs)
             {
-                var rule = _InstanceRuleEngine.Rules.FirstOrDefault(a => a.FullRuleID == fullRuleId);
+                var rule = _InstanceRuleEngine?.Rules.FirstOrDefault(a => a.FullRuleID == fullRuleId);
                 if (rule != null)
                 {
                     stat.Add(new TcIoTAlySPRuleStatus(rule.InternalRuleID, rule.RuleAlias, rule.State, rule.LastStateChange, rule.NextTriggerEvent, rule.GetHistoricalDataStartIndex, rule.LastErrorMessage, rule.RuleRecordings));
