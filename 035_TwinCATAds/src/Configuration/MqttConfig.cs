@@ -212,19 +212,20 @@ namespace TwinCAT.Ads.Configuration
                     var idNode = pskNode.Element("Identity");
                     var keyNode = pskNode.Element("Key");
                     var pwdNode = pskNode.Element("Pwd");
+                    Psk = new PskConfig();
                     if (idNode != null && keyNode != null)
                     {
                         Psk.Identity = idNode.Value;
                         Psk.Key = keyNode.Value;
                     }
-                    else if (idNode != null && keyNode != null && pwdNode != null) {
-                        var caseSensitiveAttr = keyNode.Attribute("IdentityCaseSensitive");
+                    else if (idNode != null && pwdNode != null) {
+                        var caseSensitiveAttr = pwdNode.Attribute("IdentityCaseSensitive");
                         if (caseSensitiveAttr != null) {
                             bool identityCaseSensitive = System.Xml.XmlConvert.ToBoolean(caseSensitiveAttr.Value);
                             Psk.IdentityCaseSensitive = identityCaseSensitive;
                         }
                         Psk.Identity = idNode.Value;
-                        Psk.Key = keyNode.Value;
+                        Psk.Key = keyNode?.Value;
                         Psk.Password = pwdNode.Value;
                     }
                 }
