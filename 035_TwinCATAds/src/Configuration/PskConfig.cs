@@ -173,7 +173,7 @@ namespace TwinCAT.Ads.Configuration
 
             if (_encryptedPassword != null)
             {
-                // The password is masked while the key is written out verbatim further down.
+                // The password is masked, as is the key further down.
                 dump.Add("Password: ****");
             }
             if (_identity != null)
@@ -188,7 +188,7 @@ namespace TwinCAT.Ads.Configuration
             }
             if (_key != null)
             {
-                dump.Add("Key: " + _key);
+                dump.Add("Key: ****");
             }
 
             return dump.ToArray();
