@@ -43,22 +43,22 @@ namespace TwinCAT.Ads.Configuration
                         var idNode = pskNode.Element("Identity");
                         var keyNode = pskNode.Element("Key");
                         var pwdNode = pskNode.Element("Pwd");
-                        // Each Psk needs both Identity and Key to be added. An entry missing
-                        // either is skipped without an error.
+                        // Each Psk needs Identity and either Key or Pwd to be added. An entry missing
+                        // these is skipped without an error.
                         if (idNode != null && keyNode != null) {
                         var identity = idNode.Value;
                         var key = keyNode.Value;
 
                         pskList.Add(new PskConfig(identity, null, key));
                         }
-                        else if (idNode != null && keyNode != null && pwdNode != null) {
-                            var caseSensitive = keyNode.Attribute("IdentityCaseSensitive");
+                        else if (idNode != null && pwdNode != null) {
+                            var caseSensitive = pwdNode.Attribute("IdentityCaseSensitive");
                             bool? identityCaseSensitive = null;
                             if (caseSensitive != null) {
                                 identityCaseSensitive = XmlConvert.ToBoolean(caseSensitive.Value);
                             }
                             var identity = idNode.Value;
-                            var key = keyNode.Value;
+                            var key = keyNode?.Value;
 
                             SecureString securePassword = new SecureString();
                             foreach (char ch in pwdNode.Value)
