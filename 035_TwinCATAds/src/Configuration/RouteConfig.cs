@@ -62,14 +62,13 @@ namespace TwinCAT.Ads.Configuration
             Name = routeNode.Element("Name")?.Value;
             Address = routeNode.Element("Address")?.Value;
             XElement netIdNode = routeNode.Element("NetId");
-            string amsNetIdString = netIdNode?.Value;
+            string amsNetIdString = netIdNode == null ? null : string.Concat(netIdNode.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
             // RemoteNetId and RemoteMask are only read when NetId has text. Without a NetId they
             // stay at their default even if the child elements exist.
             if (!string.IsNullOrEmpty(amsNetIdString))
             {
-                // Value returns the concatenated text of the element and all its descendants. When
-                // RemoteNetId or RemoteMask children are present, their text becomes part of this
-                // string.
+                // Only the direct text of the element is used. The text of RemoteNetId or
+                // RemoteMask children is not part of this string.
                 NetId = AmsNetId.Parse(amsNetIdString);
                 string remoteHexString = netIdNode.Element("RemoteNetId")?.Value;
                 if (!string.IsNullOrEmpty(remoteHexString))
@@ -144,14 +143,14 @@ namespace TwinCAT.Ads.Configuration
                         var key = keyNode.Value;
                         Psk = new PskConfig(identity, null, key);
                     }
-                    else if (idNode != null && keyNode != null && pwdNode != null) {
-                        XAttribute caseSensitiveAttr = keyNode.Attribute("IdentityCaseSensitive");
+                    else if (idNode != null && pwdNode != null) {
+                        XAttribute caseSensitiveAttr = pwdNode.Attribute("IdentityCaseSensitive");
                         bool? identityCaseSensitive = null;
                         if(caseSensitiveAttr != null) {
                             identityCaseSensitive = XmlConvert.ToBoolean(caseSensitiveAttr.Value);
                         }
                         var identity = idNode.Value;
-                        var key = keyNode.Value;
+                        var key = keyNode?.Value;
 
                         SecureString securePassword = new SecureString();
                         foreach (char ch in pwdNode.Value)
