@@ -209,7 +209,7 @@ namespace TwinCAT.Ads.Configuration
                 var name = (string?)xloc!.XPathSelectElement("Name");
                 var strNetId = (string?)xloc!.XPathSelectElement("NetId");
                 // The LoopbackIP, LoopbackPort and LoopbackExternalSubNet values are parsed here
-                // but never stored, so the defaults remain.
+                // and stored together with the other local settings below.
                 var xLoopbackIP = xloc!.XPathSelectElement("LoopbackIP");
                 IPAddress? ipAddress = null;
                 if (xLoopbackIP != null)
@@ -259,6 +259,18 @@ namespace TwinCAT.Ads.Configuration
                     if (tcpPort.HasValue)
                     {
                         this.TcpPort = tcpPort.Value;
+                    }
+                    if (ipAddress != null)
+                    {
+                        this.LoopbackIP = ipAddress.ToString();
+                    }
+                    if (loopbackPort.HasValue)
+                    {
+                        this.LoopbackPort = loopbackPort.Value;
+                    }
+                    if (subnet != null)
+                    {
+                        this.LoopbackExternalSubnet = subnet.ToString()!;
                     }
                 }
             }
