@@ -77,6 +77,7 @@ namespace TwinCAT.Ads.Configuration
         /// </summary>
         public override void Load()
         {
+            Data.Clear();
             // The returned success flag is not checked; every later step copes with null outputs
             // and then adds only what exists.
             var ok = StaticRoutesLoader.LoadRoutesConfig(this._loggerFactory,
@@ -211,11 +212,11 @@ namespace TwinCAT.Ads.Configuration
                         {
                             Data.Add($"AmsRouter:Mqtt:{remoteCnt}:Psk:Key", psk.Key!);
                         }
-                        // Password is written under the same Psk:Key key, so when both Key and
-                        // Password are set Data.Add throws on the duplicate key.
+                        // Password is written under its own Psk:Password key, as it is for routes,
+                        // so Key and Password can both be set.
                         if (!string.IsNullOrEmpty(psk.Password))
                         {
-                            Data.Add($"AmsRouter:Mqtt:{remoteCnt}:Psk:Key", psk.Password!.ToString());
+                            Data.Add($"AmsRouter:Mqtt:{remoteCnt}:Psk:Password", psk.Password!.ToString());
                         }
                     }
                     remoteCnt++;
