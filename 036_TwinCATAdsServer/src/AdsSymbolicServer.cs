@@ -485,7 +485,10 @@ namespace TwinCAT.Ads.Server
                     // notification request is ever sent.
                     if (symList.Count > 0)
                     {
-                        map.Add(target, symList);
+                        if (map.TryGetValue(target, out var existingList))
+                            existingList.AddRange(symList);
+                        else
+                            map.Add(target, symList);
                     }
                 }
 
@@ -981,9 +984,8 @@ namespace TwinCAT.Ads.Server
             // A handle is a uint32, so the client must ask for exactly 4 bytes.
             if (readLength == 4)
             {
-                // The path is decoded with DefaultEncoding here, not with InstancePathEncoding as
-                // the other name lookups use.
-                var mc = this.symbolNameMarshaler.Unmarshal(writeData.Span, StringMarshaler.DefaultEncoding, out var path);
+                // The path is decoded with InstancePathEncoding, as the other name lookups use.
+                var mc = this.symbolNameMarshaler.Unmarshal(writeData.Span, out var path);
 
                 // A path may carry an RPC method name; the handle then stands for that method call
                 // and not for a value.
