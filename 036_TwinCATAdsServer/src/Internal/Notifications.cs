@@ -312,7 +312,7 @@ namespace TwinCAT.Ads.Server.Internal
         /// Folds the pairwise divisor over the sequence, e.g. gcd(100, 250) → gcd(250, 100) →
         /// gcd(100, 50) → gcd(50, 0) = 50.
         /// </summary>
-        internal static int GreatestCommonDivisor(this IEnumerable<int> numbers) => numbers.Aggregate(GreatestCommonDivisor);
+        internal static int GreatestCommonDivisor(this IEnumerable<int> numbers) => numbers.Aggregate(0, GreatestCommonDivisor);
 
         internal static int GreatestCommonDivisor(int a, int b)
         {
