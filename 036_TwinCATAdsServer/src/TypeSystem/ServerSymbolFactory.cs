@@ -31,11 +31,11 @@ namespace TwinCAT.Ads.Server.TypeSystem
 
             this._server = server;
 
-            // The factory passed to the binder and the one in the services are separate instances.
-            // Only the first is initialized with these services.
+            // The factory passed to the binder and the one in the services are the same instance.
+            // It is initialized with these services.
             var symbolFactory = new SymbolFactory(true);
             var binder = new AdsBinder(server.ServerAddress, server, symbolFactory, true);
-            _factoryServices = new SymbolFactoryServices(binder, new SymbolFactory(true));
+            _factoryServices = new SymbolFactoryServices(binder, symbolFactory);
             symbolFactory.Initialize(_factoryServices);
         }
 
