@@ -178,6 +178,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 		{
 			try
 			{
+				bool reusedClient = InternalCommCleanupClient != null;
 				if (InternalCommCleanupClient == null)
 				{
 					InternalCommCleanupClient = new AlySPInternal_CleanupClient(base.StorageGuid);
@@ -214,6 +215,17 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 				InternalCommCleanupClient.Communication.ConnectionClosed += CommClient_ConnectionClosed;
                 InternalCommCleanupClient.Communication.ConnectionEstablished -= CommClient_ConnectionEstablished;
                 InternalCommCleanupClient.Communication.ConnectionEstablished += CommClient_ConnectionEstablished;
+				if (this.Communication != null)
+				{
+					this.Communication.Trace -= Communication_Traced;
+					this.Communication.Trace += Communication_Traced;
+				}
+				if (reusedClient)
+				{
+					InternalCommCleanupClient.ServiceReceived -= CleanupClient_ServiceReceived;
+					InternalCommCleanupClient.ServiceReceived += CleanupClient_ServiceReceived;
+					InternalCommCleanupClient.AddEndpointNotifications();
+				}
 				SetupPingWatchdog();
 				return true;
 			}
