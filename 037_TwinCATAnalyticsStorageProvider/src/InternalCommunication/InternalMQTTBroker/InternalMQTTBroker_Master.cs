@@ -334,6 +334,15 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             _hostSettings.User.Add(("ASPUser2", Guid.NewGuid().ToString().Replace("-", "")));
             _hostSettings.User.Add(("DebugUser", "DEBUG_USER_PASSWORD"));
 
+            if (_distributorHost != null)
+            {
+                _distributorHost.StatusChanged -= DistributorHost_StatusChanged;
+                _distributorHost.ErrorOccured -= DistributorHost_ErrorOccured;
+                _distributorHost.MessageReceived -= DistributorHost_MessageReceived;
+                _distributorHost.ProcessErrorOccured -= DistributorHost_ProcessErrorOccured;
+                _distributorHost.ProcessExited -= DistributorHost_ProcessExited;
+                _distributorHost.Close();
+            }
             _distributorHost = new DistributorHostHandler();
             _distributorHost.StatusChanged += DistributorHost_StatusChanged;
             _distributorHost.ErrorOccured += DistributorHost_ErrorOccured;
