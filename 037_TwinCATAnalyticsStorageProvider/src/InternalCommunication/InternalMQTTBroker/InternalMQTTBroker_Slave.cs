@@ -75,12 +75,12 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             get
             {
-                // This reports true while the internal slave still holds a Communication object,
+                // This reports true once the internal slave no longer holds a Communication object,
                 // and false before TryConnect has created the slave.
                 if (InternalCommSlave == null)
                     return false;
                 else
-                    return InternalCommSlave.Communication != null;
+                    return InternalCommSlave.Communication == null;
             }
         }
         public override long CommunicationTimeout
