@@ -40,11 +40,12 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             lock (_lock)
             {
                 _stopwatch.Restart();
-                if (_monitorTask == null || _monitorTask.IsCompleted)
+                if (_monitorTask == null || _monitorTask.IsCompleted || _cts == null || _cts.IsCancellationRequested)
                 {
                     _cts?.Dispose();
                     _cts = new CancellationTokenSource();
-                    _monitorTask = Task.Run(() => MonitorAsync(_cts.Token));
+                    var token = _cts.Token;
+                    _monitorTask = Task.Run(() => MonitorAsync(token));
                 }
             }
         }
