@@ -152,8 +152,8 @@ namespace TwinCAT.Analytics.StorageProvider.InternalMQTTBroker.MqttComm
             {
                 msg.MessageID = id;
                 msg.Severity = severity;
-                // The timestamp argument is ignored; the current local time is sent instead.
-                msg.Timestamp = DateTime.Now;
+                // The timestamp argument is sent as given.
+                msg.Timestamp = timestamp;
                 msg.Message = message;
                 return sendMessage(msg);
             }
