@@ -258,7 +258,10 @@ namespace TwinCAT.IoT.MQTT
         /// <param name="e"></param>
         private void ConnCheck_CheckSubResults(object sender, CheckResultEventArgs e)
         {
-            _messages.Add(new ConnCheckMsgVM(e));
+            lock (_lockObj)
+            {
+                _messages.Add(new ConnCheckMsgVM(e));
+            }
         }
 
         /// <summary>
