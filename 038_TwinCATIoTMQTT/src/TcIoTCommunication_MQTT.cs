@@ -570,11 +570,14 @@ namespace TwinCAT.IoT.MQTT
             int result = 0;
             try
             {
-                // Handlers are attached only to a freshly built client, since an existing
-                // connected client skips this block.
+                // Handlers are removed before being attached, so a reused disconnected client
+                // holds each handler only once.
                 if (!Connected)
                 {
                     _InitClient();
+                    Client.ApplicationMessageReceivedAsync -= _ClientReceivedMessage;
+                    Client.ConnectedAsync -= _ClientConnected;
+                    Client.DisconnectedAsync -= _ClientDisconnected;
                     Client.ApplicationMessageReceivedAsync += _ClientReceivedMessage;
                     Client.ConnectedAsync += _ClientConnected;
                     Client.DisconnectedAsync += _ClientDisconnected;
