@@ -81,6 +81,8 @@ namespace TwinCAT.IoT.MQTT
             // connections.
             if (IPAddress.TryParse(settings.Broker, out IPAddress ipAddress))
             {
+                try
+                {
                 Ping ping = new Ping();
                 // Timeout is in milliseconds, so an unreachable host blocks this thread for up to
                 // 3 seconds.
@@ -94,6 +96,11 @@ namespace TwinCAT.IoT.MQTT
                 {
                     // ping failed!
                     OnCheckSubResults($"Check broker ip address [{ipAddress.ToString()}] (Ping)", ResultState.Warning, (int)pingReply.Status, Enum.GetName<IPStatus>(pingReply.Status), "");
+                }
+                }
+                catch (Exception ex)
+                {
+                    OnCheckSubResults($"Check broker ip address [{ipAddress.ToString()}] (Ping)", ResultState.Warning, 255, ex.Message, "Exception");
                 }
             }
             else
