@@ -149,7 +149,7 @@ namespace TwinCAT.IoT.Communication.Client
             {
                 TcIoTJsonDataEventArgs args;
 
-                // After any symbol info has been taken in, data is decoded with that stored
+                // After symbols were published or set, data is decoded with that stored
                 // layout.
                 if (receivedSymbols)
                 {
@@ -167,6 +167,8 @@ namespace TwinCAT.IoT.Communication.Client
 
                         Byte[] symbolbuffer = args.Stream.CreateSymbols().GetRawBuffer();
                         RecievedSymbolInfo(notification, symbolbuffer);
+                        // symbols taken from the data do not count as published symbols
+                        receivedSymbols = false;
                     }
                 }
 
@@ -188,8 +190,8 @@ namespace TwinCAT.IoT.Communication.Client
         /// </summary>
         protected override void RecievedSymbolInfo(string notification, byte[] data)
         {
-            // Every path that takes in symbol info marks the symbols as received, including
-            // symbols taken from the data.
+            // Every path that takes in symbol info marks the symbols as received; the data path
+            // clears the mark again so the hash check keeps running.
             receivedSymbols = true;
             base.RecievedSymbolInfo(notification, data);
         }
