@@ -141,7 +141,7 @@ namespace TwinCAT.IoT.Communication.File
                     using (dataFile)
                     {
                         var dataIndex = indicees.SelectEntries(file.FileIndex);
-                        foreach (var sample in _GetBinaryStreamSamples(dataFile, file, dataIndex, fileIndex, Math.Min(EndTime, file.EndTime), downSamplingFactor))
+                        foreach (var sample in _GetBinaryStreamSamples(dataFile, file, dataIndex, fileIndex, Math.Min(EndTime, file.EndTime), downSamplingFactor, flags))
                         {
                             yield return sample;
                         }
@@ -280,15 +280,18 @@ namespace TwinCAT.IoT.Communication.File
 
                 var name = System.IO.Path.GetFileNameWithoutExtension(data.Path);
 
-                data.ReadTimes(out var timeMin, out var timeMax, out var cycleTime);
-
-                // Files whose minimum time is not positive are not added. The lock is needed
-                // because this method runs concurrently on one shared table.
-                if (timeMin > 0)
+                using (data as IDisposable)
                 {
-                    lock (SyncRoot)
+                    data.ReadTimes(out var timeMin, out var timeMax, out var cycleTime);
+
+                    // Files whose minimum time is not positive are not added. The lock is needed
+                    // because this method runs concurrently on one shared table.
+                    if (timeMin > 0)
                     {
-                        fileTable.Add(name, timeMin, timeMax, cycleTime);
+                        lock (SyncRoot)
+                        {
+                            fileTable.Add(name, timeMin, timeMax, cycleTime);
+                        }
                     }
                 }
             }
