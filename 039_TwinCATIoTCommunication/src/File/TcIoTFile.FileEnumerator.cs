@@ -21,6 +21,7 @@ internal class TcIoTAsyncFileLoader : IDisposable
     private bool Completed;
     private int CurrentIndex;
     private bool Stop;
+    private Thread worker;
     private FileTable files;
     private int EnqueCount;
 
@@ -47,8 +48,8 @@ internal class TcIoTAsyncFileLoader : IDisposable
             // through the null-conditional calls.
             ReadEvent = new AutoResetEvent(false);
             WriteEvent = new AutoResetEvent(false);
-            var thread = new Thread(WorkerThread);
-            thread.Start();
+            worker = new Thread(WorkerThread);
+            worker.Start();
         }
         else
         {
@@ -59,7 +60,7 @@ internal class TcIoTAsyncFileLoader : IDisposable
 
     private void WorkerThread()
     {
-        while (!Stop )
+        while (!Stop && CurrentIndex < files.Count)
         {
             while (OpenedFiles.Count < bufferLength && CurrentIndex < files.Count)
             {
@@ -158,6 +159,7 @@ internal class TcIoTAsyncFileLoader : IDisposable
             Stop = true;
 
             ReadEvent?.Set();
+            worker?.Join();
             ReadEvent?.Dispose();
             WriteEvent?.Dispose();
 
