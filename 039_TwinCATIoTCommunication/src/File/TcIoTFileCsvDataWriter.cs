@@ -22,6 +22,7 @@ namespace TwinCAT.IoT.Communication.File
             // file while it is being recorded.
             this.dataFileStream = System.IO.File.Open(file, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
             streamWriter = new System.IO.StreamWriter(dataFileStream, header.FileEncoding);
+            this.ownWriter = true;
 
             // The header is flushed straight away so the stream position equals the header's byte
             // length, which becomes the starting value of FileSize.
