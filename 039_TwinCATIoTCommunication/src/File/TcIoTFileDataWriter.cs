@@ -277,6 +277,7 @@ namespace TwinCAT.IoT.Communication.File
             {
                 if (disposing)
                 {
+                    this.Flush();
                     if (this.ownWriter && this.streamWriter != null)
                     {
                         this.streamWriter.Dispose();
