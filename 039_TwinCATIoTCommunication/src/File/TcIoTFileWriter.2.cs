@@ -75,6 +75,7 @@ namespace TwinCAT.IoT.Communication.File
             {
                 // Sample count and start/end times are taken from the data, overwriting whatever
                 // the caller put in the header, so the header matches the file body.
+                newHeader.CompressionMethod = dataCompression;
                 newHeader.Samples = (uint)data.SampleCount;
                 newHeader.AssignTimesFromFiletime(data.StartTimestamp, data.EndTimestamp);
                 var newHeaderBuffer = newHeader.GetRawBytes();
