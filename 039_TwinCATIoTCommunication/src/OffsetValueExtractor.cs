@@ -250,9 +250,9 @@ namespace TwinCAT.IoT.Communication
             var valueBytes = new byte[size];                                         // The bytes representing the value we need to exract.
             // One extra byte is read because a value starting mid-byte spills into the next byte.
             var valueBytesExt = new byte[size + 1];                                  // An Array to store the bytes representing the value and additional ones to account for bitshifting.
-            // This reads size+1 bytes from offset, so the sample needs one byte more than
-            // ValidateSampleSize checks.
-            Buffer.BlockCopy(rawSample, offset, valueBytesExt, 0, valueBytesExt.Length);
+            // This reads up to size+1 bytes from offset, stopping at the end of the sample; any
+            // missing extra byte stays zero.
+            Buffer.BlockCopy(rawSample, offset, valueBytesExt, 0, Math.Min(valueBytesExt.Length, rawSample.Length - offset));
             var ValueBitsExt = new System.Collections.BitArray(valueBytesExt);       // The Bit representation of the bytes.
             var ValueBits = new System.Collections.BitArray(size * 8);               // The Bit representation of value.
 
