@@ -136,7 +136,8 @@ namespace TwinCAT.IoT.Communication.PayLoad
 
         private void ParseJson(JsonTextReader reader, string propertyName, TcJsonValue parent = null, string parentSymbolName = "")
         {
-            bool isArrItem = false;
+            // A call made for an array element that is itself an array starts inside that array.
+            bool isArrItem = parent?.IsArray == true;
             int arrItemIdx = 0;
             string curSymbolName = string.Empty;
             TcJsonValue curParent = parent;
@@ -145,6 +146,7 @@ namespace TwinCAT.IoT.Communication.PayLoad
                 //is begin of object or array?
                 if (reader.TokenType == JsonToken.StartArray || reader.TokenType == JsonToken.StartObject)
                 {
+                    bool isElement = isArrItem;
                     isArrItem =  reader.TokenType == JsonToken.StartArray;
                     // Only containers under Values create value nodes; containers elsewhere just
                     // update the symbol name context.
@@ -152,19 +154,39 @@ namespace TwinCAT.IoT.Communication.PayLoad
                     {
                         //new structured value or array
                         globalStructIndex++;
-                        TcJsonValue value = new TcJsonValue(propertyName, globalStructIndex,"",parent?.Path,isArrItem);
-                        if (parent != null)
+                        string valueName = propertyName;
+                        TcJsonValue valueParent = parent;
+                        if (isElement)
                         {
-                            parent.AddChildValue(value);
+                            valueName = $"[{arrItemIdx}]";
+                            arrItemIdx++;
+                            valueParent = curParent;
+                        }
+                        TcJsonValue value = new TcJsonValue(valueName, globalStructIndex,"",valueParent?.Path,isArrItem);
+                        if (valueParent != null)
+                        {
+                            valueParent.AddChildValue(value);
                         }
                         else
                         {
                             Values.Add(value);
                         }
                         
+                        if (isElement)
+                        {
+                            isArrItem = true;
+                            ParseJson(reader, valueName, value, curSymbolName);
+                            continue;
+                        }
                         curParent = value;
                     }
                     curSymbolName = propertyName;
+                    continue;
+                }
+                // a null array element keeps its position but adds no value
+                if (reader.TokenType == JsonToken.Null && isArrItem)
+                {
+                    arrItemIdx++;
                     continue;
                 }
                 //if our reader reaches the end of an object, an array or a null value return
