@@ -96,7 +96,7 @@ namespace TwinCAT.IoT.Communication.Provider
             base.AddNotifications();
 
             // Go up on the Topic-tree for auto configuration
-            if (Flags.HasFlag(IotClientFlags.ProvideBinStreams | IotClientFlags.ProvideJsonStreams))
+            if (Flags.HasFlag(IotClientFlags.ProvideBinStreams) || Flags.HasFlag(IotClientFlags.ProvideJsonStreams))
             {
                 // One subscription list covers every depth up to MainTopicIterations, so a stream
                 // found anywhere in the topic tree up to that depth is reported here.
@@ -480,6 +480,8 @@ namespace TwinCAT.IoT.Communication.Provider
                     // for the same topic is still being processed is dropped, not queued.
                     if (jsonStreamTopics.TryAdd(topic, new object()))
                     {
+                        try
+                        {
                         // A client is only rebuilt when none exists, when the existing one has no
                         // symbols yet, or when the JSON structure hash has changed; plain value
                         // updates keep the current client.
@@ -514,9 +516,13 @@ namespace TwinCAT.IoT.Communication.Provider
                             // raise events
                             OnJsonStreamClient_Received(topic, server);
                         }
+                        }
+                        finally
+                        {
                         // The gate is released whether or not a client was built, so the next
                         // message for this topic is checked again.
                         jsonStreamTopics.TryRemove(topic, out var _);
+                        }
                     }
                 }
 
