@@ -46,7 +46,10 @@ namespace TwinCAT.IoT.Communication.Stream
             if (baseDimensions.Count > 0)
             {
                 Array.Copy(baseDimensions._Dimensions, 0, _Dimensions, _Dimensions.Length - baseDimensions.Count, baseDimensions.Count);
-                Array.Copy(baseDimensions._LowerBounds, 0, _LowerBounds, _LowerBounds.Length - baseDimensions.Count, baseDimensions.Count);
+                if (baseDimensions._LowerBounds != null)
+                {
+                    Array.Copy(baseDimensions._LowerBounds, 0, _LowerBounds, _LowerBounds.Length - baseDimensions.Count, baseDimensions.Count);
+                }
                 // Combining with base dimensions marks the result jagged, which changes the levels
                 // produced by ToArrayInfos.
                 IsJacked = true;
