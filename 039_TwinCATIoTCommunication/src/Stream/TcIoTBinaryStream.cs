@@ -372,12 +372,15 @@ namespace TwinCAT.IoT.Communication.Stream
             // init current sample
             SampleTime currentTimestamp = this.ReadHeadTimestamp();
             TcIoTBinaryStreamSample currentSample = this.TryReadSample(StreamLength, currentTimestamp, null);
+            if (currentSample == null)
+            {
+                yield break;
+            }
             // From here on times come from decoded samples as file time, so the DC flag is false.
             currentTimestamp = new SampleTime(currentSample.Timestamp, false);
 
             // Check for 'startTime' and return first sample
             long nextTimeStamp;
-            // If the first sample fails to read, currentSample is null and this throws.
             if (currentSample.Timestamp >= startTime)
             {
                 yield return currentSample;
@@ -421,6 +424,10 @@ namespace TwinCAT.IoT.Communication.Stream
                     // The previous sample is passed in, so a run that skips bytes keeps data from
                     // that earlier sample.
                     currentSample = this.TryReadSample(StreamLength, new SampleTime(Entry.Timestamp, this.Header.IsDcTime()), currentSample);
+                    if (currentSample == null)
+                    {
+                        yield break;
+                    }
                     currentTimestamp = new SampleTime(currentSample.Timestamp, false);
 
                     if (++nextEntry < indicees.Count)
@@ -434,6 +441,10 @@ namespace TwinCAT.IoT.Communication.Stream
                 while (nextTimeStamp > currentSample.Timestamp && this.StreamData.Position < StreamLength)
                 {
                     currentSample = this.TryReadSample(StreamLength, currentTimestamp, currentSample);
+                    if (currentSample == null)
+                    {
+                        yield break;
+                    }
                     currentTimestamp = new SampleTime(currentSample.Timestamp, false);
                 }
 
@@ -627,7 +638,7 @@ namespace TwinCAT.IoT.Communication.Stream
                 uint pos2 = 0;
                 while (pos2 != dataSize && this.StreamData.Position < baseStreamLength)
                 {
-                    var rl = this.StreamData.ReadInt16();
+                    int rl = this.StreamData.ReadInt16();
                     if (rl == 0)
                     {
                         // Check for compression end
@@ -639,8 +650,8 @@ namespace TwinCAT.IoT.Communication.Stream
                     }
                     else if (rl < 0)
                     {
-                        // The value is negated in place, so a run of -32768 cannot become positive
-                        // as a short.
+                        // The value is negated in place as an int, so a run of -32768 becomes
+                        // positive.
                         rl *= -1;
                         this.StreamData.Seek(rl, SeekOrigin.Current);
                     }
