@@ -323,6 +323,7 @@ namespace TwinCAT.IoT.Communication.Stream
                 // Removes the appended dynamic data so the next sample starts again from the
                 // static layout; static bytes stay as they were.
                 this.stream.SetLength(staticDataSize);
+                this.stream.Capacity = (int)staticDataSize;
                 this.hasDynamicData = false;
             }
             else
