@@ -361,9 +361,8 @@ namespace TwinCAT.IoT.Communication.Stream
             // Reset file pos
             InitSampleStreaming();
 
-            // This reader does not set leaveOpen, so disposing it also closes StreamData, and
-            // later reads from this instance will fail.
-            using var reader = new StreamReader(this.StreamData, Header.FileEncoding, true);
+            // leaveOpen keeps StreamData usable after this reader is disposed.
+            using var reader = new StreamReader(this.StreamData, Header.FileEncoding, true, -1, leaveOpen: true);
 
             var streamLength = this.StreamData.Length;
             foreach (var s in _GetIndexedSamples(reader, streamLength, startTime, endTime, indicees, DownSampledSampleTime))
@@ -404,7 +403,7 @@ namespace TwinCAT.IoT.Communication.Stream
                 var nextEntryTime = indicees[0].Timestamp;
                 var nextPosition = reader.BaseStream.Position;
 
-                while (reader.BaseStream.Position < StreamLength && nextTimeStamp <= endTime)
+                while (!reader.EndOfStream && nextTimeStamp <= endTime)
                 {
                     // A StreamReader buffers ahead, so BaseStream.Position runs ahead of the line
                     // just read. The check compares against where the stream stood after the last
@@ -434,12 +433,13 @@ namespace TwinCAT.IoT.Communication.Stream
                             nextEntryTime = indicees[i].Timestamp;
                         }
 
-                        // The reader is not reset after seeking StreamData, so lines already in
-                        // its buffer may be read before the new position takes effect.
+                        // The reader buffer is discarded after seeking StreamData, so reading
+                        // continues at the new position.
                         var entry = indicees[nextEntry];
 
                         // Seek Position of previous entry.
                         StreamData.Seek(entry.Position, SeekOrigin.Begin);
+                        reader.DiscardBufferedData();
 
                         // Read first sample, this one must be before the sample we are looking for,
                         // due to the logic for finding the right index.
@@ -457,7 +457,7 @@ namespace TwinCAT.IoT.Communication.Stream
 #pragma warning restore SA1129
 
                     // Try read samples until we are going to pass nextSampleStart.
-                    while (nextTimeStamp > currentSample.Timestamp && reader.BaseStream.Position < StreamLength)
+                    while (nextTimeStamp > currentSample.Timestamp && !reader.EndOfStream)
                     {
                         TryReadSample(reader, out currentSample);
                     }
