@@ -74,6 +74,7 @@ public class TcIoTJsonStream : TcIoTStream
   
   private TcIoTJsonStream(Stream stream, List<TcIoTStreamSample> samples) {
     StreamData = new MemoryStream();
+    stream.Seek(0, SeekOrigin.Begin);
     stream.CopyTo(StreamData);
     foreach (TcIoTStreamSample sample in samples)
       _StreamSamples.Add(sample.Copy());
@@ -554,6 +555,8 @@ public class TcIoTJsonStream : TcIoTStream
       long startTime, long endTime, IndexTable indicees, long DownSampledSampleTime) {
     
     TcIoTJsonStreamSample lastSample = TryReadSample(reader, StreamLength, 0, null);
+    if (lastSample == null)
+      yield break;
     long lastTimestamp = lastSample.Timestamp;
       long nextTimeStamp;
     // The first sample is read from position 0 after the header; when it is already inside the
@@ -567,8 +570,8 @@ public class TcIoTJsonStream : TcIoTStream
     }
 
     int nextEntry = 0;
-    // Indexing entry 0 requires a non-empty table; an empty table throws here.
-    long nextEntryTime = indicees[0].Timestamp;
+    // With an empty table no index entry is ever reached and samples are read in sequence.
+    long nextEntryTime = indicees.Count > 0 ? indicees[0].Timestamp : long.MaxValue;
     long nextPosition = reader.BaseStream.Position;
     while (reader.BaseStream.Position < StreamLength && nextTimeStamp <= endTime) {
 
@@ -600,6 +603,8 @@ public class TcIoTJsonStream : TcIoTStream
         //      so the new sample is at 1.6, but we need to send the sample at 1.5 aka the index we met exactly,
         //      because exc=1.5 and sampletime=1.6 would interpolate and not send the sample at exactly 1.5s
         lastSample = TryReadSample(reader, StreamLength, nextIndex.Timestamp- Header.CycleTime, lastSample); // load next sample
+        if (lastSample == null)
+          yield break;
         lastTimestamp = lastSample.Timestamp;
         
         if (++nextEntry < indicees.Count)
@@ -609,6 +614,8 @@ public class TcIoTJsonStream : TcIoTStream
       // load next samples until the next downsampling time is reached
       while (nextTimeStamp > lastSample.Timestamp && reader.BaseStream.Position < StreamLength) {
         lastSample = TryReadSample(reader, StreamLength, lastTimestamp, lastSample);
+        if (lastSample == null)
+          yield break;
         lastTimestamp = lastSample.Timestamp;
       }
 
