@@ -220,6 +220,10 @@ namespace TwinCAT.IoT.Communication.Stream
         {
             // Group, comment and properties are taken over from the source symbol; only the offset
             // is chosen by the caller, with 0 again meaning append.
+            if (iOffset == 0)
+            {
+                iOffset = CurrentSampleSize;
+            }
             AddNewSymbol(symbol, symbol.IGroup, iOffset, symbol.Comment, symbol.RawSymbol.Properties);
         }
 
