@@ -322,7 +322,7 @@ namespace TwinCAT.IoT.Communication.Stream
 					else
 					{
 						// create a private type system with the specific endianness
-						if (Header.Flags.HasFlag(SymbolFlags.Target64Bit))
+						if (Environment.Is64BitOperatingSystem)
 						{
 							typeSystem = new TypeSystemSingleton(TcTarget.Native64);
 						}
@@ -418,6 +418,8 @@ namespace TwinCAT.IoT.Communication.Stream
 				}
 
 				if (symColl == null)
+					_ = Symbols;     // Read from binary data
+				if (symColl == null)
 					symColl = new TcSymbolCollection();
 
 				ITcLangTxt langText = typeSystem.CreateLangTxt(comment);
@@ -474,6 +476,8 @@ namespace TwinCAT.IoT.Communication.Stream
 					// new try to aquire the data type
 					dataType = typeSystem.LookupTypeByGuid(symbol.TypeGuid);
 				}
+				if (symColl == null)
+					_ = Symbols;     // Read from binary data
 				if (symColl == null)
 				{
 					symColl = new TcSymbolCollection();
@@ -567,6 +571,8 @@ namespace TwinCAT.IoT.Communication.Stream
 				{
 					typeSystem.AddType(sym.RawSymbol.Type);
 				}
+				if (symColl == null)
+					_ = Symbols;     // Read from binary data
 				if (symColl == null)
 				{
 					symColl = new TcSymbolCollection();
