@@ -21,12 +21,6 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
                 // The time is taken when data arrives, not when the request started, despite the
                 // variable name.
                 var requestStart = DateTime.Now;
-                if (sender is TcIoTBinaryStreamClient client)
-                {
-                    // Unsubscribes on the first callback, even when that data is empty or has no
-                    // timestamp, so later data from this client is not seen here.
-                    client.Data_Bin_Receive -= Handler;
-                }
 
                 if (!e.EmptyData)
                 {
@@ -34,12 +28,19 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
 
                     if (e.Stream.Data.EndTimestamp > 0)
                     {
+                        if (sender is TcIoTBinaryStreamClient client)
+                        {
+                            // Unsubscribes only once a usable sample has arrived, so empty data or
+                            // data without a timestamp does not end the wait.
+                            client.Data_Bin_Receive -= Handler;
+                        }
+
                         // EndTimestamp is read as a Windows file time (100 ns ticks since 1601),
                         // converted to local time.
                         var SampleReceivedEvent = new SampleReceivedEventArgs(requestStart, DateTime.FromFileTime(e.Stream.Data.EndTimestamp));
 
                         streamCheckObject.Samples = SampleReceivedEvent;
-                        tcs.SetResult(streamCheckObject);
+                        tcs.TrySetResult(streamCheckObject);
                     }
                 }
             }
