@@ -72,13 +72,12 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         private string LocalRuleEngineServiceFolderPath => Path.Combine(ASPDefinitions.sServiceFolder, "RuleEngine");
         #endregion
         /// <summary>
-        /// Stays false before the first start; after a stop the disposed process object is kept, so
-        /// reading this then may throw.
+        /// Stays false before the first start and after a stop, when the process object is released.
         /// </summary>
         public bool IsActive => _Process != null && !_Process.HasExited;
         /// <summary>
-        /// Returns -1 until a process object exists; StartMeasurementServerProcess assigns one even
-        /// when a later step fails, and Id then throws.
+        /// Returns -1 while no process object exists; StartMeasurementServerProcess keeps one only
+        /// once the process has been started.
         /// </summary>
         public int PID
         {
@@ -207,8 +206,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             RULE_ENGINE_ERROR rule_engine_error = RULE_ENGINE_ERROR.ERROR_OK;
 
-            // Replaced on each start; the previous process object is not stopped or disposed here.
-            _Process = new Process();
+            // A server still running from an earlier start is stopped before it is replaced.
+            if (IsActive)
+                StopMeasurementServerProcess();
 
             rule_engine_error = _VerifyCoreFiles();
             if (rule_engine_error == RULE_ENGINE_ERROR.ERROR_OK)
@@ -222,11 +222,13 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
 
             if (rule_engine_error == RULE_ENGINE_ERROR.ERROR_OK)
             {
+                bool processStarted = false;
                 try
                 {
                     RaiseMessage(new RuleEngineMessageArgs("MeasurementCore FileName:'" + MeaSrvExePath + "'", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
                     RaiseMessage(new RuleEngineMessageArgs("MeasurementCore Config Path:'" + MeaSrvConfigPath + "'", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
                     RaiseMessage(new RuleEngineMessageArgs("MeasurementCore LogFile:'" + MeaSrvLogFilePath + "'", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
+                    _Process = new Process();
                     if (_Process.StartInfo == null)
                     {
                         _Process.StartInfo = new ProcessStartInfo();
@@ -242,6 +244,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                     _Process.EnableRaisingEvents = true;
                     _Process.Exited += _Process_Exited;
                     _Process.Start();
+                    processStarted = true;
 
                     // Blocks the caller for the whole wait; the process info is written only if
                     // the server is still alive afterwards.
@@ -271,6 +274,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 catch (Exception ex)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not start measurement-server-process'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_SERVER_PROCESS_NOT_STARTED, ex));
+                    if (processStarted == false)
+                        _Process = null;
                     return RULE_ENGINE_ERROR.ERROR_SERVER_PROCESS_NOT_STARTED;
                 }
             }
@@ -523,6 +528,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 try
                 {
                     process.Dispose();
+                    if (process == _Process)
+                        _Process = null;
 
                     // Deleting the info file stops the next Init from trying to stop a process
                     // that is already gone.
