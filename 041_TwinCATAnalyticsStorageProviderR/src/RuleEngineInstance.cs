@@ -301,6 +301,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 return false;
             }
             // Storage online and offline changes are followed only after a successful init.
+            _StorageHandle.SlaveOnlineChanged -= _StorageHandle_SlaveOnlineChanged;
             _StorageHandle.SlaveOnlineChanged += _StorageHandle_SlaveOnlineChanged;
 
             RaiseMessage(new RuleEngineMessageArgs($"Initialized RuleEngine '{_InstanceID}' successfully", RuleEngineMessageType.Information, RULE_ENGINE_ERROR.ERROR_OK));
@@ -1722,7 +1723,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         /// </summary>
         protected bool _IsRecordInSelectedTime(RecordTimestamps r, long startTime, long endTime)
         {
-            return r != null && ((r.StartTimestamp >= startTime || r.EndTimestamp <= endTime));
+            return r != null && ((r.StartTimestamp <= endTime && r.EndTimestamp >= startTime));
         }
 
         #endregion
