@@ -28,7 +28,11 @@ internal abstract class ActionNodeBase : RuleNodeBase
         // The module output is linked to the node's enable inputs only once per node.
         if (!_LogicOperationCounterLinked)
         {
-            _LinkEnableExecutionModule();
+            var linkResult = _LinkEnableExecutionModule();
+            if (linkResult != RULE_ENGINE_ERROR.ERROR_OK)
+            {
+                return linkResult;
+            }
         }
 
         if (logicInput == null)
