@@ -43,7 +43,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         // so later calls do not link it again.
         if (_LogicOperationCounterLinked is false)
         {
-          _LinkEnableExecutionModuleInternal(localConditionResultOutput);
+          RULE_ENGINE_ERROR linkError = _LinkEnableExecutionModuleInternal(localConditionResultOutput);
+          if (linkError != RULE_ENGINE_ERROR.ERROR_OK) return linkError;
         }
 
         IModuleOutput condResultOutput = this.FindModuleOutputByName(module, "Operation Out");
@@ -90,14 +91,14 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         return RULE_ENGINE_ERROR.ERROR_MODULE_NOT_FOUND;
       }
 
-      // The channel count is raised only after more than one source has been recorded. It is
-      // written as count + 1 so that one extra channel exists for the link added in this call. For
-      // example, with 2 recorded sources "Num Channels" becomes 3, and the new source is linked to
-      // input 3.
-      if (_EnableExecutionLinkSources.Count > 1)
+      // The channel count is raised once at least one source has been recorded. It is
+      // written as count + 2: input 0 holds the node's own result, and one extra channel exists for
+      // the link added in this call. For example, with 2 recorded sources "Num Channels" becomes 4,
+      // and the new source is linked to input 4.
+      if (_EnableExecutionLinkSources.Count > 0)
       {
         IModuleParameter channelsParameter = this.FindModuleParameterByName(module, "Num Channels");
-        channelsParameter.WriteValue((_EnableExecutionLinkSources.Count + 1).ToString());
+        channelsParameter.WriteValue((_EnableExecutionLinkSources.Count + 2).ToString());
       }
 
       // ToArray runs before the null check, so a null list from GetDynamicModuleInputs throws here
