@@ -110,7 +110,8 @@ internal class NodeActionDownsampling : ActionNodeBase
     protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
     {
         // NodeProps is deserialized here, so a null result would throw before the type check.
-        Type configType = NodeProps.GetType();
+        var nodeProps = NodeProps;
+        Type configType = nodeProps.GetType();
 
         if (configType == null) 
         {
@@ -124,9 +125,10 @@ internal class NodeActionDownsampling : ActionNodeBase
             if (propertyInfo == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                continue;
             }
 
-            propertyInfo.SetValue(this, update.Value);
+            propertyInfo.SetValue(nodeProps, update.Value);
         }
     }
 }
