@@ -245,7 +245,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         protected override void UpdateNodeProps(System.Collections.Generic.List<ParameterUpdate> parameterUpdates)
         {
 
-            var type = NodeProps.GetType();
+            var props = NodeProps;
+            var type = props.GetType();
             if (type == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -257,9 +258,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                 }
-                // Every update writes to the same "Parameter" property on this instance;
+                // Every update writes to the same "Parameter" property on the properties object;
                 // properties read through NodeProps are deserialized again and do not change.
-                pi.SetValue(this, r.Value, null);
+                pi.SetValue(props, r.Value, null);
             }
         }
 
