@@ -145,7 +145,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         /// <param name="parameterUpdates"></param>
         protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
         {           
-            var type = NodeProps.GetType();
+            var props = NodeProps;
+            var type = props.GetType();
             if(type == null)            
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type",RuleEngineMessageType.Error,RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -153,14 +154,15 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             
             foreach (var r in parameterUpdates) 
             {
-                // Each update is written to a "Parameter" property on this instance; the
+                // Each update is written to a "Parameter" property on the properties object; the
                 // properties come from deserialization and keep no changes.
                 var pi = type.GetProperty("Parameter");
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                    continue;
                 }
-                pi.SetValue(this, r.Value, null);
+                pi.SetValue(props, r.Value, null);
             }
         }
     }
