@@ -165,7 +165,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
     protected override void UpdateNodeProps(
       List<ParameterUpdate> parameterUpdates)
     {
-      Type configType = this.NodeProps.GetType();
+      TcIoTAlySPActionStdDeviationProperties nodeProps = this.NodeProps;
+      Type configType = nodeProps.GetType();
       if (configType == null)
         this.RaiseMessage(new RuleEngineMessageArgs( "Could not get the node-configuration-type", RuleEngineMessageType.Error,RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET,null));
       foreach (ParameterUpdate parameterUpdate in parameterUpdates )
@@ -173,8 +174,11 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         System.Reflection.PropertyInfo property =
           configType.GetProperty("Parameter");
         if (property == null)
+        {
           this.RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET,null));
-        property.SetValue(this, parameterUpdate.Value);
+          continue;
+        }
+        property.SetValue(nodeProps, parameterUpdate.Value);
       }
     }
   }
