@@ -552,6 +552,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             {
                 ret = _SetStringCompareValues(compareModule, uesConstrantValue);
             }
+            if (ret != RULE_ENGINE_ERROR.ERROR_OK)
+            {
+                return ret;
+            }
 
             //Timer
             if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
