@@ -54,8 +54,8 @@ internal class NodeConditionEventbased : NodeConditionBase
 
     /// <summary>
     /// Records each rule symbol whose short name the extractor matches in the expression. Only
-    /// symbols with IDs below INPUT are considered. A pass that finds nothing past regExCursorIndex
-    /// ends the loop. The cursor only moves forward, so one match is never recorded twice.
+    /// symbols with IDs below INPUT are considered. The loop ends when no token remains past the
+    /// cursor. The cursor only moves forward, so one match is never recorded twice.
     /// </summary>
     private RULE_ENGINE_ERROR _ParseInputsFromFormula()
     {
@@ -100,6 +100,11 @@ internal class NodeConditionEventbased : NodeConditionBase
                     regexFound = regexFound || false;
                 }
             }
+
+            // Move past the current token so the next pass looks at the following one
+            System.Text.RegularExpressions.Match current = _RegEx_FuncNameExtractor.Match(_Expression, startIndex, _Expression.Length - startIndex);
+            startIndex = current.Success ? current.Index + Math.Max(current.Length, 1) : startIndex;
+            regexFound = current.Success && startIndex <= _Expression.Length;
         }
 
         return RULE_ENGINE_ERROR.ERROR_OK;
