@@ -448,10 +448,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
             }
 
-            // Every update targets the property named "Parameter", whatever its name in pu.
+            // Each update targets the property named by its own parameter.
             foreach (ParameterUpdate pu in parameterUpdates)
             {
-                PropertyInfo PropInfo = tyNodeProps.GetProperty("Parameter");
+                PropertyInfo PropInfo = tyNodeProps.GetProperty(pu.Parameter);
 
                 if (PropInfo == null)
                 {
