@@ -53,7 +53,7 @@ internal class NodeConditionTimebased : NodeConditionBase
 
     /// <summary>
     /// Same search as the event-based node, but over all rule symbols. The match is computed once
-    /// per pass and then compared with each symbol. A pass with no match past regExCursorIndex ends
+    /// per pass and then compared with each symbol. A pass with no further match ends
     /// the loop.
     /// </summary>
     private RULE_ENGINE_ERROR _ParseInputsFromFormula()
@@ -99,6 +99,12 @@ internal class NodeConditionTimebased : NodeConditionBase
                 {
                     regexFound = regexFound || false;
                 }
+            }
+
+            if (m.Success)
+            {
+                regexFound = true;
+                startIndex = m.Index + m.Length;
             }
         }
 
