@@ -146,10 +146,10 @@ internal class OutputNode : RuleNodeBase
 
             if (mapping != null)
             {
-                // The ID is redirected to the mapped target only when exactly one target exists,
-                // which matches the output created for it. With several targets the input ID is
-                // kept, so lookup finds an output only if one was created under that ID.
-                if (mapping.Count == 1)
+                // The ID is redirected to the first mapped target whenever a target exists, which
+                // matches the output created for it. With no targets the input ID is kept, which
+                // is the ID the output was created under.
+                if (mapping.Count >= 1)
                 {
                     inputSymbolID = mapping.FirstOrDefault()!.SymbolID;
                 }
