@@ -275,7 +275,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         private RULE_ENGINE_ERROR CreateTimebasedTriggerInput()
         {
             // The virtual time source and its enable input are built only on first use. Later
-            // calls reuse them until _RemoveInputs resets both fields.
+            // calls reuse them until _RemoveInputs or Deactivate resets both fields.
             if (_LocalTimeInputSource == null)
             {
                 // 1000 ms * 1 000 000 = 1 000 000 000 ns, so the time source cycles once per
@@ -740,6 +740,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 RemoveEngineMember(source);
             }
             _TriggerInputSources.Clear();
+            _LocalTimeInputSource = null;
+            _LocalEnableExecution = null;
 
             return ret;
         }
