@@ -64,6 +64,10 @@ public class AsyncLock
         }
         // Cancellation throws OperationCanceledException rather than returning a flag.
         wasLocked = await this._sync.WaitAsync(timeout, cancel).ConfigureAwait(false);
+        if (!wasLocked)
+        {
+            return (new Disposer(null), false);
+        }
         _ownerGuid = owner;
         _owner.Value = owner;
         return (new Disposer(() =>
@@ -118,6 +122,10 @@ public class AsyncLock
 
         // Aquire the lock
         wasLocked = this._sync.Wait(timeout, cancel);
+        if (!wasLocked)
+        {
+            return (new Disposer(null), false);
+        }
 
         // Track the current owner with an AsyncLocal value which survives
         // cooperative multi-tasking (async/await)
