@@ -71,6 +71,10 @@ namespace TwinCAT.Ads.Internal
                 try
                 {
                     currentRead = stream.Read(buffer, read + offset, toRead);
+                    if (currentRead == 0)
+                    {
+                        break;
+                    }
                 }
                 catch (IOException ex)
                 {
@@ -81,6 +85,7 @@ namespace TwinCAT.Ads.Internal
                     else
                     {
                         logger?.LogWarning("[ReadExactBytes] IOException: {Message}. Opposite side disconnected (ThreadId: {Thread}) ?", ex.Message, thread_id);
+                        break;
                     }
                 }
                 catch (InvalidOperationException ioex)
@@ -121,6 +126,10 @@ namespace TwinCAT.Ads.Internal
                 try
                 {
                     currentRead = stream.Read(buffer.Slice(read));
+                    if (currentRead == 0)
+                    {
+                        break;
+                    }
                 }
                 catch (IOException ex)
                 {
@@ -131,6 +140,7 @@ namespace TwinCAT.Ads.Internal
                     else
                     {
                         logger?.LogWarning("[ReadExactBytes] IOException: {Message}. Opposite side disconnected (ThreadId: {Thread}) ?", ex.Message, thread_id);
+                        break;
                     }
                 }
                 catch (InvalidOperationException ioex)
