@@ -156,6 +156,25 @@ namespace TF3520.Tests.Service
         }
 
         [Fact]
+        public void TemplateUpdatedWithoutStorageKeepsTheUpdateAfterAReload()
+        {
+            var templates = fx.Get<RecordDataManager>("RecordDataCtrl");
+            Guid template = Guid.NewGuid();
+            var cmd = new TcIoTAlySPRecordData_Cmd { Storage = fx.Storage, Topic = "StandIn/Template", Alias = "template", RingBuffer = CleanupMode.TimeBased, RingBufferParameter = 5 };
+            templates.UpdateOrAddRecordingTemplate(template, cmd, "");
+            // the update names no storage: the default storage, as for a new template
+            var update = cmd.Copy();
+            update.Storage = Guid.Empty;
+            update.RingBufferParameter = 9;
+            templates.UpdateOrAddRecordingTemplate(template, update, "");
+
+            templates.ReloadTemplates();
+            var read = templates.RecordingTemplates[template].RecordingCmd;
+            Assert.Equal((fx.Storage, 9), (read.Storage, read.RingBufferParameter));
+            templates.DeleteRecordingTemplate(template);
+        }
+
+        [Fact]
         public async Task CommandForAnUnknownStorageEndsInItsErrorMessage()
         {
             Guid unknown = Guid.NewGuid();
