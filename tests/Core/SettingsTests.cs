@@ -75,4 +75,23 @@ namespace TF3520.Tests.Core
             Assert.Equal(65536, byGuid.TcpBufferSize);
         }
     }
+
+    /// <summary>Writes the provider settings file, so it runs apart from the console client tests that read it.</summary>
+    [Collection(Service.ServiceCollection.Collection)]
+    public class SettingsMigrationTests
+    {
+        [Fact]
+        public void MigratedProviderSettingsAreSavedAndReadBack()
+        {
+            var old = new ASPConfigSettings { StorageSettings = null };
+            Guid broker = Guid.NewGuid();
+            var migrated = new ASPConfigSettings_V2(old, broker);
+            Assert.True(migrated.Save());
+
+            var read = new ASPConfigSettings_V2();
+            Assert.True(read.Read());
+            Assert.Equal((old.ProviderSettings.ProviderGuid, broker), (read.ProviderSettings.ProviderGuid, read.MQTTBrokerGuid));
+            File.Delete(Path.Combine(ASPDefinitions.sConfigFolderPath, ASPConfigSettings_V2.ConfigFileName));
+        }
+    }
 }
