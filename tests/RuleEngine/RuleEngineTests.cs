@@ -40,6 +40,13 @@ namespace TF3520.Tests.RuleEngine
             Assert.Equal((512, 0), ((int)info.AvailableMemoryRT, info.TotalRules));
         }
 
+        [Fact]
+        public void Interval_in_weeks_converts_to_nanoseconds()
+        {
+            // a rule input of the last two weeks of stored data
+            Assert.Equal(14UL * 24 * 3600 * 1_000_000_000, Converter.GetIntervalTimeNs(2, TcIoTAlySPTimeIntervals.Weeks));
+        }
+
         /// <summary>Runs a pipeline command through the service as the server does after a valid licence.</summary>
         private static async Task Execute(RuleEnginePipelineService service, Guid pipeline, TcIoTAlySPRuleEnginePipelineCommandType type, object payload = null)
         {
