@@ -32,7 +32,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         {
             Logging.LoggingManager.AttachLogger(new StorageCheckLogger());
             List<StorageCheckSettings> allSettings = [];
-            Logging.LoggingManager.LogLine(new DebugLog(nameof(Main), $"Started with Args: {string.Join(',', args)}"));
+            Logging.LoggingManager.LogLine(new DebugLog(nameof(Main), $"Started with {args.Length} Args"));
 
             try
             {
