@@ -1060,7 +1060,7 @@ public static class VisionExtension
         // handle matches the registered one are turned into images. resultHandle is assigned
         // inside addHandler, which runs at subscription, before any matching event can arrive.
         var obs = Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
-            .Where(ev => resultHandle.Handle == ev.EventArgs.Handle)
+            .Where(ev => resultHandle?.Handle == ev.EventArgs.Handle)
             .Select(ev =>
             {
                 // The notification data is unmarshaled the same way as a direct image read reply.
