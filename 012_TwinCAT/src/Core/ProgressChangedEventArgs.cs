@@ -19,8 +19,7 @@ namespace TwinCAT.Core
         /// <param name="value">The progress percentage.</param>
         public ProgressChangedEventArgs(double value)
         {
-            // Holds whatever the caller passes; ProgressIndicator passes the scaled value, not a
-            // percentage.
+            // Holds whatever the caller passes; ProgressIndicator passes the percentage.
             this.ProgressPercentage = value;
         }
     }
