@@ -5,6 +5,7 @@ using TwinCAT.Analytics.StorageProvider.Communication.Client;
 using TwinCAT.Analytics.StorageProvider.Communication.Provider;
 using TwinCAT.Analytics.StorageProvider.Communication.Server;
 using TwinCAT.Analytics.StorageProvider.Distributor;
+using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.IoT.Communication;
@@ -125,6 +126,24 @@ namespace TF3520.Tests.Client
             Assert.Equal(0, unknown.SendInfoCmd(AlySPInfoType.GetHistoricalStreamList, "Plant/Results/unknown"));
             Assert.Null(unknown.InstanceDescription); // after waiting its Timeout
             Assert.Single(services);
+        }
+
+        [Fact]
+        public async Task HistoricalStreamClientSendsTheRequestedRecordAndRange()
+        {
+            // The command of this overload is sent after the reply topics are subscribed.
+            var request = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+            server.ServiceReceived += (s, e) => { if (e.Type == ServiceType.Service_GetHistoricalData) request.TrySetResult(e.Data); };
+            using var client = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", providerGuid, IotClientFlags.ReserveWriteAccessTokens);
+            using var stream = client.CreateHistoricalBinaryStreamClient($"Plant/TcAnalyticsStorageProvider/{providerGuid}/Historical/Machine/Bin/Tx/Desc");
+            using (var desc = new TcIoTAlySPHistoricalStream_Desc { StreamTopic = "Plant/Machine", HistStreamID = 7 })
+                stream.SetDescription(desc.RawData);
+            Assert.Equal(0, stream.Connect());
+
+            Assert.Equal(0, await stream.GetHistoricalDataAsync(12L, 100, 200, SymbolMode.All, new List<HistoricalSymbol>(), "Plant/Results/history"));
+            using var cmd = new TcIoTAlySPGetHistorical_Cmd(await request.Task.WaitAsync(Wait), false);
+            Assert.Equal((12L, 100L, 200L, "Plant/Results/history", "Plant/Machine", 7L),
+                (cmd.RecordID, cmd.StartTimestamp, cmd.EndTimestamp, cmd.ResultTopic, cmd.Topic, cmd.RecordingID));
         }
     }
 }
