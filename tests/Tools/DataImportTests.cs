@@ -74,5 +74,13 @@ namespace TF3520.Tests.Tools
             Assert.Contains(missing, error.ErrorMessage);
             Assert.Contains("Status: Error|", lines);
         }
+
+        [Fact]
+        public void NegativeCoordinatesAreReadAsValues()
+        {
+            var settings = new DataImportSettings();
+            settings.FromArguments(new[] { "-location_latitude", "-33.86", "-location_longitude", "-70.66", "-recordname", "Run" });
+            Assert.Equal(("-33.86", "-70.66", "Run"), (settings.Location.Latitude, settings.Location.Longitude, settings.RecordName));
+        }
     }
 }
