@@ -60,5 +60,16 @@ namespace TF3520.Tests.Mqtt
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void CancelBeforeStartStopsNothingAndDoesNotThrow()
+        {
+            var handler = new DistributorHostHandler();
+            handler.Init(new DistributorSettings { ServerName = "127.0.0.1", ServerPort = MqttBroker.FreePort() },
+                Path.Combine(AppContext.BaseDirectory, DistributorHostHandler.DistributorHostExe));
+            handler.Cancel();
+            Assert.False(handler.IsActive);
+            handler.Close();
+        }
     }
 }
