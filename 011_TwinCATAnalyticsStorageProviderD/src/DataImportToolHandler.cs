@@ -47,7 +47,16 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         {
             get
             {
-                return ImportProcess != null && !ImportProcess.HasExited;
+                // HasExited throws InvalidOperationException when the process was never started,
+                // which counts as inactive.
+                try
+                {
+                    return ImportProcess != null && !ImportProcess.HasExited;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
             }
         }
 
@@ -120,7 +129,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// </summary>
         public void Cancel()
         {
-            if (ImportProcess != null && !ImportProcess.HasExited)
+            if (IsActive)
             {
                 // Asks the tool to stop by sending 'X' on its input, then allows 5000 ms before
                 // killing it.
