@@ -18,7 +18,7 @@ namespace TwinCAT.IoT.Communication.Stream
         #endregion
 
         #region PROPERTIES:
-        internal Stream StreamData { get; set; }
+        internal System.IO.Stream StreamData { get; set; }
 
         protected List<TcIoTCsvStreamSample> _Samples = new List<TcIoTCsvStreamSample>();
         /// <summary>
@@ -45,7 +45,7 @@ namespace TwinCAT.IoT.Communication.Stream
         /// </summary>
         /// <param name="data"></param>
         /// <param name="readOnlyHeader"></param>
-        public TcIoTCsvStream(Stream data, bool readOnlyHeader)
+        public TcIoTCsvStream(System.IO.Stream data, bool readOnlyHeader)
         {
             StreamData = data;
             // A sample count of -1 means all samples are loaded unless readOnlyHeader is set.
