@@ -115,7 +115,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
 		{
 			// Loads a second instance from the file and copies its values onto this one. The
 			// result is false if the base copy fails or an exception is logged.
-			return Read_return<CsvStorageSettings>(path).Copy(this);
+			return Read_return<CsvStorageSettings>(path)?.Copy(this) ?? false;
 		}
 
 		/// <summary>
