@@ -114,7 +114,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public override bool Read(string path)
         {
             AzureStorageSettings newSettings = base.Read_return<AzureStorageSettings>(path);
-            // Throws rather than returning false when the read yields null.
+            // A null read returns false.
+            if (newSettings == null)
+                return false;
             return newSettings.Copy(this);
         }
 
