@@ -146,7 +146,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public override bool Read(string path)
         {
             CsvStorageSettings newSettings = base.Read_return<CsvStorageSettings>(path);
-            // Throws when the read returns null instead of reporting false.
+            // A null read returns false.
+            if (newSettings == null)
+                return false;
             return newSettings.Copy(this);
         }
 
