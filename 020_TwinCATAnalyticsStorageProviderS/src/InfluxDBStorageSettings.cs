@@ -203,7 +203,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public override bool Read(string path)
         {
             InfluxDBStorageSettings newSettings = base.Read_return<InfluxDBStorageSettings>(path);
-            // Throws when the read returns null rather than returning false.
+            // A null read returns false.
+            if (newSettings == null)
+                return false;
             return newSettings.Copy(this);
         }
 
