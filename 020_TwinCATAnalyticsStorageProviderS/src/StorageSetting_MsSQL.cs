@@ -151,7 +151,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             // Loads a fresh instance from the file and copies it onto this one, so the result is
             // the outcome of Copy.
-            return this.Read_return<MsSQLStorageSettings>(path).Copy(this);
+            return this.Read_return<MsSQLStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         public bool Copy(MsSQLStorageSettings settings)
