@@ -165,7 +165,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             // Reads a new instance from the file and copies it over this one; the return value is
             // Copy's result.
-            return this.Read_return<MsSQLPlainStorageSettings>(path).Copy(this);
+            return this.Read_return<MsSQLPlainStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         public bool Copy(MsSQLPlainStorageSettings settings)
