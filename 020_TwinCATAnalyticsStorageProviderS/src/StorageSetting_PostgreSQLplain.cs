@@ -170,7 +170,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public override bool Read(string path)
         {
             // Loads the file into a new instance and copies it onto this one.
-            return this.Read_return<PostgreSQLStorageSettings>(path).Copy(this);
+            return this.Read_return<PostgreSQLStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         public bool Copy(PostgreSQLStorageSettings settings)
