@@ -165,13 +165,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                         var sw = new System.Diagnostics.Stopwatch();
                         sw.Start();
                         foreach (TcIoTBinaryStreamSample rawSample in ReadSampleFromQueue(ct)) {
-                            binWriter.Write(rawSample);
+                            if (rawSample != null) {
+                                binWriter.Write(rawSample);
+                            }
 
                             // A package is sent when the buffer holds 1000 samples, or when it
                             // holds at least one sample and more than 500 ms have passed since the
-                            // last send. Because this check runs only after a sample arrives, a
-                            // trickle of data can sit in the buffer until the next sample comes
-                            // in.
+                            // last send. A null from the queue after 500 ms without a sample lets
+                            // this check run, so a trickle of data is sent too.
                             if (binWriter.SampleCount < 1000 && (binWriter.SampleCount <= 0 || !(sw.Elapsed.TotalMilliseconds > 500))) {
                                 continue;
                             }
@@ -205,11 +206,18 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
 
         private IEnumerable<TcIoTBinaryStreamSample> ReadSampleFromQueue(CancellationToken cancellationToken) {
             while (!cancellationToken.IsCancellationRequested) {
+                bool signaled;
                 try {
                     // Cancellation makes Wait throw, and that ends the enumeration and with it the
                     // send loop.
-                    dataReceived.Wait(cancellationToken);
+                    signaled = dataReceived.Wait(500, cancellationToken);
                 } catch { break; }
+
+                if (!signaled) {
+                    // No sample arrived in time; a null lets the send loop check its timeout.
+                    yield return null;
+                    continue;
+                }
 
                 if (rawSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample)) {
                     yield return sample;
