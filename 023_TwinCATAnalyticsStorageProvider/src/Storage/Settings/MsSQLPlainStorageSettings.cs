@@ -48,14 +48,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         }
 
         /// <summary>
-        /// Server, Database and Username are not serialized and are not folded into
-        /// ConnectionString, so they are lost after a save and a later Read.
+        /// Server, Database and Username are not serialized themselves; they are folded into
+        /// ConnectionString with the password as the *** placeholder the store fills in.
         /// </summary>
         public MsSQLPlainStorageSettings(string server, string database, string username, string password): this("MsSQLPlain Single Parameter Storage")
         {
             Server      = server;
             Database    = database;
             Username    = username;
+            ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
 
             SetPassword(password);
         }
