@@ -885,7 +885,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			{
 				nRun++;
 				Task.Delay(1000).Wait();
-				bIsStarted = CheckRecording(cmd.Alias);
+				bIsStarted = alySPInstanceClient.RecordingList?.Recordings != null && CheckRecording(cmd.Alias);
 			} while (bIsStarted && nRun <= 10);
 
 			if (!bIsStarted)
