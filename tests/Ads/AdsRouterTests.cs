@@ -2,9 +2,12 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Ads;
+using TwinCAT.Ads.Native;
 using TwinCAT.Ads.Sampling;
 using TwinCAT.Ads.Server;
 using TwinCAT.Ads.Server.TypeSystem;
@@ -165,6 +168,23 @@ namespace TF3520.Tests.Ads
 
             Assert.Equal(AdsErrorCode.DeviceSymbolNotFound, handle.ErrorCode);
             Assert.Equal(AdsErrorCode.DeviceSymbolNotFound, read.ErrorCode);
+        }
+
+        [Fact]
+        public async Task Device_discovery_that_nobody_answers_ends_in_an_error()
+        {
+            // the discovery goes to a socket that never answers; the system service gives up after 8 s
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var info = new UdpDiscoveryInfo(Environment.TickCount, UdpDiscoveryServiceID.ServerInfo, false, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), new List<UdpDiscoveryTag>(), 0x7114_6603);
+            var request = new UdpDiscoveryRequest(IPAddress.Loopback, ((IPEndPoint)silent.Client.LocalEndPoint!).Port, info);
+            var data = new byte[UdpDiscoveryRequestMarshaler.MarshalSize(request)];
+            UdpDiscoveryRequestMarshaler.Marshal(request, data);
+            using var client = new AdsClient { Timeout = 30000 };
+            client.Connect((int)AmsPort.SystemService);
+
+            var result = await client.ReadWriteAsync(141, 0, new byte[1024], data, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+
+            Assert.Equal(AdsErrorCode.DeviceAborted, result.ErrorCode);
         }
     }
 }
