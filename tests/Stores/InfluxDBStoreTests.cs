@@ -1,7 +1,10 @@
 using InfluxDB2StandIn;
 using TF3520.Tests.Mqtt;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
 using Xunit;
 
 namespace TF3520.Tests.Stores
@@ -25,6 +28,41 @@ namespace TF3520.Tests.Stores
             using var server = new InfluxDB2Server(port, "plant", "secret", new[] { "data" });
             await StoreJobs.WriteBrowseReadDelete(Create(port, "data", "secret"));
             await StoreJobs.Checks(Create(port, "data", "secret"));
+        }
+
+        [Fact]
+        public async Task SamplesOfAFailedWriteAreWrittenByTheNextWrite()
+        {
+            int port = MqttBroker.FreePort();
+            var server = new InfluxDB2Server(port, "plant", "secret", new[] { "data" });
+            DataStore store = Create(port, "data", "secret");
+            store.Connect(true, "test store");
+            try
+            {
+                using TcIoTSymbolStream symbols = FileStoreJobs.Symbols();
+                string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = (ulong)FileStoreJobs.CycleTime, DataSize = 12 };
+                DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", new TcIoTDevice_Desc(), desc, symbols);
+                for (int i = 0; i < 3; i++)
+                    item.BufferStreamData(FileStoreJobs.Sample(symbols, i));
+                // the server is gone while the buffer is written: the write fails, the next one writes the samples
+                server.Dispose();
+                await Assert.ThrowsAnyAsync<Exception>(() => item.WriteToStore());
+                server = new InfluxDB2Server(port, "plant", "secret", new[] { "data" });
+                await item.WriteToStore();
+                item.Close();
+
+                // the store has reconnected after the failure before it is read
+                for (DateTime until = DateTime.UtcNow.AddSeconds(60); store.StorageStatus != eStorageStatus.Connected && DateTime.UtcNow < until; )
+                    await Task.Delay(100);
+                HistoricalRecordingInfo recording = Assert.Single(store.Browse(), r => r.Alias == alias);
+                Assert.Equal(Enumerable.Range(0, 3).Select(FileStoreJobs.Expected), FileStoreJobs.ReadBack(store, recording, symbols));
+            }
+            finally
+            {
+                store.Disconnect();
+                server.Dispose();
+            }
         }
 
         [Fact]
