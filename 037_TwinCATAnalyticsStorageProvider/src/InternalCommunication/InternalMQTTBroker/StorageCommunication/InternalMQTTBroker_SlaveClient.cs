@@ -117,6 +117,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             try
             {
+                bool reusedSlave = InternalCommSlave != null;
                 if (InternalCommSlave == null)
                 {
                     InternalCommSlave = new AlySPInternal_StorageSlave(StorageGuid);
@@ -158,6 +159,15 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                 InternalCommSlave.Communication.ConnectionClosed += CommClient_ConnectionClosed;
                 InternalCommSlave.Communication.ConnectionEstablished -= CommClient_ConnectionEstablished;
                 InternalCommSlave.Communication.ConnectionEstablished += CommClient_ConnectionEstablished;
+                // Disconnect detached these, so a Connect that reuses the slave attaches them again.
+                if (reusedSlave)
+                {
+                    Communication.Trace -= Communication_Traced;
+                    Communication.Trace += Communication_Traced;
+                    InternalCommSlave.ServiceReceived -= StorageSlaveClient_ServiceReceived;
+                    InternalCommSlave.ServiceReceived += StorageSlaveClient_ServiceReceived;
+                    InternalCommSlave.AddEndpointNotifications();
+                }
                 // The statistics client is created eagerly here, while InternalCommSlave is known
                 // to be non-null. GetOrCreateStatisticsClient dereferences InternalCommSlave.
                 SetupPingWatchdog();
