@@ -111,5 +111,36 @@ namespace TF3520.Tests.Core
                 await Stop(master);
             }
         }
+
+        [Fact]
+        public async Task SlaveClientConnectedAgainAfterDisconnectStillReceivesCommands()
+        {
+            var master = await StartMaster();
+            Guid storageGuid = Guid.NewGuid();
+            SlaveComm_Server server = master.CreateSlaveCommunication(storageGuid);
+            SlaveComm_Client client = SlaveComm_Client.GetCommunication(storageGuid, ProviderSetting.DebugLogmodes.None, Enums.CommunicationType.InternalMQTTBroker);
+            try
+            {
+                client.InitializeCommunication(master.CommunicationSettings);
+                Assert.True(await server.Connect());
+                Assert.True(await client.Connect());
+                await client.Disconnect();
+                Assert.True(await client.Connect());
+
+                var command = new TaskCompletionSource<RecordingCmdEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+                client.RecordStreamCmdReceived += (s, e) => command.TrySetResult(e);
+                Guid recordDataGuid = Guid.NewGuid();
+                server.SendStartRecordData(new TcIoTAlySPRecordData_Cmd { Topic = "Machine/Stream1", Alias = "Stream1" }, "broker settings", recordDataGuid);
+                Assert.Equal(recordDataGuid, (await command.Task.WaitAsync(TimeSpan.FromSeconds(20))).RecordDataGuid);
+            }
+            finally
+            {
+                await client.Disconnect();
+                client.Dispose();
+                await server.Disconnect();
+                server.Dispose();
+                await Stop(master);
+            }
+        }
     }
 }
