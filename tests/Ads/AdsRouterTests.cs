@@ -1,12 +1,16 @@
 using System;
 using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using TwinCAT.Ads;
+using TwinCAT.Ads.Configuration;
 using TwinCAT.Ads.Native;
 using TwinCAT.Ads.Sampling;
 using TwinCAT.Ads.Server;
@@ -153,6 +157,44 @@ namespace TF3520.Tests.Ads
 
             Assert.Equal(AdsErrorCode.NoError, connection.CreateVariableHandleAsync("Value", CancellationToken.None).Result.ErrorCode);
             Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
+        }
+
+        [Fact]
+        public async Task Two_cyclic_notifications_of_one_client_are_both_sent()
+        {
+            using var server = new ValueServer();
+            server.ConnectServer();
+            using var client = new AdsClient();
+            client.Connect(server.ServerPort);
+            var counts = new ConcurrentDictionary<uint, int>();
+            client.AdsNotification += (_, e) => counts.AddOrUpdate(e.Handle, 1, (_, c) => c + 1);
+
+            // both cycles are shorter than the server's 20 ms check, so both are due at every check
+            var handle = await client.CreateVariableHandleAsync("Value", CancellationToken.None).WaitAsync(Wait);
+            var first = await client.AddDeviceNotificationAsync(0xF005, handle.Handle, 4, new NotificationSettings(AdsTransMode.Cyclic, 10, 0), null, CancellationToken.None).WaitAsync(Wait);
+            var second = await client.AddDeviceNotificationAsync(0xF005, handle.Handle, 4, new NotificationSettings(AdsTransMode.Cyclic, 15, 0), null, CancellationToken.None).WaitAsync(Wait);
+            Assert.Equal((AdsErrorCode.NoError, AdsErrorCode.NoError), (first.ErrorCode, second.ErrorCode));
+            counts.Clear();
+            await Task.Delay(TimeSpan.FromSeconds(1));
+            await client.DeleteDeviceNotificationAsync(first.Handle, CancellationToken.None).WaitAsync(Wait);
+            await client.DeleteDeviceNotificationAsync(second.Handle, CancellationToken.None).WaitAsync(Wait);
+
+            Assert.True(counts.GetValueOrDefault(first.Handle) >= 10 && counts.GetValueOrDefault(second.Handle) >= 10, string.Join(", ", counts));
+        }
+
+        [Fact]
+        public void Password_pre_shared_keys_of_routes_and_brokers_are_read()
+        {
+            var config = new RouterConfig(XDocument.Parse(
+                "<TcConfig><RemoteConnections>" +
+                "<Route><Name>PLC</Name><Address>10.0.0.2</Address><NetId>10.0.0.2.1.1</NetId><Tls><Psk><Identity>plc</Identity><Pwd IdentityCaseSensitive=\"true\">secret</Pwd></Psk></Tls></Route>" +
+                "<Mqtt><Address Port=\"8883\">10.0.0.3</Address><Topic>VirtualAmsNetwork1</Topic><Psk><Identity>broker</Identity><Pwd>secret2</Pwd></Psk></Mqtt>" +
+                "</RemoteConnections></TcConfig>"));
+
+            var route = config.RemoteConnections!.Single();
+            Assert.Equal(("plc", "secret", true), (route.Psk?.Identity, route.Psk?.Password, route.Psk?.IdentityCaseSensitive));
+            var broker = config.Mqtt!.Single();
+            Assert.Equal((SecurityType.PSK, "broker", "secret2"), (broker.Security, broker.Psk?.Identity, broker.Psk?.Password));
         }
 
         [Fact]
