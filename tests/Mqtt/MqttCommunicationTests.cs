@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.Distributor;
 using TwinCAT.IoT.MQTT;
@@ -40,6 +41,35 @@ namespace TF3520.Tests.Mqtt
             Assert.Equal("test/1/data", topic);
             Assert.Equal("payload", Encoding.UTF8.GetString(data));
             await com.DisconnectAsync();
+        }
+
+        [Fact]
+        public async Task ConnectAfterAFailedConnectDeliversEachMessageOnce()
+        {
+            int otherPort = MqttBroker.FreePort();
+            using var com = new TcIoTCommunication_MQTT(new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = otherPort, UserID = "u", Password = "p" });
+            // no broker on that port yet: the connect fails and the client is kept for the next one
+            Assert.NotEqual(0, await com.ConnectAsync());
+            var broker = new TcIoTServer("127.0.0.1", otherPort);
+            broker.AddUser("u", "p");
+            await broker.Start(false);
+            try
+            {
+                int count = 0;
+                com.NotificationReceived += (s, e) => Interlocked.Increment(ref count);
+                Assert.Equal(0, await com.ConnectAsync());
+                Assert.Equal(0, await com.AddNotificationAsync("test/+/data"));
+                Assert.Equal(0, await com.SendDataAsync("test/1/data", Encoding.UTF8.GetBytes("payload")));
+
+                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref count) > 0, TimeSpan.FromSeconds(10)));
+                await Task.Delay(500);
+                Assert.Equal(1, Volatile.Read(ref count));
+                await com.DisconnectAsync();
+            }
+            finally
+            {
+                await broker.Stop();
+            }
         }
 
         [Fact]
