@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using TwinCAT.IoT.Communication;
 using TwinCAT.IoT.Communication.File;
+using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
 using CompressionMethod = TwinCAT.IoT.Communication.Stream.TcIoTBinaryStreamHeader.AnalyticsCompressionMethod;
@@ -105,6 +106,21 @@ namespace TF3520.Tests.Streams
             using var stream = new TcIoTBinaryStream(StreamBytes(machine, layout, out _));
             Assert.Equal((15u, CycleTime, layout, 8u), (stream.Header.DataSize, stream.Header.CycleTime, stream.Header.GUID, stream.Header.SampleHeadSize));
             AssertSamples(stream.StreamSamples.Cast<TcIoTBinaryStreamSample>(), machine);
+        }
+
+        [Fact]
+        public void JsonSampleWithArraysOfStructsAndArraysIsParsedIntoTheArrays()
+        {
+            var json = new TcJson("{\"Timestamp\":\"2024-03-01T12:00:00Z\",\"Values\":{\"axes\":[{\"pos\":1,\"on\":true},{\"pos\":2,\"on\":false}],"
+                + "\"grid\":[[1,2],[3,4]],\"count\":7},\"MetaData\":{\"count\":{\"Unit\":\"pcs\"}}}");
+
+            Assert.False(json.Error);
+            Assert.Equal(new[] { "axes", "grid", "count" }, json.Values.Select(v => v.Name));
+            var axes = json.Values[0].ChildValues.ToList();
+            Assert.Equal(new[] { "[0]", "[1]" }, axes.Select(a => a.Name));
+            Assert.Equal(new object[] { 1L, true, 2L, false }, axes.SelectMany(a => a.ChildValues).Select(v => v.Value));
+            Assert.Equal(new object[] { 1L, 2L, 3L, 4L }, json.Values[1].ChildValues.SelectMany(r => r.ChildValues).Select(v => v.Value));
+            Assert.Single(json.MetaData);
         }
 
         [Fact]
