@@ -124,6 +124,21 @@ namespace TF3520.Tests.Streams
         }
 
         [Fact]
+        public void SampleAfterOneWithDynamicDataHoldsOnlyItsStaticData()
+        {
+            using var writer = new TcIoTBinaryStreamSampleWriter(8);
+            writer.Write(0u, BitConverter.GetBytes(1));
+            writer.WriteDynamic(4u, 4, System.Text.Encoding.UTF8.GetBytes("dynamic text"));
+            writer.Flush();
+            Assert.Equal(8 + 12, writer.Sample.SampleData.Length);
+
+            writer.Write(0u, BitConverter.GetBytes(2));
+            writer.Write(4u, new byte[4]);
+            writer.Flush();
+            Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, writer.Sample.SampleData);
+        }
+
+        [Fact]
         public void FilePairIsWrittenAndReadBack()
         {
             string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));
