@@ -139,6 +139,14 @@ namespace TF3520.Tests.Streams
         }
 
         [Fact]
+        public void BitShiftedValueInTheLastByteOfASampleIsExtracted()
+        {
+            // four bits at bit offset 4 of the sample's last byte
+            IValueExtractor extractor = ValueExtractorFactory.CreateExtractor(TypeCode.Byte, 1, 4);
+            Assert.Equal((byte)0x0A, extractor.Extract(new byte[] { 0x00, 0xA0 }));
+        }
+
+        [Fact]
         public void FilePairIsWrittenAndReadBack()
         {
             string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));
