@@ -9,6 +9,7 @@ using TF3520.Tests.Ads;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine;
+using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
@@ -138,6 +139,38 @@ namespace TF3520.Tests.RuleEngine
                 // a boolean trigger value is compared as a number
                 Assert.Equal((op, "1"), (parameters["CTcAlyNumericalCompare_1Ch.Operator"], parameters["CTcAlyNumericalCompare_1Ch.Reference"]));
             }
+        }
+
+        [Fact]
+        public void Condition_under_two_parent_conditions_ands_its_own_result_with_both_parents()
+        {
+            var properties = new TcIoTAlySPConditionEventbasedProperties
+            {
+                CompareMode = TcIoTAlySPConditionEventbasedInputMode.Boolean, CompareType = TcIoTAlySPConditionEventbasedCompareType.ConstantValue,
+                ConditionDuration = TcIoTAlySPConditionDuration.SingleFlag, SelectedOperator = "==", TriggerValue = "true",
+                SelectedVariable = new TcIoTAlySPSymbolConfiguration { SymbolID = 11, VarName = "bIn", VarType = "BOOL" },
+            };
+            NodeConditionEventbased Condition(int id, bool hasParent)
+            {
+                var config = Config(TcIoTAlySPNodeTypeDefinition.ConditionEventbased, properties);
+                config.NodeID = id;
+                var condition = new NodeConditionEventbased(_env, _stage, config, hasParent);
+                Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, condition.Init());
+                return condition;
+            }
+            var parents = new[] { Condition(1, false), Condition(2, false) }.Select(p => p.Outputs.Single(o => o.ID == RuleEngineConstants.ModuleOutputNames.ConditionResult).Output).ToArray();
+            var node = Condition(3, true);
+
+            // the rule links each parent's result to the node's enable execution (041 MeasurementRule)
+            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, node.AddEnableExecutionInput(parents[0]));
+            Assert.Equal(RULE_ENGINE_ERROR.ERROR_OK, node.AddEnableExecutionInput(parents[1]));
+
+            // the AND module: input 0 the node's own result, then one input per parent
+            var and = node.Modules.Single(m => m.Name == "_3_NodeEnabled").ModuleInstance;
+            var inputs = and.SubMember.OfType<IDynamicModuleInputPointer>().Single().SubMember.OfType<IModuleInputPointer>().ToArray();
+            Assert.Equal(3, inputs.Length);
+            Assert.True(inputs[1].IsLinkedTo((IDataPointerSource)parents[0]));
+            Assert.True(inputs[2].IsLinkedTo((IDataPointerSource)parents[1]));
         }
     }
 }
