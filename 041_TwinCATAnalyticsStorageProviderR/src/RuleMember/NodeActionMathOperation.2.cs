@@ -257,6 +257,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                    continue;
                 }
                 // Every update writes to the same "Parameter" property on the properties object;
                 // properties read through NodeProps are deserialized again and do not change.
