@@ -138,7 +138,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         /// <param name="parameterUpdates"></param>
         protected override void UpdateNodeProps(System.Collections.Generic.List<ParameterUpdate> parameterUpdates)
         {
-            var type = NodeProps.GetType();
+            var props = NodeProps;
+            var type = props.GetType();
             if(type == null)            
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type",RuleEngineMessageType.Error,RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -146,13 +147,14 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             foreach (var r in parameterUpdates) 
             {
                 // Each update looks up a property called "Parameter" on the properties type and
-                // sets it on this node instance, not on the properties object.
+                // sets it on the properties object.
                 var pi = type.GetProperty("Parameter");
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                    continue;
                 }
-                pi.SetValue(this, r.Value, null);                
+                pi.SetValue(props, r.Value, null);                
             }
         }
     }
