@@ -851,7 +851,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             //Generic implementation
 
-            Type nodePropertiesType = NodeProps.GetType();
+            var props = NodeProps;
+            Type nodePropertiesType = props.GetType();
             if (nodePropertiesType == null)
             {
                 RaiseMessage(new Helper.RuleEngineMessageArgs("Could not get the node-configuration-type", Helper.RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -866,7 +867,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     continue;
                 }
 
-                parameter.SetValue(this, paramUpdate.Value);
+                parameter.SetValue(props, paramUpdate.Value);
             }
         }
         /// <summary>
