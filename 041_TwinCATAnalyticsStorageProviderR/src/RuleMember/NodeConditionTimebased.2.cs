@@ -441,7 +441,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         /// <param name="parameterUpdates"></param>
         protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
         {
-            System.Type tyNodeProps = NodeProps.GetType();
+            var props = NodeProps;
+            System.Type tyNodeProps = props.GetType();
             if (tyNodeProps == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type",
@@ -457,11 +458,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'",
                         RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                    continue;
                 }
 
-                // The value is set on this node instance, while the PropertyInfo comes from the
-                // props type.
-                PropInfo.SetValue(this, pu.Value);
+                PropInfo.SetValue(props, pu.Value);
             }
         }
     }
