@@ -116,7 +116,8 @@ internal class OutputNode : RuleNodeBase
 
     protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
     {
-        var myType = NodeProps.GetType();
+        var props = NodeProps;
+        var myType = props.GetType();
         if (myType == null)
         {
             RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -128,9 +129,10 @@ internal class OutputNode : RuleNodeBase
             if (prop == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                continue;
             }
 
-            prop!.SetValue(this, parameter.Value, null);
+            prop!.SetValue(props, parameter.Value, null);
         }
     }
 
