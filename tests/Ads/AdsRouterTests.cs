@@ -228,5 +228,27 @@ namespace TF3520.Tests.Ads
 
             Assert.Equal(AdsErrorCode.DeviceAborted, result.ErrorCode);
         }
+
+        [Fact]
+        public void Reading_exact_bytes_from_a_stream_that_ends_early_returns_what_it_got()
+        {
+            // the opposite side closed after two of the four bytes
+            var read = Task.Run(() => TwinCAT.Ads.Internal.NetworkStreamExtension.ReadExactBytes(new System.IO.MemoryStream(new byte[] { 1, 2 }), new byte[4], 0, 4, "test", null, CancellationToken.None));
+            Assert.True(read.Wait(Wait));
+            Assert.Equal(2, read.Result);
+        }
+
+        [Fact]
+        public void Lock_that_timed_out_leaves_the_holders_lock_held_when_disposed()
+        {
+            var sync = new AsyncLock();
+            IDisposable held = Task.Run(() => sync.Lock()).Result;
+            var (attempt, acquired) = sync.Lock(50);
+            Assert.False(acquired);
+            attempt.Dispose();
+            Assert.False(sync.Lock(50).Item2);
+            held.Dispose();
+            Assert.True(sync.Lock(50).Item2);
+        }
     }
 }
