@@ -40,7 +40,7 @@ namespace TwinCAT.Analytics.StorageProvider.Logger
 
         public override string ToString()
         {
-            return $"[{Severity}] ({Timestamp.ToString("G.fff")}) {Category} => {Message}" + (string.IsNullOrEmpty(Stack) ? "" : $" | {Stack}");
+            return $"[{Severity}] ({Timestamp.ToString("G")}.{Timestamp.ToString("fff")}) {Category} => {Message}" + (string.IsNullOrEmpty(Stack) ? "" : $" | {Stack}");
         }
     }
 }
