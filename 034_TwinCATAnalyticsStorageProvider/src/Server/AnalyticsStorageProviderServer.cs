@@ -260,7 +260,6 @@ namespace TwinCAT.Analytics.StorageProvider.Server
 
                     // Notification between client and server for receiving service Data
                     InstanceSrv.AddStorageProviderServiceNotification();
-                    InstanceSrv.ServiceReceived += StorageProviderServerClient_ServiceReceived;
 
                     //Provider
                     MessagesProvider = new ProvideMessagesService(InstanceSrv, StorageHdl, internalLogger.Logs, 255);
@@ -356,6 +355,10 @@ namespace TwinCAT.Analytics.StorageProvider.Server
                     RuleEnginePipelineFunction.InitTemplates();
                     GetProcessedDataFunction = new GetProcessedDateService(InstanceSrv, InstanceRuleEngine, RuleEnginePipelines);
                     RuleEnginePipelineDescProvider.Start();
+
+                    // Subscribed after the service fields above are assigned, so no command can reach
+                    // a null field.
+                    InstanceSrv.ServiceReceived += StorageProviderServerClient_ServiceReceived;
 
                     StatisticsProvider?.SetRuleEngineInstance(InstanceRuleEngine);
 
