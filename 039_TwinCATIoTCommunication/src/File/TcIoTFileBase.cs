@@ -157,6 +157,7 @@ namespace TwinCAT.IoT.Communication.File
 				{
 					if (recordCreating == false)
 					{
+						recordCreating = true;
 						this.CreateRecordInfo(recordWithFileList);
 					}
 					while (recordInfoCreated == false && recordCreating == true)
@@ -219,11 +220,21 @@ namespace TwinCAT.IoT.Communication.File
 			catch (System.Exception)
 			{
 			}
+			finally
+			{
+				// Without a readable folder no data files are listed and no record creation
+				// starts, so waiting readers are released.
+				if (!sortedSetCreated)
+				{
+					_SortedAlyDataFiles ??= new SortedSet<string>();
+					recordCreating = false;
+					sortedSetCreated = true;
+				}
+			}
 		}
 
 		/// <summary>
-		/// Blocks until _Update has built the sorted name set. If the folder did not exist, Update
-		/// never runs and this waits forever.
+		/// Blocks until _Update has built the sorted name set.
 		/// </summary>
 		private void WaitForDataList()
 		{
@@ -553,6 +564,7 @@ namespace TwinCAT.IoT.Communication.File
 			{
 				foreach (var data in _DataDict.Values)
 				{
+					data.Disposed -= DataFile_Disposed;
 					data.Dispose();
 				}
 				this._DataDict.Clear();
@@ -934,14 +946,13 @@ namespace TwinCAT.IoT.Communication.File
 					long cycleTime = fileName.CycleTime;
 					try
 					{
-						// Characters 10..32 are the timestamp after "Analytics-". A seconds-only
-						// name is shorter than that, so the Substring call throws and the catch
-						// leaves the type without a timestamp flag.
-						string DTName = fileName.FileName.Substring(10, 23);
+						// The timestamp follows "Analytics-": 23 characters with milliseconds,
+						// 19 for a seconds-only name.
+						string DTName = fileName.FileName.Substring(10);
 						var DT = new DateTime();
 						if (Regex.Match(fileName.FileName, @"^Analytics-\d\d\d\d-\d\d-\d\dT\d\d-\d\d-\d\d-\d\d\d", RegexOptions.IgnoreCase).Success)
 						{
-							DT = DateTime.ParseExact(DTName, "yyyy-MM-ddTHH-mm-ss-fff", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
+							DT = DateTime.ParseExact(DTName.Substring(0, 23), "yyyy-MM-ddTHH-mm-ss-fff", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
 							// The name is rounded to its format's precision, so the tolerance must
 							// be at least one unit of that precision. Example: 10000 ticks of 100
 							// ns is 1 ms; 10000000 ticks is 1 s.
@@ -949,7 +960,7 @@ namespace TwinCAT.IoT.Communication.File
 						}
 						else if (Regex.Match(fileName.FileName, @"^Analytics-\d\d\d\d-\d\d-\d\dT\d\d-\d\d-\d\d", RegexOptions.IgnoreCase).Success)
 						{
-							DT = DateTime.ParseExact(DTName, "yyyy-MM-ddTHH-mm-ss", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
+							DT = DateTime.ParseExact(DTName.Substring(0, 19), "yyyy-MM-ddTHH-mm-ss", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
 							if (cycleTime < 10000000) cycleTime = 10000000; // Min 1 second precision
 						}
 
