@@ -443,8 +443,9 @@ namespace TwinCAT.IoT.Communication.Stream
 
                         // Read first sample, this one must be before the sample we are looking for,
                         // due to the logic for finding the right index.
-                        if (TryReadSample(reader, out currentSample))
+                        if (TryReadSample(reader, out var entrySample))
                         {
+                            currentSample = entrySample;
                             nextEntry += 1;
 
                             // Fix next index position.
@@ -457,9 +458,13 @@ namespace TwinCAT.IoT.Communication.Stream
 #pragma warning restore SA1129
 
                     // Try read samples until we are going to pass nextSampleStart.
+                    // A failed read keeps the previous sample.
                     while (nextTimeStamp > currentSample.Timestamp && !reader.EndOfStream)
                     {
-                        TryReadSample(reader, out currentSample);
+                        if (TryReadSample(reader, out var nextSample))
+                        {
+                            currentSample = nextSample;
+                        }
                     }
 
                     // Each target yields at most one sample, the first at or after it. For
