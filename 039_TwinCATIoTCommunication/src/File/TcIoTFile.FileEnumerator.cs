@@ -71,7 +71,17 @@ internal class TcIoTAsyncFileLoader : IDisposable
                 // Example: bufferLength 4, one file queued, CurrentIndex 2 of 12 files, so min(3,
                 // 10) = 3 files load in this batch.
                 int LeftCount = Math.Min(bufferLength - OpenedFiles.Count, files.Count - CurrentIndex);
-                EnqueTuple(LeftCount);
+                try
+                {
+                    EnqueTuple(LeftCount);
+                }
+                catch (Exception ex)
+                {
+                    // A file of this batch could not be opened, so loading ends here.
+                    System.Diagnostics.Trace.WriteLine($"Loading data files stopped: {ex}");
+                    Stop = true;
+                    break;
+                }
                 WriteEvent.Set();
             }
 
@@ -94,14 +104,31 @@ internal class TcIoTAsyncFileLoader : IDisposable
         EnqueCount++;
 
         // Wait until all this file tasks are completed
-        Tuple<FileTableEntry, ITcIoTFile_Data>[] TaskTuples = Task.WhenAll(CreateTuples(Count)).Result;
+        Task<Tuple<FileTableEntry, ITcIoTFile_Data>>[] tasks = CreateTuples(Count).ToArray();
+        Tuple<FileTableEntry, ITcIoTFile_Data>[] TaskTuples;
+        try
+        {
+            TaskTuples = Task.WhenAll(tasks).Result;
+        }
+        catch
+        {
+            // Files of this batch that did open are disposed, since they are never enqueued.
+            foreach (var task in tasks)
+            {
+                if (task.Status == TaskStatus.RanToCompletion)
+                {
+                    task.Result?.Item2?.Dispose();
+                }
+            }
+            throw;
+        }
 
         // Enqueue them into the list of opened files.
         foreach (var tuple in TaskTuples)
         {
             OpenedFiles.Enqueue(tuple);
         }
-        // Advanced only after enqueueing. CreateTuples reads CurrentIndex while WhenAll enumerates
+        // Advanced only after enqueueing. CreateTuples reads CurrentIndex while ToArray enumerates
         // it, so a batch covers CurrentIndex to CurrentIndex + Count - 1.
         CurrentIndex += TaskTuples.Length;
     }
