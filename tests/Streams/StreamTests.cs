@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.DataBase;
 using TwinCAT.IoT.Communication.File;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
@@ -144,6 +146,25 @@ namespace TF3520.Tests.Streams
             // four bits at bit offset 4 of the sample's last byte
             IValueExtractor extractor = ValueExtractorFactory.CreateExtractor(TypeCode.Byte, 1, 4);
             Assert.Equal((byte)0x0A, extractor.Extract(new byte[] { 0x00, 0xA0 }));
+        }
+
+        [Fact]
+        public void DownSampledCsvQueryEndsAtTheIndexEntryOfTheFileEnd()
+        {
+            // 150 lines in blocks of 100, indexed as the CSV data writer does: each entry holds the
+            // block's last timestamp and the position where the block ends, the last one the file end.
+            var text = new StringBuilder(new TcIoTCsvStreamHeader(CycleTime, ';', 0, CsvTimestampFormat.FileTimeUtc) + "\n");
+            var index = new IndexTable();
+            for (int i = 0; i < 150; i++)
+            {
+                text.Append($"{Start + i * CycleTime};{i}\n");
+                if (i == 99 || i == 149)
+                    index.Add(new IndexTableEntry(Start + i * CycleTime, Encoding.UTF8.GetByteCount(text.ToString())));
+            }
+            using var csv = new TcIoTCsvStream(new MemoryStream(Encoding.UTF8.GetBytes(text.ToString())), readOnlyHeader: true);
+
+            var read = csv.GetIndexedSamples(Start + 120 * CycleTime, Start + 200 * CycleTime, index, 10 * CycleTime).ToList();
+            Assert.Equal(new[] { 120L, 130L, 140L }, read.Select(s => (s.Timestamp - Start) / CycleTime));
         }
 
         [Fact]
