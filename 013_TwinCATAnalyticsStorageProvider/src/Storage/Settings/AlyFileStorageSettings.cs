@@ -137,7 +137,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         /// </summary>
         public override bool Read(string path)
         {
-            return Read_return<AlyFileStorageSettings>(path).Copy(this);
+            return Read_return<AlyFileStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         /// <summary>
