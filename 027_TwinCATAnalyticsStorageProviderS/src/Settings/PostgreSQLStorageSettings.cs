@@ -228,7 +228,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             // Copy writes from the loaded instance into this one, so the freshly read values end
             // up in the current object.
-            return this.Read_return<PostgreSQLStorageSettings>(path).Copy(this);
+            return this.Read_return<PostgreSQLStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         /// <summary>
