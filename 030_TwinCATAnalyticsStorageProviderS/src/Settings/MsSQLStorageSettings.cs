@@ -145,7 +145,7 @@ public class MsSQLStorageSettings : SlaveSettings_WithType
         };
     }
 
-    public override bool Read(string path) { return Read_return<MsSQLStorageSettings>(path).Copy(this); }
+    public override bool Read(string path) { return Read_return<MsSQLStorageSettings>(path)?.Copy(this) ?? false; }
 
     /// <summary>
     /// Copies into the argument, not from it: the target receives this instance's values, and the
