@@ -138,7 +138,7 @@ public class MsSQLPlainStorageSettings : SlaveSettings_WithType
         };
     }
 
-    public override bool Read(string path) { return Read_return<MsSQLPlainStorageSettings>(path).Copy(this); }
+    public override bool Read(string path) { return Read_return<MsSQLPlainStorageSettings>(path)?.Copy(this) ?? false; }
 
     /// <summary>
     /// Copies into the argument: the target receives this instance's connection string, password
