@@ -293,7 +293,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             // This reads into a temporary instance and copies it into this one; the return value
             // reflects the result of that copy.
-            return this.Read_return<InfluxDBStorageSettings>(path).Copy(this);
+            return this.Read_return<InfluxDBStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         /// <inheritdoc/>
