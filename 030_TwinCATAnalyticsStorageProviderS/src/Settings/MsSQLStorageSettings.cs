@@ -58,6 +58,7 @@ public class MsSQLStorageSettings : SlaveSettings_WithType
         Server = server;
         Database = database;
         Username = username;
+        ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
         SetPassword(password);
     }
 
