@@ -61,6 +61,7 @@ public class MsSQLPlainStorageSettings : SlaveSettings_WithType
         Server = server;
         Database = database;
         Username = username;
+        ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
         SetPassword(password);
     }
 
