@@ -85,14 +85,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public string Password { get => encryptionBase.Encrypt(this._password); set => this._password = encryptionBase.Decrypt(value); }
 
         /// <summary>
-        /// Server, Database and Username are set here but not written into ConnectionString and are
-        /// marked XmlIgnore, so they are not persisted by this type.
+        /// Server, Database and Username are marked XmlIgnore; they are folded into ConnectionString
+        /// with the password as the *** placeholder the store fills in.
         /// </summary>
         public MsSQLStorageSettings(string server, string database, string username, string password) : this("MsSQLBinary Single Parameter Storage")
         {
             this.Server = server;
             this.Database = database;
             this.Username = username;
+            this.ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
             this.SetPassword(password);
         }
 
