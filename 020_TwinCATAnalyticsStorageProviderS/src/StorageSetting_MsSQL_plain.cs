@@ -99,14 +99,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public string Password { get => encryptionBase.Encrypt(this._password); set => this._password = encryptionBase.Decrypt(value); }
 
         /// <summary>
-        /// These values are XmlIgnore and are not merged into ConnectionString, so they stay with
-        /// this instance only.
+        /// These values are XmlIgnore; they are folded into ConnectionString with the password as
+        /// the *** placeholder the store fills in.
         /// </summary>
         public MsSQLPlainStorageSettings(string server, string database, string username, string password) : this("MsSQLPlain Single Parameter Storage")
         {
             this.Server = server;
             this.Database = database;
             this.Username = username;
+            this.ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
             this.SetPassword(password);
         }
 
