@@ -103,8 +103,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public string Password { get => encryptionBase.Encrypt(this._password); set => this._password = encryptionBase.Decrypt(value); }
 
         /// <summary>
-        /// Host, Database, Port and Username are XmlIgnore and are not written into
-        /// ConnectionString, so they are not saved.
+        /// Host, Database, Port and Username are XmlIgnore; they are kept in ConnectionString,
+        /// with the password as the *** placeholder the store fills in.
         /// </summary>
         public PostgreSQLStorageSettings(string host, string database, int port, string username, string password) : this("PostgreSQL Single Settings Store")
         {
@@ -112,6 +112,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
             this.Database = database;
             this.Port = port;
             this.Username = username;
+            this.ConnectionString = $"Host={host}; Database={database}; Port={port}; Username='{username}'; Password='***';";
             this.SetPassword(password);
         }
 
