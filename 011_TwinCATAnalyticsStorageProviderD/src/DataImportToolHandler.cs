@@ -38,6 +38,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// Null until Init and again after Close; IsActive and PID both treat null as not running.
         /// </summary>
         private Process ImportProcess = null;
+        private bool ReadingStarted = false;
 
         /// <summary>
         /// Returns true when the import process is still running
@@ -46,7 +47,16 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         {
             get
             {
-                return ImportProcess != null && !ImportProcess.HasExited;
+                // HasExited throws InvalidOperationException when the process was never started,
+                // which counts as inactive.
+                try
+                {
+                    return ImportProcess != null && !ImportProcess.HasExited;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
             }
         }
 
@@ -110,6 +120,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
                 // threads, so events of this class arrive off the caller's thread.
                 ImportProcess.BeginOutputReadLine();
                 ImportProcess.BeginErrorReadLine();
+                ReadingStarted = true;
             }
         }
 
@@ -118,7 +129,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// </summary>
         public void Cancel()
         {
-            if (ImportProcess != null && !ImportProcess.HasExited)
+            if (IsActive)
             {
                 // Asks the tool to stop by sending 'X' on its input, then allows 5000 ms before
                 // killing it.
@@ -140,8 +151,12 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
             {
                 // Reads are cancelled and handlers detached before the process object is released;
                 // afterwards Start does nothing until Init is called again.
-                ImportProcess.CancelErrorRead();
-                ImportProcess.CancelOutputRead();
+                if (ReadingStarted)
+                {
+                    ImportProcess.CancelErrorRead();
+                    ImportProcess.CancelOutputRead();
+                    ReadingStarted = false;
+                }
                 ImportProcess.OutputDataReceived -= ImportProcess_OutputDataReceived;
                 ImportProcess.ErrorDataReceived -= ImportProcess_ErrorDataReceived;
                 ImportProcess.Close();

@@ -99,14 +99,15 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         public string Password { get => encryptionBase.Encrypt(this._password); set => this._password = encryptionBase.Decrypt(value); }
 
         /// <summary>
-        /// These values are XmlIgnore and are not merged into ConnectionString, so they stay with
-        /// this instance only.
+        /// These values are XmlIgnore; they are folded into ConnectionString with the password as
+        /// the *** placeholder the store fills in.
         /// </summary>
         public MsSQLPlainStorageSettings(string server, string database, string username, string password) : this("MsSQLPlain Single Parameter Storage")
         {
             this.Server = server;
             this.Database = database;
             this.Username = username;
+            this.ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
             this.SetPassword(password);
         }
 
@@ -165,7 +166,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Settings
         {
             // Reads a new instance from the file and copies it over this one; the return value is
             // Copy's result.
-            return this.Read_return<MsSQLPlainStorageSettings>(path).Copy(this);
+            return this.Read_return<MsSQLPlainStorageSettings>(path)?.Copy(this) ?? false;
         }
 
         public bool Copy(MsSQLPlainStorageSettings settings)

@@ -1,10 +1,17 @@
 using System;
 using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using TwinCAT.Ads;
+using TwinCAT.Ads.Configuration;
+using TwinCAT.Ads.Native;
 using TwinCAT.Ads.Sampling;
 using TwinCAT.Ads.Server;
 using TwinCAT.Ads.Server.TypeSystem;
@@ -153,6 +160,44 @@ namespace TF3520.Tests.Ads
         }
 
         [Fact]
+        public async Task Two_cyclic_notifications_of_one_client_are_both_sent()
+        {
+            using var server = new ValueServer();
+            server.ConnectServer();
+            using var client = new AdsClient();
+            client.Connect(server.ServerPort);
+            var counts = new ConcurrentDictionary<uint, int>();
+            client.AdsNotification += (_, e) => counts.AddOrUpdate(e.Handle, 1, (_, c) => c + 1);
+
+            // both cycles are shorter than the server's 20 ms check, so both are due at every check
+            var handle = await client.CreateVariableHandleAsync("Value", CancellationToken.None).WaitAsync(Wait);
+            var first = await client.AddDeviceNotificationAsync(0xF005, handle.Handle, 4, new NotificationSettings(AdsTransMode.Cyclic, 10, 0), null, CancellationToken.None).WaitAsync(Wait);
+            var second = await client.AddDeviceNotificationAsync(0xF005, handle.Handle, 4, new NotificationSettings(AdsTransMode.Cyclic, 15, 0), null, CancellationToken.None).WaitAsync(Wait);
+            Assert.Equal((AdsErrorCode.NoError, AdsErrorCode.NoError), (first.ErrorCode, second.ErrorCode));
+            counts.Clear();
+            await Task.Delay(TimeSpan.FromSeconds(1));
+            await client.DeleteDeviceNotificationAsync(first.Handle, CancellationToken.None).WaitAsync(Wait);
+            await client.DeleteDeviceNotificationAsync(second.Handle, CancellationToken.None).WaitAsync(Wait);
+
+            Assert.True(counts.GetValueOrDefault(first.Handle) >= 10 && counts.GetValueOrDefault(second.Handle) >= 10, string.Join(", ", counts));
+        }
+
+        [Fact]
+        public void Password_pre_shared_keys_of_routes_and_brokers_are_read()
+        {
+            var config = new RouterConfig(XDocument.Parse(
+                "<TcConfig><RemoteConnections>" +
+                "<Route><Name>PLC</Name><Address>10.0.0.2</Address><NetId>10.0.0.2.1.1</NetId><Tls><Psk><Identity>plc</Identity><Pwd IdentityCaseSensitive=\"true\">secret</Pwd></Psk></Tls></Route>" +
+                "<Mqtt><Address Port=\"8883\">10.0.0.3</Address><Topic>VirtualAmsNetwork1</Topic><Psk><Identity>broker</Identity><Pwd>secret2</Pwd></Psk></Mqtt>" +
+                "</RemoteConnections></TcConfig>"));
+
+            var route = config.RemoteConnections!.Single();
+            Assert.Equal(("plc", "secret", true), (route.Psk?.Identity, route.Psk?.Password, route.Psk?.IdentityCaseSensitive));
+            var broker = config.Mqtt!.Single();
+            Assert.Equal((SecurityType.PSK, "broker", "secret2"), (broker.Security, broker.Psk?.Identity, broker.Psk?.Password));
+        }
+
+        [Fact]
         public async Task Symbolic_server_rejects_unknown_symbols_and_handles()
         {
             using var server = new ValueServer();
@@ -165,6 +210,45 @@ namespace TF3520.Tests.Ads
 
             Assert.Equal(AdsErrorCode.DeviceSymbolNotFound, handle.ErrorCode);
             Assert.Equal(AdsErrorCode.DeviceSymbolNotFound, read.ErrorCode);
+        }
+
+        [Fact]
+        public async Task Device_discovery_that_nobody_answers_ends_in_an_error()
+        {
+            // the discovery goes to a socket that never answers; the system service gives up after 8 s
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var info = new UdpDiscoveryInfo(Environment.TickCount, UdpDiscoveryServiceID.ServerInfo, false, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), new List<UdpDiscoveryTag>(), 0x7114_6603);
+            var request = new UdpDiscoveryRequest(IPAddress.Loopback, ((IPEndPoint)silent.Client.LocalEndPoint!).Port, info);
+            var data = new byte[UdpDiscoveryRequestMarshaler.MarshalSize(request)];
+            UdpDiscoveryRequestMarshaler.Marshal(request, data);
+            using var client = new AdsClient { Timeout = 30000 };
+            client.Connect((int)AmsPort.SystemService);
+
+            var result = await client.ReadWriteAsync(141, 0, new byte[1024], data, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+
+            Assert.Equal(AdsErrorCode.DeviceAborted, result.ErrorCode);
+        }
+
+        [Fact]
+        public void Reading_exact_bytes_from_a_stream_that_ends_early_returns_what_it_got()
+        {
+            // the opposite side closed after two of the four bytes
+            var read = Task.Run(() => TwinCAT.Ads.Internal.NetworkStreamExtension.ReadExactBytes(new System.IO.MemoryStream(new byte[] { 1, 2 }), new byte[4], 0, 4, "test", null, CancellationToken.None));
+            Assert.True(read.Wait(Wait));
+            Assert.Equal(2, read.Result);
+        }
+
+        [Fact]
+        public void Lock_that_timed_out_leaves_the_holders_lock_held_when_disposed()
+        {
+            var sync = new AsyncLock();
+            IDisposable held = Task.Run(() => sync.Lock()).Result;
+            var (attempt, acquired) = sync.Lock(50);
+            Assert.False(acquired);
+            attempt.Dispose();
+            Assert.False(sync.Lock(50).Item2);
+            held.Dispose();
+            Assert.True(sync.Lock(50).Item2);
         }
     }
 }

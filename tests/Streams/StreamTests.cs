@@ -1,6 +1,9 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using TwinCAT.IoT.Communication;
+using TwinCAT.IoT.Communication.DataBase;
 using TwinCAT.IoT.Communication.File;
+using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
 using CompressionMethod = TwinCAT.IoT.Communication.Stream.TcIoTBinaryStreamHeader.AnalyticsCompressionMethod;
@@ -105,6 +108,63 @@ namespace TF3520.Tests.Streams
             using var stream = new TcIoTBinaryStream(StreamBytes(machine, layout, out _));
             Assert.Equal((15u, CycleTime, layout, 8u), (stream.Header.DataSize, stream.Header.CycleTime, stream.Header.GUID, stream.Header.SampleHeadSize));
             AssertSamples(stream.StreamSamples.Cast<TcIoTBinaryStreamSample>(), machine);
+        }
+
+        [Fact]
+        public void JsonSampleWithArraysOfStructsAndArraysIsParsedIntoTheArrays()
+        {
+            var json = new TcJson("{\"Timestamp\":\"2024-03-01T12:00:00Z\",\"Values\":{\"axes\":[{\"pos\":1,\"on\":true},{\"pos\":2,\"on\":false}],"
+                + "\"grid\":[[1,2],[3,4]],\"count\":7},\"MetaData\":{\"count\":{\"Unit\":\"pcs\"}}}");
+
+            Assert.False(json.Error);
+            Assert.Equal(new[] { "axes", "grid", "count" }, json.Values.Select(v => v.Name));
+            var axes = json.Values[0].ChildValues.ToList();
+            Assert.Equal(new[] { "[0]", "[1]" }, axes.Select(a => a.Name));
+            Assert.Equal(new object[] { 1L, true, 2L, false }, axes.SelectMany(a => a.ChildValues).Select(v => v.Value));
+            Assert.Equal(new object[] { 1L, 2L, 3L, 4L }, json.Values[1].ChildValues.SelectMany(r => r.ChildValues).Select(v => v.Value));
+            Assert.Single(json.MetaData);
+        }
+
+        [Fact]
+        public void SampleAfterOneWithDynamicDataHoldsOnlyItsStaticData()
+        {
+            using var writer = new TcIoTBinaryStreamSampleWriter(8);
+            writer.Write(0u, BitConverter.GetBytes(1));
+            writer.WriteDynamic(4u, 4, System.Text.Encoding.UTF8.GetBytes("dynamic text"));
+            writer.Flush();
+            Assert.Equal(8 + 12, writer.Sample.SampleData.Length);
+
+            writer.Write(0u, BitConverter.GetBytes(2));
+            writer.Write(4u, new byte[4]);
+            writer.Flush();
+            Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, writer.Sample.SampleData);
+        }
+
+        [Fact]
+        public void BitShiftedValueInTheLastByteOfASampleIsExtracted()
+        {
+            // four bits at bit offset 4 of the sample's last byte
+            IValueExtractor extractor = ValueExtractorFactory.CreateExtractor(TypeCode.Byte, 1, 4);
+            Assert.Equal((byte)0x0A, extractor.Extract(new byte[] { 0x00, 0xA0 }));
+        }
+
+        [Fact]
+        public void DownSampledCsvQueryEndsAtTheIndexEntryOfTheFileEnd()
+        {
+            // 150 lines in blocks of 100, indexed as the CSV data writer does: each entry holds the
+            // block's last timestamp and the position where the block ends, the last one the file end.
+            var text = new StringBuilder(new TcIoTCsvStreamHeader(CycleTime, ';', 0, CsvTimestampFormat.FileTimeUtc) + "\n");
+            var index = new IndexTable();
+            for (int i = 0; i < 150; i++)
+            {
+                text.Append($"{Start + i * CycleTime};{i}\n");
+                if (i == 99 || i == 149)
+                    index.Add(new IndexTableEntry(Start + i * CycleTime, Encoding.UTF8.GetByteCount(text.ToString())));
+            }
+            using var csv = new TcIoTCsvStream(new MemoryStream(Encoding.UTF8.GetBytes(text.ToString())), readOnlyHeader: true);
+
+            var read = csv.GetIndexedSamples(Start + 120 * CycleTime, Start + 200 * CycleTime, index, 10 * CycleTime).ToList();
+            Assert.Equal(new[] { 120L, 130L, 140L }, read.Select(s => (s.Timestamp - Start) / CycleTime));
         }
 
         [Fact]

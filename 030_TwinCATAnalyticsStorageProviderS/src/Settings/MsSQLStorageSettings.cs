@@ -58,6 +58,7 @@ public class MsSQLStorageSettings : SlaveSettings_WithType
         Server = server;
         Database = database;
         Username = username;
+        ConnectionString = $"Data Source={server}; Initial Catalog={database}; User Id='{username}'; Password='***';";
         SetPassword(password);
     }
 
@@ -145,7 +146,7 @@ public class MsSQLStorageSettings : SlaveSettings_WithType
         };
     }
 
-    public override bool Read(string path) { return Read_return<MsSQLStorageSettings>(path).Copy(this); }
+    public override bool Read(string path) { return Read_return<MsSQLStorageSettings>(path)?.Copy(this) ?? false; }
 
     /// <summary>
     /// Copies into the argument, not from it: the target receives this instance's values, and the

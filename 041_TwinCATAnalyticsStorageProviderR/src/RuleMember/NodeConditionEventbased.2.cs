@@ -552,6 +552,10 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             {
                 ret = _SetStringCompareValues(compareModule, uesConstrantValue);
             }
+            if (ret != RULE_ENGINE_ERROR.ERROR_OK)
+            {
+                return ret;
+            }
 
             //Timer
             if (NodeProps.ConditionDuration == TcIoTAlySPConditionDuration.TimeInterval)
@@ -847,7 +851,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             //Generic implementation
 
-            Type nodePropertiesType = NodeProps.GetType();
+            var props = NodeProps;
+            Type nodePropertiesType = props.GetType();
             if (nodePropertiesType == null)
             {
                 RaiseMessage(new Helper.RuleEngineMessageArgs("Could not get the node-configuration-type", Helper.RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -862,7 +867,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     continue;
                 }
 
-                parameter.SetValue(this, paramUpdate.Value);
+                parameter.SetValue(props, paramUpdate.Value);
             }
         }
         /// <summary>

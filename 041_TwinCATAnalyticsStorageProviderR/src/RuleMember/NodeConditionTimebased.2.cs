@@ -441,27 +441,27 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         /// <param name="parameterUpdates"></param>
         protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
         {
-            System.Type tyNodeProps = NodeProps.GetType();
+            var props = NodeProps;
+            System.Type tyNodeProps = props.GetType();
             if (tyNodeProps == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type",
                     RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
             }
 
-            // Every update targets the property named "Parameter", whatever its name in pu.
+            // Each update targets the property named by its own parameter.
             foreach (ParameterUpdate pu in parameterUpdates)
             {
-                PropertyInfo PropInfo = tyNodeProps.GetProperty("Parameter");
+                PropertyInfo PropInfo = tyNodeProps.GetProperty(pu.Parameter);
 
                 if (PropInfo == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'",
                         RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                    continue;
                 }
 
-                // The value is set on this node instance, while the PropertyInfo comes from the
-                // props type.
-                PropInfo.SetValue(this, pu.Value);
+                PropInfo.SetValue(props, pu.Value);
             }
         }
     }

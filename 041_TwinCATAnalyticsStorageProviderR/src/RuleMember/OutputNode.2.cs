@@ -116,7 +116,8 @@ internal class OutputNode : RuleNodeBase
 
     protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
     {
-        var myType = NodeProps.GetType();
+        var props = NodeProps;
+        var myType = props.GetType();
         if (myType == null)
         {
             RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
@@ -128,9 +129,10 @@ internal class OutputNode : RuleNodeBase
             if (prop == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                continue;
             }
 
-            prop!.SetValue(this, parameter.Value, null);
+            prop!.SetValue(props, parameter.Value, null);
         }
     }
 
@@ -146,10 +148,10 @@ internal class OutputNode : RuleNodeBase
 
             if (mapping != null)
             {
-                // The ID is redirected to the mapped target only when exactly one target exists,
-                // which matches the output created for it. With several targets the input ID is
-                // kept, so lookup finds an output only if one was created under that ID.
-                if (mapping.Count == 1)
+                // The ID is redirected to the first mapped target whenever a target exists, which
+                // matches the output created for it. With no targets the input ID is kept, which
+                // is the ID the output was created under.
+                if (mapping.Count >= 1)
                 {
                     inputSymbolID = mapping.FirstOrDefault()!.SymbolID;
                 }

@@ -75,10 +75,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         /// Starts sending data to the connected clients.
         /// </summary>
         public void Start() {
-            // A new send task is created only when none is running. A task that is merely
-            // scheduled but not yet running also fails this check, so two quick calls can start
-            // two send loops.
-            if (SendTask == null || SendTask.Status != TaskStatus.Running) {
+            // A new send task is created only when none exists or the previous one has
+            // completed.
+            if (SendTask == null || SendTask.IsCompleted) {
                 // The semaphore counts samples queued but not yet read, so each Release in AddData
                 // allows exactly one dequeue.
                 dataReceived = new SemaphoreSlim(0);
@@ -166,13 +165,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                         var sw = new System.Diagnostics.Stopwatch();
                         sw.Start();
                         foreach (TcIoTBinaryStreamSample rawSample in ReadSampleFromQueue(ct)) {
-                            binWriter.Write(rawSample);
+                            if (rawSample != null) {
+                                binWriter.Write(rawSample);
+                            }
 
                             // A package is sent when the buffer holds 1000 samples, or when it
                             // holds at least one sample and more than 500 ms have passed since the
-                            // last send. Because this check runs only after a sample arrives, a
-                            // trickle of data can sit in the buffer until the next sample comes
-                            // in.
+                            // last send. A null from the queue after 500 ms without a sample lets
+                            // this check run, so a trickle of data is sent too.
                             if (binWriter.SampleCount < 1000 && (binWriter.SampleCount <= 0 || !(sw.Elapsed.TotalMilliseconds > 500))) {
                                 continue;
                             }
@@ -200,17 +200,24 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                         }
                     }
                 }
-            } catch (TaskCanceledException) { /* ignore */ } catch (Exception) { /* ignore */ }
+            } catch (TaskCanceledException) { /* ignore */ } catch (Exception) { Online = false; }
         }
 
 
         private IEnumerable<TcIoTBinaryStreamSample> ReadSampleFromQueue(CancellationToken cancellationToken) {
             while (!cancellationToken.IsCancellationRequested) {
+                bool signaled;
                 try {
                     // Cancellation makes Wait throw, and that ends the enumeration and with it the
                     // send loop.
-                    dataReceived.Wait(cancellationToken);
+                    signaled = dataReceived.Wait(500, cancellationToken);
                 } catch { break; }
+
+                if (!signaled) {
+                    // No sample arrived in time; a null lets the send loop check its timeout.
+                    yield return null;
+                    continue;
+                }
 
                 if (rawSampleQueue.TryDequeue(out TcIoTBinaryStreamSample sample)) {
                     yield return sample;
