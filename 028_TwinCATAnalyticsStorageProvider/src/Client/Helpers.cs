@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     if (checkedPath.IndexOfAny(invalidPathChars) >= 0)
                     {
                         Output.WarningToConsole("Path Contains invalid characters!"); ;
-                        checkedPath = new string(checkedPath.Where(c => !invalidPathChars.Contains(c)).ToArray());
+                        checkedPath = RemoveInvalidCharsFromPath(checkedPath);
                     }
                     else
                     {
@@ -100,12 +100,9 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             if (string.IsNullOrWhiteSpace(path))
                 return path;
 
-            // Strips only a single leading NUL character. Other invalid characters are left in
-            // place.
-            if (path.StartsWith("\0"))
-                path = path.Substring(1);
-
-            return path;
+            // Strips every character that is invalid in a path.
+            char[] invalidPathChars = Path.GetInvalidPathChars();
+            return new string(path.Where(c => !invalidPathChars.Contains(c)).ToArray());
         }
 
         /// <summary>

@@ -336,11 +336,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
 
             if (_distributorHost != null)
             {
-                _distributorHost.StatusChanged -= DistributorHost_StatusChanged;
-                _distributorHost.ErrorOccured -= DistributorHost_ErrorOccured;
-                _distributorHost.MessageReceived -= DistributorHost_MessageReceived;
-                _distributorHost.ProcessErrorOccured -= DistributorHost_ProcessErrorOccured;
-                _distributorHost.ProcessExited -= DistributorHost_ProcessExited;
+                RemoveDistributorHostHandlers();
                 _distributorHost.Close();
             }
             _distributorHost = new DistributorHostHandler();
@@ -535,14 +531,19 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                 // during the stop are still logged. The restart handler was already removed, so
                 // these events cannot trigger a restart.
                 _distributorHost.Cancel();
-                _distributorHost.StatusChanged -= DistributorHost_StatusChanged;
-                _distributorHost.ErrorOccured -= DistributorHost_ErrorOccured;
-                _distributorHost.MessageReceived -= DistributorHost_MessageReceived;
-                _distributorHost.ProcessErrorOccured -= DistributorHost_ProcessErrorOccured;
-                _distributorHost.ProcessExited -= DistributorHost_ProcessExited;
+                RemoveDistributorHostHandlers();
             }
             _internalComm_Master?.DeleteNotification();
             return Task.CompletedTask;
+        }
+
+        private void RemoveDistributorHostHandlers()
+        {
+            _distributorHost.StatusChanged -= DistributorHost_StatusChanged;
+            _distributorHost.ErrorOccured -= DistributorHost_ErrorOccured;
+            _distributorHost.MessageReceived -= DistributorHost_MessageReceived;
+            _distributorHost.ProcessErrorOccured -= DistributorHost_ProcessErrorOccured;
+            _distributorHost.ProcessExited -= DistributorHost_ProcessExited;
         }
 
         private void DistributorHost_ProcessErrorOccured(object sender, DataReceivedEventArgs e)
