@@ -69,12 +69,13 @@ namespace TwinCAT.Ads.Native
             var tag = disco.GetUdpDiscoveryTag(UdpDiscoveryTagID.TcVersion);
             if (tag != null)
             {
-                AdsVersion? adsVersion;
+                AdsVersion? adsVersion = null;
                 unsafe
                 {
                     fixed (byte* ptr = tag.tag)
                     {
-                        adsVersion = (AdsVersion?)Marshal.PtrToStructure(new IntPtr(ptr), typeof(AdsVersion));
+                        if (tag.tag != null && tag.tag.Length >= Marshal.SizeOf(typeof(AdsVersion)))
+                            adsVersion = (AdsVersion?)Marshal.PtrToStructure(new IntPtr(ptr), typeof(AdsVersion));
                     }
                 }
                 if (adsVersion != null)
@@ -83,7 +84,7 @@ namespace TwinCAT.Ads.Native
                 }
                 else
                 {
-                    version = new Version(-1, -1, -1);
+                    version = new Version();
                 }
             }
             return version;
@@ -149,7 +150,8 @@ namespace TwinCAT.Ads.Native
                     fixed (byte* ptr = tag.tag)
                     {
                         var datasize = Marshal.SizeOf(typeof(OSVersionInfo));
-                        osVersionInfo = (OSVersionInfo?)Marshal.PtrToStructure(new IntPtr(ptr), typeof(OSVersionInfo));
+                        if (tag.tag != null && tag.tag.Length >= datasize)
+                            osVersionInfo = (OSVersionInfo?)Marshal.PtrToStructure(new IntPtr(ptr), typeof(OSVersionInfo));
                     }
                 }
                 if (osVersionInfo != null)
