@@ -32,7 +32,10 @@ namespace TwinCAT.Ads.Native
         public static int MarshalSize(UdpDiscoveryRequest s)
         {
             var size = 0;
-            size += sockaddr_in.MarshalSize;
+            if (s.OutAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                size += sockaddr_in6.MarshalSize;
+            else
+                size += sockaddr_in.MarshalSize;
             size += UdpDiscoveryMarshaler.MarshalSize(s.Udp);
             return size;
         }
