@@ -275,7 +275,7 @@ namespace TwinCAT.Ams
     [EditorBrowsable(EditorBrowsableState.Never)]
     public class TcpGetRuntimeTypeRequestFrame : TcpFrame
     {
-        public TcpGetRuntimeTypeRequestFrame() : base(AmsTcpHeaderFlags.GetLocalNetId, new byte[4])
+        public TcpGetRuntimeTypeRequestFrame() : base(AmsTcpHeaderFlags.GetRuntimeType, new byte[4])
         { }
 
         public TcpGetRuntimeTypeRequestFrame(ReadOnlySpan<byte> buffer) : base(buffer)
@@ -330,7 +330,7 @@ namespace TwinCAT.Ams
 
         public TcpGetRuntimeTypeResponseFrame(TcpHeader header, ReadOnlySpan<byte> buffer) : base(header, buffer)
         {
-            if (header.bClose != AmsTcpHeaderFlags.GetLocalNetId)
+            if (header.bClose != AmsTcpHeaderFlags.GetRuntimeType)
             {
                 throw new ArgumentOutOfRangeException(nameof(header));
             }
