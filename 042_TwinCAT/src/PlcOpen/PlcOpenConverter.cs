@@ -39,9 +39,9 @@ namespace TwinCAT.PlcOpen
             if (!typeof(IPlcOpenTimeBase).IsAssignableFrom(plcOpenType))
                 throw new ArgumentOutOfRangeException(nameof(plcOpenType));
 
-            // Reads the generic arguments of plcOpenType itself. A type with fewer than two of
-            // them throws IndexOutOfRangeException.
-            var ifaceTypeArgs = plcOpenType.GetGenericArguments();
+            // Reads the generic arguments of the implemented IPlcOpenTimeBase<,> interface.
+            // The second type argument is the tick type.
+            var ifaceTypeArgs = plcOpenType.GetInterface(typeof(IPlcOpenTimeBase<,>).Name)!.GetGenericArguments();
             return ifaceTypeArgs[1];
         }
     }
