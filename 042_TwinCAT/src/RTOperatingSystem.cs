@@ -336,7 +336,7 @@ public sealed class RTOperatingSystem : IFormattable
         }
         else if (format == "tx")
         {
-            result = string.Format(System.Globalization.CultureInfo.CurrentCulture, "Privalix TwinCAT {0}", TcVersion.ToString(3));
+            result = string.Format(System.Globalization.CultureInfo.CurrentCulture, "Privalix TwinCAT {0}", TcVersion.ToString(TcVersion.Build >= 0 ? 3 : 2));
         }
         else if (format == "o")
         {
