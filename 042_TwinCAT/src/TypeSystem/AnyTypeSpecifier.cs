@@ -249,7 +249,7 @@ namespace TwinCAT.TypeSystem
                 throw new ArgumentOutOfRangeException(nameof(type));
             }
             _strLen = strLen;
-            _encoding = encoding;
+            _encoding = encoding ?? StringMarshaler.DefaultEncoding;
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace TwinCAT.TypeSystem
             Type type = prototype.GetType();
 
             this._type = type;
-            this._encoding = encoding;
+            this._encoding = encoding ?? StringMarshaler.DefaultEncoding;
             if (type.IsArray)
             {
                 Array array = (Array)prototype;
