@@ -50,10 +50,9 @@ namespace TwinCAT
         /// <param name="value">The address</param>
         public unsafe UInt32Ptr(void* value)
         {
-            // Dereferences value: the four bytes stored at that address become the pointer. The
-            // void* conversion operator instead keeps the address itself. value must point to
-            // readable memory.
-            this._value = *(uint*)value;
+            // Keeps the address itself, as the void* conversion operator does. In a 64-bit
+            // process the upper half of the address is dropped.
+            this._value = (uint)value;
         }
 
         /// <summary>
