@@ -42,7 +42,7 @@ namespace TwinCAT
         /// <param name="value">The value.</param>
         public unsafe UInt64Ptr(void* value)
         {
-            this._value = *(uint*)value;
+            this._value = (ulong)value;
         }
 
         /// <summary>
