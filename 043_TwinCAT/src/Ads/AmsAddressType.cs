@@ -135,6 +135,7 @@ namespace TwinCAT.Ads
         /// <param name="netId">AmsNetId.</param>
         /// <param name="port">OS port.</param>
         public AmsAddressType(byte[] netId, int port)
+            : base(netId, (AmsPort)port)
         {
         }
 
