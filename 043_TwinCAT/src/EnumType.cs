@@ -212,7 +212,9 @@ namespace TwinCAT.Utilities. DataTypes
         /// site.</remarks>
         protected internal override void CheckDataType()
         {
-            ((DataType)this.BaseType).dataTypePreCheck();
+            DataType resolvedBaseType = (DataType)this.BaseType;
+            if (resolvedBaseType != null)
+                resolvedBaseType.dataTypePreCheck();
             // The base type is checked first, so a broken base type shows up before this
             // enumeration's own checks.
             base.CheckDataType();
@@ -353,8 +355,11 @@ namespace TwinCAT.Utilities. DataTypes
         internal EnumFieldCollection(XmlReader reader)
             : base()
         {
+            bool isEmptyFields = reader.IsEmptyElement;
             reader.ReadStartElement();
             reader.MoveToContent();
+            if (isEmptyFields)
+                return;
 
             while (!reader.EOF)
             {                         
@@ -402,7 +407,7 @@ namespace TwinCAT.Utilities. DataTypes
         /// <returns>a new instance with the same field elements</returns>
         public EnumFieldCollection Clone()
         {
-            EnumFieldCollection newColl = new EnumFieldCollection(this);
+            EnumFieldCollection newColl = new EnumFieldCollection(new System.Collections.Generic.List<EnumField>(this));
             return newColl;
         }
 
