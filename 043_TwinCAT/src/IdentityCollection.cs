@@ -416,7 +416,7 @@ namespace TwinCAT
         /// </param>
         public NamedIdentityCollection(bool uniqueNames)
         {
-            // The base constructor has already run; with the collection constructors, base(coll)
+            // The base constructor has already run; with the copy constructor, base(coll)
             // adds items through the overridden OnAdd before _uniqueNames is set, so those items
             // are checked as if it were false.
             this._uniqueNames = uniqueNames;
@@ -427,10 +427,11 @@ namespace TwinCAT
         /// </summary>
         /// <param name="coll"></param>
         public NamedIdentityCollection(IEnumerable<T> coll, bool uniqueNames)
-            : base(coll)
+            : base()
         {
-            // Items from coll were already added, so uniqueness is not enforced for them.
+            // Uniqueness is set before the items from coll are added, so it applies to them.
             this._uniqueNames = uniqueNames;
+            AddRange(coll);
         }
 
 		/// <summary>
