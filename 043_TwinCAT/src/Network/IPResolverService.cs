@@ -572,14 +572,19 @@ namespace TwinCAT.Network
                         foreach (NICInfo nic in na.NICs)
                         {
                             // This resolves the adapter's whole address list once per NIC; the
-                            // loop keeps going after a hit, so a later miss can reset found to
-                            // false even though a name was registered.
+                            // loops stop at the first hit.
                             found = this.ResolveHostName(na.NICs.IPAddresses, out hostName);
                             if (found)
                             {
                                 // Only the first name registered for the target is kept.
                                 this.Register(source, hostName!);
+                                break;
                             }
+                        }
+
+                        if (found)
+                        {
+                            break;
                         }
                     }
                 }
