@@ -776,9 +776,9 @@ namespace TwinCAT.Obreren
         /// <returns>True if a table descriptor was found; otherwise, false.</returns>
         public static bool TryGetTable(ObrerenArea area, byte moduleId, byte tableId, out ObrerenTableDescriptor descriptor)
         {
-            // Every area other than General, including ServiceTransfer, is looked up in the device
+            // Every area other than General and ServiceTransfer is looked up in the device
             // tables.
-            var dict = area == ObrerenArea.General ? s_generalTables : s_deviceTables;
+            var dict = area == ObrerenArea.General ? s_generalTables : area == ObrerenArea.ServiceTransfer ? s_serviceTransferTables : s_deviceTables;
             return dict.TryGetValue((moduleId, tableId), out descriptor);
         }
 
