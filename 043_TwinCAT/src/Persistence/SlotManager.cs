@@ -767,7 +767,7 @@ namespace TwinCAT.Persistence
         protected virtual void OnSlotChanged(SlotInfo slot, string newSlotName, string oldSlotName)
         {
             if (this.SlotChange != null)
-                this.SlotChange(this, new SlotEventArgs(SlotChangeReason.Removed, this, slot, newSlotName, oldSlotName));
+                this.SlotChange(this, new SlotEventArgs(SlotChangeReason.Changed, this, slot, newSlotName, oldSlotName));
         }
 
         protected virtual void OnAllSlotsRemoved()
