@@ -42,8 +42,12 @@ namespace TwinCAT
         private void Deserialize(string rootElementName, XmlReader reader)
         {
             // Unlike PlcProjectInfo, the root tag name is not checked before it is consumed.
+            reader.MoveToContent();
+            bool isEmptyRoot = reader.IsEmptyElement;
             reader.ReadStartElement();
             reader.MoveToContent();
+            if (isEmptyRoot)
+                return;
             while (!reader.EOF)
             {
                 if (reader.NodeType == XmlNodeType.EndElement)
