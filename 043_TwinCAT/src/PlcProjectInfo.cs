@@ -231,7 +231,7 @@ namespace TwinCAT
         }
 
         /// <summary>
-        /// Hashes the network ID and the project name as they stand, though Equals ignores case; 91
+        /// Hashes the network ID and the project name ignoring case, as Equals does; 91
         /// works as a multiplier on a start value of 10.
         /// </summary>
         public override int GetHashCode()
@@ -240,7 +240,7 @@ namespace TwinCAT
             int innerHash = amsNetId.GetHashCode();
             hash = 91 * hash + innerHash;
             // Throws when the project name is null, which SetProjectName allows.
-            hash = 91 * hash + _projectName.GetHashCode();
+            hash = 91 * hash + StringComparer.OrdinalIgnoreCase.GetHashCode(_projectName);
             return hash;
         }
 
