@@ -388,15 +388,18 @@ namespace TwinCAT.PlugInFramework
         /// <returns>true if <paramref name="item"/> was successfully removed from the container; otherwise, false. This method also returns false if <paramref name="item"/> is not found in the <see cref="ICollection{T}"/>.</returns>
         public bool Remove(PlugInInfo item)
         {
-            // Each index is cleaned before the list, and keys are matched by the item's current
-            // name and Guid. If these changed after the item was added without Align, the old keys
-            // stay.
-            _dictName.Remove(item.PlugInName);
-            if (item.PlugInGuid != Guid.Empty)
+            lock (this)
             {
-                _dictGuid.Remove(item.PlugInGuid);
+                // Each index is cleaned before the list, and keys are matched by the item's current
+                // name and Guid. If these changed after the item was added without Align, the old keys
+                // stay.
+                _dictName.Remove(item.PlugInName);
+                if (item.PlugInGuid != Guid.Empty)
+                {
+                    _dictGuid.Remove(item.PlugInGuid);
+                }
+                return _list.Remove(item);
             }
-            return _list.Remove(item);
         }
 
         /// <summary>
@@ -436,14 +439,17 @@ namespace TwinCAT.PlugInFramework
         /// <exception cref="T:System.NotSupportedException">The <see cref="IList{T}"/> is read-only.</exception>
         public void Insert(int index, PlugInInfo item)
         {
-            // The name and Guid indexes are filled before the list insert; an out-of-range index
-            // throws only after they have already been updated.
-            _dictName.Add(item.PlugInName, item);
-            if (item.PlugInGuid != Guid.Empty)
+            lock (this)
             {
-                _dictGuid.Add(item.PlugInGuid, item);
+                // The name and Guid indexes are filled before the list insert; an out-of-range index
+                // throws only after they have already been updated.
+                _dictName.Add(item.PlugInName, item);
+                if (item.PlugInGuid != Guid.Empty)
+                {
+                    _dictGuid.Add(item.PlugInGuid, item);
+                }
+                _list.Insert(index, item);
             }
-            _list.Insert(index, item);
         }
 
         /// <summary>
@@ -454,15 +460,18 @@ namespace TwinCAT.PlugInFramework
         /// <exception cref="T:System.NotSupportedException">The <see cref="IList{T}"/> is read-only.</exception>
         public void RemoveAt(int index)
         {
-            // Reading the item first gives its keys for the index removal, and also throws on a
-            // bad index before anything changes.
-            PlugInInfo item = _list[index];
-            _dictName.Remove(item.PlugInName);
-            if (item.PlugInGuid != Guid.Empty)
+            lock (this)
             {
-                _dictGuid.Remove(item.PlugInGuid);
+                // Reading the item first gives its keys for the index removal, and also throws on a
+                // bad index before anything changes.
+                PlugInInfo item = _list[index];
+                _dictName.Remove(item.PlugInName);
+                if (item.PlugInGuid != Guid.Empty)
+                {
+                    _dictGuid.Remove(item.PlugInGuid);
+                }
+                _list.RemoveAt(index);
             }
-            _list.RemoveAt(index);
         }
 
         /// <summary>
@@ -511,27 +520,30 @@ namespace TwinCAT.PlugInFramework
         /// <exception cref="T:System.NotSupportedException">The <see cref="ICollection{T}"/> is read-only.</exception>
         public void Add(PlugInInfo item)
         {
-            // Once the plug-in is loaded, its own name and Guid are the index keys rather than the
-            // info's, so a loaded plug-in is found under the identity it reports.
-            if (item.PlugIn == null)
+            lock (this)
             {
-                // A duplicate name or non-empty Guid throws; the name throw comes before any
-                // change, but a Guid throw leaves the name entry without a list entry.
-                _dictName.Add(item.PlugInName, item);
-                if (item.PlugInGuid != Guid.Empty)
+                // Once the plug-in is loaded, its own name and Guid are the index keys rather than the
+                // info's, so a loaded plug-in is found under the identity it reports.
+                if (item.PlugIn == null)
                 {
-                    _dictGuid.Add(item.PlugInGuid, item);
+                    // A duplicate name or non-empty Guid throws; the name throw comes before any
+                    // change, but a Guid throw leaves the name entry without a list entry.
+                    _dictName.Add(item.PlugInName, item);
+                    if (item.PlugInGuid != Guid.Empty)
+                    {
+                        _dictGuid.Add(item.PlugInGuid, item);
+                    }
                 }
-            }
-            else
-            {
-                _dictName.Add(item.PlugIn.PlugInName, item);
-                if (item.PlugIn.PlugInGuid != Guid.Empty)
+                else
                 {
-                    _dictGuid.Add(item.PlugIn.PlugInGuid, item);
+                    _dictName.Add(item.PlugIn.PlugInName, item);
+                    if (item.PlugIn.PlugInGuid != Guid.Empty)
+                    {
+                        _dictGuid.Add(item.PlugIn.PlugInGuid, item);
+                    }
                 }
+                _list.Add(item);
             }
-            _list.Add(item);
         }
 
         /// <summary>
@@ -540,9 +552,12 @@ namespace TwinCAT.PlugInFramework
         /// <exception cref="T:System.NotSupportedException">The <see cref="ICollection{T}"/> is read-only.</exception>
         public void Clear()
         {
-            _dictName.Clear();
-            _dictGuid.Clear();
-            _list.Clear();
+            lock (this)
+            {
+                _dictName.Clear();
+                _dictGuid.Clear();
+                _list.Clear();
+            }
         }
 
         /// <summary>
