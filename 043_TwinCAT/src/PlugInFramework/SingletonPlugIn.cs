@@ -133,11 +133,12 @@ namespace TwinCAT.PlugInFramework
                 // returned as is, whatever its state.
                 if (SingletonPlugIn<T>._instance == null)
                 {
-                    // The lock covers only construction, so two threads may both find _instance
-                    // null; the second constructor then throws.
+                    // The lock covers only construction; _instance is checked again inside it so
+                    // only one thread constructs.
                     lock (ServiceContainer.Instance)
                     {
-                        Activator.CreateInstance<T>();
+                        if (SingletonPlugIn<T>._instance == null)
+                            Activator.CreateInstance<T>();
                     }
 
                     if (forceRegister || SingletonPlugIn<T>._instance.selfRegistering)
