@@ -97,8 +97,8 @@ namespace TwinCAT
          this.sortOrder = order;
          this.mode = compareMode;
 
-         // Only string and net id modes are supported here; any other mode throws, so a derived
-         // class cannot reach its own modes through this constructor.
+         // String and net id modes get their comparer here; version modes are left for a derived
+         // class to set up, and any other mode throws.
          switch (compareMode)
          {
             case RouteTargetCompareMode.Name:
@@ -109,6 +109,9 @@ namespace TwinCAT
                break;
             case RouteTargetCompareMode.NetId:
                innerComparer = new AmsNetIdComparer();
+               break;
+            case RouteTargetCompareMode.OSVersion:
+            case RouteTargetCompareMode.TwinCATVersion:
                break;
             default:
                throw new NotSupportedException();
@@ -189,8 +192,7 @@ namespace TwinCAT
       public RouteTargetComparer(SortOrder order, RouteTargetCompareMode mode)
          : base(order, mode)
       {
-         // Runs after the base constructor, which has already thrown for these modes, so this
-         // switch is not reached for them.
+         // Runs after the base constructor, which leaves the comparer unset for these modes.
          switch (mode)
          {
             case RouteTargetCompareMode.OSVersion:
