@@ -191,11 +191,12 @@ public class ApplicationInfo : IApplicationInfo
 			throw new XmlException();
 		}
 
-		// After ReadStartElement the reader is past the opening tag. The IsEmptyElement check that
-		// follows tests the first child, not the ApplicationInfo element itself.
+		// After ReadStartElement the reader is past the opening tag, so emptiness of the
+		// ApplicationInfo element itself is captured before it.
+		bool isEmptyElement = reader.IsEmptyElement;
 		reader.ReadStartElement();
 
-		if(reader.IsEmptyElement)
+		if(isEmptyElement)
 		{
 			return;
 		}
@@ -279,7 +280,7 @@ public class ApplicationInfo : IApplicationInfo
 		writer.WriteStartElement(XML_APPLICATIONINFO_ELEMENT);
 
 		writer.WriteElementString(XML_PRODUCTNAME_ATTRIBUTE, this._productName);
-		writer.WriteElementString(XML_PRODUCTVERSION_ATTRIBUTE, this._productVersion.ToString(3));
+		writer.WriteElementString(XML_PRODUCTVERSION_ATTRIBUTE, this._productVersion.ToString(this._productVersion.Build >= 0 ? 3 : 2));
 
 		// Any non-positive ID is written as 0, so the element is always present.
 		if(this._productId > 0)
