@@ -48,9 +48,9 @@ namespace TwinCAT.Services
         {
             get
             {
-                // Reads the current thread's CurrentCulture on each access; a missing key gives an
+                // Reads the current thread's CurrentUICulture on each access; a missing key gives an
                 // empty description, not the key.
-                DescriptionValue = ResourceManager.GetString(_resourceString, Thread.CurrentThread.CurrentCulture) ?? string.Empty;
+                DescriptionValue = ResourceManager.GetString(_resourceString, Thread.CurrentThread.CurrentUICulture) ?? string.Empty;
                 return DescriptionValue;
             }
         }
