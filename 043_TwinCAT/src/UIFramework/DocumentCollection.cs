@@ -157,9 +157,12 @@ namespace TwinCAT.UIFramework
 				throw new ArgumentNullException("item");
 			}
 
-			// The list removes by reference while the dictionary removes by name, and only the
-			// dictionary result is returned.
-			_list.Remove(item);
+			// The list removes by reference, and the dictionary entry is removed by name only
+			// when the list actually held the item.
+			if (!_list.Remove(item))
+			{
+				return false;
+			}
 			return _dict.Remove(item.DocumentName);
 		}
 
