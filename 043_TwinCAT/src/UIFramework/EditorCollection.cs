@@ -136,12 +136,13 @@ namespace TwinCAT.UIFramework
 			get
 			{
 				DocumentCollection retVal = new DocumentCollection();
+				HashSet<object> seen = new HashSet<object>();
 
 				foreach (var editor in this)
 				{
-					// Only editors whose document is non-null and open contribute. If two editors
-					// show documents with the same DocumentName, DocumentCollection.Add throws.
-					if (editor.Document != null && editor.IsDocumentOpen)
+					// Only editors whose document is non-null and open contribute, each document once. If two
+					// editors show different documents with the same DocumentName, DocumentCollection.Add throws.
+					if (editor.Document != null && editor.IsDocumentOpen && seen.Add(editor.Document))
 					{
 						retVal.Add(editor.Document);
 					}
