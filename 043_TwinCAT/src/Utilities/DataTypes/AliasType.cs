@@ -141,7 +141,11 @@ public class AliasType : DataType, IAliasType
 
     public override bool IsSimple
     {
-        // Goes through BaseType, so an unresolved base type throws here.
-        get { return BaseType.IsPrimitive(); }
+        // Goes through BaseType; an unresolved base type answers false here.
+        get
+        {
+            IDataType baseType = BaseType;
+            return baseType != null && baseType.IsPrimitive();
+        }
     }
 }
