@@ -387,7 +387,7 @@ public class ArrayType : DataType, IArrayType
     {
         int factor = 1;
 
-        for (int i = 0; i < dimension - 1; i++)
+        for (int i = 0; i < dimension; i++)
             factor *= dimensions[i].ElementCount;
 
         return factor;
