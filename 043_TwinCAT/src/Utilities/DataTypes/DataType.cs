@@ -487,10 +487,10 @@ namespace TwinCAT.Utilities.DataTypes
 
         public override bool Equals(object obj)
         {
-            if (obj == null)
+            if (!(obj is DataType))
                 return false;
             // Equality uses the name comparer, which matches GetHashCode below. A non-DataType
-            // argument throws InvalidCastException.
+            // argument returns false.
             return DataTypeComparer.Default.Equals(this, (DataType)obj);
         }
 
