@@ -177,8 +177,8 @@ public class DataTypeCompatibilityComparer : System.Collections.Generic.IEqualit
 					}
 					// Unions never compare as compatible unless names or references already
 					// matched.
-					var xClassRef = (PointerType)x;
-					var yClassRef = (PointerType)y;
+					var xClassRef = x as PointerType;
+					var yClassRef = y as PointerType;
 					return false;
 				default:
 					return false;
