@@ -276,7 +276,8 @@ public class DataTypeFactory
         }
 
         // split part until last '.'
-        int lastDelimiter = fullName.LastIndexOf('.');
+        int firstBracket = fullName.IndexOf('[');
+        int lastDelimiter = firstBracket >= 0 ? fullName.LastIndexOf('.', firstBracket) : fullName.LastIndexOf('.');
         // A '.' at index 0 also throws, since that would leave an empty namespace.
         if (lastDelimiter > 0)
         {
