@@ -46,26 +46,43 @@ namespace TwinCAT.Utilities.DataTypes
 
             int[] indices = new int[dims.Count];
 
+            IDimension[] dimArray = new IDimension[dims.Count];
+            int pos = 0;
             foreach (IDimension dim in dims)
             {
-                int pos = 0;
-                // The bound is exclusive. For example, a lower bound of 1 and an element count of
-                // 3 gives indices 1, 2 and 3.
-                int to = dim.LowerBound + dim.ElementCount;
-                for (int i = dim.LowerBound; i < to; i++)
-                {
-                    indices[pos] = i;
-                    // The same indices array is overwritten on every pass, so an implementation
-                    // that keeps it must take its own copy.
-                    AI element = CreateArrayElement(array, indices);
+                dimArray[pos++] = dim;
+            }
 
-                    elements.Add(element);
-                }
-                pos++;
+            if (dimArray.Length > 0)
+            {
+                AddArrayElements(array, dimArray, indices, 0, elements);
             }
 
 
             return elements;
+        }
+
+        private void AddArrayElements(S array, IDimension[] dimArray, int[] indices, int pos, SymbolCollection elements)
+        {
+            if (pos == dimArray.Length)
+            {
+                // The same indices array is overwritten on every pass, so an implementation
+                // that keeps it must take its own copy.
+                AI element = CreateArrayElement(array, indices);
+
+                elements.Add(element);
+                return;
+            }
+
+            IDimension dim = dimArray[pos];
+            // The bound is exclusive. For example, a lower bound of 1 and an element count of
+            // 3 gives indices 1, 2 and 3.
+            int to = dim.LowerBound + dim.ElementCount;
+            for (int i = dim.LowerBound; i < to; i++)
+            {
+                indices[pos] = i;
+                AddArrayElements(array, dimArray, indices, pos + 1, elements);
+            }
         }
 
         /// <summary>
@@ -127,7 +144,7 @@ namespace TwinCAT.Utilities.DataTypes
         {
             _ = ArrayType.GetArrayElementName(array.InstanceName, indices);
             _ = ArrayType.GetArrayElementName(array.InstancePath, indices);
-            return new ArrayElementInstance(array, indices);
+            return new ArrayElementInstance(array, (int[])indices.Clone());
         }
 
         public override MemberInstance CreateMemberInstance(Symbol parentInstance, Member member, int memberIndex)
