@@ -105,12 +105,12 @@ namespace TwinCAT.Utilities.DataTypes
 
         public bool Remove(INamespace item)
         {
-            // Presence is checked by name, but list removal is by equality, so a same-named
-            // different object drops the dictionary entry while the list keeps the original.
-            if(_dict.ContainsKey(item.RootNamespaceName))
+            // Presence is checked by name, but list removal is by equality, so the dictionary
+            // entry is dropped only once the list has actually removed the item.
+            if(_dict.ContainsKey(item.RootNamespaceName) && _list.Remove(item))
             {
                 _dict.Remove(item.RootNamespaceName);
-                return _list.Remove(item);
+                return true;
             }
             return false;
         }
