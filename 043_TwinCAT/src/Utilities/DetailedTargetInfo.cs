@@ -41,15 +41,14 @@ namespace TwinCAT.Utilities
             _target = target;
 
             // Loopback and local targets are replaced by RegisteredRoute.Local. Anything else is
-            // kept only if it is a RegisteredRoute; otherwise _target becomes null and NetId
-            // returns null.
+            // kept as given.
             if (target.IsLoopback || target.IsLocal)
             {
                 _target = RegisteredRoute.Local;
             }
             else
             {
-                _target = target as RegisteredRoute;
+                _target = target;
             }
 
             // Broadcast routes already carry the version and the real-time system, so the defaults
