@@ -30,6 +30,7 @@ namespace TwinCAT.Utilities
         /// </summary>
         /// <param name="message"></param>
         public SlotException(SlotInfo slot, string message, Exception inner)
+            : base(message, inner)
         {
             this.Slot = slot;
         }
