@@ -232,7 +232,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 // dereferences below rely on that.
                 if (locationID > 0)
                 {
-                    if (deviceDesc.Location.Address != String.Empty)
+                    if (!string.IsNullOrEmpty(deviceDesc.Location.Address))
                     {
                         blobUploadOptions.Metadata.Add("address", ConvertToAscii(deviceDesc.Location.Address));
                     }
@@ -678,7 +678,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to upload test data: " + sb.ToString());
-                    Task taskUpload = blobClient.UploadAsync(ms);
+                    Task taskUpload = blobClient.UploadAsync(ms, overwrite: true);
                     await taskUpload;
                     if (taskUpload.IsCompletedSuccessfully)
                     {
@@ -784,11 +784,12 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
             RecordInfo info = null;
             bool containsDataFile = false;
+            bool listingFailed = false;
             try
             {
                 info = new RecordInfo(recInfo.ID, recInfo.Alias, false, (uint)recInfo.CycleTime, storageInfo, recInfo.Location);
 
-                foreach (var item in analyticsContainer.GetBlobs(BlobTraits.Metadata, BlobStates.None, recInfo.DataPath))
+                foreach (var item in analyticsContainer.GetBlobs(BlobTraits.Metadata, BlobStates.None, recInfo.DataPath.EndsWith("/") ? recInfo.DataPath : recInfo.DataPath + "/"))
                 {
 
                     // In the old layout any blob under the path counts as data present; in the new
@@ -834,9 +835,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             {
                 LogError($"TwinCAT Analytics Storage Provider Create Record: {ex.Message}", ex.StackTrace);
                 info = null;
+                listingFailed = true;
             }
 
-            if (!containsDataFile)
+            if (!containsDataFile && !listingFailed)
             {
                 info = null;
                 dbStoreMan.DeleteRecord(recInfo.ID);
