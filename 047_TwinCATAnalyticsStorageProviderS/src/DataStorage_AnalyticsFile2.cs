@@ -157,7 +157,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
 
                 // cts is only created in Connect when this instance started the watcher, so it is
                 // null for an instance that did not.
-                cts.Cancel();
+                cts?.Cancel();
 
                 if (dbStoreMan != null)
                 {
@@ -260,7 +260,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 var hash = symInfo.Header.Hash;
                 desc.Layout = hash;
 
-                var storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), alias, deviceDesc.SystemIDAlias);
+                var storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), alias, deviceDesc?.SystemIDAlias);
                 long nextAutoID = -1;
                 // An auto ID is only reserved when the record name uses the {AutoID} wildcard;
                 // otherwise -1 is passed on.
