@@ -3,6 +3,7 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.Serialization;
 using System.Text;
 
 namespace TwinCAT.IoT.Communication.PayLoad
@@ -63,10 +64,15 @@ namespace TwinCAT.IoT.Communication.PayLoad
             BaseType = type;
             BitOffset = bitoffset;
             // Integer division truncates, e.g. BitOffset 17 gives ByteOffset 2. ByteOffset has
-            // JsonIgnore and the parameterless constructor does not set it, so a deserialized
-            // symbol has ByteOffset 0.
+            // JsonIgnore and is computed from BitOffset after deserialization.
             ByteOffset = BitOffset / 8;
             BitSize = bitsize;
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            ByteOffset = BitOffset / 8;
         }
 
         /// <summary>
@@ -84,8 +90,7 @@ namespace TwinCAT.IoT.Communication.PayLoad
         /// </summary>
         public bool Equal(HistoricalSymbol sym)
         {
-            // ByteOffset is not compared, so a deserialized symbol with ByteOffset 0 still equals
-            // a constructed one with the same BitOffset.
+            // ByteOffset is not compared, since it follows from BitOffset.
             return sym != null && Name == sym.Name && BaseType == sym.BaseType && BitOffset == sym.BitOffset && BitSize == sym.BitSize;
         }
 
