@@ -475,7 +475,7 @@ namespace TwinCAT.Measurement.Engine
         /// <summary>
         /// Adds a <see cref="Link" /> to this custom input.
         /// </summary>
-        public void AddLink(IDataPointerSource_Internal source, string customSymbolName) { this.AddLink(source, (long[])null); }
+        public void AddLink(IDataPointerSource_Internal source, string customSymbolName) { this.CustomSymbolName = customSymbolName; this.AddLink(source, (long[])null); }
         /// <summary>
         /// Removes the link of this custom input.
         /// </summary>
