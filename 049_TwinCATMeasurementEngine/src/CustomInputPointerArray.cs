@@ -78,6 +78,7 @@ namespace TwinCAT.Measurement.Engine
             if (member == null) throw new ArgumentNullException("member");
             if (this.SubMember.Contains(member)) throw new ArgumentException("Member already exists in collection.", "member");
             this._SubMember.Add(member);
+            if (member is IEngineContainer container) container.SubContentChanged += this.OnSubContentChanged;
             this.ContentChanged?.Invoke(this, ContentChangedEventArgs.CreateAdded(new[] { member }));
         }
         /// <summary>
@@ -92,6 +93,7 @@ namespace TwinCAT.Measurement.Engine
             if (this.SubMember.Contains(member))
             {
                 this._SubMember.Remove(member);
+                if (member is IEngineContainer container) container.SubContentChanged -= this.OnSubContentChanged;
                 this.ContentChanged?.Invoke(this, ContentChangedEventArgs.CreateRemoved(new[] { member }));
             }
         }
