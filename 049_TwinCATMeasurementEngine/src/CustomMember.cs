@@ -42,6 +42,7 @@ namespace TwinCAT.Measurement.Engine
         private string _Category;
         private string _Name;
         private bool _Enabled;
+        private bool _WriteFailed;
 
         public CustomMember(Environment env, uint moduleId)
         { 
@@ -408,11 +409,10 @@ namespace TwinCAT.Measurement.Engine
         {
             try
             {
-                // Only exceptions that WriteValue does not handle give false. A failed conversion
-                // of a known type is swallowed inside WriteValue, so this returns true even though
-                // the value was not changed.
+                // Gives false when WriteValue throws, or when a conversion of a known type fails
+                // inside WriteValue and the value was not changed.
                 WriteValue(data);
-                return true;
+                return !_WriteFailed;
             }
             catch (Exception)
             {
@@ -425,6 +425,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // Type.GetType needs a resolvable .NET type name. TwinCAT type names normally resolve
             // to null, so the raw string is stored unconverted.
+            _WriteFailed = false;
             var t = Type.GetType(TypeName);
             if (t != null)
             {
@@ -437,6 +438,7 @@ namespace TwinCAT.Measurement.Engine
                 }
                 catch (Exception)
                 {
+                    _WriteFailed = true;
                 }
             }
             else
