@@ -37,7 +37,7 @@ namespace TwinCAT.Measurement.Engine
         /// Gets the type of the symbol from the TwinCAT 3 system (only online).
         /// </summary>
         /// <value>The symbol type.</value>
-        public ITcType SymbolType { get { return this.SymbolType; } }
+        public ITcType SymbolType { get { return this.TcType; } }
 
         /// <summary>
         /// Gets a value indicating whether this instance can read the type from the <see cref="ISymbolVariable.SymbolType" /> (this works offline too, the result is also saved in the <see cref="ISymbolVariable.TcType" /> property).
