@@ -110,7 +110,7 @@ namespace TwinCAT.Measurement.Engine
             {
                 if (this._LinkCounter == 0)
                     return true;
-                else return this.Inputs.All(ic => ic.IsTimeline);
+                else return this.Inputs.All(ic => ic != null && ic.IsTimeline);
             }
         }
 
