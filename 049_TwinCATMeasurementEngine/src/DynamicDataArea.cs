@@ -498,6 +498,7 @@ namespace TwinCAT.Measurement.Engine
 
             if (disposing)
             {
+                ClearRegisteredMembers();
                 _BaseType?.Dispose();
                 MainSymbol?.Dispose();
                 ArrayInfos?.Dispose();
