@@ -265,6 +265,8 @@ namespace TwinCAT.Measurement.Engine {
         #endregion
 
         #region Trigger
+        int _triggerNumber;
+
         IEnumerable<ITrigger> IEngineObjectContainer.Triggers
         {
             get { return Triggers; }
@@ -294,9 +296,9 @@ namespace TwinCAT.Measurement.Engine {
         /// <returns>Trigger.</returns>
         public Trigger CreateTrigger(Server.Client.TriggerFlags flags = TriggerFlags.None, Server.Client.TriggerType type = TriggerType.Intern, string customScript = null)
         {
-            // Trigger numbers are the current count plus one, so after a removal a new trigger can
-            // reuse an existing number.
-            int tNum = SubMember.OfType<Trigger>().Count() + 1;
+            // Trigger numbers follow the count of triggers ever added here, so a removal never
+            // frees a number for reuse.
+            int tNum = Math.Max(_triggerNumber, SubMember.OfType<Trigger>().Count()) + 1;
 
             TriggerConfig trigInfo = new TriggerConfig(Name, Id, flags, type, null, tNum,customScript);
             Trigger result = new Trigger(Env, trigInfo);
@@ -324,6 +326,9 @@ namespace TwinCAT.Measurement.Engine {
             // The caller is set before the base bookkeeping runs.
             if (member is IControlEngineObject ctrl)
                 ctrl.SetCaller(this);
+
+            if (member is Trigger)
+                _triggerNumber++;
 
             if (member is IPipelineInvoker invoker)
                 invoker.PipelineInvoke += PipelineInvoker_PipelineInvoke;
