@@ -51,14 +51,13 @@ namespace TwinCAT.Measurement.Engine
         public string DataTypeDescription { get; private protected set; }
 
         /// <summary>
-        /// A null left side is unequal to everything, even null, and != also returns false for it;
-        /// both operators can be false at once.
+        /// A null left side is equal only to null.
         /// </summary>
         public static bool operator ==(InputConfiguration_Base config, object obj)
         {
             if (config is null)
             {
-                return false;
+                return obj is null;
             }
             return config.Equals(obj);
         }
@@ -67,7 +66,7 @@ namespace TwinCAT.Measurement.Engine
         {
             if (config is null)
             {
-                return false;
+                return !(obj is null);
             }
             return !config.Equals(obj);
         }
