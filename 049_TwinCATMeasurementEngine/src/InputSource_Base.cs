@@ -48,7 +48,7 @@ namespace TwinCAT.Measurement.Engine
                 moc.Update(Env, config);
             }
 
-            // Compared against the old Config, which is not replaced here.
+            // Compared against the old Config, which is replaced afterwards.
             if (config.CycleTime != Config.CycleTime)
             {
                 _CycleTime = config.CycleTime; 
@@ -57,6 +57,7 @@ namespace TwinCAT.Measurement.Engine
                     dc.UpdateBaseCycleTime(_CycleTime);
                 }
             }
+            Config = config;
         }
     }
 
