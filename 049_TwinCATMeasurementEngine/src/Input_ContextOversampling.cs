@@ -26,7 +26,7 @@ namespace TwinCAT.Measurement.Engine
             SourceInput?.RegisterLinkedInput(this);
 
             _ByteSize = IsMapped ? base.ByteSize / DataSampling.Factor : base.ByteSize;
-            _SymbolName = IsMapped ? (BaseInput.SymbolName ?? "") : SymbolName;
+            _SymbolName = IsMapped ? (BaseInput.SymbolName ?? "") : (base.SymbolName ?? "");
             _SymbolName += $"[x{DataSampling.Factor}]";
 
             // The oversampled input is exposed as a single element, not as an array.
