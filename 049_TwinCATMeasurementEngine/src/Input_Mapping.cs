@@ -119,7 +119,6 @@ namespace TwinCAT.Measurement.Engine
                 Acquisition.Size = input_base.SamplingType == DataSamplingType.Oversampling ? (uint)input_base.BaseInput.ByteSize : (uint)ByteSize;
                 Acquisition.TypeName = input_base.SamplingType == DataSamplingType.Oversampling ? input_base.BaseInput.TypeName : TypeName;
                 Acquisition.TypeGuid = TypeGuid;
-                Acquisition.Size = (uint)ByteSize;
 
                 // The cached engine acquisition is dropped so the next access rebuilds it with the
                 // refreshed type data.
