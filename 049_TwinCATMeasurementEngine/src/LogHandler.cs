@@ -56,7 +56,10 @@ namespace TwinCAT.Measurement.Engine
             // Stopping and restarting resets the countdown. A severity without a dictionary entry
             // throws KeyNotFoundException.
             _LogTimer[severity].Stop();
-            _LogQueue[severity].Enqueue(message);
+            lock (_LogQueue[severity])
+            {
+                _LogQueue[severity].Enqueue(message);
+            }
             _LogTimer[severity].Start();
         }
 
@@ -115,9 +118,14 @@ namespace TwinCAT.Measurement.Engine
             {
                 var severety = GetSeverityTypeOf(timer);
                 var queue = _LogQueue[severety];
-                if (queue.Count > 0)
+                List<string> messages;
+                lock (queue)
                 {
-                    foreach (var message in ConcatLog(queue))
+                    messages = new List<string>(ConcatLog(queue));
+                }
+                if (messages.Count > 0)
+                {
+                    foreach (var message in messages)
                     {
                         RaiseLog(message, severety);
                     }
