@@ -74,9 +74,20 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         protected override bool _EqualTarget(LoggerConfig_Base config)
         {
-            // Compares with the inherited Equals, so the result depends on how that Equals is
-            // defined.
-            return Equals(config);
+            // Compares the analytics file specific settings of both configurations.
+            LoggerConfig_AnalyticsFile other = config as LoggerConfig_AnalyticsFile;
+            if (ReferenceEquals(other, null))
+                return false;
+            return IotFileFlags == other.IotFileFlags
+                && Level == other.Level
+                && BlockSize == other.BlockSize
+                && BuffersPerFile == other.BuffersPerFile
+                && SamplesPerBuffer == other.SamplesPerBuffer
+                && CompressionWidth == other.CompressionWidth
+                && ExternalTimeType == other.ExternalTimeType
+                && FilesInRingBuffer == other.FilesInRingBuffer
+                && Equals(FormatVersion, other.FormatVersion)
+                && string.Equals(FilePath, other.FilePath);
         }
     }
 }
