@@ -67,7 +67,7 @@ namespace TwinCAT.Measurement.Engine
             var create = new CreateInputMappingIndication(CreationPayload)
             {
                 TaskId = Task,
-                Name = "InputMapping",
+                Name = Title,
                 ObjectState = initialState.ToClientState(),
             };
             // The mapping depends on its pipeline by name, so the runtime creates the pipeline
