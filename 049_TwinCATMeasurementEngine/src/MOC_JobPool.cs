@@ -32,14 +32,15 @@ namespace TwinCAT.Measurement.Engine
 
             // Builds NumberOfJobTasks tasks starting at TasksInUse. Example: TasksInUse 3 and 5
             // tasks give indices 3 to 7, ports 353 to 357, priorities 5 to 9.
-            for (ushort index = TasksInUse; index < NumberOfJobTasks + TasksInUse; index++)
+            int skipped = 0;
+            for (ushort index = TasksInUse; index < NumberOfJobTasks + TasksInUse + skipped; index++)
             {
-                // Index 9 is skipped. Raising TasksInUse also moves the loop bound up by one, so
+                // Index 9 is skipped. Raising skipped also moves the loop bound up by one, so
                 // the pool still gets its full count of tasks.
                 if (index == 9)
                 {
                     index++;
-                    TasksInUse++;
+                    skipped++;
                 }
 
                 TComTask tComTask = new TComTask();
