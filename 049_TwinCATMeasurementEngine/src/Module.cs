@@ -566,9 +566,8 @@ namespace TwinCAT.Measurement.Engine
             foreach (var param in SubMember.OfType<ModuleParameter>())
             {                
                 OnInputPtrParameterAdded(input, param);
-                // Matching stops once a negation parameter is found, so a copy-value parameter
-                // listed later is not linked on this path.
-                if (input.NegationParameter != null)
+                // Matching stops once both a negation and a copy-value parameter are found.
+                if (input.NegationParameter != null && input.CopyValueParameter != null)
                     break;
             }
 
@@ -1214,7 +1213,7 @@ namespace TwinCAT.Measurement.Engine
 
         internal void ClearCallbacks()
         {
-            if (HasCallback)
+            if (_Callbacks != null)
             {
                 foreach (var cb in _Callbacks)
                 {
@@ -1230,6 +1229,7 @@ namespace TwinCAT.Measurement.Engine
                 {
                     sCb.CallInvokation -= Callback_CallInvokation;
                 }
+                m.CallbackInvokation -= Callback_CallInvokation;
                 m.ClearCallbacks();
             }
             HasCallbackInSubmember = false;            
@@ -1238,13 +1238,13 @@ namespace TwinCAT.Measurement.Engine
         /// <inheritdoc />
         public IEnumerable<KeyValuePair<string, object>> CallbacksSumCall()
         {
-            // Without module-level callbacks no invocation happens, and enumerating _Callbacks
-            // throws if callbacks were never loaded.
+            // Without module-level callbacks no invocation happens, and no results are returned
+            // if callbacks were never loaded.
             if (HasCallback)
             {
                 InvokePipeline(PipelineInvokation.InvokeCallback, Callbacks);
             }
-            foreach (var cb in _Callbacks)
+            foreach (var cb in _Callbacks ?? new List<SingleCallback>())
             {
                 foreach (var r in cb.Result)
                 {
