@@ -249,6 +249,10 @@ namespace TwinCAT.Measurement.Engine
                     IsNegated = negationResult;
                 }
             }
+            else
+            {
+                UpdateCanNegate();
+            }
         }
 
         /// <summary>
