@@ -185,6 +185,10 @@ namespace TwinCAT.Measurement.Engine
                     IsNegated = negationResult;
                 }
             }
+            else
+            {
+                UpdateCanNegate();
+            }
         }
 
         public bool IsNegated
