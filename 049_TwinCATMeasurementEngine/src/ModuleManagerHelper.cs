@@ -55,6 +55,7 @@ namespace TwinCAT.Measurement.Engine
             ModuleListMultiArray      = new ModuleList(this, "TcMultiArray");
             ModuleListPowerMonitoring = new ModuleList(this, "TcPowerMonitoring");
             ModuleListWeighing        = new ModuleList(this, "TcWeighing");
+            ModuleListLogger          = ServerClientReflector.Instance.GetLoggerModuleInfos();
 
         }
 
@@ -336,8 +337,8 @@ namespace TwinCAT.Measurement.Engine
                 {
                     ImportModuleClass(path);
                     // Merges the new classes into the current list; if the list was never built,
-                    // _ModuleInfos is null here.
-                    this._ModuleInfos = UpdateModulInfos(_ModuleInfos);
+                    // it is built from an empty list here.
+                    this._ModuleInfos = UpdateModulInfos(_ModuleInfos ?? new List<IModuleInfo>());
                     return true;
                 }
             }
