@@ -516,9 +516,8 @@ namespace TwinCAT.Measurement.Engine
         public void ResolveFullName(string name, string title)
         {
             _FullName = name + "." + FullPathName;
-            // This reads CustomFullName, the property backed by this same field, so the old custom
-            // name becomes part of the new one.
-            _CustomFullName = name + "." + CustomFullName;
+            // The custom name uses the title in place of the name.
+            _CustomFullName = title + "." + FullPathName;
         }
     }
 }
