@@ -359,7 +359,7 @@ namespace TwinCAT.Measurement.Engine
             {
                 // Elements follow the array's setting, and are set before listeners of the array
                 // are notified.
-                sub.UseInWorkbench = this.UseInWorkbench;
+                sub.UseInWorkbench = base.UseInWorkbench;
             }
             base.OnUseInWorkbenchChanged();
         }
