@@ -27,7 +27,7 @@ namespace TwinCAT.Measurement.Engine
         }
         internal static bool Equals(this EClient.ObjectState state, ObjectState eState)
         {
-            return eState.Equals(state);
+            return (ushort)state == (ushort)eState;
         }
         internal static bool IsInvalid(this EClient.ObjectState state) => state == EClient.ObjectState.Invalid;
         internal static bool IsInvalid(this ObjectState state) => state == ObjectState.Invalid;
