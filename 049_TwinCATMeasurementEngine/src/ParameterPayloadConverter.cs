@@ -127,7 +127,8 @@ internal class ParameterPayloadConverter : IParameterPayloadConverter
                 if (subProp == null || subProp.CanRead == false || payload is IPayloadCollection) continue;
 
                 var subObj = propInfo.GetValue(payload);
-                // A null sub-object is not checked here, so reading its properties can throw.
+                // A null sub-object is skipped, because its properties cannot be read.
+                if (subObj == null) continue;
                 ReadPrimitiveValue(symbols, subObj, subProp);
             }
         }
