@@ -212,7 +212,7 @@ namespace TwinCAT.Measurement.Engine
                 case nameof(IDataContext.CycleTime):
                     // This is skipped while a selected context exists, which keeps the selected
                     // context in charge.
-                    if (this.SelectedDataContext == null)
+                    if (!this.UseFreeContext && this.SelectedDataContext == null)
                     {
                         this.SamplingContext = this.ContextHandler.UpdateOrCreate(this._LinkDataContext.Id, this._LinkDataContext.CycleTime);
                     }
@@ -521,8 +521,8 @@ namespace TwinCAT.Measurement.Engine
         }
 
         /// <summary>
-        /// A free context faster than the new base tick falls back to the base context; the
-        /// UseFreeContext flag stays set.
+        /// A free context faster than the new base tick falls back to the base context and is
+        /// released; the UseFreeContext flag stays set.
         /// </summary>
         private void ContextHandler_BaseTickChanged(object sender, ValueEventArgs<long> e)
         {
@@ -530,7 +530,14 @@ namespace TwinCAT.Measurement.Engine
             {
                 if (this.SamplingContext.CycleTime < e.Value)
                 {
+                    var freeContext = this.SamplingContext;
                     this.SamplingContext = this.ContextHandler.BaseContext;
+                    // Only a free context that was left is released; the base context (mask 0)
+                    // stays in the handler.
+                    if (this.SamplingContext.Mask != freeContext.Mask)
+                    {
+                        this.ContextHandler.Remove(freeContext);
+                    }
                 }
             }
         }
@@ -540,7 +547,7 @@ namespace TwinCAT.Measurement.Engine
             // Unhooks first so no tick arrives during teardown; only a free context belongs to
             // this stage and is removed here.
             this.ContextHandler.BaseTickChanged -= ContextHandler_BaseTickChanged;
-            if (this.UseFreeContext)
+            if (this.UseFreeContext && this.SamplingContext.Mask != this.ContextHandler.BaseContext.Mask)
             {
                 this.ContextHandler.Remove(this.SamplingContext);
             }
