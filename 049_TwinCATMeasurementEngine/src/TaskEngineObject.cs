@@ -57,7 +57,7 @@ namespace TwinCAT.Measurement.Engine
         internal Pipeline(Environment env, PipelineConfig config) : base(env, "Pipeline_" + config.Name, null)
         {
             Config = config;
-            _DefaultCycletime = config.CycleTime;
+            _DefaultCycletime = config.CycleTime != 0 ? config.CycleTime : _DefaultCycletime;
             // The content object has to exist before the context handler is built, because the
             // handler reads the capped context count from it.
             InitMOC(initNow: true);
