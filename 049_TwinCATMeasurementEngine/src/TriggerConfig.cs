@@ -51,7 +51,7 @@ namespace TwinCAT.Measurement.Engine
 
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return obj is TriggerConfig config && this.EqualTarget(config);
         }
 
         /// <summary>
