@@ -495,7 +495,11 @@ namespace TwinCAT.Measurement.Engine
                 if (matchSize.Success & matchSize.Groups.Count == 2)
                 {
                     int length = int.Parse(matchSize.Groups[1].Value);
-                    var stringType = _Typesystem.TypeFactory.CreateStringType(length, 1L);
+                    lock (_Locker)
+                    {
+                        var stringType = _Typesystem.TypeFactory.CreateStringType(length, 1L);
+                        _Typesystem.AddType(stringType);
+                    }
                     types = LookupTypesByName(typeName);
                 }
             }
@@ -550,9 +554,12 @@ namespace TwinCAT.Measurement.Engine
         
         internal ITcType CreateArrayType(string baseTypeName, int lower, uint numElements)
         {
-            // The base type must already exist by name. If it does not, CreateTypeRef is called on
-            // null.
-            var baseType = _Typesystem.LookupTypesByName(baseTypeName).FirstOrDefault();
+            // The base type must already exist by name. If it does not, null is returned.
+            var baseType = LookupTypeByName(baseTypeName);
+            if (baseType is null)
+            {
+                return null;
+            }
             var baseTypeRef = CreateTypeRef(baseType);
             var arrayInfo = new TcArrayInfoCollection();
             arrayInfo.AddItem(CreateArrayInfo(lower, numElements));
