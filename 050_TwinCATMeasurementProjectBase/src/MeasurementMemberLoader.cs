@@ -42,7 +42,7 @@ namespace TwinCAT.Measurement.ProjectBase
 
             // The file is read as UTF-8 whatever its declared encoding, and the path is passed on
             // as the member's FilePath.
-            using (XmlReader reader = XmlReader.Create(new StreamReader(FilePath, Encoding.GetEncoding("UTF-8"))))
+            using (XmlReader reader = XmlReader.Create(new StreamReader(FilePath, Encoding.GetEncoding("UTF-8")), new XmlReaderSettings { CloseInput = true }))
             {
                 reader.MoveToContent();
                 member = ReadMember(reader, ReferenceType, asmbly, FilePath);
@@ -84,9 +84,11 @@ namespace TwinCAT.Measurement.ProjectBase
                     if (reader.AttributeCount > 0)
                     {
                         // Last try uses the AssemblyQualifiedName attribute. When Type.GetType
-                        // returns null, the next line throws NullReferenceException.
-                        type = Type.GetType(reader.GetAttribute("AssemblyQualifiedName"));
-                        asmbly = type.Assembly;
+                        // returns null, asmbly is left as it was.
+                        string assemblyQualifiedName = reader.GetAttribute("AssemblyQualifiedName");
+                        type = assemblyQualifiedName != null ? Type.GetType(assemblyQualifiedName) : null;
+                        if (type != null)
+                            asmbly = type.Assembly;
                     }
                 }
             }
