@@ -208,16 +208,16 @@ public class ServerClient : NodeClient
     protected override void OnDisconnect()
     {
         // Exceptions are swallowed so disposal can continue. If removing the notifications throws,
-        // base.OnDisconnect is not reached.
+        // base.OnDisconnect still runs.
         try
         {
             RemoveSessionAddedDeletedNotification();
-            base.OnDisconnect();
         }
         catch (Exception)
         {
 
         }
+        base.OnDisconnect();
     }
 
     /// <summary>
@@ -609,6 +609,24 @@ public class ServerClient : NodeClient
     private string DefaultSettingsFile() => Path.Combine("%PROGRAMDATA%", "Privalix", "TwinCAT", "Functions", "TwinCAT Measurement", "Core", "TcMeasSrv.xml");
 
     /// <summary>
+    /// Finds or creates the elements of a path below the root element
+    /// </summary>
+    private static XmlNode CreateNodePath(XmlDocument doc, XmlNode toplevel, string property)
+    {
+        XmlNode current = toplevel;
+        string[] parts = property.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        int start = property.StartsWith('/') && parts.Length > 0 && parts[0] == toplevel.Name ? 1 : 0;
+        for (int i = start; i < parts.Length; i++)
+        {
+            XmlNode? child = current.SelectSingleNode(parts[i]);
+            if (child is null)
+                child = current.AppendChild(doc.CreateElement(parts[i]))!;
+            current = child;
+        }
+        return current;
+    }
+
+    /// <summary>
     /// Load the default settings file, updates the given nodes, and write the file back to the target system.
     /// </summary>
     /// <param name="property">nodefield to be updated, e.g. /TcMeasSrv/Configuration/TraceLevel</param>
@@ -650,12 +668,10 @@ public class ServerClient : NodeClient
                 }
                 else
                 {
-                    // When the node is missing, the whole property string is used as a single
-                    // element name. This only works for a plain name; a path containing '/' makes
-                    // CreateElement throw, and that exception is handled by Trace below.
-                    XmlElement newElem = doc.CreateElement(property);
+                    // When the node is missing, each missing element along the property path is
+                    // created below the root element.
+                    XmlNode newElem = CreateNodePath(doc, toplevel, property);
                     newElem.InnerText = value;
-                    toplevel.AppendChild(newElem);
                 }
             }
             doc.Save(info.FullName);
