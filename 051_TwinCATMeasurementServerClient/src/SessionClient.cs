@@ -52,7 +52,7 @@ public class SessionClient : NodeClient
     /// <summary>
     /// readonly property to get a readonly list of <see cref="ClientInfo"/>
     /// </summary>
-    public ReadOnlyCollection<ClientInfo> Clients => ConnectedClients!.AsReadOnly();
+    public ReadOnlyCollection<ClientInfo> Clients => (ConnectedClients ?? new List<ClientInfo>()).AsReadOnly();
 
     /// <summary>
     /// List of client info objects
