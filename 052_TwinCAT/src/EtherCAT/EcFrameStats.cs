@@ -17,7 +17,7 @@ namespace EtherCAT
 
             // Polls immediately and then once per period; Buffer(2, 1) pairs each sample with the
             // previous one, so the first statistics appear after the second poll.
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .Select(i => master.GetMasterFrameCounters((int)timeout.TotalMilliseconds))
                 .Buffer(2, 1)
                 .Select(b =>
