@@ -209,7 +209,7 @@ namespace TwinCAT.RemoteManager
 				{
 					List<ApplicationVersionInfo> infos = new List<ApplicationVersionInfo>();
 
-					using (FileStream stream = new FileStream(fileInfo.FullName, FileMode.Open))
+					using (FileStream stream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
 						using (XmlTextReader reader = new XmlTextReader(stream))
 						{
