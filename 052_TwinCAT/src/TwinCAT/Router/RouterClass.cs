@@ -335,6 +335,11 @@ namespace TwinCAT.Router
                     () => adsClient.ReadAsResult(RouterInfoIndexGroup, RouterIndexOffset, readLength),
                     out isX64);
 
+            if (!adsResult.Succeeded)
+            {
+                return null;
+            }
+
             if (adsResult.ReadBytes == RouterStatusInfo64.MarshalSize)
             {
                 data = new RouterStatusInfo64(adsResult.Data.Span);
