@@ -59,7 +59,7 @@ namespace TwinCAT.SystemService
                         List<AdsStateChangeNotifier> list = null;
                         if (_stateChangedNotifier.TryGetValue(d.Address.NetId, out list))
                         {
-                            foreach (var notifier in list)
+                            foreach (var notifier in list.ToArray())
                             {
                                 notifier.OnTargetStateChanged(d.NewState, d.OldState);
                             }
