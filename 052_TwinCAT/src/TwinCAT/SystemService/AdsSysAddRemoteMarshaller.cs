@@ -44,9 +44,9 @@ namespace TwinCAT.SystemService
 
             ushort size = (ushort)(idData[11] & 0x3f);
             AdsSysAddRemoteTls tlsInfo = new AdsSysAddRemoteTls();
-            byte[] key = new byte[0];
             bool provisioned = string.IsNullOrEmpty(preSharedKey);
-            int keyLen = 0;
+            byte[] key = provisioned ? new byte[0] : Encoding.UTF8.GetBytes(preSharedKey);
+            int keyLen = key.Length;
 
             tlsInfo.cbStart = size;
             tlsInfo.cbKey = (ushort)(keyLen);
@@ -83,6 +83,7 @@ namespace TwinCAT.SystemService
             AdsSysAddRemoteTls tlsInfo = new AdsSysAddRemoteTls();
             tlsInfo.cbStart = size;
             tlsInfo.cbKey = 0x00;
+            tlsInfo.key = new byte[0];
             tlsInfo.cbIdentity = 0x00;
             tlsInfo.cbPwd = 0x00;
 
@@ -145,7 +146,7 @@ namespace TwinCAT.SystemService
         internal static int MarshalSize(AdsSysAddRemoteTls str)
         {
             int rv = 16;
-            rv += str.cbIdentity + str.cbPwd + str.cbKey + str.cbHost;
+            rv += str.cbStart + str.cbIdentity + str.cbPwd + str.cbKey + str.cbHost;
             return rv;
         }
 
@@ -176,14 +177,14 @@ namespace TwinCAT.SystemService
             numBytes += str.cbStart;
 
             StringMarshaller marshaller = StringMarshaller.Default;
-            byte[] bIdentity = marshaller.Marshal(str.szIdentity); 
-            byte[] bPwd = marshaller.Marshal(str.szPassword); 
+            byte[] bIdentity = str.szIdentity != null ? marshaller.Marshal(str.szIdentity) : new byte[0];
+            byte[] bPwd = str.szPassword != null ? marshaller.Marshal(str.szPassword) : new byte[0];
             
             bIdentity.CopyTo(encodeData, numBytes);
-            numBytes += str.szIdentity.Length + 1; // Include null character
+            numBytes += str.szIdentity != null ? str.szIdentity.Length + 1 : 0; // Include null character
 
             bPwd.CopyTo(encodeData, numBytes);
-            numBytes += str.szPassword.Length + 1; // Include null character
+            numBytes += str.szPassword != null ? str.szPassword.Length + 1 : 0; // Include null character
 
             str.key.CopyTo(encodeData, numBytes);
             numBytes += str.key.Length;
@@ -195,8 +196,9 @@ namespace TwinCAT.SystemService
                 index++;
             }
 
-            marshaller.Marshal(str.szHost).CopyTo(data, index);
-            index += str.szHost.Length + 1;
+            byte[] bHost = str.szHost != null ? marshaller.Marshal(str.szHost) : new byte[0];
+            bHost.CopyTo(data, index);
+            index += str.szHost != null ? str.szHost.Length + 1 : 0; // Include null character
 
             return index - offset;
         }
@@ -295,6 +297,7 @@ namespace TwinCAT.SystemService
                 index += 6;
                 addNetId.reserved1 = new byte[10];
                 Array.Copy(data, index, addNetId.reserved1, 0, 10);
+                index += 10;
                 addNetId.dwFlags = (AdsSysAddRemoteFlag)BitConverter.ToUInt32(data, index);
                 index += 4;
                 addNetId.cbName = BitConverter.ToUInt32(data, index);
