@@ -643,8 +643,8 @@ namespace TwinCAT.SystemService.Commands
                 var addressElement = new XElement("Address", address);
                 if (port.HasValue)
                 {
-                    // Without a port, no Port attribute is written, and the duplicate and removal
-                    // lookups then expect it to be absent.
+                    // Without a port, no Port attribute is written, and the duplicate lookup then
+                    // expects it to be absent.
                     addressElement.Add(new XAttribute("Port", port.ToString()));
                 }
 
@@ -738,15 +738,15 @@ namespace TwinCAT.SystemService.Commands
 
                 var connections = remoteConnections.XPathSelectElements(MQTT_TAG);
 
-                // The lookup uses the same address and port match as the duplicate check in
-                // createMqttRoot, so a route added here is found again here.
+                // A missing Port attribute stands for MqttConfig's default port 1883, as
+                // MqttConfig reads it, so a route without a port is found again here.
                 Func<MqttConfig, XElement?> findDescription = (MqttConfig routeInfo) =>
                 {
                     XElement node = null;
                     XElement details = null;
 
                         details = remoteConnections.Elements(MQTT_TAG).Elements("Address")
-                            .FirstOrDefault(a => (string?)a.Attribute("Port") == routeInfo.Port.ToString() && a.Value == routeInfo.Address);
+                            .FirstOrDefault(a => ((string?)a.Attribute("Port") ?? "1883") == routeInfo.Port.ToString() && a.Value == routeInfo.Address);
                         if (details != null)
                         {
                             node = details.Parent;
