@@ -59,7 +59,7 @@ namespace TwinCAT.SystemService.Commands
                 {
                     if (readType == typeof(string))
                     {
-                        marshaler.MarshalSize(80);
+                        readLength = new AnyTypeMarshaler().MarshalSize(typeof(string), new[] { 80 }, _encoding);
                     }
                     else
                     {
@@ -161,7 +161,10 @@ namespace TwinCAT.SystemService.Commands
         public AdsReadWriteCommand(ISession session, uint indexGroup, uint indexOffset, byte[] writeValue, int writeOffset, int writeLength, int returnLength, Encoding encoding, SystemServiceContext context)
             : this(session, new ByteArraySymbolInfo(indexGroup, indexOffset, writeValue, writeOffset, writeLength), writeValue, typeof(byte[]), returnLength, encoding, context)
         {
-            // Intentionally left empty.
+            // Only the given range of the buffer is written.
+            var data = new byte[writeLength];
+            Array.Copy(writeValue, writeOffset, data, 0, writeLength);
+            this._writeValue = data;
         }
 
         #endregion // Constructors
