@@ -162,7 +162,10 @@ namespace TwinCAT.SystemService.Commands
         public AdsSymbolWriteCommand(ISession session, uint indexGroup, uint indexOffset, byte[] value, int offset, int length, SystemServiceContext context)
             : this(session, new ByteArraySymbolInfo(indexGroup, indexOffset, value, offset, length), value, Encoding.Default, context)
         {
-            // Intentionally left blank.
+            // Only the selected slice of the array is kept as the value to write.
+            var slice = new byte[length];
+            Array.Copy(value, offset, slice, 0, length);
+            this._value = slice;
         }
 
         /// <summary>
