@@ -45,7 +45,7 @@ public class SearchEthernetCouplerCommand : AsyncCommand
                 throw new ErrorException(nameof(SearchEthernetCouplerCommand) + " already running!");
             s_isRunning = true;
         }
-        // The handle stays 0 if registration fails, and the finally block still deletes it.
+        // The handle stays 0 if registration fails, and the finally block then skips deleting it.
         uint notificationHandle = 0;
         result = new CouplerInfoCollection();
         using (AdsClient client = new AdsClient())
@@ -109,7 +109,14 @@ public class SearchEthernetCouplerCommand : AsyncCommand
             }
             finally
             {
-                await client.DeleteDeviceNotificationAsync(notificationHandle, cancel).ConfigureAwait(false);
+                try
+                {
+                    if (notificationHandle != 0)
+                        await client.DeleteDeviceNotificationAsync(notificationHandle, CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                }
                 lock (this)
                 {
                     s_isRunning = false;
@@ -171,7 +178,7 @@ public class SearchEthernetCouplerCommand : AsyncCommand
             EthernetUploadInfo info = new EthernetUploadInfo();
 
             // Only replies to the upload-configuration command fill the info. Any other packet
-            // still adds a CouplerInfo built from the raw broadcast.
+            // is ignored.
             if (bc.cmd == (UdpFwLoaderFlags.co_nUdpCommandResponseFlag | UdpFwLoaderFlags.co_nUdpCommandUploadCfg))
             {
                 info.ipAddr = bc.outAddr.IPAddress;
@@ -181,11 +188,11 @@ public class SearchEthernetCouplerCommand : AsyncCommand
                     fillTab(info, tab);
                 }
 
-            }
-            // Notifications arrive on another thread, so adding to the result is serialized.
-            lock (this)
-            {
-                result.Add(new CouplerInfo(bc));
+                // Notifications arrive on another thread, so adding to the result is serialized.
+                lock (this)
+                {
+                    result.Add(new CouplerInfo(bc));
+                }
             }
         }
         catch (Exception)
