@@ -95,6 +95,7 @@ namespace TwinCAT.SystemService.Commands
         protected override bool OnExecute(IProgressProvider progress)
         {
             exec(progress);
+            SetSucceeded();
             return base.IsSucceeded;
         }
 
