@@ -303,6 +303,7 @@ namespace TwinCAT.SystemService.Commands
         public ByteArraySymbolInfo(uint indexGroup, uint indexOffset, byte[] value, int offset, int length)
             : base(indexGroup, indexOffset, length)
         {
+            this._offset = offset;
         }
         #endregion ctor/dtor
 
