@@ -22,12 +22,12 @@ namespace TwinCAT.SystemService
                 EthernetUploadBroadcastTab tab = this.GetTab(100);
                 if ((tab != null) && (tab.data != null))
                 {
-                    sbyte[] destinationArray = new sbyte[tab.dataLength * 2];
+                    sbyte[] destinationArray = new sbyte[(tab.dataLength * 2) + 1];
                     System.Buffer.BlockCopy(tab.data, 0, destinationArray, 0, tab.dataLength * 2);
                     fixed( sbyte* p = destinationArray )
                     {
                         // Reads the copied bytes as a zero-terminated ANSI string. If the data
-                        // holds no zero byte, this reads past the array's end.
+                        // holds no zero byte, the extra zero byte at the array's end ends it.
                         str = new string(p);
                         str = str.Trim();
                     }
