@@ -38,11 +38,12 @@ namespace TwinCAT.SystemService
         {
             try
             {
-                // The local system is detected by either Local or LocalHost. Only Local is removed
-                // from the remote list, so a LocalHost entry is also switched as a remote target.
+                // The local system is detected by either Local or LocalHost. Both are removed
+                // from the remote list, so the local system is only switched once.
                 bool containsLocal = netIds.Contains(AmsNetId.Local) || netIds.Contains(AmsNetId.LocalHost);
                 List<AmsNetId> remoteIds = new List<AmsNetId>(netIds);
                 remoteIds.Remove(AmsNetId.Local);
+                remoteIds.Remove(AmsNetId.LocalHost);
                 if (containsLocal)
                 {
                     // The local system is switched synchronously and any error is thrown before
@@ -134,6 +135,7 @@ namespace TwinCAT.SystemService
                 bool containsLocal = netIds.Contains(AmsNetId.Local) || netIds.Contains(AmsNetId.LocalHost);
                 List<AmsNetId> remoteIds = new List<AmsNetId>(netIds);
                 remoteIds.Remove(AmsNetId.Local);
+                remoteIds.Remove(AmsNetId.LocalHost);
                 if (containsLocal)
                 {
                     // The local config switch uses a single command with an explicit system
@@ -189,6 +191,7 @@ namespace TwinCAT.SystemService
                 bool containsLocal = netIds.Contains(AmsNetId.Local) || netIds.Contains(AmsNetId.LocalHost);
                 List<AmsNetId> remoteIds = new List<AmsNetId>(netIds);
                 remoteIds.Remove(AmsNetId.Local);
+                remoteIds.Remove(AmsNetId.LocalHost);
                 if (containsLocal)
                 {
                     using (var restartCommand = new RestartTwinCATCommand(AmsNetId.Local,
