@@ -192,10 +192,10 @@ namespace TwinCAT.SystemService.IO
         /// <returns>Returns information about success of failure.</returns>
         public AdsErrorCode Rename(StandardDirectory standardDirectory, string sourcePath, string targetPath, bool overwrite, int timeout)
         {
-            // Bit 8 requests overwrite; without overwrite, -64 sets bits 6 and up (0xFFFFFFC0 as
-            // uint), which ORed with the directory leaves all those bits set. Note that the
+            // Bit 8 requests overwrite; without overwrite no extra bit is set, so the directory
+            // bits stay intact. Note that the
             // directory value is used here directly, not through calcIndexOffset.
-            var indexOffset = (uint)((overwrite ? 256 : -64) | (int)standardDirectory);
+            var indexOffset = (uint)((overwrite ? 256 : 0) | (int)standardDirectory);
 
             // The setter applies the timeout only for the duration of this call and restores it on
             // dispose.
@@ -226,7 +226,7 @@ namespace TwinCAT.SystemService.IO
             CancellationToken cancel)
         {
             // Same offset encoding as in Rename; both forms must stay in sync.
-            var indexOffset = (uint)((overwrite ? 256 : -64) | (int)standardDirectory);
+            var indexOffset = (uint)((overwrite ? 256 : 0) | (int)standardDirectory);
             var pathSize = this._pathMarshaler.MarshalSize(sourcePath);
             var targetSize = this._pathMarshaler.MarshalSize(targetPath);
             var data = new byte[pathSize + targetSize];
@@ -806,9 +806,8 @@ namespace TwinCAT.SystemService.IO
                 {
                     infos.FindFileData.SetFileName(StandardDirectoryExtension.GetFolderName(standardDirectory));
                 }
-                // The first entry gets the relative path as its root, while later entries get
-                // rootPath.
-                files.Add(AdsFileSystemInfo.Create(infos.FindFileData, path));
+                // The first entry gets rootPath as its root, like all later entries.
+                files.Add(AdsFileSystemInfo.Create(infos.FindFileData, rootPath));
 
                 do
                 {
