@@ -102,32 +102,35 @@ namespace TwinCAT.SystemService
                         {
                             info = new AliveInfo(route);
                             // Routes are keyed by NetId, so a second route with an already-seen
-                            // NetId is not added again; the earlier entry is kept and its lease is
-                            // renewed instead.
+                            // NetId is not added again; the earlier entry is kept and its alive
+                            // state is set again instead.
                             this.AddRouteInternal(route, info);
                         }
                         else
                             info = this.pingInfoTable[route];
 
-                        info.SetAlive();                        
+                        info.SetAlive(alive);                        
                     }
                 }
             }            
         }
         /// <summary>
-        /// This method enumerates without taking the lock, and each route's alive state is
+        /// This method enumerates while holding the lock, and each route's alive state is
         /// evaluated at the moment it is visited.
         /// </summary>
         public void GetTargets(out ConfiguredRouteCollection living, out ConfiguredRouteCollection dead)
         {
             living = new ConfiguredRouteCollection();
             dead = new ConfiguredRouteCollection();
-            foreach (KeyValuePair<ConfiguredRoute, AliveInfo> entry in this.pingInfoTable)
+            lock (this)
             {
-                if (entry.Value.Alive)
-                    living.Add(entry.Key);
-                else
-                    dead.Add(entry.Key);
+                foreach (KeyValuePair<ConfiguredRoute, AliveInfo> entry in this.pingInfoTable)
+                {
+                    if (entry.Value.Alive)
+                        living.Add(entry.Key);
+                    else
+                        dead.Add(entry.Key);
+                }
             }
         }
 
