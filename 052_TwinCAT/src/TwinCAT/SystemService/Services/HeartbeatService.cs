@@ -530,11 +530,17 @@ namespace TwinCAT.SystemService.Services
                     // reaches command_ExecuteFinishedAsync.
                     _broadcastSearchCommand.ProcessingFinishedAsync += new EventHandler<ProcessingFinishedEventArgs>(command_ExecuteFinishedAsync);
 
-                    // If another search is already in progress, the new command is kept and
-                    // subscribed but never started here.
+                    // If another search is already in progress, the new command is discarded
+                    // instead of being started here.
                     if (!BroadcastCommand.IsSearchRequestRunning)
                     {
                         _broadcastSearchCommand.BeginExecute(null, new NullProgress());
+                    }
+                    else
+                    {
+                        _broadcastSearchCommand.ProcessingFinishedAsync -= command_ExecuteFinishedAsync;
+                        _broadcastSearchCommand.Dispose();
+                        _broadcastSearchCommand = null;
                     }
                 }
             }
