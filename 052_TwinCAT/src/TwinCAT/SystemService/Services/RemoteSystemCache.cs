@@ -1671,9 +1671,10 @@ namespace TwinCAT.SystemService.Services
                         SlotInfo sourceInfo = new SlotInfo(this, slotName);
                         SlotInfo targetInfo = new SlotInfo(this, targetSlotName);
 
-                        // The moved slot always gets the .tsm extension, whichever kind of content
-                        // it held.
-                        PersistenceService.Project.MoveSlot(sourceInfo, targetInfo, RemoteSystemCache.SubFolderName, targetSlotName + RemoteSystemCache.SYSTEMMANAGER_CONFIGURATION_FILE_EXT, new NullProgress());
+                        // PLC symbol slots get the .tpy extension, all other slots get the .tsm
+                        // extension.
+                        string targetExtension = slotName.Contains("_CurrentPlc_") ? RemoteSystemCache.SYMBOL_DESCRIPTION_FILE_EXT : RemoteSystemCache.SYSTEMMANAGER_CONFIGURATION_FILE_EXT;
+                        PersistenceService.Project.MoveSlot(sourceInfo, targetInfo, RemoteSystemCache.SubFolderName, targetSlotName + targetExtension, new NullProgress());
 
                         string systemCacheDir = Path.GetDirectoryName(PersistenceService.Project.FilePathName);
                         DirectoryInfo systemCacheInfo = new DirectoryInfo(systemCacheDir);
