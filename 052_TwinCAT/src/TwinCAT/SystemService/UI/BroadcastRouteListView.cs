@@ -382,7 +382,7 @@ namespace TwinCAT.SystemService.UI
         internal void SetConnected(bool set)
         {
             _isConnected = set;
-            Refresh();
+            base.Refresh();
         }
     }
 }
