@@ -481,7 +481,10 @@ namespace TwinCAT.SystemService.UI
                         out nics);
                     }
 
-                    target.SetIPAddress(nics.AdaptersWithIPAddress.NICs);
+                    if (hasAdapters && nics != null)
+                    {
+                        target.SetIPAddress(nics.AdaptersWithIPAddress.NICs);
+                    }
                 }
                 OnAddRoute(target);
             }
