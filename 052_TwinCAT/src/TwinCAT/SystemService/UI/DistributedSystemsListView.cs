@@ -310,9 +310,9 @@ namespace TwinCAT.SystemService.UI
                     // Failures while reading the context's actual routes are swallowed, so a
                     // remote context that cannot be reached does not throw.
                     if (context.IsLocal)
-                        this._contextActualRoutes = this.systemService.ActualRoutes;
+                        routes = this.systemService.ActualRoutes;
                     else
-                        this._contextActualRoutes =
+                        routes =
                             this.systemService.GetRemoteRoutes(context.NetId, RouteType.Actual, null);
                 }
                 catch (Exception) { }
@@ -448,6 +448,8 @@ namespace TwinCAT.SystemService.UI
         {
             if (_updateMode != UpdateMode.BroadcastRequest)
                 throw new ErrorException("Wrong mode");
+            if (this._command == null)
+                return;
 
             // The running flag is set before starting, so RefreshRouteTargets refuses overlapping
             // broadcasts until ProcessingFinished clears it.
@@ -545,13 +547,15 @@ namespace TwinCAT.SystemService.UI
         {
             base.OnServiceStatusChanged(args);
             // A change in service status triggers a new discovery round.
-            this.RefreshRouteTargets();
+            if (!this._commandRunning)
+                this.RefreshRouteTargets();
 
         }
 
         protected override void OnLocalSystemStateChanged()
         {
-            this.RefreshRouteTargets();
+            if (!this._commandRunning)
+                this.RefreshRouteTargets();
         }
 
 
