@@ -171,6 +171,8 @@ namespace TwinCAT.SystemService.UI
                 this._localRoutes = this.systemService.ActualRoutesInternal;
 
                 this.connect();
+
+                this._initialized = true;
             }
         }
 
@@ -207,6 +209,14 @@ namespace TwinCAT.SystemService.UI
                 {
                     this.addConnections(this._targetRoutes);
                 }
+                else
+                {
+                    // Offline: only the placeholder runtime count that Add reads is stored.
+                    foreach (RouteTarget target in this._targetRoutes)
+                    {
+                        this._routeRTS.Add(target, 4);
+                    }
+                }
 
                 // Subscribed before nodes are added, because Add reads the current state of each
                 // new node straight away.
@@ -239,6 +249,11 @@ namespace TwinCAT.SystemService.UI
                 }
 
                 this._taskInfoDict.Clear();
+
+                // Counts and nodes are rebuilt on the next connect.
+                this._routeRTS.Clear();
+                this._nodeDict.Clear();
+                this.treeView1.Nodes.Clear();
 
                 // unregister the state changed handlers
                 this.systemService.ActualRoutesChanged -= this._systemService_ActualRoutesChanged;
@@ -318,6 +333,14 @@ namespace TwinCAT.SystemService.UI
         /// <param name="e">See <see cref="RoutesChangedArgs"/>.</param>
         void _systemService_ActualRoutesChanged(object sender, RoutesChangedArgs e)
         {
+            // Route changes can arrive on command threads; the tree nodes are changed on the UI
+            // thread.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new EventHandler<RoutesChangedArgs>(this._systemService_ActualRoutesChanged), sender, e);
+                return;
+            }
+
             // The local route snapshot is refreshed on every change, whatever the actualisation
             // mode, so later connection checks see current routes.
             this._localRoutes = this.systemService.ActualRoutesInternal;
@@ -326,14 +349,26 @@ namespace TwinCAT.SystemService.UI
             {
                 if (e.Reason == RouteTargetChangedReason.Added)
                 {
-                    // Only sessions are opened and the target list extended here; no tree nodes
-                    // are added for these targets.
+                    // Sessions are opened, the target list extended and tree nodes added for
+                    // these targets.
                     this._targetRoutes.AddRange(e.ChangedTargets);
                     this.addConnections(e.ChangedTargets);
+                    this.AddInternal(e.ChangedTargets);
                 }
                 else if (e.Reason == RouteTargetChangedReason.Removed)
                 {
-                    this.removeConnections(e.ChangedTargets);
+                    foreach (RouteTarget target in e.ChangedTargets)
+                    {
+                        // Targets that were never listed have no nodes and no runtime count.
+                        if (this._routeRTS.ContainsKey(target))
+                        {
+                            int noOfSystems = this._routeRTS[target];
+                            this.RemoveInternal(target);
+                            // removeConnection reads the runtime count that RemoveInternal drops.
+                            this._routeRTS.Add(target, noOfSystems);
+                            this.removeConnection(target);
+                        }
+                    }
                 }
             }
         }
@@ -447,8 +482,8 @@ namespace TwinCAT.SystemService.UI
                         // tracked alongside its runtimes.
                         this.Sessions.CreateSession(adr, this);
                     }
-                    // Throws when the target already has an entry; the outer handler then tries to
-                    // add it again.
+                    // Throws when the target already has an entry; the outer handler then keeps
+                    // the stored count.
                     this._routeRTS.Add(target, noOfSystems);
                     // Runtime numbers are 1-based; PlcRuntimeConverter maps each number to its ADS
                     // port.
@@ -483,7 +518,11 @@ namespace TwinCAT.SystemService.UI
                 {
                     fallback = 4;
                 }
-                this._routeRTS.Add(target, fallback);
+                // A count stored before the failure is kept.
+                if (!this._routeRTS.ContainsKey(target))
+                {
+                    this._routeRTS.Add(target, fallback);
+                }
             }
         }
 
@@ -685,7 +724,16 @@ namespace TwinCAT.SystemService.UI
         /// <param name="plcNode">The plc node.</param>
         void RemoveInternal(PlcNode plcNode)
         {
-            // Only the dictionary entry is removed; the caller detaches the node from the tree.
+            // Task notifications and the dictionary entry are removed; the caller detaches the
+            // node from the tree.
+            foreach (TreeNode child in plcNode.Nodes)
+            {
+                TaskNode task = child as TaskNode;
+                if (task != null && this._taskInfoDict.ContainsKey(task.Address))
+                {
+                    this.unregisterTaskInfoRead(task);
+                }
+            }
             AmsAddress adr = plcNode.Address;
             this._nodeDict.Remove(adr);
         }
@@ -750,6 +798,14 @@ namespace TwinCAT.SystemService.UI
 
                         this.Update(task);
                     }
+                }
+                else
+                {
+                    foreach (TaskNode task in node.Nodes)
+                    {
+                        this.unregisterTaskInfoRead(task);
+                    }
+                    node.Nodes.Clear();
                 }
             }
             else
@@ -994,7 +1050,10 @@ namespace TwinCAT.SystemService.UI
         /// <param name="routeTargetCollection">The route target collection.</param>
         public void RemoveSystems(RouteTargetCollection routeTargetCollection)
         {
+            // RemoveInternal drops the runtime counts that removeConnections still reads.
+            Dictionary<RouteTarget, int> runtimeCounts = new Dictionary<RouteTarget, int>(this._routeRTS);
             this.RemoveInternal(routeTargetCollection);
+            this._routeRTS = runtimeCounts;
 
             this.removeConnections(routeTargetCollection);
         }
@@ -1063,16 +1122,28 @@ namespace TwinCAT.SystemService.UI
         /// <param name="e">The <see cref="TwinCAT.Ads.AdsNotificationExEventArgs"/> instance containing the event data.</param>
         void client_AdsNotificationEx(object sender, AdsNotificationExEventArgs e)
         {
+            // Notifications can arrive on ADS threads; they are handled on the UI thread, which
+            // also registers and unregisters tasks and owns the tree nodes.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new AdsNotificationExEventHandler(this.client_AdsNotificationEx), sender, e);
+                return;
+            }
+
             // The user data given at registration identifies the node; the value arrives already
             // converted to TaskInfoData.
             TaskNode node = (TaskNode)e.UserData;
             TaskInfoData data = (TaskInfoData)e.Value;
-            // Notifications can arrive on ADS threads, so access to the shared dictionary is
-            // serialised on this control.
+            // Access to the shared dictionary is serialised on this control.
             lock (this)
             {
                 // TaskEntry is a struct, so this is a copy of the dictionary entry.
-                TaskEntry currentEntry = this._taskInfoDict[node.Address];
+                TaskEntry currentEntry;
+                if (!this._taskInfoDict.TryGetValue(node.Address, out currentEntry))
+                {
+                    // The task was unregistered while the notification was queued.
+                    return;
+                }
 
                 currentEntry.data = data;
                 node.ToolTipText = string.Format(CultureInfo.CurrentCulture, "Last execution time: {0} ms; CycleCount: {1}",
@@ -1123,6 +1194,11 @@ namespace TwinCAT.SystemService.UI
                 }
                 catch (Exception)
                 {
+                    // Only the task infos read so far are counted, so TaskInfos covers NumberOfTasks.
+                    if (plcInfo.TaskInfos != null)
+                    {
+                        plcInfo.NumberOfTasks = (byte)plcInfo.TaskInfos.Count;
+                    }
                 }
             }
 
