@@ -400,13 +400,17 @@ namespace TwinCAT.SystemService.UI
                     // Switch to hourglass cursor
                     using (new TwinCAT.Utilities.UI.HourGlass())
                     {
-                        // Locally only routes[0] is passed to the service; remotely the command
-                        // receives the whole collection. In both cases only routes[0] is removed
-                        // from the list, and only after the call returned without throwing.
+                        // Locally each route is passed to the service and removed from the list
+                        // once its call returned without throwing; remotely the command receives
+                        // the whole collection and only routes[0] is removed from the list, and
+                        // only after the call returned without throwing.
                         if (TargetContext == RegisteredRoute.Local)
                         {
-                            this.systemService.RemoveRoute(routes[0], mode, null);
-                            this.Remove(routes[0]);
+                            foreach (RouteTarget route in routes)
+                            {
+                                this.systemService.RemoveRoute(route, mode, null);
+                                this.Remove(route);
+                            }
                         }
                         else
                         {
