@@ -42,6 +42,7 @@ namespace TwinCAT.SystemService.UI
         /// <param name="targetSystem">Target system</param>
         public void Connect(RegisteredRoute targetSystem)
         {
+            targetRoute = targetSystem;
             Connect("", string.Empty);
         }
 
