@@ -35,6 +35,10 @@ namespace TwinCAT.SystemService.UI
         /// </summary>
         private bool _disconnecting = false;
         private bool _autoAdjust = true;
+        /// <summary>
+        /// Connect waiting for the control to report the end of the previous session.
+        /// </summary>
+        private MethodInvoker _pendingConnect;
 
         private AxMSTSCLib.AxMsTscAxNotSafeForScripting rdp;
 
@@ -136,7 +140,23 @@ namespace TwinCAT.SystemService.UI
 
                 // An open session is closed before the new one starts.
                 if (desktopConnected == true)
+                {
+                    // The control ends its session asynchronously, so the connect continues
+                    // once it reports the disconnect.
+                    if (rdp.Connected > 0 && !rdp.IsDisposed)
+                    {
+                        var target = targetRoute;
+                        SecureString passwordCopy = (password != null) ? password.Copy() : null;
+                        _pendingConnect = delegate
+                        {
+                            targetRoute = target;
+                            Connect(usePassword, userName, passwordCopy);
+                        };
+                        Disconnect();
+                        return;
+                    }
                     Disconnect();
+                }
 
                 // Connecting is raised before any setting is applied to the control.
                 OnConnecting();
@@ -227,6 +247,11 @@ namespace TwinCAT.SystemService.UI
             _disconnecting = false;
             targetRoute = null;
             base.OnDisconnected();
+
+            MethodInvoker pending = _pendingConnect;
+            _pendingConnect = null;
+            if (pending != null)
+                BeginInvoke(pending);
         }
 
 
