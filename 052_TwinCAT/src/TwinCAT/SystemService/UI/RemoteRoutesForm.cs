@@ -133,7 +133,9 @@ namespace TwinCAT.SystemService.UI
                 _registeredRoutesView.OnAddRoute(_potentialRoutesView.SelectedRoutes, RouteChangeMode.Single, routeType);
                 // The candidate list is refreshed from the updated registered routes, so a system
                 // just added is no longer offered.
-                _potentialRoutesView.SetTargets(RegisteredRoute.Local, _registeredRoutesView.Routes.ToNetIds());
+                IList<AmsNetId> netIds = _registeredRoutesView.Routes.ToNetIds();
+                netIds.Add(_targetSystem.NetId);
+                _potentialRoutesView.SetTargets(_targetSystem, netIds);
                 this.enableDisableButtons();
             }
             catch(Exception ex)
