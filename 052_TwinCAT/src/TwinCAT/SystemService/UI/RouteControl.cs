@@ -266,15 +266,18 @@ namespace TwinCAT.SystemService.UI
 					this.tbAddressIP.IP = value;
 				}
 
-				// The text box is kept in sync with the IP in every style, so the text mirrors the
-				// last IP set.
-				if (value != null)
+				// The text box is kept in sync with the IP, except in text style during a
+				// RouteTarget assignment, which has already written the address text.
+				if (this._style == RouteControlStyle.IPAddress || !changing)
 				{
-					this.tbAddressText.Text = value.ToString();
-				}
-				else
-				{
-					this.tbAddressText.Text = string.Empty;
+					if (value != null)
+					{
+						this.tbAddressText.Text = value.ToString();
+					}
+					else
+					{
+						this.tbAddressText.Text = string.Empty;
+					}
 				}
 
 			}
