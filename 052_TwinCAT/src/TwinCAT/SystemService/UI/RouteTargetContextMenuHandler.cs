@@ -510,7 +510,7 @@ namespace TwinCAT.SystemService.UI
                 bool isOnline = false;
                 bool isRemote = !netId.IsLocal;
 
-                isOnline = (this.SystemService.IsReachable(netId) && this.SystemService.AreConnectedFrom(remote.NetId, selected.ToNetIds()));
+                isOnline = (remote != null && this.SystemService.IsReachable(netId) && this.SystemService.AreConnectedFrom(remote.NetId, selected.ToNetIds()));
 
                 if (isOnline)
                 {
