@@ -58,9 +58,9 @@ namespace TwinCAT.SystemService.UI
         {
             RouteTargetItem item = _items[index];
             _hash.RemoveValue(item.Target, item);
-            // Routes are removed by position, which relies on routes and items sharing the same
-            // order.
-            _routes.RemoveAt(index);
+            // Routes are removed by target, since their order can differ from the item order
+            // after Insert.
+            _routes.Remove(item.Target);
             _items.RemoveAt(index);
         }
         /// <summary>
