@@ -733,7 +733,7 @@ namespace TwinCAT.SystemService.UI
                     RouteTargetItemCollection items = this.SelectedItems;
                     {
                         RouteTargetItemCollection newItems = new RouteTargetItemCollection();
-                        foreach (RouteTarget a in added)
+                        foreach (RouteTarget a in value)
                         {
                             // Targets that are not listed here are skipped silently.
                             if (this.routes.Contains(a))
