@@ -17,6 +17,7 @@ namespace TwinCAT.SystemService.UI
         public SelectSystemForm() : base()
 		{
 			InitializeComponent();
+			this.enableDisableControls();
 		}
 
         /// <summary>
@@ -27,6 +28,7 @@ namespace TwinCAT.SystemService.UI
         {
             InitializeComponent();
             this.TargetContext = context;
+            this.enableDisableControls();
         }
 
         #region Public Properties
@@ -53,8 +55,8 @@ namespace TwinCAT.SystemService.UI
         }
 
         /// <summary>
-        /// OK is enabled only while the control holds a route. It is updated only on RouteChanged,
-        /// so it keeps its initial state until the first route change.
+        /// OK is enabled only while the control holds a route. It is updated on RouteChanged
+        /// and in the constructors.
         /// </summary>
         private void enableDisableControls()
         {
