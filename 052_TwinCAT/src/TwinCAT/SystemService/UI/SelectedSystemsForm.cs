@@ -238,7 +238,7 @@ namespace TwinCAT.SystemService.UI
 			int xBtnRemove = xpos1 + rectangle1Width + delta;
 			int yBtnRemove = ypos1 + rectangle2Height/2 + delta;
 			int xBtnFind = delta;
-			int yBtnFind = ypos1 + rectangle2Height + delta;
+			int yBtnFind = ypos1 + rectangle1Height + routeControl1.Height + 2*delta;
             int xBtnRefresh = xpos1 + rectangle1Width - btnRefresh.Width;
 			int yBtnRefresh = ypos1 + rectangle1Height + routeControl1.Height + 2*delta;
 			int xRadiobutton1 = xpos1 + rectangle1Width - btnRefresh.Width;
