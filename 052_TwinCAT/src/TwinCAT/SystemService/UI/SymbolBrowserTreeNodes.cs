@@ -142,11 +142,13 @@ namespace TwinCAT.SystemService.UI
             if (_target == null)
                 {
                 this.Name = "Empty Device";
+                this.Text = this.Name;
                 ImageIndex = SingletonPlugIn<SystemServiceIconManager>.Instance.GetDeviceImageIndex(false, AdsState.Invalid, false);
                 SelectedImageIndex = ImageIndex;
                 return;
                 }
             this.Name = _target.Name;
+            this.Text = _target.Name;
             // The icon is chosen from the disabled flag, the ADS state, and reachable-and-online.
             // Under a non-local context this is false and Invalid, so every target shows the same
             // icon. The single & evaluates both status queries.
