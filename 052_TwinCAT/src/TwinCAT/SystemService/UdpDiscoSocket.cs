@@ -273,7 +273,7 @@ namespace TwinCAT.SystemService
 
             UdpDiscoTag tag = this.GetUdpDiscoTag(UdpDiscoveryTagID.TcVersion);
 
-            if (tag != null)
+            if (tag != null && tag.tag.Length == 4)
             {
                 TwinCAT.Ads.AdsVersion adsVersion;
 
@@ -329,7 +329,7 @@ namespace TwinCAT.SystemService
             OperatingSystem retOs = null;
             UdpDiscoTag tag = this.GetUdpDiscoTag(UdpDiscoveryTagID.TargetOs);
 
-            if (tag != null)
+            if (tag != null && tag.tag.Length >= Marshal.SizeOf(typeof(OSVERSIONINFO)))
             {
                 OSVERSIONINFO osVersionInfo;
                 osVersionInfo.dwBuildNumber = -1;
