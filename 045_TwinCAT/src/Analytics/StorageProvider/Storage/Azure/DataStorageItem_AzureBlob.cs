@@ -152,7 +152,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
             {
                 readDataDone = false;
 
-                Pageable<BlobItem> blobs = this.analyticsContainer.GetBlobs(BlobTraits.Metadata, BlobStates.None, AzureRecordInfo.DataPath);
+                Pageable<BlobItem> blobs = this.analyticsContainer.GetBlobs(BlobTraits.Metadata, BlobStates.None, AzureRecordInfo.DataPath.EndsWith(@"/") ? AzureRecordInfo.DataPath : AzureRecordInfo.DataPath + @"/");
 
                 // An empty data path means the record's data is gone. The record is removed from
                 // the management table, and the read is flagged as an error.
