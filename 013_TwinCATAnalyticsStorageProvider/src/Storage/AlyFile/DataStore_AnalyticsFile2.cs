@@ -137,7 +137,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
                 // find store
 
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc.SystemIDAlias, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 // Must run right after FindStorage so that a later failure in this method can roll
                 // back a storage that this call created, and leave an existing one alone.
                 MarkStorageCreatedIfNew(newStore, storageID);
