@@ -125,7 +125,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 var layout = symInfo.Header.Hash;
                 desc.Layout = layout;
 
-                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc.SystemIDAlias, desc.Source);
+                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 MarkStorageCreatedIfNew(wasNewStorage, analyticsDevID);
 
                 long recID = -1;
