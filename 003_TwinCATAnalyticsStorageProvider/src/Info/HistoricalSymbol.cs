@@ -23,10 +23,16 @@ namespace TwinCAT.Analytics.StorageProvider.Info
             BaseType = type;
             BitOffset = bitoffset;
             // The byte holding the first bit; integer division drops the bit within the byte. For
-            // example, BitOffset 19 gives ByteOffset 2. ByteOffset is JsonIgnore, so only this
-            // constructor sets it.
+            // example, BitOffset 19 gives ByteOffset 2. ByteOffset is JsonIgnore and is computed
+            // from BitOffset after deserialization.
             ByteOffset = BitOffset / 8;
             BitSize = bitsize;
+        }
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
+        {
+            ByteOffset = BitOffset / 8;
         }
         #endregion constructor
 
