@@ -686,17 +686,17 @@ public class SessionClient : NodeClient
     /// </summary>
     protected override void OnDisconnect()
     {
-        // Exceptions are swallowed so disposal continues. A failure while removing the
-        // notifications means base.OnDisconnect is skipped.
+        // Exceptions are swallowed so disposal continues. If removing the notifications throws,
+        // base.OnDisconnect still runs.
         try
         {
             RemoveRuntimeAddDeleteNotification();
-            base.OnDisconnect();
         }
         catch (Exception)
         {
 
         }
+        base.OnDisconnect();
     }
 
     #endregion Overrides
