@@ -230,6 +230,26 @@ namespace TF3520.Tests.Ads
         }
 
         [Fact]
+        public void Discovery_request_to_an_IPv6_address_marshals_and_reads_back()
+        {
+            var info = new UdpDiscoveryInfo(1, UdpDiscoveryServiceID.ServerInfo, false, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), new List<UdpDiscoveryTag>(), 0x7114_6603);
+            var request = new UdpDiscoveryRequest(IPAddress.IPv6Loopback, 48899, info);
+            var data = new byte[UdpDiscoveryRequestMarshaler.MarshalSize(request)];
+            UdpDiscoveryRequestMarshaler.Marshal(request, data);
+            UdpDiscoveryRequestMarshaler.Unmarshal(data, out var read);
+            Assert.Equal(IPAddress.IPv6Loopback, read.OutAddress);
+        }
+
+        [Fact]
+        public void Discovery_reply_with_an_empty_TwinCAT_version_tag_shows_version_0_0()
+        {
+            var tags = new List<UdpDiscoveryTag> { new UdpDiscoveryTag(UdpDiscoveryTagID.TcVersion, Array.Empty<byte>()) };
+            var reply = new UdpDiscoveryInfo(1, UdpDiscoveryServiceID.ServerInfo, true, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), tags, 0x7114_6603);
+            var os = new TwinCAT.RTOperatingSystem(reply.GetTagTargetOsValue(), reply.GetTagTcVersionValue());
+            Assert.Equal("Privalix TwinCAT 0.0", os.ToString("tx", null));
+        }
+
+        [Fact]
         public void Reading_exact_bytes_from_a_stream_that_ends_early_returns_what_it_got()
         {
             // the opposite side closed after two of the four bytes
