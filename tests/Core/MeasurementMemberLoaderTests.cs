@@ -36,6 +36,12 @@ public class MeasurementMemberLoaderTests
     }
 
     [Fact]
+    public void UnknownMemberTypeGivesNull()
+    {
+        Assert.Null(MeasurementMemberLoader.ReadMemberFromXmlConfig("<Missing AssemblyName=\"TF3520.Tests.Core\"/>"));
+    }
+
+    [Fact]
     public void FailedRedoSkipsTheUndo()
     {
         bool undone = false;
