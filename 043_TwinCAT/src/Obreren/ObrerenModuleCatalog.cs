@@ -791,7 +791,7 @@ namespace TwinCAT.Obreren
         public static bool TryGetAreaTables(ObrerenArea area, out IEnumerable<ObrerenTableDescriptor> tables)
         {
             // The list is a snapshot copy, so callers cannot alter the catalog through it.
-            var list = new List<ObrerenTableDescriptor>(area == ObrerenArea.General ? s_generalTables.Values : s_deviceTables.Values);
+            var list = new List<ObrerenTableDescriptor>(area == ObrerenArea.General ? s_generalTables.Values : area == ObrerenArea.ServiceTransfer ? s_serviceTransferTables.Values : s_deviceTables.Values);
             // tables is null when empty even though its type is non-nullable, so callers must
             // check the return value first.
             tables = list.Count > 0 ? list : null;
