@@ -65,8 +65,11 @@ namespace TwinCAT
                     {
                         // No continue follows, so after stepping inside, the element now under the
                         // reader is checked as a route in the same pass.
+                        bool isEmpty = reader.IsEmptyElement;
                         reader.ReadStartElement();
                         reader.MoveToContent(); // move past ws
+                        if (isEmpty)
+                            return;
                     }
 
                     // read individual routes found in the collection
