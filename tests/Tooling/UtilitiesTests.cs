@@ -20,5 +20,17 @@ namespace TF3520.Tests.Tooling
             Assert.Equal(851, address.Port);
         }
 
+        [Fact]
+        public void Empty_plc_info_collection_element_is_read_without_its_siblings()
+        {
+            using var reader = XmlReader.Create(new StringReader("<Outer><Plcs /><Next /></Outer>"));
+            reader.MoveToContent();
+            reader.ReadStartElement("Outer");
+
+            var plcs = new PlcInfoCollection("Plcs", reader);
+
+            Assert.Empty(plcs);
+            Assert.Equal("Next", reader.Name);
+        }
     }
 }
