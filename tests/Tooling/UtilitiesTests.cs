@@ -1,7 +1,10 @@
+using System;
 using System.IO;
+using System.Text;
 using System.Xml;
 using TwinCAT;
 using TwinCAT.Ads;
+using TwinCAT.Services;
 using Xunit;
 
 namespace TF3520.Tests.Tooling
@@ -31,6 +34,19 @@ namespace TF3520.Tests.Tooling
 
             Assert.Empty(plcs);
             Assert.Equal("Next", reader.Name);
+        }
+
+        [Fact]
+        public void Application_info_with_a_two_part_version_is_written_and_read_back()
+        {
+            var xml = new StringBuilder();
+            using (var writer = XmlWriter.Create(xml))
+                new ApplicationInfo("Product", new Version(1, 2), 1, "Company").Serialize(writer);
+
+            using var reader = XmlReader.Create(new StringReader(xml.ToString()));
+            reader.MoveToContent();
+
+            Assert.Equal(new Version(1, 2), new ApplicationInfo(reader).ProductVersion);
         }
     }
 }
