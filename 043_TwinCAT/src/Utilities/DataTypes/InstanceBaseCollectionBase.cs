@@ -244,12 +244,11 @@ namespace TwinCAT.Utilities.DataTypes
 
         public bool Remove(T item)
         {
-            if (pathHash.ContainsKey(item.InstancePath))
+            // The path check uses the path, but the list removal uses equality of the item
+            // itself, so the path entry is dropped only once the list has removed the item.
+            if (pathHash.ContainsKey(item.InstancePath) && symbolList.Remove(item))
             {
                 pathHash.Remove(item.InstancePath);
-                // The path check uses the path, but the list removal uses equality of the item
-                // itself.
-                symbolList.Remove(item);
                 nameHash.RemoveValue(item.InstanceName, item);
                 return true;
             }
