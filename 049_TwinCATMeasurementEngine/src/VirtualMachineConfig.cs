@@ -41,7 +41,7 @@ namespace TwinCAT.Measurement.Engine
 
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return obj is VirtualMachineConfig config && this.EqualTarget(config);
         }
 
         /// <summary>
