@@ -64,7 +64,7 @@ namespace TwinCAT.Measurement.Engine
 
 		public override bool Equals(object? obj)
 		{
-			return base.Equals(obj);
+			return obj is DataPoolConfig config && this.EqualTarget(config);
 		}
 
 		/// <summary>
