@@ -50,7 +50,7 @@ namespace TwinCAT.Measurement.Engine
 
         public override bool Equals(object? obj)
         {
-            return base.Equals(obj);
+            return obj is ResultHandlerConfig config && this.EqualTarget(config);
         }
 
         protected virtual bool EqualTarget(ResultHandlerConfig config)
