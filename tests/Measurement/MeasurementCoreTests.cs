@@ -65,5 +65,26 @@ namespace TF3520.Tests.Measurement
                 Directory.Delete(workDir, true);
             }
         }
+
+        [Fact]
+        public void Pipeline_with_no_cycle_time_in_its_config_runs_at_the_default_cycle_time()
+        {
+            var workDir = Directory.CreateTempSubdirectory("core").FullName;
+            try
+            {
+                using var core = StartCore(35202, workDir);
+                var engine = new Engine(new EngineConfig { WorkDir = workDir, ServerPort = 35202 });
+
+                var pipeline = engine.CreatePipeline(new PipelineConfig("Rule_2"));
+
+                // a cycle time of 0 in the config stands for the pipeline's default of 10 ms
+                Assert.Equal(10_000_000, pipeline.CycleTime);
+                engine.ShutDown();
+            }
+            finally
+            {
+                Directory.Delete(workDir, true);
+            }
+        }
     }
 }
