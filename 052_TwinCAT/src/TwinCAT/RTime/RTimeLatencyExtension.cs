@@ -23,7 +23,7 @@ namespace TwinCAT.RTime
             // The timer fires at once and then every period. The async selector yields tasks, and
             // r.Result blocks until each read completes. A failed read throws there and ends the
             // sequence. The timeout argument is not used.
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .Select(async _ =>
                 {
                     var result = await session.ReadPerformanceDataAsync(resetMaxDelay, cpuSettings, CancellationToken.None);
@@ -42,7 +42,7 @@ namespace TwinCAT.RTime
             this AdsSession session, int coreId, TimeSpan period, TimeSpan timeout, bool resetMaxDelay, RTimeCpuSettings cpuSettings)
         {
             session.EnsureConnection();
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .Select(async _ =>
                 {
                     var result = await session.ReadPerformanceDataAsync(coreId, resetMaxDelay, cpuSettings, CancellationToken.None);
@@ -61,7 +61,7 @@ namespace TwinCAT.RTime
             this AdsSession session, int[] coreIds, TimeSpan period, TimeSpan timeout, bool resetMaxDelay, RTimeCpuSettings cpuSettings)
         {
             session.EnsureConnection();
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .Select(async _ =>
                 {
                     var result = await session.ReadPerformanceDataAsync(coreIds, resetMaxDelay, cpuSettings, CancellationToken.None);
@@ -82,7 +82,7 @@ namespace TwinCAT.RTime
             session.EnsureConnection();
             // Unlike the performance polls, resetMaxLatency is never cleared here, so a true value
             // resets the maximum on every tick.
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .Select(async _ =>
                 {
                     var result = await session.ReadCpuLatencyAsync(coreId, resetMaxLatency, CancellationToken.None);
@@ -109,7 +109,7 @@ namespace TwinCAT.RTime
                     r.ThrowOnError();
                     return r;
                 });
-            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.CurrentThread)
+            return Observable.Timer(DateTimeOffset.UtcNow, period, Scheduler.Default)
                 .SelectMany(subscribe)
                 .Select(r => r.Result.Value);
         }
