@@ -85,5 +85,30 @@ namespace TF3520.Tests.Tooling
                 session.Dispose();
             }
         }
+
+        [Fact]
+        public void Symbol_write_by_index_writes_only_the_given_part_of_the_array()
+        {
+            using var session = new AdsSession(new AmsAddress(AmsNetId.Local, AmsPort.SystemService), SessionSettings.Default);
+            var symbol = (IAdsSymbol)session.SymbolServer.Symbols["Fingerprint"];
+            var value = new byte[2 + symbol.ByteSize];
+            Encoding.Unicode.GetBytes("xpart").CopyTo(value, 0);
+            try
+            {
+                using (var write = new AdsSymbolWriteCommand(session, symbol.IndexGroup, symbol.IndexOffset, value, 2, symbol.ByteSize, _context))
+                {
+                    write.Execute(new NullProgress());
+                    write.ThrowOnError();
+                }
+                using var readBack = new AdsSymbolReadCommand(session, "Fingerprint", Encoding.Default, _context);
+                readBack.Execute(new NullProgress());
+                Assert.Equal("part", readBack.Result);
+            }
+            finally
+            {
+                using var restore = new AdsSymbolWriteCommand(session, "Fingerprint", _fixture.SystemService.Fingerprint, Encoding.Default, _context);
+                restore.Execute(new NullProgress());
+            }
+        }
     }
 }
