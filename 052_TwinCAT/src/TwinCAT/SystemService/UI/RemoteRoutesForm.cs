@@ -156,7 +156,9 @@ namespace TwinCAT.SystemService.UI
                 _registeredRoutesView.OnRemoveRoute(_registeredRoutesView.SelectedRoutes, RouteChangeMode.Single);
                 // The candidate list is refreshed so that a system whose route was just removed
                 // can be offered again.
-                _potentialRoutesView.SetTargets(RegisteredRoute.Local, _registeredRoutesView.Routes.ToNetIds());
+                IList<AmsNetId> netIds = _registeredRoutesView.Routes.ToNetIds();
+                netIds.Add(_targetSystem.NetId);
+                _potentialRoutesView.SetTargets(_targetSystem, netIds);
                 this.enableDisableButtons();
             }
             catch(Exception ex)
