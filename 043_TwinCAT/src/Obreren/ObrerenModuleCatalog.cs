@@ -776,9 +776,9 @@ namespace TwinCAT.Obreren
         /// <returns>True if a table descriptor was found; otherwise, false.</returns>
         public static bool TryGetTable(ObrerenArea area, byte moduleId, byte tableId, out ObrerenTableDescriptor descriptor)
         {
-            // Every area other than General, including ServiceTransfer, is looked up in the device
+            // Every area other than General and ServiceTransfer is looked up in the device
             // tables.
-            var dict = area == ObrerenArea.General ? s_generalTables : s_deviceTables;
+            var dict = area == ObrerenArea.General ? s_generalTables : area == ObrerenArea.ServiceTransfer ? s_serviceTransferTables : s_deviceTables;
             return dict.TryGetValue((moduleId, tableId), out descriptor);
         }
 
@@ -791,7 +791,7 @@ namespace TwinCAT.Obreren
         public static bool TryGetAreaTables(ObrerenArea area, out IEnumerable<ObrerenTableDescriptor> tables)
         {
             // The list is a snapshot copy, so callers cannot alter the catalog through it.
-            var list = new List<ObrerenTableDescriptor>(area == ObrerenArea.General ? s_generalTables.Values : s_deviceTables.Values);
+            var list = new List<ObrerenTableDescriptor>(area == ObrerenArea.General ? s_generalTables.Values : area == ObrerenArea.ServiceTransfer ? s_serviceTransferTables.Values : s_deviceTables.Values);
             // tables is null when empty even though its type is non-nullable, so callers must
             // check the return value first.
             tables = list.Count > 0 ? list : null;

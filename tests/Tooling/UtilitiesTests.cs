@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Xml;
+using TwinCAT;
+using TwinCAT.Ads;
+using TwinCAT.Services;
+using Xunit;
+
+namespace TF3520.Tests.Tooling
+{
+    /// <summary>
+    /// Plain classes of the tooling part (043).
+    /// </summary>
+    public class UtilitiesTests
+    {
+        [Fact]
+        public void Address_from_net_id_bytes_and_int_port_keeps_both()
+        {
+            var address = new AmsAddressType(new byte[] { 10, 1, 2, 3, 1, 1 }, 851);
+
+            Assert.Equal(AmsNetId.Parse("10.1.2.3.1.1"), address.NetId);
+            Assert.Equal(851, address.Port);
+        }
+
+        [Fact]
+        public void Empty_plc_info_collection_element_is_read_without_its_siblings()
+        {
+            using var reader = XmlReader.Create(new StringReader("<Outer><Plcs /><Next /></Outer>"));
+            reader.MoveToContent();
+            reader.ReadStartElement("Outer");
+
+            var plcs = new PlcInfoCollection("Plcs", reader);
+
+            Assert.Empty(plcs);
+            Assert.Equal("Next", reader.Name);
+        }
+
+        [Fact]
+        public void Application_info_with_a_two_part_version_is_written_and_read_back()
+        {
+            var xml = new StringBuilder();
+            using (var writer = XmlWriter.Create(xml))
+                new ApplicationInfo("Product", new Version(1, 2), 1, "Company").Serialize(writer);
+
+            using var reader = XmlReader.Create(new StringReader(xml.ToString()));
+            reader.MoveToContent();
+
+            Assert.Equal(new Version(1, 2), new ApplicationInfo(reader).ProductVersion);
+        }
+    }
+}
