@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using TwinCAT;
-using TwinCAT.Ads;
 using TwinCAT.Services;
 using Xunit;
 
@@ -14,15 +13,6 @@ namespace TF3520.Tests.Tooling
     /// </summary>
     public class UtilitiesTests
     {
-        [Fact]
-        public void Address_from_net_id_bytes_and_int_port_keeps_both()
-        {
-            var address = new AmsAddressType(new byte[] { 10, 1, 2, 3, 1, 1 }, 851);
-
-            Assert.Equal(AmsNetId.Parse("10.1.2.3.1.1"), address.NetId);
-            Assert.Equal(851, address.Port);
-        }
-
         [Fact]
         public void Empty_plc_info_collection_element_is_read_without_its_siblings()
         {

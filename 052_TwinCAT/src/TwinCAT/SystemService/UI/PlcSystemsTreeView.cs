@@ -357,18 +357,14 @@ namespace TwinCAT.SystemService.UI
                 }
                 else if (e.Reason == RouteTargetChangedReason.Removed)
                 {
+                    // Targets that were never listed have no nodes and no runtime count.
+                    RouteTargetCollection listed = new RouteTargetCollection();
                     foreach (RouteTarget target in e.ChangedTargets)
                     {
-                        // Targets that were never listed have no nodes and no runtime count.
                         if (this._routeRTS.ContainsKey(target))
-                        {
-                            int noOfSystems = this._routeRTS[target];
-                            this.RemoveInternal(target);
-                            // removeConnection reads the runtime count that RemoveInternal drops.
-                            this._routeRTS.Add(target, noOfSystems);
-                            this.removeConnection(target);
-                        }
+                            listed.Add(target);
                     }
+                    this.RemoveSystems(listed);
                 }
             }
         }
