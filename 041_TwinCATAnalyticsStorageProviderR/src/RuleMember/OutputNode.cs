@@ -1,95 +1,182 @@
-using System;
+using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
 using TwinCAT.Analytics.StorageProvider.RuleEngine.Helper;
 using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
-using TwinCAT.Measurement.Server.Client;
-using static TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember.OutputNode;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
 
 /// <summary>
-/// Creates outputs depending on configured connections.
-/// Outpus are temporarily created.
-/// The symbols of the output have to be taken out of the parent node connections (e.g. condition node) to set the correct outputs
+/// Output step: each mapped input symbol gets a matching output, whose value can be replaced later
+/// through SetOutputVariable.
 /// </summary>
-internal sealed class OutputNode : RuleNodeBase
+internal class OutputNode : RuleNodeBase
 {
-    readonly TcIoTAlySPRuleEnginePipelineConfigPayload _PipelineConfiguration;
-
-    /// <summary>
-    /// Keeps the label of the symbol and the variable, because input is not variable yet.
-    /// </summary>
-    internal List<NodeOutput> ParentOutputs { get; set; } = [];
-
-    public OutputNode(IRuleEngineEnvironment env,
-                       IStage parentStage,
-                       TcIoTAlySPRuleNodeConfiguration config,
-                       TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfiguration) : base(env, parentStage, config)
+    public override TcIoTAlySPOutputProperties NodeProps
     {
-        _PipelineConfiguration = pipelineConfiguration;
+        // The properties are deserialized again from the raw configuration on every access, so
+        // each read returns a new object.
+        get { return JsonConvert.DeserializeObject<TcIoTAlySPOutputProperties>(NodeConfig.NodeProperties.ToString())!; }
     }
 
-    /// <summary>
-    /// Adds one optional input per call that carries the linked variable. The name is the short
-    /// name from the pipeline symbols of symbolConfig's rule. Failing that, it is the parent
-    /// output's VarName, then its VarShortName, and otherwise empty.
-    /// </summary>
-    public void SetOutputVariable(int id, IEngineVariable variable, TcIoTAlySPSymbolConfiguration symbolConfig)
+    private TcIoTAlySPRuleEnginePipelineConfigPayload _PipelineConfig;
+
+    public OutputNode(IRuleEngineEnvironment env,
+        IStage stage,
+        TcIoTAlySPRuleNodeConfiguration nodeConfig,
+        TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfig) : base(env, stage, nodeConfig)
     {
-        string symbolName = String.Empty;
+        _PipelineConfig = pipelineConfig;
+    }
 
-        // use Symbols of outputs by pipeline to get alias name
-        if (symbolConfig is not null && _PipelineConfiguration != null)
+    protected override RULE_ENGINE_ERROR CreateModules()
+    {
+        return RULE_ENGINE_ERROR.ERROR_OK;
+    }
+
+    protected override RULE_ENGINE_ERROR SetModuleParameters()
+    {
+        return RULE_ENGINE_ERROR.ERROR_OK;
+    }
+
+    protected override RULE_ENGINE_ERROR CreateNodeInputOutputs()
+    {
+        foreach (var mapping in NodeConfig.InputOutputMappings)
         {
+            var symbolConfig = GetSymbolConfigById(mapping.Key);
 
-            if (symbolConfig is not null)
+            Inputs.Add(new NodeInput(mapping.Key, null, symbolConfig));
+
+            // Only the first target symbol of a mapping becomes an output; further targets in the
+            // same list are ignored.
+            var targetSymbol = mapping.Value.FirstOrDefault();
+            if (targetSymbol != null)
             {
-                var symbol = _PipelineConfiguration.DataManagement.GetAllSymbolsOfRule(symbolConfig.RuleId).FirstOrDefault(a => a.SymbolID == symbolConfig.SymbolID);
-                if (symbol != null)
-                { 
-                    symbolName = symbol.VarShortName;
+                Outputs.Add(new NodeOutput(targetSymbol.SymbolID, null, targetSymbol));
+            }
+            else
+            {
+                // With an empty target list the output reuses the input's ID and settings, so
+                // input and output share one symbol ID.
+                Outputs.Add(new NodeOutput(mapping.Key, null, symbolConfig));
+            }
+        }
+
+        return RULE_ENGINE_ERROR.ERROR_OK;
+    }
+
+    private TcIoTAlySPSymbolConfiguration? GetSymbolConfigById(int symbolID)
+    {
+        // External message sources are checked first, so their settings take precedence over
+        // matches in rules or loggers.
+        foreach (var inputData in _PipelineConfig.DataManagement.ExternalSources.MqttData)
+        {
+            if (inputData.Symbols.Any(a => a.SymbolID == symbolID))
+            {
+                return inputData.Symbols.FirstOrDefault(a => a.SymbolID == symbolID);
+            }
+        }
+
+        // In this case: Connecting two scripting-nodes
+        foreach (var rule in _PipelineConfig.DataManagement.Rules)
+        {
+            if (rule.Nodes.Any(a => a.NodeID == NodeID))
+            {
+                foreach (var node in rule.Nodes)
+                {
+                    if (node.InputOutputMappings.Values.Any(a => a.Any(b => b.SymbolID == symbolID)))
+                    {
+                        // Only nodes of the rule that contains this node are searched; the first
+                        // node with a matching symbol in any of its mapping lists wins.
+                        return node.InputOutputMappings.Values.FirstOrDefault(a => a.Any(b => b.SymbolID == symbolID))?.FirstOrDefault(a => a.SymbolID == symbolID);
+                    }
+                }
+            }
+            else
+            {
+                // For rules that don't contain this node, the settings come from their loggers
+                // instead, again taking the first match.
+                foreach (var logger in rule.Logger)
+                {
+                    if (logger.InputOutputMappings.Values.Any(a => a.Any(b => b.SymbolID == symbolID)))
+                    {
+                        return logger.InputOutputMappings.Values.FirstOrDefault(a => a.Any(b => b.SymbolID == symbolID))?.FirstOrDefault(a => a.SymbolID == symbolID);
+                    }
                 }
             }
         }
 
-        if(string.IsNullOrEmpty(symbolName) && ParentOutputs.FirstOrDefault(a=>a.ID == id) is NodeOutput parentOutput)
+        // A symbol found nowhere yields null, and the input and output are still created with that
+        // null setting.
+        return null;
+    }
+
+    protected override void UpdateNodeProps(List<ParameterUpdate> parameterUpdates)
+    {
+        var props = NodeProps;
+        var myType = props.GetType();
+        if (myType == null)
         {
-            if(!string.IsNullOrEmpty(parentOutput.SymbolConfig.VarName))
-            {
-                symbolName = parentOutput.SymbolConfig.VarName;
-            } else
-            {
-                symbolName = parentOutput.SymbolConfig.VarShortName;
-            }
+            RaiseMessage(new RuleEngineMessageArgs("Could not get the node-configuration-type", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
         }
 
+        foreach (var parameter in parameterUpdates)
+        {
+            var prop = myType.GetProperty("Parameter");
+            if (prop == null)
+            {
+                RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
+                continue;
+            }
 
-        // The input takes its type from the linked variable.
-        Inputs.Add(new NodeInput(id, variable.Type, ref variable, PARAM_OPTIONAL, symbolName, symbolConfig));
+            prop!.SetValue(props, parameter.Value, null);
+        }
     }
 
     /// <summary>
-    /// Has no inputs of its own; they only come from SetOutputVariable while links are created.
+    /// Unknown input IDs and unmatched outputs are ignored without any message.
     /// </summary>
-    protected override RULE_ENGINE_ERROR _Init()
+    public void SetOutputVariable(int inputSymbolID, IEngineVariable symbol, TcIoTAlySPSymbolConfiguration? symbolConfig = null)
+    {
+        var intput = Inputs.FirstOrDefault(a => a.ID == inputSymbolID);
+        if (intput != null)
+        {
+            var mapping = NodeConfig.InputOutputMappings[inputSymbolID];
+
+            if (mapping != null)
+            {
+                // The ID is redirected to the first mapped target whenever a target exists, which
+                // matches the output created for it. With no targets the input ID is kept, which
+                // is the ID the output was created under.
+                if (mapping.Count >= 1)
+                {
+                    inputSymbolID = mapping.FirstOrDefault()!.SymbolID;
+                }
+            }
+
+            var output = Outputs.FirstOrDefault(a => a.ID == inputSymbolID);
+            if (output != null)
+            {
+                output.ReplaceOutput(symbol);
+            }
+        }
+
+    }
+
+    public override RULE_ENGINE_ERROR AddEnableExecutionInput(IEngineVariable linkSource)
     {
         return RULE_ENGINE_ERROR.ERROR_OK;
     }
 
-    protected override RULE_ENGINE_ERROR _Terminate()
+    protected override IModule? _CreateEnableExecutionInput()
     {
-        return RULE_ENGINE_ERROR.ERROR_OK;
+        return null;
     }
 
-    protected override RULE_ENGINE_ERROR _Activate()
-    {
-        return RULE_ENGINE_ERROR.ERROR_OK;
-    }
-
-    protected override RULE_ENGINE_ERROR _DeActivate()
+    protected override RULE_ENGINE_ERROR _LinkEnableExecutionModule()
     {
         return RULE_ENGINE_ERROR.ERROR_OK;
     }

@@ -1,42 +1,53 @@
 using TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline;
+using TwinCAT.IoT.Communication.AlySP.PayLoad.Cmd.RuleEngine.Resources;
 using TwinCAT.Measurement.Engine;
-using TwinCAT.Measurement.Server.Client;
 
 namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember;
 
 /// <summary>
-/// Pairs a symbol configuration with the engine member that delivers its values.
+/// Binds a symbol configuration to its engine input; ID is read live from the configuration and
+/// throws if that is null.
 /// </summary>
 internal class RuleInput
 {
-    public RuleInput(TcIoTAlySPSymbolConfiguration symbolConfiguration, IEngineMember input)
-    {
-        SymbolConfiguration = symbolConfiguration;
-        Input               = input;
-    }
+    #region private
+    private TcIoTAlySPSymbolConfiguration _SymbolConfig;  // Datatype 
+    private IInput _Input;
+    #endregion
 
+    #region public
     /// <summary>
-    /// symbol configuration
+    /// Property setters only assign when the reference changes; no notification is raised.
     /// </summary>
-    internal TcIoTAlySPSymbolConfiguration SymbolConfiguration { get; }
-    
-    /// <summary>
-    /// Id of input. In the moment it is the Id of the input in the Pipleine.
-    /// </summary>
-    internal int ID
+    public int ID => SymbolConfig.SymbolID;
+    public TcIoTAlySPSymbolConfiguration SymbolConfig 
     {
-        // The ID comes from the symbol configuration, so a null configuration throws here.
-        // Timeline inputs carry the Timeline constant.
-        get
+        get => _SymbolConfig;
+        set
         {
-
-            return SymbolConfiguration.SymbolID;
+            if (_SymbolConfig != value)
+            {
+                _SymbolConfig = value;
+            }
         }
     }
+    public IInput Input
+    {
+        get => _Input;
+        set
+        {
+            if (_Input != value)
+            {
+                _Input = value;
+            }
+        }
+    }
+    #endregion
 
 
-    /// <summary>
-    /// engine member representing the input (of the pipeline)
-    /// </summary>
-    internal IEngineMember Input { get; }
+    public RuleInput(TcIoTAlySPSymbolConfiguration name, IInput input)
+    {
+        SymbolConfig = name;
+        Input = input;
+    }
 }
