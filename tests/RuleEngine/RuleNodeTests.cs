@@ -19,7 +19,7 @@ using Xunit;
 namespace TF3520.Tests.RuleEngine
 {
     /// <summary>
-    /// The rule nodes (041 *.2.cs): their properties as the configuration gives them, and the module parameters they write
+    /// The rule nodes (041): their properties as the configuration gives them, and the module parameters they write
     /// (read back from the core stand-in), for nodes built in a stage as a rule builds them.
     /// </summary>
     [Collection(AdsRouterFixture.Collection)]
