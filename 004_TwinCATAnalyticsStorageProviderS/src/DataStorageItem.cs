@@ -716,7 +716,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                             offset += (uint)value.Length;
                         }
                         sampleWriter.Flush();
-                        streamWriter.Write((TcIoTStreamSample)sampleWriter.Sample);
+                        streamWriter.Write(sampleWriter.Sample);
                     }
                 }
                 else
@@ -766,7 +766,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                             sampleWriter.Write(symbol.Offset, value);
                     }
                     sampleWriter.Flush();
-                    streamWriter.Write((TcIoTStreamSample)sampleWriter.Sample);
+                    streamWriter.Write(sampleWriter.Sample);
                 }
                 if (IsStreamFull(streamWriter, reader, maxStreamCount))
                 {

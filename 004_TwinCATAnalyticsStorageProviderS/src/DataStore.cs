@@ -110,7 +110,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         {
             var specificSettings = SlaveSettings.CreateTypespecificSlaveSettings_Xml(dataStorageType, settingsXml);
 
-            var storage = _CreateStorage(((SlaveSettings)specificSettings).StorageInfos.DataStorageType, storageUpdates);
+            var storage = _CreateStorage(specificSettings.StorageInfos.DataStorageType, storageUpdates);
             var ds = storage.CreateNewInstance(specificSettings, storageUpdates);
             if (ds != null && !string.IsNullOrEmpty(logIdentifier))
                 ds.LogIdentifier = logIdentifier;
@@ -129,7 +129,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 var storage = _CreateStorage(dataStorageType, storageUpdates);
                 // If this returns null, the method logs at the end and returns null instead of
                 // throwing.
-                storage = (DataStore)storage.CreateNewInstance(storageGuid);
+                storage = storage.CreateNewInstance(storageGuid);
                 if (storage != null)
                 {
                     if (!string.IsNullOrEmpty(logIdentifier))
@@ -191,7 +191,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                                 var storage = (DataStore)ci.Invoke(new object[] { storageUpdates });
 
                                 if (storage.StoreType == dataStorageType)
-                                    return (DataStore)storage;
+                                    return storage;
 
                             }
                         }

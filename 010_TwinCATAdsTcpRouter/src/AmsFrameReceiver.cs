@@ -61,8 +61,8 @@ namespace TwinCAT.Ads.TcpRouter
 
                 var headerBytesRead = TcpHeaderMarshaller.Unmarshal(headerBuffer.AsSpan(), out var amsTcpHeader);
                 readHeaders++;
-                var frameSize = TcpHeader.MarshalSize + (long)amsTcpHeader.cbSize;
-                var payloadBuffer = new byte[Math.Min(frameSize, (long)InitialFrameBufferSize)];
+                var frameSize = TcpHeader.MarshalSize + amsTcpHeader.cbSize;
+                var payloadBuffer = new byte[Math.Min(frameSize, InitialFrameBufferSize)];
 
                 headerBuffer.CopyTo(payloadBuffer.AsMemory(0, TcpHeader.MarshalSize));
 

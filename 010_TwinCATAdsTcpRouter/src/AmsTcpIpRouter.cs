@@ -97,11 +97,11 @@ namespace TwinCAT.Ads.TcpRouter
 
         #region Constructors
 
-        public AmsTcpIpRouter(IConfiguration configuration) : this(configuration, (ILoggerFactory)null)
+        public AmsTcpIpRouter(IConfiguration configuration) : this(configuration, null)
         {
         }
 
-        public AmsTcpIpRouter(AmsNetId local) : this(local, (ILoggerFactory)null)
+        public AmsTcpIpRouter(AmsNetId local) : this(local, null)
         {
         }
 
@@ -325,7 +325,7 @@ namespace TwinCAT.Ads.TcpRouter
                     loopbackIP,
                     settings.LoopbackPort,
                 settings.LoopbackExternalIPs.Select(i => IPAddress.Parse(i.IP)).ToArray(),
-                resLoopbackExternalSubnetParsed ? loopbackExternalSubnetParsed : (IPNetwork?)null,
+                resLoopbackExternalSubnetParsed ? loopbackExternalSubnetParsed : null,
                 remoteRoutes,
                 settings.UdpDiscoveryPort,
                 loggerFactory);
@@ -1475,7 +1475,7 @@ namespace TwinCAT.Ads.TcpRouter
                         totalWrite += AmsCommandFrameMarshaller.MarshalSize(command);
                     }
                 }
-                else if ((AmsTcpHeaderFlags)packet.Flags == AmsTcpHeaderFlags.AmsTcpGetLocalNetIdRequest)
+                else if (packet.Flags == AmsTcpHeaderFlags.AmsTcpGetLocalNetIdRequest)
                 {
                     var ec = await this.onGetNetIdRequest((TcpGetNetIdRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
@@ -1490,7 +1490,7 @@ namespace TwinCAT.Ads.TcpRouter
                     var ec = await this.onPortCloseRequest((TcpPortCloseRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
                 }
-                else if ((AmsTcpHeaderFlags)packet.Flags == AmsTcpHeaderFlags.AmsTcpGetRuntimeTypeRequest)
+                else if (packet.Flags == AmsTcpHeaderFlags.AmsTcpGetRuntimeTypeRequest)
                 {
                     var ec = await this.onGetRuntimeTypeRequest((TcpGetRuntimeTypeRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
@@ -1766,7 +1766,7 @@ namespace TwinCAT.Ads.TcpRouter
                         }
                         break;
                     case 2:
-                        var ex2 = (Exception)ex;
+                        var ex2 = ex;
 
                         this.Logger?.LogError($"Cannot send data to target '{destination.Dump()}' (Command: {command.Dump()}, Error: {ex2.Message})");
                         ret = AdsErrorCode.ClientPortNotOpen;

@@ -75,7 +75,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         {
             // Keeps only the bits present in both sets, for example 0b0110 filtered by 0b0011
             // gives 0b0010.
-            return (IotClientFlags)(Flags & Filter);
+            return Flags & Filter;
         }
     }
 }

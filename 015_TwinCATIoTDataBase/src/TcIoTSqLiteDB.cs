@@ -300,7 +300,7 @@ namespace TwinCAT.IoT.DataBase
 
         private static int ParseSingleFileIndex(SqliteDataReader reader)
         {
-            return (int)reader.GetInt32(0);
+            return reader.GetInt32(0);
         }
 
         public int AppendFile(string FileName, long FileStartTime, long FileEndTime, int CycleTime)

@@ -572,7 +572,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
         {
             // ModeParameter is read as minutes in FILETIME ticks (100 ns). Example: 30 gives 30 *
             // 600,000,000 = 18,000,000,000 ticks.
-            long windowTicks = (long)Configuration.ModeParameter * TicksPerMinute;
+            long windowTicks = Configuration.ModeParameter * TicksPerMinute;
             if (Configuration.ReferenceTime == CleanupReferenceTime.DataTime)
             {
                 long newestEnd = 0;
@@ -647,7 +647,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             // cycle time/sample size for Data based.
             if (Configuration.Mode == CleanupMode.TimeBased)
             {
-                long thresholdSeconds = (long)Configuration.ModeParameter * 60L;
+                long thresholdSeconds = Configuration.ModeParameter * 60L;
                 if (rbStore.MaxBlobDurationSeconds <= thresholdSeconds)
                 {
                     return;
@@ -663,7 +663,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 long fastestCycleTimeMs = 0;
                 foreach (RecordInfo record in records)
                 {
-                    if (record.CycleTime > 0 && (fastestCycleTimeMs == 0 || (long)record.CycleTime < fastestCycleTimeMs))
+                    if (record.CycleTime > 0 && (fastestCycleTimeMs == 0 || record.CycleTime < fastestCycleTimeMs))
                     {
                         fastestCycleTimeMs = record.CycleTime;
                     }
@@ -745,7 +745,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
             long estimatedSamplesPerBlob = rbStore.MaxBlobDurationSeconds * TicksPerSecond / sampleCycleTimeNs;
             double estimatedBytes = (double)estimatedSamplesPerBlob * sampleSize;
             double estimatedMb = estimatedBytes / 1048576.0;
-            if (estimatedMb <= (double)Configuration.ModeParameter)
+            if (estimatedMb <= Configuration.ModeParameter)
             {
                 return;
             }

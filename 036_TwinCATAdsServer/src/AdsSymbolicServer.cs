@@ -462,7 +462,7 @@ namespace TwinCAT.Ads.Server
                         // A handle that has since been removed gives null here and is skipped.
                         var symbolicValue = (Symbol)notificationTable.LookupSymbol(notificationHandle.handle);
                         var isOutstanding = (symbolicValue != null) ? getIsOutstanding(
-                            settings, target, symbolicValue as ISymbol
+                            settings, target, symbolicValue
                             , now, notificationHandle.lastNotification, this.HasValueChanged
                         ) : false;
                         if (isOutstanding)
@@ -753,7 +753,7 @@ namespace TwinCAT.Ads.Server
             // clear indexOffset legacy information
             var skipBytes = indexOffset & 0x7FFF_FFFF;
 
-            var length = (int)readLength;
+            var length = readLength;
             if (this.DataTypes.Count > 0)
             {
                 var adsDataTypeArray = this._typeMarshaler.ConvertToEntries(this.DataTypes);
@@ -788,7 +788,7 @@ namespace TwinCAT.Ads.Server
             // clear indexOffset legacy information
             var skipBytes = indexOffset & 0x7FFF_FFFF;
 
-            var length = (int)readLength;
+            var length = readLength;
             ReadOnlyMemory<byte> memory = null;
             // Symbols are only uploaded if at least one data type exists; otherwise an empty
             // success is returned even when symbols are present.
@@ -847,7 +847,7 @@ namespace TwinCAT.Ads.Server
             else
             {
                 var adsEntry = new AdsDataTypeEntry(dataType, this.symbolNameMarshaler);
-                var marshalLength = (int)adsEntry.MarshalSize(this.symbolNameMarshaler);
+                var marshalLength = adsEntry.MarshalSize(this.symbolNameMarshaler);
                 if (readLength >= marshalLength)
                 {
                     var span = new byte[marshalLength];
@@ -879,7 +879,7 @@ namespace TwinCAT.Ads.Server
             else
             {
                 var adsEntry = new AdsSymbolEntry((IAdsSymbol)symbol, this.symbolNameMarshaler);
-                var marshalLength = (int)adsEntry.MarshalSize(this.symbolNameMarshaler);
+                var marshalLength = adsEntry.MarshalSize(this.symbolNameMarshaler);
                 if (readLength >= marshalLength)
                 {
                     var span = new byte[marshalLength];

@@ -287,7 +287,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
 
                 // check if event-based
                 ITcIoTStream_Desc streamDescription = mqttItem?.MqttClient?.HasDescription == true ? mqttItem.MqttClient.Description : null;
-                _CheckEventBasedSource(streamDescription?.IsEvtBsdStream, (long?)streamDescription?.CycleTime, mqttSource.StreamTopic);
+                _CheckEventBasedSource(streamDescription?.IsEvtBsdStream, streamDescription?.CycleTime, mqttSource.StreamTopic);
 
                 // Types are checked before they are registered, so a mismatching symbol stops the
                 // build before the engine loads the stream's types.
@@ -589,7 +589,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         }
 
         ITcIoTStream_Desc description = source.MqttClient.Description;
-        return _IsEventBased(description.IsEvtBsdStream, (long)description.CycleTime);
+        return _IsEventBased(description.IsEvtBsdStream, description.CycleTime);
     }
 
     /// <summary>
@@ -665,7 +665,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         if (client != null
             && client.HasDescription
             && client.Description != null
-            && CycleTimeReconciler.TryGetCorrectedCycleTime(config.CycleTime, (long)client.Description.CycleTime, client.Description.IsEvtBsdStream, out ulong correctedCycleTime))
+            && CycleTimeReconciler.TryGetCorrectedCycleTime(config.CycleTime, client.Description.CycleTime, client.Description.IsEvtBsdStream, out ulong correctedCycleTime))
         {
             double configuredMs = config.CycleTime * 100d / 1e6;
             double actualMs = correctedCycleTime * 100d / 1e6;
@@ -891,7 +891,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
                         if (resultsHandlerInputItem == null || error != RULE_ENGINE_ERROR.ERROR_OK)
                         {
                             // Was not created
-                            RaiseMessage(new RuleEngineMessageArgs($"Input '{symbol.VarName}'of result-source '{((IEngineMember)resultHandlerInputSource).Name}' not found.", RuleEngineMessageType.Error));
+                            RaiseMessage(new RuleEngineMessageArgs($"Input '{symbol.VarName}'of result-source '{resultHandlerInputSource.Name}' not found.", RuleEngineMessageType.Error));
                             return RULE_ENGINE_ERROR.ERROR_NO_RESULT_INPUTSOURCE_FOUND;
                         }
 
@@ -971,7 +971,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
 
         if (!Inputs.Exists((RuleInput a) => a.ID == RuleEngineConstants.ModuleInputNames.Timeline))
         {
-            IExternalInput inputTimeLine = inputSource.Inputs.FirstOrDefault((IExternalInput a) => ((IEngineMember)a).Name == "Timeline");
+            IExternalInput inputTimeLine = inputSource.Inputs.FirstOrDefault((IExternalInput a) => a.Name == "Timeline");
 
             if (inputTimeLine == null)
             {
@@ -1001,7 +1001,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
     {
         if (client != null)
         {
-            TcIoTStream_Symbols tcIoTStream_Symbols = client.GetSymbolInfo(TimeSpan.FromSeconds(3.0), default(CancellationToken)) as TcIoTStream_Symbols;
+            TcIoTStream_Symbols tcIoTStream_Symbols = client.GetSymbolInfo(TimeSpan.FromSeconds(3.0), default(CancellationToken));
             if (tcIoTStream_Symbols != null && tcIoTStream_Symbols.Symbols != null)
             {
                 List<TcIoTSymbol> subSymbols = [];
@@ -1542,8 +1542,8 @@ internal class MeasurementRule : RuleBase, IRuleBase
         
 
         // create logger
-        LoggerConfig_MQTT loggerSettings = new LoggerConfig_MQTT(((IEngineMember)loggerStage).Name,
-                                                                 ((IEngineObject)loggerStage).Id,
+        LoggerConfig_MQTT loggerSettings = new LoggerConfig_MQTT(loggerStage.Name,
+                                                                 loggerStage.Id,
                                                                  1,                                      // Format version
                                                                  100000,                                 // Buffer time (µs)
                                                                  0,                                      // Buffer size (compression)
@@ -1704,8 +1704,8 @@ internal class MeasurementRule : RuleBase, IRuleBase
         brokerConfig.Topic = loggerConfig.Topic;
 
         // create logger
-        LoggerConfig_MQTT loggerSettings = new LoggerConfig_MQTT(((IEngineMember)loggerTrigger).Name,
-                                                                 ((IEngineObject)loggerTrigger).Id,
+        LoggerConfig_MQTT loggerSettings = new LoggerConfig_MQTT(loggerTrigger.Name,
+                                                                 loggerTrigger.Id,
                                                                  1,                                      // Format version
                                                                  100000,                                 // Buffer time (µs)
                                                                  0,                                      // Buffer size (compression)

@@ -339,7 +339,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 {
                     // A value that does not parse as a Version throws here. The catch below
                     // reports it as ERROR_GENERAL_ERROR.
-                    tcVersion = new Version(versionInfo as string);
+                    tcVersion = new Version(versionInfo);
                     return RULE_ENGINE_ERROR.ERROR_OK;
                 }
                 else

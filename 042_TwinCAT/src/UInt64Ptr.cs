@@ -184,7 +184,7 @@ namespace TwinCAT
         /// <returns>The result of the conversion.</returns>
         public static unsafe explicit operator void*(UInt64Ptr value)
         {
-            return (void*)(ulong)value._value;
+            return (void*)value._value;
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace TwinCAT
         /// <returns>Untyped pointer</returns>
         public unsafe void* ToPointer()
         {
-            return (void*)(ulong)this._value;
+            return (void*)_value;
         }
 
         /// <summary>

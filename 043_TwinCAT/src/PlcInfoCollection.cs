@@ -212,7 +212,7 @@ namespace TwinCAT
 
         public IEnumerator<PlcProjectInfo> GetEnumerator()
         {
-            return (IEnumerator<PlcProjectInfo>)_list.GetEnumerator();
+            return _list.GetEnumerator();
         }
 
         #endregion
@@ -221,7 +221,7 @@ namespace TwinCAT
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)_list.GetEnumerator();
+            return _list.GetEnumerator();
         }
 
         #endregion

@@ -208,9 +208,9 @@ namespace TwinCAT
             // With runtimeCheck the comparison is the base class one instead of the project-name
             // comparison.
             if (runtimeCheck)
-                return base.Equals((object)plcInfo);
+                return base.Equals(plcInfo);
 
-            return this.Equals((object)plcInfo);
+            return this.Equals(plcInfo);
         }
 
         public static bool operator ==(PlcProjectInfo o1, PlcProjectInfo o2)

@@ -19,7 +19,7 @@ namespace TwinCAT
         /// Default constructor.
         /// </summary>
         public RegisteredRouteCollection()
-            : base((IEqualityComparer<RegisteredRoute>)RouteTargetEqualityComparer<RegisteredRoute>.Default)
+            : base(RouteTargetEqualityComparer<RegisteredRoute>.Default)
         { }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace TwinCAT
 
 
         public RegisteredRouteCollection( IEnumerable<RegisteredRoute> coll )
-            : base( coll, (IEqualityComparer<RegisteredRoute>) RouteTargetEqualityComparer<RegisteredRoute>.Default )
+            : base( coll, RouteTargetEqualityComparer<RegisteredRoute>.Default)
         {}
 
 

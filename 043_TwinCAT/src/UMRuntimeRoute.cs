@@ -11,7 +11,7 @@ namespace TwinCAT
         /// own name and NetId, and never uses secure settings.
         /// </summary>
         public UMRuntimeRoute(string name, AmsNetId netId, RegisteredRoute host)
-            : base(name, netId, AdsSecureSettings.None, host.FingerPrint, host.Addressing, (IList<NICInfo>)host.NetworkInterfaces,
+            : base(name, netId, AdsSecureSettings.None, host.FingerPrint, host.Addressing, host.NetworkInterfaces,
                        host.HostNameInternal, host.RouteProtocol, "UserMode Runtime", host.RTSystem, host.NetId)
         { }
 

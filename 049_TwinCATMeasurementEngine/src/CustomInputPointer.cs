@@ -443,7 +443,7 @@ namespace TwinCAT.Measurement.Engine
         /// <param name="source">The data source.</param>
         public void SetLink(IDataPointerSource source)
         {
-            this.AddLink((IDataPointerSource_Internal)source, (long[])null, false);
+            this.AddLink((IDataPointerSource_Internal)source, null, false);
         }
 
         /// <summary>

@@ -388,7 +388,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // The cast throws for an ICustomMember that is not an IModuleMember, and it throws
             // before the name is recorded.
-            _RelatedMembers.Add((IModuleMember)member);
+            _RelatedMembers.Add(member);
             this.AddParameterRelated(member.Name);
         }
         public IEnumerable<KeyValuePair<string, object>> CallbacksSumCall()

@@ -61,28 +61,28 @@ internal class DataPointerSymbol : ITcAdsSymbol, ITcDataPointer
     public bool IsReadOnly => true;
 
     /// <inheritdoc />
-    public bool IsX64 => ((ITcSymbol)_symbol).IsX64;
+    public bool IsX64 => _symbol.IsX64;
 
     /// <inheritdoc />
-    public TcTarget Target => ((ITcSymbol)_symbol).Target;
+    public TcTarget Target => _symbol.Target;
 
     /// <inheritdoc />
-    public TcTypeCategory Category => ((ITcSymbol)_symbol).Category;
+    public TcTypeCategory Category => _symbol.Category;
 
     /// <inheritdoc />
-    public string TypeName => ((ITcSymbol)_symbol).TypeName;
+    public string TypeName => _symbol.TypeName;
 
     /// <inheritdoc />
-    public string Name => ((ITcSymbol)_symbol).Name;
+    public string Name => _symbol.Name;
 
     /// <inheritdoc />
-    public string ShortName => ((ITcSymbol)_symbol).ShortName;
+    public string ShortName => _symbol.ShortName;
 
     /// <inheritdoc />
-    public ITcLangTxt DisplayName => ((ITcSymbol)_symbol).DisplayName;
+    public ITcLangTxt DisplayName => _symbol.DisplayName;
 
     /// <inheritdoc />
-    public ITcLangTxt Comment => ((ITcSymbol)_symbol).Comment;
+    public ITcLangTxt Comment => _symbol.Comment;
 
     /// <inheritdoc />
     public ITcType Type => _type;
@@ -91,31 +91,31 @@ internal class DataPointerSymbol : ITcAdsSymbol, ITcDataPointer
     public long BitSize => _type.GetBitSize(default(TcTarget));
 
     /// <inheritdoc />
-    public long BitOffset => ((ITcSymbol)_symbol).BitOffset;
+    public long BitOffset => _symbol.BitOffset;
 
     /// <inheritdoc />
-    public ITcPropertyCollection Properties => ((ITcSymbol)_symbol).Properties;
+    public ITcPropertyCollection Properties => _symbol.Properties;
 
     /// <inheritdoc />
-    public ITcNvpCollection AddressInfos => ((ITcSymbol)_symbol).AddressInfos;
+    public ITcNvpCollection AddressInfos => _symbol.AddressInfos;
 
     /// <inheritdoc />
-    public int NumSubSymbols => ((ITcSymbol)_symbol).NumSubSymbols;
+    public int NumSubSymbols => _symbol.NumSubSymbols;
 
     /// <inheritdoc />
-    public ITcSymbolCollection SubSymbols => ((ITcSymbol)_symbol).SubSymbols;
+    public ITcSymbolCollection SubSymbols => _symbol.SubSymbols;
 
     /// <inheritdoc />
-    public ITcSymbol ParentSymbol => ((ITcSymbol)_symbol).ParentSymbol;
+    public ITcSymbol ParentSymbol => _symbol.ParentSymbol;
 
     /// <inheritdoc />
-    public ITcSymbol RootSymbol => ((ITcSymbol)_symbol).RootSymbol;
+    public ITcSymbol RootSymbol => _symbol.RootSymbol;
 
     /// <inheritdoc />
-    public bool IsRoot => ((ITcSymbol)_symbol).IsRoot;
+    public bool IsRoot => _symbol.IsRoot;
 
     /// <inheritdoc />
-    public bool IsVirtual => ((ITcSymbol)_symbol).IsVirtual;
+    public bool IsVirtual => _symbol.IsVirtual;
 
     /// <inheritdoc />
     public bool DisableCodeGen { get => _symbol.DisableCodeGen; set => _symbol.DisableCodeGen = value; }
@@ -147,56 +147,56 @@ internal class DataPointerSymbol : ITcAdsSymbol, ITcDataPointer
     /// </summary>
     /// <typeparam name="T">The type to which the symbol will be cast.</typeparam>
     /// <returns>The wrapped symbol as <typeparamref name="T"/>, as provided by the wrapped symbol.</returns>
-    public T As<T>() => ((IDynamicCastable)_symbol).As<T>();
+    public T As<T>() => _symbol.As<T>();
 
     /// <inheritdoc/>
-    public void AttachBuffer(int Id, ITcTypedBuffer pBuffer) => ((ITcSymbol)_symbol).AttachBuffer(Id, pBuffer);
+    public void AttachBuffer(int Id, ITcTypedBuffer pBuffer) => _symbol.AttachBuffer(Id, pBuffer);
 
     /// <inheritdoc/>
-    public ITcSymbol Clone(TcTarget target) => ((ITcSymbol)_symbol).Clone(target);
+    public ITcSymbol Clone(TcTarget target) => _symbol.Clone(target);
 
     /// <inheritdoc/>
-    public void CopyValues(int SrcId, int DstId) => ((ITcSymbol)_symbol).CopyValues(SrcId, DstId);
+    public void CopyValues(int SrcId, int DstId) => _symbol.CopyValues(SrcId, DstId);
 
     /// <inheritdoc/>
-    public ITcTypedBuffer DetachBuffer(int Id) => ((ITcSymbol)_symbol).DetachBuffer(Id);
+    public ITcTypedBuffer DetachBuffer(int Id) => _symbol.DetachBuffer(Id);
 
     /// <inheritdoc/>
     public void Dispose()
     {
-        ((IDisposable)_symbol).Dispose();
-        ((IDisposable)_type).Dispose();
+        _symbol.Dispose();
+        _type.Dispose();
     }
 
     /// <inheritdoc/>
-    public ITcValueSet Get1dValueSet(int Id) => ((ITcSymbol)_symbol).Get1dValueSet(Id);
+    public ITcValueSet Get1dValueSet(int Id) => _symbol.Get1dValueSet(Id);
 
     /// <inheritdoc/>
-    public ITcTypedBuffer GetBuffer(int Id) => ((ITcSymbol)_symbol).GetBuffer(Id);
+    public ITcTypedBuffer GetBuffer(int Id) => _symbol.GetBuffer(Id);
 
     /// <inheritdoc/>
-    public ITcValueSet GetNdValueSet(int Id, ITcIndexRange pBounds) => ((ITcSymbol)_symbol).GetNdValueSet(Id, pBounds);
+    public ITcValueSet GetNdValueSet(int Id, ITcIndexRange pBounds) => _symbol.GetNdValueSet(Id, pBounds);
 
     /// <inheritdoc/>
-    public ITcValue GetValue(int Id) => ((ITcSymbol)_symbol).GetValue(Id);
+    public ITcValue GetValue(int Id) => _symbol.GetValue(Id);
 
     /// <inheritdoc/>
-    public long GetValueCount(int Id) => ((ITcSymbol)_symbol).GetValueCount(Id);
+    public long GetValueCount(int Id) => _symbol.GetValueCount(Id);
 
     /// <inheritdoc/>
-    public ITcValueSet GetValueSet(int Id) => ((ITcSymbol)_symbol).GetValueSet(Id);
+    public ITcValueSet GetValueSet(int Id) => _symbol.GetValueSet(Id);
 
     /// <inheritdoc/>
-    public bool HasBuffer(int Id) => ((ITcSymbol)_symbol).HasBuffer(Id);
+    public bool HasBuffer(int Id) => _symbol.HasBuffer(Id);
 
     /// <inheritdoc/>
-    public bool Is<T>(out T result) => ((IDynamicCastable)_symbol).Is<T>(out result);
+    public bool Is<T>(out T result) => _symbol.Is<T>(out result);
 
     /// <inheritdoc/>
-    public ITcSymbol LookupSubSymbolByIndex(ITcIndex pIdx) => ((ITcSymbol)_symbol).LookupSubSymbolByIndex(pIdx);
+    public ITcSymbol LookupSubSymbolByIndex(ITcIndex pIdx) => _symbol.LookupSubSymbolByIndex(pIdx);
 
     /// <inheritdoc/>
-    public ITcSymbol LookupSubSymbolByName(string Name) => ((ITcSymbol)_symbol).LookupSubSymbolByName(Name);
+    public ITcSymbol LookupSubSymbolByName(string Name) => _symbol.LookupSubSymbolByName(Name);
 
     /// <inheritdoc/>
     public TcDataPtrData GetDefault(uint Idx) => _symbol.GetDefault(Idx);

@@ -388,7 +388,7 @@ namespace TwinCAT.Measurement.Engine
             {
                 // Indices are offset by the lower bound. A dimension with Lower 1 and Size 3
                 // yields 1, 2 and 3.
-                for (var i = 0L; i < (long)_Dimensions[currentDim].Size; i++)
+                for (var i = 0L; i < _Dimensions[currentDim].Size; i++)
                 {
                     currentIndex[currentDim] = i + _Dimensions[currentDim].Lower;
                     foreach (var symInfo in BuildDimensionSymbolInfos(currentDim + 1, currentIndex, isArray))

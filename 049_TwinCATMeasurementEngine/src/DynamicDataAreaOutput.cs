@@ -34,7 +34,7 @@ namespace TwinCAT.Measurement.Engine
                 // matching its current dimensions.
                 byte[] bytes = new byte[MainSymbol.Type.GetByteSize(_Env.Target)];
                 var typedBuffer = MainSymbol.Type.CreateValue(_Env.Target, bytes);
-                MainSymbol.AttachBuffer(2, (ITcTypedBuffer)typedBuffer);
+                MainSymbol.AttachBuffer(2, typedBuffer);
             }
             // Refreshes the data area type after its symbol has been replaced.
             DataArea.UpdateDataType();

@@ -57,7 +57,7 @@ namespace TwinCAT.Measurement.Engine
         /// from the same config object is reused. Null for an unknown kind of config.
         /// </summary>
         public IExternalSource CreateInputSource(InputSourceConfig_Base config, bool newSource = false)
-            => _Configuration.CreateInputSource(config, newSource) as IExternalSource;
+            => _Configuration.CreateInputSource(config, newSource);
 
         public IPipeline CreatePipeline(PipelineConfig config) => _Configuration.CreatePipeline(config);
 

@@ -23,7 +23,7 @@ namespace TwinCAT.Measurement.Engine
             IsDefaultValue = enumInfo?.IsDefaultValue ?? false;
             IsSigned = enumInfo?.IsSigned ?? false;
             SignedValue = enumInfo?.SignedValue ?? 0;
-            UnsignedValue = (ulong)(enumInfo?.UnsignedValue ?? 0);
+            UnsignedValue = enumInfo?.UnsignedValue ?? 0;
         }
                 
         /// <summary>

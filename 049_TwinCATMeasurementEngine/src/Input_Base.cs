@@ -58,7 +58,7 @@ namespace TwinCAT.Measurement.Engine
         {
             if(_SourceInput != null)
             {
-                _SourceInput.UnRegisterLinkedInput(this as ILinkableSink);
+                _SourceInput.UnRegisterLinkedInput(this);
                 _SourceInput.ExternalRefresh -= SourceInput_ExternalRefresh;
             }
         }
@@ -74,7 +74,7 @@ namespace TwinCAT.Measurement.Engine
 
             if(SourceInput != null)
             {
-                _SourceInput.RegisterLinkedInput(this as ILinkableSink);
+                _SourceInput.RegisterLinkedInput(this);
                 _SourceInput.ExternalRefresh += SourceInput_ExternalRefresh;
             }            
             ExternalRefresh?.Invoke(this, new RefreshEventArgs(RefreshType.SymbolChanged));
@@ -91,7 +91,7 @@ namespace TwinCAT.Measurement.Engine
         /// <summary>
         /// Follows the chain of linked sinks to the first input that has no base input.
         /// </summary>
-        public ILinkableSource RootInput => IsRootInput ? this as ILinkableSource : (BaseInput is ILinkableSink derivedInput) ? derivedInput.RootInput : BaseInput;
+        public ILinkableSource RootInput => IsRootInput ? this : (BaseInput is ILinkableSink derivedInput) ? derivedInput.RootInput : BaseInput;
 
         /// <summary>
         /// Gets a value whether this is a directly linked input instead of a derived child of it.
@@ -220,7 +220,7 @@ namespace TwinCAT.Measurement.Engine
         }
         public void UnregisterOnBase()
         {
-            BaseInput?.UnRegisterLinkedInput(this as ILinkableSink);
+            BaseInput?.UnRegisterLinkedInput(this);
         }
         #endregion
 

@@ -124,7 +124,7 @@ namespace TwinCAT.Measurement.Engine
 
         public Guid TypeGuid => Type?.Guid ?? Guid.Empty;
         public string BaseTypeName => Type?.BaseTypeRef?.TypeName ?? string.Empty;
-        public Guid BaseTypeGuid => Type?.BaseTypeRef?.TypeGuid != null ? (Guid)Type.BaseTypeRef.TypeGuid : Guid.Empty;
+        public Guid BaseTypeGuid => Type?.BaseTypeRef?.TypeGuid != null ? Type.BaseTypeRef.TypeGuid : Guid.Empty;
         public long ByteSize => Type?.GetByteSize() ?? 0;
 
         public bool IsEnum => Type?.TypeCategory == TcTypeCategory.Enum;

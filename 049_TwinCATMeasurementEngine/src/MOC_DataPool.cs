@@ -55,8 +55,8 @@ namespace TwinCAT.Measurement.Engine
             getData.StepSize = 1L;
             getData.Flags = 48u;
             getData.FirstIndex = 0L;
-            getData.LastIndex = (long)(this.Config.SamplesPerFrame - 1);
-            getData.SamplesPerFrame = (long)this.Config.SamplesPerFrame;
+            getData.LastIndex = this.Config.SamplesPerFrame - 1;
+            getData.SamplesPerFrame = Config.SamplesPerFrame;
             getData.DataSymbols = TwinCAT.Measurement.Server.Client.Helper.SymbolHelper.CreateFeatureSymbols(symbols, FeaturesFlags.Size);
             getData.FrameSymbols = TwinCAT.Measurement.Server.Client.Helper.SymbolHelper.CreateFeatureSymbols(symbols, FeaturesFlags.FrameActiveFlag);
             FeatureDataQuery req = getData;

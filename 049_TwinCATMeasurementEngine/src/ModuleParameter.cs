@@ -321,7 +321,7 @@ namespace TwinCAT.Measurement.Engine
                 {
                     // Computed once from the parameter flags and cached; a symbol that is not a
                     // parameter never disables code generation.
-                    if (this.Symbol != null && (this.Symbol as IDynamicCastable).Is(out ITcParameter? param) == true)
+                    if (this.Symbol != null && Symbol.Is(out ITcParameter? param) == true)
                     {
                         this._DisableCodegeneration = (param!.Flags & ParameterFlags.DisabledCodeGen) == ParameterFlags.DisabledCodeGen;
                     }
@@ -366,7 +366,7 @@ namespace TwinCAT.Measurement.Engine
                 if (!ObjectStateConverter.CanReadWrite(this.ObjectState)) return false;
                 if (this.Symbol != null)
                 {
-                    if ((this.Symbol as IDynamicCastable).Is(out ITcParameter param))
+                    if (Symbol.Is(out ITcParameter param))
                     {
                         return !param.IsReadOnly;
                     }
@@ -380,7 +380,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // Parameter symbols take their properties from the parameter property collection,
             // which is disposed after copying.
-            if ((this.Symbol as IDynamicCastable).Is(out ITcParameter? param) == true)
+            if (Symbol.Is(out ITcParameter? param) == true)
             {
                 using (ITcModulePropertyCollection c = param!.ParameterProperties)
                 {

@@ -36,7 +36,7 @@ namespace TwinCAT.Measurement.Engine
         /// missing.
         /// </summary>
         internal static bool IsValid(this EClient.ObjectState state) => (uint)state != 0;
-        internal static bool IsValid(this ObjectState state) => (ushort)state != 0;
+        internal static bool IsValid(this ObjectState state) => state != 0;
 
         /// <summary>
         /// This relies on the numeric order of the enum, so only SafeOp and states numbered above

@@ -36,7 +36,7 @@ namespace TwinCAT.Measurement.Engine
 
         public uint Id => (Generator == null) ? 0 : Generator.Id;
         public uint SortPriority { 
-                                   get { return (Generator != null) ? Generator.SortPriority : (uint) 0; }
+                                   get { return (Generator != null) ? Generator.SortPriority : 0; }
                                    // Without a generator the assigned priority is dropped and the
                                    // getter keeps returning 0.
                                    set { if (Generator != null) Generator.SortPriority = value; } }

@@ -71,7 +71,7 @@ namespace TwinCAT.Measurement.Engine
         /// Computes the hash code of the current object.
         /// </summary>
         /// <returns>A hash code for the current object.</returns>
-        public override int GetHashCode() => (int)((long)Mask + CycleTime + BaseMask);
+        public override int GetHashCode() => (int)(Mask + CycleTime + BaseMask);
 
         /// <summary>
         /// ToString

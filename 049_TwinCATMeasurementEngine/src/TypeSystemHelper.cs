@@ -328,7 +328,7 @@ namespace TwinCAT.Measurement.Engine
             var arrayType = this.LookupArrayType(typeName);
             // Always a single dimension holding the total element count. Names that are not
             // resolvable arrays report 1, as a scalar does.
-            dimSizes[0] = arrayType.BaseType == EAlyDataType.NotInitialized ? (uint)1 : (uint)arrayType.ArrayLength;
+            dimSizes[0] = arrayType.BaseType == EAlyDataType.NotInitialized ? 1 : (uint)arrayType.ArrayLength;
 
             return dimSizes;
         }

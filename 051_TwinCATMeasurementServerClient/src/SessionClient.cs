@@ -182,7 +182,7 @@ public class SessionClient : NodeClient
     /// Connects this client to a session using <see cref="AdsSessionData"/> made from <see cref="SessionCreateResponse"/>
     /// </summary>
     public void Connect(SessionCreateResponse createResponse)
-    => Connect(createResponse.Addr.NetId, (int)createResponse.Addr.Port);
+    => Connect(createResponse.Addr.NetId, createResponse.Addr.Port);
     #endregion Connect
 
 

@@ -106,7 +106,7 @@ namespace Privalix.TwinCAT.TypeSystem
         /// <summary>Product of all dimensions; 0 without dimensions.</summary>
         public long TotalElementCount => items.Count == 0 ? 0 : items.Aggregate(1L, (n, i) => n * i.Elements);
         /// <summary>The bounds as written in a type name, e.g. "0..9,1..3".</summary>
-        internal string BoundsText => string.Join(",", items.Select(i => $"{i.LowerBound}..{i.LowerBound + (long)i.Elements - 1}"));
+        internal string BoundsText => string.Join(",", items.Select(i => $"{i.LowerBound}..{i.LowerBound + i.Elements - 1}"));
     }
 
     internal sealed class TcTypeCollection : ITcTypeCollection

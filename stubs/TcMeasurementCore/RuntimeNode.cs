@@ -111,7 +111,7 @@ namespace TcMeasurementCore
                 case IndexGroups.ObjectInfo:
                     return CoreAnswer.Of(InfoOf(obj));
                 case IndexGroups.ObjectAdsPort:
-                    return CoreAnswer.Of(BitConverter.GetBytes(obj.Node?.ServerPort ?? (ushort)0));
+                    return CoreAnswer.Of(BitConverter.GetBytes(obj.Node?.ServerPort ?? 0));
                 case IndexGroups.ObjectError:
                     return CoreAnswer.Of(BitConverter.GetBytes(0));
                 case IndexGroups.ObjectConfig:

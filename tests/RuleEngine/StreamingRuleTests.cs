@@ -113,7 +113,7 @@ namespace TF3520.Tests.RuleEngine
             using (var core = new TwinCAT.Ads.AdsClient())
             {
                 core.Connect(TwinCAT.Ads.AmsNetId.Local, rule.EngineObjects.OfType<IPipeline>().Single(p => p.SubMemberRecursive.Contains(compare)).Port);
-                core.Write((uint)compare.Id, (uint)compare.SubMemberRecursive.OfType<IModuleOutput>().Single(o => o.Name == "Operation Out").Pid, new byte[] { 1 });
+                core.Write(compare.Id, compare.SubMemberRecursive.OfType<IModuleOutput>().Single(o => o.Name == "Operation Out").Pid, new byte[] { 1 });
             }
             for (int i = 0; i < 100 && rule.State != RuleState.RULE_STATE_RUNNING; i++) await Task.Delay(100);
             Assert.Equal(RuleState.RULE_STATE_RUNNING, rule.State);

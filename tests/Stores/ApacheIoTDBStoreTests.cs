@@ -51,7 +51,7 @@ namespace TF3520.Tests.Stores
             {
                 using var symbols = FileStoreJobs.Symbols();
                 string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
-                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = (ulong)FileStoreJobs.CycleTime, DataSize = 12 };
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = FileStoreJobs.CycleTime, DataSize = 12 };
                 DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", null, desc, symbols);
                 Assert.NotNull(item);
                 item.BufferStreamData(FileStoreJobs.Sample(symbols, 0));

@@ -41,7 +41,7 @@ namespace TF3520.Tests.Stores
             {
                 using TcIoTSymbolStream symbols = FileStoreJobs.Symbols();
                 string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
-                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = (ulong)FileStoreJobs.CycleTime, DataSize = 12 };
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = FileStoreJobs.CycleTime, DataSize = 12 };
                 DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", new TcIoTDevice_Desc(), desc, symbols);
                 for (int i = 0; i < 3; i++)
                     item.BufferStreamData(FileStoreJobs.Sample(symbols, i));

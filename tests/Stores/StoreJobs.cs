@@ -48,7 +48,7 @@ namespace TF3520.Tests.Stores
                 Assert.Equal(eStorageStatus.Connected, store.StorageStatus);
                 using TcIoTSymbolStream symbols = Symbols();
                 string alias = "Machine" + Guid.NewGuid().ToString("N")[..8];
-                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = (ulong)CycleTime, DataSize = 12 };
+                var desc = new TcIoTStream_Desc { SystemID = Guid.NewGuid(), Layout = symbols.Header.Hash, CycleTime = CycleTime, DataSize = 12 };
                 DataStorageItem item = store.InitializeNewStorageItem("Test/Machine", alias, "Run", new TcIoTDevice_Desc(), desc, symbols);
                 Assert.NotNull(item);
                 for (int i = 0; i < 3; i++)

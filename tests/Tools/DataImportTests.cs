@@ -17,7 +17,7 @@ namespace TF3520.Tests.Tools
         {
             SourceDataType = DataImportType.AnalyticsFile, SourceDataPath = source, TargetStoreType = eStoreType.AnalyticsFile, TargetStore = store,
             SystemID = Guid.NewGuid(), SystemIDAlias = "", Source = "import", Topic = "Test/Machine", RecordingAlias = "Machine", RecordName = "Run",
-            CycleTime = (ulong)CycleTime, DataSize = 12,
+            CycleTime = CycleTime, DataSize = 12,
         };
 
         [Fact]

@@ -19,7 +19,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.Desc
             // Equals Guid.Empty.
             BrokerGuid = new Guid();
             Broker = string.Empty;
-            Port = (int)0;
+            Port = 0;
             Alias = string.Empty;
             Secure = false;
             TopicList = new List<string>();

@@ -124,7 +124,7 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
             TcIoTAlySPDataManagementConfiguration dataManagement = (TcIoTAlySPDataManagementConfiguration)obj;
             // Rules is compared by reference; Recordings is a fresh collection on each read, so it
             // is compared element by element.
-            if (!this.ExternalSources.Equals(((TcIoTAlySPDataManagementConfiguration)obj).ExternalSources) || !object.ReferenceEquals(this.Rules, (object)dataManagement.Rules) || !this.Recordings.SequenceEqual(dataManagement.Recordings))
+            if (!this.ExternalSources.Equals(((TcIoTAlySPDataManagementConfiguration)obj).ExternalSources) || !object.ReferenceEquals(this.Rules, dataManagement.Rules) || !this.Recordings.SequenceEqual(dataManagement.Recordings))
             {
                 return false;
             }

@@ -13,7 +13,7 @@ internal static class NotificationMarshaler
     {
         // HostToNetworkOrder swaps bytes so the hex digits follow network byte order; e.g. on a
         // little-endian host, maxSize 1 gives 0100000000000000.
-        string argsString = IPAddress.HostToNetworkOrder((long)maxSize).ToString("X16");
+        string argsString = IPAddress.HostToNetworkOrder(maxSize).ToString("X16");
 
         if (format == ImageFormat.Bmp)
         {

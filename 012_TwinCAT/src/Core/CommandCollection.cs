@@ -1025,7 +1025,7 @@ namespace TwinCAT.Core
             // run can still get through.
             if (this.IsRunning)
             {
-                throw new CommandRunningException((Command)this);
+                throw new CommandRunningException(this);
             }
             if (item == null)
             {
@@ -1068,7 +1068,7 @@ namespace TwinCAT.Core
         {
             if (this.IsRunning)
             {
-                throw new CommandRunningException((Command)this);
+                throw new CommandRunningException(this);
             }
             if (commands == null)
             {
@@ -1091,7 +1091,7 @@ namespace TwinCAT.Core
         {
             if (this.IsRunning)
             {
-                throw new CommandRunningException((Command)this);
+                throw new CommandRunningException(this);
             }
             lock (this)
             {
@@ -1154,7 +1154,7 @@ namespace TwinCAT.Core
         {
             if (this.IsRunning)
             {
-                throw new CommandRunningException((Command)this);
+                throw new CommandRunningException(this);
             }
             lock (this)
             {

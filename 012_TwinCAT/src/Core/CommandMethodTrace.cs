@@ -7,7 +7,7 @@ namespace TwinCAT.Core
     /// </summary>
     public class CommandMethodTrace : MethodTrace2
     {
-        public CommandMethodTrace() : base(CoreModule.TraceCommand, (string)null, null)
+        public CommandMethodTrace() : base(CoreModule.TraceCommand, null, null)
         {
         }
 

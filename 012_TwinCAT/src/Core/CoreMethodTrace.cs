@@ -7,7 +7,7 @@ namespace TwinCAT.Core
     /// </summary>
     public class CoreMethodTrace : MethodTrace2
     {
-        public CoreMethodTrace() : base(CoreModule.Trace, (string)null, null)
+        public CoreMethodTrace() : base(CoreModule.Trace, null, null)
         {
         }
 

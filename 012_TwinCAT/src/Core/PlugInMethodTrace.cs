@@ -8,7 +8,7 @@ namespace TwinCAT.Core
     public class PlugInMethodTrace : MethodTrace2
     {
         public PlugInMethodTrace()
-            : base(CoreModule.TracePlugIn, (string)null, null)
+            : base(CoreModule.TracePlugIn, null, null)
         {
         }
 

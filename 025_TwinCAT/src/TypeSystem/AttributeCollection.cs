@@ -125,12 +125,12 @@ namespace TwinCAT.TypeSystem
 
         public IEnumerator<IAdsAttribute> GetEnumerator()
         {
-            return (IEnumerator<IAdsAttribute>)list.GetEnumerator();
+            return list.GetEnumerator();
         }
 
         IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)list.GetEnumerator();
+            return list.GetEnumerator();
         }
 
         public ReadOnlyAttributeCollection AsReadOnly()

@@ -350,7 +350,7 @@ namespace TwinCAT.Ads.Server
                 // A return of 0 means the connect failed, which raises ConnectPortFailed below.
                 // Otherwise the assigned port replaces _port, which matters for dynamic ports
                 // requested as 0.
-                port = _impl.AmsConnect((ushort)Port, PortName);
+                port = _impl.AmsConnect(Port, PortName);
             }
 
             if (port == 0)
@@ -444,7 +444,7 @@ namespace TwinCAT.Ads.Server
         {
             if (_impl == null)
                 return;
-            var err = _impl.AmsDisconnect((ushort)Port);
+            var err = _impl.AmsDisconnect(Port);
             // OnDisconnect runs only after the transport disconnect succeeds. An error from either
             // step results in DisconnectPortFailed.
             if (err == AdsErrorCode.NoError)
@@ -545,7 +545,7 @@ namespace TwinCAT.Ads.Server
             }
             if (_receiver != null)
             {
-                ((IRouterNotificationReceiver)_receiver).OnRouterNotification(state, hUser);
+                _receiver.OnRouterNotification(state, hUser);
             }
         }
 
@@ -561,7 +561,7 @@ namespace TwinCAT.Ads.Server
             }
             if (_receiver != null)
             {
-                ((IRouterNotificationReceiver)_receiver).OnSystemServiceRemoved();
+                _receiver.OnSystemServiceRemoved();
             }
         }
 

@@ -803,7 +803,7 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
             {
                 this._receiverThread = new Thread(ts)
                 {
-                    Name = (string)$"ReceiveFrameLoop_{this.ServerAddress.Port}",
+                    Name = $"ReceiveFrameLoop_{this.ServerAddress.Port}",
                     IsBackground = true
                 };
             }

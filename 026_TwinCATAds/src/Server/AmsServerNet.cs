@@ -695,7 +695,7 @@ namespace TwinCAT.Ads.Server
                         _receivedStack.Push(new ReceiveFrameInfoRouterNotification(amsRouterState, header, readBytesTcpHeader));
 
                         // unknown router states are not forwarded
-                        if (amsRouterState != (AmsRouterState)0)
+                        if (amsRouterState != 0)
                         {
                             if (CanLog(LogLevel.Debug))
                             {
@@ -846,7 +846,7 @@ namespace TwinCAT.Ads.Server
             }
 
             int readBytesTcpHeader = 0;
-            state = (AmsRouterState)0;
+            state = 0;
 
             if (cancel.IsCancellationRequested)
             {
@@ -869,7 +869,7 @@ namespace TwinCAT.Ads.Server
                     state = (AmsRouterState)3;
                     break;
                 default:
-                    state = (AmsRouterState)0;
+                    state = 0;
                     break;
             }
             return readBytesTcpHeader;

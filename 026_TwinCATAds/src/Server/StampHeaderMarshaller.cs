@@ -37,11 +37,11 @@ namespace TwinCAT.Ads.Server
             // array. For example, a 36-byte buffer allows at most 3 stamps.
             NotificationSamplesStamp[] array = new NotificationSamplesStamp[numStampHeaders];
             var num = 0;
-            for (int i = 0; i < (long)numStampHeaders; i++)
+            for (int i = 0; i < numStampHeaders; i++)
             {
                 // Each stamp starts where the previous one ended, since Unmarshal returns the
                 // bytes it consumed.
-                num += NotificationSamplesMarshaller.Unmarshal(buffer.Slice((int)num), out array[i]);
+                num += NotificationSamplesMarshaller.Unmarshal(buffer.Slice(num), out array[i]);
             }
             return array;
         }

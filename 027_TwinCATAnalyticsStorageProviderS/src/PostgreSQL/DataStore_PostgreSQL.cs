@@ -26,7 +26,7 @@ public class DataStore_PostgreSQL : DataStore
     }
 
     public DataStore_PostgreSQL(Settings.PostgreSQLStorageSettings settings, StorageUpdates storageUpdate)
-        : this(settings.ConnectionString, settings.GetPassword(), settings.ColumnMode, ((TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings)settings).StorageInfos.StorageName, ((TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings)settings).StorageInfos.StorageGUID, storageUpdate, ((TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings)settings).MaxWriteLen, ((TwinCAT.Analytics.StorageProvider.Settings.SlaveSettings)settings).MinWritePeriodMs)
+        : this(settings.ConnectionString, settings.GetPassword(), settings.ColumnMode, settings.StorageInfos.StorageName, settings.StorageInfos.StorageGUID, storageUpdate, settings.MaxWriteLen, settings.MinWritePeriodMs)
     {
     }
 

@@ -776,7 +776,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
 
             // foreign key
             public PostgreSQLDBTableColumnInfo(string name, string dataType, string foreignCol, string foreignTable) :
-                this(name, dataType, (string)null, false)
+                this(name, dataType, null, false)
             {
                 this.IsPrimaryKey = false;
                 this.IsForeignKey = true;

@@ -1450,7 +1450,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                         // header, but topic, alias and system ID still get the fallback values.
                         isDataEmpty = true;
                         var header = tcFile.GetFirstHeader();
-                        importSettings.CycleTime = (ulong)header.CycleTime;
+                        importSettings.CycleTime = header.CycleTime;
                         importSettings.DataSize = header.DataSize;
 
                         importSettings.Source = "Unknown";

@@ -36,14 +36,14 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 					// With no arguments the interactive UI runs. The finally block still closes
 					// the UI afterwards.
 					consoleUI.Launch();
-					return (int)0;
+					return 0;
 				}
 
 				//nur Help angebeben, Console ausgeben und Programm beenden
 				if (arguments.HasFlag(Arguments.cHelp))
 				{
 					consoleUI.Help();
-					return (int)0;
+					return 0;
 				}
 
 				// create local provider config
@@ -402,7 +402,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 			{
 				// Any exception becomes exit code 255, which no branch above returns on success.
 				Output.ExceptionToConsole(e);
-				return (int)255;
+				return 255;
 			}
 			finally
 			{

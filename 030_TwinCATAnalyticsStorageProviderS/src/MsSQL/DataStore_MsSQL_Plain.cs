@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 {
                     id = storeManager.GetNextRecordAutoID(storageInfo.ID);
                 }
-                recordName = Wildcards.CheckAndReplace(recordName, (long)id, topic, desc, true);
+                recordName = Wildcards.CheckAndReplace(recordName, id, topic, desc, true);
 
                 //create datatable for the MSSQL DB
                 MsSQLDBDataTableInfo tableInfo;
@@ -371,8 +371,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         private RecordInfo CreateRecord(MsSQLDBRecordInfo recordInfo, HistoricalRecordingInfo info)
         {
-            var record = new RecordInfo((long)recordInfo.ID, recordInfo.Alias, false,
-                (uint)recordInfo.CycleTime, (HistoricalRecordingInfo)info);
+            var record = new RecordInfo(recordInfo.ID, recordInfo.Alias, false,
+                (uint)recordInfo.CycleTime, info);
 
             record.UpdateTimestamps(recordInfo.StartTimestamp, recordInfo.EndTimestamp, false);
             return record;
@@ -421,7 +421,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
             }
-            RecordInfo info = new((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
+            RecordInfo info = new(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
             
             // A start timestamp of 0 or less is treated as unset, so the record keeps its default
             // timestamps.
@@ -553,7 +553,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                                 storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
                     // The record info is built before deleting, while its storage entry can still
                     // be read.
-                    retVal = new RecordInfo((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
+                    retVal = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
                     storeManager.DeleteRecord(recordId, true);
                 }
             }

@@ -1493,7 +1493,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             else if(parseType == typeof(DBNull))
             {
-                return (T)default;
+                return default;
             }
             else
             {
@@ -3201,7 +3201,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             // The number of rows that fit into the size limit. For example, 10 MB with 100-byte
             // rows gives 10*1024*1024/100 = 104857 rows.
-            long neededRows = (sizeMB * 1024 * 1024) / (long)dataSize;
+            long neededRows = (sizeMB * 1024 * 1024) / dataSize;
             int rowCount = Select<int>(Namespace, tableName, "COUNT([_time])", $"[_record] = {recordID}").FirstOrDefault();
             if (rowCount > neededRows)
             {

@@ -54,8 +54,8 @@ namespace TwinCAT.IoT.MQTT
             Cert_Certificate = "";
             Key_Certificate = "";
 
-            CommunicationTimeout = (long)TimeSpan.TicksPerSecond * 30;
-            KeepAlivePeriod = (long)TimeSpan.TicksPerMinute * 10;
+            CommunicationTimeout = TimeSpan.TicksPerSecond * 30;
+            KeepAlivePeriod = TimeSpan.TicksPerMinute * 10;
             TcpBufferSize = 32768;
         }
 

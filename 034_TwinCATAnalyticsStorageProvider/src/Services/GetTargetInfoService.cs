@@ -91,7 +91,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                             TargetName = timeoutObj.Cmd.TargetName,
                             Symbols = Convert.ToBase64String(timeoutObj.SymbolInfo.RawData),
                             SystemID = timeoutObj.StreamDesc.SystemID,
-                            CycleTime = (ulong)timeoutObj.StreamDesc.CycleTime,
+                            CycleTime = timeoutObj.StreamDesc.CycleTime,
                             StreamType = new TwinCAT.IoT.Communication.PayLoad.TcIoTStream_Desc(timeoutObj.StreamDesc.RawData).StreamType ?? String.Empty
                         };
                         InstanceServer.SendData(resultTopic, desc);

@@ -88,7 +88,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                     return;
                                 }
 
-                                TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)cmd.Payload).ToString());
+                                TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(cmd.Payload.ToString());
                                 ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                                 ruleEnginePipelineItem.Config = rulesExportConfig;
                                 _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfig!);
@@ -100,7 +100,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                     return;
                                 }
 
-                                TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfigAutostart = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)cmd.Payload).ToString());
+                                TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfigAutostart = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(cmd.Payload.ToString());
                                 ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                                 ruleEnginePipelineItem.Config = rulesExportConfigAutostart;
                                 _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfigAutostart!, true);
@@ -114,11 +114,11 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                             case TcIoTAlySPRuleEnginePipelineCommandType.TriggerRule:
                                 // The payload text is parsed as a plain integer RuleID. A format
                                 // error goes to the catch below and is only logged.
-                                int ruleID = int.Parse(((object)cmd.Payload).ToString()!);
+                                int ruleID = int.Parse(cmd.Payload.ToString()!);
                                 _ManuelTriggerRule(ruleEnginePipelineItem, ruleID);
                                 break;
                             case TcIoTAlySPRuleEnginePipelineCommandType.Restart:
-                                int ruleIDForRestart = int.Parse(((object)cmd.Payload).ToString()!);
+                                int ruleIDForRestart = int.Parse(cmd.Payload.ToString()!);
                                 _RestartRule(ruleEnginePipelineItem, ruleIDForRestart);
                                 break;
                             case TcIoTAlySPRuleEnginePipelineCommandType.Delete:
@@ -143,7 +143,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                                 DeleteRuleEnginePipelineTemplate(ruleEnginePipelineItem.RuleEnginePipeline);
                                 break;
                             case TcIoTAlySPRuleEnginePipelineCommandType.GetConfig:
-                                TcIoTAlySPRuleEnginePipelineGetConfigPayload? getConfigCmd = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineGetConfigPayload>(((object)cmd.Payload).ToString()!);
+                                TcIoTAlySPRuleEnginePipelineGetConfigPayload? getConfigCmd = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineGetConfigPayload>(cmd.Payload.ToString()!);
                                 _HandleGetConfigCmd(ruleEnginePipelineItem, getConfigCmd!);
                                 break;
                         }
@@ -345,7 +345,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             // The server instance is cast to the client interface to read ProviderGuid. An
             // instance that does not implement that interface throws here, outside the try below,
             // and the outer handler in Execute logs it.
-            configPayload.StorageProvider = ((ITcAlyStorageProviderInstanceClient)_InstanceServer).ProviderGuid;
+            configPayload.StorageProvider = _InstanceServer.ProviderGuid;
             configPayload.CommandType = TcIoTAlySPRuleEnginePipelineCommandType.GetConfig;
             // The stored config object is sent back as the payload, so the reply holds the config
             // from the last create command.
@@ -442,7 +442,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 {
                     RuleEnginePipelineItem ruleEnginePipelineItem = new RuleEnginePipelineItem(autoStartPipeline.RuleEnginePipeline, null, autoStartPipeline.RuleEnginePipelineAlias,autoStartPipeline.Recorder, autoStartPipeline.RecorderAlias, true, autoStartPipeline!.IsAutostart);
                     _RuleEnginePipelines.AddItem(ruleEnginePipelineItem);
-                    TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(((object)autoStartPipeline.Payload).ToString()!);
+                    TcIoTAlySPRuleEnginePipelineConfigPayload? rulesExportConfig = JsonConvert.DeserializeObject<TcIoTAlySPRuleEnginePipelineConfigPayload>(autoStartPipeline.Payload.ToString()!);
                     ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.IsStarting;
                     ruleEnginePipelineItem.Config = rulesExportConfig;
                     _CreateStartPipeline(ruleEnginePipelineItem, rulesExportConfig!, true);

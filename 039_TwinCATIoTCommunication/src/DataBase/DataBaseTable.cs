@@ -119,7 +119,7 @@ namespace TwinCAT.IoT.Communication.DataBase
 
         #region Interface
 
-        public IEnumerator<T> GetEnumerator() => (IEnumerator<T>)_Entries.GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => _Entries.GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 

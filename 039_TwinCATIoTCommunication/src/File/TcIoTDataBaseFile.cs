@@ -239,7 +239,7 @@ namespace TwinCAT.IoT.Communication.File
         {
             AddFileTableEntries(FileNames.Select(x =>
             {
-                return (ITcIoTFile_Data)GetDataFileByName(x);
+                return GetDataFileByName(x);
             }), cancel);
         }
         /// <summary>

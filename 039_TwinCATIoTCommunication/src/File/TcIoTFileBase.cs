@@ -656,7 +656,7 @@ namespace TwinCAT.IoT.Communication.File
 						try
 						{
 							iotData.ReadTimes(out long start, out long stop, out long cycleTime);
-							timesInfoBag.Add(new TimesInfo(start, stop, cycleTime, iotData.RecordName, System.IO.Path.GetFileNameWithoutExtension((string?)iotData.FileName)));
+							timesInfoBag.Add(new TimesInfo(start, stop, cycleTime, iotData.RecordName, System.IO.Path.GetFileNameWithoutExtension(iotData.FileName)));
 						}
 						catch (Exception)
 						{

@@ -41,7 +41,7 @@ namespace TwinCAT.IoT.Communication.File
             this.dataFileStream = System.IO.File.Open(file, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
             // The header is written first as a placeholder; Flush rewrites it in place with the
             // sample count and times for version 1.1 and later.
-            this.dataFileStream.Write(header.GetRawBytes(), 0, (int)header.HeadSize);
+            this.dataFileStream.Write(header.GetRawBytes(), 0, header.HeadSize);
 
             // Cache Values
             this.Header = header;
@@ -238,7 +238,7 @@ namespace TwinCAT.IoT.Communication.File
                     this.dataFileStream.Seek(0, System.IO.SeekOrigin.Begin);
                     this.Header.Samples = (uint)this.SampleCount;
                     this.Header.AssignTimesFromFiletime(this.FirstSampleTime, this.LastSampleTime);
-                    this.dataFileStream.Write(this.Header.GetRawBytes(), 0, (int)this.Header.HeadSize);
+                    this.dataFileStream.Write(this.Header.GetRawBytes(), 0, Header.HeadSize);
                     this.dataFileStream.Seek(0, System.IO.SeekOrigin.End);
                 }
             }

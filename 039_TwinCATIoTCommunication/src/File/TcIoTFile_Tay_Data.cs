@@ -30,9 +30,9 @@ namespace TwinCAT.IoT.Communication.File
         /// <summary>
         /// Both timestamps read 0 while no stream is open, for example after ReleaseData.
         /// </summary>
-        public override long StartTimestamp => Data == null ? (long)0 : Data.StartTimestamp;
+        public override long StartTimestamp => Data == null ? 0 : Data.StartTimestamp;
 
-        public override long EndTimestamp => Data == null ? (long)0 : Data.EndTimestamp;
+        public override long EndTimestamp => Data == null ? 0 : Data.EndTimestamp;
 
         public override long CycleTime => Data != null ? Data.Header.CycleTime : 0;
 

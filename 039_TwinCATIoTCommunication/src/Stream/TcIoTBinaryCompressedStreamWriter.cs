@@ -226,13 +226,13 @@ namespace TwinCAT.IoT.Communication.Stream
             {
                 // With TotalCount above zero the average is entryCount / TotalCount rounded, e.g.
                 // 7 entries over 2 samples = 3.5, rounded to 4 (to even).
-                this._AvgEntryCountPerSample = (int)entries.Count;
+                this._AvgEntryCountPerSample = entries.Count;
             }
             else
             {
-                this._AvgEntryCountPerSample = (int)Math.Round((float)this.entryCount / (float)this.TotalCount, 0);
+                this._AvgEntryCountPerSample = (int)Math.Round(entryCount / (float)this.TotalCount, 0);
             }
-            this._SampleList.Add((ITcIoTWriteSample)entries);
+            this._SampleList.Add(entries);
         }
 
         /// <summary>
@@ -246,7 +246,7 @@ namespace TwinCAT.IoT.Communication.Stream
             int newValue = 0;
             // 32766 is the largest run put into a single entry; longer runs are split into several
             // entries.
-            short maxEntryLength = (short)(short.MaxValue - 1); // The first two bits are resevred for creating compressed and uncompressed entries.
+            short maxEntryLength = short.MaxValue - 1; // The first two bits are resevred for creating compressed and uncompressed entries.
 
             // Iterate over byte array and check difference
             for (int i = 0; i < newData.Length; i++)

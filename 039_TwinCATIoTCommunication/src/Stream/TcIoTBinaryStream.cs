@@ -195,13 +195,13 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(uint DownSamplingFactor, QueryFlags flags = QueryFlags.None)
         {
-            return GetBinaryStreamSamples((IndexTableEntry)null, flags).Where((x, i) => (i % DownSamplingFactor) == 0);
+            return GetBinaryStreamSamples(null, flags).Where((x, i) => (i % DownSamplingFactor) == 0);
         }
 
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(long StartTime, long EndTime, QueryFlags flags = QueryFlags.None)
         {
-            return TrimSamples(GetBinaryStreamSamples((IndexTableEntry)null, flags), StartTime, EndTime);
+            return TrimSamples(GetBinaryStreamSamples(null, flags), StartTime, EndTime);
         }
 
         public IEnumerable<TcIoTBinaryStreamSample> TrimSamples(IEnumerable<TcIoTBinaryStreamSample> Samples, long StartTime, long EndTime)
@@ -265,7 +265,7 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(QueryFlags flags = QueryFlags.None)
         {
-            return GetBinaryStreamSamples((IndexTableEntry)null, flags);
+            return GetBinaryStreamSamples(null, flags);
         }
 
         /// <summary>

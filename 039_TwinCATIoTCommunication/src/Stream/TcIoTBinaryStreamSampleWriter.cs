@@ -108,7 +108,7 @@ namespace TwinCAT.IoT.Communication.Stream
         /// </summary>
         public void Write(TcIoTSymbol sym, Byte value)
         {
-            Write(sym, new Byte[1] { (Byte)value });
+            Write(sym, new Byte[1] { value });
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace TwinCAT.IoT.Communication.Stream
         protected virtual void _Write(TcIoTStreamSample sample)
         {
             // The cast throws if the sample does not implement ITcIoTWriteSample.
-            this._SampleList.Add((ITcIoTWriteSample)sample);
+            this._SampleList.Add(sample);
             this.TotalDataSize += sample.SampleDataSize;
             this.SetFirstLastTimeStamp(sample.Timestamp);
         }

@@ -699,7 +699,7 @@ public class TcIoTJsonStream : TcIoTStream
     // later samples are assumed to have no data bytes to skip, matching ReadSampleData, which
     // reads data only when there is no previous sample.
     if ((Header.CompressionMethod != TcIoTStreamCompressionMethod.DeltaCompression) || (lastTimeStamp == 0)) {
-      binReader.BaseStream.Seek((long)Header.DataSize, SeekOrigin.Current);
+      binReader.BaseStream.Seek(Header.DataSize, SeekOrigin.Current);
     }
 
     return sampleTimestamp;

@@ -137,7 +137,7 @@ namespace TwinCAT.IoT.Communication.Stream
 		/// <returns></returns>
 		public override T GetValue<T>(TcIoTSymbol sym)
 		{
-			return GetValue<T>(sym.Name, sym.DataType, sym.Offset, sym.Size, sym.IsBitType, (long)sym.BitOffset, (int)sym.BitSize);
+			return GetValue<T>(sym.Name, sym.DataType, sym.Offset, sym.Size, sym.IsBitType, sym.BitOffset, sym.BitSize);
 		}
 
 		/// <summary>
@@ -164,7 +164,7 @@ namespace TwinCAT.IoT.Communication.Stream
 		/// <returns></returns>
 		public object GetValueObject(TcIoTSymbol sym)
 		{
-			return GetValue<object>(sym.Name, sym.DataType, sym.Offset, sym.Size, sym.IsBitType, (long)sym.BitOffset, (int)sym.BitSize);
+			return GetValue<object>(sym.Name, sym.DataType, sym.Offset, sym.Size, sym.IsBitType, sym.BitOffset, sym.BitSize);
 		}
 
 		/// <summary>
@@ -208,7 +208,7 @@ namespace TwinCAT.IoT.Communication.Stream
 							// upward, so bit index i + shift reads within the first bytes of the
 							// fetched range.
 							BitArray bitArray = new BitArray(data);
-							var resultArray = new BitArray((int)bitSize);
+							var resultArray = new BitArray(bitSize);
 
 							//adjust bitshift -- remainder of division by byte length is bitshift, rest is byte shift in array
 

@@ -85,7 +85,7 @@ namespace TwinCAT.IoT.Communication.Stream
 				DataTypeSize = 0;
 				UsedDynamicSymbols = 0;
 				CodePage = 0;
-				Flags = (SymbolFlags)0;
+				Flags = 0;
 				Reserved1 = 0;
 				Reserved2 = 0;
 				Reserved3 = 0;
@@ -212,11 +212,11 @@ namespace TwinCAT.IoT.Communication.Stream
 		/// <summary>
 		/// constructor of empty symbold stream
 		/// </summary>
-		public TcIoTSymbolStream() : this((byte[])null, false, null) { }
+		public TcIoTSymbolStream() : this(null, false, null) { }
 		/// <summary>
 		/// constructor of empty symbold stream
 		/// </summary>
-		public TcIoTSymbolStream(bool separateTypeSystemInstance) : this((byte[])null, separateTypeSystemInstance, null) { }
+		public TcIoTSymbolStream(bool separateTypeSystemInstance) : this(null, separateTypeSystemInstance, null) { }
 		/// <summary>
 		/// constructor with a symbol stream as byte[]
 		/// </summary>
@@ -231,7 +231,7 @@ namespace TwinCAT.IoT.Communication.Stream
 		/// constructor of empty streams with types of TypeSystem
 		/// </summary>
 		/// <param name="baseTypesPath">Path and filename of TcBase.xml</param>
-		public TcIoTSymbolStream(string baseTypesPath) : this((byte[])null, false, baseTypesPath) { }
+		public TcIoTSymbolStream(string baseTypesPath) : this(null, false, baseTypesPath) { }
 		/// <summary>
 		/// constructor of streams as byte[] with existing types of TypeSystem
 		/// </summary>

@@ -112,7 +112,7 @@ internal abstract class ActionNodeBase : RuleNodeBase
         }
 
         // Returns null on failure after raising a message; the caller treats null as not found.
-        retVal = (IModule)AddModule(moduleInfo, enabledSymbolName, false);
+        retVal = AddModule(moduleInfo, enabledSymbolName, false);
         if (retVal == null)
         {
             RaiseMessage(new RuleEngineMessageArgs("Module '" + enabledSymbolName + "' could not be created.", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_MODULE_NOT_CREATED));

@@ -37,7 +37,7 @@ internal class NodeActionDownsampling : ActionNodeBase
             TwinCAT.Measurement.Engine.IModuleInfo _ModuleInfo = moduleInfo;
             string _ModuleName = $"{NodeConfig.NodeID}_{ioMapping.Key.ToString()}";
 
-            IModule module = (IModule)AddModule(_ModuleInfo, _ModuleName, true);
+            IModule module = AddModule(_ModuleInfo, _ModuleName, true);
 
             if (module == null)
             {
@@ -53,7 +53,7 @@ internal class NodeActionDownsampling : ActionNodeBase
     {
         // Only modules with an instance are configured; each gets the same factor from the node
         // properties.
-        foreach (var module in Modules.Where(a => ((RuleEngineModule)a).ModuleInstance != null).Select(a => ((RuleEngineModule)a).ModuleInstance))
+        foreach (var module in Modules.Where(a => a.ModuleInstance != null).Select(a => a.ModuleInstance))
         {
             var retVal1 = FindWriteModuleParameter(module, "Downsampling Factor", NodeProps.DownsamplingFactor.ToString());
             if (retVal1 != RULE_ENGINE_ERROR.ERROR_OK)

@@ -337,56 +337,56 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             int MonthOfYear = 0;
 
-            if (((long)NodeProps.MonthChecked & 0x01L) != 0L)
+            if ((NodeProps.MonthChecked & 0x01L) != 0L)
             {
                 MonthOfYear += 0x001;
             }
 
-            if (((long)NodeProps.MonthChecked & 0x02L) != 0L)
+            if ((NodeProps.MonthChecked & 0x02L) != 0L)
             {
                 MonthOfYear += 0x002;
             }
-            if (((long)NodeProps.MonthChecked & 0x04L) != 0L)
+            if ((NodeProps.MonthChecked & 0x04L) != 0L)
             {
                 MonthOfYear += 0x004;
             }
-            if (((long)NodeProps.MonthChecked & 0x08L) != 0L)
+            if ((NodeProps.MonthChecked & 0x08L) != 0L)
             {
                 MonthOfYear += 0x008;
             }
 
-            if (((long)NodeProps.MonthChecked & 0x10L) != 0L)
+            if ((NodeProps.MonthChecked & 0x10L) != 0L)
             {
                 MonthOfYear += 0x010;
             }
 
-            if (((long)NodeProps.MonthChecked & 0x20L) != 0L)
+            if ((NodeProps.MonthChecked & 0x20L) != 0L)
             {
                 MonthOfYear += 0x020;
             }
-            if (((long)NodeProps.MonthChecked & 0x40L) != 0L)
+            if ((NodeProps.MonthChecked & 0x40L) != 0L)
             {
                 MonthOfYear += 0x040;
             }
-            if (((long)NodeProps.MonthChecked & 0x80L) != 0L)
+            if ((NodeProps.MonthChecked & 0x80L) != 0L)
             {
                 MonthOfYear += 0x080;
             }
 
-            if (((long)NodeProps.MonthChecked & 0x100L) != 0L)
+            if ((NodeProps.MonthChecked & 0x100L) != 0L)
             {
                 MonthOfYear += 0x100;
             }
-            if (((long)NodeProps.MonthChecked & 0x200L) != 0L)
+            if ((NodeProps.MonthChecked & 0x200L) != 0L)
             {
                 MonthOfYear += 0x200;
             }
-            if (((long)NodeProps.MonthChecked & 0x400L) != 0L)
+            if ((NodeProps.MonthChecked & 0x400L) != 0L)
             {
                 MonthOfYear += 0x400;
             }
 
-            if (((long)NodeProps.MonthChecked & 0x800L) != 0L)
+            if ((NodeProps.MonthChecked & 0x800L) != 0L)
             {
                 MonthOfYear += 0x800;
             }

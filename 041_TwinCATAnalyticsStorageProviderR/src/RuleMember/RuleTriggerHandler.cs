@@ -843,8 +843,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     // Each notification is addressed by module Id as index group and output Pid as
                     // index offset, with the output's byte size as length. The casts assume each
                     // value fits its target type.
-                    uint indexGroup = (uint)module.Id;
-                    uint indexOffset = (uint)symbol.Pid;
+                    uint indexGroup = module.Id;
+                    uint indexOffset = symbol.Pid;
                     Int32 length = (Int32)symbol.ByteSize;
 
                     try

@@ -37,7 +37,7 @@ public class AmsCommand {
 
     // Both sides are widened to ulong so the uint size and the int length compare without sign
     // issues. For example, CbData 4 with a 3-byte payload throws.
-    if ((ulong)amsHeader.CbData != (ulong)data.Length) {
+    if (amsHeader.CbData != (ulong)data.Length) {
       throw new ArgumentOutOfRangeException(nameof(data), "Invalid DataSize in AmsHeader!");
     }
 

@@ -959,7 +959,7 @@ namespace TwinCAT.Network
             {
                 // Gateways are not considered here; only a direct shared subnet between two NICs
                 // counts.
-                if (TryGetBestInterface((IEnumerable<NICInfo>)info.NICs, (IEnumerable<NICInfo>)targetNics, out bestSource, out bestTarget))
+                if (TryGetBestInterface(info.NICs, targetNics, out bestSource, out bestTarget))
                 {
                     return true;
                 }
@@ -975,7 +975,7 @@ namespace TwinCAT.Network
         {
             foreach (NetworkAdapter info in adapters.AdaptersWithIPAddress)
             {
-                if (TryGetBestInterface((IEnumerable<NICInfo>)info.NICs, (IEnumerable<NICInfo>)targetAddresses, out bestSource, out bestTarget))
+                if (TryGetBestInterface(info.NICs, targetAddresses, out bestSource, out bestTarget))
                 {
                     return true;
                 }

@@ -270,7 +270,7 @@ public class NetworkAdapterCollection : INetworkAdapterCollection, IList<Network
     {
         // The non-generic enumerator boxes the list enumerator; it walks the same items as the
         // generic one.
-        return (IEnumerator)_list.GetEnumerator();
+        return _list.GetEnumerator();
     }
 
     /// <summary>

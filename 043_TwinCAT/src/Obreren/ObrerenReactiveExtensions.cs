@@ -208,7 +208,7 @@ namespace TwinCAT.Obreren
 				// An exception from ThrowOnError faults the task, which SelectMany turns into
 				// OnError, ending the sequence. A result of another runtime type would throw
 				// InvalidCastException here, which also ends the sequence.
-				return ((ResultValue<object>)result).Value;
+				return result.Value;
 			});
 		}
 

@@ -94,7 +94,7 @@ namespace TwinCAT.PlugInFramework
             if (!PlugIn.TryGetPlugInMetadata(typeof(T), out var serviceName, out var serviceVersion, out var serviceGuid))
                 throw new PlugInMetadataNotFoundException();
 
-            if (((IGetService)ServiceContainer.Instance).TryGetService(serviceName!, out var naturalPlugIn))
+            if (ServiceContainer.Instance.TryGetService(serviceName!, out var naturalPlugIn))
                 throw new PlugInNotReadyException(naturalPlugIn);
 
             throw new PlugInNotFoundException(serviceName);

@@ -126,7 +126,7 @@ namespace TwinCAT.Privalix
                         {
                             uint d2, d3;
 
-                            d2 = (uint)this.d2;
+                            d2 = this.d2;
                             // A plain DDDD group takes a full 16-bit half. d2 goes in the low half
                             // and d3 in the high half, with no range check beyond ushort.
                             d3 = (uint)this.d3 << 16;
@@ -139,10 +139,10 @@ namespace TwinCAT.Privalix
                         {
                             uint c3, d2, d3;
 
-                            c3 = (uint)this.c3 & nMask_1_to_6;
+                            c3 = this.c3 & nMask_1_to_6;
                             // The XDDD number takes 10 bits (0..1023), which is enough for three
                             // decimal digits.
-                            d2 = ((uint)this.d2 & nMask_1_to_10) << 6;
+                            d2 = (this.d2 & nMask_1_to_10) << 6;
                             d3 = (uint)this.d3 << 16;
 
                             _revisionCode = c3 | d2 | d3;
@@ -152,7 +152,7 @@ namespace TwinCAT.Privalix
                         {
                             uint d2, c3, d3;
 
-                            d2 = (uint)this.d2;
+                            d2 = this.d2;
                             // In this layout the letter sits above the 16-bit d2, and d3 is
                             // limited to the 10 bits from 22 upward.
                             c3 = ((uint)this.c3 << 16) & nMask_17_to_22;
@@ -165,7 +165,7 @@ namespace TwinCAT.Privalix
                         {
                             uint c3, d2, c4, d3;
 
-                            c3 = (uint)this.c3 & nMask_1_to_6;
+                            c3 = this.c3 & nMask_1_to_6;
                             d2 = ((uint)this.d2 << 6) & nMask_7_to_16;
                             c4 = ((uint)this.c4 << 16) & nMask_17_to_22;
                             d3 = ((uint)this.d3 << 22) & nMask_22_to_32;

@@ -23,7 +23,7 @@ namespace TwinCAT.Services
         {
             // Enumerates whatever Symbols holds; child symbols present in it are reported again by
             // their parent's SubSymbols pass.
-            foreach (ISymbol symbol in (IEnumerable<ISymbol>)((ISymbolServer)provider).Symbols)
+            foreach (ISymbol symbol in (IEnumerable<ISymbol>)provider.Symbols)
             {
                 // Only parentless symbols are returned themselves, but the SubSymbols of every
                 // symbol are still walked.

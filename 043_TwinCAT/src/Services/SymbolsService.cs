@@ -136,8 +136,8 @@ namespace TwinCAT.Services
             IAdsSymbolLoader loader = (IAdsSymbolLoader)symbolProvider;
             // Dictionary.Add throws on a second provider with the same ImageBaseAddress; since
             // this runs before the list add, the list is then left untouched.
-            this._dict.Add(loader.ImageBaseAddress, (ISymbolProvider)loader);
-            this._list.Add((ISymbolProvider)loader);
+            this._dict.Add(loader.ImageBaseAddress, loader);
+            this._list.Add(loader);
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace TwinCAT.Services
             // Removal goes by the address of the given loader, so the entry under that address is
             // dropped even when it holds a different provider instance.
             IAdsSymbolLoader loader = (IAdsSymbolLoader)symbolProvider;
-            this._list.Remove((ISymbolProvider)loader);
+            this._list.Remove(loader);
             // Removing an address that is not present does nothing and does not throw.
             this._dict.Remove(loader.ImageBaseAddress);
         }
@@ -205,7 +205,7 @@ namespace TwinCAT.Services
 
             // The provider must also be an ISymbolServer whose Symbols is a
             // ReadOnlySymbolCollection, otherwise the casts throw.
-            return (ReadOnlySymbolCollection)(object)((ISymbolServer)this._dict[address]).Symbols;
+            return (ReadOnlySymbolCollection)(object)this._dict[address].Symbols;
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace TwinCAT.Services
             {
                 if (symbol.Parent == null)
                 {
-                    ((InstanceCollection<ISymbol>)rootCollection).Add(symbol);
+                    rootCollection.Add(symbol);
                 }
             }
 

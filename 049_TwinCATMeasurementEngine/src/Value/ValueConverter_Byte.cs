@@ -53,7 +53,7 @@ public class ValueConverter_Byte : IValueConverter
             return false;
         }
 
-        bytes = new[] { (byte)value };
+        bytes = new[] { value };
         return true;
     }
 
@@ -63,7 +63,7 @@ public class ValueConverter_Byte : IValueConverter
         // Unlike TryFromString this uses the current culture's default integer style and throws on
         // invalid or out-of-range text.
         var value = Byte.Parse(text);
-        return new[] { (byte)value };
+        return new[] { value };
     }
 
     /// <inheritdoc />

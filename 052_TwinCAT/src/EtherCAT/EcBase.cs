@@ -143,7 +143,7 @@ namespace EtherCAT
         {
             get
             {
-                return (int)this._identity.VendorId;
+                return _identity.VendorId;
             }
         }
 
@@ -155,7 +155,7 @@ namespace EtherCAT
         {
             get
             {
-                return (int)this._identity.ProductCode;
+                return _identity.ProductCode;
             }
         }
 
@@ -167,7 +167,7 @@ namespace EtherCAT
         {
             get
             {
-                return (int)this._identity.RevisionCode;
+                return _identity.RevisionCode;
             }
         }
 
@@ -179,7 +179,7 @@ namespace EtherCAT
         {
             get
             {
-                return (int)this._identity.SerialNumber;
+                return _identity.SerialNumber;
             }
         }
 
@@ -195,7 +195,7 @@ namespace EtherCAT
                 // every later access.
                 if (_typeIdentifier == null)
                 {
-                    _typeIdentifier = TwinCAT.Privalix.ProductInfoConverter.Convert((Int32) _identity.ProductCode, (Int32)_identity.RevisionCode, (Int32)_identity.VendorId);
+                    _typeIdentifier = TwinCAT.Privalix.ProductInfoConverter.Convert(_identity.ProductCode, _identity.RevisionCode, _identity.VendorId);
                 }
                 if (_typeIdentifier != null) return _typeIdentifier;
 

@@ -44,11 +44,11 @@ namespace EtherCAT
             // SystemTime is divided by 1000 before subtracting, so two samples less than 1000 time
             // units apart give a zero divisor and a DivideByZeroException. For example, 500 frames
             // over a difference of 5000 after the division gives 10000 * 500 / 5000 = 1000.
-            var framesPerSecond = 10000L * framesCount / (long)((last.SystemTime/1000) - (first.SystemTime/1000));
-            var framesLostPerSecond = 10000L * framesLostCount / (long)((last.SystemTime / 1000) - (first.SystemTime / 1000));
+            var framesPerSecond = 10000L * framesCount / ((last.SystemTime / 1000) - (first.SystemTime / 1000));
+            var framesLostPerSecond = 10000L * framesLostCount / ((last.SystemTime / 1000) - (first.SystemTime / 1000));
 
-            var queuedFramesPerSecond = 10000L * queuedFramesCount / (long)((last.SystemTime / 1000) - (first.SystemTime / 1000));
-            var queuedFramesLostPerSecond = 10000L * queuedFramesLostCount / (long)((last.SystemTime / 1000) - (first.SystemTime / 1000));
+            var queuedFramesPerSecond = 10000L * queuedFramesCount / ((last.SystemTime / 1000) - (first.SystemTime / 1000));
+            var queuedFramesLostPerSecond = 10000L * queuedFramesLostCount / ((last.SystemTime / 1000) - (first.SystemTime / 1000));
 
             return (framesPerSecond, framesLostPerSecond, queuedFramesPerSecond, queuedFramesLostPerSecond);
         }

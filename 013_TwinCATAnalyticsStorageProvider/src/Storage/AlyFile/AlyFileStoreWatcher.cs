@@ -148,7 +148,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                 fileCnt++;
                 // Length is in bytes; dividing by 1048576 gives megabytes, e.g. 3145728 bytes adds
                 // 3.0.
-                storeSize += (((double)fInfo.Length)/1048576.0);
+                storeSize += (fInfo.Length / 1048576.0);
             }
         }
 

@@ -137,7 +137,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
                 // find store
 
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc?.SystemIDAlias, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 // Must run right after FindStorage so that a later failure in this method can roll
                 // back a storage that this call created, and leave an existing one alone.
                 MarkStorageCreatedIfNew(newStore, storageID);
@@ -676,7 +676,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath)
         {
             // Check storages
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
 
             long locationID = 0;
             if ((deviceDesc is not null) && (deviceDesc.Location is not null))
@@ -902,7 +902,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                                 // Without a description or metadata file the system is unknown, so
                                 // a fixed ID groups such files together.
                                 streamDesc.SystemID = UnknownAlyFileSystemID;
-                                streamDesc.CycleTime = (ulong)header.CycleTime;
+                                streamDesc.CycleTime = header.CycleTime;
                                 streamDesc.DataSize = header.DataSize;
                                 streamDesc.Layout = file.SymbolInfo.Header.Hash;
                             }

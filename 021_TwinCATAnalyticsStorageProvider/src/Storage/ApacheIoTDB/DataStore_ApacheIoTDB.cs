@@ -810,7 +810,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             }
             catch (Exception ex)
             {
-                LogInfo((string)$"Error resolving Location for historical Stream {historicalRecordingInfo.Alias} ({historicalRecordingInfo.HistoricalID})");
+                LogInfo($"Error resolving Location for historical Stream {historicalRecordingInfo.Alias} ({historicalRecordingInfo.HistoricalID})");
                 return false;
             }
         }
@@ -1100,7 +1100,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             {
                 // A failed catalogue update is only logged, and the change event below is still
                 // raised.
-                LogError((string)$"UpdateTimestamps Record {info.RecordID} failed - {ex.Message}");
+                LogError($"UpdateTimestamps Record {info.RecordID} failed - {ex.Message}");
             }
 
             OnStoreChanges(info: info, status: RecordStatus.Changed);
@@ -1122,9 +1122,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             {
                 // The ".*" suffix deletes every measurement below the record's series path.
                 await Client.Delete(_timeSeries+".*");
-                LogDebug((string)$"Deleting Record {recordID} via timeSeries {_timeSeries} from IoTDB.");
+                LogDebug($"Deleting Record {recordID} via timeSeries {_timeSeries} from IoTDB.");
             }
-            LogDebug((string)$"Deleting Record {recordID} via timeSeries {_timeSeries} from ManagementDB.");
+            LogDebug($"Deleting Record {recordID} via timeSeries {_timeSeries} from ManagementDB.");
             dbStoreMan.DeleteRecord(recordID);
         }
         private void OnClientConnectionError(object sender, ConnectionCheckError_EventArg e)
@@ -1133,7 +1133,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             // every other status they are dropped here.
             if (base.StorageStatus == eStorageStatus.Connected)
             {
-                base.OnStorageConnectionError(sender, (string)$"Connection to IoTDB (Host={this.Settings.Host}, Port={this.Settings.Port}, User={this.Settings.User}) lost: {e.Message}");
+                base.OnStorageConnectionError(sender, $"Connection to IoTDB (Host={this.Settings.Host}, Port={this.Settings.Port}, User={this.Settings.User}) lost: {e.Message}");
             }
         }
 

@@ -649,7 +649,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave
         {
             try
             {
-                var desc = e.Desc as TcIoTAlySPCleanup_Desc;
+                var desc = e.Desc;
                 if (desc == null)
                 {
                     return;

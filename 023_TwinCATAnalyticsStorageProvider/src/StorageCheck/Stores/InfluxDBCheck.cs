@@ -129,7 +129,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         //When ConnectionString is set, use connectionstring to open store using static call
                         SendStatusForConnectStage("Using connectionstring", checkStatus: StorageCheckStatus.Pending);
 
-                        settings = new InfluxDBStorageSettings((IConnectionString)CheckSettings.ConnectionString);
+                        settings = new InfluxDBStorageSettings(CheckSettings.ConnectionString);
 
                         // The catch stays inside the outer try, so an error thrown here also ends
                         // in the outer fatal handler.

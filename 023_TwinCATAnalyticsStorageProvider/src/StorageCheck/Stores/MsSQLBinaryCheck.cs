@@ -125,7 +125,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                         SendStatusForConnectStage("Using connectionstring", checkStatus: StorageCheckStatus.Pending);
 
                         LoggingManager.LogLine(new StorageCheckLog("CheckMsSQL", $"Connectionstring for -> {StoreIdentifyer} is set", Severity.DEBUG, DateTime.Now));
-                        settings = new MsSQLStorageSettings((IConnectionString)CheckSettings.ConnectionString);
+                        settings = new MsSQLStorageSettings(CheckSettings.ConnectionString);
 
                         if (settings == null) return;
 

@@ -145,7 +145,7 @@ namespace TwinCAT.Ads.Server.Native
         /// </summary>
         void OnRouterNotificationEx(Int32 amsRouterState, IntPtr hUser)
         {
-            base.OnRouterNotification(AmsRouterStateConverter.ToState((int)amsRouterState), hUser);
+            base.OnRouterNotification(AmsRouterStateConverter.ToState(amsRouterState), hUser);
         }
 
         /// <inheritdoc/>
@@ -201,7 +201,7 @@ namespace TwinCAT.Ads.Server.Native
 
                 try
                 {
-                    AdsErrorCode status = TcAmsServerPInvoke.GetServerAddress((ushort)port, (void*)addressPointer);
+                    AdsErrorCode status = TcAmsServerPInvoke.GetServerAddress(port, (void*)addressPointer);
                     if (status.Succeeded())
                     {
                         var data = new ReadOnlySpan<byte>((void*)addressPointer, structSize );

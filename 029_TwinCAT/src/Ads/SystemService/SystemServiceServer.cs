@@ -68,7 +68,7 @@ public class SystemServiceServer : AdsSymbolicServer
     {
         if (_symbolValues.TryGetValue(symbol, out var value))
         {
-            if (_symbolMarshaler.TryMarshal((IAttributedInstance)symbol, value, span, out var _))
+            if (_symbolMarshaler.TryMarshal(symbol, value, span, out var _))
             {
                 return AdsErrorCode.Success;
             }
@@ -85,7 +85,7 @@ public class SystemServiceServer : AdsSymbolicServer
 
     protected override AdsErrorCode OnWriteRawValue(ISymbol symbol, ReadOnlySpan<byte> span)
     {
-        _ = _symbolMarshaler.Unmarshal((IAttributedInstance)symbol, span, null, out var value);
+        _ = _symbolMarshaler.Unmarshal(symbol, span, null, out var value);
         SetValue(symbol, value);
         return AdsErrorCode.Success;
     }

@@ -253,7 +253,7 @@ namespace TwinCAT.Utilities.Ads
                 infoLevel = BinaryPrimitives.ReadUInt16LittleEndian(returnBytes.Data.Span.Slice(4, 2));
             }
 
-            var version = new Version(product, serviceLevel, buildNumber, (Int32)infoLevel);
+            var version = new Version(product, serviceLevel, buildNumber, infoLevel);
             return new ResultValue<Version?>(AdsErrorCode.NoError, version);
         }
 

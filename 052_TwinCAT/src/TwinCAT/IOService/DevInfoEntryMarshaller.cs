@@ -93,7 +93,7 @@ internal class DevInfoEntryMarshaller : ICustomMarshaler
         short len2 = Marshal.ReadInt16(pNativeData, 22);
         // Both strings are read with an explicit length, so an embedded terminator does not cut
         // them short.
-        src.Name = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 24), (int)len1);
+        src.Name = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 24), len1);
         src.Comment = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + len1 + 1 + 24), len2);
         return src;
     }

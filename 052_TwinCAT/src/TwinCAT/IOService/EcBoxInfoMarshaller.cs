@@ -34,9 +34,9 @@ internal class EcBoxInfoMarshaller : ICustomMarshaler
 
         var nameLen = Marshal.ReadInt16(pNativeData, 16);
         var commentLen = Marshal.ReadInt16(pNativeData, 18);
-        src.name = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 20), (int)nameLen);
+        src.name = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 20), nameLen);
         // The comment follows the name plus its one terminator byte.
-        src.comment = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 20 + nameLen + 1), (int)commentLen);
+        src.comment = Marshal.PtrToStringAnsi(new IntPtr(pNativeData.ToInt64() + 20 + nameLen + 1), commentLen);
         return src;
     }
 

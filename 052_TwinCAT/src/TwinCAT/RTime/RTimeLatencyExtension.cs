@@ -383,7 +383,7 @@ namespace TwinCAT.RTime
                 int offset = 0;
                 while (offset < 64)
                 {
-                    if (((ulong)this.AffinityMask & (ulong)(1L << offset)) > 0ul)
+                    if ((AffinityMask & (ulong)(1L << offset)) > 0ul)
                     {
                         list.Add(offset + 1);
                     }

@@ -14,25 +14,25 @@ namespace TwinCAT.SystemService
             try
             {
                 str = "";
-                if ((nState & (ushort) 1) == 1)
+                if ((nState & 1) == 1)
                 {
                     str = str + "K-Bus error - ";
                 }
-                if ((nState & (ushort) 2) == 2)
+                if ((nState & 2) == 2)
                 {
                     str = str + "Configuration error - ";
                 }
-                if ((nState & (ushort) 8) == 8)
+                if ((nState & 8) == 8)
                 {
                     str = str + "OP ";
                 }
                 // Bits 0-3 are masked off, so this matches only when 0x10 is the sole bit set
                 // above the low nibble.
-                if ((nState & ~(ushort) 15) == 0x10)
+                if ((nState & ~15) == 0x10)
                 {
                     str = str + "Outputs disabled ";
                 }
-                if ((nState & ~(ushort) 15) == 0x20)
+                if ((nState & ~15) == 0x20)
                 {
                     str = str + "K-Bus overrun ";
                 }

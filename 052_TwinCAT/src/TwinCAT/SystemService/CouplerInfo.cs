@@ -65,7 +65,7 @@ namespace TwinCAT.SystemService
             {
                 if (tab.tab == 0)
                 {
-                    tab.data.CopyTo(destinationArray, (int)tab.offset);
+                    tab.data.CopyTo(destinationArray, tab.offset);
                 }
             }
             return destinationArray;

@@ -71,7 +71,7 @@ namespace TwinCAT.SystemService
                 {
                     // Example: with 50 percent still available and 4 remote targets, each target
                     // gets 12.5 percent.
-                    double subProgress = progress.AvailableSubProgressPercentage / (double)remoteIds.Count;
+                    double subProgress = progress.AvailableSubProgressPercentage / remoteIds.Count;
                     var changeStateCmd = new AdsWriteControlCommandCollection(
                         netIds: remoteIds,
                         port: (int)AmsPort.SystemService,
@@ -158,7 +158,7 @@ namespace TwinCAT.SystemService
 
                 if (remoteIds.Count > 0)
                 {
-                    double subProgress = progress.AvailableSubProgressPercentage / (double)remoteIds.Count;
+                    double subProgress = progress.AvailableSubProgressPercentage / remoteIds.Count;
                     var changeStateCmd = new AdsWriteControlCommandCollection(
                         netIds: remoteIds,
                         port: (int)AmsPort.SystemService,
@@ -204,7 +204,7 @@ namespace TwinCAT.SystemService
 
                 if (remoteIds.Count > 0)
                 {
-                    double subProgress = progress.AvailableSubProgressPercentage / (double)remoteIds.Count;
+                    double subProgress = progress.AvailableSubProgressPercentage / remoteIds.Count;
                     var restartCommand = new RestartTwinCATCommandCollection(remoteIds, (AdsStateCommand)(CommandAdsState.tcAdsStRun), false, false, -1, -1, true, -1, _context);
                     
                     restartCommand.ProcessingFinished += this.command_ExecuteFinished;

@@ -67,7 +67,7 @@ namespace TwinCAT.SystemService
         /// <returns></returns>
         internal UdpDiscoTag GetUdpDiscoTag(UdpDiscoveryTagID tagType)
         {
-            if ((object)this.tags != null)
+            if (tags != null)
             {
                 foreach (UdpDiscoTag tag in tags)
                 {
@@ -222,7 +222,7 @@ namespace TwinCAT.SystemService
         {
             byte[] buffer = new byte[data.Length + 1];
             System.Text.Encoding.Default.GetBytes(data, 0, data.Length, buffer, 0);
-            buffer[data.Length] = (byte)0; 
+            buffer[data.Length] = 0; 
 
             return createUdpDiscoTag(tagId, buffer);
         }
@@ -480,7 +480,7 @@ namespace TwinCAT.SystemService
             Marshal.WriteInt32(pNative, 4, discoPacket.invokeId);      // invokeId
 
             UInt32 flagResponse = (discoPacket.response) ? (UInt32)0x1 << 31 : 0U;
-            UInt32 flagServiceId = unchecked((UInt32)discoPacket.serviceId & (UInt32)(~(UInt32)0x80000000)) | flagResponse;
+            UInt32 flagServiceId = unchecked((UInt32)discoPacket.serviceId & ~0x80000000) | flagResponse;
 
             Marshal.WriteInt32(pNative, 8, (Int32)flagServiceId); // Flags
 
@@ -496,7 +496,7 @@ namespace TwinCAT.SystemService
             UdpDiscoTagMarshaler tagMarshaller = new UdpDiscoTagMarshaler("Hallo");
             for (int i = 0; i < discoPacket.tagCount; i++)
             {
-                writePtrPos = (IntPtr)tagMarshaller.MarshalManagedToNative(writePtrPos, discoPacket.tags[i]);
+                writePtrPos = tagMarshaller.MarshalManagedToNative(writePtrPos, discoPacket.tags[i]);
             }
             return new IntPtr(intPointer);
         }

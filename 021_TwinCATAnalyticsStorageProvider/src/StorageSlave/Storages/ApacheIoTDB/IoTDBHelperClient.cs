@@ -55,7 +55,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Storages.ApacheIoTDB
             // Worked example: 12 MiB is 12582912 bytes. At 10000 bytes per row that gives 1258
             // rows. At 1000 bytes per row it gives 12582 rows, which is capped to 2000. A row
             // wider than 12 MiB divides to 0, which is raised to 1.
-            long rowSize = (long)(MaxFetchFrameBytes / bytesPerRow);
+            long rowSize = MaxFetchFrameBytes / bytesPerRow;
             return (int)Math.Max(1, Math.Min(QueryFetchSize, rowSize));
         }
 

@@ -189,7 +189,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                                         dataSize = 0;
                                         foreach (var sym in _Input.Symbols)
                                         {
-                                            var tcIoTSymbol = storeSymbols.Symbols.FindSymbol((string)sym.Name, false);
+                                            var tcIoTSymbol = storeSymbols.Symbols.FindSymbol(sym.Name, false);
                                             if (tcIoTSymbol != null)
                                             {
                                                 symStream.AddNewSymbol(tcIoTSymbol, offset);

@@ -355,7 +355,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
                 if (Communication != null)
                 {
                     Communication.Communication_Trace_Receive -= Communication_Trace_Receive;
-                    ((IDisposable)Communication).Dispose();
+                    Communication.Dispose();
                 }
 
                 if (rawStreamQueue != null)

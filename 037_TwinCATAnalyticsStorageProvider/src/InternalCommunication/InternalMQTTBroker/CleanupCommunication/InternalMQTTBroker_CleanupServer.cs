@@ -292,11 +292,11 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                     _ = int.TryParse(e.Notification.Split('/').Last(), out var messageId);
                     if (e.EmptyData)
                     {
-                        OnReceivedCleanupMessage(this, new CleanupMessageEventArgs((long)messageId));
+                        OnReceivedCleanupMessage(this, new CleanupMessageEventArgs(messageId));
                         break;
                     }
                     var cleanupMsg = new TcIoTAlySP_InternalMsg(e.Data);
-                    OnReceivedCleanupMessage(this, new CleanupMessageEventArgs((long)messageId, cleanupMsg.Severity, cleanupMsg.Message));
+                    OnReceivedCleanupMessage(this, new CleanupMessageEventArgs(messageId, cleanupMsg.Severity, cleanupMsg.Message));
                     break;
 
                 case AlySPSlaveDataEventArgs.SlaveDataType.ReceivedCleanupSlaveDesc:

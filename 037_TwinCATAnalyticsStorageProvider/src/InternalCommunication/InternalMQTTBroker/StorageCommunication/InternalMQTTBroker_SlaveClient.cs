@@ -711,7 +711,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             // The per-index client is cast to TcIoTStreamThinClient. If it is not one, the cast
             // throws InvalidCastException.
-            int result = ((TcIoTStreamThinClient)GetOrCreateHistStreamClient(index)).SendStreamSymbolInfo(symbolInfo);
+            int result = GetOrCreateHistStreamClient(index).SendStreamSymbolInfo(symbolInfo);
             if (result != 0)
             {
                 DeleteHistStreamClientFromList(index);
@@ -735,11 +735,11 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             if (result != 0)
                 return result;
 
-            result = ((TcIoTStreamThinClient)client).SendStreamSymbolInfo(new byte[0]);
+            result = client.SendStreamSymbolInfo(new byte[0]);
             if (result != 0)
                 return result;
 
-            result = ((TcIoTStreamClient)client).SendDeviceDescription(new byte[0]);
+            result = client.SendDeviceDescription(new byte[0]);
             if (result != 0)
                 return result;
 

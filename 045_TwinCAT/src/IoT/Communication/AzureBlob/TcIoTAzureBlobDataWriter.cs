@@ -59,7 +59,7 @@ namespace TwinCAT.IoT.Communication.AzureBlob
             dataBlobStream = new MemoryStream();
             // The header is the first content of the buffer, so the first block appended to the
             // blob starts with it. HeadSize bounds how many of the raw bytes are written.
-            dataBlobStream.Write(header.GetRawBytes(), 0, (int)header.HeadSize);
+            dataBlobStream.Write(header.GetRawBytes(), 0, header.HeadSize);
             dataBlobStream.Flush();
             this.Header = header;
 

@@ -860,7 +860,7 @@ namespace TwinCAT.SystemService.Commands
         /// The nic resolver.
         /// </value>
         private IIPResolverService NicResolver
-            => (IIPResolverService)SingletonPlugIn<IPResolverService>.Instance;
+            => SingletonPlugIn<IPResolverService>.Instance;
 
         /// <summary>Resolves the host name.</summary>
         /// <param name="route">    Target route. </param>

@@ -208,7 +208,7 @@ namespace TwinCAT.SystemService.Commands
                         }
                         else if (symbolInfo2 != null)
                         {
-                            if (((IInstance)symbolInfo2.Symbol).DataType is IManagedMappableType mappedObject)
+                            if (symbolInfo2.Symbol.DataType is IManagedMappableType mappedObject)
                             {
                                 type = mappedObject.ManagedType;
                             }

@@ -1140,7 +1140,7 @@ namespace TwinCAT.SystemService.Commands
         {
             // The event arguments object is created and then discarded. Only the base call raises
             // the event.
-            var _ = new RoutesChangedArgs(RouteTargetChangedReason.Added, (RouteTargetCollection)coll);
+            var _ = new RoutesChangedArgs(RouteTargetChangedReason.Added, coll);
             base.OnTargetSystemsChanged(coll);
         }
 

@@ -100,7 +100,7 @@ namespace TwinCAT.SystemService.Commands
             const int retLen = 2 + 200 * 2; // number of devices + the array of device ids
 
             var devIds = await ((AdsConnection)this._session.Connection).ReadAsync(
-                indexGroup: (uint)0x5000,
+                indexGroup: 0x5000,
                 indexOffset: 1,
                 readLength: retLen,
                 cancel);

@@ -73,7 +73,7 @@ public class SearchEthernetCouplerCommand : AsyncCommand
 
                 EthernetUploadBroadcast outBroadcast = new EthernetUploadBroadcast
                 {
-                    outAddr = new sockaddr_in(IPAddress.Broadcast, (ushort)48847),
+                    outAddr = new sockaddr_in(IPAddress.Broadcast, 48847),
                     cmd = UdpFwLoaderFlags.co_nUdpCommandUploadCfg,
                     tabs = new EthernetUploadBroadcastTab[5]
                 };

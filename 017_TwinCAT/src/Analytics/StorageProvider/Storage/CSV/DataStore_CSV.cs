@@ -125,7 +125,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 var layout = symInfo.Header.Hash;
                 desc.Layout = layout;
 
-                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc?.SystemIDAlias, desc.Source);
+                analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 MarkStorageCreatedIfNew(wasNewStorage, analyticsDevID);
 
                 long recID = -1;
@@ -161,7 +161,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                     location = new LocationInfo(-1);
                 }
 
-                long analyticsRecID = dbStoreMan.AddRecord(tmpPath, recordNameRaw, (long)desc.CycleTime, (long)desc.DataSize, analyticsDevID, desc.UtcTimeOffs, locID);
+                long analyticsRecID = dbStoreMan.AddRecord(tmpPath, recordNameRaw, (long)desc.CycleTime, desc.DataSize, analyticsDevID, desc.UtcTimeOffs, locID);
                 
                 // The record folder is named by the catalogue row ID, so AddRecord must run before
                 // the writer is created; the row is stored with the parent path first and
@@ -514,7 +514,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc,
             TcIoTStream_Desc streamDesc, string recordPath)
         {
-            var analyticsDevID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize,
+            var analyticsDevID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), streamDesc.DataSize,
                 streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, 
                 streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
 
@@ -525,7 +525,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                 locID = dbStoreMan.FindLocation(deviceDesc.Location.Address, deviceDesc.Location.DD_Latitude, deviceDesc.Location.DD_Longitude);
             }
 
-            return dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, (long)streamDesc.DataSize, analyticsDevID, streamDesc.UtcTimeOffs, locID);
+            return dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, streamDesc.DataSize, analyticsDevID, streamDesc.UtcTimeOffs, locID);
         }
 
         private RecordInfo CreateRecord(CsvDBRecordInfo recInfo)
@@ -723,7 +723,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                                 case "CycleTime":
                                     // Parse failures throw and skip this folder; the error is
                                     // logged below and the scan goes on.
-                                    streamDesc.CycleTime = (UInt32)UInt32.Parse(node.InnerText);
+                                    streamDesc.CycleTime = UInt32.Parse(node.InnerText);
                                     break;
                                 case "DataSize":
                                     streamDesc.DataSize = UInt32.Parse(node.InnerText);
@@ -766,7 +766,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                                 var header = tcData.GetFirstHeader();
                                 streamDesc.Source = "";
                                 streamDesc.SystemID = UnknownCSVSystemID;
-                                streamDesc.CycleTime = (UInt64)header.CycleTime;
+                                streamDesc.CycleTime = header.CycleTime;
                                 streamDesc.DataSize = header.DataSize;
                                 streamDesc.Layout = tcData.SymbolInfo.Header.Hash;
                             }

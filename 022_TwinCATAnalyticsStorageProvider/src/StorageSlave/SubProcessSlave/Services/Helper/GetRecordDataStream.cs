@@ -153,8 +153,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
                     streamClient.SendStreamSymbolInfo(SymbolStream.GetRawBuffer());
 
                     var header = new TcIoTBinaryStreamHeader(
-                        (byte)1,
-                        (byte)1, Description.DataSize,
+                        1,
+                        1, Description.DataSize,
                         TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL,
                         TcIoTBinaryStreamHeader.AnalyticsStreamHeaderFlags.SampleTimeStamp, (uint)Description.CycleTime,
                         Description.Layout, 0);

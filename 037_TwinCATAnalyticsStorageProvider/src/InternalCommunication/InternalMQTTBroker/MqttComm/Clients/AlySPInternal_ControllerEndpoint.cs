@@ -103,7 +103,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                             System.Threading.Thread.Sleep(20);
                         }
                         cleanCom.Bytes_Receive -= CleanCom_Bytes_Receive;
-                        ((IDisposable)cleanCom.Communication).Dispose();
+                        cleanCom.Communication.Dispose();
                     }
                 }
                 catch (Exception)

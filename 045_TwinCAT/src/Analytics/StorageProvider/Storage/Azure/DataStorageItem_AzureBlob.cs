@@ -412,7 +412,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
         {
             if (item.IsBlob == true)
             {
-                double _blobSizeInKB = ((double)item.Blob.Properties.ContentLength.Value / 1024.0);
+                double _blobSizeInKB = (item.Blob.Properties.ContentLength.Value / 1024.0);
                 _overallBlobSize = _overallBlobSize + _blobSizeInKB;
                 _blobSizesInKB.Add(new KeyValuePair<string, (double, string)>(item.Blob.Name, (_blobSizeInKB, item.Blob.Metadata["StartTimestamp"])));
             }

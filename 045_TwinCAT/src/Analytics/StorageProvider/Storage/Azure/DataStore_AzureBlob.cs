@@ -164,7 +164,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 desc.Layout = symInfoHash;
                 // The layout stored in the index is the hash of the symbol stream header, so
                 // records whose symbol layout differs land in different storages.
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
                 MarkStorageCreatedIfNew(isNew, storageID);
 
                 long autoID = -1;
@@ -326,7 +326,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             {
                 if (dbStoreMan is null)
                 {
-                    dbStoreManBase = (IBaseStoreManager)new AzureStoreManager(StorageGuid.ToString(), ASPDefinitions.sConfigFolderPath);
+                    dbStoreManBase = new AzureStoreManager(StorageGuid.ToString(), ASPDefinitions.sConfigFolderPath);
                     if (dbStoreMan.StoreRescan)
                     {
                         dbStoreMan.StoreRescan = false;
@@ -897,7 +897,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath, int autoID, bool oldStructure)
         {
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, autoID, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, autoID, streamDesc.Source);
 
             long locationID = 0;
             if (deviceDesc?.Location != null)
@@ -939,7 +939,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                         desc.SystemID = Guid.Parse(storageInfo.SystemID);
                         desc.Layout = Guid.Parse(storageInfo.Layout);
                         desc.DataSize = storageInfo.DataSize;
-                        desc.CycleTime = (ulong)storageInfo.CycleTime;
+                        desc.CycleTime = storageInfo.CycleTime;
                         desc.UtcTimeOffs = storageInfo.UtcTimeOffs;
 
                         string path = storageInfo.DataStorePath;
