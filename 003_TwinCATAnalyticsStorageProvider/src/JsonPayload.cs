@@ -107,18 +107,15 @@ namespace TwinCAT.Analytics.StorageProvider
                 jsonStr = _Crypto.Encrypt(jsonStr);
             }
 
-            byte[] rawJsonData = Encoding.UTF8.GetBytes(jsonStr);
-            return rawJsonData;
+            return Encoding.UTF8.GetBytes(jsonStr);
         }
 
         protected string GenerateJsonString()
         {
             // Null properties are left out of the output, so an unset optional field is missing
             // rather than written as null.
-            var newStr = JsonConvert.SerializeObject(this, Formatting.Indented, new JsonSerializerSettings()
+            return JsonConvert.SerializeObject(this, Formatting.Indented, new JsonSerializerSettings()
             { NullValueHandling = NullValueHandling.Ignore });
-
-            return newStr;
         }
 
         /// <summary>

@@ -69,9 +69,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // AllDirectories also picks up files in nested folders, for example "native" below
                 // "win-x64".
-                var dependencies = Directory.EnumerateFiles(path, "*" + FileExtension, SearchOption.AllDirectories);
-
-                foreach (var dependency in dependencies)
+                foreach (var dependency in Directory.EnumerateFiles(path, "*" + FileExtension, SearchOption.AllDirectories))
                 {
                     try
                     {

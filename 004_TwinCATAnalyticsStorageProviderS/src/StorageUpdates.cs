@@ -110,8 +110,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             if (!items.Any())
                 yield break;
 
-            var groups = items.GroupBy(u => u.HistoricalRecordingInfo.StatusKey());
-            foreach (var group in groups)
+            foreach (var group in items.GroupBy(u => u.HistoricalRecordingInfo.StatusKey()))
                 yield return group.ToList();
         }
 

@@ -229,15 +229,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling
                 object value = result.Values.ElementAt(0);
                 if (value is int)
                 {
-                    int v = (int)value;
-
-                    return v;
+                    return (int)value;
                 }
                 if (value is long)
                 {
-                    long v = (long)value;
-
-                    return v;
+                    return (long)value;
                 }
             }
 

@@ -521,7 +521,7 @@ namespace TwinCAT.Ads.TcpRouter
             var routes = this.AllRoutes;
             // One registration entry is built per route, with the same fixed port value for all of
             // them.
-            var portRegs = this.AllRoutes.Select(r =>
+            return this.AllRoutes.Select(r =>
                   new AmsRegisterTpPortIn()
                   {
                       m_bUnRegister = false,
@@ -533,7 +533,6 @@ namespace TwinCAT.Ads.TcpRouter
                       m_dwPortAttrib = AmsPortAttributes.DEFAULT,
                       m_szPortName = r.Name
                   }).ToArray();
-            return portRegs;
         }
 
         public IReadOnlyList<TwinCAT.Ads.Configuration.Route> Routes => this.AllRoutes.AsReadOnly();
@@ -1158,8 +1157,7 @@ namespace TwinCAT.Ads.TcpRouter
                 this.Logger?.LogDebug("Sending AmsRequestAsync: {Dump}", packet.Dump());
             }
 
-            var errorCode = await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
         }
 
         private async Task<AdsErrorCode> AmsResponseAsync(AmsCommand packet, CancellationToken cancel)
@@ -1168,8 +1166,7 @@ namespace TwinCAT.Ads.TcpRouter
             {
                 this.Logger?.LogDebug("Sending AmsResponseAsync: {Dump}", packet.Dump());
             }
-            var errorCode = await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
         }
 
         private async Task<AdsErrorCode> AmsErrorResponse(AmsHeader request, AdsErrorCode error, CancellationToken cancel)
@@ -1177,8 +1174,7 @@ namespace TwinCAT.Ads.TcpRouter
             AmsErrorResponse packet = new AmsErrorResponse(request, error);
             this.Logger?.LogWarning("Sending AmsErrorResponse: " + packet.Dump());
 
-            var errorCode = await this.AmsResponseAsync(packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsResponseAsync(packet, cancel).ConfigureAwait(false);
         }
 
         void OnReceiveError(AdsErrorCode errorCode, AmsCommand command)
@@ -1189,8 +1185,7 @@ namespace TwinCAT.Ads.TcpRouter
 
         string Dump()
         {
-            string result = $"{this.GetType().Name} (NetId:{this.NetId}, LoopbackEndpoint:{this.Loopback}:{this.LoopbackPort}, ExternalPort:{this._tcpIpPort})";
-            return result;
+            return $"{this.GetType().Name} (NetId:{this.NetId}, LoopbackEndpoint:{this.Loopback}:{this.LoopbackPort}, ExternalPort:{this._tcpIpPort})";
         }
 
         /// <summary>

@@ -28,8 +28,7 @@ namespace TwinCAT.Ads.TcpRouter
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
             // Only IPv4 entries are kept; the result is lazily filtered, so enumerating twice
             // filters the same array twice.
-            IEnumerable<IPAddress> ips = ipEntry.AddressList.Where(e => e.AddressFamily == AddressFamily.InterNetwork);
-            return ips;
+            return ipEntry.AddressList.Where(e => e.AddressFamily == AddressFamily.InterNetwork);
         }
 
         /// <summary>
@@ -134,8 +133,7 @@ namespace TwinCAT.Ads.TcpRouter
         internal static IList<IPAddress> GetActiveIPs2()
         {
             IList<IPAddress> addrList = new List<IPAddress>();
-            var netIfList = GetActiveNetworkInterfaces();
-            foreach (NetworkInterface n in netIfList)
+            foreach (NetworkInterface n in GetActiveNetworkInterfaces())
             {
                 var type = n.NetworkInterfaceType;
                 IPInterfaceProperties ipProps = n.GetIPProperties();

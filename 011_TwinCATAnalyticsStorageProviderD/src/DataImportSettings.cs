@@ -117,7 +117,7 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
         /// <returns></returns>
         public override string ToString()
         {
-            string msg = $"SourceDataType: {SourceDataType}, " +
+            return $"SourceDataType: {SourceDataType}, " +
                $"SourceDataPath: {SourceDataPath}, " +
                $"CopySourceData: {CopySourceData}, " +
                $"TargetStoreType: {TargetStoreType}, " +
@@ -131,7 +131,6 @@ namespace TwinCAT.Analytics.StorageProvider.DataImport
                $"CycleTime: {CycleTime}, " +
                $"DataSize: {DataSize}, " +
                $"Location: ({Location?.Address}, {Location?.Latitude}, {Location?.Longitude})";
-            return msg;
         }
 
         /// <summary>

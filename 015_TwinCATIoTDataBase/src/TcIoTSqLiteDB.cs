@@ -162,9 +162,7 @@ namespace TwinCAT.IoT.DataBase
 
             var recordCreator = RecordListCreator.CreateNew(includeFileNames, RecordGenerationMargin);
             // Files arrive in streamStart order, because _ReadFiles sorts by it.
-            var fileTable = ReadFiles();
-
-            foreach (var entry in fileTable)
+            foreach (var entry in ReadFiles())
             {
                 recordCreator.Append(entry.StartTime, entry.EndTime, entry.CycleTime, entry.RecordName, entry.FileName);
             }
@@ -646,8 +644,7 @@ $"INSERT INTO indexes(timestamp, position, fileIndex) VALUES (@time0, @pos0, @fI
         {
             if (dropMissing)
             {
-                var droppedFiles = ownFileNames.Except(fileNames);
-                foreach (var file in droppedFiles)
+                foreach (var file in ownFileNames.Except(fileNames))
                 {
                     _DeleteFile(file);
                 }

@@ -76,8 +76,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                     return result;
                 }
 
-                IEnumerable<string> files = Directory.EnumerateFiles(_storageFolder);
-                foreach (string filePath in files)
+                foreach (string filePath in Directory.EnumerateFiles(_storageFolder))
                 {
                     string fileName = Path.GetFileName(filePath);
                     // Only files named by a Guid are cleanup files, matching the name Persist

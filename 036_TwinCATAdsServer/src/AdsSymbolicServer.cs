@@ -296,9 +296,8 @@ namespace TwinCAT.Ads.Server
                     // fire the notification
                     NotificationDataSample[] stampHeaders = new NotificationDataSample[1];
                     stampHeaders[0] = new NotificationDataSample(handle, values);
-                    var errorCode = await this.OnFireNotificationsAsync(address, stampHeaders, cancel)
+                    return await this.OnFireNotificationsAsync(address, stampHeaders, cancel)
                         .ConfigureAwait(false);
-                    return errorCode;
                 }
                 else
                 {
@@ -372,8 +371,7 @@ namespace TwinCAT.Ads.Server
                     >();
             foreach (var symbol in symbols)
             {
-                var notificationInfo = notificationTable.GetNotificationInfo(symbol, forceValueReset);
-                foreach (var nSettings in notificationInfo)
+                foreach (var nSettings in notificationTable.GetNotificationInfo(symbol, forceValueReset))
                 {
                     if (!map.ContainsKey(nSettings.address))
                     {
@@ -452,12 +450,10 @@ namespace TwinCAT.Ads.Server
             {
                 // select all outstanding symbolic information (by NotificationSettings) for one symbol and store
                 // the nessecary information (notification handle, symbolic information) in the notification table                
-                var addresses = notificationTable.GetAddresses(settings);
-                foreach (var target in addresses)
+                foreach (var target in notificationTable.GetAddresses(settings))
                 {
                     var symList = new List<(uint handle, ISymbol symbol, Memory<byte> rawValue, NotificationSettings settings)>();
-                    var notificationHandles = notificationTable.GetNotificationHandles(settings, target);
-                    foreach (var notificationHandle in notificationHandles)
+                    foreach (var notificationHandle in notificationTable.GetNotificationHandles(settings, target))
                     {
                         // A handle that has since been removed gives null here and is skipped.
                         var symbolicValue = (Symbol)notificationTable.LookupSymbol(notificationHandle.handle);
@@ -503,9 +499,8 @@ namespace TwinCAT.Ads.Server
             var stampStream = new NotificationSamplesStamp(stamps);
             // The invoke id is a plain increment with no locking, so ids from concurrent senders
             // may repeat; after uint.MaxValue it wraps around to 0.
-            var rc = base.DeviceNotificationRequestSync(address,
+            return base.DeviceNotificationRequestSync(address,
                     ++this._invokeId, 1, new NotificationSamplesStamp[] { stampStream });
-            return rc;
         }
 
         protected Task<AdsErrorCode> OnFireNotificationsAsync(
@@ -1308,8 +1303,7 @@ namespace TwinCAT.Ads.Server
             {
                 throw new ServerNotConnectedException();
             }
-            bool changed = this.notificationTable.HasSymbolChanged(symbol);
-            return changed;
+            return this.notificationTable.HasSymbolChanged(symbol);
         }
 
         /// <summary>

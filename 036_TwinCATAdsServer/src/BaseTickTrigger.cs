@@ -29,8 +29,7 @@ namespace TwinCAT.Ads.Server
         {
             // Each subscriber gets its own timer. Disposing the returned handle stops only that
             // subscriber's ticks.
-            var disposable = _observable.Subscribe(observer);
-            return disposable;
+            return _observable.Subscribe(observer);
         }
     }
 }

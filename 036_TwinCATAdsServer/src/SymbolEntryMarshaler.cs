@@ -32,8 +32,7 @@ namespace TwinCAT.Ads.Server
         {
             // Total bytes for all symbols. Each symbol must be an IAdsSymbol, otherwise the cast
             // throws InvalidCastException.
-            var size = symbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
-            return size;
+            return symbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
         }
 
         /// <summary>
@@ -44,8 +43,7 @@ namespace TwinCAT.Ads.Server
         {
             var resolvedSymbols = ResolveVirtualStructs(symbols);
             // Select is deferred, so new entries are built each time the result is enumerated.
-            var items = resolvedSymbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler));
-            return items;
+            return resolvedSymbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler));
         }
 
         /// <summary>
@@ -202,8 +200,7 @@ namespace TwinCAT.Ads.Server
 
         internal int MarshalSize(ISymbolCollection symbols)
         {
-            var size = symbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
-            return size;
+            return symbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
         }
 
         /// <summary>
@@ -213,8 +210,7 @@ namespace TwinCAT.Ads.Server
         internal IEnumerable<AdsSymbolEntry> ConvertToEntries(ICollection<ISymbol> symbols)
         {
             var resolvedSymbols = ResolveVirtualStructs(symbols);
-            var items = resolvedSymbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler));
-            return items;
+            return resolvedSymbols.Select(s => new AdsSymbolEntry((IAdsSymbol)s, this._stringMarshaler));
         }
 
         /// <summary>

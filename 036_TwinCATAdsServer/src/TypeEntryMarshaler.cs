@@ -21,8 +21,7 @@ namespace TwinCAT.Ads.Server
         internal int MarshalSize(ICollection<IDataType> types)
         {
             // Total bytes for all types. A new entry is built for each type just to size it.
-            var size = types.Select(s => new AdsDataTypeEntry(s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
-            return size;
+            return types.Select(s => new AdsDataTypeEntry(s, this._stringMarshaler).MarshalSize(this._stringMarshaler)).Sum();
         }
 
         /// <summary>
@@ -32,8 +31,7 @@ namespace TwinCAT.Ads.Server
         internal IEnumerable<AdsDataTypeEntry> ConvertToEntries(IEnumerable<IDataType> types)
         {
             // Deferred: entries are created only when enumerated, and again on each enumeration.
-            var items = types.Select(s => new AdsDataTypeEntry(s, this._stringMarshaler));
-            return items;
+            return types.Select(s => new AdsDataTypeEntry(s, this._stringMarshaler));
         }
 
         /// <summary>

@@ -656,8 +656,7 @@ namespace TwinCAT.IoT.MQTT
                         // disconnect while the client can still publish.
                         if (!RetainsLeaveBehind)
                         {
-                            var retainTopics = _RetainTopics.Keys.ToArray();
-                            foreach (var topic in retainTopics)
+                            foreach (var topic in _RetainTopics.Keys.ToArray())
                             {
                                 try
                                 {

@@ -483,8 +483,7 @@ namespace TwinCAT.IoT.Communication
             // Values already of type T are used as they are; everything else is passed to Convert.
             if (value is T)
             {
-                var tvalue = (T)value;
-                return tvalue;
+                return (T)value;
             }
 
             return this.Convert(value);

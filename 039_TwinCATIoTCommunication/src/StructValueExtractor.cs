@@ -25,8 +25,7 @@ namespace TwinCAT.IoT.Communication
             {
                 // Reinterprets the bytes at offset as T using the machine's byte order; the read
                 // may be unaligned.
-                var value = *(T*)(ptr + offset);
-                return value;
+                return *(T*)(ptr + offset);
             }
         }
 

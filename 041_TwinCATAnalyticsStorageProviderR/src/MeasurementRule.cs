@@ -1213,8 +1213,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
             // source.
             if (!inputSource.IsRunning && !inputSource.IsUsed)
             {
-                var inputSourceInputs = inputSource.Inputs.ToList();
-                foreach (var input in inputSourceInputs)
+                foreach (var input in inputSource.Inputs.ToList())
                 {
                     if (RemoveEngineMember(input) != RULE_ENGINE_ERROR.ERROR_OK)
                     {
@@ -1422,10 +1421,10 @@ internal class MeasurementRule : RuleBase, IRuleBase
     /// </summary>
     protected override RULE_ENGINE_ERROR _RemoveLinks()
     {
-        var links = _Modules.SelectMany(a => a.SubMemberRecursive.OfType<IModuleInputPointer>()).ToList();
+        
 
         // Remove all links
-        foreach (var link in links)
+        foreach (var link in _Modules.SelectMany(a => a.SubMemberRecursive.OfType<IModuleInputPointer>()).ToList())
         {
             link.RemoveLink();
         }
@@ -2017,9 +2016,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
     private IEnumerable<TcIoTAlySPRuleNodeConfiguration> GetParentNodesRecursive(List<TcIoTAlySPRuleNodeConfiguration> nodeConfigs,
                                                                                  TcIoTAlySPRuleNodeConfiguration nodeConfig)
     {
-        List<TcIoTAlySPRuleNodeConfiguration> parentNodes = nodeConfigs.FindAll(a => a.ChildNodeIDs.Contains(nodeConfig.NodeID));
-
-        foreach (TcIoTAlySPRuleNodeConfiguration parent in parentNodes)
+        foreach (TcIoTAlySPRuleNodeConfiguration parent in nodeConfigs.FindAll(a => a.ChildNodeIDs.Contains(nodeConfig.NodeID)))
         {
             yield return parent;
             foreach (var t in GetParentNodesRecursive(nodeConfigs, parent))

@@ -785,9 +785,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             // Depth-first search upward through nodes that list the given node as a child. Node
             // links must form no cycle, otherwise the recursion does not end.
-            List<RuleNodeBase> _parents = this._RuleNodes.FindAll(a => a.NodeConfig.ChildNodeIDs.Contains(ruleNode.NodeConfig.NodeID)).ToList();
-
-            foreach (RuleNodeBase node in _parents)
+            foreach (RuleNodeBase node in this._RuleNodes.FindAll(a => a.NodeConfig.ChildNodeIDs.Contains(ruleNode.NodeConfig.NodeID)).ToList())
             {
                 if (node.NodeID == parentNodeID)
                 {
@@ -1062,13 +1060,12 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 if(_logConfig.InputOutputMappings.Values.Any(a => a.Any(b => b.SymbolID == e.TriggerSymbolID)))
                 {
                     var _symbols = _logConfig.InputOutputMappings.Values.SelectMany(symbol => symbol).ToList();
-                    TcIoTAlySPRuleStorageProviderInputSource _conf = new TcIoTAlySPRuleStorageProviderInputSource()
+                    e.InputSourceConfig = new TcIoTAlySPRuleStorageProviderInputSource()
                     {
                         CycleTime = _logConfig.CycleTimeTcBase,
                         StreamTopic = _logConfig.Topic,
                         Symbols = _symbols
                     };
-                    e.InputSourceConfig = _conf;
                     return;
                 }
             }

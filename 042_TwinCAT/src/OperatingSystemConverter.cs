@@ -50,8 +50,7 @@ public static class OperatingSystemConverter
     public static string ToShortVersionName(OperatingSystem os)
     {
         string result;
-        PlatformID platform = os.Platform;
-        switch (platform)
+        switch (os.Platform)
         {
             case PlatformID.Win32NT:
                 var version = os.Version;

@@ -143,9 +143,8 @@ public sealed class RTOperatingSystem : IFormattable
         {
             // The result is true only when a non-default TwinCAT version is set and either no OS
             // is known or the OS maps to PlatformID.Unix.
-            bool isKnownTCversion = (_os == null) && (_tcVersion != new Version()) ||
+            return (_os == null) && (_tcVersion != new Version()) ||
                                     (_os != null) && (_os.OperatingSystem.Platform == PlatformID.Unix) && (_tcVersion != new Version());
-            return isKnownTCversion;
         }
     }
 

@@ -269,8 +269,7 @@ namespace TwinCAT.Measurement.Engine
         private void Clean()
         {
             //Inputs with no bindings
-            var _removeableInputs = this.InputsContent.SubMember.Where(inp => !inp.IsLinked).ToList();
-            foreach (var removable in _removeableInputs)
+            foreach (var removable in this.InputsContent.SubMember.Where(inp => !inp.IsLinked).ToList())
                 this.RemoveInput(removable);
         }
 

@@ -345,8 +345,7 @@ namespace TwinCAT.Measurement.Engine
         internal static byte[] Serialize(IPayloadContent payload)
         {
             var serializer = SerializerFactory.Create(SerializerType.MessagePack);
-            byte[] sMessageData = serializer.SerializeBinary(payload, null);
-            return sMessageData;
+            return serializer.SerializeBinary(payload, null);
         }
 
         internal static Logger_Base Deserialize(Type type, byte[] payload)

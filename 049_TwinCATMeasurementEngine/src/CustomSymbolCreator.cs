@@ -156,8 +156,7 @@ namespace TwinCAT.Measurement.Engine
             dataTypeProp.AddProperty("Related", name);
             dataTypeProp.AddProperty("WBC_DefaultValue", "LREAL");
 
-            ILoggerParameter dataTypePara = new LoggerParameter(Env, ModuleId, dataTypeProp);
-            return dataTypePara;
+            return new LoggerParameter(Env, ModuleId, dataTypeProp);
         }
 
         /// <summary>

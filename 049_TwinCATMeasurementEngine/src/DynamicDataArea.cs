@@ -162,8 +162,7 @@ namespace TwinCAT.Measurement.Engine
             var propertyElements = dataAreaElement.Elements("Properties");
             if (propertyElements != null)
             {
-                IEnumerable<XElement> properties = propertyElements.Elements("Property");
-                foreach (var property in properties)
+                foreach (var property in propertyElements.Elements("Property"))
                 {
                     var propertyName = property.Element("Name")?.Value;
                     // Properties with an empty name or value are skipped. Duplicate names are kept

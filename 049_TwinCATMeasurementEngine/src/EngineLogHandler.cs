@@ -25,8 +25,7 @@ namespace TwinCAT.Measurement.Engine
             if (message != null)
             {
                 var matchCollection = Regex.Matches(message, RESOLVE_PATTERN);
-                var enumerator = matchCollection.Cast<Match>();
-                foreach(var match in enumerator)
+                foreach(var match in matchCollection.Cast<Match>())
                 {
                     yield return match.Value;
                 }

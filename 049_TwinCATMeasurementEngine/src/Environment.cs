@@ -535,12 +535,11 @@ namespace TwinCAT.Measurement.Engine
         {
             // The values are a snapshot taken at call time.
             var info = RuntimeClient.GetRuntimeInfo();
-            RuntimeMemory mem = new RuntimeMemory()
+            return new RuntimeMemory()
             {
                 RT = new DataSize(info.RtMemoryAvailable),
                 OS = new DataSize(info.OsMemoryAvailable)
             };
-            return mem;
         }
 
         #endregion

@@ -407,8 +407,7 @@ internal class InputMapping : EngineMember<MOC_InputMapping>, IInputMapping, ILi
         return input;
     }
     IStaticInput IInputMapping.CreateStaticInput(string typeName) {
-        var input = CreateStaticInput(typeName);
-        return input;
+        return CreateStaticInput(typeName);
     }
 
     int _StaticValueCount = 0;
@@ -446,8 +445,7 @@ internal class InputMapping : EngineMember<MOC_InputMapping>, IInputMapping, ILi
         if (contextInput is null) {
             throw new EngineException($"Unable to select context for {externalInput.Name} -> {rawSink.Name}");
         }
-        var nInput = CreateLink(contextInput, rawSink, customSymbolName); 
-        return nInput;
+        return CreateLink(contextInput, rawSink, customSymbolName);
     }
 
     internal IInput_Context? CreateContextInput(IInputExternalSource externalInput, IEngineMember sink) {

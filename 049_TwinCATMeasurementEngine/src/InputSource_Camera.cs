@@ -64,7 +64,7 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         private protected override CameraHandler BuildCreationPayload(Environment env)
         {
-            var creationPayload = new CameraHandler
+            return new CameraHandler
             {
                 CameraFlags = ImageSize == uint.MaxValue ? 5u : 4u,
                 CommunicatorOid = CommunicatorOid,
@@ -75,8 +75,6 @@ namespace TwinCAT.Measurement.Engine
                 ImageHeight = ImageHeight,
                 CommunicatorName = CommunicatorName
             };
-
-            return creationPayload;
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace TwinCAT.Measurement.Engine
             Server.Client.Symbol sink = (this.SourceInput as IDataPointerSource_Internal)?.Acquisition;
             if (sink == null) return null;
 
-            var symbol = new Server.Client.Symbol
+            return new Server.Client.Symbol
             {
                 Name = FullName,
                 IndexGroup = sink.IndexGroup,
@@ -79,7 +79,6 @@ namespace TwinCAT.Measurement.Engine
                 TypeName = sink.TypeName,
                 TypeGuid = sink.TypeGuid
             };
-            return symbol;
         }
         public Server.Client.Symbol Symbol => CreateConfigSymbol();
 

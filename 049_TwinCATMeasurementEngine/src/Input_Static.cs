@@ -200,8 +200,7 @@ namespace TwinCAT.Measurement.Engine
 
         public Server.Symbol CreateSourceSymbol(InputMappingAreaSize areaSize)
         {
-            var symbol =
-                new Server.Symbol
+            return new Server.Symbol
                 {
                     Name = SymbolName,
                     Size = (uint)ByteSize,
@@ -221,8 +220,6 @@ namespace TwinCAT.Measurement.Engine
                         }
                     },
                 };
-
-            return symbol;
         }
 
         public void RegisterLinkedInput(ILinkableSink input)

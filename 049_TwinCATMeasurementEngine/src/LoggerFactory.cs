@@ -25,12 +25,10 @@ internal static class LoggerFactory
     public static CommLoggerConfig CreateConfig(string name, string title, uint taskId)
     {
         var logger = LoggerFactory.CreateLogger(name);
-        var commLogger = new CommLoggerConfig(title, taskId)
+        return new CommLoggerConfig(title, taskId)
         {
             LoggerPayload = logger
         };
-
-        return commLogger;
     }
 
     public static ICustomSymbolCreator CreateSymbolCreator(Logger_Base loggertype, Environment env, uint moduleId)

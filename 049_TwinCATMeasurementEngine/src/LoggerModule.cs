@@ -167,8 +167,7 @@ internal abstract class LoggerModule : CustomModule<MOC_CommLogger>, ILoggerModu
         // The payload is refreshed so the serialized data matches the current parameter values.
         RefreshConfig();
 
-        var data = SerializerHelper.Serialize(Config.LoggerPayload);
-        return data;
+        return SerializerHelper.Serialize(Config.LoggerPayload);
     }
 
     private PayloadCollection<Symbol> CreateSymbolPayloadCollection(List<Symbol> symbols)

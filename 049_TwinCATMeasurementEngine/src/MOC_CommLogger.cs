@@ -30,8 +30,7 @@ internal class MOC_CommLogger : MeasurementObjectContent<IPayloadContent>
 
         try
         {
-            var create = LoggerFactory.CreateLoggerObject(env, Config.LoggerPayload, indication);
-            return create;
+            return LoggerFactory.CreateLoggerObject(env, Config.LoggerPayload, indication);
         }
         catch (AdsErrorException ex) when (ex.IsLicenseError())
         {

@@ -39,14 +39,13 @@ namespace TwinCAT.Measurement.Engine
             // cycle time.
             var notification = new Notification((uint)TransMode, MaxDelay, Sampletime);
             var address = new AdsAmsAddr(NetId, Port);
-            var payload = new AdsHandler()
+            return new AdsHandler()
             {
                 Address = address,
                 Notification = notification,
                 Timeout = 1000,
                 QueueSize = 80
             };
-            return payload;
         }
 
         private protected override ObjectCreateResponse Instanciate(Environment env, ObjectState initialState)
@@ -58,8 +57,7 @@ namespace TwinCAT.Measurement.Engine
                 Name = Title,
                 ObjectState = initialState.ToClientState()
             };
-            var creationRsp = env.RuntimeClient.CreateAdsHandler(creationInd);
-            return creationRsp;
+            return env.RuntimeClient.CreateAdsHandler(creationInd);
         }
     }
 }

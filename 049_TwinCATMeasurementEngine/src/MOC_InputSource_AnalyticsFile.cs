@@ -53,8 +53,7 @@ namespace TwinCAT.Measurement.Engine
                 Name = Title,
                 ObjectState = initialState.ToClientState()
             };
-            var creationRsp = env.RuntimeClient.CreateAlyFileHandler(creationInd);
-            return creationRsp;
+            return env.RuntimeClient.CreateAlyFileHandler(creationInd);
         }
 
         internal void UpdateTimeRange(long startTime, long endTime, Environment env)

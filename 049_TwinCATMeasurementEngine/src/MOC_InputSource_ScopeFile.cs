@@ -56,7 +56,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // The handler talks to the session AMS address with a fixed 5000 timeout; the frame
             // size comes from the base as FrameSamples.
-            SvdHandler svdHandler = new SvdHandler()
+            return new SvdHandler()
             {
                 Address = env.SessionAmsAddress,
                 Timeout = 5000,
@@ -67,7 +67,6 @@ namespace TwinCAT.Measurement.Engine
                 EndIndex = this.EndIndex,
                 SamplesPerFrame = this.FrameSamples
             };
-            return svdHandler;
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // Frame size and overflow are fixed at 1000; the samples per frame come from the base
             // FrameSamples.
-            StorageProviderHandler storageProviderHandler = new StorageProviderHandler()
+            return new StorageProviderHandler()
             {
                 MqttConfig = this.MqttConfig,
                 Flags = this.Flags,
@@ -98,7 +98,6 @@ namespace TwinCAT.Measurement.Engine
                 StartTime = this.StartTime,
                 EndTime = this.EndTime
             };
-            return storageProviderHandler;
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace TwinCAT.Measurement.Engine
         {
             // Frame size and frame overflow are fixed at 1000 whatever the configured samples per
             // frame.
-            StorageProviderSlaveHandler storageProviderHandler = new StorageProviderSlaveHandler()
+            return new StorageProviderSlaveHandler()
             {
                 MqttConfig = this.MqttConfig,
                 Flags = this.Flags,
@@ -90,7 +90,6 @@ namespace TwinCAT.Measurement.Engine
                 ResultTopic = this.ResultTopic,
                 Command = this.Command
             };
-            return storageProviderHandler;
         }
 
         /// <summary>

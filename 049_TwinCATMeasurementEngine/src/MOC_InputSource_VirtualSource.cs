@@ -63,7 +63,7 @@ namespace TwinCAT.Measurement.Engine
             PayloadCollection<Symbol> payloadSymbols = new ();
             payloadSymbols.AddRange(this.Symbols);
           
-            VirtualSourceHandler virtualSourceHandler = new VirtualSourceHandler()
+            return new VirtualSourceHandler()
             {
                 VirtualSrcFlags = this.VirtualSourceFlags,
                 TimeSourceOid = this.TimeSourceOid,
@@ -73,7 +73,6 @@ namespace TwinCAT.Measurement.Engine
                 CycleTime = this.CycleTime,
                 Symbols = payloadSymbols
             };
-            return virtualSourceHandler;
         }
 
         /// <summary>

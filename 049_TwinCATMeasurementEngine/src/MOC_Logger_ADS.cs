@@ -50,7 +50,7 @@ namespace TwinCAT.Measurement.Engine
                 }
             }
 
-            var lg = new Server.Client.AdsLogger()
+            return new Server.Client.AdsLogger()
             {
                 Addr = Config.Addr,
                 AdsFlags = Config.AdsFlags,
@@ -66,8 +66,6 @@ namespace TwinCAT.Measurement.Engine
                 Timeout = Config.Timeout,
                 Type = Config.Type
             };
-
-            return lg;
         }
 
         private protected override ObjectCreateResponse Instanciate(Environment env, ObjectState initialState)
@@ -80,8 +78,7 @@ namespace TwinCAT.Measurement.Engine
                 Name = Title
             };
 
-            var runtimeStatus = env.RuntimeClient.CreateAdsLogger(lgi);
-            return runtimeStatus;
+            return env.RuntimeClient.CreateAdsLogger(lgi);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace TwinCAT.Measurement.Engine
                 }
             }
 
-            Server.Client.AnalyticsFileLogger iotLogger = new Server.Client.AnalyticsFileLogger()
+            return new Server.Client.AnalyticsFileLogger()
             {
                 Level = Config.Level,
                 BlockSize = Config.BlockSize,
@@ -58,8 +58,6 @@ namespace TwinCAT.Measurement.Engine
                 FilesInRingBuffer = Config.FilesInRingBuffer,
                 FormatVersion = new AdsVersion((byte)(Config.FormatVersion.Major), (byte)(Config.FormatVersion.Minor), 0),
             };
-
-            return iotLogger;
         }
 
         private protected override ObjectCreateResponse Instanciate(Environment env, ObjectState initialState)
@@ -72,8 +70,7 @@ namespace TwinCAT.Measurement.Engine
                 ObjectState = ObjectStateConverter.ToClientState(initialState)
             };
 
-            var runtimeStatus = env.RuntimeClient.CreateAnalyticsFileLogger(lgi);
-            return runtimeStatus;
+            return env.RuntimeClient.CreateAnalyticsFileLogger(lgi);
         }
     }
 }

@@ -43,13 +43,12 @@ namespace TwinCAT.Measurement.Engine
         {
             // The handler is created on the server under the task from the config, named by Title,
             // in the converted initial state.
-            CreateResultHandlerIndication obj = new CreateResultHandlerIndication(payload: CreationPayload)
+            CreateResultHandlerIndication instance = new CreateResultHandlerIndication(payload: CreationPayload)
             {
                 TaskId = Config.TaskId,
                 Name = Title,
                 ObjectState = ObjectStateConverter.ToClientState(initialState),
             };
-            CreateResultHandlerIndication instance = obj;
             return env.RuntimeClient.CreateResultHandler(instance);
         }
         /// <summary>

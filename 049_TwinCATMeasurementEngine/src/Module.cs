@@ -442,8 +442,7 @@ namespace TwinCAT.Measurement.Engine
         void OnDataAreaAdded(ModuleDataArea area)
         {
             area.ContentChanged += DataArea_ContentChanged;
-            var outputs = area.GetSubMember<ModuleOutput>();
-            foreach (var o in outputs)
+            foreach (var o in area.GetSubMember<ModuleOutput>())
             {
                 o.IsLinkedChanged += ModuleOutput_IsLinkedChanged;
                 o.EngineAcquisitionOrder += ModuleOutput_EngineAcquisitionOrder;
@@ -674,8 +673,7 @@ namespace TwinCAT.Measurement.Engine
         void OnDataAreaRemoved(ModuleDataArea area)
         {
             area.ContentChanged -= DataArea_ContentChanged;
-            var outputs = area.GetSubMember<ModuleOutput>();
-            foreach (var o in outputs)
+            foreach (var o in area.GetSubMember<ModuleOutput>())
             {
                 o.IsLinkedChanged -= ModuleOutput_IsLinkedChanged;
                 o.EngineAcquisitionOrder -= ModuleOutput_EngineAcquisitionOrder;
@@ -1140,8 +1138,7 @@ namespace TwinCAT.Measurement.Engine
             if (_Callbacks == null)
             {
                 _Callbacks = new List<SingleCallback>();
-                var callbacks = JsonConvert.DeserializeObject<List<ModuleCallback>>(callbacksJsn);
-                foreach (var cb in callbacks)
+                foreach (var cb in JsonConvert.DeserializeObject<List<ModuleCallback>>(callbacksJsn))
                 {
                     foreach (var cbId in cb.AllowedIds)
                     {

@@ -194,9 +194,7 @@ namespace TwinCAT.Measurement.Engine
             }
 
             // Searches every subfolder, so nested .tmc files are imported too.
-            var allTmcFiles = System.IO.Directory.EnumerateFiles( path, "*.tmc", System.IO.SearchOption.AllDirectories);
-
-            foreach (var file in allTmcFiles)
+            foreach (var file in System.IO.Directory.EnumerateFiles( path, "*.tmc", System.IO.SearchOption.AllDirectories))
             {
                 _moduleClassManager.ImportModuleClassFromTmcFile(file);
             }

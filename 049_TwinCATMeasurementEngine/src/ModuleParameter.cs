@@ -469,8 +469,7 @@ namespace TwinCAT.Measurement.Engine
 
             if (callback.Result.TryGetValue(resultKey, out CallbackType? result))
             {
-                var resulBool = (T)result.Response;
-                return resulBool;
+                return (T)result.Response;
             }
             return defaultValue;
         }

@@ -50,13 +50,11 @@ namespace TwinCAT.Measurement.Engine
         }
         private void RemoveRelatedArrayFromSub(ModuleMember moduleMember)
         {
-            var subs = this.SubMember.OfType<ModuleMember>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleMember>())
             {
                 // Every element of the related array is removed from every element of this array,
                 // not just the paired index, because which pairs exist is not tracked.
-                var subRelateds = moduleMember.SubMember.OfType<ModuleMember>();
-                foreach (var subRelated in subRelateds)
+                foreach (var subRelated in moduleMember.SubMember.OfType<ModuleMember>())
                 {
                     sub.TryRemoveRelatedMember(subRelated);
                 }
@@ -65,8 +63,7 @@ namespace TwinCAT.Measurement.Engine
 
         private void RemoveRelatedFromSub(ModuleMember moduleMember)
         {
-            var subs = this.SubMember.OfType<ModuleMember>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleMember>())
             {
                 sub.TryRemoveRelatedMember(moduleMember);
             }
@@ -100,8 +97,7 @@ namespace TwinCAT.Measurement.Engine
 
         private void AddRelatedToSub(ModuleMember moduleMember)
         {
-            var subs = this.SubMember.OfType<ModuleMember>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleMember>())
             {
                 sub.AddRelatedMember(moduleMember);
             }
@@ -116,8 +112,7 @@ namespace TwinCAT.Measurement.Engine
             var parentList = this.SubMember.OfType<ModuleMember>().ToList();
             int index = parentList.IndexOf(added);
 
-            var relateds = this.RelatedMember.OfType<ModuleMember>();
-            foreach (var related in relateds)
+            foreach (var related in this.RelatedMember.OfType<ModuleMember>())
             {
                 // The size parameter is skipped, because it relates to the array as a whole and
                 // not to each element.
@@ -191,11 +186,9 @@ namespace TwinCAT.Measurement.Engine
         }
         private void RemoveEffectedByArrayFromSub(ModuleParameter moduleParameter)
         {
-            var subs = this.SubMember.OfType<ModuleParameter>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleParameter>())
             {
-                var subRelateds = moduleParameter.SubMember.OfType<ModuleParameter>();
-                foreach (var subRelated in subRelateds)
+                foreach (var subRelated in moduleParameter.SubMember.OfType<ModuleParameter>())
                 {
                     sub.RemoveEffectedByItem(subRelated);
                 }
@@ -204,8 +197,7 @@ namespace TwinCAT.Measurement.Engine
 
         private void RemoveEffectedByFromSub(ModuleMember moduleMember)
         {
-            var subs = this.SubMember.OfType<ModuleParameter>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleParameter>())
             {
                 sub.RemoveEffectedByItem(moduleMember);
             }
@@ -243,8 +235,7 @@ namespace TwinCAT.Measurement.Engine
 
         private void AddEffectedByMemberToSub(ModuleMember moduleMember)
         {
-            var subs = this.SubMember.OfType<ModuleParameter>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleParameter>())
             {
                 sub.AddEffectedByItem(moduleMember);
             }
@@ -257,8 +248,7 @@ namespace TwinCAT.Measurement.Engine
             // array effect source, or the scalar source itself.
             int index = parentList.IndexOf(added);
 
-            var relateds = this.EffectedByItem;
-            foreach (var related in relateds)
+            foreach (var related in this.EffectedByItem)
             {
                 if (related is ModuleParameter relatedParam && relatedParam is IArrayModuleMember)
                 {
@@ -354,8 +344,7 @@ namespace TwinCAT.Measurement.Engine
 
         private protected override void OnUseInWorkbenchChanged()
         {
-            var subs = this.SubMember.OfType<ModuleParameter>();
-            foreach (var sub in subs)
+            foreach (var sub in this.SubMember.OfType<ModuleParameter>())
             {
                 // Elements follow the array's setting, and are set before listeners of the array
                 // are notified.

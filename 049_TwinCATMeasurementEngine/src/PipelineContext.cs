@@ -281,8 +281,7 @@ namespace TwinCAT.Measurement.Engine
                 // make this lookup throw.
                 var samplingContext = _SamplingContexts[_BaseMatch];
 
-                var updatedContext = new SamplingContext(samplingContext.Mask, BaseTick, samplingContext.BaseMask);
-                _SamplingContexts[_BaseMatch] = updatedContext;
+                _SamplingContexts[_BaseMatch] = new SamplingContext(samplingContext.Mask, BaseTick, samplingContext.BaseMask);
                 BaseTickChanged?.Invoke(this, new ValueEventArgs<long>(BaseTick));
             }
         }

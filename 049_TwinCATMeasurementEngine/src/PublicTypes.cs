@@ -123,9 +123,8 @@ namespace TwinCAT.Measurement.Engine
             byte[] bytesCbBuffer = BitConverter.GetBytes(value);
             // Bytes come out in the order BitConverter returns them, so the text follows the host
             // byte order.
-            string byteSizeBigEndian = $"{bytesCbBuffer[0]:x2}{bytesCbBuffer[1]:x2}{bytesCbBuffer[2]:x2}{bytesCbBuffer[3]:x2}" +
+            return $"{bytesCbBuffer[0]:x2}{bytesCbBuffer[1]:x2}{bytesCbBuffer[2]:x2}{bytesCbBuffer[3]:x2}" +
                                              $"{bytesCbBuffer[4]:x2}{bytesCbBuffer[5]:x2}{bytesCbBuffer[6]:x2}{bytesCbBuffer[7]:x2}";
-            return byteSizeBigEndian;
         }
 
         /// <summary>

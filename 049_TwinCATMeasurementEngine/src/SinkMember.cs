@@ -42,7 +42,7 @@ namespace TwinCAT.Measurement.Engine
         {
             Symbol rootInp = Source?.Acquisition;
             if (rootInp == null) { return null; }
-            Symbol symbol = new Symbol
+            return new Symbol
             {
                 Name = CustomSymbolName ?? rootInp.Name,
                 IndexGroup = rootInp.IndexGroup,
@@ -52,7 +52,6 @@ namespace TwinCAT.Measurement.Engine
                 TypeName = rootInp.TypeName,
                 TypeGuid = rootInp.TypeGuid
             };
-            return symbol;
         }
     }
 }

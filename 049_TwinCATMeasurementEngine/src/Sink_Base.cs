@@ -108,8 +108,7 @@ namespace TwinCAT.Measurement.Engine
         {
             foreach (ISinkMember item in SourceLinks.SubMember)
             {
-                Symbol symbol = item.CreateConfigSymbol();
-                yield return symbol;
+                yield return item.CreateConfigSymbol();
             }
         }
 

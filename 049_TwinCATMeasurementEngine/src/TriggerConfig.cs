@@ -60,13 +60,12 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         protected virtual bool EqualTarget(TriggerConfig config)
         {
-            var equalRes = this.Title == config.Title &&
+            return this.Title == config.Title &&
                 this.TaskId == config.TaskId &&
                 this.TriggerFlags == config.TriggerFlags &&
                 this.TriggerType == config.TriggerType &&
                 this.VmOid == config.VmOid &&
                 this.DependencyObject.Equals(config.DependencyObject);
-            return equalRes;
         }
 
         public override int GetHashCode()

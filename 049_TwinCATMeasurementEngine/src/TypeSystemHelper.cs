@@ -718,8 +718,7 @@ namespace TwinCAT.Measurement.Engine
         {
             lock(_Locker)
             {
-                var cas = _Typesystem.CreateAdsSymbolInfoGen();
-                return cas;
+                return _Typesystem.CreateAdsSymbolInfoGen();
             }
         }
 

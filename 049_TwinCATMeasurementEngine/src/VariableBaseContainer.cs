@@ -168,9 +168,7 @@ namespace TwinCAT.Measurement.Engine
             base.ChangeObjectState(prevState, newState);
 
             //alle Kinder, auch die, die defaultmaäßig Disabled sind, sollen den neuen Status bekommen
-            var subMemberList = this.SubMember.OfType<VariableBase>();
-
-            foreach (var item in subMemberList)
+            foreach (var item in this.SubMember.OfType<VariableBase>())
             {
                 item.ChangeObjectState(prevState, newState);
             }

@@ -50,11 +50,10 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         protected virtual bool EqualTarget(VirtualMachineConfig config)
         {
-            var equalRes = this.Title == config.Title &&
+            return this.Title == config.Title &&
                 this.Flags == config.Flags &&
                 this.StackSize == config.StackSize &&
                 this.CallStackSize == config.CallStackSize;
-            return equalRes;
         }
 
         public override int GetHashCode()

@@ -155,10 +155,9 @@ namespace TwinCAT.Analytics.StorageProvider.Payload.RuleEnginePipeline
         {
             // Each term is computed in UInt64; negative arguments throw during parsing. Example: 1
             // h 2 min 3 s = 3723e9 ns.
-            UInt64 timeNs = (UInt64.Parse(seconds.ToString()) * 1000 * 1000 * 1000)
+            return (UInt64.Parse(seconds.ToString()) * 1000 * 1000 * 1000)
                           + (UInt64.Parse(minutes.ToString()) * 1000 * 1000 * 1000 * 60)
-                          + (UInt64.Parse(hours.ToString()) * 1000 * 1000 * 1000 * 60 * 60); 
-            return timeNs;
+                          + (UInt64.Parse(hours.ToString()) * 1000 * 1000 * 1000 * 60 * 60);
         }
     }
 }

@@ -32,8 +32,7 @@ public static class VisionExtension
 
         if (result.Succeeded)
         {
-            var imageSymbols = result.Value.WhereImage();
-            return imageSymbols;
+            return result.Value.WhereImage();
         }
         return new List<ISymbol>().AsReadOnly();
     }
@@ -42,8 +41,7 @@ public static class VisionExtension
     {
         if (session is not IAdsSession adsSession) throw new ArgumentException(nameof(adsSession));
 
-        var imageSymbols = adsSession.SymbolServer.Symbols.WhereImage();
-        return imageSymbols;
+        return adsSession.SymbolServer.Symbols.WhereImage();
     }
 
     public static Task<IEnumerable<ISymbol>> GetImageSymbolsAsync(this IConnection connection, CancellationToken cancel)
@@ -116,13 +114,11 @@ public static class VisionExtension
             var writeBuffer = new byte[ImageSizeMarshaler.WriteSize(format)];
             var writeSize = ImageSizeMarshaler.MarshalWriteData(format, bitmapSize, writeBuffer);
 
-            var resRW = await connection.ReadWriteAsync(IndexGroupValueByHandle, handleGetSize, readBuffer, writeBuffer, cancel).ConfigureAwait(false);
-            res = resRW;
+            res = await connection.ReadWriteAsync(IndexGroupValueByHandle, handleGetSize, readBuffer, writeBuffer, cancel).ConfigureAwait(false);
         }
         else
         {
-            var resRead = await connection.ReadAsync(IndexGroupValueByHandle, handleGetSize, readBuffer, cancel).ConfigureAwait(false);
-            res = resRead;
+            res = await connection.ReadAsync(IndexGroupValueByHandle, handleGetSize, readBuffer, cancel).ConfigureAwait(false);
         }
 
         if (res.Succeeded)
@@ -274,8 +270,7 @@ public static class VisionExtension
 
     public static async Task<ResultBitmap> ReadImageAsync(this ISymbol symbol, ImageFormat format, CancellationToken cancel)
     {
-        var resultBmp = await ReadImageAsync(symbol, format, Size.Empty, cancel);
-        return resultBmp;
+        return await ReadImageAsync(symbol, format, Size.Empty, cancel);
     }
 
     public static async Task<ResultBitmap> ReadImageAsync(this IConnection connection, string instancePath, ImageFormat format, Size bitmapSize, CancellationToken cancel)
@@ -313,8 +308,7 @@ public static class VisionExtension
 
     public static async Task<ResultBitmap> ReadImageAsync(this IConnection connection, string instancePath, ImageFormat format, CancellationToken cancel)
     {
-        var resultBmp = await ReadImageAsync(connection, instancePath, format, Size.Empty, cancel);
-        return resultBmp;
+        return await ReadImageAsync(connection, instancePath, format, Size.Empty, cancel);
     }
 
     /// <summary>
@@ -354,8 +348,7 @@ public static class VisionExtension
 
     public static ResultBitmap ReadImage(this ISymbol symbol, ImageFormat format)
     {
-        var resultBmp = ReadImage(symbol, format, Size.Empty);
-        return resultBmp;
+        return ReadImage(symbol, format, Size.Empty);
     }
 
     public static ResultBitmap ReadImage(this IConnection connection, string instancePath, ImageFormat format, Size bitmapSize)
@@ -393,8 +386,7 @@ public static class VisionExtension
 
     public static ResultBitmap ReadImage(this IConnection connection, string instancePath, ImageFormat format)
     {
-        var resultBmp = ReadImage(connection, instancePath, format, Size.Empty);
-        return resultBmp;
+        return ReadImage(connection, instancePath, format, Size.Empty);
     }
 
     #endregion
@@ -413,15 +405,13 @@ public static class VisionExtension
         if (resultHandles.GetSizeHandle != 0)
         {
             ResultAds resultReal = default;
-            var res = await connection.DeleteVariableHandleAsync(resultHandles.GetSizeHandle, cancel);
-            resultReal = res;
+            resultReal = await connection.DeleteVariableHandleAsync(resultHandles.GetSizeHandle, cancel);
             errorCode = resultReal.ErrorCode;
         }
         if (resultHandles.GetBitmapHandle != 0)
         {
             ResultAds resultReal = default;
-            var res = await connection.DeleteVariableHandleAsync(resultHandles.GetBitmapHandle, cancel);
-            resultReal = res;
+            resultReal = await connection.DeleteVariableHandleAsync(resultHandles.GetBitmapHandle, cancel);
             // The bitmap handle's error replaces the stored code only when the size-handle
             // deletion succeeded, so the first failure is the one reported.
             if (errorCode.Succeeded())
@@ -741,9 +731,7 @@ public static class VisionExtension
                 "#GetTimestamp", (int)maxSize, settings, null, out handle);
         }
 
-        var resultHnd = new ResultHandle(errorCode, handle);
-
-        return resultHnd;
+        return new ResultHandle(errorCode, handle);
     }
 
     private static Task<ResultHandle> RegisterImageNotificationsAsync(ISymbol symbol, ImageFormat format, Size bitmapSize, uint maxSize, NotificationSettings settings, CancellationToken cancel)
@@ -801,8 +789,7 @@ public static class VisionExtension
         if (connection is not IAdsConnection adsConnection) throw new Exception("Wrong Connection type!");
         if (!adsConnection.IsConnected) throw new Exception("Not connected exception!");
 
-        ResultAds result = new ResultAds(adsConnection.TryDeleteDeviceNotification(handle));
-        return result;
+        return new ResultAds(adsConnection.TryDeleteDeviceNotification(handle));
     }
 
     #region Polling
@@ -906,9 +893,7 @@ public static class VisionExtension
             resultSize = await ReadImageSizeAsync(adsConnection, resultHandles.GetSizeHandle, format, bitmapSize, cancel).ConfigureAwait(false);
             if (resultSize.Failed) throw new Exception("Couldn't get Bitmap size!");
 
-            var result = await ReadImageAsync(adsConnection, resultHandles.GetBitmapHandle, format, resultSize.BitmapSize, resultSize.Bytes, c).ConfigureAwait(false);
-
-            return result;
+            return await ReadImageAsync(adsConnection, resultHandles.GetBitmapHandle, format, resultSize.BitmapSize, resultSize.Bytes, c).ConfigureAwait(false);
         }
 
         // Rx's Finally runs after completion, after an error and after disposal. Handles are
@@ -975,9 +960,7 @@ public static class VisionExtension
             resultSize = ReadImageSize(adsConnection, resultHandles.GetSizeHandle, format, bitmapSize);
             if (resultSize.Failed) throw new Exception("Couldn't get Bitmap size!");
 
-            var result = ReadImage(adsConnection, resultHandles.GetBitmapHandle, format, resultSize.BitmapSize, resultSize.Bytes);
-
-            return result;
+            return ReadImage(adsConnection, resultHandles.GetBitmapHandle, format, resultSize.BitmapSize, resultSize.Bytes);
         }
 
         void Finally()
@@ -1059,7 +1042,7 @@ public static class VisionExtension
         // AdsNotification fires for every notification on the connection, so only events whose
         // handle matches the registered one are turned into images. resultHandle is assigned
         // inside addHandler, which runs at subscription, before any matching event can arrive.
-        var obs = Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
+        return Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
             .Where(ev => resultHandle?.Handle == ev.EventArgs.Handle)
             .Select(ev =>
             {
@@ -1069,8 +1052,6 @@ public static class VisionExtension
 
                 return result;
             });
-
-        return obs;
     }
 
     #region Overloads
@@ -1119,7 +1100,7 @@ public static class VisionExtension
             adsConnection.AdsNotification -= h;
         };
 
-        var obs = Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
+        return Observable.FromEventPattern<EventHandler<AdsNotificationEventArgs>, AdsNotificationEventArgs>(addHandler, removeHandler)
             .Where(ev => resultHandle?.Handle == ev.EventArgs.Handle)
             .Select(ev =>
             {
@@ -1128,8 +1109,6 @@ public static class VisionExtension
 
                 return result;
             });
-
-        return obs;
     }
 
     public static IObservable<ResultBitmap> WhenImageNotificationAsync(this IConnection connection, string instancePath, ImageFormat format, uint maxSize, NotificationSettings settings, CancellationToken cancel)

@@ -134,8 +134,7 @@ namespace TwinCAT.Core
             {
                 // Percent is turned back into a value before storing, e.g. 50% on Init(20, 70)
                 // gives 45.
-                double scaled = this.getValue(value);
-                this.ScaledProgress = scaled;
+                this.ScaledProgress = this.getValue(value);
             }
         }
 

@@ -57,8 +57,7 @@ namespace TwinCAT.Core
       if (method != null)
       {
         // Execute all invocations individually
-        Delegate[] evtList = method.GetInvocationList();
-        foreach (Delegate evt in evtList)
+        foreach (Delegate evt in method.GetInvocationList())
         {
           // Each handler gets the same args array; an exception from one handler stops the
           // remaining ones from running.

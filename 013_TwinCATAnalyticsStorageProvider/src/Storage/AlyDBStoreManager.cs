@@ -934,9 +934,7 @@ public class AlyDBStoreManager : SQLiteStoreManager
         var resultAfterReplace      = resultant.ToString().Replace('/', Path.DirectorySeparatorChar);
         // Unescaping runs after the separator swap, so "%20" in the URI form turns back into a
         // space in the stored path.
-        var resultAfterReplace2     = Uri.UnescapeDataString(resultAfterReplace);
-
-        return resultAfterReplace2;
+        return Uri.UnescapeDataString(resultAfterReplace);
     }
 
     /// <summary>Returns an AlyDBRecordInfo object by parsing values from a dictionary object.</summary>

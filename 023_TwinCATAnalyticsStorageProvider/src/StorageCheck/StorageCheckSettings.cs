@@ -604,8 +604,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
             {
                 // This assumes the first segment before ";" begins with a five-character key
                 // prefix, for example "Host=" followed by the address. A shorter segment throws.
-                String tmpaddress_endString = ConnectionString.ConnString.Trim().Split(';')[0].Substring(5);
-                addr = tmpaddress_endString;
+                addr = ConnectionString.ConnString.Trim().Split(';')[0].Substring(5);
             }
             else if (StoreType == eStoreType.MsSQL_Plain || StoreType == eStoreType.MsSQL)
             {
@@ -623,13 +622,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                     tmpaddress_endString = tmpaddress_splitString[0].Substring(12);
                 }
                 // A port given after a comma, as in "host,1433", is dropped.
-                String tmpaddress_address = tmpaddress_endString.Split(',')[0];
-                addr = tmpaddress_address;
+                addr = tmpaddress_endString.Split(',')[0];
             }
             else if (StoreType == eStoreType.InfluxDB_Plain)
             {
-                String tmpaddress_endString = ConnectionString.ConnString.Trim().Split(':')[1].Substring(2);
-                addr = tmpaddress_endString;
+                addr = ConnectionString.ConnString.Trim().Split(':')[1].Substring(2);
             }
             // Store types not handled above return an empty string.
             return addr;

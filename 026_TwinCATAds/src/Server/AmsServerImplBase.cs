@@ -736,7 +736,7 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
         // pulls commands through OnReceiveAmsCommands until cancellation, a router disconnect, or
         // a finished result. The returned disposer does nothing, so disposing the subscription
         // cannot stop the loop.
-        IObservable<AmsCommand> observableReceive = Observable.Create<AmsCommand>(ob =>
+        return Observable.Create<AmsCommand>(ob =>
         {
             bool finish = false;
 
@@ -789,15 +789,13 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
 
             return () => { };
         });
-
-        return observableReceive;
     }
     private EventLoopScheduler createReceiverScheduler()
     {
         // EventLoopScheduler calls this factory when it needs its worker thread. The thread is a
         // background thread so it never keeps the process alive, and its name carries the server
         // port when that is known.
-        EventLoopScheduler scheduler = new EventLoopScheduler(ts =>
+        return new EventLoopScheduler(ts =>
         {
             if (this.ServerAddress != null)
             {
@@ -820,7 +818,6 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
             this._receiverThreadId = this._receiverThread.ManagedThreadId;
             return this._receiverThread;
         });
-        return scheduler;
     }
     private async Task<ResultValue<AmsAddress>> RestartRouterCommunicationAsync(CancellationToken cancel)
     {
@@ -872,7 +869,7 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
         // The receive loop blocks for the life of the connection, so LongRunning asks for a
         // dedicated thread rather than a pool thread. The delegate is async, so the returned Task
         // is the outer task and completes at the first await, not when receiving ends.
-        Task task = Task.Factory.StartNew(async () =>
+        return Task.Factory.StartNew(async () =>
         {
             int bytes = 0;
             string portName = this.portName;
@@ -898,8 +895,6 @@ public abstract class AmsServerImplBase : IAmsServer, IAmsCommandSender, IRouter
                 throw new AdsException(message, exc);
             }
         }, this._connectionCancel.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-
-        return task;
     }
 
     /// <summary>

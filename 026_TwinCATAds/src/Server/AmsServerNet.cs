@@ -93,8 +93,7 @@ namespace TwinCAT.Ads.Server
             TcpClient client = new TcpClient();
             client.Client = socket;
 
-            NetworkStream networkStream = client.GetStream();
-            return networkStream;
+            return client.GetStream();
         }
 
         private static void unregisterCommandStream(Stream networkStream)
@@ -107,8 +106,7 @@ namespace TwinCAT.Ads.Server
         {
             get
             {
-                bool routerConnected = IsServerConnected && _loopbackClient is not null && _loopbackClient.Connected;
-                return routerConnected;
+                return IsServerConnected && _loopbackClient is not null && _loopbackClient.Connected;
             }
         }
 
@@ -144,8 +142,7 @@ namespace TwinCAT.Ads.Server
             {
                 rethrowLoopbackNotRegistered(port, portName, se);
             }
-            var result = sendRegisterPortCommand(portName, port);
-            return result;
+            return sendRegisterPortCommand(portName, port);
         }
 
         protected override async Task<ResultValue<AmsAddress>> OnAmsConnectAsync(ushort port, string portName, CancellationToken cancel)
@@ -158,8 +155,7 @@ namespace TwinCAT.Ads.Server
             {
                 rethrowLoopbackNotRegistered(port, portName, se);
             }
-            var result = await sendRegisterPortCommandAsync(portName, port, cancel).ConfigureAwait(false);
-            return result;
+            return await sendRegisterPortCommandAsync(portName, port, cancel).ConfigureAwait(false);
         }
 
         private void rethrowLoopbackNotRegistered(ushort port, string portName, SocketException se)
@@ -515,8 +511,7 @@ namespace TwinCAT.Ads.Server
                 int hr = ioex.HResult;
                 if (ioex.InnerException is SocketException se)
                 {
-                    SocketError socketErrorCode = se.SocketErrorCode;
-                    switch (socketErrorCode)
+                    switch (se.SocketErrorCode)
                     {
                         case SocketError.ConnectionAborted:
                         case SocketError.ConnectionReset:
@@ -615,8 +610,7 @@ namespace TwinCAT.Ads.Server
 
         protected override byte[] OnMarshalAmsCommandForNetwork(AmsCommand command)
         {
-            var tcpFrame = TcpFrameMarshaller.Marshal(command);
-            return tcpFrame;
+            return TcpFrameMarshaller.Marshal(command);
         }
 
         private int receiveTcpHeader(string debugHint, CancellationToken cancel, out TcpHeader header)
@@ -856,8 +850,7 @@ namespace TwinCAT.Ads.Server
             byte[] dataBuffer = new byte[stateLength];
             readBytesTcpHeader = OnReceive(dataBuffer, 0, (int)stateLength, debugHint, cancel);
 
-            uint nState = BitConverter.ToUInt32(dataBuffer, 0);
-            switch (nState)
+            switch (BitConverter.ToUInt32(dataBuffer, 0))
             {
                 case 0:
                     state = (AmsRouterState)1;

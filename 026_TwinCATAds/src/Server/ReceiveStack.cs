@@ -61,8 +61,7 @@ namespace TwinCAT.Ads.Server
 
         public override string Dump()
         {
-            string result = $"RouterNotificationFrame: TcpHeader:({Header.Dump()}), RouterState:{_routerState}" ;
-            return result;
+            return $"RouterNotificationFrame: TcpHeader:({Header.Dump()}), RouterState:{_routerState}";
         }
     }
 
@@ -81,8 +80,7 @@ namespace TwinCAT.Ads.Server
         {
             // A null command still produces a line, shown as NULL, so Dump never dereferences a
             // missing command.
-            string result = _command != null ? $"AmsCommandFrame: TcpHeader:({Header.Dump()}), AmsCommand:{_command.Dump()}" : $"AmsCommandFrame: TcpHeader:({Header.Dump()}), AmsCommand:NULL";
-            return result;
+            return _command != null ? $"AmsCommandFrame: TcpHeader:({Header.Dump()}), AmsCommand:{_command.Dump()}" : $"AmsCommandFrame: TcpHeader:({Header.Dump()}), AmsCommand:NULL";
         }
     }
 
@@ -99,8 +97,7 @@ namespace TwinCAT.Ads.Server
 
         public override string Dump()
         {
-            string result = $"PortConnectFrame: TcpHeader:({Header.Dump()}), Address:{_address}";
-            return result;
+            return $"PortConnectFrame: TcpHeader:({Header.Dump()}), Address:{_address}";
         }
     }
 
@@ -117,8 +114,7 @@ namespace TwinCAT.Ads.Server
 
         public override string Dump()
         {
-            string result = $"PortCloseFrame: TcpHeader:({Header.Dump()}), ErrorCode:{_errorCode}";
-            return result;
+            return $"PortCloseFrame: TcpHeader:({Header.Dump()}), ErrorCode:{_errorCode}";
         }
     }
 }

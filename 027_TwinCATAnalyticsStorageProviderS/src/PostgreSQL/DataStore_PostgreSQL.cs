@@ -400,8 +400,7 @@ public class DataStore_PostgreSQL : DataStore
         List<RecordInfo> records = new List<RecordInfo>();
         if (storeManager != null)
         {
-            IEnumerable<PostgreSQLDBRecordInfo> enumerable = storeManager.GetRecords(info.HistoricalID, ColumnMode);
-            foreach (PostgreSQLDBRecordInfo recordInfo in enumerable)
+            foreach (PostgreSQLDBRecordInfo recordInfo in storeManager.GetRecords(info.HistoricalID, ColumnMode))
             {
                 records.Add(CreateRecord(recordInfo, info));
             }

@@ -1847,8 +1847,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                     {
                         cmd.CommandText += $", CONSTRAINT \"PK_{tableName}\" PRIMARY KEY ({string.Join(", ", pKeys)})";
                     }
-                    PostgreSQLDBTableColumnInfo[] fKeys = (from c in columns where c.IsForeignKey select c).ToArray();
-                    foreach (var fKey in fKeys)
+                    foreach (var fKey in (from c in columns where c.IsForeignKey select c).ToArray())
                     {
                         // NOT VALID skips checking existing rows. With NO ACTION, a referenced row
                         // cannot be deleted while dependents remain, which is why the delete paths
@@ -2507,8 +2506,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
 
         private string CreateDELETECommand_Table(string nameSpace, string tableName)
         {
-            string deleteQuery = $"DROP TABLE IF EXISTS \"{nameSpace}\".\"{tableName}\"";
-            return deleteQuery;
+            return $"DROP TABLE IF EXISTS \"{nameSpace}\".\"{tableName}\"";
         }
 
         private string CreateUPDATECommand(string nameSpace, string tableName, string condition, params (string column, object value)[] values)
@@ -2891,9 +2889,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.PostgreSQL
                 recordProperties.Attributes.Add(new TcIoTAlySP_AttributeObject() { Key = attr.Item1, Value = attr.Item2 });
             }
 
-            var labels = Select<string>(Namespace, RecordLabelsTable, "Label", condition: $"\"RecordID\"={recordID}");
-
-            foreach (var label in labels)
+            foreach (var label in Select<string>(Namespace, RecordLabelsTable, "Label", condition: $"\"RecordID\"={recordID}"))
             {
                 if (!string.IsNullOrEmpty(label))
                     recordProperties.Labels.Add(label);

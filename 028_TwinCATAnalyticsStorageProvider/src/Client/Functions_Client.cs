@@ -1139,13 +1139,12 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 		{
 			Output.InfoToConsole($"Deleting record '{id}'");
 			// try delete
-			int n = alySPInstanceClient.SendDeleteStorageCmd(
+			return alySPInstanceClient.SendDeleteStorageCmd(
 					DeleteCmdType.Record,
 					layout,
 					new List<long>() { id },
 					streamTopic,
 					streamSystemID);
-			return n;
 		}
 		#endregion Read Config and Start/Stop Pipeline & RuleEngine & GetHistorical
 
@@ -1591,9 +1590,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				return result;
 			}
 
-			string[] files = Directory.EnumerateFiles(LocalRuleEnginePipelinesPath, "*.json").ToArray();
-
-			foreach (string file in files)
+			foreach (string file in Directory.EnumerateFiles(LocalRuleEnginePipelinesPath, "*.json").ToArray())
 			{
 				TcIoTAlySPRuleEnginePipeline_Cmd cmd = ReadPipelineConfigFromFile(file);
 
@@ -1705,8 +1702,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				Output.InfoToConsole("  (2) - Start local configured pipeline");
 				Output.InfoToConsole("  (3) - Configure new pipeline");
 
-				int nInput = Output.InputChoiceInt("Please choose", header, "");
-				switch (nInput)
+				switch (Output.InputChoiceInt("Please choose", header, ""))
 				{
 					case 1:
 						{

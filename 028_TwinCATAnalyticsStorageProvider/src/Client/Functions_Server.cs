@@ -495,9 +495,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
             Output.TextToConsole("  (6) - AZURE BLOB");
             Output.TextToConsole("  (7) - POSTGRESQL");
             Output.TextToConsole("  (8) - APACHE IOTDB");
-            int nChoice = Output.InputChoiceInt("Please choose id from storage type");
-
-            switch(nChoice)
+            switch(Output.InputChoiceInt("Please choose id from storage type"))
             {
                 case 1: //ANALYTICS FILE
                     strName = Output.InputString("Please enter Storage Name", "ANALYTICS FILE", false);
@@ -519,10 +517,10 @@ namespace TwinCAT.Analytics.StorageProvider.Client
                     Output.TextToConsole("  (1) - ANSI");
                     Output.TextToConsole("  (2) - UTF8");
                     Output.TextToConsole("  (3) - UTF16");
-                    int encode = Output.InputChoiceInt("Please choose Encoding", "CSV FILE");
+                    
                     // Any encoding or array mode number other than those listed leaves the value
                     // null.
-                    switch (encode)
+                    switch (Output.InputChoiceInt("Please choose Encoding", "CSV FILE"))
                     {
                         case 1:
                             encoding = "ANSI";
@@ -537,8 +535,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 
                     Output.TextToConsole("  (1) - Single");
                     Output.TextToConsole("  (2) - Grouped");
-                    int arrayChoice = Output.InputChoiceInt("Please choose Array Mode", "CSV FILE");
-                    switch (arrayChoice)
+                    switch (Output.InputChoiceInt("Please choose Array Mode", "CSV FILE"))
                     {
                         case 1:
                             arrayMode = "Single";

@@ -730,7 +730,7 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 		/// </summary>
 		private string[] CreateHelpLines()
 		{
-			string[] lines = ["################################################### Attribute list #################################################",
+			return ["################################################### Attribute list #################################################",
 				"  -Help / -H / -?                        : Returns description of all supported attributes",
 				"",
 				"# Windows Powershell info #",
@@ -932,9 +932,6 @@ namespace TwinCAT.Analytics.StorageProvider.Client
 				"------------ Powershell execution ----------",
 				" & '<path\\to\\the\\exe' -Params\t\t(Use double quotes)"
 			];
-			
-
-			return lines;
 		}
 
 		/// <summary>

@@ -220,9 +220,7 @@ public class DataStorageItem_MsSQL : DataStorageItem
                                        await ParseData(reader, startTimestamp, endTimestamp, symList, cycleTime, dataSize);
                                    });
 
-                var data = storeManager.GetBinaryData(DBTableInfo.TableName, startTimestamp, endTimestamp, DBRecordInfo.ID);
-
-                foreach (var item in data) {
+                foreach (var item in storeManager.GetBinaryData(DBTableInfo.TableName, startTimestamp, endTimestamp, DBRecordInfo.ID)) {
                     if (ct.IsCancellationRequested) {
                         break;
                     }

@@ -407,8 +407,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                                     cols.Add(MsSQLStoreManager.CheckAndUpdateColumnName(sym.Name));
                                 }
 
-                                var res = storeManager.GetData(DBTableInfo.TableName, cols.ToArray(), DateTime.FromFileTimeUtc(startTimestamp), DateTime.FromFileTimeUtc(endTimestamp));
-                                foreach (var r in res)
+                                foreach (var r in storeManager.GetData(DBTableInfo.TableName, cols.ToArray(), DateTime.FromFileTimeUtc(startTimestamp), DateTime.FromFileTimeUtc(endTimestamp)))
                                 {
                                     if(ct.IsCancellationRequested == true) break;
                                     this.AddItem(r);
@@ -421,8 +420,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             break;
                         case PlainDBColumnMode.Group:
                             {
-                                var res = storeManager.GetDataGrouped(DBTableInfo.TableName, symbolStreamList.Select(s => s.Name).ToArray(), DateTime.FromFileTimeUtc(startTimestamp), DateTime.FromFileTimeUtc(endTimestamp));
-                                foreach (var r in res)
+                                foreach (var r in storeManager.GetDataGrouped(DBTableInfo.TableName, symbolStreamList.Select(s => s.Name).ToArray(), DateTime.FromFileTimeUtc(startTimestamp), DateTime.FromFileTimeUtc(endTimestamp)))
                                 {
                                     if (ct.IsCancellationRequested == true) break;
                                     this.AddItem(r);

@@ -587,8 +587,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 OnStatusMessageReceived(DataStoreCheckStatus.Pending, $"Trying to select data between: {from} and {to} in table: {TestTableName}");
                 await Task.Run(() =>
                 {
-                    var reader = storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp);
-                    foreach (byte[] data in reader)
+                    foreach (byte[] data in storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         dataReceived = true;
@@ -626,8 +625,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     // Deletes test rows before the end timestamp of the span written by CanWrite.
                     storeManager.DeleteTESTBinaryDataRows_TimeBased(TestTableName, TestEndTimeStamp, TestReordID);
                     OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
-                    var reader = storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp);
-                    foreach (byte[] data in reader)
+                    foreach (byte[] data in storeManager.GetBinaryData(TestTableName, TestStartTimeStamp, TestEndTimeStamp))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         deleted = false;

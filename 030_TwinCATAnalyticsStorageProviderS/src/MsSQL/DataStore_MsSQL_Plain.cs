@@ -350,8 +350,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // get all records within a recording.
                 if (storeManager != null)
                 {
-                    var records = storeManager.GetRecords(info.HistoricalID, this.ColumnMode);
-                    foreach (var item in records)
+                    foreach (var item in storeManager.GetRecords(info.HistoricalID, this.ColumnMode))
                     {
                         recordings.Add(CreateRecord(item, info));
                     }
@@ -640,8 +639,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // Success means that at least one row came back in the window written by CanWrite.
                 await Task.Run(() =>
                 {
-                    var retTable = storeManager.GetData(TestTableName, columns.ToArray(), start, end);
-                    foreach (var item in retTable)
+                    foreach (var item in storeManager.GetData(TestTableName, columns.ToArray(), start, end))
                     {
                         dataReceived = true;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());
@@ -685,8 +683,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     storeManager.DeleteDataRows_TimeBased(TestTableName, TestEndTimeStamp);
 
                     OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
-                    var retTable = storeManager.GetData(TestTableName, columns.ToArray(), start, end);
-                    foreach (var item in retTable)
+                    foreach (var item in storeManager.GetData(TestTableName, columns.ToArray(), start, end))
                     {
                         deleted = false;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());

@@ -1337,8 +1337,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         private string CreateDELETECommand_Table(string nameSpace, string tableName)
         {
-            string m_commandString = $"DROP TABLE [{nameSpace}].[{tableName}]";
-            return m_commandString;
+            return $"DROP TABLE [{nameSpace}].[{tableName}]";
         }
 
         private string CreateUPDATECommand(string nameSpace, string tableName, string condition, params (string column, object value)[] values)
@@ -1466,12 +1465,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             try
             {
-                LocationInfo locationinfo = new LocationInfo(
+                return new LocationInfo(
                     (long)reader["ID"],
                     reader["Address"].ToString(),
                     (double)reader["Latitude"],
                     (double)reader["Longitude"]);
-                return locationinfo;
             }
             catch (Exception ex)
             {
@@ -3059,8 +3057,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             // Longitude and Latitude are passed in table column order and not in parameter order.
             // The named tuples keep the mapping correct.
-            var id = Insert_IDReturn(Namespace, LocationTable, ("Address", address), ("Longitude", longitude), ("Latitude", latitude));
-            return id;
+            return Insert_IDReturn(Namespace, LocationTable, ("Address", address), ("Longitude", longitude), ("Latitude", latitude));
         }
         /// <summary>
         /// Adds a new location to database.

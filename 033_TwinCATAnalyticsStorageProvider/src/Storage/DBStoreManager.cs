@@ -340,8 +340,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         #region GetItems
         public IEnumerable<DBStorageInfo> GetStorages()
         {
-            var items = SelectAll("SELECT * FROM tbl_Storage ORDER BY ID", ParseStoreInfo);
-            return items;
+            return SelectAll("SELECT * FROM tbl_Storage ORDER BY ID", ParseStoreInfo);
         }
 
         /// <summary>
@@ -350,8 +349,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// </summary>
         public IEnumerable<DBRecordStorageInfo> GetRecords(long storageID)
         {
-            var items = SelectAll($"SELECT ID FROM {TableStorageRec} WHERE StorageID = {storageID} ORDER BY ID", ParseLong);
-            foreach (var item in items)
+            foreach (var item in SelectAll($"SELECT ID FROM {TableStorageRec} WHERE StorageID = {storageID} ORDER BY ID", ParseLong))
             {
                 yield return GetRecord(item);
             }
@@ -362,8 +360,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
         /// </summary>
         public IEnumerable<DBRecordStorageInfo> GetRecords(string storePath)
         {
-            var items = SelectAll($"SELECT * FROM {TableStorageRec} WHERE Path like @p1 ORDER BY ID", ParseRecordInfo, new KeyValuePair<string, string>("@p1", storePath + "%"));
-            return items;
+            return SelectAll($"SELECT * FROM {TableStorageRec} WHERE Path like @p1 ORDER BY ID", ParseRecordInfo, new KeyValuePair<string, string>("@p1", storePath + "%"));
         }
 
         #endregion
@@ -781,13 +778,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // type leaves 0.
             if (reader["UTC_Offset"] is double)
             {
-                double offset = (double)reader["UTC_Offset"];
-                info.UtcOffset = offset;
+                info.UtcOffset = (double)reader["UTC_Offset"];
             }
             else if (reader["UTC_Offset"] is Int32)
             {
-                Int32 offset = (Int32)reader["UTC_Offset"];
-                info.UtcOffset = offset;
+                info.UtcOffset = (Int32)reader["UTC_Offset"];
             }
             info.StorageID = (long)reader["StorageID"];
             info.LocationID = (long)reader["LocationID"];

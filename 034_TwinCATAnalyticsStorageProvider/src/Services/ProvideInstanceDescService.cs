@@ -36,8 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
 
         public Version _ServerVersion {
             get {
-                Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                return version;
+                return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             }
         }
 

@@ -110,8 +110,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                 // Builds a fresh description from a snapshot of all record data, so a reload
                 // always carries the complete list rather than a delta.
                 TcIoTAlySPRecordData_Desc newDesc = new TcIoTAlySPRecordData_Desc(false);
-                var snapshot = RecordDataMan.GetAllRecordData();
-                newDesc.Recordings = snapshot;
+                newDesc.Recordings = RecordDataMan.GetAllRecordData();
                 // The description is not disposed here, because a concurrent send loop may
                 // pick it up and send it after this call returns.
                 SendRecordDataDesc(newDesc);

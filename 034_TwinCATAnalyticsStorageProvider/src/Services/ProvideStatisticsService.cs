@@ -386,9 +386,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 // Sends the current statistics of every storage directly, bypassing the throttle,
                 // because updates during the disconnect were dropped.
-                var stats = StorageHandler.GetSlaveStats();
-
-                foreach (var stat in stats)
+                foreach (var stat in StorageHandler.GetSlaveStats())
                 {
                     SendSingleSlaveStat(stat.GUID, stat);
                 }

@@ -244,9 +244,7 @@ namespace TwinCAT.Analytics.StorageProvider.Services
 
         private void _StartPipeline(RuleEnginePipelineItem ruleEnginePipelineItem)
         {
-            List<IRuleBase>? existingRules = _Instance.Rules?.OfType<IRuleBase>().ToList().Where(a => a.Pipeline == ruleEnginePipelineItem.RuleEnginePipeline).ToList();
-
-            foreach (IRuleBase rule in existingRules)
+            foreach (IRuleBase rule in _Instance.Rules?.OfType<IRuleBase>().ToList().Where(a => a.Pipeline == ruleEnginePipelineItem.RuleEnginePipeline).ToList())
             {
                 _Instance.ActivateRule(ruleEnginePipelineItem.RuleEnginePipeline, rule.InternalRuleID);
             }

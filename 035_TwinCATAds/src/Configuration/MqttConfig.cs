@@ -221,8 +221,7 @@ namespace TwinCAT.Ads.Configuration
                     else if (idNode != null && pwdNode != null) {
                         var caseSensitiveAttr = pwdNode.Attribute("IdentityCaseSensitive");
                         if (caseSensitiveAttr != null) {
-                            bool identityCaseSensitive = System.Xml.XmlConvert.ToBoolean(caseSensitiveAttr.Value);
-                            Psk.IdentityCaseSensitive = identityCaseSensitive;
+                            Psk.IdentityCaseSensitive = System.Xml.XmlConvert.ToBoolean(caseSensitiveAttr.Value);
                         }
                         Psk.Identity = idNode.Value;
                         Psk.Key = keyNode?.Value;

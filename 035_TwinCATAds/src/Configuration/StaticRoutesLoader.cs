@@ -112,8 +112,7 @@ namespace TwinCAT.Ads.Configuration
             logger?.LogInformation("Loading '{File}'", routesFile);
             // Parse errors and I/O errors propagate to the caller.
             var xDoc = XDocument.Load(routesFile);
-            var routerConfig = new RouterConfig(xDoc);
-            return routerConfig;
+            return new RouterConfig(xDoc);
         }
     }
 }

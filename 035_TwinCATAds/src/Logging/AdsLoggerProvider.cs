@@ -19,8 +19,7 @@ namespace TwinCAT.Ads.Logging
 
         public ILogger CreateLogger(string categoryName)
         {
-            AdsConsoleLogger logger = new (categoryName, this._getCurrentConfig);
-            return logger;
+            return new AdsConsoleLogger(categoryName, this._getCurrentConfig);
         }
 
         /// <summary>

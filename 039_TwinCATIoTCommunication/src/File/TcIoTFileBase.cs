@@ -667,8 +667,7 @@ namespace TwinCAT.IoT.Communication.File
 						}
 					});
 
-					var sortedList = timesInfoBag.OrderBy((t) => { return t.Start; });
-					foreach (var t in sortedList)
+					foreach (var t in timesInfoBag.OrderBy((t) => { return t.Start; }))
 					{
 						recordInfo.Append(t.Start, t.Stop, t.CycleTime, t.RecordName, t.FileName);
 					}

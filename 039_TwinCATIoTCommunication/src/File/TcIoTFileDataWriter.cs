@@ -119,9 +119,7 @@ namespace TwinCAT.IoT.Communication.File
 
         public void Write(TcIoTBinaryStream data, CancellationToken token)
         {
-            var samples = data.GetBinaryStreamSamples();
-
-            foreach (var sample in samples)
+            foreach (var sample in data.GetBinaryStreamSamples())
             {
                 // Cancellation is checked between samples, so samples written before the cancel
                 // stay in the writer's buffer.

@@ -97,8 +97,7 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public override TcIoTStream Copy()
         {
-            var ms = new TcIoTBinaryStream(this.StreamData, false, true);
-            return ms;
+            return new TcIoTBinaryStream(this.StreamData, false, true);
         }
 
         internal long ReadEndTimeStamp()
@@ -475,8 +474,7 @@ namespace TwinCAT.IoT.Communication.Stream
         TcIoTBinaryStreamSample ReadSample(long baseStreamLength, SampleTime prevTimestamp, TcIoTBinaryStreamSample previousSample, QueryFlags flags)
         {
             SampleTime currentTimestamp = this.ReadSampleData(baseStreamLength, prevTimestamp, previousSample, flags, out byte[] data);
-            TcIoTBinaryStreamSample Result = new TcIoTBinaryStreamSample(currentTimestamp.FileTime, currentTimestamp.DcTime, data, null);
-            return Result;
+            return new TcIoTBinaryStreamSample(currentTimestamp.FileTime, currentTimestamp.DcTime, data, null);
         }
 
         SampleTime ReadSampleTimestamp(SampleTime lastTimeStamp)

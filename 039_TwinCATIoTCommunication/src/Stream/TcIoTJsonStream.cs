@@ -97,8 +97,7 @@ public class TcIoTJsonStream : TcIoTStream
       while (reader.Read()) {
         switch (reader.TokenType) {
           case JsonToken.StartArray:
-            JToken t = JToken.ReadFrom(reader);
-            foreach (JToken e in t) {
+            foreach (JToken e in JToken.ReadFrom(reader)) {
               yield return new TcJson(e.ToString());
             }
             break;

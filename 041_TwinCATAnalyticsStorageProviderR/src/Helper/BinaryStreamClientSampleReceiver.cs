@@ -37,9 +37,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
 
                         // EndTimestamp is read as a Windows file time (100 ns ticks since 1601),
                         // converted to local time.
-                        var SampleReceivedEvent = new SampleReceivedEventArgs(requestStart, DateTime.FromFileTime(e.Stream.Data.EndTimestamp));
-
-                        streamCheckObject.Samples = SampleReceivedEvent;
+                        streamCheckObject.Samples = new SampleReceivedEventArgs(requestStart, DateTime.FromFileTime(e.Stream.Data.EndTimestamp));
                         tcs.TrySetResult(streamCheckObject);
                     }
                 }

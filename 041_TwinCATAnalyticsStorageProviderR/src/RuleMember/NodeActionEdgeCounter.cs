@@ -74,8 +74,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             RULE_ENGINE_ERROR res = RULE_ENGINE_ERROR.ERROR_OK;
             // Every module gets the same edge operator and threshold, so all channels of the node
             // count edges alike.
-            var m = Modules.Where(a => a.ModuleInstance != null).Select(a=>a.ModuleInstance);
-            foreach(var mod in m) 
+            foreach(var mod in Modules.Where(a => a.ModuleInstance != null).Select(a=>a.ModuleInstance)) 
             {
                 // The operator string from the properties is mapped to the module's comparison
                 // operator and written as text.

@@ -83,8 +83,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             if (NodeProps.IntervalTime > 0)
             {
                 // Unlike the edge counter, null module instances are not filtered out here.
-                var m = Modules.Select(a => a.ModuleInstance);
-                foreach (var mod in m)
+                foreach (var mod in Modules.Select(a => a.ModuleInstance))
                 {
                     var res = FindWriteModuleParameter(mod, "Interval", NodeProps.IntervalTime.ToString());
                     if (res != RULE_ENGINE_ERROR.ERROR_OK)

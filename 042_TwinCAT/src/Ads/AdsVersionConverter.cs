@@ -50,7 +50,6 @@ public static class AdsVersionConverter
 
         // A two-part Version has Build -1, which the AdsVersion constructor rejects as out of
         // range; so a missing build is taken as 0, e.g. new Version(1, 2) becomes 1.2.0.
-        AdsVersion result = new AdsVersion(version.Major, version.Minor, version.Build < 0 ? 0 : version.Build);
-        return result;
+        return new AdsVersion(version.Major, version.Minor, version.Build < 0 ? 0 : version.Build);
     }
 }

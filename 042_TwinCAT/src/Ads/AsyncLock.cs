@@ -97,8 +97,7 @@ public class AsyncLock
     /// <returns>A disposable object which releases the monitored resource</returns>
     public (IDisposable sync, bool ack) Lock(int timeout)
     {
-        var result = this.Lock(timeout, CancellationToken.None);
-        return result;
+        return this.Lock(timeout, CancellationToken.None);
     }
 
     /// <summary>

@@ -35,8 +35,7 @@ namespace TwinCAT.Ads
         /// </summary>
         public static implicit operator ResultHandleAccess (ResultHandle r)
         {
-            var resultHandleAccess =  new ResultHandleAccess(r.Handle, (int)r.ErrorCode,r.InvokeId);
-            return resultHandleAccess;
+            return new ResultHandleAccess(r.Handle, (int)r.ErrorCode,r.InvokeId);
         }
 
 

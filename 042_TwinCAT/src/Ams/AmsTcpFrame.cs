@@ -374,8 +374,7 @@ namespace TwinCAT.Ams
             get
             {
                 // The port is read little-endian from the first 2 payload bytes.
-                var val = BinaryPrimitives.ReadUInt16LittleEndian(this.Data);
-                return val;
+                return BinaryPrimitives.ReadUInt16LittleEndian(this.Data);
             }
         }
     }
@@ -464,8 +463,7 @@ namespace TwinCAT.Ams
             get {
                 // This reads 2 bytes in host byte order from the stored array, and needs at least
                 // 2 payload bytes.
-                var val = BitConverter.ToUInt16(this.data, 0);
-                return val;
+                return BitConverter.ToUInt16(this.data, 0);
             }
     
         }

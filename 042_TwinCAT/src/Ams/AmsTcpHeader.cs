@@ -73,8 +73,7 @@ namespace TwinCAT.Ams
         public static bool IsValid(this AmsHeader amsHeader)
         {
             // Only command ids 1 through 9 inclusive are accepted, and 0 is rejected.
-            bool commandValid = amsHeader.CommandId > 0 && amsHeader.CommandId <= 9;
-            return commandValid;
+            return amsHeader.CommandId > 0 && amsHeader.CommandId <= 9;
         }
 
         /// <summary>
@@ -226,8 +225,7 @@ namespace TwinCAT.Ams
         public string Dump()
         {
             // The {0:x} format prints the flags and the size a second time in hexadecimal.
-            var buffer = string.Format("TcpHeader Flags: {0} ({0:x}), DataSize: {1} ({1:x})", bClose, this.cbSize);
-            return buffer;
+            return string.Format("TcpHeader Flags: {0} ({0:x}), DataSize: {1} ({1:x})", bClose, this.cbSize);
         }
     }
 }

@@ -107,7 +107,6 @@ public class RouterPort : RouterPortInfo
 	{
 		// "number: name" differs from the base "name(number)" form, so RouterPortInfo.TryParse
 		// cannot read this text back.
-		string str = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1}", PortID.ToString(), Name);
-		return str;
+		return String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1}", PortID.ToString(), Name);
 	}
 }

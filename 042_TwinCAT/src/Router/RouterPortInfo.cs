@@ -65,8 +65,7 @@ public class RouterPortInfo
 	{
 		// Only names starting and ending with a word character, with a non-negative port, survive
 		// a round trip through TryParse.
-		string str = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}({1})", Name, PortID);
-		return str;
+		return String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}({1})", Name, PortID);
 	}
 
 	/// <summary>

@@ -57,8 +57,7 @@ namespace TwinCAT.TypeSystem
 
             // The depth and base element type found are discarded; only the yes/no answer is
             // returned.
-            var result = TryJaggedArray(type, out d, out t);
-            return result;
+            return TryJaggedArray(type, out d, out t);
         }
 
         /// <summary>
@@ -232,8 +231,7 @@ namespace TwinCAT.TypeSystem
                 Int32 argIdx = 0;
                 jaggedDimensions = new List<IDimensionCollection>();
 
-                var elemType = type.GetElementType();
-                var currentType = elemType;
+                var currentType = type.GetElementType();
                 var arrayType = type;
                 while (currentType != null)
                 {

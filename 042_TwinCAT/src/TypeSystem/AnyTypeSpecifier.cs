@@ -70,8 +70,7 @@ namespace TwinCAT.TypeSystem
         /// <param name="strLen">native string length semantics.</param>
         private static AnyTypeSpecifier CreateString(int strLen, Encoding encoding)
         {
-            AnyTypeSpecifier spec = new AnyTypeSpecifier(typeof(string),strLen, encoding);
-            return spec;
+            return new AnyTypeSpecifier(typeof(string),strLen, encoding);
         }
 
         /// <summary>
@@ -91,8 +90,7 @@ namespace TwinCAT.TypeSystem
             {
                 throw new ArgumentException(nameof(arrayType));
             }
-            AnyTypeSpecifier spec = new AnyTypeSpecifier(arrayType, args, encoding);
-            return spec;
+            return new AnyTypeSpecifier(arrayType, args, encoding);
         }
 
 

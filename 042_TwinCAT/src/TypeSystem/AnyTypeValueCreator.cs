@@ -54,8 +54,7 @@ namespace TwinCAT.TypeSystem
                 throw new ArgumentException(nameof(spec));
 
             var dims = (DimensionCollection)spec.Dimensions;
-            var result = (Array)initArray(elementSpec, dims);
-            return result;
+            return (Array)initArray(elementSpec, dims);
         }
 
         /// <summary>
@@ -70,8 +69,7 @@ namespace TwinCAT.TypeSystem
             // are dropped.
             var list = Array.CreateInstance(elementSpec.Type, dimLens);
 
-            var iterator = new ArrayIndexIterator(list);
-            foreach (var index in iterator)
+            foreach (var index in new ArrayIndexIterator(list))
             {
                 // Every slot gets its own CreateValue result, so nested arrays are separate
                 // instances rather than shared ones.

@@ -45,9 +45,7 @@ namespace TwinCAT.TypeSystem
 
             TypeAttribute other = (TypeAttribute)obj;
 
-            bool wasEquals = StringComparer.OrdinalIgnoreCase.Compare(Name, other.Name) == 0;
-
-            return wasEquals;
+            return StringComparer.OrdinalIgnoreCase.Compare(Name, other.Name) == 0;
         }
 
         /// <summary>

@@ -327,14 +327,13 @@ namespace TwinCAT.Obreren
 
             // This table is built into a local first and only then stored under (Mainboard, 0x02).
             // Its descriptor ID 0x02 must match that key.
-            var versionTable = new ObrerenTableDescriptor(0x02, "VersionInformation", "Version Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
+            tables[(ObrerenModuleType.Mainboard, 0x02)] = new ObrerenTableDescriptor(0x02, "VersionInformation", "Version Information", new Dictionary<byte, ObrerenSubIndexDescriptor>
             {
                 [0x01] = new ObrerenSubIndexDescriptor("Mainboardrevision", "Mainboard revision", typeof(byte), ObrerenAccessMode.ReadOnly),
                 [0x02] = new ObrerenSubIndexDescriptor("BiosMajorVersion", "Bios Major Version", typeof(byte), ObrerenAccessMode.ReadOnly),
                 [0x03] = new ObrerenSubIndexDescriptor("BiosMinorVersion", "Bios Minor Version", typeof(byte), ObrerenAccessMode.ReadOnly),
                 [0x04] = new ObrerenSubIndexDescriptor("BIOSVersion", "BIOS Version", typeof(string), ObrerenAccessMode.ReadOnly)
             });
-            tables[(ObrerenModuleType.Mainboard, 0x02)] = versionTable;
 
             // These four tables all share the display name "Voltage Information". A name lookup in
             // TryGetParameters by that text returns only the first match, so only the Name values

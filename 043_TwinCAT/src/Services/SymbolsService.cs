@@ -101,9 +101,7 @@ namespace TwinCAT.Services
         /// </summary>
         public override bool QueryShutdown(ShutdownReason shutdownReason, ShutDownQueryHint commandMode, IProgressProvider progress)
         {
-            bool retVal = base.QueryShutdown(shutdownReason, commandMode, progress);
-
-            return retVal;
+            return base.QueryShutdown(shutdownReason, commandMode, progress);
         }
 
         /// <summary>

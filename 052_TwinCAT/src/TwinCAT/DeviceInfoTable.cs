@@ -16,8 +16,7 @@ namespace TwinCAT
             // Only the public static fields are the enum members (the instance field value__ is
             // not), so each member yields exactly one entry; enum members sharing a value would
             // make Add throw on the duplicate type key.
-            System.Reflection.FieldInfo[] fieldInfos = deviceTypeType.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-            foreach (System.Reflection.FieldInfo fieldInfo in fieldInfos)
+            foreach (System.Reflection.FieldInfo fieldInfo in deviceTypeType.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
             {
                 Object[] attrs = fieldInfo.GetCustomAttributes(false);
                 DeviceGroup devGroup = DeviceGroup.Unknown;

@@ -791,18 +791,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             {
                 if (Directory.Exists(sRecordingTemplates_FolderPath))
                 {
-                    string[] allStorageFolders = Directory.EnumerateDirectories(sRecordingTemplates_FolderPath).ToArray();
-
-                    foreach (string folder in allStorageFolders)
+                    foreach (string folder in Directory.EnumerateDirectories(sRecordingTemplates_FolderPath).ToArray())
                     {
                         // Folder names must be storage Guids. A name that does not parse throws
                         // FormatException, which the outer catch logs, and the remaining folders
                         // are then skipped.
                         if (this.StorageHdl.Contains(Guid.Parse(Path.GetFileName(folder))))
                         {
-                            string[] allTemplateFiles = Directory.EnumerateFiles(folder).ToArray();
-
-                            foreach (string file in allTemplateFiles)
+                            foreach (string file in Directory.EnumerateFiles(folder).ToArray())
                             {
                                 using (StreamReader streamreader = new StreamReader(file))
                                 {
@@ -967,9 +963,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     // Files are deleted one by one, and Directory.Delete without recursion then
                     // needs the folder to be empty. A subfolder would make it throw, and the error
                     // is logged.
-                    string[] allTemplateFiles = Directory.EnumerateFiles(Path.Combine(sRecordingTemplates_FolderPath, storageGuid.ToString())).ToArray();
-
-                    foreach (string file in allTemplateFiles)
+                    foreach (string file in Directory.EnumerateFiles(Path.Combine(sRecordingTemplates_FolderPath, storageGuid.ToString())).ToArray())
                     {
                         File.Delete(file);
                     }

@@ -30,8 +30,7 @@ public class TcIoTAlySP_StorageSpecificInfo
             NullValueHandling = NullValueHandling.Ignore
         });
         // With nulls ignored, a null Properties yields no entry instead of a null value.
-        var objectAsDictionary = JObject.Parse(objectAsJson);
-        foreach (var dictionaryRow in objectAsDictionary)
+        foreach (var dictionaryRow in JObject.Parse(objectAsJson))
         {
             // if an object keep its JSON text, otherwise convert it to its object representation
             dictionary[dictionaryRow.Key] = dictionaryRow.Value.Type == JTokenType.Object

@@ -452,8 +452,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Properties
             {
                 // JObject.Parse throws a JsonReaderException when the string is not a JSON object,
                 // and that exception reaches the caller.
-                var parsed = JObject.Parse(jsonString);
-                foreach (var prop in parsed)
+                foreach (var prop in JObject.Parse(jsonString))
                 {
                     result[prop.Key] = prop.Value?.ToString();
                 }
@@ -503,8 +502,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Properties
             }
             else if (streamPropertiesObj is string jsonString)
             {
-                var parsed = JObject.Parse(jsonString);
-                foreach (var prop in parsed)
+                foreach (var prop in JObject.Parse(jsonString))
                 {
                     result[prop.Key] = prop.Value?.ToString();
                 }
@@ -553,8 +551,7 @@ namespace TwinCAT.Analytics.StorageProvider.Helper.Properties
             }
             else if (devicePropertiesObj is string jsonString)
             {
-                var parsed = JObject.Parse(jsonString);
-                foreach (var prop in parsed)
+                foreach (var prop in JObject.Parse(jsonString))
                 {
                     result[prop.Key] = prop.Value?.ToString();
                 }

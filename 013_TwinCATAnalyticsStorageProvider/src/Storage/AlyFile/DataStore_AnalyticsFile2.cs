@@ -132,8 +132,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
             try
             {
-                Guid symHash = symInfo.Header.Hash;
-                desc.Layout = symHash;
+                desc.Layout = symInfo.Header.Hash;
 
                 // find store
 
@@ -340,7 +339,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                 }
                 foreach (var strg in storages)
                 {
-                    var storage = new HistoricalRecordingInfo(
+                    yield return new HistoricalRecordingInfo(
                       strg.Topic,
                       strg.Layout,
                       strg.SystemID,
@@ -351,8 +350,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       strg.SystemIDAlias,
                       strg.SystemSource,
                       strg.LoggerStreamType);
-
-                    yield return storage;
                 }
             }
         }
@@ -435,9 +432,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       dbRec.Storage.LoggerStreamType);
                 }
 
-                var record = CreateRecord(dbRec, storageInfo);
-
-                return record;
+                return CreateRecord(dbRec, storageInfo);
             }
             catch (Exception e)
             {
@@ -651,14 +646,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
         protected override Dictionary<string, string> CreateInfo()
         {
-            Dictionary<string, string> info = new()
+            return new()
             {
                 { "path", FolderPath },
                 { "size_mb", Store_Size.ToString("0.000").Replace(",", ".") },
                 { "folder", FolderCount.ToString() },
                 { "files", FileCount.ToString() }
             };
-            return info;
         }
 
         public override Task<int> CanWrite(CancellationToken cancellationToken) => CanWriteFolder(FolderPath, cancellationToken);

@@ -592,8 +592,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		/// </summary>
 		public long GetRecordCount(long storageID)
 		{
-			long tmp = Select_Int64($"SELECT COUNT(ID) FROM {RecordsTable} WHERE StorageID = {storageID}", 0);
-			return tmp;
+			return Select_Int64($"SELECT COUNT(ID) FROM {RecordsTable} WHERE StorageID = {storageID}", 0);
 		}
 
 		/// <summary>
@@ -759,8 +758,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 			{
 				// SQLite REAL values come back as double, so the direct casts match that storage
 				// type.
-				var locationInfo = new LocationInfo((long)valuedic["ID"], valuedic["Address"].ToString(), (double)valuedic["Latitude"], (double)valuedic["Longitude"]);
-				return locationInfo;
+				return new LocationInfo((long)valuedic["ID"], valuedic["Address"].ToString(), (double)valuedic["Latitude"], (double)valuedic["Longitude"]);
 			}
 			catch (Exception ex)
 			{

@@ -956,8 +956,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 
                 // The window is [testTimeStamp, testTimeStamp + 1 s), so only the value written by
                 // the last CanWrite is expected. No rows gives code 2.
-                var _rows = this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1));
-                await foreach (var _row in _rows)
+                await foreach (var _row in this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -1003,8 +1002,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 // Both an existence check and a read of the test window must come back empty for
                 // the delete to count as successful.
                 if (Client.AnyData(testTimeSeries).Result) dataDeleted = false;
-                var _rows = this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1));
-                await foreach (var _row in _rows)
+                await foreach (var _row in this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1)))
 
                 {
                     cancellationToken.ThrowIfCancellationRequested();

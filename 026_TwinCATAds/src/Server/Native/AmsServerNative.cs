@@ -292,8 +292,7 @@ namespace TwinCAT.Ads.Server.Native
         /// <inheritdoc/>
         protected override byte[] OnMarshalAmsCommandForNetwork(TwinCAT.Ams.AmsCommand command)
         {
-            byte[] buffer = TwinCAT.Ams.AmsCommandFrameMarshaller.Marshal(command);
-            return buffer;
+            return TwinCAT.Ams.AmsCommandFrameMarshaller.Marshal(command);
         }
 
         /// <inheritdoc/>

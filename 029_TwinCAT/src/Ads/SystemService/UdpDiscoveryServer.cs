@@ -400,9 +400,7 @@ internal class UdpDiscoveryServer
         var ipNetworkInterfaceArray = networkInterfaceArray.Where(i => i.Supports(NetworkInterfaceComponent.IPv4) 
                                                                     || i.Supports(NetworkInterfaceComponent.IPv6));
 
-        var f1 = ipNetworkInterfaceArray.Where(i => i.OperationalStatus == OperationalStatus.Up);
-
-        foreach (var networkInterface in f1)
+        foreach (var networkInterface in ipNetworkInterfaceArray.Where(i => i.OperationalStatus == OperationalStatus.Up))
         {
             if (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
             {

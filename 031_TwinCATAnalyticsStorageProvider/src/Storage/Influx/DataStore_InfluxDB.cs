@@ -588,9 +588,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             List<SubRecordInfo> list = new List<SubRecordInfo>();
 
             // Unlike BrowseRecords, there is no null check on the store manager here.
-            var subs = dbStoreMan.getSubRecords(info.RecordID);
-
-            foreach (InfluxDBSubRecInfo item in subs)
+            foreach (InfluxDBSubRecInfo item in dbStoreMan.getSubRecords(info.RecordID))
             {
                 SubRecordInfo sri = new SubRecordInfo(item.ID, item.RecordID, item.EventText, item.StartTime, item.EndTime);
                 list.Add(sri);

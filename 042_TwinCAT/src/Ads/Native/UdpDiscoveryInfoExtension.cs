@@ -191,8 +191,7 @@ namespace TwinCAT.Ads.Native
 
         public static uint? GetTagResultValue(this UdpDiscoveryInfo disco)
         {
-            uint? value = disco.GetTagValueUInt(UdpDiscoveryTagID.Result);
-            return value;
+            return disco.GetTagValueUInt(UdpDiscoveryTagID.Result);
         }
 
         public static string? GetTagFQDNNameValue(this UdpDiscoveryInfo disco)
@@ -203,14 +202,12 @@ namespace TwinCAT.Ads.Native
 
         public static uint? GetTagMaxFragmentValue(this UdpDiscoveryInfo disco)
         {
-            uint? value = disco.GetTagValueUInt(UdpDiscoveryTagID.MaxFragment);
-            return value;
+            return disco.GetTagValueUInt(UdpDiscoveryTagID.MaxFragment);
         }
 
         public static uint? GetTagRouteIndexValue(this UdpDiscoveryInfo disco)
         {
-            uint? value = disco.GetTagValueUInt(UdpDiscoveryTagID.RouteIndex);
-            return value;
+            return disco.GetTagValueUInt(UdpDiscoveryTagID.RouteIndex);
         }
 
         public static bool TryGetUserCredentials(this UdpDiscoveryInfo disco, [NotNullWhen(true)] out string? userName, [NotNullWhen(true)] out SecureString? password)

@@ -30,8 +30,7 @@ namespace TwinCAT.Utilities.Commands
         protected AdsSessions GetSessions()
         {
             var service = GetCommunicationService();
-            var sessions = service.EnsureSessions();
-            return sessions;
+            return service.EnsureSessions();
         }
 
         /// <summary>

@@ -462,8 +462,7 @@ namespace TwinCAT.IOService
 			var devices = getLoadedDevicesInternal(timeout, true, true);
 			// Always reads fresh and forces LoadedDevicesChanged. The caller gets a clone, so
 			// changes to it leave the buffer untouched.
-			var clone = devices.Clone();
-			return clone;
+			return devices.Clone();
 		}
 
 

@@ -398,8 +398,7 @@ namespace TwinCAT.SystemService
         /// </summary>
         public IList<AmsNetId> ToNetIds()
         {
-            List<AmsNetId> netIds = new List<AmsNetId>(this.dictionary.Keys);
-            return netIds;
+            return new List<AmsNetId>(this.dictionary.Keys);
         }
 
         /// <summary>

@@ -148,8 +148,7 @@ namespace TwinCAT.SystemService
             {
                 if (target.NetworkInterfaces != null)
                 {
-                    var nic = target.NetworkInterfaces;
-                    foreach (NICInfo nicIndex in nic)
+                    foreach (NICInfo nicIndex in target.NetworkInterfaces)
                     {
                         ConfiguredRouteCollection ipRefs = null;
                         // An IP address already used by another route is only logged as a warning.

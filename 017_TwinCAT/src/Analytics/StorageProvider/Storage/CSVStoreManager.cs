@@ -363,8 +363,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             {
                 // The record type is not shown; if it is a struct, copying it into a local lets
                 // its fields be set before it is yielded.
-                var rCpy = r;
-                var record = rCpy;
+                var record = r;
                 {
                     if (record.Storage.ID > 0)
                         record.Storage = GetStorage(r.Storage.ID);

@@ -253,8 +253,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                     // and CommunicationTimeout read as ticks plus 5000 ms. With the fallback
                     // timeout of 60000, TimeSpan.FromTicks gives 6 ms, so 6 + 5000 = 5006 and the
                     // 150000 ms floor wins.
-                    var derived = Math.Max(MinShutdownTimeoutMs, (long)TimeSpan.FromTicks(CommunicationTimeout).TotalMilliseconds + 5000);
-                    return derived;
+                    return Math.Max(MinShutdownTimeoutMs, (long)TimeSpan.FromTicks(CommunicationTimeout).TotalMilliseconds + 5000);
                 });
                 _pingWatchdog.TimedOut += PingWatchdog_TimedOut;
             }

@@ -742,8 +742,7 @@ namespace TwinCAT.SystemService.Commands
                         // This is the same directed-broadcast calculation as for local adapters,
                         // but applied to the adapter list reported by the remote system.
                         var bitMask = (ulong)(~nic.Mask.Address & 0xFFFFFFFF);
-                        var maskedIp = new IPAddress(nic.IP.Address | (long)bitMask);
-                        target.MaskedAddress = maskedIp;
+                        target.MaskedAddress = new IPAddress(nic.IP.Address | (long)bitMask);
 
                         target.Timeout = discoveryRequestTimeout;
 
@@ -1088,8 +1087,7 @@ namespace TwinCAT.SystemService.Commands
                 var sockAddrIn = new sockaddr_in();
 
                 // Parse Received Data
-                var idx = 0;
-                var cnt = idx;
+                var cnt = 0;
                 // The reply holds a sender sockaddr followed by the discovery payload. Each
                 // unmarshal returns the bytes it consumed, which moves the offset forward.
                 cnt += SockAddrInMarshaler.Unmarshal(e.Data.Span.Slice(cnt), out sockAddrIn);

@@ -235,8 +235,7 @@ namespace TwinCAT.SystemService.Commands
         {
             // The search reports success even when nothing is found, because execAsync returns an
             // empty collection instead of null.
-            var route = await execAsync(progress, cancel).ConfigureAwait(false);
-            result = route;
+            result = await execAsync(progress, cancel).ConfigureAwait(false);
             SetSucceeded(true);
             return IsSucceeded;
         }

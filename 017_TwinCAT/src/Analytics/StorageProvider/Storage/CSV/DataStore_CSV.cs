@@ -122,8 +122,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
             bool wasNewStorage = false;
             try
             {
-                var layout = symInfo.Header.Hash;
-                desc.Layout = layout;
+                desc.Layout = symInfo.Header.Hash;
 
                 analyticsDevID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out wasNewStorage, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 MarkStorageCreatedIfNew(wasNewStorage, analyticsDevID);
@@ -703,8 +702,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                     {
                         var doc = new XmlDocument();
                         doc.Load(metaInfo.FullName);
-                        var nodes = doc.SelectSingleNode("//ASP_MetaData").ChildNodes;
-                        foreach (XmlNode node in nodes)
+                        foreach (XmlNode node in doc.SelectSingleNode("//ASP_MetaData").ChildNodes)
                         {
                             switch (node.Name)
                             {

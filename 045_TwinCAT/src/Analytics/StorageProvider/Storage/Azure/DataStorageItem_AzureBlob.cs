@@ -68,9 +68,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                                                                    AzureRecordInfo.Storage.SystemSource,
                                                                    AzureRecordInfo.Storage.LoggerStreamType);
 
-        RecordInfo outRecInfo = new RecordInfo(AzureRecordInfo.ID, AzureRecordInfo.Alias, false, (uint)AzureRecordInfo.CycleTime, storageRecordInfo, AzureRecordInfo.Location);
-
-        return outRecInfo;
+        return new RecordInfo(AzureRecordInfo.ID, AzureRecordInfo.Alias, false, (uint)AzureRecordInfo.CycleTime, storageRecordInfo, AzureRecordInfo.Location);
     }
 
     public override long CurrentBufferLength
@@ -317,9 +315,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
                                 // and the whole remaining blob is read in one go.
                                 int chunkedDataElementSize = (int)(header.SampleHeadSize + header.DataSize);
                                 int blocks = maxReadSize / chunkedDataElementSize;
-                                int chunkedMaxReadSize = blocks * chunkedDataElementSize;
-
-                                readSize = chunkedMaxReadSize;
+                                readSize = blocks * chunkedDataElementSize;
 
                                 reader.Header = new TcIoTBinaryStreamHeader(
                                     fileMarker: 1,

@@ -160,8 +160,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                Guid symInfoHash = symInfo.Header.Hash;
-                desc.Layout = symInfoHash;
+                desc.Layout = symInfo.Header.Hash;
                 // The layout stored in the index is the hash of the symbol stream header, so
                 // records whose symbol layout differs land in different storages.
                 storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
@@ -257,11 +256,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     throw new Exception("No Record entry in AzureBlob SQLite helper DB. -> RecordID " + recordId);
                 }
 
-                DataStorageItem_AzureBlob result =  new DataStorageItem_AzureBlob(StorageGuid, analyticsContainer, blobRec, MaxDataWriteLength, MinWritePeriodMs, StorageUpdate)
+                return new DataStorageItem_AzureBlob(StorageGuid, analyticsContainer, blobRec, MaxDataWriteLength, MinWritePeriodMs, StorageUpdate)
                 {
                     MaxTimeRangePerFileInSek = MaxDataDuration,
                 };
-                return result;
             }
             catch (Exception ex)
             {
@@ -279,11 +277,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             try
             {
                 AzureBlobRecordInfo blobRecordInfo = this.dbStoreMan.GetRecord(info.RecordID, true, true);
-                DataStorageItem_AzureBlob result = new DataStorageItem_AzureBlob(StorageGuid, this.analyticsContainer, blobRecordInfo, this.MaxDataWriteLength, this.MinWritePeriodMs, this.StorageUpdate)
+                return new DataStorageItem_AzureBlob(StorageGuid, this.analyticsContainer, blobRecordInfo, this.MaxDataWriteLength, this.MinWritePeriodMs, this.StorageUpdate)
                 {
                     MaxTimeRangePerFileInSek = this.MaxDataDuration
                 };
-                return result;
             }
             catch
             {
@@ -611,8 +608,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         /// </summary>
         protected override void _DeleteHistoricalRecording(HistoricalRecordingInfo info)
         {
-            var recordings = dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: false).ToList();
-            foreach (var rec in recordings)
+            foreach (var rec in dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: false).ToList())
             {
                 DeleteBlobs(rec.DataPath);
             }
@@ -907,8 +903,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     locationID = dbStoreMan.FindLocation(deviceDesc.Location.Address, deviceDesc.Location.DD_Latitude, deviceDesc.Location.DD_Longitude);
                 }
             }
-            long recordID = dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, streamDesc.DataSize, storageID, streamDesc.UtcTimeOffs, locationID, oldDataStructure: oldStructure);
-            return recordID;
+            return dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, streamDesc.DataSize, storageID, streamDesc.UtcTimeOffs, locationID, oldDataStructure: oldStructure);
         }
 
         /// <summary>
