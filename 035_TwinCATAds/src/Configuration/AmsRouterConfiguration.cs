@@ -61,7 +61,7 @@ namespace TwinCAT.Ads.Configuration
                 }
                 // 48898 is the default port, so the address is applied only when the port was
                 // changed or an IP was given.
-                if (cfg.LoopbackPort != 48898 || !string.IsNullOrEmpty(cfg.LoopbackIP))
+                if (cfg.LoopbackPort != AmsConfiguration.DefaultRouterPort || !string.IsNullOrEmpty(cfg.LoopbackIP))
                 {
                     System.Net.IPAddress? ipAddress = null;
                     System.Net.IPAddress.TryParse(cfg.LoopbackIP, out ipAddress);
@@ -72,7 +72,7 @@ namespace TwinCAT.Ads.Configuration
                     }
                 }
 
-                if (cfg.LoopbackPort != 48898)
+                if (cfg.LoopbackPort != AmsConfiguration.DefaultRouterPort)
                 {
                     AmsConfiguration.RouterLoopbackEndPoint.Port = cfg.LoopbackPort;
                 }

@@ -34,11 +34,11 @@ namespace TwinCAT.Ads.Configuration
         ChannelProtocol _channelProtocol = ChannelProtocol.None;
         ChannelPortType _channelPortType = ChannelPortType.None;
         string _loopbackIP = "";
-        int _loopbackPort = 48898;
+        int _loopbackPort = AmsConfiguration.DefaultRouterPort;
         IPConfig[] _loopbackExternals = new IPConfig[] { };
         string _loopbackExternalsSubnet = String.Empty;
-        int _tcpPort = 48898;
-        int _udpDiscoveryPort = 48899;
+        int _tcpPort = AmsConfiguration.DefaultRouterPort;
+        int _udpDiscoveryPort = AmsConfiguration.DefaultUdpDiscoveryPort;
 
         public RouterConfig()
         {
