@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Andi = TwinCAT.Ads;
+using Ads = TwinCAT.Ads;
 using System.Xml.Serialization;
 using System.Linq;
 using System.Xml.Schema;
@@ -30,7 +30,7 @@ namespace TwinCAT.Ads.Configuration
         RemoteEtherCATConfig[]? _etherCAT;
 
         string? _localName = String.Empty;
-        Andi.AmsNetId _localNetId = Andi.AmsNetId.Empty;
+        Ads.AmsNetId _localNetId = Ads.AmsNetId.Empty;
         ChannelProtocol _channelProtocol = ChannelProtocol.None;
         ChannelPortType _channelPortType = ChannelPortType.None;
         string _loopbackIP = "";

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Andi = TwinCAT.Ams;
+using Ams = TwinCAT.Ams;
 
 namespace TwinCAT.Ads.Configuration
 {
