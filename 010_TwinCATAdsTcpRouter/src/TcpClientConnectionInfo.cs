@@ -48,7 +48,7 @@ namespace TwinCAT.Ads.TcpRouter
         /// A connection is treated as loopback when its AMS port is 0xFFFF, the value used for the
         /// default port.
         /// </summary>
-        public bool IsLoopback => this._address.Port == 0xFFFF;
+        public bool IsLoopback => this._address.Port == AmsTcpIpRouter.CLIENTPORT_LOOPBACK;
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         [Obsolete("Use TcpClientConnectionInfo.Socket property instead!", false)]
