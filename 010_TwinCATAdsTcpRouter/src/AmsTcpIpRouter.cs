@@ -1050,7 +1050,7 @@ namespace TwinCAT.Ads.TcpRouter
         }
 
 
-        bool OnRegisterServer(TcpClientConnectionInfo info, ushort port2, out AdsErrorCode errorCode, out AmsAddress address)
+        bool OnRegisterServer(TcpClientConnectionInfo info, ushort requestedPort, out AdsErrorCode errorCode, out AmsAddress address)
         {
             if (null == info)
             {
@@ -1067,7 +1067,7 @@ namespace TwinCAT.Ads.TcpRouter
 
             // The requested port may be replaced by the port manager; the port actually taken is
             // returned in port and used for the address.
-            var free = AmsPortManager.TryOccupyPort(port2, out var port);
+            var free = AmsPortManager.TryOccupyPort(requestedPort, out var port);
 
             errorCode = AdsErrorCode.NoError;
             AmsAddress result = AmsAddress.Empty;
@@ -1619,8 +1619,8 @@ namespace TwinCAT.Ads.TcpRouter
             // dictionary keys.
             AmsAddress address = new AmsAddress(AmsNetId.Local, frame.Port);
 
-            TcpClientConnectionInfo info2;
-            var loopbackFound = this._loopbackConnections.TryGetValue(address, out info2);
+            TcpClientConnectionInfo registeredInfo;
+            var loopbackFound = this._loopbackConnections.TryGetValue(address, out registeredInfo);
 
             if (this.CanLog(LogLevel.Debug))
             {
@@ -1634,9 +1634,9 @@ namespace TwinCAT.Ads.TcpRouter
             {
                 // The response goes to the registered entry's connection, which shares the socket
                 // of the requester.
-                var r2 = await this.onPortCloseResponse(result, info2, cancel);
+                var r2 = await this.onPortCloseResponse(result, registeredInfo, cancel);
                 result = r2;
-                info2.Cancel();
+                registeredInfo.Cancel();
             }
             else
             {
