@@ -35,7 +35,7 @@ public class AdsRouterServer : AdsSymbolicServer
     /// The router must be set before symbols are created, since OnCreateSymbols reads its routes
     /// and net id.
     /// </summary>
-    public AdsRouterServer(AmsTcpIpRouter router, Microsoft.Extensions.Logging.ILogger logger) : base(1, "Router", logger)
+    public AdsRouterServer(AmsTcpIpRouter router, Microsoft.Extensions.Logging.ILogger logger) : base((ushort)AmsPort.Router, "Router", logger)
     {
         _router = router;
     }
@@ -140,7 +140,7 @@ public class AdsRouterServer : AdsSymbolicServer
         // String types
         var adsString80 = new StringType(80, System.Text.Encoding.Unicode);
         // Array types
-        var adsByteArray6 = new ArrayType(adsByte, new TwinCAT.TypeSystem.DimensionCollection(new int[] { 6 }));
+        var adsByteArray6 = new ArrayType(adsByte, new TwinCAT.TypeSystem.DimensionCollection(new int[] { AmsNetId.Length }));
         // Structure types
         var route = new StructType(
                             "Route", null

@@ -38,7 +38,7 @@ public class SystemServiceServer : AdsSymbolicServer
     private readonly SymbolicAnyTypeMarshaler _symbolMarshaler = new(StringMarshaler.DefaultEncoding);
 
     public SystemServiceServer(AmsTcpIpRouter router, Microsoft.Extensions.Logging.ILogger logger)
-        : base(10000, "SystemService", logger)
+        : base((ushort)AmsPort.SystemService, "SystemService", logger)
     {
         _router = router;
     }
@@ -171,7 +171,7 @@ public class SystemServiceServer : AdsSymbolicServer
         var dataTypeString80 = new StringType(80, Encoding.Unicode);
 
         // define array types
-        var dataTypeInt32_6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { 6 }));
+        var dataTypeInt32_6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { AmsNetId.Length }));
         var dataTypeStructRoute = new StructType("Route")
             .AddAligned(new Member("Name", dataTypeString80))
             .AddAligned(new Member("NetId", dataTypeInt32_6))
