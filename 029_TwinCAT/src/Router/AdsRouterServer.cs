@@ -150,11 +150,11 @@ public class AdsRouterServer : AdsSymbolicServer
                         .AddAligned(new Member("Address", adsString80));
         // Fixed 32-entry array; the Routes symbol has this size whatever the router's route count.
         var adsRouteArray32 = new ArrayType(route, new TwinCAT.TypeSystem.DimensionCollection(new int[] { 32 }));
-        var adsEnumAdsState = new EnumValueCollection<ushort>()
+        var adsStateValues = new EnumValueCollection<ushort>()
             .AddValue("Config", (ushort)AdsState.Config)
             .AddValue("Run", (ushort)AdsState.Run)
             .AddValue("Stop", (ushort)AdsState.Stop);
-        var adsEumAdsState = new EnumType<ushort>("ADSSTATE", adsUInt, adsEnumAdsState);
+        var adsStateEnum = new EnumType<ushort>("ADSSTATE", adsUInt, adsStateValues);
         var adsAdsVersion = new StructType(
                                 "VERSION")
                             .AddAligned(new Member("Version", adsByte))
@@ -168,7 +168,7 @@ public class AdsRouterServer : AdsSymbolicServer
             .AddType(adsUInt)
             .AddType(adsDInt)
             .AddType(adsString80)
-            .AddType(adsEumAdsState)
+            .AddType(adsStateEnum)
             .AddType(route)
             .AddType(adsRouteArray32)
             .AddType(adsAdsVersion);
@@ -182,7 +182,7 @@ public class AdsRouterServer : AdsSymbolicServer
             .AddSymbol("AdsServer.Name", adsString80, general)
             .AddSymbol("AdsServer.Port", adsInt, general)
             .AddSymbol("Connected", adsBool, general)
-            .AddSymbol("AmsState", adsEumAdsState, general)
+            .AddSymbol("AmsState", adsStateEnum, general)
             .AddSymbol("Routes", adsRouteArray32, general)
             .AddSymbol("LocalNetID", adsByteArray6, general)
             .AddSymbol("TcVersion", adsAdsVersion, general);

@@ -171,10 +171,10 @@ public class SystemServiceServer : AdsSymbolicServer
         var dataTypeString80 = new StringType(80, Encoding.Unicode);
 
         // define array types
-        var dataTypeInt32_6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { AmsNetId.Length }));
+        var dataTypeByteArray6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { AmsNetId.Length }));
         var dataTypeStructRoute = new StructType("Route")
             .AddAligned(new Member("Name", dataTypeString80))
-            .AddAligned(new Member("NetId", dataTypeInt32_6))
+            .AddAligned(new Member("NetId", dataTypeByteArray6))
             .AddAligned(new Member("Address", dataTypeString80));
         var dataTypeRouteArray = new ArrayType(dataTypeStructRoute, new DimensionCollection(new int[] { 32 }));
 
@@ -213,7 +213,7 @@ public class SystemServiceServer : AdsSymbolicServer
             .AddSymbol("Connected", dataTypeBool, dataArea)
             .AddSymbol("AmsState", dataTypeAdsState, dataArea)
             .AddSymbol("Routes", dataTypeRouteArray, dataArea)
-            .AddSymbol("LocalNetID", dataTypeInt32_6, dataArea)
+            .AddSymbol("LocalNetID", dataTypeByteArray6, dataArea)
             .AddSymbol("TcVersion", dataTypeTcVersion, dataArea)
             .AddSymbol("Fingerprint", dataTypeString80, dataArea)
         ;
