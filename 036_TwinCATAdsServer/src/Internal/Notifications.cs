@@ -132,7 +132,7 @@ namespace TwinCAT.Ads.Server.Internal
         {
             get
             {
-                var cgd = 0;
+                var gcd = 0;
                 lock (this._sync)
                 {
                     // Only OnChange notifications count. CycleTime is used when positive,
@@ -141,9 +141,9 @@ namespace TwinCAT.Ads.Server.Internal
                     var cycleTimes = this._notificationDict.Keys
                         .Where(n => n.NotificationMode == AdsTransMode.OnChange && (n.CycleTime > 0 || n.MaxDelay > 0))
                         .Select(n => n.CycleTime > 0 ? n.CycleTime : n.MaxDelay);
-                    cgd = cycleTimes.GreatestCommonDivisor();
+                    gcd = cycleTimes.GreatestCommonDivisor();
                 }
-                return cgd;
+                return gcd;
             }
         }
         public uint Add(ISymbol symbol, uint variableHandle, NotificationSettings settings, AmsAddress receiver)
