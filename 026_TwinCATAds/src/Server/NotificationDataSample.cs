@@ -30,20 +30,20 @@ namespace TwinCAT.Ads.Server
         /// </summary>
         internal static int Unmarshal(ReadOnlyMemory<byte> data, out NotificationDataSample sample)
         {
-            int num = 0;
-            var handle = BinaryPrimitives.ReadUInt32LittleEndian(data.Span.Slice(num, 4));
-            num += 4;
-            var datSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.Span.Slice(num, 4));
-            num += 4;
+            int offset = 0;
+            var handle = BinaryPrimitives.ReadUInt32LittleEndian(data.Span.Slice(offset, 4));
+            offset += 4;
+            var datSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.Span.Slice(offset, 4));
+            offset += 4;
 
             // The sample refers to a slice of the input memory, not a copy. A length beyond the
             // remaining bytes, or one above int.MaxValue that turns negative, makes Slice throw.
-            var sampleData = data.Slice(num, datSize);
+            var sampleData = data.Slice(offset, datSize);
 
             sample = new NotificationDataSample(handle, sampleData);
 
-            num += datSize;
-            return num;
+            offset += datSize;
+            return offset;
         }
 
         /// <summary>
@@ -53,15 +53,15 @@ namespace TwinCAT.Ads.Server
 
         internal int Marshal(Span<byte> data)
         {
-            int num = 0;
-            BinaryPrimitives.WriteUInt32LittleEndian(data.Slice(num), _notificationHandle);
-            num += 4;
+            int offset = 0;
+            BinaryPrimitives.WriteUInt32LittleEndian(data.Slice(offset), _notificationHandle);
+            offset += 4;
 
-            BinaryPrimitives.WriteUInt32LittleEndian(data.Slice(num), (uint)_sampleData.Length);
-            num += 4;
-            _sampleData.Span.CopyTo( data.Slice(num) );
-            num += _sampleData.Length;
-            return num;
+            BinaryPrimitives.WriteUInt32LittleEndian(data.Slice(offset), (uint)_sampleData.Length);
+            offset += 4;
+            _sampleData.Span.CopyTo( data.Slice(offset) );
+            offset += _sampleData.Length;
+            return offset;
         }
 
         #endregion marshalling

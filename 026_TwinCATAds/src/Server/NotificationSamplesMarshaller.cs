@@ -11,16 +11,16 @@ namespace TwinCAT.Ads.Server
     {
         internal static int Unmarshal(ReadOnlyMemory<byte> data, out NotificationSamplesStamp header)
         {
-            int num = 0;
+            int offset = 0;
             
-            var time = BinaryPrimitives.ReadInt64LittleEndian( data.Slice(num, 8).Span );
-            num += 8;
+            var time = BinaryPrimitives.ReadInt64LittleEndian( data.Slice(offset, 8).Span );
+            offset += 8;
             
-            var rawSampleCount = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(num, 4).Span);
-            num += 4;
+            var rawSampleCount = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(offset, 4).Span);
+            offset += 4;
 
             // Every sample occupies at least 8 bytes (handle + size)
-            if (rawSampleCount > (uint)((data.Length - num) / 8))
+            if (rawSampleCount > (uint)((data.Length - offset) / 8))
             {
                 throw new ArgumentOutOfRangeException(nameof(data), "Sample count exceeds the available notification data.");
             }
@@ -31,12 +31,12 @@ namespace TwinCAT.Ads.Server
             NotificationDataSample[] samples = new NotificationDataSample[sampleCount];
             for (int i = 0; i < sampleCount; i++)
             {
-                num += NotificationDataSample.Unmarshal(data.Slice(num), out samples[i]);
+                offset += NotificationDataSample.Unmarshal(data.Slice(offset), out samples[i]);
             }
             // FromFileTime yields a local-time offset. Marshal's ToFileTime turns it back into the
             // same instant.
             header = new NotificationSamplesStamp(DateTimeOffset.FromFileTime(time), samples);
-            return num;
+            return offset;
         }
 
         internal static int GetMarshalSize(NotificationSamplesStamp stamp)
@@ -57,23 +57,23 @@ namespace TwinCAT.Ads.Server
         /// </summary>
         internal static int Marshal(NotificationSamplesStamp stamp, Span<byte> buffer)
         {
-            int num = 0;
+            int offset = 0;
             
             // write sequence time
             var sequenceTime = stamp.TimeStamp.ToFileTime();
-            BinaryPrimitives.WriteInt64LittleEndian(buffer.Slice(num), sequenceTime);
-            num += 8;
+            BinaryPrimitives.WriteInt64LittleEndian(buffer.Slice(offset), sequenceTime);
+            offset += 8;
 
             // write sequence samples length
-            BinaryPrimitives.WriteUInt32LittleEndian(buffer.Slice(num), (uint)stamp.NotificationSamples.Length);
-            num += 4;
+            BinaryPrimitives.WriteUInt32LittleEndian(buffer.Slice(offset), (uint)stamp.NotificationSamples.Length);
+            offset += 4;
 
             // write samples
             foreach (var item in stamp.NotificationSamples)
             {
-                num += item.Marshal( buffer.Slice(num) );
+                offset += item.Marshal( buffer.Slice(offset) );
             }
-            return num;
+            return offset;
         }
     }
 }

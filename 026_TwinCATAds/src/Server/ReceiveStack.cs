@@ -16,12 +16,12 @@ namespace TwinCAT.Ads.Server
         public string Dump()
         {
             var builder = new StringBuilder();
-            var num = 0;
+            var index = 0;
             foreach ( var item in this)
             {
                 // Indices count down from -1, so the newest frame prints as [-1], the one before
                 // as [-2], and so on.
-                builder.AppendLine( $"[{--num}] {item.Dump()}");
+                builder.AppendLine( $"[{--index}] {item.Dump()}");
             }
             return builder.ToString();
         }

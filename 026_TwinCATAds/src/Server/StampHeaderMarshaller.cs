@@ -18,10 +18,10 @@ namespace TwinCAT.Ads.Server
                 length += NotificationSamplesMarshaller.GetMarshalSize(item);
             }
             var result = new byte[length];
-            var num = 0;
+            var offset = 0;
             foreach (var item in stampHeaders)
             {
-                num += NotificationSamplesMarshaller.Marshal(item, result.AsSpan(num));
+                offset += NotificationSamplesMarshaller.Marshal(item, result.AsSpan(offset));
             }
             return result;
         }
@@ -36,12 +36,12 @@ namespace TwinCAT.Ads.Server
             // The count is checked before allocation, so an oversized count cannot allocate a huge
             // array. For example, a 36-byte buffer allows at most 3 stamps.
             NotificationSamplesStamp[] array = new NotificationSamplesStamp[numStampHeaders];
-            var num = 0;
+            var offset = 0;
             for (int i = 0; i < numStampHeaders; i++)
             {
                 // Each stamp starts where the previous one ended, since Unmarshal returns the
                 // bytes it consumed.
-                num += NotificationSamplesMarshaller.Unmarshal(buffer.Slice(num), out array[i]);
+                offset += NotificationSamplesMarshaller.Unmarshal(buffer.Slice(offset), out array[i]);
             }
             return array;
         }
