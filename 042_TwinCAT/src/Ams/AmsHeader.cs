@@ -82,11 +82,11 @@ public class AmsHeader {
   internal AmsHeader(BinaryReader reader) {
 
     // One buffer serves both the target and the sender address.
-    byte[] bytes = new byte[6];
+    byte[] bytes = new byte[AmsNetId.Length];
     ushort network = 0;
 
     // AMS 6 Bytes
-    reader.Read(bytes, 0, 6);
+    reader.Read(bytes, 0, AmsNetId.Length);
 
     // ADS 2 Bytes
     network = reader.ReadUInt16();
@@ -96,7 +96,7 @@ public class AmsHeader {
     _target = new AmsAddress(bytes, network);
 
     // Source
-    reader.Read(bytes, 0, 6);
+    reader.Read(bytes, 0, AmsNetId.Length);
     network = reader.ReadUInt16();
     _sender = new AmsAddress(bytes, network);
 

@@ -43,7 +43,7 @@ namespace TwinCAT.Router.Native
         {
             request = new AdsSysAddRemoteRequest
             {
-                netId = new AmsNetId(data.Slice(0, 6)),
+                netId = new AmsNetId(data.Slice(0, AmsNetId.Length)),
                 nTransType = (RouteProtocolType)BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(6)),
                 dwFlags = (AdsSysAddRemoteFlag)BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(8)),
                 nTimeout = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(12)),
