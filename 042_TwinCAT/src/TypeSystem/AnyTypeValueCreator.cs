@@ -67,17 +67,17 @@ namespace TwinCAT.TypeSystem
             
             // The array is zero-based, because only the lengths are passed and the lower bounds
             // are dropped.
-            var list = Array.CreateInstance(elementSpec.Type, dimLens);
+            var array = Array.CreateInstance(elementSpec.Type, dimLens);
 
-            foreach (var index in new ArrayIndexIterator(list))
+            foreach (var index in new ArrayIndexIterator(array))
             {
                 // Every slot gets its own CreateValue result, so nested arrays are separate
                 // instances rather than shared ones.
                 var value = CreateValue(elementSpec);
-                list.SetValue(value, index);
+                array.SetValue(value, index);
             }
 
-            return list;
+            return array;
         }
     }
 }
