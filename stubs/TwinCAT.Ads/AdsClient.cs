@@ -140,7 +140,7 @@ namespace TwinCAT.Ads
         }
 
         /// <summary>Timeout of a request in ms.</summary>
-        public int Timeout { get; set; } = 5000;
+        public int Timeout { get; set; } = SessionSettings.DefaultCommunicationTimeout;
 
         /// <summary>The port of this client is registered at the router.</summary>
         public bool IsConnected => _clientAddress is not null && _socket is not null && _socket.Connected;
