@@ -95,7 +95,7 @@ public class SymbolNameUpdater
                 text = symbol.Name;
                 num++;
                 // Caps the renames tried for one symbol at MAX_ITERATIONS.
-                if (num == 1000)
+                if (num == MAX_ITERATIONS)
                 {
                     throw new InvalidOperationException($"Updating symbol failed because it could not be done in {1000} iterations.");
                 }
