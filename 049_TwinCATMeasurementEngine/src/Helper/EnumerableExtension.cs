@@ -11,22 +11,22 @@ public static class EnumerableExtension
     /// </summary>
     public static T MaxOrDefault<T>(this IEnumerable<T> source, Func<T, long> selector)
     {
-        long num = 0L;
+        long bestKey = 0L;
         // The first-item flag lets a negative key win over the initial zero.
-        bool flag = true;
-        T val = default(T);
+        bool isFirst = true;
+        T best = default(T);
         foreach (T item in source)
         {
-            long num2 = selector(item);
-            if (flag || num2 > num)
+            long key = selector(item);
+            if (isFirst || key > bestKey)
             {
-                num = num2;
-                val = item;
-                flag = false;
+                bestKey = key;
+                best = item;
+                isFirst = false;
             }
         }
 
-        return val;
+        return best;
     }
 
     /// <summary>
@@ -34,20 +34,20 @@ public static class EnumerableExtension
     /// </summary>
     public static T MinOrDefault<T>(this IEnumerable<T> source, Func<T, long> selector)
     {
-        long num = 0L;
-        bool flag = true;
-        T val = default(T);
+        long bestKey = 0L;
+        bool isFirst = true;
+        T best = default(T);
         foreach (T item in source)
         {
-            long num2 = selector(item);
-            if (flag || num2 < num)
+            long key = selector(item);
+            if (isFirst || key < bestKey)
             {
-                num = num2;
-                val = item;
-                flag = false;
+                bestKey = key;
+                best = item;
+                isFirst = false;
             }
         }
 
-        return val;
+        return best;
     }
 }

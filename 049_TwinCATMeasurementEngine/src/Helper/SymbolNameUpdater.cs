@@ -76,26 +76,26 @@ public class SymbolNameUpdater
     /// </summary>
     public static void UpdateDuplication(List<Symbol> symbols)
     {
-        List<Symbol> obj = symbols.Where((Symbol x) => x != null).OrderBy((Symbol x) => x, REVERSE_COMPARER).ToList();
+        List<Symbol> orderedSymbols = symbols.Where((Symbol x) => x != null).OrderBy((Symbol x) => x, REVERSE_COMPARER).ToList();
         SortedSet<string> sortedSet = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (Symbol symbol in obj)
+        foreach (Symbol symbol in orderedSymbols)
         {
             string orgName = symbol.Name;
-            string text = symbol.Name;
+            string previousName = symbol.Name;
             int count = 0;
-            int num = 0;
+            int iterations = 0;
             while (UpdateSymbolNames(sortedSet, symbol, ref orgName, ref count))
             {
                 // A rename that leaves the name unchanged would loop forever.
-                if (symbol.Name.Equals(text))
+                if (symbol.Name.Equals(previousName))
                 {
                     throw new InvalidOperationException("Updating symbol failed because name does not change.");
                 }
 
-                text = symbol.Name;
-                num++;
+                previousName = symbol.Name;
+                iterations++;
                 // Caps the renames tried for one symbol at MAX_ITERATIONS.
-                if (num == MAX_ITERATIONS)
+                if (iterations == MAX_ITERATIONS)
                 {
                     throw new InvalidOperationException($"Updating symbol failed because it could not be done in {1000} iterations.");
                 }
