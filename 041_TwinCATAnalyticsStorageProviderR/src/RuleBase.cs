@@ -1375,9 +1375,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             // A base of 5 s plus 1 s per tracked recording; three recordings give 8. Both the
             // start and stop checks use it.
-            int _TimeForConnecting15sec = 5;
+            int baseWaitSeconds = 5;
 
-            return _TimeForConnecting15sec + (this.RuleRecordList?.Keys?.Count ?? 0);
+            return baseWaitSeconds + (this.RuleRecordList?.Keys?.Count ?? 0);
         }
 
         /// <summary>

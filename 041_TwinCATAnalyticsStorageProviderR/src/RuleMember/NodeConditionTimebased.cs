@@ -405,11 +405,11 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
         {
             // Negative inputs fail to parse as uint, and the method then reports an error and
             // returns 0.
-            bool _parsed = uint.TryParse(HourValue.ToString(), out uint _parsedHourValue);
-            bool _parsed2 = uint.TryParse(MinuteValue.ToString(), out uint _parsedMinuteValue);
-            bool _parsed3 = uint.TryParse(SecondValue.ToString(), out uint _parsedSecondValue);
+            bool _hourParsed = uint.TryParse(HourValue.ToString(), out uint _parsedHourValue);
+            bool _minuteParsed = uint.TryParse(MinuteValue.ToString(), out uint _parsedMinuteValue);
+            bool _secondParsed = uint.TryParse(SecondValue.ToString(), out uint _parsedSecondValue);
 
-            if (_parsed && _parsed2 && _parsed3)
+            if (_hourParsed && _minuteParsed && _secondParsed)
             {
                 // The offset is taken at configuration time, so a later daylight-saving change
                 // does not update the stored time.
