@@ -2039,7 +2039,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         // 10 × 1000 × 1000 = 10,000,000 ns, i.e. a 10 ms pipeline cycle.
         PipelineConfig pipelineConfig = new PipelineConfig($"{Pipeline}{FullRuleID}_MainPipeline")
         {
-            CycleTime = SAMPLINGRATE_PIPELINE * 1000 * 1000,
+            CycleTime = SAMPLINGRATE_PIPELINE * RuleEngineConstants.MilliSecondsToDcBaseFactor,
             InputMappingConfig = inputMappingConfig,
             Type = 5, // measurement pipeline
             TaskId = Env.MainJobPool.Id,

@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.Helper
             {
                 _timer?.Dispose();
                 _states = sources.ToDictionary(a => a, a => DataStatusType.Active);
-                long periodMs = Math.Max(1000L, maxCycleTimeNs * 10 / 1_000_000);
+                long periodMs = Math.Max(1000L, maxCycleTimeNs * 10 / RuleEngineConstants.MilliSecondsToDcBaseFactor);
                 _timer = new Timer(_ => _Check(), null, periodMs, periodMs);
             }
         }

@@ -425,7 +425,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     _tempValue += 864000000000;
                 }
                 _tempValue %= 864000000000;
-                return (ulong)(_tempValue * 100);
+                return (ulong)(_tempValue * TCBaseToDcBaseFactor);
             }
 
             RaiseMessage(new RuleEngineMessageArgs($"Error converting time in Node '{NodeID}'.",

@@ -151,7 +151,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 PipelineConfig pipeConfig = new($"{RuleID}_TriggerPipeline")
                 {
-                    CycleTime = cycletime * 1000000, //To ns
+                    CycleTime = cycletime * RuleEngineConstants.MilliSecondsToDcBaseFactor, //To ns
                     Type = 5,
                     TaskPrio = 10,
                     TaskId = Env.MainJobPool.Id,
@@ -280,7 +280,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             {
                 // 1000 ms * 1 000 000 = 1 000 000 000 ns, so the time source cycles once per
                 // second.
-                long cycleTimeNS = _CycleTimeSlowMs * 1000000;
+                long cycleTimeNS = _CycleTimeSlowMs * RuleEngineConstants.MilliSecondsToDcBaseFactor;
                 uint type = 0;
                 uint retainCount = 0;
                 uint mode = 2;
@@ -356,7 +356,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             Guid systemId = triggerInputArgs.InputSourceConfig.SystemID;
             // The source reports CycleTime in 100 ns units, so multiplying by 100 gives
             // nanoseconds. For example, 10000 * 100 = 1 000 000 ns, which is 1 ms.
-            ulong cycleTimeNS = triggerInputArgs.InputSourceConfig.CycleTime * 100;
+            ulong cycleTimeNS = triggerInputArgs.InputSourceConfig.CycleTime * RuleEngineConstants.TCBaseToDcBaseFactor;
 
             RULE_ENGINE_ERROR ret;
 
@@ -387,7 +387,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
                 streamTopicTV = triggerInputArgsTV.InputSourceConfig.StreamTopic;
                 systemIdTV = triggerInputArgsTV.InputSourceConfig.SystemID;
-                cycleTimeNSTV = triggerInputArgsTV.InputSourceConfig.CycleTime * 100;
+                cycleTimeNSTV = triggerInputArgsTV.InputSourceConfig.CycleTime * RuleEngineConstants.TCBaseToDcBaseFactor;
                 sourceVariableInputTV = null;
 
                 ret = CreateEventbasedTriggerInput(streamTopicTV, systemIdTV, (long)cycleTimeNSTV, triggerConfiguration.TriggerVariable, out sourceVariableInputTV);
