@@ -20,7 +20,7 @@ namespace TwinCAT.Measurement.Engine
             ClientTrigger = false;
             StartInBreakmode = false;
             ExecutionCount = 1;
-            Type = 5;
+            Type = (uint)Server.Common.PipelineType.MultiTask;
             TaskId = 0;
             MaxContexts = 32;
             InputMappingConfig = new InputMappingConfig();
