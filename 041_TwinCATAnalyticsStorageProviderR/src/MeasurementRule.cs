@@ -2041,7 +2041,7 @@ internal class MeasurementRule : RuleBase, IRuleBase
         {
             CycleTime = SAMPLINGRATE_PIPELINE * RuleEngineConstants.MilliSecondsToDcBaseFactor,
             InputMappingConfig = inputMappingConfig,
-            Type = 5, // measurement pipeline
+            Type = (uint)Measurement.Server.Common.PipelineType.MultiTask, // measurement pipeline
             TaskId = Env.MainJobPool.Id,
             Oversampling = 512
         };

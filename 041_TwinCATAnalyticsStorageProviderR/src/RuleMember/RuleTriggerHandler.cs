@@ -152,7 +152,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 PipelineConfig pipeConfig = new($"{RuleID}_TriggerPipeline")
                 {
                     CycleTime = cycletime * RuleEngineConstants.MilliSecondsToDcBaseFactor, //To ns
-                    Type = 5,
+                    Type = (uint)Measurement.Server.Common.PipelineType.MultiTask,
                     TaskPrio = 10,
                     TaskId = Env.MainJobPool.Id,
                     Oversampling = 512
