@@ -1123,7 +1123,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                     // Port 10000 is the TwinCAT system service. Any exception while connecting or
                     // reading falls through to ERROR_READ_SYSTEM_SERVICE, and so does a failed
                     // connection.
-                    client.Connect(AmsNetId.Local, 10000);
+                    client.Connect(AmsNetId.Local, (int)AmsPort.SystemService);
                     if (client.IsConnected)
                     {
                         var state = client.ReadSysServState().Value.AdsState;
