@@ -208,8 +208,8 @@ namespace TwinCAT.Measurement.Engine
         /// </summary>
         protected virtual void NumChannelParameter_OnWriteValueString(object sender, ValueEventArgs<string> e)
         {
-            uint cFB = uint.Parse(e.Value);
-            if (cFB < 1)
+            uint channelCount = uint.Parse(e.Value);
+            if (channelCount < 1)
             {
                 return;
             }
@@ -219,16 +219,16 @@ namespace TwinCAT.Measurement.Engine
             foreach (ICustomInputPointerArray cArray in DynamicModuleInputPointer)
             {
                 uint arrayLength = cArray.Dimensions.FirstOrDefault().Size;
-                if (cFB > arrayLength)
+                if (channelCount > arrayLength)
                 {
-                    for (uint i = arrayLength; i < cFB; i++)
+                    for (uint i = arrayLength; i < channelCount; i++)
                     {
                         AddInputPointerTo(cArray, i);
                     }
                 }
-                else if (cFB < arrayLength)
+                else if (channelCount < arrayLength)
                 {
-                    uint remove = arrayLength - cFB;
+                    uint remove = arrayLength - channelCount;
                     for (uint i = 0; i < remove; i++)
                     {
                         RemoveInputPointerFrom(cArray);
