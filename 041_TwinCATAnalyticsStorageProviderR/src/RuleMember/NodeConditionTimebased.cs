@@ -417,14 +417,14 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 long _tempValue = _parsedHourValue * 3600;
                 _tempValue += _parsedMinuteValue * 60;
                 _tempValue += _parsedSecondValue;
-                _tempValue *= 10000000;
+                _tempValue *= System.TimeSpan.TicksPerSecond;
                 _tempValue -= localOffset;
 
                 if (_tempValue < 0)
                 {
-                    _tempValue += 864000000000;
+                    _tempValue += System.TimeSpan.TicksPerDay;
                 }
-                _tempValue %= 864000000000;
+                _tempValue %= System.TimeSpan.TicksPerDay;
                 return (ulong)(_tempValue * TCBaseToDcBaseFactor);
             }
 
