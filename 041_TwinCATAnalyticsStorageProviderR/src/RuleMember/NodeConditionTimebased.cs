@@ -414,18 +414,18 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                 // The offset is taken at configuration time, so a later daylight-saving change
                 // does not update the stored time.
                 long localOffset = System.TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).Ticks;
-                long _tempValue = _parsedHourValue * 3600;
-                _tempValue += _parsedMinuteValue * 60;
-                _tempValue += _parsedSecondValue;
-                _tempValue *= System.TimeSpan.TicksPerSecond;
-                _tempValue -= localOffset;
+                long _timeOfDayTicks = _parsedHourValue * 3600;
+                _timeOfDayTicks += _parsedMinuteValue * 60;
+                _timeOfDayTicks += _parsedSecondValue;
+                _timeOfDayTicks *= System.TimeSpan.TicksPerSecond;
+                _timeOfDayTicks -= localOffset;
 
-                if (_tempValue < 0)
+                if (_timeOfDayTicks < 0)
                 {
-                    _tempValue += System.TimeSpan.TicksPerDay;
+                    _timeOfDayTicks += System.TimeSpan.TicksPerDay;
                 }
-                _tempValue %= System.TimeSpan.TicksPerDay;
-                return (ulong)(_tempValue * TCBaseToDcBaseFactor);
+                _timeOfDayTicks %= System.TimeSpan.TicksPerDay;
+                return (ulong)(_timeOfDayTicks * TCBaseToDcBaseFactor);
             }
 
             RaiseMessage(new RuleEngineMessageArgs($"Error converting time in Node '{NodeID}'.",
