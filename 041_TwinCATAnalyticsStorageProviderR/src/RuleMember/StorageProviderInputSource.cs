@@ -44,8 +44,8 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             {
                 // Example: an interval of 5 seconds is 5,000,000,000 ns, which becomes 5,000 ms,
                 // so the span is the last 5 seconds. Integer division drops any part below 1 ms.
-                long num = long.Parse(Converter.GetIntervalTimeNs(DataConfig.SelectedDataNumber, DataConfig.SelectedTimeUnit).ToString());
-                startTime = endTime.AddMilliseconds(-(num / Helper.RuleEngineConstants.MilliSecondsToDcBaseFactor));
+                long intervalNs = long.Parse(Converter.GetIntervalTimeNs(DataConfig.SelectedDataNumber, DataConfig.SelectedTimeUnit).ToString());
+                startTime = endTime.AddMilliseconds(-(intervalNs / Helper.RuleEngineConstants.MilliSecondsToDcBaseFactor));
             }
 
             // Both times come from local time and are converted to UTC file time, which counts 100
