@@ -13,14 +13,14 @@ namespace TwinCAT.IoT.MQTT
 
         public CertifacteProvider(string ca, string cert, string key, string key_pwd)
         {
-            var c1 = CertificationHelper.LoadCertificateAuthority(ca);
+            var caCertificate = CertificationHelper.LoadCertificateAuthority(ca);
 
-            var c2 = CertificationHelper.LoadClientCertificate(cert, key, key_pwd);
+            var clientCertificate = CertificationHelper.LoadClientCertificate(cert, key, key_pwd);
 
             // The CA goes in first and the client certificate second; the same collection object
             // is returned on every call.
-            Certifactes.Add(c1);
-            Certifactes.Add(c2);
+            Certifactes.Add(caCertificate);
+            Certifactes.Add(clientCertificate);
         }
 
         public X509CertificateCollection GetCertificates()
