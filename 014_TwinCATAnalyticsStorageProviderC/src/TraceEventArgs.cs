@@ -20,7 +20,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         /// </summary>
         /// <param name="msg">Message</param>
         public TraceEventArgs(string msg)
-            : this(0, msg)
+            : this(IoTTraceSeverity.none, msg)
         {
         }
 
