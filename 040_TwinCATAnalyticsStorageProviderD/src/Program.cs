@@ -46,20 +46,20 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
             }
             try
             {
-                DistributorSettings dls = new DistributorSettings();
-                dls.FromArguments(args);
-                if (dls.WithCertificates)
+                DistributorSettings settings = new DistributorSettings();
+                settings.FromArguments(args);
+                if (settings.WithCertificates)
                 {
-                    Broker = new TcIoTServer(dls.ServerName, dls.ServerPort, dls.CA_Certificate, dls.Cert_Certificate, dls.Key_Certificate, dls.Key_Pwd);
+                    Broker = new TcIoTServer(settings.ServerName, settings.ServerPort, settings.CA_Certificate, settings.Cert_Certificate, settings.Key_Certificate, settings.Key_Pwd);
                 }
                 else
                 {
-                    Broker = new TcIoTServer(dls.ServerName, dls.ServerPort);
+                    Broker = new TcIoTServer(settings.ServerName, settings.ServerPort);
                 }
 
                 // Users are registered before Start so they are in place before the first clients
                 // connect.
-                foreach (var user in dls.User)
+                foreach (var user in settings.User)
                 {
                     Broker.AddUser(user.Item1, user.Item2);
                 }
@@ -69,7 +69,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                 OnStatusChanged(DistributorStatus.Initialize, "Initialized and starting");
 
                 Broker.TraceMessageReceived += Broker_TraceMessageReceived;
-                await Broker.Start(dls.TraceLog);
+                await Broker.Start(settings.TraceLog);
                 // Start can complete without the broker running; that case exits with code 1.
                 if (Broker.IsStarted)
                 {
