@@ -170,7 +170,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
             }
             else
             {
-                OnMessageReceivedd($"{e.Severity} | {e.Message}");
+                OnMessageReceived($"{e.Severity} | {e.Message}");
             }
         }
 
@@ -185,7 +185,7 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
             Console.WriteLine(DistributorErrorEventArgs.CreateMessage(errCode, msg));
         }
 
-        static void OnMessageReceivedd(string msg)
+        static void OnMessageReceived(string msg)
         {
             Console.WriteLine(DistributorMessageEventArgs.CreateMessage(msg));
         }
