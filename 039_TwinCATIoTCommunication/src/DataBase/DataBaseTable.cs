@@ -109,12 +109,12 @@ namespace TwinCAT.IoT.Communication.DataBase
 
             // Splits at the midpoint; e.g. StartIdx 0, Count 5 tests index 2 and then searches
             // indices 2 to 4 or 0 to 1.
-            int count2 = StartIdx + Count / 2;
+            int middle = StartIdx + Count / 2;
 
-            if (predicate(this[count2]))
-                return FindLast(predicate, count2, Count - Count / 2);
+            if (predicate(this[middle]))
+                return FindLast(predicate, middle, Count - Count / 2);
             else
-                return FindLast(predicate, StartIdx, count2 - StartIdx);
+                return FindLast(predicate, StartIdx, middle - StartIdx);
         }
 
         #region Interface
