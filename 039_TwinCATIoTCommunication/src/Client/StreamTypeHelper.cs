@@ -36,7 +36,7 @@ namespace TwinCAT.IoT.Communication.Client
                         var waitEvt = new ManualResetEvent(false);
                         try
                         {
-                            void wr(object a, Definition.ITcIoTNotificationEventArgs e)
+                            void onDataReceive(object sender, Definition.ITcIoTNotificationEventArgs e)
                             {
                                 if (StreamTypeFromTopic(e.Notification, out var type, out var isData))
                                 {
@@ -62,7 +62,7 @@ namespace TwinCAT.IoT.Communication.Client
                                 }
                             }
 
-                            com_cloned.Data_Receive += wr;
+                            com_cloned.Data_Receive += onDataReceive;
                             com_cloned.AddNotification(topic.TrimEnd('/') + "/#");
 
                             // Waits up to 5 s for any message; if both types were seen but no data
