@@ -102,8 +102,8 @@ public class TcIoTJsonStream : TcIoTStream
             }
             break;
           case JsonToken.StartObject:
-            JToken t2 = JToken.ReadFrom(reader);
-            yield return new TcJson(t2.ToString());
+            JToken token = JToken.ReadFrom(reader);
+            yield return new TcJson(token.ToString());
             break;
           default:
             break;
