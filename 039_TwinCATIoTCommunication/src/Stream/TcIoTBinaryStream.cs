@@ -633,8 +633,8 @@ namespace TwinCAT.IoT.Communication.Stream
             // Compressed Stream
             if (this.Header.CompressionMethod == TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL)
             {
-                uint pos2 = 0;
-                while (pos2 != dataSize && this.StreamData.Position < baseStreamLength)
+                uint dataPos = 0;
+                while (dataPos != dataSize && this.StreamData.Position < baseStreamLength)
                 {
                     int rl = this.StreamData.ReadInt16();
                     if (rl == 0)
@@ -653,7 +653,7 @@ namespace TwinCAT.IoT.Communication.Stream
                         rl *= -1;
                         this.StreamData.Seek(rl, SeekOrigin.Current);
                     }
-                    pos2 += (uint)rl;
+                    dataPos += (uint)rl;
                 }
             }
             return currentTimestamp;
