@@ -59,14 +59,14 @@ namespace TwinCAT.IoT.DataBase
 		{
 			var value = reader[column];
 
-			if (value is int lng)
+			if (value is int i)
 			{
-				return lng;
+				return i;
 			}
-			else if (value is long i)
+			else if (value is long lng)
 			{
 
-				return i;
+				return lng;
 			}
 			return 0;
 		}
