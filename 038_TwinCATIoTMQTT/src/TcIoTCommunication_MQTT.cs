@@ -30,8 +30,8 @@ namespace TwinCAT.IoT.MQTT
         /// <summary>
         /// Ticks are 100 ns, so 1000 * 10000 ticks is 1 second and 100 * 10000 ticks is 100 ms.
         /// </summary>
-        private const long MinKeepAlivePeriod = 1000 * 10000;
-        private const long MinCommunicationTimeOut = 100 * 10000;
+        private const long MinKeepAlivePeriod = 1000 * TimeSpan.TicksPerMillisecond;
+        private const long MinCommunicationTimeOut = 100 * TimeSpan.TicksPerMillisecond;
 
         private IMqttClient _Client;
         private MqttClientOptions _clientOptions;
