@@ -955,12 +955,12 @@ namespace TwinCAT.IoT.Communication.File
 							// The name is rounded to its format's precision, so the tolerance must
 							// be at least one unit of that precision. Example: 10000 ticks of 100
 							// ns is 1 ms; 10000000 ticks is 1 s.
-							if (cycleTime < 10000) cycleTime = 10000; // Min 1 ms precision
+							if (cycleTime < TimeSpan.TicksPerMillisecond) cycleTime = TimeSpan.TicksPerMillisecond; // Min 1 ms precision
 						}
 						else if (Regex.Match(fileName.FileName, @"^Analytics-\d\d\d\d-\d\d-\d\dT\d\d-\d\d-\d\d", RegexOptions.IgnoreCase).Success)
 						{
 							DT = DateTime.ParseExact(DTName.Substring(0, 19), "yyyy-MM-ddTHH-mm-ss", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
-							if (cycleTime < 10000000) cycleTime = 10000000; // Min 1 second precision
+							if (cycleTime < TimeSpan.TicksPerSecond) cycleTime = TimeSpan.TicksPerSecond; // Min 1 second precision
 						}
 
 						// A default DateTime (year 1) means neither pattern matched, so no
