@@ -507,13 +507,13 @@ namespace TwinCAT.IoT.Communication.File
                             filenameTime = DateTime.ParseExact(timepart.Substring(0, 23), "yyyy-MM-ddTHH-mm-ss-fff", CultureInfo.CurrentCulture.DateTimeFormat);
                             // The margin is counted in 100 ns ticks. It is at least 10000, which
                             // is 1 ms, the resolution of a millisecond file name.
-                            if (funcMargin < 10000L) funcMargin = 10000L; //100ns -> 1ms
+                            if (funcMargin < TimeSpan.TicksPerMillisecond) funcMargin = TimeSpan.TicksPerMillisecond; //100ns -> 1ms
                         }
                         else if (Regex.Match(data.FileName, "^Analytics-\\d\\d\\d\\d-\\d\\d-\\d\\dT\\d\\d-\\d\\d-\\d\\d", RegexOptions.IgnoreCase).Success)
                         {
                             filenameTime = DateTime.ParseExact(timepart.Substring(0, 19), "yyyy-MM-ddTHH-mm-ss", CultureInfo.CurrentCulture.DateTimeFormat);
                             // 10000000 ticks is 1 s, the resolution of a seconds-only file name.
-                            if (funcMargin < 10000000L) funcMargin = 10000000L; //100ns -> 1s
+                            if (funcMargin < TimeSpan.TicksPerSecond) funcMargin = TimeSpan.TicksPerSecond; //100ns -> 1s
                         }
                         
                         // A default DateTime has year 1, so this test passes only when one of the
