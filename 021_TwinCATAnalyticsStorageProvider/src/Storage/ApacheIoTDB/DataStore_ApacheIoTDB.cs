@@ -413,7 +413,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     // The linked token fires when this instance is disconnected, when the caller
                     // cancels, or after the 20-second migration limit, so both the connect and the
                     // wait on it stop on whichever comes first.
-                    Client.Connect(cts.Token, 30_000).Wait(cts.Token);
+                    Client.Connect(cts.Token, IoTDBHelperClient.DefaultConnectTimeout).Wait(cts.Token);
                     // Client can be set to null by a disconnect running while the connect was
                     // awaited, so it is checked again before it is used.
                     if (Client == null)
@@ -423,7 +423,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     
                     // The connection check gets 10 seconds in migration mode and 30 seconds
                     // otherwise, matching the shorter overall limit set just above.
-                    var checkConn = Client.CheckConnection(_migrationMode ? 10_000 : 30_000);
+                    var checkConn = Client.CheckConnection(_migrationMode ? 10_000 : IoTDBHelperClient.DefaultConnectTimeout);
                     checkConn.Wait(cts.Token);
 
                     if (checkConn.Result)
