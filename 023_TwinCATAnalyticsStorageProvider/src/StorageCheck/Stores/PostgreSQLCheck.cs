@@ -216,25 +216,25 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck.Stores
                 LoggingManager.LogLine(new DebugLog(source, $"EmptySettingsParameterException thrown for -> {StoreIdentifyer} | with message: {ex.Message}"));
                 SetStatusFatal("Empty Parameter Found! " + ex.Message);
             }
-            catch (MissingSettingsParameterException exx)
+            catch (MissingSettingsParameterException ex)
             {
-                LoggingManager.LogLine(new DebugLog(source, $"MissingSettingsParameterException thrown for -> {StoreIdentifyer} | with message: {exx.Message}"));
-                SetStatusFatal("Missing parameter found!  " + exx.Message);
+                LoggingManager.LogLine(new DebugLog(source, $"MissingSettingsParameterException thrown for -> {StoreIdentifyer} | with message: {ex.Message}"));
+                SetStatusFatal("Missing parameter found!  " + ex.Message);
             }
-            catch (NullOrWhiteSpaceStringException exxx)
+            catch (NullOrWhiteSpaceStringException ex)
             {
-                LoggingManager.LogLine(new DebugLog(source, $"NullOrWhiteSpaceStringException thrown for -> {StoreIdentifyer} | with message:  {exxx.Message}"));
-                SetStatusFatal("Empty parameter found!  " + exxx.Message);
+                LoggingManager.LogLine(new DebugLog(source, $"NullOrWhiteSpaceStringException thrown for -> {StoreIdentifyer} | with message:  {ex.Message}"));
+                SetStatusFatal("Empty parameter found!  " + ex.Message);
             }
-            catch (CantParseValueException exxxx)
+            catch (CantParseValueException ex)
             {
-                LoggingManager.LogLine(new DebugLog(source, $"CantParseValueException thrown for -> {StoreIdentifyer} | with message:  {exxxx.Message}"));
-                SetStatusFatal(exxxx.Message ?? "");
+                LoggingManager.LogLine(new DebugLog(source, $"CantParseValueException thrown for -> {StoreIdentifyer} | with message:  {ex.Message}"));
+                SetStatusFatal(ex.Message ?? "");
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                LoggingManager.LogLine(new DebugLog(source, $"Exception thrown for -> {StoreIdentifyer} | with message:  {ex2.Message}"));
-                SetStatusFatal(ex2.Message);
+                LoggingManager.LogLine(new DebugLog(source, $"Exception thrown for -> {StoreIdentifyer} | with message:  {ex.Message}"));
+                SetStatusFatal(ex.Message);
             }
         }
     }
