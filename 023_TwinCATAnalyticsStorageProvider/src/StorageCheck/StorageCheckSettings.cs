@@ -103,12 +103,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         {
             // creating "CLI-like argument String from StorageCheckSettingObject
 
-            StringBuilder params_astemp = new StringBuilder();
+            StringBuilder argumentsBuilder = new StringBuilder();
             // When a connection string is given, every entry in Settings is ignored and only the
             // -ConnString argument is produced.
             if (!String.IsNullOrWhiteSpace(connString))
             {
-                params_astemp.Append($"-ConnString \"{connString}\"");
+                argumentsBuilder.Append($"-ConnString \"{connString}\"");
             }
             else
             {
@@ -117,15 +117,15 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                 foreach (var item in Settings)
                 {
                     if (item.Value == null) continue;
-                    if (params_astemp.Length > 0) params_astemp.Append(' ');
+                    if (argumentsBuilder.Length > 0) argumentsBuilder.Append(' ');
                     // Null values are skipped above, and secret values are written out in clear
                     // text.
-                    params_astemp.Append($"-{item.Key.ToString()} \"{item.Value.ToString()}\"");
+                    argumentsBuilder.Append($"-{item.Key.ToString()} \"{item.Value.ToString()}\"");
                 }
             }
             
 
-            return params_astemp.ToString();
+            return argumentsBuilder.ToString();
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         {
             // Keys are stored lowercased, so names like -StoreType and -storetype end up as the
             // same key.
-            Dictionary<string, string> arg_astemp = new Dictionary<string, string>();
+            Dictionary<string, string> parsedArguments = new Dictionary<string, string>();
 
             string currentParam = null;
             // A value token that comes before any "-" name has no current key and throws. A name
@@ -150,51 +150,51 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                     // Creates New Item using Param Name
                     currentParam = item.ToLower();
                     // A flag with no value that follows keeps the empty string as its value.
-                    arg_astemp.Add(currentParam, "");
+                    parsedArguments.Add(currentParam, "");
                 }
                 else
                 {
                     // Formatting
-                    if (arg_astemp[currentParam].Length > 0)
+                    if (parsedArguments[currentParam].Length > 0)
                     {
                         // Tokens after a name are joined with single spaces. This rebuilds a value
                         // that the shell split, for example a path that contains spaces.
-                        arg_astemp[currentParam] += " ";
+                        parsedArguments[currentParam] += " ";
                     }
-                    arg_astemp[currentParam] += item;
+                    parsedArguments[currentParam] += item;
                 }
             }
 
             // A missing store type is only logged and parsing goes on; a given one sets StoreType
             // (an unknown name throws) and the default stages. No argument names the store: it
             // gets a new ID.
-            if (!arg_astemp.ContainsKey("-storetype"))
+            if (!parsedArguments.ContainsKey("-storetype"))
             {
                 // Log Here
                 Logging.LoggingManager.LogLine(new StorageCheckLog(category: "ConnectionCheckSettings", message: "No StoreType found in CLI Arguments", severity: Logging.Severity.Error));
             }
             else
             {
-                StoreType = (eStoreType)Enum.Parse(typeof(eStoreType), arg_astemp["-storetype"], true);
+                StoreType = (eStoreType)Enum.Parse(typeof(eStoreType), parsedArguments["-storetype"], true);
                 Stages = DefaultStages;
             }
             ID = Guid.NewGuid();
 
             // If -connstring is present, all other parameters are skipped, including -storetype
             // when it is put into Settings.
-            if (arg_astemp.ContainsKey("-connstring"))
+            if (parsedArguments.ContainsKey("-connstring"))
             {
                 // extract from Connection String if its avbaialbe
-                this.ConnectionString = new ConnectionString(arg_astemp["-connstring"], null);
+                this.ConnectionString = new ConnectionString(parsedArguments["-connstring"], null);
             }else // else create from Parameters
             {
-                foreach (var item in arg_astemp)
+                foreach (var item in parsedArguments)
                 {
                     // Substring(1) removes only the leading dash; "--x" would keep a dash and then
                     // fail the enum parse.
-                    string param_astemp = item.Key.Substring(1); // key will always start with - because of parameter detection above
+                    string paramName = item.Key.Substring(1); // key will always start with - because of parameter detection above
                     // The parse ignores case, so the lowercased key still maps to the enum member.
-                    if (Enum.TryParse(param_astemp, true, out SettingsParams res))
+                    if (Enum.TryParse(paramName, true, out SettingsParams res))
                     {
                         // Values are stored as strings, so the typed getters below have to parse
                         // them.
@@ -203,7 +203,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
                     else
                     {
                         // Log Here
-                        Logging.LoggingManager.LogLine(new StorageCheckLog(category: "ConnectionCheckSettings", message: $"Unknown Argument: {param_astemp}", severity: Logging.Severity.Error));
+                        Logging.LoggingManager.LogLine(new StorageCheckLog(category: "ConnectionCheckSettings", message: $"Unknown Argument: {paramName}", severity: Logging.Severity.Error));
                     }
                 }
             }
@@ -663,12 +663,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageCheck
         #region Debug
         public override string ToString()
         {
-            StringBuilder params_astemp = new StringBuilder();
+            StringBuilder paramsBuilder = new StringBuilder();
             foreach (var item in Settings)
             {
-                params_astemp.Append($"Param: {item.Key} >> Value: {(IsSecretParam(item.Key) ? "***" : item.Value)} | ");
+                paramsBuilder.Append($"Param: {item.Key} >> Value: {(IsSecretParam(item.Key) ? "***" : item.Value)} | ");
             }
-            return params_astemp.ToString();
+            return paramsBuilder.ToString();
         }
         #endregion
 
