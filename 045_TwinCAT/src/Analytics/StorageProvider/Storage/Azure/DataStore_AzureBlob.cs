@@ -583,17 +583,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 throw new Exception("No SymbolInfo found.");
             }
 
-            string pathone = null;
+            string symInfoPath = null;
             if (rec.OldDataStructure)
             {
                 path = path.Substring(0, path.LastIndexOf('/'));
-                pathone = path + "/symInfo";
+                symInfoPath = path + "/symInfo";
             }
             else
             {
-                pathone = path + "/Analytics.tas";
+                symInfoPath = path + "/Analytics.tas";
             }
-            var blob = analyticsContainer.GetBlobClient(pathone);
+            var blob = analyticsContainer.GetBlobClient(symInfoPath);
 
             MemoryStream ms = new MemoryStream();
             blob.DownloadTo(ms);
