@@ -960,7 +960,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 if (parseFunction == null)
                 {
                     // execute query and return nothing - mainly for insert, delete and update cases
-                    bool retied = false;
+                    bool retried = false;
                     while (true)
                     {
                         try
@@ -981,9 +981,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             {
                                 ConnectionError?.Invoke(this, e.Message ?? "");
                             }
-                            else if (!retied)
+                            else if (!retried)
                             {
-                                retied = true;
+                                retried = true;
                                 continue;
                             }
                             throw;
@@ -993,7 +993,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 else
                 {
                     // execute query and return result - mainly for select cases
-                    bool retied = false;
+                    bool retried = false;
                     while (true)
                     {
                         try
@@ -1014,9 +1014,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             {
                                 ConnectionError?.Invoke(this, e.Message ?? "");
                             }
-                            else if (!retied)
+                            else if (!retried)
                             {
-                                retied = true;
+                                retried = true;
                                 // The reader is closed before the retry so that ExecuteReader can
                                 // run again on the same connection.
                                 if (dr != null)
