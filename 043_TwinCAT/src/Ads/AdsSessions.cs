@@ -636,7 +636,7 @@ namespace TwinCAT.Ads
 
             // Port 100 creates an AdsLoggerSession instead of a plain AdsSession. It is still
             // stored and returned as an AdsSession.
-            if (newAddress.Port == 100)
+            if (newAddress.Port == (int)AmsPort.Logger)
             {
                 // seems to be a logger port -> destination is an AdsLogger
                 AdsLoggerSession loggerClient = new AdsLoggerSession(newAddress.NetId, new SessionSettings(timeout), TwinCAT.Core.CoreModule.Configuration, TwinCAT.Core.CoreModule.LoggerFactory, owner);

@@ -80,7 +80,7 @@ namespace TwinCAT.Services
 
                 if (port == 0)
                 {
-                    port = 48898;
+                    port = AmsConfiguration.DefaultRouterPort;
                 }
 
                 AmsConfiguration.RouterLoopbackEndPoint = new IPEndPoint(address, port);

@@ -116,7 +116,7 @@ namespace TwinCAT.Utilities.Commands
 
             // Stopping the system service on port 10000 would leave the target unreachable over
             // ADS, so it is refused before anything is sent.
-            if (address.Port == 10000 && adsState == AdsStateCommand.Stop)
+            if (address.Port == (int)AmsPort.SystemService && adsState == AdsStateCommand.Stop)
                 throw new AdsException($"Cannot set '{Address}' to '{adsState}'. This would leave the target system unavailable for ADS!");
 
             var pooling = TimeSpan.FromMilliseconds(_pollingRate);
