@@ -168,7 +168,7 @@ namespace TwinCAT.SystemService.Commands
                 tags.Add(new UdpDiscoveryTag(UdpDiscoveryTagID.Temporary, new byte[] { 1 }));
             }
             var serviceId = commandType == RouteCommandType.Add ? UdpDiscoveryServiceID.AddRoute : UdpDiscoveryServiceID.DeleteRoute;
-            var info = new UdpDiscoveryInfo(Environment.TickCount, serviceId, false, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), tags, 0x7114_6603);
+            var info = new UdpDiscoveryInfo(Environment.TickCount, serviceId, false, new AmsAddress(AmsNetId.Local, AmsPort.SystemService), tags, UdpDiscoSocket.UDPDISCO_MAGIC_COOKIE);
             var request = new UdpDiscoveryRequest(addressed.IPAddresses[0], info);
             byte[] data = new byte[UdpDiscoveryRequestMarshaler.MarshalSize(request)];
             UdpDiscoveryRequestMarshaler.Marshal(request, data);

@@ -467,7 +467,7 @@ namespace TwinCAT.SystemService.Commands
                                     response: false,
                                     address: _targetAddress,
                                     tags: Array.Empty<UdpDiscoveryTag>(),
-                                    magicCookie: 0x7114_6603);
+                                    magicCookie: UdpDiscoSocket.UDPDISCO_MAGIC_COOKIE);
 
                             // Broadcast, net ID and unresolved name searches all go to every
                             // subnet. Matching against the requested target happens in
