@@ -581,10 +581,10 @@ namespace TwinCAT.SystemService.Services
         {
             // Symbol slots are cleared for the four runtimes on ports 801, 811, 821 and 831. Each
             // one maps to its own slot name through its runtime fragment.
-            var slotInfo1 = CreateSlotInfo(new PlcInfo(netId, (AmsPort)801), null);
-            var slotInfo2 = CreateSlotInfo(new PlcInfo(netId, (AmsPort)811), null);
-            var slotInfo3 = CreateSlotInfo(new PlcInfo(netId, (AmsPort)821), null);
-            var slotInfo4 = CreateSlotInfo(new PlcInfo(netId, (AmsPort)831), null);
+            var slotInfo1 = CreateSlotInfo(new PlcInfo(netId, AmsPort.Tc2_Plc1), null);
+            var slotInfo2 = CreateSlotInfo(new PlcInfo(netId, AmsPort.Tc2_Plc2), null);
+            var slotInfo3 = CreateSlotInfo(new PlcInfo(netId, AmsPort.Tc2_Plc3), null);
+            var slotInfo4 = CreateSlotInfo(new PlcInfo(netId, AmsPort.Tc2_Plc4), null);
 
             if(deleteUnlinkedFiles)
             {
