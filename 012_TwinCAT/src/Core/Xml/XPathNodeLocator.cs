@@ -128,26 +128,26 @@ namespace TwinCAT.Core.Xml
         {
             get
             {
-                int num = 1;
+                int index = 1;
                 XmlNode parentNode = this.node.ParentNode;
-                string str = this.FullName(this.node);
+                string fullName = this.FullName(this.node);
                 if (parentNode != null)
                 {
                     // Looks at ChildNodes only; attributes are not in that list, so an attribute
                     // is always [1].
-                    foreach (XmlNode node2 in parentNode.ChildNodes)
+                    foreach (XmlNode sibling in parentNode.ChildNodes)
                     {
-                        if (node2 == this.node)
+                        if (sibling == this.node)
                         {
                             break;
                         }
-                        if (this.FullName(node2) == str)
+                        if (this.FullName(sibling) == fullName)
                         {
-                            num++;
+                            index++;
                         }
                     }
                 }
-                return num;
+                return index;
             }
         }
     }
