@@ -275,9 +275,9 @@ namespace TwinCAT
 
         public ConfiguredRouteCollection? Lookup(IPAddress ip)
         {
-            ConfiguredRouteCollection lses = null;
-            TryGetValue(ip, out lses);
-            return lses;
+            ConfiguredRouteCollection routes = null;
+            TryGetValue(ip, out routes);
+            return routes;
         }
 
         /// <summary>

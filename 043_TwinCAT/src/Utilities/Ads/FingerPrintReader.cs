@@ -20,11 +20,11 @@ namespace TwinCAT.Utilities.Ads
 			{
 				throw new ArgumentNullException(nameof(netId));
 			}
-			string text = string.Empty;
+			string fingerPrint = string.Empty;
 			targetInfo = null;
 			AdsErrorCode adsErrorCode = AdsErrorCode.NoError;
-			byte[] dest = new byte[2048];
-			byte[] dest2 = new byte[129];
+			byte[] targetInfoBuffer = new byte[2048];
+			byte[] fingerPrintBuffer = new byte[129];
 			StringMarshaler defaultStringMarshaler = StringMarshaler.Default;
 			AmsAddress address = new AmsAddress(netId, AmsPort.SystemService);
 			object uniqueOwnerTag = new object();
@@ -34,18 +34,18 @@ namespace TwinCAT.Utilities.Ads
 				// The session is added under a private owner tag only when none exists, so the
 				// finally block removes only a session created here and leaves one owned by others
 				// in place.
-				if (!_sessions.TryGetSession(address, out var item))
+				if (!_sessions.TryGetSession(address, out var session))
 				{
 					_sessions.Add(netId, AmsPort.SystemService, uniqueOwnerTag);
 				}
 
-				item = _sessions[address];
+				session = _sessions[address];
 
-				AdsConnection connectionOrThrow = item.GetConnectionOrThrow();
-				adsErrorCode = connectionOrThrow.TryRead(700u, 1u, dest, out int bytesRead);
+				AdsConnection connectionOrThrow = session.GetConnectionOrThrow();
+				adsErrorCode = connectionOrThrow.TryRead(700u, 1u, targetInfoBuffer, out int bytesRead);
 				if (adsErrorCode.Succeeded())
 				{
-					defaultStringMarshaler.Unmarshal(dest.AsSpan(0, bytesRead), out string value);
+					defaultStringMarshaler.Unmarshal(targetInfoBuffer.AsSpan(0, bytesRead), out string value);
 					// External entity resolution is disabled for the XML returned by the device.
 					XmlReader xmlReader = new XmlTextReader(value, XmlNodeType.Element, null) { XmlResolver = null };
 					xmlReader.MoveToContent();
@@ -53,12 +53,12 @@ namespace TwinCAT.Utilities.Ads
 					// The fingerprint is read into a 129-byte buffer with a 200 ms timeout; if
 					// this read fails, targetInfo is still returned without a fingerprint and the
 					// error code is from this read.
-					adsErrorCode = connectionOrThrow.TryRead(700u, 9u, dest2, 200, out bytesRead);
+					adsErrorCode = connectionOrThrow.TryRead(700u, 9u, fingerPrintBuffer, 200, out bytesRead);
 					if (adsErrorCode.Succeeded())
 					{
-						defaultStringMarshaler.Unmarshal(dest2, out string value2);
-						text = value2;
-						targetInfo.SetFingerPrint(text);
+						defaultStringMarshaler.Unmarshal(fingerPrintBuffer, out string value2);
+						fingerPrint = value2;
+						targetInfo.SetFingerPrint(fingerPrint);
 					}
 				}
 			}
