@@ -180,18 +180,18 @@ namespace TwinCAT.SystemService
         /// <returns></returns>
         public bool TryGet(AmsNetId netId, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out RemoteSystemConfigInfo? info)
         {
-            bool flag = this.dictionary.TryGetValue(netId, out info);
+            bool found = this.dictionary.TryGetValue(netId, out info);
             // A local id also matches an entry stored under LocalHost, and LocalHost matches one
             // stored under Local, so both spellings of the local system find the same item.
-            if (!flag && netId.IsLocal)
+            if (!found && netId.IsLocal)
             {
-                flag = this.dictionary.TryGetValue(AmsNetId.LocalHost, out info);
+                found = this.dictionary.TryGetValue(AmsNetId.LocalHost, out info);
             }
-            if (!flag && netId == AmsNetId.LocalHost)
+            if (!found && netId == AmsNetId.LocalHost)
             {
-                flag = this.dictionary.TryGetValue(AmsNetId.Local, out info);
+                found = this.dictionary.TryGetValue(AmsNetId.Local, out info);
             }
-            return flag;
+            return found;
         }
         /// <summary>
         /// Contains the <see cref="TwinCAT.AmsNetId"/> value in the underlying dictionary
@@ -201,16 +201,16 @@ namespace TwinCAT.SystemService
         public bool Contains(AmsNetId netId)
         {
             // Uses the same local-id fallbacks as TryGet, so the two always agree.
-            bool flag = this.dictionary.ContainsKey(netId);
-            if (!flag && netId.IsLocal)
+            bool found = this.dictionary.ContainsKey(netId);
+            if (!found && netId.IsLocal)
             {
-                flag = this.dictionary.ContainsKey(AmsNetId.LocalHost);
+                found = this.dictionary.ContainsKey(AmsNetId.LocalHost);
             }
-            if (!flag && netId == AmsNetId.LocalHost)
+            if (!found && netId == AmsNetId.LocalHost)
             {
-                flag = this.dictionary.ContainsKey(AmsNetId.Local);
+                found = this.dictionary.ContainsKey(AmsNetId.Local);
             }
-            return flag;
+            return found;
         }
         /// <summary>
         /// Add's a elements the collection using the <see cref="TwinCAT.SystemService.RemoteSystemConfigInfo "/> object.

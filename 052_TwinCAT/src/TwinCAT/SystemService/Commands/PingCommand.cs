@@ -169,9 +169,9 @@ public class PingCommand : SystemServiceCommand, IDisposable
     {
         get
         {
-            string empty = string.Empty;
+            string format = string.Empty;
             string name = this._routeTarget.Name;
-            string empty2 = string.Empty;
+            string address = string.Empty;
             TimeSpan timeSpan = TimeSpan.MinValue;
             if (base.ProcessingResult == CommandResult.Succeeded)
             {
@@ -187,46 +187,46 @@ public class PingCommand : SystemServiceCommand, IDisposable
                             {
                                 throw new NotImplementedException();
                             }
-                            empty = Resources.PingCommand_Ping_Succeeded;
-                            empty2 = ((IRouteAddressed)this._routeTarget).Address;
+                            format = Resources.PingCommand_Ping_Succeeded;
+                            address = ((IRouteAddressed)this._routeTarget).Address;
                         }
                         else
                         {
-                            empty = Resources.PingCommand_Ping_Succeeded;
+                            format = Resources.PingCommand_Ping_Succeeded;
                             IRouteAddressed routeAddressed = (IRouteAddressed)this._routeTarget;
                             // When there is no IP address, an empty address is shown instead of
                             // failing.
                             if (routeAddressed.IPAddresses != null && routeAddressed.IPAddresses.Length != 0)
                             {
-                                empty2 = routeAddressed.IPAddresses[0].ToString();
+                                address = routeAddressed.IPAddresses[0].ToString();
                             }
                             else
                             {
-                                empty2 = string.Empty;
+                                address = string.Empty;
                             }
                         }
                     }
                     else
                     {
-                        empty = Resources.PingCommand_Ping_Succeeded;
-                        empty2 = ((IRouteAddressed)this._routeTarget).HostName;
+                        format = Resources.PingCommand_Ping_Succeeded;
+                        address = ((IRouteAddressed)this._routeTarget).HostName;
                     }
                 }
                 else
                 {
-                    empty = Resources.PingCommand_AdsPing_Succeeded;
+                    format = Resources.PingCommand_AdsPing_Succeeded;
                     // Port 10000 is the default, so only the NetId is shown; for example, port 851
                     // would show the NetId together with port 851.
                     if (this._amsPort == 10000)
                     {
-                        empty2 = this._targetNetId.ToString();
+                        address = this._targetNetId.ToString();
                     }
                     else
                     {
-                        empty2 = new AmsAddress(this._targetNetId, this._amsPort).ToString();
+                        address = new AmsAddress(this._targetNetId, this._amsPort).ToString();
                     }
                 }
-                return string.Format(CultureInfo.CurrentCulture, empty, name, empty2, timeSpan.TotalMilliseconds.ToString());
+                return string.Format(CultureInfo.CurrentCulture, format, name, address, timeSpan.TotalMilliseconds.ToString());
             }
             if (base.ProcessingResult != CommandResult.Failed)
             {
@@ -245,39 +245,39 @@ public class PingCommand : SystemServiceCommand, IDisposable
                         {
                             throw new NotImplementedException();
                         }
-                        empty = Resources.PingCommand_Ping_Failed;
-                        empty2 = ((IRouteAddressed)this._routeTarget).Address;
+                        format = Resources.PingCommand_Ping_Failed;
+                        address = ((IRouteAddressed)this._routeTarget).Address;
                     }
                     else
                     {
                         IRouteAddressed routeAddressed2 = (IRouteAddressed)this._routeTarget;
-                        empty = Resources.PingCommand_Ping_Failed;
+                        format = Resources.PingCommand_Ping_Failed;
                         if (routeAddressed2 != null && routeAddressed2.IPAddresses != null && routeAddressed2.IPAddresses.GetLength(0) > 0)
                         {
-                            empty2 = routeAddressed2.IPAddresses[0].ToString();
+                            address = routeAddressed2.IPAddresses[0].ToString();
                         }
                     }
                 }
                 else
                 {
                     IRouteAddressed routeAddressed3 = (IRouteAddressed)this._routeTarget;
-                    empty = Resources.PingCommand_Ping_Failed;
-                    empty2 = routeAddressed3.HostName;
+                    format = Resources.PingCommand_Ping_Failed;
+                    address = routeAddressed3.HostName;
                 }
             }
             else
             {
-                empty = Resources.PingCommand_AdsPing_Failed;
+                format = Resources.PingCommand_AdsPing_Failed;
                 if (this._amsPort == 10000)
                 {
-                    empty2 = this._targetNetId.ToString();
+                    address = this._targetNetId.ToString();
                 }
                 else
                 {
-                    empty2 = new AmsAddress(this._targetNetId, this._amsPort).ToString();
+                    address = new AmsAddress(this._targetNetId, this._amsPort).ToString();
                 }
             }
-            string text = string.Format(CultureInfo.CurrentCulture, empty, name, empty2, timeSpan.TotalMilliseconds.ToString());
+            string text = string.Format(CultureInfo.CurrentCulture, format, name, address, timeSpan.TotalMilliseconds.ToString());
             // The exception message, if any, is appended so the failure text carries its cause.
             if (base.Exception != null)
             {
