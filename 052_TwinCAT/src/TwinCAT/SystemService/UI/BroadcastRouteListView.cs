@@ -210,9 +210,9 @@ namespace TwinCAT.SystemService.UI
             }
             else
             {
-                setConnection = delegate(RouteTarget setTargetDisnnected)
+                setConnection = delegate(RouteTarget setTargetDisconnected)
                 {
-                    setDisconnected(setTargetDisnnected);
+                    setDisconnected(setTargetDisconnected);
                 };
             }
             this.BeginInvoke(setConnection, target);

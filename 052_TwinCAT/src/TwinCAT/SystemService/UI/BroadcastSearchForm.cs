@@ -393,7 +393,7 @@ namespace TwinCAT.SystemService.UI
             RouteTargetCollection selected = this.SelectedRoutes;
             bool commandRunning = this.IsCommandRunning;
 
-            bool haveSelecladRoutes = selected.Count > 0;
+            bool haveSelectedRoutes = selected.Count > 0;
             bool haveEditedTarget = editedTarget != null;
 
             // Looked up only when the edit fields parse into a target, so both route buttons stay
@@ -405,7 +405,7 @@ namespace TwinCAT.SystemService.UI
             btnAddRoute.Enabled = haveEditedTarget && allowRouteChange && !registered && !editedTarget.IsLocal && !commandRunning;
             btnRemoveRoute.Visible = allowRouteChange;
             // Removing needs a list selection, and also needs the edited target to be registered.
-            btnRemoveRoute.Enabled = haveSelecladRoutes && allowRouteChange && registered && !commandRunning;
+            btnRemoveRoute.Enabled = haveSelectedRoutes && allowRouteChange && registered && !commandRunning;
 
             rBtnHostName.Enabled = allowAddressingChange && !commandRunning;
             rBtnIPAddress.Enabled = allowAddressingChange && !commandRunning;

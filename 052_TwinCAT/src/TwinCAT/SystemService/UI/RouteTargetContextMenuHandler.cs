@@ -600,9 +600,9 @@ namespace TwinCAT.SystemService.UI
         {
             strip.Items.Add(new ToolStripSeparator());
 
-            ToolStripMenuItem itemPorps = new ToolStripMenuItem(Properties.Resources.RouteTargetsSimpleListView_Properties_ContextMenu);
-            itemPorps.Click += new EventHandler(this.properties_Click);
-            strip.Items.Add(itemPorps);
+            ToolStripMenuItem itemProps = new ToolStripMenuItem(Properties.Resources.RouteTargetsSimpleListView_Properties_ContextMenu);
+            itemProps.Click += new EventHandler(this.properties_Click);
+            strip.Items.Add(itemProps);
 
             return 1;
         }

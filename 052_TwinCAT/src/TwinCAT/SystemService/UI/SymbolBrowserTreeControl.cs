@@ -246,7 +246,7 @@ namespace TwinCAT.SystemService.UI
             // The source is added first, so it becomes the first root node. Adding skips targets
             // already present, so a source that also appears in targetSystems is listed once.
             // Nodes from an earlier context are not removed.
-            this.AddLcalRoute(sourceRoute);
+            this.AddLocalRoute(sourceRoute);
             this.AddTargetRoutes(targetSystems);
             }
 
@@ -945,7 +945,7 @@ namespace TwinCAT.SystemService.UI
             _targetDict.Add(target, node);
             }
 
-        void AddLcalRoute(RouteTarget target)
+        void AddLocalRoute(RouteTarget target)
             {
             if (Contains(target))
                 return;
