@@ -17,7 +17,7 @@ namespace TwinCAT.Utilities.Json
             var routeAddressed = route as IRouteAddressed;
             var routeNicAddress = route as IRouteNICAddress;
             var routeSecureable = route as IRouteSecureable;
-            var hasRTOS = route as IBroadcastRoute;
+            var broadcastRoute = route as IBroadcastRoute;
             var json = new JsonObject
             {
                 ["name"] = route.Name,
@@ -47,10 +47,10 @@ namespace TwinCAT.Utilities.Json
             {
                 json["FQDNName"] = routeNicAddress.FQDNName;
             }
-            if (hasRTOS != null)
+            if (broadcastRoute != null)
             {
-                json["TwinCATVersion"] = hasRTOS.TcVersion.ToString();
-                json["RTSystem"] = hasRTOS.RTSystem.ToString();
+                json["TwinCATVersion"] = broadcastRoute.TcVersion.ToString();
+                json["RTSystem"] = broadcastRoute.RTSystem.ToString();
             }
             return json;
         }
