@@ -383,7 +383,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                 {
                                     var lineagename = livesymbol.Name;
 
-                                    var test = false;
+                                    var parentSelected = false;
                                     // A selected symbol is dropped when one of its parents, found
                                     // by cutting the name back at the last '[' or '.', is also
                                     // selected, since the parent already carries its bytes.
@@ -393,7 +393,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                         lineagename = lineagename.Substring(0, lineagename.LastIndexOfAny(new char[] { '[', '.' }));
                                         if (Command.Symbols.Where(s => s.Name == lineagename).Any())
                                         {
-                                            test = true;
+                                            parentSelected = true;
                                             doubleSymbols = true;
                                             break;
                                         }
@@ -401,7 +401,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Process
                                         writeCancelTokenSource.Token.ThrowIfCancellationRequested();
                                     }
 
-                                    if (test)
+                                    if (parentSelected)
                                     {
                                         continue;
                                     }
