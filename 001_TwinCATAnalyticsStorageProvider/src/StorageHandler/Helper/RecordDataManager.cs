@@ -46,12 +46,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public event EventHandler<NewRecordDataDescEventArgs> NewRecordDataDesc;
 
-        public RecordDataManager(IStorageHandle storageHdl, IBrokerMan brokerMan, long recordDataDesc_UpdateInterval = 2000)
+        public RecordDataManager(IStorageHandle storageHdl, IBrokerMan brokerMan, long recordDataDesc_UpdateInterval = ASPConfigSettings_V2.DefaultRecordDataDescUpdateIntervalMs)
         {
             StorageHdl = storageHdl;
             this.BrokerManager = brokerMan;
             //check update interval
-            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, 500);
+            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, ASPConfigSettings_V2.MinRecordDataDescUpdateIntervalMs);
             recordDataDesc_Timer = new System.Timers.Timer(_recordDataDesc_UpdateInterval);
             recordDataDesc_Timer.AutoReset = true;
             recordDataDesc_Timer.Elapsed += recordDataTimerElapsed;
