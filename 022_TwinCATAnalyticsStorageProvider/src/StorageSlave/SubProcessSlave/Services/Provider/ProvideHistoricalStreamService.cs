@@ -36,7 +36,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
         private volatile bool _reloadAll = true;
         private bool _initialProvided;
 
-        public ProvideHistoricalStreamService(SlaveComm_Client internalComm, DataStore storage, int publishIntervalMs = 2000)
+        public ProvideHistoricalStreamService(SlaveComm_Client internalComm, DataStore storage, int publishIntervalMs = Settings.ASPConfigSettings_V2.DefaultHistStreamDescUpdateIntervalMs)
         {
             InternalComm = internalComm;
             Storage = storage;

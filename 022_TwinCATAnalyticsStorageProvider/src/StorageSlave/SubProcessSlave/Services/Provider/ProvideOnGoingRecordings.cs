@@ -41,13 +41,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
 
         public ProvideOnGoingRecordings(    SlaveComm_Client internalComm, 
                                             RecordDataProcessList recordDataProcesses,
-                                            long recordDataDesc_UpdateInterval = 2000)
+                                            long recordDataDesc_UpdateInterval = Settings.ASPConfigSettings_V2.DefaultRecordDataDescUpdateIntervalMs)
         {
             InternalComm                 = internalComm;
             RecordingList                = recordDataProcesses;
             // The interval cannot go below 500 ms. For example, 200 becomes 500, and the default
             // 2000 stays 2000.
-            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, 500);
+            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, Settings.ASPConfigSettings_V2.MinRecordDataDescUpdateIntervalMs);
         }
         private SlaveComm_Client InternalComm { get; }
         public RecordDataProcessList RecordingList { get; }

@@ -44,7 +44,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Service
 
             // The interval cannot go below 2000 ms. For example, 500 becomes 2000, and the default
             // 10000 stays 10000.
-            _publishIntervalMs = Math.Max(slaveStatPublishIntervalMs, 2000);
+            _publishIntervalMs = Math.Max(slaveStatPublishIntervalMs, Settings.ASPConfigSettings_V2.MinSlaveStatDescUpdateIntervalMs);
         }
 
         public Guid StorageGuid { get; }
