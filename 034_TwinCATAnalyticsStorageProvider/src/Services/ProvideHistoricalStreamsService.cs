@@ -39,13 +39,13 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         private CancellationTokenSource _cts = new CancellationTokenSource();
         private bool _disposed;
 
-        internal ProvideHistoricalStreamsService(ITcAlyStorageProviderInstanceClient instanceclient, IStorageHandle storageHandler, int histStreamDescUpdateIntervalMs = 2000, int maxHistoricalStreamsPerClient = 50)
+        internal ProvideHistoricalStreamsService(ITcAlyStorageProviderInstanceClient instanceclient, IStorageHandle storageHandler, int histStreamDescUpdateIntervalMs = Settings.ASPConfigSettings_V2.DefaultHistStreamDescUpdateIntervalMs, int maxHistoricalStreamsPerClient = Settings.ASPConfigSettings_V2.DefaultMaxHistoricalStreamsPerClient)
         {
             InstanceClient = instanceclient;
             StorageHandler = storageHandler;
             // The update interval is clamped to 500 ms or more, and at least one stream per client
             // is enforced.
-            _histStreamDescUpdateIntervalMs = Math.Max(500, histStreamDescUpdateIntervalMs);
+            _histStreamDescUpdateIntervalMs = Math.Max(Settings.ASPConfigSettings_V2.MinHistStreamDescUpdateIntervalMs, histStreamDescUpdateIntervalMs);
             _maxHistoricalStreamsPerClient = Math.Max(1, maxHistoricalStreamsPerClient);
         }
 

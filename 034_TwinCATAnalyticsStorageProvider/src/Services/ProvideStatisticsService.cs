@@ -68,14 +68,14 @@ namespace TwinCAT.Analytics.StorageProvider.Services
         #region C'tor
 
         internal ProvideStatisticsService(ITcAlyStorageProviderInstanceServer instanceServer, IStorageHandle storageHandler, Process currentProcess,
-            int slaveStatDescUpdateIntervalMs = 15000, int serviceStatUpdateIntervalMs = 30000)
+            int slaveStatDescUpdateIntervalMs = Settings.ASPConfigSettings_V2.DefaultSlaveStatDescUpdateIntervalMs, int serviceStatUpdateIntervalMs = Settings.ASPConfigSettings_V2.DefaultServiceStatUpdateIntervalMs)
         {
             InstanceServer = instanceServer;
             StorageHandler = storageHandler;
             CurrentProcess = currentProcess;
             // Both intervals are clamped to at least 2000 ms, so a configured 500 becomes 2000.
-            _serviceStatUpdateIntervalMs = Math.Max(serviceStatUpdateIntervalMs, 2000);
-            _slaveStatDescUpdateIntervalMs = Math.Max(slaveStatDescUpdateIntervalMs, 2000);
+            _serviceStatUpdateIntervalMs = Math.Max(serviceStatUpdateIntervalMs, Settings.ASPConfigSettings_V2.MinServiceStatUpdateIntervalMs);
+            _slaveStatDescUpdateIntervalMs = Math.Max(slaveStatDescUpdateIntervalMs, Settings.ASPConfigSettings_V2.MinSlaveStatDescUpdateIntervalMs);
 
             // setup communication
             StatisticClient = new TcAlyStorageProviderStatisticClient(InstanceServer.ClientFactory)

@@ -10,24 +10,24 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
         /// <summary>
         /// MilliSeconds for updating Record data Desc
         /// </summary>
-        public int RecordDataDescUpdateIntervalMs { get; set; } = 2000;
+        public int RecordDataDescUpdateIntervalMs { get; set; } = ASPConfigSettings_V2.DefaultRecordDataDescUpdateIntervalMs;
         /// <summary>
         /// MilliSeconds for updating Historical stream Desc
         /// </summary>
-        public int HistStreamDescUpdateIntervalMs { get; set; } = 2000;
+        public int HistStreamDescUpdateIntervalMs { get; set; } = ASPConfigSettings_V2.DefaultHistStreamDescUpdateIntervalMs;
         /// <summary>
         /// MilliSeconds for updating Storage provider stats
         /// </summary>
-        public int ServiceStatUpdateIntervalMs { get; set; } = 30000;
+        public int ServiceStatUpdateIntervalMs { get; set; } = ASPConfigSettings_V2.DefaultServiceStatUpdateIntervalMs;
         /// <summary>
         /// MilliSeconds for updating Storage slave stats
         /// </summary>
-        public int SlaveStatDescUpdateIntervalMs { get; set; } = 15000;
+        public int SlaveStatDescUpdateIntervalMs { get; set; } = ASPConfigSettings_V2.DefaultSlaveStatDescUpdateIntervalMs;
 
         /// <summary>
         /// Maximum number of concurrent historical data streams per client connection
         /// </summary>
-        public int MaxHistoricalStreamsPerClient { get; set; } = 50;
+        public int MaxHistoricalStreamsPerClient { get; set; } = ASPConfigSettings_V2.DefaultMaxHistoricalStreamsPerClient;
 
         /// <summary>
         /// Constructor
@@ -40,7 +40,7 @@ namespace TwinCAT.Analytics.StorageProvider.Settings
         /// Constructor
         /// </summary>
         public AnalyticsStorageProviderSettings(string mainTopic, Guid providerGuid, string service, string comment, bool crypted, Guid storageGuid, Guid brokerGuid, ProviderSetting.DebugLogmodes debugLogmode
-            , int recordDataDescUpdateIntervalMs = 2000, int histStreamDescUpdateIntervalMs = 2000, int slaveStatDescUpdateIntervalMs = 15000, int serviceStatUpdateIntervalMs = 30000, int maxHistoricalStreamsPerClient = 50) : this()
+            , int recordDataDescUpdateIntervalMs = ASPConfigSettings_V2.DefaultRecordDataDescUpdateIntervalMs, int histStreamDescUpdateIntervalMs = ASPConfigSettings_V2.DefaultHistStreamDescUpdateIntervalMs, int slaveStatDescUpdateIntervalMs = ASPConfigSettings_V2.DefaultSlaveStatDescUpdateIntervalMs, int serviceStatUpdateIntervalMs = ASPConfigSettings_V2.DefaultServiceStatUpdateIntervalMs, int maxHistoricalStreamsPerClient = ASPConfigSettings_V2.DefaultMaxHistoricalStreamsPerClient) : this()
         {
             try
             {

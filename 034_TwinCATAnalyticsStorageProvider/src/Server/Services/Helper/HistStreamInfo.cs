@@ -21,7 +21,7 @@ namespace TwinCAT.Analytics.StorageProvider.Server.Services.Helper
         private int _resendClaimed;
         private int _removalRequested;
 
-        public HistStreamInfo(HistStreamClientSlot slot, Guid storageGuid, long histStreamID, int descUpdateIntervalMs = 2000)
+        public HistStreamInfo(HistStreamClientSlot slot, Guid storageGuid, long histStreamID, int descUpdateIntervalMs = Settings.ASPConfigSettings_V2.DefaultHistStreamDescUpdateIntervalMs)
         {
             Slot = slot;
             StorageGuid = storageGuid;
