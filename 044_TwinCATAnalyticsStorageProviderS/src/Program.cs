@@ -15,7 +15,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Host
         {
             try
             {
-                bool bHasExited = true;
+                bool bWithPing = true;
 
                 string sBaseName;
                 string sCommunicationType;
@@ -80,7 +80,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Host
                 }
 
                 using var cts = new CancellationTokenSource();
-                await storageSlaveClient.RunAsync(bHasExited, cts.Token);
+                await storageSlaveClient.RunAsync(bWithPing, cts.Token);
             }
             catch (Exception ex)
             {
