@@ -23,7 +23,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
             {
                 CleanupSlave_Client slave;
 
-                bool useGui = true;
+                bool withPing = true;
 
                 string sInstance;
                 string sCommuncationType;
@@ -90,7 +90,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
                 // The token is never cancelled here, so RunAsync decides when the process ends.
                 using (var cts = new CancellationTokenSource())
                 {
-                    await slave.RunAsync(useGui, cts.Token);
+                    await slave.RunAsync(withPing, cts.Token);
                 }
             }
             catch (Exception e)
