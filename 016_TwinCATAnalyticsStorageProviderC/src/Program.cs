@@ -26,14 +26,14 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
                 bool withPing = true;
 
                 string sInstance;
-                string sCommuncationType;
+                string sCommunicationType;
                 string sPipeIdentifier;
                 // Fewer than three arguments logs through the cleanup info path before Start has
                 // run, then exits.
                 if (args.Length > 2)
                 {
                     sInstance = args[0];
-                    sCommuncationType = args[1];
+                    sCommunicationType = args[1];
                     sPipeIdentifier = args[2];
                 }
                 else
@@ -58,7 +58,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
 
                 // The name must match a CommunicationType member; the check runs after logging
                 // starts so the bad value reaches the log.
-                if (Enum.TryParse(sCommuncationType, out CommunicationType communicationType))
+                if (Enum.TryParse(sCommunicationType, out CommunicationType communicationType))
                 {
                     slave = new CleanupSlave_Client(sInstance, communicationType, sPipeIdentifier, asp_slaveSettings.ProviderSettings.DebugLogmode);
                 }
@@ -68,7 +68,7 @@ namespace TwinCAT.Analytics.StorageProvider.Cleanup.Host
                     Guid hostGuid;
 
                     // The instance id is attached as a Guid when it parses, otherwise Guid.Empty.
-                    ASP_Logging.LogCleanupSpecificError("Invalid CommunicationType: " + sCommuncationType.ToString(), Guid.TryParse(sInstance, out hostGuid) ? hostGuid : Guid.Empty, Guid.Empty);
+                    ASP_Logging.LogCleanupSpecificError("Invalid CommunicationType: " + sCommunicationType.ToString(), Guid.TryParse(sInstance, out hostGuid) ? hostGuid : Guid.Empty, Guid.Empty);
                     return;
                 }
 
