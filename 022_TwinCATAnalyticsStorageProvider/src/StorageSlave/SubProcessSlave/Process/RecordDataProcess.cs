@@ -2031,29 +2031,29 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.SubProcessSlave.Process
 
         private void startRecording()
         {
-            bool fe = false;
+            bool startWriter = false;
             switch (Status)
             {
                 case RecordingState.Not_Initialized:
                 case RecordingState.Initializing:
                     ASP_Logging.LogStorageInfo($"Start Recording ({RecordDataGuid}) of [{Command.Topic}] | ({Command.RecorderAlias}) | {{{Command.RecordName}}}");
-                    fe = true;
+                    startWriter = true;
                     break;
                 case RecordingState.Running_QueueHyst:
                 case RecordingState.WaitingForData:
                 case RecordingState.Error:
                     ASP_Logging.LogStorageInfo($"Continue Recording ({RecordDataGuid}) of [{Command.Topic}] | ({Command.RecorderAlias}) | {{{Command.RecordName}}}");
-                    fe = true;
+                    startWriter = true;
                     break;
                 case RecordingState.Stopping_ReceivingDataStopped:
                 case RecordingState.Running:
                 case RecordingState.RecordingCanceled:
                 case RecordingState.RecordingDone:
-                    fe = false;
+                    startWriter = false;
                     break;
             }
 
-            if ((fe) && (DataStorageItem != null))
+            if ((startWriter) && (DataStorageItem != null))
             {
                 // A new write task starts only when none has run or the previous one completed
                 // normally. A faulted or cancelled task blocks restarts.
