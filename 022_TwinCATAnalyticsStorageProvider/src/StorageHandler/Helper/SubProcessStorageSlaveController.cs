@@ -787,19 +787,19 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             rwLock_HistStreamDesc.EnterWriteLock();
             try
             {
-                bool tbd = false;
+                bool toBeDeleted = false;
 
                 if (_histStreamDescs.ContainsKey(streamID))
                 {
                     // The ToBeDeleted flag tells listeners whether the removal was requested
                     // through DeleteHistoricalStream or came from the worker. An unknown ID still
                     // raises the event with false.
-                    tbd = _histStreamDescs[streamID].ToBeDeleted;
+                    toBeDeleted = _histStreamDescs[streamID].ToBeDeleted;
                     _histStreamDescs[streamID].Dispose();
                     _histStreamDescs.TryRemove(streamID, out _);
                 }
 
-                OnDeletedHistStreamDescEvent(this, streamID, tbd);
+                OnDeletedHistStreamDescEvent(this, streamID, toBeDeleted);
             }
             finally
             {
