@@ -462,17 +462,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                 }
             }
 
-            Uri u1 = new Uri(masterPath + extension);
-            var u2 = u1.MakeRelativeUri(new Uri(absolutePath));
+            Uri masterUri = new Uri(masterPath + extension);
+            var relativeUri = masterUri.MakeRelativeUri(new Uri(absolutePath));
 
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 // URIs use forward slashes, so they are turned back into Windows separators here.
-                return Uri.UnescapeDataString(u2.OriginalString).Replace("/", "\\");
+                return Uri.UnescapeDataString(relativeUri.OriginalString).Replace("/", "\\");
             }
             else
             {
-                return Uri.UnescapeDataString(u2.OriginalString);
+                return Uri.UnescapeDataString(relativeUri.OriginalString);
             }
         }
 
