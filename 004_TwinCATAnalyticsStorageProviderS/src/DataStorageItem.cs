@@ -1046,7 +1046,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
                     {
                         long seconds = sample.GetValue<uint>(symbol.Offset, symbol.Size, false, 0, 0);
                         // Seconds are converted to ticks: 60 s becomes 600,000,000 ticks.
-                        return new DateTime(Ticks1970 + seconds * 10000000L);
+                        return new DateTime(Ticks1970 + seconds * TimeSpan.TicksPerSecond);
                     }
                     return sample.GetValue<uint>(symbol.Offset, symbol.Size, false, 0, 0);
                 case "TOD":
