@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using TwinCAT.IoT.Communication.Provider;
 using TwinCAT.IoT.Communication.PayLoad;
 using TwinCAT.IoT.Definition;
-using F = System.Runtime.CompilerServices.CallerFilePathAttribute;
 
 namespace TwinCAT.IoT.Communication.Client
 {
