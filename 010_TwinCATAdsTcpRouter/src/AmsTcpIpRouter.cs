@@ -97,11 +97,11 @@ namespace TwinCAT.Ads.TcpRouter
 
         #region Constructors
 
-        public AmsTcpIpRouter(IConfiguration configuration) : this(configuration, (ILoggerFactory)null)
+        public AmsTcpIpRouter(IConfiguration configuration) : this(configuration, null)
         {
         }
 
-        public AmsTcpIpRouter(AmsNetId local) : this(local, (ILoggerFactory)null)
+        public AmsTcpIpRouter(AmsNetId local) : this(local, null)
         {
         }
 
@@ -325,7 +325,7 @@ namespace TwinCAT.Ads.TcpRouter
                     loopbackIP,
                     settings.LoopbackPort,
                 settings.LoopbackExternalIPs.Select(i => IPAddress.Parse(i.IP)).ToArray(),
-                resLoopbackExternalSubnetParsed ? loopbackExternalSubnetParsed : (IPNetwork?)null,
+                resLoopbackExternalSubnetParsed ? loopbackExternalSubnetParsed : null,
                 remoteRoutes,
                 settings.UdpDiscoveryPort,
                 loggerFactory);
@@ -521,7 +521,7 @@ namespace TwinCAT.Ads.TcpRouter
             var routes = this.AllRoutes;
             // One registration entry is built per route, with the same fixed port value for all of
             // them.
-            var portRegs = this.AllRoutes.Select(r =>
+            return this.AllRoutes.Select(r =>
                   new AmsRegisterTpPortIn()
                   {
                       m_bUnRegister = false,
@@ -533,7 +533,6 @@ namespace TwinCAT.Ads.TcpRouter
                       m_dwPortAttrib = AmsPortAttributes.DEFAULT,
                       m_szPortName = r.Name
                   }).ToArray();
-            return portRegs;
         }
 
         public IReadOnlyList<TwinCAT.Ads.Configuration.Route> Routes => this.AllRoutes.AsReadOnly();
@@ -1051,7 +1050,7 @@ namespace TwinCAT.Ads.TcpRouter
         }
 
 
-        bool OnRegisterServer(TcpClientConnectionInfo info, ushort port2, out AdsErrorCode errorCode, out AmsAddress address)
+        bool OnRegisterServer(TcpClientConnectionInfo info, ushort requestedPort, out AdsErrorCode errorCode, out AmsAddress address)
         {
             if (null == info)
             {
@@ -1068,7 +1067,7 @@ namespace TwinCAT.Ads.TcpRouter
 
             // The requested port may be replaced by the port manager; the port actually taken is
             // returned in port and used for the address.
-            var free = AmsPortManager.TryOccupyPort(port2, out var port);
+            var free = AmsPortManager.TryOccupyPort(requestedPort, out var port);
 
             errorCode = AdsErrorCode.NoError;
             AmsAddress result = AmsAddress.Empty;
@@ -1158,8 +1157,7 @@ namespace TwinCAT.Ads.TcpRouter
                 this.Logger?.LogDebug("Sending AmsRequestAsync: {Dump}", packet.Dump());
             }
 
-            var errorCode = await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
         }
 
         private async Task<AdsErrorCode> AmsResponseAsync(AmsCommand packet, CancellationToken cancel)
@@ -1168,8 +1166,7 @@ namespace TwinCAT.Ads.TcpRouter
             {
                 this.Logger?.LogDebug("Sending AmsResponseAsync: {Dump}", packet.Dump());
             }
-            var errorCode = await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsSendAsync((ushort)packet.Header.Sender.Port, packet, cancel).ConfigureAwait(false);
         }
 
         private async Task<AdsErrorCode> AmsErrorResponse(AmsHeader request, AdsErrorCode error, CancellationToken cancel)
@@ -1177,8 +1174,7 @@ namespace TwinCAT.Ads.TcpRouter
             AmsErrorResponse packet = new AmsErrorResponse(request, error);
             this.Logger?.LogWarning("Sending AmsErrorResponse: " + packet.Dump());
 
-            var errorCode = await this.AmsResponseAsync(packet, cancel).ConfigureAwait(false);
-            return errorCode;
+            return await this.AmsResponseAsync(packet, cancel).ConfigureAwait(false);
         }
 
         void OnReceiveError(AdsErrorCode errorCode, AmsCommand command)
@@ -1189,8 +1185,7 @@ namespace TwinCAT.Ads.TcpRouter
 
         string Dump()
         {
-            string result = $"{this.GetType().Name} (NetId:{this.NetId}, LoopbackEndpoint:{this.Loopback}:{this.LoopbackPort}, ExternalPort:{this._tcpIpPort})";
-            return result;
+            return $"{this.GetType().Name} (NetId:{this.NetId}, LoopbackEndpoint:{this.Loopback}:{this.LoopbackPort}, ExternalPort:{this._tcpIpPort})";
         }
 
         /// <summary>
@@ -1475,7 +1470,7 @@ namespace TwinCAT.Ads.TcpRouter
                         totalWrite += AmsCommandFrameMarshaller.MarshalSize(command);
                     }
                 }
-                else if ((AmsTcpHeaderFlags)packet.Flags == AmsTcpHeaderFlags.AmsTcpGetLocalNetIdRequest)
+                else if (packet.Flags == AmsTcpHeaderFlags.AmsTcpGetLocalNetIdRequest)
                 {
                     var ec = await this.onGetNetIdRequest((TcpGetNetIdRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
@@ -1490,7 +1485,7 @@ namespace TwinCAT.Ads.TcpRouter
                     var ec = await this.onPortCloseRequest((TcpPortCloseRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
                 }
-                else if ((AmsTcpHeaderFlags)packet.Flags == AmsTcpHeaderFlags.AmsTcpGetRuntimeTypeRequest)
+                else if (packet.Flags == AmsTcpHeaderFlags.AmsTcpGetRuntimeTypeRequest)
                 {
                     var ec = await this.onGetRuntimeTypeRequest((TcpGetRuntimeTypeRequestFrame)packet, info, combinedCancel).ConfigureAwait(false);
                     result = ec;
@@ -1624,8 +1619,8 @@ namespace TwinCAT.Ads.TcpRouter
             // dictionary keys.
             AmsAddress address = new AmsAddress(AmsNetId.Local, frame.Port);
 
-            TcpClientConnectionInfo info2;
-            var loopbackFound = this._loopbackConnections.TryGetValue(address, out info2);
+            TcpClientConnectionInfo registeredInfo;
+            var loopbackFound = this._loopbackConnections.TryGetValue(address, out registeredInfo);
 
             if (this.CanLog(LogLevel.Debug))
             {
@@ -1639,9 +1634,9 @@ namespace TwinCAT.Ads.TcpRouter
             {
                 // The response goes to the registered entry's connection, which shares the socket
                 // of the requester.
-                var r2 = await this.onPortCloseResponse(result, info2, cancel);
+                var r2 = await this.onPortCloseResponse(result, registeredInfo, cancel);
                 result = r2;
-                info2.Cancel();
+                registeredInfo.Cancel();
             }
             else
             {
@@ -1766,7 +1761,7 @@ namespace TwinCAT.Ads.TcpRouter
                         }
                         break;
                     case 2:
-                        var ex2 = (Exception)ex;
+                        var ex2 = ex;
 
                         this.Logger?.LogError($"Cannot send data to target '{destination.Dump()}' (Command: {command.Dump()}, Error: {ex2.Message})");
                         ret = AdsErrorCode.ClientPortNotOpen;

@@ -30,8 +30,8 @@ namespace TwinCAT.IoT.MQTT
         /// <summary>
         /// Ticks are 100 ns, so 1000 * 10000 ticks is 1 second and 100 * 10000 ticks is 100 ms.
         /// </summary>
-        private const long MinKeepAlivePeriod = 1000 * 10000;
-        private const long MinCommunicationTimeOut = 100 * 10000;
+        private const long MinKeepAlivePeriod = 1000 * TimeSpan.TicksPerMillisecond;
+        private const long MinCommunicationTimeOut = 100 * TimeSpan.TicksPerMillisecond;
 
         private IMqttClient _Client;
         private MqttClientOptions _clientOptions;
@@ -656,8 +656,7 @@ namespace TwinCAT.IoT.MQTT
                         // disconnect while the client can still publish.
                         if (!RetainsLeaveBehind)
                         {
-                            var retainTopics = _RetainTopics.Keys.ToArray();
-                            foreach (var topic in retainTopics)
+                            foreach (var topic in _RetainTopics.Keys.ToArray())
                             {
                                 try
                                 {

@@ -785,9 +785,7 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             // Depth-first search upward through nodes that list the given node as a child. Node
             // links must form no cycle, otherwise the recursion does not end.
-            List<RuleNodeBase> _parents = this._RuleNodes.FindAll(a => a.NodeConfig.ChildNodeIDs.Contains(ruleNode.NodeConfig.NodeID)).ToList();
-
-            foreach (RuleNodeBase node in _parents)
+            foreach (RuleNodeBase node in this._RuleNodes.FindAll(a => a.NodeConfig.ChildNodeIDs.Contains(ruleNode.NodeConfig.NodeID)).ToList())
             {
                 if (node.NodeID == parentNodeID)
                 {
@@ -1062,13 +1060,12 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
                 if(_logConfig.InputOutputMappings.Values.Any(a => a.Any(b => b.SymbolID == e.TriggerSymbolID)))
                 {
                     var _symbols = _logConfig.InputOutputMappings.Values.SelectMany(symbol => symbol).ToList();
-                    TcIoTAlySPRuleStorageProviderInputSource _conf = new TcIoTAlySPRuleStorageProviderInputSource()
+                    e.InputSourceConfig = new TcIoTAlySPRuleStorageProviderInputSource()
                     {
                         CycleTime = _logConfig.CycleTimeTcBase,
                         StreamTopic = _logConfig.Topic,
                         Symbols = _symbols
                     };
-                    e.InputSourceConfig = _conf;
                     return;
                 }
             }
@@ -1378,9 +1375,9 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine
         {
             // A base of 5 s plus 1 s per tracked recording; three recordings give 8. Both the
             // start and stop checks use it.
-            int _TimeForConnecting15sec = 5;
+            int baseWaitSeconds = 5;
 
-            return _TimeForConnecting15sec + (this.RuleRecordList?.Keys?.Count ?? 0);
+            return baseWaitSeconds + (this.RuleRecordList?.Keys?.Count ?? 0);
         }
 
         /// <summary>

@@ -162,8 +162,7 @@ namespace TwinCAT.Measurement.Engine
             var propertyElements = dataAreaElement.Elements("Properties");
             if (propertyElements != null)
             {
-                IEnumerable<XElement> properties = propertyElements.Elements("Property");
-                foreach (var property in properties)
+                foreach (var property in propertyElements.Elements("Property"))
                 {
                     var propertyName = property.Element("Name")?.Value;
                     // Properties with an empty name or value are skipped. Duplicate names are kept
@@ -388,7 +387,7 @@ namespace TwinCAT.Measurement.Engine
             {
                 // Indices are offset by the lower bound. A dimension with Lower 1 and Size 3
                 // yields 1, 2 and 3.
-                for (var i = 0L; i < (long)_Dimensions[currentDim].Size; i++)
+                for (var i = 0L; i < _Dimensions[currentDim].Size; i++)
                 {
                     currentIndex[currentDim] = i + _Dimensions[currentDim].Lower;
                     foreach (var symInfo in BuildDimensionSymbolInfos(currentDim + 1, currentIndex, isArray))

@@ -208,7 +208,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 {
                     id = storeManager.GetNextRecordAutoID(storageInfo.ID);
                 }
-                recordName = Wildcards.CheckAndReplace(recordName, (long)id, topic, desc, true);
+                recordName = Wildcards.CheckAndReplace(recordName, id, topic, desc, true);
 
                 //create datatable for the MSSQL DB
                 MsSQLDBDataTableInfo tableInfo;
@@ -350,8 +350,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // get all records within a recording.
                 if (storeManager != null)
                 {
-                    var records = storeManager.GetRecords(info.HistoricalID, this.ColumnMode);
-                    foreach (var item in records)
+                    foreach (var item in storeManager.GetRecords(info.HistoricalID, this.ColumnMode))
                     {
                         recordings.Add(CreateRecord(item, info));
                     }
@@ -371,8 +370,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         private RecordInfo CreateRecord(MsSQLDBRecordInfo recordInfo, HistoricalRecordingInfo info)
         {
-            var record = new RecordInfo((long)recordInfo.ID, recordInfo.Alias, false,
-                (uint)recordInfo.CycleTime, (HistoricalRecordingInfo)info);
+            var record = new RecordInfo(recordInfo.ID, recordInfo.Alias, false,
+                (uint)recordInfo.CycleTime, info);
 
             record.UpdateTimestamps(recordInfo.StartTimestamp, recordInfo.EndTimestamp, false);
             return record;
@@ -421,7 +420,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     HistoricalRecordingInfo.HistoricalRecordingStatus.Undefined,
                     storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
             }
-            RecordInfo info = new((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
+            RecordInfo info = new(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
             
             // A start timestamp of 0 or less is treated as unset, so the record keeps its default
             // timestamps.
@@ -553,7 +552,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                                 storageInfo.SystemIDAlias, storageInfo.SystemSource, storageInfo.LoggerStreamType);
                     // The record info is built before deleting, while its storage entry can still
                     // be read.
-                    retVal = new RecordInfo((long)recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
+                    retVal = new RecordInfo(recordInfo.ID, recordInfo.Alias, false, (uint)recordInfo.CycleTime, histRecordingInfo);
                     storeManager.DeleteRecord(recordId, true);
                 }
             }
@@ -640,8 +639,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 // Success means that at least one row came back in the window written by CanWrite.
                 await Task.Run(() =>
                 {
-                    var retTable = storeManager.GetData(TestTableName, columns.ToArray(), start, end);
-                    foreach (var item in retTable)
+                    foreach (var item in storeManager.GetData(TestTableName, columns.ToArray(), start, end))
                     {
                         dataReceived = true;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());
@@ -685,8 +683,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     storeManager.DeleteDataRows_TimeBased(TestTableName, TestEndTimeStamp);
 
                     OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Looking if deleted data is gone");
-                    var retTable = storeManager.GetData(TestTableName, columns.ToArray(), start, end);
-                    foreach (var item in retTable)
+                    foreach (var item in storeManager.GetData(TestTableName, columns.ToArray(), start, end))
                     {
                         deleted = false;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Received data: " + item.ToString());

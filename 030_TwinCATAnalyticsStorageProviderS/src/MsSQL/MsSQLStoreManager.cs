@@ -960,7 +960,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 if (parseFunction == null)
                 {
                     // execute query and return nothing - mainly for insert, delete and update cases
-                    bool retied = false;
+                    bool retried = false;
                     while (true)
                     {
                         try
@@ -981,9 +981,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             {
                                 ConnectionError?.Invoke(this, e.Message ?? "");
                             }
-                            else if (!retied)
+                            else if (!retried)
                             {
-                                retied = true;
+                                retried = true;
                                 continue;
                             }
                             throw;
@@ -993,7 +993,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                 else
                 {
                     // execute query and return result - mainly for select cases
-                    bool retied = false;
+                    bool retried = false;
                     while (true)
                     {
                         try
@@ -1014,9 +1014,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                             {
                                 ConnectionError?.Invoke(this, e.Message ?? "");
                             }
-                            else if (!retied)
+                            else if (!retried)
                             {
-                                retied = true;
+                                retried = true;
                                 // The reader is closed before the retry so that ExecuteReader can
                                 // run again on the same connection.
                                 if (dr != null)
@@ -1337,8 +1337,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         private string CreateDELETECommand_Table(string nameSpace, string tableName)
         {
-            string m_commandString = $"DROP TABLE [{nameSpace}].[{tableName}]";
-            return m_commandString;
+            return $"DROP TABLE [{nameSpace}].[{tableName}]";
         }
 
         private string CreateUPDATECommand(string nameSpace, string tableName, string condition, params (string column, object value)[] values)
@@ -1466,12 +1465,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             try
             {
-                LocationInfo locationinfo = new LocationInfo(
+                return new LocationInfo(
                     (long)reader["ID"],
                     reader["Address"].ToString(),
                     (double)reader["Latitude"],
                     (double)reader["Longitude"]);
-                return locationinfo;
             }
             catch (Exception ex)
             {
@@ -1493,7 +1491,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
             }
             else if(parseType == typeof(DBNull))
             {
-                return (T)default;
+                return default;
             }
             else
             {
@@ -3059,8 +3057,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             // Longitude and Latitude are passed in table column order and not in parameter order.
             // The named tuples keep the mapping correct.
-            var id = Insert_IDReturn(Namespace, LocationTable, ("Address", address), ("Longitude", longitude), ("Latitude", latitude));
-            return id;
+            return Insert_IDReturn(Namespace, LocationTable, ("Address", address), ("Longitude", longitude), ("Latitude", latitude));
         }
         /// <summary>
         /// Adds a new location to database.
@@ -3201,7 +3198,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         {
             // The number of rows that fit into the size limit. For example, 10 MB with 100-byte
             // rows gives 10*1024*1024/100 = 104857 rows.
-            long neededRows = (sizeMB * 1024 * 1024) / (long)dataSize;
+            long neededRows = (sizeMB * 1024 * 1024) / dataSize;
             int rowCount = Select<int>(Namespace, tableName, "COUNT([_time])", $"[_record] = {recordID}").FirstOrDefault();
             if (rowCount > neededRows)
             {

@@ -97,8 +97,7 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public override TcIoTStream Copy()
         {
-            var ms = new TcIoTBinaryStream(this.StreamData, false, true);
-            return ms;
+            return new TcIoTBinaryStream(this.StreamData, false, true);
         }
 
         internal long ReadEndTimeStamp()
@@ -195,13 +194,13 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(uint DownSamplingFactor, QueryFlags flags = QueryFlags.None)
         {
-            return GetBinaryStreamSamples((IndexTableEntry)null, flags).Where((x, i) => (i % DownSamplingFactor) == 0);
+            return GetBinaryStreamSamples(null, flags).Where((x, i) => (i % DownSamplingFactor) == 0);
         }
 
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(long StartTime, long EndTime, QueryFlags flags = QueryFlags.None)
         {
-            return TrimSamples(GetBinaryStreamSamples((IndexTableEntry)null, flags), StartTime, EndTime);
+            return TrimSamples(GetBinaryStreamSamples(null, flags), StartTime, EndTime);
         }
 
         public IEnumerable<TcIoTBinaryStreamSample> TrimSamples(IEnumerable<TcIoTBinaryStreamSample> Samples, long StartTime, long EndTime)
@@ -265,7 +264,7 @@ namespace TwinCAT.IoT.Communication.Stream
 
         public IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(QueryFlags flags = QueryFlags.None)
         {
-            return GetBinaryStreamSamples((IndexTableEntry)null, flags);
+            return GetBinaryStreamSamples(null, flags);
         }
 
         /// <summary>
@@ -475,8 +474,7 @@ namespace TwinCAT.IoT.Communication.Stream
         TcIoTBinaryStreamSample ReadSample(long baseStreamLength, SampleTime prevTimestamp, TcIoTBinaryStreamSample previousSample, QueryFlags flags)
         {
             SampleTime currentTimestamp = this.ReadSampleData(baseStreamLength, prevTimestamp, previousSample, flags, out byte[] data);
-            TcIoTBinaryStreamSample Result = new TcIoTBinaryStreamSample(currentTimestamp.FileTime, currentTimestamp.DcTime, data, null);
-            return Result;
+            return new TcIoTBinaryStreamSample(currentTimestamp.FileTime, currentTimestamp.DcTime, data, null);
         }
 
         SampleTime ReadSampleTimestamp(SampleTime lastTimeStamp)
@@ -635,8 +633,8 @@ namespace TwinCAT.IoT.Communication.Stream
             // Compressed Stream
             if (this.Header.CompressionMethod == TcIoTBinaryStreamHeader.AnalyticsCompressionMethod.Analytics_Compression_RL)
             {
-                uint pos2 = 0;
-                while (pos2 != dataSize && this.StreamData.Position < baseStreamLength)
+                uint dataPos = 0;
+                while (dataPos != dataSize && this.StreamData.Position < baseStreamLength)
                 {
                     int rl = this.StreamData.ReadInt16();
                     if (rl == 0)
@@ -655,7 +653,7 @@ namespace TwinCAT.IoT.Communication.Stream
                         rl *= -1;
                         this.StreamData.Seek(rl, SeekOrigin.Current);
                     }
-                    pos2 += (uint)rl;
+                    dataPos += (uint)rl;
                 }
             }
             return currentTimestamp;

@@ -97,14 +97,13 @@ public class TcIoTJsonStream : TcIoTStream
       while (reader.Read()) {
         switch (reader.TokenType) {
           case JsonToken.StartArray:
-            JToken t = JToken.ReadFrom(reader);
-            foreach (JToken e in t) {
+            foreach (JToken e in JToken.ReadFrom(reader)) {
               yield return new TcJson(e.ToString());
             }
             break;
           case JsonToken.StartObject:
-            JToken t2 = JToken.ReadFrom(reader);
-            yield return new TcJson(t2.ToString());
+            JToken token = JToken.ReadFrom(reader);
+            yield return new TcJson(token.ToString());
             break;
           default:
             break;
@@ -699,7 +698,7 @@ public class TcIoTJsonStream : TcIoTStream
     // later samples are assumed to have no data bytes to skip, matching ReadSampleData, which
     // reads data only when there is no previous sample.
     if ((Header.CompressionMethod != TcIoTStreamCompressionMethod.DeltaCompression) || (lastTimeStamp == 0)) {
-      binReader.BaseStream.Seek((long)Header.DataSize, SeekOrigin.Current);
+      binReader.BaseStream.Seek(Header.DataSize, SeekOrigin.Current);
     }
 
     return sampleTimestamp;

@@ -46,12 +46,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         public event EventHandler<NewRecordDataDescEventArgs> NewRecordDataDesc;
 
-        public RecordDataManager(IStorageHandle storageHdl, IBrokerMan brokerMan, long recordDataDesc_UpdateInterval = 2000)
+        public RecordDataManager(IStorageHandle storageHdl, IBrokerMan brokerMan, long recordDataDesc_UpdateInterval = ASPConfigSettings_V2.DefaultRecordDataDescUpdateIntervalMs)
         {
             StorageHdl = storageHdl;
             this.BrokerManager = brokerMan;
             //check update interval
-            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, 500);
+            _recordDataDesc_UpdateInterval = Math.Max(recordDataDesc_UpdateInterval, ASPConfigSettings_V2.MinRecordDataDescUpdateIntervalMs);
             recordDataDesc_Timer = new System.Timers.Timer(_recordDataDesc_UpdateInterval);
             recordDataDesc_Timer.AutoReset = true;
             recordDataDesc_Timer.Elapsed += recordDataTimerElapsed;
@@ -791,18 +791,14 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             {
                 if (Directory.Exists(sRecordingTemplates_FolderPath))
                 {
-                    string[] allStorageFolders = Directory.EnumerateDirectories(sRecordingTemplates_FolderPath).ToArray();
-
-                    foreach (string folder in allStorageFolders)
+                    foreach (string folder in Directory.EnumerateDirectories(sRecordingTemplates_FolderPath).ToArray())
                     {
                         // Folder names must be storage Guids. A name that does not parse throws
                         // FormatException, which the outer catch logs, and the remaining folders
                         // are then skipped.
                         if (this.StorageHdl.Contains(Guid.Parse(Path.GetFileName(folder))))
                         {
-                            string[] allTemplateFiles = Directory.EnumerateFiles(folder).ToArray();
-
-                            foreach (string file in allTemplateFiles)
+                            foreach (string file in Directory.EnumerateFiles(folder).ToArray())
                             {
                                 using (StreamReader streamreader = new StreamReader(file))
                                 {
@@ -967,9 +963,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
                     // Files are deleted one by one, and Directory.Delete without recursion then
                     // needs the folder to be empty. A subfolder would make it throw, and the error
                     // is logged.
-                    string[] allTemplateFiles = Directory.EnumerateFiles(Path.Combine(sRecordingTemplates_FolderPath, storageGuid.ToString())).ToArray();
-
-                    foreach (string file in allTemplateFiles)
+                    foreach (string file in Directory.EnumerateFiles(Path.Combine(sRecordingTemplates_FolderPath, storageGuid.ToString())).ToArray())
                     {
                         File.Delete(file);
                     }

@@ -132,12 +132,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
             try
             {
-                Guid symHash = symInfo.Header.Hash;
-                desc.Layout = symHash;
+                desc.Layout = symInfo.Header.Hash;
 
                 // find store
 
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc?.SystemIDAlias, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, out newStore, alias, deviceDesc?.SystemIDAlias, desc.Source);
                 // Must run right after FindStorage so that a later failure in this method can roll
                 // back a storage that this call created, and leave an existing one alone.
                 MarkStorageCreatedIfNew(newStore, storageID);
@@ -340,7 +339,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                 }
                 foreach (var strg in storages)
                 {
-                    var storage = new HistoricalRecordingInfo(
+                    yield return new HistoricalRecordingInfo(
                       strg.Topic,
                       strg.Layout,
                       strg.SystemID,
@@ -351,8 +350,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       strg.SystemIDAlias,
                       strg.SystemSource,
                       strg.LoggerStreamType);
-
-                    yield return storage;
                 }
             }
         }
@@ -435,9 +432,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                       dbRec.Storage.LoggerStreamType);
                 }
 
-                var record = CreateRecord(dbRec, storageInfo);
-
-                return record;
+                return CreateRecord(dbRec, storageInfo);
             }
             catch (Exception e)
             {
@@ -651,14 +646,13 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
 
         protected override Dictionary<string, string> CreateInfo()
         {
-            Dictionary<string, string> info = new()
+            return new()
             {
                 { "path", FolderPath },
                 { "size_mb", Store_Size.ToString("0.000").Replace(",", ".") },
                 { "folder", FolderCount.ToString() },
                 { "files", FileCount.ToString() }
             };
-            return info;
         }
 
         public override Task<int> CanWrite(CancellationToken cancellationToken) => CanWriteFolder(FolderPath, cancellationToken);
@@ -676,7 +670,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath)
         {
             // Check storages
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), streamDesc.DataSize, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, alias, deviceDesc.SystemIDAlias, streamDesc.Source);
 
             long locationID = 0;
             if ((deviceDesc is not null) && (deviceDesc.Location is not null))
@@ -902,7 +896,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                                 // Without a description or metadata file the system is unknown, so
                                 // a fixed ID groups such files together.
                                 streamDesc.SystemID = UnknownAlyFileSystemID;
-                                streamDesc.CycleTime = (ulong)header.CycleTime;
+                                streamDesc.CycleTime = header.CycleTime;
                                 streamDesc.DataSize = header.DataSize;
                                 streamDesc.Layout = file.SymbolInfo.Header.Hash;
                             }

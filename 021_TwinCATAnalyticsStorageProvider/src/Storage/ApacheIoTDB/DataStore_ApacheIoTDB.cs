@@ -413,7 +413,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     // The linked token fires when this instance is disconnected, when the caller
                     // cancels, or after the 20-second migration limit, so both the connect and the
                     // wait on it stop on whichever comes first.
-                    Client.Connect(cts.Token, 30_000).Wait(cts.Token);
+                    Client.Connect(cts.Token, IoTDBHelperClient.DefaultConnectTimeout).Wait(cts.Token);
                     // Client can be set to null by a disconnect running while the connect was
                     // awaited, so it is checked again before it is used.
                     if (Client == null)
@@ -423,7 +423,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                     
                     // The connection check gets 10 seconds in migration mode and 30 seconds
                     // otherwise, matching the shorter overall limit set just above.
-                    var checkConn = Client.CheckConnection(_migrationMode ? 10_000 : 30_000);
+                    var checkConn = Client.CheckConnection(_migrationMode ? 10_000 : IoTDBHelperClient.DefaultConnectTimeout);
                     checkConn.Wait(cts.Token);
 
                     if (checkConn.Result)
@@ -810,7 +810,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             }
             catch (Exception ex)
             {
-                LogInfo((string)$"Error resolving Location for historical Stream {historicalRecordingInfo.Alias} ({historicalRecordingInfo.HistoricalID})");
+                LogInfo($"Error resolving Location for historical Stream {historicalRecordingInfo.Alias} ({historicalRecordingInfo.HistoricalID})");
                 return false;
             }
         }
@@ -956,8 +956,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 
                 // The window is [testTimeStamp, testTimeStamp + 1 s), so only the value written by
                 // the last CanWrite is expected. No rows gives code 2.
-                var _rows = this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1));
-                await foreach (var _row in _rows)
+                await foreach (var _row in this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -1003,8 +1002,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
                 // Both an existence check and a read of the test window must come back empty for
                 // the delete to count as successful.
                 if (Client.AnyData(testTimeSeries).Result) dataDeleted = false;
-                var _rows = this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1));
-                await foreach (var _row in _rows)
+                await foreach (var _row in this.Client.ReadTimeRange(this.testTimeSeries, this.testMeasureNames, this.testTimeStamp, this.testTimeStamp.AddSeconds(1)))
 
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -1100,7 +1098,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             {
                 // A failed catalogue update is only logged, and the change event below is still
                 // raised.
-                LogError((string)$"UpdateTimestamps Record {info.RecordID} failed - {ex.Message}");
+                LogError($"UpdateTimestamps Record {info.RecordID} failed - {ex.Message}");
             }
 
             OnStoreChanges(info: info, status: RecordStatus.Changed);
@@ -1122,9 +1120,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             {
                 // The ".*" suffix deletes every measurement below the record's series path.
                 await Client.Delete(_timeSeries+".*");
-                LogDebug((string)$"Deleting Record {recordID} via timeSeries {_timeSeries} from IoTDB.");
+                LogDebug($"Deleting Record {recordID} via timeSeries {_timeSeries} from IoTDB.");
             }
-            LogDebug((string)$"Deleting Record {recordID} via timeSeries {_timeSeries} from ManagementDB.");
+            LogDebug($"Deleting Record {recordID} via timeSeries {_timeSeries} from ManagementDB.");
             dbStoreMan.DeleteRecord(recordID);
         }
         private void OnClientConnectionError(object sender, ConnectionCheckError_EventArg e)
@@ -1133,7 +1131,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
             // every other status they are dropped here.
             if (base.StorageStatus == eStorageStatus.Connected)
             {
-                base.OnStorageConnectionError(sender, (string)$"Connection to IoTDB (Host={this.Settings.Host}, Port={this.Settings.Port}, User={this.Settings.User}) lost: {e.Message}");
+                base.OnStorageConnectionError(sender, $"Connection to IoTDB (Host={this.Settings.Host}, Port={this.Settings.Port}, User={this.Settings.User}) lost: {e.Message}");
             }
         }
 

@@ -38,7 +38,7 @@ public class SystemServiceServer : AdsSymbolicServer
     private readonly SymbolicAnyTypeMarshaler _symbolMarshaler = new(StringMarshaler.DefaultEncoding);
 
     public SystemServiceServer(AmsTcpIpRouter router, Microsoft.Extensions.Logging.ILogger logger)
-        : base(10000, "SystemService", logger)
+        : base((ushort)AmsPort.SystemService, "SystemService", logger)
     {
         _router = router;
     }
@@ -68,7 +68,7 @@ public class SystemServiceServer : AdsSymbolicServer
     {
         if (_symbolValues.TryGetValue(symbol, out var value))
         {
-            if (_symbolMarshaler.TryMarshal((IAttributedInstance)symbol, value, span, out var _))
+            if (_symbolMarshaler.TryMarshal(symbol, value, span, out var _))
             {
                 return AdsErrorCode.Success;
             }
@@ -85,7 +85,7 @@ public class SystemServiceServer : AdsSymbolicServer
 
     protected override AdsErrorCode OnWriteRawValue(ISymbol symbol, ReadOnlySpan<byte> span)
     {
-        _ = _symbolMarshaler.Unmarshal((IAttributedInstance)symbol, span, null, out var value);
+        _ = _symbolMarshaler.Unmarshal(symbol, span, null, out var value);
         SetValue(symbol, value);
         return AdsErrorCode.Success;
     }
@@ -171,10 +171,10 @@ public class SystemServiceServer : AdsSymbolicServer
         var dataTypeString80 = new StringType(80, Encoding.Unicode);
 
         // define array types
-        var dataTypeInt32_6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { 6 }));
+        var dataTypeByteArray6 = new ArrayType(dataTypeUInt8, new DimensionCollection(new int[] { AmsNetId.Length }));
         var dataTypeStructRoute = new StructType("Route")
             .AddAligned(new Member("Name", dataTypeString80))
-            .AddAligned(new Member("NetId", dataTypeInt32_6))
+            .AddAligned(new Member("NetId", dataTypeByteArray6))
             .AddAligned(new Member("Address", dataTypeString80));
         var dataTypeRouteArray = new ArrayType(dataTypeStructRoute, new DimensionCollection(new int[] { 32 }));
 
@@ -213,7 +213,7 @@ public class SystemServiceServer : AdsSymbolicServer
             .AddSymbol("Connected", dataTypeBool, dataArea)
             .AddSymbol("AmsState", dataTypeAdsState, dataArea)
             .AddSymbol("Routes", dataTypeRouteArray, dataArea)
-            .AddSymbol("LocalNetID", dataTypeInt32_6, dataArea)
+            .AddSymbol("LocalNetID", dataTypeByteArray6, dataArea)
             .AddSymbol("TcVersion", dataTypeTcVersion, dataArea)
             .AddSymbol("Fingerprint", dataTypeString80, dataArea)
         ;

@@ -253,8 +253,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
                     // and CommunicationTimeout read as ticks plus 5000 ms. With the fallback
                     // timeout of 60000, TimeSpan.FromTicks gives 6 ms, so 6 + 5000 = 5006 and the
                     // 150000 ms floor wins.
-                    var derived = Math.Max(MinShutdownTimeoutMs, (long)TimeSpan.FromTicks(CommunicationTimeout).TotalMilliseconds + 5000);
-                    return derived;
+                    return Math.Max(MinShutdownTimeoutMs, (long)TimeSpan.FromTicks(CommunicationTimeout).TotalMilliseconds + 5000);
                 });
                 _pingWatchdog.TimedOut += PingWatchdog_TimedOut;
             }
@@ -711,7 +710,7 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
         {
             // The per-index client is cast to TcIoTStreamThinClient. If it is not one, the cast
             // throws InvalidCastException.
-            int result = ((TcIoTStreamThinClient)GetOrCreateHistStreamClient(index)).SendStreamSymbolInfo(symbolInfo);
+            int result = GetOrCreateHistStreamClient(index).SendStreamSymbolInfo(symbolInfo);
             if (result != 0)
             {
                 DeleteHistStreamClientFromList(index);
@@ -735,11 +734,11 @@ namespace TwinCAT.Analytics.StorageProvider.InternalCommunication.InternalMQTTBr
             if (result != 0)
                 return result;
 
-            result = ((TcIoTStreamThinClient)client).SendStreamSymbolInfo(new byte[0]);
+            result = client.SendStreamSymbolInfo(new byte[0]);
             if (result != 0)
                 return result;
 
-            result = ((TcIoTStreamClient)client).SendDeviceDescription(new byte[0]);
+            result = client.SendDeviceDescription(new byte[0]);
             if (result != 0)
                 return result;
 

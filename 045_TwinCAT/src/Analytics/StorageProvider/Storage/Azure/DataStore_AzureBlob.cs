@@ -160,11 +160,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                Guid symInfoHash = symInfo.Header.Hash;
-                desc.Layout = symInfoHash;
+                desc.Layout = symInfo.Header.Hash;
                 // The layout stored in the index is the hash of the symbol stream header, so
                 // records whose symbol layout differs land in different storages.
-                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), (long)desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
+                storageID = dbStoreMan.FindStorage(topic, desc.SystemID.ToString(), desc.Layout.ToString(), desc.DataSize, out isNew, alias, deviceDesc?.SystemIDAlias, desc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, desc.StreamType, 1, desc.Source);
                 MarkStorageCreatedIfNew(isNew, storageID);
 
                 long autoID = -1;
@@ -257,11 +256,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     throw new Exception("No Record entry in AzureBlob SQLite helper DB. -> RecordID " + recordId);
                 }
 
-                DataStorageItem_AzureBlob result =  new DataStorageItem_AzureBlob(StorageGuid, analyticsContainer, blobRec, MaxDataWriteLength, MinWritePeriodMs, StorageUpdate)
+                return new DataStorageItem_AzureBlob(StorageGuid, analyticsContainer, blobRec, MaxDataWriteLength, MinWritePeriodMs, StorageUpdate)
                 {
                     MaxTimeRangePerFileInSek = MaxDataDuration,
                 };
-                return result;
             }
             catch (Exception ex)
             {
@@ -279,11 +277,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             try
             {
                 AzureBlobRecordInfo blobRecordInfo = this.dbStoreMan.GetRecord(info.RecordID, true, true);
-                DataStorageItem_AzureBlob result = new DataStorageItem_AzureBlob(StorageGuid, this.analyticsContainer, blobRecordInfo, this.MaxDataWriteLength, this.MinWritePeriodMs, this.StorageUpdate)
+                return new DataStorageItem_AzureBlob(StorageGuid, this.analyticsContainer, blobRecordInfo, this.MaxDataWriteLength, this.MinWritePeriodMs, this.StorageUpdate)
                 {
                     MaxTimeRangePerFileInSek = this.MaxDataDuration
                 };
-                return result;
             }
             catch
             {
@@ -326,7 +323,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             {
                 if (dbStoreMan is null)
                 {
-                    dbStoreManBase = (IBaseStoreManager)new AzureStoreManager(StorageGuid.ToString(), ASPDefinitions.sConfigFolderPath);
+                    dbStoreManBase = new AzureStoreManager(StorageGuid.ToString(), ASPDefinitions.sConfigFolderPath);
                     if (dbStoreMan.StoreRescan)
                     {
                         dbStoreMan.StoreRescan = false;
@@ -586,17 +583,17 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                 throw new Exception("No SymbolInfo found.");
             }
 
-            string pathone = null;
+            string symInfoPath = null;
             if (rec.OldDataStructure)
             {
                 path = path.Substring(0, path.LastIndexOf('/'));
-                pathone = path + "/symInfo";
+                symInfoPath = path + "/symInfo";
             }
             else
             {
-                pathone = path + "/Analytics.tas";
+                symInfoPath = path + "/Analytics.tas";
             }
-            var blob = analyticsContainer.GetBlobClient(pathone);
+            var blob = analyticsContainer.GetBlobClient(symInfoPath);
 
             MemoryStream ms = new MemoryStream();
             blob.DownloadTo(ms);
@@ -611,8 +608,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
         /// </summary>
         protected override void _DeleteHistoricalRecording(HistoricalRecordingInfo info)
         {
-            var recordings = dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: false).ToList();
-            foreach (var rec in recordings)
+            foreach (var rec in dbStoreMan.GetRecords(info.HistoricalID, includeStorageInfo: false, includeLocationInfo: false).ToList())
             {
                 DeleteBlobs(rec.DataPath);
             }
@@ -897,7 +893,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
 
         private long InitializeRescanStorage(string topic, string alias, string recordName, TcIoTDevice_Desc deviceDesc, TcIoTStream_Desc streamDesc, string recordPath, int autoID, bool oldStructure)
         {
-            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), (long)streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, autoID, streamDesc.Source);
+            long storageID = dbStoreMan.FindStorage(topic, streamDesc.SystemID.ToString(), streamDesc.Layout.ToString(), streamDesc.DataSize, alias, deviceDesc?.SystemIDAlias, streamDesc.IsEvtBsdStream ? HistoricalRecordingInfo.RecordingStreamType.EventbasedStream : HistoricalRecordingInfo.RecordingStreamType.CyclicStream, streamDesc.StreamType, autoID, streamDesc.Source);
 
             long locationID = 0;
             if (deviceDesc?.Location != null)
@@ -907,8 +903,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                     locationID = dbStoreMan.FindLocation(deviceDesc.Location.Address, deviceDesc.Location.DD_Latitude, deviceDesc.Location.DD_Longitude);
                 }
             }
-            long recordID = dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, streamDesc.DataSize, storageID, streamDesc.UtcTimeOffs, locationID, oldDataStructure: oldStructure);
-            return recordID;
+            return dbStoreMan.AddRecord(recordPath, recordName, (long)streamDesc.CycleTime, streamDesc.DataSize, storageID, streamDesc.UtcTimeOffs, locationID, oldDataStructure: oldStructure);
         }
 
         /// <summary>
@@ -939,7 +934,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                         desc.SystemID = Guid.Parse(storageInfo.SystemID);
                         desc.Layout = Guid.Parse(storageInfo.Layout);
                         desc.DataSize = storageInfo.DataSize;
-                        desc.CycleTime = (ulong)storageInfo.CycleTime;
+                        desc.CycleTime = storageInfo.CycleTime;
                         desc.UtcTimeOffs = storageInfo.UtcTimeOffs;
 
                         string path = storageInfo.DataStorePath;
