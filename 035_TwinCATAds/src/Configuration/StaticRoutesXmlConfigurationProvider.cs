@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ams = TwinCAT.Ams;
 
 namespace TwinCAT.Ads.Configuration
 {
