@@ -63,13 +63,14 @@ namespace TwinCAT
                     // check for start of collection
                     if (reader.Name == collectionTagName)
                     {
-                        // No continue follows, so after stepping inside, the element now under the
-                        // reader is checked as a route in the same pass.
+                        // After stepping inside, the next pass checks the node now under the
+                        // reader, so an end tag right after the start tag ends the collection.
                         bool isEmpty = reader.IsEmptyElement;
                         reader.ReadStartElement();
                         reader.MoveToContent(); // move past ws
                         if (isEmpty)
                             return;
+                        continue;
                     }
 
                     // read individual routes found in the collection

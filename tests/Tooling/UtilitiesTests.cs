@@ -27,6 +27,19 @@ namespace TF3520.Tests.Tooling
         }
 
         [Fact]
+        public void Route_collection_element_with_no_routes_is_read_without_its_siblings()
+        {
+            using var reader = XmlReader.Create(new StringReader("<Outer><Routes></Routes><Next /></Outer>"));
+            reader.MoveToContent();
+            reader.ReadStartElement("Outer");
+
+            var routes = new ConfiguredRouteCollection("Routes", reader, TwinCAT.Ads.AmsNetId.Local);
+
+            Assert.Empty(routes);
+            Assert.Equal("Next", reader.Name);
+        }
+
+        [Fact]
         public void Application_info_with_a_two_part_version_is_written_and_read_back()
         {
             var xml = new StringBuilder();
