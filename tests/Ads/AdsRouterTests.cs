@@ -183,6 +183,26 @@ namespace TF3520.Tests.Ads
         }
 
         [Fact]
+        public async Task Extending_buffer_read_write_returns_only_the_bytes_read()
+        {
+            // a sum read of the device count: its error code and the two-byte count, 6 bytes into the 4096-byte buffer
+            using var ioServer = new AdsRouterHost.IOServer(new List<AdsRouterHost.IOServerDevice>(), null);
+            ioServer.ConnectServer();
+            using var client = new AdsClient();
+            client.Connect(ioServer.ServerPort);
+            var subRead = new byte[12];
+            BinaryPrimitives.WriteUInt32LittleEndian(subRead, 0x5000);
+            BinaryPrimitives.WriteUInt32LittleEndian(subRead.AsSpan(4), 1);
+            BinaryPrimitives.WriteUInt32LittleEndian(subRead.AsSpan(8), 2);
+
+            var read = await client.RepeatedExtendingBufferReadWriteAsync(0xF080, 1, subRead, CancellationToken.None).WaitAsync(Wait);
+            var readSync = client.RepeatedExtendingBufferReadWrite(0xF080, 1, subRead);
+
+            Assert.Equal((AdsErrorCode.NoError, 6), (read.ErrorCode, read.Data.Length));
+            Assert.Equal((AdsErrorCode.NoError, 6), (readSync.ErrorCode, readSync.Data.Length));
+        }
+
+        [Fact]
         public void Password_pre_shared_keys_of_routes_and_brokers_are_read()
         {
             var config = new RouterConfig(XDocument.Parse(

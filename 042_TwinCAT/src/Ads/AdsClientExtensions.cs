@@ -45,8 +45,8 @@ public static class AdsClientExtensions
 
     /// <summary>
     /// Reads into a fresh buffer on every attempt and enlarges it whenever the retry helper reports
-    /// an invalid block size. On success the caller gets the array from the last attempt; on
-    /// failure no buffer is handed out.
+    /// an invalid block size. On success the caller gets the bytes read into the array of the last
+    /// attempt; on failure no buffer is handed out.
     /// </summary>
     public static async Task<ResultReadWriteBytes> RepeatedExtendingBufferReadWriteAsync(
         this IAdsConnection connection,
@@ -99,9 +99,9 @@ public static class AdsClientExtensions
 
         if (result.Succeeded)
         {
-            // The array has the full size allocated for the last attempt.
+            // Only the bytes the last attempt read, not the whole allocated array.
             return ResultReadWriteBytes.CreateSuccess(
-                data: readBuffer,
+                data: readBuffer.AsMemory(0, result.ReadBytes),
                 invokeId: result.InvokeId);
         }
         else
@@ -180,7 +180,7 @@ public static class AdsClientExtensions
         if (result.Succeeded)
         {
             return ResultReadWriteBytes.CreateSuccess(
-                data: readBuffer,
+                data: readBuffer.AsMemory(0, result.ReadBytes),
                 invokeId: result.InvokeId);
         }
         else
