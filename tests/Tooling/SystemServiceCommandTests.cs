@@ -129,5 +129,21 @@ namespace TF3520.Tests.Tooling
             using var otherPort = new AdsSession(new AmsAddress(AmsNetId.Local, AmsPort.SystemService), SessionSettings.Default);
             Assert.Throws<SessionException>(() => new GetIoDeviceInfoCommand(otherPort, _context));
         }
+
+        [Fact]
+        public void Best_2_11_version_above_build_2000_is_found_with_a_lower_build_installed_too()
+        {
+            // the manager's constructor reads a TwinCAT 2 installation; its version table is set here instead
+            var manager = (TwinCAT.RemoteManager.VersionManager)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(TwinCAT.RemoteManager.VersionManager));
+            typeof(TwinCAT.RemoteManager.VersionManager).GetField("_dict", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .SetValue(manager, new SortedList<Version, IList<TwinCAT.RemoteManager.ApplicationVersionInfo>>
+                {
+                    [new Version(2, 11, 1500)] = new List<TwinCAT.RemoteManager.ApplicationVersionInfo>(),
+                    [new Version(2, 11, 2100)] = new List<TwinCAT.RemoteManager.ApplicationVersionInfo>(),
+                });
+
+            Assert.True(manager.TryGetBestProductVersion(new Version(2, 11, 2100), false, out var best));
+            Assert.Equal(new Version(2, 11, 2100), best);
+        }
     }
 }

@@ -352,15 +352,15 @@ namespace TwinCAT.RemoteManager
 					)
 				{
 					// Inside 2.11, a build pair where either side is at least 2000 and either side
-					// is at most 2000 ends the search and keeps only the earlier match. Example: a
-					// request for build 2000 stops at the first candidate. A request for 1500
-					// against installed 2100 also stops, and nothing from 2100 upward is kept.
+					// is at most 2000 is skipped, and the scan goes on with the next build. Example:
+					// a request for build 2100 against installed 1500 and 2100 passes over 1500 and
+					// keeps 2100; a request for build 2000 skips every 2.11 build.
 					if ((version.Major == 2) && (version.Minor == 11))
 					{
 						if( (requestedProductVersion.Build >= 2000 || version.Build >= 2000) &&
 							(requestedProductVersion.Build <= 2000 || version.Build <= 2000))
 						{
-							break;
+							continue;
 						}
 					}
 					bestProductVersion = version;
