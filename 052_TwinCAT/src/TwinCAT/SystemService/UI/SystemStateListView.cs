@@ -133,11 +133,12 @@ namespace TwinCAT.SystemService.UI
             base.OnServiceStatusChanged(e);
             if (e.NewState == ServiceControllerStatus.Running)
             {
+                // Registered first, so the items created below read the new state controller.
+                this.register(true);
                 RouteTargetCollection currentRoutes = systemService.ActualRoutesInternal;
 
                 this.Clear();
                 base.AddRange(currentRoutes);
-                this.register(true);
             }
             else
             {
