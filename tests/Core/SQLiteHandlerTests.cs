@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
+using TwinCAT.Analytics.StorageProvider.StorageHandler.Helper;
+using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 using Xunit;
 
 namespace TF3520.Tests.Core
@@ -41,6 +44,22 @@ namespace TF3520.Tests.Core
             Assert.Equal((1, 0, 0, 1), (store.Created, store.Checked, reopened.Created, reopened.Checked));
             Assert.Equal("renamed", reopened.AliasOf(id));
             Assert.Throws<System.Exception>(() => reopened.Rename(999, "x")); // no row updated
+        }
+
+        /// <summary>The storage handler's mapping store, its tables made here: its Connect counts users across instances.</summary>
+        class RecordingMappings : StorageHandlerStoreManager
+        {
+            public RecordingMappings() : base(Path.Combine(AspTestEnvironment.DataDir, "mapping-" + Guid.NewGuid().ToString("N"))) => CreateInitialTables();
+        }
+
+        [Fact]
+        public void RecordingWithUppercaseSystemAndLayoutIsMappedOnce()
+        {
+            var store = new RecordingMappings();
+            Guid storage = Guid.NewGuid();
+            long id = store.AddOrUpdateRecordingMapping(storage, 1, "Rec", "Main/Topic", "System-A", "Layout-A", RecordingStreamType.CyclicStream);
+            Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 1, "Rec", "Main/Topic", "System-A", "Layout-A", RecordingStreamType.CyclicStream));
+            Assert.Equal(1, store.getAllRecordingCount());
         }
     }
 }

@@ -327,12 +327,9 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             // alias must match exactly.
             if (string.IsNullOrWhiteSpace(alias))
             {
-                // SystemID and Layout are lowercased for the lookup, but the insert and update
-                // paths store them as passed. Rows saved with uppercase letters will not be found
-                // here.
-                return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID.ToLower()), ("Layout", supportedTypes._string, layout.ToLower()));
+                return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID), ("Layout", supportedTypes._string, layout));
             }
-            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID.ToLower()), ("Layout", supportedTypes._string, layout.ToLower()), ("Alias", supportedTypes._string, alias));
+            return SelectFirst_Condition(RecordingMappingTable, [ "ID", "SpecificID", "StorageGuid", "Topic", "SystemID", "Layout", "Alias", "StreamType", "LoggerStreamType" ], ParseRecordingInfo, null, false, ("StorageGuid", supportedTypes._string, storageGuid.ToString()), ("Topic", supportedTypes._string, topic), ("SystemID", supportedTypes._string, systemID), ("Layout", supportedTypes._string, layout), ("Alias", supportedTypes._string, alias));
         }
         public int getAllRecordingCount()
         {
