@@ -61,5 +61,15 @@ namespace TF3520.Tests.Core
             Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 1, "Rec", "Main/Topic", "System-A", "Layout-A", RecordingStreamType.CyclicStream));
             Assert.Equal(1, store.getAllRecordingCount());
         }
+
+        [Fact]
+        public void RecordingMappedAgainWithANewStorageNumberKeepsThatNumber()
+        {
+            var store = new RecordingMappings();
+            Guid storage = Guid.NewGuid();
+            long id = store.AddOrUpdateRecordingMapping(storage, 1, "rec", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream);
+            Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 2, "rec", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream));
+            Assert.Equal(2, store.getRecordingID_Storage(id).ID);
+        }
     }
 }

@@ -350,11 +350,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             if (existingRecording != null)
             {
                 // Topic, SystemID and Layout already matched, so a changed storage-side number
-                // alone triggers the update. UpdateRecording does not write SpecificID, though, so
-                // that changed number is not saved.
+                // alone triggers the update. UpdateRecording does not write SpecificID, so the
+                // changed number is written here.
                 if(existingRecording.RecordingID_Storage != recordingID_Storage || existingRecording.Alias != alias)
                 {
                     UpdateRecording(existingRecording.RecordingID, alias, topic, systemID, layout, streamType, loggerStreamType);
+                    Update(RecordingMappingTable, [("SpecificID", supportedTypes._long, recordingID_Storage)], ("ID", supportedTypes._long, existingRecording.RecordingID));
                 }
 
                 return existingRecording.RecordingID;
