@@ -36,11 +36,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // by the item are not lost.
             _Item.TraceMsgSend += _Item_TraceMsgSend;
 
-            // The worker starts before the fields and the queue below are assigned, so it may call
-            // AddStreams before the queue exists; the item is expected to tolerate or avoid that
-            // race.
-            ThreadPool.QueueUserWorkItem(_Item.GetStreamData, new object[] { this, startTimestamp, endTimestamp, recordId, symList, userSampleTime, layout });
-
             _recordId = recordId;
             _symList = symList;
             _startTimestamp = startTimestamp;
@@ -51,6 +46,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage
             // window can be put back in order.
             this.rawStreamQueue.SortCount = 3;
             EndOfData = false;
+
+            // The worker starts only after the fields and the queue are assigned, so its first
+            // AddStreams finds the queue.
+            ThreadPool.QueueUserWorkItem(_Item.GetStreamData, new object[] { this, startTimestamp, endTimestamp, recordId, symList, userSampleTime, layout });
         }
 
         public event EventHandler<TraceMsgEventArgs> TraceMsgSend;
