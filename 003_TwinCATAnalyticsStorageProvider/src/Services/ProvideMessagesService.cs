@@ -76,6 +76,9 @@ namespace TwinCAT.Analytics.StorageProvider.Services
             {
                 if (SendRefresh)
                 {
+                    // Cleared before the resend, so a refresh requested while it runs (e.g. by a
+                    // reconnect) is kept for the next pass.
+                    SendRefresh = false;
                     // Takes a snapshot, so that entries added during the resend do not change the
                     // list being read.
                     var logList = LogList.ToList();
@@ -83,7 +86,6 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     {
                         SendEvtMsg(i + 1, logList[i]);
                     }
-                    SendRefresh = false;
                 }
                 Thread.Sleep(2000);
             }
