@@ -65,6 +65,33 @@ namespace TF3520.Tests.Stores
             }
         }
 
+        /// <summary>A catalogue of the older layout (tbl_Storages_V2 only): its storages are copied into tbl_Storages on connect.</summary>
+        [Fact]
+        public void AnOlderCatalogueWithOnlyTheV2StorageTableIsUpgradedOnConnect()
+        {
+            Type settingsType = StoreJobs.Settings("InfluxDB", "InfluxDBStorageSettings", "Influx " + Guid.NewGuid().ToString("N"), 204800L).GetType();
+            string folder = (string)settingsType.GetField("Influx_SQLite_FolderPath")!.GetValue(null)!;
+            string name = Guid.NewGuid().ToString();
+            Directory.CreateDirectory(folder);
+            using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(folder, $"InfluxDB_{name}_DataManagement.db") + ";Pooling=False"))
+            {
+                db.Open();
+                using var cmd = db.CreateCommand();
+                cmd.CommandText = "CREATE TABLE tbl_Storages_V2 (ID INTEGER PRIMARY KEY NOT NULL, SystemID TEXT, SystemIDAlias TEXT, SymbolInfo BLOB, Layout TEXT, DataSize INTEGER, Topic TEXT, Alias TEXT, RecordAutoID INTEGER);" +
+                    $"INSERT INTO tbl_Storages_V2 VALUES (1, '{Guid.NewGuid()}', 'Plant', x'00', '{Guid.NewGuid()}', 12, 'Test/Machine', 'Machine', 3);";
+                cmd.ExecuteNonQuery();
+            }
+
+            dynamic manager = Activator.CreateInstance(settingsType.Assembly.GetTypes().Single(t => t.Name == "InfluxDBStoreManager"), name)!;
+            manager.Connect();
+            try
+            {
+                var storages = ((System.Collections.IEnumerable)manager.getStorages()).Cast<dynamic>().Select(s => ((string)s.Topic, (string)s.Alias, (string)s.LoggerStreamType)).ToList();
+                Assert.Equal(new[] { ("Test/Machine", "Machine", "plc") }, storages);
+            }
+            finally { manager.Disconnect(); }
+        }
+
         [Fact]
         public void WrongTokenOrMissingBucketEndsInTheErrorStatus()
         {

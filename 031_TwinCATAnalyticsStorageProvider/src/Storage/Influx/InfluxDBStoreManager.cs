@@ -120,8 +120,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         }
 
         /// <summary>
-        /// Upgrades an existing file in place. The V2 import runs before the column checks so that
-        /// those checks can add any columns the imported table lacks.
+        /// Upgrades an existing file in place. The V2 import runs first; the column checks then add
+        /// any columns an older tbl_Storages lacks.
         /// </summary>
         protected override void CheckTables()
         {
@@ -131,19 +131,21 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             // file.
             if (SelectAllRows_SQLCmd("SELECT name FROM sqlite_master WHERE type = 'table' AND name = '" + StoragesTable_V2 + "'", new string[] { "name" }, ParseString).Any())
             {
-                // This is the older column set, without SystemSource and LoggerStreamType. The
-                // ALTER statements further down add both columns.
+                // The copy below writes SystemSource and LoggerStreamType, so the table is made
+                // with both columns.
                 base.CreateTable(StoragesTable, new string[] {
                 "ID INTEGER PRIMARY KEY NOT NULL",
                 "SystemID TEXT",
                 "SystemIDAlias TEXT",
+                "SystemSource TEXT",
                 "SymbolInfo BLOB",
                 "Layout TEXT",
                 "DataSize INTEGER",
                 "Topic TEXT",
                 "Alias TEXT",
                 "RecordAutoID INTEGER",
-                "StreamType INTEGER"
+                "StreamType INTEGER",
+                "LoggerStreamType TEXT"
             });
                 // ToArray reads every V2 row before any insert runs. Each copied row gets a new
                 // ID, a RecordAutoID of 0, StreamType 0, LoggerStreamType "plc" and an empty
