@@ -21,6 +21,10 @@ namespace TF3520.Tests.Stores
         [Fact]
         public Task RecordIsWrittenBrowsedReadBackAndDeleted() => StoreJobs.WriteBrowseReadDelete(CreateStore(eStoreType.AzureBlob, ConnString));
 
+        /// <summary>The record's samples span the store's time range per blob (1 s) before its first write.</summary>
+        [Fact]
+        public Task RecordReachingTheTimeRangeBeforeItsFirstWriteIsWrittenAndReadBack() => StoreJobs.WriteBrowseReadDelete(CreateStore(eStoreType.AzureBlob, ConnString, maxDuration: 1));
+
         [Fact]
         public Task StorageChecksPass() => StoreJobs.Checks(CreateStore(eStoreType.AzureBlob, ConnString));
 

@@ -691,9 +691,8 @@ public class DataStorageItem_AzureBlob : DataStorageItem
     public override void _CloseWritingBlob(string blobMsg)
     {
 
-        // iotBlobDataWriter is dereferenced without a null check. It stays null until the first
-        // write has created a blob.
-        if (iotBlobDataWriter.SampleCount > 0)
+        // iotBlobDataWriter stays null until the first write has created a blob.
+        if (iotBlobDataWriter?.SampleCount > 0)
         {
             // schreibt direkt, da _CloseWritingBlob eh aus dem  Loop heraus/ nur kleiner Teil des Frames genutzt
             WriteToStore(default).Wait();
