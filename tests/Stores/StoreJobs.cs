@@ -75,14 +75,19 @@ namespace TF3520.Tests.Stores
         /// container has a fixed name on a server that other test runs on this machine share, so
         /// one run at a time checks a store type (a lock file in the temp folder).
         /// </summary>
-        public static async Task Checks(DataStore store)
+        public static async Task Checks(DataStore store) => Assert.Equal((0, 0, 0), await Checks(store, () => { }));
+
+        /// <summary>The results of CanWrite, CanRead, CanDelete, with a step on the server before CanDelete.</summary>
+        public static async Task<(int, int, int)> Checks(DataStore store, Action beforeDelete)
         {
             using FileStream runLock = await LockAcrossRuns(Path.Combine(Path.GetTempPath(), $"tf3520-checks-{store.StoreType}.lock"));
             store.Connect(true, "test store");
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-                Assert.Equal((0, 0, 0), (await store.CanWrite(cts.Token), await store.CanRead(cts.Token), await store.CanDelete(cts.Token)));
+                int write = await store.CanWrite(cts.Token), read = await store.CanRead(cts.Token);
+                beforeDelete();
+                return (write, read, await store.CanDelete(cts.Token));
             }
             finally { store.Disconnect(); }
         }

@@ -748,7 +748,6 @@ public class DataStore_PostgreSQL : DataStore
                  storeManager.DeleteTable(storeManager.Namespace, TestTableName);
                  if (!storeManager.TableExist(TestTableName))
                  {
-                     dataDeleted = true;
                      OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                  }
                  else

@@ -611,9 +611,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         public override async Task<int> CanDelete(CancellationToken cancellationToken)
         {
-            // Starts true, becomes false if rows are still found after the delete, and is reset to
-            // true once the table drop succeeds. The final result therefore reflects only the
-            // table drop.
+            // Starts true and becomes false if rows are still found after the delete; the table drop
+            // only reports its own result.
             bool deleted = true;
             try
             {
@@ -637,7 +636,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
                     if (!storeManager.TableExist(TestTableName))
                     {
-                        deleted = true;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                     }
                     else

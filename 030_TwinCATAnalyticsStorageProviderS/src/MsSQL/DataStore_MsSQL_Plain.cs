@@ -664,9 +664,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
 
         public override async Task<int> CanDelete(CancellationToken cancellationToken)
         {
-            // Starts as true, is cleared if rows survive the time-based delete, and is set true
-            // again when the table drop is confirmed. The table check therefore decides the final
-            // result.
+            // Starts as true and is cleared if rows survive the time-based delete; the table check
+            // only reports its own result.
             bool deleted = true;
             DateTime start = DateTime.FromFileTime(TestStartTimeStamp);
             DateTime end = DateTime.FromFileTime(TestEndTimeStamp);
@@ -696,7 +695,6 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
                     // check if table delete was successful;
                     if (!storeManager.TableExist(TestTableName))
                     {
-                        deleted = true;
                         OnStatusMessageReceived(DataStoreCheckStatus.Pending, "Deleted test-data table");
                     }
                     else
