@@ -1,10 +1,12 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using TF3520.Tests.Ads;
 using TF3520.Tests.Mqtt;
 using TF3520.Tests.Streams;
 using TwinCAT.Analytics.StorageProvider.Distributor;
+using TwinCAT.Analytics.StorageProvider.Info.Statistics;
 using TwinCAT.Analytics.StorageProvider.Settings;
 using TwinCAT.IoT.Communication.Client;
 using TwinCAT.IoT.Communication.PayLoad;
@@ -73,6 +75,42 @@ namespace TF3520.Tests.RuleEngine
             await Execute(service, pipeline, TcIoTAlySPRuleEnginePipelineCommandType.Delete);
             Assert.Empty(pipelines.Items);
             Assert.DoesNotContain(_engine.Engine.Rules, r => r.Pipeline == pipeline);
+        }
+
+        /// <summary>An engine that fails to create the rule given and does every other call.</summary>
+        private sealed class EngineFailingToCreate : IRuleEngineInstance
+        {
+            public int FailingRule;
+            public TcIoTAlySPRuleEngineInfo RuleEngineInfo => TcIoTAlySPRuleEngineInfo.Available;
+            public event EventHandler RuleEngineInfoChanged { add { } remove { } }
+            public event EventHandler<RuleEngineStateEvent> RuleStateChangedEvent { add { } remove { } }
+            public bool Init() => true;
+            public void ShutDown() { }
+            public RuleEngineStatisticInfo GetRuleEngineInfo() => null;
+            public ReadOnlyCollection<IRuleBase> Rules => null;
+            public RULE_ENGINE_ERROR CreateRule(TcIoTAlySPRuleConfiguration ruleConfig, Guid pipelineId, string pipelineAlias, TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfig, bool onlyCreate)
+                => ruleConfig.RuleID == FailingRule ? RULE_ENGINE_ERROR.ERROR_RULE_NOT_CREATED : RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR ActivateRule(Guid pipelineId, int ruleID) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR ModifyRule(TcIoTAlySPRuleConfiguration ruleConfig, Guid pipelineId, string pipelineAlias, TcIoTAlySPRuleEnginePipelineConfigPayload pipelineConfig) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR DeactivateRule(Guid pipelineId, int ruleID) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR DeleteRule(Guid pipelineId, int ruleID) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR TriggerRule(Guid pipelineId, int ruleID) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR RestartRule(Guid pipelineId, int ruleID) => RULE_ENGINE_ERROR.ERROR_OK;
+            public RULE_ENGINE_ERROR RestartInstance() => RULE_ENGINE_ERROR.ERROR_OK;
+        }
+
+        [Fact]
+        public async Task Pipeline_whose_first_rule_fails_to_create_is_marked_error_though_a_later_rule_is_created()
+        {
+            var pipelines = new RuleEnginePipelineList();
+            var service = new RuleEnginePipelineService(null, new EngineFailingToCreate { FailingRule = 1 }, pipelines);
+            var config = RulePipelines.Pipeline(Guid.NewGuid(), "Plant/Logger", TcIoTAlySPRuleTypes.BatchDataRule, TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg);
+            config.DataManagement.Rules.Add(RulePipelines.Pipeline(Guid.NewGuid(), "Plant/Logger", TcIoTAlySPRuleTypes.BatchDataRule, TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg).DataManagement.Rules[0]);
+            config.DataManagement.Rules[1].RuleID = 2;
+
+            await Execute(service, Guid.NewGuid(), TcIoTAlySPRuleEnginePipelineCommandType.CreateStart, config);
+
+            Assert.Equal(TcIoTAlySPRuleEnginePipelineStatus.Error, pipelines.Items.Single().Status);
         }
 
         [Fact]

@@ -215,7 +215,8 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     // that was not created is treated as existing and is modified.
                     if (summaryRuleCreationErrors.ContainsKey(ruleExportConfig.RuleID))
                     {
-                        if (summaryRuleCreationErrors[ruleExportConfig.RuleID] == RULE_ENGINE_ERROR.ERROR_OK)
+                        resultRuleEngineError = summaryRuleCreationErrors[ruleExportConfig.RuleID];
+                        if (resultRuleEngineError == RULE_ENGINE_ERROR.ERROR_OK)
                         {
                             resultRuleEngineError = _Instance.ActivateRule(ruleEnginePipelineItem.RuleEnginePipeline, ruleExportConfig.RuleID);
                         }
@@ -224,9 +225,9 @@ namespace TwinCAT.Analytics.StorageProvider.Services
                     {
                         resultRuleEngineError = _Instance.ModifyRule(ruleExportConfig, ruleEnginePipelineItem.RuleEnginePipeline, ruleEnginePipelineItem.Alias, configCmd);
                     }
-                    // resultRuleEngineError still holds the value from the last call. If a created
-                    // rule failed and so was not activated, the creation error is checked again
-                    // here and the pipeline is marked Error.
+                    // resultRuleEngineError holds this rule's result: its creation error if it
+                    // was created but not activated, else the result of ActivateRule or
+                    // ModifyRule. Any error marks the pipeline Error.
                     if (resultRuleEngineError != RULE_ENGINE_ERROR.ERROR_OK)
                     {
                         ruleEnginePipelineItem.Status = TcIoTAlySPRuleEnginePipelineStatus.Error;
