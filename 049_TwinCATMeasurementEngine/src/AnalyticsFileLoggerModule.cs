@@ -36,11 +36,12 @@ namespace TwinCAT.Measurement.Engine
         protected override void ValidateUniqueEndpoint()
         {
             string currentKey = GetFilePathKey();
-            if (currentKey == null) return;
 
-            // Frees this logger's old key first, so changing the path or disabling the logger
-            // releases the earlier path.
+            // Frees this logger's old key first, so changing or clearing the path or disabling the
+            // logger releases the earlier path.
             UnregisterEndpoint();
+
+            if (currentKey == null) return;
 
             if (!Enabled) return;
 

@@ -39,15 +39,14 @@ namespace TwinCAT.Measurement.Engine
         {
             string endpointKey = this.GetMqttEndpointKey();
 
-            // Without a host or topic, no key is checked and any earlier registration stays in
-            // place.
+            // Unregister from old endpoint key before re-registering
+            this.UnregisterEndpoint();
+
+            // Without a host or topic, no key is checked and none is registered.
             if (endpointKey == null)
             {
                 return;
             }
-
-            // Unregister from old endpoint key before re-registering
-            this.UnregisterEndpoint();
 
             // A disabled logger releases its endpoint and does not claim a new one.
             if (!this.Enabled)
