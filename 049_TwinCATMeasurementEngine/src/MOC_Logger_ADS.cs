@@ -44,8 +44,9 @@ namespace TwinCAT.Measurement.Engine
             {
                 for (int i = 0; i < symbols.Count; i++)
                 {
-                    // This adds a property to the Symbol objects held by the config, so running
-                    // the builder again adds a further TargetSymbolName entry each time.
+                    // The Symbol objects are the config's own, so an entry left by an earlier
+                    // build is replaced, not repeated.
+                    symbols[i].Properties.RemoveAll(p => p.Name == "TargetSymbolName");
                     symbols[i].Properties.Add(new Property("TargetSymbolName", Config.TargetVariableNames.ElementAt(i)));
                 }
             }
