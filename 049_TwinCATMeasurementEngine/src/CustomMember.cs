@@ -57,12 +57,12 @@ namespace TwinCAT.Measurement.Engine
         }
 
         /// <summary>
-        /// The key/value pairs are never read; SetByProperties reads ReflectionProperty, which is
-        /// still null in this constructor.
+        /// The key/value pairs are applied as the member's attributes, as the reflected ones are
+        /// in the constructor below; each value is read as its string.
         /// </summary>
         public CustomMember(Environment env, uint moduleId, IEnumerable<KeyValuePair<string, object>> values) : this(env, moduleId)
         {
-            SetByProperties();
+            SetByProperties(values.Select(v => new KeyValuePair<string, string>(v.Key, Convert.ToString(v.Value))));
         }
 
         public CustomMember(Environment env, uint moduleId, IReflectionProperty prop) : this(env, moduleId)
@@ -74,7 +74,7 @@ namespace TwinCAT.Measurement.Engine
             _SymbolShortName = ReflectionProperty.Name;
             // Attributes are applied after name and type are set, so a WBC_DefaultValue attribute
             // can convert using TypeName.
-            SetByProperties();
+            SetByProperties(ReflectionProperty.Properties);
             // A DisplayName attribute replaces the reflected name, while SymbolShortName keeps the
             // reflected one.
             if(!string.IsNullOrEmpty(DisplayName))
@@ -447,13 +447,13 @@ namespace TwinCAT.Measurement.Engine
             }
         }
 
-        private void SetByProperties()
+        private void SetByProperties(IEnumerable<KeyValuePair<string, string>> properties)
         {
             // Attribute loop: unrecognised keys are ignored, and a later duplicate key overwrites
             // an earlier one. The Usage fields are written to the private fields directly, so no
             // PropertyChanged events fire during construction.
             Enabled = true;
-            foreach (var pair in this.ReflectionProperty.Properties)
+            foreach (var pair in properties)
             {
                 var attrName = pair.Key;
                 var attrValue = pair.Value;
