@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Text.Json;
 
@@ -111,11 +112,12 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                 yield return $"-key_pwd \"{Key_Pwd}\"";
             }
             // Users are packed as name#password, with entries separated by '|'. For example,
-            // [("a","x"),("b","y")] becomes a#x|b#y.
+            // [("a","x"),("b","y")] becomes a#x|b#y. A '\' or '|' in a password is escaped with
+            // '\', so ("a","x|y") becomes a#x\|y.
             string list = "";
             foreach (var item in User)
             {
-                list += item.username + "#" + item.password + "|";
+                list += item.username + "#" + item.password.Replace("\\", "\\\\").Replace("|", "\\|") + "|";
             }
             // Removes the separator left after the last entry. With no users the list is empty and
             // -user "" is still emitted.
@@ -200,9 +202,9 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                         Key_Pwd = item.Value;
                         break;
                     case "-user":
-                        // A segment without '#', such as the empty value produced by an empty user
-                        // list, adds no user.
-                        var spl = item.Value.Split('|');
+                        // Entries are split only at a '|' not escaped by '\'. A segment without
+                        // '#', such as the empty value produced by an empty user list, adds no user.
+                        var spl = Regex.Split(item.Value, @"(?<=(?:^|[^\\])(?:\\\\)*)\|");
                         for (int i = 0; i < spl.Length; i++)
                         {
                             var seg = spl[i];
@@ -211,8 +213,9 @@ namespace TwinCAT.Analytics.StorageProvider.Distributor
                                 var segs = seg.Split(new[] { '#' }, 2);
                                 if (segs.Length > 1)
                                 {
-                                    // Only the parts before and after the first '#' are used.
-                                    User.Add((segs[0], segs[1]));
+                                    // Only the parts before and after the first '#' are used;
+                                    // the password is unescaped.
+                                    User.Add((segs[0], Regex.Replace(segs[1], @"\\([\\|])", "$1")));
                                 }
                             }
                         }

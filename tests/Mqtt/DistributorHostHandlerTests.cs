@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -59,6 +60,17 @@ namespace TF3520.Tests.Mqtt
                 handler.Close();
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void UserPasswordWithSeparatorsIsReadBackFromTheArgumentList()
+        {
+            var settings = new DistributorSettings { ServerName = "127.0.0.1", ServerPort = 1883 };
+            settings.User.Add(("u", "p|q#r"));
+            settings.User.Add(("v", "w"));
+            var read = new DistributorSettings();
+            read.FromArguments(settings.ToArgumentList(null).ToArray());
+            Assert.Equal(settings.User, read.User);
         }
 
         [Fact]
