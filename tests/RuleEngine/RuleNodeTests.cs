@@ -66,19 +66,19 @@ namespace TF3520.Tests.RuleEngine
             node.Modules.Select(m => m.ModuleInstance).SelectMany(m => m.SubMember.OfType<IModuleParameter>().Select(p => (m.ModuleInfo.Name + "." + p.Name, p.ForceReadValue())))
                 .Where(p => p.Item2 != null).GroupBy(p => p.Item1).ToDictionary(g => g.Key, g => g.Last().Item2.ToString());
 
-        public static TheoryData<TcIoTAlySPNodeTypeDefinition, string, string[]> ActionNodes => new()
+        public static TheoryData<TcIoTAlySPNodeTypeDefinition, string, string[], string, string> ActionNodes => new()
         {
-            { TcIoTAlySPNodeTypeDefinition.ActionDownsampling, "{\"DownsamplingFactor\":5}", new[] { "CTcAlyDownsampling_1Ch.Downsampling Factor=5" } },
-            { TcIoTAlySPNodeTypeDefinition.ActionEdgeCounter, "{\"OperatorEdge\":\">\",\"ThresholdEdge\":\"2.5\"}", new[] { "CTcAlyEdgeCounter_1Ch.Operator Edge=GreaterThan", "CTcAlyEdgeCounter_1Ch.Threshold Edge=2.5" } },
+            { TcIoTAlySPNodeTypeDefinition.ActionDownsampling, "{\"DownsamplingFactor\":5}", new[] { "CTcAlyDownsampling_1Ch.Downsampling Factor=5" }, "DownsamplingFactor=7", "CTcAlyDownsampling_1Ch.Downsampling Factor=7" },
+            { TcIoTAlySPNodeTypeDefinition.ActionEdgeCounter, "{\"OperatorEdge\":\">\",\"ThresholdEdge\":\"2.5\"}", new[] { "CTcAlyEdgeCounter_1Ch.Operator Edge=GreaterThan", "CTcAlyEdgeCounter_1Ch.Threshold Edge=2.5" }, "ThresholdEdge=4.5", "CTcAlyEdgeCounter_1Ch.Threshold Edge=4.5" },
             // an interval makes it the interval module
-            { TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg, "{\"IntervalTime\":1000}", new[] { "CTcAlyMinMaxAvgInterval_1Ch.Interval=1000" } },
+            { TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg, "{\"IntervalTime\":1000}", new[] { "CTcAlyMinMaxAvgInterval_1Ch.Interval=1000" }, "IntervalTime=2000", "CTcAlyMinMaxAvgInterval_1Ch.Interval=2000" },
             // one input with a value: only the single channel module, operator by its sign
-            { TcIoTAlySPNodeTypeDefinition.ActionMathOperation, "{\"UseValue\":true,\"ValueOperator\":\"*\",\"MathOperand\":\"3\"}", new[] { "CTcAlyMathOperation_1Ch.Mathematical Operator=Multiplication", "CTcAlyMathOperation_1Ch.Mathematical Operand=3" } },
+            { TcIoTAlySPNodeTypeDefinition.ActionMathOperation, "{\"UseValue\":true,\"ValueOperator\":\"*\",\"MathOperand\":\"3\"}", new[] { "CTcAlyMathOperation_1Ch.Mathematical Operator=Multiplication", "CTcAlyMathOperation_1Ch.Mathematical Operand=3" }, "MathOperand=5", "CTcAlyMathOperation_1Ch.Mathematical Operand=5" },
         };
 
         [Theory]
         [MemberData(nameof(ActionNodes))]
-        public void Action_node_writes_its_properties_to_its_modules(TcIoTAlySPNodeTypeDefinition type, string properties, string[] expected)
+        public void Action_node_writes_its_properties_to_its_modules(TcIoTAlySPNodeTypeDefinition type, string properties, string[] expected, string update, string expectedAfterUpdate)
         {
             int outputs = type is TcIoTAlySPNodeTypeDefinition.ActionMinMaxAvg or TcIoTAlySPNodeTypeDefinition.ActionEdgeCounter ? 3 : 1;
             var config = Config(type, JsonConvert.DeserializeObject(properties), outputsPerInput: outputs);
@@ -96,6 +96,10 @@ namespace TF3520.Tests.RuleEngine
             foreach (var item in expected)
                 Assert.Equal(item, item.Split('=')[0] + "=" + parameters.GetValueOrDefault(item.Split('=')[0]));
             Assert.Equal(config.InputOutputMappings[1].Count, node.Outputs.Count);
+
+            // a parameter update, given as text, is kept and written to the modules
+            node.UpdateParameter([new ParameterUpdate("7", update.Split('=')[0], update.Split('=')[1])]);
+            Assert.Equal(expectedAfterUpdate.Split('=')[1], Parameters(node)[expectedAfterUpdate.Split('=')[0]]);
         }
 
         [Fact]
@@ -116,6 +120,11 @@ namespace TF3520.Tests.RuleEngine
             Assert.Equal(("TP", "10000000000"), (parameters["CTcAlyTimer_1Ch.Timer Mode"], parameters["CTcAlyTimer_1Ch.Interval"]));
             // the condition's result is the timer's output
             Assert.Equal("Output", Assert.Single(node.Outputs).Output.Name);
+
+            // a parameter update, given as text, is kept and written to the modules
+            node.UpdateParameter([new ParameterUpdate("7", "Duration", "00:00:20"), new ParameterUpdate("7", "WeekdayChecked", "2")]);
+            parameters = Parameters(node);
+            Assert.Equal(("4", "20000000000"), (parameters["CTcAlyCalendar.Day Of Week Mask"], parameters["CTcAlyTimer_1Ch.Interval"]));
         }
 
         [Theory]

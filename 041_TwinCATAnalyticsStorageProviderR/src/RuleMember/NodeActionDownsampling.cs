@@ -120,7 +120,7 @@ internal class NodeActionDownsampling : ActionNodeBase
 
         foreach(var update in parameterUpdates)
         {
-            PropertyInfo propertyInfo = configType.GetProperty("Parameter");
+            PropertyInfo propertyInfo = configType.GetProperty(update.Parameter);
 
             if (propertyInfo == null)
             {
@@ -128,7 +128,9 @@ internal class NodeActionDownsampling : ActionNodeBase
                 continue;
             }
 
-            propertyInfo.SetValue(nodeProps, update.Value);
+            propertyInfo.SetValue(nodeProps, new Newtonsoft.Json.Linq.JValue(update.Value).ToObject(propertyInfo.PropertyType));
         }
+        // NodeProps is read anew from the configuration, so the changed props are written back to it.
+        NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(nodeProps);
     }
 }

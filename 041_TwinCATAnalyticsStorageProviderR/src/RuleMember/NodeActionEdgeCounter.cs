@@ -145,16 +145,18 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
             foreach (var r in parameterUpdates) 
             {
-                // Each update looks up a property called "Parameter" on the properties type and
-                // sets it on the properties object.
-                var pi = type.GetProperty("Parameter");
+                // Each update looks up the property it names on the properties type and sets it
+                // on the properties object.
+                var pi = type.GetProperty(r.Parameter);
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                     continue;
                 }
-                pi.SetValue(props, r.Value, null);                
+                pi.SetValue(props, new Newtonsoft.Json.Linq.JValue(r.Value).ToObject(pi.PropertyType), null);                
             }
+            // NodeProps is read anew from the configuration, so the changed props are written back to it.
+            NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
         }
     }
 }

@@ -253,16 +253,16 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             }
             foreach (var r in parameterUpdates)
             {
-                var pi = type.GetProperty("Parameter");
+                var pi = type.GetProperty(r.Parameter);
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                     continue;
                 }
-                // Every update writes to the same "Parameter" property on the properties object;
-                // properties read through NodeProps are deserialized again and do not change.
-                pi.SetValue(props, r.Value, null);
+                pi.SetValue(props, new Newtonsoft.Json.Linq.JValue(r.Value).ToObject(pi.PropertyType), null);
             }
+            // NodeProps is read anew from the configuration, so the changed props are written back to it.
+            NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
         }
 
     }

@@ -153,16 +153,17 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
             
             foreach (var r in parameterUpdates) 
             {
-                // Each update is written to a "Parameter" property on the properties object; the
-                // properties come from deserialization and keep no changes.
-                var pi = type.GetProperty("Parameter");
+                // Each update is written to the property it names on the properties object.
+                var pi = type.GetProperty(r.Parameter);
                 if (pi == null)
                 {
                     RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                     continue;
                 }
-                pi.SetValue(props, r.Value, null);
+                pi.SetValue(props, new Newtonsoft.Json.Linq.JValue(r.Value).ToObject(pi.PropertyType), null);
             }
+            // NodeProps is read anew from the configuration, so the changed props are written back to it.
+            NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
         }
     }
 }

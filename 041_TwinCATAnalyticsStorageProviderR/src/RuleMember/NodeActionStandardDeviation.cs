@@ -172,14 +172,16 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
       foreach (ParameterUpdate parameterUpdate in parameterUpdates )
       {
         System.Reflection.PropertyInfo property =
-          configType.GetProperty("Parameter");
+          configType.GetProperty(parameterUpdate.Parameter);
         if (property == null)
         {
           this.RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET,null));
           continue;
         }
-        property.SetValue(nodeProps, parameterUpdate.Value);
+        property.SetValue(nodeProps, new Newtonsoft.Json.Linq.JValue(parameterUpdate.Value).ToObject(property.PropertyType));
       }
+      // NodeProps is read anew from the configuration, so the changed props are written back to it.
+      NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(nodeProps);
     }
   }
 }

@@ -860,15 +860,17 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
 
             foreach (ParameterUpdate paramUpdate in parameterUpdates)
             {
-                var parameter = nodePropertiesType.GetProperty("Parameter");
+                var parameter = nodePropertiesType.GetProperty(paramUpdate.Parameter);
                 if (parameter == null)
                 {
                     RaiseMessage(new Helper.RuleEngineMessageArgs("Could not get property 'Parameter'", Helper.RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                     continue;
                 }
 
-                parameter.SetValue(props, paramUpdate.Value);
+                parameter.SetValue(props, new Newtonsoft.Json.Linq.JValue(paramUpdate.Value).ToObject(parameter.PropertyType));
             }
+            // NodeProps is read anew from the configuration, so the changed props are written back to it.
+            NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
         }
         /// <summary>
         /// Determines whether [is numeric compare mode].

@@ -461,8 +461,11 @@ namespace TwinCAT.Analytics.StorageProvider.RuleEngine.RuleMember
                     continue;
                 }
 
-                PropInfo.SetValue(props, pu.Value);
+                // The value comes as text and is converted to the property's type.
+                PropInfo.SetValue(props, new Newtonsoft.Json.Linq.JValue(pu.Value).ToObject(PropInfo.PropertyType));
             }
+            // NodeProps is read anew from the configuration, so the changed props are written back to it.
+            NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
         }
     }
 }

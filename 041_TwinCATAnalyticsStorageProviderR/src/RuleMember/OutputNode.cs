@@ -125,15 +125,17 @@ internal class OutputNode : RuleNodeBase
 
         foreach (var parameter in parameterUpdates)
         {
-            var prop = myType.GetProperty("Parameter");
+            var prop = myType.GetProperty(parameter.Parameter);
             if (prop == null)
             {
                 RaiseMessage(new RuleEngineMessageArgs("Could not get property 'Parameter'", RuleEngineMessageType.Error, RULE_ENGINE_ERROR.ERROR_NODE_PROPERTY_NOT_SET));
                 continue;
             }
 
-            prop!.SetValue(props, parameter.Value, null);
+            prop!.SetValue(props, new Newtonsoft.Json.Linq.JValue(parameter.Value).ToObject(prop.PropertyType), null);
         }
+        // NodeProps is read anew from the configuration, so the changed props are written back to it.
+        NodeConfig.NodeProperties = Newtonsoft.Json.Linq.JObject.FromObject(props);
     }
 
     /// <summary>
