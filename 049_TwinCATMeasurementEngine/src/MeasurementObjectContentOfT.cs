@@ -77,14 +77,13 @@ namespace TwinCAT.Measurement.Engine
         /// <param name="env">The measurement engine environment.</param>
         protected void UpdateConfig(Environment env)
         {
-            // Changes requested in Op are dropped, not queued, because PendingConfigUpdate is
-            // never set here.
+            PendingConfigUpdate = true;
+
+            // A change requested in Op stays pending; the next move out of PreOp applies it.
             if (State == ObjectState.Op)
             {
                 return;
             }
-
-            PendingConfigUpdate = true;
 
             // In PreOp the flag alone is enough; the next SetSafeOp or SetOp applies it.
             if (State == ObjectState.PreOp)
