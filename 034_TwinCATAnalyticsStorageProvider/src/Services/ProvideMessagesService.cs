@@ -123,7 +123,10 @@ namespace TwinCAT.Analytics.StorageProvider.Services {
             // are not sent out of order.
             lock (lockSend) {
                 if (!InstanceServer.Connected) {
-                    ASP_Logging.LogServerWarning("Provide Messages: " + SendType + " skipped, client is not connected.");
+                    // Not for a change of the log list itself: the warning is a new entry there and
+                    // would call this again without end.
+                    if (SendType != "CollectionChanged")
+                        ASP_Logging.LogServerWarning("Provide Messages: " + SendType + " skipped, client is not connected.");
                     return;
                 }
 
