@@ -1,6 +1,7 @@
 using AnalyticsStreamPublisher;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Helper;
+using TwinCAT.Analytics.StorageProvider.Helper.Interfaces;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
@@ -189,6 +190,13 @@ namespace TF3520.Tests.Service
             var sent = await message.Task.WaitAsync(Wait);
             Assert.Equal((MessageSeverity.Error, unknown), (sent.Severity, sent.StorageGuid));
             Assert.Contains($"storage [{unknown}] is unknown or offline", sent.Message);
+        }
+
+        [Fact]
+        public void ContinueOfAStreamNoLongerListedDoesNotThrowOutOfTheCall()
+        {
+            // an exception escaping the async void method is posted to the test's context and fails the test
+            fx.Get<IHistoricalStreamMan>("HistoricalStreamCtrl").ContinueHistoricalStream(Guid.NewGuid());
         }
     }
 }

@@ -317,27 +317,35 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         /// <summary>
         /// Declared async void, so the caller gets control back at the first await and cannot wait
-        /// for the continue request or catch its exceptions. An unknown guid throws
-        /// KeyNotFoundException from the indexer before anything is sent.
+        /// for the continue request or catch its exceptions; they are therefore caught and logged
+        /// here. An unknown guid throws KeyNotFoundException from the indexer before anything is
+        /// sent.
         /// </summary>
         public async void ContinueHistoricalStream(Guid historicalStreamGuid, int maxSampleCount = 0, int maxPackageSize_kb = 0, int sendDuration_ms = 0)
         {
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Running;
-
-            var histStream = this[historicalStreamGuid];
-
-            // Limits are changed only when both maxSampleCount and maxPackageSize_kb are positive.
-            // The default of 0 for each means the stream simply resumes with its current settings.
-            if (maxSampleCount > 0 && maxPackageSize_kb > 0)
+            try
             {
-                StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+                this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Running;
 
-                // The 10 ms pause separates the update request from the continue request that
-                // follows, so the new limits are sent before the stream resumes.
-                await Task.Delay(10);
+                var histStream = this[historicalStreamGuid];
+
+                // Limits are changed only when both maxSampleCount and maxPackageSize_kb are positive.
+                // The default of 0 for each means the stream simply resumes with its current settings.
+                if (maxSampleCount > 0 && maxPackageSize_kb > 0)
+                {
+                    StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+
+                    // The 10 ms pause separates the update request from the continue request that
+                    // follows, so the new limits are sent before the stream resumes.
+                    await Task.Delay(10);
+                }
+
+                StorageHdl.HistoricalStream_Continue(histStream.StorageGuid, histStream.HistoricalStreamTopic);
             }
-
-            StorageHdl.HistoricalStream_Continue(histStream.StorageGuid, histStream.HistoricalStreamTopic);
+            catch (Exception ex)
+            {
+                ASP_Logging.LogServerError("Continue Historical Stream: " + ex.Message, ex.StackTrace);
+            }
         }
         #endregion Cont Methoden
 
