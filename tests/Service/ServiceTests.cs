@@ -1,3 +1,4 @@
+using System.Reflection;
 using AnalyticsStreamPublisher;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Helper;
@@ -6,7 +7,9 @@ using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Payload.Cmd;
 using TwinCAT.Analytics.StorageProvider.Payload.Desc;
 using TwinCAT.Analytics.StorageProvider.Payload.Msg;
+using TwinCAT.Analytics.StorageProvider.StorageHandler;
 using TwinCAT.Analytics.StorageProvider.StorageHandler.Helper;
+using TwinCAT.Analytics.StorageProvider.StorageSlave.EvtArgs;
 using TwinCAT.IoT.Communication.Client;
 using TwinCAT.IoT.Communication.Stream;
 using Xunit;
@@ -197,6 +200,18 @@ namespace TF3520.Tests.Service
         {
             // an exception escaping the async void method is posted to the test's context and fails the test
             fx.Get<IHistoricalStreamMan>("HistoricalStreamCtrl").ContinueHistoricalStream(Guid.NewGuid());
+        }
+
+        [Fact]
+        public void StopAfterCloseEnds()
+        {
+            var streams = new ActiveHistoricalStreamsController(new StorageHandle(null), new ExternalBrokerManager());
+            streams.Start();
+            var stream = new HistoricalStream(Guid.NewGuid(), "Replay/3", HistStreamState.Running, 1, -1, Guid.NewGuid(), 0, 0, 0, 0);
+            typeof(ActiveHistoricalStreamsController).GetMethod("NewActiveHistStreamReceived", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(streams, [null, new NewHistStreamsEventArgs([stream])]);
+            streams.Close();
+            Assert.True(streams.Stop().Wait(TimeSpan.FromSeconds(5)));
         }
     }
 }

@@ -69,20 +69,20 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         #region Stop
         public Task Stop()
         {
-            // Cancels every stream in storage, then waits until the dictionary becomes empty. The
-            // dictionary is emptied only when the storage handle reports the new active set
-            // through NewActiveHistStreamReceived.
+            // Cancels every stream in storage, then waits until the dictionary becomes empty or
+            // Close has been called. The dictionary is emptied only when the storage handle
+            // reports the new active set through NewActiveHistStreamReceived.
             return Task.Run(async () =>
             {
                 this.CancelAllHistoricalStreams();
 
                 int count = 0;
-                while (this.Items.Any())
+                while (this.Items.Any() && !cancelToken.IsCancellationRequested)
                 {
                     count++;
                     // The first 15 checks follow each other without a pause. After that, each
-                    // check waits 500 ms. The loop has no upper limit, so the task finishes only
-                    // when the dictionary is empty.
+                    // check waits 500 ms. The task finishes when the dictionary is empty, or when
+                    // Close has unsubscribed from the pushes that would empty it.
                     if (count > 15)
                     {
                         await Task.Delay(500);
