@@ -349,6 +349,11 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
             var existingRecording = getRecordingByParameters(storageGUID, topic, systemID, layout, alias);
             if (existingRecording != null)
             {
+                // A blank alias matched any alias above and keeps the stored one.
+                if (string.IsNullOrWhiteSpace(alias))
+                {
+                    alias = existingRecording.Alias;
+                }
                 // Topic, SystemID and Layout already matched, so a changed storage-side number
                 // alone triggers the update. UpdateRecording does not write SpecificID, so the
                 // changed number is written here.
