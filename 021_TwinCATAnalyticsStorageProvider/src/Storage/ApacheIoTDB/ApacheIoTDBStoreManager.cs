@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using TwinCAT.Analytics.StorageProvider.Storage.Settings;
 using TwinCAT.Analytics.StorageProvider.Storage.SQLiteHandling;
 using TwinCAT.Analytics.StorageProvider.StorageManager;
@@ -12,8 +13,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 {
 	/// <summary>
 	/// Keeps the SQLite bookkeeping for one IoTDB storage: data sources (tbl_Storages), recording
-	/// sessions (tbl_Records), locations and session splits. The connection is shared through a
-	/// static counter, so every instance in the process counts towards the same open connection.
+	/// sessions (tbl_Records), locations and session splits. The connection is counted per
+	/// instance, so the users of one instance (one storage and its own SQLite file) share it.
 	/// </summary>
 	public class ApacheIoTDBStoreManager : SQLiteStoreManager
 	{
@@ -21,16 +22,14 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		private const string StoragesTable = "tbl_Storages";
 		private const string TableLocation = "tbl_Location";
 		private const string RecordSeparationTable = "tbl_RecordSeparations";
-		// NOTE: Increasing cross-thread counter. IMPORTANT: It's NOT reentrant safe.
-		//		 This behavior is actually intentional, as we don't want to run into locks
-		//		 never being set to zero. The counter only counts up and down externally and 
+		// NOTE: Cross-thread counter of this instance, changed through Interlocked.
+		//		 The counter only counts up and down externally and 
 		//		 doesn't do any additional management. Since external usage is generally
 		//		 combined with "finally" statements, that does the job perfectly.
 		//		 It comes in handy when a manager instance is shared with multiple runtimes
 		//		 or external usages of the same manager instance are done.
 		//		 Example: Share same manager with multiple issuers
-		//		 Recommendation: Don't change behavior!
-		private static int counter = 0;
+		private int counter = 0;
 
 		/// <summary>
 		/// Each storage name gets its own SQLite file, named "IoTDB_&lt;name&gt;_DataManagement",
@@ -48,7 +47,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 				base.Connect();
 				// Counted only after base.Connect() succeeds, so a failed connect leaves no count
 				// behind and needs no matching Disconnect.
-				counter += 1;
+				Interlocked.Increment(ref counter);
 			}
 			catch (Exception ex)
 			{
@@ -60,7 +59,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 		{
 			// The check keeps the counter from going below zero. A Disconnect at zero still closes
 			// the connection.
-			if (counter > 0) { counter -= 1; }
+			if (Interlocked.Decrement(ref counter) < 0) { Interlocked.Increment(ref counter); }
 			// Closes only when the last user has released it, so one user cannot close the
 			// connection under another that still holds it.
 			if (counter == 0) { base.Disconnect(); }

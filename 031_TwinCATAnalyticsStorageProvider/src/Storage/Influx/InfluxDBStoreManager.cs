@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using TwinCAT.Analytics.StorageProvider.Info;
 using static TwinCAT.Analytics.StorageProvider.Info.HistoricalRecordingInfo;
 using TwinCAT.Analytics.StorageProvider.Logger;
@@ -19,11 +20,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
     public class InfluxDBStoreManager : SQLiteStoreManager
     {
         /// <summary>
-        /// This count is static, so every instance shares it, whichever storage name it was built
-        /// with. Only a successful base.Connect raises it, and Disconnect closes the connection
-        /// only once it is back at zero.
+        /// This count belongs to the instance, so managers of other storages (each with its own
+        /// SQLite file) do not count towards it. Only a successful base.Connect raises it, and
+        /// Disconnect closes the connection only once it is back at zero.
         /// </summary>
-        static int counter;
+        int counter;
 
         const string RecordsTable = "tbl_Records";
         const string StoragesTable = "tbl_Storages";
@@ -44,7 +45,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
             try
             {
                 base.Connect();
-                counter++;
+                Interlocked.Increment(ref counter);
             }
             catch (Exception e)
             {
@@ -56,9 +57,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Influx
         {
             // The counter never goes below zero. A Disconnect with no matching Connect still
             // reaches base.Disconnect.
-            if (counter > 0)
+            if (Interlocked.Decrement(ref counter) < 0)
             {
-                counter--;
+                Interlocked.Increment(ref counter);
             }
             if (counter == 0)
             {
