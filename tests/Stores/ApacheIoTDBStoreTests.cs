@@ -65,5 +65,22 @@ namespace TF3520.Tests.Stores
             }
             finally { store.Disconnect(); }
         }
+
+        /// <summary>A storage the catalogue keeps under a system alias is found again by a lookup without one.</summary>
+        [Fact]
+        public void StorageKeptUnderASystemAliasIsFoundByALookupWithoutOne()
+        {
+            Type settingsType = StoreJobs.Settings("ApacheIoTDB", "ApacheIoTDBStorageSettings", "127.0.0.1", 6667, "admin", "pw", 4).GetType();
+            dynamic manager = Activator.CreateInstance(settingsType.Assembly.GetTypes().Single(t => t.Name == "ApacheIoTDBStoreManager"), Guid.NewGuid().ToString())!;
+            manager.Connect();
+            try
+            {
+                Guid system = Guid.NewGuid(), layout = Guid.NewGuid();
+                long Lookup(string systemIDAlias) => manager.ReturnOrAddStorage(system, new byte[] { 1 }, layout, 12u, "Test/Machine", systemIDAlias, "Machine",
+                    HistoricalRecordingInfo.RecordingStreamType.CyclicStream, "plc", "");
+                Assert.Equal(Lookup("Plant"), Lookup(null));
+            }
+            finally { manager.Disconnect(); }
+        }
     }
 }

@@ -394,14 +394,9 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.ApacheIoTDB
 
 				// Only use SystemIDAlias for matching when it is explicitly provided.
 				// When empty, match on SystemID only - this allows updating the alias later.
-				if (systemIDAlias != null)
+				if (!string.IsNullOrEmpty(systemIDAlias))
 				{
 					cond.Add(("systemIDAlias", supportedTypes._string, systemIDAlias));
-				}
-				else
-				{
-					// Add empty SystemIDAlias as explicit condition to match records with NULL or empty alias
-					cond.Add(("systemIDAlias", supportedTypes._string, ""));
 				}
 
 				if (symInfo != null)
