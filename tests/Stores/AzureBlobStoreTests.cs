@@ -1,6 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
+using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Storage;
 using Xunit;
 using static TF3520.Tests.Stores.FileStoreJobs;
 
@@ -31,5 +40,47 @@ namespace TF3520.Tests.Stores
         [Fact]
         public void WrongAccountKeyEndsInTheErrorStatus() =>
             StoreJobs.ConnectFails(CreateStore(eStoreType.AzureBlob, ConnString.Replace(DevAccountKey, Convert.ToBase64String(new byte[64]))));
+
+        /// <summary>
+        /// A record of the older layout (symInfo beside record1/data0..data2), taken in by the rescan of a
+        /// new catalogue: it spans its data blobs, and cutting it to size deletes the older ones and keeps the newest.
+        /// </summary>
+        [Fact]
+        public void OldLayoutRecordIsCutToSize()
+        {
+            string containerName = "old" + Guid.NewGuid().ToString("N");
+            var settings = StoreJobs.Settings("AzureBlob", "AzureStorageSettings", containerName, ConnString, SecurityProtocolType.Tls12);
+            settings.StorageInfos.StorageGUID = Guid.NewGuid();
+            Type clientType = Assembly.LoadFrom(Path.Combine(ASPDefinitions.sServiceFolder, "Storages", "AzureBlob", "Azure.Storage.Blobs.dll")).GetType("Azure.Storage.Blobs.BlobContainerClient")!;
+            dynamic container = Activator.CreateInstance(clientType, ConnString, containerName)!;
+            container.CreateIfNotExists();
+            void Upload(string name, Dictionary<string, string> metadata)
+            {
+                dynamic blob = container.GetBlobClient(name);
+                blob.Upload(new MemoryStream(new byte[2048]));
+                blob.SetMetadata(metadata);
+            }
+            Upload("plant/machine/symInfo", new() { ["topic"] = "Test/Machine", ["systemID"] = Guid.NewGuid().ToString(), ["layout"] = Guid.NewGuid().ToString(),
+                ["alias"] = "Machine", ["cycleTime"] = CycleTime.ToString(), ["dataSize"] = "12" });
+            string[] data = Enumerable.Range(0, 3).Select(i => $"plant/machine/record1/data{i}").ToArray();
+            for (int i = 0; i < 3; i++)
+                Upload(data[i], new() { ["StartTimestamp"] = Expected(2 * i).Item1.ToString(), ["EndTimestamp"] = Expected(2 * i + 1).Item1.ToString() });
+
+            DataStore store = StoreJobs.Create(eStoreType.AzureBlob, settings);
+            store.Connect(true, "test store");
+            try
+            {
+                RecordInfo record = null;
+                Assert.True(SpinWait.SpinUntil(() => (record = store.Browse().SelectMany(store.BrowseRecords).FirstOrDefault()) != null, TimeSpan.FromSeconds(20)));
+                Assert.Equal((Expected(0).Item1, Expected(5).Item1), (record.StartTimestampTicks, record.EndTimestampTicks));
+                Assert.True(store.InitializeExistingStorageItem(record).DeleteDataDataBased(0, out _));
+                Assert.Equal(new[] { false, false, true }, data.Select(name => (bool)container.GetBlobClient(name).Exists().Value));
+            }
+            finally
+            {
+                store.Disconnect();
+                container.Delete();
+            }
+        }
     }
 }

@@ -401,7 +401,7 @@ public class DataStorageItem_AzureBlob : DataStorageItem
         var hierarchyItems = this.analyticsContainer.GetBlobsByHierarchy(global::Azure.Storage.Blobs.Models.BlobTraits.Metadata,
                                                                          global::Azure.Storage.Blobs.Models.BlobStates.None,
                                                                          "/",
-                                                                         this.AzureRecordInfo.DataPath);
+                                                                         this.AzureRecordInfo.DataPath.EndsWith("/") ? this.AzureRecordInfo.DataPath : this.AzureRecordInfo.DataPath + "/");
 
        
         foreach (var item in hierarchyItems)
@@ -416,12 +416,12 @@ public class DataStorageItem_AzureBlob : DataStorageItem
 
         if (AzureRecordInfo.OldDataStructure == true)
         {
-            // Here the key is the full blob name, not just the last segment. The sort uses the
-            // integer after removing "data".
+            // The key is the full blob name. The sort uses the integer after removing "data" from
+            // its last segment.
             _blobSizesInKB.Sort((KeyValuePair<string, (double, string)> x, KeyValuePair<string, (double, string)> y) =>
             {
-                int iblob1StringSegment = int.Parse(x.Key.Replace("data", ""));
-                int iblob2StringSegment = int.Parse(y.Key.Replace("data", ""));
+                int iblob1StringSegment = int.Parse(x.Key.Substring(x.Key.LastIndexOf('/') + 1).Replace("data", ""));
+                int iblob2StringSegment = int.Parse(y.Key.Substring(y.Key.LastIndexOf('/') + 1).Replace("data", ""));
 
                 if (iblob1StringSegment > iblob2StringSegment)
                     return 1;

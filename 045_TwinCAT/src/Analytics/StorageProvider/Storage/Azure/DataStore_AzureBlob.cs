@@ -795,7 +795,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                         containsDataFile = true;
                     }
 
-                    if (item.Name.StartsWith("data") || item.Name.EndsWith(".tay"))
+                    // Old-layout data blobs are named "data<n>" in the last segment of the name.
+                    if (item.Name.Substring(item.Name.LastIndexOf('/') + 1).StartsWith("data") || item.Name.EndsWith(".tay"))
                     {
 
                         string timestampStart = "notStarted";
