@@ -120,8 +120,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 (_, existing) =>
                 {
                     // Reuses the connection only when both topic and settings string are
-                    // unchanged; otherwise the old one is disposed and a new one sends its
-                    // description anew.
+                    // unchanged; otherwise the old one is disposed, once a publish running on
+                    // it has finished, and a new one sends its description anew.
                     if (existing.Matches(topic, settingsString))
                     {
                         return existing;
@@ -296,11 +296,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         public void Dispose()
         {
-            // Disposing while a publish holds the gate makes that publish's Release throw
-            // ObjectDisposedException.
-            Gate.Dispose();
+            // Waits for a publish that holds the gate, so its sends and its Release never meet
+            // a closed connection; the gate is handed back for a publish still waiting on it.
+            Gate.Wait();
             StreamClient?.Dispose();
             ((IDisposable)Communication)?.Dispose();
+            Gate.Release();
         }
     }
 }

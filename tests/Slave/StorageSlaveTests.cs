@@ -1,3 +1,14 @@
+using System.Reflection;
+using TF3520.Tests.Mqtt;
+using TF3520.Tests.Stores;
+using TwinCAT.Analytics.StorageProvider.ASP_Enum;
+using TwinCAT.Analytics.StorageProvider.Distributor;
+using TwinCAT.Analytics.StorageProvider.Info;
+using TwinCAT.Analytics.StorageProvider.Settings;
+using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.MQTT;
 using Xunit;
 using static TF3520.Tests.Slave.SlaveProcesses;
 
@@ -28,5 +39,53 @@ namespace TF3520.Tests.Slave
                 await Stop(slave, server, master);
             }
         }
+
+        /// <summary>
+        /// The cleanup program's publisher on one cleanup key, for an analytics file store with two
+        /// recordings of 4 samples, on a broker of the distributor; a publish of a record's whole window.
+        /// </summary>
+        static async Task CleanupPublisher(Func<object, Func<string, RecordInfo, bool>, List<RecordInfo>, int, Task> job)
+        {
+            int port = MqttBroker.FreePort();
+            var broker = new TcIoTServer("127.0.0.1", port);
+            broker.AddUser("u", "p");
+            await broker.Start(false);
+            DataStore store = FileStoreJobs.CreateStore(eStoreType.AnalyticsFile, FileStoreJobs.NewFolder());
+            store.Connect();
+            try
+            {
+                using var symbols = FileStoreJobs.Symbols();
+                FileStoreJobs.Record(store, symbols, 4);
+                FileStoreJobs.Record(store, symbols, 4);
+                new ASPMqttConnectionSettings("broker", new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = port, UserID = "u", Password = "p" }).Write(out string settings);
+                Type type = typeof(CleanupSlave_Client).Assembly.GetType("TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup.CleanupMqttPublisher")!;
+                object publisher = Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null, [(Func<DataStore>)(() => store)], null)!;
+                Guid key = Guid.NewGuid();
+                bool Publish(string topic, RecordInfo record) =>
+                    (bool)type.GetMethod("PublishWindow")!.Invoke(publisher, [key, topic, settings, record, record.StartTimestampTicks, record.EndTimestampTicks])!;
+                await job(publisher, Publish, store.Browse().Select(r => store.BrowseRecords(r).Single()).ToList(), port);
+                type.GetMethod("Release")!.Invoke(publisher, [key]);
+            }
+            finally
+            {
+                store.Disconnect();
+                await broker.Stop();
+            }
+        }
+
+        /// <summary>A publish with another topic on the key waits for the publish that holds the key's connection, then goes out on a new one.</summary>
+        [Fact]
+        public Task CleanupPublisherKeepsAConnectionThatAPublishHolds() => CleanupPublisher(async (publisher, publish, records, port) =>
+        {
+            Assert.True(publish("Cleanup/Result", records[0]));
+            // a publish on the key holds its connection
+            object connection = ((System.Collections.IDictionary)publisher.GetType().GetField("_connections", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(publisher)!).Values.Cast<object>().Single();
+            var gate = (SemaphoreSlim)connection.GetType().GetField("Gate", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(connection)!;
+            gate.Wait();
+            Task<bool> other = Task.Run(() => publish("Cleanup/Other", records[0]));
+            await Task.Delay(500);
+            gate.Release();
+            Assert.True(await other);
+        });
     }
 }
