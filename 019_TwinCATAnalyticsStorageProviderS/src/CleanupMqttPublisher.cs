@@ -21,7 +21,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
     ///
     /// Each Cleanup gets its own connection and result topic. The very
     /// first publish on a connection sends the binary-stream description plus
-    /// the symbol info; subsequent publishes only stream the matching window.
+    /// the symbol info; subsequent publishes of the same recording only stream
+    /// the matching window, one of another recording sends its description first.
     /// </summary>
     internal sealed class CleanupMqttPublisher : ICleanupPublisher
     {
@@ -173,9 +174,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 DataStorageReader reader = null;
                 try
                 {
-                    // Description and symbol info go out only on the first publish of a
-                    // connection; the layout id is cached for later windows.
-                    if (!connection.DescriptionSent)
+                    // Description and symbol info go out on the first publish of a connection
+                    // and again for a window of another recording; the layout id is cached for
+                    // later windows.
+                    if (!connection.DescriptionSent || connection.RecordingID != recordingInfo.HistoricalID)
                     {
                         readStore.GetSymInfo(recordingInfo, out byte[] symbolInfo);
                         readStore.GetHeader(recordingInfo, out Guid layoutId, out uint cycleTime, out uint dataSize);
@@ -192,13 +194,13 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                         connection.StreamClient.SendStreamDescription(streamDesc);
                         connection.StreamClient.SendStreamSymbolInfo(symbolInfo);
                         connection.Layout = layoutId;
+                        connection.RecordingID = recordingInfo.HistoricalID;
                         // Set only after both sends succeed; an exception leaves it false and the
                         // connection is released by the caller.
                         connection.DescriptionSent = true;
                     }
 
-                    // Later windows reuse the layout from the first description even if this
-                    // record's header differs.
+                    // Later windows of the same recording reuse the layout of its description.
                     Guid layout = connection.Layout;
 
                     List<RecordInfo> records = new List<RecordInfo> { record };
@@ -270,6 +272,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         internal bool       DescriptionSent { get; set; }
         internal Guid       Layout          { get; set; }
+        internal long       RecordingID     { get; set; }
         /// <summary>
         /// Single-slot gate; at most one publish runs on this connection at a time.
         /// </summary>

@@ -73,6 +73,23 @@ namespace TF3520.Tests.Slave
             }
         }
 
+        /// <summary>A window of another recording on the same cleanup key is streamed under that recording's description.</summary>
+        [Fact]
+        public Task CleanupPublisherDescribesAWindowOfAnotherRecording() => CleanupPublisher(async (publisher, publish, records, port) =>
+        {
+            using var listener = new TcIoTCommunication_MQTT(new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = port, UserID = "u", Password = "p" });
+            var described = new List<string>();
+            listener.NotificationReceived += (s, e) => { if (e.Notification.EndsWith("Tx/Desc")) lock (described) described.Add(new TcIoTStream_Desc(e.Data).SystemID.ToString()); };
+            Assert.Equal(0, await listener.ConnectAsync());
+            Assert.Equal(0, await listener.AddNotificationAsync("Cleanup/#"));
+            foreach (RecordInfo record in records)
+                Assert.True(publish("Cleanup/Result", record));
+            SpinWait.SpinUntil(() => { lock (described) return described.Count == records.Count; }, TimeSpan.FromSeconds(10));
+            lock (described)
+                Assert.Equal(records.Select(r => r.HistoricalRecordingInfo.SystemID), described);
+            await listener.DisconnectAsync();
+        });
+
         /// <summary>A publish with another topic on the key waits for the publish that holds the key's connection, then goes out on a new one.</summary>
         [Fact]
         public Task CleanupPublisherKeepsAConnectionThatAPublishHolds() => CleanupPublisher(async (publisher, publish, records, port) =>
