@@ -168,6 +168,24 @@ namespace TF3520.Tests.Streams
         }
 
         [Fact]
+        public void CsvArrayValueStaysInItsColumnWithACommaSeparator()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                var header = new TcIoTCsvStreamHeader(CycleTime, ',', 0, CsvTimestampFormat.DateTimeString, "yyyy-MM-dd HH:mm:ss.fff", -1, "UTF-8", new[] { "Timestamp", "Axes", "Count" });
+                using (var writer = new TcIoTFileCsvDataWriter(file, header))
+                    writer.Write(Start, new object[] { new object[] { 1, 2 }, 7 });
+                using var csv = new TcIoTCsvStream(File.OpenRead(file), readOnlyHeader: false);
+                Assert.Equal(new[] { "[1;2]", "7" }, Assert.Single(csv.GetCsvStreamSamples()).Values);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FilePairIsWrittenAndReadBack()
         {
             string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));

@@ -155,7 +155,8 @@ namespace TwinCAT.IoT.Communication.File
         }
 
         /// <summary>
-        /// Nested object arrays become "[a,b,...]" recursively; an empty array becomes "[]".
+        /// Nested object arrays become "[a,b,...]" recursively; an empty array becomes "[]". With a
+        /// comma separator the items are joined by ';' ("[a;b;...]"), so the array stays in one column.
         /// </summary>
         private string ConvertObjectDataToString(object obj)
         {
@@ -168,7 +169,7 @@ namespace TwinCAT.IoT.Communication.File
                     objStringBuilder.Append(this.ConvertObjectDataToString(objects[0]));
                     for (int index = 1; index < objects.Length; index++)
                     {
-                        objStringBuilder.Append(',');
+                        objStringBuilder.Append(this.Header.Separator == ',' ? ';' : ',');
                         objStringBuilder.Append(this.ConvertObjectDataToString(objects[index]));
                     }
                 }

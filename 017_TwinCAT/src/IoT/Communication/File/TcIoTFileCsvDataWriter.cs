@@ -125,12 +125,13 @@ namespace TwinCAT.IoT.Communication.File
             {
                 var sb = new StringBuilder();
                 sb.Append('[');
+                // With a comma separator the items are joined by ';', so the array stays in one column.
                 if (array.Length > 0)
                 {
                     sb.Append(ConvertObjectDataToString(array[0]));
                     for (int i = 1; i < array.Length; i++)
                     {
-                        sb.Append(',');
+                        sb.Append(Header.Separator == ',' ? ';' : ',');
                         sb.Append(ConvertObjectDataToString(array[i]));
                     }
                 }
