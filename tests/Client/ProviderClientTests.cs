@@ -145,5 +145,18 @@ namespace TF3520.Tests.Client
             Assert.Equal((12L, 100L, 200L, "Plant/Results/history", "Plant/Machine", 7L),
                 (cmd.RecordID, cmd.StartTimestamp, cmd.EndTimestamp, cmd.ResultTopic, cmd.Topic, cmd.RecordingID));
         }
+
+        [Fact]
+        public async Task RawSymbolInfoOfAHistoricalStreamIsFoundByItsTopic()
+        {
+            byte[] symbols = { 1, 2, 3 };
+            string symbolTopic = $"Plant/TcAnalyticsStorageProvider/{providerGuid}/Historical/Machine/Bin/Tx/Symbols";
+            Assert.Equal(0, server.SendData(symbolTopic, symbols, true));
+            using var client = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", providerGuid, IotClientFlags.ProvideHistStreams);
+            for (var until = DateTime.UtcNow + Wait; client.GetRawSymbolInfo("Machine") == null && DateTime.UtcNow < until;)
+                await Task.Delay(50);
+            Assert.Equal(symbols, client.GetRawSymbolInfo("Machine"));
+            Assert.Equal(symbols, client.GetRawSymbolInfo(symbolTopic));
+        }
     }
 }

@@ -1089,14 +1089,14 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         /// <returns>The raw data or null if no info was received yet.</returns>
         public byte[] GetRawSymbolInfo(string topic)
         {
-            String infoTopic = topic;
+            // The symbols are cached under the handle OnBytesReceived uses: the part after
+            // ".../Historical" without the "/Bin/Tx/Symbols" suffix. For example, "X",
+            // "X/Bin/Tx/Symbols" and the full symbol topic of stream X all become "/X".
+            String infoTopic = "/" + CreateTopic(topic.Replace(CreateTopic(MainTopic, StorageProviderName, ProviderGuid.ToString(), "Historical"), ""));
 
-            // Both a plain stream topic and a full symbol topic are accepted. For example, "X"
-            // becomes the topic built from "X" and "Bin/Tx/Symbols", and an argument already
-            // ending in that suffix is used unchanged.
-            if (!infoTopic.EndsWith("Bin/Tx/Symbols"))
+            if (infoTopic.EndsWith("/Bin/Tx/Symbols"))
             {
-                infoTopic = CreateTopic(topic, "Bin/Tx/Symbols");
+                infoTopic = infoTopic.Replace("/Bin/Tx/Symbols", "");
             }
 
             byte[] info;
