@@ -13,12 +13,11 @@ namespace TwinCAT.Analytics.StorageProvider.Communication
         /// <param name="Flags">Given message flags</param>
         /// <param name="CheckFlag">Flag to check</param>
         /// <returns></returns>
-        public static bool HasFlag(this IotClientFlags Flags, IotClientFlags CheckFlag)
+        public static bool HasAnyFlag(this IotClientFlags Flags, IotClientFlags CheckFlag)
         {
             // True if any bit of CheckFlag is set, so a combined mask matches on any one of its
-            // bits. An empty mask (zero) always returns false. This extension is called only with
-            // explicit extension syntax, because the instance method Enum.HasFlag is chosen first
-            // for normal calls.
+            // bits. An empty mask (zero) always returns false. Named apart from Enum.HasFlag,
+            // which a call Flags.HasFlag(...) always binds to and which requires every bit.
             return (Flags & CheckFlag) != 0;
         }
 

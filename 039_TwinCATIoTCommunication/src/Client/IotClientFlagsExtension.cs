@@ -4,9 +4,10 @@ namespace TwinCAT.IoT.Communication.Client
     {
         /// <summary>
         /// True if any bit of CheckFlag is set; a combined CheckFlag such as Connect | LastWill
-        /// matches when only one is present. Use HasAllFlags to require every bit.
+        /// matches when only one is present. Use HasAllFlags to require every bit. (Named apart from
+        /// Enum.HasFlag, which a call flags.HasFlag(...) always binds to and which requires every bit.)
         /// </summary>
-        public static bool HasFlag(this IotClientFlags Flags, IotClientFlags CheckFlag) => (Flags & CheckFlag) != 0;
+        public static bool HasAnyFlag(this IotClientFlags Flags, IotClientFlags CheckFlag) => (Flags & CheckFlag) != 0;
         public static bool HasAllFlags(this IotClientFlags Flags, IotClientFlags CheckFlags) => (Flags & CheckFlags) == CheckFlags;
 
         /// <summary>
