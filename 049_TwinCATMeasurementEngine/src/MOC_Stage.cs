@@ -48,16 +48,16 @@ namespace TwinCAT.Measurement.Engine
         }
 
         /// <summary>
-        /// While still in Init the stored cycle time and context id are left unchanged, so the
-        /// server object keeps the values captured at construction.
+        /// In Init the new cycle time and context id are only stored, so the object is created
+        /// with them when it is created again; otherwise they are sent as a config update.
         /// </summary>
         internal void SetSamplingContext(SamplingContext samplingContext, Environment env)
         {
+            this.CycleTime = samplingContext.CycleTime;
+            this.ContextId = samplingContext.Mask;
             if (this.State == ObjectState.Init)
                 return;
 
-            this.CycleTime = samplingContext.CycleTime;
-            this.ContextId = samplingContext.Mask;
             this.UpdateConfig(env);
         }
     }
