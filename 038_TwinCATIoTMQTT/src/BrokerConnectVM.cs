@@ -460,6 +460,9 @@ namespace TwinCAT.IoT.MQTT
         {
             try
             {
+                // The port is parsed before any field is written, so a port that does not parse
+                // leaves Settings untouched.
+                int brokerPort = int.Parse(Port);
                 if (Settings == null)
                 {
                     // The backing field is assigned directly so no change notification and no Load
@@ -471,10 +474,7 @@ namespace TwinCAT.IoT.MQTT
                 Settings.WithCertificates = UseCertificate;
                 Settings.UserID = UserName;
                 Settings.Password = Password;
-                // If the port does not parse, the exception is swallowed after earlier fields were
-                // already written, so Settings ends up partly updated and the control still
-                // closes.
-                Settings.BrokerPort = int.Parse(Port);
+                Settings.BrokerPort = brokerPort;
                 Settings.CA_Certificate = CAValue;
                 Settings.Cert_Certificate = CertValue;
                 Settings.Key_Certificate = KeyValue;
@@ -482,6 +482,8 @@ namespace TwinCAT.IoT.MQTT
             }
             catch
             {
+                // Nothing was saved, so the control stays open for the port to be corrected.
+                return;
             }
             // OK and Cancel differ only in the Abort flag; the host decides what closing means
             // through this delegate.
