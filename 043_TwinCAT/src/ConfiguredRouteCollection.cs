@@ -151,15 +151,15 @@ namespace TwinCAT
         }
 
         /// <summary>
-        /// Every item is cast to RegisteredRoute and written as "Route"; a GatewayRoute read from a
-        /// "SubRoute" element is not a RegisteredRoute here and the cast would throw.
+        /// A GatewayRoute is written as a "SubRoute" element and every other route as "Route", the
+        /// tags the reading constructor takes them from.
         /// </summary>
         public void Serialize(string collectionTagName, XmlWriter writer, bool simple, bool remote)
         {
             writer.WriteStartElement(collectionTagName);
             foreach (ConfiguredRoute route in this)
             {
-                ((RegisteredRoute)route).Serialize("Route", writer, simple, remote);
+                route.Serialize(route is GatewayRoute ? GatewayRoute.XML_ROOT : "Route", writer, simple, remote);
             }
             writer.WriteEndElement();
         }

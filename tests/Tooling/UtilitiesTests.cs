@@ -40,6 +40,20 @@ namespace TF3520.Tests.Tooling
         }
 
         [Fact]
+        public void Route_collection_with_a_sub_route_is_written_back_as_a_sub_route()
+        {
+            using var reader = XmlReader.Create(new StringReader("<Routes><SubRoute><Name>Sub</Name><NetId>1.2.3.4.1.1</NetId></SubRoute></Routes>"));
+            reader.MoveToContent();
+            var routes = new ConfiguredRouteCollection("Routes", reader, TwinCAT.Ads.AmsNetId.Local);
+
+            var xml = new StringBuilder();
+            using (var writer = XmlWriter.Create(xml))
+                routes.Serialize("Routes", writer, true, false);
+
+            Assert.Contains("<SubRoute><Name>Sub</Name>", xml.ToString());
+        }
+
+        [Fact]
         public void Application_info_with_a_two_part_version_is_written_and_read_back()
         {
             var xml = new StringBuilder();
