@@ -1199,7 +1199,8 @@ namespace TwinCAT.SystemService.UI
 
         protected virtual void OnOpenRemoteDesktopView(RouteTarget targetSystem, string userName, System.Security.SecureString password)
         {
-            RouteTarget routeTarget = this.SelectedRoutes[0];
+            // The remote desktop client takes no login on its command line, so only the target is handed on.
+            RouteTarget routeTarget = targetSystem;
 
             using (OpenRemoteDesktopCommand cmd = new OpenRemoteDesktopCommand(routeTarget, this.commandContext))
             {
