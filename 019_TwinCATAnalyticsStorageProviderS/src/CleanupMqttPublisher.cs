@@ -191,8 +191,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                             DataSize  = dataSize
                         };
 
-                        connection.StreamClient.SendStreamDescription(streamDesc);
-                        connection.StreamClient.SendStreamSymbolInfo(symbolInfo);
+                        // A send that fails returns its error code instead of throwing; the window
+                        // then counts as not published, so its data are kept.
+                        if (connection.StreamClient.SendStreamDescription(streamDesc) != 0 || connection.StreamClient.SendStreamSymbolInfo(symbolInfo) != 0)
+                        {
+                            return false;
+                        }
                         connection.Layout = layoutId;
                         connection.RecordingID = recordingInfo.HistoricalID;
                         // Set only after both sends succeed; an exception leaves it false and the
@@ -231,7 +235,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                         byte[] data = await reader.GetData();
                         if (data != null && data.Length > 0)
                         {
-                            connection.StreamClient.SendStreamData(data);
+                            if (connection.StreamClient.SendStreamData(data) != 0)
+                            {
+                                return false;
+                            }
                         }
                         else if (!reader.Canceled && !reader.EndOfData)
                         {

@@ -44,7 +44,7 @@ namespace TF3520.Tests.Slave
         /// The cleanup program's publisher on one cleanup key, for an analytics file store with two
         /// recordings of 4 samples, on a broker of the distributor; a publish of a record's whole window.
         /// </summary>
-        static async Task CleanupPublisher(Func<object, Func<string, RecordInfo, bool>, List<RecordInfo>, int, Task> job)
+        static async Task CleanupPublisher(Func<object, Func<string, RecordInfo, bool>, List<RecordInfo>, int, TcIoTServer, Task> job)
         {
             int port = MqttBroker.FreePort();
             var broker = new TcIoTServer("127.0.0.1", port);
@@ -63,7 +63,7 @@ namespace TF3520.Tests.Slave
                 Guid key = Guid.NewGuid();
                 bool Publish(string topic, RecordInfo record) =>
                     (bool)type.GetMethod("PublishWindow")!.Invoke(publisher, [key, topic, settings, record, record.StartTimestampTicks, record.EndTimestampTicks])!;
-                await job(publisher, Publish, store.Browse().Select(r => store.BrowseRecords(r).Single()).ToList(), port);
+                await job(publisher, Publish, store.Browse().Select(r => store.BrowseRecords(r).Single()).ToList(), port, broker);
                 type.GetMethod("Release")!.Invoke(publisher, [key]);
             }
             finally
@@ -75,7 +75,7 @@ namespace TF3520.Tests.Slave
 
         /// <summary>A window of another recording on the same cleanup key is streamed under that recording's description.</summary>
         [Fact]
-        public Task CleanupPublisherDescribesAWindowOfAnotherRecording() => CleanupPublisher(async (publisher, publish, records, port) =>
+        public Task CleanupPublisherDescribesAWindowOfAnotherRecording() => CleanupPublisher(async (publisher, publish, records, port, broker) =>
         {
             using var listener = new TcIoTCommunication_MQTT(new ConnectionSettings { Broker = "127.0.0.1", BrokerPort = port, UserID = "u", Password = "p" });
             var described = new List<string>();
@@ -92,7 +92,7 @@ namespace TF3520.Tests.Slave
 
         /// <summary>A publish with another topic on the key waits for the publish that holds the key's connection, then goes out on a new one.</summary>
         [Fact]
-        public Task CleanupPublisherKeepsAConnectionThatAPublishHolds() => CleanupPublisher(async (publisher, publish, records, port) =>
+        public Task CleanupPublisherKeepsAConnectionThatAPublishHolds() => CleanupPublisher(async (publisher, publish, records, port, broker) =>
         {
             Assert.True(publish("Cleanup/Result", records[0]));
             // a publish on the key holds its connection
@@ -103,6 +103,15 @@ namespace TF3520.Tests.Slave
             await Task.Delay(500);
             gate.Release();
             Assert.True(await other);
+        });
+
+        /// <summary>A window that cannot be sent, its broker gone, is not reported as published, so cleanup keeps its data.</summary>
+        [Fact]
+        public Task CleanupPublisherReportsAWindowItCouldNotSend() => CleanupPublisher(async (publisher, publish, records, port, broker) =>
+        {
+            Assert.True(publish("Cleanup/Result", records[0]));
+            await broker.Stop();
+            Assert.False(publish("Cleanup/Result", records[1]));
         });
     }
 }
