@@ -21,7 +21,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
     ///
     /// Each Cleanup gets its own connection and result topic. The very
     /// first publish on a connection sends the binary-stream description plus
-    /// the symbol info; subsequent publishes only stream the matching window.
+    /// the symbol info; subsequent publishes of the same recording only stream
+    /// the matching window, one of another recording sends its description first.
     /// </summary>
     internal sealed class CleanupMqttPublisher : ICleanupPublisher
     {
@@ -120,8 +121,8 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 (_, existing) =>
                 {
                     // Reuses the connection only when both topic and settings string are
-                    // unchanged; otherwise the old one is disposed and a new one sends its
-                    // description anew.
+                    // unchanged; otherwise the old one is disposed, once a publish running on
+                    // it has finished, and a new one sends its description anew.
                     if (existing.Matches(topic, settingsString))
                     {
                         return existing;
@@ -173,9 +174,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                 DataStorageReader reader = null;
                 try
                 {
-                    // Description and symbol info go out only on the first publish of a
-                    // connection; the layout id is cached for later windows.
-                    if (!connection.DescriptionSent)
+                    // Description and symbol info go out on the first publish of a connection
+                    // and again for a window of another recording; the layout id is cached for
+                    // later windows.
+                    if (!connection.DescriptionSent || connection.RecordingID != recordingInfo.HistoricalID)
                     {
                         readStore.GetSymInfo(recordingInfo, out byte[] symbolInfo);
                         readStore.GetHeader(recordingInfo, out Guid layoutId, out uint cycleTime, out uint dataSize);
@@ -189,16 +191,20 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                             DataSize  = dataSize
                         };
 
-                        connection.StreamClient.SendStreamDescription(streamDesc);
-                        connection.StreamClient.SendStreamSymbolInfo(symbolInfo);
+                        // A send that fails returns its error code instead of throwing; the window
+                        // then counts as not published, so its data are kept.
+                        if (connection.StreamClient.SendStreamDescription(streamDesc) != 0 || connection.StreamClient.SendStreamSymbolInfo(symbolInfo) != 0)
+                        {
+                            return false;
+                        }
                         connection.Layout = layoutId;
+                        connection.RecordingID = recordingInfo.HistoricalID;
                         // Set only after both sends succeed; an exception leaves it false and the
                         // connection is released by the caller.
                         connection.DescriptionSent = true;
                     }
 
-                    // Later windows reuse the layout from the first description even if this
-                    // record's header differs.
+                    // Later windows of the same recording reuse the layout of its description.
                     Guid layout = connection.Layout;
 
                     List<RecordInfo> records = new List<RecordInfo> { record };
@@ -229,7 +235,10 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
                         byte[] data = await reader.GetData();
                         if (data != null && data.Length > 0)
                         {
-                            connection.StreamClient.SendStreamData(data);
+                            if (connection.StreamClient.SendStreamData(data) != 0)
+                            {
+                                return false;
+                            }
                         }
                         else if (!reader.Canceled && !reader.EndOfData)
                         {
@@ -270,6 +279,7 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         internal bool       DescriptionSent { get; set; }
         internal Guid       Layout          { get; set; }
+        internal long       RecordingID     { get; set; }
         /// <summary>
         /// Single-slot gate; at most one publish runs on this connection at a time.
         /// </summary>
@@ -296,11 +306,12 @@ namespace TwinCAT.Analytics.StorageProvider.StorageSlave.Cleanup
 
         public void Dispose()
         {
-            // Disposing while a publish holds the gate makes that publish's Release throw
-            // ObjectDisposedException.
-            Gate.Dispose();
+            // Waits for a publish that holds the gate, so its sends and its Release never meet
+            // a closed connection; the gate is handed back for a publish still waiting on it.
+            Gate.Wait();
             StreamClient?.Dispose();
             ((IDisposable)Communication)?.Dispose();
+            Gate.Release();
         }
     }
 }

@@ -69,20 +69,20 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
         #region Stop
         public Task Stop()
         {
-            // Cancels every stream in storage, then waits until the dictionary becomes empty. The
-            // dictionary is emptied only when the storage handle reports the new active set
-            // through NewActiveHistStreamReceived.
+            // Cancels every stream in storage, then waits until the dictionary becomes empty or
+            // Close has been called. The dictionary is emptied only when the storage handle
+            // reports the new active set through NewActiveHistStreamReceived.
             return Task.Run(async () =>
             {
                 this.CancelAllHistoricalStreams();
 
                 int count = 0;
-                while (this.Items.Any())
+                while (this.Items.Any() && !cancelToken.IsCancellationRequested)
                 {
                     count++;
                     // The first 15 checks follow each other without a pause. After that, each
-                    // check waits 500 ms. The loop has no upper limit, so the task finishes only
-                    // when the dictionary is empty.
+                    // check waits 500 ms. The task finishes when the dictionary is empty, or when
+                    // Close has unsubscribed from the pushes that would empty it.
                     if (count > 15)
                     {
                         await Task.Delay(500);
@@ -317,27 +317,35 @@ namespace TwinCAT.Analytics.StorageProvider.StorageHandler.Helper
 
         /// <summary>
         /// Declared async void, so the caller gets control back at the first await and cannot wait
-        /// for the continue request or catch its exceptions. An unknown guid throws
-        /// KeyNotFoundException from the indexer before anything is sent.
+        /// for the continue request or catch its exceptions; they are therefore caught and logged
+        /// here. An unknown guid throws KeyNotFoundException from the indexer before anything is
+        /// sent.
         /// </summary>
         public async void ContinueHistoricalStream(Guid historicalStreamGuid, int maxSampleCount = 0, int maxPackageSize_kb = 0, int sendDuration_ms = 0)
         {
-            this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Running;
-
-            var histStream = this[historicalStreamGuid];
-
-            // Limits are changed only when both maxSampleCount and maxPackageSize_kb are positive.
-            // The default of 0 for each means the stream simply resumes with its current settings.
-            if (maxSampleCount > 0 && maxPackageSize_kb > 0)
+            try
             {
-                StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+                this[historicalStreamGuid].Status = ASP_Enum.HistStreamState.Running;
 
-                // The 10 ms pause separates the update request from the continue request that
-                // follows, so the new limits are sent before the stream resumes.
-                await Task.Delay(10);
+                var histStream = this[historicalStreamGuid];
+
+                // Limits are changed only when both maxSampleCount and maxPackageSize_kb are positive.
+                // The default of 0 for each means the stream simply resumes with its current settings.
+                if (maxSampleCount > 0 && maxPackageSize_kb > 0)
+                {
+                    StorageHdl.HistoricalStream_Update(histStream.GlobalHistoricalStreamGuid, histStream.HistoricalStreamTopic, maxSampleCount, maxPackageSize_kb, sendDuration_ms);
+
+                    // The 10 ms pause separates the update request from the continue request that
+                    // follows, so the new limits are sent before the stream resumes.
+                    await Task.Delay(10);
+                }
+
+                StorageHdl.HistoricalStream_Continue(histStream.StorageGuid, histStream.HistoricalStreamTopic);
             }
-
-            StorageHdl.HistoricalStream_Continue(histStream.StorageGuid, histStream.HistoricalStreamTopic);
+            catch (Exception ex)
+            {
+                ASP_Logging.LogServerError("Continue Historical Stream: " + ex.Message, ex.StackTrace);
+            }
         }
         #endregion Cont Methoden
 
