@@ -62,23 +62,15 @@ namespace TF3520.Tests.Core
             Assert.Equal(1, store.getAllRecordingCount());
         }
 
+        /// <summary>Mapped again with a new storage number and no alias: the new number is kept, and so is the stored alias.</summary>
         [Fact]
         public void RecordingMappedAgainWithANewStorageNumberKeepsThatNumber()
         {
             var store = new RecordingMappings();
             Guid storage = Guid.NewGuid();
-            long id = store.AddOrUpdateRecordingMapping(storage, 1, "rec", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream);
-            Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 2, "rec", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream));
-            Assert.Equal(2, store.getRecordingID_Storage(id).ID);
-        }
-
-        [Fact]
-        public void RecordingMappedAgainWithoutAliasKeepsItsAlias()
-        {
-            var store = new RecordingMappings();
-            Guid storage = Guid.NewGuid();
             long id = store.AddOrUpdateRecordingMapping(storage, 1, "Rec", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream);
-            Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 1, "", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream));
+            Assert.Equal(id, store.AddOrUpdateRecordingMapping(storage, 2, "", "main/topic", "system-a", "layout-a", RecordingStreamType.CyclicStream));
+            Assert.Equal(2, store.getRecordingID_Storage(id).ID);
             Assert.Equal("Rec", store.getRecording(id).Alias);
         }
     }
