@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using IoTDBStandIn;
 using TF3520.Tests.Mqtt;
 using TwinCAT.Analytics.StorageProvider.ASP_Enum;
@@ -62,6 +64,26 @@ namespace TF3520.Tests.Stores
                 store.GetLocation(recording, out _, out _, out _, out bool varying);
                 Assert.False(varying);
                 store.DeleteHistoricalRecording(recording);
+            }
+            finally { store.Disconnect(); }
+        }
+
+        /// <summary>The connection check of a connected store's session pool runs again when it is started after a stop.</summary>
+        [Fact]
+        public async Task ConnectionCheckRunsAgainWhenStartedAfterAStop()
+        {
+            int port = MqttBroker.FreePort();
+            using var server = new IoTDBStandInServer("127.0.0.1", port, "admin", "pw");
+            DataStore store = Create(port, "admin");
+            store.Connect(true, "test store");
+            try
+            {
+                object client = store.GetType().GetField("Client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(store)!;
+                string key = (string)client.GetType().GetField("connectionKey", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
+                object pool = ((IDictionary)client.GetType().GetField("_sessionPools", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)[key]!;
+                await (Task)pool.GetType().GetMethod("StopConnectionCheck")!.Invoke(pool, null)!;
+                await (Task)pool.GetType().GetMethod("StartConnectionCheck")!.Invoke(pool, null)!;
+                Assert.True((bool)pool.GetType().GetProperty("ConnectionCheckRunning")!.GetValue(pool)!);
             }
             finally { store.Disconnect(); }
         }

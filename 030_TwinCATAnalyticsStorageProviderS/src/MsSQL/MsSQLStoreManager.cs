@@ -2249,11 +2249,11 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.MsSQL
         /// <returns>Table, if new one was created.</returns>
         public string CreateBinaryDataTable(string tableName = null)
         {
-            // Without a name, the binary data goes into a table named like the management table
-            // constant, tbl_DataTable, in the same schema.
+            // Without a name, a new binary data table with a name of its own is created in the
+            // same schema; the management table tbl_DataTable is never used for data.
             if(tableName == null)
             {
-                tableName = DataTableTable;
+                tableName = "tbl_" + Guid.NewGuid().ToString("N");
             }
             if (!TableExist(tableName))
             {

@@ -614,10 +614,9 @@ internal class SharedSessionPool : IAsyncDisposable {
   /// Starts ConnectionCheckTask
   /// </summary>
   public async Task StartConnectionCheck() {
-    // The token source is created once and reused; after StopConnectionCheck cancelled it, the
-    // same token stays cancelled, and a restart fails in WaitAsync with an
-    // OperationCanceledException.
-    if (connCheckCancelTokenSource == null) {
+    // The token source is created on the first start and renewed after StopConnectionCheck
+    // cancelled it, so a restart resumes checking.
+    if (connCheckCancelTokenSource == null || connCheckCancelTokenSource.IsCancellationRequested) {
       connCheckCancelTokenSource = new();
       connCheckCancelToken = connCheckCancelTokenSource.Token;
     }
