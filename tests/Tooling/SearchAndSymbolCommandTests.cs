@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using TF3520.Tests.Ads;
 using TwinCAT;
 using TwinCAT.Ads;
@@ -42,6 +45,22 @@ namespace TF3520.Tests.Tooling
             // The discovery's answer carries the system service's version (the local route of the route table has none).
             Assert.Contains(search.ResultTargets, t => t.NetId == _fixture.Router.NetId
                 && t is IBroadcastRoute found && found.TcVersion == _fixture.SystemService.TcVersion);
+        }
+
+        [Fact]
+        public void Search_that_cancels_running_broadcasts_replaces_a_running_search()
+        {
+            AmsConfiguration.UdpDiscoveryPort = _fixture.Router.UdpDiscoveryPort;
+            // Nothing answers at this address, so this search runs for its whole duration unless cancelled.
+            using var running = new BroadcastCommand(AmsNetId.Local, IPAddress.Parse("198.51.100.7"), _context) { SearchDuration = TimeSpan.FromSeconds(10) };
+            var first = (Task<CommandResult>)running.BeginExecute(null, new NullProgress());
+            Assert.True(SpinWait.SpinUntil(() => BroadcastCommand.IsSearchRequestRunning, 5000));
+
+            using var search = new BroadcastCommand(AmsNetId.Local, "localhost", _context) { CancelRunningBroadcasts = true, SearchDuration = TimeSpan.FromSeconds(2) };
+            search.Execute(new NullProgress());
+            search.ThrowOnError();
+            Assert.Contains(search.ResultTargets, t => t.NetId == _fixture.Router.NetId);
+            first.Wait();
         }
 
         [Fact]

@@ -320,11 +320,13 @@ namespace TwinCAT.SystemService.Commands
                 progress.Status = string.Format(CultureInfo.CurrentCulture, Resources.SearchTargetCommand_SearchingTarget, _systemsToFindHint);
             }
 
-            // Any earlier search is cancelled before the running check below. Without this, that
-            // check would throw BroadcastSearchAlreadyRunningException.
+            // Any earlier search is cancelled, and its end awaited, before the running check below.
+            // Without this, that check would throw BroadcastSearchAlreadyRunningException.
             if (CancelRunningBroadcasts)
             {
                 CancelAnyRunningSearch();
+                while (IsSearchRequestRunning)
+                    await Task.Delay(10, cancel).ConfigureAwait(false);
             }
 
             if (IsSearchRequestRunning)
@@ -555,7 +557,7 @@ namespace TwinCAT.SystemService.Commands
                                     // _finishedIndicator is set by processBrowseData once a
                                     // single-target search has found its match. This ends the loop
                                     // early.
-                                    if (cancel.IsCancellationRequested ||
+                                    if (timeoutSource.IsCancellationRequested ||
                                     _finishedIndicator)
                                     {
                                         break;
@@ -891,7 +893,7 @@ namespace TwinCAT.SystemService.Commands
                 throw new TargetNotConnectedException(_targetAddress);
             }
 
-            if (IsSearchRequestRunning)
+            if (IsSearchRequestRunning && !CancelRunningBroadcasts)
                 throw new BroadcastSearchAlreadyRunningException();
 
             var res = await execAsync(progress, cancel).ConfigureAwait(false);
