@@ -57,8 +57,8 @@ namespace TwinCAT.Utilities.DataTypes
             INamespace dataTypeSite)
             : base(id, typeName, nSpace, dataTypeSite)
         {            
-            // The category argument is not passed on here; the base constructor is given only the
-            // id, name, namespace and site.
+            // The base constructor takes no category, so it is set here.
+            this.typeCategory = category;
             this.dotNetRef = dotNetType;
         }
 
