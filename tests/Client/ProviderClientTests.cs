@@ -147,6 +147,24 @@ namespace TF3520.Tests.Client
         }
 
         [Fact]
+        public async Task HistoricalStreamClientWaitsForTheDescriptionOfARequestMadeBeforeItCame()
+        {
+            // The description comes on the stream's Desc topic only after the request is made.
+            var request = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+            server.ServiceReceived += (s, e) => { if (e.Type == ServiceType.Service_GetHistoricalData) request.TrySetResult(e.Data); };
+            string descTopic = $"Plant/TcAnalyticsStorageProvider/{providerGuid}/Historical/Machine/Bin/Tx/Desc";
+            using var client = TcAlyStorageProviderInstanceProvider.GetProviderInstanceClient(factory, Mqtt(), "Plant", providerGuid, IotClientFlags.ReserveWriteAccessTokens);
+            using var stream = client.CreateHistoricalBinaryStreamClient(descTopic);
+            Assert.Equal(0, stream.Connect());
+            using var desc = new TcIoTAlySPHistoricalStream_Desc { StreamTopic = "Plant/Machine", HistStreamID = 7 };
+            _ = Task.Delay(200).ContinueWith(_ => server.SendData(descTopic, desc.RawData, true));
+
+            Assert.Equal(0, await stream.GetHistoricalDataAsync(12, 100, 200));
+            using var cmd = new TcIoTAlySPGetHistorical_Cmd(await request.Task.WaitAsync(Wait), false);
+            Assert.Equal((12L, "Plant/Machine", 7L), (cmd.RecordID, cmd.Topic, cmd.RecordingID));
+        }
+
+        [Fact]
         public async Task RawSymbolInfoOfAHistoricalStreamIsFoundByItsTopic()
         {
             byte[] symbols = { 1, 2, 3 };

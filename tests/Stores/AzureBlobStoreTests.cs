@@ -10,6 +10,8 @@ using TwinCAT.Analytics.StorageProvider.ASP_Enum;
 using TwinCAT.Analytics.StorageProvider.Helper.Definitions;
 using TwinCAT.Analytics.StorageProvider.Info;
 using TwinCAT.Analytics.StorageProvider.Storage;
+using TwinCAT.IoT.Communication.PayLoad;
+using TwinCAT.IoT.Communication.Stream;
 using Xunit;
 using static TF3520.Tests.Stores.FileStoreJobs;
 
@@ -40,6 +42,40 @@ namespace TF3520.Tests.Stores
         [Fact]
         public void WrongAccountKeyEndsInTheErrorStatus() =>
             StoreJobs.ConnectFails(CreateStore(eStoreType.AzureBlob, ConnString.Replace(DevAccountKey, Convert.ToBase64String(new byte[64]))));
+
+        /// <summary>An event recording, taken in by the rescan of a new catalogue, stays an event recording of its logger stream type.</summary>
+        [Fact]
+        public void RescanKeepsTheStreamTypeOfAnEventRecording()
+        {
+            string containerName = "evt" + Guid.NewGuid().ToString("N");
+            DataStore NewStore()
+            {
+                var settings = StoreJobs.Settings("AzureBlob", "AzureStorageSettings", containerName, ConnString, SecurityProtocolType.Tls12);
+                settings.StorageInfos.StorageGUID = Guid.NewGuid();
+                DataStore store = StoreJobs.Create(eStoreType.AzureBlob, settings);
+                store.Connect(true, "test store");
+                return store;
+            }
+            DataStore writer = NewStore();
+            using (TcIoTSymbolStream symbols = Symbols())
+                writer.InitializeNewStorageItem("Test/Machine", "Machine", "Run", new TcIoTDevice_Desc(),
+                    new TcIoTStream_Desc { SystemID = Guid.NewGuid(), CycleTime = CycleTime, DataSize = 12, IsEvtBsdStream = true, StreamType = "plc" }, symbols).Close();
+            writer.Disconnect();
+
+            DataStore rescanned = NewStore();
+            try
+            {
+                HistoricalRecordingInfo recording = null;
+                Assert.True(SpinWait.SpinUntil(() => (recording = rescanned.Browse().FirstOrDefault()) != null, TimeSpan.FromSeconds(20)));
+                Assert.Equal((HistoricalRecordingInfo.RecordingStreamType.EventbasedStream, "plc"), (recording.StreamType, recording.LoggerStreamType));
+            }
+            finally
+            {
+                rescanned.Disconnect();
+                Type clientType = Assembly.LoadFrom(Path.Combine(ASPDefinitions.sServiceFolder, "Storages", "AzureBlob", "Azure.Storage.Blobs.dll")).GetType("Azure.Storage.Blobs.BlobContainerClient")!;
+                ((dynamic)Activator.CreateInstance(clientType, ConnString, containerName)!).Delete();
+            }
+        }
 
         /// <summary>
         /// A record of the older layout (symInfo beside record1/data0..data2), taken in by the rescan of a

@@ -144,9 +144,9 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                     )
         {
             // Every call builds a new result topic from "_" plus the stream topic and a new GUID,
-            // so concurrent or repeated requests do not share replies. This reads _Description
-            // directly, so a description must already be present.
-            var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
+            // so concurrent or repeated requests do not share replies. The Description getter
+            // waits up to Timeout for a description that has not arrived yet.
+            var _resultTopic = CreateTopic($"_{Description.StreamTopic}", Guid.NewGuid().ToString());
             return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
@@ -173,7 +173,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                     )
         {
             // Same per-request topic scheme as the all-symbols overload.
-            var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
+            var _resultTopic = CreateTopic($"_{Description.StreamTopic}", Guid.NewGuid().ToString());
             return GetHistoricalDataAsync(recordID, startTimestamp, endTimestamp, symbolNames, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
@@ -231,8 +231,8 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
             {
                 // Topic, layout and recording ID come from the current description, so a
                 // description must be present.
-                cmd.Topic = _Description.StreamTopic;
-                cmd.Layout = _Description.Layout;
+                cmd.Topic = Description.StreamTopic;
+                cmd.Layout = Description.Layout;
                 cmd.RecordID = recordID;
                 // Historical streams are binary streams: the data is asked for in the binary format
                 // (its name on the wire is "Bin").
@@ -244,7 +244,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 cmd.Symbols = symbols;
                 cmd.ResultTopic = resultTopic;
                 cmd.UserSampleTime = userSampleTime;
-                cmd.RecordingID = _Description.HistStreamID;
+                cmd.RecordingID = Description.HistStreamID;
 
                 return await GetHistoricalDataAsync(cmd, addDataNotificaton);
             }
@@ -465,9 +465,9 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                     int userSampleTime = -1
                                     )
         {
-            // Same per-request GUID topic scheme as the async path, and it also requires a
+            // Same per-request GUID topic scheme as the async path, and it also waits for the
             // description.
-            var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
+            var _resultTopic = CreateTopic($"_{Description.StreamTopic}", Guid.NewGuid().ToString());
             return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
@@ -493,7 +493,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                                      int userSampleTime = -1
                                     )
         {
-            var _resultTopic = CreateTopic($"_{_Description.StreamTopic}", Guid.NewGuid().ToString());
+            var _resultTopic = CreateTopic($"_{Description.StreamTopic}", Guid.NewGuid().ToString());
             return GetHistoricalData(recordID, startTimestamp, endTimestamp, symbolNames, _resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
         }
 
@@ -541,8 +541,8 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
         {
             using (TcIoTAlySPGetHistorical_Cmd cmd = new TcIoTAlySPGetHistorical_Cmd())
             {
-                cmd.Topic = _Description.StreamTopic;
-                cmd.Layout = _Description.Layout;
+                cmd.Topic = Description.StreamTopic;
+                cmd.Layout = Description.Layout;
                 cmd.RecordID = recordID;
                 cmd.OutputFormat = RawDataFormat.Bin;
                 cmd.StartTimestamp = startTimestamp;
@@ -552,7 +552,7 @@ namespace TwinCAT.Analytics.StorageProvider.Communication.Client
                 cmd.Symbols = symbols;
                 cmd.ResultTopic = resultTopic;
                 cmd.UserSampleTime = userSampleTime;
-                cmd.RecordingID = _Description.HistStreamID;
+                cmd.RecordingID = Description.HistStreamID;
 
                 return GetHistoricalData(cmd, addDataNotificaton);
             }

@@ -110,9 +110,9 @@ namespace TwinCAT.IoT.Communication.Client
 		public int GetHistoricalData(int recordID, long startTimestamp, long endTimestamp, uint maxSampleCount = 5000, bool addDataNotificaton = true, int userSampleTime = -1)
 		{
 			// Each call makes a fresh result topic from the stream topic and a new GUID, so
-			// parallel requests do not share replies. Requires a description to have been
-			// received, or it throws.
-			String resultTopic = base.CreateTopic("_" + _Description.StreamTopic, Guid.NewGuid().ToString());
+			// parallel requests do not share replies. The Description getter waits up to
+			// Timeout for a description that has not been received yet.
+			String resultTopic = base.CreateTopic("_" + Description.StreamTopic, Guid.NewGuid().ToString());
 			return GetHistoricalData(recordID, startTimestamp, endTimestamp, SymbolMode.All, null, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
 		}
 
@@ -123,7 +123,7 @@ namespace TwinCAT.IoT.Communication.Client
 
 		public int GetHistoricalData(int recordID, long startTimestamp, long endTimestamp, List<String> symbolNames, uint maxSampleCount = 5000, bool addDataNotificaton = true, int userSampleTime = -1)
 		{
-			String resultTopic = base.CreateTopic("_" + _Description.StreamTopic, Guid.NewGuid().ToString());
+			String resultTopic = base.CreateTopic("_" + Description.StreamTopic, Guid.NewGuid().ToString());
 			return GetHistoricalData(recordID, startTimestamp, endTimestamp, symbolNames, resultTopic, maxSampleCount, addDataNotificaton, userSampleTime);
 		}
 
@@ -155,8 +155,8 @@ namespace TwinCAT.IoT.Communication.Client
 		{
 			using(var cmd = new TcIoTAlySPGetHistorical_Cmd())
 			{
-				cmd.Topic = _Description.StreamTopic;
-				cmd.Layout = _Description.Layout;
+				cmd.Topic = Description.StreamTopic;
+				cmd.Layout = Description.Layout;
 				cmd.RecordID = recordID;
 				// rAI streams ask for raw bytes; all other stream types ask for JSON.
 				cmd.OutputFormat = (this.Type == TcIoTStreamClient.StreamType.rAI) ? RawDataFormat.Raw : RawDataFormat.JSON;

@@ -887,6 +887,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.AlyFile
                                 streamDesc.CycleTime = file.Description.Description.CycleTime;
                                 streamDesc.DataSize = file.Description.Description.DataSize;
                                 streamDesc.Layout = file.Description.Description.Layout;
+                                streamDesc.IsEvtBsdStream = file.Description.Description.IsEvtBsdStream;
+                                streamDesc.StreamType = file.Description.Description.StreamType;
                             }
                             else
                             {

@@ -755,6 +755,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.CSV
                                 streamDesc.CycleTime = tcData.Description.Description.CycleTime;
                                 streamDesc.DataSize = tcData.Description.Description.DataSize;
                                 streamDesc.Layout = tcData.Description.Description.Layout;
+                                streamDesc.IsEvtBsdStream = tcData.Description.Description.IsEvtBsdStream;
+                                streamDesc.StreamType = tcData.Description.Description.StreamType;
                             }
                             else
                             {

@@ -937,6 +937,8 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                         desc.DataSize = storageInfo.DataSize;
                         desc.CycleTime = storageInfo.CycleTime;
                         desc.UtcTimeOffs = storageInfo.UtcTimeOffs;
+                        desc.IsEvtBsdStream = storageInfo.StreamType == HistoricalRecordingInfo.RecordingStreamType.EventbasedStream;
+                        desc.StreamType = storageInfo.LoggerStreamType;
 
                         string path = storageInfo.DataStorePath;
                         if (storageInfo.OldStructure)
@@ -976,6 +978,7 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
             public string DataStorePath;
             public bool OldStructure;
             public HistoricalRecordingInfo.RecordingStreamType StreamType;
+            public string LoggerStreamType;
         }
         struct RecordingScanRecordInfo
         {
@@ -1101,6 +1104,10 @@ namespace TwinCAT.Analytics.StorageProvider.Storage.Azure
                         else
                         {
                             info.StreamType = default(HistoricalRecordingInfo.RecordingStreamType);
+                        }
+                        if (blobitem.Metadata.ContainsKey("loggerStreamType"))
+                        {
+                            info.LoggerStreamType = blobitem.Metadata["loggerStreamType"];
                         }
 
                         if (blobitem.Metadata.ContainsKey("address"))
