@@ -221,5 +221,76 @@ namespace TF3520.Tests.Streams
                     Directory.Delete(root, true);
             }
         }
+
+        [Fact]
+        public void RangeQueryStartingBetweenFileNamesReleasesTheFilesItProbes()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var symbols = new TcIoTSymbolStream(MachineSymbols(out Guid layout), separateTypeSystemInstance: true);
+                string folder;
+                using (var fileWriter = new TcIoTFileWriter(root, symbols))
+                {
+                    folder = fileWriter.Folder;
+                    var header = new TcIoTBinaryStreamHeader(1, 1, (uint)symbols.Symbols[0].Size, CompressionMethod.Analytics_Compression_None,
+                        HeaderFlags.HeadTimeStamp | HeaderFlags.SampleTimeStamp, CycleTime, layout, Start);
+                    using var dataWriter = fileWriter.CreateDataFileCompressWriter(header, "Run1");
+                    WriteSamples(symbols.Symbols[0]).ForEach(dataWriter.Write);
+                    dataWriter.Flush();
+                }
+                // a second file named 10 s later, so a range from 5 s to 6 s starts between the two names
+                File.Copy(Path.Combine(folder, "Analytics-2024-03-01T12-00-00-000#Run1.tay"), Path.Combine(folder, "Analytics-2024-03-01T12-00-10-000#Run1.tay"));
+
+                using var file = new TcIoTFile(folder, readData: false, createRecordInfo: false, recordGenerationMargin_ns: 0);
+                var openFiles = (System.Collections.IDictionary)typeof(TcIoTFileBase)
+                    .GetField("_DataDict", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(file)!;
+                for (int query = 0; query < 2; query++)
+                {
+                    var files = file.GetSubDataList(Start + 50_000_000, Start + 60_000_000).ToList();
+                    Assert.Equal(2, files.Count);
+                    files.ForEach(f => f.Dispose());
+                }
+                Assert.Empty(openFiles);
+            }
+            finally
+            {
+                if (Directory.Exists(root))
+                    Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void TimeRangeQueryOnACsvFolderSkipsTheCsvFiles()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tf3520-streams-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var symbols = new TcIoTSymbolStream(MachineSymbols(out _), separateTypeSystemInstance: true);
+                string folder;
+                using (var fileWriter = new TcIoTFileWriter(root, symbols))
+                {
+                    folder = fileWriter.Folder;
+                    using var csvWriter = fileWriter.CreateCsvDataFileWriter(new TcIoTCsvStreamHeader(CycleTime, ';', 0, CsvTimestampFormat.FileTimeUtc), null, Start);
+                    csvWriter.Write(Start, new object[] { 7 });
+                }
+
+                using var file = new TcIoTFile(folder, readData: false, createRecordInfo: false, recordGenerationMargin_ns: 0, dataFileType: TcIoTFile_DataFileType.Csv);
+                Assert.Equal(1, file.DataFileCount);
+                Assert.Empty(file.GetBinaryStreamSamples(Start, Start + CycleTime));
+            }
+            finally
+            {
+                if (Directory.Exists(root))
+                    Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void FolderThatCannotBeOpenedFailsInsteadOfLookingEmpty()
+        {
+            // the root folder has no parent folder, so the folder cannot be set up
+            Assert.ThrowsAny<Exception>(() => new TcIoTFile(Path.GetPathRoot(Path.GetTempPath())!, readData: false, createRecordInfo: false, recordGenerationMargin_ns: 0));
+        }
     }
 }

@@ -219,6 +219,7 @@ namespace TwinCAT.IoT.Communication.File
 			}
 			catch (System.Exception)
 			{
+				throw;
 			}
 			finally
 			{
@@ -423,7 +424,7 @@ namespace TwinCAT.IoT.Communication.File
 						}
 						while (!String.IsNullOrEmpty(previousFile))
 						{
-							var prevData = GetTcIoTFile_Data(previousFile);
+							using var prevData = GetTcIoTFile_Data(previousFile);
 							if (prevData is null)
 							{
 								break;
@@ -816,13 +817,14 @@ namespace TwinCAT.IoT.Communication.File
 
 		/// <summary>
 		/// Each file is disposed once its samples have been enumerated, so samples must not be used
-		/// after the enumerator has moved past their file.
+		/// after the enumerator has moved past their file. Files of other types, such as CSV or
+		/// JSON data, hold no binary samples and are disposed and skipped.
 		/// </summary>
 		public virtual IEnumerable<TcIoTBinaryStreamSample> GetBinaryStreamSamples(long StartTime, long EndTime, uint downSamplingFactor = 1, QueueDiagnositics? queueDiagnositics = null, QueryFlags flags = QueryFlags.None)
 		{
-			foreach (TcIoTFile_Data file in this.GetSubDataList(StartTime, EndTime, null))
+			foreach (var file in this.GetSubDataList(StartTime, EndTime, null))
 			{
-				using (var dataFile = file)
+				using (file) if (file is TcIoTFile_Data dataFile)
 				{
 					foreach (var item in this._GetBinaryStreamSamples(dataFile, null, null, StartTime, EndTime, downSamplingFactor, flags))
 					{
@@ -934,7 +936,7 @@ namespace TwinCAT.IoT.Communication.File
 			if (_dataFileType == AlyDataFileNameType.Unknown)
 			{
 				_dataFileType = AlyDataFileNameType.Unknown;
-				var fileName = this.GetDataFileByIndex(0);
+				using var fileName = this.GetDataFileByIndex(0);
 				if (fileName != null)
 				{
 					fileName.ReadData(1);

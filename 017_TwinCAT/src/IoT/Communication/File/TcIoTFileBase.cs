@@ -335,7 +335,7 @@ namespace TwinCAT.IoT.Communication.File
                         // when the index runs below zero and the name is set to empty.
                         while (!String.IsNullOrEmpty(lastSmallerFile))
                         {
-                            var tmpFile = GetTcIoTFile_Data(lastSmallerFile);
+                            using var tmpFile = GetTcIoTFile_Data(lastSmallerFile);
                             if (tmpFile == null) break;
 
                             // ReadData(1) is called before StartTimestamp is read, the same way as
@@ -485,7 +485,7 @@ namespace TwinCAT.IoT.Communication.File
             if (this._dataFileType == AlyDataFileNameType.Unknown)
             {
                 this._dataFileType = AlyDataFileNameType.Unknown;
-                ITcIoTFile_Data data = this.GetDataFileByIndex(0);
+                using ITcIoTFile_Data data = this.GetDataFileByIndex(0);
                 if (data != null)
                 {
                     // ReadData(1) fills CycleTime and StartTimestamp, which are used as the
@@ -637,11 +637,12 @@ namespace TwinCAT.IoT.Communication.File
             uint downSamplingFactor = 1,
             TwinCAT.IoT.Communication.Diagnositics.QueueDiagnositics queueDiagnositics = null)
         {
-            foreach (TcIoTFile_Data item in GetSubDataList(StartTime, EndTime))
+            foreach (var item in GetSubDataList(StartTime, EndTime))
             {
                 // Each file is disposed once all of its samples have been yielded, so only the
-                // current file stays registered.
-                using (var dataFile = item)
+                // current file stays registered. Files of other types, such as CSV data, hold no
+                // binary samples and are disposed and skipped.
+                using (item) if (item is TcIoTFile_Data dataFile)
                 {
                     foreach (var sample in _GetBinaryStreamSamples(dataFile, null, null, StartTime, EndTime, downSamplingFactor))
                     {
@@ -663,9 +664,9 @@ namespace TwinCAT.IoT.Communication.File
         /// <returns></returns>
         public virtual IEnumerable<TwinCAT.IoT.Communication.Stream.TcIoTBinaryStreamSample> GetBinaryStreamSamples()
         {
-            foreach (TcIoTFile_Data item in this.DataList)
+            foreach (var item in this.DataList)
             {
-                using (var dataFile = item)
+                using (item) if (item is TcIoTFile_Data dataFile)
                 {
                     foreach (var sample in dataFile.Data.GetBinaryStreamSamples())
                     {
@@ -735,7 +736,7 @@ namespace TwinCAT.IoT.Communication.File
             }
             catch (Exception)
             {
-
+                throw;
             }
             finally
             {
