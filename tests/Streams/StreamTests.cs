@@ -141,6 +141,13 @@ namespace TF3520.Tests.Streams
         }
 
         [Fact]
+        public void JsonSampleOfRawBytesGivesNoOtherSymbolsValueForAName()
+        {
+            var sample = new TcIoTJsonStreamSample(Start, new byte[] { 1, 0, 0, 0, 2, 0, 0, 0 });
+            Assert.Equal(0, sample.GetValue<int>("second", 4));
+        }
+
+        [Fact]
         public void BitShiftedValueInTheLastByteOfASampleIsExtracted()
         {
             // four bits at bit offset 4 of the sample's last byte

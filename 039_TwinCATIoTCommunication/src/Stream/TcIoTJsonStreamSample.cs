@@ -179,9 +179,9 @@ namespace TwinCAT.IoT.Communication.Stream
 		/// <returns></returns>
 		public T GetValue<T>(string symName, int length, bool isBitType = false, long bitOffset = 0, int bitSize = 0)
 		{
-			// Offset zero is passed, so on a raw-byte sample this reads from the start of the
-			// buffer, not from the named symbol.
-			return GetValue<T>(symName, null, 0u, length, isBitType, bitOffset, bitSize);
+			// Raw bytes hold no symbol names, so a name is only found in the decoded item list;
+			// a raw-byte sample gives the default value.
+			return SampleData == null ? GetValue<T>(symName, null, 0u, length, isBitType, bitOffset, bitSize) : default(T);
 		}
 
 		/// <summary>
