@@ -48,7 +48,7 @@ namespace TF3520.Tests.Tooling
         }
 
         [Fact]
-        public void Search_that_cancels_running_broadcasts_replaces_a_running_search()
+        public async Task Search_that_cancels_running_broadcasts_replaces_a_running_search()
         {
             AmsConfiguration.UdpDiscoveryPort = _fixture.Router.UdpDiscoveryPort;
             // Nothing answers at this address, so this search runs for its whole duration unless cancelled.
@@ -60,7 +60,7 @@ namespace TF3520.Tests.Tooling
             search.Execute(new NullProgress());
             search.ThrowOnError();
             Assert.Contains(search.ResultTargets, t => t.NetId == _fixture.Router.NetId);
-            first.Wait();
+            await first;
         }
 
         [Fact]
